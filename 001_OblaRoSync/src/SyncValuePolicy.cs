@@ -1,0 +1,5 @@
+namespace OblaRo.Sync;
+
+internal static partial class SyncValuePolicy
+{
+}

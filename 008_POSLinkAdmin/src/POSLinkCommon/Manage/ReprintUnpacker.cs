@@ -1,0 +1,26 @@
+using System;
+using System.Text;
+using POSLinkAdmin.Manage;
+
+namespace POSLinkCommon.Manage {
+    /// <summary>
+    /// Reads the reprint reply. Only the response code and message are used.
+    /// </summary>
+    internal class ReprintUnpacker {
+        internal static ReprintResponse UnPack(byte[] buffer) {
+            ReprintResponse reprintRsp = new ReprintResponse();
+            string rspDataStr = Encoding.GetEncoding("iso-8859-1").GetString(buffer);
+            // Substring needs at least 5 characters.
+            if (rspDataStr.Length < 5) {
+              return null;
+            }
+            rspDataStr = rspDataStr.Substring(3, rspDataStr.Length - 5);
+            // Padded to 4 so that field 3 is always indexable.
+            string[] dataList = Common.FillStringArray(rspDataStr.Split(new char[] { '\u001C' }),4);
+
+            reprintRsp.ResponseCode = dataList[2];
+            reprintRsp.ResponseMessage = dataList[3];
+            return reprintRsp;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.Maui.Controls;
+using OblaRo.Kitchen.Models;
+using OblaRo.Kitchen.Services;
+
+namespace OblaRo.App;
+
+/// <summary>
+/// Optional fields default to empty path and zero widths when omitted.
+/// </summary>
+internal sealed record CompactProductThumbnail(string Path, string Preview, string SmallPath = "", int Width = 0, int SmallWidth = 0);

@@ -1,0 +1,378 @@
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Text.Json;
+using OblaRo.Connection;
+using OblaRo.Core;
+using OblaRo.Storage;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using MauiWindow = Microsoft.Maui.Controls.Window;
+
+namespace OblaRo.App;
+
+public sealed partial class Pos01Page : ModalHostPage
+{
+    /// <summary>
+    /// Runs the eWIC and tender-reuse fixture in two passes, one with the card fee off and one with
+    /// it on. Each pass writes to its own fresh SQLite file under folder. The results JSON is
+    /// always written, even when the body throws, and the exception is then rethrown with its
+    /// original stack.
+    /// </summary>
+    private static async Task RunEwicPaymentPreviewAsync(MauiWindow owner,string folder)
+    {
+        // The fixture refuses to run unless both preview switches are present and no product image
+        // folder is given. Without this guard it could run against a normal session or load real
+        // product photos.
+        string[] args=Environment.GetCommandLineArgs();
+        if(!args.Contains("--product-list-preview")
+            || !args.Contains("--tender-reuse-preview")
+            || args.Any(value=>value.StartsWith("--product-image-folder=")))
+            throw new InvalidOperationException("Tender reuse requires an isolated preview without product photos.");
+        Microsoft.Maui.Controls.Page? previousPage=owner.Page;
+        var window=(Window)owner.Handler!.PlatformView!;
+        var checks=new System.Collections.Generic.List<string>();
+        var cases=new System.Collections.Generic.List<object>();
+        var latency=new System.Collections.Generic.List<object>();
+        var financial=new List<object>();
+        var jsonOptions=new System.Text.Json.JsonSerializerOptions{WriteIndented=true};
+        bool fixtureCompleted=false;Pos01Page? samplePage=null;string latestWindowActivation="Unknown";
+        void Ok(bool ok,string name)=>checks.Add((ok?"PASS: ":"FAIL: ")+name);
+        void WindowActivated(object sender,WindowActivatedEventArgs e)=>latestWindowActivation=e.WindowActivationState.ToString();
+        window.Activated+=WindowActivated;
+        Exception? bodyException=null;
+        try
+        {
+            window.AppWindow.SetPresenter(AppWindowPresenterKind.Overlapped);
+            window.AppWindow.Resize(new Windows.Graphics.SizeInt32(2560,1440));
+            // These synthetic values prove the distinct finite fee path without reading any global setting.
+            foreach(decimal fee in new[] { 0m,3.5m})
+            {
+                string tag=fee==0m?"fee-off":"fee-on";
+                await SnapshotAsync(tag+"/seeding-200-lines");
+                // Each fee tag gets its own database file. An existing file means a previous run
+                // left state behind, which would break the 200-line count and the fingerprint
+                // comparisons.
+                string databasePath=Path.Combine(folder,"tender-reuse-"+tag+".sqlite");
+                if(File.Exists(databasePath))
+                    throw new InvalidOperationException("Tender reuse needs a fresh fixture database.");
+                // The port and the database path are placeholders that point nowhere. The gateway
+                // is built only so that gateway.TargetId can key the local sale and register.
+                var address=new FirebirdAddress("127.0.0.1",1,Path.Combine(folder,"NO-DATABASE.fdb"));
+                // No endpoint is contacted; this only supplies the sale target identity.
+                FirebirdSaleGateway gateway=new(address,address,new FirebirdSessionCredentials("NO-CONNECTION","fixture-unused"),true);
+                var disk=new SqliteSaleStore(databasePath);
+                var taxes=new TaxRates(6m,4m,0,0,0);
+                SaleSnapshot starting=disk.LoadCommercialSale(gateway.TargetId,1,1,taxes);
+                var register=disk.OpenCommercialRegister(new CommercialCloseoutNumber(Guid.NewGuid(),gateway.TargetId,1,1),1,0m);
+                var session=new CartSession(disk,starting,feeC:fee,taxes:taxes);
+                await session.ConfigureSaleSettingsAsync();
+                // Each of the 200 items is added as a separate line at 40 with quantity 1. That
+                // gives the 8000 base used by the expected tender amounts further down.
+                for(int item=1;item<=200;item++)await session.AddAsync(new DetailLine{
+                    Id=item,Barcode=(900000+item).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    Descrip="SAMPLE PRODUCT "+item,Cant=1,Qty=1,Qtymulti=1,Price=40m,Vprice=40m,Price1=40m,
+                    Nosaver=1,Typetrans=1,Tax1=1,Tax2=1,Fs=1,Wic=1});
+                var catalog=new SaleStressCatalog(64,Array.Empty<string>());
+                samplePage=new Pos01Page(new CashierIdentity(1,"TENDER REUSE TEST",0),1,"tender-reuse-no-sale",
+                    delegate{},catalog,gateway,folder)
+                { layoutPreview=true,session=session,store=disk,
+                    commercialRegister=register,
+                    posInstallation=catalog.Installation with{Taxes=taxes,ValueFeeC=fee},
+                    // No UI task owns this fixture mailbox, so no serial hardware is connected or awaited.
+                    weightMailbox=new PosSerialWeightMailbox(openHardware:false) };
+                await NativePreviewLifecycle.MountAsync(samplePage,static()=>{},"Tender reuse host");
+                samplePage.Render();samplePage.UnbindKeyboard();
+                // The page would normally wire the weight timer itself. Here it is attached by
+                // hand after mounting so that WeightTick runs against the fixture mailbox that
+                // never opens hardware.
+                samplePage.weightTimer=samplePage.Dispatcher.CreateTimer();samplePage.weightTimer.Interval=TimeSpan.FromMilliseconds(200);
+                samplePage.weightTimer.Tick+=samplePage.WeightTick;
+                samplePage.RefreshScaleInputScope();
+                await HostLayout();
+                Ok(session.Current.Lines.Count==200 && samplePage.lines.Count==200,"Fixture contains 200 separate persisted and mounted lines "+tag);
+
+                // This fingerprint is taken before any zero-balance attempt. Every zero case must
+                // leave the state exactly as it is here.
+                var beforeAttempt=StateFingerprint();
+                var mainRoot=samplePage.root;
+                SaleSnapshot zeroDue=TenderCheckout.AcceptManual(session.Current,Guid.NewGuid(),TenderKind.Cash,DualPricing.Due(session.Current,TenderKind.Cash),DateTimeOffset.UtcNow);
+                // There are three zero-balance shapes. The first has no lines, the second has
+                // every line voided as a draft, and the third has its full cash due already
+                // accepted, so the tender ledger's remaining balance is zero.
+                SaleSnapshot[] zeroCases=[session.Current with{Lines=Array.Empty<DetailLine>()},
+                    session.Current with{Lines=session.Current.Lines.Select(x=>new DetailLine{LineId=x.LineId,Noline=x.Noline,
+                        Id=x.Id,Barcode=x.Barcode,Descrip="** VOID **",Borrador=1,Nosaver=1}).ToArray()},zeroDue];
+                try
+                {
+                    for(int index=0;index<zeroCases.Length;index++)
+                    {
+                        SaleSnapshot zero=zeroCases[index];
+                        TenderLedger? ledger=zero.Header.Tenders;
+                        // A case passes if either its ledger shows nothing remaining or both its
+                        // cash and credit due are zero. The empty and voided cases have no ledger,
+                        // while zeroDue does.
+                        Ok(ledger is not null && ledger.Remaining==0m
+                            || DualPricing.Due(zero,TenderKind.Cash)==0m && DualPricing.Due(zero,TenderKind.Credit)==0m,
+                            "Zero balance fixture has zero calculated amount "+tag+"/"+index);
+                        samplePage.session=new CartSession(disk,zero,feeC:fee,taxes:taxes);
+                        // The pending route is opened for every tender kind except eWIC. eWIC is
+                        // covered separately through EwicTender below.
+                        List<Func<Task>> methods=Enum.GetValues<TenderKind>().Where(x=>x!=TenderKind.Ewic).Select(kind=>new Func<Task>(()=>samplePage.OpenPendingTenderAsync(kind))).ToList();
+                        foreach(TenderKind kind in new[]{TenderKind.Credit,TenderKind.Debit,TenderKind.Ebt,TenderKind.EbtCash})
+                        {
+                            methods.Add(()=>samplePage.CommercialTender(kind));
+                            methods.Add(()=>samplePage.IntegratedJalreraTender(kind));
+                        }
+                        methods.Add(samplePage.WicTender);
+                        methods.Add(samplePage.EwicTender);
+                        for(int method=0;method<methods.Count;method++)
+                        {
+                            await SnapshotAsync(tag+"/zero-balance-"+index+"/route-"+method);
+                            // Each route gets two seconds. A route that waits for input instead of
+                            // refusing a zero balance fails the fixture with a timeout rather than
+                            // hanging it.
+                            await methods[method]().WaitAsync(TimeSpan.FromSeconds(2));
+                        }
+                        // Reference equality checks that no route replaced the sale snapshot or
+                        // rebuilt Main. The receipt read checks that no commercial invoice number
+                        // was reserved.
+                        Ok(!samplePage.IsModalOpen && !samplePage.editing && ReferenceEquals(samplePage.root,mainRoot)
+                            && ReferenceEquals(samplePage.session.Current,zero) && StateFingerprint()==beforeAttempt
+                            && disk.ReadCommercialReceipt(zero.Header.SaleId)==null,
+                            "Zero balance blocks every new payment route without changing sale or opening a panel "+tag+"/"+index);
+                    }
+                }
+                finally{samplePage.session=session;}
+
+                // A changed sale rebuilds Main; an unchanged sale and register reuse it.
+                await SnapshotAsync(tag+"/changed-sale-guard");
+                var dueBeforeChangedEntry=samplePage.root;
+                long firstLine=session.Current.Lines[0].LineId;
+                // Changing the price to 50 creates a new snapshot, so the next register check has
+                // to rebuild Main. The price is set back to 40 after the reuse check.
+                await session.ChangePriceAsync(firstLine,50m);
+                var changedSale=session.Current;var changedFingerprint=StateFingerprint();var freshRegister=disk.ReadCommercialRegister();
+                var changedWatch=Stopwatch.StartNew();
+                // With reusePaired:false the root must change, but the sale object and the stored
+                // register must stay the same. Preparing the register must not write the sale
+                // again.
+                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:false,confirmClosed:false)
+                    && !ReferenceEquals(dueBeforeChangedEntry,samplePage.root) &&
+                    ReferenceEquals(changedSale,session.Current) && samplePage.lines.Single(x=>x.LineId==firstLine).Price==50m
+                    && StateFingerprint()==changedFingerprint && disk.ReadCommercialRegister()==freshRegister,
+                    "Changed sale preparation rebuilds Main without another sale write "+tag);
+                latency.Add(new{fee,check="ChangedSaleRebuild",ok=true,ms=changedWatch.Elapsed.TotalMilliseconds});
+                await HostLayout();
+                var dueBeforePairedEntry=samplePage.root;
+                changedWatch.Restart();
+                // The second call comes right after the rebuild, with reusePaired:true. Nothing
+                // has changed, so the same root must be kept.
+                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                    && ReferenceEquals(dueBeforePairedEntry,samplePage.root) && ReferenceEquals(changedSale,session.Current)
+                    && StateFingerprint()==changedFingerprint && disk.ReadCommercialRegister()==freshRegister,
+                    "Fresh unchanged sale and register reuse Main after preparation "+tag);
+                latency.Add(new{fee,check="UnchangedSaleReuse",ok=true,ms=changedWatch.Elapsed.TotalMilliseconds});
+                await session.ChangePriceAsync(firstLine,40m);
+                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:false,confirmClosed:false),
+                    "Restored fixture price refreshes Main "+tag);
+                await HostLayout();
+
+                // An advanced saved register needs its complete pair refreshed without replacing a still-valid Main.
+                var savedRegister=disk.ReadCommercialRegister();
+                var revalidatedRoot=samplePage.root;var revalidatedSale=session.Current;var revalidationFingerprint=StateFingerprint();
+                // The in-memory register is set one revision behind the saved one. The check
+                // expects the saved register to be reloaded while Main stays in place.
+                samplePage.commercialRegister=savedRegister with{Revision=savedRegister.Revision-1};
+                changedWatch.Restart();
+                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                    && ReferenceEquals(revalidatedRoot,samplePage.root)
+                    && samplePage.commercialRegister==savedRegister
+                    && ReferenceEquals(revalidatedSale,session.Current)
+                    && StateFingerprint()==revalidationFingerprint,
+                    "Advanced saved register revision is freshly revalidated without rebuilding Main "+tag);
+                latency.Add(new{fee,check="StaleRegisterRevalidated",ok=true,ms=changedWatch.Elapsed.TotalMilliseconds});
+                await HostLayout();
+                var identityRoot=samplePage.root;
+                // A closeout number that differs from the saved one counts as a different
+                // register. The saved register must be reloaded and Main rebuilt.
+                samplePage.commercialRegister=savedRegister with{Number=savedRegister.Number with{
+                    Closeout=savedRegister.Number.Closeout+1}};
+                changedWatch.Restart();
+                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                    && !ReferenceEquals(identityRoot,samplePage.root) && samplePage.commercialRegister==savedRegister
+                    && ReferenceEquals(revalidatedSale,session.Current) && StateFingerprint()==revalidationFingerprint,
+                    "Changed complete register identity is reloaded and Main rebuilt "+tag);
+                latency.Add(new{fee,check="IdentityChangedRebuild",ok=true,ms=changedWatch.Elapsed.TotalMilliseconds});
+                await HostLayout();
+                var rollbackRoot=samplePage.root;
+                // An in-memory revision ahead of the saved one is treated as a rollback. It must
+                // be replaced by the saved register, and Main must also be rebuilt, unlike the
+                // stale case.
+                samplePage.commercialRegister=savedRegister with{Revision=savedRegister.Revision+1};
+                changedWatch.Restart();
+                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                    && !ReferenceEquals(rollbackRoot,samplePage.root)
+                    && samplePage.commercialRegister==savedRegister
+                    && ReferenceEquals(revalidatedSale,session.Current) && StateFingerprint()==revalidationFingerprint,
+                    "Register revision rollback requires a refreshed Main "+tag);
+                latency.Add(new{fee,check="RevisionRollbackRebuild",ok=true,ms=changedWatch.Elapsed.TotalMilliseconds});
+                await HostLayout();
+                FinancialSettlementChecks(session.Current,savedRegister,fee,tag);
+
+                // The expected totals are 200 × 40 = 8000 before tax and 8800 with tax. The credit
+                // total with the fee on is 9108, which is 8800 × 1.035.
+                decimal feeSale=fee>0?9108m:8800m;
+                foreach(TenderKind kind in new[]{TenderKind.Cash,TenderKind.AchCheck,TenderKind.Credit,
+                    TenderKind.Debit,TenderKind.EbtCash,TenderKind.Ebt,TenderKind.Wic})
+                {
+                    // EBT and WIC are expected to pay only 8000, the untaxed amount. Credit takes
+                    // the fee-adjusted total, and every other kind takes 8800.
+                    await ManualTendersTest("manual-"+kind,"CommercialTender",kind,
+                        (kind is TenderKind.Ebt or TenderKind.Wic)? 8000m:kind==TenderKind.Credit?feeSale:8800m,
+                        ()=>samplePage.CommercialTender(kind));
+                }
+                foreach(TenderKind kind in new[]{TenderKind.Credit,TenderKind.Debit,TenderKind.EbtCash,TenderKind.Ebt})
+                    await ManualTendersTest("jalrera-"+kind,"IntegratedJalreraTender",kind,
+                        kind==TenderKind.Ebt? 8000m:kind==TenderKind.Credit?feeSale:8800m,
+                        ()=>samplePage.IntegratedJalreraTender(kind));
+
+                foreach(JalreraPaymentState unresolved in new[]{JalreraPaymentState.Pending,JalreraPaymentState.Timeout})
+                {
+                    SaleSnapshot saleBeforeAttempt=session.Current;
+                    var attempt=new JalreraPaymentOperation(Guid.NewGuid(),Guid.NewGuid().ToString("N"),
+                        TenderKind.Credit,DualPricing.Due(saleBeforeAttempt,TenderKind.Credit),false,
+                        "01-00000998",1,new JalreraTerminalSettings("TCP","fixture.invalid",10009,"",0,
+                            "NO-DEVICE",120_000),DateTimeOffset.UtcNow,JalreraPaymentState.Pending,null);
+                    // A credit operation is saved as pending without contacting any terminal. The
+                    // Timeout case also records a timeout response, so both unresolved states are
+                    // covered.
+                    await session.BeginJalreraAsync(attempt);
+                    if(unresolved==JalreraPaymentState.Timeout)
+                        await session.RecordJalreraAsync(attempt.Id,new JalreraPaymentResponse(unresolved,"100001","TIMEOUT",
+                            decimal.Zero,"","","","","","","",decimal.Zero,decimal.Zero,""));
+                    // Entering the register must clear the pending JALRERA lock and leave the sale and
+                    // its lines unchanged. The operation must also gain a Continuation, so it can
+                    // still be resolved later.
+                    Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                        && JalreraPayments.Pending(session.Current) is null && samplePage.CanEditItems()
+                        && session.Current.Header.SaleId==saleBeforeAttempt.Header.SaleId
+                        && JsonSerializer.Serialize(session.Current.Lines)==JsonSerializer.Serialize(saleBeforeAttempt.Lines)
+                        && session.Current.Header.JalreraPayments.Single(x=>x.Id==attempt.Id).Continuation is not null,
+                        "Register entry releases the old PINPAD lock without a query, payment or extra action "+tag+unresolved);
+                }
+
+                // Seed an unresolved eWIC operation only; no enrollment, balance or authorization request is created.
+                await SnapshotAsync(tag+"/seed-pending-ewic");
+                DateTimeOffset now=DateTimeOffset.UtcNow;
+                DetailLine firstItem=session.Current.Lines[0];
+                // The entitlement runs from yesterday to 30 days ahead of the current UTC date, so
+                // the item is valid on the day the fixture runs.
+                var entitlementItem=new EwicItem("0",firstItem.Barcode,"SAMPLE FOOD","01","001",
+                    "EA",1m,DateOnly.FromDateTime(now.DateTime).AddDays(-1),
+                    DateOnly.FromDateTime(now.DateTime).AddDays(30),false);
+                var basket=new EwicBasket(new[]{new EwicAllocation(firstItem.LineId,firstItem.Descrip,
+                    entitlementItem,1m,40m,1m,0m)},Array.Empty<EwicBenefit>());
+                var ewicAttempt=new EwicPaymentOperation(Guid.NewGuid(),
+                    "TenderReuse"+tag.Replace("-",""),"01-00000999",
+                    1,new JalreraTerminalSettings("TCP","fixture.invalid",10009,"",
+                        0,"fixture-terminal",120_000),
+                    new EwicProgram(1,"SAMPLE APL","123456","507979",true),
+                    new EwicCatalogVersion(1,"123456","507979","fixture",new string('a',64),
+                        now,1,1),"507979","4321",true,
+                    basket,now){TargetId=gateway.TargetId};
+                await session.BeginEwicAsync(ewicAttempt);
+                // The rows and totals are rebuilt by hand after BeginEwicAsync, so the review
+                // route starts from the saved pending operation.
+                samplePage.RebuildRows();samplePage.UpdateTotals();await HostLayout();
+                await ManualTendersTest("ewic-review","EwicTender.PendingReview"
+                    ,TenderKind.Ewic,40m,()=>samplePage.EwicTender());
+
+                EwicPaymentOperation? pendingEwic=EwicPayments.Pending(session.Current);
+                // After the review route is cancelled, the eWIC operation must still be saved as
+                // Pending.
+                Ok(pendingEwic is not null && pendingEwic.State==EwicPaymentState.Pending,
+                    "eWIC cancellation retains the saved unresolved operation without a terminal request "+tag);
+                Ok(samplePage.serialDevices==null && disk.ReadCommercialReceipt(session.Current.Header.SaleId)==null,
+                    "Fixture connects no serial hardware and reserves no commercial invoice "+tag);
+
+                await SnapshotAsync(tag+"/pending-close-guard");
+                // The pending-close guard uses a separate fresh database, so freezing the close
+                // cannot affect the sale used by the rest of the pass.
+                string pendingPath=Path.Combine(folder,"tender-reuse-pending-close-"+tag+".sqlite");
+                if(File.Exists(pendingPath))
+                    throw new InvalidOperationException("Pending-close guard requires a fresh database.");
+                var pendingDisk=new SqliteSaleStore(pendingPath);
+                var pendingLoaded=pendingDisk.LoadCommercialSale(gateway.TargetId,1,1,taxes);
+                var pendingRegister=pendingDisk.OpenCommercialRegister(
+                    new CommercialCloseoutNumber(Guid.NewGuid(),gateway.TargetId,1,99),1,0m);
+                var pendingSession=new CartSession(pendingDisk,pendingLoaded,feeC:fee,taxes:taxes);
+                await pendingSession.ConfigureSaleSettingsAsync();
+                // The register is read again before freezing so that the freeze uses its current
+                // revision. The close-pending state is then read back as the baseline.
+                pendingDisk.FreezeCommercialClose(Guid.NewGuid(),(pendingRegister=pendingDisk.ReadCommercialRegister()).Number.RegisterId,
+                    pendingRegister.Revision,1,0m);
+                var stabilizedClose=pendingDisk.ReadCommercialRegister();
+                var stabilizedSale=pendingSession.Current;
+                // The sale and the saved close are captured as JSON, so any later write to either
+                // one shows up as a text difference.
+                string stabilizedJson=JsonSerializer.Serialize(pendingDisk.LoadCommercialSale(
+                    gateway.TargetId,1,1,taxes));
+                string stabilizedClosePayload=JsonSerializer.Serialize(pendingDisk.ReadCommercialClose(
+                    pendingRegister.Number.RegisterId));
+                // The baselines deliberately differ, so any effect on settings, sale or rows would fail.
+                var newerSession=new CartSession(pendingDisk,stabilizedSale,feeC:fee+1m,
+                    taxes:new TaxRates(9m,9m,0,0,0));
+                // This page is not given the fixture weight mailbox or a timer. Only register
+                // entry is being exercised here.
+                samplePage=new Pos01Page(new CashierIdentity(1,"PENDING CLOSE GUARD",0),1,
+                    "pending-close-no-sale",delegate{},catalog,gateway,folder)
+                { layoutPreview=true,session=newerSession,store=pendingDisk,
+                    commercialRegister=pendingRegister,
+                    posInstallation=catalog.Installation with{Taxes=taxes,ValueFeeC=fee}};
+                // The mount callback is OpenSyntheticPendingCloseMainEntry instead of a no-op, so
+                // mounting goes through the main entry path while the close is pending.
+                await NativePreviewLifecycle.MountAsync(samplePage,OpenSyntheticPendingCloseMainEntry,
+                    "Pending close guard host");
+                samplePage.Render();samplePage.UnbindKeyboard();
+                await HostLayout();
+                var pendingRoot=samplePage.root;
+                changedWatch.Restart();
+                // The call must return false and leave everything unchanged: the root, the newer
+                // session, the frozen register and the serialized sale and close. No modal may
+                // open, and the working scene must stay enabled.
+                Ok(!await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                    && ReferenceEquals(pendingRoot,samplePage.root) && ReferenceEquals(stabilizedSale,newerSession.Current)
+                    && samplePage.commercialRegister==stabilizedClose
+                    && stabilizedClose.State==CommercialRegisterState.FiscalClosePending
+                    && pendingDisk.ReadCommercialRegister()==stabilizedClose
+                    && stabilizedJson==JsonSerializer.Serialize(pendingDisk.LoadCommercialSale(
+                        gateway.TargetId,1,1,taxes))
+                    && stabilizedClosePayload==JsonSerializer.Serialize(pendingDisk.ReadCommercialClose(
+                        pendingRegister.Number.RegisterId))
+                    && !samplePage.IsModalOpen && samplePage.IsWorkingSceneEnabled,
+                    "Pending close is rejected before refreshing settings or changing sale and saved close "+tag);
+                latency.Add(new{fee,check="PendingCloseRejected",ok=true,ms=changedWatch.Elapsed.TotalMilliseconds});
+            }
+            // This is set only after both fee passes finish. The results file reports false when
+            // any step throws.
+            fixtureCompleted=true;
+        }
+        catch(Exception exception){bodyException=exception;}
+        // The handler is removed and the previous page restored before writing results, even when
+        // an exception occurred.
+        window.Activated-=WindowActivated;
+        owner.Page=previousPage;
+        await System.IO.File.WriteAllTextAsync(Path.Combine(folder,"tender-reuse-results.json"),JsonSerializer.Serialize(new
+        { answer=fixtureCompleted,activatePage=1,buttonPress=false,stockControls=false,wicCountInput=false,wicWeightInput=false,returnInput=false,productPhotos=false,
+          width=2560,height=1440,sale=200,appearance=AppAppearance.Current.Id,cases,latency,financialSettlement=financial,
+          checks,limitations=new[]{"No tender is submitted. Approval, settlement, processor and terminal transport are outside this UI fixture.",
+            "Manual Credit/Debit/EBT and WIC enter CommercialTender directly after interface selection; the live interface lookup is excluded.",
+            "New eWIC configuration/balance/authorization is excluded. The actual saved-operation review/cancel route is covered.",
+            "Gift, Account, Reward, Custom and StoreCredit require additional backend preflight and are not claimed as real commercial routes here.",
+            "Financial settlement checks are separate pure synthetic projections; no closeout or payment is written to a production database.",
+            "Elapsed times include native dispatcher/layout scheduling, and are observations rather than a throughput guarantee."}},jsonOptions));
+        if(bodyException is not null)ExceptionDispatchInfo.Capture(bodyException).Throw();
+    }
+}

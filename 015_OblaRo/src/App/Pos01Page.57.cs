@@ -1,0 +1,5 @@
+namespace OblaRo.App;
+
+public sealed partial class Pos01Page : ModalHostPage
+{
+}

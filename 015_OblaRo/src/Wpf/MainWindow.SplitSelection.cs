@@ -1,0 +1,31 @@
+using OblaRo.Core;
+using PracticeSale;
+using PracticeSaleWorkspace;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace OblaRo.Wpf;
+
+internal sealed partial class MainWindow : Window
+{
+    /// <summary>
+    /// Removes the last line of the current check when it has lines and is not read-only; requires
+    /// a table assigned in the workspace.
+    /// </summary>
+    private async void MoveSelectedCheckLine()
+    {
+        if (_working || _modal || !_restaurantReady) return;
+        var assignment = _cart.Current.Header.Restaurant;
+        if (assignment == null) return;
+        var table = _restaurantView?.Tables.FirstOrDefault(
+            item => item.TableId == assignment.Table.TableId);
+        if (table == null) return;
+        var before = _cart.Current;
+        var original = _original;
+        await RunSaleCommand(() => _cart.EditRestaurantCheckAsync(source =>
+        {
+            if (source.Lines.Count == 0 || source.ReadOnly) return;
+            source.Lines.RemoveAt(source.Lines.Count - 1);
+        }, _lifetime.Token), true, false);
+    }
+}

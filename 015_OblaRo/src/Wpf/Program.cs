@@ -1,0 +1,414 @@
+namespace OblaRo.Wpf;
+
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Media;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using OblaRo.App;
+using OblaRo.Connection;
+using OblaRo.Core;
+using OblaRo.DatabaseUpgrade;
+using OblaRo.Kitchen;
+using OblaRo.Remote;
+using OblaRo.Storage;
+using OblaRo.Sync;
+
+sealed partial class MainWindow : Window {
+    FrameworkElement BuildMenu() {
+        // Tile input is ignored while a modal is open, work is running, or the product list is
+        // showing. These are the same conditions that MoveMenuPage and the arrow enable states
+        // check.
+        _categories.InputBlocked = () => _modal || _working || _onProducts;
+        var side = _menuPanel = Ui.Grid("*,Auto", "*", 0, 4);
+        side.Margin = new Thickness(8);
+        side.Put(_categories, 0, 0); side.Put(_categoryNavigation, 1);
+        var footer = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+        _menuPrevious = Ui.Button("‹", () => MoveMenuPage(-1), "slate", size: 24);
+        _menuNext = Ui.Button("›", () => MoveMenuPage(1), "slate", size: 24);
+        AutomationProperties.SetName(_menuPrevious, "Previous menu page");
+        AutomationProperties.SetName(_menuNext, "Next menu page");
+        foreach (var arrow in new[] { _menuPrevious, _menuNext }) {
+            arrow.MinWidth = 44; arrow.Padding = new Thickness(8, 0, 8, 0);
+            arrow.Background = Brushes.Transparent; arrow.BorderBrush = Brushes.Transparent;
+            arrow.SetResourceReference(Control.ForegroundProperty, "Muted");
+        }
+        _categoryDots.Margin = new Thickness(10, 0, 10, 0);
+        footer.Children.Add(_menuPrevious); footer.Children.Add(_categoryDots); footer.Children.Add(_menuNext);
+        _categoryNavigation.Put(footer);
+        _menuHome = Ui.Button("Home", () => {
+            _menuNotes.Clear();
+            _menuParent = 0; _categoryPage = 0; RefreshOriginalMenus();
+        }, "blue", size: 14);
+        // Keep the Home tile in a fixed 48px corner square.
+        _menuHome.Content = new TextBlock { Text = "\uE80F", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 28 };
+        _menuHome.Width = _menuHome.Height = 48;
+        _menuHome.MinWidth = _menuHome.MinHeight = 44; _menuHome.Padding = new Thickness(0);
+        _menuHome.HorizontalAlignment = HorizontalAlignment.Left;
+        _menuHome.Visibility = Visibility.Collapsed; Ui.SetCornerRadius(_menuHome, new CornerRadius(99));
+        AutomationProperties.SetName(_menuHome, "Return to the main menu");
+        _categoryNavigation.Put(_menuHome);
+        _categories.PageChanged += () => {
+            // Page changes raised by SetWindow during a rebind must not overwrite the remembered
+            // page or clear the menu trail. Only user paging does that.
+            if (!_bindingMenus) { _categoryPage = _categories.Page; _menuNotes.Clear(); }
+            RefreshMenuPaging();
+        };
+        return Ui.Card(side, 9);
+    }
+
+    void MoveMenuPage(int direction) {
+        if (_modal || _working || _onProducts) return;
+        _categories.Navigate(direction);
+        QueueSaleFocus();
+    }
+
+    void RefreshMenuPaging() {
+        _categoryDots.Children.Clear();
+        var dots = PageDotWindow.Create(_categories.Page, _categories.Count);
+        if (_hasMenus) {
+            for (var i = 0; i < dots.Count; i++) {
+                var active = dots.First + i == _categories.Page;
+                var dot = new Ellipse { Width = active ? 11 : 7, Height = active ? 11 : 7, Margin = new Thickness(3.5, 0, 3.5, 0), VerticalAlignment = VerticalAlignment.Center };
+                dot.SetResourceReference(Shape.FillProperty, active ? "Ink" : "Muted");
+                _categoryDots.Children.Add(dot);
+            }
+        }
+        // The page count is reported as at least one so an empty menu reads "Page 1 of 1".
+        AutomationProperties.SetName(_categoryDots, $"Page {_categories.Page + 1} of {Math.Max(1, _categories.Count)}");
+        var inFolder = _menuParent != 0;
+        _categoryNavigation.SetRow(0, new(inFolder ? 48 : 26));
+        if (_menuHome is not null) _menuHome.Visibility = inFolder ? Visibility.Visible : Visibility.Collapsed;
+        if (_menuPrevious is not null) _menuPrevious.IsEnabled = !_modal && !_working && _categories.Page > 0;
+        if (_menuNext is not null) _menuNext.IsEnabled = !_modal && !_working && _categories.Page < _categories.Count - 1;
+    }
+
+    /// <summary>Binds the menu tiles under the current parent as swipe pages.</summary>
+    void RefreshOriginalMenus() {
+        var all = _original?.Installation.Menu is null ? Array.Empty<PosMenu>()
+            : _original.Installation.Menu.Where(m => m.Parent == _menuParent).ToArray();
+        _hasMenus = all.Length != 0;
+        var pages = new List<FrameworkElement>();
+        _menuPages.Clear();
+        string[] colors = { "blue", "silver", "orange", "green", "purple", "green", "blue", "red", "yellow", "green" };
+        // Twelve tiles per page, placed by index. Tile 5 goes to row 1, column 1, since 5 / 4 = 1
+        // and 5 % 4 = 1.
+        foreach (var group in all.Chunk(12)) {
+            // Uniform three-row, four-column tile grid. A short final page
+            // fills from the top-left.
+            var buttons = Ui.Grid("*,*,*", "*,*,*,*", 10);
+            _menuPages.Add(buttons); var at = 0;
+            foreach (var menu in group) {
+                // Math.Abs keeps a negative colour code inside the palette. A colour of -3 gives
+                // -3 % 10 = -3, which becomes index 3.
+                var button = Ui.Button(menu.Name, () => OpenOriginalMenu(menu), colors[Math.Abs(menu.Color % colors.Length)], menu.AlaCarteFolder ? "a_la_carte" : null, 14);
+                button.Tag = new TileAction(() => OpenOriginalMenu(menu));
+                buttons.Put(button, at / 4, at % 4); at++;
+            }
+            pages.Add(buttons);
+        }
+        // An empty folder still gets one blank page so the pager always has something to show.
+        if (pages.Count == 0) pages.Add(Ui.Grid("*,*,*", "*,*,*,*", 10));
+        // The flag is reset in finally so a throw from SetWindow cannot leave later page changes
+        // ignored.
+        _bindingMenus = true;
+        // The requested page is read back because SetWindow may clamp it. For example, asking for
+        // page 3 of a 2-page folder leaves _categoryPage at the page actually shown.
+        try { _categories.SetWindow(pages, 0, pages.Count, _categoryPage); _categoryPage = _categories.Page; }
+        finally { _bindingMenus = false; }
+        ApplyMenuSizing(MainLayoutMetrics.ForViewport(ActualWidth, ActualHeight).Factor);
+    }
+    void ApplyMenuSizing(double factor) {
+        if (_menuPanel is not null) {
+            _menuPanel.Margin = new Thickness(Math.Clamp(8 * factor, 6, 10));
+            _menuPanel.SetSpacing(0, 4);
+        }
+        foreach (var page in _menuPages) {
+            page.SetSpacing(Math.Max(7, 10 * factor), Math.Max(7, 10 * factor));
+            foreach (var button in page.Children.OfType<Button>()) button.FontSize = Math.Max(11, 14 * factor);
+        }
+        // Inside a folder the navigation row grows to hold the Home button. This matches the 48
+        // and 26 rows used in RefreshMenuPaging, scaled by the layout factor.
+        var navigation = _menuParent != 0 ? Math.Clamp(48 * factor, 44, 52) : Math.Max(26, 26 * factor);
+        _categoryNavigation.SetRow(0, new(navigation));
+        if (_menuHome is not null) _menuHome.Width = _menuHome.Height = navigation;
+    }
+
+    void OpenOriginalMenu(PosMenu menu) {
+        if (_modal || _working || _original is null) return;
+        if (menu.AlaCarteFolder) { OpenAlaCarte(menu); return; }
+        // A menu with a product source opens a list even if it also sets List or Code. The head
+        // page is recorded before the list opens so returning lands on that page.
+        if (menu.ProductSource is not null) {
+            _menuNotes.Navigate(menu);
+            if (menu.HeadPage > 0) _mainHeadPage = menu.Id;
+            SelectProductSection(menu);
+            SelectProductList(OriginalProductListRequest.FromMenu(menu));
+            return;
+        }
+        if (menu.HeadPage > 0) _mainHeadPage = menu.Id;
+        if (menu.List > 0) {
+            _menuNotes.Navigate(menu);
+            SelectProductSection(menu);
+            SelectProductList(OriginalProductListRequest.FromMenu(menu));
+        } else if (menu.Code.Length > 0) Add(Project(menu), _menuNotes.Capture(menu), requireConfirmation: true);
+        else if (menu.Lottery) Notice("Lottery authorization and entry are not connected to WPF yet.");
+        else {
+            _menuNotes.Navigate(menu); _menuParent = menu.Id;
+            _categoryPage = 0; RefreshOriginalMenus();
+        }
+    }
+
+    void OpenProductFolder(PosMenu item) {
+        // For these list kinds a folder entry is treated as a product without a barcode rather
+        // than as a folder to enter.
+        if (_productList?.Source?.Kind is PosProductListKind.Category or PosProductListKind.Brand
+            or PosProductListKind.Style or PosProductListKind.Section) {
+            Notice("This product has no barcode configured. Review it in Items.");
+            return;
+        }
+        SelectProductList(new(item.Id, _productList?.Source is null ? null
+            : new PosProductListSource(PosProductListKind.Folder, item.Id)));
+    }
+    /// <summary>Returns to the active top-level page without disturbing the sale.</summary>
+    void ReturnFromProducts() {
+        if (_modal || _working || _catalogRequest is not null) return;
+        if (_alaCarte.Open) { BackAlaCarte(); return; }
+        SetProductKeyboard(false);
+        _menuNotes.Clear();
+        ClearScan();
+        // A windowed product list keeps its own filter and search text. The search box is cleared
+        // with change handling suppressed, so clearing does not start a new search.
+        if (!_originalProductWindow.IsWindowed) {
+            _originalProductWindow.SetFilter("");
+            _suppressSearchChanged = true;
+            try { _search.Clear(); } finally { _suppressSearchChanged = false; }
+        }
+        // The menus are rebuilt only when the position actually differs, which avoids a needless
+        // rebind and page reset.
+        if (_menuParent != _mainHeadPage || _categoryPage != 0) {
+            _menuParent = _mainHeadPage; _categoryPage = 0; RefreshOriginalMenus();
+        }
+        ShowMain();
+        QueueSaleFocus();
+    }
+
+    Task<bool> AskToCreateMissingProduct(string code) {
+        // Continuations run asynchronously so the awaiting code never resumes inside the alert's
+        // button handler or the close callback.
+        var answer = new TaskCompletionSource<bool>(TaskCreationOptions
+            .RunContinuationsAsynchronously);
+        // Placeholder until ShowEmbeddedCard returns the real close action. A choice made before
+        // then settles the task without closing anything.
+        Action close = () => { };
+        // Both the alert buttons and the embedded card's own close path can settle the task. Only
+        // the first TrySetResult wins, so close runs once and a later dismissal cannot overwrite
+        // the user's choice.
+        var body = MissingProductAlert.Create(code, create => {
+            if (answer.TrySetResult(create)) close();
+        });
+        var sounded = false;
+        body.Loaded += (_, _) => {
+            FirstFocusable(body)?.Focus();
+            if (sounded) return;
+            // Loaded can be raised more than once, so play the alert only
+            // once while the modal is waiting.
+            sounded = true;
+            try { SystemSounds.Hand.Play(); }
+            catch (SystemException) { }
+        };
+        // Scans are blocked while the question is open. The block is released either when the card
+        // closes or, below, when showing it throws, so a failed modal never leaves the scanner
+        // stuck.
+        var scannerBlock = _missingProductScans.Block(this, ClearScan);
+        try {
+            close = ShowEmbeddedCard(body, 620, () => {
+                scannerBlock.Dispose();
+                answer.TrySetResult(false);
+            }, accent: "#EF4444");
+        } catch {
+            scannerBlock.Dispose();
+            throw;
+        }
+        return answer.Task;
+    }
+
+    async Task HandleMissingProduct(OriginalPosSession original,
+        Guid saleId, string code) {
+        // Every await can outlive the sale or session it started with. Current() is rechecked
+        // after each one so a result never lands on a different sale.
+        if (!Current()) return;
+        Notice("");
+        if (!await AskToCreateMissingProduct(code) || !Current()) return;
+        if (!await RunSaleCommand(_cart.AuthorizeCatalogMaintenanceAsync, hideCart: true)
+            || !Current()) return;
+        try {
+            var result = await ShowCatalogEditor(null, code);
+            if (result is null || !Current()) return;
+            Notice(result.Completed
+                ? "Item created · Scan it to add it to this sale"
+                : "Item saved locally · Synchronization pending · Continue shopping");
+        } catch (Exception loadError) {
+            if (Current()) Notice(UserFacingMessages.Text(loadError.Message));
+        } finally {
+            if (Current()) QueueSaleFocus();
+        }
+
+        // Both the session object and the sale id must still match, because a new sale in the same
+        // session keeps the same session object.
+        bool Current() => ReferenceEquals(_original, original) && _cart.Current.Id == saleId;
+    }
+
+    async Task<ModifierChoice?> ChooseModifiers(string name, string photo,
+        PosModifierCatalog catalog, decimal quantity, IReadOnlyList<string>? existing = null,
+        bool quantityEditable = true, string? focusedOption = null,
+        IReadOnlyDictionary<string, int>? existingExtraCounts = null,
+        IReadOnlyDictionary<string, decimal>? extraUnitPrices = null) {
+        var original = _original ?? throw new InvalidOperationException(
+            "The sale session is not ready.");
+        using var panel = new ModifierPanel(name, catalog, quantity,
+            original.PhotoPath, photo, ShowDetail, true, existing, quantityEditable,
+            focusedOption, _showPhotos, show => { _showPhotos = show; if (!RestaurantActive) ApplyDisplay(); }, false,
+            _kioskPromptActive, existingExtraCounts, extraUnitPrices,
+            compactProducts: RestaurantActive && !_kioskPromptActive,
+            loadMoreProducts: RestaurantActive && !_kioskPromptActive
+                ? async cursor => await OblaRo.Wpf.RestaurantScreen.AddProductPageAsync(cursor) : null);
+        var entrance = new TranslateTransform(10, 0);
+        var restaurantCart = RestaurantActive ? _restaurantScene?.Cart : null;
+        var retired = false;
+        void reposition(object? sender, SizeChangedEventArgs e) => AnimateIn();
+        void reveal(object sender, RoutedEventArgs e) => AnimateIn();
+        // This runs again on every size change of the root, body or restaurant cart, so the entry
+        // offset is recomputed for the new layout. Once retired it does nothing, so a late event
+        // after closing cannot restart the animation.
+        void AnimateIn() {
+            if (retired || !panel.IsLoaded) return;
+            var cartRight = _cartGrid.TransformToAncestor(_body)
+                .Transform(new Point(_cartGrid.ActualWidth, 0)).X;
+            // The cart edge is used as the starting point only when it is unmeasured or leaves at
+            // least 80px of body to its right. Otherwise NaN is passed and the model chooses the
+            // start.
+            var startRight = _cartGrid.ActualWidth <= 0 || _body.ActualWidth - cartRight >= 80
+                ? cartRight
+                : double.NaN;
+            var delta = RotateMenuPanelModel.Exit(panel.ActualWidth, _root.ActualWidth,
+                startRight, _body.ActualWidth,
+                _showPhotos && !RestaurantActive, RestaurantActive);
+            entrance.X = delta;
+            panel.BeginAnimation(OpacityProperty,
+                new DoubleAnimation(1, TimeSpan.FromMilliseconds(50)));
+            entrance.BeginAnimation(TranslateTransform.XProperty,
+                new DoubleAnimation(delta, 0, TimeSpan.FromMilliseconds(
+                    RotateMenuPanelModel.DurationMilliseconds))
+                { EasingFunction = new ExponentialEase { EasingMode = EasingMode.EaseOut } });
+        }
+        try {
+            _modifierPanel = panel;
+            panel.Opacity = 0;
+            panel.RenderTransform = entrance;
+            Ui.Put(_root, panel, 0, 0, 3);
+            // The panel is moved to sit just below the detail overlay in z-order, so a detail
+            // opened from the panel draws above it.
+            var index = _root.Children.IndexOf(_detail);
+            if (index >= 0) { _root.Children.Remove(panel); _root.Children.Insert(index, panel); }
+            _root.SizeChanged += reposition;
+            _body.SizeChanged += reposition;
+            if (restaurantCart is not null) restaurantCart.SizeChanged += reposition;
+            panel.Loaded += reveal;
+            AnimateIn();
+            Lock();
+            if (!RestaurantActive) Present(panel);
+            panel.RestoreFocus();
+            return await panel.Answer;
+        }
+        finally {
+            // Cleanup detaches every handler and stops both animations before the panel is
+            // removed, so no callback touches a panel that has left the tree.
+            retired = true;
+            _root.SizeChanged -= reposition; _body.SizeChanged -= reposition;
+            if (restaurantCart is not null) restaurantCart.SizeChanged -= reposition;
+            panel.Loaded -= reveal;
+            panel.BeginAnimation(OpacityProperty, null);
+            entrance.BeginAnimation(TranslateTransform.XProperty, null);
+            // Shared state is restored only if this panel is still the current one. A newer panel
+            // may have replaced it, and then only this panel's element is removed.
+            if (ReferenceEquals(_modifierPanel, panel)) {
+                try {
+                    // The detail is closed inside its own try so that removing the panel and
+                    // unlocking still happen if closing throws.
+                    if (_detail.Visibility == Visibility.Visible) CloseDetail();
+                }
+                finally {
+                    _modifierPanel = null; _root.Children.Remove(panel);
+                    // During window shutdown the screen is neither unlocked nor re-shown.
+                    if (!_closing) { Unlock(); if (_onProducts) ShowProducts(); else ShowMain(); QueueSaleFocus(); }
+                }
+            } else _root.Children.Remove(panel);
+        }
+    }
+
+    async void EditModifiers() {
+        if (_modal || _working || _original is null
+            || _cartGrid.SelectedItem is not PreviewLine selected) return;
+        var sale = _cart.Current;
+        // Component rows carry their owner line. Resolve that root before
+        // opening the picker so shared components cannot become the target.
+        var rootId = selected.Calculated.ModifierRootId;
+        // A line with no modifier root, or one the editor refuses, is rejected before any catalog
+        // loading.
+        if (rootId == Guid.Empty
+            || !PosModifierEditing.CanEdit(sale, rootId)) {
+            Notice("Select a configured product to edit its modifiers."); return;
+        }
+        var root = sale.Lines.Single(line => line.Id == rootId);
+        // The session and selected line id are captured now, because the command body runs later
+        // and _original or the selection may change by then.
+        var original = _original;
+        var selectedIdentity = selected.Calculated.LineId;
+        await RunSaleCommand(async () => {
+            var catalogPath = EnvironmentResolver.CatalogFolderPath(original.Environment);
+            var (database, catalog) = await Task.Run(() => {
+                var installation = DatabaseInstallationResolver.CreatePaths(
+                    catalogPath, Database.PrimaryName)
+                    ?? throw new InvalidOperationException(
+                        "The catalog database was not found.");
+                // Open the catalog lookup read-only.
+                var connection = DatabaseSettings.ConnectionString(
+                    installation.DataPath, readOnly: true);
+                // Options are loaded for the line's catalog source when one is found, otherwise
+                // for the sale line itself.
+                var source = ModifierRootLookup.Find(connection, root) ?? root;
+                return (connection, PosModifierCatalog.Load(connection, source));
+            });
+            // With no published options there is nothing to choose, so the panel is not shown.
+            if (catalog.Options.Count == 0) {
+                Notice("This product has no published options."); return;
+            }
+            var choice = await ChooseModifiers(root.Calculated.Name, root.Product.Image,
+                catalog, root.Quantity, ModifierRoutedProductSale.FormerOptionIds(root),
+                quantityEditable: ModifierRoutedProductSale.ManualQuantityEditable(root),
+                focusedOption: root.Calculated.ModifierTriggerOptionId,
+                existingExtraCounts: ModifierRoutedProductSale.ExtraCounts(root),
+                extraUnitPrices: ModifierRoutedProductSale.ExtraPrices(root));
+            if (choice is null) return;
+            // The change is applied by the line id captured before the awaits, not by whatever row
+            // is selected now.
+            _cart.ApplyModifierReconfiguration(selectedIdentity, catalog, choice);
+            if (RestaurantActive) OblaRo.Wpf.RestaurantScreen.ScheduleInvalidation();
+        }, hideCart: false);
+    }
+}

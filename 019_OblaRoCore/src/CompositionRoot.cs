@@ -1,0 +1,297 @@
+namespace OblaRo.Core;
+
+/// <summary>
+/// Card payment outcomes are kept apart from JalreraVoidState, which has no RemovedUnpaid or
+/// ContinuedUnconfirmed member.
+/// </summary>
+public enum JalreraPaymentState
+{
+    Pending,
+    Uncertain,
+    Approved,
+    Applied,
+    Declined,
+    Cancelled,
+    NotSent,
+    RemovedUnpaid,
+    ContinuedUnconfirmed
+}
+
+public enum JalreraVoidState
+{
+    Pending,
+    Uncertain,
+    Approved,
+    Applied,
+    Declined,
+    Cancelled,
+    NotSent
+}
+
+/// <summary>
+/// There is no member with value zero, so default(InventoryDirection) is not a named direction and
+/// should be checked for.
+/// </summary>
+public enum InventoryDirection
+{
+    Subtract = 1,
+    Add = 2
+}
+
+/// <summary>
+/// The numbers are explicit and start at 1, so a default of zero matches no reason.
+/// </summary>
+public enum InventoryReason
+{
+    Theft = 1,
+    StoreUse = 2,
+    General = 3
+}
+
+public enum PosSerialRole
+{
+    Scanner,
+    ScannerScale,
+    Scale
+}
+
+public enum PosSerialProtocol
+{
+    Legacy,
+    CasPdii
+}
+
+public enum PosSerialEventKind
+{
+    Barcode,
+    Weight,
+    InvalidWeight
+}
+
+public enum PosScannerCommand
+{
+    Enable,
+    Disable,
+    Reset
+}
+
+public enum StationDeviceKind
+{
+    ScannerScale,
+    Scale,
+    Printer,
+    Pinpad,
+    CustomerDisplay,
+    Fingerprint
+}
+
+public enum StationHealthTone
+{
+    Neutral,
+    Good,
+    Working,
+    Warning,
+    Error
+}
+
+public enum PosScaleReadingState
+{
+    Stable,
+    InMotion,
+    Zero,
+    BelowZero,
+    OverCapacity,
+    InvalidData,
+    UnsupportedUnit
+}
+
+public enum WeightEntryMode
+{
+    Manual,
+    Scale,
+    ScaleAskPrice
+}
+
+public enum PosProductSearchMode
+{
+    Barcode,
+    StartingWith,
+    Reference,
+    Containing
+}
+
+public enum PosProductListKind
+{
+    LegacyMenu,
+    Section,
+    Department,
+    DepartmentWithSection,
+    DepartmentWithSections
+}
+
+public enum LoyaltySearchKind
+{
+    Name,
+    Phone,
+    Card
+}
+
+/// <summary>
+/// The values are fixed codes and are not consecutive. Counter is 0, so a default SaleService means
+/// Counter.
+/// </summary>
+public enum SaleService
+{
+    Counter = 0,
+    ToStay = 5,
+    ToGo = 6
+}
+
+public enum KitchenRoute
+{
+    First,
+    Second
+}
+
+public enum SaleAuditKind
+{
+    VoidItem,
+    CancelSale
+}
+
+public enum ReceiptDocumentKind
+{
+    Sale,
+    Card,
+    Cancellation,
+    AccountPayment,
+    JalreraResponse
+}
+
+public enum ReceiptOutputChannel
+{
+    Receipt,
+    Kitchen,
+    KitchenSecond,
+    CashDrawer
+}
+
+public enum ReceiptOutputState
+{
+    Skipped,
+    Started,
+    Spooled
+}
+
+/// <summary>
+/// The members follow the order of a two-part posting. The main part is started, then committed,
+/// then the detail part is started, then completed.
+/// </summary>
+public enum SalePostingState
+{
+    Ready,
+    MainCommitStarted,
+    MainCommitted,
+    DetailCommitStarted,
+    Completed
+}
+
+public enum SalePostingPart
+{
+    Main,
+    Detail
+}
+
+public enum RestaurantCatalogAction
+{
+    ShowDepartment,
+    ShowSection,
+    MoveItem,
+    LinkModifierClass,
+    AddModifierItem
+}
+
+public enum SyncOperationOutcome
+{
+    Committed,
+    Ignored,
+    ProcessedWithOmissions
+}
+
+/// <summary>
+/// No values are given, so each member's number comes from its position. Inserting or reordering
+/// members changes the numbers of the ones after it.
+/// </summary>
+public enum TenderKind
+{
+    Cash,
+    Check,
+    Credit,
+    Debit,
+    EbtCash,
+    Custom,
+    Account,
+    Reward,
+    StoreCredit,
+    Gift,
+    Ewic,
+    EbtFood,
+    Wic
+}
+
+/// <summary>
+/// Explicit codes with gaps at 22, 29, 30 and 32. Keep existing numbers when adding members,
+/// because each code stands for one register operation.
+/// </summary>
+public enum PosOperation
+{
+    Void = 1,
+    Price = 2,
+    Quantity = 3,
+    DiscountItem = 4,
+    OpenDrawer = 5,
+    RefundItem = 6,
+    Coupon = 7,
+    Search = 8,
+    CancelSale = 9,
+    PayAccount = 10,
+    RemoveSaleTax = 11,
+    OpeningCash = 12,
+    ReprintTicket = 13,
+    ReturnSale = 14,
+    SuspendRecall = 15,
+    DiscountSale = 16,
+    PaidOut = 17,
+    RegisterReport = 18,
+    RepeatItem = 19,
+    Description = 20,
+    CreateItems = 21,
+    JalreraManager = 23,
+    ScannerScale = 24,
+    EwicBalance = 25,
+    EbtFoodBalance = 26,
+    EbtCashBalance = 27,
+    AplDownload = 28,
+    EwicVoid = 31,
+    EmployeeClock = 33,
+    CreateLoyalty = 34,
+    FindLoyalty = 35,
+    CashOut = 36
+}
+
+/// <summary>
+/// The numbers come from member order, so new modes belong at the end.
+/// </summary>
+public enum PosNumericMode
+{
+    Quantity,
+    DecimalQuantity,
+    Price,
+    ScaleValue,
+    Percentage,
+    Coupon,
+    Payment,
+    CashOut,
+    OpeningCash,
+    InventoryQuantity
+}

@@ -1,0 +1,51 @@
+using System;
+
+namespace OblaRo.Core;
+
+/// <summary>
+/// Represents the business meaning of post-l dtrans detail data that was previously local SQL material.
+/// </summary>
+public sealed record SaleDetailRecord(
+    // Identity
+    Guid LineId,
+    int LineNumber,
+    int TransactionType,
+    int ItemId,
+    string Barcode,
+    string Description,
+    int ItemCount,
+    // Quantity
+    decimal Quantity,
+    decimal Qty,
+    // Cost
+    decimal Cost,
+    decimal CostExtended,
+    // Price
+    decimal Price,
+    decimal PriceExtended,
+    decimal OriginalPrice,
+    decimal OriginalPriceExtended,
+    decimal Discount,
+    // Tax
+    int Taxable,
+    decimal TaxRate,
+    decimal TaxValue,
+    decimal NonTax,
+    decimal TaxableAmount,
+    // Classification
+    int Department,
+    int Section,
+    int Category,
+    int Vendor,
+    int Division,
+    string Serial,
+    int MixMatch,
+    int UnitCase,
+    int QuantityMultiplier,
+    int Deli,
+    // Deposit
+    int DepositId,
+    int DepositCount,
+    decimal DepositUnitValue,
+    decimal DepositTotal,
+    bool Voided);

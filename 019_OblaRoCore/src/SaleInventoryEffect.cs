@@ -1,0 +1,11 @@
+using System;
+
+namespace OblaRo.Core;
+
+/// <summary>
+/// Represents the business meaning of local inventory SQL changes that will need a later cloud mutation contract.
+/// </summary>
+public sealed record SaleInventoryEffect(
+    Guid LineId,
+    int ItemId,
+    decimal QuantityToSubtract);
