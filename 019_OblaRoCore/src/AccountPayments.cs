@@ -22,11 +22,11 @@ public static class AccountPayments
         if (request.LocalReceipt is not { Length: 11 } || !request.LocalReceipt.StartsWith($"{request.Station:00}-", StringComparison.Ordinal) || request.LocalReceipt[3..].AsSpan().ContainsAnyExceptInRange('0', '9')) throw new InvalidDataException("Invalid local account receipt.");
         // Ids and ECR references must be unique, and at most one terminal request may be queued or
         // submitted at a time.
-        if (draft.Operations.Select(x => x.Id).Distinct().Count() != draft.Operations.Count || draft.Operations.Select(x => x.EcrReference).Distinct().Count() != draft.Operations.Count || draft.Operations.Count(x => x.State is JalreraPaymentState.Queued or JalreraPaymentState.Submitted) > 1) throw new InvalidDataException("Duplicate or overlapping account terminal requests.");
+        if (draft.Operations.Select(x => x.Id).Distinct().Count() != draft.Operations.Count || draft.Operations.Select(x => x.EcrReference).Distinct().Count() != draft.Operations.Count || draft.Operations.Count(x => x.State is JalreraPaymentState.Pending or JalreraPaymentState.Pending) > 1) throw new InvalidDataException("Duplicate or overlapping account terminal requests.");
         foreach (var op in draft.Operations)
         {
             op.Terminal.Validate();
-            if (op.Id == Guid.Empty || !Enum.IsDefined(op.State) || op.CreatedAt == default || op.Refund || op.Invoice != request.LocalReceipt || op.Cashier != request.Cashier || op.Kind is not (TenderKind.JalreraTerminal or TenderKind.ExternalTerminal or TenderKind.GiftCard) || op.Amount <= 0 || op.Amount > request.Paid || op.EcrReference.Length is < 1 or > 32) throw new InvalidDataException("Invalid account terminal request.");
+            if (op.Id == Guid.Empty || !Enum.IsDefined(op.State) || op.CreatedAt == default || op.Refund || op.Invoice != request.LocalReceipt || op.Cashier != request.Cashier || op.Kind is not (TenderKind.Jalrera or TenderKind.External or TenderKind.Gift) || op.Amount <= 0 || op.Amount > request.Paid || op.EcrReference.Length is < 1 or > 32) throw new InvalidDataException("Invalid account terminal request.");
             Money(op.Amount);
             if (op.State is JalreraPaymentState.Approved or JalreraPaymentState.Recovered)
             {
@@ -83,7 +83,7 @@ public static class AccountPayments
         Money(r.Paid); Money(r.Discount); Money(r.CashReceived); Money(r.CheckReceived); Money(r.Account.Balance - r.Paid - r.Discount, true);
         foreach (var card in r.Cards ?? [])
         {
-            Money(card.Amount); if (card.Id == Guid.Empty || card.Amount <= 0 || card.Kind is not (TenderKind.JalreraTerminal or TenderKind.ExternalTerminal or TenderKind.GiftCard)) throw new InvalidDataException("Invalid account card payment.");
+            Money(card.Amount); if (card.Id == Guid.Empty || card.Amount <= 0 || card.Kind is not (TenderKind.Jalrera or TenderKind.External or TenderKind.Gift)) throw new InvalidDataException("Invalid account card payment.");
             // External and integrated payments carry no terminal object; only client-integrated
             // payments must carry their own approved terminal response.
             if (card.Interface is CardPaymentInterface.External or CardPaymentInterface.Integrated)

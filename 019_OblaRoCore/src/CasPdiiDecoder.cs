@@ -98,7 +98,7 @@ internal sealed class CasPdiiDecoder
                 ? PosScaleReadingState.InMotion
                 : (weightStatus & 2) != 0
                     ? PosScaleReadingState.Zero
-                    : PosScaleReadingState.Ready;
+                    : PosScaleReadingState.Stable;
         return new PosSerialEvent(PosSerialEventKind.Weight, "", weight)
         {
             State = state,

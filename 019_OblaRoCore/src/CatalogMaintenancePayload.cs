@@ -111,6 +111,6 @@ public static class CatalogMaintenancePayload
         // The record id is written in "D" form, e.g. 00000000-0000-0000-0000-000000000001 with
         // hyphens and no braces.
         return new(session.OrganizationId, session.StoreId, definition.Entity, "upsert", recordId.ToString("D"),
-            json, definition.AutoAssignSourceKey, AllowEncounterUpdate: true);
+            json, definition.AutoAssignSourceKey, IsNew: true);
     }
 }

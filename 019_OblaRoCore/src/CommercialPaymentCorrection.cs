@@ -16,7 +16,7 @@ public static class CommercialPaymentCorrections
 {
     public static SaleSnapshot Reopen(CommercialSalePosting posting, DateTimeOffset now)
     {
-        if (posting.State != CommercialPostingState.Confirmed)
+        if (posting.State != SalePostingState.Completed)
         {
             throw new SaleConflictException("Review the database confirmation before changing this receipt's payments.");
         }

@@ -23,7 +23,7 @@ public static class CommercialRecoveryRules{
    ||review.Part!=part||review.LocalHash!=localHash||review.CheckedAt==default
    ||review.ObservedHash.Length!=64||review.ObservedHash.Any(c=>!Uri.IsHexDigit(c))
    ||!Enum.IsDefined(review.Result)||review.Rows<0
-   ||(review.Result==CommercialReviewResult.Absent&&review.Rows!=0)
+   ||(review.Result==CommercialReviewResult.Missing&&review.Rows!=0)
    ||(review.Result==CommercialReviewResult.Matching&&review.Rows==0))
    throw new SaleConflictException("The confirmation review does not belong to this saved operation.");}
  public static void RequireSameObservation(CommercialPostingReview approved,CommercialPostingReview fresh){
@@ -40,7 +40,7 @@ public static class CommercialRecoveryRules{
    throw new SaleConflictException("The existing database record differs from the saved operation. Nothing was replaced or resent.");}
  public static string Describe(CommercialPostingReview review){
   return review.Result switch{
-   CommercialReviewResult.Absent=>"The database has no record for this saved operation. Confirming allows the saved operation to be sent again. No payment is collected again.",
+   CommercialReviewResult.Missing=>"The database has no record for this saved operation. Confirming allows the saved operation to be sent again. No payment is collected again.",
    CommercialReviewResult.Matching=>"The saved amounts and all receipt fields match the database. Confirming keeps the existing record and finishes its local confirmation. No payment is collected again.",
    _=>"The database contains a different or duplicate record with this number. Nothing will be replaced or resent. Keep this receipt and contact support."};}}
 public sealed class CommercialRecoveryService(ICommercialRecoveryJournal journal,

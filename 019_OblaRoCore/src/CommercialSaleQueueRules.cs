@@ -2,13 +2,6 @@ namespace OblaRo.Core;
 
 using System.Text.Json;
 
-public interface ISaleQueueStageApplier : ICloseoutQueueApplier {
-    Task<DateTimeOffset> ApplyOrConfirmPartAsync(
-        CommercialSaleEnvelope envelope,
-        SalePostingPart part,
-        CancellationToken cancellation = default);
-}
-
 public sealed class CommercialSaleServerApplier
     : ISaleQueueApplier {
     private readonly ISaleQueueStageApplier stages;

@@ -16,8 +16,8 @@ public sealed record CommercialSalePosting(
 public static class CommercialSaleRules
 {
     public static bool SupportsTender(TenderKind kind) => kind is TenderKind.Cash
-        or TenderKind.CreditCard or TenderKind.DebitCard or TenderKind.StoreCredit or TenderKind.Voucher or TenderKind.GiftCard or TenderKind.Jalrera
-        or TenderKind.DirectAccepted or TenderKind.Snap or TenderKind.Reward or TenderKind.Account or TenderKind.Wic or TenderKind.CashBenefits;
+        or TenderKind.Credit or TenderKind.Debit or TenderKind.StoreCredit or TenderKind.Voucher or TenderKind.Gift or TenderKind.Jalrera
+        or TenderKind.DirectAccepted or TenderKind.EbtFood or TenderKind.Reward or TenderKind.Account or TenderKind.Wic or TenderKind.EbtCash;
 
     public static void ValidateReceipt(SaleHeader header, CommercialReceipt receipt)
     {
@@ -42,7 +42,7 @@ public static class CommercialSaleRules
             LegacyNamedOrders.ValidateOrigin(legacyOrigin);
             // A legacy order origin must match this receipt's connection, be a BarCode sale and
             // not also carry a current order.
-            if (legacyOrigin.TargetId != receipt.TargetId || sale.Snapshot.Header.TransactionType != SaleTransaction.BarCode || sale.Snapshot.Header.Order is not null)
+            if (legacyOrigin.TargetId != receipt.TargetId || sale.Snapshot.Header.TransactionType != TransactionType.Sale || sale.Snapshot.Header.Order is not null)
                 throw new InvalidOperationException("The original order belongs to a different sale or store connection.");
         }
         ValidateFinancialEvidence(sale);
@@ -90,10 +90,10 @@ public static class CommercialSaleRules
         var reward = sale.Tenders.Where(x => x.Kind == TenderKind.Reward).Sum(x => x.SignedAmount);
         // Reward tender must total a positive amount, not exceed the member's observed loyalty
         // balance, and is allowed only on BarCode sales with a member.
-        if (sale.Tenders.Any(x => x.Kind == TenderKind.Reward) && (reward <= 0m || sale.Snapshot.Header.TransactionType != SaleTransaction.BarCode || sale.Loyalty?.MemberId is not > 0 || sale.Snapshot.Header.Loyalty?.ObservedBalance is not { } loyaltyBalance || reward > loyaltyBalance))
+        if (sale.Tenders.Any(x => x.Kind == TenderKind.Reward) && (reward <= 0m || sale.Snapshot.Header.TransactionType != TransactionType.Sale || sale.Loyalty?.MemberId is not > 0 || sale.Snapshot.Header.Loyalty?.ObservedBalance is not { } loyaltyBalance || reward > loyaltyBalance))
             throw new InvalidOperationException("The reward payment requires its member and sufficient observed balance.");
         var account = sale.Tenders.Where(x => x.Kind == TenderKind.Account).Sum(x => x.SignedAmount);
-        if (sale.Tenders.Any(x => x.Kind == TenderKind.Account) && (sale.Snapshot.Header.Customer?.Id is not > 0 || sale.Snapshot.Header.TransactionType != SaleTransaction.BarCode || account <= 0m))
+        if (sale.Tenders.Any(x => x.Kind == TenderKind.Account) && (sale.Snapshot.Header.Customer?.Id is not > 0 || sale.Snapshot.Header.TransactionType != TransactionType.Sale || account <= 0m))
             throw new InvalidOperationException("An On Account payment requires its customer and a positive sale.");
         // Called only for its validation of the on-account amount; the result is discarded.
         if (sale.Tenders.Any(x => x.Kind == TenderKind.Account)) AccountPayments.Money(account, false);
@@ -137,7 +137,7 @@ public sealed class CommercialSalePublisher(ICommercialSaleJournal journal, ICom
         // Validation still runs for postings under review or already completed, so a changed
         // receipt or sale throws even though nothing is sent.
         if (posting.NeedsReview || posting.State == SalePostingState.Completed) return posting;
-        if (posting.State == SalePostingState.New) posting = await Send(posting, SalePostingPart.Main, cancellation);
+        if (posting.State == SalePostingState.Ready) posting = await Send(posting, SalePostingPart.Main, cancellation);
         // Item lines are only sent or deferred after the totals are committed; deferring needs the
         // journal to implement ICommercialDeferredDetails, which is checked before the lease is
         // taken.

@@ -14,7 +14,10 @@ public enum JalreraPaymentState
     Cancelled,
     NotSent,
     RemovedUnpaid,
-    ContinuedUnconfirmed
+    ContinuedUnconfirmed,
+    Failed,
+    Voided,
+    Recovered
 }
 
 public enum JalreraVoidState
@@ -65,14 +68,8 @@ public enum PosSerialEventKind
 {
     Barcode,
     Weight,
-    InvalidWeight
-}
-
-public enum PosScannerCommand
-{
-    Enable,
-    Disable,
-    Reset
+    InvalidWeight,
+    FrameError
 }
 
 public enum StationDeviceKind
@@ -105,13 +102,6 @@ public enum PosScaleReadingState
     UnsupportedUnit
 }
 
-public enum WeightEntryMode
-{
-    Manual,
-    Scale,
-    ScaleAskPrice
-}
-
 public enum PosProductSearchMode
 {
     Barcode,
@@ -127,13 +117,6 @@ public enum PosProductListKind
     Department,
     DepartmentWithSection,
     DepartmentWithSections
-}
-
-public enum LoyaltySearchKind
-{
-    Name,
-    Phone,
-    Card
 }
 
 /// <summary>
@@ -153,12 +136,6 @@ public enum KitchenRoute
     Second
 }
 
-public enum SaleAuditKind
-{
-    VoidItem,
-    CancelSale
-}
-
 public enum ReceiptDocumentKind
 {
     Sale,
@@ -173,7 +150,8 @@ public enum ReceiptOutputChannel
     Receipt,
     Kitchen,
     KitchenSecond,
-    CashDrawer
+    CashDrawer,
+    QueueLabel
 }
 
 public enum ReceiptOutputState
@@ -193,7 +171,12 @@ public enum SalePostingState
     MainCommitStarted,
     MainCommitted,
     DetailCommitStarted,
-    Completed
+    Completed,
+    Failed,
+    Declined,
+    CompletedReceiptPending,
+    CompletedReceiptPrinting,
+    CompletedPrinterAmbiguous
 }
 
 public enum SalePostingPart
@@ -236,7 +219,11 @@ public enum TenderKind
     Gift,
     Ewic,
     EbtFood,
-    Wic
+    Wic,
+    Voucher,
+    Jalrera,
+    DirectAccepted,
+    External
 }
 
 /// <summary>
@@ -293,5 +280,6 @@ public enum PosNumericMode
     Payment,
     CashOut,
     OpeningCash,
-    InventoryQuantity
+    InventoryQuantity,
+    Charge
 }

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 namespace OblaRo.Core;
 public enum CodePayDelivery{NotSent,Received,Unconfirmed}
-public enum EwicPaymentState{AuthorizationPending,Authorized,PaymentPending,UncertainAuthorization,UncertainPayment,Approved,Applied,Declined,Cancelled,ReviewCancelled}
+public enum EwicPaymentState{AuthorizationPending,Authorized,PaymentPending,UncertainAuthorization,UncertainPayment,Approved,Applied,Declined,Cancelled,ReviewCancelled,NotRequired,PartiallyVoided,Voided}
 public interface IOriginalSuspensionStore:ISaleStore{SaleSnapshot RecoverOriginalSuspension(SaleSnapshot current,OriginalSuspension source,bool suppressKitchen);}
 public interface INamedOrderStore:ISaleStore{IReadOnlyList<NamedOrderSummary>ListOrders(int station);
 SaleSnapshot ReadOrder(int station,Guid id,long version);

@@ -182,6 +182,9 @@ public sealed record CreditDepositSummary(
 
 public sealed record EbtFoodLineAllocation(Guid LineId, decimal Amount);
 
+/// <summary>The sale lines as they stood before the first EBT Food payment, and each payment applied to them.</summary>
+public sealed record EbtFoodLedger(IReadOnlyList<DetailLine> OriginalLines, IReadOnlyList<EbtFoodApplication> Applications);
+
 public sealed record EbtFoodApplication(
     Guid OperationId, decimal Amount, bool Refund, DateTimeOffset AcceptedAt,
     IReadOnlyList<EbtFoodLineAllocation> Lines);

@@ -113,7 +113,7 @@ public static class EmployeeClockRules
         if (command.At != LocalSecond(command.At))
             throw new ArgumentException("The clock operation must use whole seconds.");
 
-        if (command.Action == EmployeeClockAction.ClockIn)
+        if (command.Action == EmployeeClockAction.In)
         {
             // A closed current row always fails CanStart, which gives the second message. An open
             // row on another day passes only when its rounded age exceeds 12 hours. For example,

@@ -44,7 +44,7 @@ public static class EwicPayments
             operation.TargetId.Any(c => !Uri.IsHexDigit(c)) ||
             operation.LastFour.Any(c => !char.IsAsciiDigit(c)))
             throw new ArgumentException("The eWIC payment identity is incomplete.");
-        EwicProgram.Resolve(new(operation.Program), operation.Bin);
+        EwicProgram.Resolve([operation.Program], operation.Bin);
         if (catalog.ProgramId != operation.Program.Id ||
             catalog.VendorId != operation.Program.VendorId ||
             catalog.BinList != operation.Program.BinList ||
@@ -77,10 +77,10 @@ public static class EwicPayments
     {
         ValidateRequest(operation);
         // Both a non-sale transaction type and a negative sale total are treated as refunds.
-        if (sale.Header.TransactionType != (int)CardTransactionType.Sale || sale.Header.Tenders?.SaleTotal < 0m)
+        if (sale.Header.TransactionType != (int)TransactionType.Sale || sale.Header.Tenders?.SaleTotal < 0m)
             throw new InvalidOperationException("eWIC does not support refunds. Use Void / Reversal for the original approved transaction.");
         if (sale.Header.Status is not ("Open" or "Tendering") ||
-            sale.Header.TransactionType != (int)CardTransactionType.Sale ||
+            sale.Header.TransactionType != (int)TransactionType.Sale ||
             (sale.Header.Cash?.Received ?? 0) > 0 || Pending(sale) is not null ||
             JalreraPayments.Pending(sale) is not null || HasApplied(sale) ||
             DepartmentCash.HasActive(sale) || DepartmentCoupons.HasActive(sale))
@@ -278,10 +278,8 @@ public static class EwicPayments
             State = EwicPaymentState.Applied,
             AppliedLineHashes = lines.ToDictionary(x => x.LineId, CommercialSaleRules.Fingerprint)
         };
-        var ack = sale with { Lines = lines };
-        // Header is assigned after the with-expression. Status and CompletedAt depend on whether
-        // the eWIC tender settles the whole balance.
-        ack.Header = sale.Header with
+        // Status and CompletedAt depend on whether the eWIC tender settles the whole balance.
+        var ack = sale with { Lines = lines, Header = sale.Header with
         {
             Revision = sale.Header.Revision + 1,
             Status = tenders.Remaining == 0 ? "TenderSettled" : "Tendering",
@@ -290,12 +288,12 @@ public static class EwicPayments
             CreditSettlement = false,
             CompletedAt = tenders.Remaining == 0 ? DateTimeOffset.UtcNow : null,
             EwicPayments = sale.Header.EwicPayments.Select(x => x.Id == id ? operation : x).ToArray()
-        };
+        } };
         return ack;
     }
     public static IReadOnlyList<DetailLine> PreviewLines(SaleSnapshot sale, EwicBasket basket)
     {
-        if (sale.Header.TransactionType != (int)CardTransactionType.Sale ||
+        if (sale.Header.TransactionType != (int)TransactionType.Sale ||
             basket.Items.Count > 50 ||
             basket.Items.Select(x => x.LineId).Distinct().Count() != basket.Items.Count ||
             sale.Lines.Select(x => x.LineId).Distinct().Count() != sale.Lines.Count)
@@ -407,7 +405,7 @@ public static class EwicPayments
         // Sales with no eWIC operation and no eWIC tender skip all further checks.
         if (applied.Length == 0 && sale.Header.Tenders?.Active.Any(x => x.Kind == TenderKind.Ewic) != true)
             return;
-        if (sale.Header.TransactionType != (int)CardTransactionType.Sale ||
+        if (sale.Header.TransactionType != (int)TransactionType.Sale ||
             sale.Header.Tenders?.SaleTotal < 0m ||
             Pos01Calculator.UnpaidTotals(sale.Lines).Total < 0)
             throw new SaleConflictException("eWIC does not support refunds. Review the original transaction through Void / Reversal.");
@@ -457,14 +455,13 @@ public static class EwicPayments
     }
     private static SaleSnapshot Replace(SaleSnapshot sale, EwicPaymentOperation operation)
     {
-        var copy = sale with { };
-        copy.Header = sale.Header with
+        var copy = sale with { Header = sale.Header with
         {
             Revision = sale.Header.Revision + 1,
             Status = Unresolved(operation.State) ? "EwicPending" :
                 sale.Header.Tenders?.Received > 0 ? "Tendering" : "Open",
             EwicPayments = sale.Header.EwicPayments.Select(x => x.Id == operation.Id ? operation : x).ToArray()
-        };
+        } };
         return copy;
     }
 }

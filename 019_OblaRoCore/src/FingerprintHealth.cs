@@ -29,7 +29,7 @@ public static class FingerprintHealth
             ?? new StationHealth(
                 result.Passed ? "Connected" : "Unavailable",
                 result.Message,
-                result.Passed ? StationHealthTone.Success : StationHealthTone.Error
+                result.Passed ? StationHealthTone.Good : StationHealthTone.Error
             );
     }
 }

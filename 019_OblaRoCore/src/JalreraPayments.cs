@@ -90,8 +90,8 @@ public static class JalreraPayments
         };
     }
 
-    public static bool Electronic(TenderKind kind) => kind is TenderKind.DebitCard or TenderKind.CreditCard
-        or TenderKind.GiftCard or TenderKind.EbtFood;
+    public static bool Electronic(TenderKind kind) => kind is TenderKind.Debit or TenderKind.Credit
+        or TenderKind.Gift or TenderKind.EbtFood;
 
     /// <summary>
     /// SingleOrDefault throws if two unresolved attempts exist. Begin refuses to start a second
@@ -136,7 +136,7 @@ public static class JalreraPayments
         var saleDue = operation.TipIncluded ? 0 : operation.Tip;
         // Tips are allowed only on a first debit or credit sale that pays the whole unpaid amount,
         // with no earlier tender or cash, and the amount must stay below 1,000,000.
-        if (operation.Tip > 0 && (operation.Kind is not (TenderKind.DebitCard or TenderKind.CreditCard) ||
+        if (operation.Tip > 0 && (operation.Kind is not (TenderKind.Debit or TenderKind.Credit) ||
                                   operation.Refund || sale.Header.Tenders?.Received > 0 ||
                                   sale.Header.Cash?.Received > 0 || operation.Amount != due + saleDue ||
                                   operation.Amount > 999999.99m))
@@ -149,7 +149,7 @@ public static class JalreraPayments
             sale,
             operation.Id,
             operation.Kind,
-            operation.Amount - saleDue).Snapshot;
+            operation.Amount - saleDue).Sale;
         operation = operation with
         {
             RestaurantTipContext = RestaurantTipSuggestions.Capture(
@@ -268,7 +268,7 @@ public static class JalreraPayments
             response.Cashback != 0 || response.Tip != operation.Tip ||
             operation.Tip < 0 || operation.Tip != Pos01Calculator.Numeric(operation.Tip, 2) ||
             operation.TipIncluded && operation.Tip <= 0 ||
-            operation.Tip > 0 && (operation.Kind is not (TenderKind.DebitCard or TenderKind.CreditCard)
+            operation.Tip > 0 && (operation.Kind is not (TenderKind.Debit or TenderKind.Credit)
                                   || operation.Refund || response.ApprovedAmount != operation.Amount ||
                                   operation.Tip >= operation.Amount) ||
             string.IsNullOrWhiteSpace(response.Reference) || response.EcrReference != operation.EcrReference ||

@@ -148,7 +148,7 @@ public static class KioskModifierExtras
         {
             // This lookup expects the parent option to come before its children in the result of
             // Validate. The root is stored under the empty key.
-            var parent = lines[item.ParentKey];
+            var parent = lines[item.Parent];
             var count = selection.Counts[item.Option.Key];
             // The effective quantity multiplies down the tree, and checked turns an int overflow
             // into an OverflowException.

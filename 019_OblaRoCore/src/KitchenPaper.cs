@@ -44,7 +44,7 @@ public static class KitchenPaper
         // owed.
         if (sale.Header.KioskOrder && sale.Header.Status is "Open" or "Tendering")
             Line("UNPAID - PAY AT REGISTER");
-        if (sale.Header.Service != SaleService.Unset) Line(SaleServices.Caption(sale.Header.Service));
+        if (sale.Header.Service != SaleService.Counter) Line(SaleServices.Caption(sale.Header.Service));
         if (sale.Header.Order is { } namedOrder) Line(namedOrder.Name.ToUpperInvariant());
         if (sale.Header.LegacyOrder is { } legacyOrder) Line(legacyOrder.Name.ToUpperInvariant());
         if (sale.Header.KioskOrderName is { Length: > 0 } kioskSpokenName)

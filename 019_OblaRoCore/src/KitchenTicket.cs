@@ -78,7 +78,7 @@ public static class KitchenTicket
         if (sale.Header.KioskOrder
             && sale.Header.Status is "Open" or "Tendering")
             text.AppendLine("UNPAID - PAY AT REGISTER");
-        if (sale.Header.Service != SaleService.None)
+        if (sale.Header.Service != SaleService.Counter)
             text.AppendLine(SaleServices.Caption(sale.Header.Service));
         if (sale.Header.LegacyOrder is { } saved)
             text.AppendLine(saved.Name);

@@ -33,7 +33,7 @@ public static class LegacyNamedOrders
         SuspendedSaleRules.RequireUnpaid(current);
         // A saved order may only open into an empty regular sale with no order attached, so
         // existing items are never mixed into it.
-        if (current.Header.TransactionType != SaleTransactionType.Regular
+        if (current.Header.TransactionType != TransactionType.Sale
             || current.Header.Order is not null || current.Header.LegacyOrder is not null ||
             current.Lines.Count != 0) throw new InvalidOperationException(
             "Finish or suspend the current items before opening a saved order.");
@@ -66,7 +66,7 @@ public static class LegacyNamedOrders
             Header = current.Header with
             {
                 LegacyOrder = saved.Origin, OrderKitchenLines = null, KioskOrder = saved.KioskSnapshot is not null,
-                Service = saved.KioskSnapshot?.Header.Service ?? SaleService.Local,
+                Service = saved.KioskSnapshot?.Header.Service ?? SaleService.Counter,
                 OrderTip = saved.KioskSnapshot?.Header.OrderTip ?? 0m,
                 KioskOrderName = saved.KioskSnapshot?.Header.KioskOrderName,
                 KioskDailyNumber = saved.KioskSnapshot?.Header.KioskDailyNumber,
@@ -81,7 +81,7 @@ public static class LegacyNamedOrders
     public static SaleSnapshot Append(SaleSnapshot current, LegacyNamedOrder saved)
     {
         NamedOrderRules.RequireSale(current, true, false);
-        if (current.Header.Order is not null || current.Header.Service != SaleService.Local || current.Header.Customer is not null ||
+        if (current.Header.Order is not null || current.Header.Service != SaleService.Counter || current.Header.Customer is not null ||
             current.Header.Loyalty is not null || current.Header.StoreCredit is not null)
             throw new InvalidOperationException("Finish the current order or customer selection before adding these items to a saved order.");
         // Loads into an empty copy so that Load's empty-sale check passes; the current lines are

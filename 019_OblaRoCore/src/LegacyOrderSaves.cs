@@ -69,13 +69,13 @@ public static class LegacyOrderSaves
             (sale.Header.LegacyOrder is not null || newOrder.SourceHash != new string('0', 64) ||
             newOrder.Rows != sale.Lines.Count(x => x.Borrador == 0)))
             throw new InvalidOperationException("The new order reservation does not match these items.");
-        if (sale.Header.TransactionType != SaleTransactionType.Regular || sale.Header.Order is not null ||
+        if (sale.Header.TransactionType != TransactionType.Sale || sale.Header.Order is not null ||
             sale.Lines.Count(x => x.Borrador == 0) is < 1 or > 10_000)
             throw new InvalidOperationException("An unpaid original order with items is required.");
         // Non-kiosk saves cannot hold fields the old format has no place for, such as discounts,
         // coupons, weights or deposits.
         if (!sale.Header.KioskOrder
-            && (sale.Header.Service != SaleService.Local || sale.Header.Customer is not null ||
+            && (sale.Header.Service != SaleService.Counter || sale.Header.Customer is not null ||
             sale.Header.Loyalty is not null || sale.Header.StoreCredit is not null
             || sale.Lines.Any(x => x.Borrador == 0 && (x.Cparent.Length > 0 || x.Coupon != 0 || x.Discamt != 0 || x.Tcontdep != 0 || x.Tweight != 0))))
             throw new InvalidOperationException("This order includes notes, selections or adjustments that the saved order format cannot retain. Complete this checkout to preserve them.");

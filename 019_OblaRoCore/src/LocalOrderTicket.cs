@@ -24,7 +24,7 @@ public static class LocalOrderTicket
         // payment.
         StringBuilder out_ = new("LOCAL ORDER · NOT A PAYMENT RECEIPT\n");
         out_.AppendLine(Text(named.Name)).AppendLine(named.Reference);
-        if (sale.Header.Service != SaleService.Ticket)
+        if (sale.Header.Service != SaleService.Counter)
             out_.AppendLine(SaleServices.Caption(sale.Header.Service));
         // Times print in local time with the invariant culture, so the layout stays the same
         // whatever the machine culture is.

@@ -67,7 +67,7 @@ public static class LocalReceipt
         // Department cash movements take priority over the return label in the heading.
         out_.AppendLine(departmentCash ? "SALE / CASH MOVEMENTS"
             : completed.IsRefund ? "RETURN" : "SALE");
-        if (sale.Header.Service != SaleService.Ticket)
+        if (sale.Header.Service != SaleService.Counter)
             out_.AppendLine(SaleServices.Caption(sale.Header.Service));
         if (sale.Header.ReturnReceipt is { Length: > 0 } returnReceipt)
             out_.AppendLine(

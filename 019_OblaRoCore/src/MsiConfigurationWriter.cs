@@ -15,7 +15,7 @@ var db=Database.Trim();var sale=SalesDatabase.Trim();var log=LogServer.Trim();
 if(IsDemo){var name=Mode==JaltaVikMode.LiquorDemo?"LIQUORDB":Mode==JaltaVikMode.SupermarketDemo?"SUPERMARKETDB":"TOBACCODB";db=Path.Combine(root,"DAT",name+".FDB");sale=Path.Combine(root,"DAT","DATASALE.FDB");log="";}
 // Pattern "or" binds tighter than &&, so the empty-LOGSERVER check applies to all three modes.
 // Demo modes clear log and are not listed.
-if(Mode is JaltaVikMode.SingleStation or JaltaVikMode.SyncServer or JaltaVikMode.ReplicatedStation&&log.Length==0)throw new FormatException("This mode requires LOGSERVER.");
+if(Mode is JaltaVikMode.Server or JaltaVikMode.SyncServer or JaltaVikMode.ReplicatedStation&&log.Length==0)throw new FormatException("This mode requires LOGSERVER.");
 var entries=new List<(string,string)>();
 // A replicated station works on local copies in DB and DBSALE, and the server paths go to the
 // R-prefixed keys.

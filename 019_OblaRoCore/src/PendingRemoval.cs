@@ -55,7 +55,7 @@ public sealed record JalreraResponseDetail(
     string TransportCode)
 {
     public static bool RequiresAutomaticReceipt(JalreraPaymentResponse response)
-        => response.State is not (JalreraPaymentState.UncertainPayment or JalreraPaymentState.ContinuedUnknown);
+        => response.State is not (JalreraPaymentState.Uncertain or JalreraPaymentState.ContinuedUnconfirmed);
 
     public static bool RequiresAutomaticReceipt(EwicPaymentOperation operation, bool authorization)
     {
@@ -138,7 +138,7 @@ public sealed record JalreraResponseDetail(
         // A review slip is allowed only while the operation is still in the pending or unclear
         // state of the phase asked for.
         var expectedPhase = authorization
-            ? operation.State is EwicPaymentState.PaymentAuthorizedPending or EwicPaymentState.UncertainAuthorization
+            ? operation.State is EwicPaymentState.AuthorizationPending or EwicPaymentState.UncertainAuthorization
             : operation.State is EwicPaymentState.PaymentPending or EwicPaymentState.UncertainPayment;
         if (Id == Guid.Empty || ReceivedAt == default || !expectedPhase || operation.TargetId != targetId
             || sale.Header.EwicPayments?.SingleOrDefault(x => x.Id == operation.Id) != operation)

@@ -2,16 +2,24 @@ using System.Collections.Generic;
 
 namespace OblaRo.Core
 {
-    /// <summary>One <c>[Pos]</c> section — a labelled group of department buttons.</summary>
-    public sealed record PosSection(string Name, IReadOnlyList<int> Departments);
-
-    /// <summary>Barcode/PLU coding rules — the <c>[BarCode]</c> section.</summary>
+    /// <summary>Barcode/PLU coding rules — the <c>[BarCode]</c> section. The scale-label fields
+    /// are 1-based start positions each followed by a length (FLAGST/FLAGEND, CODEST/CODEND,
+    /// PRICEST/PRICEND).</summary>
     public sealed record BarcodeRules(
-        bool PluMustBeFiveDigits,
-        int Department,
-        int CheckDigits,
-        int PluMin,
-        int PluMax);
+        bool RemoveHead,
+        bool ScanScale,
+        bool UpceToUpca,
+        bool RemoveUpcaCheck,
+        bool RemoveZero,
+        bool Ean13,
+        int FlagStart,
+        int FlagEnd,
+        string Flag,
+        int CodeStart,
+        int CodeEnd,
+        int PriceStart,
+        int PriceEnd,
+        bool ZeroAdd = false);
 
     /// <summary>
     /// The per-install behaviour config of a till. Sections drive the department

@@ -33,7 +33,7 @@ public static class Pos01Calculator
     private static DetailLine Calculate(DetailLine line, SaleHeader header, decimal? receiptTotal = null)
     {
         if (DepartmentCash.IsMovement(line))
-            return DepartmentCash.Normalize(line, ownerAuthenticated: true);
+            return DepartmentCash.Normalize(line, allowUnsignedInput: true);
         if (line.DepartmentCoupon)
             return DepartmentCoupons.Normalize(line, header);
         TaxRates taxes = header.Taxes;

@@ -4,6 +4,9 @@ public sealed record PosProductListSource(PosProductListKind Kind, int Id,
     int? RelatedSectionId = null)
 {
     public IReadOnlyList<int> RelatedSectionIds { get; init; } = Array.Empty<int>();
+
+    /// <summary>The plain product list of a menu entry (no department or section filter).</summary>
+    public static PosProductListSource Normal { get; } = new(PosProductListKind.LegacyMenu, 0);
 }
 
 public static class PosAlaCarteMenus

@@ -8,14 +8,14 @@ public sealed record PosLiveWeight(decimal Gross, DateTimeOffset ReceivedAt) {
     public bool StabilityConfirmed { get; init; } = true;
     public PosScaleReadingState State { get; init; }
     public string Unit { get; init; } = "LB";
-    public bool HasDisplayWeight => State is PosScaleReadingState.Negative or PosScaleReadingState.Normal
+    public bool HasDisplayWeight => State is PosScaleReadingState.BelowZero or PosScaleReadingState.Stable
         or PosScaleReadingState.Zero or PosScaleReadingState.UnsupportedUnit;
     /// <summary>
     /// Usable only when the reading is steady, at most two seconds old, in LB, and in the Normal or
     /// Zero state.
     /// </summary>
     public bool IsUsable(DateTimeOffset now) => StabilityConfirmed && IsFresh(now) && Unit == "LB"
-        && State is PosScaleReadingState.Normal or PosScaleReadingState.Zero;
+        && State is PosScaleReadingState.Stable or PosScaleReadingState.Zero;
     /// <summary>
     /// A reading stamped later than now is never fresh, so clock skew cannot keep an old value
     /// alive.
@@ -41,7 +41,7 @@ public sealed class PosSerialWeightMailbox(bool confirmSteadyWeight = false) {
         if (item.Kind == PosSerialEventKind.FrameError) return;
         // A non-weight event in the Normal state drops the held reading, so callers stop seeing a
         // stale weight.
-        if (item.Kind != PosSerialEventKind.Weight && item.State == PosScaleReadingState.Normal) {
+        if (item.Kind != PosSerialEventKind.Weight && item.State == PosScaleReadingState.Stable) {
             Clear();
             return;
         }
@@ -50,7 +50,7 @@ public sealed class PosSerialWeightMailbox(bool confirmSteadyWeight = false) {
         do {
             previous = Volatile.Read(ref latest);
             bool weight = item.Kind == PosSerialEventKind.Weight && item.Unit == "LB"
-                && item.State is PosScaleReadingState.Normal or PosScaleReadingState.Zero;
+                && item.State is PosScaleReadingState.Stable or PosScaleReadingState.Zero;
             // The steady count grows only when the same LB gross arrives again, later, while the
             // previous reading is still fresh.
             bool repeated = weight && previous is not null && previous.StableCount > 0

@@ -35,7 +35,7 @@ public sealed class PosNumericBuffer
         Display = Mode == PosNumericMode.Quantity ? (Digits.Length == 0 ? "0" : Digits) :
             Mode == PosNumericMode.Percentage ? Digits :
             Digits.Length == 0 ? string.Empty :
-            (Mode is PosNumericMode.Price or PosNumericMode.DecimalQuantity or PosNumericMode.Tender
+            (Mode is PosNumericMode.Price or PosNumericMode.DecimalQuantity or PosNumericMode.Payment
                 or PosNumericMode.Payment or PosNumericMode.Charge ? "$" : "") +
             Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         return code == '\r';

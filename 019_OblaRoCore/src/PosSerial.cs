@@ -20,7 +20,7 @@ public sealed record PosSerialInput(
     string Request = "",
     string Enable = "",
     string Disable = "")
-{ public int? FlowCode { get; init; } public bool? NcrVariant { get; init; } [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public PosSerialProtocol Protocol { get; init; } = PosSerialProtocol.GenericLine; public int PollIntervalMilliseconds { get; init; } = 400;
+{ public int? FlowCode { get; init; } public bool? NcrVariant { get; init; } [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public PosSerialProtocol Protocol { get; init; } = PosSerialProtocol.Legacy; public int PollIntervalMilliseconds { get; init; } = 400;
     public void Validate()
     {
         if (!Enum.IsDefined(Role)) throw new InvalidOperationException("The serial input role is invalid.");

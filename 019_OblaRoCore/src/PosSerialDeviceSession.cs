@@ -180,7 +180,7 @@ public sealed class PosSerialDeviceSession : IAsyncDisposable
                                 lastActivity = clock.ElapsedMilliseconds;
                                 // On a scale input a barcode does not prove the scale answered, so
                                 // it does not refresh readiness.
-                                if (value.Kind != PosSerialEventKind.Gtin || input.Role == PosSerialRole.Scanner)
+                                if (value.Kind != PosSerialEventKind.Barcode || input.Role == PosSerialRole.Scanner)
                                 {
                                     responded = true; lastResponse = clock.ElapsedMilliseconds; expired = false; failures = 0;
                                     // CasPdii stays ready even on invalid weight; its status text
@@ -189,7 +189,7 @@ public sealed class PosSerialDeviceSession : IAsyncDisposable
                                     scaleState = value.State;
                                 }
                                 // Scans are dropped while scanning is paused; weights still pass.
-                                if (scannerEnabled || value.Kind != PosSerialEventKind.Gtin)
+                                if (scannerEnabled || value.Kind != PosSerialEventKind.Barcode)
                                     callbacks.Received(input, value);
                             }
                         }

@@ -5,10 +5,12 @@ namespace OblaRo.Core;
 public sealed record PosSplitOffer(decimal Price, string SplitPrice) {
     public decimal NextPrice(int existingLineCount) {
         string[] parts = SplitPrice.Trim().Split('/');
+        int quantity = 0;
+        decimal total = 0;
         bool valid = parts.Length == 2 && int.TryParse(parts[0], NumberStyles.None,
-            CultureInfo.InvariantCulture, out int quantity) && quantity is >= 1 and <= 999
+            CultureInfo.InvariantCulture, out quantity) && quantity is >= 1 and <= 999
             && decimal.TryParse(parts[1], NumberStyles.AllowDecimalPoint,
-                CultureInfo.InvariantCulture, out decimal total) && total > 0 && total <= 999_999.99m
+                CultureInfo.InvariantCulture, out total) && total > 0 && total <= 999_999.99m
             && total == Pos01Calculator.Numeric(total, 2) && existingLineCount >= 0;
         if (!valid) throw new InvalidOperationException(
             "Use an offer with 1 to 999 items and a positive total with two decimal places.");

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using OblaRo.Core.Sales;
 
 namespace OblaRo.Core;
 
@@ -131,7 +130,7 @@ public static class ReceiptDocuments
         var receipts = new List<ReceiptDocument>();
         // Only approved or fully voided PINPAD operations produce vouchers; a void still needs its
         // original monetary approval.
-        foreach (var item in (sale.Header.JalreraPayments ?? []).Where(x => x.State is JalreraPaymentState.Approved or JalreraPaymentState.VoidComplete))
+        foreach (var item in (sale.Header.JalreraPayments ?? []).Where(x => x.State is JalreraPaymentState.Approved or JalreraPaymentState.Voided))
         {
             Identity(sale.Header, item.Id, item.Cashier, item.CreatedAt, targetId, true);
             if (!JalreraPayments.Electronic(item.Kind) || item.Response is not { State: JalreraPaymentState.Approved } approved)
@@ -149,7 +148,7 @@ public static class ReceiptDocuments
                 voucher, ReceiptDocumentKind.Card, item.CreatedAt, approved.ApprovedAmount,
                 caption, slipText, Clean(approved.Reference), Clean(approved.Authorization), lastFour, 1, false) { Format = cardFormat });
         }
-        foreach (var item in (sale.Header.EwicPayments ?? []).Where(x => x.State is EwicPaymentState.Applied or EwicPaymentState.VoidComplete))
+        foreach (var item in (sale.Header.EwicPayments ?? []).Where(x => x.State is EwicPaymentState.Applied or EwicPaymentState.Voided))
         {
             Identity(sale.Header, item.Id, item.Cashier, item.CreatedAt, targetId, true);
             if (item.TargetId != targetId || item.Response is not { } approved)
@@ -245,7 +244,7 @@ public static class ReceiptDocuments
         SuspendedSaleRules.RequireUnpaid(previous);
         // A draft with lines is refused while any PINPAD payment is in progress or succeeded and
         // not voided, or any eWIC payment is unresolved or applied.
-        if (previous.Lines.Count != 0 && ((previous.Header.JalreraPayments?.Any(x => x.State is >= JalreraPaymentState.NotStarted and < JalreraPaymentState.Failed &&
+        if (previous.Lines.Count != 0 && ((previous.Header.JalreraPayments?.Any(x => x.State is >= JalreraPaymentState.Pending and < JalreraPaymentState.Declined &&
             !JalreraPaymentVoids.IsVoided(previous, x.Id)) == true) ||
             previous.Header.EwicPayments?.Any(x => EwicPayments.Unresolved(x.State) || x.State == EwicPaymentState.Applied) == true))
             throw new SaleConflictException("Only an unpaid draft without unresolved card payments can receive a cancellation receipt.");

@@ -7,7 +7,7 @@ namespace OblaRo.Core;
 /// <summary>Describes which exposed printer paths a commercial completion needs.</summary>
 public sealed record ReceiptOutputPolicy(bool NoPrinter, bool AskPrinter, bool OpenForAllTenders)
 {
-    private static bool Benefit(TenderKind kind) => kind is TenderKind.EbtCash or TenderKind.EbtFoodStamp or TenderKind.Ewic;
+    private static bool Benefit(TenderKind kind) => kind is TenderKind.EbtCash or TenderKind.EbtFood or TenderKind.Ewic;
     public bool RequiresBenefitPaper(SaleFinalization sale) => sale.Tenders.Any(x => Benefit(x.Kind));
     /// <summary>
     /// Benefit tenders force paper even with no printer configured or when the customer would

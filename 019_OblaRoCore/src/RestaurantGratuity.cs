@@ -1,4 +1,3 @@
-using OblaRo.Domain;
 
 namespace OblaRo.Core;
 

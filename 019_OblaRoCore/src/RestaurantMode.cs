@@ -40,7 +40,7 @@ public static class RestaurantRules
 
     private static void RequireWorkflow(SaleSnapshot sale, bool allowCancelledPayments)
     {
-        NamedOrderRules.RequireSale(sale, allowLocked: false, allowCancelledPayments);
+        NamedOrderRules.RequireSale(sale, needsItems: false, allowCancelledPayments);
         var header = sale.Header;
         // With cancelled payments allowed, any recorded payment field alone is not enough to
         // block; the detailed per-attempt check decides instead.
@@ -87,7 +87,7 @@ public static class RestaurantRules
             {
                 if (!JalreraPaymentVoids.IsVoided(sale, void_.OriginalPaymentId)) return false;
             }
-            else if (void_.State is not (JalreraVoidState.Declined or JalreraVoidState.Cancelled or JalreraVoidState.Voided)) return false;
+            else if (void_.State is not (JalreraVoidState.Declined or JalreraVoidState.Cancelled or JalreraVoidState.Approved)) return false;
         }
         // No eWIC payments at all counts as cleared.
         return header.EwicPayments?.All(x => (x.State is EwicPaymentState.Declined or EwicPaymentState.Cancelled or EwicPaymentState.NotRequired) &&

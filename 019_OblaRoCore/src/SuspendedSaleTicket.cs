@@ -35,7 +35,7 @@ public sealed record SuspendedSaleTicket(SuspendedSale Hold, SaleSnapshot Sale)
         var totals = Pos01Calculator.UnpaidTotals(Sale.Lines);
         var builder = new StringBuilder("SUSPEND / RECALL SALE\nUNPAID · NOT A PAYMENT RECEIPT\n\n");
         builder.AppendLine("Reference: "+Hold.Reference).AppendLine("Name: "+Hold.Name);
-        if (Sale.Header.Service != SaleService.None) builder.AppendLine(SaleServices.Caption(Sale.Header.Service));
+        if (Sale.Header.Service != SaleService.Counter) builder.AppendLine(SaleServices.Caption(Sale.Header.Service));
         builder.AppendLine("Station: "+Hold.Station.ToString("00",CultureInfo.InvariantCulture)
             +"  Cashier: "+Hold.Cashier.ToString("000",CultureInfo.InvariantCulture))
             .AppendLine(Hold.SavedAt.ToLocalTime().ToString("MM/dd/yyyy h:mm tt",CultureInfo.InvariantCulture))

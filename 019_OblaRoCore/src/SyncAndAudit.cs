@@ -11,6 +11,13 @@ public interface IStationMaintenanceGateway
         int? assigned,
         Action<int> prepared,
         CancellationToken cancellation);
+
+    /// <summary>
+    /// Throws ArgumentException for non-IPv4 input and SaleConflictException when access, serial or
+    /// TCP setting no longer match.
+    /// </summary>
+    Task ImportStationPinpadIpv4Async(string address, string expectedSerial, int station, int? cashier, CancellationToken ct = default);
+    Task<int> ImportCatalogPlacementAsync(RestaurantCatalogPlacement expected, int? assigned, Func<CancellationToken, Task> backup, Action<int> prepared, Func<CancellationToken, Task> pause, StationMaintenance operation, CancellationToken ct = default);
 }
 
 public interface ISaleAuditReader
@@ -46,5 +53,5 @@ public interface ISaleQueueStageApplier
     Task<DateTimeOffset> ApplyOrConfirmPartAsync(
         CommercialSaleEnvelope envelope,
         SalePostingPart part,
-        CancellationToken cancellation);
+        CancellationToken cancellation = default);
 }
