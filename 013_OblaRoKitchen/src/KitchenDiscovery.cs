@@ -57,11 +57,12 @@ public static class KitchenDiscovery
         byte[] data,
         IPEndPoint sender,
         string nonce,
-        IReadOnlyList<KitchenLanAddress> addresses)
+        IReadOnlyList<KitchenLanAddress> addresses,
+        int port = Port)
     {
         // A reply must come from the discovery port, from a local subnet, and be 1 to 1024 bytes.
         // The nonce must match the query this call sent.
-        if (data.Length is < 1 or > 1024 || sender.Port != Port || !addresses.Any(x => KitchenLan.SameSubnet(sender.Address, x))) return null;
+        if (data.Length is < 1 or > 1024 || sender.Port != port || !addresses.Any(x => KitchenLan.SameSubnet(sender.Address, x))) return null;
         try
         {
             var reply = JsonSerializer.Deserialize<Reply>(data, new JsonSerializerOptions { MaxDepth = 4 });
@@ -72,7 +73,10 @@ public static class KitchenDiscovery
         }
         catch (JsonException) { return null; }
     }
-    public static async Task<IReadOnlyList<KitchenDiscoveredDisplay>> FindAsync(CancellationToken cancellation = default)
+    /// <summary>
+    /// The port is the discovery port unless a caller names another (tests use a free one).
+    /// </summary>
+    public static async Task<IReadOnlyList<KitchenDiscoveredDisplay>> FindAsync(CancellationToken cancellation = default, int port = Port)
     {
         var addresses = KitchenLan.Read();
         // The key is endpoint plus store, so repeated replies from one screen overwrite each other
@@ -91,7 +95,7 @@ public static class KitchenDiscovery
         {
             // A send failure on one interface is ignored so that the other subnets are still
             // queried.
-            try { await udp.SendAsync(query, new IPEndPoint(KitchenLan.Broadcast(address), Port), timeout.Token).ConfigureAwait(false); }
+            try { await udp.SendAsync(query, new IPEndPoint(KitchenLan.Broadcast(address), port), timeout.Token).ConfigureAwait(false); }
             catch (SocketException) { }
         }
         try
@@ -99,7 +103,7 @@ public static class KitchenDiscovery
             while (found.Count < 32)
             {
                 var response = await udp.ReceiveAsync(timeout.Token).ConfigureAwait(false);
-                if (ReadReply(response.Buffer, response.RemoteEndPoint, nonce, addresses) is { } display)
+                if (ReadReply(response.Buffer, response.RemoteEndPoint, nonce, addresses, port) is { } display)
                     found[display.Endpoint + "|" + display.StoreId] = display;
             }
         }
@@ -117,11 +121,11 @@ public sealed class KitchenDiscoveryResponder : IDisposable
     private readonly Action<Exception> report;
     private readonly Task worker;
     public bool IsRunning => !worker.IsCompleted;
-    public KitchenDiscoveryResponder(Func<KitchenDiscoveryInfo?> readInfo, Action<Exception> report)
+    public KitchenDiscoveryResponder(Func<KitchenDiscoveryInfo?> readInfo, Action<Exception> report, int port = KitchenDiscovery.Port)
     {
         this.readInfo = readInfo; this.report = report;
         udp = new UdpClient(AddressFamily.InterNetwork);
-        try { udp.Client.Bind(new IPEndPoint(IPAddress.Any, KitchenDiscovery.Port)); worker = RunAsync(); }
+        try { udp.Client.Bind(new IPEndPoint(IPAddress.Any, port)); worker = RunAsync(); }
         catch { udp.Dispose(); stop.Dispose(); throw; }
     }
     private async Task RunAsync()

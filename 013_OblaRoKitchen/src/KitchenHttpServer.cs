@@ -60,19 +60,19 @@ public sealed class KitchenHttpServer : IDisposable
 
     private async Task<string?> ReadBodyAsync(HttpListenerRequest request, CancellationToken cancellation)
     {
-        if (request.ContentLength64 > KitchenStore.MaximumPayloadBytes)
+        if (request.ContentLength64 > KitchenWire.MaximumWireBytes)
             throw new InvalidDataException("The kitchen message is too large.");
         await using Stream source = request.InputStream;
         // The buffer is one byte over the limit so a body that exceeds it is detected by reading,
         // even when Content-Length is absent or understated.
-        byte[] bytes = new byte[KitchenStore.MaximumPayloadBytes + 1];
+        byte[] bytes = new byte[KitchenWire.MaximumWireBytes + 1];
         int total = 0;
         while (true)
         {
             int read = await source.ReadAsync(bytes.AsMemory(total, bytes.Length - total), cancellation).ConfigureAwait(false);
             if (read == 0) break;
             total += read;
-            if (total > KitchenStore.MaximumPayloadBytes) throw new InvalidDataException("The kitchen message is too large.");
+            if (total > KitchenWire.MaximumWireBytes) throw new InvalidDataException("The kitchen message is too large.");
         }
         // An empty body returns null, which the caller turns into a 403 because every request must
         // carry an envelope.
@@ -87,26 +87,28 @@ public sealed class KitchenHttpServer : IDisposable
         string nonce = "";
         try
         {
-            if (context.Request.HttpMethod != HttpMethod.Post.Method || context.Request.ContentType != "application/json")
+            // The client's content type carries a charset parameter, so only the media type is compared.
+            if (context.Request.HttpMethod != HttpMethod.Post.Method || context.Request.ContentType?.Split(';')[0].Trim() != "application/json")
                 throw new ArgumentException("Invalid kitchen request.");
-            string secure = context.Request.Headers[KitchenSecurity.NonceHeader] ?? "";
-            if (!KitchenWire.TryParseNonce(secure, out _)) throw new ArgumentException("The kitchen session nonce is invalid.");
             path = context.Request.Url?.AbsolutePath ?? "";
-            nonce = secure;
             string encoded = await ReadBodyAsync(context.Request, stop.Token).ConfigureAwait(false)
                 ?? throw new CryptographicException("Missing kitchen authentication envelope.");
-            // The request envelope is bound to the path and nonce, so a body signed for one
-            // endpoint or session cannot be replayed against another.
-            JsonElement body = KitchenWire.Open(encoded, key, "REQUEST " + path + " " + nonce);
-            object value = path == KitchenSecurity.StatePath
-                ? store.State()
-                : path == KitchenSecurity.PollPath
-                    ? store.Poll()
+            // The request envelope is bound to the path, so a body sealed for one endpoint cannot be
+            // replayed against another; its nonce is accepted once, so it cannot be replayed at all.
+            var (body, sealedNonce, sealedAt) = KitchenWire.Unprotect<JsonElement>(encoded, key, "POST " + path);
+            nonce = sealedNonce;
+            if (!store.AcceptNonce(nonce, sealedAt)) throw new CryptographicException("The kitchen message was already used.");
+            object value = path == KitchenSecurity.SubmissionsPath
+                ? store.Submit(Decode<KitchenSubmission>(body))
+                : path == KitchenSecurity.TicketsPath
+                    ? store.ListTickets(Decode<KitchenTicketQuery>(body).IncludeDelivered)
                     : path == KitchenSecurity.ApplyPath
                         ? store.Apply(Decode<KitchenAction>(body))
                         : path == KitchenSecurity.HistoryPath
                             ? History(Decode<KitchenHistoryQuery>(body))
-                            : throw new KeyNotFoundException("Unknown kitchen endpoint.");
+                            : path == KitchenSecurity.HealthPath
+                                ? new KitchenHealth(store.StoreId, 1)
+                                : throw new KeyNotFoundException("Unknown kitchen endpoint.");
             await WriteAsync(context, 200, value, path, nonce, stop.Token).ConfigureAwait(false);
         }
         catch (CryptographicException) { await TryErrorAsync(context, 403, "Invalid kitchen authentication.", path, nonce).ConfigureAwait(false); }

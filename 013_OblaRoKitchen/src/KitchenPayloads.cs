@@ -86,7 +86,7 @@ public static class KitchenProjection
                     line.Priority == 1));
             }
             if (lines.Count == 0) continue;
-            var station = route == KitchenRoute.Kitchen ? "Kitchen" : "Bar";
+            var station = route == KitchenRoute.First ? "Kitchen" : "Bar";
             output.Add(new KitchenSubmission(
                 KitchenJson.Hash($"{storeId}\n{sourceOperationId}\n{station}"),
                 storeId,
@@ -106,8 +106,8 @@ public static class KitchenProjection
 
     private static bool IncludesDisplayRoute(DetailLine line, KitchenRoute route) => route switch
     {
-        KitchenRoute.Kitchen => (line.KitchenDisplayKitchen ?? line.Kitchen) == 1,
-        KitchenRoute.Bar => (line.KitchenDisplayBar ?? line.Bar) == 1,
+        KitchenRoute.First => (line.KitchenDisplayKitchen ?? line.Kitchen) == 1,
+        KitchenRoute.Second => (line.KitchenDisplayBar ?? line.Bar) == 1,
         _ => throw new ArgumentOutOfRangeException(nameof(route))
     };
 

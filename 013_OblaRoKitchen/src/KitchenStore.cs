@@ -277,18 +277,21 @@ public sealed class KitchenStore
         // never picked up again because only Pending rows are selected.
         foreach (var row in rows)
         {
+            // The client is bound to one kitchen, so rows queued for another destination wait for
+            // that kitchen's client.
+            if (row.Destination != client.Endpoint.AbsoluteUri) continue;
             KitchenSubmission submission;
             lock (gate) using (var c = Open())
             using (var cmd = Command(c, null, "SELECT payload FROM kitchen_outbox WHERE destination=$to AND id=$id", ("$to", row.Destination), ("$id", row.Id)))
                 submission = KitchenJson.Decode<KitchenSubmission>((string)cmd.ExecuteScalar()!);
             try
             {
-                await client.SendAsync(new Uri(row.Destination), StoreId, submission, cancellation).ConfigureAwait(false);
+                await client.SubmitAsync(submission, cancellation).ConfigureAwait(false);
                 SetDelivery(row.Destination, row.Id, "Delivered", 0, "");
                 delivered++;
             }
             catch (KitchenConflictException ex) { SetDelivery(row.Destination, row.Id, "Review", row.Attempts + 1, ex.Message); }
-            catch (KitchenClientException ex) { SetDelivery(row.Destination, row.Id, "Review", row.Attempts + 1, ex.Message); }
+            catch (KitchenRemoteException ex) { SetDelivery(row.Destination, row.Id, "Review", row.Attempts + 1, ex.Message); }
             catch (Http.HttpRequestException) { SetDelivery(row.Destination, row.Id, "Pending", row.Attempts + 1, "Waiting for the network or kitchen display."); }
             catch (TaskCanceledException) { SetDelivery(row.Destination, row.Id, "Pending", row.Attempts + 1, "Waiting for the network or kitchen display."); }
         }

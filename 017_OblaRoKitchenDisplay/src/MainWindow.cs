@@ -28,7 +28,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
     public ObservableCollection<KitchenTicketViewModel> Tickets { get; } = [];
     public ObservableCollection<StageViewModel> Stages { get; } = [
-        new(KitchenStage.Accepted, "Not started"),
+        new(KitchenStage.New, "Not started"),
         new(KitchenStage.Preparing, "Preparing"),
         new(KitchenStage.Ready, "Ready for pickup")];
     public ObservableCollection<PreparationTotal> Summary { get; } = [];
@@ -215,7 +215,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // orders not yet ready, grouped by name without regard to case. For example 1.5 and 2 of
         // the same item show as "3.5".
         var totals = _byId.Values
-            .Where(t => t.Snapshot.Stage is KitchenStage.Accepted or KitchenStage.Preparing)
+            .Where(t => t.Snapshot.Stage is KitchenStage.New or KitchenStage.Preparing)
             .Where(t => _route == "All stations" || string.Equals(t.Route, _route, StringComparison.OrdinalIgnoreCase))
             .SelectMany(t => t.Snapshot.Items).Where(i => !i.Prepared)
             .GroupBy(i => i.Line.Name, StringComparer.OrdinalIgnoreCase)
@@ -259,8 +259,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             var kind = ticket.Snapshot.Stage switch
             {
                 KitchenStage.Ready => KitchenActionKind.Deliver,
-                KitchenStage.Delivered => KitchenActionKind.Reopen,
-                _ => KitchenActionKind.MarkReady
+                KitchenStage.Delivered => KitchenActionKind.Recall,
+                _ => KitchenActionKind.Ready
             };
             await ExecuteAsync(ticket, kind);
         }
@@ -282,14 +282,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ticket.Update(result.Ticket);
             // A recalled order is no longer Delivered, so it would vanish from History; switching
             // to Active keeps it on screen.
-            if (kind == KitchenActionKind.Reopen) _filter = "Active";
+            if (kind == KitchenActionKind.Recall) _filter = "Active";
             ApplyFilter();
             StatusMessage(kind switch
             {
                 KitchenActionKind.Deliver => "Order delivered · Available in History for recall.",
-                KitchenActionKind.Reopen => "Order recalled · Previous preparation and delivery history is retained.",
-                KitchenActionKind.MarkReady => "Order ready for pickup.",
-                KitchenActionKind.MarkPreparing => "Preparation started.",
+                KitchenActionKind.Recall => "Order recalled · Previous preparation and delivery history is retained.",
+                KitchenActionKind.Ready => "Order ready for pickup.",
+                KitchenActionKind.Start => "Preparation started.",
                 _ => prepared ? "Item marked prepared." : "Item returned to preparation."
             });
         }
@@ -311,18 +311,18 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         if (ticket.Snapshot.Stage == stage) return;
         // Orders cannot be moved back to Not started; only a message is shown.
-        if (stage == KitchenStage.Accepted)
+        if (stage == KitchenStage.New)
         {
             StatusMessage("New orders start here. Move an order to Preparing or Ready for pickup.");
             return;
         }
         // Dropping on Preparing reopens an order that is Ready or Delivered and otherwise starts
-        // preparation; any other lane except Accepted marks it ready.
+        // preparation; any other lane except Not started marks it ready.
         var kind = stage == KitchenStage.Preparing
             ? ticket.Snapshot.Stage is KitchenStage.Ready or KitchenStage.Delivered
-                ? KitchenActionKind.Reopen
-                : KitchenActionKind.MarkPreparing
-            : KitchenActionKind.MarkReady;
+                ? KitchenActionKind.Recall
+                : KitchenActionKind.Start
+            : KitchenActionKind.Ready;
         await ExecuteAsync(ticket, kind);
     }
 
