@@ -70,7 +70,7 @@ internal static class NativeRecordingWorker
                     var authorized = await SupportClient.SendAsync(new(
                         "capture_grant",
                         caseId,
-                        CaptureId: captureId), handshake.Token);
+                        captureId: captureId), handshake.Token);
                     if (!ValidGrant(authorized, caseId, captureId))
                         throw new InvalidDataException("Recording permission is unavailable.");
                     WindowCapture.SetAuthorizedExecutable(authorized.captureExecutable);
@@ -136,8 +136,8 @@ internal static class NativeRecordingWorker
                 upload = await SupportClient.SendAsync(new(
                     "upload",
                     caseId,
-                    CaptureId: captureId,
-                    UploadBytes: new FileInfo(video!).Length), uploadCancellation.Token, video);
+                    captureId: captureId,
+                    bytes: new FileInfo(video!).Length), uploadCancellation.Token, video);
                 if (!(upload.ok && upload.state == "uploaded" && upload.caseId == caseId))
                     throw new IOException("Upload not confirmed.");
                 // Local files are deleted only after the server confirms the upload for this case.
@@ -167,8 +167,8 @@ internal static class NativeRecordingWorker
                 await SupportClient.SendAsync(new(
                     "event",
                     caseId,
-                    CaptureId: captureId,
-                    State: completed ? "upload_failed" : "failed"), handshake.Token);
+                    captureId: captureId,
+                    state: completed ? "upload_failed" : "failed"), handshake.Token);
             }
             catch
             {
@@ -187,7 +187,7 @@ internal static class NativeRecordingWorker
             try
             {
                 SupportProtocol.WriteAsync(output, new SupportLocalResponse(true, state,
-                    caseId, captureId, MaxSeconds: 300, Elapsed: elapsed.ToString())).GetAwaiter().GetResult();
+                    caseId, captureId, maxSeconds: 300, detail: elapsed.ToString()), CancellationToken.None).GetAwaiter().GetResult();
             }
             catch
             {

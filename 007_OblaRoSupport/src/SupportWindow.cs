@@ -393,7 +393,7 @@ internal sealed class SupportWindow : Window {
             stopKey = new(this, () => recording?.Cancel());
             // The reply must name the same case and capture id and be "authorized", or nothing is
             // recorded.
-            var permission = await SupportClient.SendAsync(new("consent", caseId: caseId, ScreenRecording: true, captureId: captureId), lifetime.Token);
+            var permission = await SupportClient.SendAsync(new("consent", caseId: caseId, consented: true, captureId: captureId), lifetime.Token);
             if (!permission.ok || permission.state != "authorized" || permission.caseId != caseId || permission.captureId != captureId) throw new IOException("Recording not authorized.");
             var directory = Path.Combine(SupportClient.Root, "Recordings");
             Directory.CreateDirectory(directory);
@@ -420,7 +420,7 @@ internal sealed class SupportWindow : Window {
             // file to offer delivery later.
             RemoteState.Write(Path.ChangeExtension(retainedVideo, ".json"), new SavedRecording(caseId!, captureId, permission.expiresAt));
             feedback.Text = "Recording saved. Sending it securely to support…";
-            var upload = await SupportClient.SendAsync(new("upload", caseId: caseId, captureId: captureId, Size: new FileInfo(retainedVideo).Length), lifetime.Token, retainedVideo);
+            var upload = await SupportClient.SendAsync(new("upload", caseId: caseId, captureId: captureId, bytes: new FileInfo(retainedVideo).Length), lifetime.Token, retainedVideo);
             if (!upload.ok || upload.state != "uploaded" || upload.caseId != caseId) throw new IOException("Upload not confirmed.");
             DeleteDeliveredRecording();
             feedback.Text = "Recording delivered to the support case. You can close this window.";
@@ -436,7 +436,7 @@ internal sealed class SupportWindow : Window {
             if (retainedVideo is not null) AddRetryUpload();
             // Reporting the outcome is best effort. Its failure must not replace the message
             // already shown.
-            try { if (captureId is not null) await SupportClient.SendAsync(new("event", caseId: caseId, captureId: captureId, eventName: retainedVideo is null ? "failed" : "upload_failed"), lifetime.Token); } catch { }
+            try { if (captureId is not null) await SupportClient.SendAsync(new("event", caseId: caseId, captureId: captureId, state: retainedVideo is null ? "failed" : "upload_failed"), lifetime.Token); } catch { }
         } finally { busy = false; stopKey?.Dispose(); recording?.Dispose(); recording = null; stop.Visibility = Visibility.Collapsed; Title = "OblaRo · Support"; }
     }
     private void DeleteDeliveredRecording() {
@@ -492,7 +492,7 @@ internal sealed class SupportWindow : Window {
             // Only one delivery runs at a time, and only while a saved video is known.
             if (busy || retainedVideo is null) return; busy = true; retry.IsEnabled = false;
             try {
-                var upload = await SupportClient.SendAsync(new("upload", caseId: caseId, captureId: captureId, Size: new FileInfo(retainedVideo).Length), lifetime.Token, retainedVideo);
+                var upload = await SupportClient.SendAsync(new("upload", caseId: caseId, captureId: captureId, bytes: new FileInfo(retainedVideo).Length), lifetime.Token, retainedVideo);
                 // Delivery counts only as "uploaded" for the same case. Otherwise the file is kept
                 // and retry is re-enabled.
                 if (!upload.ok || upload.state != "uploaded" || upload.caseId != caseId) throw new IOException();

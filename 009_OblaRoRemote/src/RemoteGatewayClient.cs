@@ -15,7 +15,9 @@ public sealed class RemoteGatewayClient : IDisposable
         client = handler is null
             ? new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
             : new HttpClient(handler);
-        client.BaseAddress = new Uri("https://pos-relay.example/remotedesk/");
+        // OBLARO_REMOTE_RELAY_URL points the agent at another relay (a test relay on this machine).
+        client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("OBLARO_REMOTE_RELAY_URL") is { Length: > 0 } relay
+            ? relay : "https://pos-relay.example/remotedesk/");
         client.Timeout = TimeSpan.FromSeconds(12);
         // Any response body over 1 MiB fails the read instead of being buffered.
         client.MaxResponseContentBufferSize = 1024 * 1024;
@@ -121,6 +123,8 @@ public sealed class RemoteGatewayClient : IDisposable
             : poll with { active = false, commands = Array.Empty<RemoteCommand>() };
     }
 
+    /// <summary>The relay address the device routes are resolved against.</summary>
+    public Uri BaseAddress => client.BaseAddress!;
     public void Dispose() => client.Dispose();
     public sealed record PairResult(string deviceToken, string partnetId);
     public sealed record DiscoveryResult(bool approved, string partnetId);

@@ -74,9 +74,13 @@ public sealed class RemotePresenceClient : IAsyncDisposable
                 {
                     // The configuration is accepted only if every field matches exactly; the token
                     // must expire within 16 minutes and the heartbeat must be 15 seconds.
+                    // OBLARO_REMOTE_PRESENCE_URL names the one accepted socket address when it
+                    // is not the production one (a test relay on this machine).
+                    var expected = new Uri(Environment.GetEnvironmentVariable("OBLARO_REMOTE_PRESENCE_URL") is { Length: > 0 } pinned
+                        ? pinned : "wss://203.0.113.10/v1/device");
                     if (!Uri.TryCreate(configuration.url, UriKind.Absolute, out var url) ||
-                        url.Scheme != Uri.UriSchemeWss || url.Host != "203.0.113.10" ||
-                        url.IsDefaultPort is not true || url.AbsolutePath != "/v1/device" ||
+                        url.Scheme != expected.Scheme || url.Host != expected.Host ||
+                        url.Port != expected.Port || url.AbsolutePath != expected.AbsolutePath ||
                         url.Query.Length != 0 || url.UserInfo.Length != 0 || url.Fragment.Length != 0 ||
                         string.IsNullOrEmpty(configuration.token) || configuration.token.Length > 2048 ||
                         configuration.expiresAt <= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() ||

@@ -23,7 +23,9 @@ public sealed class SupportGatewayClient : IDisposable
     /// </summary>
     public SupportGatewayClient(HttpMessageHandler? handler=null)
     {client=new HttpClient(handler ?? new HttpClientHandler{AllowAutoRedirect=false})
-        {BaseAddress=new Uri("https://support-gateway.example/remotedesk/"),Timeout=TimeSpan.FromSeconds(40),MaxResponseContentBufferSize=128*1024};}
+        // OBLARO_SUPPORT_GATEWAY_URL points the agent at another gateway (a test gateway on this machine).
+        {BaseAddress=new Uri(Environment.GetEnvironmentVariable("OBLARO_SUPPORT_GATEWAY_URL") is {Length:>0} gateway
+            ? gateway : "https://support-gateway.example/remotedesk/"),Timeout=TimeSpan.FromSeconds(40),MaxResponseContentBufferSize=128*1024};}
 
     private async Task<JsonElement> Send(RemoteSettings settings,HttpMethod method,string route,HttpContent? content,
         CancellationToken token,SupportPending? pending=null,string? captureId=null)

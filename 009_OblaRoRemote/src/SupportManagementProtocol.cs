@@ -226,7 +226,8 @@ public static class SupportDiagnostics
     static InvalidDataException Invalid() => new("Invalid technical support report.");
 }
 
-public sealed class SupportGatewayException(string code, string message) : HttpRequestException(message)
+public sealed class SupportGatewayException(System.Net.HttpStatusCode? status, string code)
+    : HttpRequestException(code, null, status)
 {
     public string Code { get; } = code;
 }

@@ -21,8 +21,9 @@ public sealed class RemoteDeskInventory
     public string Service{get;private set;}="NOT_INSTALLED";public string Ciphertext{get;private set;}=""
     ;public string CredentialState{get;private set;}="PENDING";public string CredentialIssue{get;private set;}="UNVERIFIED";
     public bool CredentialNeedsReview=>CredentialState!="VERIFIED";
+    // OBLARO_PROGRAM_FILES names a Program Files folder where the system has none (Linux runs).
     public static string? FindExecutable()=>new[]
-    {Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+    {Environment.GetEnvironmentVariable("OBLARO_PROGRAM_FILES"),Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
     Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)}.
     Where(x=>!string.IsNullOrEmpty(x)).Select(x=>Path.Combine(x,"OblaRo RemoteDesk",
     "OblaRo RemoteDesk.exe")).FirstOrDefault(File.Exists);
@@ -52,11 +53,11 @@ public sealed class RemoteDeskInventory
             Version=FileVersionInfo.GetVersionInfo(executable).FileVersion??"Unknown";
             Service=await WindowsRemoteEffects.ServiceStateAsync("OblaRo RemoteDesk",token);
             var identity=await RemoteIdentity.RunAsync(executable,["--get-id"],TimeSpan.FromSeconds(8),token);
-            var value=Regex.Replace(identity.output,@"\s+","");
+            var value=Regex.Replace(identity.Output,@"\s+","");
             // Whitespace is stripped first, so an ID printed with a trailing newline still counts.
             // Only 6 to 20 digits with exit code 0 are accepted; otherwise Id stays empty and
             // credential work is skipped.
-            if(identity.exit==0&&Regex.IsMatch(value,"^[0-9]{6,20}$"))Id=value;
+            if(identity.Code==0&&Regex.IsMatch(value,"^[0-9]{6,20}$"))Id=value;
         }
         catch(OperationCanceledException)when(token.IsCancellationRequested){throw;}
         catch{Service="UNKNOWN";}

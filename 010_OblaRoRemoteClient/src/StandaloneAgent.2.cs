@@ -16,10 +16,10 @@ public static class StandaloneAgent
 {
     public const string ServiceName = "GalaxyRemoteClient";
     public static string ClientVersion => typeof(StandaloneAgent).Assembly.GetName().Version?.ToString() ?? "Unknown";
-    public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ServiceName);
-    public static string? DeskExecutable => new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) }
-        .Select(p => Path.Combine(p, "OblaRo RemoteDesk", "OblaRo RemoteDesk.exe"))
-        .FirstOrDefault(File.Exists);
+    // OBLARO_REMOTE_STATE_DIR moves the state folder where ProgramData does not exist (Linux runs).
+    public static string Folder => Environment.GetEnvironmentVariable("OBLARO_REMOTE_STATE_DIR") is { Length: > 0 } folder
+        ? folder : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ServiceName);
+    public static string? DeskExecutable => RemoteDeskInventory.FindExecutable();
 
     public static void Validate(PairRequest request)
     {
@@ -111,19 +111,19 @@ public static class StandaloneAgent
             // The start type is set before starting, so the service also comes back after a
             // reboot. Success is judged by the final service state, not only by the exit code of
             // start.
-            if ((await RemoteIdentity.RunAsync(sc, ["config", "OblaRo RemoteDesk", "start=", "auto"], TimeSpan.FromSeconds(8), token)).Exit != 0)
+            if ((await RemoteIdentity.RunAsync(sc, ["config", "OblaRo RemoteDesk", "start=", "auto"], TimeSpan.FromSeconds(8), token)).Code != 0)
                 return ("ERROR", "Windows could not enable the RemoteDesk service.");
             var start = await RemoteIdentity.RunAsync(sc, ["start", "OblaRo RemoteDesk"], TimeSpan.FromSeconds(12), token);
             string state = await WindowsRemoteEffects.ServiceStateAsync("OblaRo RemoteDesk", token);
-            return state == "RUNNING" ? ("APPLIED", "RemoteDesk enabled and running.") : ("ERROR", start.Exit == 0 ? "RemoteDesk did not reach the running state." : "Windows could not start RemoteDesk.");
+            return state == "RUNNING" ? ("APPLIED", "RemoteDesk enabled and running.") : ("ERROR", start.Code == 0 ? "RemoteDesk did not reach the running state." : "Windows could not start RemoteDesk.");
         }
         // Disabling comes first, so the service cannot be restarted automatically while it is
         // being stopped.
-        if ((await RemoteIdentity.RunAsync(sc, ["config", "OblaRo RemoteDesk", "start=", "disabled"], TimeSpan.FromSeconds(8), token)).Exit != 0)
+        if ((await RemoteIdentity.RunAsync(sc, ["config", "OblaRo RemoteDesk", "start=", "disabled"], TimeSpan.FromSeconds(8), token)).Code != 0)
             return ("ERROR", "Windows could not disable the RemoteDesk service.");
         var stop = await RemoteIdentity.RunAsync(sc, ["stop", "OblaRo RemoteDesk"], TimeSpan.FromSeconds(12), token);
         string stopped = await WindowsRemoteEffects.ServiceStateAsync("OblaRo RemoteDesk", token);
-        return stopped == "STOPPED" ? ("APPLIED", "RemoteDesk disabled and stopped.") : ("ERROR", stop.Exit == 0 ? "RemoteDesk did not reach the stopped state." : "Windows could not stop RemoteDesk.");
+        return stopped == "STOPPED" ? ("APPLIED", "RemoteDesk disabled and stopped.") : ("ERROR", stop.Code == 0 ? "RemoteDesk did not reach the stopped state." : "Windows could not stop RemoteDesk.");
     }
     public static int RetrySeconds(int failures) => RemoteRetryPolicy.DelaySeconds(failures);
 

@@ -40,11 +40,14 @@ internal sealed class SupportDeviceCheckInbox(string root)
             {
                 var directory=Directory.CreateDirectory(folder);
                 if((directory.Attributes&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("Invalid support request folder.");
+                // Off Windows there are no ACLs; an owner-only folder mode stands in for them.
+                if(!OperatingSystem.IsWindows())File.SetUnixFileMode(folder,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute);else{
                 var security=new DirectorySecurity();
                 // Drops inherited entries so that only the two rules added below grant access.
                 security.SetAccessRuleProtection(true,false);
                 foreach(var sid in new[]{WellKnownSidType.LocalSystemSid,WellKnownSidType.BuiltinAdministratorsSid})security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid,null),FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
                 directory.SetAccessControl(security);
+                }
                 prepared=true;
             }
             var path=PathFor(request.requestId);

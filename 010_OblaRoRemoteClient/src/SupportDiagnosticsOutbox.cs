@@ -7,8 +7,6 @@ using OblaRo.Remote;
 
 namespace OblaRo.RemoteClient;
 
-internal sealed record SupportDiagnosticsReceipt(string Status, string ReportId, string Sha256);
-
 internal sealed class SupportDiagnosticsOutbox : IAsyncDisposable
 {
     private readonly string folder;
@@ -96,6 +94,8 @@ internal sealed class SupportDiagnosticsOutbox : IAsyncDisposable
         // A reparse point could redirect storage elsewhere, so it is refused.
         if ((info.Attributes & FileAttributes.ReparsePoint) != 0)
             throw new InvalidDataException("The support diagnostics folder requires local review.");
+        // Off Windows there are no ACLs; an owner-only folder mode stands in for them.
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(folder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute); else {
         var security = new DirectorySecurity();
         // Drops inherited rules so only SYSTEM and Administrators keep access to the folder and
         // its files.
@@ -106,6 +106,7 @@ internal sealed class SupportDiagnosticsOutbox : IAsyncDisposable
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow));
         info.SetAccessControl(security);
+        }
         prepared = true;
     }
 

@@ -227,7 +227,7 @@ internal sealed class SupportPipeService : IAsyncDisposable
                 // Success is false only when the report was rejected. Stored and pending both
                 // count as success, because the report is already kept locally.
                 response = new SupportLocalResponse(receipt.State != "rejected", receipt.State,
-                    message: receipt.State == "stored" ? "The original support report is stored." :
+                    detail: receipt.State == "stored" ? "The original support report is stored." :
                         receipt.State == "rejected" ? "The original support report was retained for review after rejection." :
                         "The original support report is saved locally; delivery is pending.")
                 {
@@ -247,8 +247,8 @@ internal sealed class SupportPipeService : IAsyncDisposable
                     new SupportLocalResponse(true, "consent_required", next.caseId, maxSeconds: next.maxSeconds,
                         expiresAt: next.expiresAt);
                 // Device-check requests are handed only to till callers.
-                response.supportDeviceCheck = callbackOnly ? deviceChecks.Next(settings, diagnostics.HasRequest,
-                    DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) : null;
+                response = response with { supportDeviceCheck = callbackOnly ? deviceChecks.Next(settings, diagnostics.HasRequest,
+                    DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) : null };
             }
             else if (request.action == "callback_config")
             {
@@ -272,7 +272,7 @@ internal sealed class SupportPipeService : IAsyncDisposable
                 var app = RemoteState.Read<PosApplicationRegistration>(Path.Combine(StandaloneAgent.Folder,
                     "pos-application.json"))?.ExecutablePath;
                 response = app != null && PosApplicationInventory.Read(app).State == "READY"
-                    ? new SupportLocalResponse(true, "capture_config", executablePath: Path.GetFullPath(app))
+                    ? new SupportLocalResponse(true, "capture_config", captureExecutable: Path.GetFullPath(app))
                     : new SupportLocalResponse(false, "capture_unavailable");
             }
             else if (request.action is "case_status" or "case_retry" && SupportProtocol.IsGuid(request.caseId))
@@ -382,8 +382,8 @@ internal sealed class SupportPipeService : IAsyncDisposable
                         var app = RemoteState.Read<PosApplicationRegistration>(Path.Combine(StandaloneAgent.Folder,
                             "pos-application.json"));
                         response = new SupportLocalResponse(true, "authorized", value.caseId, grant.CaptureId,
-                            value.maxSeconds, grant.ExpiresAt, executablePath: app?.ExecutablePath,
-                            captureWindow: grant.Window, captureOwnerProcessId: grant.OwnerProcessId);
+                            value.maxSeconds, grant.ExpiresAt, captureExecutable: app?.ExecutablePath,
+                            captureWindow: grant.Window, captureProcessId: grant.OwnerProcessId);
                         Log(value.caseId, "native_recording_claimed");
                     }
                     else if (request.action == "upload" && request.bytes is > 12 and <= 25 * 1024 * 1024)
@@ -455,7 +455,7 @@ internal sealed class SupportPipeService : IAsyncDisposable
                 // Every failure still gets an answer on the pipe. If the pipe is already closed,
                 // the write error is ignored.
                 await SupportProtocol.WriteAsync(pipe, new SupportLocalResponse(false, "unavailable", request?.caseId,
-                    message: "Support could not complete this request. Your checkout is still available.")
+                    detail: "Support could not complete this request. Your checkout is still available.")
                 {
                     code = (error as SupportGatewayException)?.Code ?? "SUPPORT_UNAVAILABLE",
                     httpStatus = (error as HttpRequestException)?.StatusCode is { } status ? (int)status : 0
