@@ -15,7 +15,6 @@ using POSLinkAdmin.Form;
 using POSLinkAdmin.Manage;
 using POSLinkAdmin.Payload;
 using POSLinkAdmin.Ped;
-using POSLinkCommon.Common;
 
 namespace POSLinkAdmin
 {
@@ -105,7 +104,7 @@ namespace POSLinkAdmin
 
             UploadResult uploadResult = new UploadResult();
 
-            if (result.GetErrorCode() == ErrorCode.Success)
+            if (result.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 // An empty SFTP parameter means the terminal gave no upload target, so nothing is
                 // zipped and only the terminal status is passed back, with "4" standing in when
@@ -126,7 +125,7 @@ namespace POSLinkAdmin
                     return uploadResult;
                 }
 
-                var sftpData = new POSLinkCommon.SftpData();
+                var sftpData = new SftpData();
 
                 sftpData.Unpack(rsp.SftpParameter);
 

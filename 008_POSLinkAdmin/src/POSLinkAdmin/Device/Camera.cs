@@ -5,8 +5,6 @@ namespace POSLinkAdmin.Device
     using System;
     using System.Runtime.InteropServices;
     using System.Collections.Generic;
-    using POSLinkCommon.Printer.Parser;
-    using POSLinkCommon.Printer;
 
     [ComVisible(true)]
     [Guid("CC3B6B61-5195-4F77-B97F-4B8C6AF9645D")]
@@ -48,7 +46,7 @@ namespace POSLinkAdmin.Device
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(internalExectionReault));
             // The reply is unpacked only on success; otherwise the caller gets the empty response
             // created above. The code assumes a successful call always returns at least one field.
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             { // execution success, data unpacker
                 response = CameraScanUnpacker.UnPack(responseFields[0]);
             }

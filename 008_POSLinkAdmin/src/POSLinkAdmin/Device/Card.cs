@@ -5,8 +5,6 @@ namespace POSLinkAdmin.Device
     using System;
     using System.Runtime.InteropServices;
     using System.Collections.Generic;
-    using POSLinkCommon.Printer.Parser;
-    using POSLinkCommon.Printer;
 
     [ComVisible(true)]
     [Guid("27C78B23-9909-4123-92A7-DA7866C23375")]
@@ -40,7 +38,7 @@ namespace POSLinkAdmin.Device
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(internalExectionReault));
             // The reply is unpacked only on success, and the code assumes at least one reply field
             // is present.
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             { // execution success, data unpacker
                 response = CardInsertDetectionUnpacker.UnPack(responseFields[0]);
             }

@@ -4,8 +4,6 @@ namespace POSLinkAdmin.Device
     using POSLinkCommon.Device;
     using System;
     using System.Runtime.InteropServices;
-    using POSLinkCommon.Printer.Parser;
-    using POSLinkCommon.Printer;
 
     [ComVisible(true)]
     [Guid("0AE953CC-E6DA-4854-A68D-1F6F0F14F0A6")]

@@ -5,8 +5,6 @@ namespace POSLinkAdmin.Device
     using System;
     using System.Runtime.InteropServices;
     using System.Collections.Generic;
-    using POSLinkCommon.Printer.Parser;
-    using POSLinkCommon.Printer;
 
     [ComVisible(true)]
     [Guid("4E69FCBE-AC2B-410F-840F-32E04D20919F")]
@@ -49,7 +47,7 @@ namespace POSLinkAdmin.Device
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(internalExectionReault));
             // On failure the empty response is kept. On success the code assumes a reply field at
             // index 0.
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             { // execution success, data unpacker
                 response = MifareCardUnpacker.UnPack(responseFields[0]);
             }

@@ -62,7 +62,7 @@ namespace POSLinkAdmin.Device
             
             // The reply is read only on success; on any other code the caller keeps the empty
             // response created at the start, never null.
-            if (executionResult2.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult2.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 // This assumes a successful exchange yields at least one received frame. A failed
                 // unpack leaves the returned response's fields unset while the code still reports

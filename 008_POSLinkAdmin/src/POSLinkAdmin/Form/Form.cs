@@ -45,7 +45,7 @@ namespace POSLinkAdmin.Form
             exeResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(result));
             // The reply is parsed only on success; on any other code the caller keeps the empty
             // response created above.
-            if (exeResult.GetErrorCode() == ExecutionResult.Code.CaseSuccess){
+            if (exeResult.GetErrorCode() == ExecutionResult.Code.Ok){
                 // Only the first reply frame is unpacked. This assumes success always brings at
                 // least one frame, or indexing throws.
                 response = POSLinkCommon.Form.ClearMessageUnpacker.UnPack(bufferResp[0]);
@@ -73,7 +73,7 @@ namespace POSLinkAdmin.Form
             // fill response
             ExecutionResult exeResult = new ExecutionResult();
             exeResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(result));
-            if (exeResult.GetErrorCode() == ExecutionResult.Code.CaseSuccess)
+            if (exeResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 // An unpacker failure here is not caught, so it propagates to the caller even
                 // though the result code was success.
@@ -101,7 +101,7 @@ namespace POSLinkAdmin.Form
             // fill response
             ExecutionResult exeResult = new ExecutionResult();
             exeResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(result));
-            if (exeResult.GetErrorCode() == ExecutionResult.Code.CaseSuccess)
+            if (exeResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Form.RemoveCardUnpacker.UnPack(bufferResp[0]);
             }
@@ -127,7 +127,7 @@ namespace POSLinkAdmin.Form
             // fill response
             ExecutionResult exeResult = new ExecutionResult();
             exeResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(result));
-            if (exeResult.GetErrorCode() == ExecutionResult.Code.CaseSuccess)
+            if (exeResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Form.ShowDialogFormUnpacker.UnPack(bufferResp[0]);
             }
@@ -155,7 +155,7 @@ namespace POSLinkAdmin.Form
             // fill response
             ExecutionResult exeResult = new ExecutionResult();
             exeResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(result));
-            if (exeResult.GetErrorCode() == ExecutionResult.Code.CaseSuccess)
+            if (exeResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Form.ShowDialogUnpacker.UnPack(bufferResp[0]);
             }
@@ -181,7 +181,7 @@ namespace POSLinkAdmin.Form
             // fill response
             ExecutionResult exeResult = new ExecutionResult();
             exeResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(result));
-            if (exeResult.GetErrorCode() == ExecutionResult.Code.CaseSuccess)
+            if (exeResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Form.ShowItemUnpacker.UnPack(bufferResp[0]);
             }
@@ -207,7 +207,7 @@ namespace POSLinkAdmin.Form
             // fill response
             ExecutionResult exeResult = new ExecutionResult();
             exeResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(result));
-            if (exeResult.GetErrorCode() == ExecutionResult.Code.CaseSuccess)
+            if (exeResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Form.ShowMessageUnpacker.UnPack(bufferResp[0]);
             }
@@ -233,7 +233,7 @@ namespace POSLinkAdmin.Form
             // fill response
             ExecutionResult exeResult = new ExecutionResult();
             exeResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(result));
-            if (exeResult.GetErrorCode() == ExecutionResult.Code.CaseSuccess)
+            if (exeResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Form.ShowTextBoxUnpacker.UnPack(bufferResp[0]);
             }
@@ -259,7 +259,7 @@ namespace POSLinkAdmin.Form
             // fill response
             ExecutionResult exeResult = new ExecutionResult();
             exeResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(result));
-            if (exeResult.GetErrorCode() == ExecutionResult.Code.CaseSuccess)
+            if (exeResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Form.ShowMessageCenterUnpacker.UnPack(bufferResp[0]);
             }

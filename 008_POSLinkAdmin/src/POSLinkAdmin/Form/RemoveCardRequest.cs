@@ -5,7 +5,6 @@ using POSLinkCommon;
 using POSLinkCore;
 using POSLinkAdmin.Util;
 using POSLinkAdmin.Const;
-using POSLinkSemiInterface.Msg;
 
 namespace POSLinkAdmin.Form
 {

@@ -48,7 +48,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = CheckFileUnpacker.UnPack(responseMsg[0]);
             }
@@ -80,7 +80,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = DeleteImageUnpacker.UnPack(responseMsg[0]);
             }
@@ -112,7 +112,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = DoSignatureUnpacker.UnPack(responseMsg[0]);
             }
@@ -137,7 +137,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = GetSafParametersUnpacker.UnPack(responseMsg[0]);
             }
@@ -162,7 +162,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = GetSignatureUnpacker.UnPack(responseMsg[0]);
             }
@@ -194,7 +194,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = GetVariableUnpacker.UnPack(responseMsg[0]);
             }
@@ -219,7 +219,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = InitUnpacker.UnPack(responseMsg[0]);
             }
@@ -251,7 +251,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = InputAccountUnpacker.UnPack(responseMsg[0]);
             }
@@ -276,7 +276,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = RebootUnpacker.UnPack(responseMsg[0]);
             }
@@ -308,7 +308,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = ReprintUnpacker.UnPack(responseMsg[0]);
             }
@@ -331,7 +331,7 @@ namespace POSLinkAdmin.Manage
             InternalExecutionResult ier = _communication.DoProcess(requestMsg, out responseMsg);
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = ClearCardBufferUnpacker.UnPack(responseMsg[0]);
             }
@@ -356,7 +356,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = ResetScreenUnpacker.UnPack(responseMsg[0]);
             }
@@ -388,7 +388,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = SetSafParametersUnpacker.UnPack(responseMsg[0]);
             }
@@ -420,7 +420,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = SetVariableUnpacker.UnPack(responseMsg[0]);
             }
@@ -452,7 +452,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = TokenAdministrativeUnpacker.UnPack(responseMsg[0]);
             }
@@ -485,7 +485,7 @@ namespace POSLinkAdmin.Manage
 
             // first check whether it support JSON ?
             executionResult = GetTerminalInfo(out getUpdateFileInfoRsp);
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 if ((getUpdateFileInfoRsp == null) || (getUpdateFileInfoRsp.responseCode != "000000"))
                 {
@@ -494,7 +494,7 @@ namespace POSLinkAdmin.Manage
                     responseMsg = null;
                     InternalExecutionResult ier = _communication.DoProcess(requestMsg, out responseMsg);
                     executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-                    if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+                    if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
                     {
                         response = UpdateResourceFileUnpacker.UnPack(responseMsg[responseMsg.Count - 1]);
                     }
@@ -532,7 +532,7 @@ namespace POSLinkAdmin.Manage
                     responseJson = null;
                     InternalExecutionResult ier = _communication.DoJsonProcess(requestJson, out responseJson, Communication.ConnectType.Long, false);
                     executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-                    if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+                    if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
                     {
                         response = new UpdateResourceFileResponse();
                         response = UpdateResourceFileUnpacker.UnPackJson(responseJson[responseJson.Count - 1]);
@@ -547,7 +547,7 @@ namespace POSLinkAdmin.Manage
                 responseMsg = null;
                 InternalExecutionResult ier = _communication.DoProcess(requestMsg, out responseMsg);
                 executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-                if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+                if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
                 {
                     response = UpdateResourceFileUnpacker.UnPack(responseMsg[responseMsg.Count - 1]);
                 }
@@ -580,7 +580,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = VasPushDataUnpacker.UnPack(responseMsg[0]);
             }
@@ -612,7 +612,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = SetApplePayVasParametersUnpacker.UnPack(responseMsg[0]);
             }
@@ -644,7 +644,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = SetGoogleSmartTapParametersUnpacker.UnPack(responseMsg[0]);
             }
@@ -676,7 +676,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = PrintBatchReportUnpacker.UnPack(responseMsg[0]);
             }
@@ -701,7 +701,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = UpdatePaymentParametersUnpacker.UnPack(responseMsg[0]);
             }
@@ -733,7 +733,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = UploadLogsUnpacker.UnPack(responseMsg[0]);
             }
@@ -764,7 +764,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = ConfigurePinUnpacker.UnPack(responseMsg[0]);
             }
@@ -790,7 +790,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if(executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if(executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response.UnPack(responseMsg[0]);
             }
@@ -815,7 +815,7 @@ namespace POSLinkAdmin.Manage
 
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(ier));
-            if(executionResult.GetErrorCode() == ExecutionResult.Code.Success)
+            if(executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = UploadLogUnpacker.UnPack(responseMsg[0]);
             }

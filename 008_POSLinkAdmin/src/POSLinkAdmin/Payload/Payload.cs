@@ -61,7 +61,7 @@ namespace POSLinkAdmin.Payload {
       result.SetErrorCode(POSLinkCommon.ExecutionResultTools.ParseToAdminExecutionCode(internal_result));
       // The answer is read only on success; then response_list[0] is taken, so at least one frame
       // is expected. On any other code, response stays the empty object from the start.
-      if (result.GetErrorCode() == ExecutionResult.Code.ERROR_SUCCESS) {
+      if (result.GetErrorCode() == ExecutionResult.Code.Ok) {
         response = POSLinkCommon.Payload.PayloadUnpacker.UnPack(response_list[0]);
       }
       return result;

@@ -78,7 +78,7 @@ namespace POSLinkAdmin.Ped
 
             // The response is unpacked only on success; on any other code the caller keeps the
             // empty response created above.
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.AdminExecutionResultSuccess)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 // Only the first response frame is read; any further frames are ignored.
                 response = POSLinkCommon.Ped.SessionKeyInjectionUnpacker.UnPack(responseList[0]);
@@ -119,7 +119,7 @@ namespace POSLinkAdmin.Ped
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(internalResult));
 
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.AdminExecutionResultSuccess)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Ped.MacCalculationUnpacker.UnPack(responseList[0]);
             }
@@ -158,7 +158,7 @@ namespace POSLinkAdmin.Ped
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(internalResult));
 
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.AdminExecutionResultSuccess)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Ped.GetPedInfoUnpacker.UnPack(responseList[0]);
             }
@@ -197,7 +197,7 @@ namespace POSLinkAdmin.Ped
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(internalResult));
 
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.AdminExecutionResultSuccess)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Ped.IncreaseKsnUnpacker.UnPack(responseList[0]);
             }
@@ -237,7 +237,7 @@ namespace POSLinkAdmin.Ped
             ExecutionResult executionResult = new ExecutionResult();
             executionResult.SetErrorCode(ExecutionResultTools.ParseToAdminExecutionCode(internalResult));
 
-            if (executionResult.GetErrorCode() == ExecutionResult.Code.AdminExecutionResultSuccess)
+            if (executionResult.GetErrorCode() == ExecutionResult.Code.Ok)
             {
                 response = POSLinkCommon.Ped.CustomDataEncryptionUnpacker.UnPack(responseList[0]);
             }
