@@ -5,8 +5,8 @@ namespace OblaRo.Core;
 public enum CatalogFieldKind{Text,Integer,Decimal,Date}
 public enum CatalogItemRelationKind{Promotions,Vendors,Modifiers}
 public enum CatalogMovementPeriod{Day,Week,Month,Year}
-public enum CatalogSignLayout{One,Two,Four}
-public enum CatalogSignTheme{OnSale,Grocery,Fish,Produce,Meat}
+public enum CatalogSignLayout{One,Two,Four,Thermal4x2}
+public enum CatalogSignTheme{OnSale,Grocery,Fish,Produce,Meat,Modern}
 public interface ICatalogItemGateway{
 /// <summary>
 /// The assigned id is handed to the prepared callback before the save task finishes, so the journal

@@ -69,7 +69,9 @@ public enum PosSerialEventKind
     Barcode,
     Weight,
     InvalidWeight,
-    FrameError
+    FrameError,
+    Offline,
+    Reset
 }
 
 public enum StationDeviceKind
@@ -127,7 +129,8 @@ public enum SaleService
 {
     Counter = 0,
     ToStay = 5,
-    ToGo = 6
+    ToGo = 6,
+    CarHop = 7
 }
 
 public enum KitchenRoute
@@ -142,7 +145,13 @@ public enum ReceiptDocumentKind
     Card,
     Cancellation,
     AccountPayment,
-    JalreraResponse
+    JalreraResponse,
+    EwicCardCreationEvidence,
+    Inquiry,
+    KitchenTicket,
+    NoSaleDrawer,
+    PaidOutDrawer,
+    PosEnvironment
 }
 
 public enum ReceiptOutputChannel
@@ -151,7 +160,8 @@ public enum ReceiptOutputChannel
     Kitchen,
     KitchenSecond,
     CashDrawer,
-    QueueLabel
+    QueueLabel,
+    CustomerDisplay
 }
 
 public enum ReceiptOutputState
@@ -263,7 +273,30 @@ public enum PosOperation
     EmployeeClock = 33,
     CreateLoyalty = 34,
     FindLoyalty = 35,
-    CashOut = 36
+    CashOut = 36,
+    NoSale = 37,
+    BaseMinus = 38,
+    BasePlus = 39,
+    RemovePayment = 40,
+    Modify = 41,
+    ClosePos = 42,
+    ModifyPrice = 43,
+    Payment = 44,
+    VoidServiceCharge = 45,
+    VoidByDescription = 46,
+    VoidByDepartment = 47,
+    VoidReceipt = 48,
+    ReprintX = 49,
+    PrintZReport = 50,
+    ReturnableReceipt = 51,
+    Finance = 52,
+    VoucherScan = 53,
+    ChangeDesign = 54,
+    ItemAudit = 55,
+    StationMaintenance = 56,
+    RestaurantOrder = 57,
+    RestaurantSetup = 58,
+    CommercialRecovery = 59
 }
 
 /// <summary>

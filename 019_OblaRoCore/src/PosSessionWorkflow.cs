@@ -31,7 +31,10 @@ public sealed record PosModifierGroup(
     public short? XtraAdons { get; init; }
 }
 
-public sealed record PosModifierCatalog(int ProductId, IReadOnlyList<PosModifierGroup> Groups);
+public sealed record PosModifierCatalog(int ProductId, IReadOnlyList<PosModifierGroup> Groups)
+{
+    public static PosModifierCatalog Empty { get; } = new(0, []);
+}
 
 public static class PosModifiers
 {

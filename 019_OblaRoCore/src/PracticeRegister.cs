@@ -6,7 +6,7 @@ namespace OblaRo.Core;
 /// <summary>
 /// A register moves through open and closing before the commit starts and it is closed.
 /// </summary>
-public enum CommercialRegisterState{Open,Closing,CommitStarted,Closed,Verified}
+public enum CommercialRegisterState{Open,Closing,CommitStarted,Closed,Verified,DeferredLocalDeposit}
 public enum CommercialReviewPart{Main,Detail,Close}
 public enum CommercialReviewResult{Missing,Matching,Different}
 public enum CloseoutDeliveryState{Ready,Sending,Acknowledged,Review,Ignored}

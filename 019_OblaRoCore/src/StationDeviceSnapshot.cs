@@ -64,6 +64,23 @@ public sealed record StationDeviceSnapshot(int Station, IReadOnlyDictionary<stri
         if (Number("SCALE") is not (>= 0 and <= 2)) issues.Add("Scale type is not supported. Review Station settings.");
         return new PosSerialInstallation(inputs, issues.Count == 0 ? null : string.Join(" · ", issues));
     }
+
+    /// <summary>
+    /// The receipt printer these settings describe, read as the gateway reads STATION: PRINTCUT
+    /// and PRINTERLOGO 1 turn cut and logo on, PRINTLOGO1L 0 sets the two-line logo, and VPORT 1
+    /// adds the P_ serial port.
+    /// </summary>
+    public ReceiptDevice ReceiptDevice()
+    {
+        var device = new ReceiptDevice(Text("PRINTERNAME"), Number("PRINTER"), Number("VPORT"), Number("PRINTCUT") == 1,
+            Text("PRINTER_KICKSTR"), Text("PRINTER_CUTSTR"), Number("PRINTERLOGO") == 1,
+            Text("PRINTLOGO1L").Length > 0 && Number("PRINTLOGO1L") == 0);
+        if (device.VirtualPort != 1) return device;
+        var serial = new SerialReceiptSettings(Number("P_PORT"), Number("P_BAUD"), Number("P_DATA"), Number("P_PARITY"), Number("P_STOP"))
+            { FlowCode = Text("P_FLOW").Length == 0 ? null : Number("P_FLOW") };
+        serial.Validate();
+        return device with { Serial = serial };
+    }
 }
 
 /// <summary>The changed STATION device columns of one edit.</summary>

@@ -1,0 +1,53 @@
+namespace OblaRo.Core.Tests;
+
+public class CartTests
+{
+    [Fact]
+    public async Task ScanAddVoidAndEditLinesKeepTotals()
+    {
+        var cart = Samples.Cart(out var store);
+        var milk = await cart.ScanAsync(Samples.Item(1, "MILK", 2.50m), accumulate: true);
+        // A repeat scan of the same item merges into its line.
+        Assert.Equal(milk, await cart.ScanAsync(Samples.Item(1, "MILK", 2.50m), accumulate: true));
+        var bread = await cart.ScanAsync(Samples.Item(2, "BREAD", 4.00m, taxed: true), accumulate: true);
+        Assert.Equal(2, cart.Current.Lines.Count);
+        Assert.Equal(2, cart.Current.Lines.Single(x => x.LineId == milk).Cant);
+
+        await cart.ChangeQuantityAsync(bread, 3);
+        await cart.ChangePriceAsync(milk, 3.00m);
+        var totals = Pos01Calculator.UnpaidTotals(cart.Current.Lines);
+        Assert.Equal(6.00m + 12.00m, totals.Subtotal);
+        Assert.Equal(0.84m, totals.Tax);
+
+        await cart.VoidAsync(milk);
+        var voided = cart.Current.Lines.Single(x => x.LineId == milk);
+        Assert.Equal(1, voided.Borrador);
+        Assert.StartsWith("** VOID **", voided.Descrip);
+        Assert.Equal(12.84m, Pos01Calculator.UnpaidTotals(cart.Current.Lines).Total);
+        Assert.True(store.Commits >= 5);
+    }
+}
+
+public class SuspendTests
+{
+    [Theory]
+    [InlineData("444400000042", "444400000042")]  // the printed 12-digit reference
+    [InlineData("4444000000428", "444400000042")] // with its EAN-13 check digit
+    [InlineData("4444000000420", null)]           // wrong check digit
+    [InlineData("555500000042", null)]            // not a suspended-sale ticket
+    public void SuspendedTicketsAreRecognised(string scanned, string? reference) =>
+        Assert.Equal(reference, SuspendedSaleRules.RecallReference(scanned));
+
+    [Fact]
+    public async Task OnlyAnUnpaidSaleCanBeSuspended()
+    {
+        var cart = Samples.Cart(out _);
+        await cart.ScanAsync(Samples.Item(1, "MILK", 2.50m), accumulate: false);
+        SuspendedSaleRules.RequireSuspendable(cart.Current);
+        Assert.Equal("TABLE 4", SuspendedSaleRules.NormalizeName("  table 4 "));
+        await cart.AcceptCashAsync(Guid.NewGuid(), 1.00m);
+        Assert.Throws<InvalidOperationException>(() => SuspendedSaleRules.RequireSuspendable(cart.Current));
+        // Without a suspended-sale store the cart says so instead of losing the sale.
+        await Assert.ThrowsAsync<NotSupportedException>(() => cart.SuspendAsync("X"));
+    }
+}
