@@ -144,14 +144,14 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         { throw new InvalidDataException("The Guest kitchen payment history requires review.", ex); }
     }
 
-    public HeldKitchenOutput? ReadHeldKitchenOutput(Guid holdId, KitchenRoute route = KitchenRoute.Primary)
+    public HeldKitchenOutput? ReadHeldKitchenOutput(Guid holdId, KitchenRoute route = KitchenRoute.First)
     {
         using var db = Open();
         return ReadHeldKitchenOutput(db, null, holdId, route);
     }
 
     private static HeldKitchenOutput? ReadHeldKitchenOutput(
-        SqliteConnection db, SqliteTransaction? tx, Guid holdId, KitchenRoute route = KitchenRoute.Primary)
+        SqliteConnection db, SqliteTransaction? tx, Guid holdId, KitchenRoute route = KitchenRoute.First)
     {
         const string OutputColumns = "state,job_id,payload,payload_hash";
         using var command = Command(db, tx, "SELECT " + OutputColumns + " FROM " + KitchenRoutes.JournalTable(route, "held_kitchen_output", "held_kitchen_second_output") + " WHERE id=$id", ("$id", holdId.ToString()));
@@ -168,8 +168,8 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         // zero job.
         if (ContentHash(payload) != reader.GetString(3) || plan.Route != route || plan.Hold.Id != holdId
             || plan.Bytes is not { Length: > 0 and <= 1_048_576 }
-            || state is not (ReceiptOutputState.Prepared or ReceiptOutputState.Printed)
-            || (state == ReceiptOutputState.Printed) == (job == 0))
+            || state is not (ReceiptOutputState.Started or ReceiptOutputState.Spooled)
+            || (state == ReceiptOutputState.Spooled) == (job == 0))
             throw new InvalidDataException("The saved hold preparation has changed.");
         return new HeldKitchenOutput(plan, state, job);
     }
@@ -185,7 +185,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         var payload = JsonSerializer.Serialize(plan);
         // New rows start as Prepared with job 0, which is the pairing the reader requires.
         Execute(db, tx, "INSERT INTO " + KitchenRoutes.JournalTable(plan.Route, "held_kitchen_output", "held_kitchen_second_output") + " VALUES($id,$state,0,$json,$hash)",
-            ("$id", plan.Hold.Id.ToString()), ("$state", (int)ReceiptOutputState.Prepared), ("$json", payload), ("$hash", ContentHash(payload)));
+            ("$id", plan.Hold.Id.ToString()), ("$state", (int)ReceiptOutputState.Started), ("$json", payload), ("$hash", ContentHash(payload)));
         tx.Commit(); return true;
     }
 
@@ -198,10 +198,10 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         // Confirming again with the same job is allowed and rewrites the same values; a different
         // plan, or a different job after printing, is a conflict.
         if (JsonSerializer.Serialize(held.Plan) != JsonSerializer.Serialize(plan)
-            || (held.State == ReceiptOutputState.Printed && held.JobId != job))
+            || (held.State == ReceiptOutputState.Spooled && held.JobId != job))
             throw new SaleConflictException("This suspended sale has a different kitchen job.");
         Execute(db, tx, "UPDATE " + KitchenRoutes.JournalTable(plan.Route, "held_kitchen_output", "held_kitchen_second_output") + " SET state=$state,job_id=$job WHERE id=$id",
-            ("$state", (int)ReceiptOutputState.Printed), ("$job", (long)job), ("$id", plan.Hold.Id.ToString()));
+            ("$state", (int)ReceiptOutputState.Spooled), ("$job", (long)job), ("$id", plan.Hold.Id.ToString()));
         tx.Commit();
     }
 

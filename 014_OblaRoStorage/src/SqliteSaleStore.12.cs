@@ -334,10 +334,10 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
     }
 
     private static void PersistOrder(SqliteConnection db, SqliteTransaction tx, SaleSnapshot sale,
-        NamedOrderSummary summary, string state, Guid? owner, bool insert)
+        NamedOrderSummary summary, string state, Guid? owner = null, bool created = false)
     {
         var link = sale.Header.Order ?? throw new InvalidDataException("Missing order identity.");
-        var sql = insert ? """
+        var sql = created ? """
             INSERT INTO named_order(order_id,station,name,version,state,owner_sale_id,updated_ticks,payload,summary)
             VALUES($id,$station,$name,$version,$state,$owner,$at,$payload,$summary)
             """ : """

@@ -107,8 +107,8 @@ public sealed partial class SqliteSaleStore : ISaleStore, ISuspendedSaleStore, I
         // partial ticket.
         if (ContentHash(payload) != reader.GetString(3) || plan.Route != route || plan.SaveId != saveId ||
             plan.Bytes is not { Length: > 0 and <= 1048576 } ||
-            state is not (ReceiptOutputState.Reserved or ReceiptOutputState.Durable) ||
-            state == ReceiptOutputState.Durable != (job != 0))
+            state is not (ReceiptOutputState.Started or ReceiptOutputState.Spooled) ||
+            state == ReceiptOutputState.Spooled != (job != 0))
             throw new InvalidDataException("The saved kitchen preparation has changed.");
         return new OriginalOrderKitchenOutput(plan, state, job);
     }
@@ -129,7 +129,7 @@ public sealed partial class SqliteSaleStore : ISaleStore, ISuspendedSaleStore, I
         // Insert as Reserved with job 0 before printing; ConfirmOriginalOrderKitchen later makes
         // it Durable with the print job.
         Execute(db, tx, $"INSERT INTO {KitchenRoutes.JournalTable(plan.Route, "original_order_kitchen_output", "original_order_kitchen_second_output")} VALUES($id,$state,0,$json,$hash)",
-            ("$id", plan.SaveId.ToString()), ("$state", (int)ReceiptOutputState.Reserved), ("$json", json),
+            ("$id", plan.SaveId.ToString()), ("$state", (int)ReceiptOutputState.Started), ("$json", json),
             ("$hash", ContentHash(json)));
         tx.Commit();
         return true;
@@ -146,9 +146,9 @@ public sealed partial class SqliteSaleStore : ISaleStore, ISuspendedSaleStore, I
         // accepted, so a retried confirmation is harmless. A Durable row with another job is a
         // conflict.
         if (JsonSerializer.Serialize(current.Plan) != JsonSerializer.Serialize(plan)
-            || current.State == ReceiptOutputState.Durable && current.JobId != job) throw new SaleConflictException("This order has a different saved kitchen operation.");
+            || current.State == ReceiptOutputState.Spooled && current.JobId != job) throw new SaleConflictException("This order has a different saved kitchen operation.");
         Execute(db, tx, $"UPDATE {KitchenRoutes.JournalTable(plan.Route, "original_order_kitchen_output", "original_order_kitchen_second_output")} SET state=$state,job_id=$job WHERE id=$id",
-            ("$state", (int)ReceiptOutputState.Durable), ("$job", (long)job), ("$id", plan.SaveId.ToString()));
+            ("$state", (int)ReceiptOutputState.Spooled), ("$job", (long)job), ("$id", plan.SaveId.ToString()));
         tx.Commit();
     }
     /// <summary>

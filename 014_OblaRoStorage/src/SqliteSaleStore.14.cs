@@ -95,7 +95,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
                 ("$id", order.Id.ToString()), ("$version", order.Version)) is null)
                 throw new SaleConflictException("The saved order changed before correcting its payment.");
             PersistOrder(db, tx, snapshot, NamedOrderRules.Summary(snapshot, DateTimeOffset.UtcNow), "Editing",
-                snapshot.Header.SaleId, deleteCopies: false);
+                snapshot.Header.SaleId, created: false);
         }
         // Evidence is read before the deletes below. It is stored inside the correction record, so
         // the audit row keeps copies of every row this method retires. Moving the deletes above
@@ -274,7 +274,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
             };
             CommercialSaleRules.Validate(finalization, receipt);
             var posting = new CommercialSalePosting(receipt, finalization,
-                SalePostingState.Pending, 0);
+                SalePostingState.Ready, 0);
             var stored = JsonSerializer.Serialize(posting);
             Execute(db, tx, "INSERT INTO commercial_sale_posting VALUES($sale,$target,$state,0,$payload,$hash)",
                 ("$sale", posting.SaleId.ToString()), ("$target", receipt.TargetId),

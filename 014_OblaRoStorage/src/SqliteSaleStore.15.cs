@@ -44,16 +44,16 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
     /// FamilyCommitting, so the owner must be committed before the other part can start.
     /// </summary>
     public CommercialSalePosting StartCommit(CommercialSalePosting current, SalePostingPart part)
-        => TransitionPosting(current, part == SalePostingPart.SaleOwner ? SalePostingState.Pending : SalePostingState.OwnerCommitted,
-            part == SalePostingPart.SaleOwner ? SalePostingState.OwnerCommitting : SalePostingState.FamilyCommitting);
+        => TransitionPosting(current, part == SalePostingPart.Main ? SalePostingState.Ready : SalePostingState.MainCommitted,
+            part == SalePostingPart.Main ? SalePostingState.MainCommitStarted : SalePostingState.DetailCommitStarted);
 
     /// <summary>
     /// Confirming mirrors StartCommit: the owner goes from OwnerCommitting to OwnerCommitted, and
     /// any other part from FamilyCommitting to Completed, the only step that reaches Completed.
     /// </summary>
     public CommercialSalePosting ConfirmCommit(CommercialSalePosting current, SalePostingPart part)
-        => TransitionPosting(current, part == SalePostingPart.SaleOwner ? SalePostingState.OwnerCommitting : SalePostingState.FamilyCommitting,
-            part == SalePostingPart.SaleOwner ? SalePostingState.OwnerCommitted : SalePostingState.Completed);
+        => TransitionPosting(current, part == SalePostingPart.Main ? SalePostingState.MainCommitStarted : SalePostingState.DetailCommitStarted,
+            part == SalePostingPart.Main ? SalePostingState.MainCommitted : SalePostingState.Completed);
 
     private CommercialSalePosting TransitionPosting(CommercialSalePosting previous, SalePostingState expected, SalePostingState state)
     {
@@ -355,12 +355,12 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         // When the response has no stored format, the same default layout is used that the receipt
         // would otherwise be rebuilt with.
         ReceiptDocument expected = detail.Receipt(sale, operation, receipt.TargetId,
-            response.Format ?? new(ReceiptWidth.Characters39, 0, 0, "TAX 1", "TAX 2", "TAX 3", "TAX 4", "TAX 5", 0, ""));
+            response.Format ?? new(0, 0, 0, "TAX 1", "TAX 2", "TAX 3", "TAX 4", "TAX 5", 0, ""));
         if (expected.Title != response.Title || expected.Text != response.Text) return false;
         // The sale receipt must match its regenerated text exactly, so the hidden response is
         // already shown on that printed receipt.
         string expectedText = ReceiptPaper.DisplayText(FoxProSaleReceipt.Format(sale,
-            receipt.Format ?? new(ReceiptWidth.Characters39, 0, 0, "TAX 1", "TAX 2", "TAX 3", "TAX 4", "TAX 5", 0, ""),
+            receipt.Format ?? new(0, 0, 0, "TAX 1", "TAX 2", "TAX 3", "TAX 4", "TAX 5", 0, ""),
             receipt.Invoice, receipt.CreatedAt, false, receipt.TargetId.Length == 0));
         return string.Equals(receipt.Text, expectedText, StringComparison.Ordinal);
     }

@@ -162,8 +162,10 @@ public sealed partial class SqliteSaleStore :
 
     private static string DocumentTable(ReceiptDocumentKind kind) => kind switch
     {
-        ReceiptDocumentKind.CardVoucher => "xcard",
-        ReceiptDocumentKind.NoSaleDrawer or ReceiptDocumentKind.PaidOutDrawer or ReceiptDocumentKind.PosEnvironment or ReceiptDocumentKind.EwicCardCreationEvidence => "ticket",
+        ReceiptDocumentKind.Card => "xcard",
+        ReceiptDocumentKind.Sale or ReceiptDocumentKind.Cancellation or ReceiptDocumentKind.AccountPayment or ReceiptDocumentKind.JalreraResponse or
+            ReceiptDocumentKind.Inquiry or ReceiptDocumentKind.KitchenTicket or
+            ReceiptDocumentKind.NoSaleDrawer or ReceiptDocumentKind.PaidOutDrawer or ReceiptDocumentKind.PosEnvironment or ReceiptDocumentKind.EwicCardCreationEvidence => "ticket",
         _ => throw new InvalidDataException("Unknown receipt document type.")
     };
 
@@ -210,7 +212,8 @@ VALUES($id,$sale,$payment,$station,$cashier,$target,$invoice,$kind,$at,$total,$t
             value.Cashier!=reader.GetInt32(4) || value.TargetId!=reader.GetString(5) || value.Invoice!=reader.GetString(6) ||
             (int)value.Kind!=reader.GetInt32(7) || value.CreatedAt.UtcTicks!=reader.GetInt64(8) ||
             value.Total*100m!=reader.GetInt64(9) || value.Text!=reader.GetString(10) ||
-            ((value.Kind==ReceiptDocumentKind.CardVoucher || value.Kind==ReceiptDocumentKind.EwicCardCreationEvidence) != value.PaymentId.HasValue))
+            ((value.Kind is ReceiptDocumentKind.Card or ReceiptDocumentKind.EwicCardCreationEvidence or
+                ReceiptDocumentKind.JalreraResponse or ReceiptDocumentKind.Inquiry) != value.PaymentId.HasValue))
             throw new InvalidDataException("The saved receipt identity or contents changed.");
         // A void recorded with removal kind "jalrera_void" is reported as a confirmed pinpad void; the
         // FieldCount check keeps this working when the reader returns fewer than fifteen columns.
@@ -323,12 +326,12 @@ VALUES($id,$sale,$payment,$station,$cashier,$target,$invoice,$kind,$at,$total,$t
         // Failed are reviewed through their completion phase.
         switch (operation.State)
         {
-            case EwicPaymentState.Pending:
-            case EwicPaymentState.Unknown:
+            case EwicPaymentState.AuthorizationPending:
+            case EwicPaymentState.UncertainPayment:
                 create=true;
                 break;
-            case EwicPaymentState.Captured:
-            case EwicPaymentState.Failed:
+            case EwicPaymentState.Applied:
+            case EwicPaymentState.Declined:
                 create=false;
                 break;
             default:

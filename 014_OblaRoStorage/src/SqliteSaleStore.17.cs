@@ -69,7 +69,7 @@ public sealed partial class SqliteSaleStore :
     // missing row, updates zero rows and throws.
     if (Execute(db, null,
       "UPDATE cancellation_receipt_output SET state=$done,job_id=$job WHERE document_id=$id AND state=$started AND job_id=0",
-      ("$done", (int)ReceiptOutputState.Acknowledged), ("$job", (long)job),
+      ("$done", (int)ReceiptOutputState.Spooled), ("$job", (long)job),
       ("$id", documentId.ToString()), ("$started", (int)ReceiptOutputState.Started)) != 1)
       throw new SaleConflictException("The cancellation print job was already acknowledged or is missing.");
   }
@@ -92,8 +92,8 @@ CREATE TABLE IF NOT EXISTS commercial_kitchen_second_output (
   /// </summary>
   private static string OutputTable(ReceiptOutputChannel channel) => channel switch {
     ReceiptOutputChannel.Receipt => "commercial_receipt_output",
-    ReceiptOutputChannel.Drawer => "commercial_drawer_output",
-    ReceiptOutputChannel.KitchenOriginal => "commercial_kitchen_output",
+    ReceiptOutputChannel.CashDrawer => "commercial_drawer_output",
+    ReceiptOutputChannel.Kitchen => "commercial_kitchen_output",
     ReceiptOutputChannel.KitchenSecond => "commercial_kitchen_second_output",
     _ => throw new ArgumentException("The printer output channel is invalid.")
   };
@@ -118,8 +118,8 @@ CREATE TABLE IF NOT EXISTS commercial_kitchen_second_output (
     // holds exactly when a job id is set. Any mismatch is treated as altered data.
     if (plan.SaleId != saleId || plan.Channel != channel ||
       ContentHash(json) != reader.GetString(3) || !Enum.IsDefined(state) ||
-      (state == ReceiptOutputState.Pending) != (plan.Bytes.Length == 0) ||
-      (state == ReceiptOutputState.Acknowledged) != (job != 0))
+      (state == ReceiptOutputState.Skipped) != (plan.Bytes.Length == 0) ||
+      (state == ReceiptOutputState.Spooled) != (job != 0))
       throw new InvalidDataException("The saved printer operation has changed.");
     return new(plan, state, job);
   }
@@ -136,14 +136,14 @@ CREATE TABLE IF NOT EXISTS commercial_kitchen_second_output (
     if (ReadReceiptOutput(db, tx, plan.SaleId, plan.Channel) != null) { tx.Commit(); return false; }
     // When the receipt plan already carries the drawer command, a separate drawer output would
     // open the drawer twice, so it is skipped.
-    if (plan.Channel == ReceiptOutputChannel.Drawer && (
+    if (plan.Channel == ReceiptOutputChannel.CashDrawer && (
       ReadReceiptOutput(db, tx, plan.SaleId, ReceiptOutputChannel.Receipt)?.Plan.Drawer == true)) {
         tx.Commit(); return false;
       }
     // The reverse case cannot be skipped. A receipt that would open the drawer after a drawer
     // command was recorded is a conflict.
     if (plan.Channel == ReceiptOutputChannel.Receipt && plan.Drawer &&
-      ReadReceiptOutput(db, tx, plan.SaleId, ReceiptOutputChannel.Drawer) != null)
+      ReadReceiptOutput(db, tx, plan.SaleId, ReceiptOutputChannel.CashDrawer) != null)
       throw new SaleConflictException("The drawer command was already recorded for this receipt.");
     string json = JsonSerializer.Serialize(plan);
     // An empty plan is stored with state 0 and any other plan with state 1. These literals have to
@@ -164,11 +164,11 @@ CREATE TABLE IF NOT EXISTS commercial_kitchen_second_output (
     // Confirming again with the same job is accepted and rewrites the same values. A different
     // job, a different plan, or a plan still Pending is rejected.
     if (JsonSerializer.Serialize(output.Plan) != JsonSerializer.Serialize(plan) ||
-      output.State == ReceiptOutputState.Pending ||
-      (output.State == ReceiptOutputState.Acknowledged && output.JobId != jobId))
+      output.State == ReceiptOutputState.Skipped ||
+      (output.State == ReceiptOutputState.Spooled && output.JobId != jobId))
       throw new SaleConflictException("This receipt has a different saved printer operation.");
     Execute(db, tx, "UPDATE " + OutputTable(plan.Channel) + " SET state=$state,job_id=$job WHERE sale_id=$id",
-      ("$state", (int)ReceiptOutputState.Acknowledged), ("$job", (long)jobId),
+      ("$state", (int)ReceiptOutputState.Spooled), ("$job", (long)jobId),
       ("$id", plan.SaleId.ToString()));
     tx.Commit();
   }

@@ -48,7 +48,7 @@ public sealed partial class SqliteSaleStore :
         // A sale can be used for a return only once it is Posted, or has a saved delivery,
         // deferred details or a deferred receipt. A sale with no posting row is always refused, so
         // the checks below can rely on the posting being there.
-        if (posting is null || (posting.State != SalePostingState.Posted &&
+        if (posting is null || (posting.State != SalePostingState.Completed &&
             ReadSaleDelivery(db, transaction, saleId) is null &&
             !HasDeferredDetails(db, transaction, saleId) &&
             !HasDeferredReceipt(db, transaction, saleId))) {
@@ -130,7 +130,7 @@ public sealed partial class SqliteSaleStore :
     private static void SaveRecovery(SqliteConnection db, SqliteTransaction tx,
         CommercialPostingReview review, int cashier, int station)
     {
-        if (review.Result == CommercialReviewResult.Divergence)
+        if (review.Result == CommercialReviewResult.Different)
             throw new SaleConflictException("Different database contents require investigation.");
         // Cashier authorization is checked only once the commercial_station row with id 1 exists.
         if (Scalar(db, tx, "SELECT 1 FROM commercial_station WHERE id=1") != null)
@@ -158,11 +158,11 @@ public sealed partial class SqliteSaleStore :
         // The mapping depends on which part of the posting is under review: for the sale part, an
         // accepted review marks the posting Divergent and a rejected one NotPosted; for any other
         // part, accepted means Posted and rejected means Divergent.
-        var result = part == CommercialReviewPart.Sale
-            ? review.Result == CommercialReviewResult.Accepted
-                ? SalePostingState.Divergent : SalePostingState.NotPosted
-            : review.Result == CommercialReviewResult.Accepted
-                ? SalePostingState.Posted : SalePostingState.Divergent;
+        var result = part == CommercialReviewPart.Main
+            ? review.Result == CommercialReviewResult.Matching
+                ? SalePostingState.Failed : SalePostingState.Ready
+            : review.Result == CommercialReviewResult.Matching
+                ? SalePostingState.Completed : SalePostingState.Failed;
         var next = TransitionPosting(db, tx, previous, previous.State, result);
         SaveRecovery(db, tx, review, cashier, previous.Sale.Snapshot.Header.Station);
         tx.Commit(); return next;
@@ -190,8 +190,8 @@ public sealed partial class SqliteSaleStore :
             CommercialReviewPart.Close,
             CommercialRecoveryRules.CloseHash(previous, close));
         var next = previous with {
-            State = review.Result == CommercialReviewResult.Accepted
-                ? CommercialRegisterState.Closed : CommercialRegisterState.Blocked,
+            State = review.Result == CommercialReviewResult.Matching
+                ? CommercialRegisterState.Closed : CommercialRegisterState.Closing,
             Revision = checked(previous.Revision + 1)};
         SaveCommercialRegister(db, tx, previous, next);
         SaveRecovery(db, tx, review, cashier, previous.Number.Station);

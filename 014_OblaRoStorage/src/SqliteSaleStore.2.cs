@@ -14,7 +14,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         // The draft is deleted only if it belongs to this operation and holds no money and no
         // approved, pending, recovery or unknown terminal operation; a missing draft is a quiet
         // no-op.
-        if (current.Request.OperationId != id || current.Request.CashReceived != 0 || current.Request.CheckReceived != 0 || current.Request.Electronic != 0 || current.Operations.Any(x => x.State is JalreraPaymentState.Approved or JalreraPaymentState.Pending or JalreraPaymentState.Recovery or JalreraPaymentState.Unknown))
+        if (current.Request.OperationId != id || current.Request.CashReceived != 0 || current.Request.CheckReceived != 0 || current.Request.Electronic != 0 || current.Operations.Any(x => x.State is JalreraPaymentState.Approved or JalreraPaymentState.Pending or JalreraPaymentState.Recovered or JalreraPaymentState.Uncertain))
             throw new SaleConflictException("This account payment contains money or a pending approval. Resume it instead of deleting it.");
         Execute(db, tx, "DELETE FROM account_draft");
         tx.Commit();
@@ -124,7 +124,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
             // The draft must match the request exactly and have no terminal operation still
             // Pending or in Recovery, otherwise the receipt could be issued for money whose
             // approval is unresolved.
-            if (JsonSerializer.Serialize(draft.Request) != JsonSerializer.Serialize(request) || draft.Operations.Any(x => x.State is JalreraPaymentState.Pending or JalreraPaymentState.Recovery))
+            if (JsonSerializer.Serialize(draft.Request) != JsonSerializer.Serialize(request) || draft.Operations.Any(x => x.State is JalreraPaymentState.Pending or JalreraPaymentState.Recovered))
                 throw new SaleConflictException("Resolve the saved terminal operation before finishing this account receipt.");
             var maintenance = new StationMaintenance(request.OperationId, request.TargetId, request.Station, request.Cashier, null, null, null) { AccountPayment = request };
             CatalogQueueEnvelope queued = CatalogQueueRules.Create(client, maintenance);

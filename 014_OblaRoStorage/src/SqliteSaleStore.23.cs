@@ -47,14 +47,52 @@ public sealed partial class SqliteSaleStore:IAccountPaymentJournal,ICatalogItemJ
  /// Host is guest 0, so the allowed range is 0 to 99; null means no guest was chosen and is logged
  /// as "first".
  /// </summary>
+ // The Guest split below comes from an earlier model (restaurant_guest rows, SaleHeader.GuestCheckNames/
+ // GuestCheckDetails, SaleLine) that this store does not hold; it is kept and not built. The
+ // split below uses RestaurantGuestPayments.Partition and the group model of CancelRestaurantGuestChecks.
+#if LEGACY_GUEST_CHECKS
  public SaleSnapshot SplitRestaurantGuestChecks(SaleSnapshot previous,int? selectedGuest){if(selectedGuest.HasValue&&(selectedGuest.Value<0||selectedGuest.Value>99))throw new ArgumentException("Choose Host or a Guest from 1 to 99.");return ChangeRestaurantMetadata(previous,"restaurant-guest-checks",selectedGuest?.ToString(CultureInfo.InvariantCulture)??"first",(db,tx)=>{var originSale=previous.Header.GuestPaymentGroup?.SaleId??previous.Header.SaleId;using var gq=Command(db,tx,"SELECT guest,details FROM restaurant_guest WHERE guest_sale_id=$sale AND station=$station ORDER BY guest",("$sale",originSale.ToString()),("$station",previous.Header.Station));var guestDetails=new Dictionary<int,RestaurantGuestPayment>();using(var gr=gq.ExecuteReader())while(gr.Read())guestDetails.Add(gr.GetInt32(0),JsonSerializer.Deserialize<RestaurantGuestPayment>(gr.GetString(1))??throw new System.IO.InvalidDataException("The Guest check is unavailable."));return previous with{Header=previous.Header with{GuestCheckNames=RestaurantGuestNaming.UnpaidGuests(previous),GuestCheckDetails=guestDetails,Acknowledgement=null},Lines=Array.Empty<SaleLine>()};});}
+#else
+ public SaleSnapshot SplitRestaurantGuestChecks(SaleSnapshot previous,int? selectedGuest)
+ {
+  if(selectedGuest.HasValue&&(selectedGuest.Value<0||selectedGuest.Value>99))throw new ArgumentException("Choose Host or a Guest from 1 to 99.");
+  // Each Guest gets a saved check of its own; the chosen one (the first Guest when none is
+  // chosen) stays open in this sale. The request logged under "restaurant-guest-checks" and the
+  // group's origin fields are what CancelRestaurantGuestChecks reads to put the check back.
+  return ChangeRestaurantMetadata(previous,"restaurant-guest-checks",selectedGuest?.ToString(CultureInfo.InvariantCulture)??"first",(db,tx)=>
+  {
+   var parts=RestaurantGuestPayments.Partition(previous);
+   var chosen=selectedGuest is {} guest?parts.SingleOrDefault(x=>x.Guest==guest)??throw new ArgumentException("This Guest has no products on the check."):parts[0];
+   var header=previous.Header;var kitchen=header.RestaurantKitchenOrigin;var now=DateTimeOffset.UtcNow;
+   var ids=parts.ToDictionary(x=>x.Guest,_=>Guid.NewGuid());
+   var group=new RestaurantGuestPaymentGroup(Guid.NewGuid(),(header.Order?.Id??header.SaleId).ToString(),
+    kitchen?.OrderNumber??header.Order?.Reference??header.SaleId.ToString("N")[..8],header.Restaurant!.CheckName,
+    kitchen?.CreatedAt??header.Order?.CreatedAt??header.CreatedAt,parts.Select(x=>ids[x.Guest]).ToArray(),chosen.Guest);
+   RestaurantGuestPaymentGroups.Validate(group);
+   // A saved original order leaves the open lists while its Guests are separate; Completed keeps
+   // it readable for the merge back, which reopens it.
+   if(header.Order is {} original&&Execute(db,tx,"UPDATE named_order SET state='Completed',owner_sale_id=NULL WHERE order_id=$id AND station=$station AND version=$version AND state='Editing'",
+    ("$id",original.Id.ToString()),("$station",header.Station),("$version",original.Version))!=1)throw new SaleConflictException("The saved check changed. Reload it before splitting its Guests.");
+   SaleSnapshot? current=null;
+   foreach(var part in parts)
+   {
+    var id=ids[part.Guest];var chosenPart=part.Guest==chosen.Guest;
+    var member=part.Sale with{Header=part.Sale.Header with{SaleId=chosenPart?header.SaleId:Guid.NewGuid(),
+     Order=new NamedOrderLink(id,RestaurantRules.InternalOrderName(id),now,1),GuestPaymentGroup=group with{Guest=part.Guest}}};
+    PersistOrder(db,tx,member,NamedOrderRules.Summary(member,now),chosenPart?"Editing":"Saved",chosenPart?header.SaleId:null,created:true);
+    if(chosenPart)current=member;
+   }
+   return current!;
+  });
+ }
+#endif
  private static RestaurantTable ListRestaurantTablesInTransaction(SqliteConnection db,SqliteTransaction tx,int station,string tableId){using var command=Command(db,tx,"SELECT area_id,name,seats FROM restaurant_table WHERE station=$station AND table_id=$id",("$station",station),("$id",tableId));using var reader=command.ExecuteReader();if(!reader.Read())throw new SaleConflictException("This table changed. Reopen the table list.");return new RestaurantTable(tableId,reader.GetString(0),reader.GetString(1),reader.GetInt32(2));}
  /// <summary>
  /// Returns an empty list for a sale outside any guest payment group, without opening the database.
  /// </summary>
  public IReadOnlyList<RestaurantGuestPaymentCheck> ListRestaurantGuestChecks(SaleSnapshot current){var group=current.Header.GuestPaymentGroup;if(group is null)return Array.Empty<RestaurantGuestPaymentCheck>();RestaurantGuestPaymentGroups.Validate(group);using var db=Open();using var tx=db.BeginTransaction();using var command=Command(db,tx,"SELECT state,payload FROM named_order WHERE station=$station\n  AND json_extract(payload,'$.Header.GuestPaymentGroup.Id')=$group",("$station",current.Header.Station),("$group",group.Id.ToString()));using var reader=command.ExecuteReader();var checks=new List<RestaurantGuestPaymentCheck>();while(reader.Read()){var state=reader.GetString(0);var snapshot=JsonSerializer.Deserialize<SaleSnapshot>(reader.GetString(1))??throw new System.IO.InvalidDataException("The Guest check is unavailable.");var order=snapshot.Header.Order??throw new System.IO.InvalidDataException("The Guest check identity changed.");var currentGroup=snapshot.Header.GuestPaymentGroup;if(currentGroup is null||!RestaurantGuestPaymentGroups.SameOrigin(group,currentGroup))throw new System.IO.InvalidDataException("The Guest check identity changed.");var isCurrent=current.Header.Order?.Id==order.Id;var effective=isCurrent?current:snapshot;bool paid=state=="Completed"&&effective.Header.Status is "CashSettled" or "TenderSettled" or "Paid";bool selectable=!paid&&!isCurrent&&state=="Saved"&&effective.Header.Status=="Open";var status=paid?"Paid":isCurrent?"Current":state=="Saved"?"Unpaid":state=="Cancelled"?"Closed":"In use";
  // Amounts due are clamped at zero, so an overpaid check never shows a negative balance.
- checks.Add(new RestaurantGuestPaymentCheck(order,currentGroup.Guest,effective.Header.Restaurant?.CheckName??RestaurantGuestPayments.Caption(currentGroup.Guest),Math.Max(0m,DualPricing.Due(effective,TenderKind.Cash)),Math.Max(0m,DualPricing.Due(effective,TenderKind.EcheckCredit)),status,isCurrent,selectable){PaidAmount=paid?Math.Abs(DualPricing.SettlementTotals(effective).Total):0m,GuestName=RestaurantGuestNaming.Name(effective,currentGroup.Guest)});}
+ checks.Add(new RestaurantGuestPaymentCheck(order,currentGroup.Guest,effective.Header.Restaurant?.CheckName??RestaurantGuestPayments.Caption(currentGroup.Guest),Math.Max(0m,DualPricing.Due(effective,TenderKind.Cash)),Math.Max(0m,DualPricing.Due(effective,TenderKind.Credit)),status,isCurrent,selectable){PaidAmount=paid?Math.Abs(DualPricing.SettlementTotals(effective).Total):0m,GuestName=RestaurantGuestNaming.Name(effective,currentGroup.Guest)});}
  // Members of the group with no stored row still appear, as "Unavailable" entries with guest -1.
  reader.Close();foreach(var missing in group.MemberOrderIds.Except(checks.Select(x=>x.Order.Id)))checks.Add(new RestaurantGuestPaymentCheck(new NamedOrderLink(missing,"",group.OriginCreatedAt,0),-1,"Unavailable check",0,0,"Unavailable",false,false));tx.Commit();
  // Sorting puts guest -1 placeholders last. Other checks are ordered by guest number, with Host

@@ -118,7 +118,7 @@ WITH history AS (
         {
             var evidence = JsonSerializer.Deserialize<SaleAuditEvent>(reader.GetString(6)) ??
                 throw new InvalidDataException("Invalid check cancellation.");
-            if (evidence.Kind != SaleAuditKind.Cancellation || evidence.OperationId != id ||
+            if (evidence.Kind != SaleAuditKind.CancelSale || evidence.OperationId != id ||
                 evidence.SaleId != sale || evidence.Station != station || evidence.OriginalSale is null)
                 throw new InvalidDataException("Invalid check cancellation identity.");
             snapshot = evidence.OriginalSale;
@@ -179,7 +179,7 @@ WITH history AS (
                 "The check is saved, but its receipt is not available yet. Try again later.");
         // A cancellation is expected to carry a kitchen ticket document, while a paid check
         // carries a sale receipt.
-        var kind = expected.Status == "paid" ? ReceiptDocumentKind.SaleReceipt : ReceiptDocumentKind.KitchenTicket;
+        var kind = expected.Status == "paid" ? ReceiptDocumentKind.Sale : ReceiptDocumentKind.KitchenTicket;
         // The target is compared only when both the caller's and the receipt's target are
         // non-empty.
         if (receipt.Station != station || receipt.SaleId != expected.SaleId || receipt.Kind != kind ||

@@ -65,6 +65,10 @@ public sealed partial class SqliteSaleStore :
         // A name is only accepted when a new table check is being created.
         if (name is not null && destination.NewTable is null)
             throw new ArgumentException("A name is only needed for a new check.");
+        // The move itself is SplitRestaurantGuest's (SqliteSaleStore.29.cs), written for the
+        // current check model; the transfer below is kept from an earlier model and not built.
+        return SaveRestaurantCursor(previous, SplitRestaurantGuest(previous.Header.Station, previous, selection, destination, name));
+#if LEGACY_RESTAURANT_TRANSFER
         return ChangeRestaurantMetadata(previous, "restaurant-transfer",
             JsonSerializer.Serialize(new { selection, destination }),
             (db, tx) => {
@@ -174,6 +178,7 @@ public sealed partial class SqliteSaleStore :
                 return previous with { Lines = moved.Select(x => previous.Lines.Single(y => y.LineId == x)).ToArray(),
                     Header = previous.Header with { Revision = previous.Header.Revision + 1 } };
             });
+#endif
     }
 
     SaleSnapshot AddQuickSaleToRestaurantGuest(SaleSnapshot previous, RestaurantSplitDestination destination)
@@ -186,6 +191,9 @@ public sealed partial class SqliteSaleStore :
             (destination.Check is null) == (destination.NewTable is null) ||
             !string.IsNullOrWhiteSpace(destination.Name))
             throw new ArgumentException("Choose a table and its Host or Guest.");
+        // As above: AddQuickSaleToRestaurantTable (SqliteSaleStore.29.cs) does this move.
+        return SaveRestaurantCursor(previous, AddQuickSaleToRestaurantTable(previous.Header.Station, previous, destination, guest));
+#if LEGACY_RESTAURANT_TRANSFER
         return ChangeRestaurantMetadata(previous, "restaurant-quick-sale-guest",
             JsonSerializer.Serialize(destination), (db, tx) => {
                 // With no existing check, the target is loaded with a null id and returned after
@@ -206,6 +214,7 @@ public sealed partial class SqliteSaleStore :
                     throw new ArgumentException("Use an open same-table check with this Guest's Host.");
                 return target;
             });
+#endif
     }
 
     public SaleSnapshot FinishRestaurantSplit(SaleSnapshot previous)
@@ -270,7 +279,7 @@ public sealed partial class SqliteSaleStore :
         HashSet<Guid> protectedIds;
         // If kitchen-sent ids cannot be read, every line is treated as protected and a review is
         // saved. Nothing already sent is retired on a read failure.
-        try { protectedIds = ReadRestaurantKitchenSentLineIds(previous.Header.Station, lineIds); }
+        try { protectedIds = ReadRestaurantKitchenSentLineIds(previous.Header.Station, lineIds).ToHashSet(); }
         catch (Exception error) when (error is JsonException or InvalidDataException or NotSupportedException) {
             protectedIds = [.. lineIds];
             SavePaidWorkReview(db, tx, "Restaurant empty-check review", key,
@@ -337,7 +346,7 @@ public sealed partial class SqliteSaleStore :
     /// their enum name.
     /// </summary>
     static string QueueSummaryState(int state, bool omissions) =>
-        (CloseoutDeliveryState)state == CloseoutDeliveryState.Accepted && omissions
+        (CloseoutDeliveryState)state == CloseoutDeliveryState.Acknowledged && omissions
             ? "ProcessedWithOmissions" : ((CloseoutDeliveryState)state).ToString();
 
     static void InitializeSaleOutbox(SqliteConnection db) => Execute(db, null, """
@@ -430,12 +439,12 @@ public sealed partial class SqliteSaleStore :
             // Accepted. Any drift raises InvalidDataException.
             if (target != envelope.TargetId || hash != envelope.PayloadHash ||
                 !Enum.IsDefined(state) || version < 1 || attempts < 0 ||
-                acknowledgement is null != (state is not (CloseoutDeliveryState.Accepted or
-                    CloseoutDeliveryState.Rejected)) ||
-                acknowledgement is not null && (state == CloseoutDeliveryState.Rejected) !=
-                    (acknowledgement.Outcome == SyncOperationOutcome.Failed) ||
-                posting.State != (state == CloseoutDeliveryState.Accepted
-                    ? SalePostingState.Sent : SalePostingState.Unsent))
+                acknowledgement is null != (state is not (CloseoutDeliveryState.Acknowledged or
+                    CloseoutDeliveryState.Ignored)) ||
+                acknowledgement is not null && (state == CloseoutDeliveryState.Ignored) !=
+                    (acknowledgement.Outcome == SyncOperationOutcome.Ignored) ||
+                posting.State != (state == CloseoutDeliveryState.Acknowledged
+                    ? SalePostingState.Completed : SalePostingState.Ready))
                 throw new InvalidDataException("The sale queue metadata changed.");
             if (acknowledgement is not null)
                 CommercialSaleQueueRules.ValidateAcknowledgement(envelope, acknowledgement);
@@ -467,7 +476,7 @@ public sealed partial class SqliteSaleStore :
         // Only Pending or Sending entries at the expected revision may be marked. Sending is
         // allowed again so an interrupted send can be retried.
         if (delivery.Revision != revision ||
-            delivery.State is not (CloseoutDeliveryState.Pending or CloseoutDeliveryState.Sending))
+            delivery.State is not (CloseoutDeliveryState.Ready or CloseoutDeliveryState.Sending))
             throw new SaleConflictException("The sale delivery changed or requires review.");
         // Each mark bumps the revision and attempt count and clears the previous error fields. The
         // returned copy mirrors the stored row.

@@ -28,7 +28,7 @@ public sealed partial class SqliteSaleStore :
         // A repeated acknowledgement for a sale that is already settled is accepted only when its
         // receipt is the same. The send-order row is then re-marked to match the saved state, so a
         // retry can finish that step.
-        if (d.State is CloseoutDeliveryState.Delivered or CloseoutDeliveryState.Ignored)
+        if (d.State is CloseoutDeliveryState.Acknowledged or CloseoutDeliveryState.Ignored)
         {
             if (!SyncOperationOutcomes.SameReceipt(d.Acknowledgement, ack))
                 throw new CloseoutQueueConflictException("The saved sale acknowledgement changed.");
@@ -39,11 +39,11 @@ public sealed partial class SqliteSaleStore :
             x.Commit();
             return;
         }
-        if (d.State != CloseoutDeliveryState.AwaitingAcknowledgement)
+        if (d.State != CloseoutDeliveryState.Sending)
             throw new SaleConflictException("The sale is not awaiting acknowledgement.");
         // An Invalid outcome closes the sale as ignored (state 4). It never touches the posting,
         // and the posting keeps its earlier state.
-        if (ack.Outcome == SyncOperationOutcome.Invalid)
+        if (ack.Outcome == SyncOperationOutcome.Ignored)
         {
             _ = Execute(c, x,
                 "UPDATE commercial_sale_outbox SET state=4,revision=revision+1,acknowledgement=$ack,updated_at=$at,error_code='',error_table='',error_field='',error_stage='' WHERE sale_id=$id",
@@ -55,7 +55,7 @@ public sealed partial class SqliteSaleStore :
         // The posting revision goes up by one, and its fingerprint is computed after the update.
         // This keeps payload_hash matched to the stored payload.
         CommercialSalePosting posting = ReadPosting(c, x, ack.OperationId);
-        CommercialSalePosting updated = posting with { State = SalePostingState.Delivered, Revision = posting.Revision + 1 };
+        CommercialSalePosting updated = posting with { State = SalePostingState.Completed, Revision = posting.Revision + 1 };
         _ = Execute(c, x, "UPDATE commercial_sale_posting SET state=$state,revision=$revision,payload=$payload,payload_hash=$hash WHERE sale_id=$id",
             ("$id", ack.OperationId.ToString()), ("$state", (int)updated.State), ("$revision", updated.Revision), ("$payload", JsonSerializer.Serialize(updated)), ("$hash", CommercialSaleRules.Fingerprint(updated)));
         _ = Execute(c, x, "UPDATE commercial_sale_outbox SET state=2,revision=revision+1,acknowledgement=$ack,updated_at=$at,error_code='',error_table='',error_field='',error_stage='' WHERE sale_id=$id",

@@ -37,8 +37,8 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         {
             // Only two moves are allowed: ClosePending to CloseFailed, and CloseFailed to Closed.
             // Any other pair throws before the database is opened.
-            if (expected != CommercialRegisterState.ClosePending || next != CommercialRegisterState.CloseFailed)
-                if (expected != CommercialRegisterState.CloseFailed || next != CommercialRegisterState.Closed)
+            if (expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Closing)
+                if (expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Closed)
                     throw new ArgumentException("Invalid deferred register transition.");
             using var conn = owner.Open(); using var tx = conn.BeginTransaction();
             using var cmd = Command(conn, tx, "UPDATE commercial_deferred_close SET state=$next WHERE register_id=$id AND state=$expected",
@@ -65,9 +65,9 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
     /// </summary>
     internal static string ReceiptOutput(ReceiptOutput? value, string work, bool paper) => value?.State switch
     {
-        ReceiptOutputState.Accepted => paper && !value.Plan.Paper ? "No receipt requested" : "Data accepted · Paper output not confirmed",
-        ReceiptOutputState.Unknown => "Output not confirmed · Check printer before reprinting",
-        ReceiptOutputState.NotRequested => "Not requested by settings",
+        ReceiptOutputState.Spooled => paper && !value.Plan.Paper ? "No receipt requested" : "Data accepted · Paper output not confirmed",
+        ReceiptOutputState.Started => "Output not confirmed · Check printer before reprinting",
+        ReceiptOutputState.Skipped => "Not requested by settings",
         _ => work switch
         {
             "Pending" => "Queued · Waiting for output",

@@ -90,7 +90,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal,
                         Order = candidate.Header.Order! with { Version = checked(candidate.Header.Order.Version + 1) }
                     }
                 };
-                NamedOrderRules.RequireSale(saved, requireParentKitchen: true);
+                NamedOrderRules.RequireSale(saved, needsItems: true);
                 PersistOrder(db, tx, saved, NamedOrderRules.Summary(saved, now), "Saved", null, insert);
                 return saved;
             }
@@ -195,7 +195,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal,
                 Lines = source.Lines.Where(x => !group.Contains(x.LineId)).ToArray()
             };
             var target = destinationSnapshot with { Lines = editable.AsReadOnly() };
-            NamedOrderRules.RequireSale(target, requireParentKitchen: true);
+            NamedOrderRules.RequireSale(target, needsItems: true);
             // The combined totals of source and destination must be the same before and after the
             // move.
             RestaurantRules.RequireConservedTotals(source, destinationSnapshot, previousEditable, target);
@@ -335,7 +335,7 @@ LIMIT 1",
                 editable.Add(line with { Noline = map[line.Noline], Nparent = line.Nparent == 0 ? 0 : map[line.Nparent], RestaurantGuest = guest });
             }
             var saved = candidate with { Lines = editable.AsReadOnly() };
-            NamedOrderRules.RequireSale(saved, requireParentKitchen: false);
+            NamedOrderRules.RequireSale(saved, needsItems: false);
             // Conservation is checked as if the Quick Sale ends up empty.
             RestaurantRules.RequireConservedTotals(previous, candidate, previous with { Lines = Array.Empty<DetailLine>() }, saved);
             DateTimeOffset now = DateTimeOffset.UtcNow;
@@ -368,6 +368,9 @@ LIMIT 1",
         });
     }
 
+#if LEGACY_RESTAURANT_CHECKS
+    // Kept from an earlier check model (Connection, RestaurantCheckStore, Header.Consec, SaleStatus)
+    // and not built: nothing calls it; FinishRestaurantSplit retires empty checks in this model.
     /// <summary>Cancels restaurant checks without products unless an unfinalized sale still protects their lines.</summary>
     public int RemoveEmptyRestaurantChecks(int station, IReadOnlySet<Guid> protectedIds)
     {
@@ -421,4 +424,5 @@ LIMIT 1",
         tx.Commit();
         return removableOrders.Count;
     }
+#endif
 }

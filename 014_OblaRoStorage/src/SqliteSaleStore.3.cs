@@ -187,9 +187,9 @@ WHERE operation_id=$id AND client_id=$client AND payload_hash=$hash",
         // restored, then the parent item of a saved modifier. Zero means no item, which skips the
         // per-item queue check.
         var itemId = change.ZeroPrice?.ItemId ??
-            (change.RestaurantCatalog?.Action == RestaurantCatalogAction.RestoreFavorite
+            (change.RestaurantCatalog?.Action == RestaurantCatalogAction.MoveItem
                 ? change.RestaurantCatalog.SubjectId
-                : change.RestaurantCatalog?.Action == RestaurantCatalogAction.SaveModifier
+                : change.RestaurantCatalog?.Action == RestaurantCatalogAction.AddModifierItem
                     ? change.RestaurantCatalog.ParentItemId
                     : 0);
         var restaurantPlacement = change.RestaurantCatalog;

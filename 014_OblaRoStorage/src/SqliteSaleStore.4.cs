@@ -123,8 +123,8 @@ FROM commercial_closeout_outbox WHERE operation_id=$op
         // an Acknowledged row must hold an Accepted outcome while a Rejected row must not; any
         // other mix means the row was altered outside these methods.
         if(!Enum.IsDefined(state)||revision<1||attempts<0||at==default||
-            ((state==CloseoutDeliveryState.Rejected || state==CloseoutDeliveryState.Acknowledged)!=(ack!=null))||
-            (ack!=null&&state==CloseoutDeliveryState.Acknowledged!=(ack.Outcome==SyncOperationOutcome.Accepted)))
+            ((state==CloseoutDeliveryState.Ignored || state==CloseoutDeliveryState.Acknowledged)!=(ack!=null))||
+            (ack!=null&&state==CloseoutDeliveryState.Acknowledged!=(ack.Outcome==SyncOperationOutcome.Committed)))
             throw new InvalidDataException("The closeout queue state changed.");
         if(ack!=null)CommercialCloseoutQueueRules.ValidateAcknowledgement(envelope,ack);
         return new CommercialCloseoutDelivery(envelope,state,revision,attempts,at,ack);
@@ -194,7 +194,7 @@ WHERE e.register_id=$id AND e.kind='sale' AND (p.state IS NULL OR p.state<>$done
         using var db=Open();using var tx=db.BeginTransaction();var current=ReadCloseoutDelivery(db,tx,operationId)??throw new SaleConflictException("The queued close is missing.");
         // Sending may be marked again from Sending, so a retry after a lost response counts
         // another attempt instead of failing.
-        if(current.Revision!=expectedRevision||current.State is not (CloseoutDeliveryState.Pending or CloseoutDeliveryState.Sending))throw new SaleConflictException("The closeout delivery changed or requires review.");
+        if(current.Revision!=expectedRevision||current.State is not (CloseoutDeliveryState.Ready or CloseoutDeliveryState.Sending))throw new SaleConflictException("The closeout delivery changed or requires review.");
         // A Z-OUT is sent only after every sale of the register is confirmed.
         if(!CloseoutSalesConfirmed(db,tx,current.Envelope.RegisterId))throw new InvalidOperationException("The register's sales are still queued. Send them before its Z-OUT.");
         Execute(db,tx,"UPDATE commercial_closeout_outbox SET state=1,revision=revision+1,attempts=attempts+1,updated_at=$at,error_code='',error_table='',error_field='',error_stage='' WHERE operation_id=$op",("$op",operationId.ToString()),("$at",DateTimeOffset.UtcNow.ToString("O")));
@@ -214,7 +214,7 @@ WHERE e.register_id=$id AND e.kind='sale' AND (p.state IS NULL OR p.state<>$done
         // A repeated acknowledgement for a finished delivery must match the stored receipt
         // exactly; the sync order step is then applied again so a retry after a crash between
         // commit and caller leaves the same result.
-        if(current.State is CloseoutDeliveryState.Rejected or CloseoutDeliveryState.Acknowledged){
+        if(current.State is CloseoutDeliveryState.Ignored or CloseoutDeliveryState.Acknowledged){
             if(!SyncOperationOutcomes.SameReceipt(current.Acknowledgement,acknowledgement))
                 throw new CloseoutQueueConflictException("The saved server receipt changed.");
             if(current.State==CloseoutDeliveryState.Acknowledged)IgnoreSyncOrder(db,tx,"Closeout",acknowledgement.OperationId);
@@ -223,7 +223,7 @@ WHERE e.register_id=$id AND e.kind='sale' AND (p.state IS NULL OR p.state<>$done
         // A first acknowledgement is accepted only for a delivery currently in Sending.
         if(current.State!=CloseoutDeliveryState.Sending)throw new SaleConflictException("Send the queued close before accepting its acknowledgement.");
         const string mark="UPDATE commercial_closeout_outbox SET state=$state,revision=revision+1,acknowledgement=$ack,updated_at=$at,error_code='',error_table='',error_field='',error_stage='' WHERE operation_id=$id";
-        if(acknowledgement.Outcome==SyncOperationOutcome.Accepted){
+        if(acknowledgement.Outcome==SyncOperationOutcome.Committed){
             var register=ReadCommercialRegister(db,tx,current.Envelope.RegisterId)??throw new InvalidDataException("The register is missing.");
             // An accepted close needs the register in Closing or Closed; Closing is advanced so
             // the local state matches the server.
@@ -239,7 +239,7 @@ WHERE e.register_id=$id AND e.kind='sale' AND (p.state IS NULL OR p.state<>$done
         var local=ReadCommercialRegister(db,tx,current.Envelope.RegisterId)??throw new InvalidDataException("The register is missing.");
         if(local.State is not (CommercialRegisterState.Closing or CommercialRegisterState.Closed))
             throw new SaleConflictException("The queued register's closing route changed.");
-        Execute(db,tx,mark,("$state",(int)CloseoutDeliveryState.Rejected),("$ack",JsonSerializer.Serialize(acknowledgement)),
+        Execute(db,tx,mark,("$state",(int)CloseoutDeliveryState.Ignored),("$ack",JsonSerializer.Serialize(acknowledgement)),
             ("$at",DateTimeOffset.UtcNow.ToString("O")),("$id",acknowledgement.OperationId.ToString()));
         if(local.State==CommercialRegisterState.Closing)
             SaveCommercialRegister(db,tx,local,local with{State=CommercialRegisterState.Closed,Revision=checked(local.Revision+1)});

@@ -365,13 +365,13 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
             db,
             tx,
             register.Number.RegisterId,
-            current: false);
+            pendingOnly: false);
         var paidOuts = ReadPaidOuts(
             db,
             tx,
             register.Number.RegisterId,
-            current: false,
-            suspendedOnly: false);
+            pendingOnly: false,
+            recentOnly: false);
         var result = new CommercialRegisterReport(
             register,
             new RegisterJournal(

@@ -89,8 +89,10 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
                     throw new SaleConflictException("Confirm saved receipts or retain them in this station's paired sale queue before closing.");
             }
         }
-        var close = new CommercialRegisterClose(operationId, ReadCommercialReport(db, tx, register),
-            cashier, DateTimeOffset.Now, counted);
+        // The frozen report shows the register as it leaves this close: Closed, as the queue
+        // envelope and the back-office write plan require.
+        var close = new CommercialRegisterClose(operationId, ReadCommercialReport(db, tx,
+            register with { State = CommercialRegisterState.Closed }), cashier, DateTimeOffset.Now, counted);
         // The credit settlement is frozen from the report before the annex is built, because the
         // annex is created from the finished close record.
         close = close with
@@ -158,8 +160,8 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         CommercialRegisterState next)
     {
         // Only two moves are allowed: Closing to Opening, and Opening to Closed.
-        if ((expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Opening)
-            && (expected != CommercialRegisterState.Opening || next != CommercialRegisterState.Closed))
+        if ((expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Open)
+            && (expected != CommercialRegisterState.Open || next != CommercialRegisterState.Closed))
             throw new ArgumentException("Invalid closing transition.");
         using var db = Open(); using var tx = db.BeginTransaction();
         var register = ReadCommercialRegister(db, tx, id)

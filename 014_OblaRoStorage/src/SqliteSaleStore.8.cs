@@ -133,9 +133,9 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         SuspendedSaleRules.RequireSuspendable(stored);
         // When kitchen output for this hold was already recorded, lines on the restaurant ticket
         // get Kitchen set to 0 so they are not sent again.
-        if (ReadHeldKitchenOutput(db, tx, suspendedId, KitchenRoute.Restaurant) != null)
+        if (ReadHeldKitchenOutput(db, tx, suspendedId, KitchenRoute.First) != null)
         {
-            var sent = KitchenTicket.Lines(stored, KitchenRoute.Restaurant).Select(x => x.LineId).ToHashSet();
+            var sent = KitchenTicket.Lines(stored, KitchenRoute.First).Select(x => x.LineId).ToHashSet();
             stored = stored with { Lines = stored.Lines.Select(x => sent.Contains(x.LineId) ? x with { Kitchen = 0 } : x).ToArray() };
         }
         // The recalled content takes over the current sale's identity, station, cashier and

@@ -220,11 +220,11 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
             ("$at", DateTimeOffset.UtcNow.ToString("O")));
         SaveProcessingEvent(db, tx, close.Report.Register.Number.TargetId, new ReceiptPostingEvent(
             close.Report.Register.Number.RegisterId, close.Number, DateTimeOffset.UtcNow,
-            state == CommercialRegisterState.AmbiguousSent ? "Review" : "Pending",
-            state == CommercialRegisterState.AmbiguousSent
+            state == CommercialRegisterState.CommitStarted ? "Review" : "Pending",
+            state == CommercialRegisterState.CommitStarted
                 ? "Register close confirmation is uncertain; automatic resend is disabled."
                 : "Register close saved locally; background delivery follows its paid receipts.",
-            "CLOSE_OUT"));
+            "CLOSE_OUT", ""));
     }
 
     public void ReleaseDeferredCloseLocally(Guid id)
@@ -240,7 +240,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         // A register that is already released is left as it is, which makes repeated calls
         // harmless.
         if (register.State == CommercialRegisterState.DeferredLocalDeposit) { tx.Commit(); return; }
-        if (register.State is not (CommercialRegisterState.Sent or CommercialRegisterState.AmbiguousSent))
+        if (register.State is not CommercialRegisterState.CommitStarted)
             throw new SaleConflictException("Count and save the register close before releasing it.");
         SaveDeferredClose(db, tx, close, register.State);
         SaveCommercialRegister(db, tx, register, register with
@@ -263,7 +263,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
                 LEFT JOIN commercial_sale_posting p ON p.sale_id=e.event_id
                 WHERE e.register_id=d.register_id AND e.kind='sale' AND (p.state IS NULL OR p.state<>$done))
             ORDER BY d.rowid LIMIT 10
-            """, ("$target", targetId), ("$ready", (int)CommercialRegisterState.Sent),
+            """, ("$target", targetId), ("$ready", (int)CommercialRegisterState.CommitStarted),
             ("$done", (int)SalePostingState.Completed));
         using var r = c.ExecuteReader();
         var result = new List<Guid>(); while (r.Read()) result.Add(Guid.Parse(r.GetString(0)));
@@ -276,7 +276,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         using var tx = db.BeginTransaction();
         var close = ReadCommercialClose(db, tx, id);
         SaveProcessingEvent(db, tx, close.Report.Register.Number.TargetId, new ReceiptPostingEvent(
-            id, close.Number, DateTimeOffset.UtcNow, state, reason, "CLOSE_OUT"));
+            id, close.Number, DateTimeOffset.UtcNow, state, reason, "CLOSE_OUT", ""));
         tx.Commit();
     }
 
@@ -296,7 +296,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         // Details can be deferred only for a Confirmed receipt whose fingerprint matches the
         // caller's, and only when no sale delivery exists yet. Otherwise the scheduled details
         // could disagree with what was confirmed.
-        if (current.State != SalePostingState.Confirmed || CommercialSaleRules.Fingerprint(current) != CommercialSaleRules.Fingerprint(posting)
+        if (current.State != SalePostingState.MainCommitted || CommercialSaleRules.Fingerprint(current) != CommercialSaleRules.Fingerprint(posting)
             || ReadSaleDelivery(db, tx, posting.SaleId) is not null)
             throw new SaleConflictException("Confirm the receipt totals before scheduling its details.");
         CommercialSaleRules.Validate(current.Sale, current.Receipt);
@@ -321,8 +321,8 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         Scalar(db, tx, """
             SELECT 1 FROM commercial_deferred_detail d JOIN commercial_sale_posting p ON p.sale_id=d.sale_id
             WHERE d.sale_id=$id AND d.target_id=p.target_id AND p.state IN ($main,$started,$done)
-            """, ("$id", saleId.ToString()), ("$main", (int)SalePostingState.Confirmed),
-            ("$started", (int)SalePostingState.Protocol), ("$done", (int)SalePostingState.Completed)) is not null;
+            """, ("$id", saleId.ToString()), ("$main", (int)SalePostingState.MainCommitted),
+            ("$started", (int)SalePostingState.DetailCommitStarted), ("$done", (int)SalePostingState.Completed)) is not null;
 
     public IReadOnlyList<CommercialSalePosting> ReadDeferredDetails(string targetId, int maximum = 20, bool includeReview = false)
     {
@@ -336,8 +336,8 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
             WHERE d.target_id=$target AND p.target_id=d.target_id AND (p.state=$main OR ($review=1 AND p.state=$started))
               AND ($review=1 OR NOT EXISTS(SELECT 1 FROM commercial_paid_handoff_review r WHERE r.sale_id=p.sale_id))
             ORDER BY d.rowid LIMIT $maximum
-            """, ("$target", targetId), ("$main", (int)SalePostingState.Confirmed),
-            ("$started", (int)SalePostingState.Protocol),
+            """, ("$target", targetId), ("$main", (int)SalePostingState.MainCommitted),
+            ("$started", (int)SalePostingState.DetailCommitStarted),
             ("$review", includeReview ? 1 : 0), ("$maximum", maximum));
         using var r = c.ExecuteReader();
         var result = new List<CommercialSalePosting>();

@@ -1,7 +1,6 @@
 using OblaRo.Core;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
-using static OblaRo.Storage.HandoffMetadataValidator;
 
 namespace OblaRo.Storage;
 public sealed partial class SqliteSaleStore

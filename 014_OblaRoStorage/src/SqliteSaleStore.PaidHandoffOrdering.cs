@@ -103,7 +103,7 @@ public sealed partial class SqliteSaleStore
         }
         // A sale dropped for lack of a printer has nothing to deliver, so no queue row is created
         // for it.
-        if (posting.State == SalePostingState.DroppedNoPrinter) return;
+        if (posting.State == SalePostingState.CompletedReceiptPending) return;
         // The savepoint undoes partial queue writes on failure without ending the outer
         // transaction, so the caller can still commit a review row.
         Execute(db, tx, "SAVEPOINT paid_receipt_handoff");

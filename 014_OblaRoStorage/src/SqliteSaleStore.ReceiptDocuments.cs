@@ -155,7 +155,7 @@ public sealed partial class SqliteSaleStore
         SqliteConnection db,SqliteTransaction tx,SaleAuditEvent audit)
     {
         // Only cancelled audits that carry the original sale produce a document.
-        if(audit.Kind!=SaleAuditKind.Cancelled||audit.OriginalSale is not{} sale)return;
+        if(audit.Kind!=SaleAuditKind.CancelSale||audit.OriginalSale is not{} sale)return;
         var receipt=ReadCommercialReceipt(db,tx,audit.SaleId);
         SaveDocument(db,tx,ReceiptDocuments.Cancellation(
             sale,audit.OperationId,audit.At,receipt?.TargetId??"",receipt?.Invoice??"",ReadReceiptFormat(db,tx,sale.Header.Station,null)));
@@ -239,7 +239,7 @@ public sealed partial class SqliteSaleStore
         using(var reader=command.ExecuteReader())while(reader.Read())
         {
             if(JsonSerializer.Deserialize<SaleAuditEvent>(reader.GetString(0))
-                is{Kind: SaleAuditKind.Cancelled} audit)missing.Add(audit);
+                is{Kind: SaleAuditKind.CancelSale} audit)missing.Add(audit);
         }
         // Cancellation tickets that are missing are rebuilt without target or invoice, since no
         // commercial receipt is read on this path.
@@ -273,7 +273,7 @@ public sealed partial class SqliteSaleStore
         var payload=JsonSerializer.Serialize(new{document,device,bytes});
         Execute(db,tx,
             "INSERT INTO cancellation_receipt_output VALUES($id,$state,0,$payload,$hash)",
-            ("$id",document.Id.ToString()),("$state",(int)OutboxState.Pending),
+            ("$id",document.Id.ToString()),("$state",(int)ReceiptOutputState.Started),
             ("$payload",payload),("$hash",ContentHash(payload)));
         tx.Commit(); return true;
     }

@@ -180,10 +180,10 @@ public sealed partial class SqliteSaleStore :
             JalreraPaymentOperation? saved = next.Operations.SingleOrDefault(x => x.Id == op.Id);
             // Only the state and response of a terminal request may change. Completed or declined
             // requests must stay identical.
-            if (saved is null || op with { State = saved.State, Response = saved.Response } != saved || (op.State is JalreraPaymentState.Completed or JalreraPaymentState.Declined && saved != op)) throw new SaleConflictException("The saved terminal request identity changed.");
+            if (saved is null || op with { State = saved.State, Response = saved.Response } != saved || (op.State is JalreraPaymentState.Applied or JalreraPaymentState.Declined && saved != op)) throw new SaleConflictException("The saved terminal request identity changed.");
             // Once a request leaves None or Unknown, it is frozen, so one terminal result cannot
             // be attached to a different payment.
-            if (op.State is not JalreraPaymentState.None and not JalreraPaymentState.Unknown && saved != op)
+            if (op.State is not JalreraPaymentState.NotSent and not JalreraPaymentState.Uncertain && saved != op)
                 throw new SaleConflictException("A resolved terminal request cannot be reused for another payment.");
         }
         WriteAccountDraft(c, tx, next);

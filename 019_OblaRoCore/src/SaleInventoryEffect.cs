@@ -8,4 +8,8 @@ namespace OblaRo.Core;
 public sealed record SaleInventoryEffect(
     Guid LineId,
     int ItemId,
-    decimal QuantityToSubtract);
+    decimal QuantityToSubtract)
+{
+    /// <summary>A component of a kit line: it takes part in stock locking but not in the balance update.</summary>
+    public bool IsKitComponent { get; init; }
+}
