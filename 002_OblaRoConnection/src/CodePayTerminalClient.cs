@@ -206,7 +206,7 @@ public sealed class CodePayTerminalClient : IDisposable, IJalreraPaymentControl
         {
             return response with
             {
-                State = JalreraPaymentState.Ambiguous,
+                State = JalreraPaymentState.Uncertain,
                 Message = "CodePay cancellation confirmation needs review. The original payment is preserved."
             };
         }
@@ -287,12 +287,12 @@ public sealed class CodePayTerminalClient : IDisposable, IJalreraPaymentControl
             }
             catch (OperationCanceledException) when (!stdinDispatched && beforeSending.IsCancellationRequested)
             {
-                raw = new(CodePayDelivery.NotAttempted, "Cancelled before dispatch.");
+                raw = new(CodePayDelivery.NotSent, "Cancelled before dispatch.");
             }
             catch
             {
                 raw = WithCancellationDiagnostic(new(
-                    stdinDispatched ? CodePayDelivery.Ambiguous : CodePayDelivery.NotAttempted,
+                    stdinDispatched ? CodePayDelivery.Unconfirmed : CodePayDelivery.NotSent,
                     stdinDispatched ? "CodePay helper response was interrupted. Query the original payment." : "CodePay helper could not start."));
             }
             // Cancellation is retired and the host lifetime cancelled before the helper is reaped,

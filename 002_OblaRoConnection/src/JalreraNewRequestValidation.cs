@@ -33,9 +33,9 @@ public static class JalreraNewRequestValidation
         var error = ReferenceError(reference);
         if (error is null) return null;
         var message = "Request not sent. " + error;
-        return new JalreraPaymentResponse(JalreraPaymentState.MissingReference, "", message, 0m)
+        return new JalreraPaymentResponse(JalreraPaymentState.Failed, "", message, 0m)
         {
-            Detail = JalreraResponseDetail.Create("", message, "", "", code: "NotSent")
+            Detail = JalreraResponseDetail.Create("", message, "", "", transportCode: "NotSent")
         };
     }
 }

@@ -3,6 +3,7 @@ using POSLinkAdmin;
 using POSLinkAdmin.Const;
 using POSLinkCore.CommunicationSetting;
 using POSLinkSemiIntegration;
+using TransactionType = POSLinkAdmin.Const.TransactionType;
 using POSLinkSemiIntegration.Const;
 using POSLinkSemiIntegration.Transaction;
 using POSLinkSemiIntegration.Util;
@@ -12,9 +13,14 @@ namespace OblaRo.Connection;
 
 public sealed partial class JalreraTerminalClient
 {
-    /// <summary>Starts an EBT balance inquiry under a new inquiry identity.</summary>
-    public Task<JalreraEbtBalance> ReadEbtBalanceAsync(TenderKind kind, CancellationToken beforeSending) =>
-        ReadEbtBalanceAsync(kind, beforeSending, Guid.NewGuid());
+    /// <summary>Starts an EBT balance inquiry under the client's operation, or else a new inquiry identity.</summary>
+    public Task<JalreraEbtBalance> ReadEbtBalanceAsync(TenderKind kind, CancellationToken beforeSending)
+    {
+        var inquiry = ReadEbtBalanceAsync(kind, beforeSending,
+            transactionOperation == Guid.Empty ? Guid.NewGuid() : transactionOperation);
+        return transactionProgress is null ? inquiry
+            : JalreraInquiryProgress.AwaitAsync(inquiry, this, transactionProgress.Report, beforeSending);
+    }
 
     /// <summary>
     /// The inquiry id forms the ECR reference, so callers that pass the same id get the same
@@ -23,7 +29,7 @@ public sealed partial class JalreraTerminalClient
     public async Task<JalreraEbtBalance> ReadEbtBalanceAsync(TenderKind kind, CancellationToken beforeSending,
         Guid inquiryId)
     {
-        if (kind is not (TenderKind.JalreraEbt or TenderKind.JalreraEbtCash))
+        if (kind is not (TenderKind.EbtFood or TenderKind.EbtCash))
             throw new ArgumentException("Choose EBT Food or EBT Cash.");
         if (inquiryId == Guid.Empty)
             throw new ArgumentException("An EBT balance inquiry needs its own identity.", nameof(inquiryId));
@@ -40,7 +46,7 @@ public sealed partial class JalreraTerminalClient
             // Cancellation here throws instead of returning a NotSent result, because a balance
             // inquiry moves no money.
             beforeSending.ThrowIfCancellationRequested();
-            var ebtType = kind == TenderKind.JalreraEbtCash ? EbtCountType.CASH : EbtCountType.FOODSTAMP;
+            var ebtType = kind == TenderKind.EbtCash ? EbtCountType.CASH : EbtCountType.FOODSTAMP;
             var request = new DoEbtRequest
             {
                 TransactionType = TransactionType.BALANCE_INQUIRY,
@@ -60,7 +66,7 @@ public sealed partial class JalreraTerminalClient
                 var execution = terminal.Transaction.DoEbt(request, out var response);
                 var detail = ResponseDetail(execution, response, response?.HostInformation);
                 var resultText = detail.DisplayText();
-                if (execution.GetErrorCode() != ExecutionResult.Code.SUCCESS)
+                if (execution.GetErrorCode() != ExecutionResult.Code.Ok)
                     throw new IOException("The EBT balance could not be read. Check the terminal connection.\n" + resultText);
                 if (response?.ResponseCode?.Trim() != "000000")
                     throw new InvalidOperationException((response?.ResponseCode?.Trim() == "100002"
@@ -81,7 +87,7 @@ public sealed partial class JalreraTerminalClient
                         : "The terminal returned an unreadable EBT balance.") + "\n" + resultText);
                 // Balance1 is read as food and Balance2 as cash, so the required bucket is chosen
                 // by the tender kind.
-                var requestedBalance = kind == TenderKind.JalreraEbtCash ? balances.Food : balances.Cash;
+                var requestedBalance = kind == TenderKind.EbtCash ? balances.Cash : balances.Food;
                 if (!requestedBalance.HasValue)
                     throw new IOException("The terminal did not return the requested EBT balance.\n" + resultText);
                 var maskedAccount = new string(response.AccountInformation?.Account?.Where(char.IsAsciiDigit).ToArray() ?? []);
@@ -117,11 +123,11 @@ public sealed partial class JalreraTerminalClient
         var cash = Amount(amounts?.Balance2, "Balance2");
         var farmersBalance = Amount(amounts?.Balance3, "Balance3");
         invalidFields = invalid.ToArray();
-        // Returns null only when all three buckets are missing; the constructor takes cash before
-        // food.
+        // Returns null only when all three buckets are missing; the constructor takes food, cash,
+        // farmers.
         return food is null && cash is null && farmersBalance is null
             ? null
-            : new OblaRo.Core.JalreraEbtBalances(cash, food, farmersBalance);
+            : new OblaRo.Core.JalreraEbtBalances(food, cash, farmersBalance);
     }
 
     /// <summary>Preserves the completed authorization while removing optional unreadable balance buckets.</summary>

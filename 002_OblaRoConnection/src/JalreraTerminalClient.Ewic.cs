@@ -3,6 +3,7 @@ using POSLinkAdmin;
 using POSLinkAdmin.Const;
 using POSLinkCore.CommunicationSetting;
 using POSLinkSemiIntegration;
+using TransactionType = POSLinkAdmin.Const.TransactionType;
 using POSLinkSemiIntegration.Const;
 using POSLinkSemiIntegration.Report;
 using POSLinkSemiIntegration.Transaction;
@@ -37,7 +38,7 @@ public sealed partial class JalreraTerminalClient
                         TransactionBehavior = new TransactionBehaviorRequest { StatusReportFlag = StatusReportFlag.BOTH, UserLanguage = UserLanguage.EN }
                     };
                     var execution = terminal.Transaction.DoEbt(request, out var response);
-                    if (execution.GetErrorCode() != ExecutionResult.Code.SUCCESS || response is null)
+                    if (execution.GetErrorCode() != ExecutionResult.Code.Ok || response is null)
                         throw new IOException("The eWIC balance could not be read. Check the terminal connection.");
                     if (response.ResponseCode != "000000")
                         throw new InvalidOperationException(response.ResponseCode == "100002"
@@ -96,7 +97,7 @@ public sealed partial class JalreraTerminalClient
         OblaRo.Core.EwicPayments.ValidateRequest(operation);
         // Only an authorization that has never been sent may go out, so the same authorization is
         // never sent twice.
-        if (operation.State != OblaRo.Core.EwicPaymentState.NotSent)
+        if (operation.State != OblaRo.Core.EwicPaymentState.AuthorizationPending)
             throw new InvalidOperationException("Only a newly saved eWIC authorization can be sent. Review the previous request instead.");
         var managedValidation = JalreraNewRequestValidation.NotSent(operation.AuthorizationEcrReference);
         if (managedValidation != null) return new OblaRo.Core.EwicAuthorizationResponse(managedValidation, "", null, []);
@@ -131,10 +132,10 @@ public sealed partial class JalreraTerminalClient
                 catch (Exception)
                 {
                     return new OblaRo.Core.EwicAuthorizationResponse(
-                        (lastPayment ?? new JalreraPaymentResponse(JalreraPaymentState.HostUncertain, "", "",
+                        (lastPayment ?? new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "", "",
                             0, "", "", "", "", "", "", "", 0, 0, "")) with
                         {
-                            State = JalreraPaymentState.HostUncertain,
+                            State = JalreraPaymentState.Uncertain,
                             Message = "The authorization response needs review. Do not send another authorization."
                         }, "", null, []);
                 }
@@ -151,7 +152,7 @@ public sealed partial class JalreraTerminalClient
         OblaRo.Core.EwicPaymentOperation operation, CancellationToken beforeSending)
     {
         OblaRo.Core.EwicPayments.ValidateRequest(operation);
-        if (operation.State != OblaRo.Core.EwicPaymentState.AuthorizationApproved || operation.AuthorizationResponse is null)
+        if (operation.State != OblaRo.Core.EwicPaymentState.PaymentPending || operation.AuthorizationResponse is null)
             throw new InvalidOperationException("Save the reviewed eWIC redemption before sending it to PINPAD.");
         OblaRo.Core.EwicPayments.ValidateAuthorization(operation, operation.AuthorizationResponse);
         var managedValidation = JalreraNewRequestValidation.NotSent(operation.PaymentEcrReference);
@@ -201,10 +202,10 @@ public sealed partial class JalreraTerminalClient
                 }
                 catch (Exception)
                 {
-                    return EmptyEwic((lastPayment ?? new JalreraPaymentResponse(JalreraPaymentState.HostUncertain, "", "",
+                    return EmptyEwic((lastPayment ?? new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "", "",
                         0, "", "", "", "", "", "", "", 0, 0, "")) with
                     {
-                        State = JalreraPaymentState.HostUncertain,
+                        State = JalreraPaymentState.Uncertain,
                         Message = "The eWIC response needs review. Do not collect this payment again."
                     });
                 }
@@ -225,21 +226,21 @@ public sealed partial class JalreraTerminalClient
                 {
                     // States that have no approved authorization recover the AUTH; all others
                     // recover the redemption under the payment reference.
-                    var authorization = operation.State is OblaRo.Core.EwicPaymentState.NotSent or
-                        OblaRo.Core.EwicPaymentState.AuthorizationUncertain;
+                    var authorization = operation.State is OblaRo.Core.EwicPaymentState.AuthorizationPending or
+                        OblaRo.Core.EwicPaymentState.UncertainAuthorization;
                     var transactionType = authorization ? TransactionType.AUTH :
                         operation.UseSale ? TransactionType.SALE : TransactionType.PRIOR_AUTH;
                     var request = new LocalDetailReportRequest
                     {
                         EcrReferenceNumber = authorization ? operation.AuthorizationEcrReference : operation.PaymentEcrReference,
-                        EdcType = EdcType.EBT,
+                        EdcType = EdcType.Ebt,
                         TransactionResultType = TransactionResultType.SUMMARY
                     };
                     var execution = terminal.Report.LocalDetailReport(request, out var response);
-                    if (execution.GetErrorCode() != ExecutionResult.Code.SUCCESS ||
+                    if (execution.GetErrorCode() != ExecutionResult.Code.Ok ||
                         response?.ResponseCode != "000000" || response.TransactionType != transactionType ||
                         !int.TryParse(response.TotalRecord, out var matches) || matches != 1)
-                        return EmptyEwic(new JalreraPaymentResponse(JalreraPaymentState.HostUncertain, "", "PINPAD did not confirm one matching eWIC transaction. Do not send it again.", 0, "", "", "", "", "", "", "", 0, 0, ""));
+                        return EmptyEwic(new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "", "PINPAD did not confirm one matching eWIC transaction. Do not send it again.", 0, "", "", "", "", "", "", "", 0, 0, ""));
                     var payment = Map(execution, response, response.AmountInformation, response.TraceInformation,
                         response.HostInformation, response.AccountInformation);
                     // Earlier item details are reused only if they still validate against the
@@ -258,13 +259,13 @@ public sealed partial class JalreraTerminalClient
                     // approval from history alone is held for reconciliation.
                     return EmptyEwic(payment with
                     {
-                        State = JalreraPaymentState.HostUncertain,
+                        State = JalreraPaymentState.Uncertain,
                         Message = "PINPAD has the matching eWIC transaction. Item and benefit details require reconciliation before continuing; do not resend payment."
                     });
                 }
                 catch (Exception)
                 {
-                    return EmptyEwic(new JalreraPaymentResponse(JalreraPaymentState.HostUncertain, "", "Unable to review the saved eWIC transaction. Do not send it again.", 0, "", "", "", "", "", "", "", 0, 0, ""));
+                    return EmptyEwic(new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "", "Unable to review the saved eWIC transaction. Do not send it again.", 0, "", "", "", "", "", "", "", 0, 0, ""));
                 }
             });
         }

@@ -4,6 +4,7 @@ using POSLinkAdmin.Const;
 using POSLinkAdmin.Util;
 using POSLinkCore.CommunicationSetting;
 using POSLinkSemiIntegration;
+using TransactionType = POSLinkAdmin.Const.TransactionType;
 using POSLinkSemiIntegration.Const;
 using POSLinkSemiIntegration.Report;
 using POSLinkSemiIntegration.Transaction;
@@ -78,10 +79,10 @@ public sealed partial class JalreraTerminalClient
                 }
                 catch (Exception)
                 {
-                    return (lastResponse ?? new JalreraPaymentResponse(JalreraPaymentState.HostUncertain, "", "",
+                    return (lastResponse ?? new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "", "",
                         0, "", "", "", "", "", "", "", 0, 0, "")) with
                     {
-                        State = JalreraPaymentState.HostUncertain,
+                        State = JalreraPaymentState.Uncertain,
                         Message = type == TransactionType.PRIOR_AUTH
                             ? "The POSTAUTH response needs review. Do not send it again."
                             : "The PREAUTH response needs review. Do not authorize this payment again."

@@ -3,6 +3,7 @@ using POSLinkAdmin;
 using POSLinkAdmin.Const;
 using POSLinkAdmin.Manage;
 using POSLinkSemiIntegration;
+using TransactionType = POSLinkAdmin.Const.TransactionType;
 using POSLinkSemiIntegration.Const;
 using POSLinkSemiIntegration.Report;
 using POSLinkSemiIntegration.Transaction;
@@ -49,7 +50,7 @@ public sealed partial class JalreraTerminalClient
     private static LocalDetailReportRequest VoidReport(OblaRo.Core.JalreraPaymentVoidOperation operation) => new()
     {
         EcrReferenceNumber = operation.EcrReference,
-        EdcType = operation.Kind == OblaRo.Core.TenderKind.Credit ? EdcType.CREDIT : EdcType.DEBIT,
+        EdcType = operation.Kind == OblaRo.Core.TenderKind.Credit ? EdcType.Credit : EdcType.Debit,
         TransactionResultType = TransactionResultType.SUMMARY
     };
 
@@ -77,7 +78,7 @@ public sealed partial class JalreraTerminalClient
     private bool OriginalVoidTerminal(OblaRo.Core.JalreraPaymentVoidOperation operation)
     {
         var execution = terminal.Manage.Init(out var response);
-        return execution.GetErrorCode() == ExecutionResult.Code.SUCCESS &&
+        return execution.GetErrorCode() == ExecutionResult.Code.Ok &&
             response?.ResponseCode == "000000" && response.Sn?.Trim() == operation.Terminal.SerialNumber;
     }
 
@@ -137,7 +138,7 @@ public sealed partial class JalreraTerminalClient
     public async Task<JalreraPaymentResponse> RecoverVoidAsync(OblaRo.Core.JalreraPaymentVoidOperation operation)
     {
         ValidateVoidRequest(operation);
-        if (operation.State is not (OblaRo.Core.JalreraVoidState.NotSent or OblaRo.Core.JalreraVoidState.HostUncertain))
+        if (operation.State is not (OblaRo.Core.JalreraVoidState.NotSent or OblaRo.Core.JalreraVoidState.Uncertain))
             throw new InvalidOperationException("Use the saved VOID result without contacting the terminal again.");
         await EnterTerminalAsync();
         try
@@ -165,10 +166,10 @@ public sealed partial class JalreraTerminalClient
     private static JalreraPaymentResponse DecodeVoidReport(OblaRo.Core.JalreraPaymentVoidOperation operation,
         ExecutionResult result, LocalDetailReportResponse? response)
     {
-        var expectedEdc = operation.Kind == OblaRo.Core.TenderKind.Credit ? EdcType.CREDIT : EdcType.DEBIT;
+        var expectedEdc = operation.Kind == OblaRo.Core.TenderKind.Credit ? EdcType.Credit : EdcType.Debit;
         // Exactly one matching VOID record of the expected card type is required; anything else
         // leaves the VOID unconfirmed.
-        if (result.GetErrorCode() != ExecutionResult.Code.SUCCESS || response?.ResponseCode != "000000" ||
+        if (result.GetErrorCode() != ExecutionResult.Code.Ok || response?.ResponseCode != "000000" ||
             !int.TryParse(response.TotalRecord, out var matches) || matches != 1 ||
             response.EdcType != expectedEdc || response.TransactionType != TransactionType.VOID)
             return VoidUncertain("A unique matching VOID was not confirmed. Keep the payment; do not send another VOID.") with
@@ -194,7 +195,7 @@ public sealed partial class JalreraTerminalClient
         {
             return response with
             {
-                State = JalreraPaymentState.HostUncertain,
+                State = JalreraPaymentState.Uncertain,
                 Message = "The VOID response did not match the saved request. Keep the payment and review its original terminal."
             };
         }
@@ -205,7 +206,7 @@ public sealed partial class JalreraTerminalClient
             JalreraResponseDetail.Create("", message, "", "", "NotSent") };
 
     private static JalreraPaymentResponse VoidUncertain(string message, Exception? failure = null) =>
-        new(JalreraPaymentState.HostUncertain, "", message, 0, "", "", "", "", "", "", "", 0, 0, "")
+        new(JalreraPaymentState.Uncertain, "", message, 0, "", "", "", "", "", "", "", 0, 0, "")
         {
             Detail = JalreraResponseDetail.Create("", message, "", "", failure?.GetType().Name ?? "Unconfirmed")
         };

@@ -7,6 +7,7 @@ using POSLinkAdmin.Manage;
 using POSLinkAdmin.Util;
 using POSLinkCore.CommunicationSetting;
 using POSLinkSemiIntegration;
+using TransactionType = POSLinkAdmin.Const.TransactionType;
 using POSLinkSemiIntegration.Const;
 using POSLinkSemiIntegration.Report;
 using POSLinkSemiIntegration.Transaction;
@@ -37,7 +38,21 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
     private readonly object stateGate = new();
     private readonly JalreraCancellationState cancellation = new();
     private readonly Action<string, Exception>? reportFailure;
+    private readonly IProgress<JalreraProgress>? transactionProgress;
+    private readonly Guid transactionOperation;
     private bool disposed;
+
+    /// <summary>
+    /// The till's form for one saved operation: <paramref name="transactionOperation"/> names the
+    /// EBT balance inquiry, and the terminal's progress is reported to <paramref name="progress"/>
+    /// while it runs.
+    /// </summary>
+    public JalreraTerminalClient(JalreraTerminalSettings settings, IProgress<JalreraProgress>? progress,
+        Guid transactionOperation) : this(settings)
+    {
+        transactionProgress = progress;
+        this.transactionOperation = transactionOperation;
+    }
 
     public JalreraTerminalClient(JalreraTerminalSettings settings, Action<string, Exception>? reportFailure = null)
     {
@@ -72,7 +87,7 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
         try
         {
         var execution = terminal.Manage.Init(out var response);
-        if (execution.GetErrorCode() != ExecutionResult.Code.SUCCESS || response?.ResponseCode != "000000" ||
+        if (execution.GetErrorCode() != ExecutionResult.Code.Ok || response?.ResponseCode != "000000" ||
             string.IsNullOrWhiteSpace(response.Sn))
             return null;
         return new JalreraTerminalIdentity(response.Sn.Trim(), response.ModelName?.Trim() ?? "JALRERA", address);
@@ -257,9 +272,9 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
                         return Map(execution, response, response?.AmountInformation, response?.TraceInformation,
                             response?.HostInformation, response?.AccountInformation);
                     }
-                    if (operation.Kind == TenderKind.JalreraEbt || operation.Kind == TenderKind.JalreraEbtCash)
+                    if (operation.Kind == TenderKind.EbtFood || operation.Kind == TenderKind.EbtCash)
                     {
-                        var ebtType = operation.Kind == TenderKind.JalreraEbtCash ? EbtCountType.CASH : EbtCountType.FOODSTAMP;
+                        var ebtType = operation.Kind == TenderKind.EbtCash ? EbtCountType.CASH : EbtCountType.FOODSTAMP;
                         var request = new DoEbtRequest
                         {
                             TransactionType = transactionType,
@@ -277,7 +292,7 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
                         if (response?.ResponseCode is "000000" or "000002" or "000003" &&
                             response.AccountInformation is { EbtType: not EbtCountType.UNSPECIFIED } account &&
                             account.EbtType != ebtType)
-                            return new JalreraPaymentResponse(JalreraPaymentState.HostUncertain,
+                            return new JalreraPaymentResponse(JalreraPaymentState.Uncertain,
                                 response.ResponseCode,
                                 "The EBT benefit type did not match. Review the terminal payment before collecting it again.",
                                 0, "", "", "", "", "", "", "", 0, 0, "")
@@ -296,7 +311,7 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
                     try { reportFailure?.Invoke(stage, error); } catch { }
                     // After an exception the request may have reached the terminal, so the result
                     // is uncertain, never NotSent; this prevents collecting the payment again.
-                    return new JalreraPaymentResponse(JalreraPaymentState.HostUncertain, "", "The terminal response was interrupted. Check the payment on the PINPAD.",
+                    return new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "", "The terminal response was interrupted. Check the payment on the PINPAD.",
                         0, "", "", "", "", "", "", "", 0, 0, "")
                     {
                         Detail = JalreraResponseDetail.Create(null, null, null, null, error.GetType().Name)
@@ -325,8 +340,8 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
             try
             {
                 // Every kind other than credit and debit is searched as EBT.
-                var edcType = operation.Kind == TenderKind.Credit ? EdcType.CREDIT :
-                    operation.Kind == TenderKind.Debit ? EdcType.DEBIT : EdcType.EBT;
+                var edcType = operation.Kind == TenderKind.Credit ? EdcType.Credit :
+                    operation.Kind == TenderKind.Debit ? EdcType.Debit : EdcType.Ebt;
                 var query = new LocalDetailReportRequest
                 {
                     EcrReferenceNumber = operation.EcrReference,
@@ -339,30 +354,30 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
                 // or an unreadable count leave the payment uncertain.
                 if (!int.TryParse(response?.TotalRecord, out var total) || total != 1 ||
                     response.TransactionType != expectedType)
-                    return new JalreraPaymentResponse(JalreraPaymentState.HostUncertain,
+                    return new JalreraPaymentResponse(JalreraPaymentState.Uncertain,
                         response?.ResponseCode ?? "",
                         "A unique matching payment was not confirmed. Do not collect it again.",
                         0, "", "", "", "", "", "", "", 0, 0, "")
                         { Detail = ResponseDetail(execution, response, response?.HostInformation) };
                 // For EBT the stored benefit type must equal the requested type; an absent type
                 // also fails this check.
-                if ((operation.Kind == TenderKind.JalreraEbt || operation.Kind == TenderKind.JalreraEbtCash) &&
-                    response.AccountInformation?.EbtType != (operation.Kind == TenderKind.JalreraEbtCash
+                if ((operation.Kind == TenderKind.EbtFood || operation.Kind == TenderKind.EbtCash) &&
+                    response.AccountInformation?.EbtType != (operation.Kind == TenderKind.EbtCash
                         ? EbtCountType.CASH : EbtCountType.FOODSTAMP))
-                    return new JalreraPaymentResponse(JalreraPaymentState.HostUncertain,
+                    return new JalreraPaymentResponse(JalreraPaymentState.Uncertain,
                         response.ResponseCode ?? "",
                         "The saved EBT benefit type could not be confirmed. Review the terminal payment; do not collect it again.",
                         0, "", "", "", "", "", "", "", 0, 0, "")
                         { Detail = ResponseDetail(execution, response, response.HostInformation) };
                 var mapped = Map(execution, response, response.AmountInformation,
                     response.TraceInformation, response.HostInformation, response.AccountInformation);
-                return operation.Kind == TenderKind.JalreraEbt || operation.Kind == TenderKind.JalreraEbtCash
+                return operation.Kind == TenderKind.EbtFood || operation.Kind == TenderKind.EbtCash
                     ? WithEbtBalances(mapped, response.AmountInformation, operation.Id, operation.EcrReference)
                     : mapped;
             }
             catch (Exception error)
             {
-                return new JalreraPaymentResponse(JalreraPaymentState.HostUncertain, "",
+                return new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "",
                     "Unable to confirm the saved payment with PINPAD.", 0, "", "", "", "", "", "", "", 0, 0, "")
                 {
                     Detail = JalreraResponseDetail.Create(null, null, null, null, error.GetType().Name)
@@ -390,11 +405,11 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
             try
             {
                 var execution = terminal.Device.Card.CardInsertDetection(out var response);
-                if (execution.GetErrorCode() != ExecutionResult.Code.SUCCESS || response?.ResponseCode != "000000") return null;
+                if (execution.GetErrorCode() != ExecutionResult.Code.Ok || response?.ResponseCode != "000000") return null;
                 return response.CardInsertStatus switch
                 {
-                    CardInsertStatus.NOT_INSERTED => false,
-                    CardInsertStatus.INSERTED_IN_ICC or CardInsertStatus.SWIPED_IN_MSR => true,
+                    CardInsertStatus.NoCardInserted => false,
+                    CardInsertStatus.EmvCardInserted or CardInsertStatus.CardInserted => true,
                     _ => (bool?)null
                 };
             }
@@ -449,7 +464,7 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
         {
             var request = new LocalDetailReportRequest
             {
-                EdcType = EdcType.ALL,
+                EdcType = EdcType.All,
                 RecordNumber = record,
                 EcrReferenceNumber = ecrReference,
                 OriginalReferenceNumber = terminalReference,
@@ -457,7 +472,7 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
                 TransactionResultType = TransactionResultType.ALL
             };
             var execution = terminal.Report.LocalDetailReport(request, out var response);
-            if (execution.GetErrorCode() != ExecutionResult.Code.SUCCESS)
+            if (execution.GetErrorCode() != ExecutionResult.Code.Ok)
                 throw new IOException("PINPAD history could not be read. Check the terminal connection.");
             if (response?.ResponseCode != "000000")
             {
@@ -479,13 +494,13 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
             var maskedAccount = new string(account?.Account?.Where(char.IsAsciiDigit).ToArray() ?? []);
             // A history entry is always marked HostUncertain so it cannot be taken for a confirmed
             // approval of a current sale.
-            var mapped = new JalreraPaymentResponse(JalreraPaymentState.HostUncertain,
+            var mapped = new JalreraPaymentResponse(JalreraPaymentState.Uncertain,
                 response.ResponseCode, "History record", amount,
                 trace?.ReferenceNumber ?? "", host?.AuthorizationCode ?? "",
                 maskedAccount.Length >= 4 ? maskedAccount[^4..] : "",
                 account?.CardType.ToString() ?? "", account?.EntryMode.ToString() ?? "",
                 host?.BatchNumber ?? "", trace?.Sn ?? "", cashBack, tip, trace?.EcrReferenceNumber ?? "");
-            if (response.EdcType == EdcType.EBT)
+            if (response.EdcType == EdcType.Ebt)
                 mapped = WithEbtBalances(mapped, amounts, Guid.Empty, trace?.EcrReferenceNumber ?? "");
             var hostMessage = $"{host?.HostResponseCode} {host?.HostResponseMessage}".Trim();
             // Runs of eight or more digits in the host text are masked, so long numbers are not
@@ -503,7 +518,7 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
     }
 
     /// <summary>Reads one local EDC report page.</summary>
-    public Task<JalreraHistoryPage> ReadHistoryPageAsync(JalreraHistoryCursor cursor, CancellationToken cancellation) =>
+    public Task<JalreraHistoryPage> ReadHistoryPageAsync(JalreraHistoryCursor? cursor, CancellationToken cancellation) =>
         JalreraHistoryPaging.ReadAsync(cursor, record => ReadHistoryAsync(record), cancellation);
 
     /// <summary>
@@ -527,15 +542,15 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
     {
         // Without a successful execution result and a reply the outcome is unknown, so it is
         // HostUncertain rather than Declined.
-        if (execution is null || execution.GetErrorCode() != ExecutionResult.Code.SUCCESS || response is null)
-            return new JalreraPaymentResponse(JalreraPaymentState.HostUncertain, execution?.GetErrorCode().ToString() ?? "NoExecutionResult",
+        if (execution is null || execution.GetErrorCode() != ExecutionResult.Code.Ok || response is null)
+            return new JalreraPaymentResponse(JalreraPaymentState.Uncertain, execution?.GetErrorCode().ToString() ?? "NoExecutionResult",
                 "Communication interrupted · Check the payment on the PINPAD.", 0, "", "", "", "", "", "", "", 0, 0, "");
         var code = response.ResponseCode?.Trim() ?? "";
         // Only 000000, 000002 and 000003 count as approvals; 100002 means cancelled, 000100
         // declined, and every other code needs review.
         if (code is not ("000000" or "000002" or "000003"))
             return new JalreraPaymentResponse(code is "100002" ? JalreraPaymentState.Cancelled :
-                    code is "000100" ? JalreraPaymentState.Declined : JalreraPaymentState.HostUncertain, code,
+                    code is "000100" ? JalreraPaymentState.Declined : JalreraPaymentState.Uncertain, code,
                 code is "100002" ? "Cancelled by terminal" : code is "000100" ? "Payment declined" :
                     "The terminal result requires review. Do not collect this payment again.", 0, "", "", "", "", "", "", "", 0, 0, "");
         // An approval whose amounts cannot be parsed is downgraded to uncertain; an empty field
@@ -543,7 +558,7 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
         if (!Money(amounts?.ApprovedAmount, out var amount) ||
             !Money(ApprovedOrRequested(amounts?.ApprovedCashBackAmount, amounts?.CashBackAmount), out var returnedCashBack) ||
             !Money(ApprovedOrRequested(amounts?.ApprovedTipAmount, amounts?.TipAmount), out var returnedTip))
-            return new JalreraPaymentResponse(JalreraPaymentState.HostUncertain, code,
+            return new JalreraPaymentResponse(JalreraPaymentState.Uncertain, code,
                 "The approved amount could not be read. Review the terminal payment.", 0, "", "", "", "", "", "", "", 0, 0, "");
         var maskedAccount = new string(account?.Account?.Where(char.IsAsciiDigit).ToArray() ?? []);
         return new JalreraPaymentResponse(JalreraPaymentState.Approved, code, "Approved", amount,

@@ -21,8 +21,13 @@ internal static class CodePayLanDiscovery
         var servers = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var addresses = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         // Loopback and tunnel adapters are skipped so only interfaces on the local segment are
-        // queried.
-        using var mdns = new MulticastService(nics => nics.Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && n.NetworkInterfaceType is not (System.Net.NetworkInformation.NetworkInterfaceType.Loopback or System.Net.NetworkInformation.NetworkInterfaceType.Tunnel)))
+        // queried. The setting OBLARO_CODEPAY_MDNS_INTERFACE names the one interface to search
+        // instead (for example "lo" on a test machine); answers from it are then kept even when
+        // they name a loopback address.
+        var onlyInterface = Environment.GetEnvironmentVariable("OBLARO_CODEPAY_MDNS_INTERFACE");
+        using var mdns = new MulticastService(nics => string.IsNullOrEmpty(onlyInterface)
+            ? nics.Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && n.NetworkInterfaceType is not (System.Net.NetworkInformation.NetworkInterfaceType.Loopback or System.Net.NetworkInformation.NetworkInterfaceType.Tunnel))
+            : System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Where(n => n.Name == onlyInterface))
         { UseIpv4 = true, UseIpv6 = false };
         mdns.AnswerReceived += (_, e) =>
         {
@@ -45,7 +50,7 @@ internal static class CodePayLanDiscovery
                     // Addresses are only kept for hosts already named by a matching SRV record.
                     if (!servers.ContainsKey(target)) continue;
                     var address = a.Address;
-                    if (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || System.Net.IPAddress.IsLoopback(address) ||
+                    if (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || (System.Net.IPAddress.IsLoopback(address) && string.IsNullOrEmpty(onlyInterface)) ||
                         address.Equals(System.Net.IPAddress.Any) || address.GetAddressBytes()[0] >= 224) continue;
                     if (!addresses.TryGetValue(target, out var owners)) addresses[target] = owners = [];
                     if (a.TTL <= TimeSpan.Zero) owners.Remove(address.ToString());

@@ -114,7 +114,7 @@ static class Program
             // Any failure before dispatch is reported as NotDispatched. Once dispatched is set, an
             // exception here (even one raised before the reply arrives) must tell the parent to
             // query, because the terminal may already be charging.
-            reply = new(dispatched ? CodePayDelivery.UnknownNeedsQuery : CodePayDelivery.NotDispatched,
+            reply = new(dispatched ? CodePayDelivery.Unconfirmed : CodePayDelivery.NotSent,
                 dispatched
                     ? "CodePay host stopped after dispatch. Query the original payment."
                     : "CodePay host could not prepare the request.");
@@ -195,7 +195,7 @@ static class Program
         }
         catch
         {
-            return new(CodePayDelivery.NotDispatched,
+            return new(CodePayDelivery.NotSent,
                 "CodePay SN could not be located uniquely. Check ECR Hub, SN and local network; no payment was sent.");
         }
 
@@ -203,7 +203,7 @@ static class Program
         // route's transport must agree with it.
         sdk = new NativeSdk(request.Settings.Communication == "USB");
         if (sdk.Initialize() != 0)
-            return new(CodePayDelivery.NotDispatched,
+            return new(CodePayDelivery.NotSent,
                 "CodePay SDK initialization failed.");
 
         var connected = new TaskCompletionSource<bool>(
@@ -218,19 +218,19 @@ static class Program
                 connected.TrySetResult(false);
                 // A drop before dispatch only fails the connect wait. After dispatch it settles
                 // the payment as unknown rather than leaving it to the response timeout.
-                if (dispatched) completed.TrySetResult(new(CodePayDelivery.UnknownNeedsQuery,
+                if (dispatched) completed.TrySetResult(new(CodePayDelivery.Unconfirmed,
                     "CodePay connection interrupted. Query the original payment."));
             },
             Error = (_, _) =>
             {
                 connected.TrySetResult(false);
-                if (dispatched) completed.TrySetResult(new(CodePayDelivery.UnknownNeedsQuery,
+                if (dispatched) completed.TrySetResult(new(CodePayDelivery.Unconfirmed,
                     "CodePay connection interrupted. Query the original payment."));
             }
         };
         var connectResult = sdk.Connect(route, ref connectionCallbacks);
         if (connectResult != 0)
-            return new(CodePayDelivery.NotDispatched,
+            return new(CodePayDelivery.NotSent,
                 $"CodePay connection was not established ({connectResult:X8}).");
         // Some vendor builds complete a connection synchronously and may not
         // invoke the managed callback. Treat the status probe as the same
@@ -242,12 +242,12 @@ static class Program
             // probe. A false result means the transport reported failure before dispatch.
             if (!await connected.Task.WaitAsync(TimeSpan.FromSeconds(
                 request.Settings.ConnectionTimeoutSeconds)))
-                return new(CodePayDelivery.NotDispatched,
+                return new(CodePayDelivery.NotSent,
                     "CodePay connection timed out before payment dispatch.");
         }
         catch (TimeoutException)
         {
-            return new(CodePayDelivery.NotDispatched,
+            return new(CodePayDelivery.NotSent,
                 "CodePay connection timed out before payment dispatch.");
         }
 
@@ -283,7 +283,7 @@ static class Program
                 biz_data = new { merchant_order_no = Environment.MachineName }
             });
             if (sdk.Identify(query, 5, ref identityCallbacks) != 0)
-                return new(CodePayDelivery.NotDispatched,
+                return new(CodePayDelivery.NotSent,
                     "CodePay identity request failed; no payment was sent.");
             try
             {
@@ -298,7 +298,7 @@ static class Program
                 verifiedSerial = "";
             }
             if (!string.Equals(verifiedSerial, route.SerialNumber, StringComparison.Ordinal))
-                return new(CodePayDelivery.NotDispatched,
+                return new(CodePayDelivery.NotSent,
                     "CodePay connected SN does not match or could not be verified; no payment was sent.");
         }
 
@@ -322,11 +322,11 @@ static class Program
                 }
                 catch
                 {
-                    completed.TrySetResult(new(CodePayDelivery.UnknownNeedsQuery,
+                    completed.TrySetResult(new(CodePayDelivery.Unconfirmed,
                         "CodePay response could not be validated. Query the original payment."));
                 }
             },
-            Error = (code, _) => completed.TrySetResult(new(CodePayDelivery.UnknownNeedsQuery,
+            Error = (code, _) => completed.TrySetResult(new(CodePayDelivery.Unconfirmed,
                 $"CodePay SDK communication result {code:X8}. Query the original payment."))
         };
         // Set before Transact is called, not after it returns. A crash or exception inside the
@@ -335,7 +335,7 @@ static class Program
         var transactResult = sdk.Transact(request.Command, request.RequestJson,
             request.Settings.ResponseTimeoutSeconds, ref transactionCallbacks);
         if (transactResult != 0)
-            completed.TrySetResult(new(CodePayDelivery.UnknownNeedsQuery,
+            completed.TrySetResult(new(CodePayDelivery.Unconfirmed,
                 $"CodePay dispatch result {transactResult:X8}. Query the original payment."));
         // Only a real payment (not a query) gets the visible cancel button.
         if (interactivePayment && transactResult == 0 && !completed.Task.IsCompleted &&
@@ -354,7 +354,7 @@ static class Program
         }
         catch (TimeoutException)
         {
-            return new(CodePayDelivery.UnknownNeedsQuery,
+            return new(CodePayDelivery.Unconfirmed,
                 "CodePay response timed out. Query the original payment.");
         }
         finally

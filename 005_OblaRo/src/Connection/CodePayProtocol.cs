@@ -11,7 +11,7 @@ public static class CodePayWireProtocol
     /// an original reference. The amount includes the tip: 25.00 with a 5.00 tip sends order_amount
     /// 20.00 and tip_amount 5.00.
     /// </summary>
-    public static string Payment(CodePayTerminalSettings settings, Guid operationId, string merchantOrder, string type, decimal amount, decimal tip, int cashier, string original = "", TenderKind kind = TenderKind.CodePayCredit)
+    public static string Payment(CodePayTerminalSettings settings, Guid operationId, string merchantOrder, string type, decimal amount, decimal tip, int cashier, string original = "", TenderKind kind = TenderKind.Credit)
     {
         settings.Validate();
         // Tip must stay below the total so the order amount sent is always positive; a zero or
@@ -26,7 +26,7 @@ public static class CodePayWireProtocol
             ["order_amount"] = CodePayValues.Money(amount - tip),
             ["tip_amount"] = CodePayValues.Money(tip),
             ["pay_scenario"] = "SWIPE_CARD",
-            ["card_network_type"] = kind == TenderKind.CodePayDebit ? "1" : "2",
+            ["card_network_type"] = kind == TenderKind.Debit ? "1" : "2",
             ["cashier"] = cashier.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["on_screen_tip"] = false,
             ["receipt_print_mode"] = 0,
@@ -125,7 +125,7 @@ public static class CodePayWireProtocol
             // Only the last four digits are kept; fewer than four digits yields an empty value.
             var last4 = digits.Length >= 4 ? digits[^4..] : "";
             return new CodePayHostReply(
-                CodePayDelivery.SdkResponse, "SDK response", Text(root, "topic", 64), Text(root, "request_id", 128), Text(root, "response_code", 32),
+                CodePayDelivery.Received, "SDK response", Text(root, "topic", 64), Text(root, "request_id", 128), Text(root, "response_code", 32),
                 SafeMessage(Text(root, "response_msg", 2048)), Text(value, "merchant_order_no", 32), Text(value, "orig_merchant_order_no", 32),
                 Text(value, "trans_no", 255), Text(value, "trans_status", 16), Text(value, "trans_type", 16), Text(value, "price_currency", 3),
                 Text(value, "order_amount", 32), Text(value, "tip_amount", 32), Text(value, "cashback_amount", 32), Text(value, "merchant_no", 64),
