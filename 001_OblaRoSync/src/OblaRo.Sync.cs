@@ -25,6 +25,53 @@ internal sealed record SyncColumn(
         HasDefault && DefaultSource!.TrimStart().Length > 7 && DefaultSource.TrimStart().StartsWith("DEFAULT", StringComparison.OrdinalIgnoreCase) && char.IsWhiteSpace(DefaultSource.TrimStart()[7])
             ? DefaultSource.Trim()[7..].Trim()
             : throw new SyncReviewException("The destination default definition requires review.") { Field = Name };
+    /// <summary>
+    /// Binds the legacy text of a value to this column's Firebird type: numbers in the invariant
+    /// culture, dates as MM/dd/yyyy [HH:mm:ss], booleans as 1/0. A value that does not fit the
+    /// field exactly (too long, too many decimals, out of range, not parseable) goes to review
+    /// instead of being converted or truncated. Null, or isNull, binds NULL.
+    /// </summary>
+    internal FbParameter Parameter(string name, string? value, bool insert, bool isNull = false)
+    {
+        var parameter = new FbParameter { ParameterName = name };
+        SyncReviewException Invalid() => new("A synchronization value does not fit its destination field.") { Field = Name };
+        if (isNull || value is null) { parameter.FbDbType = Type is 14 or 37 ? FbDbType.VarChar : FbDbType.Text; parameter.Value = DBNull.Value; return parameter; }
+        var invariant = System.Globalization.CultureInfo.InvariantCulture;
+        switch (Type)
+        {
+            case 7 or 8 or 16:
+            {
+                if (!decimal.TryParse(value.Trim(), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, invariant, out var number)) throw Invalid();
+                var scaled = number * Pow10(Scale);
+                var limit = Type switch { 7 => (decimal)short.MaxValue, 8 => int.MaxValue, _ => long.MaxValue };
+                if (scaled != decimal.Truncate(scaled) || Math.Abs(scaled) > limit) throw Invalid();
+                if (Scale > 0) { parameter.FbDbType = FbDbType.Decimal; parameter.Value = number; }
+                else { parameter.FbDbType = Type switch { 7 => FbDbType.SmallInt, 8 => FbDbType.Integer, _ => FbDbType.BigInt }; parameter.Value = Type switch { 7 => (object)(short)number, 8 => (int)number, _ => (long)number }; }
+                return parameter;
+            }
+            case 10 or 27:
+                if (!double.TryParse(value.Trim(), System.Globalization.NumberStyles.Float, invariant, out var real)) throw Invalid();
+                parameter.FbDbType = Type == 10 ? FbDbType.Float : FbDbType.Double; parameter.Value = real; return parameter;
+            case 12 or 35:
+                if (!DateTime.TryParse(value.Trim(), invariant, System.Globalization.DateTimeStyles.None, out var date)) throw Invalid();
+                parameter.FbDbType = Type == 12 ? FbDbType.Date : FbDbType.TimeStamp; parameter.Value = Type == 12 ? date.Date : date; return parameter;
+            case 13:
+                if (!TimeSpan.TryParse(value.Trim(), invariant, out var time) || time < TimeSpan.Zero || time >= TimeSpan.FromDays(1)) throw Invalid();
+                parameter.FbDbType = FbDbType.Time; parameter.Value = time; return parameter;
+            case 23:
+                parameter.FbDbType = FbDbType.Boolean;
+                parameter.Value = value.Trim() switch { "1" or "TRUE" or "T" => true, "0" or "FALSE" or "F" => false, _ => throw Invalid() };
+                return parameter;
+            case 14 or 37:
+                if (value.Length > Length) throw Invalid();
+                parameter.FbDbType = Type == 14 ? FbDbType.Char : FbDbType.VarChar; parameter.Size = Length; parameter.Value = value; return parameter;
+            case 261 when Subtype == 1:
+                parameter.FbDbType = FbDbType.Text; parameter.Value = value; return parameter;
+            default:
+                // Binary and array content has no legacy text representation.
+                throw new SyncReviewException("The destination field type is not supported by synchronization.") { Field = Name };
+        }
+    }
     static decimal Pow10(int exponent)
     {
         decimal value = 1;
@@ -191,7 +238,7 @@ internal static class SyncLegacyPayload
                     command.CommandText = plan.Fields.Count == 0
                         ? "SELECT COUNT(*) FROM " + SyncFirebird.Quote(table) + predicate
                         : "UPDATE " + SyncFirebird.Quote(table) + " SET " +
-                            string.Join(",", plan.Fields.Select(x => SyncFirebird.Quote(x.Column.Name) + "=" + (x.Parameter?.ParameterName ?? x.Expression))) + predicate;
+                            string.Join(",", plan.Fields.Select(x => SyncFirebird.Quote(x.Column.Name) + "=" + (x.Parameter?.ParameterName ?? x.ExpressionValue))) + predicate;
                     planned?.Invoke(plan);
                     return command;
                 }

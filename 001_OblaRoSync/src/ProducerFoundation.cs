@@ -118,7 +118,7 @@ public sealed class SyncLogServerDestination : ISyncLogServerDestination
         await db.OpenAsync(cancellation);
         // The batch is written in one transaction on LOGSQL, so a failure for any record rolls
         // back every insert made before it.
-        await using var tx = SyncFirebird.Transaction(db, true, table: "LOGSQL");
+        await using var tx = SyncFirebird.Transaction(db, true, reservedTable: "LOGSQL");
         var columns = await SyncFirebird.ColumnsAsync(db, tx, "LOGSQL", cancellation);
         var xml = columns.Single(x => x.Name == "XML");
         var ids = new List<long>();

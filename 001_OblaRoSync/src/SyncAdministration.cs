@@ -205,6 +205,25 @@ public sealed class SyncAdministration
         }
     }
 
+    /// <summary>
+    /// Restores the clients, events and configured stations of the last saved snapshot; open
+    /// connections and the peak belong to the previous process and start empty. A missing or
+    /// unreadable file leaves the state empty.
+    /// </summary>
+    public void Load()
+    {
+        SyncAdminSnapshot? saved;
+        try { saved = File.Exists(PathName) ? JsonSerializer.Deserialize<SyncAdminSnapshot>(File.ReadAllText(PathName)) : null; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { return; }
+        if (saved is null) return;
+        lock (gate)
+        {
+            foreach (var client in (saved.Clients ?? []).Take(250)) clients[client.ClientId] = client;
+            foreach (var item in (saved.Events ?? []).Take(500).Reverse()) events.Enqueue(item);
+            stations = (saved.ConfiguredStations ?? []).Distinct().Order().ToArray();
+        }
+    }
+
     public void Save(long sequence)
     {
         // The snapshot is taken under the lock, but serialization and the file write happen

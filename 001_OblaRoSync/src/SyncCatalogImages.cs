@@ -11,7 +11,7 @@ internal static class SyncCatalogImages
         // Deletes need no download; any action other than INSERT or UPDATE is treated as an error
         // rather than skipped.
         if(change.Table!="ITEM_IMAGE"||change.Action=="DELETE")return null;if(change.Action is not("INSERT"or"UPDATE"))throw new IOException("The picture notification action is unsupported.");
-        if(!SyncLegacyPayload.Tags(change.Xml).TryGetValue("NAMEFILE",out var value))throw new IOException("The picture notification has no file name.");var name=CatalogItemImageRules.NormalizeName(value),directory="",path="";
+        if(!SyncLegacyPayload.Tags(change.Xml).TryGetValue("NAMEFILE",out var value))throw new IOException("The picture notification has no file name.");string name=CatalogItemImageRules.NormalizeName(value),directory="",path="";
         await using(var tx=SyncFirebird.Transaction(local,false))directory=await DirectoryAsync(local,tx,cancellation);path=CatalogItemImageRules.ResolveFile(directory,name);
         // A valid local copy of 1 to 5 MiB avoids a server round trip; if the cached bytes fail
         // validation, the server copy is fetched instead.

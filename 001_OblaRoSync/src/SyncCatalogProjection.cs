@@ -2,7 +2,7 @@ using System.Globalization;using OblaRo.Core;
 namespace OblaRo.Sync;
 internal static class SyncCatalogProjection
 {
- internal static (SyncColumn[] Columns,IReadOnlyList<object?[]> Rows,SyncSchemaPlan Plan) Project(string table,IReadOnlyList<SyncColumn> source,IReadOnlyList<SyncColumn> destination,string[] keys,IReadOnlyList<object?[]> rows)
+ internal static (SyncColumn[] Schema,IReadOnlyList<object?[]> Rows,SyncSchemaPlan Extra) Project(string table,IReadOnlyList<SyncColumn> source,IReadOnlyList<SyncColumn> destination,string[] keys,IReadOnlyList<object?[]> rows)
  {
   Dictionary<string,SyncColumn>destinationByName=destination.ToDictionary(c=>c.Name,StringComparer.Ordinal);
   // Every key must exist at the destination and be writable, or the rows could not be matched.

@@ -194,8 +194,8 @@ public sealed class SyncCatalogSnapshot(SyncRuntimeConfiguration configuration)
             {
                 requests.Add(relations.Kind switch
                 {
-                    CatalogItemRelationKind.SpecialCatalog => new Request("ITEMS_SPECIAL", "ID", itemId, "REPLACE"),
-                    CatalogItemRelationKind.VendorCodes => new Request("ITEMS_IVENDOR", "IDITEM", itemId, "REPLACE"),
+                    CatalogItemRelationKind.Promotions => new Request("ITEMS_SPECIAL", "ID", itemId, "REPLACE"),
+                    CatalogItemRelationKind.Vendors => new Request("ITEMS_IVENDOR", "IDITEM", itemId, "REPLACE"),
                     CatalogItemRelationKind.Modifiers => new Request("ITEMS_MODI", "IDITEM", itemId, "REPLACE"),
                     _ => throw new SyncReviewException("Unsupported replication relation.")
                 });
@@ -223,12 +223,12 @@ public sealed class SyncCatalogSnapshot(SyncRuntimeConfiguration configuration)
                 placement.Validate();
                 requests.Add(placement.Action switch
                 {
-                    RestaurantCatalogAction.Department => new Request("DPTO", "ID", placement.SubjectId, "UPDATE"),
-                    RestaurantCatalogAction.Section => new Request("SECTION", "ID", placement.SubjectId, "UPDATE"),
-                    RestaurantCatalogAction.RecipeRoute => new Request("ITEMS", "ID", placement.SubjectId, "UPDATE"),
-                    RestaurantCatalogAction.ProductModifier => new Request("ITEMS_MODI", "IDITEM", placement.ParentItemId,
+                    RestaurantCatalogAction.ShowDepartment => new Request("DPTO", "ID", placement.SubjectId, "UPDATE"),
+                    RestaurantCatalogAction.ShowSection => new Request("SECTION", "ID", placement.SubjectId, "UPDATE"),
+                    RestaurantCatalogAction.MoveItem => new Request("ITEMS", "ID", placement.SubjectId, "UPDATE"),
+                    RestaurantCatalogAction.LinkModifierClass => new Request("ITEMS_MODI", "IDITEM", placement.ParentItemId,
                         "INSERT") { RestaurantChildId = placement.SubjectId },
-                    RestaurantCatalogAction.ModifierPlacement => new Request("TOMODIFIER", "CODMENU", placement.ModifierClassId,
+                    RestaurantCatalogAction.AddModifierItem => new Request("TOMODIFIER", "CODMENU", placement.ModifierClassId,
                         "INSERT") { RestaurantChildId = placement.SubjectId },
                     _ => throw new SyncReviewException("Unsupported restaurant catalog placement.")
                 });

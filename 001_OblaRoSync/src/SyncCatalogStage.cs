@@ -20,7 +20,7 @@ sealed class SyncCatalogStage:IDisposable
   // before the review exception stops staging.
   foreach(var row in rows){if(row.Length!=columns.Length)throw new InvalidDataException("Invalid staged catalog width.");foreach(var value in row)Write(writer,value);if(file.Position>256L*1024*1024)throw new SyncReviewException("The initial catalog exceeds the bounded staging size. Prepare a verified replica snapshot."){Table=table};}
   writer.Flush();}
- internal (SyncColumn[] Columns,string[] Keys,IReadOnlyList<object[]> Rows) Read(string table)
+ internal (SyncColumn[] Schema,string[] Keys,IReadOnlyList<object[]> Rows) Read(string table)
  {file.Position=offsets[table];using var reader=new BinaryReader(file,System.Text.Encoding.UTF8,true);var columns=JsonSerializer.Deserialize<SyncColumn[]>(reader.ReadString())!;var keys=JsonSerializer.Deserialize<string[]>(reader.ReadString())!;
   var count=reader.ReadInt32();var rows=new List<object[]>(count);for(var i=0;i<count;i++){var row=new object[columns.Length];for(var j=0;j<row.Length;j++)row[j]=Read(reader);rows.Add(row);}return(columns,keys,rows);}
  /// <summary>

@@ -19,7 +19,7 @@ public sealed record SyncClientResult(long AppliedSequence, int AppliedChanges, 
 
 public sealed record SyncClientProgress(long Sequence, string State, string Table, string Field, string Message, int Completed = 0, int Total = 0);
 
-public sealed class SyncClientEngine
+public sealed partial class SyncClientEngine
 {
 	public event Action<SyncClientProgress>? Progress;
 	public event Action? RestaurantConfigurationChanged;

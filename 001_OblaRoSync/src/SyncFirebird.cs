@@ -28,7 +28,7 @@ internal static class SyncFirebird
         return new FbConnection(builder.ToString());
     }
 
-    internal static FbTransaction Transaction(FbConnection connection, bool write, string? reservedTable = null,
+    internal static FbTransaction Transaction(FbConnection connection, bool write = true, string? reservedTable = null,
         string? additionalTable = null)
     {
         var options = new FbTransactionOptions { TransactionBehavior =

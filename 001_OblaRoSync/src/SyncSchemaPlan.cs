@@ -2,6 +2,7 @@ using System.Data.Common;
 using System.Globalization;
 using System.Text.Json;
 using FirebirdSql.Data.FirebirdClient;
+using OblaRo.Core;
 
 namespace OblaRo.Sync;
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
@@ -90,6 +91,118 @@ public sealed partial class CustomerScreenClient : IAsyncDisposable
             return await completion.Task;
         }
         finally { registration.Dispose(); }
+    }
+
+    /// <summary>
+    /// Starts the screen with its layout and MSI path, waits for READY, then sends the newest
+    /// frame, a PING every 5 seconds and the queued checkouts. A failed session restarts the
+    /// process after 15 seconds.
+    /// </summary>
+    private async Task RunAsync()
+    {
+        try
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                Process? child = null;
+                try
+                {
+                    var startInfo = new ProcessStartInfo(executable)
+                    {
+                        UseShellExecute = false, CreateNoWindow = true,
+                        RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                        StandardInputEncoding = new UTF8Encoding(false), StandardOutputEncoding = Encoding.UTF8,
+                        WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(executable))!
+                    };
+                    startInfo.ArgumentList.Add("--layout");
+                    startInfo.ArgumentList.Add(layout.ToString(CultureInfo.InvariantCulture));
+                    if (!string.IsNullOrWhiteSpace(msiPath)) { startInfo.ArgumentList.Add("--msi-path"); startInfo.ArgumentList.Add(msiPath); }
+                    Volatile.Write(ref state, "Starting");
+                    child = Process.Start(startInfo) ?? throw new IOException("The customer screen could not start.");
+                    child.ErrorDataReceived += (_, _) => { };
+                    child.BeginErrorReadLine();
+                    if (!(await ReadAsync(child, TimeSpan.FromSeconds(30))).StartsWith("READY\t", StringComparison.Ordinal))
+                        throw new IOException("Unexpected customer screen startup response.");
+                    Volatile.Write(ref state, "Active");
+                    CustomerScreenFrame? shown = null;
+                    var nextHeartbeat = DateTimeOffset.UtcNow.AddSeconds(5);
+                    while (!stop.IsCancellationRequested)
+                    {
+                        if (checkout.Reader.TryRead(out var work))
+                        {
+                            if (work.TryStart()) await RunCheckoutAsync(child, work);
+                            nextHeartbeat = DateTimeOffset.UtcNow.AddSeconds(5);
+                            continue;
+                        }
+                        if (Volatile.Read(ref latest) is { } frame && !ReferenceEquals(frame, shown))
+                        {
+                            var id = Interlocked.Increment(ref sequence).ToString(CultureInfo.InvariantCulture);
+                            await SendAsync(child, "FRAME\t" + id + "\t" + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(frame)), stop.Token);
+                            if (await ReadAsync(child, TimeSpan.FromSeconds(5)) != "OK\t" + id)
+                                throw new IOException("The customer screen did not confirm the current frame.");
+                            shown = frame;
+                            nextHeartbeat = DateTimeOffset.UtcNow.AddSeconds(5);
+                        }
+                        else if (DateTimeOffset.UtcNow >= nextHeartbeat)
+                        {
+                            await SendAsync(child, "PING", stop.Token);
+                            if (await ReadAsync(child, TimeSpan.FromSeconds(5)) != "PONG")
+                                throw new IOException("The customer screen heartbeat was not confirmed.");
+                            nextHeartbeat = DateTimeOffset.UtcNow.AddSeconds(5);
+                        }
+                        await Task.Delay(100, stop.Token);
+                    }
+                }
+                catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
+                catch (Exception error)
+                {
+                    Volatile.Write(ref state, "Not active");
+                    PaidSaleDiagnostics.Record("CustomerScreen.Session", Guid.Empty, "", "Retry", error);
+                }
+                finally
+                {
+                    if (child is not null)
+                    {
+                        // Closing standard input ends the screen's read loop, which closes its
+                        // window. After 2 seconds the process is killed.
+                        try { child.StandardInput.Close(); } catch (Exception) { }
+                        try { await child.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(2)); }
+                        catch (Exception) { try { if (!child.HasExited) child.Kill(true); } catch (Exception) { } }
+                        child.Dispose();
+                    }
+                }
+                await Task.Delay(TimeSpan.FromSeconds(15), stop.Token);
+            }
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        finally
+        {
+            Volatile.Write(ref state, "Stopped");
+            FailQueuedCheckouts(new IOException("The customer screen is stopped. This checkout request was not sent."));
+        }
+    }
+
+    /// <summary>
+    /// Sends one CHECKOUT under the request's id and completes the caller with the validated
+    /// RESULT. A failure also ends the session, since the screen's state is then unknown.
+    /// </summary>
+    private async Task RunCheckoutAsync(Process child, CheckoutWork work)
+    {
+        try
+        {
+            var id = work.Request.RequestId.ToString("N");
+            await SendAsync(child, "CHECKOUT\t" + id + "\t" + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(work.Request)), stop.Token);
+            var line = await ReadCheckoutAsync(child, work, id);
+            var result = JsonSerializer.Deserialize<CustomerScreenCheckoutResult>(Convert.FromBase64String(line.Split('\t')[2]))
+                ?? throw new InvalidDataException("The customer screen returned an empty checkout result.");
+            result.Validate(work.Request);
+            work.Completion.TrySetResult(result);
+        }
+        catch (Exception error)
+        {
+            work.Completion.TrySetException(error);
+            throw;
+        }
     }
 
     private void FailQueuedCheckouts(Exception error)

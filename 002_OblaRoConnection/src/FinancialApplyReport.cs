@@ -13,7 +13,7 @@ namespace OblaRo.Connection;
 internal sealed record FinancialApplyReport(int AppliedRows, IReadOnlyList<FinancialOmission> Omissions, IReadOnlyList<int>? WrittenRows = null,
     IReadOnlyDictionary<int, string[]>? WrittenFields = null)
 {
-    internal SyncOperationOutcome Outcome => Omissions.Count == 0 ? SyncOperationOutcome.Complete : AppliedRows == 0 ? SyncOperationOutcome.NoChanges : SyncOperationOutcome.Partial;
+    internal SyncOperationOutcome Outcome => Omissions.Count == 0 ? SyncOperationOutcome.Committed : AppliedRows == 0 ? SyncOperationOutcome.Ignored : SyncOperationOutcome.ProcessedWithOmissions;
     internal IReadOnlyList<SyncOperationOmission>? PublicOmissions => Omissions.Count == 0 ? null : Omissions.Select(x => new SyncOperationOmission(x.Reason, x.Table, x.Field, x.Count)).ToArray();
     internal static FinancialApplyReport Empty => new(0, Array.Empty<FinancialOmission>());
     internal FinancialApplyReport Applied(int rowIndex = -1, SaleSqlInsert? row = null)

@@ -101,7 +101,7 @@ public static class FirebirdCloseoutWritePlan
         Add("Q_TIP", tipAmounts.Length);
         AddNumber("T_TIP", tipAmounts.Sum());
         // Any eWIC refund count or amount stops the close before anything is written.
-        if (totals.Tenders.Any(x => x.Kind == TenderKind.WicEbt &&
+        if (totals.Tenders.Any(x => x.Kind == TenderKind.Ewic &&
                                     (x.RefundCount != 0 || x.Refunds != 0m)))
         {
             throw new SaleConflictException(
@@ -203,29 +203,29 @@ public static class FirebirdCloseoutWritePlan
             (TenderKind.Credit, "CREDIT"),
             (TenderKind.Debit, "DEBIT"),
             (TenderKind.EbtCash, "EBTCASH"),
-            (TenderKind.WicEbt, queued ? "WIC" : "EWIC"),
-            (TenderKind.Ebt, "EBT")
+            (TenderKind.Ewic, queued ? "WIC" : "EWIC"),
+            (TenderKind.EbtFood, "EBT")
         })
         {
             // Plain Wic tenders are folded into the WicEbt row, so both land in one set of
             // columns.
             var cards = totals.Tenders.Where(x => x.Kind == kind ||
-                                                  kind == TenderKind.WicEbt && x.Kind == TenderKind.Wic)
+                                                  kind == TenderKind.Ewic && x.Kind == TenderKind.Wic)
                 .ToArray();
             Add($"Q_{suffix}", cards.Sum(x => x.SaleCount));
-            AddNumber($"T_{suffix}", cards.Sum(x => queued && kind != TenderKind.WicEbt ? x.Net : x.Sales));
+            AddNumber($"T_{suffix}", cards.Sum(x => queued && kind != TenderKind.Ewic ? x.Net : x.Sales));
             Add($"Q_R{suffix}", cards.Sum(x => x.RefundCount));
             AddNumber($"T_R{suffix}", cards.Sum(x => x.Refunds));
         }
         var account = totals.Tenders.SingleOrDefault(x => x.Kind == TenderKind.Account);
         Add("Q_ACC", account?.SaleCount ?? 0);
         AddNumber("T_ACC", account?.Sales ?? 0m);
-        var tender1 = totals.Tenders.SingleOrDefault(x => x.Kind == TenderKind.Store);
+        var tender1 = totals.Tenders.SingleOrDefault(x => x.Kind == TenderKind.StoreCredit);
         Add("QTENDER1", tender1?.SaleCount ?? 0);
         AddNumber("TTENDER1", tender1?.Sales ?? 0m);
         Add("QRTENDER1", tender1?.RefundCount ?? 0);
         AddNumber("TRTENDER1", tender1?.Refunds ?? 0m);
-        var points = totals.Tenders.SingleOrDefault(x => x.Kind == TenderKind.StorePoints);
+        var points = totals.Tenders.SingleOrDefault(x => x.Kind == TenderKind.Reward);
         // Points count goes through AddNumber to match its decimal pre-fill.
         AddNumber("Q_POINT", points?.SaleCount ?? 0);
         AddNumber("T_POINT", points?.Sales ?? 0m);
@@ -234,7 +234,7 @@ public static class FirebirdCloseoutWritePlan
         AddNumber("T_STCRE", store?.Sales ?? 0m);
         Add("Q_RSTCRE", store?.RefundCount ?? 0);
         AddNumber("T_RSTCRE", store?.Refunds ?? 0m);
-        var gift = totals.Tenders.SingleOrDefault(x => x.Kind == TenderKind.GiftCard);
+        var gift = totals.Tenders.SingleOrDefault(x => x.Kind == TenderKind.Gift);
         Add("Q_GIFT", gift?.SaleCount ?? 0);
         AddNumber("T_GIFT", gift?.Sales ?? 0m);
         Add("Q_RGIFT", gift?.RefundCount ?? 0);

@@ -34,7 +34,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             foreach (string candidate in PosPriceCheck.Candidates(code, rules.Flag))
             {
                 var byPlu = await Query(db, tx, prefix + "WHERE BARCODE=@code", cancellation, ("code", candidate));
-                if (byPlu.Count > 0) return ToPriceCheck(One(byPlu, "price-check barcode"));
+                if (byPlu.Count > 0) return ToPriceCheckItem(One(byPlu, "price-check barcode"));
             }
 
             // The auxiliary table is searched with the code as entered, not with the candidate
@@ -44,7 +44,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             Row auxRow = One(aux, "price-check auxiliary barcode");
             // An auxiliary barcode whose item is archived or missing gives null, not an error.
             var rows = await Query(db, tx, prefix + "WHERE ID=@id", cancellation, ("id", auxRow.Int("ID")));
-            return rows.Count == 0 ? null : ToPriceCheck(One(rows, "price-check item"));
+            return rows.Count == 0 ? null : ToPriceCheckItem(One(rows, "price-check item"));
         }, cancellation);
 
     public async Task<IReadOnlyList<PosCustomer>> FindCustomersAsync(string namePrefix, CancellationToken cancellation = default)
@@ -109,29 +109,29 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
         string invoice = ReceiptReturn.Reference(reference);
         // The attached local source is consulted first. Only when it returns null is the sales
         // database read.
-        if (wz is not null && await wz.ReadAsync(invoice, cancellation) is { } local) return local;
+        if (localReceipts is not null && await localReceipts.ReadAsync(invoice, cancellation) is { } local) return local;
         // Without a sales database address, a receipt that is not held locally cannot be read.
-        if (wy is null) throw new InvalidOperationException("The sales database connection is not configured.");
+        if (salesAddress is null) throw new InvalidOperationException("The sales database connection is not configured.");
         return await Read(async (db, tx) =>
         {
             var rows = await Query(db, tx, "SELECT ID,DESCRIP,BARCODE,QTY,PRICE,PRICEEXT,TAXVALUE,CANT,DELI FROM DETSALE WHERE NUMINV=@invoice", cancellation, ("invoice", invoice));
             // Receipt line numbers start at 1 and follow the row order returned by the query.
             return new ReturnReceipt(invoice, rows.Select((row, i) => new ReceiptSaleLine(i + 1, row.Int("ID"), row.Text("DESCRIP"), row.Text("BARCODE"), row.Number("QTY"), row.Number("PRICE"), row.Number("PRICEEXT"), row.Number("TAXVALUE"), row.Number("CANT"), row.Int("DELI"))).ToArray());
-        }, cancellation, wy);
+        }, cancellation, salesAddress);
     }
 
     /// <summary>
     /// A later call replaces any source attached earlier.
     /// </summary>
-    public void AttachLocalReceipts(ILocalReceiptSource source) => wz = source ?? throw new ArgumentNullException(nameof(source));
+    public void AttachLocalReceipts(ILocalReceiptSource source) => localReceipts = source ?? throw new ArgumentNullException(nameof(source));
 
     private async Task<T> Read<T>(Func<FbConnection, FbTransaction, Task<T>> action, CancellationToken cancellation, FirebirdAddress? target = null)
     {
         // An explicit target, such as the sales database, overrides the catalog address.
-        var databaseAddress = target ?? ww;
+        var databaseAddress = target ?? address;
         databaseAddress!.Validate();
         // The five-second timeout bounds how long the till waits on an unreachable server.
-        var b = new FbConnectionStringBuilder { DataSource = databaseAddress.Host, Port = databaseAddress.Port, Database = databaseAddress.Database, UserID = wx.User, Password = wx.Password, Dialect = 3, Charset = "NONE", ServerType = FbServerType.Default, ConnectionTimeout = 5, Pooling = true };
+        var b = new FbConnectionStringBuilder { DataSource = databaseAddress.Host, Port = databaseAddress.Port, Database = databaseAddress.Database, UserID = credentials.User, Password = credentials.Password, Dialect = 3, Charset = "NONE", ServerType = FbServerType.Default, ConnectionTimeout = 5, Pooling = true };
         try
         {
             await using var db = new FbConnection(b.ConnectionString);
@@ -181,7 +181,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
         int discount = r.Int("NOTDISCOUNT");
         // The kiosk columns may be absent from the row; an absent column or any value other than 1
         // means hidden. FPRICE1 stays null when the column is absent or null.
-        return new PosProduct(id, barcode, name, department, section, category, cost, presentations, foodStamp, wic, deli, quantityAsk, priceAsk, controlled, tax1, tax2, tax3, tax4, tax5, mix, kds, addPlusTax, kit, minimumAge, sectionCharge, offers, taskGroup, picture: picture, pointBonus: bonus, kitchen: kitchen, vendor: vendor, selection: selection, family: family, notDiscount: discount)
+        return new PosProduct(id, barcode, name, department, section, category, cost, presentations, foodStamp, wic, deli, quantityAsk, priceAsk, controlled, tax1, tax2, tax3, tax4, tax5, mix, kds, addPlusTax, kit, minimumAge, sectionCharge, offers, taskGroup, Image: picture, PointBonus: bonus, Kitchen: kitchen, Vendor: vendor, Division: selection, Family: family, NoDiscount: discount)
         {
             SectionTouchVisible = r.Values.TryGetValue("KIOSK_SECTION_VISIBLE", out object? sectionVisible) && Convert.ToInt32(sectionVisible, CultureInfo.InvariantCulture) == 1,
             DepartmentTouchVisible = r.Values.TryGetValue("KIOSK_TOUCH_VISIBLE", out object? departmentVisible) && Convert.ToInt32(departmentVisible, CultureInfo.InvariantCulture) == 1,
@@ -249,7 +249,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
         string kind = "(CASE WHEN IO.ICOMBO>0 THEN 'Combo pass – enter Mix order' ELSE CASE WHEN IO.DISCOUNT=32 THEN 'Special – local' ELSE 'Special – supplier' END END)";
         // Only offers active on today's date and within today's time window are listed, cheapest
         // first.
-        return (await Query(db, tx, "SELECT " + select + ",IO.DSTARTING,IO.DENDING,IO.HSTARTING,IO.HENDING" + optional + ",ITEMS.BARCODE,ITEMS.DESCRIP," + kind + " AS KIND FROM ITEMS_OFFERS IO JOIN ITEMS ON ITEMS.ID=IO.ID WHERE IO.OFFERIN=0 AND (IO.DISCOUNT=32 OR (IO.DISCOUNT=1 AND IO.ICOMBO>0)) AND CURRENT_DATE BETWEEN IO.DSTARTING AND IO.DENDING AND CURRENT_TIME BETWEEN IO.HSTARTING AND IO.HENDING ORDER BY IO.FINAL,ITEMS.DESCRIP", cancellation)).Select(r => new CustomerScreenSpecial(r.Text("BARCODE"), r.Text("DESCRIP"), r.Number("FINAL"), r.Text("KIND"), IntOrNull(r, "ICOMBO"), r.NullableDate("DSTARTING"), r.NullableDate("DENDING"), r.NullableTime("HSTARTING"), r.NullableTime("HENDING"), IntOrNull(r, "LIMIT"))).ToArray();
+        return (await Query(db, tx, "SELECT " + select + ",IO.DSTARTING,IO.DENDING,IO.HSTARTING,IO.HENDING" + optional + ",ITEMS.BARCODE,ITEMS.DESCRIP," + kind + " AS KIND FROM ITEMS_OFFERS IO JOIN ITEMS ON ITEMS.ID=IO.ID WHERE IO.OFFERIN=0 AND (IO.DISCOUNT=32 OR (IO.DISCOUNT=1 AND IO.ICOMBO>0)) AND CURRENT_DATE BETWEEN IO.DSTARTING AND IO.DENDING AND CURRENT_TIME BETWEEN IO.HSTARTING AND IO.HENDING ORDER BY IO.FINAL,ITEMS.DESCRIP", cancellation)).Select(r => new CustomerScreenSpecial(r.Text("DESCRIP"), r.Text("BARCODE"), r.Number("FINAL"), "", r.Text("KIND")) { OfferQuantity = IntOrNull(r, "ICOMBO") is int combo and > 0 ? combo : 1, PurchaseLimit = IntOrNull(r, "LIMIT") ?? 0 }).ToArray() as IReadOnlyList<CustomerScreenSpecial>;
     }, cancellation);
     /// <summary>
     /// Both a CLR null and DBNull map to null.
@@ -262,8 +262,8 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
     private static string FingerprintEmployeeFilter(FingerprintPurpose purpose) => purpose switch
     {
         FingerprintPurpose.Enrollment => "e.ID>0 AND e.POS=1",
-        FingerprintPurpose.MixEmployee => "e.ID>0 AND e.POS=1 AND e.OCCUPATION BETWEEN 1 AND 2",
-        FingerprintPurpose.ClockIn => "e.ID>0 AND e.CLOCKTIME=1",
+        FingerprintPurpose.Manager => "e.ID>0 AND e.POS=1 AND e.OCCUPATION BETWEEN 1 AND 2",
+        FingerprintPurpose.TimeClock => "e.ID>0 AND e.CLOCKTIME=1",
         _ => throw new ArgumentOutOfRangeException(nameof(purpose))
     };
 
@@ -282,9 +282,9 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
     {
         // A station number outside 1 to 99 throws, so even the enabled check fails instead of
         // returning false.
-        if (xa is not (>= 1 and <= 99))
+        if (fingerprintStation is not (>= 1 and <= 99))
             throw new InvalidOperationException("The fingerprint reader is not bound to this station.");
-        var rows = await Query(db, tx, "SELECT FIRST 2 OFFBOFFICE FROM STATION WHERE ID=@station", cancellation, ("station", xa!.Value));
+        var rows = await Query(db, tx, "SELECT FIRST 2 OFFBOFFICE FROM STATION WHERE ID=@station", cancellation, ("station", fingerprintStation!.Value));
         // The result is true only for exactly one station row with OFFBOFFICE equal to 1; a
         // missing station reads as disabled.
         return rows.Count == 1 && rows[0].Int("OFFBOFFICE") == 1;

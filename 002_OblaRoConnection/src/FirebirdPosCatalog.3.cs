@@ -116,9 +116,9 @@ public sealed partial class FirebirdPosCatalog :
             foreach (var group in groups)
             {
                 // Expanded and collapsed choices count together toward the per-group limit.
-                if (group.ExpandedOptions.Count + group.CollapsedOptions.Count > PosModifierEditor.MaximumOptions)
+                if (group.Options.Count > PosModifierEditor.MaximumOptions)
                     throw new InvalidOperationException("A product modifier group has too many choices.");
-                foreach (var option in group.ExpandedOptions.Concat(group.CollapsedOptions))
+                foreach (var option in group.Options)
                 {
                     // A code shorter than the editor minimum or longer than the table key limit
                     // cannot be a valid lookup key.
@@ -131,7 +131,7 @@ public sealed partial class FirebirdPosCatalog :
                         "A product modifier code appears more than once in the loaded tree.");
                     // Nested product modifiers are walked one level deeper, so the depth limit
                     // also bounds recursion.
-                    if (option.Product != null) walk(option.Product.OptionalModifiers, depth + 1);
+                    walk(option.Groups, depth + 1);
                 }
             }
         }
@@ -160,7 +160,7 @@ public sealed partial class FirebirdPosCatalog :
                 cancellation.ThrowIfCancellationRequested();
                 // FIRST 2 detects a duplicate TOITEM row for the option ID. Only exactly one row
                 // is accepted.
-                var rows = await Query(db, tx, "SELECT FIRST 2 PRICE_MOD FROM TOITEM WHERE IDMENU=@id", cancellation, ("id", option.Id));
+                var rows = await Query(db, tx, "SELECT FIRST 2 PRICE_MOD FROM TOITEM WHERE IDMENU=@id", cancellation, ("id", option.ItemId));
                 if (rows.Count != 1) throw new InvalidOperationException(
                     "An assigned Kiosk extra no longer has exactly one modifier price.");
                 // The stored price must follow the same range and two-decimal rule as the tree

@@ -4,10 +4,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using FirebirdSql.Data.FirebirdClient;
-using POSLinkAdmin;
-using POSLinkCore;
-using POSLinkSemiIntegration;
-using POSLinkUart;
 using OblaRo.Core;
 namespace OblaRo.Connection;
 
@@ -40,9 +36,12 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             : "0";
         // The count uses the same joins and predicate as the page query, so the total matches the
         // rows paged through; DISTINCT keeps joined duplicates from inflating it.
+        return Read((db, tx) => SearchProductsPageAsync(db, tx, page, alias, predicate, search, parameters, cancellation), cancellation);
+#if LEGACY_SCHEMA // another version's 50-row page with a total count; PosProductSearchPage is (Items, HasMore)
         return Read(async (db, tx) => new PosProductSearchPage(Convert.ToInt32(await Scalar(db, tx, $"SELECT COUNT(DISTINCT i.ID) FROM ITEMS i JOIN DPTO d ON d.NUM=i.DPTO JOIN SECTION s ON s.ID=i.SECTION WHERE {predicate}", parameters), CultureInfo.InvariantCulture), (await Query(db, tx, $"""
 SELECT FIRST 50 SKIP {page * 50} i.*,im.EXTENSION,im.LASTUPDATE,d.TYPE AS DEPARTMENT_TYPE,d.GROUPBY AS DEPARTMENT_GROUPBY,d.PRINT AS DEPARTMENT_PRINT,d.VIEWPOS AS DEPARTMENT_VIEWPOS,d.CANDISCONT AS DEPARTMENT_CANDISCONT,d.TARE AS DEPARTMENT_TARE,d.LBS AS DEPARTMENT_LBS,d.P01_AMOUNT AS DEPARTMENT_P01_AMOUNT,d.P01PERCENT AS DEPARTMENT_P01PERCENT,d.IN_WEIGHT AS DEPARTMENT_IN_WEIGHT,d.ENDIGIT AS DEPARTMENT_ENDIGIT,d.NUMSTART AS DEPARTMENT_NUMSTART,d.NUMEND AS DEPARTMENT_NUMEND,s.DESCRIP AS SECTION_DESCRIP,s.PICTURE AS SECTION_PICTURE,COALESCE(s.VIEW_POS,0) AS SECTION_VIEW_POS,c.DESCRIP AS CLASS_DESCRIP,COALESCE((SELECT FIRST 1 A.PRESENT FROM ITEMS_AUX A WHERE A.ID=i.ID AND TRIM(A.BARCODE)=TRIM(i.BARCODE)),0) AS SEARCH_PRESENTATION,CASE WHEN COALESCE(i.FLGCODE,0)=0 AND TRIM(COALESCE(im.FLGCODE,''))='' THEN '' WHEN COALESCE(i.FLGCODE,0)=0 THEN CAST(im.FLGCODE AS VARCHAR(16)) ELSE CAST(i.FLGCODE AS VARCHAR(16)) END AS SEARCH_REFERENCE,{alias} AS PRICE_ORDER FROM ITEMS i JOIN DPTO d ON d.NUM=i.DPTO JOIN SECTION s ON s.ID=i.SECTION LEFT JOIN CLASS_ITEM c ON c.ID=i.ITEMCLASS LEFT JOIN ITEMS_MAIN im ON im.BARCODE=i.BARCODE WHERE {predicate} ORDER BY PRICE_ORDER,COALESCE(NULLIF(TRIM(i.PLU),''),i.BARCODE),i.CODE,i.BARCODE
 """, parameters)).Select(row => new PosProductSearchRow(Product(row) with { SelectedPresentation = row.Int("SEARCH_PRESENTATION") }, row.Text("SEARCH_REFERENCE"))).ToArray()), cancellation);
+#endif
     }
 
     private static PriceCheckItem ToPriceCheckItem(Row row) => new(row.Text("BARCODE"), row.Text("DESCRIP"), row.Number("PRICE1"), row.Int("FOODSTAMP") != 0, row.Int("WIC") != 0, row.Int("TAXABLE") != 0);

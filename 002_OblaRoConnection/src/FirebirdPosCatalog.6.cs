@@ -24,7 +24,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
     /// invalid.
     /// </summary>
     private async Task<PosInstallation> FetchAsync(
-        FirebirdClient db, FbTransaction tx, int station, bool cashierPresentation, InstallationScope scope,
+        FbConnection db, FbTransaction tx, int station, bool cashierPresentation, InstallationScope scope,
         CancellationToken cancellation)
     {
         scope.Station = station;
@@ -99,7 +99,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             ? FirebirdPosCatalog.One(await FirebirdPosCatalog.Query(db, tx,
                 "SELECT FIRST 2 GRATITUDEFEE FROM SETUP", cancellation), "SETUP").Number("GRATITUDEFEE")
             : 0m;
-        RestaurantGratuity.Validate(new RestaurantGratuityPolicy(gratuityFee));
+        RestaurantGratuity.Validate(new RestaurantGratuityPolicy(gratuityFee, 0));
         int logoutTimeSeconds = setupColumns.Any(x => x.Text("NAME") == "LOGOUTTIME")
             ? FirebirdPosCatalog.One(await FirebirdPosCatalog.Query(db, tx,
                 "SELECT FIRST 2 LOGOUTTIME FROM SETUP", cancellation), "SETUP").Int("LOGOUTTIME")
@@ -218,7 +218,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
                 FirebirdPosCatalog.AlaCarteHomeMenusSql(itemAccess, departmentAccess,
                     await CatalogArchive.Active(db, tx, "SECTION", "s", cancellation)),
                 cancellation)).Select(x => x.Int("IDMENU"))];
-            menus = [.. menus.Where(x => x.CodMenu != 0 || groupedHomeIds.Contains(x.Id))];
+            menus = [.. menus.Where(x => x.Parent != 0 || groupedHomeIds.Contains(x.Id))];
             PosMenu[] linkedMenus = menus;
             PosSection[] linkedDepartments = [.. departments.Select(x => new PosSection(x.Int("ID"), x.Text("DESCRIP"))
                 { Image = x.Text("PICTURE") })];

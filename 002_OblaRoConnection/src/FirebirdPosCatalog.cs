@@ -12,7 +12,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
     readonly FirebirdAddress address;
     readonly FirebirdSessionCredentials credentials;
     readonly FirebirdAddress salesAddress;
-    readonly ILocalReceiptSource localReceipts;
+    ILocalReceiptSource localReceipts;
     readonly int? fingerprintStation;
 
     decimal valueFeeC;
@@ -39,14 +39,14 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
 
     public Task<IReadOnlyList<PosMenu>> MenuItemsAsync(PosProductListSource source, CancellationToken cancellation = default)
     {
-        if (source.Kind == PosProductListKind.Pos)
+        if (source.Kind == PosProductListKind.LegacyMenu)
             return MenuItemsAsync(source.Id, false, cancellation);
 
-        if (source.Kind is PosProductListKind.AlaCarteCombined or PosProductListKind.AlaCarteDepartment)
+        if (source.Kind is PosProductListKind.DepartmentWithSections or PosProductListKind.Department)
         {
             // The combined list needs a section as well as the department; a missing section is
             // rejected before any query runs.
-            if (source.Kind == PosProductListKind.AlaCarteCombined && source.RelatedSectionId is null)
+            if (source.Kind == PosProductListKind.DepartmentWithSections && source.RelatedSectionId is null)
                 throw new ArgumentException("The related section identity is required.", nameof(source));
 
             return Read<IReadOnlyList<PosMenu>>(async (db, tx) =>
@@ -54,7 +54,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
                 var activeItems = await CatalogArchive.Active(db, tx, "ITEMS", "i", cancellation);
                 var activeDepartment = await CatalogArchive.Active(db, tx, "DPTO", "d", cancellation);
                 var activeSection = await CatalogArchive.Active(db, tx, "SECTION", "s", cancellation);
-                var rows = source.Kind == PosProductListKind.AlaCarteDepartment
+                var rows = source.Kind == PosProductListKind.Department
                     ? await Query(db, tx, AlaCarteDepartmentSql(activeItems, activeDepartment, activeSection), cancellation,
                         ("department", source.Id))
                     : await Query(db, tx, AlaCarteCombinedSql(activeItems, activeDepartment, activeSection), cancellation,
@@ -159,30 +159,30 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
     /// </summary>
     static string OperationColumn(PosOperation operation) => operation switch
     {
-        PosOperation.Cancellation => "OP1",
+        PosOperation.CancelSale => "OP1",
         PosOperation.NoSale => "OP2",
         PosOperation.BaseMinus => "OP3",
         PosOperation.BasePlus => "OP4",
-        PosOperation.Devolution => "OP6",
-        PosOperation.PettyCash => "OP7",
-        PosOperation.Discount => "OP9",
+        PosOperation.ReturnSale => "OP6",
+        PosOperation.PaidOut => "OP7",
+        PosOperation.DiscountItem => "OP9",
         PosOperation.RemovePayment => "OP10",
-        PosOperation.Percent => "OP11",
+        PosOperation.DiscountSale => "OP11",
         PosOperation.Void => "OP12",
         PosOperation.Modify => "OP13",
         PosOperation.ClosePos => "OP14",
-        PosOperation.Report => "OP15",
-        PosOperation.PriceOverride => "OP16",
+        PosOperation.RegisterReport => "OP15",
+        PosOperation.Price => "OP16",
         PosOperation.ModifyPrice => "OP18",
-        PosOperation.ModifyItem => "OP19",
+        PosOperation.Description => "OP19",
         PosOperation.Payment => "OP20",
         PosOperation.VoidServiceCharge => "OP36",
         PosOperation.VoidByDescription => "OP34",
         PosOperation.VoidByDepartment => "OP35",
-        PosOperation.Tax => "OP5",
-        PosOperation.QuantityPrefix => "OP8",
+        PosOperation.RemoveSaleTax => "OP5",
+        PosOperation.Quantity => "OP8",
         PosOperation.OpenDrawer => "OP17",
-        PosOperation.ReprintReceipt => "OP21",
+        PosOperation.ReprintTicket => "OP21",
         PosOperation.VoidReceipt => "OP24",
         PosOperation.ReprintX => "OP33",
         PosOperation.PrintZReport => "OP23",
@@ -285,13 +285,13 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
                 Command("S_ENABLED"), Command("S_DISABLED")) { FlowCode = station.Int("S_FLOW"),
                 NcrVariant = ncr });
         if (station.Int("SCALE") == 1)
-            inputs.Add(new PosSerialInput(Port("SC_"), PosSerialRole.OnDemandScale, "", "", 1, "W\r",
+            inputs.Add(new PosSerialInput(Port("SC_"), PosSerialRole.Scale, "", "", 1, "W\r",
                 "", "") { FlowCode = station.Int("SC_FLOW") });
         // Scale type 2 uses the same port and request as type 1 but reads a status reply before
         // the weight.
         if (station.Int("SCALE") == 2)
-            inputs.Add(new PosSerialInput(Port("SC_"), PosSerialRole.OnDemandScale, "", "", 1, "W\r",
-                "", "") { FlowCode = station.Int("SC_FLOW"), Protocol = PosSerialProtocol.StatusThenWeight });
+            inputs.Add(new PosSerialInput(Port("SC_"), PosSerialRole.Scale, "", "", 1, "W\r",
+                "", "") { FlowCode = station.Int("SC_FLOW"), Protocol = PosSerialProtocol.CasPdii });
         var issues = new System.Collections.Generic.List<string>();
         // Unsupported scanner or scale types add no input; they are reported as issues instead,
         // joined with " · ", and the issue text is null when there are none.

@@ -260,7 +260,7 @@ public sealed partial class FirebirdSaleGateway
         // the result.
         return header with
         {
-            Result = header.Result == comparison.Result ? header.Result : CommercialReviewResult.Mismatch,
+            Result = header.Result == comparison.Result ? header.Result : CommercialReviewResult.Different,
             ObservedHash = CommercialSaleRules.Fingerprint((header.ObservedHash, comparison.ObservedHash))
         };
     }

@@ -26,39 +26,39 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         else if (queuedServerTarget is not null) throw new SaleConflictException("Use the authenticated sale queue for this connection.");
         // The header is posted before the details, so each part requires its own pending state and
         // a call for the other part is refused.
-        var expected = part is SalePostingPart.Header ? SalePostingState.PendingHeader : SalePostingState.PendingDetail;
+        var expected = part is SalePostingPart.Main ? SalePostingState.Ready : SalePostingState.MainCommitted;
         if (posting.State != expected) throw new SaleConflictException("The receipt is not ready for this database operation.");
         var plan = FirebirdSaleWritePlan.Create(posting);
         if (queued is not null)
             return await BeginQueuedPostingAsync(posting, part, queued, plan, cancellation);
         // The header goes to the main database and the detail rows go to the sales database, each
         // in its own transaction.
-        FirebirdAddress endpoint = part is SalePostingPart.Header ? main : sales;
+        FirebirdAddress endpoint = part is SalePostingPart.Main ? main : sales;
         var connection = NewConnection(endpoint);
         FbTransaction? transaction = null;
         try {
             await connection.OpenAsync(cancellation);
             // The inventory exception schema is prepared before the transaction starts, because
             // the locked table list below includes its table.
-            if (part is SalePostingPart.Header && plan.Inventory.Count > 0)
+            if (part is SalePostingPart.Main && plan.Inventory.Count > 0)
                 await EnsureInventoryExceptionSchema(connection, cancellation);
-            var table = part == SalePostingPart.Header ? "HEADSALE" : "DETSALE";
+            var table = part == SalePostingPart.Main ? "HEADSALE" : "DETSALE";
             // Every table the header or detail write touches is reserved when the transaction
             // starts, so another posting waits here instead of failing halfway through the sale.
             var tables = new Dictionary<string, FbTransactionBehavior> {[table] = FbTransactionBehavior.LockWrite | FbTransactionBehavior.Protected};
             if (queued is not null) tables[SaleQueueMarker] = FbTransactionBehavior.LockWrite | FbTransactionBehavior.Protected;
-            if (part is SalePostingPart.Header && plan.Inventory.Count > 0) {
+            if (part is SalePostingPart.Main && plan.Inventory.Count > 0) {
                 tables["ITEMS"] = FbTransactionBehavior.LockRead | FbTransactionBehavior.Protected;
                 tables["ITEMS_BAL"] = FbTransactionBehavior.LockWrite | FbTransactionBehavior.Protected;
                 tables["GALAXY_SYNC_INV_OMIT"] = FbTransactionBehavior.LockWrite | FbTransactionBehavior.Protected;
             }
-            if (part is SalePostingPart.Header && EwicPayments.HasApplied(posting.Sale.Snapshot))
+            if (part is SalePostingPart.Main && EwicPayments.HasApplied(posting.Sale.Snapshot))
                 tables["EWICTRANS"] = FbTransactionBehavior.LockWrite | FbTransactionBehavior.Protected;
-            if (part is SalePostingPart.Header && posting.Sale.Snapshot.Header.LegacyOrder is not null)
+            if (part is SalePostingPart.Main && posting.Sale.Snapshot.Header.LegacyOrder is not null)
                 tables["NTABLE"] = FbTransactionBehavior.LockWrite | FbTransactionBehavior.Protected;
-            if (part is SalePostingPart.Header && posting.Sale.Snapshot.Header.Customer?.Id is > 0)
+            if (part is SalePostingPart.Main && posting.Sale.Snapshot.Header.Customer?.Id is > 0)
                 tables["DETFACLI"] = FbTransactionBehavior.LockWrite | FbTransactionBehavior.Protected;
-            if (part is SalePostingPart.Header && posting.Sale.Tenders.Any(x => x.Kind is TenderKind.StoreCredit))
+            if (part is SalePostingPart.Main && posting.Sale.Tenders.Any(x => x.Kind is TenderKind.StoreCredit))
                 tables["SCREDIT"] = FbTransactionBehavior.LockWrite | FbTransactionBehavior.Protected;
             // Read-committed with record versions lets the checks see rows committed by others,
             // and the five-second wait bounds how long a blocked posting holds the cashier before
@@ -73,7 +73,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             if (queued is not null) {
                 // Queued data can come from a different Legacy release without schema/code synchronization.
                 var fields = await FirebirdCompatibleInsert.ReadFieldsAsync(connection, transaction, table, cancellation);
-                plan = part is SalePostingPart.Header ? plan with {Header = FirebirdCompatibleInsert.Adapt(plan.Header, fields, "NUMINV")}
+                plan = part is SalePostingPart.Main ? plan with {Header = FirebirdCompatibleInsert.Adapt(plan.Header, fields, "NUMINV")}
                     : plan with {Details = plan.Details.Select(x => FirebirdCompatibleInsert.Adapt(x, fields)).ToArray()};
             }
             if (queued is not null &&
@@ -86,7 +86,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             if (await Count(connection, transaction, $"SELECT COUNT(*) FROM {table} WHERE NUMINV=@value", posting.Receipt.Invoice,
                     cancellation) != 0)
                 throw new SaleConflictException($"This invoice already exists in {table}. Its contents were preserved; the payment was not resent.");
-            if (part is SalePostingPart.Header) {
+            if (part is SalePostingPart.Main) {
                 var header = posting.Sale.Snapshot.Header;
                 // Only a SETUP row with NOUPDATE unset or zero allows immediate posting; any other
                 // count means the installation defers posting and this receipt must not be written

@@ -35,7 +35,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         string[]? record = null;
         CatalogItem? item = null;
         string activity;
-        if (action == RestaurantCatalogAction.AddStore)
+        if (action == RestaurantCatalogAction.ShowDepartment)
         {
             if (department != 0 || section != 0 || parent != 0 || classId != 0)
             {
@@ -53,7 +53,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                 throw new SaleConflictException("This menu is already visible.");
             }
         }
-        else if (action == RestaurantCatalogAction.AddSection)
+        else if (action == RestaurantCatalogAction.ShowSection)
         {
             if (department <= 0 || section != 0 || parent != 0 || classId != 0)
             {
@@ -127,9 +127,9 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         else
         {
             if (department != 0 || section != 0 || parent <= 0 ||
-                (action == RestaurantCatalogAction.AttachExistingModifier &&
+                (action == RestaurantCatalogAction.LinkModifierClass &&
                     classId != 0) ||
-                (action == RestaurantCatalogAction.AddStoreModifier &&
+                (action == RestaurantCatalogAction.AddModifierItem &&
                     classId <= 0))
             {
                 throw new ArgumentException(
@@ -140,11 +140,11 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             // For attaching, id is the modifier class itself; for adding an option, id is the item
             // and classId names the class it joins.
             int desiredClass = action ==
-                RestaurantCatalogAction.AttachExistingModifier ?
+                RestaurantCatalogAction.LinkModifierClass ?
                 id : classId;
             record = await PlacementClass(db, tx, desiredClass, ct);
             before["class"] = [record];
-            if (action == RestaurantCatalogAction.AttachExistingModifier)
+            if (action == RestaurantCatalogAction.LinkModifierClass)
             {
                 List<string[]> links = await PlacementRows(db, tx,
                     "SELECT IDITEM,IDMODIFIER,DESCRIP FROM ITEMS_MODI WHERE IDITEM=@id",
@@ -219,10 +219,10 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             CopyPlacementState(before);
         switch (action)
         {
-            case RestaurantCatalogAction.AddStore:
+            case RestaurantCatalogAction.ShowDepartment:
                 after["department"][0][2] = "1";
                 break;
-            case RestaurantCatalogAction.AddSection:
+            case RestaurantCatalogAction.ShowSection:
                 after["section"][0][3] = "1";
                 break;
             case RestaurantCatalogAction.MoveItem:
@@ -236,7 +236,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                 PlacementItemState(after, "item", moved);
                 break;
             }
-            case RestaurantCatalogAction.AttachExistingModifier:
+            case RestaurantCatalogAction.LinkModifierClass:
                 // The link or option is appended only if absent, so when allowExisting lets a
                 // duplicate through, after matches before instead of holding the row twice.
                 if (!after["links"].Any(row =>
@@ -248,7 +248,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                         record![1]]);
                 }
                 break;
-            case RestaurantCatalogAction.AddStoreModifier:
+            case RestaurantCatalogAction.AddModifierItem:
                 if (!after["options"].Any(row =>
                     PlacementInt(row[1]) == id))
                 {

@@ -12,7 +12,7 @@ namespace OblaRo.Connection;
 
 public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatalogItemGateway, ICommercialCloseGateway, ICommercialSaleGateway, IPaidOutGateway, ICommercialRecoveryGateway, ILegacyNamedOrderGateway, IStationMaintenanceGateway
 {
-    public async Task SavePendingAsync(CatalogItemSave save, Action cancelled, CancellationToken cancellation)
+    public async Task CancelUnsentCatalogItemAsync(CatalogItemSave save, Action cancelled, CancellationToken cancellation = default)
     {
         CatalogItemSaveRules.Validate(save);
         // Only an online save from this same target that has not completed can be discarded here.
@@ -62,6 +62,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         return await SaveAplDownload(stream, destination, Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath)), cancellation);
     }
 
+#if LEGACY_SCHEMA // another product's search over skus/articles tables; nothing calls it
     public async Task<IReadOnlyList<CatalogItemChoice>> SearchCatalogItemsAsync(string field, string prefix, int? department, CancellationToken cancellation)
     {
         field = (field ?? "").Trim().ToUpperInvariant();
@@ -86,4 +87,5 @@ SELECT FIRST 25 skus.id,coalesce(articles.code,CAST(skus.id AS VARCHAR(31))),tri
         }
         finally { if(transaction is not null) await transaction.DisposeAsync(); }
     }
+#endif
 }

@@ -12,6 +12,9 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
     /// Returns at most 100 matches ordered by description then ID; only DPTO and SECTION rows carry
     /// tax and kitchen settings, and only SECTION rows carry a markup.
     /// </summary>
+    public Task<IReadOnlyList<CatalogItemChoice>> FindCatalogItemChoicesAsync(string field, string prefix, CancellationToken cancellation = default, int? department = null) =>
+        SearchCatalogChoices(field, prefix, department, cancellation);
+
     private async Task<IReadOnlyList<CatalogItemChoice>> SearchCatalogChoices(string field, string prefix, int? department, CancellationToken cancellation)
     {
         // Maps the requested field to its table: KDS reads CONTDEP, MIX reads MIXMATCH, ADDPLUSTAX

@@ -13,7 +13,7 @@ public sealed partial class FirebirdSaleGateway :
     ICommercialRecoveryGateway,
     ILegacyNamedOrderGateway
 {
-    public async Task<CatalogItemContext> GetCatalogContextAsync(CatalogItem? item, CancellationToken cancellation)
+    public async Task<CatalogItemContext> ReadCatalogItemContextAsync(CatalogItem? item, CancellationToken cancellation)
     {
         // Each pair maps an item field to the table holding its label; KDS, ADDPLUSTAX and MIX
         // read tables whose names differ from the field.
@@ -73,6 +73,7 @@ public sealed partial class FirebirdSaleGateway :
         return new CatalogItemContext(values, sectionTaxPercent);
     }
 
+#if LEGACY_SCHEMA // older copy of SearchItemsAsync (.19); nothing calls it
     public async Task<CatalogItemSearchPage> SearchCatalogItemsAsync(
         string? query, int page, CatalogItemSearch mode, CancellationToken cancellation)
     {
@@ -117,4 +118,5 @@ public sealed partial class FirebirdSaleGateway :
         }
     }
 
+#endif
 }

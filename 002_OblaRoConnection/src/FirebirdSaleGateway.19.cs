@@ -10,8 +10,8 @@ namespace OblaRo.Connection;
 
 public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatalogItemGateway, ICommercialCloseGateway, ICommercialSaleGateway, IPaidOutGateway, ICommercialRecoveryGateway, ILegacyNamedOrderGateway, IStationMaintenanceGateway {
 
-  public async Task<CatalogItemSearchPage> SearchItemsAsync(string query,
-      int page, CatalogItemSearch mode, CancellationToken cancellation = default) {
+  public async Task<CatalogItemSearchPage> ReadCatalogItemsPageAsync(string query,
+      CatalogItemSearch mode, int page, CancellationToken cancellation = default) {
     // Trimming and upper-casing happen before the length check, so the 60-character limit applies
     // to the normalized text.
     query = query.Trim().ToUpperInvariant();

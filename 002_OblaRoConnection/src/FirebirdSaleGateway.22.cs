@@ -119,13 +119,15 @@ public sealed partial class FirebirdSaleGateway :
     /// Returns null when no acknowledgement exists for this client, operation and part, and throws
     /// when one exists but disagrees with the envelope.
     /// </summary>
-    private async Task<QueuedPartReceipt?> ReadQueuedPartReceiptAsync(
+    private async Task<QueuedPartReceipt?> ReadSaleQueueReceipt(
         FbConnection db,
         FbTransaction tx,
-        CommercialSaleEnvelope e,
+        CommercialSaleEnvelope? e,
         SalePostingPart part,
         CancellationToken cancellation)
     {
+        // A posting from the till itself has no queue envelope and so no acknowledgement.
+        if (e is null) return null;
         await using FbCommand q = new("SELECT CLIENT_TARGET,SERVER_TARGET,PAYLOAD_HASH,NUMINV,COMMITTED_AT,APPLY_REPORT FROM GALAXY_SYNC_SALE_ACK WHERE CLIENT_ID=@client AND OPERATION_ID=@op AND PART=@part", db, tx) { CommandTimeout = 10 };
         q.Parameters.AddWithValue("@client", e.ClientId);
         q.Parameters.AddWithValue("@op", e.OperationId.ToString());

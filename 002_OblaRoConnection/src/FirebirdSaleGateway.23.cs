@@ -15,7 +15,7 @@ public sealed partial class FirebirdSaleGateway :
     ICatalogItemGateway,
     ILegacyNamedOrderGateway
 {
-    public async Task<int> CreateNamedOrderAsync(string name,
+    public async Task<int> ReserveNamedOrderNumberAsync(string name,
         CancellationToken cancellation)
     {
         name = NamedOrderRules.Name(name);

@@ -13,7 +13,7 @@ public sealed partial class FirebirdSaleGateway :
     IPaidOutGateway,
     IStationMaintenanceGateway
 {
-    async Task<CatalogItemImageSaved> SaveCatalogItemImageAsync(int station, int cashier, string name, byte[] bytes, string directory, CancellationToken cancellation)
+    async Task<CatalogItemImageSaved> SaveCatalogImageBytesAsync(string name, byte[] bytes, string directory, int station, int cashier, CancellationToken cancellation)
     {
         if (!Online || station <= 0 || cashier <= 0)
             throw new InvalidOperationException("Use the original authorized online Items session.");

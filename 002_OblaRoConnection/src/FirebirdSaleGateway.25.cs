@@ -5,7 +5,7 @@ using OblaRo.Core;
 namespace OblaRo.Connection;
 
 public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatalogItemGateway, ICommercialCloseGateway, ICommercialSaleGateway, IPaidOutGateway, ICommercialRecoveryGateway, ILegacyNamedOrderGateway, IStationMaintenanceGateway {
-    public async Task<int> SaveCatalogItemAsync(
+    private async Task<int> SaveCatalogInventoryAsync(
         CatalogItemSave save,
         Action<int> prepared,
         CancellationToken cancellation)
@@ -78,7 +78,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             if (savedId <= 0) {
                 throw new SaleConflictException("The existing adjustment trigger did not assign a valid receipt number.");
             }
-            var procedure = inventory.Direction == InventoryDirection.Entry ? "ITEM_QTY_ADD" : "ITEM_QTY_LESS";
+            var procedure = inventory.Direction == InventoryDirection.Add ? "ITEM_QTY_ADD" : "ITEM_QTY_LESS";
             await using (var quantity = new FbCommand(
                 $"EXECUTE PROCEDURE {procedure}(@item,@quantity)",
                 connection,
@@ -89,13 +89,13 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             }
             var columns = inventory.Reason switch {
                 InventoryReason.Theft => (Stock: "QTHEFT", Cost: "TTHEFT"),
-                InventoryReason.Personal => (Stock: "QUSE", Cost: "TUSE"),
+                InventoryReason.StoreUse => (Stock: "QUSE", Cost: "TUSE"),
                 _ => (Stock: "QGEN", Cost: "TGEN")
             };
             // Only plain adjustments that remove stock subtract from the totals; theft and
             // personal-use losses add positively to their columns even when they remove stock.
-            var sign = inventory.Reason == InventoryReason.Adjustment
-                && inventory.Direction == InventoryDirection.Exit
+            var sign = inventory.Reason == InventoryReason.General
+                && inventory.Direction == InventoryDirection.Subtract
                     ? -1
                     : 1;
             await using (var snapshot = new FbCommand(

@@ -19,7 +19,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
    // Both LOYALTY_CUS and SEQ are reserved for writing up front, so the duplicate check, number
    // assignment and insert see no concurrent member writes; waits give up after five seconds.
    await using var transaction = connection.BeginTransaction(new FbTransactionOptions {
-    TransactionBehavior = FbTransactionBehavior.Wait | FbTransactionBehavior.Write | FbTransactionBehavior.VerbTime | FbTransactionBehavior.IgnoreLimbo,
+    TransactionBehavior = FbTransactionBehavior.Wait | FbTransactionBehavior.Write,
     WaitTimeout = TimeSpan.FromSeconds(5),
     LockTables = new Dictionary<string, FbTransactionBehavior> {
      ["LOYALTY_CUS"] = FbTransactionBehavior.Protected | FbTransactionBehavior.LockWrite,

@@ -16,6 +16,7 @@ public sealed partial class FirebirdSaleGateway :
     ILegacyNamedOrderGateway,
     IStationMaintenanceGateway
 {
+#if LEGACY_SCHEMA // another version's choice search over a different ITEMS layout (DESCRIPT, DEPARTMENT, TYPE); FindCatalogItemChoicesAsync is in .16
     public async Task<IReadOnlyList<CatalogItemChoice>> FindCatalogItemChoicesAsync(string field, string prefix, CancellationToken cancellation = default, int? department = null)
     {
         List<string> fields = [
@@ -147,6 +148,8 @@ public sealed partial class FirebirdSaleGateway :
         return values.AsReadOnly();
     }
 
+#endif
+#if LEGACY_CATALOG_SAVE // another version's item save and cancel (CatalogItemSave.Item/Original/OpeningStock); the newer ones are in .26 and .15
     public async Task<int> SaveCatalogItemAsync(
         CatalogItemSave save,
         Action<int> prepared,
@@ -372,6 +375,7 @@ public sealed partial class FirebirdSaleGateway :
         await tx.CommitRetainingAsync(cancellation);
     }
 
+#endif
     /// <summary>
     /// Table reservations are taken when the transaction starts, so conflicting writers wait up to
     /// five seconds instead of failing midway. New items also reserve SEQ for writing. Opening
@@ -757,21 +761,21 @@ public sealed partial class FirebirdSaleGateway :
     }
     static string RelationTable(CatalogItemRelationKind kind) => kind switch
     {
-        CatalogItemRelationKind.Promotion => "ITEMS_SPECIAL",
-        CatalogItemRelationKind.Vendor => "ITEMS_IVENDOR",
-        CatalogItemRelationKind.Modifier => "ITEMS_MODI",
+        CatalogItemRelationKind.Promotions => "ITEMS_SPECIAL",
+        CatalogItemRelationKind.Vendors => "ITEMS_IVENDOR",
+        CatalogItemRelationKind.Modifiers => "ITEMS_MODI",
         _ => throw new ArgumentException("Choose a supported item relation.")
     };
     /// <summary>
     /// Promotions link to the item through ID; vendors and modifiers link through IDITEM.
     /// </summary>
-    static string RelationParentColumn(CatalogItemRelationKind kind) => kind == CatalogItemRelationKind.Promotion
+    static string RelationParentColumn(CatalogItemRelationKind kind) => kind == CatalogItemRelationKind.Promotions
         ? "ID" : "IDITEM";
     static int RelationRows(CatalogItemRelations value, CatalogItemRelationKind kind) => kind switch
     {
-        CatalogItemRelationKind.Promotion => value.Promotions.Count,
-        CatalogItemRelationKind.Vendor => value.Vendors.Count,
-        CatalogItemRelationKind.Modifier => value.Modifiers.Count,
+        CatalogItemRelationKind.Promotions => value.Promotions.Count,
+        CatalogItemRelationKind.Vendors => value.Vendors.Count,
+        CatalogItemRelationKind.Modifiers => value.Modifiers.Count,
         _ => throw new ArgumentException("Choose a supported item relation.")
     };
 }

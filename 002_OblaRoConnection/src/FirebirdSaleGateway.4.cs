@@ -55,7 +55,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         if (fingerprintEmployee is null) command.Parameters.Add("@key", FbDbType.VarChar, 20).Value = code; else command.Parameters.Add("@id", FbDbType.Integer).Value = fingerprintEmployee.Value;
         await using FbDataReader r = await command.ExecuteReaderAsync(cancellation);
         if (!await r.ReadAsync(cancellation)) throw new InvalidOperationException("The key is incorrect or time clock is not enabled for this employee.");
-        EmployeeTimeCard result = new(Convert.ToInt32(r.GetValue(0)), r.GetString(1).Trim(), Convert.ToInt32(r.GetValue(2)));
+        EmployeeTimeCard result = new(Convert.ToInt32(r.GetValue(0)), r.GetString(1).Trim(), Convert.ToInt32(r.GetValue(2)), null);
         // A second matching row is an error, not a first-match pick, so a key shared by two
         // employees never clocks in either of them.
         if (await r.ReadAsync(cancellation)) throw new InvalidOperationException("This time-clock key matches more than one employee. A supervisor must review it.");

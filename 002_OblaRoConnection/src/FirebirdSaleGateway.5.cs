@@ -11,7 +11,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
     {
         // The gift card check runs only when a gift card tender is present, and the eWIC check
         // runs only when an eWIC tender is present.
-        if (posting.Sale.Tenders.Any(x => x.Kind == TenderKind.GiftCard))
+        if (posting.Sale.Tenders.Any(x => x.Kind == TenderKind.Gift))
             await RequireManualGift(db, tx, cancellation);
         if (posting.Sale.Tenders.Any(x => x.Kind == TenderKind.Ewic))
         {
@@ -88,6 +88,14 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
     private FirebirdAddress NamedOrderRoute() => orderOnline == false ? main : orderOnline == true ? Online ? main : remoteMain : Online ? main : remoteMain;
     private static object Identity(FirebirdAddress address) => new { Host = address.Host.Trim().ToUpperInvariant(), address.Port, Database = address.Database.Trim() };
     public Task<ICommercialPostingTransaction> BeginAsync(CommercialSalePosting posting, SalePostingPart part, CancellationToken cancellation = default) => BeginPostingAsync(posting, part, null, cancellation);
+    internal Task<ICommercialPostingTransaction> BeginPostingAsync(CommercialSalePosting posting, SalePostingPart part, CommercialSaleEnvelope? queued, CancellationToken cancellation = default)
+    {
+        ArgumentNullException.ThrowIfNull(posting);
+        // The header goes to the main database and the detail rows to the sales database, each
+        // in its own transaction that the caller commits.
+        return PrepareCommercialSaleAsync(posting, FirebirdSaleWritePlan.Create(posting), queued, part, cancellation);
+    }
+#if LEGACY_POSTING // another version's posting path (SaleSqlBuilder, CommercialToggles, ...); kept out of the build
     internal async Task<ICommercialPostingTransaction> BeginPostingAsync(CommercialSalePosting posting, SalePostingPart part, CommercialSaleEnvelope queued, CancellationToken cancellation = default)
     {
         FirebirdAddress address = part == SalePostingPart.Main ? main : sales;
@@ -156,6 +164,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         }
         catch (FbException error) { throw new IOException(ConnectionDiagnostics.Humanize(error)); }
     }
+#endif
     private static async Task<int> Count(FbConnection db, FbTransaction tx, string sql, object value, CancellationToken cancellation) { await using FbCommand command = new(sql, db, tx) { CommandTimeout = 5 }; command.Parameters.AddWithValue("@value", value); return Convert.ToInt32(await command.ExecuteScalarAsync(cancellation)); }
     private static async Task<InventoryLock> LockInventory(FbConnection db, FbTransaction tx, IReadOnlyList<int> ids, CancellationToken cancellation)
     {

@@ -27,7 +27,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                 throw new InvalidOperationException("The eWIC program no longer exists in BackOffice.");
             // The vendor and BIN list are compared with what the caller loaded, so credentials are
             // not used for a program that was edited meanwhile.
-            if (reader.GetInt32(0) != program.VendorId || reader.GetInt32(1) != program.BinList)
+            if (Text(reader, 0) != program.VendorId.Trim() || Text(reader, 1) != program.BinList.Trim())
                 throw new InvalidOperationException("The eWIC program changed. Reopen APL Download.");
             site = reader.GetString(2); user = reader.GetString(3);
             password = reader.GetString(4); directory = reader.GetString(5);
@@ -224,10 +224,29 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
     {
         // Station is limited to 1–99, matching the two-character STATION parameter used when
         // looking the record up.
-        if (operation.State != EwicPaymentState.Closed || operation.Response is null || station is < 1 or > 99)
+        if (operation.State != EwicPaymentState.Applied || operation.Response is null || station is < 1 or > 99)
             throw new InvalidOperationException("Only applied, confirmed eWIC approvals can be recorded on the server.");
         EwicPayments.ValidateRequest(operation);
         EwicPayments.ValidateApproval(operation, operation.Response);
+        EwicPaymentResponse response = operation.Response;
+        DateTimeOffset at = operation.CreatedAt;
+        // One approval row, then one row per approved item. Every row carries the same columns
+        // (the comparison below needs one field list), keyed by invoice, station and terminal
+        // reference so the rows of one approval are found together.
+        string stationText = station.ToString("00", CultureInfo.InvariantCulture);
+        DateTime day = new(at.Year, at.Month, at.Day);
+        string time = at.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+        SaleSqlInsert Row(int cashier, decimal amount, string approval, string customer, string expires, string program,
+            string upc, string method, double total) => new("EWICTRANS", [
+            sql("INVOICE", operation.Invoice), sql("STATION", stationText), sql("REF", response.Payment.Reference),
+            sql("CASHIER", cashier), sql("AMOUNT", amount), sql("APPNO", approval), sql("CUSTNO", customer),
+            sql("CUSTEXTIME", expires), sql("PROGRAM", program), sql("DATE_", day), sql("TIMING", time),
+            sql("UPC", upc), sql("DEPART", "0"), sql("METHOD", method), sql("PROCTOT", total), sql("MAKETOT", total)]);
+        return new[] { Row(operation.Cashier, response.Payment.ApprovedAmount, response.Payment.Authorization, operation.LastFour,
+                response.Expires?.ToString("MMyy", CultureInfo.InvariantCulture) ?? "", operation.Program.Description, "", "", 0.0) }
+            .Concat(response.Items.Select(x => Row(0, 0m, "", "", "", "", x.Upc, x.Indicator, x.Amount == 0 ? 0.0 : (double)-x.Amount)))
+            .ToArray();
+#if LEGACY_SCHEMA // another version's eWIC response shape (Summary, Customer, RecognitionValue)
         EwicPaymentResponse response = operation.Response;
         DateTimeOffset at = operation.CreatedAt;
         return new SaleSqlInsert[] { new("A", null, new List<SaleSqlValue>
@@ -251,6 +270,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             sql("VUPC", null),
             sql("TAX1LESSEXPCURRENT", x.EligibleAmount == 0 ? 0.0 : (double)-x.EligibleAmount),
         }))).ToArray();
+#endif
     }
     static async Task<FirebirdPostingComparison> CompareEwic(FbConnection db, FbTransaction tx,
         IReadOnlyList<SaleSqlInsert> expected, CancellationToken cancellation)
@@ -287,7 +307,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         FirebirdPostingComparison comparison = await CompareEwic(db, tx, expected, cancellation);
         // An identical existing record means an earlier attempt already committed, so a retry
         // succeeds without inserting duplicates.
-        if (comparison.Result == CommercialReviewResult.Committed) return;
+        if (comparison.Result == CommercialReviewResult.Matching) return;
         // A partial or different record is never overwritten or completed; it is left for
         // reconciliation and the card must not be charged again.
         if (comparison.Result != CommercialReviewResult.Missing)

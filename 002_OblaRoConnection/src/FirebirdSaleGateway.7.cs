@@ -285,6 +285,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         }
     }
 
+#if LEGACY_POSTING // another version's queued posting path (nextSale, writeSalePosting, ...); kept out of the build
     private async Task<ICommercialPostingTransaction?> BeginQueuedPostingAsync(
         CommercialSalePosting posting, SalePostingPart part, CommercialSaleEnvelope queued,
         FirebirdSaleWritePlan plan, CancellationToken cancellation)
@@ -369,6 +370,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         }
     }
 
+#endif
     public async Task<bool> ReadCardReceiptSuppressedAsync(CancellationToken cancellation = default)
     {
         await using FbConnection db = NewConnection(main);
@@ -413,5 +415,5 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
     }
 
     public Task<ReceiptDevice> ReadKitchenDeviceAsync(int station, CancellationToken cancellation = default) =>
-        ReadKitchenDeviceAsync(station, KitchenRoute.HotFood, cancellation);
+        ReadKitchenDeviceAsync(station, KitchenRoute.First, cancellation);
 }

@@ -137,7 +137,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             await using var r = await cmd.ExecuteReaderAsync(cancellation);
             if (!await r.ReadAsync(cancellation))
                 throw new InvalidDataException("Store settings are missing.");
-            var branding = new ReceiptBranding(Text(r, 0), Text(r, 1));
+            var branding = new ReceiptBranding(Text(r, 0), null, Text(r, 1), []);
             if (await r.ReadAsync(cancellation))
                 throw new InvalidDataException("Store settings are duplicated.");
             return branding;
@@ -165,7 +165,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             await db.OpenAsync(cancellation);
             await using var tx = ReadTransaction(db);
             using var cmd = new FbCommand(
-                "SELECT FIRST 2 PRINTER,PRINTCUT,PRINTER_CUTSTR FROM STATION " +
+                "SELECT FIRST 2 PRINTERNAME,PRINTER,PRINTCUT,PRINTER_CUTSTR FROM STATION " +
                 "WHERE ID=@id",
                 db,
                 tx)
@@ -181,7 +181,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                 0,
                 !r.IsDBNull(2) && Convert.ToInt32(r.GetValue(2)) == 1,
                 "",
-                Text(r, 2));
+                Text(r, 3));
             if (await r.ReadAsync(cancellation))
                 throw new InvalidDataException("The station receipt device configuration is duplicated.");
             return device;
@@ -204,7 +204,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         var plan = FirebirdSaleWritePlan.Create(posting);
         // Detail rows are sorted by their NOLINE value so they line up with the query's ORDER BY
         // NOLINE. The comparison then pairs rows by position.
-        IReadOnlyList<SaleSqlInsert> expected = part == CommercialReviewPart.Header
+        IReadOnlyList<SaleSqlInsert> expected = part == CommercialReviewPart.Main
             ? new[] { plan.Header }
             : plan.Details.OrderBy(x => Convert.ToInt32(x.Values
                 .Single(v => v.Column == "NOLINE").Value)).ToArray();
@@ -212,7 +212,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         // credit, the named order and eWIC are checked only on the header, and each only when the
         // snapshot actually uses it.
         return ReviewRows(
-            part == CommercialReviewPart.Header ? main : sales,
+            part == CommercialReviewPart.Main ? main : sales,
             expected,
             "NUMINV",
             posting.Receipt.Invoice,
@@ -221,12 +221,12 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             part,
             CommercialSaleRules.Fingerprint(posting),
             cancellation,
-            part == CommercialReviewPart.Header &&
+            part == CommercialReviewPart.Main &&
                 posting.Sale.Snapshot.Header.StoreCredit is { Issue: true } &&
                 StoreCredits.Applied(posting.Sale.Snapshot) > 0M ? posting : null,
-            part == CommercialReviewPart.Header
+            part == CommercialReviewPart.Main
                 ? posting.Sale.Snapshot.Header.LegacyOrder : null,
-            part == CommercialReviewPart.Header &&
+            part == CommercialReviewPart.Main &&
                 EwicPayments.HasApplied(posting.Sale.Snapshot)
                     ? posting : null);
     }
@@ -239,7 +239,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         // uncertain closeout worth reviewing.
         if (register.Number.TargetId != TargetId ||
             close.Report.Register.Number != register.Number ||
-            register.State != CommercialRegisterState.Submitting)
+            register.State != CommercialRegisterState.CommitStarted)
             throw new SaleConflictException(
                 "This register does not have an uncertain confirmation on this connection.");
         return ReviewRows(
@@ -249,7 +249,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             close.Number,
             null,
             register.Number.RegisterId,
-            CommercialReviewPart.Closeout,
+            CommercialReviewPart.Close,
             CommercialRecoveryRules.CloseHash(register, close),
             cancellation);
     }
@@ -352,10 +352,10 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                     // A Match is downgraded to Conflict when an applied eWIC operation does not
                     // match. An eWIC Conflict always forces Conflict. Any other sale result is
                     // left as it was.
-                    if ((result.Result == CommercialReviewResult.Match &&
-                            operationComparison.Result != CommercialReviewResult.Match) ||
-                        operationComparison.Result == CommercialReviewResult.Conflict)
-                        result = result with { Result = CommercialReviewResult.Conflict };
+                    if ((result.Result == CommercialReviewResult.Matching &&
+                            operationComparison.Result != CommercialReviewResult.Matching) ||
+                        operationComparison.Result == CommercialReviewResult.Different)
+                        result = result with { Result = CommercialReviewResult.Different };
                     // The observed hash is re-fingerprinted once per applied operation, nesting
                     // the previous hash. The final value therefore covers the sale rows and every
                     // eWIC comparison, in snapshot order.
@@ -462,7 +462,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             await using var tx = ReadTransaction(db);
             string sql;
             string required;
-            if (action == RestaurantCatalogAction.Department)
+            if (action == RestaurantCatalogAction.ShowDepartment)
             {
                 // Departments, sections and items are filtered by the archive rule that
                 // CatalogArchive returns for each table. Modifiers instead use XACTIVE directly.
@@ -473,7 +473,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                     required + " AND UPPER(DESCRIP) CONTAINING @query " +
                     "ORDER BY DESCRIP,ID";
             }
-            else if (action == RestaurantCatalogAction.Section)
+            else if (action == RestaurantCatalogAction.ShowSection)
             {
                 required = await CatalogArchive.Active(db, tx, "SECTION", "", cancellation);
                 // A department of 0 lists sections from all departments. A positive value adds the
@@ -483,7 +483,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                     (department > 0 ? " AND DPTO=@department" : "") +
                     " ORDER BY DESCRIP,ID";
             }
-            else if (action == RestaurantCatalogAction.Modifier)
+            else if (action == RestaurantCatalogAction.LinkModifierClass)
                 sql = "SELECT FIRST 100 ID,DESCRIP,0,0,XACTIVE FROM MODIFIER " +
                     "WHERE COALESCE(XACTIVE,0)=1 AND UPPER(DESCRIP) CONTAINING @query " +
                     "ORDER BY DESCRIP,ID";
@@ -501,7 +501,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             c.Parameters.Add("@query", FbDbType.VarChar, 60).Value = query.Trim().ToUpperInvariant();
             // @department is added only when the Section SQL refers to it. An extra parameter
             // would not match the statement.
-            if (action == RestaurantCatalogAction.Section && department > 0)
+            if (action == RestaurantCatalogAction.ShowSection && department > 0)
                 c.Parameters.Add("@department", FbDbType.Integer).Value = department;
             var result = new List<RestaurantCatalogChoice>();
             await using var r = await c.ExecuteReaderAsync(cancellation);
@@ -535,8 +535,8 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             await using var tx = ReadTransaction(db);
             // Only the placement is returned. Any other output of BuildPlacement is discarded, and
             // nothing is written here.
-            return (await BuildPlacement(db, tx, action, selectedId, department,
-                section, parentItemId, modifierClassId, cancellation)).Placement;
+            return (await PlacementPlanAsync(db, tx, selectedId, action, department,
+                section, parentItemId, modifierClassId, false, null, cancellation)).Placement;
         }
         finally
         {
@@ -559,17 +559,17 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             // action throws before any query runs.
             var sql = placement.Action switch
             {
-                RestaurantCatalogAction.Department =>
+                RestaurantCatalogAction.ShowDepartment =>
                     "SELECT COUNT(*) FROM DPTO WHERE ID=@id AND VIEWPOS=1",
-                RestaurantCatalogAction.Section =>
+                RestaurantCatalogAction.ShowSection =>
                     "SELECT COUNT(*) FROM SECTION WHERE ID=@id " +
                     "AND DPTO=@department AND VIEW_POS=1",
-                RestaurantCatalogAction.StoreProduct =>
+                RestaurantCatalogAction.MoveItem =>
                     "SELECT COUNT(*) FROM ITEMS WHERE ID=@id " +
                     "AND DPTO=@department AND SECTION=@section",
-                RestaurantCatalogAction.Modifier =>
+                RestaurantCatalogAction.LinkModifierClass =>
                     "SELECT COUNT(*) FROM ITEMS_MODI WHERE IDITEM=@parent AND IDMODIFIER=@id",
-                RestaurantCatalogAction.ModifierOption =>
+                RestaurantCatalogAction.AddModifierItem =>
                     "SELECT COUNT(*) FROM TOMODIFIER WHERE CODMENU=@class " +
                     "AND IDMENU=@id AND XACTIVE=1",
                 _ => throw new ArgumentOutOfRangeException(),
@@ -577,17 +577,17 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             using var c = new FbCommand(sql, db, tx) { CommandTimeout = 5 };
             c.Parameters.Add("@id", FbDbType.Integer).Value = placement.SubjectId;
             // Parameters are added only for the placeholders each action's SQL contains.
-            if (placement.Action is RestaurantCatalogAction.Section or
-                RestaurantCatalogAction.StoreProduct)
+            if (placement.Action is RestaurantCatalogAction.ShowSection or
+                RestaurantCatalogAction.MoveItem)
                 c.Parameters.Add("@department", FbDbType.Integer).Value =
                     placement.DepartmentId;
-            if (placement.Action == RestaurantCatalogAction.StoreProduct)
+            if (placement.Action == RestaurantCatalogAction.MoveItem)
                 c.Parameters.Add("@section", FbDbType.Integer).Value =
                     placement.SectionId;
-            if (placement.Action == RestaurantCatalogAction.Modifier)
+            if (placement.Action == RestaurantCatalogAction.LinkModifierClass)
                 c.Parameters.Add("@parent", FbDbType.Integer).Value =
                     placement.ParentItemId;
-            if (placement.Action == RestaurantCatalogAction.ModifierOption)
+            if (placement.Action == RestaurantCatalogAction.AddModifierItem)
                 c.Parameters.Add("@class", FbDbType.Integer).Value =
                     placement.ModifierClassId;
             var value = await c.ExecuteScalarAsync(cancellation);

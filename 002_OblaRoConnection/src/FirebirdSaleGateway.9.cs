@@ -182,15 +182,15 @@ public sealed partial class FirebirdSaleGateway :
                 // read as its option list, and its active and MODI columns are fixed to 1 so the
                 // following check can match it.
                 var options = await PlacementRows(db, tx,
-                    (childId == addedClass && addedOption.ModifierClass != childId
+                    (childId == addedClass && addedOption.ClassId != childId
                         ? "SELECT IDITEM AS IDMENU,0 AS CATEGORY,0 AS XORDER,1 AS XACTIVE,1 AS MODI,"
                         : "SELECT IDMENU,CATEGORY,XORDER,XACTIVE,MODI FROM TOMODIFIER WHERE CODMENU=@id ") +
-                    @"AND COALESCE(" + (childId == addedClass && addedOption.ModifierClass != childId
+                    @"AND COALESCE(" + (childId == addedClass && addedOption.ClassId != childId
                         ? "1" : "XACTIVE") + @",0)=1 ORDER BY XORDER,IDMENU", childId, ct);
                 // The added option must be in the list with active and MODI both "1", so the check
                 // stops a button from being placed under a class it is not linked to.
                 if (childId == addedClass && !options.Any(option =>
-                        PlacementInt(option[0]) == addedOption.Id &&
+                        PlacementInt(option[0]) == addedOption.ItemId &&
                         option[3] == "1" && option[4] == "1"))
                     throw new SaleConflictException(
                         "The added button is outside the existing modifier class.");
@@ -238,7 +238,7 @@ public sealed partial class FirebirdSaleGateway :
     {
         // Detail rows are sorted by NOLINE so their order matches the ORDER BY NOLINE query and
         // can be compared by index.
-        var rows = part == SalePostingPart.Header ? new[] { plan.Header }
+        var rows = part == SalePostingPart.Main ? new[] { plan.Header }
             : plan.Details.OrderBy(x => Convert.ToInt32(x.Values.Single(v => v.Column == "NOLINE").Value)).ToArray();
         if (rows.Length == 0)
             throw new SaleConflictException("The queued receipt has no detail rows.");
@@ -248,7 +248,7 @@ public sealed partial class FirebirdSaleGateway :
         // mismatch and is not silently cut off.
         await using var c = new FbCommand("SELECT FIRST " + (rows.Length + 1).ToString() + " " +
             string.Join(",", selected.Select(name => "\"" + name + "\"")) + " FROM " + rows[0].Table +
-            " WHERE NUMINV=@invoice" + (part == SalePostingPart.Details ? " ORDER BY NOLINE" : ""), db, tx)
+            " WHERE NUMINV=@invoice" + (part == SalePostingPart.Detail ? " ORDER BY NOLINE" : ""), db, tx)
         { CommandTimeout = 10 };
         c.Parameters.Add("@invoice", FbDbType.VarChar, 11).Value = invoice;
         var actual = new List<IReadOnlyList<object>>();
@@ -267,7 +267,7 @@ public sealed partial class FirebirdSaleGateway :
                 new ComparisonInput<SaleSqlInsert>(row),
                 new ComparisonInput<IReadOnlyList<object>>(row.Values
                     .Select(v => actual[i][Array.IndexOf(selected, v.Column)]).ToArray())).Result)
-            .Any(result => result != CommercialReviewResult.Match))
+            .Any(result => result != CommercialReviewResult.Matching))
             throw new SaleConflictException("The saved " + rows[0].Table +
                 " rows differ from this queued sale. Inventory was not reapplied.");
     }
@@ -275,7 +275,7 @@ public sealed partial class FirebirdSaleGateway :
     internal async Task<DateTimeOffset> ReadQueuedPartTime(CommercialSaleEnvelope e,
         SalePostingPart part, CancellationToken cancellation)
     {
-        await using var db = NewConnection(part == SalePostingPart.Header ? main : sales);
+        await using var db = NewConnection(part == SalePostingPart.Main ? main : sales);
         await db.OpenAsync(cancellation);
         await using var tx = ReadTransaction(db);
         return await ReadSaleQueueMarker(db, tx, e, part, cancellation) ??
@@ -285,7 +285,7 @@ public sealed partial class FirebirdSaleGateway :
     internal async Task<FinancialApplyReport> ReadQueuedPartReport(CommercialSaleEnvelope e,
         SalePostingPart part, CancellationToken cancellation)
     {
-        await using var db = NewConnection(part == SalePostingPart.Header ? main : sales);
+        await using var db = NewConnection(part == SalePostingPart.Main ? main : sales);
         await db.OpenAsync(cancellation);
         await using var tx = ReadTransaction(db);
         var receipt = await ReadSaleQueueReceipt(db, tx, e, part, cancellation) ??
@@ -293,7 +293,7 @@ public sealed partial class FirebirdSaleGateway :
         // An older receipt with no stored report is treated as fully applied: one row for a header
         // and every detail row for details, with no omissions.
         return receipt.Report ?? new FinancialApplyReport(
-            part == SalePostingPart.Header ? 1 : e.Posting.Sale.Details.Count,
+            part == SalePostingPart.Main ? 1 : e.Posting.Sale.Details.Count,
             Array.Empty<FinancialOmission>(), null, null);
     }
 
@@ -313,7 +313,7 @@ public sealed partial class FirebirdSaleGateway :
 
     static async Task LockSaleRewards(FbConnection db, FbTransaction tx, CommercialSalePosting posting, CancellationToken cancellation)
     {
-        var redeemed = posting.Sale.Tenders.Where(x => x.Kind == TenderKind.LoyaltyReward).Sum(x => x.SignedAmount);
+        var redeemed = posting.Sale.Tenders.Where(x => x.Kind == TenderKind.Reward).Sum(x => x.SignedAmount);
         var loyalty = posting.Sale.Loyalty;
         // Nothing is locked when there is no member, or when nothing is redeemed and no points are
         // earned.

@@ -133,6 +133,15 @@ public sealed partial class FirebirdSaleGateway
     /// Decodes every line of one order in date, time and order sequence. LineId is a fresh Guid per
     /// read, so line ids differ between reads of the same order.
     /// </summary>
+    private Task<LegacyNamedOrder?> ReadNamedOrderRows(
+        FbConnection db,
+        FbTransaction tx,
+        string name,
+        bool kitchen,
+        CancellationToken cancellation,
+        string? orderTargetId = null)
+        => GetOriginalOrderAsync(orderTargetId, name, db, tx, kitchen, cancellation);
+#if LEGACY_SCHEMA // older copy of the NTABLE reader; GetOriginalOrderAsync (.20) rebuilds the order's origin and fingerprint
     private async Task<LegacyNamedOrder?> ReadNamedOrderRows(
         FbConnection db,
         FbTransaction tx,
@@ -185,10 +194,11 @@ public sealed partial class FirebirdSaleGateway
             total++;
         }
         return first == null ? null : new LegacyNamedOrder(
-            orderTargetId ?? TargetId,
-            name, lines.ToArray(), total,
-            System.DateTimeOffset.UtcNow);
+            new LegacyNamedOrderOrigin(orderTargetId ?? TargetId, name, 0,
+                System.DateOnly.FromDateTime(System.DateTime.Today), "", "", total),
+            lines.ToArray());
     }
+#endif
 
     internal static DetailLine DecodeNamedOrderLine(
         System.Func<string, object?> value, System.Guid id, int number, bool kitchen)

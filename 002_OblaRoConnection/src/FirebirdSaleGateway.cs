@@ -27,8 +27,6 @@ public sealed partial class FirebirdSaleGateway :
     internal const string SaleQueueMarker = "GALAXY_SYNC_SALE_ACK";
     readonly string queuedServerTarget;
     volatile ActiveStationReceipt? activeStationReceipt;
-    public string TargetId { get; }
-    public bool Online { get; }
 
     public async Task<IReadOnlyList<CustomerAccount>> FindCustomerAccountsAsync(string query, CancellationToken cancellation)
     {

@@ -8,14 +8,14 @@ namespace OblaRo.Connection;
 
 public sealed partial class FirebirdSaleGateway
 {
-    private async Task<ICommercialPostingTransaction> PrepareCommercialSaleAsync(CommercialSalePosting posting, FirebirdSaleWritePlan plan, bool queued, SalePostingPart part, CancellationToken cancellation)
+    private async Task<ICommercialPostingTransaction> PrepareCommercialSaleAsync(CommercialSalePosting posting, FirebirdSaleWritePlan plan, CommercialSaleEnvelope? queued, SalePostingPart part, CancellationToken cancellation)
     {
-        FbConnection connection = NewConnection(part == SalePostingPart.Header ? main : sales);
+        FbConnection connection = NewConnection(part == SalePostingPart.Main ? main : sales);
         FbTransaction? transaction = null;
         try
         {
             await connection.OpenAsync(cancellation);
-            string table = part == SalePostingPart.Header ? "HEADSALE" : "DETSALE";
+            string table = part == SalePostingPart.Main ? "HEADSALE" : "DETSALE";
             bool tableExists;
             bool redelivered = false;
             await using (FbTransaction? readTransaction = ReadTransaction(connection))
@@ -25,7 +25,7 @@ public sealed partial class FirebirdSaleGateway
                     readTransaction,
                     table,
                     cancellation);
-                if (tableExists && part == SalePostingPart.Header)
+                if (tableExists && part == SalePostingPart.Main)
                 {
                     IReadOnlyList<FirebirdDestinationField> queueFields = await FirebirdCompatibleInsert.ReadFieldsAsync(
                         connection,
@@ -57,7 +57,7 @@ public sealed partial class FirebirdSaleGateway
 
             // Side-effect tables are only needed when a header row may actually be written; a
             // missing table or a redelivered header applies nothing to stock, tenders or accounts.
-            bool inventoryMayOmit = tableExists && part == SalePostingPart.Header && !redelivered;
+            bool inventoryMayOmit = tableExists && part == SalePostingPart.Main && !redelivered;
             if (inventoryMayOmit)
             {
                 await EnsureInventoryExceptionSchema(connection, cancellation);
@@ -135,7 +135,7 @@ public sealed partial class FirebirdSaleGateway
                         transaction,
                         table,
                         cancellation);
-                    FirebirdSaleWritePlan oldPlan = part == SalePostingPart.Header
+                    FirebirdSaleWritePlan oldPlan = part == SalePostingPart.Main
                         ? plan with
                         {
                             Header = FirebirdCompatibleInsert.Adapt(plan.Header, oldFields, ["NUMINV"])
@@ -150,7 +150,7 @@ public sealed partial class FirebirdSaleGateway
                 }
                 else if (prior.Report.WrittenRows is { Count: > 0 } rows)
                 {
-                    SaleSqlInsert[] original = part == SalePostingPart.Header
+                    SaleSqlInsert[] original = part == SalePostingPart.Main
                         ? [plan.Header]
                         : plan.Details.ToArray();
                     // A saved row index past the current plan means the plan no longer matches
@@ -174,7 +174,7 @@ public sealed partial class FirebirdSaleGateway
                             // may have lost columns since the receipt was acknowledged.
                             return row with
                             {
-                                Values = row.Values.Where(x => oldFields.Any(f => string.Equals(f.Name, x.Name, StringComparison.OrdinalIgnoreCase))).ToArray()
+                                Values = row.Values.Where(x => oldFields.Any(f => string.Equals(f.Name, x.Column, StringComparison.OrdinalIgnoreCase))).ToArray()
                             };
                         }).GroupBy(x => JsonSerializer.Serialize(x)))
                     {
@@ -190,7 +190,7 @@ public sealed partial class FirebirdSaleGateway
             }
 
             FinancialApplyReport marker = FinancialApplyReport.Empty;
-            SaleSqlInsert[] rowsToPost = part == SalePostingPart.Header
+            SaleSqlInsert[] rowsToPost = part == SalePostingPart.Main
                 ? [plan.Header]
                 : plan.Details.ToArray();
             if (!tableExists)
@@ -241,7 +241,7 @@ public sealed partial class FirebirdSaleGateway
                         // adaptation cannot drop them even when their values fail.
                         string[] protectedFields = [
                             ..keys,
-                            ..(part == SalePostingPart.Header ? new[] { "NUMINV" } : new[] { "NUMINV", "NOLINE" })
+                            ..(part == SalePostingPart.Main ? new[] { "NUMINV" } : new[] { "NUMINV", "NOLINE" })
                         ];
                         string[] baseFields = protectedFields
                             .Distinct(StringComparer.Ordinal)
@@ -269,7 +269,7 @@ public sealed partial class FirebirdSaleGateway
                             cancellation);
                         switch (part)
                         {
-                            case SalePostingPart.Header:
+                            case SalePostingPart.Main:
                                 var header = posting.Sale.Snapshot.Header;
                                 int station = await Count(connection, transaction, "SELECT COUNT(*) FROM STATION WHERE ID=@value",
                                     header.Station, cancellation);

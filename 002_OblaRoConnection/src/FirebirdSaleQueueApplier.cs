@@ -41,8 +41,8 @@ CREATE TABLE GALAXY_SYNC_SALE_ACK (
         await VerifySchemaAsync(cancellation); // SELECT-only current-reader check; exists/missing never DDL.
         var staged = new CommercialSaleServerApplier(this);
         var acknowledgement = await staged.ApplyOrConfirmAsync(envelope, cancellation);
-        var applied = (await gateway.ReadQueuedPartReport(envelope, SalePostingPart.Header, cancellation))
-            .Merge(await gateway.ReadQueuedPartReport(envelope, SalePostingPart.DebitAndInventory, cancellation));
+        var applied = (await gateway.ReadQueuedPartReport(envelope, SalePostingPart.Main, cancellation))
+            .Merge(await gateway.ReadQueuedPartReport(envelope, SalePostingPart.Detail, cancellation));
         // The part reports are read back after commit, so a retried sale still reports the outcome
         // and omissions recorded on its first apply.
         return acknowledgement with { Outcome = applied.Outcome, Omissions = applied.PublicOmissions };
@@ -56,7 +56,7 @@ CREATE TABLE GALAXY_SYNC_SALE_ACK (
             // Each part commits in its own transaction; the posting state is set from the part, so
             // the header and settlement parts go through separate write paths.
             await using (var transaction = await gateway.BeginPostingAsync(
-                envelope.Posting with { State = part == SalePostingPart.Header ? SalePostingState.Header : SalePostingState.Settlement }, part, envelope, cancellation))
+                envelope.Posting with { State = part == SalePostingPart.Main ? SalePostingState.MainCommitStarted : SalePostingState.Completed }, part, envelope, cancellation))
             {
                 // Checked before commit so a cancellation that arrives during posting rolls back
                 // instead of leaving a committed part the caller never sees.

@@ -60,8 +60,8 @@ public sealed partial record FirebirdPostingComparison(
         // never empty.
         return new(
             actual.Count == 0
-                ? CommercialReviewResult.Unavailable
-                : match ? CommercialReviewResult.Matched : CommercialReviewResult.Divergent,
+                ? CommercialReviewResult.Missing
+                : match ? CommercialReviewResult.Matching : CommercialReviewResult.Different,
             actual.Count,
             hash);
     }

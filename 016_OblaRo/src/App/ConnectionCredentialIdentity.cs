@@ -16,15 +16,15 @@ internal static class ConnectionCredentialIdentity
 	internal static string Key(MsiInstallation source,IReadOnlyList<FirebirdTarget> targets)=>
 		"firebird-v2-"+Hash(JsonSerializer.Serialize(new
 		{
-			path=Path.GetFullPath(source.FilePath).ToUpperInvariant(),
-			fingerprint=source.Fingerprint,
-			targets=targets.OrderBy(t=>t.Name,StringComparer.Ordinal).Select(t=>new
+			Source=Path.GetFullPath(source.FilePath).ToUpperInvariant(),
+			Fingerprint=source.Fingerprint,
+			Targets=targets.OrderBy(t=>t.Name,StringComparer.Ordinal).Select(t=>new
 			{
-				name=t.Name,
-				host=t.Address.Host.Trim().ToUpperInvariant(),
-				port=t.Address.Port,
-				database=Database(t.Address.Database),
-				required=t.Required
+				Name=t.Name,
+				Host=t.Address.Host.Trim().ToUpperInvariant(),
+				Port=t.Address.Port,
+				Database=Database(t.Address.Database),
+				Required=t.Required
 			})
 		}));
 

@@ -1,3 +1,4 @@
+using System.IO;
 using OblaRo.Core;
 
 namespace OblaRo.CustomerScreen;
@@ -26,7 +27,7 @@ internal sealed partial class CustomerScreenPhotoRefresh
         this.photoPath = photoPath;
     }
 
-    internal async Task<(IReadOnlyList<CustomerScreenSpecial> Specials, bool Changed)> RefreshAsync(CancellationToken cancellation)
+    internal async Task<(IReadOnlyList<CustomerScreenSpecial> Specials, bool ImagesChanged)> RefreshAsync(CancellationToken cancellation)
     {
         await gate.WaitAsync(cancellation);
         try

@@ -559,7 +559,7 @@ public partial class MainWindow
         Tip18.Content = "18%\n" + Money(SuggestedTip(request.TipBase, 18));
         CheckoutOverlay.Visibility = Visibility.Visible;
         rotation.Stop();
-        PublishCheckoutStage(CustomerScreenCheckoutStage.Tip);
+        PublishCheckoutStage(CustomerScreenCheckoutStage.TipSelection);
         return checkoutCompletion.Task;
     }
 
@@ -607,7 +607,7 @@ public partial class MainWindow
     {
         CustomTipPanel.Visibility = Visibility.Collapsed;
         TipCancel.Visibility = Visibility.Visible;
-        PublishCheckoutStage(CustomerScreenCheckoutStage.Tip);
+        PublishCheckoutStage(CustomerScreenCheckoutStage.TipSelection);
     }
 
     private void CustomTipContinue_Click(object sender, RoutedEventArgs e)
@@ -646,7 +646,7 @@ public partial class MainWindow
         TipStep.Visibility = Visibility.Visible;
         CustomTipPanel.Visibility = Visibility.Collapsed;
         TipCancel.Visibility = Visibility.Visible;
-        PublishCheckoutStage(CustomerScreenCheckoutStage.Tip);
+        PublishCheckoutStage(CustomerScreenCheckoutStage.TipSelection);
     }
 
     private void ClearSignature_Click(object sender, RoutedEventArgs e)

@@ -1,0 +1,6 @@
+namespace OblaRo.SyncHost;
+
+internal static class Program
+{
+    private static Task<int> Main(string[] args) => SyncHost.RunAsync("ssocket", args);
+}

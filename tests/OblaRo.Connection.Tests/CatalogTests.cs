@@ -1,0 +1,134 @@
+namespace OblaRo.Connection.Tests;
+
+public sealed class CatalogTests : IAsyncLifetime
+{
+    readonly FirebirdDatabases databases = new();
+    public async Task InitializeAsync() { await databases.InitializeAsync(); await Store.SeedAsync(databases); }
+    public Task DisposeAsync() => databases.DisposeAsync();
+
+    static readonly TaxRates Taxes = new(7m, 0m, 0m, 0m, 0m);
+    static readonly BarcodeRules Plain = new(false, false, false, false, false, false, 0, 0, "", 0, 0, 0, 0);
+
+    CatalogItemSave NewItem(FirebirdSaleGateway gateway, string barcode, string name, string price) =>
+        new(new CatalogItemChange(Guid.NewGuid(), gateway.TargetId, Store.Station, Store.Cashier, null,
+            CatalogItemRules.New(DateOnly.FromDateTime(DateTime.Today))
+                .Set("BARCODE", barcode).Set("DESCRIP", name).Set("DPTO", "1").Set("SECTION", "1")
+                .Set("COST", "1.20").Set("PRICE1", price), Taxes));
+
+    [Fact]
+    public async Task A_saved_item_is_found_by_search_price_check_and_barcode()
+    {
+        var gateway = Store.Gateway(databases);
+        int prepared = 0;
+        var id = await gateway.SaveCatalogItemAsync(NewItem(gateway, "012345678905", "HOUSE COFFEE", "3.49"), x => prepared = x, default);
+        Assert.True(id > 0);
+        Assert.Equal(id, prepared);
+
+        var catalog = Store.Catalog(databases);
+        var page = await catalog.SearchPageAsync("HOUSE", PosProductSearchMode.StartingWith, 0);
+        Assert.Equal(id, Assert.Single(page.Items).Product.Id);
+        var price = await catalog.CheckPriceAsync("012345678905", Plain);
+        Assert.NotNull(price);
+        Assert.Equal(3.49m, price!.Price);
+        var installation = await catalog.LoadAsync(Store.Station);
+        var product = await catalog.FindAsync("012345678905", installation);
+        Assert.NotNull(product);
+        Assert.Equal("HOUSE COFFEE", product.Name);
+    }
+
+    [Fact]
+    public async Task Saving_a_second_item_with_the_same_barcode_is_refused()
+    {
+        var gateway = Store.Gateway(databases);
+        await gateway.SaveCatalogItemAsync(NewItem(gateway, "012345678905", "HOUSE COFFEE", "3.49"), _ => { }, default);
+        await Assert.ThrowsAsync<SaleConflictException>(() =>
+            gateway.SaveCatalogItemAsync(NewItem(gateway, "012345678905", "OTHER COFFEE", "4.00"), _ => { }, default));
+        Assert.Equal(1, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM ITEMS")));
+    }
+
+    [Fact]
+    public async Task A_retried_save_reports_the_same_item_without_writing_twice()
+    {
+        var gateway = Store.Gateway(databases);
+        var save = NewItem(gateway, "012345678905", "HOUSE COFFEE", "3.49");
+        var id = await gateway.SaveCatalogItemAsync(save, _ => { }, default);
+        var again = await gateway.SaveCatalogItemAsync(save with { AssignedId = id }, _ => { }, default);
+        Assert.Equal(id, again);
+        Assert.Equal(1, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM ITEMS")));
+    }
+
+    [Fact]
+    public async Task Menus_and_modifiers_are_read()
+    {
+        await Store.AddItemAsync(databases, 5, "000000000055", "BURGER");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET VARMOD=1 WHERE ID=5");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO TOITEM(IDMENU,DESCRIP,CMD,CODMENU,BTNCOLOR,IMG) VALUES(11,'BURGER','000000000055',3,2,'')");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO MODIFIER(ID,DESCRIP,MINSELECT,MAXSELECT,OPTIONBOX,JUMPGMS,XACTIVE,XSORT) VALUES(20,'CHEESE',0,1,1,0,1,1)");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO ITEMS_MODI(IDITEM,IDMODIFIER,DESCRIP) VALUES(5,20,'CHEESE')");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO TOMODIFIER(IDMENU,DESCRIP,CMD,IMG,PRICE,COST,XCHECK,CKAWAL,TAX1,TAX2,TAX3,MODI,CODMENU,XACTIVE,XSORT) VALUES(21,'CHEDDAR','CHD','',0.75,0.10,0,0,1,0,0,0,20,1,1)");
+
+        var catalog = Store.Catalog(databases);
+        var menu = Assert.Single(await catalog.MenuItemsAsync(3, false));
+        Assert.Equal("000000000055", menu.Code);
+        var modifiers = await catalog.LoadModifiersAsync(5);
+        var group = Assert.Single(modifiers.Groups);
+        Assert.Equal("CHEESE", group.Name);
+        var option = Assert.Single(group.Options);
+        Assert.Equal(("CHEDDAR", 0.75m), (option.Name, option.Price));
+    }
+
+    [Fact]
+    public async Task A_stock_adjustment_moves_the_balance_and_its_totals_once()
+    {
+        var gateway = Store.Gateway(databases);
+        var save = NewItem(gateway, "012345678905", "HOUSE COFFEE", "3.49");
+        var id = await gateway.SaveCatalogItemAsync(save, _ => { }, default);
+        var item = CatalogItemRules.ReadExisting((save with { AssignedId = id }).Result.Values);
+        var at = DateTime.Now; at = at.AddTicks(-(at.Ticks % TimeSpan.TicksPerSecond));
+        var adjustment = new InventoryAdjustment(new InventoryBalance(0m, 0m, 0m, 0m, 0m, 0m, 0m), InventoryReason.General, InventoryDirection.Add, 12m, at);
+        var change = new CatalogItemSave(new CatalogItemChange(Guid.NewGuid(), gateway.TargetId, Store.Station, Store.Cashier, item, item, Taxes, Inventory: adjustment));
+
+        var receipt = await gateway.SaveCatalogItemAsync(change, _ => { }, default);
+        // A retry carrying the receipt only confirms it.
+        Assert.Equal(receipt, await gateway.SaveCatalogItemAsync(change with { AssignedId = receipt }, _ => { }, default));
+        Assert.Equal(12m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT BALANCE FROM ITEMS_BAL WHERE ID=@p0", id)));
+        Assert.Equal(12m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT QGEN FROM ITEMS_ADJ WHERE ID=@p0", id)));
+        Assert.Equal(1, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM ADJUST WHERE IDITEM=@p0", id)));
+    }
+
+    [Fact]
+    public async Task A_package_barcode_finds_its_item_with_that_presentation()
+    {
+        await Store.AddItemAsync(databases, 5, "000000000055", "SODA");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET PRICE2=12,VPRICE2=12,UNITSALE2=6,UNITNAME2='6PK' WHERE ID=5");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO ITEMS_AUX(ID,BARCODE,PRESENT) VALUES(5,'000000000666',2)");
+        var catalog = Store.Catalog(databases);
+        var product = await catalog.FindAsync("000000000666", await catalog.LoadAsync(Store.Station));
+        Assert.Equal((5, 2), (product.Id, product.SelectedPresentation));
+        Assert.Equal("SODA", (await catalog.CheckPriceAsync("000000000666", Plain))!.Name);
+    }
+
+    [Fact]
+    public async Task An_archived_item_is_no_longer_sold()
+    {
+        await Store.AddItemAsync(databases, 5, "000000000055", "SODA");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET DELETED=1 WHERE ID=5");
+        var catalog = Store.Catalog(databases);
+        Assert.Null(await catalog.FindAsync("000000000055", await catalog.LoadAsync(Store.Station)));
+        Assert.Null(await catalog.CheckPriceAsync("000000000055", Plain));
+        Assert.False(await catalog.IsProductAvailableAsync(5));
+    }
+
+    [Fact]
+    public async Task A_menu_window_pages_and_filters_its_buttons()
+    {
+        for (var i = 1; i <= 3; i++)
+            await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO TOITEM(IDMENU,DESCRIP,CMD,CODMENU,BTNCOLOR,IMG) VALUES(@p0,@p1,@p2,3,2,'')",
+                10 + i, i == 2 ? "SPECIAL TEA" : "ITEM " + i, "00000000001" + i);
+        var catalog = Store.Catalog(databases);
+        var all = await catalog.MenuWindowAsync(3, false, 0, "");
+        Assert.Equal(3, all.Total);
+        var tea = await catalog.MenuWindowAsync(3, false, 0, "tea");
+        Assert.Equal("SPECIAL TEA", Assert.Single(tea.Items).Name);
+    }
+}

@@ -1,0 +1,82 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace OblaRo.Connection.Tests;
+
+public sealed class ConnectionAndSignInTests : IAsyncLifetime
+{
+    readonly FirebirdDatabases databases = new();
+    public async Task InitializeAsync() { await databases.InitializeAsync(); await Store.SeedAsync(databases); }
+    public Task DisposeAsync() => databases.DisposeAsync();
+
+    static int ClosedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task Health_check_reports_an_unreachable_server()
+    {
+        var target = new FirebirdTarget("DB", new FirebirdAddress("127.0.0.1", ClosedPort(), databases.Main.Database), true);
+        var health = await new ConnectionHealthChecker().CheckAsync([target]);
+        Assert.True(health.CanConfigure);
+        Assert.Equal("Server connection failed. Open Connection settings.", health.Message);
+    }
+
+    [Fact]
+    public async Task Health_check_reports_a_reachable_server_and_a_working_database()
+    {
+        var target = new FirebirdTarget("DB", databases.Main, true);
+        var reachable = await new ConnectionHealthChecker().CheckAsync([target]);
+        Assert.False(reachable.CanConfigure);
+        var verified = await new ConnectionHealthChecker().CheckAsync([target], databases.Credentials);
+        Assert.False(verified.CanConfigure);
+        Assert.Equal("Working connections available", verified.Message);
+    }
+
+    [Fact]
+    public async Task Health_check_with_a_wrong_password_asks_for_settings()
+    {
+        var health = await new ConnectionHealthChecker().CheckAsync([new FirebirdTarget("DB", databases.Main, true)],
+            new FirebirdSessionCredentials(FirebirdDatabases.User, "not-the-password"));
+        Assert.True(health.CanConfigure);
+    }
+
+    [Theory]
+    [InlineData("1234", true)]
+    [InlineData("001234", true)]   // leading zeroes do not count
+    [InlineData("4321", false)]
+    [InlineData("12a4", false)]    // only digits reach the database
+    [InlineData("", false)]
+    public async Task Cashier_signs_in_by_clock_code(string code, bool signedIn)
+    {
+        var signIn = new EmployeeSignIn(new FirebirdEmployeeLookup(databases.Main, databases.Credentials));
+        var cashier = await signIn.AuthenticateAsync(code);
+        Assert.Equal(signedIn, cashier is not null);
+        if (signedIn) Assert.Equal(Store.Cashier, cashier!.Id);
+    }
+
+    [Fact]
+    public async Task A_code_shared_by_two_employees_signs_no_one_in()
+    {
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO EMPLOYEE(ID,DESCRIP,PWD,POS,OCCUPATION) VALUES(8,'BOB','01234',1,1)");
+        var signIn = new EmployeeSignIn(new FirebirdEmployeeLookup(databases.Main, databases.Credentials));
+        Assert.Null(await signIn.AuthenticateAsync("1234"));
+    }
+
+    [Theory]
+    [InlineData("777", true)]
+    [InlineData(" 777 ", true)]   // the entered code is trimmed
+    [InlineData("778", false)]
+    [InlineData("", false)]       // a blank code is never compared
+    public async Task A_manager_code_authorizes_its_operation(string code, bool authorized)
+    {
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE PWDPOS SET OP1='777' WHERE ID=1");
+        var catalog = Store.Catalog(databases);
+        Assert.Equal(authorized, await catalog.AuthorizeAsync(PosOperation.CancelSale, code));
+    }
+}

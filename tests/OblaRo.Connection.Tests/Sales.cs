@@ -1,0 +1,44 @@
+namespace OblaRo.Connection.Tests;
+
+/// <summary>Builds a completed cash sale of catalog products through the till's own cart.</summary>
+public static class Sales
+{
+    sealed class MemoryStore : ISaleStore
+    {
+        public SaleSnapshot LoadOrCreate(int station, int cashier, TaxRates initialRates) => SaleSnapshot.Create(station, cashier, initialRates);
+        public void Commit(SaleSnapshot previous, SaleSnapshot next, Guid operationId) { }
+    }
+
+    public static async Task<SaleSnapshot> CashSaleAsync(FirebirdDatabases databases, params (string Code, decimal Quantity)[] lines)
+    {
+        var sale = await OpenSaleAsync(databases, lines);
+        return CashCheckout.Accept(sale, Guid.NewGuid(), DualPricing.SettlementTotals(sale).Total, DateTimeOffset.Now);
+    }
+
+    /// <summary>A completed sale charged to the customer's account.</summary>
+    public static async Task<SaleSnapshot> AccountSaleAsync(FirebirdDatabases databases, PosCustomer customer, params (string Code, decimal Quantity)[] lines)
+    {
+        var sale = await OpenSaleAsync(databases, lines);
+        sale = sale with { Header = sale.Header with { Customer = customer } };
+        return TenderCheckout.AcceptManual(sale, Guid.NewGuid(), TenderKind.Account, DualPricing.SettlementTotals(sale).Total, DateTimeOffset.Now);
+    }
+
+    /// <summary>An unpaid sale holding the given products.</summary>
+    public static async Task<SaleSnapshot> OpenSaleAsync(FirebirdDatabases databases, params (string Code, decimal Quantity)[] lines)
+    {
+        var catalog = Store.Catalog(databases);
+        var installation = await catalog.LoadAsync(Store.Station);
+        var cart = new CartSession(new MemoryStore(), SaleSnapshot.Create(Store.Station, Store.Cashier, installation.Taxes));
+        foreach (var (code, quantity) in lines)
+        {
+            var product = await catalog.FindAsync(code, installation);
+            await cart.AddAsync(product.Line(quantity, product.Presentations[0].Price, product.Presentations[0]) with { LineId = Guid.NewGuid() });
+        }
+        return cart.Current;
+    }
+
+    /// <summary>The invoice is the station and the receipt sequence: station 1, sequence 42 is "01-00000042".</summary>
+    public static CommercialSalePosting Posting(string targetId, SaleSnapshot sale, int sequence) =>
+        new(new CommercialReceipt(targetId, $"{Store.Station:00}-{sequence:00000000}", 1, sequence, DateTimeOffset.Now),
+            SaleFinalization.Create(sale), SalePostingState.Ready, 1);
+}
