@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using FirebirdSql.Data.FirebirdClient;
-using OblaRo.Core.Database;
 
 namespace OblaRo.DatabaseUpgrade;
 
@@ -54,8 +53,8 @@ ORDER BY c.RDB$RELATION_NAME,c.RDB$CONSTRAINT_NAME
                 DefaultSource = redacted ? null : defaultSource, DefaultRedacted = redacted, ComputedSource = S(f, 15),
                 HasCheck = I(f, 16) != 0, Dimensions = I(f, 17), Dependencies = [.. dependencies.Where(d => S(d, 0) == S(r, 0) && S(d, 1) == S(f, 1)).Select(d => S(d, 2)).Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal)]
             }; })],
-            PrimaryKeys = [.. constraints.Where(c => S(c, 0) == S(r, 0) && S(c, 2) == "PRIMARY KEY").Select(c => new SchemaKey { Name = S(c, 1), Columns = Segs(S(c, 3)) })],
-            Indexes = [.. indexes.Where(i => S(i, 0) == S(r, 0)).Select(i => new SchemaIndex { Name = S(i, 1), Columns = Segs(S(i, 1)), Unique = I(i, 2) != 0, Descending = I(i, 3) != 0, Inactive = I(i, 4) != 0, Expression = S(i, 5) })],
+            PrimaryKeys = [.. constraints.Where(c => S(c, 0) == S(r, 0) && S(c, 2) == "PRIMARY KEY").Select(c => new SchemaKey { Name = S(c, 1), Columns = Segs(S(c, 3)), DefinitionHash = Hash(string.Join(",", Segs(S(c, 3))))! })],
+            Indexes = [.. indexes.Where(i => S(i, 0) == S(r, 0)).Select(i => new SchemaIndex { Name = S(i, 1), Columns = Segs(S(i, 1)), Unique = I(i, 2) != 0, Descending = I(i, 3) != 0, Inactive = I(i, 4) != 0, Expression = S(i, 5), DefinitionHash = Hash(string.Join("|", string.Join(",", Segs(S(i, 1))), I(i, 2), I(i, 3), I(i, 4), S(i, 5) ?? ""))! })],
             Triggers = [.. triggers.Where(t => S(t, 0) == S(r, 0)).Select(t => new SchemaTrigger { Name = S(t, 1), TriggerType = I(t, 2), Position = I(t, 3), Inactive = I(t, 4) != 0, DefinitionHash = Hash(S(t, 5)), Columns = [.. dependencies.Where(d => S(d, 0) == S(r, 0) && S(d, 2) == S(t, 1) && S(d, 1) is not null).Select(d => S(d, 1)).Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal)] })],
             Constraints = [.. constraints.Where(c => S(c, 0) == S(r, 0)).GroupBy(c => S(c, 1), StringComparer.Ordinal).Select(group => { object?[] first = group.First(); string? kind = S(first, 2); string?[] columns = kind == "NOT NULL" ? group.Select(row => S(row, 9)).Where(field => field is not null).Cast<string>().Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal).ToArray() : Segs(S(first, 3)); return new SchemaConstraint { Name = S(first, 1), Kind = kind, Columns = columns, ReferencedTable = S(first, 4), ReferencedColumns = Segs(S(first, 5)), UpdateRule = S(first, 6), DeleteRule = S(first, 7), MatchOption = S(first, 8), DefinitionHash = Hash(string.Join("|", new[] { kind, string.Join(",", columns), S(first, 4) ?? "", string.Join(",", Segs(S(first, 5))), S(first, 6) ?? "", S(first, 7) ?? "", S(first, 8) ?? "" }.Concat(group.Select(row => S(row, 10) ?? "").Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal)))) }; })]
         }).ToArray();
