@@ -3,7 +3,7 @@
 // LRC is wrong) and answered with a reply frame STX "0" FS command+1 FS version FS response code FS
 // message FS fields... ETX LRC. Payments first send a status frame STX "1" FS status FS message.
 // Answers come from the request: an approval carries the requested amount back, a VOID names the
-// reference it voids, a balance inquiry answers the balances left, and the report finds journal
+// reference it voids, a balance inquiry and a WIC AUTH answer the balances left, and the report finds journal
 // records by reference.
 using System.Globalization;
 using System.Net;
@@ -27,6 +27,7 @@ public sealed class StandInTerminal : IDisposable
     private readonly CancellationTokenSource stop = new();
     private TcpListener? listener;
     private long foodBalance = 20000, cashBalance = 10000;
+    private readonly string ewicBenefits = "19,000,400|02,001,100";
 
     public StandInTerminal(string serial) => this.serial = serial;
 
@@ -178,9 +179,7 @@ public sealed class StandInTerminal : IDisposable
         {
             if (edc != EdcEbt) return Reply(command, "100003", "UNSUPPORTED TRANS TYPE");
             var balances = ebtType == EbtWic ? "" : Join(Us, "0", "0", "0", "0", "0", foodBalance.ToString(), cashBalance.ToString());
-            var ewic = ebtType == EbtWic
-                ? Join(Us, DateTime.Today.AddDays(30).ToString("yyyyMMdd"), "19,000,400|02,001,100")
-                : "";
+            var ewic = ebtType == EbtWic ? EwicBalance() : "";
             return Reply(command, "000000", "OK", Join(Us, "00", "APPROVED", "", "1"), type, balances,
                 Account(edc, ebtType), Join(Us, Next(), ecrReference, Now(), serial), ewic);
         }
@@ -210,7 +209,10 @@ public sealed class StandInTerminal : IDisposable
         var record = new Record(edc, type, Next(), ecrReference, approved, type == Void ? 0 : tip, type == Void ? 0 : cashBack, ebtType,
             type == Void ? "VOID OF " + originalReference : "APPROVED", EwicDetail(Field(f, 9)));
         journal.Add(record);
-        return Reply(command, "000000", "APPROVED", Fields(record));
+        var reply = Fields(record);
+        // A WIC AUTH answers the card's benefits, as the WIC balance inquiry does.
+        if (edc == EdcEbt && ebtType == EbtWic && type == Auth) reply[^1] = EwicBalance();
+        return Reply(command, "000000", "APPROVED", reply);
     }
 
     /// <summary>Host, type, amounts, account, trace, eWIC: the fields a payment reply and a report record share.</summary>
@@ -251,6 +253,9 @@ public sealed class StandInTerminal : IDisposable
         var rest = Fields(found);
         return Reply(f[0], "000000", "OK", new[] { matches.Count.ToString(), index.ToString(), found.Edc, rest[1], rest[0] }.Concat(rest[2..]).ToArray());
     }
+
+    /// <summary>The card's eWIC field: earliest benefit expiry US benefits (category,subcategory,hundredths|...).</summary>
+    private string EwicBalance() => Join(Us, DateTime.Today.AddDays(30).ToString("yyyyMMdd"), ewicBenefits);
 
     /// <summary>Every eWIC item asked for is approved at its price and quantity.</summary>
     private static string EwicDetail(string ewic)

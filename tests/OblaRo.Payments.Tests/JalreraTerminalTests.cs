@@ -158,7 +158,7 @@ public sealed class JalreraTerminalTests : IDisposable
             "507680", "6789", false, basket, DateTimeOffset.UtcNow) { TargetId = new string('b', 64) };
     }
 
-    [Fact(Skip = "The stand-in terminal answers an eWIC AUTH without the card's benefit list (see /tmp/notes/payments-requests.md).")]
+    [Fact]
     public async Task EwicIsAuthorized()
     {
         var operation = Ewic();
