@@ -34,9 +34,9 @@ public sealed record ProvisionResult(
     string MsiFile = null,
     string SqliteDatabase = null,
     bool RuntimeInstallationRequired = false,
-    string FailureStage = null,
-    string ErrorType = null,
-    int? ErrorHResult = null);
+    string Stage = null,
+    string Exception = null,
+    int? HResult = null);
 
 /// <summary>
 /// Code carries a stable identifier such as InvalidInput, separate from the human-readable message.

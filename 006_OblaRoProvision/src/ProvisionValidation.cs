@@ -64,7 +64,7 @@ public static class ProvisionValidation
             if (path.Length > 240 || Directory.Exists(path)) throw Invalid();
             CheckDestination(path);
         }
-        return new ProvisionPaths(directory, catalogPath, salePath, eventPath, localDatabase, Path.Combine(directory, "MSI.DAT"));
+        return new ProvisionPaths(directory, catalogPath, salePath, eventPath, localDatabase, Path.Combine(directory, "MSI.DAT"), "");
     }
 
     private static bool IsInside(string path, string directory) =>
