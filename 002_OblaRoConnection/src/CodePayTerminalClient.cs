@@ -64,7 +64,7 @@ public sealed class CodePayTerminalClient : IDisposable, IJalreraPaymentControl
         {
             // A control frame is accepted only while cancellation is live and only for the order
             // it was prepared for. Anything else is malformed, and the resulting exception ends
-            // the read as an interrupted (Ambiguous) reply.
+            // the read as an interrupted (Unconfirmed) reply.
             if (cancelSignal is null || p.MerchantOrderNo != cancelReference) throw new InvalidDataException();
             switch (p.Stage)
             {
@@ -190,7 +190,7 @@ public sealed class CodePayTerminalClient : IDisposable, IJalreraPaymentControl
 
     /// <summary>
     /// Only approved voids are checked. An approval that does not match the saved operation is
-    /// downgraded to Ambiguous instead of being thrown, so the original payment is never treated as
+    /// downgraded to Uncertain instead of being thrown, so the original payment is never treated as
     /// cancelled on a mismatch.
     /// </summary>
     private static JalreraPaymentResponse ValidateVoidResponse(JalreraPaymentVoidOperation operation,
@@ -267,7 +267,7 @@ public sealed class CodePayTerminalClient : IDisposable, IJalreraPaymentControl
                 _ = DrainAsync(startedProcess.StandardError, hostLifetime.Token);
                 beforeSending.ThrowIfCancellationRequested();
                 // Set just before the request is written: from here on any failure is reported as
-                // Ambiguous rather than NotAttempted, because the helper may already have
+                // Unconfirmed rather than NotSent, because the helper may already have
                 // forwarded the payment to the terminal.
                 stdinDispatched = true;
                 var requestJson = JsonSerializer.Serialize(new CodePayHostRequest(settings, command, json));

@@ -192,7 +192,7 @@ public sealed partial class JalreraTerminalClient
                     if (payment.State != JalreraPaymentState.Approved)
                         return EmptyEwic(payment);
                     // An error in item or benefit parsing after approval falls to the catch below
-                    // and returns HostUncertain with empty items and benefits.
+                    // and returns Uncertain with empty items and benefits.
                     var approvalItems = MapEwicItems(operation, payment, response.EwicInformation);
                     var approvalBenefits = ReadEwicBenefits(response.EwicInformation);
                     return new OblaRo.Core.EwicPaymentResponse(payment,

@@ -492,7 +492,7 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
             _ = Money(amounts?.CashBackAmount, out var cashBack);
             _ = Money(amounts?.TipAmount, out var tip);
             var maskedAccount = new string(account?.Account?.Where(char.IsAsciiDigit).ToArray() ?? []);
-            // A history entry is always marked HostUncertain so it cannot be taken for a confirmed
+            // A history entry is always marked Uncertain so it cannot be taken for a confirmed
             // approval of a current sale.
             var mapped = new JalreraPaymentResponse(JalreraPaymentState.Uncertain,
                 response.ResponseCode, "History record", amount,
@@ -541,7 +541,7 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
         TraceResponse? trace, HostInformationResponse? host, AccountResponse? account)
     {
         // Without a successful execution result and a reply the outcome is unknown, so it is
-        // HostUncertain rather than Declined.
+        // Uncertain rather than Declined.
         if (execution is null || execution.GetErrorCode() != ExecutionResult.Code.Ok || response is null)
             return new JalreraPaymentResponse(JalreraPaymentState.Uncertain, execution?.GetErrorCode().ToString() ?? "NoExecutionResult",
                 "Communication interrupted · Check the payment on the PINPAD.", 0, "", "", "", "", "", "", "", 0, 0, "");

@@ -2,7 +2,6 @@
 // groups. Frames are 008's (STX, FS-separated fields, ETX, LRC, built by POSLinkCommon.Common);
 // inside a field, parts are joined by US (0x1F), list items by '|' and item parts by ','.
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 using POSLinkCommon;
@@ -15,22 +14,6 @@ namespace POSLinkSemiIntegration
     {
         internal const string Version = "1.65";
         internal const string US = "\u001F";
-
-        internal static string Code<T>(T value) where T : struct, Enum
-        {
-            int number = Convert.ToInt32(value, CultureInfo.InvariantCulture);
-            return number <= 0 ? "" : (number - 1).ToString(CultureInfo.InvariantCulture);
-        }
-
-        internal static T Parse<T>(string text) where T : struct, Enum
-        {
-            int code;
-            if (string.IsNullOrEmpty(text) || !int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out code))
-            {
-                return default(T);
-            }
-            return (T)Enum.ToObject(typeof(T), code + 1);
-        }
 
         internal static string Join(params string[] parts)
         {
@@ -83,7 +66,7 @@ namespace POSLinkSemiIntegration
 
         internal static string Behavior(TransactionBehaviorRequest behavior)
         {
-            return behavior == null ? "" : Join(Code(behavior.StatusReportFlag), Code(behavior.TipRequestFlag), Code(behavior.UserLanguage));
+            return behavior == null ? "" : Join(Common.ToCode(behavior.StatusReportFlag), Common.ToCode(behavior.TipRequestFlag), Common.ToCode(behavior.UserLanguage));
         }
 
         internal static string Ewic(EwicInformationRequest ewic)
@@ -117,8 +100,8 @@ namespace POSLinkSemiIntegration
             string[] p = Split(field, 5);
             return new AccountResponse
             {
-                Account = p[0], CardBin = p[1], CardType = Parse<CardType>(p[2]),
-                EntryMode = Common.ParseStringToEntryMode(p[3]), EbtType = Parse<EbtCountType>(p[4])
+                Account = p[0], CardBin = p[1], CardType = Common.FromCode<CardType>(p[2]),
+                EntryMode = Common.ParseStringToEntryMode(p[3]), EbtType = Common.FromCode<EbtCountType>(p[4])
             };
         }
 
@@ -141,7 +124,7 @@ namespace POSLinkSemiIntegration
                 EwicBalance = Items(p[1], 3).Select(x => new EwicBalance { ProductCode = x[0], SubCode = x[1], Balance = x[2] }).ToArray(),
                 EwicDetail = Items(p[2], 7).Select(x => new EwicDetail
                 {
-                    UpcPluInd = Parse<EwicGroupType>(x[0]), UpcPluData = x[1], OriginalPrice = x[2], OriginalQty = x[3],
+                    UpcPluInd = Common.FromCode<EwicGroupType>(x[0]), UpcPluData = x[1], OriginalPrice = x[2], OriginalQty = x[3],
                     UpcPrice = x[4], UpcQty = x[5], ActionCode = x[6]
                 }).ToArray()
             };

@@ -211,6 +211,8 @@ public sealed class JalreraTerminalTests : IDisposable
     {
         Assert.False(await client.CardInsertedAsync());
         await client.ShowRemoveCardAsync();
+        // The prompt swallows its own failures, so the terminal's log of frames is what shows it arrived.
+        Assert.Contains(device.Received, frame => frame.StartsWith("A44\u001C1.65\u001CPlease remove\u001Cyour card", StringComparison.Ordinal));
     }
 
     [Fact]

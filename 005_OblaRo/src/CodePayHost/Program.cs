@@ -111,7 +111,7 @@ static class Program
         }
         catch
         {
-            // Any failure before dispatch is reported as NotDispatched. Once dispatched is set, an
+            // Any failure before dispatch is reported as NotSent. Once dispatched is set, an
             // exception here (even one raised before the reply arrives) must tell the parent to
             // query, because the terminal may already be charging.
             reply = new(dispatched ? CodePayDelivery.Unconfirmed : CodePayDelivery.NotSent,

@@ -136,13 +136,13 @@ namespace POSLinkCommon
             return settings;
         }
 
-        private static string ToCode<T>(T value) where T : struct, Enum
+        internal static string ToCode<T>(T value) where T : struct, Enum
         {
             int number = Convert.ToInt32(value, CultureInfo.InvariantCulture);
             return number <= 0 ? "" : (number - 1).ToString(CultureInfo.InvariantCulture);
         }
 
-        private static T FromCode<T>(string text) where T : struct, Enum
+        internal static T FromCode<T>(string text) where T : struct, Enum
         {
             int code;
             if (string.IsNullOrEmpty(text) || !int.TryParse(text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out code))

@@ -320,7 +320,17 @@ namespace POSLinkCommon
             private static TcpClient Connect(string ip, int port, int timeout)
             {
                 TcpClient client = new TcpClient();
-                if (!client.ConnectAsync(ip, port).Wait(timeout))
+                bool connected;
+                try
+                {
+                    connected = client.ConnectAsync(ip, port).Wait(timeout);
+                }
+                catch (Exception)
+                {
+                    client.Dispose();
+                    throw;
+                }
+                if (!connected)
                 {
                     client.Dispose();
                     throw new TimeoutException("Connect timed out");

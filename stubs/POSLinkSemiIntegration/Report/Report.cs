@@ -34,11 +34,11 @@ namespace POSLinkSemiIntegration.Report
             }
             byte[] frame = Wire.Frame("R02",
                 Common.ParseEdcTypeToString(request.EdcType),
-                Wire.Code(request.TransactionResultType),
+                Common.ToCode(request.TransactionResultType),
                 request.RecordNumber,
                 request.EcrReferenceNumber,
                 request.OriginalReferenceNumber,
-                Wire.Code(request.LastTransaction));
+                Common.ToCode(request.LastTransaction));
             byte[] reply;
             result = _terminal.Send(frame, out reply);
             if (result.GetErrorCode() != ExecutionResult.Code.Ok)

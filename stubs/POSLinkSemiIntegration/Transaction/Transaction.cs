@@ -87,7 +87,7 @@ namespace POSLinkSemiIntegration.Transaction
             return Wire.Frame(command,
                 Common.ParseTransactionTypeToString(request.TransactionType),
                 AmountPacker.Pack(request.AmountInformation),
-                ebt == null || ebt.AccountInformation == null ? "" : Wire.Code(ebt.AccountInformation.EbtType),
+                ebt == null || ebt.AccountInformation == null ? "" : Common.ToCode(ebt.AccountInformation.EbtType),
                 Wire.Trace(request.TraceInformation),
                 request.CashierInformation == null ? "" : request.CashierInformation.ClerkId,
                 host == null ? "" : host.AuthorizationCode,
