@@ -22,7 +22,6 @@ namespace Microsoft.PointOfService
         public string ServiceObjectName { get; }
         public string HardwarePath { get; }
         public string LogicalName { get; }
-        public string Type => "LineDisplay";
     }
 
     public sealed class PosExplorer

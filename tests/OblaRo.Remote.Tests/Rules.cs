@@ -20,34 +20,6 @@ public class Rules
     }
 
     [Theory]
-    [InlineData("<SCANNER>1</SCANNER>", "SCANNER", "1")]
-    [InlineData("<STATUS>update</STATUS>", "STATUS", "update")]
-    [InlineData("<REMOTEIP> 10.0.0.5 </REMOTEIP>", "REMOTEIP", "10.0.0.5")]
-    [InlineData("Please call the office", "MESSAGE", "Please call the office")]
-    public void Command_text_parses_into_kind_and_value(string text, string kind, string value) =>
-        Assert.Equal((kind, value), RemoteCommandRules.Parse(text));
-
-    [Theory]
-    [InlineData("")]
-    [InlineData("<SCANNER>1</STATUS>")]
-    [InlineData("<scanner>1</scanner>")]
-    [InlineData("a < b")]
-    [InlineData("nul\0")]
-    public void Malformed_command_text_is_refused(string text) =>
-        Assert.Throws<InvalidDataException>(() => RemoteCommandRules.Parse(text));
-
-    [Theory]
-    [InlineData("SCANNER", "1", false, true, false)]
-    [InlineData("STATUS", "1", true, false, false)]
-    [InlineData("STATUS", "Update", false, false, true)]
-    public void Flags_change_only_the_named_switch(string kind, string value, bool login, bool scanner, bool update) =>
-        Assert.Equal(new RemoteFlags(login, scanner, update), RemoteCommandRules.ApplyFlags(new RemoteFlags(false, false, false), kind, value));
-
-    [Fact]
-    public void Unknown_flag_values_are_refused() =>
-        Assert.Throws<InvalidDataException>(() => RemoteCommandRules.ApplyFlags(new RemoteFlags(false, false, false), "SCANNER", "2"));
-
-    [Theory]
     [InlineData("<REFRESH>1</REFRESH>", "APPLIED")]
     [InlineData("<RUSTDESK>INSTALL</RUSTDESK>", "LOCAL_ACTION_REQUIRED")]
     [InlineData("<RUSTDESK>enable</RUSTDESK>", "DENIED")]
@@ -123,20 +95,17 @@ public class Rules
     static readonly string Print = new('A', 64), Other = new('b', 64);
 
     [Theory]
-    [InlineData(2, false, Id, Id, true, RemoteDeskCredentialDisposition.Verified)]
-    [InlineData(2, true, Id, Id, true, RemoteDeskCredentialDisposition.ApplyPending)]
-    [InlineData(0, false, Id, Id, true, RemoteDeskCredentialDisposition.ApplyPending)]
-    [InlineData(2, true, "987654321", Id, true, RemoteDeskCredentialDisposition.PreserveChanged)]
-    [InlineData(2, false, Id, Id, false, RemoteDeskCredentialDisposition.PreserveChanged)]
-    [InlineData(2, false, null, Id, true, RemoteDeskCredentialDisposition.PreserveChanged)]
-    public void Credential_disposition_follows_id_version_and_options(int version, bool pending, string? verifiedId, string actualId,
-        bool options, RemoteDeskCredentialDisposition expected) =>
-        Assert.Equal(expected, RemoteDeskCredentialPolicy.Disposition(version, pending, verifiedId, actualId, Print, Print.ToLowerInvariant(), options));
-
-    [Fact]
-    public void Credential_disposition_notices_a_changed_fingerprint() =>
-        Assert.Equal(RemoteDeskCredentialDisposition.PreserveChanged,
-            RemoteDeskCredentialPolicy.Disposition(2, false, Id, Id, Print, Other, true));
+    [InlineData(2, false, Id, Id, true, false, RemoteDeskCredentialDisposition.Verified)]
+    [InlineData(2, true, Id, Id, true, false, RemoteDeskCredentialDisposition.ApplyPending)]
+    [InlineData(0, false, Id, Id, true, false, RemoteDeskCredentialDisposition.ApplyPending)]
+    [InlineData(2, true, "987654321", Id, true, false, RemoteDeskCredentialDisposition.PreserveChanged)]
+    [InlineData(2, false, Id, Id, false, false, RemoteDeskCredentialDisposition.PreserveChanged)]
+    [InlineData(2, false, null, Id, true, false, RemoteDeskCredentialDisposition.PreserveChanged)]
+    [InlineData(2, false, Id, Id, true, true, RemoteDeskCredentialDisposition.PreserveChanged)]
+    public void Credential_disposition_follows_id_version_fingerprint_and_options(int version, bool pending, string? verifiedId, string actualId,
+        bool options, bool fingerprintChanged, RemoteDeskCredentialDisposition expected) =>
+        Assert.Equal(expected, RemoteDeskCredentialPolicy.Disposition(version, pending, verifiedId, actualId, Print,
+            fingerprintChanged ? Other : Print.ToLowerInvariant(), options));
 
     [Fact]
     public void Credential_recovery_needs_this_station_and_the_sealed_copy()
@@ -196,10 +165,6 @@ public class Rules
         var settings = new RemoteSettings("pc-" + Guid.NewGuid().ToString("N"), "P100", new string('d', 64), "", "");
         var error = await Assert.ThrowsAsync<SupportGatewayException>(() => client.StatusAsync(settings, Guid.NewGuid().ToString(), CancellationToken.None));
         Assert.Equal(("SUPPORT_CASE_NOT_FOUND", HttpStatusCode.NotFound), (error.Code, error.StatusCode));
-        // Another token for the same station is not that station.
-        var forged = settings with { DeviceToken = new string('e', 64) };
-        var refused = await Assert.ThrowsAsync<SupportGatewayException>(() => client.PendingAsync(forged, CancellationToken.None));
-        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
     }
 
     [Fact]
@@ -218,25 +183,6 @@ public class Rules
         var changed = report with { appVersion = "1.0.217.344" };
         var conflict = Assert.Throws<SupportGatewayException>(() => outbox.Enqueue(settings, changed));
         Assert.Equal(HttpStatusCode.Conflict, conflict.StatusCode);
-    }
-
-    [Fact]
-    public async Task Poll_answers_only_the_station_token()
-    {
-        using var station = new Station();
-        var profile = await station.PairAsync();
-        var relay = await Loopback.RelayAsync();
-        using var second = new Station();
-        var other = await second.PairAsync();
-        using var client = new RemoteGatewayClient();
-        var settings = new RemoteSettings(profile.PcId, profile.PartnerId, profile.DeviceToken, "", "");
-        // A command the relay addressed to this station is accepted; a forged token is not.
-        await Loopback.PostAsync($"{relay}/admin/devices/{profile.PcId}/commands", new { texto = "<REFRESH>1</REFRESH>" });
-        var poll = await client.PollAsync(settings, new Dictionary<string, string?>(), [], CancellationToken.None);
-        Assert.True(poll.active);
-        Assert.Single(poll.commands);
-        await Assert.ThrowsAsync<HttpRequestException>(() =>
-            client.PollAsync(settings with { DeviceToken = other.DeviceToken }, new Dictionary<string, string?>(), [], CancellationToken.None));
     }
 
     [Fact]

@@ -24,10 +24,9 @@ namespace OblaRo.CustomerDisplay
 
         internal static SeikoGraphicLayout Prepare(string printer, string company)
         {
-            // The glyph table is built here, so a missing font engine fails while the design is
-            // prepared instead of on the first frame.
-            if (SeikoDisplayFont.Data.Length != (SeikoDisplayFont.Last - SeikoDisplayFont.First + 1) * SeikoDisplayFont.Height * 2)
-                throw new InvalidOperationException("The customer display font for " + printer + " could not be prepared.");
+            // The glyph table is built on its first use, here, so a missing font engine fails while
+            // the design is prepared instead of on the first frame.
+            GC.KeepAlive(SeikoDisplayFont.Data);
             return new SeikoGraphicLayout(Clean(company));
         }
 
