@@ -22,7 +22,7 @@ public static class AccountPayments
         if (request.LocalReceipt is not { Length: 11 } || !request.LocalReceipt.StartsWith($"{request.Station:00}-", StringComparison.Ordinal) || request.LocalReceipt[3..].AsSpan().ContainsAnyExceptInRange('0', '9')) throw new InvalidDataException("Invalid local account receipt.");
         // Ids and ECR references must be unique, and at most one terminal request may be queued or
         // submitted at a time.
-        if (draft.Operations.Select(x => x.Id).Distinct().Count() != draft.Operations.Count || draft.Operations.Select(x => x.EcrReference).Distinct().Count() != draft.Operations.Count || draft.Operations.Count(x => x.State is JalreraPaymentState.Pending or JalreraPaymentState.Pending) > 1) throw new InvalidDataException("Duplicate or overlapping account terminal requests.");
+        if (draft.Operations.Select(x => x.Id).Distinct().Count() != draft.Operations.Count || draft.Operations.Select(x => x.EcrReference).Distinct().Count() != draft.Operations.Count || draft.Operations.Count(x => x.State == JalreraPaymentState.Pending) > 1) throw new InvalidDataException("Duplicate or overlapping account terminal requests.");
         foreach (var op in draft.Operations)
         {
             op.Terminal.Validate();

@@ -18,7 +18,7 @@ public static class CommercialRecoveryRules{
  public static void Validate(CommercialPostingReview review,Guid id,string target,string number,
   CommercialReviewPart part,string localHash){
   // The review must name this exact operation, part and local fingerprint, and carry a
-  // 64-character hex observed hash; Absent must report zero rows and Matching at least one.
+  // 64-character hex observed hash; Missing must report zero rows and Matching at least one.
   if(review.ReviewId==Guid.Empty||review.EntityId!=id||review.TargetId!=target||review.Number!=number
    ||review.Part!=part||review.LocalHash!=localHash||review.CheckedAt==default
    ||review.ObservedHash.Length!=64||review.ObservedHash.Any(c=>!Uri.IsHexDigit(c))

@@ -11,7 +11,7 @@ public sealed record PosLiveWeight(decimal Gross, DateTimeOffset ReceivedAt) {
     public bool HasDisplayWeight => State is PosScaleReadingState.BelowZero or PosScaleReadingState.Stable
         or PosScaleReadingState.Zero or PosScaleReadingState.UnsupportedUnit;
     /// <summary>
-    /// Usable only when the reading is steady, at most two seconds old, in LB, and in the Normal or
+    /// Usable only when the reading is steady, at most two seconds old, in LB, and in the Stable or
     /// Zero state.
     /// </summary>
     public bool IsUsable(DateTimeOffset now) => StabilityConfirmed && IsFresh(now) && Unit == "LB"
@@ -39,7 +39,7 @@ public sealed class PosSerialWeightMailbox(bool confirmSteadyWeight = false) {
 
     public void Receive(PosSerialEvent item, DateTimeOffset receivedAt) {
         if (item.Kind == PosSerialEventKind.FrameError) return;
-        // A non-weight event in the Normal state drops the held reading, so callers stop seeing a
+        // A non-weight event in the Stable state drops the held reading, so callers stop seeing a
         // stale weight.
         if (item.Kind != PosSerialEventKind.Weight && item.State == PosScaleReadingState.Stable) {
             Clear();

@@ -36,7 +36,7 @@ public sealed class PosNumericBuffer
             Mode == PosNumericMode.Percentage ? Digits :
             Digits.Length == 0 ? string.Empty :
             (Mode is PosNumericMode.Price or PosNumericMode.DecimalQuantity or PosNumericMode.Payment
-                or PosNumericMode.Payment or PosNumericMode.Charge ? "$" : "") +
+                or PosNumericMode.Charge ? "$" : "") +
             Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         return code == '\r';
     }

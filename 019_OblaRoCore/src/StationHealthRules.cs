@@ -45,7 +45,7 @@ public static class StationHealthRules
         // A zero reading that is not yet confirmed stable is reported as settling rather than as
         // an error.
         if (!weight.StabilityConfirmed && weight.State is
-                PosScaleReadingState.Zero or PosScaleReadingState.Zero)
+                PosScaleReadingState.Zero)
             return new StationHealth("Settling",
                 "Waiting for three equal stable scale replies. Live weight remains visible.",
                 StationHealthTone.Warning);

@@ -18,13 +18,15 @@ public class CartTests
         var totals = Pos01Calculator.UnpaidTotals(cart.Current.Lines);
         Assert.Equal(6.00m + 12.00m, totals.Subtotal);
         Assert.Equal(0.84m, totals.Tax);
+        // 10% off the bread line only: 12.00 - 1.20, taxed at 7%.
+        await cart.DiscountAsync(bread, 10, wholeSale: false);
 
         await cart.VoidAsync(milk);
         var voided = cart.Current.Lines.Single(x => x.LineId == milk);
         Assert.Equal(1, voided.Borrador);
         Assert.StartsWith("** VOID **", voided.Descrip);
-        Assert.Equal(12.84m, Pos01Calculator.UnpaidTotals(cart.Current.Lines).Total);
-        Assert.True(store.Commits >= 5);
+        Assert.Equal(11.56m, Pos01Calculator.UnpaidTotals(cart.Current.Lines).Total);
+        Assert.True(store.Commits >= 6);
     }
 }
 
