@@ -42,8 +42,8 @@ public static partial class FirebirdCompatibleInsert
             object converted;
             switch (field.Type)
             {
-                case 7: converted = Convert.ToInt16(Whole(value), CultureInfo.InvariantCulture); break;
-                case 8: converted = Convert.ToInt32(Whole(value), CultureInfo.InvariantCulture); break;
+                case 7 when field.Scale == 0: converted = Convert.ToInt16(Whole(value), CultureInfo.InvariantCulture); break;
+                case 8 when field.Scale == 0: converted = Convert.ToInt32(Whole(value), CultureInfo.InvariantCulture); break;
                 case 16 when field.Scale == 0: converted = Convert.ToInt64(Whole(value), CultureInfo.InvariantCulture); break;
                 case 7 or 8 or 16:
                 {
@@ -102,9 +102,10 @@ public static partial class FirebirdCompatibleInsert
 
     private static FbDbType DbType(FirebirdDestinationField field) => field.Type switch
     {
+        7 or 8 or 16 when field.Scale != 0 => FbDbType.Decimal,
         7 => FbDbType.SmallInt,
         8 => FbDbType.Integer,
-        16 => field.Scale == 0 ? FbDbType.BigInt : FbDbType.Decimal,
+        16 => FbDbType.BigInt,
         10 => FbDbType.Float,
         27 => FbDbType.Double,
         23 => FbDbType.Boolean,

@@ -46,15 +46,6 @@ public sealed partial class FirebirdPosCatalog
         return installation;
     }
 
-    private static async Task<object?> Scalar(FbConnection db, FbTransaction? tx, string sql,
-        IEnumerable<(string Name, object Value)> parameters)
-    {
-        await using var command = new FbCommand(sql, db, tx) { CommandTimeout = 8 };
-        foreach (var (name, value) in parameters) command.Parameters.AddWithValue("@" + name, value);
-        var value2 = await command.ExecuteScalarAsync();
-        return value2 is DBNull ? null : value2;
-    }
-
     /// <summary>
     /// The modifier tree of the product whose CMD is <paramref name="code"/>, read through the
     /// bounded group reader; XTRAADONS is selected only where the column exists.

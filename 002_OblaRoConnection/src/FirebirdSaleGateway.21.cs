@@ -65,4 +65,41 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             throw new IOException("The receipt's store information could not be read.");
         }
     }
+#if LEGACY_PRINTERS_TABLE // another version's ReadReceiptDeviceAsync over a PRINTERS table; the one built (STATION columns) is in FirebirdSaleGateway.8.cs
+    public async Task<ReceiptDevice?> ReadReceiptDeviceAsync(int station, CancellationToken cancellation = default)
+    {
+        try
+        {
+            await using var connection = NewConnection(main);
+            await connection.OpenAsync(cancellation);
+            await using var transaction = ReadTransaction(connection);
+            await using var command = new FbCommand("""
+                SELECT D.MFG,D.MODEL,D.PORT,D.CASH_PORT,D.ENABLE,D.WIDTH,D.LINESPACE,
+                       D.ENCODING,D.ENCODE,D.CUTTER,D.CUT_LINES,D.TOP_FEED,D.BOT_FEED,
+                       D.DRAWER_CODE,D.DRAWER_LEN,D.DRAWER_WAIT,D.IMG_WIDTH
+                FROM PRINTERS D WHERE D.STATION=@S ORDER BY D.STATION,D.PRINTER
+                """, connection, transaction) { CommandTimeout = 5 };
+            command.Parameters.Add("@S", FbDbType.Integer).Value = station;
+            await using var reader = await command.ExecuteReaderAsync(cancellation);
+            // A station with no printer row gets null instead of an error. When a station has
+            // several printers, the lowest PRINTER value is used because of the ORDER BY.
+            if (!await reader.ReadAsync(cancellation))
+            {
+                return null;
+            }
+
+            // Any nonzero ENABLE value counts as enabled.
+            return new ReceiptDevice(reader.GetString(0), reader.GetString(1), reader.GetString(2),
+                reader.GetString(3), reader.GetInt32(4) != 0, reader.GetInt32(5), reader.GetInt32(6),
+                ReadEncoding(reader.GetFieldValue<byte[]>(7)), reader.GetInt32(8), reader.GetInt32(9),
+                reader.GetInt32(10), reader.GetInt32(11), reader.GetInt32(12),
+                reader.GetFieldValue<byte[]>(13), reader.GetInt32(14), reader.GetInt32(15),
+                reader.GetInt32(16));
+        }
+        catch (FbException)
+        {
+            throw new IOException("The receipt printer settings could not be read.");
+        }
+    }
+#endif
 }

@@ -141,8 +141,7 @@ public sealed partial class FirebirdSaleGateway
 
     static int RelationInt(DbDataReader reader, int index) =>
         reader.IsDBNull(index) ? 0 : Convert.ToInt32(reader.GetValue(index), CultureInfo.InvariantCulture);
-    static string RelationText(DbDataReader reader, int index) =>
-        reader.IsDBNull(index) ? "" : Convert.ToString(reader.GetValue(index), CultureInfo.InvariantCulture)!.Trim();
+    static string RelationText(DbDataReader reader, int index) => Text(reader, index);
     static decimal RelationDecimal(DbDataReader reader, int index) =>
         reader.IsDBNull(index) ? 0m : Convert.ToDecimal(reader.GetValue(index), CultureInfo.InvariantCulture);
     /// <summary>Dates travel as yyyy-MM-dd text; NULL is empty.</summary>

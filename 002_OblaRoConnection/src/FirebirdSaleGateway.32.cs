@@ -77,7 +77,6 @@ public sealed partial class FirebirdSaleGateway
                     string.Join(",", PlacementOptionColumns.Select((_, i) => "@p" + i)) + ")", db, tx);
                 for (var i = 0; i < PlacementOptionColumns.Length; i++)
                     command.Parameters.AddWithValue("@p" + i, (object?)values[i] ?? DBNull.Value);
-                command.Parameters.Add("@id", FbDbType.Integer).Value = placement.SubjectId;
                 command.CommandTimeout = 5;
                 return command;
             }

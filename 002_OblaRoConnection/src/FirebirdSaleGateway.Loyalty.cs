@@ -67,4 +67,95 @@ public sealed partial class FirebirdSaleGateway
         }
         return profile;
     }
+#if LEGACY_LOYALTY_SAVE // older copy of SaveLoyaltyProfileAsync; the one built is in FirebirdSaleGateway.28.cs
+    /// <summary>
+    /// Optimistic update: the stored row must still equal before, or the save is refused as a
+    /// conflict. The ID may not change between before and desired.
+    /// </summary>
+    public async Task<LoyaltyProfile> SaveLoyaltyProfileAsync(
+        LoyaltyProfile desired,
+        LoyaltyProfile before,
+        int cashierId,
+        CancellationToken cancellation = default,
+        System.Action<int>? prepared = null)
+    {
+        if (before.Id != desired.Id)
+        {
+            throw new System.InvalidOperationException(
+                "The loyalty member ID cannot change.");
+        }
+        LoyaltyProfileRules.Validate(desired);
+        await using var db = NewConnection(main);
+        try
+        {
+            await db.OpenAsync(cancellation);
+            // Two transactions are opened; authority is committed only after tx, so the second
+            // commit happens only if the update itself committed.
+            await using var authority = db.BeginTransaction(new FbTransactionOptions
+            {
+                TransactionBehavior = FbTransactionBehavior.Write
+                    | FbTransactionBehavior.Read
+                    | FbTransactionBehavior.Wait
+            });
+            // Concurrency with NoWait makes a row locked by another station fail at once instead
+            // of blocking; that failure is mapped to SaleConflictException below.
+            await using var tx = db.BeginTransaction(new FbTransactionOptions
+            {
+                TransactionBehavior = FbTransactionBehavior.Concurrency
+                    | FbTransactionBehavior.NoWait
+                    | FbTransactionBehavior.Write
+            });
+            if (!await Permission.IdAsync(
+                    db, tx, LegacyOperation.EditLoyalty, cashierId, cancellation))
+                await E(4);
+            var current = await ReadLoyaltyProfile(db, tx, desired.Id, cancellation);
+            // Record equality compares every field, so any edit by another station since before
+            // was read blocks this save.
+            if (current != before)
+            {
+                throw new SaleConflictException("The loyalty member changed before it could be updated.");
+            }
+            // Runs after the conflict check and before the UPDATE, so a callback that throws stops
+            // the write.
+            prepared?.Invoke(desired.Id);
+            await using var c = new FbCommand(
+                "UPDATE LOYALTY_CUS SET DESCRIP=@name,TELEPHONE=@tel,LOYALTY=@card," +
+                "STREET=@street,CITY=@city,STATE=@state,ZIP=@zip,COUNTRY=@country," +
+                "EMAIL=@email,BIRTHDAY=@birthday,DATECREATED=@created WHERE ID=@id",
+                db, tx)
+            { CommandTimeout = 5 };
+            c.Parameters.Add("@id", FbDbType.Integer).Value = desired.Id;
+            Add(c, "@name", desired.Name);
+            Add(c, "@tel", desired.Telephone);
+            Add(c, "@card", desired.Card);
+            Add(c, "@street", desired.Street);
+            Add(c, "@city", desired.City);
+            Add(c, "@state", desired.State);
+            Add(c, "@zip", desired.Zip);
+            Add(c, "@country", desired.Country);
+            Add(c, "@email", desired.Email);
+            c.Parameters.Add("@birthday", FbDbType.Date).Value =
+                desired.Birthday == null ? System.DBNull.Value : desired.Birthday;
+            c.Parameters.Add("@created", FbDbType.TimeStamp).Value =
+                desired.Created == null ? System.DBNull.Value : desired.Created;
+            // Anything other than exactly one affected row is treated as a concurrent change.
+            if (await c.ExecuteNonQueryAsync(cancellation) != 1)
+            {
+                throw new SaleConflictException(
+                    "The loyalty member changed before it could be updated.");
+            }
+            await tx.CommitAsync(cancellation);
+            await authority.CommitAsync(cancellation);
+            return desired;
+        }
+        catch (FbException error) when (
+            LockTimeout(error) || error.Message.Contains(
+            "duplicate", System.StringComparison.OrdinalIgnoreCase))
+        {
+            throw new SaleConflictException(
+                "The loyalty member was not replaced because another station changed it first.",
+                error);
+        }
+    }
+#endif
 }

@@ -164,7 +164,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         // of wrapping.
         var job = checked((uint)reader.GetInt64(1));
         // A row is accepted only if its hash, route and hold id match and its print bytes are
-        // between 1 byte and 1 MiB. A Printed row must carry a nonzero job and a Prepared row a
+        // between 1 byte and 1 MiB. A Spooled row must carry a nonzero job and a Started row a
         // zero job.
         if (ContentHash(payload) != reader.GetString(3) || plan.Route != route || plan.Hold.Id != holdId
             || plan.Bytes is not { Length: > 0 and <= 1_048_576 }
@@ -183,7 +183,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         // tells the caller not to start a second print; the commit only ends the read.
         if (ReadHeldKitchenOutput(db, tx, plan.Hold.Id, plan.Route) is not null) { tx.Commit(); return false; }
         var payload = JsonSerializer.Serialize(plan);
-        // New rows start as Prepared with job 0, which is the pairing the reader requires.
+        // New rows start as Started with job 0, which is the pairing the reader requires.
         Execute(db, tx, "INSERT INTO " + KitchenRoutes.JournalTable(plan.Route, "held_kitchen_output", "held_kitchen_second_output") + " VALUES($id,$state,0,$json,$hash)",
             ("$id", plan.Hold.Id.ToString()), ("$state", (int)ReceiptOutputState.Started), ("$json", payload), ("$hash", ContentHash(payload)));
         tx.Commit(); return true;

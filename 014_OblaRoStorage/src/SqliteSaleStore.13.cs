@@ -102,8 +102,8 @@ public sealed partial class SqliteSaleStore : ISaleStore, ISuspendedSaleStore, I
         // checked makes a stored job id outside the uint range throw rather than wrap.
         var state = (ReceiptOutputState)reader.GetInt32(0); uint job = checked((uint)reader.GetInt64(1));
         // The row is trusted only if the hash still matches, the plan names this route and save,
-        // the bytes hold 1 to 1048576 bytes, and the state agrees with the job: Reserved must
-        // carry job 0 and Durable a nonzero job. Any mismatch throws instead of returning a
+        // the bytes hold 1 to 1048576 bytes, and the state agrees with the job: Started must
+        // carry job 0 and Spooled a nonzero job. Any mismatch throws instead of returning a
         // partial ticket.
         if (ContentHash(payload) != reader.GetString(3) || plan.Route != route || plan.SaveId != saveId ||
             plan.Bytes is not { Length: > 0 and <= 1048576 } ||
@@ -126,8 +126,8 @@ public sealed partial class SqliteSaleStore : ISaleStore, ISuspendedSaleStore, I
             return false;
         }
         var json = JsonSerializer.Serialize(plan);
-        // Insert as Reserved with job 0 before printing; ConfirmOriginalOrderKitchen later makes
-        // it Durable with the print job.
+        // Insert as Started with job 0 before printing; ConfirmOriginalOrderKitchen later makes
+        // it Spooled with the print job.
         Execute(db, tx, $"INSERT INTO {KitchenRoutes.JournalTable(plan.Route, "original_order_kitchen_output", "original_order_kitchen_second_output")} VALUES($id,$state,0,$json,$hash)",
             ("$id", plan.SaveId.ToString()), ("$state", (int)ReceiptOutputState.Started), ("$json", json),
             ("$hash", ContentHash(json)));
@@ -143,7 +143,7 @@ public sealed partial class SqliteSaleStore : ISaleStore, ISuspendedSaleStore, I
         var current = ReadOriginalOrderKitchen(db, tx, plan.SaveId, plan.Route)
             ?? throw new InvalidOperationException("The kitchen operation was not recorded before printing.");
         // Plans are compared by their serialized JSON. Confirming again with the same job is
-        // accepted, so a retried confirmation is harmless. A Durable row with another job is a
+        // accepted, so a retried confirmation is harmless. A Spooled row with another job is a
         // conflict.
         if (JsonSerializer.Serialize(current.Plan) != JsonSerializer.Serialize(plan)
             || current.State == ReceiptOutputState.Spooled && current.JobId != job) throw new SaleConflictException("This order has a different saved kitchen operation.");

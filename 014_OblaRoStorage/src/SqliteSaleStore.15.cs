@@ -40,16 +40,16 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
     }
 
     /// <summary>
-    /// The owner part moves Pending to OwnerCommitting; any other part moves OwnerCommitted to
-    /// FamilyCommitting, so the owner must be committed before the other part can start.
+    /// The main part moves Ready to MainCommitStarted; any other part moves MainCommitted to
+    /// DetailCommitStarted, so the owner must be committed before the other part can start.
     /// </summary>
     public CommercialSalePosting StartCommit(CommercialSalePosting current, SalePostingPart part)
         => TransitionPosting(current, part == SalePostingPart.Main ? SalePostingState.Ready : SalePostingState.MainCommitted,
             part == SalePostingPart.Main ? SalePostingState.MainCommitStarted : SalePostingState.DetailCommitStarted);
 
     /// <summary>
-    /// Confirming mirrors StartCommit: the owner goes from OwnerCommitting to OwnerCommitted, and
-    /// any other part from FamilyCommitting to Completed, the only step that reaches Completed.
+    /// Confirming mirrors StartCommit: the main part goes from MainCommitStarted to MainCommitted, and
+    /// any other part from DetailCommitStarted to Completed, the only step that reaches Completed.
     /// </summary>
     public CommercialSalePosting ConfirmCommit(CommercialSalePosting current, SalePostingPart part)
         => TransitionPosting(current, part == SalePostingPart.Main ? SalePostingState.MainCommitStarted : SalePostingState.DetailCommitStarted,

@@ -65,7 +65,7 @@ public sealed partial class SqliteSaleStore :
   public void ConfirmCancellationOutput(Guid documentId, uint job) {
     if (job == 0) throw new ArgumentException("Missing print job acknowledgement.");
     using var db = Open();
-    // Only a Started row with no job moves to Acknowledged. Confirming twice, or confirming a
+    // Only a Started row with no job moves to Spooled. Confirming twice, or confirming a
     // missing row, updates zero rows and throws.
     if (Execute(db, null,
       "UPDATE cancellation_receipt_output SET state=$done,job_id=$job WHERE document_id=$id AND state=$started AND job_id=0",
@@ -114,7 +114,7 @@ CREATE TABLE IF NOT EXISTS commercial_kitchen_second_output (
     var state = (ReceiptOutputState)reader.GetInt32(0);
     uint job = checked((uint)reader.GetInt64(1));
     // The stored row must agree with its payload. The sale and channel must match, and the hash
-    // must equal the JSON. Pending holds exactly when the plan has no bytes, and Acknowledged
+    // must equal the JSON. Skipped holds exactly when the plan has no bytes, and Spooled
     // holds exactly when a job id is set. Any mismatch is treated as altered data.
     if (plan.SaleId != saleId || plan.Channel != channel ||
       ContentHash(json) != reader.GetString(3) || !Enum.IsDefined(state) ||

@@ -156,8 +156,8 @@ public sealed partial class SqliteSaleStore :
         CommercialRecoveryRules.Validate(review, previous.SaleId, previous.Receipt.TargetId,
             previous.Receipt.Invoice, part, CommercialSaleRules.Fingerprint(previous));
         // The mapping depends on which part of the posting is under review: for the sale part, an
-        // accepted review marks the posting Divergent and a rejected one NotPosted; for any other
-        // part, accepted means Posted and rejected means Divergent.
+        // matching review marks the posting Failed and a different one Ready; for any other
+        // part, matching means Completed and different means Failed.
         var result = part == CommercialReviewPart.Main
             ? review.Result == CommercialReviewResult.Matching
                 ? SalePostingState.Failed : SalePostingState.Ready
@@ -195,7 +195,7 @@ public sealed partial class SqliteSaleStore :
             Revision = checked(previous.Revision + 1)};
         SaveCommercialRegister(db, tx, previous, next);
         SaveRecovery(db, tx, review, cashier, previous.Number.Station);
-        // The close cursor is retired only when the review closes the register; a Blocked register
+        // The close cursor is retired only when the review closes the register; a register left Closing
         // keeps it.
         if (next.State == CommercialRegisterState.Closed)
             RetireCommercialCloseCursor(db, tx, previous.Number.Station);

@@ -342,7 +342,7 @@ public sealed partial class SqliteSaleStore :
     }
 
     /// <summary>
-    /// An Accepted delivery that has omissions reports as ProcessedWithOmissions. Other states use
+    /// An Acknowledged delivery that has omissions reports as ProcessedWithOmissions. Other states use
     /// their enum name.
     /// </summary>
     static string QueueSummaryState(int state, bool omissions) =>
@@ -434,9 +434,9 @@ public sealed partial class SqliteSaleStore :
                 ?? throw new InvalidDataException("The queued sale is missing.");
             CommercialSaleEnvelope envelope = CommercialSaleQueueRules.Create(posting, client);
             // The stored target and hash must match an envelope rebuilt from the current posting.
-            // An acknowledgement must exist exactly when the state is Accepted or Rejected, and
-            // Rejected exactly when the outcome is Failed. The posting counts as Sent only when
-            // Accepted. Any drift raises InvalidDataException.
+            // An acknowledgement must exist exactly when the state is Acknowledged or Ignored, and
+            // Ignored exactly when the outcome is Ignored. The posting counts as Completed only when
+            // Acknowledged. Any drift raises InvalidDataException.
             if (target != envelope.TargetId || hash != envelope.PayloadHash ||
                 !Enum.IsDefined(state) || version < 1 || attempts < 0 ||
                 acknowledgement is null != (state is not (CloseoutDeliveryState.Acknowledged or

@@ -35,7 +35,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         public bool IsCommercialCloseQueued(Guid id) => owner.IsCommercialCloseQueued(id);
         public void ChangeCommercialCloseState(Guid id, CommercialRegisterState expected, CommercialRegisterState next)
         {
-            // Only two moves are allowed: ClosePending to CloseFailed, and CloseFailed to Closed.
+            // Only two moves are allowed: Closing to Closing (a failed close), and Closing to Closed.
             // Any other pair throws before the database is opened.
             if (expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Closing)
                 if (expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Closed)

@@ -119,8 +119,8 @@ FROM commercial_closeout_outbox WHERE operation_id=$op
         // rejects it if the close no longer matches the stored payload hash.
         var envelope=new CommercialCloseoutEnvelope(2,client,target,operationId,register,hash,close);
         CommercialCloseoutQueueRules.Validate(envelope);
-        // Rejected and Acknowledged are the only states that carry a stored acknowledgement, and
-        // an Acknowledged row must hold an Accepted outcome while a Rejected row must not; any
+        // Ignored and Acknowledged are the only states that carry a stored acknowledgement, and
+        // an Acknowledged row must hold a Committed outcome while an Ignored row must not; any
         // other mix means the row was altered outside these methods.
         if(!Enum.IsDefined(state)||revision<1||attempts<0||at==default||
             ((state==CloseoutDeliveryState.Ignored || state==CloseoutDeliveryState.Acknowledged)!=(ack!=null))||
@@ -235,7 +235,7 @@ WHERE e.register_id=$id AND e.kind='sale' AND (p.state IS NULL OR p.state<>$done
             IgnoreSyncOrder(db,tx,"Closeout",acknowledgement.OperationId);
             tx.Commit();return;}
         // A rejection still closes the register locally: the close was already queued durably, so
-        // the register is not reopened, and the delivery ends in Rejected for review.
+        // the register is not reopened, and the delivery ends in Ignored for review.
         var local=ReadCommercialRegister(db,tx,current.Envelope.RegisterId)??throw new InvalidDataException("The register is missing.");
         if(local.State is not (CommercialRegisterState.Closing or CommercialRegisterState.Closed))
             throw new SaleConflictException("The queued register's closing route changed.");

@@ -159,7 +159,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
     public void ChangeCommercialCloseState(Guid id, CommercialRegisterState expected,
         CommercialRegisterState next)
     {
-        // Only two moves are allowed: Closing to Opening, and Opening to Closed.
+        // Only two moves are allowed: Closing to Open, and Open to Closed.
         if ((expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Open)
             && (expected != CommercialRegisterState.Open || next != CommercialRegisterState.Closed))
             throw new ArgumentException("Invalid closing transition.");

@@ -56,7 +56,7 @@ public sealed class NamedOrderTests : IAsyncLifetime
     {
         var gateway = Store.Gateway(databases);
         await gateway.SaveNamedOrderAsync(await NewOrderAsync(gateway, "TABLE 4", kiosk: false));
-        await Assert.ThrowsAnyAsync<Exception>(async () => await gateway.SaveNamedOrderAsync(await NewOrderAsync(gateway, "TABLE 4", kiosk: false)));
+        await Assert.ThrowsAsync<SaleConflictException>(async () => await gateway.SaveNamedOrderAsync(await NewOrderAsync(gateway, "TABLE 4", kiosk: false)));
         Assert.Equal(1, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM NTABLE")));
     }
 }

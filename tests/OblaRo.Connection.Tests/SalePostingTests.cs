@@ -88,10 +88,13 @@ public sealed class CompatibleInsertTests
         [new("NUMINV", FirebirdSql.Data.FirebirdClient.FbDbType.VarChar, "01-00000001", 11), new("NOTE", FirebirdSql.Data.FirebirdClient.FbDbType.VarChar, note, 40),
          new("TOTAL", FirebirdSql.Data.FirebirdClient.FbDbType.Decimal, total, 0, 12, 2), new("GONE", FirebirdSql.Data.FirebirdClient.FbDbType.Integer, 1)]);
 
-    [Fact]
-    public void Columns_the_destination_lacks_are_dropped_and_values_take_its_types()
+    [Theory]
+    [InlineData(16)]   // NUMERIC(12,2) is stored as BIGINT
+    [InlineData(8)]    // NUMERIC(9,2) of an older release is stored as INTEGER
+    public void Columns_the_destination_lacks_are_dropped_and_values_take_its_types(int moneyType)
     {
-        var adapted = FirebirdCompatibleInsert.Adapt(Row("OK", 1.5m), Destination, "NUMINV");
+        var adapted = FirebirdCompatibleInsert.Adapt(Row("OK", 1.5m),
+            [Text("NUMINV", 11), Text("NOTE", 5), new("TOTAL", moneyType, 0, 2, moneyType == 8 ? 9 : 12, 8, false, false, false)], "NUMINV");
         Assert.Equal(["NUMINV", "NOTE", "TOTAL"], adapted.Values.Select(x => x.Column));
         Assert.Equal(1.5m, adapted.Values.Single(x => x.Column == "TOTAL").Value);
     }

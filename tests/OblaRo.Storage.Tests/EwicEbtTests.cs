@@ -48,6 +48,31 @@ public sealed class EwicEbtTests
     }
 
     [Fact]
+    public async Task EwicPaymentIsKeptWithItsSaleAndListedInTheHistory()
+    {
+        using var folder = new TempFolder();
+        var station = CommercialStation.Open(folder);
+        var store = station.Store;
+        var catalog = store.ImportEwicCatalog(Program, Apl("12345"), "APL.TXT");
+        var item = store.FindEwicItems(Program, ["12345"]).Values.Single();
+        await station.Session.ScanAsync(Shop.Item(11, "MILK", 2.50m, tax: 0), false);
+        var sale = station.Session.Current;
+        var receipt = station.Numbers.ReserveReceipt(sale.Header, station.Register.Number, station.Seed, DateTimeOffset.Now);
+        store.AssignCommercialReceipt(sale, receipt, Shop.Client);
+
+        var operation = new EwicPaymentOperation(Guid.NewGuid(), "R1", receipt.Invoice, CommercialStation.Cashier,
+            new JalreraTerminalSettings("TCP", "127.0.0.1", 10009, "", 0), Program, catalog, "123456", "4321", false,
+            new EwicBasket([new EwicAllocation(sale.Lines[0].LineId, "MILK", item, 1m, 2.50m, 1m, 0m)], []), DateTimeOffset.UtcNow)
+            { TargetId = Shop.Target };
+        var pending = EwicPayments.Begin(sale, operation);
+        store.Commit(sale, pending, Guid.NewGuid());
+
+        var history = Assert.Single(store.ReadEwicHistory(CommercialStation.Station, Shop.Target));
+        Assert.Equal((sale.Header.SaleId, receipt.Invoice, operation.Id), (history.SaleId, history.Invoice, history.Operation.Id));
+        Assert.Empty(store.ReadEwicHistory(CommercialStation.Station, new string('C', 64)));
+    }
+
+    [Fact]
     public async Task EbtBalanceInquiryIsKeptAsItsReceipt()
     {
         using var folder = new TempFolder();
