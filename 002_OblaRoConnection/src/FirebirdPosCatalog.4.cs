@@ -33,13 +33,13 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             return MenuPrefetchPageAsync(source.Id, false, requestedPage, filter, expectedTotal, boundary, forward, cancellation);
         // A subgroup list is read with both a department and a section parameter. The related
         // section id must therefore be present and not negative.
-        if (source.Kind == PosProductListKind.Section &&
+        if (source.Kind == PosProductListKind.DepartmentWithSection &&
             (source.RelatedSectionId is not { } related || related < 0))
             throw new ArgumentException("The related section identity is required.", nameof(source));
         // Root menus were handled above. Any other kind that is not listed here has no source
         // query.
-        if (source.Kind is not (PosProductListKind.Department or PosProductListKind.Section or
-            PosProductListKind.Department or PosProductListKind.DepartmentWithSection))
+        if (source.Kind is not (PosProductListKind.Department or PosProductListKind.DepartmentWithSection or
+            PosProductListKind.Section or PosProductListKind.DepartmentWithSections))
             throw new ArgumentOutOfRangeException(nameof(source));
         var search = NormalizeProductWindowFilter(filter);
         return Read(async (db, tx) =>
@@ -49,11 +49,11 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             (string Name, object Value)[] sourceParameters;
             // Subgroup kinds need the department and section activity predicates. Department and
             // section kinds need only the predicate for their own group table.
-            if (source.Kind is PosProductListKind.Section or PosProductListKind.DepartmentWithSection)
+            if (source.Kind is PosProductListKind.DepartmentWithSection or PosProductListKind.DepartmentWithSections)
             {
                 var activeDepartment = await CatalogArchive.Active(db, tx, "DPTO", "d", cancellation);
                 var activeSection = await CatalogArchive.Active(db, tx, "SECTION", "s", cancellation);
-                if (source.Kind == PosProductListKind.DepartmentWithSection)
+                if (source.Kind == PosProductListKind.DepartmentWithSections)
                 {
                     sourceSql = AlaCarteDepartmentSql(activeItems, activeDepartment, activeSection);
                     sourceParameters = [("department", source.Id)];
@@ -182,11 +182,11 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             return MenuWindowAsync(source.Id, false, requestedPage, filter, cancellation);
         // This rule matches the one in MenuPrefetchPageAsync, so a window and its prefetch always
         // take the same source.
-        if (source.Kind == PosProductListKind.Section &&
+        if (source.Kind == PosProductListKind.DepartmentWithSection &&
             (source.RelatedSectionId is not { } related || related < 0))
             throw new ArgumentException("The related section identity is required.", nameof(source));
-        if (source.Kind is not (PosProductListKind.Department or PosProductListKind.Section or
-            PosProductListKind.Department or PosProductListKind.DepartmentWithSection))
+        if (source.Kind is not (PosProductListKind.Department or PosProductListKind.DepartmentWithSection or
+            PosProductListKind.Section or PosProductListKind.DepartmentWithSections))
             throw new ArgumentOutOfRangeException(nameof(source));
         var search = NormalizeProductWindowFilter(filter);
         return Read(async (db, tx) =>
@@ -199,13 +199,13 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             // in both its group list and its direct/grouped product lists.
             // A persisted unlisted row is not a selectable counter; the owner
             // flag narrows only against the active scoped catalog, never global.
-            if (source.Kind is PosProductListKind.Section or PosProductListKind.DepartmentWithSection)
+            if (source.Kind is PosProductListKind.DepartmentWithSection or PosProductListKind.DepartmentWithSections)
             {
                 // The relation, active subgroup, visibility, then parent are
                 // one page-local predicate. Trusted activation and VISIBLE=1 own the group surface.
                 var activeDepartment = await CatalogArchive.Active(db, tx, "DPTO", "d", cancellation);
                 var activeSection = await CatalogArchive.Active(db, tx, "SECTION", "s", cancellation);
-                if (source.Kind == PosProductListKind.DepartmentWithSection)
+                if (source.Kind == PosProductListKind.DepartmentWithSections)
                 {
                     sourceSql = AlaCarteDepartmentSql(activeItems, activeDepartment, activeSection);
                     sourceParameters = [("department", source.Id)];

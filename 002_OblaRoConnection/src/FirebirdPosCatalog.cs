@@ -42,11 +42,11 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
         if (source.Kind == PosProductListKind.LegacyMenu)
             return MenuItemsAsync(source.Id, false, cancellation);
 
-        if (source.Kind is PosProductListKind.DepartmentWithSections or PosProductListKind.Department)
+        if (source.Kind is PosProductListKind.DepartmentWithSection or PosProductListKind.DepartmentWithSections)
         {
             // The combined list needs a section as well as the department; a missing section is
             // rejected before any query runs.
-            if (source.Kind == PosProductListKind.DepartmentWithSections && source.RelatedSectionId is null)
+            if (source.Kind == PosProductListKind.DepartmentWithSection && source.RelatedSectionId is null)
                 throw new ArgumentException("The related section identity is required.", nameof(source));
 
             return Read<IReadOnlyList<PosMenu>>(async (db, tx) =>
@@ -54,7 +54,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
                 var activeItems = await CatalogArchive.Active(db, tx, "ITEMS", "i", cancellation);
                 var activeDepartment = await CatalogArchive.Active(db, tx, "DPTO", "d", cancellation);
                 var activeSection = await CatalogArchive.Active(db, tx, "SECTION", "s", cancellation);
-                var rows = source.Kind == PosProductListKind.Department
+                var rows = source.Kind == PosProductListKind.DepartmentWithSections
                     ? await Query(db, tx, AlaCarteDepartmentSql(activeItems, activeDepartment, activeSection), cancellation,
                         ("department", source.Id))
                     : await Query(db, tx, AlaCarteCombinedSql(activeItems, activeDepartment, activeSection), cancellation,

@@ -78,6 +78,31 @@ public sealed class CatalogTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_la_carte_lists_read_their_department_and_sections()
+    {
+        await Store.AddItemAsync(databases, 31, "000000000311", "SOUP");
+        await Store.AddItemAsync(databases, 32, "000000000322", "SALAD");
+        await Store.AddItemAsync(databases, 33, "000000000333", "CAKE");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO DPTO(ID,DESCRIP,VIEWPOS) VALUES(7,'KITCHEN',1)");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO SECTION(ID,DESCRIP,DPTO,VIEW_POS) VALUES(8,'COLD',7,1)");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO SECTION(ID,DESCRIP,DPTO,VIEW_POS) VALUES(9,'HOT',7,1)");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO SECTION(ID,DESCRIP,DPTO,VIEW_POS) VALUES(10,'SWEETS',0,1)");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET DPTO=7,SECTION=0 WHERE ID=31");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET SECTION=8 WHERE ID=32");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET SECTION=10 WHERE ID=33");
+        var menus = PosAlaCarteMenus.Group([], [new PosSection(7, "KITCHEN")],
+            [new PosSection(8, "COLD") { DepartmentId = 7 }, new PosSection(9, "HOT") { DepartmentId = 7 }, new PosSection(10, "SWEETS")]);
+        var catalog = Store.Catalog(databases);
+        async Task<string[]> Names(PosProductListSource source) =>
+            (await catalog.MenuItemsAsync(source)).Select(x => x.Name).Order().ToArray();
+
+        Assert.Equal(["SALAD", "SOUP"], await Names(menus.Single(x => x.Name == "KITCHEN").ProductSource!));
+        Assert.Equal(["CAKE"], await Names(menus.Single(x => x.Name == "SWEETS").ProductSource!));
+        Assert.Equal(["SOUP"], await Names(new(PosProductListKind.DepartmentWithSection, 7, 9)));
+        Assert.Equal(["SOUP"], await Names(new(PosProductListKind.Department, 7)));
+    }
+
+    [Fact]
     public async Task A_stock_adjustment_moves_the_balance_and_its_totals_once()
     {
         var gateway = Store.Gateway(databases);
