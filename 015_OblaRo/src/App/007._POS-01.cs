@@ -1,3 +1,4 @@
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Input;
@@ -7,15 +8,20 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
+#endif
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
+#if WINDOWS
 using System.Runtime.InteropServices.WindowsRuntime;
+#endif
 using System.Threading.Channels;
+#if WINDOWS
 using Windows.Graphics.Imaging;
+#endif
 using OblaRo.Connection;
 using OblaRo.Core;
 
@@ -43,19 +49,23 @@ public sealed partial class Pos01Page : ModalHostPage
                 preview.session = new(new AgePreviewStore(sample), sample, null, null, 0m, null);
                 preview.stationHealth[0] = new StationHealth("Online", "Sample internet status", StationHealthTone.Good);
                 preview.stationHealth[1] = new StationHealth("Active", "Sample synchronization status", StationHealthTone.Good);
-                preview.stationHealth[2] = new StationHealth("No paper", "Sample printer status", StationHealthTone.Critical);
-                preview.stationHealth[4] = new StationHealth("Disconnected", "Sample scanner/scale status", StationHealthTone.Critical);
+                preview.stationHealth[2] = new StationHealth("No paper", "Sample printer status", StationHealthTone.Error);
+                preview.stationHealth[4] = new StationHealth("Disconnected", "Sample scanner/scale status", StationHealthTone.Error);
                 preview.stationHealth[5] = new StationHealth("Connected", "Sample scale status", StationHealthTone.Good);
-                preview.stationHealth[6] = new StationHealth("Unavailable", "Sample fingerprint status", StationHealthTone.Critical);
+                preview.stationHealth[6] = new StationHealth("Unavailable", "Sample fingerprint status", StationHealthTone.Error);
                 string[] sampleMenu = ["GROCERY ITEMS", "PAO", "OLIVES", "40 PK POLAND SPRING", "GROCERY TAX", "PRODUCE LIST", "MISC", "ICE", "BAGS", "CORONA", "CHARCOAL", "MODELO", "STELLA", "FRUIT"];
                 preview.menuItems = [.. sampleMenu.Select((name, i) => new PosMenu(i + 1, name, "", 0, i % 10, 0, false, "", 0, false))];
                 owner.Page = preview;
+#if WINDOWS
                 var appWindow = ((Microsoft.Maui.Controls.Element)owner).Handler?.PlatformView as Microsoft.UI.Xaml.Window;
                 if (appWindow != null)
                 {
+#if WINDOWS
                     appWindow.AppWindow.SetPresenter(maximize ? AppWindowPresenterKind.FullScreen : AppWindowPresenterKind.Overlapped);
                     if (!maximize) appWindow.AppWindow.Resize(new Windows.Graphics.SizeInt32(width, height));
+#endif
                 }
+#endif
                 // The delays give the window time to apply the new size and lay out before Render
                 // and the measurements read ActualWidth and ActualHeight.
                 await Task.Delay(800);
@@ -67,15 +77,21 @@ public sealed partial class Pos01Page : ModalHostPage
                 preview.root.InputTransparent = true;
                 // All bounds are taken relative to this native root, so the JSON values and the
                 // checks share one coordinate space.
+#if WINDOWS
                 var nativeRoot = (UIElement)preview.Handler!.PlatformView!;
                 nativeRoot.UpdateLayout();
+#endif
                 Rect GroupBounds(View target)
                 {
                     // A view with no native FrameworkElement yet measures as Rect.Zero, and that
                     // empty rectangle then flows into the checks.
+#if WINDOWS
                     if (target.Handler?.PlatformView is not FrameworkElement element) return Rect.Zero;
                     var bounds = element.TransformToVisual(nativeRoot).TransformBounds(new Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
                     return new(bounds.X, bounds.Y, bounds.Width, bounds.Height);
+#else
+                    return default!;
+#endif
                 }
                 var frame = GroupBounds((View)preview.root.Children[0]);
                 var categories = GroupBounds(preview.categoryPanel);
@@ -102,6 +118,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // fails the file still holds the sizes already measured.
                 var json = Path.Combine(folder, "header-bounds.json");
                 await File.WriteAllTextAsync(json, JsonSerializer.Serialize(layouts, new JsonSerializerOptions { WriteIndented = true }));
+#if WINDOWS
                 var bitmap = new RenderTargetBitmap();
                 await bitmap.RenderAsync(nativeRoot);
                 using (var stream = File.Create(Path.Combine(folder, "header-" + width + ".png")))
@@ -112,6 +129,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight, 96, 96, pixels.ToArray());
                     await encoder.FlushAsync();
                 }
+#endif
                 check(preview.stationStatusPanel == null && !AllElements(preview.root).OfType<PosStationStatusPanel>().Any(), "Device indicators are absent from the main sale screen at " + width);
                 // The one-pixel slack allows for sub-pixel rounding at the edges; for example a
                 // bottom of 900.6 against a main bottom of 900 still passes.
@@ -129,8 +147,8 @@ public sealed partial class Pos01Page : ModalHostPage
                 // lengths must not move it.
                 foreach (var state in new[] { "Ready", "Disabled", "Unavailable", "Disconnected" })
                 {
-                    preview.SetStationHealth(6, new StationHealth(state, "Synthetic state", StationHealthTone.Critical));
-                    preview.SetStationHealth(4, new StationHealth(state, "Synthetic state", StationHealthTone.Critical));
+                    preview.SetStationHealth(6, new StationHealth(state, "Synthetic state", StationHealthTone.Error));
+                    preview.SetStationHealth(4, new StationHealth(state, "Synthetic state", StationHealthTone.Error));
                     await Task.Delay(80);
                     check(preview.stationStatusPanel == null
                         && Math.Abs(GroupBounds((View)preview.root.Children[2]).Top - status.Top) < 1, $"Status text keeps a fixed panel and footer: {state} at {width}");
@@ -146,10 +164,10 @@ public sealed partial class Pos01Page : ModalHostPage
                         // Even seconds set the error states and odd seconds set the ready states,
                         // so the footer switches between them once per second.
                         preview.SetStationHealth(6, second % 2 == 0
-                            ? new StationHealth("Unavailable", "Synthetic communication error", StationHealthTone.Critical)
+                            ? new StationHealth("Unavailable", "Synthetic communication error", StationHealthTone.Error)
                             : new StationHealth("Ready", "Synthetic ready state", StationHealthTone.Good));
                         preview.SetStationHealth(4, second % 2 == 0
-                            ? new StationHealth("Disconnected", "Synthetic scanner error", StationHealthTone.Critical)
+                            ? new StationHealth("Disconnected", "Synthetic scanner error", StationHealthTone.Error)
                             : new StationHealth("Connected", "Synthetic scanner ready", StationHealthTone.Good));
                         await Task.Delay(1000);
                     }

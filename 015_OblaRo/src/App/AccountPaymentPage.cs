@@ -98,7 +98,7 @@ sealed class AccountPaymentPage : PosModalView
 
         actions = new() { ColumnSpacing = 8 };
         foreach (TenderKind kind in new[] { TenderKind.Cash, TenderKind.Credit,
-            TenderKind.Debit, TenderKind.GiftCard, TenderKind.Check }.Where(
+            TenderKind.Debit, TenderKind.Gift, TenderKind.Check }.Where(
             k => !visibility.Hidden(k)))
         {
             actions.ColumnDefinitions.Add(new(GridLength.Star));
@@ -202,7 +202,7 @@ sealed class AccountPaymentPage : PosModalView
         child = true;
         try
         {
-            var dialog = new NumericEntryDialog(title, initial, PosNumericMode.Integer, false, 0, title,
+            var dialog = new NumericEntryDialog(title, initial, PosNumericMode.Quantity, false, 0, title,
                 false, 99999.99m);
             await ShowChildDialogAsync(dialog);
             return await dialog.Answer;
@@ -304,7 +304,7 @@ sealed class AccountPaymentPage : PosModalView
         // Tenders stay disabled until it is resolved through Check payment, so the customer is not
         // charged twice.
         bool unresolved = draft?.Operations.Any(x => x.State is JalreraPaymentState.Pending
-            or JalreraPaymentState.Unknown)==true;
+            or JalreraPaymentState.Uncertain)==true;
         selection.IsEnabled = CanSelect;
         actions.IsEnabled = !busy && !child && Applied>0 && !unresolved;
         previous.IsEnabled = !busy && page>0;
@@ -328,7 +328,7 @@ sealed class AccountPaymentPage : PosModalView
         // When recovering, the amount is taken from the last unresolved operation instead of being
         // asked for again, so the check is made for exactly the amount that was attempted.
         decimal? amount = recovering ? draft!.Operations.Last(x => x.State is
-            JalreraPaymentState.Pending or JalreraPaymentState.Unknown).Amount
+            JalreraPaymentState.Pending or JalreraPaymentState.Uncertain).Amount
             : await TenderAmount(kind);
         if (amount is null or <= 0) return;
         // Cash may exceed the remaining balance so that change can be given. Other tenders are
@@ -359,7 +359,7 @@ sealed class AccountPaymentPage : PosModalView
             // Completion needs both a zero remaining balance and no unresolved card operation.
             // Otherwise an approval that is still in doubt could be recorded as paid.
             if (Remaining == 0 && !draft.Operations.Any(x =>
-                x.State is JalreraPaymentState.Pending or JalreraPaymentState.Unknown))
+                x.State is JalreraPaymentState.Pending or JalreraPaymentState.Uncertain))
                 await Complete();
             else if (kind is TenderKind.Cash or TenderKind.Check)
                 Report("Payment saved. Choose a method for the remaining balance.");
@@ -378,7 +378,7 @@ sealed class AccountPaymentPage : PosModalView
     async Task Recover()
     {
         if (draft?.Operations.LastOrDefault(x => x.State is JalreraPaymentState.Pending
-            or JalreraPaymentState.Unknown) is { } pending)
+            or JalreraPaymentState.Uncertain) is { } pending)
             await Receive(pending.Kind, true);
         else if (!busy && draft is not null && Remaining == 0) {
             busy = true; Update();
@@ -423,7 +423,7 @@ sealed class AccountPaymentPage : PosModalView
         // come back as an empty saved payment. Any other draft is kept for a later resume.
         if (draft is not null && draft.Request.CashReceived==0 && draft.Request.CheckReceived==0
             && draft.Request.Electronic==0 && !draft.Operations.Any(x=>x.State is
-            JalreraPaymentState.Pending or JalreraPaymentState.Unknown))
+            JalreraPaymentState.Pending or JalreraPaymentState.Uncertain))
             await Task.Run(()=>store.DiscardEmptyAccountDraft(draft.Request.OperationId));
         // Here the page is dismissed before null is set, which is the opposite order from
         // Complete. OnClosed then does nothing further, because closing is already true.

@@ -1,9 +1,13 @@
 using OblaRo.Core;
+#if WINDOWS
 using Windows.System;
+#endif
 
 namespace OblaRo.App;
+#if WINDOWS
 [WinRT.WinRTExposedType(typeof(WinRT.OblaRo_JALTAVIKVtableClasses.OblaRo_App_AppWinRTTypeDetails))]
     [WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Data.INotifyPropertyChanged")]
+#endif
 sealed class AgeVerificationPage:PosModalView,IPosBarcodeReceiver{
 readonly Microsoft.Maui.Controls.DatePicker calendar;readonly Microsoft.Maui.Controls.Editor scanner;
 readonly Microsoft.Maui.Controls.Label resultTitle,resultDetail,scanHint;readonly Microsoft.Maui.Controls.Border result;
@@ -13,7 +17,9 @@ readonly int minimumAge;
 readonly Microsoft.Maui.Dispatching.IDispatcherTimer scanTimer;
 long lastScanInput;DateOnly? enteredBirth,expiration,rejectedExpiration;bool scanned,updating,closing,authorizing;
 bool manualMode;
+#if WINDOWS
 Microsoft.UI.Xaml.UIElement?scannerKeyRoot;Microsoft.UI.Xaml.Controls.CalendarDatePicker?calendarNative;
+#endif
 int diagnosticShrinks,diagnosticChanges,diagnosticMaxSelection;long diagnosticLastKey;double diagnosticMaxGap;
 private readonly Microsoft.Maui.Controls.Entry birth=PosTheme.Input("MM/DD/YYYY","",false);
 internal override ReactScannerCapture ReactScanner=>new((Microsoft.Maui.Controls.InputView)scanner,()=>!closing&&!authorizing&&!manualMode&&IsEnabled,code=>{
@@ -204,6 +210,7 @@ async Task AuthorizeManager(){if(closing||authorizing||authorizeMaster==null)ret
 var approval=new ManagerApprovalPage("Age verification · this item only",authorizeMaster,true);await ShowChildDialogAsync(approval);if(!closing&&await approval.Answer){ManagerAuthorizedAt=DateTimeOffset.UtcNow;await Close(enteredBirth is{} d?Math.Max(0,PosAgeCheck.Age(d,DateOnly.FromDateTime(DateTime.Today))):0);}}finally{authorizing=false;if(!closing){manager.IsEnabled=true;FocusScanner();}}}
 protected override void OnOpened(){
 // Receive scanner key events at PreviewKeyDown on the native root.
+#if WINDOWS
 if(Handler?.PlatformView is Microsoft.UI.Xaml.UIElement root){
  scannerKeyRoot=root;root.PreviewKeyDown+=ScannerKey;
 }
@@ -212,9 +219,15 @@ if(calendar.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.CalendarDatePick
  calendarNative=native;native.Opened+=CalendarOpened;
  PositionCalendar(native);
 }
+#endif
 FocusScanner();
 }
-void UpdateNativeProgress(){if(scanProgress.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar native)native.IsIndeterminate=scanProgress.IsVisible;}
+void UpdateNativeProgress(){
+#if WINDOWS
+if(scanProgress.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar native)native.IsIndeterminate=scanProgress.IsVisible;
+#endif
+}
+#if WINDOWS
 void PositionCalendar(Microsoft.UI.Xaml.Controls.CalendarDatePicker picker){
 // If no date has been entered, the calendar opens on the cutoff birth date for the required age.
 // It falls back to 21 when the minimum lies outside 0 to 130.
@@ -231,14 +244,20 @@ if(!scanner.IsFocused)scanner.Focus();
 // movement and extend the pending completion window.
 if(e.Key is VirtualKey.Enter or VirtualKey.Tab){e.Handled=true;if(scanTimer.IsRunning)lastScanInput=System.Diagnostics.Stopwatch.GetTimestamp();}
 }
+#endif
 /// <summary>
 /// Unsubscribes the timer and native handlers so the page no longer reacts to keys or ticks once it
 /// is gone. It is safe to call twice because the references are nulled.
 /// </summary>
 void Clear(){ClearScanObservation();scanTimer.Stop();scanTimer.Tick-=ScanFinished;ShowScanProgress(false);updating=true;scanner.Text=birth.Text=string.Empty;calendar.Date=null;rejectedExpiration=null;expiration=null;enteredBirth=null;
+#if WINDOWS
 if(scannerKeyRoot!=null)scannerKeyRoot.PreviewKeyDown-=ScannerKey;scannerKeyRoot=null;
-if(calendarNative!=null)calendarNative.Opened-=CalendarOpened;calendarNative=null;}
+if(calendarNative!=null)calendarNative.Opened-=CalendarOpened;calendarNative=null;
+#endif
+}
+#if WINDOWS
 void CalendarOpened(object? sender,object? args){if(!closing&&calendarNative is{}native)PositionCalendar(native);}
+#endif
 /// <summary>
 /// closing is set before anything awaits, so repeated clicks or a late timer tick cannot close
 /// twice. The result is published only after the dismiss finishes.
@@ -256,7 +275,10 @@ void ClearScanObservation(){diagnosticKeys.Clear();diagnosticChanges=diagnosticS
 /// at 8192 characters, and the largest gap between keys is tracked in milliseconds.
 /// </summary>
 void ObserveScanKey(int key){if(ScanObservation==null)return;var now=System.Diagnostics.Stopwatch.GetTimestamp();if(diagnosticLastKey!=0)diagnosticMaxGap=Math.Max(diagnosticMaxGap,System.Diagnostics.Stopwatch.GetElapsedTime(diagnosticLastKey,now).TotalMilliseconds);diagnosticLastKey=now;if(key is>=48and<=90&&diagnosticKeys.Length<8192)diagnosticKeys.Append((char)key);
-	if(scanner.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBox native)diagnosticMaxSelection=Math.Max(diagnosticMaxSelection,native.SelectionLength);}
+#if WINDOWS
+	if(scanner.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBox native)diagnosticMaxSelection=Math.Max(diagnosticMaxSelection,native.SelectionLength);
+#endif
+	}
 	void ObserveScanText(string oldText,string newText){if(ScanObservation==null)return;diagnosticChanges++;if((newText?.Length??0)<(oldText?.Length??0))diagnosticShrinks++;}
 	void ObserveCompletedScan(string text){
 	if(ScanObservation==null)return;

@@ -86,7 +86,7 @@ namespace OblaRo.App
             {
                 // This reuses the real startup page with its health-test mode on, instead of a
                 // separate preview page.
-                return new Window(new StartupPage(healthTestMode: true))
+                return new Window(new StartupPage(healthPreview: true))
                 {
                     Title = "OblaRo — Startup health preview",
                     Width = 1024,

@@ -189,27 +189,34 @@ internal static class AppAppearance
         if (element is not (InputView or Picker or DatePicker or TimePicker)) return;
         // No handler yet means no native control; the HandlerChanged or Loaded event repaints it
         // later.
+#if WINDOWS
         if (element.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.Control native) return;
+#endif
 
         // WinUI TextBox/ComboBox/DatePicker templates refresh foreground/background
         // brushes from App.RequestedTheme when the control becomes active. Color
         // assignment alone leaves native children on their old theme; replacing the
         // same keys keeps the MAUI handler alive while rebinding those templates.
+#if WINDOWS
         native.RequestedTheme = Brightness(scope.Bottom) > .5
             ? Microsoft.UI.Xaml.ElementTheme.Light
             : Microsoft.UI.Xaml.ElementTheme.Dark;
+#endif
         // Only Entry and Editor share the TextControl brush keys written below.
         if (element is not (Entry or Editor)) return;
 
         var text = element is Entry entry ? entry.TextColor : ((Editor)element).TextColor;
         var placeholder = element is Entry editableEntry
             ? editableEntry.PlaceholderColor : ((Editor)element).PlaceholderColor;
+#if WINDOWS
         Microsoft.UI.Xaml.Media.SolidColorBrush Brush(Color color) => new(Windows.UI.Color.FromArgb(
             255, (byte)Math.Round(color.Red * 255), (byte)Math.Round(color.Green * 255), (byte)Math.Round(color.Blue * 255)));
+#endif
         void Resource(string key, Color color)
         {
             // An existing brush is recolored in place so that templates already holding it update.
             // Skipping an equal color avoids a needless invalidation.
+#if WINDOWS
             if (native.Resources.TryGetValue(key, out var existing)
                 && existing is Microsoft.UI.Xaml.Media.SolidColorBrush brush)
             {
@@ -222,6 +229,7 @@ internal static class AppAppearance
                 return;
             }
             native.Resources[key] = Brush(color);
+#endif
         }
         // The empty suffix is the resting-state key; each listed state gets the same three colors,
         // so hover, focus and disabled look identical to rest.
@@ -440,20 +448,27 @@ internal static class AppAppearance
         // thread below.
         void Apply()
         {
+#if WINDOWS
             if (Microsoft.UI.Xaml.Application.Current is not { } application) return;
+#endif
             var background = Color.FromArgb(Current.Background);
+#if WINDOWS
             var value = Windows.UI.Color.FromArgb(255, (byte)Math.Round(background.Red * 255),
                 (byte)Math.Round(background.Green * 255), (byte)Math.Round(background.Blue * 255));
             var brush = new Microsoft.UI.Xaml.Media.SolidColorBrush(value);
+#endif
             // An unrelated theme dictionary may replace the application brush; replacing the mutable
             // backing color keeps those theme-scoped references current without changing their type.
             foreach (var key in new[] { "ApplicationPageBackgroundThemeBrush", "SolidBackgroundFillColorBaseBrush" })
             {
+#if WINDOWS
                 if (application.Resources.TryGetValue(key, out var existing)
                     && existing is Microsoft.UI.Xaml.Media.SolidColorBrush mutable) mutable.Color = value;
                 else application.Resources[key] = brush;
+#endif
             }
 
+#if WINDOWS
             foreach (var window in Microsoft.Maui.Controls.Application.Current?.Windows ?? [])
                 if (window.Handler?.PlatformView is Microsoft.UI.Xaml.Window nativeWindow)
                 {
@@ -465,6 +480,7 @@ internal static class AppAppearance
                     else if (nativeWindow.Content is Microsoft.UI.Xaml.Controls.Panel panel) panel.Background = brush;
                     else if (nativeWindow.Content is Microsoft.UI.Xaml.Controls.Border border) border.Background = brush;
                 }
+#endif
         }
         if (Microsoft.Maui.ApplicationModel.MainThread.IsMainThread) Apply();
         else Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(Apply);
@@ -490,7 +506,7 @@ internal static class AppAppearance
         catch (Exception exception)
         {
             // All failures, including cancellation, are only recorded and never escape.
-            UiDiagnostics.Record("Station appearance check unavailable", exception: exception);
+            UiDiagnostics.Record("Station appearance check unavailable", error: exception);
         }
     }
 
@@ -506,7 +522,9 @@ internal static class AppAppearance
         if (NativeControls && element is Button nativeButton)
         {
             // Native buttons keep WinUI's own visuals instead of being repainted here.
+#if WINDOWS
             WindowsNativeButtons.Configure(nativeButton, false, false, null);
+#endif
             return;
         }
         if (IsSuperLite && element is Image image)

@@ -1,11 +1,15 @@
+#if WINDOWS
 using Microsoft.UI.Windowing;
+#endif
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+#if WINDOWS
 using Windows.Graphics;
+#endif
 
 namespace OblaRo.App;
 
@@ -142,11 +146,15 @@ internal sealed class AppearanceEffectsPreviewPage : ModalHostPage {
     }
 
     async Task Run(Window owner, string folder) {
+#if WINDOWS
         var native = (Microsoft.UI.Xaml.Window)owner.Handler!.PlatformView!;
+#endif
         // A fixed overlapped 1024x768 window keeps screenshots the same size between runs; the
         // delay lets the resize apply.
+#if WINDOWS
         native.AppWindow.SetPresenter(AppWindowPresenterKind.Overlapped);
         native.AppWindow.Resize(new SizeInt32(1024, 768));
+#endif
         await Task.Delay(150);
         // Saved preferences are read before any dialog runs so the run can later prove that
         // preview and Cancel wrote nothing.
@@ -183,8 +191,10 @@ internal sealed class AppearanceEffectsPreviewPage : ModalHostPage {
         if (AppAppearance.NativeControls) {
             Check(key.Content is Button && !Tree(key).OfType<Border>().Any() && !Tree(key).OfType<Label>().Any(),
                 "Native key has one real button without custom frame or caption overlay");
+#if WINDOWS
             Check(keyNative.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Button && keyNative.Text == "7",
                 "Native key uses the Windows Button and its visible caption");
+#endif
             Check(!keyNative.GestureRecognizers.OfType<PointerGestureRecognizer>().Any(),
                 "Native key has no custom hover drawing");
         }
@@ -216,7 +226,9 @@ internal sealed class AppearanceEffectsPreviewPage : ModalHostPage {
             keyNative.IsEnabled = true;
         }
         // The key is released and re-enabled before the login capture.
+#if WINDOWS
         await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)login.Handler!.PlatformView!, folder, "login.png");
+#endif
 
         if (AppAppearance.NativeControls) {
             int clicked = 0;
@@ -256,8 +268,10 @@ internal sealed class AppearanceEffectsPreviewPage : ModalHostPage {
             // report.
             Click(styleButtons.Single(b => b.Caption == (flat ? "Original" : "Flat")));
             await Task.Delay(150);
+#if WINDOWS
             if (cancel)
                 await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)Handler!.PlatformView!, folder, "appearance.png");
+#endif
             // Inactive duplicates are marked InputTransparent; filtering them out keeps Single
             // from matching two buttons.
             Click(Tree(dialog).OfType<GlossyButton>().Single(b =>
@@ -295,7 +309,9 @@ internal sealed class AppearanceEffectsPreviewPage : ModalHostPage {
                 "Options uses standard native buttons throughout its main menu");
             Check(optionButtons.All(b => !Tree(b).OfType<Border>().Any() && !Tree(b).OfType<Label>().Any()),
                 "Options has no custom button frames or caption overlays");
+#if WINDOWS
             await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)Handler!.PlatformView!, folder, "options.png");
+#endif
             Click(optionButtons.Single(b => b.Caption == "Exit"));
             await showing;
             // After a dialog closes, the modal host must drop its modal state and re-enable the
@@ -309,7 +325,9 @@ internal sealed class AppearanceEffectsPreviewPage : ModalHostPage {
             Check(Tree(progress).OfType<Label>().Any(x => x.Text == "$5.25"),
                 "Optional progress shows saved change before processing finishes");
             progress.SetStage("Printing receipt…");
+#if WINDOWS
             await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)Handler!.PlatformView!, folder, "receipt-progress.png");
+#endif
             await progress.FinishAsync();
             await progressShowing;
             Check(!IsModalOpen && IsWorkingSceneEnabled,

@@ -6,13 +6,17 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
+#endif
 using System.Diagnostics;
+#if WINDOWS
 using UIElement = Microsoft.UI.Xaml.UIElement;
 using FrameworkElement = Microsoft.UI.Xaml.FrameworkElement;
 using DependencyObject = Microsoft.UI.Xaml.DependencyObject;
 using ViewManagement = Windows.UI.ViewManagement;
+#endif
 
 namespace OblaRo.App;
 
@@ -46,12 +50,16 @@ public sealed class CartSwipeRow : ContentView {
 	private bool selectionInitialized;
 	private IDispatcherTimer? attentionTimer;
 	private bool animateAttention;
+#if WINDOWS
 	private UIElement? native;
+#endif
 	private uint? pointerId;
 	private bool suppressTouchTap;
 	private long lastMouseTap;
+#if WINDOWS
 	private Windows.Foundation.Point lastMouseTapPoint;
 	private Windows.Foundation.Point origin;
+#endif
 	private readonly SwipeRevealState reveal = new(88, 192);
 	private readonly AcceptedBorderDrawing attentionDrawing = new();
 	private readonly Stopwatch attentionClock = new();
@@ -272,7 +280,9 @@ public sealed class CartSwipeRow : ContentView {
 		StopAttention();
 		Close();
 		animateAttention = !AppAppearance.ReduceEffects;
+#if WINDOWS
 		animateAttention &= new ViewManagement.UISettings().AnimationsEnabled;
+#endif
 		// Match WinUI 3's opening Opacity 1 to 0 animation's 0ms boundary
 		// exactly; animation start is not guaranteed before the first timer.
 		attentionDrawing.First = first;
@@ -397,17 +407,24 @@ public sealed class CartSwipeRow : ContentView {
 	}
 
 	private void Attach() {
+#if WINDOWS
 		var u = row.Handler?.PlatformView as UIElement;
 		if (u == native)
 			return;
+#endif
 		Detach();
+#if WINDOWS
 		native = u;
 		if (native == null) return;
+#endif
 		// TranslateX lets touch drive the swipe through manipulation events, while System keeps
 		// the built-in touch handling available.
+#if WINDOWS
 		native.ManipulationMode = ManipulationModes.TranslateX | ManipulationModes.System;
+#endif
 		// Handlers are added with handledEventsToo, so presses still arrive when a child has
 		// already handled them.
+#if WINDOWS
 		native.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(Pressed), true);
 		native.AddHandler(UIElement.PointerMovedEvent, new PointerEventHandler(Moved), true);
 		native.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(Released), true);
@@ -418,9 +435,11 @@ public sealed class CartSwipeRow : ContentView {
 		native.ManipulationCompleted += TouchEnded;
 		native.Tapped += Tapped;
 		native.AddHandler(UIElement.DoubleTappedEvent, new DoubleTappedEventHandler(DoubleTapped), true);
+#endif
 	}
 
 	private void Detach() {
+#if WINDOWS
 		if (native == null) return;
 		native.RemoveHandler(UIElement.PointerPressedEvent, new PointerEventHandler(Pressed));
 		native.RemoveHandler(UIElement.PointerMovedEvent, new PointerEventHandler(Moved));
@@ -433,6 +452,7 @@ public sealed class CartSwipeRow : ContentView {
 		native.Tapped -= Tapped;
 		native.RemoveHandler(UIElement.DoubleTappedEvent, new DoubleTappedEventHandler(DoubleTapped));
 		native = null;
+#endif
 		// A detached row cannot finish a capture or a double tap, so the pointer and tap tracking
 		// are reset.
 		pointerId = null;
@@ -440,6 +460,7 @@ public sealed class CartSwipeRow : ContentView {
 		lastMouseTap = 0;
 	}
 
+#if WINDOWS
 	private void Pressed(object sender, PointerRoutedEventArgs e) {
 		// Touch and pen are handled through the manipulation and tap events. A new touch press
 		// clears the previous swipe's tap suppression.
@@ -456,14 +477,18 @@ public sealed class CartSwipeRow : ContentView {
 		native?.CapturePointer(e.Pointer);
 		e.Handled = true;
 	}
+#endif
 
+#if WINDOWS
 	private void Moved(object sender, PointerRoutedEventArgs e) {
 		if (pointerId != e.Pointer.PointerId) return;
 		var p = e.GetCurrentPoint(Handler?.PlatformView as UIElement).Position;
 		Move(p.X - origin.X, p.Y - origin.Y);
 		e.Handled = true;
 	}
+#endif
 
+#if WINDOWS
 	private void Released(object sender, PointerRoutedEventArgs e) {
 		if (pointerId != e.Pointer.PointerId) return;
 		var p = e.GetCurrentPoint(Handler?.PlatformView as UIElement).Position;
@@ -492,7 +517,9 @@ public sealed class CartSwipeRow : ContentView {
 		lastMouseTapPoint = p;
 		if (qualifiesAsDoubleTap) doubleTap?.Invoke();
 	}
+#endif
 
+#if WINDOWS
 	private void Canceled(object sender, PointerRoutedEventArgs e) {
 		// Touch and pen cancellations drop the gesture straight away. A mouse cancellation goes
 		// through the pointer-id check in Lost.
@@ -503,19 +530,25 @@ public sealed class CartSwipeRow : ContentView {
 		}
 		Lost(sender, e);
 	}
+#endif
 
+#if WINDOWS
 	private void Lost(object sender, PointerRoutedEventArgs e) {
 		if (pointerId != e.Pointer.PointerId)
 			return;
 		pointerId = null;
 		Cancel();
 	}
+#endif
 
+#if WINDOWS
 	private void TouchStarted(object sender, ManipulationStartedRoutedEventArgs e) {
 		if (e.PointerDeviceType != PointerDeviceType.Mouse)
 			Begin();
 	}
+#endif
 
+#if WINDOWS
 	private void TouchMoved(object sender, ManipulationDeltaRoutedEventArgs e) {
 		if (e.PointerDeviceType == PointerDeviceType.Mouse) return;
 		Move(e.Cumulative.Translation.X, e.Cumulative.Translation.Y);
@@ -525,11 +558,15 @@ public sealed class CartSwipeRow : ContentView {
 			suppressTouchTap = true;
 		e.Handled = reveal.Horizontal;
 	}
+#endif
 
+#if WINDOWS
 	private void TouchEnded(object sender, ManipulationCompletedRoutedEventArgs e) {
 		if (e.PointerDeviceType != PointerDeviceType.Mouse) End();
 	}
+#endif
 
+#if WINDOWS
 	internal bool ContainsNativeInteraction(UIElement root,
 			Windows.Foundation.Point point, DependencyObject source) {
 		// The source's ancestors are checked first. Failing that, a hit is any point inside this
@@ -546,7 +583,9 @@ public sealed class CartSwipeRow : ContentView {
 			new Windows.Foundation.Rect(0, 0, native.ActualWidth, native.ActualHeight));
 		return bounds.Contains(point);
 	}
+#endif
 
+#if WINDOWS
 	private void DoubleTapped(object sender, DoubleTappedRoutedEventArgs e) {
 		// Mouse double taps are detected in Released, so they are ignored here to avoid firing
 		// twice.
@@ -558,7 +597,9 @@ public sealed class CartSwipeRow : ContentView {
 		doubleTap();
 		e.Handled = true;
 	}
+#endif
 
+#if WINDOWS
 	private void Tapped(object sender, TappedRoutedEventArgs e) {
 		if (e.PointerDeviceType == PointerDeviceType.Mouse || suppressTouchTap)
 			return;
@@ -566,6 +607,7 @@ public sealed class CartSwipeRow : ContentView {
 		Close();
 		e.Handled = true;
 	}
+#endif
 
 	private sealed class ModifierBranchDrawing : IDrawable {
 		internal CartModifierTreeInfo? Tree;

@@ -3,7 +3,9 @@ namespace OblaRo.App;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using System.Globalization;
+#if WINDOWS
 using Windows.System;
+#endif
 using OblaRo.Core;
 
 sealed class CashOutPage : PosModalView
@@ -22,13 +24,15 @@ sealed class CashOutPage : PosModalView
     private readonly PosButton tally;
     private readonly PosButton submit;
     private readonly PosButton cancel;
-    private PosNumericBuffer buffer = new(PosNumericMode.Money);
+    private PosNumericBuffer buffer = new(PosNumericMode.Price);
     private IReadOnlyList<CashCount>? counts;
     private CashOutRequest? pending;
     private bool busy;
     private bool childOpen;
     private bool closing;
+#if WINDOWS
     private Microsoft.UI.Xaml.UIElement? keyRoot;
+#endif
 
     internal override Action<int>? ReactKeyInput => code =>
     {
@@ -59,17 +63,17 @@ sealed class CashOutPage : PosModalView
         for (int i = 0; i < labels.Length; i++)
         {
             char digit = labels[i][0];
-            keys.Add(new PosButton(labels[i], "slate", action: () => Press(digit), compact: true), i % 3, i / 3);
+            keys.Add(new PosButton(labels[i], "slate", clicked: () => Press(digit), compact: true), i % 3, i / 3);
         }
-        keys.Add(new PosButton("Clear", "red", action: () => Press(-1), compact: true, fontSize: 18), 0, 3);
-        keys.Add(new PosButton("0", "slate", action: () => Press(48), compact: true), 1, 3);
-        keys.Add(new PosButton("Del", "purple", action: () => Press(127), compact: true, fontSize: 18), 2, 3);
+        keys.Add(new PosButton("Clear", "red", clicked: () => Press(-1), compact: true, fontSize: 18), 0, 3);
+        keys.Add(new PosButton("0", "slate", clicked: () => Press(48), compact: true), 1, 3);
+        keys.Add(new PosButton("Del", "purple", clicked: () => Press(127), compact: true, fontSize: 18), 2, 3);
         panel.Add(keys);
-        tally = new PosButton("Tally Cash", "blue", action: () => _ = Tally(), compact: true, fontSize: 19) { HeightRequest = 54 };
+        tally = new PosButton("Tally Cash", "blue", clicked: () => _ = Tally(), compact: true, fontSize: 19) { HeightRequest = 54 };
         panel.Add(tally);
-        submit = new PosButton(practice ? "Record practice cash out" : "Record cash out", "green", action: () => _ = Submit(), compact: true, fontSize: 19) { HeightRequest = 58 };
+        submit = new PosButton(practice ? "Record practice cash out" : "Record cash out", "green", clicked: () => _ = Submit(), compact: true, fontSize: 19) { HeightRequest = 58 };
         panel.Add(submit);
-        cancel = new PosButton("Cancel", "red", action: () => _ = Finish(null), compact: true, fontSize: 19) { HeightRequest = 54 };
+        cancel = new PosButton("Cancel", "red", clicked: () => _ = Finish(null), compact: true, fontSize: 19) { HeightRequest = 54 };
         panel.Add(cancel);
         SetCard(panel, 540);
     }
@@ -82,7 +86,7 @@ sealed class CashOutPage : PosModalView
         // first attempted.
         if (pending != null) return;
         var before = buffer.Digits;
-        if (code == -1) buffer = new PosNumericBuffer(PosNumericMode.Money);
+        if (code == -1) buffer = new PosNumericBuffer(PosNumericMode.Price);
         else buffer.KeyPress(code);
         // A typed change means the amount no longer matches the cash count, so the count is
         // dropped rather than sent with a different total.
@@ -102,7 +106,7 @@ sealed class CashOutPage : PosModalView
             var accepted = await page.Answer;
             if (accepted is null || closing) return;
             counts = accepted;
-            buffer = new PosNumericBuffer(PosNumericMode.Money);
+            buffer = new PosNumericBuffer(PosNumericMode.Price);
             // The tally total is replayed as whole cents through the money buffer, e.g. 125.50
             // becomes "12550", digit by digit.
             var cents = (CashTally.Total(accepted) * 100).ToString("0", CultureInfo.InvariantCulture);
@@ -155,14 +159,17 @@ sealed class CashOutPage : PosModalView
 
     protected override void OnOpened()
     {
+#if WINDOWS
         if (Handler?.PlatformView is Microsoft.UI.Xaml.UIElement element)
         {
             keyRoot = element;
             keyRoot.PreviewKeyDown += KeyPress;
         }
+#endif
         FocusAmount();
     }
 
+#if WINDOWS
     private void KeyPress(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         static bool Down(VirtualKey key) => (Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(key) & Windows.UI.Core.CoreVirtualKeyStates.Down) != 0;
@@ -180,6 +187,7 @@ sealed class CashOutPage : PosModalView
         e.Handled = true;
         Press(input);
     }
+#endif
 
     private async Task Finish(CashOutRecord? value)
     {
@@ -191,7 +199,9 @@ sealed class CashOutPage : PosModalView
 
     protected override void OnClosed()
     {
+#if WINDOWS
         if (keyRoot != null) { keyRoot.PreviewKeyDown -= KeyPress; keyRoot = null; }
+#endif
         // Closing by any other route still completes Answer with null so awaiting callers are
         // never left waiting.
         if (!closing) { closing = true; answer.TrySetResult(null); }

@@ -185,11 +185,13 @@ internal sealed class CashPanelLayout : ContentView
         // with the amounts in the rows above.
         Amount.HandlerChanged += (_, _) =>
         {
+#if WINDOWS
             if (Amount.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBox text)
             {
                 Microsoft.UI.Xaml.Thickness padding = text.Padding;
                 text.Padding = new(padding.Left, padding.Top, 0, padding.Bottom);
             }
+#endif
         };
         SemanticProperties.SetDescription(Amount, TenderCheckout.Caption(kind) + " amount");
         AmountCaption = Caption(due < 0 ? "Refunded" : "Received", 14);
@@ -262,7 +264,9 @@ internal sealed class CashPanelLayout : ContentView
         {
             // Native indeterminate mode is set on the WinUI control so the bar animates while
             // waiting instead of showing a fixed value.
+#if WINDOWS
             if (Waiting.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar native) native.IsIndeterminate = true;
+#endif
         };
         if (boundedInformation)
         {
@@ -569,7 +573,7 @@ internal sealed class CashPanelLayout : ContentView
         {
             if (IsLoaded && viewport.Handler is not null) await viewport.ScrollToAsync(0, 0, false);
         }
-        catch (Exception exception) { UiDiagnostics.Record("Tender information scroll could not reset", exception: exception); }
+        catch (Exception exception) { UiDiagnostics.Record("Tender information scroll could not reset", error: exception); }
         finally { resettingInformationScroll = false; }
     }
 
@@ -596,11 +600,13 @@ internal sealed class CashPanelLayout : ContentView
         if (!PaymentHistory.IsVisible || PaymentHistory.Width <= 0 || historyRows.Width <= 0)
             return;
         double rowWidth = PaymentHistory.Width, contentWidth = historyRows.Width;
+#if WINDOWS
         if (PaymentHistory.Handler?.PlatformView is not Microsoft.UI.Xaml.FrameworkElement viewport
             || historyRows.Handler?.PlatformView is not Microsoft.UI.Xaml.FrameworkElement rows
             || viewport.ActualWidth <= 0 || rows.ActualWidth <= 0) return;
         rowWidth = viewport.ActualWidth;
         contentWidth = rows.ActualWidth;
+#endif
 
         double adjustment = Math.Max(0, rowWidth - contentWidth);
         // Ignores differences of half a unit or less, which stops margin changes from triggering

@@ -291,8 +291,10 @@ internal sealed class CashierModifierDialog : PosModalView
                 // by thickening the circle stroke from 2 to 4.
                 button.HandlerChanged += (_, _) =>
                 {
+#if WINDOWS
                     if (button.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Button native)
                         native.UseSystemFocusVisuals = false;
+#endif
                 };
                 tag.Add(button);
                 Grid.SetRowSpan(button, 3);
@@ -411,7 +413,7 @@ internal sealed class CashierModifierDialog : PosModalView
         try { await ShowChildDialogAsync(new ItemDetailDialog(option.Name, imageRoot, option.Image)); }
         catch (Exception ex)
         {
-            UiDiagnostics.Record("Modifier item detail unavailable", ex: ex);
+            UiDiagnostics.Record("Modifier item detail unavailable", error: ex);
             if (!closing) message.Text = "Item detail could not be opened.";
         }
         finally
@@ -570,7 +572,7 @@ internal sealed class CashierModifierDialog : PosModalView
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
-            UiDiagnostics.Record("Modifier photo unavailable", ex: ex);
+            UiDiagnostics.Record("Modifier photo unavailable", error: ex);
         }
         finally
         {

@@ -5,10 +5,12 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
+#if WINDOWS
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 using Clipboard = Windows.ApplicationModel.DataTransfer.Clipboard;
+#endif
 
 namespace OblaRo.App;
 
@@ -350,15 +352,20 @@ internal sealed partial class CatalogItemImagePickerPage
         try
         {
             var content = Clipboard.GetContent();
+#if WINDOWS
             if (!content.Contains(StandardDataFormats.Bitmap))
             {
                 throw new InvalidOperationException(
                     "The clipboard has no image. Use Copy image, not Copy link, or import the picture.");
             }
+#endif
             using var stream = await (await content.GetBitmapAsync()).OpenReadAsync();
+#if WINDOWS
             var decoder = await BitmapDecoder.CreateAsync(stream);
+#endif
             // Rejects images over 25 megapixels before decoding their pixels. The ulong cast keeps
             // the product from overflowing 32 bits.
+#if WINDOWS
             if ((ulong)decoder.PixelWidth * decoder.PixelHeight > 25_000_000)
             {
                 throw new InvalidOperationException(
@@ -371,8 +378,10 @@ internal sealed partial class CatalogItemImagePickerPage
                 new BitmapTransform(),
                 ExifOrientationMode.RespectExifOrientation,
                 ColorManagementMode.DoNotColorManage);
+#endif
             // Re-encodes as PNG so the upload always matches the "clipboard.png" name whatever
             // bitmap format the clipboard held.
+#if WINDOWS
             var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, png);
             encoder.SetPixelData(
                 BitmapPixelFormat.Bgra8,
@@ -385,11 +394,14 @@ internal sealed partial class CatalogItemImagePickerPage
             await encoder.FlushAsync();
             png.Seek(0);
             using var pngStream = png.AsStreamForRead();
+#endif
             // Goes through the same size-bounded read as other uploads, so an oversized result
             // fails here rather than in the library save.
+#if WINDOWS
             var bytes = await CatalogItemImageRules.ReadBoundedAsync(pngStream, lifetime.Token);
             using var uploadStream = new MemoryStream(bytes, false);
             await SaveUpload("clipboard.png", uploadStream);
+#endif
         }
         catch (Exception error)
         {
@@ -421,17 +433,24 @@ internal sealed partial class CatalogItemImagePickerPage
         CancellationToken cancellation = default)
     {
         using var stream = new MemoryStream(bytes, writable: false);
+#if WINDOWS
         using var random = stream.AsRandomAccessStream();
+#endif
         /* Reencode each candidate as bounded PNG instead of asking MAUI's platform image
            service to sample arbitrary original JPG/BMP files. Every thumbnail and preview
            gets the same EXIF-oriented pipeline. */
+#if WINDOWS
         var decoder = await BitmapDecoder.CreateAsync(random);
+#endif
         /* This bounded preview also avoids decoding a very large original for what is only
            a 400-pixel thumbnail. */
+#if WINDOWS
         var scale = Math.Min(1.0, 400.0 / Math.Max(decoder.PixelWidth, decoder.PixelHeight));
+#endif
         // Output size follows the EXIF-oriented dimensions, while the transform scales the raw
         // stored ones. For a 4000×3000 photo rotated 90°, scale is 0.1, the transform is 400×300
         // and the output is 300×400.
+#if WINDOWS
         var width = Math.Max(1u, (uint)(decoder.OrientedPixelWidth * scale));
         var height = Math.Max(1u, (uint)(decoder.OrientedPixelHeight * scale));
         var transform = new BitmapTransform
@@ -445,9 +464,11 @@ internal sealed partial class CatalogItemImagePickerPage
             transform,
             ExifOrientationMode.RespectExifOrientation,
             ColorManagementMode.DoNotColorManage);
+#endif
         // Decoding itself ignores the token, so this is the first point where a superseded
         // thumbnail stops.
         cancellation.ThrowIfCancellationRequested();
+#if WINDOWS
         using var png = new InMemoryRandomAccessStream();
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, png);
         encoder.SetPixelData(
@@ -457,9 +478,14 @@ internal sealed partial class CatalogItemImagePickerPage
         png.Seek(0);
         using var pngStream = png.AsStreamForRead();
         var small = await CatalogItemImageRules.ReadBoundedAsync(pngStream, cancellation);
+#endif
         // The factory gives a new stream each time, so MAUI can reload the source without reading
         // a consumed stream.
+#if WINDOWS
         return ImageSource.FromStream(() => new MemoryStream(small, false));
+#else
+        return default!;
+#endif
     }
 
     /// <summary>

@@ -155,7 +155,7 @@ sealed class CatalogItemEditorPage : PosModalView, IPosBarcodeReceiver
                 if (text == draft.Text(entry.Key)) continue;
                 var value = text.Trim();
                 if (entry.Key == "DESCRIP") value = CatalogItemEditorRules.Description(value);
-                if (spec.Kind is CatalogFieldKind.Number or CatalogFieldKind.Decimal)
+                if (spec.Kind is CatalogFieldKind.Decimal or CatalogFieldKind.Decimal)
                     value = value.Length == 0 ? "0" : value.Replace(',', '.');
                 item = item.Set(entry.Key, value);
             }
@@ -203,7 +203,7 @@ sealed class CatalogItemEditorPage : PosModalView, IPosBarcodeReceiver
 
     private static PosKeyboardMode KeyboardMode(CatalogItemField spec) => spec.Kind switch
     {
-        CatalogFieldKind.Number => PosKeyboardMode.Digits,
+        CatalogFieldKind.Decimal => PosKeyboardMode.Numeric,
         CatalogFieldKind.Decimal => PosKeyboardMode.Decimal,
         _ => PosKeyboardMode.Text
     };
@@ -858,7 +858,7 @@ sealed class CatalogItemEditorPage : PosModalView, IPosBarcodeReceiver
         var label = title ?? Title(spec);
         // A single-digit number holding 0 or 1 becomes a checkbox. Any other stored value falls
         // back to an entry so it is not lost.
-        if (spec.Maximum == 1 && spec.Kind == CatalogFieldKind.Number && draft.Text(field) is "0" or "1")
+        if (spec.Maximum == 1 && spec.Kind == CatalogFieldKind.Decimal && draft.Text(field) is "0" or "1")
         {
             CheckBox check = new()
             { IsChecked = draft.Text(field) == "1", IsEnabled = !locked,
@@ -928,8 +928,8 @@ sealed class CatalogItemEditorPage : PosModalView, IPosBarcodeReceiver
     {
         Entry input = new()
         { Text = draft.Text(spec.Name), IsReadOnly = locked,
-          Keyboard = spec.Kind is CatalogFieldKind.Number or CatalogFieldKind.Decimal ? Keyboard.Numeric : Keyboard.Default,
-          MaxLength = spec.Kind == CatalogFieldKind.String ? spec.Length : 20 };
+          Keyboard = spec.Kind is CatalogFieldKind.Decimal or CatalogFieldKind.Decimal ? Keyboard.Numeric : Keyboard.Default,
+          MaxLength = spec.Kind == CatalogFieldKind.Text ? spec.Length : 20 };
         entries[spec.Name] = input;
         SemanticProperties.SetDescription(input, Title(spec));
         input.Focused += (_, _) =>
@@ -1087,9 +1087,9 @@ sealed class CatalogItemEditorPage : PosModalView, IPosBarcodeReceiver
 
     private static CatalogItemRelationKind? KindFor(string tab) => tab switch
     {
-        "Promotions" => CatalogItemRelationKind.Promotion,
-        "Vendor info" => CatalogItemRelationKind.Vendor,
-        "Modifiers" => CatalogItemRelationKind.Modifier,
+        "Promotions" => CatalogItemRelationKind.Promotions,
+        "Vendor info" => CatalogItemRelationKind.Vendors,
+        "Modifiers" => CatalogItemRelationKind.Modifiers,
         _ => null
     };
 

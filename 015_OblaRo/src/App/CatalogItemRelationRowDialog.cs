@@ -82,7 +82,7 @@ internal sealed class CatalogItemRelationRowDialog : PosModalView
                 title, mode);
         }
 
-        if (kind == CatalogItemRelationKind.Promotion)
+        if (kind == CatalogItemRelationKind.Promotions)
         {
             var promotion = original as CatalogItemPromotion;
             AddLine("start", "Starting date (YYYY-MM-DD)",
@@ -93,7 +93,7 @@ internal sealed class CatalogItemRelationRowDialog : PosModalView
                 promotion?.SplitPrice ?? "");
             AddLine("limit", "Limit purchase",
                 (promotion?.LimitPurchase ?? 0).ToString(CultureInfo.InvariantCulture),
-                10, PosKeyboardMode.Digits);
+                10, PosKeyboardMode.Numeric);
             AddLine("minimum", "Minimum purchase",
                 (promotion?.MinimumPurchase ?? 0).ToString("0.00", CultureInfo.InvariantCulture),
                 16, PosKeyboardMode.Decimal);
@@ -116,12 +116,12 @@ internal sealed class CatalogItemRelationRowDialog : PosModalView
                 busy = true;
                 try
                 {
-                    string title = kind == CatalogItemRelationKind.Vendor
+                    string title = kind == CatalogItemRelationKind.Vendors
                         ? "Choose vendor" : "Choose modifier";
                     var dialog = new PosLookupDialog<CatalogItemChoice>(
                         title,
                         "Name contains…",
-                        async (query, token) => (await (kind == CatalogItemRelationKind.Vendor
+                        async (query, token) => (await (kind == CatalogItemRelationKind.Vendors
                             ? gateway.FindCatalogItemChoicesAsync("VENDOR", query, token)
                             : gateway.FindCatalogModifierChoicesAsync(query, token)))
                             .Select(x => new LookupItem<CatalogItemChoice>(
@@ -153,7 +153,7 @@ internal sealed class CatalogItemRelationRowDialog : PosModalView
                 }
             };
             fields.Add(chooser);
-            if (kind == CatalogItemRelationKind.Vendor)
+            if (kind == CatalogItemRelationKind.Vendors)
             {
                 var vendor = original as CatalogItemVendor;
                 AddLine("date", "Date (YYYY-MM-DD)", vendor?.Date ?? Today(), 10);
@@ -241,13 +241,13 @@ internal sealed class CatalogItemRelationRowDialog : PosModalView
             // The catch below turns it into status text and the dialog stays open.
             object value = kind switch
             {
-                CatalogItemRelationKind.Promotion => CatalogItemRelationRules.Normalize(
+                CatalogItemRelationKind.Promotions => CatalogItemRelationRules.Normalize(
                     new CatalogItemPromotion(
                         Text("start"), Text("end"), Text("offer"),
                         int.Parse(Text("limit"), CultureInfo.InvariantCulture),
                         0,
                         Number("minimum"))),
-                CatalogItemRelationKind.Vendor => CatalogItemRelationRules.Normalize(
+                CatalogItemRelationKind.Vendors => CatalogItemRelationRules.Normalize(
                     new CatalogItemVendor(
                         selectedId, selectedName, Text("date"), Number("cost"),
                         Text("invoice"), Number("balance"))),

@@ -27,7 +27,7 @@ internal sealed class CatalogMovementsPage : PosModalView
         period = new() { ItemsSource = new[] { "Day", "Week", "Month", "Year" }, SelectedIndex = 0, TextColor = Colors.White, BackgroundColor = PosTheme.C("#163149"), FontSize = 20, MinimumHeightRequest = 52 }; query.Add(new VerticalStackLayout { Spacing = 4, Children = { PosTheme.Text("Group by", 15, "#BCD9EB", false), period } }, 2, 0);
         // The search task is discarded on purpose; Search reports its own errors in the status
         // line.
-        search = new PosButton("Show movements", "blue", action: () => _ = Search()) { HeightRequest = 55, VerticalOptions = LayoutOptions.End }; Microsoft.Maui.Controls.Grid.SetColumn(search, 3); query.Add(search);
+        search = new PosButton("Show movements", "blue", clicked: () => _ = Search()) { HeightRequest = 55, VerticalOptions = LayoutOptions.End }; Microsoft.Maui.Controls.Grid.SetColumn(search, 3); query.Add(search);
         root.Add(query, 0, 1);
         var head = Line(); string[] names = ["Start", "Stop", "Avg price", "Quantity", "Cost", "Amount", "Markup %", "Profit"];
         // The first two columns are dates and stay left-aligned; every later column is numeric and
@@ -40,7 +40,7 @@ internal sealed class CatalogMovementsPage : PosModalView
         rows.ItemTemplate = new DataTemplate(() => { var grid = Line(); grid.BackgroundColor = PosTheme.C("#102A3E"); string[] p = ["Start", "End", "AveragePrice", "Quantity", "Cost", "Amount", "Markup", "Profit"]; for (var i = 0; i < p.Length; i++) { var cell = Cell("", i > 1); cell.SetBinding(Label.TextProperty, new Binding(p[i], stringFormat: i < 2 ? "{0:MM/dd/yyyy}" : "{0:0.00}")); grid.Add(cell, i, 0); } var states = new VisualStateGroup { Name = "CommonStates" }; foreach (var (name, color) in new[] { ("Normal", "#102A3E"), ("Selected", "#24587C") }) { VisualState state = new() { Name = name }; state.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = PosTheme.C(color) }); states.States.Add(state); } VisualStateManager.SetVisualStateGroups(grid, new VisualStateGroupList { states }); return grid; }); root.Add(rows, 0, 3);
         summary = PosTheme.Text("", 18, "#FFFFFF", true); root.Add(summary, 0, 4);
         Microsoft.Maui.Controls.Grid foot = new() { ColumnSpacing = 12, ColumnDefinitions = { new(GridLength.Star), new(new GridLength(150)) } }; status = PosTheme.Text("", 15, "#ABCBDC", false); foot.Add(status);
-        foot.Add(new PosButton("Close", "slate", action: () => _ = Finish()) { HeightRequest = 55 }, 1, 0); root.Add(foot, 0, 5);
+        foot.Add(new PosButton("Close", "slate", clicked: () => _ = Finish()) { HeightRequest = 55 }, 1, 0); root.Add(foot, 0, 5);
         SetCard(root, 1240, 730, false);
         // Changing the grouping reruns the report, but not while a search is running or the page
         // is closing, so only one query is ever in flight.

@@ -110,7 +110,7 @@ internal sealed class CatalogSignEditorPage : PosModalView, IPosBarcodeReceiver
         {
             var index = actions.ColumnDefinitions.Count;
             actions.ColumnDefinitions.Add(new(GridLength.Star));
-            var button = new PosButton(caption, tone, action: action, fontSize: 17) { HeightRequest = 54 };
+            var button = new PosButton(caption, tone, clicked: action, fontSize: 17) { HeightRequest = 54 };
             actions.Add(button, index, 0);
         }
     }
@@ -291,11 +291,11 @@ internal sealed class CatalogSignPreviewPage : PosModalView
         panel.Add(preview, 0, 1);
         status = PosTheme.Text("Loading the selected sign copies…", 15, "#BBD9EB");
         panel.Add(status, 0, 2);
-        print = new PosButton("Print…", "green", action: Print, fontSize: 19) { HeightRequest = 54, IsEnabled = false };
+        print = new PosButton("Print…", "green", clicked: Print, fontSize: 19) { HeightRequest = 54, IsEnabled = false };
         var actions = new Grid { ColumnSpacing = 8 };
         actions.ColumnDefinitions.Add(new(GridLength.Star)); actions.ColumnDefinitions.Add(new(GridLength.Star));
         actions.Add(print);
-        actions.Add(new PosButton("Back", "blue", action: () => _ = DismissAsync(), fontSize: 19) { HeightRequest = 54 }, 1, 0);
+        actions.Add(new PosButton("Back", "blue", clicked: () => _ = DismissAsync(), fontSize: 19) { HeightRequest = 54 }, 1, 0);
         panel.Add(actions, 0, 3);
         // Only the initial inline HTML and about: pages may load; any link in the sign markup is
         // blocked so the preview cannot leave the rendered sign.
@@ -317,11 +317,15 @@ internal sealed class CatalogSignPreviewPage : PosModalView
         {
             // Printing uses the WebView2 control underneath the MAUI WebView, so this works only
             // where the handler's platform view is WebView2.
+#if WINDOWS
             var webview = preview.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2;
             if (webview?.CoreWebView2 is null) throw new InvalidOperationException("The print preview is still loading.");
+#endif
             // The browser print dialog lets the user pick printer and paper; the call does not
             // report whether anything was printed.
+#if WINDOWS
             webview.CoreWebView2.ShowPrintUI(Microsoft.Web.WebView2.Core.CoreWebView2PrintDialogKind.Browser);
+#endif
             status.Text = "The print dialog was opened. Check the printer before requesting another copy.";
         }
         catch (Exception ex) { status.Text = UserFacingMessages.Text(ex.Message); }

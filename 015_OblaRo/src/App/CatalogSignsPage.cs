@@ -97,7 +97,7 @@ internal sealed class CatalogSignsPage : PosModalView
     {
       int index = actions.ColumnDefinitions.Count;
       actions.ColumnDefinitions.Add(new(GridLength.Star));
-      actions.Add(new PosButton(caption, tone, action: action) { HeightRequest = 55 }, index, 0);
+      actions.Add(new PosButton(caption, tone, clicked: action) { HeightRequest = 55 }, index, 0);
     }
     Button("New sign", "green", () => _ = Edit(true));
     Button("Edit", "blue", () => _ = Edit(false));

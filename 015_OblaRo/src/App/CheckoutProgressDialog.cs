@@ -1,5 +1,7 @@
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using PlatformProgressBar = Microsoft.UI.Xaml.Controls.ProgressBar;
+#endif
 
 namespace OblaRo.App;
 
@@ -44,8 +46,10 @@ internal sealed class CheckoutProgressDialog : PosModalView
 
   private static void ProgressHandlerChanged(object? sender, EventArgs args)
   {
+#if WINDOWS
     if (sender is ProgressBar { Handler.PlatformView: PlatformProgressBar platform })
       platform.IsIndeterminate = true;
+#endif
   }
 
   public void SetPhase(string text)
@@ -73,7 +77,9 @@ internal sealed class CheckoutProgressDialog : PosModalView
     // Unsubscribing and stopping the animation after close keeps the handler from setting
     // indeterminate again and leaves the native bar idle.
     progress.HandlerChanged -= ProgressHandlerChanged;
+#if WINDOWS
     if (progress.Handler?.PlatformView is PlatformProgressBar platform)
       platform.IsIndeterminate = false;
+#endif
   }
 }

@@ -39,11 +39,11 @@ internal sealed class SyncCloseoutEventsDialog : PosModalView
         controls.ColumnDefinitions.Add(new(GridLength.Star));
         controls.ColumnDefinitions.Add(new(GridLength.Star));
         controls.ColumnDefinitions.Add(new(GridLength.Star));
-        previous = new PosButton("Previous", "slate", action: () => { page--; _ = Refresh(); });
-        next = new PosButton("Next", "slate", action: () => { page++; _ = Refresh(); });
+        previous = new PosButton("Previous", "slate", clicked: () => { page--; _ = Refresh(); });
+        next = new PosButton("Next", "slate", clicked: () => { page++; _ = Refresh(); });
         controls.Add(previous);
         controls.Add(next, 1, 0);
-        controls.Add(new PosButton("Close", "red", action: () => DismissAsync()), 2, 0);
+        controls.Add(new PosButton("Close", "red", clicked: () => DismissAsync()), 2, 0);
         shell.Add(controls, 0, 3);
         SetCard(shell, 980, 730);
     }
@@ -144,18 +144,18 @@ internal sealed class SyncCloseoutQueueDialog : PosModalView
         shell.Add(PosTheme.Text("Z-OUT queue", 26, "#FFFFFF", true));
         shell.Add(status, 0, 1);
         var switches = new HorizontalStackLayout { Spacing = 8 };
-        switches.Add(new PosButton("This station", "blue", null, 16, action: () => { server = false; page = 1; _ = Refresh(); }));
+        switches.Add(new PosButton("This station", "blue", null, 16, clicked: () => { server = false; page = 1; _ = Refresh(); }));
         // The server views are offered only when this process runs in the ssocket role.
         if (SyncProcessManager.Role == "ssocket")
-            switches.Add(new PosButton("Server received", "gold", null, 16, action: () => { server = true; page = 1; _ = Refresh(); }));
+            switches.Add(new PosButton("Server received", "gold", null, 16, clicked: () => { server = true; page = 1; _ = Refresh(); }));
         if (SyncProcessManager.Role == "ssocket")
-            switches.Add(new PosButton("Server events", "slate", null, 16, action: () => _ = ShowChildDialogAsync(new SyncCloseoutEventsDialog())));
+            switches.Add(new PosButton("Server events", "slate", null, 16, clicked: () => _ = ShowChildDialogAsync(new SyncCloseoutEventsDialog())));
         shell.Add(switches, 0, 2);
         shell.Add(new ScrollView { Content = rows }, 0, 3);
         var pager = new Grid { ColumnSpacing = 8 };
         pager.ColumnDefinitions.Add(new(GridLength.Star)); pager.ColumnDefinitions.Add(new(GridLength.Star)); pager.ColumnDefinitions.Add(new(GridLength.Star));
-        previous = new PosButton("Previous", "slate", null, 16, action: () => { page--; _ = Refresh(); });
-        next = new PosButton("Next", "slate", null, 16, action: () => { page++; _ = Refresh(); });
+        previous = new PosButton("Previous", "slate", null, 16, clicked: () => { page--; _ = Refresh(); });
+        next = new PosButton("Next", "slate", null, 16, clicked: () => { page++; _ = Refresh(); });
         paging.HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center;
         paging.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
         pager.Add(previous); pager.Add(paging, 1, 0); pager.Add(next, 2, 0);
@@ -164,8 +164,8 @@ internal sealed class SyncCloseoutQueueDialog : PosModalView
         buttons.ColumnDefinitions.Add(new(GridLength.Star)); buttons.ColumnDefinitions.Add(new(GridLength.Star));
         // The connection retry is requested only when the dialog was opened with controls;
         // otherwise this just reloads the list.
-        buttons.Add(new PosButton(controls ? "Refresh / retry connection" : "Refresh", "blue", "refresh", 16, action: () => { if (controls) SyncProcessManager.Retry(); _ = Refresh(); }));
-        buttons.Add(new PosButton("Close", "red", action: () => DismissAsync()), 1, 0);
+        buttons.Add(new PosButton(controls ? "Refresh / retry connection" : "Refresh", "blue", "refresh", 16, clicked: () => { if (controls) SyncProcessManager.Retry(); _ = Refresh(); }));
+        buttons.Add(new PosButton("Close", "red", clicked: () => DismissAsync()), 1, 0);
         shell.Add(buttons, 0, 5);
         SetCard(shell, 1020, 760);
     }

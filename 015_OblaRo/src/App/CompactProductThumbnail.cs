@@ -1,6 +1,4 @@
 using Microsoft.Maui.Controls;
-using OblaRo.Kitchen.Models;
-using OblaRo.Kitchen.Services;
 
 namespace OblaRo.App;
 

@@ -20,7 +20,7 @@ public sealed class CreateMsiPage : AppearancePage
   int localDatabasePort = 3050;
 
   static readonly string[] Modes = ["Sync server", "Replicated station · OFFLINE"];
-  static readonly JaltaVikMode[] ModeValues = [JaltaVikMode.SyncServer, JaltaVikMode.OfflineReplica];
+  static readonly JaltaVikMode[] ModeValues = [JaltaVikMode.SyncServer, JaltaVikMode.ReplicatedStation];
 
   /// <summary>
   /// Only two modes are offered, so any index outside 0 or 1, such as -1 after Array.IndexOf
@@ -176,8 +176,8 @@ public sealed class CreateMsiPage : AppearancePage
       // disabled by a leftover 0.
       if (selected == JaltaVikMode.SyncServer) station.Text = "0";
       else if (station.Text == "0") station.Text = "1";
-      bool remoteHost = selected is JaltaVikMode.Network1 or JaltaVikMode.OfflineReplica or JaltaVikMode.Network2;
-      bool stationOne = selected is JaltaVikMode.Station1 or JaltaVikMode.Station2 or JaltaVikMode.Station3;
+      bool remoteHost = selected is JaltaVikMode.NetworkClient or JaltaVikMode.ReplicatedStation or JaltaVikMode.SyncNetworkClient;
+      bool stationOne = selected is JaltaVikMode.Server or JaltaVikMode.SyncServer or JaltaVikMode.ReplicatedStation;
       host.IsEnabled = remoteHost;
       // Modes without a remote host are pinned to loopback; leaving a remote mode clears the
       // loopback value instead of keeping it as a server name.
@@ -185,9 +185,9 @@ public sealed class CreateMsiPage : AppearancePage
       else if (host.Text == "127.0.0.1") host.Text = "";
       string template = selected switch
       {
-        JaltaVikMode.Station3 => "TOBACCODB",
-        JaltaVikMode.Station2 => "SUPERMARKETDB",
-        JaltaVikMode.Station1 => "LIQUORDB",
+        JaltaVikMode.ReplicatedStation => "TOBACCODB",
+        JaltaVikMode.SyncServer => "SUPERMARKETDB",
+        JaltaVikMode.Server => "LIQUORDB",
         _ => "DATABLANK"
       };
       // The main database path is regenerated when empty or still pointing at one of the sample
@@ -197,7 +197,7 @@ public sealed class CreateMsiPage : AppearancePage
         db.Text = Path.Combine(folder, "DAT", template + ".FDB");
       if (stationOne || string.IsNullOrWhiteSpace(sale.Text))
         sale.Text = Path.Combine(folder, "DAT", "DATASALE.FDB");
-      bool usesLog = selected is JaltaVikMode.SyncServer or JaltaVikMode.OfflineReplica or JaltaVikMode.Network2;
+      bool usesLog = selected is JaltaVikMode.SyncServer or JaltaVikMode.ReplicatedStation or JaltaVikMode.SyncNetworkClient;
       if (usesLog && string.IsNullOrWhiteSpace(log.Text))
         log.Text = Path.Combine(folder, "DAT", "LOGSERVER.FDB");
       log.IsEnabled = usesLog;
@@ -208,9 +208,9 @@ public sealed class CreateMsiPage : AppearancePage
       if (stationOne) station.Text = "1";
       modeHelp.Text = selected switch
       {
-        JaltaVikMode.OfflineReplica => "OFFLINE: DB and DBSALE use the local DAT folder. The paths below are the server destinations for RDB, RDBSALE and LOGSERVER.",
+        JaltaVikMode.ReplicatedStation => "OFFLINE: DB and DBSALE use the local DAT folder. The paths below are the server destinations for RDB, RDBSALE and LOGSERVER.",
         JaltaVikMode.SyncServer => "ONLINE · Sync server · SOCKETSERVER=1. DB, DBSALE and LOGSERVER belong to this computer.",
-        JaltaVikMode.Network1 or JaltaVikMode.Network2 => "ONLINE · Network connection. Enter the paths as they exist on the server, without repeating the IP.",
+        JaltaVikMode.NetworkClient or JaltaVikMode.SyncNetworkClient => "ONLINE · Network connection. Enter the paths as they exist on the server, without repeating the IP.",
         _ => stationOne
           ? "ONLINE · Station 1. Uses an existing sample database; no databases are created or restored."
           : "ONLINE · Local server · SOCKETSERVER=0. Select existing databases on this computer."
@@ -251,7 +251,7 @@ public sealed class CreateMsiPage : AppearancePage
     foreach (FirebirdTarget target in targets)
       preview.Add(PosTheme.Text(target.Name + "  →  " + target.Address.Host + ":"
         + target.Address.Port + "  /  " + target.Address.Database, 12, "#F2F6FF", false));
-    if (draft.Mode == JaltaVikMode.OfflineReplica)
+    if (draft.Mode == JaltaVikMode.ReplicatedStation)
       preview.Add(PosTheme.Text("Creation verifies the remote destinations. Local databases will also be checked when the file is loaded.", 12, "#D5BD90", false));
   }
 

@@ -122,7 +122,7 @@ internal static class BenefitDialogResultChecks
 
         // Cancel on a finished EBT inquiry is the normal close, so Answer is expected true.
         var ebt = new EbtBalanceDialog(
-            TenderKind.EbtFoodBalance,
+            TenderKind.EbtFood,
             (_, _) => throw new InvalidOperationException("No terminal permitted"));
         Attach(ebt);
         await Invoke(ebt, "Cancel");

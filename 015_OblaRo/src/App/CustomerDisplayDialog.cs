@@ -124,14 +124,14 @@ internal sealed class CustomerDisplayDialog : PosModalView
         status.Text = health.Text;
         detail.Text = health.Detail;
         // Any tone other than Ok or Failure falls through to the muted colour.
-        status.TextColor = health.Tone == StationHealthTone.Ok
+        status.TextColor = health.Tone == StationHealthTone.Good
             ? AppAppearance.Success
-            : health.Tone == StationHealthTone.Failure
+            : health.Tone == StationHealthTone.Error
                 ? AppAppearance.Danger
                 : AppAppearance.Muted;
         // The test stays disabled until the health rules report Ok, and is disabled again as soon
         // as they don't.
-        testButton.IsEnabled = health.Tone == StationHealthTone.Ok;
+        testButton.IsEnabled = health.Tone == StationHealthTone.Good;
         // The port is appended only when one is reported; otherwise the bare connection text is
         // shown.
         connection.Text = "RP-F10 → DSP-A01" + (

@@ -38,7 +38,7 @@ internal sealed class EbtBalanceDialog : PosModalView
         card.Add(PosTheme.Text($"{TenderCheckout.Caption(kind)} Balance", 28, "#FFFFFF", true));
         card.Add(new Image
         {
-            Source = kind == TenderKind.Ebt ? "payment_ebtfood.png" : "payment_ebtcash.png",
+            Source = kind == TenderKind.EbtFood ? "payment_ebtfood.png" : "payment_ebtcash.png",
             HeightRequest = 115, Aspect = Aspect.AspectFit
         });
         status = PosTheme.Text("Connecting…", 20, "#C4D7E8");
@@ -46,8 +46,10 @@ internal sealed class EbtBalanceDialog : PosModalView
         waiting = new ProgressBar { IsVisible = true, ProgressColor = AppAppearance.Accent, HeightRequest = 8 };
         waiting.HandlerChanged += (_, _) =>
         {
+#if WINDOWS
             if (waiting.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar platform)
                 platform.IsIndeterminate = true;
+#endif
         };
         card.Add(waiting);
         balances = new VerticalStackLayout { Spacing = 14, Padding = new Thickness(0, 0, 24, 0) };
@@ -111,7 +113,7 @@ internal sealed class EbtBalanceDialog : PosModalView
             if (consentAnswered is not null)
                 Add(TenderCheckout.JalreraConsentCaption(kind), consentAnswered, true);
             Add("Cash Balance", result.CashBalance, kind == TenderKind.EbtCash);
-            Add("Food Balance", result.FoodBalance, kind == TenderKind.Ebt);
+            Add("Food Balance", result.FoodBalance, kind == TenderKind.EbtFood);
             status.Text = "Balance inquiry complete. Close this window when finished.";
             waiting.IsVisible = false;
         }

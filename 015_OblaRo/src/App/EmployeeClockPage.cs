@@ -174,7 +174,7 @@ internal sealed class EmployeeClockPage : PosModalView
                     pending = request;
                 }
                 else feedback.Text = "Checking the saved " +
-                    (pending.Action == EmployeeClockAction.ClockIn ? "clock-in" : "clock-out") +
+                    (pending.Action == EmployeeClockAction.In ? "clock-in" : "clock-out") +
                     " before any new time entry.";
             }
             // Copied into a local so the Task.Run lambda sends this exact command even if pending
@@ -213,7 +213,7 @@ internal sealed class EmployeeClockPage : PosModalView
                 // Relabels the locked action as a retry of the saved entry.
                 if (pending is not null)
                 {
-                    (pending.Action == EmployeeClockAction.ClockIn ? clockIn : clockOut).Caption = "Check saved entry";
+                    (pending.Action == EmployeeClockAction.In ? clockIn : clockOut).Caption = "Check saved entry";
                     cancel.Caption = "Close";
                 }
                 SetEnabled(); FocusCode(); 
@@ -266,7 +266,7 @@ internal sealed class EmployeeClockPage : PosModalView
                 var helper = Path.Combine(AppContext.BaseDirectory, "Devices", "Fingerprint",
                     "OblaRo.Fingerprint.exe");
                 var id = await Task.Run(() => FingerprintAccess.WaitForMatchAsync(access,
-                    new FingerprintReaderProcess(helper), FingerprintPurpose.EmployeeTimeClock, progress, wait.Token));
+                    new FingerprintReaderProcess(helper), FingerprintPurpose.TimeClock, progress, wait.Token));
                 if (closing || busy || wait.IsCancellationRequested || attempt != fingerprintAttempt ||
                     digits.Length > 0 || fingerprintEmployee is not null || !id.HasValue) return;
                 // With an entry pending, a different employee's finger is refused and the reader
@@ -315,24 +315,29 @@ internal sealed class EmployeeClockPage : PosModalView
     {
         keys.IsEnabled = !busy && pending is null;
         cancel.IsEnabled = !busy;
-        clockIn.IsEnabled = !busy && (pending is null || pending.Action == EmployeeClockAction.ClockIn);
-        clockOut.IsEnabled = !busy && (pending is null || pending.Action == EmployeeClockAction.ClockOut);
+        clockIn.IsEnabled = !busy && (pending is null || pending.Action == EmployeeClockAction.In);
+        clockOut.IsEnabled = !busy && (pending is null || pending.Action == EmployeeClockAction.Out);
     }
 
     void FocusCode() => Dispatcher.Dispatch(() => { if (!closing && !busy) code.Focus(); });
 
+#if WINDOWS
     Microsoft.UI.Xaml.UIElement? keyRoot;
+#endif
     protected override void OnOpened()
     {
+#if WINDOWS
         if (Handler?.PlatformView is Microsoft.UI.Xaml.UIElement element)
         {
             keyRoot = element;
             keyRoot.PreviewKeyDown += KeyPress;
         }
+#endif
         FocusCode();
         StartFingerprint();
     }
 
+#if WINDOWS
     void KeyPress(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         static bool Down(Windows.System.VirtualKey k) => (Microsoft.UI.Input.InputKeyboardSource
@@ -354,6 +359,7 @@ internal sealed class EmployeeClockPage : PosModalView
         e.Handled = true;
         Press(value);
     }
+#endif
 
     async Task Finish(EmployeeClockEntry? value)
     {
@@ -366,7 +372,9 @@ internal sealed class EmployeeClockPage : PosModalView
     protected override void OnClosed()
     {
         StopFingerprint();
+#if WINDOWS
         if (keyRoot is not null) { keyRoot.PreviewKeyDown -= KeyPress; keyRoot = null; }
+#endif
         digits = ""; code.Text = ""; pending = null; fingerprintEmployee = null;
         // Covers closes that do not come through Finish, so Answer always completes.
         if (!closing) { closing = true; answer.TrySetResult(null); }

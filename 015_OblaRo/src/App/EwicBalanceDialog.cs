@@ -4,6 +4,13 @@ using OblaRo.Core;
 namespace OblaRo.App;
 
 /// <summary>
+/// One eWIC balance inquiry as the dialog shows it: the program and catalog version read for the
+/// card's BIN, the terminal's balance, the APL categories, the basket estimate and the terminal used.
+/// </summary>
+internal sealed record EwicBalanceView(EwicProgram Program, EwicCatalogVersion Version, JalreraEwicBalance Balance,
+    IReadOnlyDictionary<string, EwicCategory> Categories, EwicBasket Basket, JalreraTerminalSettings Terminal);
+
+/// <summary>
 /// Modal that connects to the JALRERA terminal, reads the eWIC balance, resolves it into an eligible
 /// basket and completes Answer with that view, or null when cancelled, failed or closed.
 /// </summary>
@@ -88,8 +95,10 @@ internal sealed class EwicBalanceDialog : PosModalView
             // exists once the handler is attached.
             progress.HandlerChanged += (_, _) =>
             {
+#if WINDOWS
                 if (progress.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar native)
                     native.IsIndeterminate = true;
+#endif
             };
             panel.Add(progress);
             rows = new() { Spacing = 8, Padding = new Thickness(0, 0, 24, 0) };

@@ -58,10 +58,10 @@ internal sealed class EwicHistoryDialog : PosModalView
     /// </summary>
     static string State(EwicPaymentState value) => value switch
     {
-        EwicPaymentState.Completed => "Payment saved",
-        EwicPaymentState.ApprovedPendingCompletion => "Approved · Needs local completion",
+        EwicPaymentState.Applied => "Payment saved",
+        EwicPaymentState.Approved => "Approved · Needs local completion",
         EwicPaymentState.Authorized => "Authorized · Awaiting item review",
-        EwicPaymentState.ItemReviewCancelled => "Item review cancelled",
+        EwicPaymentState.ReviewCancelled => "Item review cancelled",
         EwicPaymentState.Cancelled => "Cancelled",
         EwicPaymentState.Declined => "Declined",
         _ => "Needs reconciliation"

@@ -299,9 +299,11 @@ internal class GlossyButton : ContentView
 
         // Turning off WinUI manipulation stops the button from claiming swipe gestures. The
         // surrounding pager can then receive them.
+#if WINDOWS
         if (hitButton.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement element)
 
             element.ManipulationMode = Microsoft.UI.Xaml.Input.ManipulationModes.None;
+#endif
 
     }
 
@@ -407,7 +409,9 @@ internal class GlossyButton : ContentView
             // The native icon size is about 1.55 times the font, clamped to 18–42, and never
             // exceeds nativeIconLimit. For example, size 14 gives 21.7, and with a limit of 20 it
             // becomes 20.
+#if WINDOWS
             WindowsNativeButtons.SetIconSize(hitButton, Math.Min(nativeIconLimit, Math.Clamp(size * 1.55, 18, 42)));
+#endif
 
             return;
 
@@ -633,8 +637,10 @@ internal class GlossyButton : ContentView
                 MinimumHeightRequest = 0,
                 MinimumWidthRequest = 0,
             };
+#if WINDOWS
             WindowsNativeButtons.Configure(
                 hitButton, keepInputFocus, iconOnly, nativeAppearance);
+#endif
             if (!string.IsNullOrWhiteSpace(icon))
             {
                 // Icon-only buttons always use the "_dark" image. Captioned buttons use it only on
@@ -646,7 +652,9 @@ internal class GlossyButton : ContentView
                     horizontal ? Button.ButtonContentLayout.ImagePosition.Left
                                : Button.ButtonContentLayout.ImagePosition.Top,
                     horizontal ? 6 : 2);
+#if WINDOWS
                 WindowsNativeButtons.SetIconSize(hitButton, Math.Clamp(fontSize * 1.55, 18, 42));
+#endif
             }
             if (iconOnly)
             {
@@ -850,6 +858,7 @@ internal class GlossyButton : ContentView
         {
             hit.HandlerChanged += (_, _) =>
             {
+#if WINDOWS
                 if (hit.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Button nativeButton)
                 {
                     // With keepInputFocus, a tap does not take focus from the current input field
@@ -857,6 +866,7 @@ internal class GlossyButton : ContentView
                     nativeButton.AllowFocusOnInteraction = false;
                     nativeButton.IsTabStop = false;
                 }
+#endif
             };
         }
 
@@ -898,9 +908,11 @@ internal class GlossyButton : ContentView
     }
     private void AlignNativeContent(object? sender, EventArgs args)
     {
+#if WINDOWS
         if (hitButton.Handler?.PlatformView
             is Microsoft.UI.Xaml.Controls.Button nativeButton)
             nativeButton.HorizontalContentAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Left;
+#endif
     }
 
 }

@@ -70,7 +70,7 @@ internal sealed class ItemDetailDialog : PosModalView
         }
         catch (Exception ex)
         {
-            UiDiagnostics.Record("Item detail photo unavailable", exception: ex);
+            UiDiagnostics.Record("Item detail photo unavailable", error: ex);
         }
         // Checked again inside the dispatch because the dialog can close between scheduling and
         // running on the UI thread.

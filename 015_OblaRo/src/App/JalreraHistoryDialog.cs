@@ -62,10 +62,12 @@ internal sealed class JalreraHistoryDialog : PosModalView
         // indeterminate once its native handler exists.
         progress.HandlerChanged += (_, _) =>
         {
+#if WINDOWS
             if (progress.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar platform)
             {
                 platform.IsIndeterminate = true;
             }
+#endif
         };
         content.Add(progress);
 

@@ -3,8 +3,10 @@ using OblaRo.Core;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
+#endif
 
 namespace OblaRo.App;
 
@@ -16,7 +18,7 @@ namespace OblaRo.App;
 internal sealed class JalreraPaymentDialog : TenderPaymentDialog
 {
     private readonly Func<decimal, CancellationToken, JalreraPaymentDialog, Task<JalreraPaymentResponse>> send;
-    private readonly PosNumericBuffer digits = new(PosNumericMode.Cents);
+    private readonly PosNumericBuffer digits = new(PosNumericMode.Price);
     private readonly decimal due;
     private readonly bool food;
     private readonly bool autoConfirm;
@@ -38,7 +40,9 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
     private readonly TaskCompletionSource<bool> answer = new(
         TaskCreationOptions.RunContinuationsAsynchronously);
     private bool working, closing, review, requestingCancel, autoStarted;
+#if WINDOWS
     private UIElement keyRoot;
+#endif
 
     internal override Action<int> ReactKeyInput => code =>
     {
@@ -83,7 +87,7 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
         // saved payment falls back to a manual review.
         autoConfirm = autoConfirm && (!review || codePayReview);
         this.autoConfirm = autoConfirm;
-        food = kind == TenderKind.FoodBenefit;
+        food = kind == TenderKind.EbtFood;
         // A kiosk tip equal to the order tip already in the sale is treated as included, so it is
         // not added twice. For example, an order tip of 2.00 with kioskTip 2.00 adds 0.
         var appliedKioskTip = sale.Header.OrderTip > 0m &&
@@ -344,7 +348,7 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
             expected = food
                 ? digits.Digits.Length == 0 ? Math.Abs(due) : digits.Value
                 : digits.Value;
-            TenderCheckout.ValidateAmount(TenderKind.FoodBenefit, expected,
+            TenderCheckout.ValidateAmount(TenderKind.EbtFood, expected,
                 Math.Abs(due));
             EbtFoodPayments.ValidatePreview(sale, expected);
         }
@@ -480,11 +484,13 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
         // MAUI may attach the native HWND after ShowAsync returns. Add the
         // hardware-key listener once available; dialog modality keeps input
         // away from the waiting POS screen without trapping POSSdk teardown.
+#if WINDOWS
         if (Handler?.PlatformView is UIElement root)
         {
             keyRoot = root;
             keyRoot.PreviewKeyDown += KeyPress;
         }
+#endif
         if (autoConfirm)
         {
             // OnOpened can run more than once, and autoStarted ensures the automatic send starts
@@ -503,6 +509,7 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
         FocusAmount();
     }
 
+#if WINDOWS
     private void KeyPress(object sender, KeyRoutedEventArgs e)
     {
         if (UsesReactPresentation) return;
@@ -532,6 +539,7 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
         else
             Press(code);
     }
+#endif
 
     protected override void OnClosed()
     {
@@ -540,11 +548,13 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
         timer.Stop();
         timer.Tick -= Tick;
         beforeSend?.Cancel();
+#if WINDOWS
         if (keyRoot is not null)
         {
             keyRoot.PreviewKeyDown -= KeyPress;
             keyRoot = null;
         }
+#endif
         // A dialog closed from outside still completes Answer as unpaid, so an awaiting caller
         // never hangs.
         if (!closing)

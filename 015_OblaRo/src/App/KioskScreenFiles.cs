@@ -1,8 +1,10 @@
 using System.Text.Json;
 using OblaRo.Core;
 using Microsoft.Maui.Storage;
+#if WINDOWS
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
+#endif
 
 namespace OblaRo.App;
 
@@ -115,19 +117,27 @@ internal sealed class KioskScreenFiles
             throw new InvalidOperationException("Choose a PNG or JPG image up to 20 MB.");
         var bytes = await File.ReadAllBytesAsync(path);
         using var stream = new MemoryStream(bytes, writable: false);
+#if WINDOWS
         using var source = stream.AsRandomAccessStream();
+#endif
         // Decoding the bytes, not trusting the extension, decides whether the file is PNG or JPEG.
+#if WINDOWS
         var decoder = await BitmapDecoder.CreateAsync(source);
         if (decoder.DecoderInformation.CodecId != BitmapDecoder.PngDecoderId &&
             decoder.DecoderInformation.CodecId != BitmapDecoder.JpegDecoderId)
             throw new InvalidOperationException("Choose a PNG or JPG image.");
+#endif
         // Multiplied as ulong so large dimensions cannot overflow; for example 6000 × 6000 is
         // exactly the 36,000,000 limit.
+#if WINDOWS
         if (decoder.PixelWidth * (ulong)decoder.PixelHeight > 36_000_000)
             throw new InvalidOperationException("Choose an image up to 36 megapixels.");
+#endif
         // Forces a full decode so a truncated or corrupt image fails here rather than on the kiosk
         // screen.
+#if WINDOWS
         await decoder.GetPixelDataAsync();
+#endif
         Directory.CreateDirectory(folder);
         var name = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant() + ".img";
         var target = Path.Combine(folder, name);
@@ -136,7 +146,11 @@ internal sealed class KioskScreenFiles
         if (!File.Exists(target)) await File.WriteAllBytesAsync(target, bytes);
         // Oriented sizes account for EXIF rotation, so a portrait photo reports its displayed
         // width and height.
+#if WINDOWS
         return new(true, name, (int)decoder.OrientedPixelWidth, (int)decoder.OrientedPixelHeight, 1);
+#else
+        return default!;
+#endif
     }
 
     internal async Task Save(KioskScreenSettings settings)

@@ -15,7 +15,7 @@ internal static class LocalCatalogQueueSetup
     /// </summary>
     internal static async Task<bool> EnsureAsync(SyncBootstrap bootstrap, string target, int station)
     {
-        var runtime = await bootstrap.ResolveAsync().ConfigureAwait(false);
+        var runtime = await bootstrap.ResolveAsync(CancellationToken.None).ConfigureAwait(false);
         var configured = runtime.Installation.Configuration;
         var configuredTarget = new FirebirdSaleGateway(runtime.Address("DB"), runtime.Address("DBSALE"), new FirebirdSessionCredentials(runtime.User, runtime.Password)).TargetId;
         // Refuses to pair unless the requested station and database are the ones the installation

@@ -228,13 +228,13 @@ internal sealed class LocalJournalPage : PosModalView
             if (commercial && store is IReceiptDocumentStore saved)
             {
                 var printable = (await Task.Run(() => saved.ReadReceiptDocuments(row.Sale.Header.SaleId)))
-                    .Where(x => x.Kind != ReceiptDocumentKind.Immediate).OrderBy(x => x.Kind).ToArray();
+                    .Where(x => x.Kind != ReceiptDocumentKind.Sale).OrderBy(x => x.Kind).ToArray();
                 if (printable.Length > 0)
                 {
                     // The saved-receipt dialog gets a sale reprint only for an Accepted posting or
                     // one still waiting to be sent.
                     await ShowChildDialogAsync(new PosSavedReceiptDialog(printable, printDocument!,
-                        printSale is not null && (posting is { State: SalePostingState.Accepted } || offline) ? () => printSale(row.Sale.Header.SaleId) : null));
+                        printSale is not null && (posting is { State: SalePostingState.Completed } || offline) ? () => printSale(row.Sale.Header.SaleId) : null));
                     return;
                 }
             }
@@ -242,7 +242,7 @@ internal sealed class LocalJournalPage : PosModalView
             // A receipt prints only once the posting is Accepted, since the print target and
             // invoice number come from the posting's receipt.
             await ShowChildDialogAsync(new PosTextReportPage("Ticket", text,
-                print is null || posting?.State is not SalePostingState.Accepted ? null :
+                print is null || posting?.State is not SalePostingState.Completed ? null :
                     () => print(posting.Receipt.TargetId, $"Receipt {posting.Receipt.Invoice}", text),
                 "Print receipt"));
         }

@@ -3,6 +3,9 @@ using OblaRo.Core;
 
 namespace OblaRo.App;
 
+/// <summary>The choice made on the loyalty page.</summary>
+internal enum LoyaltyAction { Close, Redeem, FindMember, RemoveMember, CreateMember, EditMember }
+
 internal sealed class LoyaltyPage : PosModalView
 {
     /// <summary>

@@ -2,18 +2,27 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+#if WINDOWS
 using Windows.Foundation;
 using Windows.UI.ViewManagement;
+#endif
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
+#endif
 using Microsoft.Maui.Graphics;
+using OblaRo.Core;
 using System.Linq;
 using System.Text.Json;
+#if WINDOWS
 using WinRT;
+#endif
 using GridLength = Microsoft.Maui.GridLength;
+#if WINDOWS
 using Point = Windows.Foundation.Point;
+#endif
 using Rect = Microsoft.Maui.Graphics.Rect;
 
 namespace OblaRo.App;
@@ -62,12 +71,16 @@ sealed class MainMenuPanel : ContentView
     TilePage? nextTiles;
     double pageOffset;
     bool resizeQueued;
+#if WINDOWS
     UIElement? pagingNative;
     Pointer? pagingPointer;
+#endif
     Point pagingOrigin;
     bool transferringCapture;
     bool pagingCaptured;
+#if WINDOWS
     ManipulationModes previousManipulationMode;
+#endif
 
     sealed class TilePage
     {
@@ -514,11 +527,13 @@ sealed class MainMenuPanel : ContentView
         }
         // When reduced effects or system animations are off, the page jumps straight to the
         // target.
+#if WINDOWS
         if (AppAppearance.ReduceEffects || !new UISettings().AnimationsEnabled)
         {
             PositionPages(destination);
             return Task.FromResult(true);
         }
+#endif
         var finished = new TaskCompletionSource<bool>();
         var revision = pageMotionRevision;
         var animation = new Animation(x =>
@@ -567,17 +582,24 @@ sealed class MainMenuPanel : ContentView
 
     void AttachPagingPointer()
     {
+#if WINDOWS
         var native = stage.Handler?.PlatformView as UIElement;
         if (native == pagingNative) return;
+#endif
         DetachPagingPointer();
+#if WINDOWS
         pagingNative = native;
         if (native is null) return;
+#endif
         // Saved so detaching can put it back; None keeps built-in manipulation from taking the
         // drag from these handlers.
+#if WINDOWS
         previousManipulationMode = native.ManipulationMode;
         native.ManipulationMode = ManipulationModes.None;
+#endif
         // handledEventsToo is true so presses and moves already handled by tile buttons still
         // drive paging.
+#if WINDOWS
         native.AddHandler(UIElement.PointerPressedEvent,
             new PointerEventHandler(PagingPressed), true);
         native.AddHandler(UIElement.PointerMovedEvent,
@@ -589,15 +611,19 @@ sealed class MainMenuPanel : ContentView
         native.AddHandler(UIElement.PointerCaptureLostEvent,
             new PointerEventHandler(PagingCaptureLost), true);
         native.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler(PagingKeyDown), true);
+#endif
     }
 
     void DetachPagingPointer()
     {
         ResetPageMotion();
+#if WINDOWS
         var native = pagingNative;
         if (native is null) return;
+#endif
         // RemoveHandler matches by delegate target and method, so new wrapper delegates remove the
         // ones added.
+#if WINDOWS
         native.RemoveHandler(UIElement.PointerPressedEvent,
             new PointerEventHandler(PagingPressed));
         native.RemoveHandler(UIElement.PointerMovedEvent,
@@ -611,8 +637,10 @@ sealed class MainMenuPanel : ContentView
         native.RemoveHandler(UIElement.KeyDownEvent, new KeyEventHandler(PagingKeyDown));
         native.ManipulationMode = previousManipulationMode;
         pagingNative = null;
+#endif
     }
 
+#if WINDOWS
     void PagingPressed(object sender, PointerRoutedEventArgs e)
     {
         if (!open || turningPage || pagingNative is null) return;
@@ -643,7 +671,9 @@ sealed class MainMenuPanel : ContentView
         pagingOrigin = point.Position;
         BeginPageTouch();
     }
+#endif
 
+#if WINDOWS
     void PagingMoved(object sender, PointerRoutedEventArgs e)
     {
         if (pagingPointer?.PointerId != e.Pointer.PointerId || pagingNative is null)
@@ -661,7 +691,9 @@ sealed class MainMenuPanel : ContentView
         }
         e.Handled = true;
     }
+#endif
 
+#if WINDOWS
     void PagingReleased(object sender, PointerRoutedEventArgs e)
     {
         if (pagingPointer?.PointerId != e.Pointer.PointerId || pagingNative is null)
@@ -674,14 +706,18 @@ sealed class MainMenuPanel : ContentView
         EndPageTouch();
         if (handled) e.Handled = true;
     }
+#endif
 
+#if WINDOWS
     void PagingLost(object sender, PointerRoutedEventArgs e)
     {
         if (transferringCapture || pagingPointer?.PointerId != e.Pointer.PointerId)
             return;
         ResetPageMotion();
     }
+#endif
 
+#if WINDOWS
     void PagingCaptureLost(object sender, PointerRoutedEventArgs e)
     {
         // Only capture lost from this stage's own capture counts; capture changes bubbling from
@@ -689,18 +725,26 @@ sealed class MainMenuPanel : ContentView
         if (pagingCaptured && ReferenceEquals(e.OriginalSource, pagingNative))
             PagingLost(sender, e);
     }
+#endif
 
     void ReleasePagingPointer()
     {
+#if WINDOWS
         var pointer = pagingPointer;
+#endif
         var captured = pagingCaptured;
+#if WINDOWS
         pagingPointer = null;
+#endif
         pagingCaptured = false;
         // Release is deferred, not done inside the current pointer event.
+#if WINDOWS
         if (captured && pointer != null)
             WindowsPointerRelease.Defer(pagingNative, pointer);
+#endif
     }
 
+#if WINDOWS
     void PagingKeyDown(object sender, KeyRoutedEventArgs e)
     {
         // A key press with no pointer down cancels any pending swipe and tap suppression, so
@@ -711,4 +755,5 @@ sealed class MainMenuPanel : ContentView
             suppressProductTapUntil = 0;
         }
     }
+#endif
 }

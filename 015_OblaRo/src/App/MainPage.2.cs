@@ -8,7 +8,9 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
+#if WINDOWS
 using Windows.Devices.Input;
+#endif
 
 namespace OblaRo.App;
 
@@ -156,12 +158,15 @@ static class SuperLiteAppearance
 {
     internal static void Configure()
     {
+#if WINDOWS
         Microsoft.Maui.PropertyMapperExtensions.AppendToMapping<IEntry,Microsoft.Maui.Handlers.IEntryHandler>(
             Microsoft.Maui.Handlers.EntryHandler.Mapper,"SuperLite",(handler,_)=>Paint(handler.PlatformView));
         Microsoft.Maui.PropertyMapperExtensions.AppendToMapping<IEditor,Microsoft.Maui.Handlers.IEditorHandler>(
             Microsoft.Maui.Handlers.EditorHandler.Mapper,"SuperLite",(handler,_)=>Paint(handler.PlatformView));
+#endif
     }
 
+#if WINDOWS
     static void Paint(Microsoft.UI.Xaml.Controls.Control native)
     {
         // Runs for every entry and editor, and changes nothing unless super-lite mode is on.
@@ -185,6 +190,7 @@ static class SuperLiteAppearance
         native.Foreground=foreground;
         native.Resources["TextControlSelectionHighlightColor"]=medium;
     }
+#endif
 }
 
 /// <summary>A named suspension request.</summary>

@@ -29,7 +29,7 @@ internal sealed class FingerprintPage : PosModalView
 
     public Task<int?> Answer => answer.Task;
 
-    public FingerprintPage(IFingerprintAccess access, FingerprintPurpose purpose = FingerprintPurpose.Login)
+    public FingerprintPage(IFingerprintAccess access, FingerprintPurpose purpose = FingerprintPurpose.SignIn)
     {
         this.access = access;
         this.purpose = purpose;

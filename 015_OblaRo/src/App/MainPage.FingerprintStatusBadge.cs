@@ -18,7 +18,7 @@ internal sealed class FingerprintStatusBadge : ContentView
     /// <summary>
     /// Starts in the Checking tone until the first Set call supplies the real reader health.
     /// </summary>
-    private StationHealth state = new("Checking", "Checking fingerprint configuration.", StationHealthTone.Checking);
+    private StationHealth state = new("Checking", "Checking fingerprint configuration.", StationHealthTone.Working);
 
     public FingerprintStatusBadge(Action<string> showError)
     {
@@ -126,16 +126,16 @@ internal sealed class FingerprintStatusBadge : ContentView
         // from it, so Set must assign this color before those lines.
         mark.TextColor = value.TextColor = next.Tone switch
         {
-            StationHealthTone.Ready => AppAppearance.Success,
-            StationHealthTone.Attention => AppAppearance.Warning,
+            StationHealthTone.Good => AppAppearance.Success,
+            StationHealthTone.Warning => AppAppearance.Warning,
             StationHealthTone.Error => AppAppearance.Danger,
             _ => AppAppearance.Accent,
         };
-        mark.Text = next.Tone == StationHealthTone.Error ? "×" : next.Tone == StationHealthTone.Ready ? "✓" : "•";
+        mark.Text = next.Tone == StationHealthTone.Error ? "×" : next.Tone == StationHealthTone.Good ? "✓" : "•";
         guidance.Text = next.Tone switch
         {
-            StationHealthTone.Ready => "Touch the reader to sign in.",
-            StationHealthTone.Attention or StationHealthTone.Error => "Use your access key below.",
+            StationHealthTone.Good => "Touch the reader to sign in.",
+            StationHealthTone.Warning or StationHealthTone.Error => "Use your access key below.",
             _ => "Connecting to the reader…",
         };
         panel.Stroke = value.TextColor.WithAlpha(.55F);

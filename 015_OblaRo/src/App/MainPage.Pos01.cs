@@ -1,4 +1,5 @@
 using OblaRo.Core;
+using OblaRo.Wpf;
 using OblaRo.Storage;
 using OblaRo.Sync;
 using OblaRo.Connection;
@@ -129,7 +130,7 @@ public sealed partial class Pos01Page : ModalHostPage {
                     Status("Loyalty member removed from this sale.");
                     break;
                 }
-                if (!await Authorize(PosOperation.SelectLoyaltyMember)) continue;
+                if (!await Authorize(PosOperation.FindLoyalty)) continue;
                 var lookup = new PosLookupDialog<LoyaltyMember>("Find Loyalty Member",
                     "Name, phone or loyalty card",
                     async (query, cancellation) => (await loyalty.FindLoyaltyAsync(query,
@@ -155,7 +156,7 @@ public sealed partial class Pos01Page : ModalHostPage {
         finally { editing = false; FocusCode(); }
         // Redeeming is done after the finally block, so editing is already cleared and the tender
         // flow is not blocked by the guard in this method.
-        if (redeem) await CommercialTender(TenderKind.BonusCoupon);
+        if (redeem) await CommercialTender(TenderKind.Reward);
     }
     private async Task QueueStationMaintenance(
         LoyaltyMaintenance? loyalty = null,
@@ -479,7 +480,7 @@ public sealed partial class Pos01Page : ModalHostPage {
         if (ticket.Kitchen is not null) {
             // Automatic output never reprints; an Unknown state means an earlier send may or may
             // not have reached the printer.
-            if (!manual) return ticket.Kitchen.State == ReceiptOutputState.Unknown
+            if (!manual) return ticket.Kitchen.State == ReceiptOutputState.Started
                 ? "Order saved · Check the kitchen printer before sending another copy"
                 : "Order saved · Kitchen ticket already sent";
             if (!await ConfirmAboveActiveDialogAsync("Print another kitchen copy?",

@@ -10,10 +10,12 @@ using OblaRo.Sync;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Graphics.Platform;
 using Microsoft.Maui.Storage;
+#if WINDOWS
 using WinRT.Interop;
 using WindowsApplication = Microsoft.UI.Xaml.Application;
 using WindowActivationState = Microsoft.UI.Xaml.WindowActivationState;
 using WindowActivatedEventArgs = Microsoft.UI.Xaml.WindowActivatedEventArgs;
+#endif
 using MauiControls = Microsoft.Maui.Controls;
 using MauiFrame = Microsoft.Maui.Controls.Frame;
 
@@ -46,7 +48,9 @@ public partial class MainPage : ModalHostPage
     string loginLastState = "";
     string loginOrigin = "";
     object? loginTheme;
+#if WINDOWS
     Microsoft.Web.WebView2.Core.CoreWebView2? loginBrowser;
+#endif
 
     MauiControls.Grid? upgradeCover;
     MauiControls.Label? upgradeDetail;
@@ -123,8 +127,10 @@ public partial class MainPage : ModalHostPage
     bool windowActive = true;
     LoginSizing? sizing;
     MsiConfiguration? configuration;
+#if WINDOWS
     Microsoft.UI.Xaml.Window? nativeWindow;
     Microsoft.UI.Xaml.UIElement? keyboardRoot;
+#endif
 
     private async Task OpenLoginSettingsAsync()
     {
@@ -153,7 +159,7 @@ public partial class MainPage : ModalHostPage
                 // A cached installation whose file changed is read again from disk. A freshly read
                 // one that fails is not retried.
                 try { await source.EnsureUnchangedAsync(token); } catch (IOException) when (initialSource is not null) { source = await MsiInstallation.ReadAsync(sourcePath, token); }
-                var targets = initialTargets ?? JaltaVikProfiles.Load(source)?.Resolve(source)?.ToArray() ?? FirebirdConnectionPlan.Build(source.Configuration, Path.GetDirectoryName(source.FilePath)!, includeNext: false).ToArray();
+                var targets = initialTargets ?? JaltaVikProfiles.Load(source)?.Resolve(source)?.ToArray() ?? FirebirdConnectionPlan.Build(source.Configuration, Path.GetDirectoryName(source.FilePath)!, false).ToArray();
                 var loginCredentials = credentials ?? await ConnectionCredentialStore.LoadAsync(source, targets) ?? throw new InvalidOperationException("Connection access is unavailable.");
                 // Throws when there is not exactly one target named DB.
                 var catalog = new FirebirdPosCatalog(targets.Single(x => x.Name == "DB").Address, loginCredentials);
@@ -212,7 +218,7 @@ public partial class MainPage : ModalHostPage
         try
         {
             // A station without a DBSALE target, or without credentials, has no customer display.
-            var targets = savedTargets ?? JaltaVikProfiles.Load(source)?.Resolve(source) ?? FirebirdConnectionPlan.Build(source.Configuration, Path.GetDirectoryName(source.FilePath)!, includeNext: false);
+            var targets = savedTargets ?? JaltaVikProfiles.Load(source)?.Resolve(source) ?? FirebirdConnectionPlan.Build(source.Configuration, Path.GetDirectoryName(source.FilePath)!, false);
             var primary = targets.Single(x => x.Name == "DB");
             var sales = targets.SingleOrDefault(x => x.Name == "DBSALE");
             if (sales is null) return;
@@ -243,7 +249,7 @@ public partial class MainPage : ModalHostPage
             // Fresh settings replace the cached view and are remembered for later.
             CustomerDisplayOwner.Remember(directory, loaded);
         }
-        catch (Exception exception) { UiDiagnostics.Record("Login customer display unavailable", exception: exception); }
+        catch (Exception exception) { UiDiagnostics.Record("Login customer display unavailable", error: exception); }
     }
     private async Task<FingerprintContext?> FingerprintContextAsync(CancellationToken cancellation)
     {
@@ -251,7 +257,7 @@ public partial class MainPage : ModalHostPage
         // built-in default.
         var source = installation ?? await MsiInstallation.ReadAsync(Environment.GetEnvironmentVariable("OBLARO_MSI_PATH") ?? "C:\\OblaRo\\MSI.DAT", default);
         await source.EnsureUnchangedAsync(cancellation);
-        var targets = savedTargets ?? JaltaVikProfiles.Load(source)?.Resolve(source) ?? FirebirdConnectionPlan.Build(source.Configuration, Path.GetDirectoryName(source.FilePath)!, includeNext: false);
+        var targets = savedTargets ?? JaltaVikProfiles.Load(source)?.Resolve(source) ?? FirebirdConnectionPlan.Build(source.Configuration, Path.GetDirectoryName(source.FilePath)!, false);
         var credentials = sessionCredentials ?? await ConnectionCredentialStore.LoadAsync(source, targets);
         // Without stored credentials there is no fingerprint context, and callers show the reader
         // as unavailable.
@@ -284,13 +290,13 @@ public partial class MainPage : ModalHostPage
                 if (enabled == false) return FingerprintHealth.Disabled;
                 var helper = Path.Combine(AppContext.BaseDirectory, "Devices", "Fingerprint", "OblaRo.Fingerprint.exe");
                 var probe = await new FingerprintReaderProcess(helper).ProbeAsync(timeout.Token);
-                var health = probe.Health ?? new StationHealth(probe.Passed ? "Connected" : "Unavailable", probe.Message, probe.Passed ? StationHealthTone.Healthy : StationHealthTone.Error);
+                var health = probe.Health ?? new StationHealth(probe.Passed ? "Connected" : "Unavailable", probe.Message, probe.Passed ? StationHealthTone.Good : StationHealthTone.Error);
                 return health;
             });
             if (!visible) return;
             ShowLoginFingerprintState(enabled, state);
             // Reading starts only after a healthy probe.
-            if (state.Tone == StationHealthTone.Healthy) StartLoginFingerprint();
+            if (state.Tone == StationHealthTone.Good) StartLoginFingerprint();
         }
         catch
         {
@@ -393,20 +399,24 @@ public partial class MainPage : ModalHostPage
         {
             foreach (var width in new[] { 1024, 1920 })
             {
+#if WINDOWS
                 (Window?.Handler?.PlatformView as Microsoft.UI.Xaml.Window)?.AppWindow.Resize(new(width, width == 1024 ? 768 : 1080));
+#endif
                 foreach (var sample in new[] { "disabled", "ready", "error" })
                 {
                     ShowLoginFingerprintState(sample != "disabled", sample switch
                     {
                         "disabled" => FingerprintHealth.Disabled,
-                        "ready" => new("Ready", "Sample fingerprint reader is ready.", StationHealthTone.Healthy),
+                        "ready" => new("Ready", "Sample fingerprint reader is ready.", StationHealthTone.Good),
                         _ => new("Unavailable", "Sample fingerprint communication error.", StationHealthTone.Error)
                     });
                     // Gives layout and the badge time to settle before capturing.
                     await Task.Delay(700);
+#if WINDOWS
                     var root = (Microsoft.UI.Xaml.UIElement)Handler!.PlatformView!;
                     root.UpdateLayout();
                     await AgeVerificationPreviewPage.CaptureElement(root, output, $"login-{width}-{sample}.png");
+#endif
                 }
             }
         }
@@ -746,6 +756,7 @@ public partial class MainPage : ModalHostPage
         var theme = JsonSerializer.SerializeToElement((object)loginTheme!, LoginJson);
         var values = theme.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.GetString()!);
         values["status"] = StartupWebColors.Color(status.TextColor);
+#if WINDOWS
         var state = JsonSerializer.Serialize(new
         {
             Protocol = 1,
@@ -776,13 +787,18 @@ public partial class MainPage : ModalHostPage
             Buttons = new { Slate = LoginButton("slate"), Red = LoginButton("red"), Purple = LoginButton("purple"), Green = LoginButton("green") },
             Fingerprint = fingerprintStatus.Presentation
         }, LoginJson);
+#endif
         // Skips sending when the serialized state is identical to the last one delivered, so
         // repeated property changes do not flood the page.
+#if WINDOWS
         if (state == loginLastState) return;
+#endif
         // The state is recorded as sent only after a successful send. If the web view is not ready
         // yet, the next change sends it again.
+#if WINDOWS
         try { loginWeb.SendRawMessage(state); loginLastState = state; }
         catch (InvalidOperationException) { }
+#endif
     }
     void LoginWebInitialized(object? sender, MauiControls.WebViewInitializedEventArgs e)
     {
@@ -790,6 +806,7 @@ public partial class MainPage : ModalHostPage
         _ = RecoverUnpaintedLoginAsync();
         // Context menus, dev tools, zoom and browser accelerator keys are turned off below.
         // Nothing is wired up when the platform arguments are missing.
+#if WINDOWS
         if (loginWeb is null || e.PlatformArgs is not { } platform || platform.Settings is not { } settings || platform.Sender is not { } browser) return;
         settings.AreDefaultContextMenusEnabled = false;
         settings.AreDevToolsEnabled = false;
@@ -798,7 +815,9 @@ public partial class MainPage : ModalHostPage
         loginBrowser = browser;
         browser.NavigationStarting += LoginNavigation;
         browser.NewWindowRequested += LoginNewWindow;
+#endif
     }
+#if WINDOWS
     void LoginNavigation(object sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs e)
     {
         // Only absolute https navigations are allowed. The first origin seen is pinned, and later
@@ -807,10 +826,13 @@ public partial class MainPage : ModalHostPage
         if (loginOrigin.Length == 0) loginOrigin = uri.GetLeftPart(UriPartial.Authority);
         else if (uri.GetLeftPart(UriPartial.Authority) != loginOrigin) e.Cancel = true;
     }
+#endif
     /// <summary>
     /// Every popup request is marked handled, so the page can never open a new window.
     /// </summary>
+#if WINDOWS
     static void LoginNewWindow(object sender, Microsoft.Web.WebView2.Core.CoreWebView2NewWindowRequestedEventArgs e) => e.Handled = true;
+#endif
     void ClearLoginCode()
     {
         StopLoginFingerprint();
@@ -847,6 +869,7 @@ public partial class MainPage : ModalHostPage
     {
         // While the web view is mounted, the native text box must not take tab stops or focus, so
         // keys go only to the web login.
+#if WINDOWS
         if (pin.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBox text)
         {
             // Recomputed whenever the pin handler changes, because a new platform view starts with
@@ -854,6 +877,7 @@ public partial class MainPage : ModalHostPage
             text.IsTabStop = loginWeb is null;
             text.AllowFocusOnInteraction = loginWeb is null;
         }
+#endif
     }
     async Task RecoverUnpaintedLoginAsync()
     {
@@ -901,12 +925,16 @@ public partial class MainPage : ModalHostPage
             loginWeb.RawMessageReceived -= LoginWebMessage;
             loginWeb.WebViewInitialized -= LoginWebInitialized;
         }
+#if WINDOWS
         if (loginBrowser is not null)
         {
+#if WINDOWS
             loginBrowser.NavigationStarting -= LoginNavigation;
             loginBrowser.NewWindowRequested -= LoginNewWindow;
+#endif
         }
         loginBrowser = null;
+#endif
         // When leaving the page, the fallback is not restored. The scene stays as it is and only
         // handlers and state are dropped.
         if (restoreFallback && loginWebScene is { } scene)
@@ -1006,7 +1034,7 @@ public partial class MainPage : ModalHostPage
             upgradeHandingOff = false;
             ReleaseLoginUpgrade();
             message.Text = "The update is still pending. Your current version is available; contact support.";
-            UiDiagnostics.Record("Login update handoff unavailable", exception: exception);
+            UiDiagnostics.Record("Login update handoff unavailable", error: exception);
         }
         finally { upgradeReading = false; }
     }
@@ -1029,7 +1057,9 @@ public partial class MainPage : ModalHostPage
     }
     static void UpgradeBarChanged(object? sender, EventArgs args)
     {
+#if WINDOWS
         if (sender is MauiControls.ProgressBar { Handler.PlatformView: Microsoft.UI.Xaml.Controls.ProgressBar bar }) bar.IsIndeterminate = true;
+#endif
     }
     void RefreshUpgradeClock()
     {
@@ -1337,7 +1367,7 @@ public partial class MainPage : ModalHostPage
         var previousFingerprint = installation?.Fingerprint;
         var source = await MsiInstallation.ReadAsync(ActiveMsiPath(), cancellation);
         var profile = JaltaVikProfiles.Load(source);
-        var targets = profile?.Resolve(source) ?? FirebirdConnectionPlan.Build(source.Configuration, Path.GetDirectoryName(source.FilePath)!, includeNext: false);
+        var targets = profile?.Resolve(source) ?? FirebirdConnectionPlan.Build(source.Configuration, Path.GetDirectoryName(source.FilePath)!, false);
         // Cached session credentials are reused only while the installation fingerprint is
         // unchanged. Otherwise they are loaded again from the store.
         var credentials = previousFingerprint == source.Fingerprint ? sessionCredentials : null;
@@ -1457,7 +1487,9 @@ public partial class MainPage : ModalHostPage
         }
     }
 
+#if WINDOWS
     private bool MotionEnabled() => !AppAppearance.ReduceEffects && new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
+#endif
     private void StartTimers()
     {
         if (!visible) return;
@@ -1470,6 +1502,7 @@ public partial class MainPage : ModalHostPage
         }
         clockTimer.Start();
         // The native animation runs only without the web login and when system animations are on.
+#if WINDOWS
         if (loginWeb is null && MotionEnabled() && animationTimer is null)
         {
             animationTimer = Dispatcher.CreateTimer();
@@ -1477,10 +1510,14 @@ public partial class MainPage : ModalHostPage
             animationTimer.Tick += AnimationTick;
         }
         if (loginWeb is null && MotionEnabled()) { elapsed.Start(); animationTimer?.Start(); }
+#endif
         // The key and activation handlers are attached once and detached in StopTimers.
+#if WINDOWS
         if (keyboardRoot is null && root.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement platformRoot) { keyboardRoot = platformRoot; keyboardRoot.PreviewKeyDown += FormKeyPress; }
         if (nativeWindow is null && Window?.Handler?.PlatformView is Microsoft.UI.Xaml.Window activeWindow) { nativeWindow = activeWindow; nativeWindow.Activated += WindowActivated; }
+#endif
     }
+#if WINDOWS
     private void FormKeyPress(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         static bool Down(Windows.System.VirtualKey key) => (Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(key) & Windows.UI.Core.CoreVirtualKeyStates.Down) != 0;
@@ -1509,6 +1546,7 @@ public partial class MainPage : ModalHostPage
         else if (visible) { if (loginWeb is null && MotionEnabled()) { elapsed.Start(); animationTimer?.Start(); } ReturnToCode(); StartLoginFingerprint(); }
         QueueLoginState();
     }
+#endif
     private void StopTimers()
     {
         visible = false;
@@ -1523,8 +1561,10 @@ public partial class MainPage : ModalHostPage
         StopReactLogin(restoreFallback: false);
         if (clockTimer is not null) { clockTimer.Stop(); clockTimer.Tick -= ClockTick; clockTimer = null; }
         if (animationTimer is not null) { animationTimer.Stop(); animationTimer.Tick -= AnimationTick; animationTimer = null; }
+#if WINDOWS
         if (keyboardRoot is not null) { keyboardRoot.PreviewKeyDown -= FormKeyPress; keyboardRoot = null; }
         if (nativeWindow is not null) { nativeWindow.Activated -= WindowActivated; nativeWindow = null; }
+#endif
     }
     private void ClockTick(object? sender, EventArgs e)
     {

@@ -12,8 +12,10 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Linq;
 using System.Text.Json;
+#if WINDOWS
 using Windows.Storage.Pickers;
 using WinRT.Interop;
+#endif
 
 namespace OblaRo.App;
 
@@ -25,13 +27,16 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         // Runs only when the platform supplies both the WebView2 settings and the core object;
         // otherwise the browser is left with its default settings and no navigation filter.
+#if WINDOWS
         if(e.PlatformArgs is not
             { Settings: { } settings,
                 Sender: { } core })
             return;
+#endif
         // Local kiosk images are served under a virtual host name, so pages can load them over the
         // same scheme checks as everything else, while DenyCors keeps cross-origin requests from
         // reading them.
+#if WINDOWS
         core.SetVirtualHostNameToFolderMapping(
             KioskImageHost,
             kioskImageFolder!,
@@ -41,9 +46,11 @@ public sealed partial class Pos01Page : ModalHostPage
         settings.AreDevToolsEnabled = false;
         settings.IsZoomControlEnabled = false;
         settings.AreBrowserAcceleratorKeysEnabled = false;
+#endif
         // The first accepted navigation fixes the origin for the life of this WebView; an empty
         // string means no origin has been recorded yet.
         string origin = "";
+#if WINDOWS
         core.NavigationStarting +=
             (_, args) =>
             {
@@ -68,10 +75,13 @@ public sealed partial class Pos01Page : ModalHostPage
                         UriPartial.Authority) != origin)
                     args.Cancel = true;
             };
+#endif
         // Marking the request handled stops any popup or new window from opening, so all content
         // stays in this single view.
+#if WINDOWS
         core.NewWindowRequested +=
             (_, args) => args.Handled = true;
+#endif
     }
     LegacyOrderSaveCommand PendingOrderSave() =>
         store!.ReadPendingOrderSave(stationNumber);
@@ -182,6 +192,7 @@ public sealed partial class Pos01Page : ModalHostPage
     /// the coordinates of the native element. For example, a control 100 wide with relativeX 0.25
     /// gives x = 25 before the transform.
     /// </summary>
+#if WINDOWS
     static Windows.Foundation.Point NativeCenter(
         Microsoft.Maui.Controls.View view,
         Microsoft.UI.Xaml.UIElement native,
@@ -209,6 +220,7 @@ public sealed partial class Pos01Page : ModalHostPage
             control.ActualHeight));
         return (bounds.X, bounds.Y, bounds.Width, bounds.Height);
     }
+#endif
     /// <summary>
     /// Unlike the other walkers, this skips the parent itself and yields only descendants that are
     /// Views.
@@ -243,6 +255,7 @@ public sealed partial class Pos01Page : ModalHostPage
         throw new InvalidOperationException(
             "The Balance border is unavailable.");
     }
+#if WINDOWS
     internal static IEnumerable<Microsoft.UI.Xaml.DependencyObject>
         EnumerateFrameworkTree(Microsoft.UI.Xaml.DependencyObject root)
     {
@@ -255,6 +268,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     .GetChild(root, i)))
                 yield return item;
     }
+#endif
     internal static IEnumerable<IVisualTreeElement>
         WalkVisualTree(
             IVisualTreeElement root)
@@ -267,6 +281,7 @@ public sealed partial class Pos01Page : ModalHostPage
     /// <summary>
     /// Uses the control's rendered position and its actual size after arrange.
     /// </summary>
+#if WINDOWS
     static Microsoft.Maui.Graphics.Rect CurrentLayoutBounds(
         Microsoft.UI.Xaml.FrameworkElement view,
         Microsoft.UI.Xaml.UIElement nativeRoot)
@@ -277,11 +292,13 @@ public sealed partial class Pos01Page : ModalHostPage
         return new Microsoft.Maui.Graphics.Rect(origin.X, origin.Y,
             view.ActualWidth, view.ActualHeight);
     }
+#endif
     /// <summary>
     /// Uses the layout slot the parent assigned, which is in the parent's coordinates. It is mapped
     /// to the native root only when a UIElement parent exists; otherwise it is returned in raw slot
     /// coordinates.
     /// </summary>
+#if WINDOWS
     static Microsoft.Maui.Graphics.Rect PreviousLayoutBounds(
         Microsoft.UI.Xaml.FrameworkElement view,
         Microsoft.UI.Xaml.UIElement nativeRoot)
@@ -301,10 +318,12 @@ public sealed partial class Pos01Page : ModalHostPage
             slot.Width,
             slot.Height);
     }
+#endif
     /// <summary>
     /// Returns null for elements that are not VisualElements or have no native FrameworkElement
     /// yet, so unrealized elements are skipped.
     /// </summary>
+#if WINDOWS
     static
         CartInsetAncestor? ReadCartInsetAncestors(
             Microsoft.Maui.Controls.Element element,
@@ -339,6 +358,7 @@ public sealed partial class Pos01Page : ModalHostPage
             view is Microsoft.Maui.Controls.Grid gridWithSpacing
                 ? gridWithSpacing.RowSpacing : 0);
     }
+#endif
     internal static IEnumerable<IVisualTreeElement>
         EnumerateVisualNodes(
             IVisualTreeElement root)
@@ -374,6 +394,7 @@ public sealed partial class Pos01Page : ModalHostPage
             Math.Abs(first.Top - second.Top) <= 2 &&
             Math.Abs(first.Width - second.Width) <= 2 &&
             Math.Abs(first.Height - second.Height) <= 2;
+#if WINDOWS
     internal static IEnumerable<Microsoft.UI.Xaml.Controls.TextBlock>
         EnumerateTextBlocks(
         Microsoft.UI.Xaml.DependencyObject parent)
@@ -388,6 +409,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     .GetChild(parent, i)))
                 yield return child;
     }
+#endif
     internal static IEnumerable<IVisualTreeElement>
         VisualDescendants(IVisualTreeElement view)
     {
@@ -441,7 +463,7 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         // The drawer command is sent only after the operator is authorized; when authorization is
         // refused, a message is returned instead.
-        if(!await Authorize(PosOperation.OpenCashDrawer))
+        if(!await Authorize(PosOperation.OpenDrawer))
             return "Open drawer cancelled.";
         return await SendCashDrawerCommand();
     }

@@ -27,7 +27,9 @@ internal sealed class ManagerApprovalPage : PosModalView, IPosBarcodeReceiver
     private IDispatcherTimer? feedbackTimer;
     private bool closing, validating, selectAll;
     private string digits = "";
+#if WINDOWS
     private Microsoft.UI.Xaml.UIElement? keyRoot;
+#endif
     /// <summary>
     /// Numeric mode only: digit codes 48-57, 127 as backspace and 13 as Enter. The master-PIN mode
     /// leaves this null and types into the editable entry.
@@ -249,7 +251,7 @@ internal sealed class ManagerApprovalPage : PosModalView, IPosBarcodeReceiver
             // Run on the thread pool so the reader wait can't block the UI thread. Only a positive
             // match approves.
             var match = await Task.Run(() => FingerprintAccess.WaitForMatchAsync(fingerprints,
-                new FingerprintReaderProcess(helper), FingerprintPurpose.ManagerAuthorization, progress, wait.Token));
+                new FingerprintReaderProcess(helper), FingerprintPurpose.Manager, progress, wait.Token));
             // Staleness is rechecked after the wait: a keypress or close may have happened
             // meanwhile.
             if (IsCurrentFingerprintAttempt(wait, attempt) && match is > 0) await Finish(true);
@@ -310,12 +312,15 @@ internal sealed class ManagerApprovalPage : PosModalView, IPosBarcodeReceiver
 
     protected override void OnOpened()
     {
+#if WINDOWS
         keyRoot = Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
         if (keyRoot is not null) keyRoot.PreviewKeyDown += KeyPress;
+#endif
         FocusCode();
         StartFingerprint();
     }
 
+#if WINDOWS
     private void KeyPress(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         // A React presentation routes keys through ReactKeyInput instead.
@@ -345,6 +350,7 @@ internal sealed class ManagerApprovalPage : PosModalView, IPosBarcodeReceiver
         else if (key == 8) Press("⌫");
         else if (key == 13) _ = Submit();
     }
+#endif
 
     private async Task Finish(bool value)
     {
@@ -364,8 +370,10 @@ internal sealed class ManagerApprovalPage : PosModalView, IPosBarcodeReceiver
         lifetime.Cancel();
         feedbackTimer?.Stop();
         if (feedbackTimer is not null) feedbackTimer.Tick -= ClearFeedback;
+#if WINDOWS
         if (keyRoot is not null) keyRoot.PreviewKeyDown -= KeyPress;
         keyRoot = null;
+#endif
         ClearCode();
         // When closed without Finish, the caller receives false.
         if (!closing) { closing = true; answer.TrySetResult(false); }

@@ -1,9 +1,13 @@
 using Microsoft.Maui.LifecycleEvents;
+#if WINDOWS
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using OblaRo.App.WinUI;
+#endif
 using OblaRo.Core;
+#if WINDOWS
 using Windows.Graphics;
+#endif
 
 namespace OblaRo.App;
 
@@ -11,7 +15,7 @@ public static class MauiProgram
 {
     public static MauiApp CreateMauiApp()
     {
-        PaidSaleDiagnostics.ConfigureHost();
+        PaidSaleDiagnostics.ConfigureHost(kiosk: true);
         ScrollSpacing.Configure();
         PosToolTipPolicy.Configure();
         PosPresentationPolicy.Configure();
@@ -27,6 +31,7 @@ public static class MauiProgram
         {
             // Replaces the Windows backdrop with the theme background, both in the page brushes
             // and on the root control, so no system colour shows through.
+#if WINDOWS
             events.AddWindows(windows => windows.OnWindowCreated(window =>
             {
                 window.SystemBackdrop = null;
@@ -62,6 +67,7 @@ public static class MauiProgram
                 else window.AppWindow.SetPresenter(AppWindowPresenterKind.FullScreen);
                 window.AppWindow.MoveInZOrderAtTop();
             }));
+#endif
         });
         return builder.Build();
     }

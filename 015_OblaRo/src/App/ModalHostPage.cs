@@ -1,5 +1,11 @@
 namespace OblaRo.App;
 
+/// <summary>A dialog that takes scanner input while it is the topmost one; true when it used the code.</summary>
+internal interface IPosBarcodeReceiver
+{
+    bool ReceiveBarcode(string code);
+}
+
 /// <summary>Renders POS dialogs in place.</summary>
 public class ModalHostPage : ContentPage
 {
@@ -33,7 +39,9 @@ public class ModalHostPage : ContentPage
         EnsureReactModals();
         // Docked panels follow their anchors, so the placement must be recomputed whenever the
         // page resizes.
+#if WINDOWS
         layers.SizeChanged += (_, _) => dockedPlacement?.Refresh();
+#endif
         Content = layers;
     }
 
@@ -94,6 +102,7 @@ public class ModalHostPage : ContentPage
         // WinUI gives exact coordinates relative to the layers root. TransformToVisual throws
         // ArgumentException when the two elements share no visual tree, and that case is treated
         // as no bounds.
+#if WINDOWS
         if (dialog.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement native
             && layers.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement root)
         {
@@ -107,6 +116,7 @@ public class ModalHostPage : ContentPage
                 return null;
             }
         }
+#endif
         // When no native views exist yet, the X/Y offsets are summed up the logical parent chain
         // until reaching layers. This ignores transforms and scrolling.
         double x = 0, y = 0;
@@ -123,7 +133,9 @@ public class ModalHostPage : ContentPage
     {
         AppAppearance.EnsureContrast(view);
         scene.Content = view;
+#if WINDOWS
         dockedPlacement?.Refresh();
+#endif
     }
 
     private protected Task ShowDialogAsync(PosModalView dialog)
@@ -274,7 +286,9 @@ public class ModalHostPage : ContentPage
                 mainPanels.IsVisible = true;
                 placement = new DockedModalPlacement(mainPanels, layers, dialog, anchor, Attached, error => Close(error));
                 dockedPlacement = placement;
+#if WINDOWS
                 placement.Refresh();
+#endif
             }
             else if (anchor is null)
             {
@@ -289,7 +303,9 @@ public class ModalHostPage : ContentPage
                 placement = new DockedModalPlacement(surface, layers, dialog, anchor, Attached, Close, topAnchor);
                 dockedPlacement = placement;
                 layers.Add(overlay);
+#if WINDOWS
                 placement.Refresh();
+#endif
             }
             await finished.Task;
         }
@@ -352,7 +368,9 @@ public class ModalHostPage : ContentPage
                     var restore = previousPlacement is not null && dialogs.Any(item => ReferenceEquals(item.View, below))
                         ? previousPlacement : null;
                     dockedPlacement = restore;
+#if WINDOWS
                     Try(() => restore?.Refresh());
+#endif
                 }
                 Try(() =>
                 {

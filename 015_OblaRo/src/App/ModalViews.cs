@@ -105,7 +105,7 @@ internal sealed class PosLookupDialog<T> : PosModalView, IPosBarcodeReceiver whe
             "Search",
             "blue",
             fontSize: 18,
-            click: () => Find())
+            clicked: () => Find())
         {
             WidthRequest = 125,
             HeightRequest = 55
@@ -172,7 +172,7 @@ internal sealed class PosLookupDialog<T> : PosModalView, IPosBarcodeReceiver whe
             chooseCaption,
             chooseTone,
             fontSize: 19,
-            click: () =>
+            clicked: () =>
             {
                 // Re-checked here because the button could still be enabled when a search starts.
                 if (!busy && list.SelectedItem is LookupItem<T> item)
@@ -199,7 +199,7 @@ internal sealed class PosLookupDialog<T> : PosModalView, IPosBarcodeReceiver whe
         };
         actions.Add(choose);
         actions.Add(new PosButton("Keyboard", "slate", fontSize: 18,
-            click: () =>
+            clicked: () =>
             {
                 keyboard.IsVisible = !keyboard.IsVisible;
                 search.Focus();
@@ -208,7 +208,7 @@ internal sealed class PosLookupDialog<T> : PosModalView, IPosBarcodeReceiver whe
             HeightRequest = 55
         }, 1, 0);
         actions.Add(new PosButton("Cancel", "red", fontSize: 19,
-            click: () => Finish(null))
+            clicked: () => Finish(null))
         {
             HeightRequest = 55
         }, 2, 0);

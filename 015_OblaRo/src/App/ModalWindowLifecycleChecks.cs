@@ -49,8 +49,8 @@ internal static class ModalWindowLifecycleChecks
                 }, sale.Header);
                 sale = sale with { Lines = [line] };
                 TenderKind[] tenders = [
-                    TenderKind.Cash, TenderKind.Credit, TenderKind.GiftDebit, TenderKind.GiftCredit,
-                    TenderKind.Demand, TenderKind.External, TenderKind.Ewic];
+                    TenderKind.Cash, TenderKind.Credit, TenderKind.Gift, TenderKind.Gift,
+                    TenderKind.Account, TenderKind.External, TenderKind.Ewic];
                 foreach (TenderKind tender in tenders)
                 {
                     decimal due = DualPricing.Due(sale, tender);
@@ -61,7 +61,7 @@ internal static class ModalWindowLifecycleChecks
                     // fee use the cancel button. Both dismissal paths therefore get covered.
                     await Exercise(payment, $"payment/{tender}/{valueFee}", valueFee > 0m);
 
-                    if (tender is TenderKind.Credit or TenderKind.GiftDebit or TenderKind.GiftCredit or TenderKind.Demand)
+                    if (tender is TenderKind.Credit or TenderKind.Gift or TenderKind.Gift or TenderKind.Account)
                     {
                         // The terminal callback throws, so any attempt to reach a real payment
                         // device fails the run instead of charging.
@@ -85,8 +85,8 @@ internal static class ModalWindowLifecycleChecks
             }
 
             PosNumericMode[] modes = [
-                PosNumericMode.Quantity, PosNumericMode.Price, PosNumericMode.Percent, PosNumericMode.Weight,
-                PosNumericMode.Amount, PosNumericMode.Discount, PosNumericMode.Cash, PosNumericMode.Integer];
+                PosNumericMode.Quantity, PosNumericMode.Price, PosNumericMode.Percentage, PosNumericMode.ScaleValue,
+                PosNumericMode.Price, PosNumericMode.Price, PosNumericMode.Payment, PosNumericMode.Quantity];
             foreach (PosNumericMode mode in modes)
             {
                 // Numeric dialogs are always closed by leaving the host.

@@ -12,19 +12,20 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
+#if WINDOWS
 using Microsoft.Web.WebView2.Core;
+#endif
 using Microsoft.Win32;
+#if WINDOWS
 using Windows.Media.Core;
 using Windows.Media.Playback;
+#endif
 using MauiApplication = Microsoft.Maui.Controls.Application;
 using MauiButton = Microsoft.Maui.Controls.Button;
 using MauiEntry = Microsoft.Maui.Controls.Entry;
 using MauiThickness = Microsoft.Maui.Thickness;
 using ReceiptDocument = OblaRo.Core.ReceiptDocument;
 using ReceiptDocumentKind = OblaRo.Core.ReceiptDocumentKind;
-using ReceiptPrinterService = OblaRo.Core.ReceiptPrinterService;
-using ReceiptRenderer = OblaRo.Core.ReceiptRenderer;
-using ReceiptRenderOptions = OblaRo.Core.ReceiptRenderOptions;
 
 namespace OblaRo.App;
 

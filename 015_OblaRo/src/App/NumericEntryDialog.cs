@@ -1,7 +1,10 @@
 using Microsoft.Maui.Dispatching;
+using OblaRo.Core;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
 using Windows.System;
+#endif
 
 namespace OblaRo.App
 {
@@ -24,7 +27,9 @@ namespace OblaRo.App
         override internal Action<int> ReactKeyInput => c => { if (c != 27) Press(c); };
         private IDispatcherTimer? timer;
         private bool closing, replaceQuantityOnDigit;
+#if WINDOWS
         private Microsoft.UI.Xaml.UIElement? keyRoot;
+#endif
 
         public Task<decimal?> Answer => answer.Task;
         public OblaRo.Core.PriceOverrideChoice? OverrideSelection { get; private set; }
@@ -43,9 +48,9 @@ namespace OblaRo.App
                 replaceQuantityOnDigit = true;
             }
             // Only Price and Weight time out; every other mode waits indefinitely.
-            timeoutSeconds = mode switch { OblaRo.Core.PosNumericMode.Price => 60, OblaRo.Core.PosNumericMode.Weight => 10, _ => 0 };
-            bool discount = mode == OblaRo.Core.PosNumericMode.Discount, coupon = mode == OblaRo.Core.PosNumericMode.CouponValue, clear = discount || coupon;
-            bool money = mode is OblaRo.Core.PosNumericMode.CompanyMoney or OblaRo.Core.PosNumericMode.PayoutAmount or OblaRo.Core.PosNumericMode.ReceivingAmount;
+            timeoutSeconds = mode switch { OblaRo.Core.PosNumericMode.Price => 60, OblaRo.Core.PosNumericMode.ScaleValue => 10, _ => 0 };
+            bool discount = mode == OblaRo.Core.PosNumericMode.Price, coupon = mode == OblaRo.Core.PosNumericMode.Coupon, clear = discount || coupon;
+            bool money = mode is OblaRo.Core.PosNumericMode.Price or OblaRo.Core.PosNumericMode.Price or OblaRo.Core.PosNumericMode.Price;
             bool priceChange = mode == OblaRo.Core.PosNumericMode.Price || pricePerPound;
             VerticalStackLayout content = new() { Padding = 24, Spacing = 12 };
             Grid header = new() { ColumnSpacing = 10 };
@@ -54,7 +59,7 @@ namespace OblaRo.App
             header.Add(PosTheme.Text(title ?? (priceChange ? "Change Price" : (discount ? "Discount" : "Change Quantity")), 27, "#FFFFFF", true));
             // In Discount and CouponValue modes Exit answers 0, which removes the existing value;
             // elsewhere it cancels with null.
-            var exit = new PosButton(clear ? "Exit" : "×", "red", fontSize: clear ? 16 : 26, action: () => Finish(clear ? 0m : null))
+            var exit = new PosButton(clear ? "Exit" : "×", "red", fontSize: clear ? 16 : 26, clicked: () => Finish(clear ? 0m : null))
             { WidthRequest = 52, HeightRequest = 48, IsVisible = !adding || priceChange };
             header.Add(exit, 1);
             content.Add(header);
@@ -62,12 +67,12 @@ namespace OblaRo.App
             item.HorizontalTextAlignment = TextAlignment.Center; content.Add(item);
             var current = PosTheme.Text((money ? "Current amount: $" : priceChange ? "Current price: $" :
                 (coupon ? "Current coupon: $" : (discount ? "Current discount: " :
-                (mode == OblaRo.Core.PosNumericMode.Weight ? "Current weight (lb): " : "Current quantity: ")))) + previous.ToString(discount ? "0" : "0.00", System.Globalization.CultureInfo.InvariantCulture) + (discount ? "%" : ""), 18, "#A8C8DE");
+                (mode == OblaRo.Core.PosNumericMode.ScaleValue ? "Current weight (lb): " : "Current quantity: ")))) + previous.ToString(discount ? "0" : "0.00", System.Globalization.CultureInfo.InvariantCulture) + (discount ? "%" : ""), 18, "#A8C8DE");
             current.HorizontalTextAlignment = TextAlignment.Center; content.Add(current);
             display = new Entry { Text = buffer.Display, IsReadOnly = true, TextColor = Microsoft.Maui.Graphics.Colors.White, FontSize = 36, HorizontalTextAlignment = TextAlignment.Center, BackgroundColor = Microsoft.Maui.Graphics.Colors.Transparent, MinimumHeightRequest = 70 };
             SemanticProperties.SetDescription(display, money ? "Cash amount" : priceChange ? "New price" :
                 (coupon ? "Coupon amount" : (discount ? "Discount percentage" :
-                (mode == OblaRo.Core.PosNumericMode.Weight ? "New weight" : "New quantity"))));
+                (mode == OblaRo.Core.PosNumericMode.ScaleValue ? "New weight" : "New quantity"))));
             display.Unfocused += (_, _) => FocusDisplay();
             content.Add(PosTheme.Panel(display, 18, "#102238"));
             feedback = PosTheme.Text(mode == OblaRo.Core.PosNumericMode.Quantity ? "CHANGE QUANTITY?" :
@@ -82,7 +87,7 @@ namespace OblaRo.App
             for (int i = 0; i < digits.Length; i++) { string key = digits[i]; grid.Add(Key(key, "slate", () => Press(key[0])), i % 3, i / 3); }
             grid.Add(Key("Del", "red", () => Press(127)), 3, 0);
             grid.Add(Key("0", "slate", () => Press('0')), 1, 3);
-            if (mode is OblaRo.Core.PosNumericMode.Weight or OblaRo.Core.PosNumericMode.Price) { grid.Add(Key("00", "slate", () => { Press('0'); Press('0'); }), 0, 3); grid.Add(Key("000", "slate", () => { Press('0'); Press('0'); Press('0'); }), 2, 3); }
+            if (mode is OblaRo.Core.PosNumericMode.ScaleValue or OblaRo.Core.PosNumericMode.Price) { grid.Add(Key("00", "slate", () => { Press('0'); Press('0'); }), 0, 3); grid.Add(Key("000", "slate", () => { Press('0'); Press('0'); Press('0'); }), 2, 3); }
             if (mode == OblaRo.Core.PosNumericMode.Quantity)
             {
                 grid.Add(Key("−", "blue", () => StepQuantity(-1)), 0, 3);
@@ -111,7 +116,7 @@ namespace OblaRo.App
                 CheckBox wic = Flag("WIC", overrideChoice.Wic, 1);
                 CheckBox tax = Flag("Tax 1", overrideChoice.Tax1, 2);
                 content.Add(flags);
-                content.Add(new PosButton("Override Price · Update catalog", "blue", fontSize: 17, action: () =>
+                content.Add(new PosButton("Override Price · Update catalog", "blue", fontSize: 17, clicked: () =>
                 {
                     if (closing) return;
                     // An empty or zero entry keeps the previous price, so only the flags are
@@ -164,9 +169,9 @@ namespace OblaRo.App
                 // A zero entry cancels, except where zero is meaningful: Discount and CouponValue
                 // remove the value, and ReceivingAmount accepts it.
                 if (buffer.Value == 0 && !allowZero &&
-                    buffer.Mode is not OblaRo.Core.PosNumericMode.Discount and
-                        not OblaRo.Core.PosNumericMode.CouponValue and
-                        not OblaRo.Core.PosNumericMode.ReceivingAmount)
+                    buffer.Mode is not OblaRo.Core.PosNumericMode.Price and
+                        not OblaRo.Core.PosNumericMode.Coupon and
+                        not OblaRo.Core.PosNumericMode.Price)
                 { Finish(null); return; }
                 // Out-of-range values keep the dialog open so the user can correct the entry.
                 if (buffer.Value < minimum) { feedback.Text = buffer.Mode == OblaRo.Core.PosNumericMode.Price ? "The price cannot be less than the cost." : "Enter a value of at least " + minimum.ToString(System.Globalization.CultureInfo.InvariantCulture) + "."; FocusDisplay(); return; }
@@ -185,7 +190,9 @@ namespace OblaRo.App
         {
             // Keyboard input is hooked on the native root here, because the platform view exists
             // only once the dialog has opened.
+#if WINDOWS
             if (Handler?.PlatformView is Microsoft.UI.Xaml.UIElement root) { keyRoot = root; keyRoot.PreviewKeyDown += KeyPress; }
+#endif
             if (timeoutSeconds > 0)
             {
                 timer = Dispatcher.CreateTimer(); timer.Interval = TimeSpan.FromSeconds(timeoutSeconds);
@@ -197,6 +204,7 @@ namespace OblaRo.App
             FocusDisplay();
         }
 
+#if WINDOWS
         private void KeyPress(object? sender, KeyRoutedEventArgs e)
         {
             static bool Down(VirtualKey key) => (InputKeyboardSource.GetKeyStateForCurrentThread(key) & Windows.UI.Core.CoreVirtualKeyStates.Down) != 0;
@@ -212,6 +220,7 @@ namespace OblaRo.App
             e.Handled = true;
             Press(code);
         }
+#endif
 
         private async Task Finish(decimal? value)
         {
@@ -228,12 +237,14 @@ namespace OblaRo.App
         protected override void OnClosed()
         {
             timer?.Stop();
+#if WINDOWS
             if (keyRoot != null) { keyRoot.PreviewKeyDown -= KeyPress; keyRoot = null; }
+#endif
             // When the dialog closes some other way, Answer still completes, with null.
             if (!closing) { closing = true; answer.TrySetResult(null); }
         }
 
         internal static GlossyButton Key(string label, string tone, Action action)
-            => new PosButton(label, tone, fontSize: label.Length > 3 ? 18 : 29, action: action);
+            => new PosButton(label, tone, fontSize: label.Length > 3 ? 18 : 29, clicked: action);
     }
 }

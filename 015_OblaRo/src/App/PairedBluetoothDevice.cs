@@ -5,5 +5,7 @@ namespace OblaRo.App;
 /// </summary>
 internal sealed record PairedBluetoothDevice(ulong Address, string Name, bool IsPaired = true)
 {
+#if WINDOWS
     internal PairedBluetoothDevices.Info? NativeInfo { get; init; }
+#endif
 }

@@ -66,8 +66,10 @@ internal sealed class PaymentButtonProgress
     {
         // Before a native handler exists, nothing is set; HandlerChanged and Loaded reapply the
         // animation when it appears.
+#if WINDOWS
         if (progress.Handler?.PlatformView
             is Microsoft.UI.Xaml.Controls.ProgressBar native)
             native.IsIndeterminate = busy && !stopping;
+#endif
     }
 }

@@ -79,8 +79,10 @@ sealed class PaymentDialogLayout : ContentView
         // The MAUI bar has no indeterminate mode, so the native WinUI control is switched once a
         // handler exists; before that PlatformView is not available.
         Waiting.HandlerChanged += (_, _) => {
+#if WINDOWS
             if (Waiting.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar native)
                 native.IsIndeterminate = true;
+#endif
         };
         summary.Add(Waiting);
         body.Add(summary);
@@ -122,7 +124,7 @@ sealed class PaymentDialogLayout : ContentView
         for (int i = 0; i < normal.Length; i++)
         {
             string number = normal[i];
-            var button = new PosButton(number, "slate", fontSize: 25, action: () => {
+            var button = new PosButton(number, "slate", fontSize: 25, clicked: () => {
                 // Multi-digit keys send one press per character, so "000" produces three presses
                 // of the character code for zero.
                 foreach (char character in number) press((int)character);
@@ -132,10 +134,10 @@ sealed class PaymentDialogLayout : ContentView
         }
         // 127 is the ASCII DEL code, which the press handler receives in the same character-code
         // form as the digits.
-        var delete = new PosButton("Del", "red", fontSize: 19, action: () => press(127), dialog: true);
+        var delete = new PosButton("Del", "red", fontSize: 19, clicked: () => press(127), dialog: true);
         amountButtons.Add(delete);
         Keys.Add(delete, 3, 0);
-        Enter = new PosButton(enterCaption, "green", fontSize: 20, action: submit, dialog: true);
+        Enter = new PosButton(enterCaption, "green", fontSize: 20, clicked: submit, dialog: true);
         actionProgress = new PaymentButtonProgress(Enter);
         Keys.Add(Enter, 3, 1);
         // Enter sits in column 3 from row 1 and spans rows 1 to 3, below Del.
@@ -147,7 +149,7 @@ sealed class PaymentDialogLayout : ContentView
         right.Add(keySlot);
         body.Add(right, 1);
         root.Add(body);
-        Cancel = new PosButton("Cancel", "red", fontSize: 20, action: cancel, dialog: true) { HeightRequest = 56 };
+        Cancel = new PosButton("Cancel", "red", fontSize: 20, clicked: cancel, dialog: true) { HeightRequest = 56 };
         root.Add(Cancel);
     }
 
@@ -315,8 +317,8 @@ sealed class PaymentDialogLayout : ContentView
     internal static string MethodImage(TenderKind kind) => "payment_" + kind switch {
         TenderKind.Cash => "cash", TenderKind.Credit => "credit", TenderKind.Debit => "debit",
         TenderKind.EbtCash => "ebtcash", TenderKind.EbtFood => "ebtfood",
-        TenderKind.Nutrition or TenderKind.EbtVendor => "ewic", TenderKind.Check => "check",
-        TenderKind.MoneyAccount => "account", TenderKind.Voucher => "voucher",
+        TenderKind.EbtFood or TenderKind.EbtFood => "ewic", TenderKind.Check => "check",
+        TenderKind.Account => "account", TenderKind.Voucher => "voucher",
         TenderKind.Gift => "gift", TenderKind.Reward => "reward", _ => "other"
     } + ".png";
 

@@ -1,11 +1,13 @@
 using OblaRo.Core;
+#if WINDOWS
 using Windows.System;
+#endif
 
 namespace OblaRo.App;
 
 internal sealed class PaymentEntryDialog : TenderPaymentDialog
 {
-    private readonly PosNumericBuffer buffer = new(PosNumericMode.UnsignedAmount);
+    private readonly PosNumericBuffer buffer = new(PosNumericMode.Price);
     private TenderKind kind;
     private decimal due;
     private decimal? maximumAmount;
@@ -25,7 +27,9 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
     private long operationGeneration;
     private TaskCompletionSource<decimal?> answer =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
+#if WINDOWS
     private Microsoft.UI.Xaml.UIElement? keyRoot;
+#endif
     /// <summary>
     /// Code 27 (Escape) is ignored here, so that path cannot cancel a payment.
     /// </summary>
@@ -74,7 +78,7 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
         this.maximumAmount = maximumAmount;
         this.fixedAmount = fixedAmount;
         accountPayment = accountTotal is not null;
-        externalWicSale = kind == TenderKind.WIC && externalCard
+        externalWicSale = kind == TenderKind.Wic && externalCard
             ? sale
             : null;
         benefitSale = kind == TenderKind.EbtFood ? sale : externalWicSale;
@@ -104,12 +108,12 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
         if (externalCard) notices.Add("External terminal · Interface None");
         if (maximumAmount is not null && !accountPayment)
             notices.Add(
-                kind == TenderKind.WIC
+                kind == TenderKind.Wic
                     ? $"Suggested WIC amount: ${N(defaultAmount)}"
                     : kind == TenderKind.EbtFood
                         ? $"Eligible food: ${N(maximumAmount.Value)}"
                         : $"Available store credit: ${N(maximumAmount.Value)}");
-        if (kind == TenderKind.WIC)
+        if (kind == TenderKind.Wic)
             notices.Add("WIC recorded externally · Fully covered WIC items receive their tax adjustment.");
         if (kind == TenderKind.EbtFood)
             notices.Add("Only eligible food · Taxes adjust after confirmation.");
@@ -173,7 +177,7 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
                 notices,
                 accountPayment
                     ? TenderCheckout.Caption(kind) + " Due"
-                    : kind == TenderKind.WIC
+                    : kind == TenderKind.Wic
                         ? due < 0m ? "WIC Refund Due" : "WIC Due"
                         : kind == TenderKind.EbtFood
                             ? due < 0m ? "EBT Food Refund Due" : "EBT Food Due"
@@ -248,7 +252,7 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
         // A reused panel never represents an account payment, because this method has no account
         // total parameter.
         accountPayment = false;
-        externalWicSale = kind == TenderKind.WIC && externalCard ? sale : null;
+        externalWicSale = kind == TenderKind.Wic && externalCard ? sale : null;
         benefitSale = kind == TenderKind.EbtFood ? sale : externalWicSale;
         defaultAmount =
             fixedAmount ??
@@ -266,13 +270,13 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
         if (practice) notices.Add("Practice transaction");
         if (externalCard) notices.Add("External terminal · Interface None");
         if (maximumAmount.HasValue && !accountPayment)
-            notices.Add(kind == TenderKind.WIC ? "Suggested WIC amount: $" + N(defaultAmount) : kind == TenderKind.EbtFood ? "Eligible food: $" + N(maximumAmount.Value) : "Available store credit: $" + N(maximumAmount.Value));
-        if (kind == TenderKind.WIC) notices.Add("WIC recorded externally · Fully covered WIC items receive their tax adjustment.");
+            notices.Add(kind == TenderKind.Wic ? "Suggested WIC amount: $" + N(defaultAmount) : kind == TenderKind.EbtFood ? "Eligible food: $" + N(maximumAmount.Value) : "Available store credit: $" + N(maximumAmount.Value));
+        if (kind == TenderKind.Wic) notices.Add("WIC recorded externally · Fully covered WIC items receive their tax adjustment.");
         if (kind == TenderKind.EbtFood) notices.Add("Only eligible food · Taxes adjust after confirmation.");
         string label = (caption ?? TenderCheckout.Caption(kind)) + (cashMovement ? "" : due < 0m ? " Refund" : " Payment");
         decimal total = sale is null || sale.Header.RestaurantSplit is not null ? due : DualPricing.TotalForTender(sale, kind);
         var notice = sale?.Header.RestaurantSplit is not null ? null : sale?.Header.Tenders?.Active;
-        string? state = kind switch { TenderKind.WIC => due < 0m ? "WIC Refund Due" : "WIC Due", TenderKind.EbtFood => due < 0m ? "EBT Food Refund Due" : "EBT Food Due", _ => cashMovement ? due < 0m ? "Cash to pay out" : "Cash to receive" : null };
+        string? state = kind switch { TenderKind.Wic => due < 0m ? "WIC Refund Due" : "WIC Due", TenderKind.EbtFood => due < 0m ? "EBT Food Refund Due" : "EBT Food Due", _ => cashMovement ? due < 0m ? "Cash to pay out" : "Cash to receive" : null };
         if (cashBody is not null)
         {
             cashBody.BindPayment(label, kind, total, due, notice, notices, due > 0m && !cashMovement && fixedAmount is null ? PosCashSuggestions.ForCashPanel(due) : null, state);
@@ -459,7 +463,7 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
                 ? "The amount exceeds the remaining account payment."
                 : kind == TenderKind.EbtFood
                     ? "The amount exceeds the eligible food balance."
-                    : kind == TenderKind.WIC
+                    : kind == TenderKind.Wic
                         ? "The amount exceeds the adjusted WIC balance."
                         : "The amount exceeds the available store credit.");
             FocusInput();
@@ -506,14 +510,17 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
     protected override void OnOpened()
     {
         inputActive = true;
+#if WINDOWS
         if (Handler?.PlatformView is Microsoft.UI.Xaml.UIElement root)
         {
             keyRoot = root;
             keyRoot.PreviewKeyDown += KeyPress;
         }
+#endif
         FocusInput();
     }
 
+#if WINDOWS
     private void KeyPress(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         static bool Down(VirtualKey key) =>
@@ -547,6 +554,7 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
         e.Handled = true;
         Press(code);
     }
+#endif
 
     /// <summary>
     /// While checkout runs, editing and Cancel are disabled so the amount cannot change
@@ -601,11 +609,15 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
         display.Unfocused -= AmountUnfocused;
         if (!closeWasRequested)
             answer.TrySetResult(null);
+#if WINDOWS
         if (keyRoot is not null)
         {
+#if WINDOWS
             keyRoot.PreviewKeyDown -= KeyPress;
+#endif
             keyRoot = null;
         }
+#endif
         display.Unfocus();
         // Benefit sales are dropped at once. The remaining values are cleared later unless the
         // panel has been reused by then.
@@ -623,9 +635,11 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
             // Falls back to the MAUI dispatcher when this thread has no dispatcher queue (the null
             // case becomes true) or when TryEnqueue returns false. Low priority lets pending UI
             // work run before the values are cleared.
+#if WINDOWS
             if (!Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread()?.TryEnqueue(
                     Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, ClearIfClosed) ?? true)
                 Dispatcher.Dispatch(ClearIfClosed);
+#endif
         }
     }
 }

@@ -1,11 +1,14 @@
+#if WINDOWS
 using Microsoft.UI.Xaml.Input;
 using Microsoft.Web.WebView2.Core;
 using Windows.System;
 using Windows.UI.Core;
+#endif
 using System.IO.Ports;
 using OblaRo.Connection;
 using OblaRo.Core;
 using OblaRo.Storage;
+using OblaRo.Wpf;
 
 namespace OblaRo.App;
 
@@ -167,7 +170,9 @@ public sealed partial class Pos01Page : ModalHostPage
             StopCustomerDisplay();
             StopPosDevices();
             StopKiosk();
+#if WINDOWS
             StopReactSale();
+#endif
             alaCartePlacement?.Dispose();
             alaCartePlacement = null;
             saleShortcutLayout?.Dispose();
@@ -217,7 +222,7 @@ public sealed partial class Pos01Page : ModalHostPage
             editing = true;
             try
             {
-                await EnsureCommercialRegister(false, true, true);
+                await EnsureCommercialRegisterAsync(false, true, true);
                 // The order matters for the status line: each pending item found overwrites the
                 // previous one, so a catalog edit wins over a paid out, an order save and an
                 // account payment. The flag stays true if any of them is found.
@@ -340,6 +345,8 @@ public sealed partial class Pos01Page : ModalHostPage
             posInstallation?.DepartmentDiscounts, posInstallation?.MixMatch, posInstallation?.ValueFeeC ?? 0, posInstallation?.Taxes);
         selectedLine = null; RebuildRows(); UpdateTotals(); Status("Register " + number + " closed · Saved report available");
     }
+    // Repeat of ShowCompletedSale in Pos01Page.CompletedSale.cs (the fuller copy, built); kept out of the build.
+#if REPEATED_COPY
     private async Task ShowCompletedSale()
     {
         // Consume takes the stored completion, so a paid sale is handed on only once. Outside
@@ -385,6 +392,7 @@ public sealed partial class Pos01Page : ModalHostPage
             }
         }
     }
+#endif
     private async Task RefreshRestaurantAfterPaidSale(Guid saleId, string invoice)
     {
         try { await RefreshRestaurantChecksAsync(); }

@@ -426,7 +426,7 @@ public sealed partial class Pos01Page : ModalHostPage
     async Task SearchCatalog(string section)
     {
         if (editing || catalog == null || posInstallation == null || session == null) return;
-        if (!await Authorize(PosOperation.ProductSearch)) return;
+        if (!await Authorize(PosOperation.Search)) return;
         editing = true;
         PosProduct? chosen = null;
         try

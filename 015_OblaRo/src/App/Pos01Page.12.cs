@@ -90,7 +90,7 @@ public sealed partial class Pos01Page
 			return;
 		}
 		if (!lines.Any(x => x.Borrador == 0)) { Status("There are no active items to void.", false); return; }
-		if (!await Authorize(PosOperation.VoidLine)) return;
+		if (!await Authorize(PosOperation.Void)) return;
 		editing = true;
 		DetailLine? chosen;
 		try
@@ -127,7 +127,7 @@ public sealed partial class Pos01Page
 		// food-benefit amount never exceeds eligible items.
 		if (session is not null && EbtFoodPayments.Covered(session.Current, line.LineId) > 0)
 		{ Status("This item is covered by an EBT Food payment. Reverse that payment before voiding it.", false); return; }
-		if (!await Authorize(PosOperation.VoidLine)) return;
+		if (!await Authorize(PosOperation.Void)) return;
 		buffer = "";
 		UpdateInput();
 		await Write(cart => cart.VoidAsync(line.LineId), false);
@@ -146,7 +146,7 @@ public sealed partial class Pos01Page
 			// approval page; otherwise the action proceeds at once.
 			if (!await access.RequiresCodeAsync(operation, cashier.Occupation)) return true;
 			// Any operation without a specific caption falls back to the quantity-change label.
-			var label = operation switch { PosOperation.VoidLine => "Void item", PosOperation.ChangePrice => "Change price", PosOperation.ClearDraft => "Clear draft sale", PosOperation.DiscountLine => "Discount item", PosOperation.DiscountSale => "Discount sale", PosOperation.RefundCash => "Refund Item Cash", PosOperation.SuspendRecall => "Suspend / Recall sale", PosOperation.CouponOff => "Coupon off", PosOperation.LoyaltyCreateEdit => "Create or edit loyalty member", PosOperation.LoyaltyList => "Find loyalty member", PosOperation.OpenDrawer => "Open drawer", PosOperation.SearchProducts => "Search products", PosOperation.PaidOut => "Paid Out", PosOperation.CashlessScannerScale => "Scanner / scale", PosOperation.CashlessItemCatalog => "Create Items", PosOperation.ClockInOut => "Clock In / Clock Out", PosOperation.JalreraTools => "PINPAD Manager", PosOperation.EwicBalance => "eWIC Balance", PosOperation.EbtFoodBalance => "EBT Food Balance", PosOperation.EbtCashBalance => "EBT Cash Balance", PosOperation.ApplDownload => "APL Download", PosOperation.EwicReversal => "eWIC Reversal", PosOperation.RemoveTax => "Remove sale tax", PosOperation.ReturnSale => "Return sale", PosOperation.RepeatItem => "Repeat item", PosOperation.ChangeDescription => "Change description", PosOperation.ViewTickets => "View tickets", PosOperation.RegisterReport => "Register report", PosOperation.CashOut => "Cash out", PosOperation.PayAccount => "Pay account", PosOperation.StartingCash => "Starting cash amount", _ => "Change quantity" };
+			var label = operation switch { PosOperation.Void => "Void item", PosOperation.Price => "Change price", PosOperation.CancelSale => "Clear draft sale", PosOperation.DiscountItem => "Discount item", PosOperation.DiscountSale => "Discount sale", PosOperation.RefundItem => "Refund Item Cash", PosOperation.SuspendRecall => "Suspend / Recall sale", PosOperation.Coupon => "Coupon off", PosOperation.CreateLoyalty => "Create or edit loyalty member", PosOperation.FindLoyalty => "Find loyalty member", PosOperation.OpenDrawer => "Open drawer", PosOperation.Search => "Search products", PosOperation.PaidOut => "Paid Out", PosOperation.ScannerScale => "Scanner / scale", PosOperation.CreateItems => "Create Items", PosOperation.EmployeeClock => "Clock In / Clock Out", PosOperation.JalreraManager => "PINPAD Manager", PosOperation.EwicBalance => "eWIC Balance", PosOperation.EbtFoodBalance => "EBT Food Balance", PosOperation.EbtCashBalance => "EBT Cash Balance", PosOperation.AplDownload => "APL Download", PosOperation.EwicVoid => "eWIC Reversal", PosOperation.RemoveSaleTax => "Remove sale tax", PosOperation.ReturnSale => "Return sale", PosOperation.RepeatItem => "Repeat item", PosOperation.Description => "Change description", PosOperation.ReprintTicket => "View tickets", PosOperation.RegisterReport => "Register report", PosOperation.CashOut => "Cash out", PosOperation.PayAccount => "Pay account", PosOperation.OpeningCash => "Starting cash amount", _ => "Change quantity" };
 			var page = new ManagerApprovalPage(label, (entered, cancellation) => access.AuthorizeAsync(operation, entered, cancellation), fingerprints: catalog as IFingerprintAccess);
 			await ShowAuthorizationDialogAsync(page);
 			return await page.Answer;
@@ -187,7 +187,7 @@ public sealed partial class Pos01Page
 				session?.Current.Header.Order is { } o ? "Order: " + o.Name : null,
 				session?.Current.Header.LegacyOrder is { } legacy ? "Order: " + legacy.Name : null,
 				session?.Current.Header.OrderTip is > 0 ? $"Tip ${N(session.Current.Header.OrderTip)}" : null,
-				session?.Current.Header.Service is { } destination and not SaleService.None
+				session?.Current.Header.Service is { } destination and not SaleService.Counter
 					? SaleServices.Caption(destination) : null
 			}.Where(x => !string.IsNullOrEmpty(x)));
 			customerLabel.IsVisible = customerLabel.Text.Length > 0;
@@ -278,7 +278,7 @@ public sealed partial class Pos01Page
 		{
 			checkoutNotice.IsVisible = true;
 			checkoutMessage.Text = "Saved PINPAD payment · Confirm its result before collecting again";
-			checkoutAction.Caption = JalreraPayments.Pending(session.Current)!.State == JalreraPaymentState.Applying ? "Complete saved payment" : "Continue order";
+			checkoutAction.Caption = JalreraPayments.Pending(session.Current)!.State == JalreraPaymentState.Approved ? "Complete saved payment" : "Continue order";
 		}
 		if (session is not null && EwicPayments.Pending(session.Current) is not null && checkoutNotice is not null && checkoutMessage is not null && checkoutAction is not null)
 		{

@@ -1,5 +1,6 @@
 using OblaRo.Connection;
 using OblaRo.Core;
+using OblaRo.Wpf;
 using OblaRo.Storage;
 using System;
 using System.Collections.Generic;
@@ -57,7 +58,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 operation = new(id, TerminalEcrReference.Jalrera(id, 1), commercialReceipt!.Invoice,
                     cashier.Id, located, selected.Program, selected.Catalog, selected.Balance.Bin,
                     selected.Balance.LastFour, config.DirectSale, selected.Basket,
-                    DateTimeOffset.Now, EwicPaymentState.Prepared, null, null)
+                    DateTimeOffset.Now, EwicPaymentState.AuthorizationPending, null, null)
                 { TargetId = commercialReceipt!.TargetId };
                 await CheckEwicProgram(operation, cancellation);
                 // Last cancellation point before the operation is persisted; after BeginEwicAsync
@@ -79,8 +80,8 @@ public sealed partial class Pos01Page : ModalHostPage
                 }
                 finally { client?.Dispose(); }
             }
-            else if (operation.State is EwicPaymentState.Prepared or EwicPaymentState.Inquiring
-                or EwicPaymentState.EcrSaved or EwicPaymentState.PendingIrreversible)
+            else if (operation.State is EwicPaymentState.AuthorizationPending or EwicPaymentState.AuthorizationPending
+                or EwicPaymentState.AuthorizationPending or EwicPaymentState.PaymentPending)
             {
                 client = await Task.Run(() => new JalreraTerminalClient(located));
                 try
@@ -94,7 +95,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     // other result, stop here for review.
                     if (recovered.Payment.State == JalreraPaymentState.Approved &&
                         recovered.Items.Count > 0 &&
-                        operation.State is EwicPaymentState.EcrSaved or EwicPaymentState.PendingIrreversible)
+                        operation.State is EwicPaymentState.AuthorizationPending or EwicPaymentState.PaymentPending)
                     {
                         await session.RecordEwicAsync(operation.Id, recovered);
                     }
@@ -163,7 +164,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 return await ApplyEwic(operation, dialog);
             // PendingIrreversible means the terminal may have taken the benefits; the message
             // forbids collecting again.
-            dialog.Report(operation.State == EwicPaymentState.PendingIrreversible
+            dialog.Report(operation.State == EwicPaymentState.PaymentPending
                 ? "The eWIC response needs reconciliation. Do not collect it again. Use Review to consult the saved reference."
                 : operation.Response?.Payment.Message ?? "eWIC payment was not approved.");
             return false;
@@ -192,10 +193,10 @@ public sealed partial class Pos01Page : ModalHostPage
                 // A cancelled response is recorded only for the step this call started and only
                 // while the state shows nothing was sent yet, so a recovered or older operation is
                 // never marked cancelled here.
-                if (newPayment && current.State == EwicPaymentState.EcrSaved)
+                if (newPayment && current.State == EwicPaymentState.AuthorizationPending)
                     await session.RecordEwicAsync(current.Id, new EwicPaymentResponse(cancelled, "", null,
                         Array.Empty<EwicApprovedItem>(), Array.Empty<EwicBenefit>()));
-                else if (newAuthorization && current.State == EwicPaymentState.Prepared)
+                else if (newAuthorization && current.State == EwicPaymentState.AuthorizationPending)
                     await session.RecordEwicAuthorizationAsync(current.Id,
                         new EwicAuthorizationResponse(cancelled, "", null, Array.Empty<EwicBenefit>()));
             }
@@ -263,7 +264,7 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             return;
         }
-        if (!await Authorize(PosOperation.ReceivePayment)) return;
+        if (!await Authorize(PosOperation.PayAccount)) return;
         editing = true;
         try
         {
@@ -292,7 +293,7 @@ public sealed partial class Pos01Page : ModalHostPage
     async Task ShowEwicReversalReview()
     {
         if (!Commercial || store is null || editing || loading || pendingWrites != 0) return;
-        if (!await Authorize(PosOperation.ManagerCorrection)) return;
+        if (!await Authorize(PosOperation.CommercialRecovery)) return;
         editing = true;
         try
         {
@@ -332,7 +333,7 @@ public sealed partial class Pos01Page : ModalHostPage
             Status("Review the saved terminal payment before starting a new balance inquiry.", false);
             return;
         }
-        if (!await Authorize(PosOperation.EwicBalanceInquiry)) return;
+        if (!await Authorize(PosOperation.EwicBalance)) return;
         editing = true;
         try
         {
@@ -485,7 +486,7 @@ public sealed partial class Pos01Page : ModalHostPage
         // stop, and manual reprints need confirmation.
         if (prior is not null)
         {
-            if (!manual) return prior.State == ReceiptOutputState.Indeterminate
+            if (!manual) return prior.State == ReceiptOutputState.Started
                 ? "Sale suspended · Check the kitchen printer before another copy"
                 : "Sale suspended · Kitchen ticket already sent";
             if (!await ConfirmAboveActiveDialogAsync("Print another kitchen copy?",
@@ -518,7 +519,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // part of it. A failure to save that state is logged so the original error is
                 // still rethrown.
                 try { await Task.Run(() => disk.UpdateHeldKitchenOutput(
-                    plan with { State = ReceiptOutputState.Indeterminate, Detail = exception.Message })); }
+                    plan with { State = ReceiptOutputState.Started, Detail = exception.Message })); }
                 catch (Exception saveException)
                 {
                     UiDiagnostics.Record("Kitchen ticket state needs review",
@@ -528,7 +529,7 @@ public sealed partial class Pos01Page : ModalHostPage
             }
             // Confirmed only after the write returns without error.
             await Task.Run(() => disk.UpdateHeldKitchenOutput(
-                plan with { State = ReceiptOutputState.ProtocolConfirmed, Detail = null }));
+                plan with { State = ReceiptOutputState.Spooled, Detail = null }));
             return written;
         }
     }

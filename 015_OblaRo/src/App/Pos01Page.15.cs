@@ -139,7 +139,9 @@ public sealed partial class Pos01Page : ModalHostPage
             await Task.Delay(300);
             page.Render();
             await Task.Delay(100);
+#if WINDOWS
             ((Microsoft.UI.Xaml.UIElement)page.Handler!.PlatformView!).UpdateLayout();
+#endif
             var note = FindAgeAuthorizationNote(page);
             // The expected date is formatted from the saved instant in local time with the
             // invariant culture, so 2026-09-24 14:30 at -04:00 shows as "09/24/2026" in time zones
@@ -156,7 +158,9 @@ public sealed partial class Pos01Page : ModalHostPage
             // updated in place rather than rebuilt from scratch.
             check(note == FindAgeAuthorizationNote(page) && note.Text.Contains("Manager authorized"),
                 "Sale row updates retain the authorization annotation and swipe controls");
+#if WINDOWS
             await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)page.Handler!.PlatformView!, folder, "age-sale-box.png");
+#endif
         }
         finally
         {
@@ -337,8 +341,10 @@ public sealed partial class Pos01Page : ModalHostPage
         for (var attempt = 0; attempt < 40 && (page.IsLoaded || page.active || timer.IsRunning); attempt++)
             await Task.Delay(50);
         probe.Check(!page.IsLoaded && !page.active && !timer.IsRunning, "Departed POS unloaded and activity timer stopped " + cycle);
+#if WINDOWS
         probe.Check(page.keyboardRoot == null && page.weightTimer == null && page.customerDisplay == null,
             "Departed POS has no keyboard, weight timer or customer display " + cycle);
+#endif
     }
 
     private static Action LoginReturnPreviewCallback(Window owner) => () => owner.Page = NewLoginReturnPreview();

@@ -488,7 +488,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 Status("Use the online connection before recording or confirming paid outs.");
                 return;
             }
-            if (!await EnsureCommercialRegister(false))
+            if (!await EnsureCommercialRegisterAsync(false))
             {
                 return;
             }
@@ -511,7 +511,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     return;
                 }
                 var amountPage = new NumericEntryDialog(vendor.Name + " · " + department.Name, 0,
-                    PosNumericMode.Decimal, false, 0, "Paid Out", false, 99999.99m, null, false);
+                    PosNumericMode.DecimalQuantity, false, 0, "Paid Out", false, 99999.99m, null, false);
                 await ShowDialogAsync(amountPage);
                 decimal? amount = await amountPage.Answer;
                 // Cancel returns null, and zero or negative amounts are ignored rather than
@@ -606,7 +606,7 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             return;
         }
-        if (!await Authorize(PosOperation.PaidOutReceipts))
+        if (!await Authorize(PosOperation.PaidOut))
         {
             return;
         }

@@ -32,7 +32,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     foreach (var posting in work)
                     {
                         if (token.IsCancellationRequested) break;
-                        foreach (var channel in new[] { ReceiptOutputChannel.Customer, ReceiptOutputChannel.Front, ReceiptOutputChannel.Back })
+                        foreach (var channel in new[] { ReceiptOutputChannel.Receipt, ReceiptOutputChannel.Receipt, ReceiptOutputChannel.KitchenSecond })
                         {
                             if (token.IsCancellationRequested) break;
                             try
@@ -44,10 +44,10 @@ public sealed partial class Pos01Page : ModalHostPage
                                 // The true argument marks these as background dispatches; the same
                                 // output calls are used with this flag for receipt and kitchen
                                 // work.
-                                var outcome = channel == ReceiptOutputChannel.Customer
+                                var outcome = channel == ReceiptOutputChannel.Receipt
                                     ? await OutputConfirmedReceipt(posting, true, disk)
                                     : await OutputConfirmedKitchen(posting,
-                                        channel == ReceiptOutputChannel.Front ? KitchenRoute.Front : KitchenRoute.Back, true, disk);
+                                        channel == ReceiptOutputChannel.Receipt ? KitchenRoute.First : KitchenRoute.Second, true, disk);
                                 // Completion is saved per channel, so a failed front ticket does
                                 // not hold back the customer receipt or the back ticket of the
                                 // same sale.
@@ -264,6 +264,8 @@ public sealed partial class Pos01Page : ModalHostPage
         }
     }
 
+    // Repeat of ApplySavedJalrera in Pos01Page.44.cs (the fuller copy, built); kept out of the build.
+#if REPEATED_COPY
     /// <summary>
     /// The pending JALRERA operation must still be the one shown before the response is read. After the
     /// read it is checked again and the method returns quietly if it changed, because the session
@@ -302,6 +304,9 @@ public sealed partial class Pos01Page : ModalHostPage
         FocusCode();
         StartCheckoutPresentation();
     }
+#endif
+    // Repeat of ApplySavedEwic in Pos01Page.44.cs (the fuller copy, built); kept out of the build.
+#if REPEATED_COPY
     private async Task ApplySavedEwic(Guid operationId)
     {
         if (session is null) return;
@@ -329,6 +334,7 @@ public sealed partial class Pos01Page : ModalHostPage
         FocusCode();
         StartCheckoutPresentation();
     }
+#endif
     /// <summary>
     /// Polls the saved customer response up to 200 times: 20 ms after the first check, then 50 ms.
     /// That is about 20 + 199 × 50 = 9,970 ms before asking the gateway. Read errors and parse
@@ -341,7 +347,7 @@ public sealed partial class Pos01Page : ModalHostPage
             try
             {
                 var document = await Task.Run(() => store?.ReadJalreraPaidOutput(saleId,
-                    operationId, ReceiptOutputChannel.Customer));
+                    operationId, ReceiptOutputChannel.Receipt));
                 if (document is not null)
                 {
                     var parsed = OblaRo.Connection.JalreraResponseText.Parse(document.Text);
@@ -387,7 +393,7 @@ public sealed partial class Pos01Page : ModalHostPage
             try
             {
                 var document = await Task.Run(() => store?.ReadEwicPaidOutput(saleId,
-                    operationId, ReceiptOutputChannel.Customer));
+                    operationId, ReceiptOutputChannel.Receipt));
                 if (document is not null)
                     return EwicResponseText.Parse(document.Text);
             }
@@ -405,7 +411,7 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         if (session is null || pinpadRequestActive || pinpadResponseAwaitingSave || IsModalOpen) return;
         var pending = OblaRo.Core.JalreraPayments.Pending(session.Current);
-        if (pending is null || pending.State is not (JalreraPaymentState.Pending or JalreraPaymentState.Unconfirmed) ||
+        if (pending is null || pending.State is not (JalreraPaymentState.Pending or JalreraPaymentState.Uncertain) ||
             pending.Terminal.CodePay is not null) return;
         // Marks the attempt unconfirmed under a new continuation id rather than resolving it. The
         // cashier must check the terminal before charging again.
@@ -423,8 +429,8 @@ public sealed partial class Pos01Page : ModalHostPage
         if (OblaRo.Core.JalreraPayments.Pending(session.Current) is not null ||
             OblaRo.Core.EwicPayments.Pending(session.Current) is not null)
         { Status("Review the saved terminal transaction before starting a balance inquiry.", false); return; }
-        if (!await Authorize(kind == TenderKind.FoodBalance
-            ? PosOperation.EbtCashBalance : PosOperation.WicBalance)) return;
+        if (!await Authorize(kind == TenderKind.EbtFood
+            ? PosOperation.EbtCashBalance : PosOperation.EwicBalance)) return;
         editing = true;
         try
         {
@@ -451,7 +457,7 @@ public sealed partial class Pos01Page : ModalHostPage
     private async Task ShowJalreraHistory()
     {
         if (!Commercial || session is null || editing || loading || pendingWrites != 0) return;
-        if (!await Authorize(PosOperation.BatchReport)) return;
+        if (!await Authorize(PosOperation.RegisterReport)) return;
         editing = true;
         try
         {
@@ -711,7 +717,7 @@ public sealed partial class Pos01Page : ModalHostPage
             // Possible outcomes: Suppressed means nothing more to print, Spooled means already
             // sent, and Ready means print now. Anything else leaves the print attempt unconfirmed.
             var outcome = await Task.Run(() => store!.ReserveEwicOutput("Front", outputs,
-                ReceiptOutputChannel.Front));
+                ReceiptOutputChannel.Receipt));
             if (outcome == "Suppressed")
                 return (true, "Approved response saved. No additional PINPAD response receipt.");
             if (outcome == "Spooled")
@@ -781,7 +787,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         catch (Exception error)
         {
-            UiDiagnostics.Record("Payment cancellation unavailable", exception: error);
+            UiDiagnostics.Record("Payment cancellation unavailable", error: error);
             await Message("Payment cancellation unavailable", error.Message);
             RebuildRows();
             UpdateTotals();
@@ -806,7 +812,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         catch (Exception error)
         {
-            UiDiagnostics.Record("PINPAD cancellation recovery unavailable", exception: error);
+            UiDiagnostics.Record("PINPAD cancellation recovery unavailable", error: error);
             await Message("Cancellation needs review", "The saved payment and cancellation were preserved. Review the saved cancellation before collecting another payment.");
         }
         finally { editing = false; UpdateTotals(); FocusCode(); }
@@ -882,7 +888,7 @@ public sealed partial class Pos01Page : ModalHostPage
             try { if (preparedCash is not null) ReleasePreparedMainPanel(preparedCash); } catch { }
             try { if (preparedManualTender is not null) ReleasePreparedMainPanel(preparedManualTender); } catch { }
             ForgetPreparedPayments();
-            UiDiagnostics.Record("Empty payment preparation unavailable", exception: error);
+            UiDiagnostics.Record("Empty payment preparation unavailable", error: error);
         }
     }
 }

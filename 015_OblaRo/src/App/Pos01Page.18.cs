@@ -1,5 +1,6 @@
 using OblaRo.Connection;
 using OblaRo.Core;
+using OblaRo.Wpf;
 using OblaRo.Storage;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
@@ -33,13 +34,13 @@ public sealed partial class Pos01Page : ModalHostPage
         preparedCash = new PaymentEntryDialog(TenderKind.Cash, decimal.Zero, cashPanel: true);
         preparedCash.PrepareBlankMainPanel();
         PrepareMainPanel(preparedCash);
-        preparedManualTender = new PaymentEntryDialog(TenderKind.Manual, decimal.Zero,
+        preparedManualTender = new PaymentEntryDialog(TenderKind.Custom, decimal.Zero,
             embeddedPanel: true);
         preparedManualTender.PrepareBlankMainPanel();
         PrepareMainPanel(preparedManualTender);
         preparedPaymentStyle = style;
         UiDiagnostics.Record("Empty Main payment controls prepared",
-            elapsedMilliseconds: Stopwatch.GetElapsedTime(stopwatch).TotalMilliseconds);
+            durationMs: Stopwatch.GetElapsedTime(stopwatch).TotalMilliseconds);
     }
 
     private void ForgetPreparedPayments()
@@ -72,12 +73,12 @@ public sealed partial class Pos01Page : ModalHostPage
     private void ShowPrinterNotice(string message)
     {
         MainThread.BeginInvokeOnMainThread(() => { if (!active) return; printerNotice = message; RefreshStatusHint();
-            QueueSaleState(); SetStationHealth(2, new StationHealth("Print error", message, StationHealthTone.Live)); });
+            QueueSaleState(); SetStationHealth(2, new StationHealth("Print error", message, StationHealthTone.Good)); });
     }
 
     private Task ShowPrinterErrorPreview(CommercialSalePosting posting, string error,
         IReadOnlyList<ReceiptDocument>? documents = null, bool kitchen = false,
-        KitchenRoute route = KitchenRoute.Kitchen)
+        KitchenRoute route = KitchenRoute.First)
     {
         ShowPrinterNotice((kitchen ? KitchenRoutes.Caption(route) : "Printer error") + " · Receipt " +
             posting.Receipt.Invoice + " saved · Check printer; reprint from Ticket.");
@@ -95,7 +96,7 @@ public sealed partial class Pos01Page : ModalHostPage
             // A recorded attempt is never sent again. Only a finished state counts as Completed. A
             // claim still in the Claimed state has no device acknowledgement, so it is flagged for
             // Review rather than risking a second print or a second drawer opening.
-            if (prior is not null) return prior.State != ReceiptOutputState.Claimed ? "Completed" :
+            if (prior is not null) return prior.State != ReceiptOutputState.Started ? "Completed" :
                     RecordPaidSaleEvent(posting, "Receipt output confirmation",
                         new InvalidOperationException("A prior output attempt has no durable device acknowledgement; it was not sent again."), "Review", disk) ? "Review" : "Pending";
             var documents = await Task.Run(() => disk.ReceiptDocuments(posting.Receipt.OperationId));
@@ -113,7 +114,7 @@ public sealed partial class Pos01Page : ModalHostPage
             bool cashDrawer = policy.OpenDrawer(posting.Sale);
             // Only merchant card vouchers whose entry was not removed are printed. With none left,
             // the suppression setting is never read.
-            var cardDocuments = documents.Where(x => x.Kind == ReceiptDocumentKind.CardMerchant && !x.EntryRemoved)
+            var cardDocuments = documents.Where(x => x.Kind == ReceiptDocumentKind.Card && !x.EntryRemoved)
                 .ToArray();
             bool cardPaper = cardDocuments.Length > 0;
             if (cardPaper)
@@ -151,7 +152,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // without a claim.
                 var existing = await Task.Run(() => disk.ReceiptOutput(posting.Receipt.OperationId)) ??
                     throw new InvalidOperationException("The receipt output claim could not be verified.");
-                return existing.State != ReceiptOutputState.Claimed ? "Completed" :
+                return existing.State != ReceiptOutputState.Started ? "Completed" :
                         RecordPaidSaleEvent(posting, "Receipt output claim",
                             new InvalidOperationException("An existing output claim remains unconfirmed; no additional command was sent."), "Review", disk) ? "Review" : "Pending";
             }

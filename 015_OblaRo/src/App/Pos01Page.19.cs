@@ -12,14 +12,18 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.Storage;
+#endif
 using ControlsColumnCount = Microsoft.Maui.Controls.Grid;
 using MauiSwitch = Microsoft.Maui.Controls.Switch;
+#if WINDOWS
 using WebView2 = Microsoft.UI.Xaml.Controls.WebView2;
+#endif
 namespace OblaRo.App; public sealed partial class Pos01Page : ModalHostPage
 {
     private async Task PrepareInitialProductRecordsAsync(CancellationToken cancellation = default)
@@ -172,6 +176,7 @@ namespace OblaRo.App; public sealed partial class Pos01Page : ModalHostPage
         var original=owner.Page;var measures=new List<object>();
         try
         {
+#if WINDOWS
             foreach(var size in new (int,int)[]{(1024,768),(1920,1080),(2560,1440)})
             {
                 var page=new Pos01Page(new CashierIdentity(1,"LAYOUT TEST",0),1,"layout-only",static()=>{},null,null,null){layoutPreview=true,productListOpen=true};
@@ -195,6 +200,7 @@ namespace OblaRo.App; public sealed partial class Pos01Page : ModalHostPage
                 }
                 await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)((IElementHandler)page.Handler).PlatformView!,folder,$"full-products-{size.Item1}.png");
             }
+#endif
             await File.WriteAllTextAsync(Path.Combine(folder,"viewport-bounds.json"),System.Text.Json.JsonSerializer.Serialize(measures,new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
         }
         finally{owner.Page=original;}
@@ -230,7 +236,9 @@ namespace OblaRo.App; public sealed partial class Pos01Page : ModalHostPage
     {
         // Matches the native WebView2 background to the page colour, converting MAUI's 0 to 1
         // channels to bytes, so no differently coloured background shows before content paints.
+#if WINDOWS
         if(saleWeb?.Handler?.PlatformView is WebView2 web){var color=BackgroundColor;web.DefaultBackgroundColor=Windows.UI.Color.FromArgb(255,(byte)Math.Round(color.Red*255),(byte)Math.Round(color.Green*255),(byte)Math.Round(color.Blue*255));}
+#endif
     }
     private void ObserveSaleModels()
     {
@@ -249,8 +257,10 @@ namespace OblaRo.App; public sealed partial class Pos01Page : ModalHostPage
         if(view is null||view.Width<=0||view.Height<=0||saleWeb is null)return null;
         // Bounds are taken relative to the web view's native element and then shifted by its
         // translation; a transform that throws ArgumentException gives no bounds.
+#if WINDOWS
         if(view.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement source&&saleWeb.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement container&&source.ActualWidth>0&&source.ActualHeight>0)
         {try{var point=source.TransformToVisual(container).TransformPoint(new());return new(point.X+saleWeb.TranslationX,point.Y+saleWeb.TranslationY,source.ActualWidth,source.ActualHeight);}catch(ArgumentException){return null;}}
+#endif
         return null;
     }
     private object CaptureSaleLayout()

@@ -95,7 +95,7 @@ if(item.Code.Length==0)
 {
 // These list kinds hold sellable products rather than departments, so an empty code cannot be
 // drilled into and opening it as a department would show the wrong list.
-if(productListSource?.Kind is PosProductListKind.Subdepartment or PosProductListKind.Group or PosProductListKind.Element or PosProductListKind.Text)
+if(productListSource?.Kind is PosProductListKind.Section or PosProductListKind.Section or PosProductListKind.LegacyMenu or PosProductListKind.LegacyMenu)
 {
 Status("This product has no barcode configured. Review it in Items.",false);
 return;
@@ -160,18 +160,24 @@ if(Kiosk)return;
 if(saleWeb!=null){BindReactSaleKeyboard();return;}
 AttachCartDismiss();
 if(layoutPreview)return;
+#if WINDOWS
 var handler=((Microsoft.Maui.IElementHandler)root.Handler)?.PlatformView as Microsoft.UI.Xaml.UIElement;
 if(handler!=null)
 {
 keyboardRoot=handler;
+#if WINDOWS
 keyboardRoot.PreviewKeyDown+=FormKeyPress;
+#endif
 BindScanFocus();
 // The final true also delivers pointer events already handled by child controls, so any touch
 // counts as activity.
+#if WINDOWS
 handler.AddHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent,new Microsoft.UI.Xaml.Input.PointerEventHandler(ActivityPointer),true);
 handler.AddHandler(Microsoft.UI.Xaml.UIElement.PointerMovedEvent,new Microsoft.UI.Xaml.Input.PointerEventHandler(ActivityPointer),true);
+#endif
 }
 else root.Loaded+=RootLoaded;
+#endif
 
 FocusCode();
 }
@@ -181,6 +187,7 @@ void UnbindKeyboard()
 {
 // Bumping the generation invalidates any queued code-focus request from the previous binding.
 codeFocusGeneration++;codeFocusQueued=false;scanPointerDown=false;DetachCartDismiss();UnbindScanFocus();
+#if WINDOWS
 if(keyboardRoot!=null)
 {
 keyboardRoot.PreviewKeyDown-=FormKeyPress;
@@ -191,7 +198,9 @@ keyboardRoot.RemoveHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent,new M
 keyboardRoot.RemoveHandler(Microsoft.UI.Xaml.UIElement.PointerMovedEvent,new Microsoft.UI.Xaml.Input.PointerEventHandler(ActivityPointer));
 keyboardRoot=null;
 }
+#endif
 }
+#if WINDOWS
 void FormKeyPress(object sender,Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
 {
 static bool Down(Windows.System.VirtualKey key)=>(Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(key)&Windows.UI.Core.CoreVirtualKeyStates.Down)!=0;
@@ -220,6 +229,7 @@ else if(code==8){e.Handled=true;Key("Backspace");}
 else if(code==38||code==40){e.Handled=true;MoveSelection(code==38?-1:1);}
 else if(code==27){e.Handled=true;}
 }
+#endif
 void StartCustomerDisplay()
 {
 if(Kiosk||!active||!Commercial||posInstallation==null||customerDisplay!=null)return;
@@ -302,7 +312,7 @@ detailDispatcher?.Dispose();detailDispatcher=null;receiptDispatcher?.Dispose();r
 async Task ShowPendingReceiptDetails()
 {
 if(editing||loading||store==null||!Commercial)return;
-if(!await Authorize(PosOperation.ReportedLine))return;
+if(!await Authorize(PosOperation.Void))return;
 editing=true;
 var detail=detailDispatcher;
 var runningReceipts=receiptDispatcher;
@@ -334,7 +344,7 @@ using(var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(25)))
 review=await Task.Run(()=>recovery.PreviewSaleAsync(selected.SaleId,timeout.Token));
 // Sales needing a manager void adjustment cannot be resolved here, so only the description is
 // shown.
-if(review.Result==CommercialReviewResult.RequiresManagerVoidAdjustment)
+if(review.Result==CommercialReviewResult.Different)
 {
 await Message("Receipt details need review",CommercialRecoveryRules.Describe(review));
 return;
@@ -351,7 +361,7 @@ using var sendTimeout=new CancellationTokenSource(TimeSpan.FromSeconds(25));
 // Publishing runs for every selected sale, including ones just resolved, and the result state
 // decides which status text appears.
 var result=await Task.Run(()=>new CommercialSalePublisher(disk,gateway,null).PublishAsync(selected.SaleId,sendTimeout.Token));
-Status(result.State==SalePostingState.DetailsSaved?
+Status(result.State==SalePostingState.MainCommitted?
 "Receipt details saved":"Receipt details still need review");
 }
 catch(Exception ex)
@@ -389,7 +399,7 @@ async Task EditDepartmentCash(DetailLine item)
 {
 // Only existing non-draft lines (Borrador not zero) need price-change authority; draft lines can
 // be changed freely.
-if(item.Borrador==0&&!await Authorize(PosOperation.PriceChange))return;
+if(item.Borrador==0&&!await Authorize(PosOperation.Price))return;
 var requested=OblaRo.Core.PosCodeInput.RequestedPrice(buffer);
 buffer="";
 pendingQuantity=0;
@@ -402,7 +412,7 @@ decimal? result;
 editing=true;
 try
 {
-var entry=new NumericEntryDialog(item.Descrip+" · Department "+item.Depart,Math.Abs(item.Price),PosNumericMode.NonzeroPrice,
+var entry=new NumericEntryDialog(item.Descrip+" · Department "+item.Depart,Math.Abs(item.Price),PosNumericMode.Price,
 false,.01m,OblaRo.Core.DepartmentCash.Caption(item.DepartmentCash)+" amount",false,999999.99m,null,false);
 await ShowDialogAsync(entry);result=await entry.Answer;
 }
@@ -411,7 +421,7 @@ if(result is decimal value)await Write(cart=>cart.ChangePriceAsync(item.LineId,v
 }
 async Task ConfirmBalancedDepartmentCash()
 {
-if(session==null||!await EnsureCommercialRegister(false,true,false))return;
+if(session==null||!await EnsureCommercialRegisterAsync(false,true,false))return;
 var totals=OblaRo.Core.DepartmentCash.Summarize([session.Current]);
 if(!await DisplayAlertAsync("Confirm cash movements","Cash In: $"+N(totals.Sum(x=>x.In),"0.00")+"\nCash Out: $"+N(totals.Sum(x=>x.Out),"0.00")+"\nBalance: $0.00","Confirm","Cancel"))return;
 // Assign the invoice before persisting the balanced cash movements.
@@ -448,7 +458,7 @@ if(requested==null)
 editing=true;
 try
 {
-var entry=new NumericEntryDialog(product.Name+" · Department "+product.Department,0m,PosNumericMode.NonzeroPrice,
+var entry=new NumericEntryDialog(product.Name+" · Department "+product.Department,0m,PosNumericMode.Price,
 false,Math.Max(.01m,Math.Abs(product.Cost)),"Department coupon",false,999999.99m,null,false);
 await ShowDialogAsync(entry);requested=await entry.Answer;
 }

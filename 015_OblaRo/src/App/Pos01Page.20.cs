@@ -6,7 +6,9 @@ using System.Windows.Input;
 using Microsoft.Maui.Graphics;
 using OblaRo.Core;
 using OblaRo.Storage;
+#if WINDOWS
 using Microsoft.UI.Input;
+#endif
 using System.Text.Json;
 using OblaRo.Connection;
 
@@ -386,12 +388,15 @@ public sealed partial class Pos01Page : ModalHostPage
         UiDiagnostics.Record(
             "Sale presentation initialized", null,
             Stopwatch.GetElapsedTime(salePresentationStarted).TotalMilliseconds);
+#if WINDOWS
         var settings = e.PlatformArgs?.Settings;
         var browser = e.PlatformArgs?.Sender;
         if (settings == null || browser == null)
             return;
+#endif
         // Context menus, dev tools, zoom and browser accelerator keys are turned off so the
         // checkout page behaves like a fixed screen.
+#if WINDOWS
         settings.AreDefaultContextMenusEnabled = false;
         settings.AreDevToolsEnabled = false;
         settings.IsZoomControlEnabled = false;
@@ -399,6 +404,7 @@ public sealed partial class Pos01Page : ModalHostPage
         saleBrowser = browser;
         browser.NavigationStarting += SaleNavigation;
         browser.NewWindowRequested += SaleNewWindow;
+#endif
         try
         {
             var thumbnails = ProductThumbnailCache.Folder;
@@ -416,9 +422,11 @@ public sealed partial class Pos01Page : ModalHostPage
                 throw new IOException("Local thumbnail folder unavailable");
             // A host under the reserved `.invalid` domain cannot resolve to a real server, so the
             // photo addresses reach only this folder. `DenyCors` blocks cross-origin reads of it.
+#if WINDOWS
             browser.SetVirtualHostNameToFolderMapping(
                 "oblaro-photos.invalid", thumbnails,
                 Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.DenyCors);
+#endif
             salePhotoMappingReady = true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or
@@ -429,6 +437,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
     }
 
+#if WINDOWS
     private void SaleNavigation(object? sender,
         Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs e)
     {
@@ -441,7 +450,10 @@ public sealed partial class Pos01Page : ModalHostPage
         else if (target.GetLeftPart(UriPartial.Authority) != saleOrigin)
             e.Cancel = true;
     }
+#endif
 
+#if WINDOWS
     private static void SaleNewWindow(object? sender,
         Microsoft.Web.WebView2.Core.CoreWebView2NewWindowRequestedEventArgs e) => e.Handled = true;
+#endif
 }

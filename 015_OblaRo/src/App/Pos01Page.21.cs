@@ -4,15 +4,19 @@ using System.IO.Ports;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+#if WINDOWS
 using Microsoft.Web.WebView2.Core;
+#endif
 using OblaRo.Core;
 using OblaRo.Connection;
 using OblaRo.Storage;
 using OblaRo.DatabaseUpgrade;
 using OblaRo.Sync;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
+#endif
 using Microsoft.Maui.Graphics;
 using Path = System.IO.Path;
 using Rectangle = Microsoft.Maui.Graphics.Rect;
@@ -24,6 +28,7 @@ namespace OblaRo.App;
 /// </summary>
 public sealed partial class Pos01Page : ModalHostPage
 {
+#if WINDOWS
     void SaleWindowActivated(object sender, WindowActivatedEventArgs args)
     {
         // Any state other than Deactivated counts as active, so code-triggered activation also
@@ -35,18 +40,25 @@ public sealed partial class Pos01Page : ModalHostPage
             FocusCode();
         }
     }
+#endif
 
     /// <summary>The hosted renderer receives keyboard input from the native Win32 window behind it.</summary>
     void BindReactSaleKeyboard()
     {
+#if WINDOWS
         var window = Window?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
+#endif
         // The handler moves from the previous window to the new one, so activation is never
         // subscribed twice.
+#if WINDOWS
         if (window is not null && window != saleWindow)
         {
+#if WINDOWS
             if (saleWindow is not null) saleWindow.Activated -= SaleWindowActivated;
+#endif
             saleWindow = window; window.Activated += SaleWindowActivated;
         }
+#endif
         FocusReactSale();
     }
 
@@ -191,10 +203,12 @@ public sealed partial class Pos01Page : ModalHostPage
             {
                 RecordSalePreparationGeometry();
                 UiDiagnostics.Record("Sale presentation fallback",
-                    elapsedMilliseconds: Stopwatch.GetElapsedTime(salePresentationStarted).TotalMilliseconds);
+                    durationMs: Stopwatch.GetElapsedTime(salePresentationStarted).TotalMilliseconds);
                 // The hosted sale is torn down before the native scene is shown, so browser
                 // messages cannot reach a scene that is no longer presented.
+#if WINDOWS
                 StopReactSale();
+#endif
                 if (saleFallback is null) return;
                 saleFallback.InputTransparent = false;
                 ConfigureProductListImages();
@@ -204,6 +218,7 @@ public sealed partial class Pos01Page : ModalHostPage
     }
 
     /// <summary>Releases superseded hosted-sale event registrations before their presentation object is replaced.</summary>
+#if WINDOWS
     void StopReactSale()
     {
         salePreparing?.Stop();
@@ -227,18 +242,23 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         if (saleBrowser is not null)
         {
+#if WINDOWS
             saleBrowser.NavigationStarting -= SaleNavigation;
             saleBrowser.NewWindowRequested -= SaleNewWindow;
+#endif
             // The photo host mapping may already be gone or the browser may be closed; both
             // outcomes are accepted during teardown.
             try { saleBrowser.ClearVirtualHostNameToFolderMapping("oblaro-photos.invalid"); } catch (InvalidOperationException) { } catch (System.Runtime.InteropServices.COMException) { }
         }
+#if WINDOWS
         if (saleWindow is not null) saleWindow.Activated -= SaleWindowActivated;
+#endif
         saleBrowser = null; saleWindow = null; saleWeb = null; saleWebReady = saleWebPainted = saleStateQueued = false;
         salePreparing = null; saleSentLines = null;
         saleProductPhotos.Clear();
         salePhotoMappingReady = false; salePhotoRoot = null; saleOrigin = ""; salePresentationId = "";
     }
+#endif
 
     /// <summary>Recalls by a short local-sale reference or by the original commercial invoice found on the receipt.</summary>
     async Task RecallReference(string scanned)
@@ -291,11 +311,11 @@ public sealed partial class Pos01Page : ModalHostPage
             throw new SaleConflictException("This receipt belongs to a different station connection.");
         var documents = await Task.Run(() => store.ReadReceiptDocuments(saleId));
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var cards = documents.Where(x => x.Kind == ReceiptDocumentKind.CardVoucher && !x.EntryRemoved).ToArray();
+        var cards = documents.Where(x => x.Kind == ReceiptDocumentKind.Card && !x.EntryRemoved).ToArray();
         // Card vouchers are printed only when vouchers exist and payment settings do not suppress
         // them. Vouchers removed from their entry are always excluded.
         bool includeCards = cards.Length > 0 && !await commercialGateway.ReadCardReceiptSuppressedAsync(timeout.Token);
-        var selected = documents.Where(x => x.Kind == ReceiptDocumentKind.Sale || includeCards && x.Kind == ReceiptDocumentKind.CardVoucher && !x.EntryRemoved).ToArray();
+        var selected = documents.Where(x => x.Kind == ReceiptDocumentKind.Sale || includeCards && x.Kind == ReceiptDocumentKind.Card && !x.EntryRemoved).ToArray();
         string result = await PrintDocumentCopies(selected, timeout.Token);
         return cards.Length > 0 && !includeCards ? $"{result}. Card copies are disabled in payment settings; select a voucher to print it separately." : result;
     }
@@ -320,7 +340,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 throw new SaleConflictException("This sale receipt is not saved for this station.");
         }
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        return document.Kind == ReceiptDocumentKind.History
+        return document.Kind == ReceiptDocumentKind.Sale
             ? await ((Func<Task<string>>)(async () => { string result = await Task.Run(() => store.ReadHistoricalRetailReceiptPaper(
                     document.SaleId, document.Entry, document.KioskBranch, new FoxProStringDecoding(commercialGateway.FoxProCharacterSet)));
                 // History paper is claimed before sending only when the store reports Ready or
@@ -329,7 +349,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 return await PrintDocumentCopies([document], timeout.Token, true,
                     result is "Ready" or "Suppressed" ? () => Task.Run(() => store.ClaimHistoricalRetailReceiptPaper(document.SaleId)) : null,
                     mode => Task.Run(() => store.MarkHistoricalRetailReceiptPrinted(document.SaleId, mode))); }))()
-            : document.Kind == ReceiptDocumentKind.ReturnedGoods
+            : document.Kind == ReceiptDocumentKind.Sale
             ? await ((Func<Task<string>>)(async () => { string result = await Task.Run(() => store.PrepareReturnedGoodsPaper(document.SaleId));
                 // Returned-goods paper finishes its preparation step only on a fresh Ready. Any
                 // result other than Ready or Started prints a plain copy that does not record
@@ -487,13 +507,13 @@ public sealed partial class Pos01Page : ModalHostPage
             $"Total ${N(posting.Sale.Totals.Total)}\n{posting.Receipt.ReceiptTime:MM/dd/yyyy h:mm tt}\n\n",
             CommercialRecoveryRules.Describe(review));
         // Conflicting reviews are shown for investigation only and never resolved.
-        if (review.Result == CommercialReviewResult.Conflicting)
+        if (review.Result == CommercialReviewResult.Different)
         {
             await Message("Receipt needs investigation", message);
             return false;
         }
         bool confirmed = await DisplayAlertAsync("Review saved receipt", message,
-            review.Result == CommercialReviewResult.Equivalent ? "Confirm existing receipt"
+            review.Result == CommercialReviewResult.Matching ? "Confirm existing receipt"
             : correctPayments ? "Continue to payment review" : "Send saved receipt", "Keep for review");
         if (!confirmed) return false;
         using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
@@ -517,13 +537,13 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         string message = $"Close {review.Number}\n\n{CommercialRecoveryRules.Describe(review)}";
         // A conflicting close is reported and null is returned, so the register stays in review.
-        if (review.Result == CommercialReviewResult.Conflicting)
+        if (review.Result == CommercialReviewResult.Different)
         {
             await Message("Register needs investigation", message);
             return null;
         }
         bool confirmed = await DisplayAlertAsync("Review saved close", message,
-            review.Result == CommercialReviewResult.Equivalent ? "Confirm existing close" : "Enable saved close", "Keep for review");
+            review.Result == CommercialReviewResult.Matching ? "Confirm existing close" : "Enable saved close", "Keep for review");
         if (!confirmed) return null;
         using var resolutionTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
         return await Task.Run(() => recovery.ResolveCloseAsync(review, cashier.Id, resolutionTimeout.Token));
@@ -540,7 +560,7 @@ public sealed partial class Pos01Page : ModalHostPage
         decimal? starting;
         if (changeOpening)
         {
-            if (!await Authorize(PosOperation.EditRegister)) return false;
+            if (!await Authorize(PosOperation.CashOut)) return false;
             var opening = await PracticeOpeningPage.EnterAsync(this, store, stationNumber, cashier.Id);
             day = opening.Day; prior = opening.Summary; starting = opening.Day.StartingCash;
             await LoadPracticeDayAsync(day.Id);
@@ -603,11 +623,11 @@ public sealed partial class Pos01Page : ModalHostPage
             await Message("Starting Cash Amount", "Configure the sales database connection before opening the commercial register.");
             return;
         }
-        if (!await Authorize(PosOperation.EditRegister)) return;
+        if (!await Authorize(PosOperation.CashOut)) return;
         editing = true;
         try
         {
-            if (Commercial) await EnsureCommercialRegister(true);
+            if (Commercial) await EnsureCommercialRegisterAsync(true);
             else await EnsurePracticeRegister(true);
         }
         catch (Exception) { await Message("Starting cash unavailable", "The saved register could not be read. Its records were preserved."); }

@@ -88,7 +88,7 @@ async Task PrepareRestaurantAsync()
     }
     catch (Exception e)
     {
-        UiDiagnostics.Record("Restaurant preparation unavailable", exception: e);
+        UiDiagnostics.Record("Restaurant preparation unavailable", error: e);
         restaurantNotice = "Restaurant data could not be loaded. Select Tables to retry.";
     }
 }

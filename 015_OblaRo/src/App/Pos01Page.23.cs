@@ -1,6 +1,7 @@
 using OblaRo.Core;
 using OblaRo.Connection;
 using OblaRo.Storage;
+using OblaRo.Wpf;
 using System.Text.Json;
 
 namespace OblaRo.App;
@@ -178,13 +179,13 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         if ((new[] { "incrementRestaurantQty", "recallCenterCheck", "reprintCenterCheck", "splitRestaurantEvenly",
             "splitRestaurantItems", "splitRestaurantAmount", "combineRestaurantCheck", "moveRestaurantItems", "transferRestaurantGuest" }).Contains(type) &&
-            !await Authorize(PosOperation.RestaurantWorkflow)) return;
-        if (type == "releaseRestaurantTable" && !await Authorize(PosOperation.RestaurantWorkflow)) return;
+            !await Authorize(PosOperation.RestaurantOrder)) return;
+        if (type == "releaseRestaurantTable" && !await Authorize(PosOperation.RestaurantOrder)) return;
         // Continuing from the pay view needs the restaurant permission, while elsewhere sales
         // rights suffice.
-        if (type == "continueRestaurantOrder" && !await Authorize(restaurantView == "pay" ? PosOperation.RestaurantWorkflow : PosOperation.Sales)) return;
+        if (type == "continueRestaurantOrder" && !await Authorize(restaurantView == "pay" ? PosOperation.RestaurantOrder : PosOperation.RegisterReport)) return;
         // Only a deferred hold needs the pay-later right. A plain hold is not gated here.
-        if (type == "holdRestaurant" && message.Json("deferred", false) && !await Authorize(PosOperation.PaySaleLater)) return;
+        if (type == "holdRestaurant" && message.Json("deferred", false) && !await Authorize(PosOperation.SuspendRecall)) return;
         if ((new[] { "newgift", "giftinvoice",
             "cashpay",
             "cashcountpay",
@@ -195,10 +196,10 @@ public sealed partial class Pos01Page : ModalHostPage
             "finish",
             "sessionhistory",
             "savedreceipt",
-            "reprintsaved" }).Contains(type) && !await Authorize(PosOperation.CompleteSale)) return;
-        if (type == "invoice" && !await Authorize(PosOperation.CreateInvoice)) return;
-        if (type == "removeRestaurant" && !await Authorize(PosOperation.RemoveRestaurant)) return;
-        if (type == "restaurantSettings" || type == "saveRestaurantGratuityTaxes") { if (!await Authorize(PosOperation.ChangeSettings)) return; }
+            "reprintsaved" }).Contains(type) && !await Authorize(PosOperation.Payment)) return;
+        if (type == "invoice" && !await Authorize(PosOperation.PayAccount)) return;
+        if (type == "removeRestaurant" && !await Authorize(PosOperation.RestaurantOrder)) return;
+        if (type == "restaurantSettings" || type == "saveRestaurantGratuityTaxes") { if (!await Authorize(PosOperation.StationMaintenance)) return; }
         if (type == "cancelSale" && !await Authorize(PosOperation.CancelSale)) return;
         switch (type)
         {
@@ -502,7 +503,7 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         // Authorization is checked again here, so this method is gated even when called outside
         // the command handler.
-        if (!Restaurant || session is null || store is null || !await Authorize(PosOperation.ChangeSettings)) return;
+        if (!Restaurant || session is null || store is null || !await Authorize(PosOperation.StationMaintenance)) return;
         // Validation runs before anything is stored, so an invalid mask never reaches the store or
         // the session.
         RestaurantGratuity.Validate(new RestaurantGratuityPolicy(posInstallation.GratuityFeePercent, mask));

@@ -9,6 +9,7 @@ using Microsoft.Maui.Storage;
 using OblaRo.Connection;
 using OblaRo.Core;
 using OblaRo.Storage;
+using OblaRo.Wpf;
 
 namespace OblaRo.App;
 
@@ -111,9 +112,9 @@ public sealed partial class Pos01Page : ModalHostPage
         var tickets = RestaurantSplitPayments.Tickets(sale);
         var selected = tickets.FirstOrDefault(x => x.Number == split?.Selected);
         var cashBalanced = DualPricing.Due(sale, TenderKind.Cash);
-        var cardDue = DualPricing.Due(sale, TenderKind.Card);
+        var cardDue = DualPricing.Due(sale, TenderKind.Credit);
         var cash = RestaurantPaymentAmount(TenderKind.Cash);
-        var card = RestaurantPaymentAmount(TenderKind.Card);
+        var card = RestaurantPaymentAmount(TenderKind.Credit);
         // A card approval can remain uncertain, so unpaid and uncertain are separate safety states.
         var unpaid = sale.Header.Status is "Open" or "Tendering";
         // Collection is allowed only on an open or tendering sale with no uncertain card result.
@@ -175,7 +176,7 @@ public sealed partial class Pos01Page : ModalHostPage
     private async Task SubmitRestaurantPayment(string method)
     {
         if (!CurrentRestaurantPayment() || session is null) return;
-        var kind = method switch { "cash" => TenderKind.Cash, "card" => TenderKind.Card, _ => throw new ArgumentException("Choose Cash or Card.") };
+        var kind = method switch { "cash" => TenderKind.Cash, "card" => TenderKind.Credit, _ => throw new ArgumentException("Choose Cash or Card.") };
         if (posInstallation?.PaymentVisibility.Hidden(kind) ?? false) return;
         // While a card result is uncertain, no second collection is started for the same balance.
         if (RestaurantSplitPayments.HasUncertain(session.Current))
@@ -188,7 +189,7 @@ public sealed partial class Pos01Page : ModalHostPage
         buffer = ""; UpdateInput();
         // Card is charged for exactly the stated portion. Cash is entered instead as a whole
         // number of cents in the input buffer, so 12.34 becomes "1234".
-        if (kind == TenderKind.Card) await JalreraTender(kind, 0, amount);
+        if (kind == TenderKind.Credit) await JalreraTender(kind, 0, amount);
         // Cash collects the exact stated portion by entering it into the input buffer.
         else { buffer = (amount * 100).ToString("0", CultureInfo.InvariantCulture); UpdateInput(); await PracticeCash(null, false, true); }
         // The payment state is reset after collection because the collected payment changes the
@@ -253,6 +254,7 @@ public sealed partial class Pos01Page : ModalHostPage
     /// MAUI page and the visible branch is the real WebView first-paint path, but the session and
     /// store are immutable in-memory objects outside the POS application tree.
     /// </summary>
+#if WINDOWS
     internal static async Task VerifySaleShortcutPreview(Window owner, string folder)
     {
         // Both preview flags are required, so this check can never run in a normal register
@@ -260,8 +262,10 @@ public sealed partial class Pos01Page : ModalHostPage
         if (!Environment.GetCommandLineArgs().Contains("--product-list-preview") ||
             !Environment.GetCommandLineArgs().Contains("--sale-shortcut-layout-preview"))
             throw new InvalidOperationException("This check requires the isolated product preview route.");
+#if WINDOWS
         var nativeWindow = owner.Handler?.PlatformView as global::Microsoft.UI.Xaml.Window
             ?? throw new InvalidOperationException("The isolated window is unavailable.");
+#endif
         // The page, presenter and window size are captured so the finally block can restore the
         // window.
         var original = owner.Page; var presenter = nativeWindow.AppWindow.Presenter.Kind; var size = nativeWindow.AppWindow.Size;
@@ -275,9 +279,11 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             foreach (var fullscreen in new[] { false, true })
             {
+#if WINDOWS
                 nativeWindow.AppWindow.SetPresenter(fullscreen
                     ? global::Microsoft.UI.Windowing.AppWindowPresenterKind.FullScreen
                     : global::Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped);
+#endif
                 // Only the windowed case is resized, to a fixed 1024x768; full screen takes the
                 // monitor size.
                 if (!fullscreen) nativeWindow.AppWindow.Resize(new global::Windows.Graphics.SizeInt32(1024, 768));
@@ -374,7 +380,10 @@ public sealed partial class Pos01Page : ModalHostPage
             owner.Page = original; nativeWindow.AppWindow.SetPresenter(presenter);
             // The saved size is only restored for an overlapped window; a full-screen window keeps
             // the monitor size.
+#if WINDOWS
             if (presenter == global::Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped) nativeWindow.AppWindow.Resize(size);
+#endif
         }
     }
+#endif
 }

@@ -6,9 +6,11 @@ using OblaRo.Core;
 using OblaRo.Storage;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using WinPointer = Microsoft.UI.Xaml.Input.PointerEventHandler;
 using WinPointerArgs = Microsoft.UI.Xaml.Input.PointerRoutedEventArgs;
+#endif
 
 namespace OblaRo.App;
 
@@ -55,6 +57,7 @@ public sealed partial class Pos01Page : ModalHostPage
             await Task.Delay(50);
         }
         string? browserGeometry = null;
+#if WINDOWS
         var browser = page.saleBrowser;
         if (browser is not null)
         {
@@ -70,6 +73,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 browserGeometry = "Unavailable: " + ex.GetType().Name;
             }
         }
+#endif
         return new ShortcutPreviewObservation(stage, clock.Elapsed.TotalMilliseconds, sawReady,
             sawPainted, measured, sawWeb && page.saleWeb is null, history, latest, browserGeometry);
     }
@@ -217,8 +221,10 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         async Task CaptureCheckpoint(int lines)
         {
+#if WINDOWS
             await AgeVerificationPreviewPage.CaptureElement((UIElement)page.Handler!.PlatformView!,
                 output, "sale-" + lines + "-lines.png");
+#endif
         }
         void Check(bool condition, string description)
         {
@@ -371,8 +377,10 @@ public sealed partial class Pos01Page : ModalHostPage
             }
             for (int i = 0; i < 20 && (ProductThumbnailCache.PendingCount != 0 || ProductThumbnailCache.ActiveDecoders != 0); ++i) await Task.Delay(100);
             Check(ProductThumbnailCache.PendingCount == 0 && ProductThumbnailCache.ActiveDecoders == 0, "Thumbnail work settled after combined workload");
+#if WINDOWS
             await AgeVerificationPreviewPage.CaptureElement((UIElement)page.Handler!.PlatformView!,
                 output, "sale-500-products.png");
+#endif
             await EnterStage("complete");
             var sorted = inserts.OrderBy(value => value).ToArray();
             await File.WriteAllTextAsync(Path.Combine(output, "results.json"),
@@ -429,10 +437,13 @@ public sealed partial class Pos01Page : ModalHostPage
 
     void BindScanFocus()
     {
+#if WINDOWS
         var surface = keyboardRoot;
         if (surface is null) return;
+#endif
         scanFocusEntry = codeEntry;
         if (scanFocusEntry is not null) scanFocusEntry.Unfocused += ScanInputUnfocused;
+#if WINDOWS
         surface.AddHandler(UIElement.PointerPressedEvent, new WinPointer(ScanPointerPressed), true);
         surface.AddHandler(UIElement.PointerReleasedEvent, new WinPointer(ScanPointerFinished), true);
         surface.AddHandler(UIElement.PointerCanceledEvent, new WinPointer(ScanPointerFinished), true);
@@ -442,22 +453,27 @@ public sealed partial class Pos01Page : ModalHostPage
             scanFocusWindow = window;
             window.Activated += ScanWindowActivated;
         }
+#endif
     }
 
     void UnbindScanFocus()
     {
         if (scanFocusEntry is not null) scanFocusEntry.Unfocused -= ScanInputUnfocused;
         scanFocusEntry = null;
+#if WINDOWS
         var surface = keyboardRoot;
         if (surface is not null)
         {
+#if WINDOWS
             surface.RemoveHandler(UIElement.PointerPressedEvent, new WinPointer(ScanPointerPressed));
             surface.RemoveHandler(UIElement.PointerReleasedEvent, new WinPointer(ScanPointerFinished));
             surface.RemoveHandler(UIElement.PointerCanceledEvent, new WinPointer(ScanPointerFinished));
             surface.RemoveHandler(UIElement.TappedEvent, new Microsoft.UI.Xaml.Input.TappedEventHandler(ScanSurfaceTapped));
+#endif
         }
         if (scanFocusWindow is not null) scanFocusWindow.Activated -= ScanWindowActivated;
         scanFocusWindow = null;
+#endif
     }
 
     void ScanInputUnfocused(object? sender, FocusEventArgs args)
@@ -465,29 +481,37 @@ public sealed partial class Pos01Page : ModalHostPage
         if (!productListOpen) FocusCode();
     }
 
+#if WINDOWS
     void ScanPointerPressed(object sender, WinPointerArgs args)
     {
         scanPointerDown = true;
     }
+#endif
 
+#if WINDOWS
     void ScanPointerFinished(object sender, WinPointerArgs args)
     {
         scanPointerDown = false;
         if (!productListOpen) FocusCode();
     }
+#endif
 
+#if WINDOWS
     void ScanSurfaceTapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs args)
     {
         scanPointerDown = false;
         if (!productListOpen) FocusCode();
     }
+#endif
 
+#if WINDOWS
     void ScanWindowActivated(object sender, Microsoft.UI.Xaml.WindowActivatedEventArgs args)
     {
         scanWindowActive = args.WindowActivationState != Microsoft.UI.Xaml.WindowActivationState.Deactivated;
         scanPointerDown = false;
         if (scanWindowActive) FocusCode();
     }
+#endif
 
     bool CanFocusCode()
         => !Kiosk && active && !editing && !loading && !IsModalOpen && IsWorkingSceneEnabled && scanWindowActive

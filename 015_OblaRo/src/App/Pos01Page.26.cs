@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using OblaRo.Connection;
 using OblaRo.Core;
 using OblaRo.Storage;
+using OblaRo.Wpf;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
@@ -88,7 +89,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 command switch
                 {
                     PosScannerCommand.Enable => "Scanner enable sent · Check the device status",
-                    PosScannerCommand.Pause => "Scanner pause sent · Manual item entry remains available",
+                    PosScannerCommand.Disable => "Scanner pause sent · Manual item entry remains available",
                     _ => "Scanner reset sent · Startup continues in the background"
                 },
                 false);
@@ -147,7 +148,7 @@ public sealed partial class Pos01Page : ModalHostPage
             return;
         }
         // Changing station devices needs the same authorization as closing the station.
-        if (!await Authorize(PosOperation.CloseStation))
+        if (!await Authorize(PosOperation.ClosePos))
         {
             return;
         }
@@ -385,7 +386,7 @@ public sealed partial class Pos01Page : ModalHostPage
             return new StationHealth("Not configured", "Set the terminal connection in Station / devices > Pinpad.", StationHealthTone.Neutral);
         }
         var answer = await StationDeviceProbeWorker.RunAsync(indicator.Request!, timeout.Token);
-        return answer.Health ?? new StationHealth(answer.Passed ? "Responding" : "No response", answer.Message, answer.Passed ? StationHealthTone.Success : StationHealthTone.Warning);
+        return answer.Health ?? new StationHealth(answer.Passed ? "Responding" : "No response", answer.Message, answer.Passed ? StationHealthTone.Good : StationHealthTone.Warning);
     }
 
     private void SetStationHealth(int index, StationHealth state)
@@ -415,7 +416,7 @@ public sealed partial class Pos01Page : ModalHostPage
         // fault from a printer that was replaced is ignored.
         if (RawReceiptDevice.LastFault is { Printer: var printer } fault && printer == posInstallation?.ReceiptPrinter?.Name)
         {
-            SetStationHealth(2, new StationHealth("Print error", fault.Detail, StationHealthTone.Failure));
+            SetStationHealth(2, new StationHealth("Print error", fault.Detail, StationHealthTone.Error));
         }
         else if (printerQueueHealth != null)
         {
@@ -471,7 +472,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         catch
         {
-            SetStationHealth(6, new StationHealth("Unavailable", "Fingerprint status could not be checked. Verify station settings and the DigitalPersona driver. Sales can continue.", StationHealthTone.Failure));
+            SetStationHealth(6, new StationHealth("Unavailable", "Fingerprint status could not be checked. Verify station settings and the DigitalPersona driver. Sales can continue.", StationHealthTone.Error));
         }
         finally
         {
@@ -498,7 +499,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 sync = sync with { Text = "Check setup", Tone = StationHealthTone.Warning };
             }
             else if (deviceEditStatus.Length > 0 && !deviceEditStatus.StartsWith("Device settings applied", StringComparison.Ordinal)
-                && sync.Tone is not StationHealthTone.Warning and not StationHealthTone.Failure)
+                && sync.Tone is not StationHealthTone.Warning and not StationHealthTone.Error)
             {
                 sync = sync with { Text = "Pending", Tone = StationHealthTone.Warning };
             }
@@ -559,7 +560,7 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             syncNoticeButton.Caption = "Sync: " + sync.Text + "\nTap for details";
             syncNoticeButton.IsVisible = visible;
-            var tone = sync.Tone == StationHealthTone.Failure ? "red" : "gold";
+            var tone = sync.Tone == StationHealthTone.Error ? "red" : "gold";
             syncNoticeButton.RebindPalette(tone, appearance.ColorsFor(tone), Preferences.Default.Get("design-soft-buttons", true), Preferences.Default.Get("pos-center-light", appearance.LoginColors));
             SemanticProperties.SetDescription(syncNoticeButton, "Synchronization: " + sync.Text + ". Show problem and recovery options.");
         }
@@ -728,6 +729,7 @@ public sealed partial class Pos01Page : ModalHostPage
 
     private void KioskWebHandlerChanged(object? sender, EventArgs e)
     {
+#if WINDOWS
         if (kioskWeb?.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.WebView2 view)
         {
             // The WebView2 is forced to a light theme with a dark opaque background so no default
@@ -735,5 +737,6 @@ public sealed partial class Pos01Page : ModalHostPage
             view.RequestedTheme = Microsoft.UI.Xaml.ElementTheme.Light;
             view.DefaultBackgroundColor = Windows.UI.Color.FromArgb(255, 7, 24, 36);
         }
+#endif
     }
 }

@@ -10,8 +10,10 @@ using Microsoft.Maui.Graphics;
 using OblaRo.Core;
 public sealed partial class Pos01Page : ModalHostPage
 {
+#if WINDOWS
     struct SaleLayoutProbe{public Pos01Page page;public Microsoft.UI.Xaml.UIElement root;}
     struct LayoutScope{public Microsoft.UI.Xaml.UIElement? nativeRoot;}
+#endif
     struct CheckList{public List<object> checks;public bool passed;}
 
     /// <summary>
@@ -49,6 +51,7 @@ public sealed partial class Pos01Page : ModalHostPage
     /// Throws on the first layout rule that fails. Bounds are taken relative to the native root,
     /// and most checks allow one pixel of slack for rounding.
     /// </summary>
+#if WINDOWS
     static void VerifySaleLayout(ref SaleLayoutProbe a)
     {
         // The root's children 1 and 2 are taken to be the cart workspace and the footer.
@@ -61,18 +64,24 @@ public sealed partial class Pos01Page : ModalHostPage
         foreach(var button in buttons.Where(x=>x.Caption is"Cash"or"Enter"))
         {
             var label=DescendantViews(button).OfType<Label>().Single();
+#if WINDOWS
             var native=(Microsoft.UI.Xaml.Controls.TextBlock)label.Handler!.PlatformView!;
+#endif
             // A copy of the caption with the same font, measured with no width limit, gives the
             // width the text needs on one line. Comparing it with the real width finds clipping or
             // ellipsis.
+#if WINDOWS
             var unconstrained=new Microsoft.UI.Xaml.Controls.TextBlock{Text=native.Text,FontFamily=native.FontFamily,FontSize=native.FontSize,FontWeight=native.FontWeight};
             unconstrained.Measure(new(double.PositiveInfinity,double.PositiveInfinity));
             bool overflow=native.ActualWidth+1<unconstrained.DesiredSize.Width;
+#endif
             var labelRect=NativeBounds(label,ref a);var buttonRect=NativeBounds(button,ref a);
             // The caption is also checked for running past the right edge of its button, which the
             // width test alone would miss.
             bool escapes=labelRect.Right>buttonRect.Right+1;
+#if WINDOWS
             if(overflow||escapes||(button.Caption=="Enter"&&native.TextWrapping!=Microsoft.UI.Xaml.TextWrapping.NoWrap))throw new Exception($"Cash/keypad caption must fit completely on one line: {button.Caption}, available {native.ActualWidth}, needed {unconstrained.DesiredSize.Width}");
+#endif
         }
         if(cart.Bottom>footer.Top+1||footer.Bottom>a.page.Height+1)throw new Exception("Workspace overlaps footer");
         foreach(var button in DescendantViews(a.page.normalRight).OfType<GlossyButton>().Where(x=>x.Caption is"00"or"0"or"Enter"or"Point Reward"or"On Account"or"ORDER"))
@@ -96,10 +105,12 @@ public sealed partial class Pos01Page : ModalHostPage
             if(sideHeadings.Length!=4)throw new Exception("Both table and summary must have single-line Cash/Credit headings");
             foreach(var heading in sideHeadings)
             {
+#if WINDOWS
                 var native=(Microsoft.UI.Xaml.Controls.TextBlock)heading.Handler!.PlatformView!;
                 var unconstrained=new Microsoft.UI.Xaml.Controls.TextBlock{Text=native.Text,FontFamily=native.FontFamily,FontSize=native.FontSize,FontWeight=native.FontWeight};
                 unconstrained.Measure(new(double.PositiveInfinity,double.PositiveInfinity));
                 if(native.ActualWidth+1<unconstrained.DesiredSize.Width||native.TextWrapping!=Microsoft.UI.Xaml.TextWrapping.NoWrap)throw new Exception($"Total heading must fit completely on one line: {heading.Text}, available {native.ActualWidth}, needed {unconstrained.DesiredSize.Width}");
+#endif
             }
             // Only row-0 header labels placed straight in a Grid are taken. Columns 7 and 8 must
             // exist, or First throws.
@@ -127,12 +138,14 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             // Single-column mode: the price, total and quantity headings, plus header columns 6
             // and 7, are checked. Only QTY may use an alignment other than End.
+#if WINDOWS
             foreach(var column in DescendantViews(a.page.root).OfType<Label>().Where(x=>x.Text is"PRICE"or"TOTAL"or"QTY").Concat(DescendantViews(a.page.cartTable).OfType<Label>().Where(x=>x.Parent is Grid&&Grid.GetRow(x)==0&&Grid.GetColumn(x)is>=6 and<=7)))
             {
                 if(column.Text!="QTY"&&column.HorizontalTextAlignment!=TextAlignment.End)throw new Exception("Standard price/total values and headings must align to the right");
                 var native=(Microsoft.UI.Xaml.Controls.TextBlock)column.Handler!.PlatformView!;var unconstrained=new Microsoft.UI.Xaml.Controls.TextBlock{Text=native.Text,FontFamily=native.FontFamily,FontSize=native.FontSize,FontWeight=native.FontWeight};unconstrained.Measure(new(double.PositiveInfinity,double.PositiveInfinity));
                 if(native.ActualWidth+1<unconstrained.DesiredSize.Width)throw new Exception($"Standard quantity/price/total must remain readable: {column.Text}, available {native.ActualWidth}, needed {unconstrained.DesiredSize.Width}");
             }
+#endif
         }
         // The station status panel must not be on the sale screen, neither as a field nor anywhere
         // in the tree.
@@ -140,37 +153,48 @@ public sealed partial class Pos01Page : ModalHostPage
     }
     static Rect NativeBounds(View view,ref SaleLayoutProbe a)
     {
+#if WINDOWS
         var native=(Microsoft.UI.Xaml.FrameworkElement)view.Handler!.PlatformView!;
+#endif
         // The element's origin is mapped into root coordinates. Size is ActualWidth/ActualHeight,
         // which reads zero before layout.
+#if WINDOWS
         var location=native.TransformToVisual(a.root).TransformPoint(new());
         return new(location.X,location.Y,native.ActualWidth,native.ActualHeight);
+#else
+        return default!;
+#endif
     }
+#endif
 
     internal static IEnumerable<View> DescendantViews(IVisualTreeElement parent)
     {
         foreach(var child in parent.GetVisualChildren())
         {if(child is View view)yield return view;foreach(var nested in DescendantViews(child))yield return nested;}
     }
+#if WINDOWS
     static Rect LabelBounds(Label label,ref SaleLayoutProbe a)
     {
         // Adds the label's MAUI position to its parent's native origin, so the parent must have a
         // native view.
         var parent=NativeBounds((View)label.Parent!,ref a);return new(parent.X+label.X,parent.Y+label.Y,label.Width,label.Height);
     }
+#endif
     bool HasPendingEwic() => OblaRo.Core.EwicPayments.Pending(session.Current) is not null;
     async Task CancelPendingEwicReviewAsync()
     {
         var pending=OblaRo.Core.EwicPayments.Pending(session.Current);
         // Only a review still open is cancelled. A pending payment in any other state is left as
         // it is.
-        if(pending?.State==EwicPaymentState.ReviewOpen)await session.CancelEwicReviewAsync(pending.Id);
+        if(pending?.State==EwicPaymentState.Authorized)await session.CancelEwicReviewAsync(pending.Id);
     }
 
+#if WINDOWS
     static object? DescribeLayout(VisualElement? view,ref LayoutScope a)
     {
         if(view is null)return null;
         object? native=null;
+#if WINDOWS
         if(view.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement element)
         {
             double? x=null,y=null;
@@ -181,11 +205,13 @@ public sealed partial class Pos01Page : ModalHostPage
                 }
             native=new{X=x,Y=y,ActualWidth=element.ActualWidth,ActualHeight=element.ActualHeight,DesiredWidth=element.DesiredSize.Width,DesiredHeight=element.DesiredSize.Height};
         }
+#endif
         return new{X=view.X,Y=view.Y,Width=view.Width,Height=view.Height,
             WidthRequest=view.WidthRequest,HeightRequest=view.HeightRequest,
             IsVisible=view.IsVisible,
             Native=native};
     }
+#endif
 
     internal static IEnumerable<IVisualTreeElement> VisualTree(IVisualTreeElement view)
     {
@@ -235,6 +261,7 @@ public sealed partial class Pos01Page : ModalHostPage
         a.passed&=value;
     }
     internal static double? FiniteOrNull(double value) => double.IsFinite(value)?value:null;
+#if WINDOWS
     object? DescribeView(VisualElement? view)
     {
         if(view is null)return null;var element=view.Handler?.PlatformView as Microsoft.UI.Xaml.FrameworkElement;object? native=null;
@@ -254,4 +281,5 @@ public sealed partial class Pos01Page : ModalHostPage
         // Non-finite values turn into null so the description can be serialized.
         return new{Type=view.GetType().Name,X=FiniteOrNull(view.X),Y=FiniteOrNull(view.Y),Width=FiniteOrNull(view.Width),Height=FiniteOrNull(view.Height),WidthRequest=FiniteOrNull(view.WidthRequest),IsVisible=view.IsVisible,Columns=columns,ColumnSpacing=spacing is double s?FiniteOrNull(s):null,Native=native};
     }
+#endif
 }

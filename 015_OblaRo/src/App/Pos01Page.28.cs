@@ -19,6 +19,9 @@ public sealed partial class Pos01Page : ModalHostPage
     /// Records a check name only after it passes, so the audit list holds only the checks that
     /// succeeded before the first failure.
     /// </summary>
+    /// <summary>The checks of one scale-scope audit that passed so far.</summary>
+    private struct ScaleSurface { public List<string> checks; }
+
     private static void Check(bool condition, string name, ref ScaleSurface audit)
     {
         if (!condition)
@@ -179,6 +182,8 @@ public sealed partial class Pos01Page : ModalHostPage
 
     private sealed record CartScreenControl(string Name, Rect Bounds, bool Visible, bool WithinAncestors);
 
+    // Repeat of CartScreenMeasurement in Pos01Page.29.cs (the copy built); kept out of the build.
+#if REPEATED_COPY
     private sealed partial record CartScreenMeasurement(
         Rect Page, Rect Main, Rect Right, Rect RightStage, Rect Footer, Rect Status,
         Rect StatusInner, Rect BalanceFrame, Rect BalanceInner,
@@ -191,5 +196,6 @@ public sealed partial class Pos01Page : ModalHostPage
         CartScreenControl Notice,
         CartScreenControl NoticeAction,
         IReadOnlyList<CartScreenControl> NoticeText);
+#endif
 
 }

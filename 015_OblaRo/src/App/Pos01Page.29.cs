@@ -1,11 +1,9 @@
 using System.Collections.Generic;
-using OblaRo.Core.Services;
-using OblaRo.Core.Utility;
-using OblaRo.Sync.Models;
-using OblaRo.Sync.Services;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Windows.System;
+#endif
 
 namespace OblaRo.App;
 
@@ -15,7 +13,7 @@ public partial class Pos01Page : ModalHostPage
     /// Snapshot of the checkout screen's measured regions, taken together so sizes of the page,
     /// status and balance areas, footer and notice can be compared in one place.
     /// </summary>
-    private sealed record CartScreenMeasurement(
+    private sealed partial record CartScreenMeasurement(
         Rect Page,
         Rect Main,
         Rect Right,
@@ -40,7 +38,7 @@ public partial class Pos01Page : ModalHostPage
     /// managed ones side by side, plus the managed, viewport-child and native container chains, so
     /// a gap below the last row can be traced to the layer that adds it.
     /// </summary>
-    private sealed record CartInsetMeasurement(
+    private sealed partial record CartInsetMeasurement(
         Rect Row,
         Rect Viewport,
         Rect? Authorization,

@@ -35,7 +35,7 @@ public sealed partial class Pos01Page : ModalHostPage
             Status("Configure the sales database connection before charging customer accounts.", false);
             return;
         }
-        if (session.Current.Header.TransactionType != TransactionType.Invoice || !session.Current.Lines.Any(x => x.Borrador == 0))
+        if (session.Current.Header.TransactionType != TransactionType.Sale || !session.Current.Lines.Any(x => x.Borrador == 0))
         {
             Status("On Account is available for a sale with items.", false);
             return;
@@ -120,10 +120,12 @@ public sealed partial class Pos01Page : ModalHostPage
         }
     }
 
+#if WINDOWS
     private void ActivityPointer(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs args)
     {
         RecordActivity();
     }
+#endif
     #region À LA CARTE BROWSER
 
     private bool alaCarteOpen => alaCarte.Open;

@@ -1,4 +1,3 @@
-using OblaRo.Galaxy.Components;
 using Microsoft.Maui.Graphics;
 
 namespace OblaRo.App

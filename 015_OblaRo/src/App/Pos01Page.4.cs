@@ -2,10 +2,12 @@ using System.Text.Json;
 using OblaRo.Connection;
 using OblaRo.Core;
 using OblaRo.Storage;
+#if WINDOWS
 using Microsoft.UI.Windowing;
 using DependencyObject = Microsoft.UI.Xaml.DependencyObject;
 using FrameworkElement = Microsoft.UI.Xaml.FrameworkElement;
 using UIElement = Microsoft.UI.Xaml.UIElement;
+#endif
 
 namespace OblaRo.App;
 
@@ -20,11 +22,15 @@ public sealed partial class Pos01Page : ModalHostPage
         Page original=owner.Page;
         // The native WinUI window is required for presenter and size changes; without a handler
         // the check cannot run.
+#if WINDOWS
         var nativeWindow=owner.Handler?.PlatformView as Microsoft.UI.Xaml.Window ?? throw new InvalidOperationException("The preview window is not ready.");
+#endif
         // Presenter kind and size are saved here so the finally block can put the window back as
         // it was.
+#if WINDOWS
         var originalPresenter=nativeWindow.AppWindow.Presenter.Kind;
         var originalSize=nativeWindow.AppWindow.Size;
+#endif
         var checks=new List<string>(); var measurements=new List<object>(); var screenMeasurements=new List<object>();
         var json=new JsonSerializerOptions { WriteIndented=true };
         string stage="starting"; string? failedCheck=null;
@@ -40,12 +46,12 @@ public sealed partial class Pos01Page : ModalHostPage
                     // A fresh page with a synthetic cashier is built for each scenario, so no
                     // state carries over from the previous cart size.
                     var page=new Pos01Page(new CashierIdentity(1,"SYNTHETIC",0),1,"cart-inset-only",()=>{}){layoutPreview=true};
-                    page.stationHealth[0]=new("Online","Synthetic internet state",StationHealthTone.Online);
-                    page.stationHealth[1]=new("Active","Synthetic synchronization state",StationHealthTone.Online);
-                    page.stationHealth[2]=new("No paper","Synthetic printer state",StationHealthTone.Offline);
-                    page.stationHealth[4]=new("Disconnected","Synthetic scanner state",StationHealthTone.Offline);
-                    page.stationHealth[5]=new("Connected","Synthetic scale state",StationHealthTone.Online);
-                    page.stationHealth[6]=new("Unavailable","Synthetic fingerprint state",StationHealthTone.Offline);
+                    page.stationHealth[0]=new("Online","Synthetic internet state",StationHealthTone.Good);
+                    page.stationHealth[1]=new("Active","Synthetic synchronization state",StationHealthTone.Good);
+                    page.stationHealth[2]=new("No paper","Synthetic printer state",StationHealthTone.Error);
+                    page.stationHealth[4]=new("Disconnected","Synthetic scanner state",StationHealthTone.Error);
+                    page.stationHealth[5]=new("Connected","Synthetic scale state",StationHealthTone.Good);
+                    page.stationHealth[6]=new("Unavailable","Synthetic fingerprint state",StationHealthTone.Error);
                     var authorization=new DateTimeOffset(2026,09,24,12,0,0,TimeSpan.FromHours(-4));
                     // Lines alternate FOOD and DRINK by index parity and get codes SYNTH-0001,
                     // SYNTH-0002 and so on, so each row can be identified in screenshots.
@@ -53,10 +59,14 @@ public sealed partial class Pos01Page : ModalHostPage
                     // Selecting the last line makes the first scroll target the cart bottom.
                     page.session=new(new AgePreviewStore(snapshot),snapshot);page.selectedLine=count;
                     owner.Page=page;
+#if WINDOWS
                     nativeWindow.AppWindow.SetPresenter(fullscreen?AppWindowPresenterKind.FullScreen:AppWindowPresenterKind.Overlapped);
+#endif
                     // Resize only applies to the overlapped presenter; fullscreen takes the screen
                     // size.
+#if WINDOWS
                     if(!fullscreen)nativeWindow.AppWindow.Resize(new(1024,768));
+#endif
                     // The delay lets the layout settle before rows are measured. Input is blocked
                     // and the keyboard unbound so nothing typed can change the synthetic sale
                     // during the checks.
@@ -113,8 +123,10 @@ public sealed partial class Pos01Page : ModalHostPage
                         page.ScrollToSelected(false);
                         await WaitForPosition(count,"checkout-notice-dismissed",true);
                     }
+#if WINDOWS
                     if(count==500)
                         await AgeVerificationPreviewPage.CaptureElement((UIElement)page.Handler!.PlatformView!,folder,"cart-bottom-"+sizeName+"-500.png");
+#endif
                     page.active=false;
                 }
             }
@@ -134,16 +146,22 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             // Always restores the owner page and presenter, even after a failure.
             owner.Page=original;
+#if WINDOWS
             nativeWindow.AppWindow.SetPresenter(originalPresenter);
+#endif
             // The saved size is reapplied only when the window started overlapped; a fullscreen
             // window gets its size from the presenter.
+#if WINDOWS
             if(originalPresenter==AppWindowPresenterKind.Overlapped)nativeWindow.AppWindow.Resize(originalSize);
+#endif
         }
     }
 
     private static CartScreenMeasurement MeasureCartScreen(Pos01Page page)
     {
+#if WINDOWS
         var nativeRoot=page.Handler?.PlatformView as FrameworkElement ?? throw new InvalidOperationException("The native POS page is unavailable.");
+#endif
         var bodyGrid=(View)((Layout)page.root).Children[1];
         var sideBorder=(Border)((Layout)page.root).Children[2];
         var rightGrid=page.normalRight ?? throw new InvalidOperationException("The payment controls are unavailable.");
@@ -164,17 +182,24 @@ public sealed partial class Pos01Page : ModalHostPage
         var balanceFrameBorder=FindBorder(balance);
         // Only the six last-row keypad and payment buttons are selected, matched by caption.
         var buttons=Descendants(rightGrid).OfType<GlossyButton>().Where(button=>button.Caption is "00" or "0" or "Enter" or "Point Reward" or "On Account" or "ORDER").ToArray();
+#if WINDOWS
         var page_=new Rect(0,0,nativeRoot.ActualWidth,nativeRoot.ActualHeight);
+#endif
         var main=ScreenBounds(bodyGrid);var right=ScreenBounds(rightGrid);var stage=ScreenBounds(rightStage);
         var cart=ScreenBounds(sideBorder);
         var balanceFrame=ScreenBounds(balanceFrameBorder);
         // A panel counts as visible only if the MAUI view and its native element both have size,
         // opacity, visibility and enabled state, and no native ancestor clips it out.
+#if WINDOWS
         bool panelsVisible=new View[]{bodyGrid,rightGrid,rightStage,sideBorder,balanceFrameBorder}.All(view=>view.Width>0 && view.Height>0 && view.Opacity>0 && view.IsVisible && view.IsEnabled && ScreenBounds(view)!=Rect.Zero && view.Handler?.PlatformView is FrameworkElement element && element.ActualWidth>0 && element.ActualHeight>0 && element.Visibility==Microsoft.UI.Xaml.Visibility.Visible && element.Opacity>0 && (element is not Microsoft.UI.Xaml.Controls.Control control || control.IsEnabled) && WithinAncestors(element));
         var checkoutNotice=page.checkoutNotice is{IsVisible:true}?MeasureControl(page.checkoutNotice,"Checkout notice"):null;
         var checkoutAction=page.checkoutNotice is{IsVisible:true}?page.checkoutAction is null?null:MeasureControl(page.checkoutAction,page.checkoutAction.Caption):null;
         return new(page_,main,right,stage,cart,Rect.Zero,Rect.Zero,balanceFrame,CartScreenRectangle(balanceFrameBorder),
             panelsVisible,new[]{MeasureControl(balanceTitle,balanceTitle.Text),MeasureControl(balance,balance.Text)},Array.Empty<CartScreenControl>(),buttons.Select(button=>MeasureControl(button,button.Caption)).ToArray(),buttons.SelectMany(button=>Descendants(button).OfType<Label>().Cast<VisualElement>()).Select((view,index)=>MeasureControl(view,view.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBlock text?text.Text:"Button/payment text "+index)).ToArray(),Descendants(sideBorder).OfType<Label>().Cast<VisualElement>().Select((view,index)=>MeasureControl(view,view.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBlock text?text.Text:"Summary/footer text "+index)).ToArray(),checkoutNotice,checkoutAction,page.checkoutNotice is{IsVisible:true}?Descendants(page.checkoutNotice).OfType<Label>().Cast<VisualElement>().Select((view,index)=>MeasureControl(view,view.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBlock text?text.Text:"Checkout notice text "+index)).ToArray():Array.Empty<CartScreenControl>());
+#else
+        return default!;
+#endif
+#if WINDOWS
         CartScreenControl? MeasureControl(VisualElement view,string name){
             // Returns null when the control has no native element, so a missing handler shows up
             // as a failed check and not as an exception.
@@ -184,6 +209,7 @@ public sealed partial class Pos01Page : ModalHostPage
             // element is a Control.
             return new(name,visible,within,ScreenBounds(view),element.DesiredSize.Height,element.ActualHeight,element.Margin.Top+(element is Microsoft.UI.Xaml.Controls.Control padded?padded.Padding.Top+padded.Padding.Bottom:0)+element.Margin.Bottom,ClipBounds(element));
         }
+#endif
     }
 
     /// <summary>
@@ -210,7 +236,9 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         // Returns null instead of throwing when the page, the scroll view or the target row has no
         // native view yet, so callers must handle a missing measurement.
+#if WINDOWS
         if(page.Handler?.PlatformView is not UIElement nativeRoot || page.cartScroll.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.ScrollViewer nativeScroll || !page.swipeRows.TryGetValue(target,out var row) || row.Handler?.PlatformView is not FrameworkElement nativeRow)return null;
+#endif
 
         var layout=new List<CartInsetAncestor>();var nativeAncestors=new List<CartInsetNativeAncestor>();
         Border? sideBorder=null;int sequence=0;
@@ -219,31 +247,40 @@ public sealed partial class Pos01Page : ModalHostPage
         // measured.
         for(Element? element=page.cartScroll;element is not null;element=element.Parent)
         {
+#if WINDOWS
             var measurement=MeasureLayoutElement(element,sequence++,nativeRoot);
             if(measurement is not null)layout.Add(measurement);
+#endif
             sideBorder??=element as Border;
             if(element==page)break;
         }
+#if WINDOWS
         if(sideBorder?.Handler?.PlatformView is not FrameworkElement nativeSideBorder)return null;
         var sideFrame=MeasureNative(nativeSideBorder,nativeRoot);
+#endif
         double strokeInset=sideBorder.StrokeThickness;
         // Inner frame = outer frame minus the stroke on each side minus padding; with a 2-unit
         // stroke and 8-unit padding, a 300-wide frame leaves 300-4-16=280. Width and height are
         // clamped at zero so a collapsed border never gives a negative rectangle.
+#if WINDOWS
         var sideFrameInner=new Rect(sideFrame.X+strokeInset+sideBorder.Padding.Left,sideFrame.Y+strokeInset+sideBorder.Padding.Top,Math.Max(0,sideFrame.Width-(2*strokeInset)-sideBorder.Padding.HorizontalThickness),Math.Max(0,sideFrame.Height-(2*strokeInset)-sideBorder.Padding.VerticalThickness));
+#endif
         var scrollParentAncestors=new List<CartInsetAncestor>();
         if(page.cartScroll.Parent is IVisualTreeElement scrollParent)
         {
             int scrollParentSequence=0;
             foreach(var element in scrollParent.GetVisualChildren().OfType<Element>())
             {
+#if WINDOWS
                 var measurement=MeasureLayoutElement(element,scrollParentSequence++,nativeRoot);
                 if(measurement is not null)scrollParentAncestors.Add(measurement);
+#endif
             }
         }
         sequence=0;
         // Native parents are numbered even when they are not FrameworkElements, so sequence
         // numbers keep their tree depth. The walk ends at the page's native root.
+#if WINDOWS
         for(DependencyObject? element=nativeScroll;element is not null;element=Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(element))
         {
             if(element is FrameworkElement frameworkElement)
@@ -262,17 +299,24 @@ public sealed partial class Pos01Page : ModalHostPage
             sequence++;
             if(element==nativeRoot)break;
         }
+#endif
         // Falls back to the ScrollViewer itself when no ScrollContentPresenter is found in its
         // native tree.
+#if WINDOWS
         var presenter=NativeDescendants(nativeScroll).OfType<FrameworkElement>().FirstOrDefault(view=>view.GetType().Name=="ScrollContentPresenter")??nativeScroll;
         var nativeRowBounds=MeasureNative(nativeRow,nativeRoot);
         var presenterBounds=MeasureNative(presenter,nativeRoot);
+#endif
         // Intersects the scroll presenter with the border's inner rectangle so the bottom gap is
         // measured against what is actually visible, not against content that the border clips.
+#if WINDOWS
         double clippedLeft=Math.Max(presenterBounds.Left,sideFrameInner.Left),clippedTop=Math.Max(presenterBounds.Top,sideFrameInner.Top),clippedRight=Math.Min(presenterBounds.Right,sideFrameInner.Right),clippedBottom=Math.Min(presenterBounds.Bottom,sideFrameInner.Bottom);
         var clippedPresenter=new Rect(clippedLeft,clippedTop,Math.Max(0,clippedRight-clippedLeft),Math.Max(0,clippedBottom-clippedTop));
         FrameworkElement? authorizationLabel=LogicalDescendants(row).OfType<Label>().Cast<VisualElement>().FirstOrDefault(label=>SemanticProperties.GetDescription(label)=="Item manager authorization date")?.Handler?.PlatformView as FrameworkElement;
         return new(nativeRowBounds,presenterBounds,authorizationLabel is null?null:MeasureNative(authorizationLabel,nativeRoot),presenterBounds.Bottom-nativeRowBounds.Bottom,row.Height,nativeScroll.ViewportHeight,nativeScroll.ExtentHeight,nativeScroll.ScrollableHeight,nativeScroll.VerticalOffset,page.cartScroll.ScrollY,((VisualElement)page.cartScroll).Height,page.cartScroll.ContentSize.Height,((VisualElement)page.cartTable).Height,page.CartContentHeight,((VisualElement)page.cartBeforeSpace).HeightRequest,((VisualElement)page.cartAfterSpace).HeightRequest,page.swipeRows.Count,presenter.GetType().Name,sideFrame,sideFrameInner,clippedPresenter,clippedPresenter.Bottom-nativeRowBounds.Bottom,layout,scrollParentAncestors,nativeAncestors);
+#else
+        return default!;
+#endif
     }
 
     /// <summary>

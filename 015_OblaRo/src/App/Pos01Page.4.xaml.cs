@@ -1,14 +1,11 @@
-using OblaRo.App.Features.Kitchen;
-using OblaRo.App.Features.Layout;
-using OblaRo.App.Features.Sync;
-using OblaRo.App.Navigation;
 using OblaRo.Connection;
 using OblaRo.Core;
-using OblaRo.Core.Models;
 using OblaRo.Kitchen;
 using OblaRo.Storage;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Dispatching;
+#endif
 
 namespace OblaRo.App;
 
@@ -74,8 +71,10 @@ public sealed partial class Pos01Page : ModalHostPage
 
     private static async Task DrainCashPanelDispatcherAsync(Pos01Page page)
     {
+#if WINDOWS
         var queue = (page?.Handler?.PlatformView as Microsoft.UI.Xaml.DependencyObject)?.DispatcherQueue
             ?? DispatcherQueue.GetForCurrentThread();
+#endif
 
         // Two passes catch work that the first round of updates enqueued in turn; the short delay
         // after each pass lets it be posted.
@@ -85,10 +84,12 @@ public sealed partial class Pos01Page : ModalHostPage
             // A Low-priority item runs only after higher-priority queued work, so its completion
             // signals that pending updates ahead of it have run; a missing or shut-down queue
             // fails instead of waiting.
+#if WINDOWS
             if (queue == null || !queue.TryEnqueue(DispatcherQueuePriority.Low, () => drained.TrySetResult()))
             {
                 throw new InvalidOperationException("Cash panel dispatcher unavailable.");
             }
+#endif
 
             // WaitAsync throws a TimeoutException after 3 seconds rather than hanging if the queue
             // never reaches the item.
@@ -99,16 +100,20 @@ public sealed partial class Pos01Page : ModalHostPage
 
     private static async Task DrainLayoutDispatcherAsync(Pos01Page page)
     {
+#if WINDOWS
         var queue = (page?.Handler?.PlatformView as Microsoft.UI.Xaml.DependencyObject)?.DispatcherQueue
             ?? DispatcherQueue.GetForCurrentThread();
+#endif
 
         for (var pass = 0; pass < 2; pass++)
         {
             var drained = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+#if WINDOWS
             if (queue == null || !queue.TryEnqueue(DispatcherQueuePriority.Low, () => drained.TrySetResult()))
             {
                 throw new InvalidOperationException("Layout fixture dispatcher unavailable.");
             }
+#endif
 
             await drained.Task.WaitAsync(TimeSpan.FromSeconds(3));
             await Task.Delay(50);
@@ -117,14 +122,18 @@ public sealed partial class Pos01Page : ModalHostPage
 
     private static async Task DrainScaleDispatcherAsync(Pos01Page page)
     {
+#if WINDOWS
         var queue = (page.Handler?.PlatformView as Microsoft.UI.Xaml.DependencyObject)?.DispatcherQueue
             ?? DispatcherQueue.GetForCurrentThread();
+#endif
 
         var drained = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+#if WINDOWS
         if (queue == null || !queue.TryEnqueue(DispatcherQueuePriority.Low, () => drained.TrySetResult()))
         {
             throw new InvalidOperationException("Scale fixture dispatcher unavailable");
         }
+#endif
 
         await drained.Task.WaitAsync(TimeSpan.FromSeconds(3));
     }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Core;
+using OblaRo.Wpf;
 using OblaRo.Storage;
 using OblaRo.Sync;
 using Microsoft.Maui;
@@ -79,7 +80,7 @@ internal int sends; internal decimal sentAmount; internal KioskPreviewPinpadCont
 
 private sealed class ReceiptOutputScope{
 internal ReceiptOutput ReadSaleOutput()
-{return this.disk.ReadReceiptOutput(this.posting.SaleId,ReceiptOutputChannel.Sale);}
+{return this.disk.ReadReceiptOutput(this.posting.SaleId,ReceiptOutputChannel.Receipt);}
 
 internal IReadOnlyList<ReceiptDocument>ReadDocuments()
 {return this.disk.ReadReceiptDocuments(this.posting.SaleId);}
@@ -94,10 +95,10 @@ internal bool HasDeferredDetails()
 {return this.disk.HasDeferredDetails(this.posting.SaleId);}
 
 internal ReceiptOutput ReadDeferredOutput()
-{return this.disk.ReadReceiptOutput(this.posting.SaleId,ReceiptOutputChannel.Deferred);}
+{return this.disk.ReadReceiptOutput(this.posting.SaleId,ReceiptOutputChannel.Receipt);}
 
 internal ReceiptOutput RereadSaleOutput()
-{return this.disk.ReadReceiptOutput(this.posting.SaleId,ReceiptOutputChannel.Sale);}
+{return this.disk.ReadReceiptOutput(this.posting.SaleId,ReceiptOutputChannel.Receipt);}
 
 internal SqliteSaleStore disk; internal CommercialSalePosting posting; internal Pos01Page page;
 }

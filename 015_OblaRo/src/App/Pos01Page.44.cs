@@ -169,7 +169,7 @@ public sealed partial class Pos01Page : ModalHostPage
         await cancelSession.CancelTenderAsync(payment.OperationId);
         // Benefit tenders change the eWIC estimate, so it is refreshed and the rows rebuilt only
         // for those kinds.
-        if (payment.Kind == TenderKind.Ewic || payment.Kind == TenderKind.Benefits)
+        if (payment.Kind == TenderKind.Ewic || payment.Kind == TenderKind.EbtCash)
         {
             await RefreshEwicEstimate();
             RebuildRows();

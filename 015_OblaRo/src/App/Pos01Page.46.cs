@@ -391,7 +391,7 @@ public sealed partial class Pos01Page : ModalHostPage
                                     throw new InvalidOperationException("Ask a team member to open this register.");
                                 await session.AssignKioskDailyNumberAsync(DateOnly.FromDateTime(DateTime.Now));
                             }
-                            await JalreraTender(TenderKind.Card, kioskTip);
+                            await JalreraTender(TenderKind.Credit, kioskTip);
                             // The payment counts as paid only if the sale moved on and the
                             // recorded paid order belongs to the sale that started the payment.
                             // Example: started sale A, then the current sale is B and

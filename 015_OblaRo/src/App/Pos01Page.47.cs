@@ -123,7 +123,7 @@ public sealed partial class Pos01Page : ModalHostPage
             editing = true;
             try
             {
-                if (!await EnsureCommercialRegister(false, false, false))
+                if (!await EnsureCommercialRegisterAsync(false, false, false))
                     return false;
             }
             catch

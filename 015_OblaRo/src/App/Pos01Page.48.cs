@@ -19,7 +19,7 @@ public sealed partial class Pos01Page : ModalHostPage
         decimal amount)
     {
         var existing = draft.Operations
-            .LastOrDefault(x => x.State is JalreraPaymentState.Prepared or JalreraPaymentState.InDoubt);
+            .LastOrDefault(x => x.State is JalreraPaymentState.Pending or JalreraPaymentState.Uncertain);
 
         var settings = await Task.Run(store.ReadAccountSettings);
 
@@ -84,7 +84,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 cashier.Id,
                 resolved,
                 DateTimeOffset.UtcNow,
-                JalreraPaymentState.Prepared,
+                JalreraPaymentState.Pending,
                 null);
             // The operation is stored as Prepared before the terminal is charged, so an
             // interrupted PayAsync leaves an entry that the next call resumes through
@@ -114,7 +114,7 @@ public sealed partial class Pos01Page : ModalHostPage
             // Any exception becomes InDoubt rather than an error. The operation is kept for
             // recovery instead of being charged again.
             response = new JalreraPaymentResponse(
-                JalreraPaymentState.InDoubt,
+                JalreraPaymentState.Uncertain,
                 "",
                 "The payment was not confirmed. Use Check payment before trying again.",
                 0m,

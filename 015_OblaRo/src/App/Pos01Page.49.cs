@@ -748,4 +748,33 @@ public sealed partial class Pos01Page
             QueueSaleState();
         }
     }
+    // The restaurant screen's request fields. Missing keys and values that are not strings read as
+    // "", and missing or non-integer numbers as 0.
+    private static string RestaurantText(JsonElement message, string key) =>
+        message.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
+    private static int RestaurantInt(JsonElement message, string key) =>
+        message.TryGetProperty(key, out var value) && value.TryGetInt32(out var number) ? number : 0;
+    /// <summary>A guest number: null when absent; 0 is the Host and 1 to 99 the guests.</summary>
+    private static int? RestaurantOptionalInt(JsonElement message, string key)
+    {
+        if (!message.TryGetProperty(key, out var property) || property.ValueKind == JsonValueKind.Null) return null;
+        if (!property.TryGetInt32(out var number) || number < 0 || number > 99)
+            throw new ArgumentException("Choose Host or a guest from 1 to 99.");
+        return number;
+    }
+    /// <summary>The listed check of checkId at version; a check saved since the list was sent counts as changed.</summary>
+    private NamedOrderLink RequestedCheckLink(JsonElement message) => RequestedCheckLink(message, "checkId", "version");
+    /// <summary>"current" (the open sale) is null; any other id must come with the listed version.</summary>
+    private NamedOrderLink RequestedCheckLink(JsonElement message, string key, string versionKey)
+    {
+        string id = RestaurantText(message, key);
+        if (id == "current") return null!;
+        if (!message.TryGetProperty(versionKey, out var version) || !version.TryGetInt64(out var expected))
+            throw new ArgumentException("Select an available check.");
+        return restaurantChecks.SingleOrDefault(x => x.Order.Id.ToString("D") == id && x.Order.Version == expected)?.Order
+            ?? throw new SaleConflictException("This check changed. Open the refreshed check list.");
+    }
+    private RestaurantTable RequestedRestaurantTable(JsonElement message) =>
+        restaurantTables.SingleOrDefault(x => x.Id == RestaurantText(message, "tableId"))
+        ?? throw new InvalidOperationException("Choose an available table.");
 }

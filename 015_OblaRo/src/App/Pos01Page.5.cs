@@ -192,6 +192,7 @@ public sealed partial class Pos01Page
 		// A 1-pixel tolerance absorbs layout rounding. A table still shorter than the content
 		// means layout has not caught up.
 		if (scroll.Height <= 0 || table.Height < CartContentHeight - 1) return false;
+#if WINDOWS
 		if (scroll.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.ScrollViewer viewer ||
 			viewer.ViewportHeight <= 0 ||
 			Math.Abs(viewer.ViewportHeight - scroll.Height) > 1 ||
@@ -200,11 +201,13 @@ public sealed partial class Pos01Page
 				Math.Max(0, CartContentHeight - viewer.ViewportHeight)) > 1) return false;
 		position = new CartScrollPosition(viewer.ViewportHeight, viewer.ExtentHeight,
 			viewer.ScrollableHeight, viewer.VerticalOffset);
+#endif
 		return true;
 	}
 
 	private static Task RequestCartOffset(ScrollView scroll, double target)
 	{
+#if WINDOWS
 		if (scroll.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ScrollViewer viewer)
 		{
 			// The target is clamped to the native scroll range, and the jump is made without
@@ -212,6 +215,7 @@ public sealed partial class Pos01Page
 			viewer.ChangeView(null, Math.Clamp(target, 0, viewer.ScrollableHeight),
 				null, disableAnimation: true);
 		}
+#endif
 		return Task.CompletedTask;
 	}
 

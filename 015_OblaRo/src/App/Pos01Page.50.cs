@@ -9,7 +9,7 @@ public sealed partial class Pos01Page : ModalHostPage
 	    // This returns silently while another edit, load or store write is still running.
 	    if(editing || loading || loadingProductList || pendingWrites != 0 || session == null || store == null) return;
 	    if(!Commercial) { Status("Open a configured station before accepting account payments.", false); return; }
-	    if(!await Authorize(PosOperation.AccountPayment)) return;
+	    if(!await Authorize(PosOperation.PayAccount)) return;
 	    editing = true;
 	    try
 	    {
@@ -20,7 +20,7 @@ public sealed partial class Pos01Page : ModalHostPage
 		    if(session.Current.Lines.Count!=0 || session.Current.Header.Status!="Open" || session.Current.Header.Order!=null) { Status("Finish, suspend or cancel the current sale before accepting an account payment.", false); return; }
 		    await SyncProcessManager.EnsureCatalogQueueAsync(commercialGateway!.TargetId, stationNumber);
 		    PeerAdvertisement paired = SyncProcessManager.CloseoutClient(commercialGateway!.TargetId, stationNumber) ?? throw new InvalidOperationException("Connect this station to its configured SSocket server before accepting account payments.");
-		    if(!await EnsureCommercialRegister(false,true,false)) return;
+		    if(!await EnsureCommercialRegisterAsync(false,true,false)) return;
 		    SqliteSaleStore disk=store!;
 		    IReadOnlyList<AccountPaymentRecord> pending=await Task.Run(disk.AccountPaymentRecords);
 		    // Payments already queued for this server but not yet in a closeout are marked

@@ -221,9 +221,9 @@ public sealed partial class Pos01Page : ModalHostPage
         if (action == "Clock In / Clock Out") await ShowEmployeeClock();
         if (action == "Pay Account") await ShowAccountPayment();
         if (action == "On Account") await ChargeCustomerAccount();
-        if (action == "Other tender") await CommercialTender(TenderKind.CustomCommercial);
+        if (action == "Other tender") await CommercialTender(TenderKind.Custom);
         if (action == "Store Credit") await CommercialTender(TenderKind.StoreCredit);
-        if (action == "Gift") await CommercialTender(TenderKind.ManualGift);
+        if (action == "Gift") await CommercialTender(TenderKind.Gift);
         if (action == "Instant games") await ShowLottery();
         if (action == "Sale / Return") await ToggleReturn();
         if (action == "Coupon off") await Coupon();
@@ -233,6 +233,6 @@ public sealed partial class Pos01Page : ModalHostPage
         // After a confirmed clear, the items must still be editable and the operator must be
         // authorized for DeleteOrder. CanEditItems is checked first, so no authorization prompt
         // appears when the sale cannot be changed.
-        if (confirmed && CanEditItems() && await Authorize(PosOperation.DeleteOrder)) await CancelSaleWithReceipt();
+        if (confirmed && CanEditItems() && await Authorize(PosOperation.SuspendRecall)) await CancelSaleWithReceipt();
     }
 }

@@ -5,7 +5,9 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using WinRT;
+#endif
 using System.IO.Ports;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -43,12 +45,12 @@ public sealed partial class Pos01Page : ModalHostPage
             // The main mailbox follows the first scale input, or the first scanner when there is
             // no scale; with neither, input is null and the mailbox is built with false.
             var input = installation.Inputs.FirstOrDefault(x => x.Role == PosSerialRole.Scale) ?? installation.Inputs.FirstOrDefault(x => x.Role == PosSerialRole.Scanner);
-            var readings = new PosSerialWeightMailbox(input?.Protocol == PosSerialProtocol.Secure50);
+            var readings = new PosSerialWeightMailbox(input?.Protocol == PosSerialProtocol.Legacy);
             weightMailbox = readings;
             // One mailbox per port name, so several inputs sharing a port share one mailbox, which
             // uses Secure50 handling if any input on that port does.
             deviceWeightReadings = installation.Inputs.GroupBy(x => x.Port.PortName).ToDictionary(x => x.Key,
-                x => new PosSerialWeightMailbox(x.Any(input => input.Protocol == PosSerialProtocol.Secure50)));
+                x => new PosSerialWeightMailbox(x.Any(input => input.Protocol == PosSerialProtocol.Legacy)));
             // Codes, states and availability from the previous connection are dropped so that the
             // new devices start from empty.
             serialCodes.Clear();
@@ -164,16 +166,21 @@ public sealed partial class Pos01Page : ModalHostPage
 
                 // The native root element is the one the dismiss observer is expected to attach
                 // to, and every later press is given in its coordinates.
+#if WINDOWS
                 var native = (Microsoft.UI.Xaml.UIElement)scene.Handler!.PlatformView!;
                 native.UpdateLayout();
                 Check(page.cartDismissRoot == native, "Native root observer attaches to the isolated page");
+#endif
                 Check(page.swipeRows.Count == 2 && page.swipeRows.TryGetValue(1, out var registered) && registered == first, "Synthetic rows remain registered after retiring the original POS viewport");
                 RevealRow(first, 1);
                 Check(first.HasRevealedActions && voids == 0, "Swiping right only reveals Void");
+#if WINDOWS
                 PressOn(page, native, first);
+#endif
                 Check(first.HasRevealedActions, "Root observer preserves the opened row's own pointer event");
                 // A snapshot of page and row state taken before the first outside press, so
                 // error.json shows the hit geometry if a later check fails.
+#if WINDOWS
                 diagnostics = new
                 {
                     Active = page.active,
@@ -189,25 +196,34 @@ public sealed partial class Pos01Page : ModalHostPage
                     OutsidePoint = PointIn(native, outside, 0.5)
                 };
                 PressOutside(page, native, outside);
+#endif
                 Check(!first.HasRevealedActions && voids == 0, "Outside press closes Void without invoking it");
                 ((IButtonController)outside).SendClicked();
                 Check(outsideClicks == 1, "Outside control keeps its own click action");
                 RevealRow(first, -1);
                 Check(first.HasRevealedActions, "Swiping left reveals Price and Quantity");
+#if WINDOWS
                 PressOn(page, native, second);
+#endif
                 Check(!first.HasRevealedActions, "Touching another row closes the previous tray");
                 RevealRow(first, 1);
                 // The point (4, 4) lies within the scene's 24-unit padding, so it hits blank page
                 // space and no row.
+#if WINDOWS
                 page.DismissCartRowsOutside(native, new Windows.Foundation.Point(4, 4), native);
+#endif
                 Check(!first.HasRevealedActions && voids == 0, "Blank page space closes the tray without a sale action");
 
                 foreach (var (name, direction) in new[] { ("Void item", 1), ("Edit price $$$", -1), ("Edit quantity", -1) })
                 {
                     RevealRow(first, direction);
+#if WINDOWS
                     native.UpdateLayout();
+#endif
                     var button = RowActions(first).OfType<Button>().Single(x => SemanticProperties.GetDescription(x) == name);
+#if WINDOWS
                     PressOn(page, native, button);
+#endif
                     Check(first.HasRevealedActions, $"Pointer on action remains available until Clicked: {name}");
                     ((IButtonController)button).SendClicked();
                     Check(!first.HasRevealedActions, $"Action closes its own tray: {name}");
@@ -218,10 +234,14 @@ public sealed partial class Pos01Page : ModalHostPage
                 Check(voids == 1 && prices == 1 && quantities == 1, "Each explicit action invokes exactly one synthetic callback");
                 InvokeGesture(first, "Begin", []);
                 InvokeGesture(first, "Move", [70d, 0d]);
+#if WINDOWS
                 PressOutside(page, native, outside);
+#endif
                 Check(first.HasRevealedActions && first.IsSwiping, "Outside observation does not cancel an active opening gesture");
                 InvokeGesture(first, "End", []);
+#if WINDOWS
                 PressOutside(page, native, outside);
+#endif
                 Check(!first.HasRevealedActions, "Completed gesture can be dismissed by the next outside interaction");
                 RevealRow(first, 1);
                 InvokeGesture(first, "Begin", []);
@@ -230,18 +250,24 @@ public sealed partial class Pos01Page : ModalHostPage
                 RevealRow(first, 1);
                 // With the page inactive, an outside press must leave the tray open.
                 page.active = false;
+#if WINDOWS
                 PressOutside(page, native, outside);
+#endif
                 Check(first.HasRevealedActions, "Inactive page ignores stale input");
                 page.active = true;
                 page.DetachCartDismiss();
+#if WINDOWS
                 PressOutside(page, native, outside);
                 Check(first.HasRevealedActions && page.cartDismissRoot == null && page.cartDismissView == null, "Detach removes both native observation and managed root references");
+#endif
                 page.AttachCartDismiss();
                 // The second attach must not add a second observer; the check that follows expects
                 // a single dismissal.
                 page.AttachCartDismiss();
+#if WINDOWS
                 PressOutside(page, native, outside);
                 Check(!first.HasRevealedActions && page.cartDismissRoot == native, "Repeated attachment remains idempotent and dismissal works");
+#endif
                 page.DetachCartDismiss();
 
                 var rebuilt = new Grid { BackgroundColor = Colors.Black };
@@ -255,18 +281,24 @@ public sealed partial class Pos01Page : ModalHostPage
                 RevealRow(first, 1);
                 // An event reported against the previous root must be ignored once the page has a
                 // new root.
+#if WINDOWS
                 page.DismissCartRowsOutside(native, new Windows.Foundation.Point(0, 0), native);
                 Check(first.HasRevealedActions && page.cartDismissRoot != native, "Rebuilt page ignores an event from its previous root");
                 var rebuiltRoot = (Microsoft.UI.Xaml.UIElement)rebuilt.Handler!.PlatformView!;
                 var outsideView = (Microsoft.UI.Xaml.FrameworkElement)outside.Handler!.PlatformView!;
+#endif
                 // The press point is converted into the new root's coordinates, 4 units inside the
                 // outside button.
+#if WINDOWS
                 var position = outsideView.TransformToVisual(rebuiltRoot).TransformPoint(new Windows.Foundation.Point(4, 4));
                 page.DismissCartRowsOutside(rebuiltRoot, position, outsideView);
+#endif
                 Check(!first.HasRevealedActions, "Rebuilt root closes the existing tray through its new observer");
                 Check(voids == 1 && prices == 1 && quantities == 1, "Dismissal and rebuild never create extra item actions");
 
+#if WINDOWS
                 await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)page.Handler!.PlatformView!, folder, "cart-dismiss.png");
+#endif
                 await File.WriteAllTextAsync(Path.Combine(folder, "results.json"), JsonSerializer.Serialize(new
                 {
                     Passed = true,

@@ -36,12 +36,16 @@ public sealed partial class Pos01Page : ModalHostPage
         await Task.Delay(400);
         // Only the WinUI window can be resized. On any other platform view the cast gives null,
         // and the size stays as it was.
+#if WINDOWS
         var dialogRoot = ((Microsoft.Maui.Controls.Element)owner).Handler?.PlatformView as Microsoft.UI.Xaml.Window;
         if (dialogRoot is not null)
         {
+#if WINDOWS
             dialogRoot.AppWindow.SetPresenter(Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped);
             dialogRoot.AppWindow.Resize(new Windows.Graphics.SizeInt32(1024, 768));
+#endif
         }
+#endif
         await Task.Delay(500);
         page.Render();
         await Task.Delay(200);
@@ -66,15 +70,19 @@ public sealed partial class Pos01Page : ModalHostPage
         page.RebuildRows();
         page.UpdateTotals();
         await Task.Delay(200);
+#if WINDOWS
         var root = (Microsoft.UI.Xaml.UIElement)((Microsoft.Maui.IElementHandler)page.Handler!).PlatformView!;
         root.UpdateLayout();
         var creditAmount = (Microsoft.UI.Xaml.FrameworkElement)((Microsoft.Maui.IElementHandler)firstCreditAmount.Handler!).PlatformView!;
         var amountOrigin = creditAmount.TransformToVisual(root).TransformPoint(default);
+#endif
         // The credit balance must lie fully inside the page. The extra 1 allows for sub-pixel
         // rounding in the transformed bounds.
+#if WINDOWS
         if (amountOrigin.Y + creditAmount.ActualHeight > page.Height + 1 || amountOrigin.X + creditAmount.ActualWidth > page.Width + 1) throw new Exception("Credit balance outside viewport");
         await AgeVerificationPreviewPage.CaptureElement(root, folder, "dual-pricing-1024.png");
         HidePaymentDialogs(page, root);
+#endif
         var sixPercentSale = baseSale with { Header = baseSale.Header with { Taxes = new TaxRates(6.625m, 1m, 2m, 3m, 4m) } };
         // All five tax flags are set on the line so every tax row is shown. The check below then
         // sums the rows against the quote totals.
@@ -82,13 +90,17 @@ public sealed partial class Pos01Page : ModalHostPage
         page.session = new CartSession(new AgePreviewStore(sixPercentSale), sixPercentSale);
         page.Render();
         await Task.Delay(300);
+#if WINDOWS
         root.UpdateLayout();
         HidePaymentDialogs(page, root);
+#endif
         var taxLabels = page.dualSummaryLabels.Where(x => x.Key.StartsWith("Tax", StringComparison.Ordinal)).Select(x => x.Value).ToArray();
         // decimal.Parse uses the current culture. The row texts must parse under it, and their
         // per-column sums must equal the quote's cash and credit tax exactly.
         if (taxLabels.Sum(x => decimal.Parse(x.Item1.Text)) != page.CurrentDualQuote!.Cash.Tax || taxLabels.Sum(x => decimal.Parse(x.Item2.Text)) != page.CurrentDualQuote.Credit.Tax) throw new Exception("Displayed tax rows do not reconcile with totals");
+#if WINDOWS
         await AgeVerificationPreviewPage.CaptureElement(root, folder, "dual-pricing-five-taxes-1024.png");
+#endif
 
         var twoTaxSale = baseSale with { Header = baseSale.Header with { Taxes = new TaxRates(6m, 4m, 0m, 0m, 0m) } };
         twoTaxSale = twoTaxSale with { Lines = [Pos01Calculator.CalculateLine(taxed with { Price = 40m, Vprice = 40m, Price1 = 40m, Tax2 = 1 }, twoTaxSale.Header)] };
@@ -101,11 +113,15 @@ public sealed partial class Pos01Page : ModalHostPage
         page.session = new CartSession(new AgePreviewStore(twoTaxSale), twoTaxSale);
         page.Render();
         await Task.Delay(300);
+#if WINDOWS
         root.UpdateLayout();
         HidePaymentDialogs(page, root);
+#endif
         // 40.00 at 6% gives 2.40 and at 4% gives 1.60, so the cash balance is 44.00.
         if (page.TaxCaption(0) != "STATE TAX" || page.TaxCaption(1) != "LOCAL TAX" || page.dualSummaryLabels["Tax1"].Item1.Text != "2.40" || page.dualSummaryLabels["Tax2"].Item1.Text != "1.60" || page.dualSummaryLabels["Balance"].Item1.Text != "44.00") throw new Exception("Two-tax screen does not match configured names and amounts");
+#if WINDOWS
         await AgeVerificationPreviewPage.CaptureElement(root, folder, "two-taxes-dual-1024.png");
+#endif
         var noTaxSale = baseSale with { Header = baseSale.Header with { Taxes = new TaxRates(0,0,0,0,0) } };
         // With all rates at zero, the balance equals the price. This state is only captured, not
         // asserted.
@@ -113,54 +129,62 @@ public sealed partial class Pos01Page : ModalHostPage
         page.session = new CartSession(new AgePreviewStore(noTaxSale), noTaxSale);
         page.Render();
         await Task.Delay(300);
+#if WINDOWS
         root.UpdateLayout();
         HidePaymentDialogs(page, root);
         await AgeVerificationPreviewPage.CaptureElement(root, folder, "quick-cash-1024.png");
+#endif
         // With a zero fee the page shows the standard single-column layout instead of the dual
         // one. That is why the checks below read standardTaxLabels and balanceLabel.
         var zeroFeeSale = twoTaxSale with { Header = twoTaxSale.Header with { ValueFeeC = 0m } };
         page.session = new CartSession(new AgePreviewStore(zeroFeeSale), zeroFeeSale);
         page.Render();
         await Task.Delay(300);
+#if WINDOWS
         root.UpdateLayout();
         HidePaymentDialogs(page, root);
+#endif
 
         if (page.standardTaxLabels[0].Text != "2.40" || page.standardTaxLabels[1].Text != "1.60" || page.balanceLabel.Text != "44.00") throw new Exception("Standard screen must show both taxes");
+#if WINDOWS
         await AgeVerificationPreviewPage.CaptureElement(root, folder, "two-taxes-standard-1024.png");
+#endif
 
         // Each tender dialog is checked once with the 3.5% fee and once without it.
         foreach (var previewSale in new[] { twoTaxSale, zeroFeeSale })
         {
-            foreach (var tender in new[] { TenderKind.Card, TenderKind.Ebt, TenderKind.EbtCash, TenderKind.Mercury, TenderKind.Restore, TenderKind.CashbackOnCash, TenderKind.Cash })
+            foreach (var tender in new[] { TenderKind.Credit, TenderKind.EbtFood, TenderKind.EbtCash, TenderKind.Credit, TenderKind.StoreCredit, TenderKind.Cash, TenderKind.Cash })
             {
                 decimal due = DualPricing.Due(previewSale, tender);
                 var dialog = new PaymentEntryDialog(tender, due, null, false, null, null, false, previewSale, null, true);
                 string[] labelTexts = DescendantLabels(dialog).Select(x => x.Text).ToArray();
                 // Only a card tender with a fee above zero adds the fee: 44.00 × 1.035 = 45.54.
                 // Every other tender shows the 44.00 cash total.
-                string expectedTotal = $"Total ${ ((tender == TenderKind.Card && previewSale.Header.ValueFeeC > 0m) ? "45.54" : "44.00") }";
+                string expectedTotal = $"Total ${ ((tender == TenderKind.Credit && previewSale.Header.ValueFeeC > 0m) ? "45.54" : "44.00") }";
                 if (!labelTexts.Contains(expectedTotal) ||
                     !labelTexts.Any(x => x.StartsWith($"{TenderCheckout.Caption(tender)} Due  $", StringComparison.Ordinal)))
                     throw new Exception($"Manual payment dialog total/caption mismatch: {tender}");
-                if (tender == TenderKind.Card && previewSale.Header.ValueFeeC > 0m)
+                if (tender == TenderKind.Credit && previewSale.Header.ValueFeeC > 0m)
                 {
                     // Only the card-with-fee dialog is hosted in a page, so it gets a platform
                     // view that can be captured.
                     owner.Page = new ContentPage { Content = dialog };
                     await Task.Delay(300);
+#if WINDOWS
                     await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)((Microsoft.Maui.IElementHandler)owner.Page.Handler!).PlatformView!, folder, "credit-payment-1024.png");
+#endif
                 }
                 // Each dialog is closed even when it was never shown, so it does not stay
                 // registered after the check.
                 dialog.NotifyClosed();
             }
-            foreach (var tender in new[] { TenderKind.Card, TenderKind.Ebt, TenderKind.EbtCash, TenderKind.Mercury })
+            foreach (var tender in new[] { TenderKind.Credit, TenderKind.EbtFood, TenderKind.EbtCash, TenderKind.Credit })
             {
                 // The authorize callback throws, so any attempt to charge during the preview fails
                 // the run.
                 var jalreraDialog = new JalreraPaymentDialog(tender, previewSale, static (_, _, _) => throw new Exception("Fixture must never authorize a real payment"));
                 string[] labels = DescendantLabels(jalreraDialog).Select(x => x.Text).ToArray();
-                string expectedTotal = $"Total ${ ((tender == TenderKind.Card && previewSale.Header.ValueFeeC > 0m) ? "45.54" : "44.00") }";
+                string expectedTotal = $"Total ${ ((tender == TenderKind.Credit && previewSale.Header.ValueFeeC > 0m) ? "45.54" : "44.00") }";
                 if (!labels.Contains(expectedTotal) || !labels.Any(x => x.StartsWith($"{TenderCheckout.Caption(tender)} Due  $", StringComparison.Ordinal)))
                     throw new Exception($"JALRERA dialog total/caption mismatch: {tender}");
                 jalreraDialog.NotifyClosed();
@@ -176,7 +200,7 @@ public sealed partial class Pos01Page : ModalHostPage
 
         // 7.17 is the credit balance asserted above, so the card payment settles the base sale in
         // full for the closeout report.
-        var settled = ExternalCardPayments.Accept(baseSale, Guid.NewGuid(), TenderKind.Card, 7.17m, 0, DateTimeOffset.UtcNow);
+        var settled = ExternalCardPayments.Accept(baseSale, Guid.NewGuid(), TenderKind.Credit, 7.17m, 0, DateTimeOffset.UtcNow);
         var report = new CommercialRegisterReport(
             new CommercialRegister(new CommercialCloseoutNumber(Guid.NewGuid(), new string('a', 64), 1, 99), 1, 1, DateTimeOffset.UtcNow.AddHours(-1), 0m, CommercialRegisterState.Open),
             new RegisterJournal([settled], []));
@@ -185,7 +209,9 @@ public sealed partial class Pos01Page : ModalHostPage
             Content = new PosTextReportPage("Register report", FoxProCloseoutReport.Format(report, new ReceiptFormatProfile(0,0,0,"TAX 1","TAX 2","TAX 3","TAX 4","TAX 5",0,""), null, "PREVIEW REPORT", null, null, true), null, "Print receipt", false, null, null, "Close") };
         owner.Page = previewPage;
         await Task.Delay(500);
+#if WINDOWS
         await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)((Microsoft.Maui.IElementHandler)previewPage.Handler!).PlatformView!, folder, "dual-pricing-closeout-1024.png");
+#endif
     }
 
     /// <summary>

@@ -25,7 +25,9 @@ public sealed partial class Pos01Page : ModalHostPage
         if (!args.Contains("--layout-cycle-preview")) throw new InvalidOperationException(
             "Explicit layout-cycle preview is required.");
         var original = owner.Page;
+#if WINDOWS
         var appWindow = ((Microsoft.UI.Xaml.Window)owner.Handler!.PlatformView!).AppWindow;
+#endif
         var results = new List<object>();
         var json = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
         bool noCash = args.Contains("--layout-cycle-no-cash");
@@ -49,12 +51,16 @@ public sealed partial class Pos01Page : ModalHostPage
         int lines = 0, width = 0, height = 0; bool before = false, after = false;
         try
         {
+#if WINDOWS
             appWindow.SetPresenter(Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped);
             var home = appWindow.Size;
+#endif
             foreach (var homeFee in new[] { 0m, 3.5m })
             {
+#if WINDOWS
                 await ShowPage(403, home.Width, home.Height, homeFee, true);
                 await ShowPage(201, home.Width, home.Height, homeFee, true);
+#endif
             }
 
             // With --layout-cycle-restore-only, only the home-size passes run; otherwise 8 sizes

@@ -5,9 +5,11 @@ using System.Text.Json;
 using OblaRo.Connection;
 using OblaRo.Core;
 using OblaRo.Storage;
+#if WINDOWS
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+#endif
 using MauiWindow = Microsoft.Maui.Controls.Window;
 
 namespace OblaRo.App;
@@ -39,13 +41,17 @@ public sealed partial class Pos01Page : ModalHostPage
         var jsonOptions=new System.Text.Json.JsonSerializerOptions{WriteIndented=true};
         bool fixtureCompleted=false;Pos01Page? samplePage=null;string latestWindowActivation="Unknown";
         void Ok(bool ok,string name)=>checks.Add((ok?"PASS: ":"FAIL: ")+name);
+#if WINDOWS
         void WindowActivated(object sender,WindowActivatedEventArgs e)=>latestWindowActivation=e.WindowActivationState.ToString();
         window.Activated+=WindowActivated;
+#endif
         Exception? bodyException=null;
         try
         {
+#if WINDOWS
             window.AppWindow.SetPresenter(AppWindowPresenterKind.Overlapped);
             window.AppWindow.Resize(new Windows.Graphics.SizeInt32(2560,1440));
+#endif
             // These synthetic values prove the distinct finite fee path without reading any global setting.
             foreach(decimal fee in new[] { 0m,3.5m})
             {
@@ -120,7 +126,7 @@ public sealed partial class Pos01Page : ModalHostPage
                         // The pending route is opened for every tender kind except eWIC. eWIC is
                         // covered separately through EwicTender below.
                         List<Func<Task>> methods=Enum.GetValues<TenderKind>().Where(x=>x!=TenderKind.Ewic).Select(kind=>new Func<Task>(()=>samplePage.OpenPendingTenderAsync(kind))).ToList();
-                        foreach(TenderKind kind in new[]{TenderKind.Credit,TenderKind.Debit,TenderKind.Ebt,TenderKind.EbtCash})
+                        foreach(TenderKind kind in new[]{TenderKind.Credit,TenderKind.Debit,TenderKind.EbtFood,TenderKind.EbtCash})
                         {
                             methods.Add(()=>samplePage.CommercialTender(kind));
                             methods.Add(()=>samplePage.IntegratedJalreraTender(kind));
@@ -224,21 +230,21 @@ public sealed partial class Pos01Page : ModalHostPage
                 // The expected totals are 200 × 40 = 8000 before tax and 8800 with tax. The credit
                 // total with the fee on is 9108, which is 8800 × 1.035.
                 decimal feeSale=fee>0?9108m:8800m;
-                foreach(TenderKind kind in new[]{TenderKind.Cash,TenderKind.AchCheck,TenderKind.Credit,
-                    TenderKind.Debit,TenderKind.EbtCash,TenderKind.Ebt,TenderKind.Wic})
+                foreach(TenderKind kind in new[]{TenderKind.Cash,TenderKind.Check,TenderKind.Credit,
+                    TenderKind.Debit,TenderKind.EbtCash,TenderKind.EbtFood,TenderKind.Wic})
                 {
                     // EBT and WIC are expected to pay only 8000, the untaxed amount. Credit takes
                     // the fee-adjusted total, and every other kind takes 8800.
                     await ManualTendersTest("manual-"+kind,"CommercialTender",kind,
-                        (kind is TenderKind.Ebt or TenderKind.Wic)? 8000m:kind==TenderKind.Credit?feeSale:8800m,
+                        (kind is TenderKind.EbtFood or TenderKind.Wic)? 8000m:kind==TenderKind.Credit?feeSale:8800m,
                         ()=>samplePage.CommercialTender(kind));
                 }
-                foreach(TenderKind kind in new[]{TenderKind.Credit,TenderKind.Debit,TenderKind.EbtCash,TenderKind.Ebt})
+                foreach(TenderKind kind in new[]{TenderKind.Credit,TenderKind.Debit,TenderKind.EbtCash,TenderKind.EbtFood})
                     await ManualTendersTest("jalrera-"+kind,"IntegratedJalreraTender",kind,
-                        kind==TenderKind.Ebt? 8000m:kind==TenderKind.Credit?feeSale:8800m,
+                        kind==TenderKind.EbtFood? 8000m:kind==TenderKind.Credit?feeSale:8800m,
                         ()=>samplePage.IntegratedJalreraTender(kind));
 
-                foreach(JalreraPaymentState unresolved in new[]{JalreraPaymentState.Pending,JalreraPaymentState.Timeout})
+                foreach(JalreraPaymentState unresolved in new[]{JalreraPaymentState.Pending,JalreraPaymentState.Uncertain})
                 {
                     SaleSnapshot saleBeforeAttempt=session.Current;
                     var attempt=new JalreraPaymentOperation(Guid.NewGuid(),Guid.NewGuid().ToString("N"),
@@ -249,7 +255,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     // Timeout case also records a timeout response, so both unresolved states are
                     // covered.
                     await session.BeginJalreraAsync(attempt);
-                    if(unresolved==JalreraPaymentState.Timeout)
+                    if(unresolved==JalreraPaymentState.Uncertain)
                         await session.RecordJalreraAsync(attempt.Id,new JalreraPaymentResponse(unresolved,"100001","TIMEOUT",
                             decimal.Zero,"","","","","","","",decimal.Zero,decimal.Zero,""));
                     // Entering the register must clear the pending JALRERA lock and leave the sale and
@@ -292,7 +298,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 EwicPaymentOperation? pendingEwic=EwicPayments.Pending(session.Current);
                 // After the review route is cancelled, the eWIC operation must still be saved as
                 // Pending.
-                Ok(pendingEwic is not null && pendingEwic.State==EwicPaymentState.Pending,
+                Ok(pendingEwic is not null && pendingEwic.State==EwicPaymentState.AuthorizationPending,
                     "eWIC cancellation retains the saved unresolved operation without a terminal request "+tag);
                 Ok(samplePage.serialDevices==null && disk.ReadCommercialReceipt(session.Current.Header.SaleId)==null,
                     "Fixture connects no serial hardware and reserves no commercial invoice "+tag);
@@ -345,7 +351,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 Ok(!await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
                     && ReferenceEquals(pendingRoot,samplePage.root) && ReferenceEquals(stabilizedSale,newerSession.Current)
                     && samplePage.commercialRegister==stabilizedClose
-                    && stabilizedClose.State==CommercialRegisterState.FiscalClosePending
+                    && stabilizedClose.State==CommercialRegisterState.Closing
                     && pendingDisk.ReadCommercialRegister()==stabilizedClose
                     && stabilizedJson==JsonSerializer.Serialize(pendingDisk.LoadCommercialSale(
                         gateway.TargetId,1,1,taxes))
@@ -362,7 +368,9 @@ public sealed partial class Pos01Page : ModalHostPage
         catch(Exception exception){bodyException=exception;}
         // The handler is removed and the previous page restored before writing results, even when
         // an exception occurred.
+#if WINDOWS
         window.Activated-=WindowActivated;
+#endif
         owner.Page=previousPage;
         await System.IO.File.WriteAllTextAsync(Path.Combine(folder,"tender-reuse-results.json"),JsonSerializer.Serialize(new
         { answer=fixtureCompleted,activatePage=1,buttonPress=false,stockControls=false,wicCountInput=false,wicWeightInput=false,returnInput=false,productPhotos=false,

@@ -3,9 +3,13 @@ using OblaRo.Core;
 using OblaRo.Storage;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using Microsoft.UI.Windowing;
+#endif
 using System.Text.Json;
+#if WINDOWS
 using Windows.Graphics;
+#endif
 
 namespace OblaRo.App;
 
@@ -76,10 +80,12 @@ public sealed partial class Pos01Page : ModalHostPage {
       }
       page.productListState.Load(items);
       page.productImages = paths.ToDictionary(x => x, x => x);
+#if WINDOWS
       var owned = (Microsoft.UI.Xaml.Window)owner.Handler!.PlatformView!;
       owned.AppWindow.SetPresenter(dimensions.Item1 == 0
         ? AppWindowPresenterKind.FullScreen : AppWindowPresenterKind.Overlapped);
       if (dimensions.Item1 > 0) owned.AppWindow.Resize(new(dimensions.Item1, dimensions.Item2));
+#endif
       await NativePreviewLifecycle.MountAsync(page, () => owner.Page = page, "Cash layout host");
       page.Render(); await Task.Delay(700);
       page.UnbindKeyboard();
@@ -130,7 +136,7 @@ public sealed partial class Pos01Page : ModalHostPage {
         foreach (decimal suggestion in PosCashSuggestions.ForCashPanel(due))
           cases.Add(($"suggested-{cases.Count + 1}", TenderKind.Cash, suggestion));
         // eWIC is left out here because it is opened through its own dialog further down.
-        foreach (var kind in Enum.GetValues<TenderKind>().Where(x => x != TenderKind.EWic))
+        foreach (var kind in Enum.GetValues<TenderKind>().Where(x => x != TenderKind.Ewic))
           cases.Add((kind.ToString(), kind, null));
       } else
         for (int index = 0; index < 3; index++) cases.Add(($"repeat-{index}", TenderKind.Cash, amount));
@@ -142,13 +148,13 @@ public sealed partial class Pos01Page : ModalHostPage {
         // The "is" pattern covers the whole range-or-Jalrera test, so this means the commercial
         // fixture is on and the kind is Cash through TripleBridge, or Jalrera.
         bool realCashPath = commercialFixture &&
-          test.Kind is >= TenderKind.Cash and <= TenderKind.TripleBridge or TenderKind.Jalrera;
+          test.Kind is >= TenderKind.Cash and <= TenderKind.External or TenderKind.Jalrera;
         Task showing;
         PaymentEntryDialog? opened = null;
         if (realCashPath) {
           page.editing = false;
           GlossyButton? tenderButton = !clickButtons ? null :
-            test.Kind is >= TenderKind.Cash and < TenderKind.Manual
+            test.Kind is >= TenderKind.Cash and < TenderKind.Custom
               ? Descendants(page.normalRight).OfType<GlossyButton>().Single(GlossyButton.Owns) : null;
           if (tenderButton is not null) {
             if (!tenderButton.IsEnabled) throw new InvalidOperationException(
@@ -201,10 +207,12 @@ public sealed partial class Pos01Page : ModalHostPage {
         // Repeat runs wait longer between steps than the all-tenders sweep.
         await Task.Delay(allTenders ? 300 : 1500);
         // Only the first case of each size and fee pass is captured as a screenshot.
+#if WINDOWS
         if (test == cases[0])
           await AgeVerificationPreviewPage.CaptureElement(
             (Microsoft.UI.Xaml.UIElement)((IElementHandler)page.Handler!).PlatformView!,
             folder, label + ".png");
+#endif
         ((IButtonController)Descendants(opened.UsesTenderPanel
           ? Descendants(opened).OfType<CashPanelLayout>().Single().Cancel
           : Descendants(opened).OfType<PaymentDialogLayout>().Single().Cancel)
@@ -223,8 +231,8 @@ public sealed partial class Pos01Page : ModalHostPage {
         // These terminal dialogs get a callback that throws, so any attempt to reach a payment
         // terminal fails the run.
         var pending = new List<(string, PosModalView, Task<bool> Answer)>();
-        foreach (var kind in new[] { TenderKind.Manual, TenderKind.BridgePayment,
-          TenderKind.TripleBridge, TenderKind.Jalrera }) {
+        foreach (var kind in new[] { TenderKind.Custom, TenderKind.External,
+          TenderKind.External, TenderKind.Jalrera }) {
           JalreraPaymentDialog dialog = new(kind, sale,
             (_, _, _) => throw new InvalidOperationException("No terminal allowed in fixture"),
             true);

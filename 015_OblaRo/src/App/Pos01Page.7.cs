@@ -37,9 +37,9 @@ public sealed partial class Pos01Page
         // Only tenders prepared locally and by hand are allowed; card, ticket, credit, partner and
         // the other listed kinds are rejected before any fixture is built.
         if (!Enum.TryParse(tenderName, out TenderKind tender)
-            || tender is TenderKind.Card or TenderKind.Ticket or TenderKind.Value
-                or TenderKind.Credit or TenderKind.Courtesy or TenderKind.Manual
-                or TenderKind.Partner or TenderKind.DollarCurrency)
+            || tender is TenderKind.Credit or TenderKind.Voucher or TenderKind.Gift
+                or TenderKind.Credit or TenderKind.Custom or TenderKind.Custom
+                or TenderKind.Account or TenderKind.Cash)
             throw new InvalidOperationException(
                 "Memory fixture supports local manual tender preparation only.");
         string? productText = arguments
@@ -58,7 +58,9 @@ public sealed partial class Pos01Page
             throw new InvalidOperationException(
                 "Cash memory output must use a new fixture database.");
         Page original = owner.Page!;
+#if WINDOWS
         Microsoft.UI.Xaml.Window nativeWindow = (Microsoft.UI.Xaml.Window)owner.Handler!.PlatformView!;
+#endif
         var samples = new List<object>();
         var targets = new List<CashMemoryTarget>();
         var checks = new List<string>();
@@ -118,9 +120,11 @@ public sealed partial class Pos01Page
               commercialRegister = register,
               posInstallation = catalog.Installation with { Taxes = rates, ValueFeeC = 3.5m },
               weightMailbox = new PosSerialWeightMailbox(false) };
+#if WINDOWS
             nativeWindow.AppWindow.SetPresenter(
                 Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped);
             nativeWindow.AppWindow.Resize(new Windows.Graphics.SizeInt32(2560, 1440));
+#endif
             await NativePreviewLifecycle.MountAsync(page, () => Rebuild(),
                 "Cash memory host");
             // Keyboard binding is dropped and the weight timer is created but never started, so
@@ -352,7 +356,7 @@ public sealed partial class Pos01Page
     private async Task ShowCashOutReceipts()
     {
         if (editing || loading || pendingWrites != 0 || !Commercial || store is null) return;
-        if (!await Authorize(PosOperation.ViewReceiptHistory)) return;
+        if (!await Authorize(PosOperation.ReprintTicket)) return;
         editing = true;
         try
         {

@@ -30,8 +30,10 @@ namespace OblaRo.App
             Page originalPage = owner.Page;
             // The native WinUI window is needed to resize and set the presenter directly and to
             // watch activation changes. The MAUI window has no such calls.
+#if WINDOWS
             Microsoft.UI.Xaml.Window nativeWindow =
                 (Microsoft.UI.Xaml.Window)owner.Handler.PlatformView;
+#endif
             List<string> trace = [];
             List<object> screenshots = [];
             List<object> cases = [];
@@ -44,15 +46,19 @@ namespace OblaRo.App
             DateTimeOffset? latestActivationAt = null;
             // The last activation state and time are kept so the results can show whether the
             // window lost focus during the run.
+#if WINDOWS
             Windows.Foundation.TypedEventHandler<object, Microsoft.UI.Xaml.WindowActivatedEventArgs>
                 activationChanged = (_, args) =>
                 {
                     latestActivationState = args.WindowActivationState.ToString();
                     latestActivationAt = DateTimeOffset.Now;
                 };
+#endif
             // The handler is removed in the outer finally block, so no callback outlives the run
             // even when a check fails.
+#if WINDOWS
             nativeWindow.Activated += activationChanged;
+#endif
             var serializationOptions = new JsonSerializerOptions
             {
                 WriteIndented = true
@@ -209,12 +215,14 @@ namespace OblaRo.App
                                 rates));
                         // The presenter is set to Overlapped before resizing so the requested
                         // width and height apply.
+#if WINDOWS
                         nativeWindow.AppWindow.SetPresenter(
                             Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped);
                         nativeWindow.AppWindow.Resize(
                             new Windows.Graphics.SizeInt32(
                                 viewportWidth,
                                 viewportHeight));
+#endif
                         // The teardown callback releases the sale suspension, disarms confirmation
                         // revocations and disposes the weight timer when the host is unmounted.
                         await NativePreviewLifecycle.MountAsync(
@@ -271,7 +279,7 @@ namespace OblaRo.App
                             refundPage.commercialRegister =
                                 savedRegister with { Revision = savedRegister.Revision - 1 };
                             Require(
-                                await refundPage.EnsureCommercialRegister(false, true, false) &&
+                                await refundPage.EnsureCommercialRegisterAsync(false, true, false) &&
                                 ReferenceEquals(refundPage.root, rootBeforeStaleCache) &&
                                 refundPage.commercialRegister == savedRegister &&
                                 ReferenceEquals(refundPage.session.Current, refundSale) &&
@@ -289,7 +297,7 @@ namespace OblaRo.App
                             // keep the mounted root, so reuse does not depend on the stale path
                             // having run just before.
                             Require(
-                                await refundPage.EnsureCommercialRegister(false, true, false) &&
+                                await refundPage.EnsureCommercialRegisterAsync(false, true, false) &&
                                 ReferenceEquals(refundPage.root, revalidatedRoot) &&
                                 refundPage.commercialRegister == savedRegister &&
                                 ReferenceEquals(refundPage.session.Current, refundSale) &&
@@ -375,10 +383,12 @@ namespace OblaRo.App
                             // Only the first cycle saves a capture, to keep one image per variant.
                             if (quickIndex == 0)
                             {
+#if WINDOWS
                                 await AgeVerificationPreviewPage.CaptureElement(
                                     refundPage.Handler!.PlatformView!,
                                     folder,
                                     "cash-panel-" + label + ".png");
+#endif
                             }
                             RecordCashPanelMetrics(refund, "open-" + quickIndex);
                             if (quickIndex == 0)
@@ -410,10 +420,12 @@ namespace OblaRo.App
                                     (1920, 1080)
                                 })
                                 {
+#if WINDOWS
                                     nativeWindow.AppWindow.Resize(
                                         new Windows.Graphics.SizeInt32(
                                             intermediateWidth,
                                             intermediateHeight));
+#endif
                                     await SettleWindow(refundPage);
                                     Require(
                                         ReferenceEquals(
@@ -431,10 +443,12 @@ namespace OblaRo.App
                                         "resized-" + intermediateWidth);
                                     resizeInputChecks++;
                                 }
+#if WINDOWS
                                 nativeWindow.AppWindow.Resize(
                                     new Windows.Graphics.SizeInt32(
                                         viewportWidth,
                                         viewportHeight));
+#endif
                                 await SettleWindow(refundPage);
                                 Require(
                                     cashControls.Amount.Text == "$12.34",
@@ -863,10 +877,12 @@ namespace OblaRo.App
                             RecordCashPanelMetrics(
                                 paymentHistory,
                                 "previous-payment-fifth-suggestion");
+#if WINDOWS
                             await AgeVerificationPreviewPage.CaptureElement(
                                 refundPage.Handler!.PlatformView!,
                                 folder,
                                 "cash-panel-history-" + label + ".png");
+#endif
                             Press(historyControls.Cancel);
                             await showingHistory.WaitAsync(TimeSpan.FromSeconds(5));
                             Require(
@@ -957,7 +973,9 @@ namespace OblaRo.App
             }
             finally
             {
+#if WINDOWS
                 nativeWindow.Activated -= activationChanged;
+#endif
                 // The original page is restored in any outcome, so the window is not left on the
                 // test host.
                 owner.Page = originalPage;

@@ -54,14 +54,18 @@ public sealed partial class Pos01Page : ModalHostPage
             check(pinpad.sends == 1, $"Kiosk repeated submission during PINPAD processing cannot duplicate the request {fee}/{outcome}");
             if (outcome == "cancel")
             {
+#if WINDOWS
                 await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)page.Handler!.PlatformView!, folder, $"kiosk-pinpad-live-fee-{fee}.png");
+#endif
                 // Cancel is pressed twice on purpose. The dialog must still wait for the
                 // terminal's own response and must not complete from either press.
                 gzc(pinpad.body.Cancel);
                 gzc(pinpad.body.Cancel);
                 await gzd(pinpad.kdr);
                 check(!dialog.Answer.IsCompleted && !pinpad.body.Cancel.IsEnabled && !artwork.AnimationRunning, $"Kiosk cancellation waits for the PINPAD response and stops contactless activity {fee}");
+#if WINDOWS
                 await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)page.Handler!.PlatformView!, folder, $"kiosk-direct-pinpad-fee-{fee}.png");
+#endif
             }
             if (outcome == "uncertain")
             {

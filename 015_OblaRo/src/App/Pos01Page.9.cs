@@ -27,7 +27,7 @@ public sealed partial class Pos01Page : ModalHostPage
             Status("Configure the sales connection before editing the catalog.", false);
             return;
         }
-        if (!await Authorize(OblaRo.Core.PosOperation.CatalogMaintenance)) return;
+        if (!await Authorize(OblaRo.Core.PosOperation.CreateItems)) return;
         editing = true;
         var catalogStage = "Reading saved catalog edits";
         // The store and gateway are captured now so that later steps keep using the same instances
@@ -292,7 +292,7 @@ public sealed partial class Pos01Page : ModalHostPage
         if (editing || loading || loadingProductList || pendingWrites != 0 || store is null) return;
         if (commercialGateway is null || !commercialGateway.Online)
         { await Message("Employee time clock", "Time clock requires the configured online connection."); return; }
-        if (!await Authorize(PosOperation.EmployeeTimeClock)) return;
+        if (!await Authorize(PosOperation.EmployeeClock)) return;
         editing = true;
         try
         {

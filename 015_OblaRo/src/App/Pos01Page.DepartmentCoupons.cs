@@ -11,7 +11,7 @@ public sealed partial class Pos01Page
     /// </summary>
     private async Task EditDepartmentCoupon(DetailLine item)
     {
-        if (item.Borrador != 0 && !await Authorize(PosOperation.ChangePrice)) return;
+        if (item.Borrador != 0 && !await Authorize(PosOperation.Price)) return;
         // A price typed into the code buffer is used directly and skips the dialog. The buffer and
         // pending quantity are cleared either way, so they do not carry into the next scan.
         decimal? amount = PosCodeInput.RequestedPrice(buffer);
@@ -27,7 +27,7 @@ public sealed partial class Pos01Page
             {
                 NumericEntryDialog entry = new(
                     item.Descrip + " · Department " + item.Depart,
-                    Math.Abs(item.Price), PosNumericMode.Money, false,
+                    Math.Abs(item.Price), PosNumericMode.Price, false,
                     Math.Max(.01m, Math.Abs(item.Cost)),
                     "Department coupon amount", false, 99999999.99m);
                 await ShowDialogAsync(entry);

@@ -1,4 +1,5 @@
 using OblaRo.Core;
+using OblaRo.Wpf;
 using OblaRo.Connection;
 using System.Collections.Concurrent;
 
@@ -173,8 +174,8 @@ public sealed partial class Pos01Page
                 // stable state whose stability is not yet confirmed.
                 liveWeightDialog?.SetDeviceWeight(freshWeight && reading!.Unit == "LB" ? reading.Gross : null,
                     reading?.IsUsable(DateTimeOffset.UtcNow) == true,
-                    freshReading && reading!.State is not PosScaleReadingState.GrossPositiveStable
-                        and not PosScaleReadingState.NetPositiveStable
+                    freshReading && reading!.State is not PosScaleReadingState.Stable
+                        and not PosScaleReadingState.Stable
                         ? PosScaleReading.Status(reading.State)
                         : freshReading && !reading.StabilityConfirmed ? "Waiting for steady weight" : null);
             }
@@ -183,7 +184,7 @@ public sealed partial class Pos01Page
 
         IReadOnlyList<PosSerialInput>? inputs = posInstallation?.SerialInput?.Inputs;
         PosSerialInput? scale = inputs?.FirstOrDefault(input => input.Role == PosSerialRole.Scale)
-            ?? inputs?.FirstOrDefault(input => input.Role == PosSerialRole.Waiting);
+            ?? inputs?.FirstOrDefault(input => input.Role == PosSerialRole.Scanner);
         string weight = freshWeight ? reading!.Gross.ToString("0.00#",
                 System.Globalization.CultureInfo.InvariantCulture) + reading.Unit.ToLowerInvariant()
             : scale != null ? "— lb" : "0.00lb";
@@ -218,7 +219,7 @@ public sealed partial class Pos01Page
         {
             // Only the scanner check falls back to a Waiting-role port; the scale check does not.
             PosSerialInput? owner = inputs.FirstOrDefault(input => input.Role == (scanner ? PosSerialRole.Scanner : PosSerialRole.Scale)) ?? (scanner
-                ? inputs.FirstOrDefault(input => input.Role == PosSerialRole.Waiting) : null);
+                ? inputs.FirstOrDefault(input => input.Role == PosSerialRole.Scanner) : null);
             return owner != null && deviceWeightReadings.TryGetValue(owner.Port.PortName, out PosSerialWeightMailbox? readings)
                 && readings.Health.Health.IsFresh(DateTimeOffset.UtcNow);
         }
@@ -296,7 +297,7 @@ public sealed partial class Pos01Page
         // Probing is refused while a card or eWIC payment is pending.
         if (JalreraPayments.Pending(session.Current) != null || EwicPayments.Pending(session.Current) != null)
             return new(false, "Finish or review the pending payment before testing devices.");
-        if (kind == StationDeviceKind.Terminal &&
+        if (kind == StationDeviceKind.Pinpad &&
             desired.Number("PROCESSOR") == 2)
             return await CodePayTerminalClient.DetectLanAsync(desired, ct);
         string company = posInstallation?.ReceiptFormat.Branding?.Name ?? "OblaRo";
@@ -315,7 +316,7 @@ public sealed partial class Pos01Page
             protectedPorts = [..protectedPorts.Append("COM" + (receiptPrinter.SerialPortIndex + 1))
                 .Distinct(StringComparer.OrdinalIgnoreCase)];
         StationDeviceProbeRequest request = new(kind, desired, protectedPorts, company);
-        if (kind is StationDeviceKind.Scanner or StationDeviceKind.Scale)
+        if (kind is StationDeviceKind.ScannerScale or StationDeviceKind.Scale)
         {
             PosSerialInput profile = StationDeviceProbe.SerialProfile(request);
             // If the probed profile is the one already running, it is tested through the live
@@ -329,7 +330,7 @@ public sealed partial class Pos01Page
                     return activeResult;
             }
         }
-        if (kind == StationDeviceKind.Display && customerDisplay != null)
+        if (kind == StationDeviceKind.CustomerDisplay && customerDisplay != null)
         {
             if (desired.Text("PRINTERNAME") !=
                 (posInstallation?.ReceiptPrinter?.Name ?? "") || desired.Number(
@@ -412,7 +413,7 @@ public sealed partial class Pos01Page
             Status("Open Drawer is available in the configured point of sale.");
             return;
         }
-        if (!await Authorize(PosOperation.OpenCashDrawer)) return;
+        if (!await Authorize(PosOperation.OpenDrawer)) return;
         editing = true;
         try { Status(await SendCashDrawerCommand()); }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException)
@@ -456,7 +457,7 @@ public sealed partial class Pos01Page
 
     private async Task ShowCashDrawerSensor()
     {
-        if (!await Authorize(PosOperation.RegisterControl)) return;
+        if (!await Authorize(PosOperation.CashOut)) return;
         if (posInstallation?.ReceiptFormat.PrinterModel != 2 || posInstallation.ReceiptPrinter is not { VirtualPort: 0 })
         {
             await Message("Cash drawer sensor",

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+#if WINDOWS
 using Windows.System;
 using Windows.UI;
 using Microsoft.UI.Input;
@@ -20,11 +21,14 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
+#endif
 
 namespace OblaRo.App;
 
 public sealed partial class Pos01Page
 {
+	// Repeat of JalreraTender in Pos01Page.17.cs (the fuller copy, built); kept out of the build.
+#if REPEATED_COPY
 	/// <summary>
 	/// Starts a card or terminal tender, but only when the page is idle with no unsaved writes.
 	/// </summary>
@@ -35,7 +39,7 @@ public sealed partial class Pos01Page
 		// A terminal payment whose result is unknown or still unreported blocks new terminal use,
 		// so no second charge can start.
 		if (awaitingAccountPayment is not null &&
-			awaitingAccountPayment.Operations.Any(static x => x.State is JalreraPaymentState.SendUnknown or JalreraPaymentState.ReportAvailable))
+			awaitingAccountPayment.Operations.Any(static x => x.State is JalreraPaymentState.Uncertain or JalreraPaymentState.Approved))
 		{
 			Status("Resume the account card payment in option 10 before using the terminal again.", false);
 			return;
@@ -89,4 +93,5 @@ public sealed partial class Pos01Page
 			}
 		}
 	}
+#endif
 }

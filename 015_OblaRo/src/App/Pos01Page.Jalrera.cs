@@ -79,7 +79,7 @@ public sealed partial class Pos01Page
                 bool refund = (session.Current.Header.Tenders?.SignedBalance
                                ?? Pos01Calculator.UnpaidTotals(lines).Total) < 0m;
                 operation = new JalreraPaymentOperation(id, TerminalEcrReference.Create(id, found), kind, amount,
-                    refund, commercialReceipt.Invoice, cashier.Id, found, DateTimeOffset.UtcNow, JalreraPaymentState.Started)
+                    refund, commercialReceipt.Invoice, cashier.Id, found, DateTimeOffset.UtcNow, JalreraPaymentState.Pending)
                 {
                     Tip = kioskTip,
                     TipIncluded = kioskTip > 0m && kioskTip == session.Current.Header.OrderTip
@@ -106,7 +106,7 @@ public sealed partial class Pos01Page
                 {
                     response = response with
                     {
-                        State = JalreraPaymentState.Unconfirmed,
+                        State = JalreraPaymentState.Uncertain,
                         Message = "PINPAD returned an approval that needs review. Do not collect this payment again."
                     };
                 }
@@ -118,7 +118,7 @@ public sealed partial class Pos01Page
             await session.RecordJalreraAsync(operation.Id, response);
             // For a new CodePay payment, an unconfirmed result is checked once more against the
             // original reference before it is treated as final.
-            if (!recover && operation.Terminal.CodePay is not null && response.State == JalreraPaymentState.Unconfirmed)
+            if (!recover && operation.Terminal.CodePay is not null && response.State == JalreraPaymentState.Uncertain)
             {
                 dialog.ReportSaving("Checking the original CodePay payment…");
                 response = await terminal.RecoverAsync(operation);
@@ -130,7 +130,7 @@ public sealed partial class Pos01Page
                     {
                         response = response with
                         {
-                            State = JalreraPaymentState.Unconfirmed,
+                            State = JalreraPaymentState.Uncertain,
                             Message = "CodePay confirmation needs review. Do not charge again."
                         };
                     }
@@ -140,7 +140,7 @@ public sealed partial class Pos01Page
             pinpadResponseAwaitingSave = false;
             // Only a non-CodePay unconfirmed result lets the cashier go on with the same order,
             // and that continuation is recorded.
-            if (response.State == JalreraPaymentState.Unconfirmed && operation.Terminal.CodePay is null)
+            if (response.State == JalreraPaymentState.Uncertain && operation.Terminal.CodePay is null)
                 await session.ContinueUnconfirmedJalreraAsync(operation.Id,
                     new JalreraUnconfirmedContinuation(Guid.NewGuid(), cashier.Id, DateTimeOffset.UtcNow));
             JalreraResponseDetail? detail = response.Detail;
@@ -207,10 +207,10 @@ public sealed partial class Pos01Page
             // After the terminal has answered, an error never becomes a retry. The payment is
             // reported as unconfirmed so it is not charged again.
             if (lastResponse is not null)
-                return lastResponse with { State = JalreraPaymentState.Unconfirmed,
+                return lastResponse with { State = JalreraPaymentState.Uncertain,
                     Message = "The terminal response could not be saved. Check the terminal before charging again." };
             if (JalreraPayments.Pending(session.Current) is not null)
-                return new JalreraPaymentResponse(JalreraPaymentState.Unconfirmed, "",
+                return new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "",
                     operation?.Terminal.CodePay is not null
                         ? "CodePay remains unconfirmed. Reopen card payment to check the original reference; do not collect again."
                         : "The attempt is unconfirmed. Close this screen to continue the same order.",

@@ -15,10 +15,12 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+#if WINDOWS
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics.Printing.PrintSupport;
 using PrintTaskOptions = Windows.Graphics.Printing.PrintTaskOptions;
+#endif
 namespace OblaRo.App;
 public sealed partial class Pos01Page
 {
@@ -38,7 +40,7 @@ public sealed partial class Pos01Page
 			var state = await Task.Run(() => OblaRo.Wpf.ReceiptOutputs.Create(posting, null, false, false, null, false, false));
 			if (state is not null)
 				return
-				state.State == ReceiptOutputState.Ambiguous
+				state.State == ReceiptOutputState.Started
 				? RecordPaidSaleEvent(posting, KitchenRoutes.Caption(route), new InvalidOperationException("A prior kitchen output has no durable acknowledgement; it was not sent again."), "Review", disk) ? "Review" : "Pending"
 				: "Completed";
 			// A route with no lines still claims its output so later retries see it as done.
@@ -56,7 +58,7 @@ public sealed partial class Pos01Page
 			{
 				var existing = await Task.Run(() => OblaRo.Wpf.ReceiptOutputs.Create(posting, null, false, false, null, false, false));
 				if (existing is null) throw new InvalidOperationException("The kitchen output claim could not be verified.");
-				return existing.State == ReceiptOutputState.Ambiguous
+				return existing.State == ReceiptOutputState.Started
 					? RecordPaidSaleEvent(posting, KitchenRoutes.Caption(route), new InvalidOperationException("An existing kitchen output claim remains unconfirmed; no additional command was sent."), "Review", disk) ? "Review" : "Pending"
 					: "Completed";
 			}

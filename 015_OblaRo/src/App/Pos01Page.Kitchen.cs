@@ -86,7 +86,9 @@ public sealed partial class Pos01Page : ModalHostPage
                 if (ReferenceEquals(Volatile.Read(ref liveAgeDialog), ageDialog))
                 {
                     RecordActivity();
+#if WINDOWS
                     ageDialog?.ReceiveBarcode(data.Barcode);
+#endif
                 }
             }
             else
@@ -219,7 +221,9 @@ public sealed partial class Pos01Page : ModalHostPage
         public decimal fee;
         public Pos01Page? page;
         public JsonElement? setup;
+#if WINDOWS
         public Microsoft.UI.Windowing.AppWindow appWindow = null!;
+#endif
         public bool noCash;
         public bool legacyOrder;
         public bool allTenders;
@@ -239,10 +243,13 @@ public sealed partial class Pos01Page : ModalHostPage
             // when the process object was created.
             using var process = Process.GetCurrentProcess();
             process.Refresh();
+#if WINDOWS
             var nativeRoot = page?.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
+#endif
             var path = Path.Combine(folder, "layout-cycle-last-step.json");
             // The snapshot is written to a temporary file and then moved over the real one. A
             // crash mid-write leaves the previous complete step readable, not a truncated file.
+#if WINDOWS
             await File.WriteAllTextAsync(path + ".tmp", JsonSerializer.Serialize(new
             {
                 at = DateTimeOffset.UtcNow,
@@ -286,6 +293,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 completed = false,
                 failed = false
             }, json));
+#endif
             File.Move(path + ".tmp", path, true);
         }
     }

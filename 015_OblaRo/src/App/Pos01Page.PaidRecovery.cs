@@ -19,7 +19,7 @@ public sealed partial class Pos01Page
             // equality.
             if (current is null || committed is null
                 || operation is null
-                || operation.State is not (EwicPaymentState.Paid or EwicPaymentState.Completed)
+                || operation.State is not (EwicPaymentState.Applied or EwicPaymentState.Applied)
                 || operation.Response is null
                 || committed.Header.Station != stationNumber
                 || session?.Current.Header.SaleId != saleId
@@ -33,14 +33,14 @@ public sealed partial class Pos01Page
             // A Paid operation is approved but not yet applied. The saved sale becomes the
             // session, the payment is applied, and the result is reread, so that only a Completed
             // operation passes on.
-            if (operation.State == EwicPaymentState.Paid)
+            if (operation.State == EwicPaymentState.Applied)
             {
                 session = RecoveredSession(committed);
                 await ApplySavedEwic(operationId);
                 committed = session.Current;
                 operation = committed.Header.EwicPayments.Single(p => p.OperationId == operationId);
             }
-            if (operation.State != EwicPaymentState.Completed) return null;
+            if (operation.State != EwicPaymentState.Applied) return null;
             EwicPayments.ValidateCompleted(committed!);
             session = RecoveredSession(committed!);
             QueueAppliedEwicWork(saleId, operation.Invoice, store!);
@@ -73,7 +73,7 @@ public sealed partial class Pos01Page
             // a jalrera payment whose figures changed after it was saved.
             if (current is null || committed is null
                 || operation is null
-                || operation.State is not (JalreraPaymentState.Paid or JalreraPaymentState.Completed)
+                || operation.State is not (JalreraPaymentState.Applied or JalreraPaymentState.Applied)
                 || operation.Response is null
                 || committed.Header.Station != stationNumber
                 || session?.Current.Header.SaleId != saleId
@@ -86,7 +86,7 @@ public sealed partial class Pos01Page
                 || JsonSerializer.Serialize(operation.Terminal) != JsonSerializer.Serialize(current.Terminal))
                 return null;
             JalreraPayments.ValidateApproval(operation, operation.Response);
-            if (operation.State == JalreraPaymentState.Paid)
+            if (operation.State == JalreraPaymentState.Applied)
             {
                 session = RecoveredSession(committed);
                 await ApplySavedJalrera(operationId);
@@ -99,7 +99,7 @@ public sealed partial class Pos01Page
                 || committed.Header.Station != currentSale.Header.Station
                 || committed.Header.Cashier != currentSale.Header.Cashier
                 || operation is null
-                || operation.State != JalreraPaymentState.Completed
+                || operation.State != JalreraPaymentState.Applied
                 || operation.Response is not { } response
                 || operation.EcrReference != current.EcrReference
                 || operation.Invoice != current.Invoice
@@ -115,7 +115,7 @@ public sealed partial class Pos01Page
             pinpadResponseAwaitingSave = false;
             // The returned response is the saved one, marked Completed with a local message, so
             // the caller handles it like a fresh approval.
-            return response with { State = JalreraPaymentState.Completed, Message = "Approved payment saved locally." };
+            return response with { State = JalreraPaymentState.Applied, Message = "Approved payment saved locally." };
         }
         catch (Exception ex)
         {
@@ -186,7 +186,7 @@ public sealed partial class Pos01Page
                     }
                     catch (Exception ex)
                     {
-                        UiDiagnostics.Record("Saved check display track unavailable", exception: ex);
+                        UiDiagnostics.Record("Saved check display track unavailable", error: ex);
                         if (timeout.IsCancellationRequested) break;
                     }
                 }

@@ -6,12 +6,16 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using Microsoft.UI.Windowing;
+#endif
 using OblaRo.Connection;
 using OblaRo.Core;
 using OblaRo.Storage;
+#if WINDOWS
 using Windows.Graphics;
 using NativeWindow = Microsoft.UI.Xaml.Window;
+#endif
 
 namespace OblaRo.App;
 
@@ -25,7 +29,9 @@ public sealed partial class Pos01Page
         if (!Environment.GetCommandLineArgs().Contains("--tender-panels-preview"))
             throw new InvalidOperationException("Tender panel checks require the isolated preview.");
         var originalPage = owner.Page;
+#if WINDOWS
         var nativeWindow = (NativeWindow)owner.Handler!.PlatformView!;
+#endif
         var checks = new List<string>();
         var cases = new List<object>();
         var children = new List<object>();
@@ -96,8 +102,10 @@ public sealed partial class Pos01Page
                     };
                     // The overlapped presenter is set first so the resize applies to a normal
                     // window rather than a maximized or full-screen one.
+#if WINDOWS
                     nativeWindow.AppWindow.SetPresenter(AppWindowPresenterKind.Overlapped);
                     nativeWindow.AppWindow.Resize(new SizeInt32(size.Item1, size.Item2));
+#endif
                     await NativePreviewLifecycle.MountAsync(page, DetachPreviewHost, "Tender panels host");
                     page.Render();
                     // Keyboard handling is detached so panel cases are not driven by stray key
@@ -121,7 +129,7 @@ public sealed partial class Pos01Page
                         new JalreraTerminalSettings("TCP", "fixture.invalid", 10009, "", 0, "fixture-terminal", 120000),
                         new EwicProgram(1, "SAMPLE APL", "123456", "507979", true),
                         new EwicCatalogVersion(1, "123456", "507979", "fixture", new string('a', 64), now, 1, 1),
-                        "507979", "4321", true, basket, now, EwicPaymentState.Pending, null, null);
+                        "507979", "4321", true, basket, now, EwicPaymentState.AuthorizationPending, null, null);
 
                     // eWIC is excluded because it has its own dialog and basket-based case further
                     // down.
@@ -129,19 +137,19 @@ public sealed partial class Pos01Page
                     {
                         var maximum = kind switch
                         {
-                            TenderKind.ExternalWic => ExternalWicPayments.Available(sale),
+                            TenderKind.Wic => ExternalWicPayments.Available(sale),
                             TenderKind.EbtFood => EbtFoodPayments.Available(sale),
                             _ => DualPricing.Due(sale, kind)
                         };
                         // Only stored-value and benefit tenders get an upper limit; the others are
                         // opened with no limit, only the maximum due.
-                        decimal? limit = kind is TenderKind.GiftCard or TenderKind.StoreCredit
-                            or TenderKind.EbtFood or TenderKind.ExternalWic ? maximum : null;
+                        decimal? limit = kind is TenderKind.Gift or TenderKind.StoreCredit
+                            or TenderKind.EbtFood or TenderKind.Wic ? maximum : null;
                         var dialog = new PaymentEntryDialog(kind, maximum, null, false,
-                            kind == TenderKind.Other ? "Configured tender" : null, limit, false, sale,
+                            kind == TenderKind.Custom ? "Configured tender" : null, limit, false, sale,
                             kind == TenderKind.Check ? 5m : null,
                             kind is TenderKind.Credit or TenderKind.Debit or TenderKind.EbtCash
-                                or TenderKind.EbtFood or TenderKind.ExternalWic,
+                                or TenderKind.EbtFood or TenderKind.Wic,
                             null, false, true);
                         // The case passes only when the dialog answers with no value, i.e. it was
                         // cancelled rather than accepted.

@@ -31,7 +31,7 @@ public sealed partial class Pos01Page : ModalHostPage
             {
                 // The terminal already approved and the response is saved, so only the local
                 // completion is left.
-                if (operation?.State == JalreraVoidState.ApprovedLocalPending)
+                if (operation?.State == JalreraVoidState.Approved)
                 {
                     await cart.ApplyJalreraVoidAsync(operation.Id, DateTimeOffset.UtcNow);
                 }
@@ -104,7 +104,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     // Re-read the operation after the save, because recording the response sets
                     // its state.
                     operation = cart.Current.Header.JalreraVoids.Single(candidate => candidate.Id == operation.Id);
-                    if (operation.State == JalreraVoidState.ApprovedLocalPending)
+                    if (operation.State == JalreraVoidState.Approved)
                         await cart.ApplyJalreraVoidAsync(operation.Id, DateTimeOffset.UtcNow);
                 }
             }
@@ -134,7 +134,7 @@ public sealed partial class Pos01Page : ModalHostPage
             }
         }
 
-        if (operation?.State == JalreraVoidState.Voided)
+        if (operation?.State == JalreraVoidState.Approved)
         {
             var detail = operation.Response?.Detail;
             if (detail != null)
@@ -149,9 +149,9 @@ public sealed partial class Pos01Page : ModalHostPage
                 StatusError("Card payment cancelled · Receipt unavailable · Check the saved response in Ticket");
             }
         }
-        else if (operation?.State is JalreraVoidState.Pending or JalreraVoidState.Sent or JalreraVoidState.ApprovedLocalPending)
+        else if (operation?.State is JalreraVoidState.Pending or JalreraVoidState.Pending or JalreraVoidState.Approved)
         {
-            var text = operation.State != JalreraVoidState.ApprovedLocalPending
+            var text = operation.State != JalreraVoidState.Approved
                 ? (unsavedJalreraVoidResponse?.Item1 == operation.Id
                     ? "The terminal result was received but could not be saved. Choose Review cancellation to save that result. Do not send another VOID."
                     : "The cancellation is not confirmed. The payment is preserved and this sale remains blocked. Choose Review cancellation before collecting another payment.")

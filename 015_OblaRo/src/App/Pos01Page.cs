@@ -3,11 +3,14 @@ using System.Runtime.InteropServices;
 using OblaRo.Connection;
 using OblaRo.Core;
 using OblaRo.Storage;
+using OblaRo.Wpf;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
+#endif
 
 namespace OblaRo.App;
 
@@ -33,7 +36,9 @@ public sealed partial class Pos01Page : ModalHostPage
     CartQuickActionTarget? cartQuickActionTarget;
     Grid? cartQuickActionBar;
     Grid? cartDismissView;
+#if WINDOWS
     UIElement? cartDismissRoot;
+#endif
     ContentView? cartBeforeSpace;
     ContentView? cartAfterSpace;
     Label? cartEmptyMessage;
@@ -111,7 +116,9 @@ public sealed partial class Pos01Page : ModalHostPage
     int verifiedAge;
     DateOnly ageVerifiedOn;
     AgeVerificationPage? liveAgeDialog;
+#if WINDOWS
     UIElement? keyboardRoot;
+#endif
     bool statusIsError;
     CustomerDisplayClient? customerDisplay;
     CustomerDisplayOwner customerDisplayOwner;
@@ -180,8 +187,10 @@ public sealed partial class Pos01Page : ModalHostPage
     Guid? cartAdditionSale;
     IReadOnlyList<DetailLine>? saleSentLines;
     bool saleSentDual;
+#if WINDOWS
     CoreWebView2? saleBrowser;
     Microsoft.UI.Xaml.Window? saleWindow;
+#endif
     bool practiceRegisterReady;
     int restaurantGuest;
     int restaurantDepartment;
@@ -214,7 +223,9 @@ public sealed partial class Pos01Page : ModalHostPage
     bool codeFocusQueued;
     bool scanPointerDown;
     int codeFocusGeneration;
+#if WINDOWS
     Microsoft.UI.Xaml.Window? scanFocusWindow;
+#endif
     Entry? scanFocusEntry;
     bool checkingDeviceEdit;
     int deviceEditGeneration;
@@ -500,11 +511,11 @@ public sealed partial class Pos01Page : ModalHostPage
                                 requestCancel.Token);
                         response["product"] = new
                         {
-                            code = product.Code,
+                            code = product.Barcode,
                             name = product.Name,
                             price = product.Price,
                             cost = product.Cost,
-                            category = product.CategoryId,
+                            category = product.Category,
                             punchCredits = product.PunchCredits,
                             modifiers = needsModifiers
                         };
@@ -536,7 +547,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     }
                     OblaRo.Core.DetailLine line = new()
                     {
-                        CodigoBarras = item.Code,
+                        CodigoBarras = item.Barcode,
                         Descripcion = item.Name,
                         Precio = item.Price,
                         Costo = item.Cost,
@@ -545,14 +556,14 @@ public sealed partial class Pos01Page : ModalHostPage
                         Impuesto2 = item.Tax2,
                         PunchCredits = item.PunchCredits,
                         Cantidad = quantity,
-                        DepartmentId = item.CategoryId
+                        DepartmentId = item.Category
                     };
                     if (counts?.Values.Any(value => value != 1) == true)
                         modifierCatalog = await catalog.LoadModifiersAsync(
                             posInstallation.IncrementPercent, requestCancel.Token);
                     if (modifierCatalog != null &&
                         OblaRo.Core.PosModifiers.RequiresProduct(modifierCatalog,
-                            item.Code))
+                            item.Barcode))
                     {
                         if (counts == null)
                             throw new ArgumentException("Choose the required options.");
@@ -560,18 +571,18 @@ public sealed partial class Pos01Page : ModalHostPage
                         foreach (var count in counts)
                         {
                             var modifier = OblaRo.Core.PosModifiers.Find(modifierCatalog,
-                                item.Code, count.Key) ?? throw new ArgumentException(
+                                item.Barcode, count.Key) ?? throw new ArgumentException(
                                     "A selected option is no longer available.");
                             for (int printCount = 0; printCount < count.Value; printCount++)
                                 chosen.Add(modifier);
                         }
-                        OblaRo.Core.PosModifiers.Validate(modifierCatalog, item.Code,
+                        OblaRo.Core.PosModifiers.Validate(modifierCatalog, item.Barcode,
                             chosen, modifierPrices,
                             request.GetProperty("oneOfEach").GetBoolean());
                     }
                     OblaRo.Core.DetailLine extraLine = new()
                     {
-                        CodigoBarras = item.Code,
+                        CodigoBarras = item.Barcode,
                         Descripcion = item.Name,
                         Precio = item.Price,
                         Costo = item.Cost,
@@ -660,11 +671,11 @@ public sealed partial class Pos01Page : ModalHostPage
                     {
                         options2 = await KioskExtraUnitPrices(modifierCatalog,
                             requestCancel.Token);
-                        options = modifierCatalog.Eligible(parent.Code, Guid.Empty,
+                        options = modifierCatalog.Eligible(parent.Barcode, Guid.Empty,
                             0, OblaRo.Core.PosModifiers.ItemGroup).Select(modifier =>
                                 new OblaRo.Core.PosModifierOption(modifier with
                                 {
-                                    Price = modifierCatalog.Exists(parent.Code, Guid.Empty,
+                                    Price = modifierCatalog.Exists(parent.Barcode, Guid.Empty,
                                         modifier.Id, OblaRo.Core.PosModifiers.MixModifier)
                                         ? 0 : options2?.GetValueOrDefault(modifier.Code,
                                             modifier.Price) ?? modifier.Price
@@ -704,7 +715,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     response["changeable"] = message == null;
                     response["message"] = message;
                     if (message != null) break;
-                    response["productCode"] = parent.Code;
+                    response["productCode"] = parent.Barcode;
                     response["modifiers"] = options.Select(KioskModifier).ToArray();
                     response["legacyModifiers"] = OblaRo.Core.PosModifiers.LegacyAssignments(
                         modifierCatalog, current, line).Select(label => new
@@ -870,9 +881,9 @@ public sealed partial class Pos01Page : ModalHostPage
                         requestCancel.Token);
                     OblaRo.Core.PosModifierCatalog modifierCatalog = await catalog.LoadModifiersAsync(
                         posInstallation.IncrementPercent, requestCancel.Token);
-                    response["modifiers"] = modifierCatalog.Eligible(product.Code,
+                    response["modifiers"] = modifierCatalog.Eligible(product.Barcode,
                             Guid.Empty, 0).Select(KioskModifier).ToArray();
-                    response["oneOfEach"] = modifierCatalog.Eligible(product.Code, Guid.Empty,
+                    response["oneOfEach"] = modifierCatalog.Eligible(product.Barcode, Guid.Empty,
                         0).Any(ElloModifiers.IsOneOfEach);
                     break;
                 }
@@ -891,23 +902,23 @@ public sealed partial class Pos01Page : ModalHostPage
                     foreach (var count in counts)
                     {
                         var modifier = OblaRo.Core.PosModifiers.Find(modifierCatalog,
-                            product.Code, count.Key) ?? throw new ArgumentException(
+                            product.Barcode, count.Key) ?? throw new ArgumentException(
                                 "A selected option is no longer available.");
                         for (int printCount = 0; printCount < count.Value; printCount++)
                             chosen.Add(modifier);
                     }
                     bool oneOfEach = parameters.RootElement.GetProperty(
                         ElloModifiers.OneOfEachProperty).GetBoolean();
-                    OblaRo.Core.PosModifiers.Validate(modifierCatalog, product.Code,
+                    OblaRo.Core.PosModifiers.Validate(modifierCatalog, product.Barcode,
                         chosen, oneOfEach: oneOfEach);
-                    var kioskProduct = new OblaRo.Core.PosProduct(product.Code,
+                    var kioskProduct = new OblaRo.Core.PosProduct(product.Barcode,
                         product.Name, product.DepartmentName, product.Price, product.Cost,
                         product.Tax0, product.Tax1, product.Tax2, product.PunchCredits,
                         product.StockMinimum, product.StockMaximum,
-                        product.PermissionCategory, product.CategoryId, product.AgeRequirement);
+                        product.PermissionCategory, product.Category, product.MinimumAge);
                     var kioskLine = new OblaRo.Core.DetailLine
                     {
-                        CodigoBarras = product.Code, Descripcion = product.Name,
+                        CodigoBarras = product.Barcode, Descripcion = product.Name,
                         Precio = product.Price, Costo = product.Cost,
                         Impuesto0 = product.Tax0, Impuesto1 = product.Tax1, Impuesto2 = product.Tax2,
                         PunchCredits = product.PunchCredits, Cantidad = quantity

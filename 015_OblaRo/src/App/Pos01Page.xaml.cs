@@ -193,7 +193,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 value = amount ?? throw new InvalidOperationException("Enter a payment amount first.");
             }
             var title = kind == TenderKind.Cash ? "Cash"
-                : kind == TenderKind.CreditDebit ? "Credit / Debit" : "Check";
+                : kind == TenderKind.Credit ? "Credit / Debit" : "Check";
             var prompt = cashPanel
                 ? PaymentEntryDialog.RequestPanel(title, kind, value)
                 : PaymentEntryDialog.Request(title, kind, value);
@@ -247,7 +247,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         // Authorization is asked only when turning refund mode on. Turning it off is always
         // allowed.
-        if (!refundNext && !await Authorize(PosOperation.FreeTransactions)) return;
+        if (!refundNext && !await Authorize(PosOperation.DiscountSale)) return;
         refundNext = !refundNext;
         UpdateTotals();
         Status(refundNext
@@ -389,14 +389,14 @@ public sealed partial class Pos01Page : ModalHostPage
             SelectHint();
             return;
         }
-        if (!await Authorize(wholeSale ? PosOperation.SaleDiscount : PosOperation.ItemDiscount))
+        if (!await Authorize(wholeSale ? PosOperation.DiscountSale : PosOperation.DiscountItem))
             return;
         int? chosen;
         editing = true;
         try
         {
             var input = new NumericEntryDialog(wholeSale ? "All active items" : item.Descrip,
-                item.Discountp, PosNumericMode.Percent, false, 0,
+                item.Discountp, PosNumericMode.Percentage, false, 0,
                 wholeSale ? "Discount Sale" : "Discount Item",
                 maximum: 99999.99m);
             await ShowDialogAsync(input);
@@ -431,7 +431,7 @@ public sealed partial class Pos01Page : ModalHostPage
             Status("Coupon changes require the completed eWIC workflow for allocated items.");
             return;
         }
-        if (!await Authorize(PosOperation.ChangeCoupon)) return;
+        if (!await Authorize(PosOperation.Coupon)) return;
         decimal? amount;
         editing = true;
         try
@@ -471,7 +471,7 @@ public sealed partial class Pos01Page : ModalHostPage
             SelectHint();
             return;
         }
-        if (!await Authorize(PosOperation.ChangeDescription)) return;
+        if (!await Authorize(PosOperation.Description)) return;
         string? value;
         editing = true;
         try
@@ -490,7 +490,7 @@ public sealed partial class Pos01Page : ModalHostPage
     private async Task ShowJournal(bool report)
     {
         if (editing || loading || pendingWrites != 0 || store is null) return;
-        if (!await Authorize(report ? PosOperation.UserProductivity : PosOperation.ReceiptReprint))
+        if (!await Authorize(report ? PosOperation.RegisterReport : PosOperation.ReprintTicket))
             return;
         editing = true;
         string? returnInvoice = null;
@@ -520,7 +520,7 @@ public sealed partial class Pos01Page : ModalHostPage
     private async Task ShowOptions()
     {
         if (editing || loading || pendingWrites != 0 || store is null) return;
-        if (!await Authorize(PosOperation.PosOptions)) return;
+        if (!await Authorize(PosOperation.StationMaintenance)) return;
         editing = true;
         try
         {
@@ -566,7 +566,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 case OrderButtonAction.Move:
                     var request = await PercentagePositionDialog.RequestAsync(
                         "Move", N(item?.MovX ?? default), N(item?.MovY ?? default),
-                        PosNumericMode.Percent, true);
+                        PosNumericMode.Percentage, true);
                     await ShowDialogAsync(request);
                     var result = await request.Answer;
                     // A dismissed move dialog returns before the write, so positions are
@@ -597,7 +597,7 @@ public sealed partial class Pos01Page : ModalHostPage
             Status("Suspend or finish the current sale before recalling another one.");
             return;
         }
-        if (!await Authorize(PosOperation.SuspendRecallSale)) return;
+        if (!await Authorize(PosOperation.SuspendRecall)) return;
         editing = true;
         try
         {
@@ -763,7 +763,7 @@ public sealed partial class Pos01Page : ModalHostPage
         // Changing department needs authorization only while the sale or an entry is in progress:
         // active lines, refund-next, an a la carte entry or menu notes.
         if ((lines.Any(x => x.Borrador == 0) || refundNext || alaCarte.Active || menuNotes.Active) &&
-            !await Authorize(PosOperation.ChangePopDepartment)) return;
+            !await Authorize(PosOperation.CreateItems)) return;
         // An a la carte entry left without touch is cleared first. If the operator chooses to
         // continue, its timer restarts and the menu click is dropped.
         if (alaCarte.Timeout(EffectiveAlaCarteSeconds, out var total))

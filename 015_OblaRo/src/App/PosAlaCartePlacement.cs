@@ -152,6 +152,7 @@ internal sealed partial class PosAlaCartePlacement : IDisposable
         // Native WinUI transforms give positions relative to the slot that include layout offsets
         // the MAUI tree does not report. They are used only when both views have native handlers
         // and the element has a nonzero actual size.
+#if WINDOWS
         if (view.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement element
             && slot.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement target
             && element.ActualWidth > 0
@@ -167,6 +168,7 @@ internal sealed partial class PosAlaCartePlacement : IDisposable
                 return null;
             }
         }
+#endif
 
         // The fallback sums X/Y and translations up to Scene, then subtracts the slot's offset. A
         // view outside Scene gives null.

@@ -15,7 +15,9 @@ static class PosCatalogViewButton
         var button = new Button { Style = new Style(typeof(Button)), Text = photos ? "\uEB9F" : "\uE8E4", FontFamily = "Segoe MDL2 Assets", FontSize = 24, HeightRequest = 44, WidthRequest = 44, MinimumHeightRequest = 44, MinimumWidthRequest = 44, Padding = 0, CornerRadius = 22 };
         button.Clicked += (_, _) => clicked();
         SemanticProperties.SetDescription(button, photos ? "Photos" : "Text");
+#if WINDOWS
         if (AppAppearance.NativeControls) WindowsNativeButtons.Configure(button, false, false, null);
+#endif
         AppAppearance.Preserve(button);
         return button;
     }

@@ -8,6 +8,15 @@ using Microsoft.Maui.Controls;
 
 sealed class PosButton : GlossyButton
 {
+    // Without an icon and size, a button has none and the most common button text size, 18.
+    public PosButton(string caption, string tone, string? icon = null, double fontSize = 18,
+        Action? clicked = null, bool horizontal = false, PosButtonColors? colors = null,
+        bool soft = false, bool centerLight = false, bool keepInputFocus = false,
+        bool? flatColors = null, bool? nativeControls = null, PosAppearance? nativeAppearance = null,
+        string? buttonStyle = null)
+        : base(caption, ActionTone(caption, tone), icon, fontSize, clicked, horizontal, colors, soft, centerLight,
+            keepInputFocus, flatColors, nativeControls, nativeAppearance, buttonStyle) { }
+
     static bool IsClear(string caption)
         => caption.Equals("Clear", StringComparison.OrdinalIgnoreCase);
 

@@ -1,7 +1,9 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Handlers;
 using System.Runtime.CompilerServices;
+#if WINDOWS
 using ActivityBrowser = Microsoft.UI.Xaml.Controls.WebView2;
+#endif
 
 namespace OblaRo.App;
 
@@ -47,7 +49,9 @@ static class PosPresentationPolicy
     /// Weak keys let a browser control be collected without this table keeping it alive, and keep
     /// the event subscription to one per control.
     /// </summary>
+#if WINDOWS
     static readonly ConditionalWeakTable<ActivityBrowser, Registration> registrations = new();
+#endif
 
     internal static void Configure()
     {
@@ -56,33 +60,46 @@ static class PosPresentationPolicy
         LabelHandler.Mapper.AppendToMapping("OblaRo.NoDisplaySelection", (handler, view) =>
         {
             var text = handler.PlatformView;
+#if WINDOWS
             if (text is not null) text.IsTextSelectionEnabled = false;
+#endif
         });
+#if WINDOWS
         WebViewHandler.Mapper.AppendToMapping("OblaRo.NoDisplaySelection", (handler, view) => Observe(handler.PlatformView));
         HybridWebViewHandler.Mapper.AppendToMapping("OblaRo.NoDisplaySelection", (handler, view) => Observe(handler.PlatformView));
+#endif
     }
 
+#if WINDOWS
     static void Observe(ActivityBrowser browser)
     {
         if (!registrations.TryGetValue(browser, out _))
         {
             registrations.Add(browser, new Registration());
+#if WINDOWS
             browser.CoreWebView2Initialized += Initialized;
+#endif
         }
         // A core created before observation never raises CoreWebView2Initialized, so installation
         // is also tried directly here.
         if (browser.CoreWebView2 is not null) _ = Install(browser);
     }
+#endif
 
+#if WINDOWS
     static void Initialized(ActivityBrowser sender, Microsoft.UI.Xaml.Controls.CoreWebView2InitializedEventArgs args) => _ = Install(sender);
+#endif
 
+#if WINDOWS
     static async Task Install(ActivityBrowser browser)
     {
         if (!registrations.TryGetValue(browser, out var registration)) return;
         var core = browser.CoreWebView2;
         // Installation is coalesced: one persistent document script, one
         // now script. Never execute a persistent script from every update.
+#if WINDOWS
         if (core is null || registration.Installing || registration.Installed == core) return;
+#endif
         registration.Installing = true;
         try
         {
@@ -94,7 +111,9 @@ static class PosPresentationPolicy
             await core.ExecuteScriptAsync(Script);
             // Recorded only after both scripts succeed, so a failed attempt can be retried on a
             // later update.
+#if WINDOWS
             registration.Installed = core;
+#endif
         }
         catch (Exception error) when (error is InvalidOperationException or System.Runtime.InteropServices.COMException)
         {
@@ -105,10 +124,13 @@ static class PosPresentationPolicy
             registration.Installing = false;
         }
     }
+#endif
 
     sealed class Registration
     {
+#if WINDOWS
         internal Microsoft.Web.WebView2.Core.CoreWebView2? Installed;
+#endif
         internal bool Installing;
     }
 }

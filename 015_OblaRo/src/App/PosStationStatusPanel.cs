@@ -13,7 +13,7 @@ internal sealed class PosStationStatusPanel : ContentView
     /// printer tile. All slots start sharing one Checking instance, which is only ever replaced
     /// whole.
     /// </summary>
-    private readonly StationHealth[] states = Enumerable.Repeat(new StationHealth("Checking", "Reading local status…", StationHealthTone.Checking), 7).ToArray();
+    private readonly StationHealth[] states = Enumerable.Repeat(new StationHealth("Checking", "Reading local status…", StationHealthTone.Working), 7).ToArray();
     private readonly Button[] buttons = new Button[6];
     private readonly Border[] tiles = new Border[6];
     private readonly Image[] images = new Image[6];
@@ -118,7 +118,7 @@ internal sealed class PosStationStatusPanel : ContentView
 
     // Lets UI components choose the same semantic colour from health state.
     internal static Color StatusColor(StationHealth state)
-        => missingStates.Contains(state.Text.Trim()) ? missingColor : state.Tone != StationHealthTone.Ready ? attentionColor : readyColor;
+        => missingStates.Contains(state.Text.Trim()) ? missingColor : state.Tone != StationHealthTone.Good ? attentionColor : readyColor;
 
     private void Refresh(int index)
     {

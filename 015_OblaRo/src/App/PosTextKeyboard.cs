@@ -5,6 +5,9 @@ namespace OblaRo.App;
 // Backspace. Empty text is a valid state and navigation is never changed here.
 internal readonly record struct PosTextEdit(string Text, int Cursor);
 
+/// <summary>The character rules of an input surface (see PosTextEditing.Accepts).</summary>
+internal enum PosKeyboardMode { Text, Numeric, Decimal, SignedDecimal, Invoice }
+
 internal static class PosTextEditing
 {
     /// <summary>
@@ -179,7 +182,7 @@ internal sealed class PosTextKeyboard : VerticalStackLayout
     {
         var column = row.ColumnDefinitions.Count;
         row.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(width, GridUnitType.Star)));
-        var key = new PosButton(text, tone, size: KeySize(text), action: action);
+        var key = new PosButton(text, tone, fontSize: KeySize(text), action: action);
         key.FitContentHeight(rowHeight);
         row.Add(key, column, 0);
     }

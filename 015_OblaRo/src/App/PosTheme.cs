@@ -107,7 +107,9 @@ internal static class PosTheme
         if (AppAppearance.NativeControls)
         {
             // Native controls keep the Windows button behaviour.
+#if WINDOWS
             WindowsNativeButtons.Configure(button, false, false);
+#endif
             return;
         }
         var finish = PosButtonFinish.Current(tone);

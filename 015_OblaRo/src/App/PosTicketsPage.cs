@@ -318,7 +318,7 @@ internal sealed class PosTicketsPage : PosModalView
                 1 => ReceiptDocumentKind.Sale,
                 2 => ReceiptDocumentKind.Cancellation,
                 3 => ReceiptDocumentKind.AccountPayment,
-                4 => ReceiptDocumentKind.PinpadVoucher,
+                4 => ReceiptDocumentKind.Card,
                 _ => (ReceiptDocumentKind?)null
             } : loadedKind;
             var browser = await Task.Run(() => store.ReadReceiptBrowser(station, targetId, query, requestedPage, queryDate, queryAmount, queryKind));
@@ -392,7 +392,7 @@ internal sealed class PosTicketsPage : PosModalView
             document.CreatedAt.LocalDateTime.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture),
             document.CreatedAt.LocalDateTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
             document.Total.ToString("0.00", CultureInfo.InvariantCulture),
-            document.Kind == ReceiptDocumentKind.Cancellation ? "**" : document.Kind == ReceiptDocumentKind.AccountPayment ? "RP" : document.Kind == ReceiptDocumentKind.PinpadVoucher ? "PX" : "SA"
+            document.Kind == ReceiptDocumentKind.Cancellation ? "**" : document.Kind == ReceiptDocumentKind.AccountPayment ? "RP" : document.Kind == ReceiptDocumentKind.Card ? "PX" : "SA"
         ];
         for (var column = 0; column < values.Length; column++)
         {

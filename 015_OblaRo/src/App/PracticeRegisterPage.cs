@@ -79,9 +79,9 @@ internal sealed class PracticeRegisterPage : PosModalView
         actions.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
         summary = new PosButton("View summary", "blue", "receipt", 18, () => ViewSummary(),
             loadingOnClick: true) { HeightRequest = 60 };
-        closeRegister = new PosButton("Close register", "green", onClick: () => CloseRegister(),
+        closeRegister = new PosButton("Close register", "green", clicked: () => CloseRegister(),
             loadingOnClick: true) { HeightRequest = 60 };
-        close = new PosButton("Back", "red", onClick: () => { if (!busy) _ = DismissAsync(); },
+        close = new PosButton("Back", "red", clicked: () => { if (!busy) _ = DismissAsync(); },
             loadingOnClick: true) { HeightRequest = 60 };
         actions.Add(summary);
         actions.Add(closeRegister, 1);

@@ -1,4 +1,5 @@
 using OblaRo.Core;
+using RoundRectangle = Microsoft.Maui.Controls.Shapes.RoundRectangle;
 namespace OblaRo.App;
 
 sealed class ProductListPanel : ContentView {
@@ -74,12 +75,16 @@ sealed class ProductListPanel : ContentView {
     private double pageOffset;
     private bool resizeQueued;
     private int firstDotPage = -1;
+#if WINDOWS
     private Microsoft.UI.Xaml.UIElement? pagingNative;
     private Microsoft.UI.Xaml.Input.Pointer? pagingPointer;
     private Windows.Foundation.Point pagingOrigin;
+#endif
     private bool transferringCapture;
     private bool pagingCaptured;
+#if WINDOWS
     private Microsoft.UI.Xaml.Input.ManipulationModes previousManipulationMode;
+#endif
 
     public ProductListPanel(PosProductList state, Action<PosMenu> choose, Action close,
         Func<string, string, string, double, Action, GlossyButton> button, double scale,
@@ -476,12 +481,14 @@ sealed class ProductListPanel : ContentView {
         hit.HandlerChanged += (_, _) => {
             // The tile button turns off manipulation and focus so it neither competes with the
             // stage's swipe handling nor takes focus from the search box.
+#if WINDOWS
             if (hit.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement native)
                 native.ManipulationMode = Microsoft.UI.Xaml.Input.ManipulationModes.None;
             if (hit.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Button button) {
                 button.AllowFocusOnInteraction = false;
                 button.IsTabStop = false;
             }
+#endif
         };
         cell.Add(hit);
         Grid.SetRowSpan(hit, 2);
@@ -705,10 +712,14 @@ sealed class ProductListPanel : ContentView {
     internal Task PreviewMove(int direction) => MovePage(direction);
     internal void LockPreviewInput() { search.IsReadOnly = true; InputTransparent = true; }
     internal Rect PreviewBounds() {
+#if WINDOWS
         Microsoft.UI.Xaml.FrameworkElement element = (Microsoft.UI.Xaml.FrameworkElement)pageDots.Handler!.PlatformView!;
         Windows.Foundation.Point point = element.TransformToVisual((Microsoft.UI.Xaml.UIElement)Handler!.PlatformView!)
             .TransformPoint(default);
         return new Rect(point.X, point.Y, element.ActualWidth, element.ActualHeight);
+#else
+        return default!;
+#endif
     }
 
     internal async Task VerifyPagingPreview(string folder) {
@@ -763,7 +774,9 @@ sealed class ProductListPanel : ContentView {
                     $"Paging did not settle at cycle {i}: turning={turningPage}, offset={tiles.TranslationX}, grids={stage.Children.Count}");
             VerifyReusedTiles();
             if (i % 10 == 0) Sample(i);
+#if WINDOWS
             if (i == 10) await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)Handler!.PlatformView!, folder, "products.png");
+#endif
         }
         Sample(cycles);
         string samplePath = Path.Combine(folder, "paging-metrics.json");
@@ -1037,11 +1050,13 @@ sealed class ProductListPanel : ContentView {
         }
         // With reduced effects or system animations turned off, the pages jump straight to the
         // destination and the slide counts as arrived.
+#if WINDOWS
         if (AppAppearance.ReduceEffects || !new Windows.UI.ViewManagement.UISettings()
             .AnimationsEnabled) {
             PositionPages(destination);
             return Task.FromResult(true);
         }
+#endif
         var finished = new TaskCompletionSource<bool>();
         int revision = pageMotionRevision;
         // The task reports false when the animation is cancelled, so callers treat an aborted
@@ -1120,16 +1135,23 @@ sealed class ProductListPanel : ContentView {
     }
 
     private void AttachPagingPointer() {
+#if WINDOWS
         Microsoft.UI.Xaml.UIElement? native = stage.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
+#endif
         // Re-attaching to the same native view is a no-op, so repeated Loaded and HandlerChanged
         // events do not add duplicate handlers.
+#if WINDOWS
         if (ReferenceEquals(native, pagingNative)) return;
+#endif
         DetachPagingPointer();
+#if WINDOWS
         pagingNative = native;
         if (native == null) return;
+#endif
         // The stage's manipulation mode is switched off while the paging handlers are attached and
         // restored on detach. The handlers are registered with handledEventsToo so the tile
         // buttons cannot swallow the pointer events.
+#if WINDOWS
         previousManipulationMode = native.ManipulationMode;
         native.ManipulationMode = Microsoft.UI.Xaml.Input.ManipulationModes.None;
         native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent,
@@ -1144,10 +1166,12 @@ sealed class ProductListPanel : ContentView {
             new Microsoft.UI.Xaml.Input.PointerEventHandler(PagingCaptureLost), true);
         native.AddHandler(Microsoft.UI.Xaml.UIElement.KeyDownEvent,
             new Microsoft.UI.Xaml.Input.KeyEventHandler(PagingKeyDown), true);
+#endif
     }
 
     private void DetachPagingPointer() {
         ResetPageMotion();
+#if WINDOWS
         Microsoft.UI.Xaml.UIElement? native = pagingNative;
         if (native == null) return;
         native.RemoveHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent,
@@ -1164,8 +1188,10 @@ sealed class ProductListPanel : ContentView {
             new Microsoft.UI.Xaml.Input.KeyEventHandler(PagingKeyDown));
         native.ManipulationMode = previousManipulationMode;
         pagingNative = null;
+#endif
     }
 
+#if WINDOWS
     private void PagingPressed(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e) {
         if (!open || turningPage || pagingNative == null) return;
         // A second pointer pressed during a swipe cancels the swipe. Capture is moved to the new
@@ -1192,7 +1218,9 @@ sealed class ProductListPanel : ContentView {
         pagingPointer = e.Pointer; pagingOrigin = point.Position;
         BeginPageTouch();
     }
+#endif
 
+#if WINDOWS
     private void PagingMoved(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e) {
         if (pagingPointer?.PointerId != e.Pointer.PointerId || pagingNative == null) return;
         Windows.Foundation.Point point = e.GetCurrentPoint(pagingNative).Position;
@@ -1207,7 +1235,9 @@ sealed class ProductListPanel : ContentView {
         }
         e.Handled = true;
     }
+#endif
 
+#if WINDOWS
     private void PagingReleased(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e) {
         if (pagingPointer?.PointerId != e.Pointer.PointerId || pagingNative == null) return;
         Windows.Foundation.Point point = e.GetCurrentPoint(pagingNative).Position;
@@ -1217,31 +1247,43 @@ sealed class ProductListPanel : ContentView {
         EndPageTouch();
         if (tap) e.Handled = true;
     }
+#endif
 
+#if WINDOWS
     private void PagingLost(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e) {
         // Cancel or lost capture ends the swipe, except for events raised by a capture transfer
         // made in this class.
         if (!transferringCapture && pagingPointer?.PointerId == e.Pointer.PointerId)
             ResetPageMotion();
     }
+#endif
 
+#if WINDOWS
     private void PagingCaptureLost(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e) {
         // Capture-lost is acted on only when this element held the capture and the event came from
         // it, not from a child.
         if (pagingCaptured && ReferenceEquals(e.OriginalSource, pagingNative))
             PagingLost(sender, e);
     }
+#endif
 
     private void ReleasePagingPointer() {
+#if WINDOWS
         var pointer = pagingPointer;
+#endif
         bool captured = pagingCaptured;
+#if WINDOWS
         pagingPointer = null;
+#endif
         pagingCaptured = false;
         // The release of the capture is deferred rather than done inside the pointer event
         // handler.
+#if WINDOWS
         if (captured && pointer != null) WindowsPointerRelease.Defer(pagingNative, pointer);
+#endif
     }
 
+#if WINDOWS
     private void PagingKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) {
         // A key press while no pointer is down and no turn runs clears any leftover swipe state
         // and tap suppression.
@@ -1249,4 +1291,5 @@ sealed class ProductListPanel : ContentView {
             pageSwipe.Reset(); suppressProductTapUntil = 0;
         }
     }
+#endif
 }

@@ -253,8 +253,8 @@ internal sealed class ProductSearchPage : PosModalView, IPosBarcodeReceiver
         search.Placeholder = mode switch
         {
             PosProductSearchMode.Barcode => "UPC, alternate barcode or item ID",
-            PosProductSearchMode.NameStart => "Description starts with",
-            PosProductSearchMode.ReferenceStart => "Reference starts with",
+            PosProductSearchMode.StartingWith => "Description starts with",
+            PosProductSearchMode.Reference => "Reference starts with",
             _ => "Description contains"
         };
         search.Focus();

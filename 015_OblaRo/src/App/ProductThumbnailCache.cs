@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
+#if WINDOWS
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
+#endif
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -131,14 +133,19 @@ internal static class ProductThumbnailCache
             }
 
             using var input = File.OpenRead(source);
+#if WINDOWS
             using IRandomAccessStream stream = input.AsRandomAccessStream();
             var decoder = await BitmapDecoder.CreateAsync(stream);
+#endif
             cancellation.ThrowIfCancellationRequested();
             // Multiply in ulong so large dimensions cannot overflow. Images over 40 million pixels
             // are rejected before any pixels are decoded.
+#if WINDOWS
             if ((ulong)decoder.PixelWidth * decoder.PixelHeight > 40_000_000UL) throw new InvalidDataException();
+#endif
             // Decode once at the medium bound and derive the smaller copies from those pixels. For
             // example, a 4000x3000 photo gives min(0.064, 0.0567), which decodes to 227x170.
+#if WINDOWS
             var decodeScale = Math.Min(1, Math.Min((double)Edge / decoder.PixelWidth, (double)MaximumHeight / decoder.PixelHeight));
             var width = Math.Max(1, (uint)Math.Round(decoder.PixelWidth * decodeScale));
             var height = Math.Max(1, (uint)Math.Round(decoder.PixelHeight * decodeScale));
@@ -149,6 +156,7 @@ internal static class ProductThumbnailCache
                 InterpolationMode = BitmapInterpolationMode.Fant
             }, ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
             var pixels = provider.DetachPixelData();
+#endif
             cancellation.ThrowIfCancellationRequested();
 
             async Task<int> WriteVariantAsync(string path, int edge, int maxHeight)
@@ -156,35 +164,55 @@ internal static class ProductThumbnailCache
                 // This scale is relative to the decoded size, not the source. For a 227x170
                 // decode, the small variant uses min(0.564, 0.5) = 0.5, giving width 114. The
                 // returned width matches what the encoder writes.
+#if WINDOWS
                 var scale = Math.Min(1, Math.Min((double)edge / width, (double)maxHeight / height));
                 var pngBytes = await EncodeCompactPixels(pixels, width, height, true, edge, maxHeight, 0f, cancellation).ConfigureAwait(false);
+#endif
                 cancellation.ThrowIfCancellationRequested();
                 // Recording the temp path lets the finally block delete a partial file if
                 // encoding, writing or cancellation fails. Clearing it after the move keeps the
                 // finished file.
                 temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+#if WINDOWS
                 await File.WriteAllBytesAsync(temporary, pngBytes, cancellation).ConfigureAwait(false);
+#endif
                 cancellation.ThrowIfCancellationRequested();
                 // Write to a unique temp file and then move it over the target, so readers never
                 // see a half-written PNG.
                 File.Move(temporary, path, true);
                 temporary = null;
+#if WINDOWS
                 return (int)Math.Max(1, (uint)Math.Round(width * scale));
+#else
+                return default!;
+#endif
             }
 
             var mediumWidth = await WriteVariantAsync(resultPath, Edge, MaximumHeight).ConfigureAwait(false);
             var smallWidth = await WriteVariantAsync(smallPath, SmallEdge, SmallMaximumHeight).ConfigureAwait(false);
+#if WINDOWS
             var previewBytes = await EncodeCompactPixels(pixels, width, height, false, PreviewEdge, PreviewEdge, 0.15f, cancellation).ConfigureAwait(false);
+#endif
             cancellation.ThrowIfCancellationRequested();
+#if WINDOWS
             var preview = "data:image/jpeg;base64," + Convert.ToBase64String(previewBytes);
+#endif
             // The inline preview is capped at 4096 characters. A larger result counts as an
             // unreadable image and no metadata is saved.
+#if WINDOWS
             if (preview.Length > MaximumPreviewCharacters) throw new InvalidDataException();
+#endif
             // Metadata is written last. Its presence, together with both files, is what marks the
             // cache entry complete.
+#if WINDOWS
             await SavePreviewAsync(previewPath, new CompactMetadata(preview, mediumWidth, smallWidth), cancellation).ConfigureAwait(false);
-            UiDiagnostics.Record("Compact product thumbnails prepared", elapsedMilliseconds: System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+#endif
+            UiDiagnostics.Record("Compact product thumbnails prepared", durationMs: System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+#if WINDOWS
             return new CompactProductThumbnail(resultPath, smallPath, preview, mediumWidth, smallWidth);
+#else
+            return default!;
+#endif
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception error) when (error is ArgumentException or FormatException or IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException or COMException or Exception) { throw new InvalidDataException("Unreadable product image", error); }
@@ -201,22 +229,30 @@ internal static class ProductThumbnailCache
     {
         cancellation.ThrowIfCancellationRequested();
         using var memory = new MemoryStream();
+#if WINDOWS
         using var output = memory.AsRandomAccessStream();
         var properties = new BitmapPropertySet();
+#endif
         // JPEG quality applies only to the preview. PNG copies are written without it.
+#if WINDOWS
         if (!usePng) properties.Add("ImageQuality", new BitmapTypedValue(quality, Windows.Foundation.PropertyType.Single));
         var encoder = await BitmapEncoder.CreateAsync(usePng ? BitmapEncoder.PngEncoderId : BitmapEncoder.JpegEncoderId, output, properties);
         encoder.SetPixelData(BitmapPixelFormat.Bgra8, usePng ? BitmapAlphaMode.Straight : BitmapAlphaMode.Ignore, width, height, 96, 96, pixels);
+#endif
         // The encoder scales only when the pixels exceed the requested bounds. Smaller images are
         // encoded at their decoded size and never upscaled.
         if (width > edge || height > maxHeight)
         {
             var scale = Math.Min(1, Math.Min((double)edge / width, (double)maxHeight / height));
+#if WINDOWS
             encoder.BitmapTransform.ScaledWidth = Math.Max(1, (uint)Math.Round(width * scale));
             encoder.BitmapTransform.ScaledHeight = Math.Max(1, (uint)Math.Round(height * scale));
             encoder.BitmapTransform.InterpolationMode = BitmapInterpolationMode.Fant;
+#endif
         }
+#if WINDOWS
         await encoder.FlushAsync();
+#endif
         cancellation.ThrowIfCancellationRequested();
         return memory.ToArray();
     }
@@ -415,24 +451,31 @@ internal static class ProductThumbnailCache
                 return result;
             }
             using var input = File.OpenRead(source);
+#if WINDOWS
             using IRandomAccessStream stream = input.AsRandomAccessStream();
             var decoder = await BitmapDecoder.CreateAsync(stream);
+#endif
             cancellation.ThrowIfCancellationRequested();
+#if WINDOWS
             if ((ulong)decoder.PixelWidth * decoder.PixelHeight > 40_000_000UL)
             {
                 UiDiagnostics.Record("Product image resolution too large");
                 return null;
             }
+#endif
             // The scale is capped at 1, so small photos are never enlarged. For example, 3000x2000
             // with a 960x640 bound gives min(0.32, 0.32) = 0.32, which is 960x640.
+#if WINDOWS
             var scale = Math.Min(1, Math.Min((double)edge / decoder.PixelWidth, (double)maximumHeight / decoder.PixelHeight));
             var width = Math.Max(1, (uint)Math.Round(decoder.PixelWidth * scale));
             var height = Math.Max(1, (uint)Math.Round(decoder.PixelHeight * scale));
             var provider = await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight,
                 new BitmapTransform { ScaledWidth = width, ScaledHeight = height, InterpolationMode = BitmapInterpolationMode.Fant },
                 ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.ColorManageToSRgb);
+#endif
             cancellation.ThrowIfCancellationRequested();
             temporary = Path.Combine(Folder, hash + "." + Guid.NewGuid().ToString("N") + ".tmp");
+#if WINDOWS
             using (var output = File.Create(temporary))
             using (IRandomAccessStream outputStream = output.AsRandomAccessStream())
             {
@@ -440,15 +483,16 @@ internal static class ProductThumbnailCache
                 encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight, width, height, 96, 96, provider.DetachPixelData());
                 await encoder.FlushAsync();
             }
+#endif
             File.Move(temporary, result, true);
             temporary = null;
-            UiDiagnostics.Record("Product thumbnail prepared", elapsedMilliseconds: System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+            UiDiagnostics.Record("Product thumbnail prepared", durationMs: System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
             // Pruning runs on the 1st, 17th, 33rd and later created files, not on every write.
             if (Interlocked.Increment(ref created) % 16 == 1) Prune();
             return result;
         }
         catch (OperationCanceledException) { return null; }
-        catch (Exception error) { UiDiagnostics.Record("Product image unavailable", exception: error); return null; }
+        catch (Exception error) { UiDiagnostics.Record("Product image unavailable", error: error); return null; }
         finally
         {
             if (temporary is not null) { try { File.Delete(temporary); } catch { } }

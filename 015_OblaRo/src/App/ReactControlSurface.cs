@@ -5,7 +5,9 @@ using System.Text;
 using System.Text.Json;
 using OblaRo.Core;
 using Microsoft.Maui.Controls.Shapes;
+#if WINDOWS
 using Microsoft.Web.WebView2.Core;
+#endif
 using FileMode = System.IO.FileMode;
 using FileAccess = System.IO.FileAccess;
 using FileShare = System.IO.FileShare;
@@ -48,7 +50,9 @@ internal sealed partial class ReactControlSurface : Grid, IDisposable
     private CancellationTokenSource imageLifetime = new();
     private readonly SemaphoreSlim imageSlots = new(4, 4);
     private bool photoMappingReady;
+#if WINDOWS
     private CoreWebView2 photoBrowser;
+#endif
     private Func<bool> canInteract;
     private Action<int> keyboard;
     private bool animate;
@@ -376,9 +380,11 @@ internal sealed partial class ReactControlSurface : Grid, IDisposable
     {
         if (disposed || sender != web)
             return;
+#if WINDOWS
         CoreWebView2 candidate = args.PlatformArgs?.Sender;
         if (candidate is null)
             return;
+#endif
         ReleasePhotoMapping();
         try
         {
@@ -395,29 +401,35 @@ internal sealed partial class ReactControlSurface : Grid, IDisposable
                 throw new IOException("Local thumbnail folder unavailable");
             // Local thumbnails are served from a virtual host under the reserved .invalid domain.
             // DenyCors allows the page to display the images but not to read them from script.
+#if WINDOWS
             candidate.SetVirtualHostNameToFolderMapping(
                 "oblaro-photos.invalid",
                 photoFolder,
                 CoreWebView2HostResourceAccessKind.DenyCors);
             photoBrowser = candidate;
+#endif
             photoMappingReady = true;
             Refresh();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
             or InvalidOperationException or System.Runtime.InteropServices.COMException)
         {
-            UiDiagnostics.Record("Dialog thumbnail mapping unavailable", exception: exception);
+            UiDiagnostics.Record("Dialog thumbnail mapping unavailable", error: exception);
         }
     }
     private void PhotoWebHandlerChanged(object sender, EventArgs args)
     {
         try
         {
+#if WINDOWS
             Microsoft.UI.Xaml.Controls.WebView2 current = web.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2;
+#endif
             // The mapping belongs to one CoreWebView2. When the handler is replaced, the old
             // mapping is dropped and PhotoWebInitialized sets up the new one.
+#if WINDOWS
             if (current is null || !ReferenceEquals(photoBrowser, current.CoreWebView2))
                 ReleasePhotoMapping();
+#endif
         }
         catch (Exception exception) when (exception is InvalidOperationException or
             System.Runtime.InteropServices.COMException)
@@ -431,13 +443,17 @@ internal sealed partial class ReactControlSurface : Grid, IDisposable
     private void ReleasePhotoMapping()
     {
         photoMappingReady = false;
+#if WINDOWS
         CoreWebView2 previous = photoBrowser;
         photoBrowser = null;
         if (previous is null)
             return;
+#endif
         try
         {
+#if WINDOWS
             previous.ClearVirtualHostNameToFolderMapping("oblaro-photos.invalid");
+#endif
         }
         catch (Exception exception) when (exception is InvalidOperationException or
             System.Runtime.InteropServices.COMException)
@@ -473,7 +489,7 @@ internal sealed partial class ReactControlSurface : Grid, IDisposable
             try { Publish(); }
             catch (Exception ex)
             {
-                UiDiagnostics.Record("React presentation unavailable", exception: ex);
+                UiDiagnostics.Record("React presentation unavailable", error: ex);
                 RestoreNative();
             }
         });
@@ -890,8 +906,10 @@ internal sealed partial class ReactControlSurface : Grid, IDisposable
             case Microsoft.Maui.Controls.ProgressBar progress:
                 node["kind"] = "progress";
                 node["value"] = progress.Progress;
+#if WINDOWS
                 node["indeterminate"] = progress.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar platformProgress &&
                     platformProgress.IsIndeterminate;
+#endif
                 style["accentColor"] = Color(progress.ProgressColor);
                 break;
             case Microsoft.Maui.Controls.ActivityIndicator spinner:

@@ -1,8 +1,10 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using WebView2 = Microsoft.UI.Xaml.Controls.WebView2;
 using WinUI = Microsoft.UI.Xaml;
+#endif
 
 namespace OblaRo.App;
 
@@ -49,10 +51,12 @@ internal static class ReactSurfaceWindowsPolicy
     {
         // Before a handler exists, or on another platform view, this does nothing; visibility is
         // applied again only when called after the handler attaches.
+#if WINDOWS
         if (((IElementHandler?)web.Handler)?.PlatformView is not WebView2 platform) return;
         platform.Visibility = visible
             ? WinUI.Visibility.Visible
             : WinUI.Visibility.Collapsed;
+#endif
     }
 
     private sealed class Registration : IDisposable
@@ -62,8 +66,10 @@ internal static class ReactSurfaceWindowsPolicy
         private readonly Func<bool> isPresented;
         private readonly Func<bool> canInteract;
         private readonly Action<View> focusRequested;
+#if WINDOWS
         private WinUI.UIElement? nativeElement;
         private Microsoft.Web.WebView2.Core.CoreWebView2? core;
+#endif
         private bool disposed;
         internal Registration(
             HybridWebView web,
@@ -86,22 +92,28 @@ internal static class ReactSurfaceWindowsPolicy
             HandlerChanged(null, EventArgs.Empty);
             // If the browser core already exists, WebViewInitialized will not fire again for it,
             // so policy is installed directly here.
+#if WINDOWS
             if (((IElementHandler?)web.Handler)?.PlatformView is WebView2 platform &&
                 platform.CoreWebView2 is { } browser)
             {
                 Install(browser);
             }
+#endif
         }
 
         private void HandlerChanged(object? sender, EventArgs args)
         {
             // The old platform element is unhooked first, so swapping handlers never leaves a
             // focus filter on a detached element.
+#if WINDOWS
             if (nativeElement is not null) nativeElement.GettingFocus -= GettingFocus;
             nativeElement = ((IElementHandler?)nativeRoot.Handler)?.PlatformView as WinUI.UIElement;
+#endif
             // After Dispose the element is still recorded but gets no subscription.
+#if WINDOWS
             if (!disposed && nativeElement is not null)
                 nativeElement.GettingFocus += GettingFocus;
+#endif
         }
 
         /// <summary>
@@ -109,15 +121,19 @@ internal static class ReactSurfaceWindowsPolicy
         /// </summary>
         private void WebHandlerChanged(object? sender, EventArgs args)
         {
+#if WINDOWS
             if (disposed || ((IElementHandler?)web.Handler)?.PlatformView is not WebView2 platform)
                 return;
+#endif
             // The 0..1 colour channels are scaled to bytes, so 0.5 becomes 128; alpha is forced to
             // 255, which keeps the WebView opaque.
             var color = Color.FromArgb(AppAppearance.Current.PanelBottom);
             var red = (byte)Math.Round(color.Red * 255);
             var green = (byte)Math.Round(color.Green * 255);
             var blue = (byte)Math.Round(color.Blue * 255);
+#if WINDOWS
             platform.DefaultBackgroundColor = Windows.UI.Color.FromArgb(255, red, green, blue);
+#endif
         }
 
         private void Initialized(object? sender, WebViewInitializedEventArgs args)
@@ -125,10 +141,13 @@ internal static class ReactSurfaceWindowsPolicy
             // Initialization may replace the platform view's background, so it is reapplied before
             // policy is installed.
             WebHandlerChanged(sender, EventArgs.Empty);
+#if WINDOWS
             if (!disposed && args.PlatformArgs?.Sender is { } browser)
                 Install(browser);
+#endif
         }
 
+#if WINDOWS
         private void Install(Microsoft.Web.WebView2.Core.CoreWebView2 browser)
         {
             // The same core can be reported twice, from the constructor and from Initialized; the
@@ -145,11 +164,13 @@ internal static class ReactSurfaceWindowsPolicy
             core.NavigationStarting += NavigationStarting;
             core.NewWindowRequested += NewWindowRequested;
         }
+#endif
 
         /// <summary>
         /// Containment below plausible origins: the hybrid host never administers another
         /// document or scheme. HybridWebView owns callback origin validation separately.
         /// </summary>
+#if WINDOWS
         private void NavigationStarting(
             object sender,
             Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs args)
@@ -161,19 +182,23 @@ internal static class ReactSurfaceWindowsPolicy
                 !uri.IsDefaultPort ||
                 uri.UserInfo.Length > 0;
         }
+#endif
 
         // No embedded popup path belongs to this document; opening a sibling would escape the
         // visible monitor without going through ReactScreenFlow.
+#if WINDOWS
         private static void NewWindowRequested(
             object sender,
             Microsoft.Web.WebView2.Core.CoreWebView2NewWindowRequestedEventArgs args)
             => args.Handled = true;
+#endif
 
         /// <summary>
         /// Redirects any focus move onto a native view inside the presented tree to the
         /// <c>HybridWebView</c> while the monitor is shown, and re-establishes focus only when its
         /// owner is both visible and enabled inside that presented native tree.
         /// </summary>
+#if WINDOWS
         private void GettingFocus(WinUI.UIElement sender, WinUI.Input.GettingFocusEventArgs args)
         {
             // Focus moves pass through untouched while the web surface is not presented.
@@ -188,10 +213,14 @@ internal static class ReactSurfaceWindowsPolicy
                 args.TryCancel();
                 return;
             }
+#if WINDOWS
             var platform = ((IElementHandler?)web.Handler)?.PlatformView as WebView2;
+#endif
             // If the WebView cannot take the focus, the move is cancelled, so focus never reaches
             // the native field.
+#if WINDOWS
             if (platform is null || !args.TrySetNewFocusedElement(platform)) args.TryCancel();
+#endif
             // The ordinary GotFocus re-check is normally detached; this fresh-visual recheck is the
             // remaining containment if authority changed between steps.
             web.Dispatcher.Dispatch(() =>
@@ -202,11 +231,13 @@ internal static class ReactSurfaceWindowsPolicy
                     focusRequested(requested);
             });
         }
+#endif
 
         /// <summary>
         /// Maps a WinUI element to the nearest instantiated MAUI view by walking up the visual
         /// tree until an element matches the platform view of a view in the native root.
         /// </summary>
+#if WINDOWS
         private View? FindView(WinUI.DependencyObject? element)
         {
             if (element is null) return null;
@@ -218,13 +249,16 @@ internal static class ReactSurfaceWindowsPolicy
                     natives.TryAdd(native, candidate);
             // The walk starts at the focused element itself and climbs, so the closest enclosing
             // MAUI view wins.
+#if WINDOWS
             for (var current = element; current is not null;
                  current = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(current))
                 if (natives.TryGetValue(current, out var result))
                     return result;
+#endif
             // The map is rebuilt on every call, so children added after attach are still matched.
             return null;
         }
+#endif
 
         private bool AttachedAndEnabled(View view)
         {
@@ -260,10 +294,12 @@ internal static class ReactSurfaceWindowsPolicy
         private void UnsubscribeBrowser()
         {
             // Setting core to null lets Install subscribe again to the same browser later.
+#if WINDOWS
             if (core is null) return;
             core.NavigationStarting -= NavigationStarting;
             core.NewWindowRequested -= NewWindowRequested;
             core = null;
+#endif
         }
 
         /// <summary>
@@ -282,8 +318,10 @@ internal static class ReactSurfaceWindowsPolicy
             web.HandlerChanged -= WebHandlerChanged;
             // The element is unhooked directly here because the HandlerChanged path is no longer
             // subscribed.
+#if WINDOWS
             if (nativeElement is not null) nativeElement.GettingFocus -= GettingFocus;
             nativeElement = null;
+#endif
             UnsubscribeBrowser();
         }
     }

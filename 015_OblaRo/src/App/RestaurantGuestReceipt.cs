@@ -124,7 +124,7 @@ internal static class RestaurantGuestReceipt
         // With one guest or the whole order, the live card balance due is used; otherwise the
         // guest's computed card total.
         var amount = !guest.HasValue || guests.Length == 1
-            ? RestaurantSplitPayments.Due(sale, TenderKind.Card) : totals.Total;
+            ? RestaurantSplitPayments.Due(sale, TenderKind.Credit) : totals.Total;
         if (amount <= 0)
             throw new InvalidOperationException("This check has no remaining card balance.");
         var restaurant = sale.Header.Restaurant;

@@ -144,6 +144,9 @@ internal static class RestaurantPresentationLayout
 }
 
 /// <summary>Invoice/manual return selector.</summary>
+/// <summary>How a return is entered: from the original invoice, or item by item.</summary>
+internal enum ReturnMethod { Invoice, Manual }
+
 internal sealed class ReturnMethodDialog : PosModalView
 {
     private readonly TaskCompletionSource<ReturnMethod?> answer = new(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -15,7 +15,7 @@ internal sealed class CashierModifierNavigation
         completed = completedSteps.Select(step => step.Group.Key).ToHashSet();
         // The constructor visits the first group by key, and Visit refuses when the index equals
         // Step (0), so this call normally has no effect; Step and Page both start at 0.
-        Visit(Selection.First().Key);
+        Visit(Selection.Steps.First().Group.Key);
         // A zero or negative quantity is replaced by 1.
         Quantity = quantity <= 0m ? 1m : quantity;
     }

@@ -220,7 +220,7 @@ internal sealed class SaleCompleteDialog : PosModalView
         drawerStatus.TextColor = health?.Tone switch
         {
             StationHealthTone.Good => AppAppearance.Success,
-            StationHealthTone.Problem => AppAppearance.Warning,
+            StationHealthTone.Error => AppAppearance.Warning,
             _ => AppAppearance.Muted
         };
     }, "DrawerStatus");

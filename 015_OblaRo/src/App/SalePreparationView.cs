@@ -3,6 +3,9 @@ namespace OblaRo.App;
 /// <summary>
 /// Text and motion choices for the sale preparation screen.
 /// </summary>
+/// <summary>The step the sale screen is preparing, shown on the cover while it loads.</summary>
+internal enum SalePreparationStage { Station, Products, Sale, Synchronization }
+
 internal static class SalePreparationText
 {
     /// <summary>
@@ -27,7 +30,11 @@ internal static class SalePreparationText
         {
             if (AppAppearance.ReduceEffects) return false;
 #pragma warning disable CA1416 // Windows host runtime accessibility and animation APIs
+#if WINDOWS
             return new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
+#else
+            return default!;
+#endif
 #pragma warning restore CA1416
         }
     }
@@ -110,6 +117,7 @@ internal sealed class SalePreparationView : Grid
     private void SetMotion()
     {
 #pragma warning disable CA1416 // Windows host handles only the Windows platform handler
+#if WINDOWS
         if (progress?.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar native)
         {
             // Animate is read again at this point, so a setting changed since construction still
@@ -117,6 +125,7 @@ internal sealed class SalePreparationView : Grid
             native.IsIndeterminate = SalePreparationText.Animate;
             Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(native, "Preparing the sale screen. Please wait.");
         }
+#endif
 #pragma warning restore CA1416
     }
 
@@ -127,8 +136,10 @@ internal sealed class SalePreparationView : Grid
     internal void Stop()
     {
 #pragma warning disable CA1416 // Windows host handles only the Windows platform handler
+#if WINDOWS
         if (progress?.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar native)
             native.IsIndeterminate = false;
+#endif
 #pragma warning restore CA1416
     }
 }

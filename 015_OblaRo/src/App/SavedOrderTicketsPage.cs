@@ -103,7 +103,7 @@ internal sealed class SavedOrderTicketsPage : PosModalView
         buttons.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         buttons.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         buttons.Add(view);
-        buttons.Add(new PosButton("Close", "slate", click: () =>
+        buttons.Add(new PosButton("Close", "slate", clicked: () =>
         {
             if (!busy) DismissAsync();
         }) { HeightRequest = 56 }, 1, 0);

@@ -15,8 +15,10 @@ internal static class ScrollSpacing
     /// without keeping views alive.
     /// </summary>
     static readonly ConditionalWeakTable<ScrollView, object> paddedScrollViews = new();
+#if WINDOWS
     static readonly ConditionalWeakTable<Microsoft.UI.Xaml.Controls.ListViewBase,
         object> paddedLists = new();
+#endif
     /// <summary>
     /// Appending twice would register duplicate mappings, so setup runs once.
     /// </summary>
@@ -54,15 +56,18 @@ internal static class ScrollSpacing
             {
                 // Tracked by the native list because the handler can remap the same control;
                 // padding it twice would double the gutter.
+#if WINDOWS
                 if (handler.PlatformView is not { } list ||
                     paddedLists.TryGetValue(list, out _)) return;
                 paddedLists.Add(list, new());
+#endif
                 // Only horizontal linear layouts count as horizontal; any other layout is treated
                 // as vertical and gets the right-side gutter.
                 bool horizontalList = view.ItemsLayout is ItemsLayout
                 {
                     Orientation: ItemsLayoutOrientation.Horizontal
                 };
+#if WINDOWS
                 var padding = list.Padding;
                 list.Padding = new Microsoft.UI.Xaml.Thickness(
                     padding.Left, padding.Top,
@@ -72,6 +77,7 @@ internal static class ScrollSpacing
                     padding.Bottom + (horizontalList &&
                         view.HorizontalScrollBarVisibility !=
                         ScrollBarVisibility.Never ? Gutter : 0));
+#endif
             });
     }
 }

@@ -68,12 +68,12 @@ internal sealed class StartupHealthPanel:ContentView{
    devices.Add(card);Arrange();
   }
   var tone=state.Tone;
-  var failed=tone==APC.StationHealthTone.Inactive||tone==APC.StationHealthTone.Warning;
-  var ok=state.Tone==APC.StationHealthTone.Active;
+  var failed=tone==APC.StationHealthTone.Neutral||tone==APC.StationHealthTone.Warning;
+  var ok=state.Tone==APC.StationHealthTone.Good;
   var optional=state.Text=="Not configured";
   // A card counts as in progress only with Unchecked tone and one of the two checking texts; any
   // other Unchecked text falls through to the muted color.
-  var working=state.Tone==APC.StationHealthTone.Unchecked&&state.Text is"Checking"or"Checking setup";
+  var working=state.Tone==APC.StationHealthTone.Neutral&&state.Text is"Checking"or"Checking setup";
   // The order matters: a result that is both Active and "Not configured" shows green, because ok
   // is tested before optional.
   var color=ok?Color.FromArgb("#24C984"):failed?Color.FromArgb("#F85B69"):optional?Color.FromArgb("#F4C542"):working?AppAppearance.Accent:AppAppearance.Muted;

@@ -2,7 +2,9 @@ using Microsoft.Maui.Graphics;
 using System.Net.NetworkInformation;
 using System.Diagnostics;
 using System.Text;
+#if WINDOWS
 using System.Runtime.InteropServices.WindowsRuntime;
+#endif
 using Microsoft.Maui.Storage;
 using OblaRo.Core;
 
@@ -49,7 +51,9 @@ public sealed class StartupPage : ContentPage
     bool startupFlat;
     bool startupReady;
     bool startupStateQueued;
+#if WINDOWS
     Microsoft.Web.WebView2.Core.CoreWebView2? startupBrowser;
+#endif
 
     public StartupPage(bool healthPreview = false)
     {
@@ -250,6 +254,7 @@ public sealed class StartupPage : ContentPage
         // Device checks get the shared check budget plus 350 ms of grace, after which they are
         // cancelled even if the page is still showing.
         checks.CancelAfter(StartupDeviceHealth.CheckDuration + TimeSpan.FromMilliseconds(350));
+#if WINDOWS
         var animate = !AppAppearance.ReduceEffects
             && new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
         if (animate)
@@ -262,6 +267,7 @@ public sealed class StartupPage : ContentPage
             animationTimer.Start();
         }
         activity.IsRunning = animate;
+#endif
         sky?.Invalidate();
         // The splash stays up at least this long unless the operator continues earlier or the
         // preparation work ends first.
@@ -370,9 +376,9 @@ public sealed class StartupPage : ContentPage
                 prepared.Targets.Single(x => x.Name == "DB").Address, prepared.Credentials,
                 selectedStation, ct);
             if (hidden || ct.IsCancellationRequested) return;
-            destination = new MainPage(prepared.Installation, targets: prepared.Targets,
-                profileVerifiedAtUtc: prepared.Profile.VerifiedAtUtc,
-                credentials: prepared.Credentials);
+            destination = new MainPage(prepared.Installation, savedTargets: prepared.Targets,
+                verifiedAtUtc: prepared.Profile.VerifiedAtUtc,
+                sessionCredentials: prepared.Credentials);
             // MainPage is still the destination, but device configuration cannot be read without
             // credentials, so probing is skipped.
             if (prepared.Credentials is null)
@@ -494,7 +500,7 @@ public sealed class StartupPage : ContentPage
                     return check.Id == "internet"
                         ? new StationHealth(offlinePreview ? "Offline" : "Online",
                             "Sample Windows network status.",
-                            offlinePreview ? StationHealthTone.Down : StationHealthTone.Good)
+                            offlinePreview ? StationHealthTone.Error : StationHealthTone.Good)
                         : StationHealthRules.Synchronization(true, !offlinePreview,
                             [new("Serving", DateTimeOffset.UtcNow, true),
                                 new("Ready", DateTimeOffset.UtcNow, true),
@@ -502,10 +508,10 @@ public sealed class StartupPage : ContentPage
                 }
                 // A delay of -1 waits without limit, so the cash check only ends when the time
                 // budget cancels it.
-                if (request.Kind == StationDeviceKind.Cash) await Task.Delay(-1, token);
+                if (request.Kind == StationDeviceKind.Printer) await Task.Delay(-1, token);
                 await Task.Delay(request.Kind == StationDeviceKind.Printer ? 350 : 700, token);
                 return request.Kind == StationDeviceKind.Printer
-                    ? new StationHealth("No paper", "Sample printer failure.", StationHealthTone.Danger)
+                    ? new StationHealth("No paper", "Sample printer failure.", StationHealthTone.Error)
                     : new StationHealth("Responding", "Sample communication confirmed.", StationHealthTone.Good);
             }, (check, state) =>
             {
@@ -592,23 +598,29 @@ public sealed class StartupPage : ContentPage
     async Task CaptureStartupPreview(string folder, string name)
     {
         // Needs the native WinUI element, which exists only after the handler is attached.
+#if WINDOWS
         var native = (Handler?.PlatformView as Microsoft.UI.Xaml.UIElement)
             ?? throw new InvalidOperationException("The startup preview is not available.");
         var bitmap = new Microsoft.UI.Xaml.Media.Imaging.RenderTargetBitmap();
         await bitmap.RenderAsync(native);
         var pixels = await bitmap.GetPixelsAsync();
         var bytes = pixels.ToArray();
+#endif
         using var file = File.Create(Path.Combine(folder, name));
+#if WINDOWS
         using var stream = file.AsRandomAccessStream();
         var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
             Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, stream);
+#endif
         // The pixel format and alpha mode match what RenderTargetBitmap returns. 96 DPI writes the
         // image at one pixel per device-independent pixel.
+#if WINDOWS
         encoder.SetPixelData(
             Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
             Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
             (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight, 96, 96, bytes);
         await encoder.FlushAsync();
+#endif
     }
 
     void MountReactSplash(Grid fallback)
@@ -616,7 +628,9 @@ public sealed class StartupPage : ContentPage
         var appearance = AppAppearance.Current;
         startupPalette = new(appearance, AppAppearance.Accent);
         startupFlat = AppAppearance.ReduceEffects;
+#if WINDOWS
         startupMotion = !startupFlat && new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
+#endif
         var button = PosButtonFinish.Current("slate");
         startupTheme = new
         {
@@ -669,13 +683,16 @@ public sealed class StartupPage : ContentPage
 
     void StartupWebInitialized(object? sender, WebViewInitializedEventArgs e)
     {
+#if WINDOWS
         if (hidden || e.PlatformArgs is not
             {
                 Settings: { } settings,
                 Sender: { } browser,
             }) return;
+#endif
         // Turns off menus, dev tools, zoom and browser shortcuts so the kiosk surface offers no
         // browser controls.
+#if WINDOWS
         settings.AreDefaultContextMenusEnabled = false;
         settings.AreDevToolsEnabled = false;
         settings.IsZoomControlEnabled = false;
@@ -683,8 +700,10 @@ public sealed class StartupPage : ContentPage
         startupBrowser = browser;
         browser.NavigationStarting += StartupNavigation;
         browser.NewWindowRequested += StartupNewWindow;
+#endif
     }
 
+#if WINDOWS
     void StartupNavigation(
         Microsoft.Web.WebView2.Core.CoreWebView2? sender,
         Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs e)
@@ -704,14 +723,17 @@ public sealed class StartupPage : ContentPage
         }
         if (uri.GetLeftPart(UriPartial.Authority) != startupOrigin) e.Cancel = true;
     }
+#endif
 
     /// <summary>
     /// Marked handled so no new window ever opens.
     /// </summary>
+#if WINDOWS
     static void StartupNewWindow(
         Microsoft.Web.WebView2.Core.CoreWebView2? sender,
         Microsoft.Web.WebView2.Core.CoreWebView2NewWindowRequestedEventArgs e)
         => e.Handled = true;
+#endif
 
     void StartupWebMessage(object? sender, HybridWebViewRawMessageReceivedEventArgs e)
     {
@@ -827,12 +849,16 @@ public sealed class StartupPage : ContentPage
             startupWeb.RawMessageReceived -= StartupWebMessage;
             startupWeb.WebViewInitialized -= StartupWebInitialized;
         }
+#if WINDOWS
         if (startupBrowser is not null)
         {
+#if WINDOWS
             startupBrowser.NavigationStarting -= StartupNavigation;
             startupBrowser.NewWindowRequested -= StartupNewWindow;
+#endif
         }
         startupBrowser = null;
+#endif
         startupWeb = null; startupFallback = null; startupReady = false;
         startupStars = []; startupPalette = null; startupTheme = null;
     }

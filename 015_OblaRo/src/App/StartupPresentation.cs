@@ -70,9 +70,9 @@ static class StationConnectionHealth
                 NetworkAccess.Local => new("Local", "Only the local network is available. Internet access is unavailable.", StationHealthTone.Warning),
                 NetworkAccess.ConstrainedInternet => new("Limited", "Internet access is limited or requires a network sign-in.", StationHealthTone.Warning),
                 NetworkAccess.None => new("Offline", "No network connection is available. Saved operations remain local.", StationHealthTone.Warning),
-                _ => new("Unknown", "Windows has not reported the connection status.", StationHealthTone.Unknown)
+                _ => new("Unknown", "Windows has not reported the connection status.", StationHealthTone.Warning)
             };
         }
-        catch (Exception) { return new("Unknown", "The connection status is unavailable.", StationHealthTone.Unknown); }
+        catch (Exception) { return new("Unknown", "The connection status is unavailable.", StationHealthTone.Warning); }
     }
 }

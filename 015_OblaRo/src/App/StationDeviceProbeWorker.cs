@@ -132,9 +132,9 @@ internal static class StationDeviceProbeWorker
 
     private static Task<StationDeviceProbeResult> ProbeAsync(StationDeviceProbeRequest request, string folder, CancellationToken ct) => request.Kind switch
     {
-        StationDeviceKind.Scale or StationDeviceKind.MicroscaleBir => Task.FromResult(Serial(request, ct)),
+        StationDeviceKind.Scale or StationDeviceKind.Scale => Task.FromResult(Serial(request, ct)),
         StationDeviceKind.Printer => Printer(request, ct),
-        StationDeviceKind.CardReader => Pinpad(request, ct),
+        StationDeviceKind.Pinpad => Pinpad(request, ct),
         StationDeviceKind.CustomerDisplay => Display(request, folder, ct),
         _ => throw new ArgumentException("Choose a supported device test."),
     };
@@ -231,7 +231,7 @@ internal static class StationDeviceProbeWorker
                         // frame cannot confirm a port.
                         if (observed.Passed && completeProcessedReadings >= 3)
                             return observed;
-                        if (candidate.Role == PosSerialRole.Weight && completeProcessedReadings > 0) limit = 10000;
+                        if (candidate.Role == PosSerialRole.Scale && completeProcessedReadings > 0) limit = 10000;
                     }
                     catch (TimeoutException)
                     {
@@ -288,7 +288,7 @@ internal static class StationDeviceProbeWorker
         }
         ct.ThrowIfCancellationRequested();
         var health = await StationPrinterHealth.ReadAsync(new StationPrinter(queue.Name, 0, 0));
-        var passed = health.Tone == StationHealthTone.Safe;
+        var passed = health.Tone == StationHealthTone.Good;
         // Settings to save are returned only on a pass. PRINTER is set to 2 only for a
         // native-driver queue, and otherwise stays as it was.
         var values = passed ? new Dictionary<string, string> { ["PRINTERNAME"] = queue.Name, ["VPORT"] = "0" } : null;

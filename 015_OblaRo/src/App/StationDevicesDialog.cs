@@ -2,9 +2,11 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using OblaRo.Core;
 using OblaRo.Storage;
+#if WINDOWS
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
+#endif
 using System.Text.Json;
 
 namespace OblaRo.App;
@@ -40,7 +42,7 @@ internal sealed class StationDevicesDialog : PosModalView
         // Seven tabs fill a 3-column grid from left to right: columns i%3, rows i/3.
         for(int i=0;i<names.Length;i++){
             var n=names[i];
-            var tab=PosTheme.Button(n==nameof(StationDeviceKind.Display)?"Customer display":n,"slate",14);
+            var tab=PosTheme.Button(n==nameof(StationDeviceKind.CustomerDisplay)?"Customer display":n,"slate",14);
             tab.HeightRequest=tab.MinimumHeightRequest=44;tab.Padding=new Thickness(8,5);
             // Each tab captures its own name n, not the loop variable, so each one selects its own
             // group.
@@ -165,7 +167,7 @@ internal sealed class StationDevicesDialog : PosModalView
                 row=3;
                 var result=PosTheme.Text("Not tested",14,"#F2F6FF");
                 var actions=new Grid{ColumnSpacing=8,ColumnDefinitions={new(GridLength.Star),new(GridLength.Star)}};
-                var kind=name=="Scanner / scale"?StationDeviceKind.Scanner:name==nameof(StationDeviceKind.Scale)?StationDeviceKind.Scale:name==nameof(StationDeviceKind.Printer)?StationDeviceKind.Printer:name==nameof(StationDeviceKind.Pinpad)?StationDeviceKind.Pinpad:name==nameof(StationDeviceKind.Fingerprint)?StationDeviceKind.Fingerprint:StationDeviceKind.Display;
+                var kind=name=="Scanner / scale"?StationDeviceKind.ScannerScale:name==nameof(StationDeviceKind.Scale)?StationDeviceKind.Scale:name==nameof(StationDeviceKind.Printer)?StationDeviceKind.Printer:name==nameof(StationDeviceKind.Pinpad)?StationDeviceKind.Pinpad:name==nameof(StationDeviceKind.Fingerprint)?StationDeviceKind.Fingerprint:StationDeviceKind.CustomerDisplay;
                 var cancel=new PosButton("Cancel test","slate",null,15,()=>testing?.Cancel()){HeightRequest=44,IsVisible=false};
                 var test=new PosButton(name==nameof(StationDeviceKind.Pinpad)?"Find & Test JALRERA":"Find & Test","green","search",15,()=>_=Test(kind,result,cancel),true){HeightRequest=44};
                 if(name==nameof(StationDeviceKind.Pinpad))pinpadTest=test;
@@ -220,7 +222,7 @@ internal sealed class StationDevicesDialog : PosModalView
         foreach(var(name,page)in groups)page.IsVisible=name==group;
         foreach(var(name,tab)in tabButtons){
             var selected=name==group;
-            var caption=name==nameof(StationDeviceKind.Display)?"Customer display":name;
+            var caption=name==nameof(StationDeviceKind.CustomerDisplay)?"Customer display":name;
             tab.Text=(selected?"●  ":"")+caption;
             PosTheme.PaintButton(tab,selected?"blue":"slate");
             tab.BorderWidth=selected?2:1;if(selected)tab.BorderColor=AppAppearance.Accent;
@@ -272,7 +274,7 @@ internal sealed class StationDevicesDialog : PosModalView
         using var stop=new CancellationTokenSource();
         try{
             testing=stop;UpdateButtons();cancel.IsVisible=true;
-            feedback.Text=kind==StationDeviceKind.Scanner?"Searching… Scan a barcode and keep the scale steady. This test does not add items to the sale.":"Finding and testing in the background… Exit remains available.";
+            feedback.Text=kind==StationDeviceKind.ScannerScale?"Searching… Scan a barcode and keep the scale steady. This test does not add items to the sale.":"Finding and testing in the background… Exit remains available.";
             // This throws even when the test returned, so a result that arrives after Cancel is
             // discarded and the cancel message is shown.
             var result=await test(kind,CurrentSettings(),stop.Token);stop.Token.ThrowIfCancellationRequested();
@@ -308,27 +310,37 @@ internal sealed class StationDevicesDialog : PosModalView
             foreach(var field in StationDeviceSettings.Fields.Where(f=>f.Group==name&&f.Choices!=null))
             {
                 var visible=(Picker)editors[field.Column];
+#if WINDOWS
                 if(visible.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.ComboBox combo)
                     throw new InvalidOperationException(field.Column+" has no native combo.");
+#endif
                 // Each native combo must be at least 44 high and 150 wide, enabled, without a
                 // header, and show the same index as the form.
+#if WINDOWS
                 if(combo.ActualHeight<44||combo.ActualWidth<150||combo.Header!=null||combo.SelectedIndex!=visible.SelectedIndex||!combo.IsEnabled)
                     throw new InvalidOperationException(field.Column+" has clipped, disabled or missing selection.");
                 observations.Add(new{field.Column,combo.ActualHeight,combo.ActualWidth,visible.SelectedItem});
+#endif
             }
+#if WINDOWS
             if(name=="Scanner / scale"&&scanner.SelectedIndex==0)
             {
+#if WINDOWS
                 var combo=(Microsoft.UI.Xaml.Controls.ComboBox)scanner.Handler!.PlatformView!;
+#endif
                 combo.IsDropDownOpen=true;await Task.Delay(100);
                 if(!combo.IsDropDownOpen)throw new InvalidOperationException("Scanner dropdown did not open.");
                 combo.SelectedIndex=1;combo.IsDropDownOpen=false;await Task.Delay(60);
                 if(scanner.SelectedIndex!=1)throw new InvalidOperationException("Native selection did not reach the form.");
             }
+#endif
             if(scanner.SelectedIndex!=1)throw new InvalidOperationException("Scanner selection was lost when switching tabs.");
             if(name is"Pinpad"or"Scale")await CapturePreview(folder,name.ToLowerInvariant()+".png");
         }
         var flow=(StationSettingPicker)editors["S_FLOW"];
+#if WINDOWS
         ((Microsoft.UI.Xaml.Controls.ComboBox)flow.Handler!.PlatformView!).SelectedIndex=flow.Items.Count-1;
+#endif
         if(flow.SelectedCode!="0"||flow.SelectedItem as string!="None (legacy)")throw new InvalidOperationException("Flow code differs from the native option index.");
         var feedback=new Label();
         var cancel=new PosButton("Cancel test","red");
@@ -355,16 +367,22 @@ internal sealed class StationDevicesDialog : PosModalView
     }
     private async Task CapturePreview(string folder,string filename)
     {
+#if WINDOWS
         var element=Handler?.PlatformView as Microsoft.UI.Xaml.UIElement ?? throw new InvalidOperationException("Preview surface is unavailable.");
         var bitmap=new Microsoft.UI.Xaml.Media.Imaging.RenderTargetBitmap();
         await bitmap.RenderAsync(element);
         var pixels=(await bitmap.GetPixelsAsync()).ToArray();
+#endif
         using var stream=File.Create(Path.Combine(folder,filename));
+#if WINDOWS
         using var random=stream.AsRandomAccessStream();
         var encoder=await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId,random);
+#endif
         // The pixels come from RenderTargetBitmap as premultiplied BGRA8 and are written as a PNG
         // at 96 DPI.
+#if WINDOWS
         encoder.SetPixelData(BitmapPixelFormat.Bgra8,BitmapAlphaMode.Premultiplied,(uint)bitmap.PixelWidth,(uint)bitmap.PixelHeight,96,96,pixels);
         await encoder.FlushAsync();
+#endif
     }
 }

@@ -58,7 +58,7 @@ internal sealed class StationDevicesPreviewPage: ModalHostPage
             {
                 // The pole display test never completes by itself, so it shows that cancelling a
                 // running test stops it.
-                if(kind == StationDeviceKind.PoleDisplay)
+                if(kind == StationDeviceKind.CustomerDisplay)
                 {
                     await Task.Delay(Timeout.Infinite, stop);
                     throw new InvalidOperationException("Cancelled fixture continued.");
@@ -172,8 +172,10 @@ internal sealed class StationSettingPicker: Picker
         FontFamily = "OpenSansRegular"; FontSize = 16; HeightRequest = MinimumHeightRequest = 48; HorizontalOptions = LayoutOptions.Fill;
         TextColor = AppAppearance.Text; TitleColor = AppAppearance.Muted;
         SemanticProperties.SetDescription(this, field.Label);
+#if WINDOWS
         HandlerChanged += (_,_)=>StyleNative();
         Loaded += (_,_)=>StyleNative();
+#endif
     }
 
     public void ReplaceChoices(string[] available,string selectedCode)
@@ -187,24 +189,34 @@ internal sealed class StationSettingPicker: Picker
         SelectedIndex = Array.FindIndex(choices, choice => choice.Split(' ')[0] == selectedCode);
     }
 
+#if WINDOWS
     void StyleNative()
     {
+#if WINDOWS
         Microsoft.UI.Xaml.Media.SolidColorBrush Brush(Microsoft.Maui.Graphics.Color color)
         {
             return new(Windows.UI.Color.FromArgb(255,(byte)Math.Round(color.Red*255),(byte)Math.Round(color.Green*255),(byte)Math.Round(color.Blue*255)));
         }
+#endif
         // Styling runs on both HandlerChanged and Loaded and does nothing until the WinUI ComboBox
         // exists.
+#if WINDOWS
         if(Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.ComboBox native) return;
+#endif
         native.Header=null;
         native.PlaceholderText = "Select…";
         native.MinHeight=48; native.Padding=new(12,8,34,8);
+#if WINDOWS
         native.HorizontalContentAlignment=Microsoft.UI.Xaml.HorizontalAlignment.Left;
         native.VerticalContentAlignment=Microsoft.UI.Xaml.VerticalAlignment.Center;
+#endif
         native.CornerRadius=new(8); native.BorderThickness=new(1);
         native.Background=Brush(Microsoft.Maui.Graphics.Color.FromArgb(AppAppearance.Current.PanelTop));
         native.Foreground=Brush(AppAppearance.Text);
         native.BorderBrush=Brush(Microsoft.Maui.Graphics.Color.FromArgb(AppAppearance.Current.Border));
+#if WINDOWS
         native.RequestedTheme=AppAppearance.IsLight ? Microsoft.UI.Xaml.ElementTheme.Light : Microsoft.UI.Xaml.ElementTheme.Dark;
+#endif
     }
+#endif
 }

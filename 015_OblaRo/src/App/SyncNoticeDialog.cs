@@ -19,7 +19,7 @@ internal sealed record SyncNoticePresentation(bool Visible, string Automatic, st
     {
         // Warning or Danger tone, or an Unknown or Unavailable text, makes the notice visible. An
         // Active report is always hidden, whatever its tone.
-        var abnormal = health.Tone is StationHealthTone.Warning or StationHealthTone.Danger
+        var abnormal = health.Tone is StationHealthTone.Warning or StationHealthTone.Error
             || health.Text is "Unknown" or "Unavailable";
         // Matching is on the exact reported text; any text not listed falls through to the generic
         // unconfirmed-recovery wording.

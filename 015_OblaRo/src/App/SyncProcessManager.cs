@@ -8,7 +8,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using OblaRo.Core.Security;
+using OblaRo.Core;
 using OblaRo.Connection;
 using OblaRo.Sync;
 
@@ -117,7 +117,7 @@ internal sealed class SyncQueueSetupDialog : PosModalView {
         content.Add(status);
         content.Add(PosTheme.Text("Approve once on the server. Automatic reconnection preserves the approved identity and queued operations. Missing ordinary fields are reported in history and do not hold the queue; connection failures stay queued.", 14, "#A8C6DB"));
         panel.Add(new Microsoft.Maui.Controls.ScrollView { Content = content }, 0, 1);
-        panel.Add(new PosButton("Close", "red", size: 18, onClick: () => { if (!busy) DismissAsync(); }), 0, 2);
+        panel.Add(new PosButton("Close", "red", fontSize: 18, onClick: () => { if (!busy) DismissAsync(); }), 0, 2);
         SetCard(panel, 840, 730);
     }
 
@@ -172,7 +172,7 @@ internal sealed class SyncQueueSetupDialog : PosModalView {
         });
     }
 
-    private void Add(string caption, Func<Task> action) => actions.Add(new PosButton(caption, "blue", size: 17,
+    private void Add(string caption, Func<Task> action) => actions.Add(new PosButton(caption, "blue", fontSize: 17,
         onClick: () => { _ = Run(action); }));
 
     /// <summary>
@@ -280,5 +280,269 @@ internal sealed class SyncQueueSetupDialog : PosModalView {
         // A file whose JSON is the literal null is rejected as empty rather than being returned as
         // null, because null already means the picker was cancelled.
         return JsonSerializer.Deserialize<T>(buffer.ToArray()) ?? throw new InvalidDataException("The pairing file is empty.");
+    }
+}
+
+/// <summary>
+/// Runs the station's synchronization workers for the verified connection: Sync\sclient\sclient.exe and, on the
+/// closeout server, Sync\ssocket\ssocket.exe, each started with --connection KEY (and --restart to replace a
+/// running one). The connection is saved under its protected key and marked active; each worker's state is
+/// read from the status file it writes in the connection's working directory.
+/// </summary>
+internal static class SyncProcessManager {
+    /// <summary>A worker whose last status is older than this is reported as not responding.</summary>
+    private static readonly TimeSpan FreshFor = TimeSpan.FromMinutes(2);
+    private static readonly object Gate = new();
+    private static SyncBootstrap? current;
+
+    /// <summary>The verified connection the workers run for; null until one is configured or loaded.</summary>
+    internal static SyncBootstrap? Current => Volatile.Read(ref current);
+
+    /// <summary>"ssocket" when this station holds the closeout server settings, otherwise "sclient".</summary>
+    internal static string Role => ReadConfiguration()?.Server is not null ? "ssocket" : "sclient";
+
+    private static string Executable(string role) => Path.Combine(AppContext.BaseDirectory, "Sync", role, role + ".exe");
+
+    /// <summary>Saves the verified connection of a new installation, marks it active and starts the workers.</summary>
+    internal static async Task ConfigureAsync(MsiInstallation installed, IReadOnlyList<FirebirdTarget> targets,
+        FirebirdSessionCredentials session) {
+        var credentials = ConnectionCredentialStore.GetForSynchronization(session)
+            ?? throw new InvalidOperationException("The connection credentials are not available for synchronization.");
+        var bootstrap = new SyncBootstrap(installed.FilePath, installed.Fingerprint, targets, credentials[0], credentials[1], "");
+        bootstrap = bootstrap with { WorkingDirectory = Path.Combine(SyncBootstrap.StateRoot, bootstrap.InstallationKey) };
+        Directory.CreateDirectory(bootstrap.WorkingDirectory);
+        await SaveAsync(bootstrap).ConfigureAwait(false);
+        MarkActive(bootstrap);
+        Start();
+    }
+
+    /// <summary>Saves the POS queue path with the active connection and starts SClient unless it runs.</summary>
+    internal static async Task AttachSaleStoreAsync(string path) {
+        var bootstrap = Current ?? throw new InvalidOperationException("No verified synchronization connection is configured.");
+        if (!string.Equals(bootstrap.SaleStorePath, path, StringComparison.OrdinalIgnoreCase)) {
+            bootstrap = bootstrap with { SaleStorePath = path };
+            await SaveAsync(bootstrap).ConfigureAwait(false);
+        }
+        MarkActive(bootstrap);
+        Start(false);
+    }
+
+    /// <summary>
+    /// Prepares this station's own catalog queue (a loopback pairing with its SSocket, see
+    /// LocalCatalogQueueSetup) and restarts the workers when a new pairing was written.
+    /// </summary>
+    internal static async Task EnsureCatalogQueueAsync(string targetId, int station) {
+        var bootstrap = Current ?? throw new InvalidOperationException("No verified synchronization connection is configured.");
+        if (await LocalCatalogQueueSetup.EnsureAsync(bootstrap, targetId, station).ConfigureAwait(false)) Start();
+    }
+
+    /// <summary>The paired closeout client of this database and station, or null when there is none.</summary>
+    internal static SyncCloseoutClientSettings? CloseoutClient(string targetId, int station)
+        => ReadConfiguration()?.Client is { } client && client.Peer.TargetId == targetId && client.Peer.Station == station
+            ? client : null;
+
+    /// <summary>The paired client when it also carries sales to the server, or null.</summary>
+    internal static SyncCloseoutClientSettings? SaleClient(string targetId, int station)
+        => CloseoutClient(targetId, station) is { SalesEnabled: true } client ? client : null;
+
+    /// <summary>
+    /// Starts the roles this station runs (a closeout server runs SSocket and its own SClient); without
+    /// restart, a role whose worker already runs is left alone.
+    /// </summary>
+    internal static void Start(bool restart = true) {
+        var bootstrap = Current;
+        if (bootstrap is null) return;
+        var roles = ReadConfiguration()?.Server is not null ? new[] { "ssocket", "sclient" } : new[] { "sclient" };
+        foreach (var role in roles) {
+            if (!restart && IsRunning(bootstrap, role, ReadStatus(bootstrap, role))) continue;
+            Launch(bootstrap, role, restart);
+        }
+    }
+
+    /// <summary>Restarts the workers, for the Retry buttons of the sync screens.</summary>
+    internal static void Retry() => Start(true);
+
+    /// <summary>The status of this station's own role (see Role).</summary>
+    internal static SyncProcessStatus? ReadStatus() => Current is { } bootstrap ? ReadStatus(bootstrap, Role) : null;
+
+    /// <summary>The SSocket status (the server receiving closeouts).</summary>
+    internal static SyncProcessStatus? ReadCloseoutStatus() => Current is { } bootstrap ? ReadStatus(bootstrap, "ssocket") : null;
+
+    /// <summary>The SClient status (the station sending its closeouts).</summary>
+    internal static SyncProcessStatus? ReadCloseoutUploaderStatus() => Current is { } bootstrap ? ReadStatus(bootstrap, "sclient") : null;
+
+    /// <summary>The status of the worker that receives (server) or sends (station) the sales.</summary>
+    internal static SyncProcessStatus? ReadSaleStatus(bool readServer) => readServer ? ReadCloseoutStatus() : ReadCloseoutUploaderStatus();
+
+    /// <summary>The stations the SSocket server knows, as it writes them next to its status.</summary>
+    internal static SyncAdminSnapshot? ReadAdministration() {
+        var path = Current is { } bootstrap ? Path.Combine(bootstrap.WorkingDirectory, "ssocket-clients.json") : null;
+        if (path is null || !File.Exists(path)) return null;
+        try { return JsonSerializer.Deserialize<SyncAdminSnapshot>(File.ReadAllText(path)); }
+        catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException) { return null; }
+    }
+
+    /// <summary>The latest SClient events, one line each, newest last.</summary>
+    internal static string ReadDiagnosticChannels() {
+        if (Current is not { } bootstrap) return "No verified local synchronization connection.";
+        var events = SyncWorkerEvents.Read(Path.Combine(bootstrap.WorkingDirectory, "sclient-events.json"));
+        return events.Count == 0 ? "No synchronization events yet."
+            : string.Join("\n", events.TakeLast(8).Select(x => $"{x.At.ToLocalTime():HH:mm:ss} · {x.State} · {UserFacingMessages.Text(x.Message)}"));
+    }
+
+    /// <summary>The health of this station's synchronization, as the status bar and notices show it.</summary>
+    internal static StationHealth ReadHealth() {
+        if (Current is not { } bootstrap)
+            return new("Not configured", "No verified local synchronization connection.", StationHealthTone.Neutral);
+        var role = Role;
+        var status = ReadStatus(bootstrap, role);
+        if (status is null) return new("Not started", $"{role} has not reported yet.", StationHealthTone.Warning);
+        if (!IsRunning(bootstrap, role, status))
+            return new("Stopped", UserFacingMessages.Text(status.Message), StationHealthTone.Error);
+        if (DateTimeOffset.UtcNow - status.UpdatedAt > FreshFor)
+            return new("Not responding", $"{role} last reported at {status.UpdatedAt.ToLocalTime():HH:mm:ss}.", StationHealthTone.Warning);
+        return new(status.State, UserFacingMessages.Text(status.Message), StationHealthTone.Good);
+    }
+
+    /// <summary>
+    /// Loads the connection saved active for the installation at msiPath (start-up), then reports its health.
+    /// </summary>
+    internal static Task<StationHealth> ReadSavedHealthAsync(string msiPath, CancellationToken cancellation) => Task.Run(() => {
+        try {
+            var active = new SyncBootstrap(msiPath, "", [], "", "", "").ActivePath;
+            if (!File.Exists(active)) return new StationHealth("Not configured", "No verified local synchronization connection.", StationHealthTone.Neutral);
+            var bootstrap = SyncBootstrap.LoadProtected(File.ReadAllText(active).Trim());
+            Volatile.Write(ref current, bootstrap);
+            return ReadHealth();
+        } catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException
+                                        or PlatformNotSupportedException or System.Security.Cryptography.CryptographicException or JsonException) {
+            return new StationHealth("Unavailable", "The synchronization connection cannot be read.", StationHealthTone.Warning);
+        }
+    }, cancellation);
+
+    /// <summary>Held by whoever changes the pairing (the pairing session, reconnect).</summary>
+    private static readonly SemaphoreSlim PairingGate = new(1, 1);
+
+    /// <summary>The gateway of the databases a resolved connection names (the server's own on SSocket).</summary>
+    internal static FirebirdSaleGateway ServerGateway(SyncRuntimeConfiguration runtime)
+        => new(runtime.Address("DB"), runtime.Address("DBSALE"), new FirebirdSessionCredentials(runtime.User, runtime.Password));
+
+    /// <summary>The pairing of the active connection, for the station-queue setup dialog.</summary>
+    internal static async Task<SyncPairingSession> ReadPairingSessionAsync(CancellationToken cancellation) {
+        var bootstrap = Current ?? throw new InvalidOperationException("No verified synchronization connection is configured.");
+        var runtime = await bootstrap.ResolveAsync(cancellation).ConfigureAwait(false);
+        var journal = bootstrap.SaleStorePath
+            ?? throw new InvalidOperationException("Open the sale screen once so its POS queue is attached before pairing.");
+        return new SyncPairingSession(bootstrap, runtime, ServerGateway(runtime), journal,
+            token => Task.Run(() => SyncBootstrap.LoadProtected(bootstrap.ConnectionKey), token),
+            accepted => Volatile.Write(ref current, accepted), ActivatePairingAsync, PairingGate, PairingStatus);
+    }
+
+    /// <summary>Reconnects the workers of the saved pairing and reports the pairing afterwards.</summary>
+    internal static async Task<string> ReconnectPairingAsync(CancellationToken cancellation) {
+        var bootstrap = Current ?? throw new InvalidOperationException("No verified synchronization connection is configured.");
+        var journal = bootstrap.SaleStorePath
+            ?? throw new InvalidOperationException("Open the sale screen once so its POS queue is attached before pairing.");
+        await PairingGate.WaitAsync(cancellation).ConfigureAwait(false);
+        try {
+            await ActivatePairingAsync(bootstrap, journal, ReadConfiguration()?.Server is not null).ConfigureAwait(false);
+            return PairingStatus(bootstrap);
+        } finally { PairingGate.Release(); }
+    }
+
+    /// <summary>
+    /// Applies an approved pairing (the caller holds the pairing gate): saves the connection with the POS queue,
+    /// asks running workers to restart through a new restart token and starts the roles this station runs.
+    /// </summary>
+    private static async Task ActivatePairingAsync(SyncBootstrap bootstrap, string saleStorePath, bool server) {
+        bootstrap = bootstrap with { SaleStorePath = saleStorePath };
+        await SaveAsync(bootstrap).ConfigureAwait(false);
+        MarkActive(bootstrap);
+        SyncBootstrap.AtomicText(Path.Combine(bootstrap.WorkingDirectory, "restart.token"), Guid.NewGuid().ToString("N"));
+        if (server) Launch(bootstrap, "ssocket", true);
+        Launch(bootstrap, "sclient", true);
+    }
+
+    /// <summary>One line on the pairing of the connection and the state of its SClient.</summary>
+    private static string PairingStatus(SyncBootstrap bootstrap) {
+        var configuration = bootstrap.ReadCloseoutConfiguration();
+        string pairing = configuration?.Client is { } client
+            ? $"Paired with {client.Host}:{client.Port} · Station {client.Peer.Station:00}"
+            : configuration?.Request is not null ? "Pairing request waiting for server approval" : "Not paired";
+        if (configuration?.Server is { } server) pairing += $" · SSocket server for {server.Peers.Count} station(s)";
+        var status = ReadStatus(bootstrap, "sclient");
+        return pairing + " · SClient " + (IsRunning(bootstrap, "sclient", status) ? status!.State : "not running");
+    }
+
+    private const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+    private static string RunName(SyncBootstrap bootstrap) => "OblaRoSync-" + bootstrap.InstallationKey[..16];
+
+    /// <summary>True when this Windows user's sign-in starts the station's worker (the Run entry the installer writes).</summary>
+    internal static bool StartsWithWindows() {
+        if (!OperatingSystem.IsWindows() || Current is not { } bootstrap) return false;
+        using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RunKey);
+        return key?.GetValue(RunName(bootstrap)) is string;
+    }
+
+    /// <summary>Adds or removes the sign-in start of this station's worker for the active connection.</summary>
+    internal static void StartWithWindows(bool enabled) {
+        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Windows startup is only available on Windows.");
+        var bootstrap = Current ?? throw new InvalidOperationException("No verified synchronization connection is configured.");
+        var executable = Executable(Role);
+        using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunKey);
+        if (enabled) key.SetValue(RunName(bootstrap), "\"" + executable + "\" --connection " + bootstrap.ConnectionKey);
+        else key.DeleteValue(RunName(bootstrap), false);
+    }
+
+    private static SyncCloseoutConfiguration? ReadConfiguration() {
+        try { return Current?.ReadCloseoutConfiguration(); }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException
+                                      or PlatformNotSupportedException or System.Security.Cryptography.CryptographicException or JsonException) {
+            Trace.TraceWarning("Closeout pairing unavailable: " + error.GetType().Name);
+            return null;
+        }
+    }
+
+    private static SyncProcessStatus? ReadStatus(SyncBootstrap bootstrap, string role) {
+        var path = bootstrap.StatusPath(role);
+        if (!File.Exists(path)) return null;
+        try { return JsonSerializer.Deserialize<SyncProcessStatus>(File.ReadAllText(path)); }
+        catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException) { return null; }
+    }
+
+    // A status file can name a reused process id; only the worker's own executable of this connection counts.
+    private static bool IsRunning(SyncBootstrap bootstrap, string role, SyncProcessStatus? status) {
+        if (status is null || status.State == "Stopped" || status.ProcessId <= 0) return false;
+        if (status.ConnectionKey.Length > 0 && status.ConnectionKey != bootstrap.ConnectionKey) return false;
+        try {
+            using var process = Process.GetProcessById(status.ProcessId);
+            return !process.HasExited && string.Equals(process.MainModule?.FileName, Executable(role), StringComparison.OrdinalIgnoreCase);
+        } catch (Exception error) when (error is ArgumentException or InvalidOperationException or Win32Exception or NotSupportedException) {
+            return false;
+        }
+    }
+
+    private static Task SaveAsync(SyncBootstrap bootstrap)
+        => WindowsCredentialFile.WriteAsync(bootstrap.ConnectionKey, JsonSerializer.Serialize(bootstrap));
+
+    private static void MarkActive(SyncBootstrap bootstrap) {
+        SyncBootstrap.AtomicText(bootstrap.ActivePath, bootstrap.ConnectionKey);
+        Volatile.Write(ref current, bootstrap);
+    }
+
+    private static void Launch(SyncBootstrap bootstrap, string role, bool restart) {
+        var executable = Executable(role);
+        if (!File.Exists(executable)) {
+            Trace.TraceWarning("The synchronization worker is missing: " + executable);
+            return;
+        }
+        lock (Gate) {
+            var info = new ProcessStartInfo(executable) { UseShellExecute = false, CreateNoWindow = true,
+                WorkingDirectory = Path.GetDirectoryName(executable)! };
+            info.ArgumentList.Add("--connection");
+            info.ArgumentList.Add(bootstrap.ConnectionKey);
+            if (restart) info.ArgumentList.Add("--restart");
+            using var _ = Process.Start(info);
+        }
     }
 }

@@ -56,8 +56,10 @@ sealed class TenderReviewPanelLayout : ContentView
         // there is no platform view.
         Waiting.HandlerChanged += (_, _) =>
         {
+#if WINDOWS
             if (Waiting.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar platform)
                 platform.IsIndeterminate = true;
+#endif
         };
         card.Add(Waiting, 0, 2);
         rows = new VerticalStackLayout { Spacing = 6, Padding = new Thickness(0, 0, 20, 0) };

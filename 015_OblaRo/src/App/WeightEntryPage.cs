@@ -99,7 +99,7 @@ internal sealed class WeightEntryPage : PosModalView
         {
             var dialog = new NumericEntryDialog(name,
                 changePrice ? price : weight > 0 ? weight + tare : 0,
-                PosNumericMode.Decimal, false, 0,
+                PosNumericMode.DecimalQuantity, false, 0,
                 changePrice ? "Change Price / lb" : "Change Weight",
                 changePrice,
                 changePrice ? 99999.99m : 999m);

@@ -1,9 +1,12 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+#if WINDOWS
 using System.Runtime.InteropServices.WindowsRuntime;
+#endif
 using System.Text.Json;
 using OblaRo.Core;
+#if WINDOWS
 using DependencyObject = Microsoft.UI.Xaml.DependencyObject;
 using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using FocusManager = Microsoft.UI.Xaml.Input.FocusManager;
@@ -12,6 +15,7 @@ using RenderTargetBitmap = Microsoft.UI.Xaml.Media.Imaging.RenderTargetBitmap;
 using ToolTipService = Microsoft.UI.Xaml.Controls.ToolTipService;
 using UIElement = Microsoft.UI.Xaml.UIElement;
 using XamlRoot = Microsoft.UI.Xaml.XamlRoot;
+#endif
 
 namespace OblaRo.App;
 
@@ -119,6 +123,7 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
         }
         // A target still alive here is a leaked dialog. Its type, parent, handler, loaded state
         // and any hold on native focus are recorded to explain what keeps it reachable.
+#if WINDOWS
         var retained = DescribeRetained(references, (Handler?.PlatformView as FrameworkElement)?.XamlRoot);
         var alive = retained.Count;
         await File.WriteAllTextAsync(Path.Combine(folder, "modal-lifetime.json"),
@@ -126,6 +131,7 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
         if (alive > 0 && Environment.GetCommandLineArgs().Contains("--modal-profile-on-failure"))
             await ProfileCheckpoint(folder, "retained");
         Check(alive == 0, "Closed choice/input dialogs are collectible after repeated native open/close cycles");
+#endif
         if (profiling)
             await ProfileCheckpoint(folder, "after");
     }
@@ -140,8 +146,10 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
         var dispatcher = (Handler?.PlatformView as DependencyObject)?.DispatcherQueue
             ?? throw new InvalidOperationException("Native dispatcher is required for lifecycle checks");
         var drained = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+#if WINDOWS
         if (!dispatcher.TryEnqueue(DispatcherQueuePriority.Low, () => drained.TrySetResult()))
             throw new InvalidOperationException("Native dispatcher refused the lifecycle barrier");
+#endif
         return drained.Task.WaitAsync(TimeSpan.FromSeconds(3));
     }
 
@@ -149,6 +157,7 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
     /// This is kept out of line so the strong references it takes from WeakReference.Target end
     /// with this frame and do not stay alive in the caller's frame during later checks.
     /// </summary>
+#if WINDOWS
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static IReadOnlyList<RetainedModal> DescribeRetained(IReadOnlyList<WeakReference> references, XamlRoot? root)
     {
@@ -164,6 +173,7 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
             var owned = false;
             // Walks up from the natively focused element. If the retained dialog's platform view
             // is an ancestor, focus is what is still holding that dialog.
+#if WINDOWS
             if (element?.Handler?.PlatformView is DependencyObject owner)
                 for (var observed = focused as DependencyObject; observed is not null; observed = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(observed))
                     if (ReferenceEquals(observed, owner))
@@ -171,12 +181,14 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
                         owned = true;
                         break;
                     }
+#endif
             retained.Add(new RetainedModal(i, target.GetType().FullName ?? target.GetType().Name,
                 element?.Parent?.GetType().FullName, element?.Handler?.GetType().FullName,
                 target is VisualElement { IsLoaded: true }, focused?.GetType().FullName, owned));
         }
         return retained;
     }
+#endif
 
     /// <summary>
     /// Handshake with an external profiler. It writes the process id to phase.ready, then polls
@@ -342,11 +354,15 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
             // This delay gives the handler time to attach, so the native Button exists and any
             // tooltip mapping has run.
             await Task.Delay(100);
+#if WINDOWS
             var native = (Microsoft.UI.Xaml.Controls.Button)button.Handler!.PlatformView!;
             Check(ToolTipService.GetToolTip(native) is null, "New controls do not create native hover notes");
+#endif
             ToolTipProperties.SetText(button, "Synthetic hover after attachment");
             await Task.Delay(100);
+#if WINDOWS
             Check(ToolTipService.GetToolTip(native) is null, "Later hover text changes do not create native notes");
+#endif
             ((IButtonController)button).SendClicked();
             Check(clicks == 1 && SemanticProperties.GetDescription(button) == "Accessible synthetic action",
                 "Hover suppression preserves button actions and accessible descriptions");
@@ -649,7 +665,7 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
         });
         var settlingShown = ShowDialogAsync(settling);
         await Task.Delay(80);
-        void Cas(decimal gross, PosScaleReadingState state = PosScaleReadingState.Net)
+        void Cas(decimal gross, PosScaleReadingState state = PosScaleReadingState.Stable)
         {
             // Each simulated reply advances the clock by 400 ms, so readings stay fresh for
             // IsUsable.
@@ -663,7 +679,7 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
         Cas(0.68M);
         Cas(0.68M);
         Check(!settling.Answer.IsCompleted, "The actual weight dialog waits for more than two equal CAS replies");
-        Cas(0.68M, PosScaleReadingState.Motion);
+        Cas(0.68M, PosScaleReadingState.InMotion);
         Cas(0.68M);
         Cas(0.68M);
         Cas(0.70M);
@@ -677,20 +693,26 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
 
     private async Task Capture(string folder, string name)
     {
+#if WINDOWS
         if (Handler?.PlatformView is not UIElement root)
             throw new InvalidOperationException("Preview not ready.");
         var bitmap = new RenderTargetBitmap();
         await bitmap.RenderAsync(root);
         var pixels = (await bitmap.GetPixelsAsync()).ToArray();
+#endif
         using var output = File.Create(Path.Combine(folder, name));
+#if WINDOWS
         using var stream = output.AsRandomAccessStream();
         var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, stream);
+#endif
         // RenderTargetBitmap returns premultiplied BGRA8 pixels, so the encoder is told that
         // format. The image is written at 96 DPI.
+#if WINDOWS
         encoder.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
             Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight,
             96, 96, pixels);
         await encoder.FlushAsync();
+#endif
     }
 
     private Task VerifyHeader(string folder)

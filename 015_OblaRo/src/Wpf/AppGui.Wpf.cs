@@ -23,7 +23,7 @@ internal sealed class AppearancePanel : UserControl
     private readonly Dictionary<string, Border> _themeFrames = new();
     private readonly CheckBox _shortcuts = Check("Show left sale shortcuts");
     private readonly CheckBox _dim = Check("Dim background behind dialogs");
-    private readonly TextBlock _error = Ui.Text(string.Empty, 14, color: "Ink");
+    private readonly TextBlock _error = Ui.Text(string.Empty, 14, resource: "Ink");
     private readonly Button _apply;
     private readonly Button _cancel;
     private AppearancePanelSelection _selected = new("midnight", true, false, false, false, true, "original", true);
@@ -39,7 +39,7 @@ internal sealed class AppearancePanel : UserControl
         HorizontalContentAlignment = HorizontalAlignment.Stretch;
         var root = new StackPanel { Margin = new Thickness(24) };
         root.Children.Add(Ui.Text("Appearance", 28, true, "Ink"));
-        var intro = Ui.Text("Choose your colors and display style. Only the selected preview is loaded. Changes apply after OblaRo is closed completely and reopened.", 16, color: "Muted");
+        var intro = Ui.Text("Choose your colors and display style. Only the selected preview is loaded. Changes apply after OblaRo is closed completely and reopened.", 16, resource: "Muted");
         intro.Margin = new Thickness(0, 18, 0, 18);
         root.Children.Add(intro);
 
@@ -66,7 +66,7 @@ internal sealed class AppearancePanel : UserControl
                 if (index > 0) _themes.RowDefinitions.Add(new RowDefinition { Height = new GridLength(8) });
                 _themes.RowDefinitions.Add(new RowDefinition { Height = new GridLength(58) });
             }
-            var button = Ui.Button(id == "superlite" ? "Super Lite · Lightest" : id == "superlitecontrast" ? "Black & White · Lightest" : label, () => { _selected = _selected with { ThemeId = id }; RefreshChoices(); }, "slate", fontSize: 14);
+            var button = Ui.Button(id == "superlite" ? "Super Lite · Lightest" : id == "superlitecontrast" ? "Black & White · Lightest" : label, () => { _selected = _selected with { ThemeId = id }; RefreshChoices(); }, "slate", size: 14);
             Ui.HorizontalButton(button);
             var surface = Frame(button);
             _themeFrames.Add(id, surface);
@@ -77,11 +77,11 @@ internal sealed class AppearancePanel : UserControl
             index++;
         }
         Add(_themeSection, _themes);
-        Add(_themeSection, Ui.Text("Super Lite uses the fewest visual effects and does not load product or payment artwork.", 14, color: "Muted"));
+        Add(_themeSection, Ui.Text("Super Lite uses the fewest visual effects and does not load product or payment artwork.", 14, resource: "Muted"));
         Add(_themeSection, Ui.Text("Modifier children", 21, true, "Ink"));
         Add(_themeSection, _modifierOptions);
         Add(_themeSection, _shortcuts);
-        Add(_themeSection, Ui.Text("This computer only. Hide to give products and payments more room; the sale and totals keep their width.", 14, color: "Muted"));
+        Add(_themeSection, Ui.Text("This computer only. Hide to give products and payments more room; the sale and totals keep their width.", 14, resource: "Muted"));
 
         Add(_finishSection, Ui.Text("Button style", 21, true, "Ink"));
         for (var i = 0; i < 7; i++) _styles.ColumnDefinitions.Add(new ColumnDefinition { Width = i % 2 == 0 ? new GridLength(1, GridUnitType.Star) : new GridLength(8) });
@@ -89,7 +89,7 @@ internal sealed class AppearancePanel : UserControl
         _styles.RowDefinitions.Add(new RowDefinition { Height = new GridLength(8) });
         _styles.RowDefinitions.Add(new RowDefinition { Height = new GridLength(52) });
         Add(_finishSection, _styles);
-        Add(_finishSection, Ui.Text("Native and Super Lite keep their own buttons.", 14, color: "Muted"));
+        Add(_finishSection, Ui.Text("Native and Super Lite keep their own buttons.", 14, resource: "Muted"));
 
         Add(_finishSection, Ui.Text("Display effects", 21, true, "Ink"));
         _effects.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -97,9 +97,9 @@ internal sealed class AppearancePanel : UserControl
         _effects.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         _effects.RowDefinitions.Add(new RowDefinition { Height = new GridLength(64) });
         Add(_finishSection, _effects);
-        Add(_finishSection, Ui.Text("Original keeps your current effects. Flat removes decorative effects.", 16, color: "Muted"));
+        Add(_finishSection, Ui.Text("Original keeps your current effects. Flat removes decorative effects.", 16, resource: "Muted"));
         Add(_finishSection, _dim);
-        Add(_finishSection, Ui.Text("Turn off to keep the screen behind dialogs at full brightness.", 14, color: "Muted"));
+        Add(_finishSection, Ui.Text("Turn off to keep the screen behind dialogs at full brightness.", 14, resource: "Muted"));
         Add(_finishSection, Ui.Text("Preview", 17, true, "Muted"));
         Add(_finishSection, _preview);
 
@@ -337,7 +337,7 @@ internal sealed class AppearancePanel : UserControl
         Selector("Text size", [.. new[] { 10d, 12d, 14d, 16d }.Select(n => (n.ToString("0"), (Action)(() => _selected = _selected with { ModifierSize = n }), _selected.ModifierSize == n))]);
         Selector("Indent", [.. new[] { 12d, 18d, 24d, 30d }.Select(n => (n.ToString("0"), (Action)(() => _selected = _selected with { ModifierIndent = n }), _selected.ModifierIndent == n))]);
         Selector("Color", [.. new[] { ("Ink", "Original"), ("Muted", "Muted"), ("Accent", "Accent") }.Select(c => (c.Item2, (Action)(() => _selected = _selected with { ModifierColor = c.Item1 }), _selected.ModifierColor == c.Item1))]);
-        var sample = Ui.Text("└ Cream cheese roll", _selected.ModifierSize, color: _selected.ModifierColor);
+        var sample = Ui.Text("└ Cream cheese roll", _selected.ModifierSize, resource: _selected.ModifierColor);
         sample.Margin = new Thickness(_selected.ModifierIndent, 10, 0, 0);
         sample.VerticalAlignment = VerticalAlignment.Center;
         // The sample row grows with the text size: 16 gives 16 × 1.5 + 8 = 32, while 10 or 12 stay
@@ -447,7 +447,7 @@ internal sealed class AppearancePanel : UserControl
         {
             // After the selector's own action, RefreshChoices rebuilds every section so the
             // highlighted button and the sample text follow the new value.
-            var button = Ui.Button(caption, () => { action(); RefreshChoices(); }, selected ? "blue" : "slate", fontSize: 13);
+            var button = Ui.Button(caption, () => { action(); RefreshChoices(); }, selected ? "blue" : "slate", size: 13);
             button.Height = 44;
             button.Margin = new Thickness(2);
             Ui.HorizontalButton(button);

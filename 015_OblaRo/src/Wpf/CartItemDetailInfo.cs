@@ -55,3 +55,13 @@ internal sealed record CartItemDetailInfo(IReadOnlyList<CartItemTag> Tags, strin
     /// </summary>
     private static string WeightText(DetailLine line) => Math.Abs(line.Price).ToString("0.00##", System.Globalization.CultureInfo.InvariantCulture) + "LB";
 }
+
+/// <summary>A badge on a cart line: its text and the style it is drawn with (benefit, wic, tax, special).</summary>
+internal sealed record CartItemTag(string Text, string Style);
+
+/// <summary>The 1/0 values of the catalog's yes/no flags on a line (FS, WIC, DEAL…).</summary>
+internal static class Option
+{
+    internal const int No = 0;
+    internal const int Yes = 1;
+}

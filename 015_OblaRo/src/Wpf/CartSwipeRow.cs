@@ -121,7 +121,7 @@ public sealed class CartSwipeRow:ContentControl
   if(_void!=null)
   {
    _void.Children.Clear();
-   _voidButton=Ui.Button("Void",()=>RequestAction("void"),"red",fontSize:16);
+   _voidButton=Ui.Button("Void",()=>RequestAction("void"),"red",size:16);
    _void.Children.Add(_voidButton);
   }
   if(_edit!=null)
@@ -130,8 +130,8 @@ public sealed class CartSwipeRow:ContentControl
    _edit.ColumnDefinitions.Clear();
    _edit.ColumnDefinitions.Add(new ColumnDefinition());
    _edit.ColumnDefinitions.Add(new ColumnDefinition());
-   var price=_priceButton=Ui.Button("$",()=>RequestAction("price"),"gold",fontSize:16);
-   var quantity=_quantityButton=Ui.Button("Qty",()=>RequestAction("quantity"),"purple",fontSize:16);
+   var price=_priceButton=Ui.Button("$",()=>RequestAction("price"),"gold",size:16);
+   var quantity=_quantityButton=Ui.Button("Qty",()=>RequestAction("quantity"),"purple",size:16);
    price.Margin=new Thickness(0,0,2,0);
    quantity.Margin=new Thickness(2,0,0,0);
    Grid.SetColumn(quantity,1);
@@ -408,3 +408,6 @@ public sealed class CartSwipeRow:ContentControl
   return null;
  }
 }
+
+/// <summary>Which action a swiped cart row shows: none, Void (swiped right) or Edit (swiped left).</summary>
+internal enum CartSwipeSide { Closed, Void, Edit }

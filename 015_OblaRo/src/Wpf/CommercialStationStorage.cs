@@ -618,7 +618,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
 
     private async Task OutputPaidSaleAsync(CommercialSalePosting posting)
     {
-        await OutputPaidChannel(posting, ReceiptOutputChannel.CheckoutCustomer,
+        await OutputPaidChannel(posting, ReceiptOutputChannel.Receipt,
             () => OutputPaidReceiptAsync(posting));
         foreach (var route in KitchenRoutes.All)
             await OutputPaidChannel(posting, KitchenRoutes.Channel(route),
@@ -637,11 +637,11 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
         {
             // An attempt saved without confirmation is never sent again automatically.
             var plan = _store.ReadReceiptOutput(posting.SaleId, channel);
-            if (plan?.State == ReceiptOutputState.Unknown)
+            if (plan?.State == ReceiptOutputState.Started)
                 throw new InvalidOperationException("An output attempt was saved without confirmation. It is not sent again automatically.");
             if (plan is null) await output();
             plan = _store.ReadReceiptOutput(posting.SaleId, channel);
-            if (plan?.State == ReceiptOutputState.Unknown)
+            if (plan?.State == ReceiptOutputState.Started)
                 throw new InvalidOperationException("The output remains unconfirmed under its original saved attempt.");
         }
         catch (Exception error)
@@ -652,7 +652,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
             try
             {
                 var current = _store.ReadReceiptOutput(posting.SaleId, channel);
-                uncertain = current?.State == ReceiptOutputState.Unknown;
+                uncertain = current?.State == ReceiptOutputState.Started;
             }
             catch { uncertain = true; }
             status = PaidSaleDiagnostics.OutputOutcome(error, uncertain);
@@ -940,7 +940,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
     {
         var existing = await Task.Run(() => _store.ReadReceiptOutput(
             posting.SaleId,
-            ReceiptOutputChannel.CheckoutCustomer));
+            ReceiptOutputChannel.Receipt));
         if (existing is not null) return;
 
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
@@ -950,7 +950,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
         var itemPaper = policy.PrintSalePaper(posting.Sale);
         var cards = documents.Where(x => x is
         {
-            Kind: ReceiptDocumentKind.CardResponse,
+            Kind: ReceiptDocumentKind.JalreraResponse,
             EntryRemoved: false
         }).ToArray();
         // Ordinary card vouchers start out suppressed. A failed preference read therefore never
@@ -1016,7 +1016,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
                 if (itemPaper)
                 {
                     bytes.AddRange(FoxProReceiptPaper.Build(
-                        documents.Single(x => x.Kind == ReceiptDocumentKind.SaleLedger),
+                        documents.Single(x => x.Kind == ReceiptDocumentKind.Sale),
                         branding,
                         localDevice,
                         logo,
@@ -1069,7 +1069,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
                     timeout.Token,
                     text => OutputProgress.Set(
                         posting.SaleId,
-                        ReceiptOutputChannel.CheckoutCustomer,
+                        ReceiptOutputChannel.Receipt,
                         text));
                 await Task.Run(() => _store.ConfirmReceiptOutput(plan, job));
                 PaidSaleDiagnostics.RecordCheckpoint(
@@ -1794,7 +1794,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
             Register = null;
             var profile = await ReadCloseoutProfileAsync(cancellation);
             // Queued is true only while a delivery exists that is neither Released nor Done.
-            return (close, delivery is not null && delivery.State is not (CloseoutDeliveryState.Released or CloseoutDeliveryState.Done), FoxProCloseoutReport.Format(
+            return (close, delivery is not null && delivery.State is not (CloseoutDeliveryState.Ready or CloseoutDeliveryState.Acknowledged), FoxProCloseoutReport.Format(
                 close.Report, profile, close, "Z-OUT CLOSE REPORT", null, close.ClosedBy, true));
         }
         finally

@@ -71,7 +71,7 @@ internal sealed class ItemSearchPanel : System.Windows.Controls.UserControl, Sys
         var card = Ui.Grid("Auto,46,Auto,Auto,*,46,52", "*");
         card.Margin = new System.Windows.Thickness(20);
         Ui.Put(card, Ui.Text("Search products", 28, true, "Ink"), 0, 0);
-        var modes = Ui.Grid("*", "*,*,*,*", spacing: 6);
+        var modes = Ui.Grid("*", "*,*,*,*", gap: 6);
         string[] labels = ["UPC / AUX / ID", "Starting With", "Reference", "Containing"];
         for (var i = 0; i < 4; i++)
         {
@@ -83,7 +83,7 @@ internal sealed class ItemSearchPanel : System.Windows.Controls.UserControl, Sys
         }
         Ui.Put(card, modes, 1, 0);
 
-        var query = Ui.Grid("Auto", "*,140", spacing: 10);
+        var query = Ui.Grid("Auto", "*,140", gap: 10);
         var input = new System.Windows.Controls.Grid();
         input.Children.Add(search);
         hint.Margin = new System.Windows.Thickness(12, 0, 12, 0);
@@ -125,7 +125,7 @@ internal sealed class ItemSearchPanel : System.Windows.Controls.UserControl, Sys
         System.Windows.Controls.Grid.SetRow(_keyboard, 1);
         _stage.Children.Add(_keyboard);
         Ui.Put(card, _stage, 4, 0);
-        var paging = Ui.Grid("*", "130,*,130", spacing: 8);
+        var paging = Ui.Grid("*", "130,*,130", gap: 8);
         _previous = Key("Previous", () => Find(_page - 1), 16);
         _next = Key("Next", () => Find(_page + 1), 16);
         range.TextAlignment = System.Windows.TextAlignment.Center;
@@ -133,7 +133,7 @@ internal sealed class ItemSearchPanel : System.Windows.Controls.UserControl, Sys
         Ui.Put(paging, range, 0, 1);
         Ui.Put(paging, _next, 0, 2);
         Ui.Put(card, paging, 5, 0);
-        var actions = Ui.Grid("*", "*,*,*", spacing: 10);
+        var actions = Ui.Grid("*", "*,*,*", gap: 10);
         _keyboardButton = Key("Keyboard", ToggleKeyboard, 18);
         _choose = Key("Select", () =>
         {
@@ -323,7 +323,7 @@ internal sealed class ItemSearchPanel : System.Windows.Controls.UserControl, Sys
         string[] rows = _symbols ? ["1234567890", "!@#$%&*()=", "_+[]{}<>:;", "\\|~`?,\"-/"] : ["1234567890", "QWERTYUIOP", "ASDFGHJKLÑ", "ZXCVBNM-.'/"];
         for (var r = 0; r < 4; r++)
         {
-            var row = Ui.Grid("*", string.Join(",", rows[r].Select(_ => "*")), spacing: 5);
+            var row = Ui.Grid("*", string.Join(",", rows[r].Select(_ => "*")), gap: 5);
             for (var c = 0; c < rows[r].Length; c++)
             {
                 string value = _lower ? rows[r][c].ToString().ToLowerInvariant() : rows[r][c].ToString();
@@ -337,7 +337,7 @@ internal sealed class ItemSearchPanel : System.Windows.Controls.UserControl, Sys
             System.Windows.Controls.Grid.SetRow(row, r);
             _keyboard.Children.Add(row);
         }
-        var bottom = Ui.Grid("*", "*,*,3*,*,*", spacing: 6);
+        var bottom = Ui.Grid("*", "*,*,3*,*,*", gap: 6);
         var actions = new System.Collections.Generic.List<(string Text, System.Action Action, string Tone)>
         {
             ("Clear", () => { _search.Clear(); _search.Focus(); }, "red"),

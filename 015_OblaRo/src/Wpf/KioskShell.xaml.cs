@@ -152,7 +152,7 @@ public sealed partial class KioskShell:UserControl,System.ComponentModel.INotify
         CheckoutTax.Text=Math.Abs(totals.Tax).ToString("$0.00");
         CheckoutTotal.Text=total.ToString("$0.00");
         _cashDue=Math.Abs(DualPricing.Due(sale,TenderKind.Cash));
-        _cardDue=Math.Abs(DualPricing.Due(sale,TenderKind.Card));
+        _cardDue=Math.Abs(DualPricing.Due(sale,TenderKind.Credit));
         _tipBase=SaleTips.Base(sale);
         _taxDue=Math.Abs(totals.Tax);
         UpdateTipPresentation(totals);
@@ -679,18 +679,18 @@ private void ShowScreensaverAfterIdle()
     }
 
     private void DineIn_Click(object sender,RoutedEventArgs e)
-    =>ChooseService(SaleService.DineIn);
+    =>ChooseService(SaleService.ToStay);
     
 
     private void TakeOut_Click(object sender,RoutedEventArgs e)
-    =>ChooseService(SaleService.TakeOut);
+    =>ChooseService(SaleService.ToGo);
 
 
     private void HeaderDineIn_Click(object sender,RoutedEventArgs e)
-    =>ChangeHeaderService(SaleService.DineIn);
+    =>ChangeHeaderService(SaleService.ToStay);
 
     private void HeaderTakeOut_Click(object sender,RoutedEventArgs e)
-=>ChangeHeaderService(SaleService.TakeOut);
+=>ChangeHeaderService(SaleService.ToGo);
 
 private void ChangeHeaderService(SaleService service)
 {
@@ -710,19 +710,19 @@ private void SetServiceButtons(SaleService service)
 
     ForHereHeaderButton.Background=
         new SolidColorBrush((Color)ColorConverter.ConvertFromString(
-        service==SaleService.DineIn?"#FFFFFF":"#F1F3F5"));
+        service==SaleService.ToStay?"#FFFFFF":"#F1F3F5"));
 
     TakeOutHeaderButton.Background=
         new SolidColorBrush((Color)ColorConverter.ConvertFromString(
-        service==SaleService.TakeOut?"#FFFFFF":"#F1F3F5"));
+        service==SaleService.ToGo?"#FFFFFF":"#F1F3F5"));
 
     ForHereHeaderButton.Foreground=
         new SolidColorBrush((Color)ColorConverter.ConvertFromString(
-        service==SaleService.DineIn?"#007CAA":"#193142"));
+        service==SaleService.ToStay?"#007CAA":"#193142"));
 
     TakeOutHeaderButton.Foreground=
         new SolidColorBrush((Color)ColorConverter.ConvertFromString(
-        service==SaleService.TakeOut?"#007CAA":"#193142"));
+        service==SaleService.ToGo?"#007CAA":"#193142"));
 }
 
     private void ChooseService(SaleService service)
@@ -899,3 +899,6 @@ private void SetServiceButtons(SaleService service)
     private void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName]string? name=null)
     => PropertyChanged?.Invoke(this,new System.ComponentModel.PropertyChangedEventArgs(name));
 }
+
+/// <summary>How a kiosk customer chose to pay.</summary>
+public enum KioskPaymentChoice { Cash, Card }

@@ -278,7 +278,7 @@ internal sealed partial class MainWindow : Window
     private void ShowRestaurantTenderChoices() => ShowRestaurantPayment();
 
     private Task ManageRestaurantModifierCatalogAsync(int parentItem, int? modifierClass)
-        => ShowRestaurantPlacementAsync(RestaurantCatalogAction.ModifierGroup, parentItem, modifierClass ?? 0, true);
+        => ShowRestaurantPlacementAsync(RestaurantCatalogAction.LinkModifierClass, parentItem, modifierClass ?? 0, true);
 
     private async Task ShowRestaurantPlacementAsync(
         RestaurantCatalogAction action, int parentItem = 0, int modifierClass = 0, bool fromModifier = false)

@@ -108,7 +108,7 @@ internal sealed partial class MainWindow : Window
             }
             _restaurantPaymentView = read;
             _restaurantPaymentParts = read.Parts;
-            _restaurantPayment.Bind(read, !_original!.Installation.PaymentVisibility.Hidden(TenderKind.Card));
+            _restaurantPayment.Bind(read, !_original!.Installation.PaymentVisibility.Hidden(TenderKind.Credit));
         }
         catch (Exception ex)
         {
@@ -363,7 +363,7 @@ internal sealed partial class MainWindow : Window
             if (quantityPriceEntry &&
                 (DepartmentCoupons.Matches(product, original.Installation.CouponDepartment)
                  || DepartmentCash.Direction(product.Department, original.Installation.PayinDepartment,
-                     original.Installation.PayoutDepartment) != DepartmentCashDirection.Standard))
+                     original.Installation.PayoutDepartment) != DepartmentCashDirection.None))
                 throw new InvalidOperationException("Quantity/price is available for sale items only.");
             // Department products are handled on their own path and stop here when taken.
             if (await AddDepartmentProduct(product, product.Barcode, requestedPrice)) return;

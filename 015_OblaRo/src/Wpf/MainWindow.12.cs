@@ -12,7 +12,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using OblaRo.Core;
 using OblaRo.Remote;
-using OblaRo.Wpf.Restaurant;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using Windows.Graphics.Printing;
@@ -381,14 +380,14 @@ internal sealed partial class MainWindow : Window
         }
         // The percentage is read with an upper bound of 99, so a discount can never reach 100
         // percent.
-        await RunSaleCommand(() => _cart.DiscountAsync(row.Calculated.LineId, wholeSale, item => ReadNumber(wholeSale ? "Discount Sale" : "Discount Item", PosNumericMode.Percent, wholeSale ? "All active items" : item.Descrip, item.Discountp, 0, false, 99, false, true)), true);
+        await RunSaleCommand(() => _cart.DiscountAsync(row.Calculated.LineId, wholeSale, item => ReadNumber(wholeSale ? "Discount Sale" : "Discount Item", PosNumericMode.Percentage, wholeSale ? "All active items" : item.Descrip, item.Discountp, 0, false, 99, false, true)), true);
     }
     private async void Coupon()
     {
         var row = SelectedEditableLine(false);
         if (row is null) return;
         // The prompt starts from the absolute coupon value and allows at most 99.99.
-        await RunSaleCommand(() => _cart.CouponAsync(row.Calculated.LineId, item => ReadNumber("Coupon Off", PosNumericMode.Money, item.Descrip, Math.Abs(item.Coupon), 0, false, 99.99m, false, true)), true);
+        await RunSaleCommand(() => _cart.CouponAsync(row.Calculated.LineId, item => ReadNumber("Coupon Off", PosNumericMode.Price, item.Descrip, Math.Abs(item.Coupon), 0, false, 99.99m, false, true)), true);
     }
     private async void ChangeDescription()
     {

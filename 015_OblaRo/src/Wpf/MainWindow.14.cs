@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Net.Http;
 using OblaRo.Core;
-using OblaRo.Connection.Parker;
 using OblaRo.DatabaseUpgrade;
 using OblaRo.Kitchen;
 using OblaRo.Sync;
@@ -368,10 +367,10 @@ sealed partial class MainWindow : Window
                 decimal? filterAmount = decimal.TryParse(amount.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out decimal parsedAmount) ? parsedAmount : null;
                 ReceiptDocumentKind? filterKind = types.SelectedIndex switch
                 {
-                    1 => ReceiptDocumentKind.SaleOrReturn,
+                    1 => ReceiptDocumentKind.Sale,
                     2 => ReceiptDocumentKind.Cancellation,
                     3 => ReceiptDocumentKind.AccountPayment,
-                    4 => ReceiptDocumentKind.PinpadResponse,
+                    4 => ReceiptDocumentKind.JalreraResponse,
                     _ => null,
                 };
                 Task<StoredReceiptPage> historyQuery = PracticeReceiptHistory.FindPageFromPermanentDatabase(

@@ -57,7 +57,7 @@ internal sealed partial class MainWindow : WpfWindow
         /// Both pending and in-progress operations count as unfinished payments.
         /// </summary>
         public static bool IsPending(JalreraPaymentOperation x)
-            => x.State is JalreraPaymentState.Pending or JalreraPaymentState.InProgress;
+            => x.State is JalreraPaymentState.Pending;
 
         public static bool HasPayment(AccountAllocation x) => x.Payment > 0m;
 

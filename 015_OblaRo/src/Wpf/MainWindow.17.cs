@@ -161,7 +161,7 @@ sealed partial class MainWindow : Window
             bool locked = definition.ReadOnly || before is not null && name == "BARCODE";
             // A one-digit number field becomes a checkbox only while its current value is exactly
             // "0" or "1". Any other stored value keeps a text box so the value is not lost.
-            bool flag = definition.Maximum == 1 && definition.Kind == CatalogFieldKind.Number && draft.Text(name) is "0" or "1";
+            bool flag = definition.Maximum == 1 && definition.Kind == CatalogFieldKind.Decimal && draft.Text(name) is "0" or "1";
             if (flag)
             {
                 var check = new CheckBox
@@ -300,7 +300,7 @@ sealed partial class MainWindow : Window
                     fields.Children.Add(Group("Image and references", "", [Field("IMAGE_PATH", null), Field("NUMSTOCK1", null), Field("NUMSTOCK2", null), Field("NUMSTOCK3", null)], 3));
                 }
                 else if (tab == "Aux. codes") await auxCodes();
-                else await relation(tab == "Promotions" ? CatalogItemRelationKind.Promotion : tab == "Vendor info" ? CatalogItemRelationKind.VendorContract : CatalogItemRelationKind.Component);
+                else await relation(tab == "Promotions" ? CatalogItemRelationKind.Promotions : tab == "Vendor info" ? CatalogItemRelationKind.Vendors : CatalogItemRelationKind.Modifiers);
                 // This hint is shown only when the tab built without error. A failure shows the
                 // error text instead.
                 feedback.Text = "Review the item details before saving.";

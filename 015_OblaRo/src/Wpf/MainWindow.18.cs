@@ -51,7 +51,7 @@ sealed partial class MainWindow : Window
                     var control_kind = CatalogItemRules.Fields.Single(x => x.Name == name).Kind;
                     // An empty numeric or money box becomes "0" so the stored text always parses
                     // as a number.
-                    if (control_kind is CatalogFieldKind.Number or CatalogFieldKind.Money
+                    if (control_kind is CatalogFieldKind.Decimal
                         && text.Length == 0) text = "0";
                     if (name == "DESCRIP") text = CatalogItemEditorRules.Description(text);
                     item = item.Set(name, text);

@@ -26,10 +26,10 @@ internal sealed partial class MainWindow : Window
 				object relation;
 				switch (kind)
 				{
-					case CatalogItemRelationKind.Promotion:
+					case CatalogItemRelationKind.Promotions:
 						relation = CatalogItemRelationRules.Normalize(new CatalogItemPromotion(entries[0].Text, entries[1].Text, entries[2].Text, ParseRelationNumber(entries[3].Text), ParseRelationAmount(entries[4].Text), ParseRelationAmount(entries[5].Text)));
 						break;
-					case CatalogItemRelationKind.Vendor:
+					case CatalogItemRelationKind.Vendors:
 						relation = CatalogItemRelationRules.Normalize(new CatalogItemVendor(ParseRelationNumber(entries[0].Text), entries[1].Text, entries[2].Text, ParseRelationAmount(entries[3].Text), entries[4].Text, ParseRelationAmount(entries[5].Text)));
 						break;
 					default:

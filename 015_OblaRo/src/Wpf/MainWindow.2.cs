@@ -40,7 +40,7 @@ internal sealed partial class MainWindow : Window
         // Each tender button is registered with its kind so ApplyTenderVisibility can hide or
         // recaption it from the installation settings.
         _tenderButtons[cash] = TenderKind.Cash;
-        _tenderButtons[credit] = TenderKind.CardGeneric;
+        _tenderButtons[credit] = TenderKind.Credit;
         Ui.Put(tenderPrimary, cash, 0, 0);
         Ui.Put(tenderPrimary, credit, 0, 1);
         var tenderStack = _tenderStack = Ui.Grid("*,*", "*", 7, -1);
@@ -48,7 +48,7 @@ internal sealed partial class MainWindow : Window
         Button? debit = null;
         debit = Ui.Button("Debit Swipe", () => OpenPayment(_debit, debit!), "red", "card", 12);
         _tenderButtons[wic] = TenderKind.Wic;
-        _tenderButtons[debit] = TenderKind.CardDebit;
+        _tenderButtons[debit] = TenderKind.Debit;
         _horizontalTenders.Add(wic);
         _horizontalTenders.Add(debit);
         Ui.Put(tenderStack, wic, 0, 0);
@@ -63,7 +63,7 @@ internal sealed partial class MainWindow : Window
             Button? button = null;
             var panel = index == 0 ? _check : index == 1 ? _ebtFood : _ebtCash;
             button = Ui.Button(label, () => OpenPayment(panel, button!), tone, icon, 14);
-            _tenderButtons[button] = index == 0 ? TenderKind.Check : index == 1 ? TenderKind.FoodStampFood : TenderKind.FoodStampCash;
+            _tenderButtons[button] = index == 0 ? TenderKind.Check : index == 1 ? TenderKind.EbtFood : TenderKind.EbtCash;
             _horizontalTenders.Add(button);
             Ui.Put(tenderSecond, button, 0, index);
         }
@@ -75,12 +75,12 @@ internal sealed partial class MainWindow : Window
         reward.IsEnabled = false;
         reward.Opacity = .45;
         AutomationProperties.SetHelpText(reward, "Point Reward is disabled");
-        _tenderButtons[reward] = TenderKind.PointReward;
+        _tenderButtons[reward] = TenderKind.Reward;
         _horizontalTenders.Add(reward);
         Ui.Put(tenderThird, reward, 0, 0);
         Button? account = null;
         account = Ui.Button("On Account", () => OpenAccountPayment(account!), "purple", "account_payment", 12);
-        _tenderButtons[account] = TenderKind.OnAccount;
+        _tenderButtons[account] = TenderKind.Account;
         _horizontalTenders.Add(account);
         Ui.Put(tenderThird, account, 0, 1);
         Button? custom = null;
@@ -174,8 +174,8 @@ internal sealed partial class MainWindow : Window
                 customerRequest, customerResult);
         // Only card and EBT kinds get a terminal submit path. For every other kind the delegate is
         // null.
-        panel.SubmitTerminalPaymentAsync = panel.Kind is TenderKind.CardGeneric or TenderKind.CardDebit
-            or TenderKind.FoodStampCash or TenderKind.FoodStampFood
+        panel.SubmitTerminalPaymentAsync = panel.Kind is TenderKind.Credit or TenderKind.Debit
+            or TenderKind.EbtCash or TenderKind.EbtFood
             ? (operation, kind, amount, progress, setCancel, cancellation) =>
                 _cart.PayJalreraAsync(operation, kind, amount, sale.Header.SaleId, sale.Header.Revision,
                     progress, setCancel, cancellation, customerRequest, customerResult)
@@ -189,9 +189,9 @@ internal sealed partial class MainWindow : Window
     /// Restaurant split dues apply only to cash and generic card. Every other tender, and every
     /// sale without a split, uses the dual-pricing due.
     /// </summary>
-    static decimal PaymentEntryDue(SaleSnapshot sale, TenderKind kind) =>
+    internal static decimal PaymentEntryDue(SaleSnapshot sale, TenderKind kind) =>
         sale.Header.RestaurantSplit is not null
-        && (kind is TenderKind.Cash or TenderKind.CardGeneric)
+        && (kind is TenderKind.Cash or TenderKind.Credit)
             ? RestaurantSplitPayments.Due(sale, kind)
             : DualPricing.Due(sale, kind);
     async void OpenPayment(PaymentPanel panel, Button origin)
@@ -203,7 +203,7 @@ internal sealed partial class MainWindow : Window
         { Notice("This payment method is hidden in Setup."); return; }
         // Before a card or EBT panel opens, any unfinished terminal result is resolved. If it was
         // handled, it is either completed or reported, and the panel is never shown.
-        if (panel.Kind is TenderKind.CardGeneric or TenderKind.CardDebit or TenderKind.FoodStampCash or TenderKind.FoodStampFood)
+        if (panel.Kind is TenderKind.Credit or TenderKind.Debit or TenderKind.EbtCash or TenderKind.EbtFood)
         { var pending = null as PracticeSaleWorkspace.WpfPendingJalreraResult;
           if (!await RunSaleCommand(async () => pending = await _cart.ContinuePendingJalreraOnEntryAsync(_lifetime.Token), forceRefresh:false))
               return;
@@ -227,7 +227,7 @@ internal sealed partial class MainWindow : Window
         var paymentSale = _cart.Current;
         // The customer tip screen is offered only for a fresh sale: transaction type 1, status
         // Open, no restaurant split, and nothing yet received in tenders or cash.
-        if ((panel.Kind == TenderKind.Cash || panel.Kind is TenderKind.CardGeneric or TenderKind.CardDebit) &&
+        if ((panel.Kind == TenderKind.Cash || panel.Kind is TenderKind.Credit or TenderKind.Debit) &&
             CustomerCheckoutAvailable && paymentSale.Header.TransactionType == 1 &&
             paymentSale.Header.Status == "Open" && paymentSale.Header.RestaurantSplit is null &&
             (paymentSale.Header.Tenders?.Received ?? 0m) == 0 && (paymentSale.Header.Cash?.Received ?? 0m) == 0)
@@ -240,7 +240,7 @@ internal sealed partial class MainWindow : Window
             using var customerCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
             var progress = new Progress<CustomerScreenCheckoutProgress>(_customerCheckout.Update);
             _customerCheckout.Begin(requested, Math.Abs(PaymentEntryDue(paymentSale, TenderKind.Cash)),
-                Math.Abs(PaymentEntryDue(paymentSale, TenderKind.CardGeneric)), customerCancellation.Cancel);
+                Math.Abs(PaymentEntryDue(paymentSale, TenderKind.Credit)), customerCancellation.Cancel);
             Present(_customerCheckout);
             if (!await RunSaleCommand(async () => customerResult = await RequestCustomerCheckoutAsync(requested, customerCancellation.Token, progress), forceRefresh:false))
             { ShowMain(); return; }
@@ -280,7 +280,7 @@ internal sealed partial class MainWindow : Window
             var button = entry.Key; var kind = entry.Value;
             button.Visibility = _original?.Installation.PaymentVisibility.Hidden(kind) == true
                 ? Visibility.Collapsed : Visibility.Visible;
-            if (kind == TenderKind.CardGeneric)
+            if (kind == TenderKind.Credit)
                 ConfigureCaption(button, DualActive ? "Credit Card" : "Credit & Debit", "card", "red");
             else if (kind == TenderKind.Wic)
                 ConfigureCaption(button, _original?.Installation.PaymentVisibility.EwicEnabled == true ? "eWIC" : "Wic",

@@ -31,8 +31,8 @@ internal sealed partial class MainWindow : Window
                 var health=new OblaRo.Core.StationHealth(
                     reading.state.Replace('_',' '),
                     reading.detail,
-                    detection?OblaRo.Core.StationHealthTone.Success
-                        :issue?OblaRo.Core.StationHealthTone.Danger:OblaRo.Core.StationHealthTone.Warning);
+                    detection?OblaRo.Core.StationHealthTone.Good
+                        :issue?OblaRo.Core.StationHealthTone.Error:OblaRo.Core.StationHealthTone.Warning);
                 SetHealth(
                     view,
                     health,
@@ -128,7 +128,7 @@ internal sealed partial class MainWindow : Window
             bannerText.Text = health.Text;
             bannerDetail.Text = health.Detail;
             bannerText.SetResourceReference(TextBlock.ForegroundProperty,
-                health.Tone == StationHealthTone.Success ? "Button.green.Edge" : "Button.yellow.Edge");
+                health.Tone == StationHealthTone.Good ? "Button.green.Edge" : "Button.yellow.Edge");
         } catch(Exception error){
             if(!closed){
                 var text=OblaRo.App.UserFacingMessages.Text(error.Message);

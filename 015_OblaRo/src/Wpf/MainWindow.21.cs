@@ -511,8 +511,8 @@ internal sealed partial class MainWindow : Window
 
             // A zero value ends the keypad with no answer unless zero is allowed or the mode is
             // manual weight, legacy stock adjustment or an open general sale item.
-            if (buffer.Value == 0 && !allowZero && mode is not (PosNumericMode.ManualWeight or
-                    PosNumericMode.LegacyStockAdjustment or PosNumericMode.SaleGeneralItemOpen))
+            if (buffer.Value == 0 && !allowZero && mode is not (PosNumericMode.ScaleValue or
+                    PosNumericMode.InventoryQuantity or PosNumericMode.Price))
             {
                 Choose(null);
             }
@@ -676,3 +676,6 @@ internal sealed partial class MainWindow : Window
             content);
     }
 }
+
+/// <summary>The rules of one numeric keypad entry: its mode, whether zero is accepted, and its bounds.</summary>
+internal sealed record NumericChoice(PosNumericMode Mode, bool AllowZero, decimal Minimum, decimal Maximum);

@@ -137,9 +137,9 @@ sealed partial class MainWindow : Window
         var clear = PosDialogsCommon.FacilityButton("ClearButton", () => { if (draft == null) { for (var i = 0; i < allocations.Count; i++) allocations[i] = allocations[i] with { Payment = 0 }; Validate(); } });
         var all = PosDialogsCommon.FacilityButton("ApplyButton", () => { if (draft == null) { for (var i = 0; i < allocations.Count; i++) allocations[i] = allocations[i] with { Payment = allocations[i].Invoice.Outstanding }; Validate(); } });
         var cash = PosDialogsCommon.FacilityButton("ClickCashButton", async () => await Tender(TenderKind.Cash));
-        var cards = PosDialogsCommon.FacilityButton("CreditCardsButton", async () => await Tender(TenderKind.DebitCard));
+        var cards = PosDialogsCommon.FacilityButton("CreditCardsButton", async () => await Tender(TenderKind.Debit));
         var check = PosDialogsCommon.FacilityButton("CheckButton", async () => await Tender(TenderKind.Check));
-        var chargeCustomer = PosDialogsCommon.FacilityButton("ChargeCustomerButton", async () => await Tender(TenderKind.Manual));
+        var chargeCustomer = PosDialogsCommon.FacilityButton("ChargeCustomerButton", async () => await Tender(TenderKind.Custom));
         var giftCard = PosDialogsCommon.FacilityButton("GiftCardButton", async () => await Tender(TenderKind.Gift));
         var methodButtons = new List<Button> { cash, cards, check, chargeCustomer, giftCard };
         var done = frame.Action("CancelButton");
@@ -179,7 +179,7 @@ sealed partial class MainWindow : Window
             if (busy || draft != null) return;
             var value = await ReadNumber(
                 "Amount to apply",
-                PosNumericMode.Amount,
+                PosNumericMode.Price,
                 account.Name,
                 Total(),
                 0,
@@ -220,13 +220,13 @@ sealed partial class MainWindow : Window
             if (busy || closed || Total() <= 0) return;
             // If a card operation is still pending or awaiting the host, the same method re-checks
             // it for its original amount instead of asking for a new one.
-            previous = draft?.Operations.LastOrDefault(x => x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.AwaitingHost);
+            previous = draft?.Operations.LastOrDefault(x => x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.Pending);
             if (previous != null) value = previous.Amount;
             else
             {
                 decimal? maybe = await ReadNumber(
                     TenderCheckout.Caption(kind),
-                    PosNumericMode.Money,
+                    PosNumericMode.Price,
                     "Remaining $" + Remaining().ToString("0.00"),
                     Remaining(),
                     0,
@@ -256,7 +256,7 @@ sealed partial class MainWindow : Window
                 }
                 // The payment completes only when nothing remains and no card result is still
                 // unresolved. Otherwise the dialog stays open for the next tender or re-check.
-                if (Remaining() == 0 && !draft.Operations.Any(x => x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.AwaitingHost))
+                if (Remaining() == 0 && !draft.Operations.Any(x => x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.Pending))
                 {
                     var record = await _cart.CompleteAccountPaymentAsync(draft, clientId);
                     // The closed flag is set before Close, so the Closed handler's
@@ -266,7 +266,7 @@ sealed partial class MainWindow : Window
                     frame.Dialog.Close();
                     answer.TrySetResult(record);
                 }
-                else feedback.Text = draft.Operations.Any(x => x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.AwaitingHost) ? "Payment not confirmed · Use the same method to check it." : "Payment saved. Choose a method for the remaining balance.";
+                else feedback.Text = draft.Operations.Any(x => x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.Pending) ? "Payment not confirmed · Use the same method to check it." : "Payment saved. Choose a method for the remaining balance.";
             }
             catch (Exception error) { feedback.Text = UserFacingMessages.Text(error.Message); }
             finally

@@ -271,7 +271,7 @@ internal sealed partial class MainWindow : Window
                 // e.g. net 1.2500 with tare 0.0500 starts at 1.3000.
                 decimal current = changePrice ? price : value.HasValue ? value.GetValueOrDefault() + tare : 0m;
                 decimal? entered = await owner.ReadNumber(changePrice ? "Change Price / lb" : "Change Weight",
-                    PosNumericMode.Decimal, product, current, changePrice ? 0.01m : 0m, false,
+                    PosNumericMode.DecimalQuantity, product, current, changePrice ? 0.01m : 0m, false,
                     changePrice ? 99999.99m : 999m, false, false);
                 // The dialog may have been accepted or cancelled while the number pad was open;
                 // the result is dropped then.

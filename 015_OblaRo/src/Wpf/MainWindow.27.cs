@@ -101,7 +101,7 @@ sealed partial class MainWindow : Window
     async Task SwitchReturnMode(OriginalPosSession original, SaleSnapshot before, string? invoice, Action? closeSource)
     {
         _cart.RequireEditable();
-        await _cart.RequireAuthorizationAsync(PosOperation.Return);
+        await _cart.RequireAuthorizationAsync(PosOperation.ReturnSale);
         RequireSameSale();
         var returning = before.Header.TransactionType != SaleTransactionType.Return;
         NativeReturnMethod? method = null;
@@ -186,3 +186,6 @@ sealed partial class MainWindow : Window
         }
     }
 }
+
+/// <summary>The check a restaurant split is building, by the name it is offered under.</summary>
+internal sealed record RestaurantSplitAssignment(string CheckName);

@@ -126,7 +126,7 @@ internal sealed partial class MainWindow : Window
             // from what was shown. Any key edit also drops the cash count, because the count no
             // longer matches the typed amount.
             if (busy | closed || pending != null) return;
-            if (code == -1) buffer = new PosNumericBuffer(PosNumericMode.CashAmount);
+            if (code == -1) buffer = new PosNumericBuffer(PosNumericMode.Payment);
             else buffer.KeyPress(code);
             display.Text = buffer.Display; counts = null;
         }
@@ -146,7 +146,7 @@ internal sealed partial class MainWindow : Window
             try
             {
                 if (await window.OpenCashTally(counts) is not { } result) return;
-                (counts, buffer) = (result, new PosNumericBuffer(PosNumericMode.CashAmount));
+                (counts, buffer) = (result, new PosNumericBuffer(PosNumericMode.Payment));
                 // The tally total is typed into a fresh buffer as whole cents with no separator,
                 // for example 12.50 becomes "1250". The invariant culture keeps locale digits and
                 // separators out of the key stream.

@@ -443,6 +443,7 @@ internal sealed partial class MainWindow : Window
         return shell;
     }
 
+#if false // Another version of ShowEwicBalance (EwicBalanceClient); MainWindow.4.xaml.cs holds the current one.
     /// <summary>
     /// Shows eWIC benefit balances in an embedded card. Closing the card or pressing Cancel cancels
     /// the query through the linked lifetime source.
@@ -547,6 +548,7 @@ internal sealed partial class MainWindow : Window
             }
         }
     }
+#endif
 
     /// <summary>
     /// Suspends the current sale under a name. The sale is captured before the name prompt, so a
@@ -559,6 +561,7 @@ internal sealed partial class MainWindow : Window
         {
             return;
         }
+#if false // The suspend-only flow of another version; ShowHoldRecallAsync (MainWindow.4.xaml.cs) suspends or recalls.
         var original = _original;
         var before = _cart.Current;
         await RunSaleCommand(async () =>
@@ -574,8 +577,12 @@ internal sealed partial class MainWindow : Window
             }
             await _cart.Suspend(hold.Name);
         }, false, false);
+#else
+        await RunSaleCommand(ShowHoldRecallAsync, false, false);
+#endif
     }
 
+#if false // Another version of ReadHoldName/ChooseHeldSale (HoldName(name, accepted)); MainWindow.4.xaml.cs holds the current ones.
     /// <summary>
     /// Asks for the name of a held sale. The result is sent once through TrySetResult, so a later
     /// click, an Enter press or the card closing has no effect. Suspend may be pressed with an
@@ -851,4 +858,5 @@ internal sealed partial class MainWindow : Window
         close_button.Focus();
         return answer.Task;
     }
+#endif
 }

@@ -160,6 +160,7 @@ internal sealed partial class MainWindow : Window {
         }
     }
 
+#if false // Closure-class form of ShowStationDevices (StationDeviceCard exists nowhere); MainWindow.StationDevices.cs holds the fuller one.
     private async void ShowStationDevices() {
         StationDeviceCard card = new StationDeviceCard();
         card.owner = this;
@@ -282,6 +283,7 @@ internal sealed partial class MainWindow : Window {
         card.close = ShowEmbeddedCard(card.body, 930.0, card.OnClosed, allowBackdropClose: true);
         button2.Focus();
     }
+#endif
 
     private async void SwitchSaleReturnMode(string invoice, Action closeSource) {
         SaleReturnModeChange change = new SaleReturnModeChange();

@@ -238,7 +238,7 @@ internal sealed partial class MainWindow : Window
         panel.CloseRequested += close;
         try
         {
-            closeUtility = ShowUtility("", panel, () => answer.TrySetResult(null), 1050, force: false, tallShell: false);
+            closeUtility = ShowUtility("", panel, () => answer.TrySetResult(null), 1050, mobile: false, keyboardOverlay: false);
             var product = await answer.Task;
             // The choice is added only if the same session and sale are still current once the
             // panel returns.
@@ -328,7 +328,7 @@ internal sealed partial class MainWindow : Window
         // Negative section ids refer back to a menu with the positive id, so -5 looks up menu 5.
         // Any other value, including null, falls through to a plain catalog search by section.
         var selected = section is < 0 ? original.Installation.Menu?.SingleOrDefault(x => x.Id == -section.Value) : null;
-        if (selected is null) return await original.Catalog.SearchPageAsync("", PosProductSearchMode.All, page, section, cancellation);
+        if (selected is null) return await original.Catalog.SearchPageAsync("", PosProductSearchMode.Containing, page, section, cancellation);
         PosMenuPage selections;
         if (selected.List > 0 && original.Catalog is IPosMenuPageCatalog pages)
             selections = await pages.MenuPageAsync(selected.List, original.Installation.SectionTouch, page, cancellation);

@@ -97,9 +97,9 @@ internal sealed partial class MainWindow : Window
         var sale = _cart.Current;
         // Card payment charges the absolute value of the card-tender due, so a negative due from
         // DualPricing still yields a non-negative amount for the terminal.
-        var amount = Math.Abs(DualPricing.Due(sale, TenderKind.Card));
+        var amount = Math.Abs(DualPricing.Due(sale, TenderKind.Credit));
         var result = await _cart.PayJalreraAsync(
-            Guid.NewGuid(), TenderKind.Card, amount,
+            Guid.NewGuid(), TenderKind.Credit, amount,
             sale.Header.SaleId, sale.Header.Revision,
             message => Dispatcher.BeginInvoke(() => _kioskShell?.SetBusy(true, message)),
             cancel => Dispatcher.BeginInvoke(() => _kioskShell?.SetPaymentCancel(cancel)),

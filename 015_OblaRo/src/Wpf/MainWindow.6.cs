@@ -8,14 +8,12 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
 using OblaRo.Connection;
-using OblaRo.Connection.Interop;
 using OblaRo.Core;
 using OblaRo.DatabaseUpgrade;
 using OblaRo.Kitchen;
 using OblaRo.Remote;
 using OblaRo.Storage;
 using OblaRo.Sync;
-using OblaRo.Sync.Transactions;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
 using WpfOrientation = System.Windows.Controls.Orientation;
@@ -335,7 +333,7 @@ internal sealed partial class MainWindow
                 }
                 // A canceled authorization brings the dialog back, matched only by this exact
                 // message. Any other cancellation propagates.
-                try { await _cart.RequireAuthorizationAsync(PosOperation.ChangeLoyaltyMember); }
+                try { await _cart.RequireAuthorizationAsync(PosOperation.FindLoyalty); }
                 catch (OperationCanceledException ex) when (ex.Message == "Authorization canceled. The sale was not changed.")
                 { continue; }
                 // Checked again because the authorization prompt is another await.

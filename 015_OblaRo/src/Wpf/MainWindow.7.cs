@@ -153,7 +153,7 @@ internal sealed partial class MainWindow : Window
 
         // Every page move queues a prefetch in the direction of travel.
         _originalProductWindow.PageMoved = QueueProductPrefetch;
-        var tools = Ui.Grid("44", "*,Auto,44,44", spacing: 6);
+        var tools = Ui.Grid("44", "*,Auto,44,44", gap: 6);
         _photoProgress.SetResourceReference(Control.ForegroundProperty, "Ink");
         AutomationProperties.SetName(_photoProgress, "Preparing product photos");
         Ui.Put(tools, _photoProgress, 0, 1,1,1);
@@ -162,7 +162,7 @@ internal sealed partial class MainWindow : Window
         Ui.Put(tools, _photoMode, 0, 2,1,1); Ui.Put(tools, _textMode, 0, 3,1,1);
         BuildProductViewChrome(tools);
 
-        var search = Ui.Grid("*", "22,*,44", spacing: 8);
+        var search = Ui.Grid("*", "22,*,44", gap: 8);
         search.Margin = new Thickness(10, 4, 10, 4);
         Ui.Put(search, new Image { Source = Ui.ReadIcon("search", Ui.Appearance.Text), Width = 22, Height = 22 }, 0,0,1,1);
         _search.Padding = new Thickness(0);
@@ -230,7 +230,7 @@ internal sealed partial class MainWindow : Window
             foreach (char c in row) { string text = c.ToString(); var key = Ui.Button(text, () => TypeProductSearch(text), size: 14); key.Height = 34; key.Margin = new Thickness(2,0,2,0); uniform.Children.Add(key); }
             _keyboard.Children.Add(uniform);
         }
-        var bottom = _productKeyboardBottom = Ui.Grid("34", "*,3*,*", spacing: 4);
+        var bottom = _productKeyboardBottom = Ui.Grid("34", "*,3*,*", gap: 4);
         Ui.Put(bottom, Ui.Button("Clear", () => _search.Clear(), size: 14), 0, 0,1,1);
         Ui.Put(bottom, Ui.Button("Space", () => TypeProductSearch(" "), size: 14), 0, 1,1,1);
         // The slice removes the last character; an empty box stays empty.
@@ -310,7 +310,7 @@ internal sealed partial class MainWindow : Window
             // The page number is copied before page++ so the new view is stored under the page it
             // shows.
             int tilePage = page;
-            var pageGrid = Ui.Grid("*,*,*,*", "*,*,*,*", spacing: 8);
+            var pageGrid = Ui.Grid("*,*,*,*", "*,*,*,*", gap: 8);
             _productPages.Add(pageGrid);
             int item = 0;
             foreach (var menuItem in menuItems)
@@ -325,13 +325,13 @@ internal sealed partial class MainWindow : Window
                 button.SetResourceReference(BorderBrushProperty, "Edge");
                 button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
                 button.VerticalContentAlignment = VerticalAlignment.Stretch;
-                var content = Ui.Grid("*,Auto", "*", spacing: 0);
+                var content = Ui.Grid("*,Auto", "*", gap: 0);
                 var image = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(4) };
                 // Photos already in the cache are shown at once; the others are left to
                 // PreparePhotos.
                 if (_photos.TryGetValue(tileProduct.Photo, out var cachedPhoto))
                     image.Source = cachedPhoto;
-                var photoGrid = Ui.Grid("*", "*", spacing: 0);
+                var photoGrid = Ui.Grid("*", "*", gap: 0);
                 // A faded basket shows while the tile has no photo.
                 var placeholder = new Image { Source = Ui.ReadIcon("basket", "#000000"), Width = 38, Height = 38, Opacity = 0.5, Tag = "ProductPhotoPlaceholder", Stretch = Stretch.Uniform };
                 var placeholderStyle = new Style(typeof(Image));

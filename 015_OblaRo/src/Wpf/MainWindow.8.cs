@@ -453,7 +453,7 @@ internal sealed partial class MainWindow : Window
     private async void ChangeStartingCash()
     {
         if (_working || _modal || !_cart.Ready) return;
-        var amount = await ReadNumber("Starting Cash Amount", PosNumericMode.Money,
+        var amount = await ReadNumber("Starting Cash Amount", PosNumericMode.Price,
             "Cash in the drawer before sales · Enter 0 for an empty drawer",
             _cart.OpeningCash, notBelow: 0, canBeEmpty: true);
         // Null means the entry was cancelled, so nothing is saved. An empty entry is allowed, and

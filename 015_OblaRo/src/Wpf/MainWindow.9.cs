@@ -2,10 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using OblaRo.Connection;
 using OblaRo.Core;
 using OblaRo.DatabaseUpgrade;
-using OblaRo.Installation;
-using OblaRo.KitchenProgress;
 using OblaRo.Sync;
-using Kitchen = OblaRo.KitchenPrinting;
 using System.Media;
 using System.Collections.Concurrent;
 using System.Windows;
@@ -184,7 +181,7 @@ internal sealed partial class MainWindow : Window
         _restaurantCatalog.ItemDetailRequested += ShowRestaurantProductDetail;
         _restaurantCatalog.PlacementRequested += action =>
         {
-            var move = action == RestaurantCatalogAction.Move;
+            var move = action == RestaurantCatalogAction.MoveItem;
             if (_restaurantScene is null || _modal || _working || !_cart.MovingEnabled || _cart.ActiveRestaurantLineEd(move) is null) return;
             ToggleRestaurantProductMode(move ? _restaurantScene.Cart.MoveButton : _restaurantScene.Cart.VoidButton);
         };

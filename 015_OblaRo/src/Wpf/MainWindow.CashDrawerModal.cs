@@ -93,9 +93,9 @@ internal sealed partial class MainWindow
 
     private void CartRowRevealed(CartSwipeRow row, CartSwipeSide side)
     {
-        // None means the row closed. Swipe state is cleared only when the closing row is the
+        // Closed means the row closed. Swipe state is cleared only when the closing row is the
         // tracked one, so a late close from another row cannot wipe it.
-        if (side == CartSwipeSide.None)
+        if (side == CartSwipeSide.Closed)
         {
             if (_openCartRow == row)
             {

@@ -30,7 +30,7 @@ internal sealed partial class MainWindow
         var busy = false;
         var page = 0;
         var hasMore = false;
-        var mode = CatalogItemSearch.UpcAuxId;
+        var mode = CatalogItemSearch.Barcode;
         TextBox? search = null;
         TextBlock? status = null;
         TextBlock? range = null;
@@ -48,7 +48,7 @@ internal sealed partial class MainWindow
             // Copy of the loop variable so each tab's click handler captures its own index rather
             // than the final value of the loop counter.
             var selectedIndex = index;
-            var selectMode = Ui.Button(modeTitles[index], () => SelectMode(selectedIndex), "slate", fontSize: compact ? 13 : 15);
+            var selectMode = Ui.Button(modeTitles[index], () => SelectMode(selectedIndex), "slate", size: compact ? 13 : 15);
             tabButtons[selectedIndex] = selectMode;
             selectMode.Margin = new Thickness(0);
             Ui.SetCornerRadius(selectMode, new CornerRadius(8));
@@ -61,12 +61,12 @@ internal sealed partial class MainWindow
         PaintEditor(search);
         Ui.SetCornerRadius(search, new CornerRadius(6));
         Ui.Put(searchRow, search, 0, 0);
-        find = Ui.Button("Search", () => Reset(), "blue", fontSize: compact ? 16 : 20);
+        find = Ui.Button("Search", () => Reset(), "blue", size: compact ? 16 : 20);
         CatalogButtonGlyph(find, "\uE721", "Search", compact ? 19 : 22);
         find.Margin = new Thickness(0);
         Ui.Put(searchRow, find, 0, 1);
         Ui.Put(body, searchRow, 2, 0);
-        status = Ui.Text("Search for an item or create a new item.", compact ? 12 : 14, color: "Muted");
+        status = Ui.Text("Search for an item or create a new item.", compact ? 12 : 14, resource: "Muted");
         Ui.Put(body, status, 3, 0);
         var cellSize = compact ? 13d : 16;
         table = new DataGrid { SelectionMode = DataGridSelectionMode.Single, SelectionUnit = DataGridSelectionUnit.FullRow,
@@ -97,15 +97,15 @@ internal sealed partial class MainWindow
         var editTemplate = new DataTemplate { VisualTree = editFactory };
         table.Columns.Add(new DataGridTemplateColumn { Header = "EDIT", Width = compact ? 48 : 56, CellTemplate = editTemplate });
         Ui.Put(body, table, 4, 0);
-        range = Ui.Text("0 items · Page 1", compact ? 13 : 15, color: "Muted"); range.TextAlignment = TextAlignment.Center;
+        range = Ui.Text("0 items · Page 1", compact ? 13 : 15, resource: "Muted"); range.TextAlignment = TextAlignment.Center;
         var pager = Ui.Grid(compact ? "42" : "46", compact ? "105,*,105" : "140,*,140", compact ? 6 : 8);
-        previous = Ui.Button("Previous", () => this.Change(page - 1), "slate", fontSize: compact ? 14 : 16);
-        next = Ui.Button("Next", () => this.Change(page + 1), "slate", fontSize: compact ? 14 : 16);
+        previous = Ui.Button("Previous", () => this.Change(page - 1), "slate", size: compact ? 14 : 16);
+        next = Ui.Button("Next", () => this.Change(page + 1), "slate", size: compact ? 14 : 16);
         Ui.Put(pager, previous, 0, 0); Ui.Put(pager, range, 0, 1); Ui.Put(pager, next, 0, 2);
         Ui.Put(body, pager, 5, 0);
         var commands = Ui.Grid(compact ? "50" : "54", "*,*", compact ? 7 : 10);
-        add = Ui.Button("Add", () => EditSelectedAsync(), "blue", fontSize: compact ? 16 : 18);
-        done = Ui.Button("Close", () => CloseAsync(), "red", fontSize: compact ? 16 : 18);
+        add = Ui.Button("Add", () => EditSelectedAsync(), "blue", size: compact ? 16 : 18);
+        done = Ui.Button("Close", () => CloseAsync(), "red", size: compact ? 16 : 18);
         CatalogButtonGlyph(add, "\uE710", "Add", compact ? 18 : 20);
         CatalogButtonGlyph(done, "\uE711", "Close", compact ? 18 : 20);
         foreach (var command in new[] { add, done })
@@ -164,7 +164,7 @@ internal sealed partial class MainWindow
         titles.Children.Add(Ui.Text(before is null ? "New item" : "Edit item", compact ? 22 : 25, true, "Ink"));
         titles.Children.Add(Ui.Text("ITEMS", compact ? 10 : 11, true, "Ink"));
         Ui.Put(header, titles, 0, 0);
-        var topClose = Ui.Button("×", () => CloseAsync(), "slate", fontSize: compact ? 16 : 18);
+        var topClose = Ui.Button("×", () => CloseAsync(), "slate", size: compact ? 16 : 18);
         topClose.Margin = new Thickness(compact ? 4 : 6); Ui.Put(header, topClose, 0, 1);
         Ui.Put(body, header, 0, 0);
         var identity = Ui.Grid("Auto", "*,2*", compact ? 10 : 16);
@@ -182,7 +182,7 @@ internal sealed partial class MainWindow
         {
             // Copy of the loop element so each tab button switches to its own view.
             var name = tabs[index];
-            var button = Ui.Button(name, () => ChangeView(name), "slate", fontSize: compact ? 12 : 15);
+            var button = Ui.Button(name, () => ChangeView(name), "slate", size: compact ? 12 : 15);
             button.Margin = new Thickness(0);
             Ui.SetCornerRadius(button, new CornerRadius(8));
             tabButtons[name] = button;
@@ -199,14 +199,14 @@ internal sealed partial class MainWindow
         Ui.Put(body, workspace, 3, 0);
         var footer = Ui.Grid(compact ? "68" : "96", compact ? "*,132,108,140" : "*,Auto,110,150", compact ? 6 : 10);
         footer.SetResourceReference(Panel.BackgroundProperty, "Panel");
-        feedback = Ui.Text("Review the item details before saving.", compact ? 12 : 14, color: "Muted");
+        feedback = Ui.Text("Review the item details before saving.", compact ? 12 : 14, resource: "Muted");
         feedback.Margin = new Thickness(compact ? 8 : 12, compact ? 6 : 8, 0, 0);
         feedback.VerticalAlignment = VerticalAlignment.Top;
         feedback.TextTrimming = TextTrimming.CharacterEllipsis;
         Ui.Put(footer, feedback, 0, 0);
-        keyboard = Ui.Button("Keyboard", () => ToggleKeyboard(), "slate", fontSize: compact ? 13 : 15);
-        cancel = Ui.Button("Cancel", () => CloseAsync(null), "red", fontSize: compact ? 13 : 15);
-        save = Ui.Button("Save item", () => SaveAsync(), "blue", fontSize: compact ? 13 : 15);
+        keyboard = Ui.Button("Keyboard", () => ToggleKeyboard(), "slate", size: compact ? 13 : 15);
+        cancel = Ui.Button("Cancel", () => CloseAsync(null), "red", size: compact ? 13 : 15);
+        save = Ui.Button("Save item", () => SaveAsync(), "blue", size: compact ? 13 : 15);
         CatalogButtonGlyph(keyboard, "\uE765", "Keyboard", compact ? 16 : 18);
         CatalogButtonGlyph(cancel, "\uE711", "Cancel", compact ? 16 : 18);
         CatalogButtonGlyph(save, "\uE74E", "Save item", compact ? 16 : 18);
@@ -272,13 +272,13 @@ internal sealed partial class MainWindow
             SelectionMode = DataGridSelectionMode.Single, AutoGenerateColumns = true,
             FontSize = 16, RowHeight = 50,
         };
-        var add = Ui.Button("Add", () => Add(), "blue", fontSize: 16);
+        var add = Ui.Button("Add", () => Add(), "blue", size: 16);
         CatalogButtonGlyph(add, "\uE710", "Add", 18);
         Ui.Put(entry, code, 0, 0); Ui.Put(entry, presentation, 0, 1); Ui.Put(entry, add, 0, 2);
         Ui.Put(panel, entry, 1, 0); Ui.Put(panel, list, 2, 0);
         var commands = Ui.Grid("54", "*,*", 8, -1);
-        var remove = Ui.Button("Delete selected", () => Remove(), "red", fontSize: 15);
-        var save = Ui.Button("Save barcodes", () => SaveAsync(), "green", fontSize: 15);
+        var remove = Ui.Button("Delete selected", () => Remove(), "red", size: 15);
+        var save = Ui.Button("Save barcodes", () => SaveAsync(), "green", size: 15);
         CatalogButtonGlyph(remove, "\uE74D", "Delete selected", 18);
         CatalogButtonGlyph(save, "\uE74E", "Save barcodes", 18);
         Ui.Put(commands, remove, 0, 0); Ui.Put(commands, save, 0, 1);
@@ -298,11 +298,11 @@ internal sealed partial class MainWindow
     private static CatalogItemRelations RemoveRelation(CatalogItemRelations value,
         CatalogItemRelationKind kind, object row) => kind switch
     {
-        CatalogItemRelationKind.Promotion => value with
+        CatalogItemRelationKind.Promotions => value with
         {
             Promotions = value.Promotions.Where(x => !Equals(x, row)).ToArray()
         },
-        CatalogItemRelationKind.Vendor => value with { Vendors = value.Vendors.Where(x => !Equals(x, row)).ToArray() },
+        CatalogItemRelationKind.Vendors => value with { Vendors = value.Vendors.Where(x => !Equals(x, row)).ToArray() },
         _ => value with { Modifiers = value.Modifiers.Where(x => !Equals(x, row)).ToArray() }
     };
 
@@ -314,9 +314,9 @@ internal sealed partial class MainWindow
     private static CatalogItemRelations ReplaceRelation(CatalogItemRelations value,
         CatalogItemRelationKind kind, object before, object row) => kind switch
     {
-        CatalogItemRelationKind.Promotion => value with { Promotions = value.Promotions
+        CatalogItemRelationKind.Promotions => value with { Promotions = value.Promotions
             .Where(x => !Equals(x, before)).Append((CatalogItemPromotion)row).ToArray() },
-        CatalogItemRelationKind.Vendor => value with { Vendors = value.Vendors
+        CatalogItemRelationKind.Vendors => value with { Vendors = value.Vendors
             .Where(x => !Equals(x, before)).Append((CatalogItemVendor)row).ToArray() },
         _ => value with { Modifiers = value.Modifiers
             .Where(x => !Equals(x, before)).Append((CatalogItemModifier)row).ToArray() }

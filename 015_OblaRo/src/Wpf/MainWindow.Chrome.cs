@@ -21,7 +21,7 @@ internal sealed partial class MainWindow : Window
         var entries = new List<TextBox>();
         string[] labels;
         string[] values;
-        if (kind == CatalogItemRelationKind.Promotion)
+        if (kind == CatalogItemRelationKind.Promotions)
         {
             var promotion = current as CatalogItemPromotion;
             labels = ["Starting date (YYYY-MM-DD)", "Ending date (YYYY-MM-DD)",
@@ -32,7 +32,7 @@ internal sealed partial class MainWindow : Window
                 (promotion?.Price ?? 0).ToString(CultureInfo.InvariantCulture),
                 (promotion?.MinimumPurchase ?? 0).ToString(CultureInfo.InvariantCulture)];
         }
-        else if (kind == CatalogItemRelationKind.Vendor)
+        else if (kind == CatalogItemRelationKind.Vendors)
         {
             var vendor = current as CatalogItemVendor;
             labels = ["Vendor ID", "Vendor name", "Date (YYYY-MM-DD)", "Case cost", "Invoice", "Balance"];
@@ -69,11 +69,11 @@ internal sealed partial class MainWindow : Window
             try
             {
                 object row;
-                if (kind == CatalogItemRelationKind.Promotion)
+                if (kind == CatalogItemRelationKind.Promotions)
                     row = CatalogItemRelationRules.Normalize(new CatalogItemPromotion(entries[0].Text,
                         entries[1].Text, entries[2].Text, ParseInt(entries[3].Text), ParseDecimal(entries[4].Text),
                         ParseDecimal(entries[5].Text)));
-                else if (kind == CatalogItemRelationKind.Vendor)
+                else if (kind == CatalogItemRelationKind.Vendors)
                     row = CatalogItemRelationRules.Normalize(new CatalogItemVendor(ParseInt(entries[0].Text),
                         entries[1].Text, entries[2].Text, ParseDecimal(entries[3].Text), entries[4].Text,
                         ParseDecimal(entries[5].Text)));
@@ -229,7 +229,7 @@ internal sealed partial class MainWindow : Window
                 return;
             var health = SynchronizationHealth(status);
             SetSynchronizationIndicator(health.Text,
-                health.Tone == StationHealthTone.Operational ? "green" : "yellow");
+                health.Tone == StationHealthTone.Good ? "green" : "yellow");
         }
         catch (OperationCanceledException) when (_closing || _lifetime.IsCancellationRequested)
         {

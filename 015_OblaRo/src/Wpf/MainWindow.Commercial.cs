@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using OblaRo.App;
 using OblaRo.Core;
-using OblaRo.Storage.OriginalDb;
 
 namespace OblaRo.Wpf;
 

@@ -247,7 +247,7 @@ internal sealed partial class MainWindow
                 // An unparsable entry leaves current at 0 as the starting value of the seat
                 // prompt.
                 _ = decimal.TryParse(input.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var current);
-                decimal? seat = await ReadNumber("Seats", PosNumericMode.Normal, "", current, 1M, false, 99M, false, false);
+                decimal? seat = await ReadNumber("Seats", PosNumericMode.Quantity, "", current, 1M, false, 99M, false, false);
                 // The prompt bounds the value to 1..99 but allows fractions, so non-whole seat
                 // counts are rejected here.
                 if (seat is { } whole && whole != decimal.Truncate(whole))

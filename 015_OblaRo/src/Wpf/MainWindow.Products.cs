@@ -141,7 +141,7 @@ internal sealed partial class MainWindow : Window
             }
             else
             {
-                var answer=await ReadNumber("Price",PosNumericMode.Money,product.Name,price,
+                var answer=await ReadNumber("Price",PosNumericMode.Price,product.Name,price,
                     Math.Abs(product.Cost),false,99_999.99m,false,true);
                 if(answer is null) return null;
                 price=answer.Value;
@@ -208,7 +208,7 @@ internal sealed partial class MainWindow : Window
         // Split-price offers are excluded because a zero base price is expected there.
         if(settings.AskZeroPrice&&product.Deli==0&&price==0&&splitPrice.Length==0)
         {
-            var entered=await ReadNumber("Set item price",PosNumericMode.Money,product.Name,0m,
+            var entered=await ReadNumber("Set item price",PosNumericMode.Price,product.Name,0m,
                 Math.Abs(product.Cost),false,99_999.99m,false,true);
             // Zero or a cancelled entry leaves the item at price zero instead of aborting.
             if(entered is {} chosenZeroPrice&&chosenZeroPrice>0)
@@ -293,7 +293,7 @@ internal sealed partial class MainWindow : Window
             var index=i;var item=product.Presentations[i];
             // Captures the loop index in a local so each button reports its own presentation.
             var button=Ui.Button($"{i+1}. {item.Name}   ${Ui.Money(item.Price)}",
-                ()=>{answer.TrySetResult(index);_closeUtility?.Invoke();},"slate",fontSize:20);
+                ()=>{answer.TrySetResult(index);_closeUtility?.Invoke();},"slate",size:20);
             button.MinHeight=64;button.Margin=new(0,0,0,8);panel.Children.Add(button);
         }
         ShowUtility("Choose presentation",panel,()=>answer.TrySetResult(null),600,true,true,false);
@@ -340,7 +340,7 @@ internal sealed partial class MainWindow : Window
                     if(password.Password.Length>0) password.Password=password.Password[..^1];
                 }
                 else password.Password+=key;
-            },key=="Clear"?"red":"slate",fontSize:24),index/3,index%3,1,1);
+            },key=="Clear"?"red":"slate",size:24),index/3,index%3,1,1);
         Ui.Put(grid,keypad,2,0,1,1);
         Button? submit=null;void Finish(bool approved)
         {
@@ -375,7 +375,7 @@ internal sealed partial class MainWindow : Window
                 submit!.IsEnabled=true;busy=false;
             }
         }
-        submit=Ui.Button("Enter",()=>_=Submit(),"green",fontSize:22);
+        submit=Ui.Button("Enter",()=>_=Submit(),"green",size:22);
         Ui.Put(grid,submit,3,0,1,1);
         password.PreviewKeyDown+=(_,e)=>{if(e.Key==System.Windows.Input.Key.Enter)_=Submit();
             else if(e.Key==System.Windows.Input.Key.Escape)Finish(false);};
@@ -438,11 +438,11 @@ internal sealed partial class MainWindow : Window
                 usable=false;chosen=null;input.IsReadOnly=false;caption.Text="Enter the new item price";
                 input.Text=priceLabel.Text.Trim().TrimStart('$');input.Focus();input.CaretIndex=input.Text.Length;
                 accept.Content="Save Price";accept.IsEnabled=false;accept.Opacity=.5;accept.Visibility=Visibility.Visible;},
-                "purple",fontSize:16),0,0,1,1);
+                "purple",size:16),0,0,1,1);
             Ui.Put(actions,Ui.Button("Change Weight",()=>{editing=true;timer?.Stop();StopScale();manual=true;
                 usable=false;chosen=null;input.IsReadOnly=false;caption.Text="Manual gross weight (lb)";
                 input.Text="";input.Focus();accept.Content="Choose";accept.IsEnabled=false;accept.Opacity=.5;
-                accept.Visibility=Visibility.Visible;},"blue",fontSize:16),0,1,1,1);
+                accept.Visibility=Visibility.Visible;},"blue",size:16),0,1,1,1);
         }
         else
         {
@@ -451,7 +451,7 @@ internal sealed partial class MainWindow : Window
                 input.IsReadOnly=false;caption.Text="Manual gross weight (lb)";input.Text="";
                 input.Focus();accept.Content="Choose";accept.IsEnabled=false;
                 accept.Opacity=.5;accept.Visibility=Visibility.Visible;},
-                "blue",fontSize:16),0,0,1,1);
+                "blue",size:16),0,0,1,1);
         }
         Ui.Put(panel,actions,7,0,1,1);
         var finalPrice=Ui.Grid("Auto","*,*",padding:8);
@@ -464,9 +464,9 @@ internal sealed partial class MainWindow : Window
         // with null.
         accept=Ui.Button("Choose",()=>{usable=false;chosen=net!.Tag as decimal?;finished=true;StopScale();
             answer.TrySetResult(chosen!=null&&Process(input.Text,price,priceLabel.Text,out var weight,out var value)&&weight>tare?
-                new WeightChoice(PosTare.NetWeight(weight,tare),value):null);_closeUtility?.Invoke();},"green",fontSize:18);
+                new WeightChoice(PosTare.NetWeight(weight,tare),value):null);_closeUtility?.Invoke();},"green",size:18);
         accept.IsEnabled=false;accept.Opacity=.5;accept.Visibility=manual?Visibility.Visible:Visibility.Collapsed;Ui.Put(panel,accept,10,0,1,1);
-        var cancel=Ui.Button("Exit",()=>{usable=false;finished=true;StopScale();answer.TrySetResult(null);_closeUtility?.Invoke();},"red",fontSize:16);Ui.Put(panel,cancel,11,0,1,1);
+        var cancel=Ui.Button("Exit",()=>{usable=false;finished=true;StopScale();answer.TrySetResult(null);_closeUtility?.Invoke();},"red",size:16);Ui.Put(panel,cancel,11,0,1,1);
         input.TextChanged+=(_,_)=>Process(input.Text,price,priceLabel!.Text,out _,out _);
         input.PreviewKeyDown+=(_,e)=>{if(e.Key==System.Windows.Input.Key.Enter&&accept.IsEnabled)accept.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));else if(e.Key==System.Windows.Input.Key.Escape)cancel.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));};
         if(useLiveScale)

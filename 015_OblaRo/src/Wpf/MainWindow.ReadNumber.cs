@@ -22,12 +22,12 @@ internal sealed partial class MainWindow
         bool replace;
         // Quantity entry starts from a pre-typed 1, so Enter alone confirms a quantity of one.
         if (replace = mode == PosNumericMode.Quantity) buffer.KeyPress('1');      // classic fresh quantity entry
-        var percent = mode == PosNumericMode.PercentDiscount;
-        var coupon = mode == PosNumericMode.CouponAmount;
+        var percent = mode == PosNumericMode.Percentage;
+        var coupon = mode == PosNumericMode.Coupon;
         // Percent and coupon entry treat Exit and a zero value as removing the existing value, so
         // zero passes validation in Submit for these modes.
         var clearsOnExit = percent || coupon;
-        var monetary = mode is PosNumericMode.Amount or PosNumericMode.TenderPayment or PosNumericMode.CurrencyPayment;
+        var monetary = mode is PosNumericMode.Price or PosNumericMode.Payment;
         var price = mode == PosNumericMode.Price;
         // The compact layout is used when either dimension is small: a 1280×800 window is compact
         // because of its height alone.
@@ -52,7 +52,7 @@ internal sealed partial class MainWindow
         var productText = Ui.Text(product, compact ? 15 : 21, true, "Muted");
         productText.TextAlignment = TextAlignment.Center;
         Ui.Put(body, productText, 1, 0);
-        var previousText = Ui.Text((monetary ? "Current amount: $" : price ? "Current price: $" : coupon ? "Current coupon: $" : clearsOnExit ? "Current discount: " : mode == PosNumericMode.ScaleWeight ? "Current weight (lb): " : "Current quantity: ") + previous.ToString(percent ? "0" : "0.00", CultureInfo.InvariantCulture) + (percent ? "%" : ""), compact ? 13 : 18, false, "Muted");
+        var previousText = Ui.Text((monetary ? "Current amount: $" : price ? "Current price: $" : coupon ? "Current coupon: $" : clearsOnExit ? "Current discount: " : mode == PosNumericMode.ScaleValue ? "Current weight (lb): " : "Current quantity: ") + previous.ToString(percent ? "0" : "0.00", CultureInfo.InvariantCulture) + (percent ? "%" : ""), compact ? 13 : 18, false, "Muted");
         previousText.TextAlignment = TextAlignment.Center;
         Ui.Put(body, previousText, 2, 0);
         var display = new TextBox
@@ -69,7 +69,7 @@ internal sealed partial class MainWindow
             IsReadOnlyCaretVisible = false,
             IsTabStop = false
         };
-        AutomationProperties.SetName(display, monetary ? "Cash amount" : price ? "New price" : coupon ? "Coupon amount" : clearsOnExit ? "Discount percentage" : mode == PosNumericMode.ScaleWeight ? "New weight" : "New quantity");
+        AutomationProperties.SetName(display, monetary ? "Cash amount" : price ? "New price" : coupon ? "Coupon amount" : clearsOnExit ? "Discount percentage" : mode == PosNumericMode.ScaleValue ? "New weight" : "New quantity");
         // The input method is disabled so keys reach the PreviewKeyDown handler as raw keys rather
         // than composed text.
         InputMethod.SetIsInputMethodEnabled(display, false);
@@ -89,7 +89,7 @@ internal sealed partial class MainWindow
         Ui.Put(pad, PadButton("0", () => buffer.KeyPress('0'), "slate"), 3, 1);
         // Only price and weight get the 00 and 000 keys; quantity uses those two bottom pad cells
         // for the sign keys instead.
-        if (mode is PosNumericMode.Price or PosNumericMode.ScaleWeight) { Ui.Put(pad, PadButton("00", () => buffer.KeyPress('0', '0'), "slate"), 3, 0); Ui.Put(pad, PadButton("000", () => buffer.KeyPress('0', '0', '0'), "slate"), 3, 2); }
+        if (mode is PosNumericMode.Price or PosNumericMode.ScaleValue) { Ui.Put(pad, PadButton("00", () => buffer.KeyPress('0', '0'), "slate"), 3, 0); Ui.Put(pad, PadButton("000", () => buffer.KeyPress('0', '0', '0'), "slate"), 3, 2); }
         if (mode == PosNumericMode.Quantity) { Ui.Put(pad, PadButton("−", () => buffer.Toggle(false), "blue"), 3, 0); Ui.Put(pad, PadButton("+", () => buffer.Toggle(true), "blue"), 3, 2); }
         Ui.Put(pad, PadButton("Enter", Submit, "green"), 1, 3, 3, 1);
         Ui.Put(body, pad, 5, 0);
@@ -120,7 +120,7 @@ internal sealed partial class MainWindow
         body.PreviewKeyDown += input;
         // Price entry times out after 60 seconds and weight entry after 10. Other modes never time
         // out.
-        var seconds = price ? 60 : mode == PosNumericMode.ScaleWeight ? 10 : 0;
+        var seconds = price ? 60 : mode == PosNumericMode.ScaleValue ? 10 : 0;
         timer = seconds == 0 ? null : new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
         // A timeout resolves the entry as cancelled (null) and then shows a banner saying so.
         if (timer is not null) timer.Tick += (_, _) => { Settle(null); ShowTransientBanner(NumericPostMessage(title)); };
@@ -201,8 +201,8 @@ internal sealed partial class MainWindow
             ["Tips Settlement"]=ShowTipsSettlement, ["Open cash drawer"]=OpenOriginalDrawer, ["Starting Cash Amount"]=ChangeStartingCash,
             ["Tally Cash"]=ShowCashTally, ["Cash Out"]=ShowCashOut, ["Create Items"]=ShowCatalogItems,
             ["Cash-out receipts"]=ShowCashOutReceipts, ["Paid Out"]=ShowPaidOut, ["Paid-out receipts"]=ShowPaidOutReceipts,
-            ["Pay Account"]=ShowPayAccount, ["eWIC Balance"]=ShowEwicBalance, ["EBT Food Balance"]=()=>RunCommand(()=>_cart.CheckEbtFoodAsync(Guid.NewGuid())),
-            ["EBT Cash Balance"]=()=>RunCommand(()=>_cart.CheckEbtCashAsync(Guid.NewGuid())), ["Scanner / scale"]=ShowStationDevices,
+            ["Pay Account"]=ShowPayAccount, ["eWIC Balance"]=ShowEwicBalance, ["EBT Food Balance"]=()=>ShowEbtBalance(TenderKind.EbtFood),
+            ["EBT Cash Balance"]=()=>ShowEbtBalance(TenderKind.EbtCash), ["Scanner / scale"]=ShowStationDevices,
             ["Synchronization"]=ShowSynchronization, ["Pair SSocket / SClient"]=ShowManualPairing, ["Customer display"]=ShowStationDevices,
             ["Station / devices"]=ShowStationDevices, ["Cash drawer sensor"]=ShowStationDeviceStatus, ["Device status"]=ShowStationDeviceStatus,
             ["POS health & events"]=ShowStationDeviceStatus, ["RemoteDesk"]=ShowRemoteDesk, ["KitchenHub menu"]=ShowKitchenHubMenu,
@@ -261,17 +261,17 @@ internal sealed partial class MainWindow
             {
                 // An empty label becomes a hidden spacer, so it still occupies one grid cell and
                 // later options keep their positions.
-                if (option.Label.Length == 0)
+                if (option.Caption.Length == 0)
                 {
                     var spacer = Ui.Button(" ", () => { }, "slate", null, 13);
                     spacer.Visibility = Visibility.Hidden;
                     visible.Add(spacer);
                     continue;
                 }
-                // With no Action the Label is used as the key. An option with no mapped command
+                // With no Action the Caption is used as the key. An option with no mapped command
                 // only shows a preview notice.
-                var action = option.Action ?? option.Label;
-                OptionButton(option.Label, actions.TryGetValue(action, out var command) ? command : () => Notice(action + " preview"), option.Key is 24 or 28 or 39 ? "blue" : option.Key is 29 or 61 ? "amber" : option.Key is 2 or 4 or 7 or 9 ? "green" : option.Key is 16 or 21 or 26 or 30 or 31 or 35 ? "red" : option.Key is 33 or 48 ? "amber" : "slate", OptionIcon(action), 13);
+                var action = option.Action ?? option.Caption;
+                OptionButton(option.Caption, actions.TryGetValue(action, out var command) ? command : () => Notice(action + " preview"), option.Number is 24 or 28 or 39 ? "blue" : option.Number is 29 or 61 ? "amber" : option.Number is 2 or 4 or 7 or 9 ? "green" : option.Number is 16 or 21 or 26 or 30 or 31 or 35 ? "red" : option.Number is 33 or 48 ? "amber" : "slate", OptionIcon(action), 13);
             }
             visible.Add(page);
             // The second page fits columns to the width. For example, a width of 1200 gives

@@ -18,19 +18,19 @@ internal sealed partial class MainWindow:Window
         // the variable, not the value, so they see the replacement.
         var close=new Action(()=>{});
         string[]labels=["Counter sale","To stay","To go"];
-        var values=new[]{OblaRo.Core.SaleService.Counter,OblaRo.Core.SaleService.Stay,OblaRo.Core.SaleService.ToGo};
+        var values=new[]{OblaRo.Core.SaleService.Counter,OblaRo.Core.SaleService.ToStay,OblaRo.Core.SaleService.ToGo};
         for(var i=0;i<labels.Length;i++)
         {
             var value=values[i];
             // Every button both closes the card and completes the answer; TrySetResult keeps a
             // second click or the dismiss callback from throwing once a result exists.
-            var button=Ui.Button(labels[i],()=>{close();answer.TrySetResult(value);},value==selected?"blue":"slate",fontSize:20d);
+            var button=Ui.Button(labels[i],()=>{close();answer.TrySetResult(value);},value==selected?"blue":"slate",size:20d);
             button.Height=58;
             button.Margin=new Thickness(0,12,0,0);
             System.Windows.Automation.AutomationProperties.SetItemStatus(button,value==selected?"Selected":"");
             content.Children.Add(button);
         }
-        var cancel=Ui.Button("Cancel",()=>{close();answer.TrySetResult(null);},"red",fontSize:19);
+        var cancel=Ui.Button("Cancel",()=>{close();answer.TrySetResult(null);},"red",size:19);
         cancel.Height=55;
         cancel.Margin=new Thickness(0,18,0,0);
         content.Children.Add(cancel);
@@ -147,7 +147,7 @@ internal sealed partial class MainWindow:Window
         {
             if(_original!=original||_cart.Current.Header.SaleId!=saleId)throw new OblaRo.Core.SaleConflictException("The sale changed during lookup. Select the item again.");
             _cart.RequireEditable();
-            if(repeat)await _cart.RequireAuthorizationAsync(OblaRo.Core.PosOperation.RepeatMemory);
+            if(repeat)await _cart.RequireAuthorizationAsync(OblaRo.Core.PosOperation.RepeatItem);
             var lookupCode=selection.Code;
             if(normalizeScan)
             {

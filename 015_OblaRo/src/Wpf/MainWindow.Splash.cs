@@ -60,11 +60,11 @@ internal sealed partial class MainWindow
         {
             if(check.Id=="internet")
                 return NetworkInterface.GetIsNetworkAvailable()
-                    ?new("Online","Windows reports an active network connection.",StationHealthTone.Healthy)
-                    :new StationHealth("Offline","No active network connection is available. Saved work remains local.",StationHealthTone.Recovery);
+                    ?new("Online","Windows reports an active network connection.",StationHealthTone.Good)
+                    :new StationHealth("Offline","No active network connection is available. Saved work remains local.",StationHealthTone.Working);
             await Task.Yield();
-            return new StationHealth("Reading","Checking the saved synchronization configuration.",StationHealthTone.Checking);
-        },(check,result)=>splash.SetLine(check.Id,result),TimeSpan.FromSeconds(1.5),cancellation);
+            return new StationHealth("Reading","Checking the saved synchronization configuration.",StationHealthTone.Working);
+        },(check,result)=>splash.SetHealth(check,result),TimeSpan.FromSeconds(1.5),cancellation);
         try
         {
             var connection=await OriginalLoginConnection.ReadAsync(_msiPath!,cancellation);
@@ -85,9 +85,9 @@ internal sealed partial class MainWindow
                 if(_databaseHealthy!=true){splash.FinishPreparation("Database connection failed · Continue to login and repair");return;}
             }
             var sync=connection.Source.Configuration.Status=="OFFLINE"
-                ?new StationHealth("Offline mode","This station is configured for offline synchronization.",StationHealthTone.Recovery)
-                :new StationHealth("Configured","Saved synchronization and database settings were read.",StationHealthTone.Healthy);
-            Dispatcher.Invoke(()=>splash.SetLine("sync",sync));
+                ?new StationHealth("Offline mode","This station is configured for offline synchronization.",StationHealthTone.Working)
+                :new StationHealth("Configured","Saved synchronization and database settings were read.",StationHealthTone.Good);
+            Dispatcher.Invoke(()=>splash.SetHealth(StartupDeviceHealth.Services().Single(x=>x.Id=="sync"),sync));
             var gateway=new FirebirdSaleGateway(main.Address,sales.Address,connection.Credentials,true);
             var snapshot=await gateway.ReadStationDevicesAsync(connection.Station,cancellation);
             var indicators=StartupDeviceHealth.Indicators(snapshot);
@@ -101,7 +101,7 @@ internal sealed partial class MainWindow
                 var peripherals=StartupDeviceHealth.RunAsync(
                     [.. indicators.Where(x=>x.Id is "cash_drawer"or"printer"or"scanner"&&x.IsConfigured)],
                     StartupPeripheralProbe.ReadAsync,
-                    (check,result)=>splash.SetLine(check.Id,result),remaining,cancellation);
+                    (check,result)=>splash.SetHealth(check,result),remaining,cancellation);
                 var pinpadCheck=pinpad is null?Task.CompletedTask:ReadPinpadAsync(pinpad);
                 await Task.WhenAll(peripherals,pinpadCheck);
             }

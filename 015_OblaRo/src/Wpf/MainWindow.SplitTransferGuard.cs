@@ -1,6 +1,4 @@
 using OblaRo.Core;
-using PracticeSale;
-using PracticeSaleWorkspace;
 using System.Windows;
 
 namespace OblaRo.Wpf;

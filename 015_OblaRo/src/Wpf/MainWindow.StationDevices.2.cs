@@ -482,7 +482,7 @@ internal sealed partial class MainWindow
                 {
                     if (!editor.closed)
                         editor.status.Text = BluetoothPrinterNotice.Failure(
-                            BluetoothPrinterPhase.Test, exception,
+                            BluetoothPrinterPhase.Printing, exception,
                             timeout.IsCancellationRequested &&
                             !editor.gth._lifetime.IsCancellationRequested) +
                             " Check the paper before printing another test. No automatic resend.";
@@ -544,7 +544,7 @@ internal sealed partial class MainWindow
                 {
                     if (!editor.closed)
                         editor.status.Text = BluetoothPrinterNotice.Failure(
-                            BluetoothPrinterPhase.Repair, exception,
+                            BluetoothPrinterPhase.Pairing, exception,
                             timeout.IsCancellationRequested &&
                             !editor.gth._lifetime.IsCancellationRequested) +
                             " Repair was not confirmed; detect the printer again. Saved station settings unchanged. No receipt was sent.";

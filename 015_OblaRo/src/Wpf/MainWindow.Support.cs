@@ -1,5 +1,4 @@
 using OblaRo.Core;
-using PracticeSaleWorkspace;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

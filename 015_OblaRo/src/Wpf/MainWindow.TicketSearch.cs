@@ -278,7 +278,7 @@ sealed partial class MainWindow
             // enabled for a third page.
             next.IsEnabled = enabled && (page + 1) * pageSize < total;
             print.IsEnabled = enabled && selected is not null;
-            vouchers.IsEnabled = enabled && selected?.Kind is ReceiptDocumentKind.Sale or ReceiptDocumentKind.SuspendedIncome;
+            vouchers.IsEnabled = enabled && selected?.Kind is ReceiptDocumentKind.Sale or ReceiptDocumentKind.KitchenTicket;
             // A return needs a non-negative sale that has not been entry-removed; negative totals
             // mean refunds and cannot be returned again.
             returnSale.IsEnabled = enabled && selected is { Kind: ReceiptDocumentKind.Sale, Total: >= 0, EntryRemoved: false };

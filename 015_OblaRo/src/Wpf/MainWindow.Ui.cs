@@ -21,7 +21,7 @@ internal sealed partial class MainWindow
     private HealthCard CreateHealthCard(string id, string title, string symbol)
     {
         var state = Ui.Text("Checking", 13, true, "Accent");
-        var detail = Ui.Text("Reading the current station status…", 12, foreground: "Muted");
+        var detail = Ui.Text("Reading the current station status…", 12, resource: "Muted");
         detail.TextWrapping = TextWrapping.Wrap;
         var mark = Ui.Text(symbol, 31, true, "Accent");
         mark.Width = 42;
@@ -70,10 +70,10 @@ internal sealed partial class MainWindow
         card.Detail.Text = health.Detail;
         var border = health.Tone switch
         {
-            StationHealthTone.Go => "Button.green.Edge",
-            StationHealthTone.Attention => "Button.yellow.Edge",
-            StationHealthTone.Stop => "Button.red.Edge",
-            StationHealthTone.Checking => "Accent",
+            StationHealthTone.Good => "Button.green.Edge",
+            StationHealthTone.Warning => "Button.yellow.Edge",
+            StationHealthTone.Error => "Button.red.Edge",
+            StationHealthTone.Working => "Accent",
             _ => "Edge"
         };
         card.Frame.SetResourceReference(Border.BorderBrushProperty, border);
@@ -90,7 +90,7 @@ internal sealed partial class MainWindow
         dialog.Width = 640;
         var titleBar = new StackPanel();
         titleBar.Children.Add(Ui.Text("Remote access", 27, true));
-        titleBar.Children.Add(Ui.Text("OblaRo RemoteDesk and WebApp communication", 14, foreground: "Muted"));
+        titleBar.Children.Add(Ui.Text("OblaRo RemoteDesk and WebApp communication", 14, resource: "Muted"));
         Ui.Put(dialog, titleBar, 0, 0);
 
         var idBody = new StackPanel { Margin = new Thickness(16, 10, 16, 10) };
@@ -107,7 +107,7 @@ internal sealed partial class MainWindow
         Ui.Put(states, webState.Border, 0, 1);
         Ui.Put(dialog, states, 2, 0);
 
-        var message = Ui.Text("Checking the two original 1.0.217 services…", 13, foreground: "Muted");
+        var message = Ui.Text("Checking the two original 1.0.217 services…", 13, resource: "Muted");
         message.TextWrapping = TextWrapping.Wrap;
         Ui.Put(dialog, message, 3, 0);
 
@@ -134,17 +134,17 @@ internal sealed partial class MainWindow
                         ? "The original service and local executable were detected."
                         : "Install or restore the original OblaRo RemoteDesk service.",
                     state.DeskInstalled ? "Button.green.Edge" : "Button.red.Edge");
-                SetRemoteState(webState, state.WebInstalled
+                SetRemoteState(webState, state.ClientRunning
                     ? state.WebConnected ? "Online"
-                    : state.WebRegistered ? "Registered" : "Waiting"
+                    : state.WebWaiting ? "Registered" : "Waiting"
                     : "Not installed",
-                    state.WebInstalled
-                        ? state.WebConnected ? (state.Detail ?? "Oracle heartbeat and the Cloudflare request connection are confirmed.")
-                        : state.WebRegistered ? (state.Detail ?? "Waiting for the Cloudflare request connection.")
-                        : state.Detail ?? "Waiting for the Go/No-Go station status and first heartbeat."
+                    state.ClientRunning
+                        ? state.WebConnected ? (state.WebDetail ?? "Oracle heartbeat and the Cloudflare request connection are confirmed.")
+                        : state.WebWaiting ? (state.WebDetail ?? "Waiting for the Cloudflare request connection.")
+                        : state.WebDetail ?? "Waiting for the Go/No-Go station status and first heartbeat."
                         : "The original 1.0.217 worker service is not installed on this computer.",
-                    state.WebInstalled ? state.WebConnected ? "Button.green.Edge" : state.WebRegistered ? "Button.yellow.Edge" : "Accent" : "Button.red.Edge");
-                message.Text = state.DeskInstalled && state.WebInstalled && state.WebConnected
+                    state.ClientRunning ? state.WebConnected ? "Button.green.Edge" : state.WebWaiting ? "Button.yellow.Edge" : "Accent" : "Button.red.Edge");
+                message.Text = state.DeskInstalled && state.ClientRunning && state.WebConnected
                     ? "Both remote-support services are installed and connected."
                     : "These status cards refresh automatically while this window is open.";
                 open.IsEnabled = state.DeskInstalled;
@@ -197,7 +197,7 @@ internal sealed partial class MainWindow
     private static (Border Border, TextBlock State, TextBlock Detail) RemoteStateCard(string title)
     {
         var state = Ui.Text("Checking", 15, true, "Accent");
-        var detail = Ui.Text("Reading local service state…", 12, foreground: "Muted");
+        var detail = Ui.Text("Reading local service state…", 12, resource: "Muted");
         detail.TextWrapping = TextWrapping.Wrap;
         var border = Ui.Card(new StackPanel
         {
@@ -338,6 +338,7 @@ internal sealed partial class MainWindow
             detail);
     }
 
+#if false // Another version of ShowEbtBalance (OblaRo.App.PaymentOrchestrator, a MAUI kiosk class); MainWindow.4.xaml.cs holds the current one.
     private void ShowEbtBalance(TenderKind kind)
     {
         if (_working || _modal || !_cart.Ready) return;
@@ -345,7 +346,7 @@ internal sealed partial class MainWindow
         bool closed = false, done = false;
         Action close = () => { };
         var body = new StackPanel { Margin = new Thickness(24) };
-        body.Children.Add(Ui.Text((kind == TenderKind.EbtFoodBalance ? "EBT Food" : "EBT Cash") + " Balance", 28, true));
+        body.Children.Add(Ui.Text((kind == TenderKind.EbtFood ? "EBT Food" : "EBT Cash") + " Balance", 28, true));
         var status = Ui.Text("Connecting to PINPAD…", 18, foreground: "Muted");
         status.TextWrapping = TextWrapping.Wrap;
         status.Margin = new Thickness(0, 18, 0, 10);
@@ -387,7 +388,7 @@ internal sealed partial class MainWindow
                     if (remove) CancelPendingPayment();
                     ShowAuthorization(new AuthorizationResult(
                         remove ? "video-cancelled" : "data-received",
-                        "ebt-" + (kind == TenderKind.EbtFoodBalance ? "food" : "cash"),
+                        "ebt-" + (kind == TenderKind.EbtFood ? "food" : "cash"),
                         balance.RawAmount,
                         balance.FormattedAmount,
                         true,
@@ -415,6 +416,7 @@ internal sealed partial class MainWindow
             }
         });
     }
+#endif
 
     /// <summary>
     /// Shows body as a modal card over the window and returns the closer for it. Cards stack; each

@@ -68,7 +68,7 @@ internal sealed partial class MainWindow : Window
             entries[index] = input;
             Ui.Put(line, input, 0, 2);
             Ui.Put(line, Ui.Button("+", () => Change(index, 1), "slate", null, compact ? 18 : 22), 0, 3);
-            amounts[index] = Ui.Text("0.00", compact ? 16 : 18, accent: true);
+            amounts[index] = Ui.Text("0.00", compact ? 16 : 18, resource: "Accent");
             amounts[index].TextAlignment = TextAlignment.Right;
             amounts[index].VerticalAlignment = VerticalAlignment.Center;
             Ui.Put(line, amounts[index], 0, 4);
@@ -88,7 +88,7 @@ internal sealed partial class MainWindow : Window
         total = Ui.Text("Total $0.00", compact ? 25 : 31, true);
         total.TextAlignment = TextAlignment.Center;
         Ui.Put(body, total, 2);
-        feedback = Ui.Text("Select a count. Use the keypad or + and −.", compact ? 13 : 16, accent: true);
+        feedback = Ui.Text("Select a count. Use the keypad or + and −.", compact ? 13 : 16, resource: "Accent");
         Ui.Put(body, feedback, 3);
         PosGrid commands = Ui.Grid(compact ? "50" : "56", "*,*", 8);
         accept = Ui.Button("Accept count", Accept, "green", null, compact ? 17 : 19);
@@ -401,7 +401,7 @@ internal sealed partial class MainWindow : Window
             else
             {
                 PosProductSearchPage product = await ProductListLoading.ReadAsync(
-                    token => original.Catalog.SearchPageAsync(query, PosProductSearchMode.BarcodeOrName, page, token: token),
+                    token => original.Catalog.SearchPageAsync(query, PosProductSearchMode.Barcode, page, token: token),
                     request.Token);
                 if (generation != _catalogGeneration || request.IsCancellationRequested || !ReferenceEquals(_original, original))
                     return;

@@ -504,7 +504,7 @@ internal sealed partial class MainWindow : Window
                         ? null
                         : await ReadNumber(
                             "Paid Out · Step 3 of 3 · Amount",
-                            PosNumericMode.Money,
+                            PosNumericMode.Price,
                             vendor!.Name + " · " +
                             department.Name,
                             0,

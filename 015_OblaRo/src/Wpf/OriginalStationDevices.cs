@@ -85,7 +85,7 @@ internal sealed class OriginalStationDevices(
         Set(input.Port.PortName, message);
         // A scale or dual port that goes not-ready clears the held reading, so a stale weight is
         // never shown after a disconnect.
-        if (!ready && input.Role is PosSerialRole.Scale or PosSerialRole.Dual) _weight.Clear();
+        if (!ready && input.Role is PosSerialRole.Scale or PosSerialRole.ScannerScale) _weight.Clear();
         PublishState();
     }
 
@@ -235,8 +235,8 @@ internal sealed class OriginalStationDevices(
         }
         // Closed receipts always print; kitchen documents print only when their entry was not
         // removed.
-        var documents = package.Documents.Where(x => x.Kind == ReceiptDocumentKind.Closed
-            || x.Kind == ReceiptDocumentKind.Kitchen && !x.EntryRemoved).ToArray();
+        var documents = package.Documents.Where(x => x.Kind == ReceiptDocumentKind.Sale
+            || x.Kind == ReceiptDocumentKind.KitchenTicket && !x.EntryRemoved).ToArray();
         if (documents.Length == 0) throw new SaleConflictException("The saved receipt has no printable documents.");
         // Building the receipts can be slow, so it runs on the thread pool to keep the caller
         // free.
@@ -365,7 +365,7 @@ internal sealed class OriginalStationDevices(
         // Barcodes and OK weights count as "responding", a zero reading as "zero", any other
         // weight state as "settling", and any other event kind as "scale_error".
         var state = value.Kind == PosSerialEventKind.Barcode ? "responding" : value.Kind == PosSerialEventKind.Weight
-            ? value.State switch { PosScaleReadingState.Ok => "responding", PosScaleReadingState.Zero => "zero", _ => "settling" }
+            ? value.State switch { PosScaleReadingState.Stable => "responding", PosScaleReadingState.Zero => "zero", _ => "settling" }
             : "scale_error";
         lock (_gate) _supportSerial[input.Role] = new(true, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), state);

@@ -62,4 +62,8 @@ internal sealed class PosGrid : Grid
     internal void SetColumn(int index, GridLength width) => ColumnDefinitions[index * 2].Width = width;
 
     internal void SetRow(int index, GridLength height) => RowDefinitions[index * 2].Height = height;
+
+    /// <summary>Places a child in a content cell, as Ui.Put does for this grid.</summary>
+    internal void Put(UIElement control, int row = 0, int column = 0, int rowSpan = 1, int columnSpan = 1)
+        => Ui.Put(this, control, row, column, rowSpan, columnSpan);
 }

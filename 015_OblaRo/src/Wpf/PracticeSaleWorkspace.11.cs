@@ -82,7 +82,7 @@ internal sealed partial class PracticeSaleWorkspace
                 await _commercial.Gateway.ReadCustomerAccountAsync(
                     Current.Header.Customer.Id, account.Token);
             }
-            else if (kind == TenderKind.Other)
+            else if (kind == TenderKind.Custom)
             {
                 if (_commercial is null)
                 {
@@ -93,7 +93,7 @@ internal sealed partial class PracticeSaleWorkspace
                 tenderConfiguration = await _commercial.Gateway.ReadConfiguredTenderAsync(
                     configured.Token);
             }
-            else if (kind == TenderKind.WicPos)
+            else if (kind == TenderKind.Ewic)
             {
                 if (_commercial is null)
                 {
@@ -112,7 +112,7 @@ internal sealed partial class PracticeSaleWorkspace
                 }
                 noInterface = true;
             }
-            else if (kind is not TenderKind.Cash and not TenderKind.Custom1)
+            else if (kind is not TenderKind.Cash and not TenderKind.Custom)
             {
                 throw new InvalidOperationException(
                     "This payment terminal is not connected. No payment was saved or charged.");

@@ -179,7 +179,7 @@ sealed partial class PracticeSaleWorkspace
         try
         {
             await RequireRegister();
-            await Authorize(PosOperation.CommercialCash);
+            await Authorize(PosOperation.CashOut);
             if (_commercial == null)
                 throw new InvalidOperationException("The commercial register is not connected.");
             await _commercial.ChangeOpeningCashAsync(amount, CancellationToken.None);
@@ -274,7 +274,7 @@ sealed partial class PracticeSaleWorkspace
 
     public Task RecallReferenceAsync(string reference) => Execute(async session =>
     {
-        await Authorize(PosOperation.SuspendRestore);
+        await Authorize(PosOperation.SuspendRecall);
         var entry = await session.FindSuspendedAsync(reference)
             ?? throw new InvalidOperationException("The suspended sale was not found.");
         await session.RecallAsync(entry.Id);
@@ -363,7 +363,7 @@ sealed partial class PracticeSaleWorkspace
     public Task VoidAsync(PreviewLine selected) => Execute(async session =>
     {
         RequireEditable();
-        const PosOperation voidLine = PosOperation.VoidLine;
+        const PosOperation voidLine = PosOperation.Void;
         // The kitchen check runs before and after authorization because an order can be sent while
         // the manager code is being entered.
         if (await RestaurantLineSentToKitchenAsync(session.Current, selected.Calculated.LineId))
@@ -399,13 +399,13 @@ sealed partial class PracticeSaleWorkspace
 
     public Task SuspendAsync() => Execute(async session =>
     {
-        await Authorize(PosOperation.SuspendRestore);
+        await Authorize(PosOperation.SuspendRecall);
         await session.SuspendAsync();
     });
 
     public Task RecallAsync(Guid id) => Execute(async session =>
     {
-        await Authorize(PosOperation.SuspendRestore);
+        await Authorize(PosOperation.SuspendRecall);
         await session.RecallAsync(id);
     });
 
@@ -463,7 +463,7 @@ sealed partial class PracticeSaleWorkspace
     public async Task<string> ReportAsync()
     {
         await RequireRegister();
-        await Authorize(PosOperation.ZReport);
+        await Authorize(PosOperation.PrintZReport);
         // A connected commercial register produces its own report; otherwise the practice register
         // is formatted from the store.
         if (_commercial != null)
@@ -479,7 +479,7 @@ sealed partial class PracticeSaleWorkspace
         try
         {
             await RequireRegister();
-            await Authorize(PosOperation.DrawerCash);
+            await Authorize(PosOperation.OpenDrawer);
             if (_commercial == null)
                 throw new InvalidOperationException("Connect this station before recording a cash out.");
             return await Task.Run(() => _store!.RecordCommercialCashOut(request));

@@ -42,7 +42,7 @@ internal sealed partial class PracticeSaleWorkspace
         try
         {
             await RequireRegister();
-            await Authorize(PosOperation.ViewPaidOuts);
+            await Authorize(PosOperation.PaidOut);
             if (_commercial is null) throw new InvalidOperationException("Connect this station before reading paid-out receipts.");
             return (await Task.Run(() => _store!.ReadPaidOuts(false)))
                 .Where(x => x.Completed && x.Request.TargetId == _commercial.TargetId && x.Request.Station == Station)
@@ -105,7 +105,7 @@ internal sealed partial class PracticeSaleWorkspace
         try
         {
             await RequireRegister();
-            await Authorize(PosOperation.AcceptAccountPayments);
+            await Authorize(PosOperation.PayAccount);
             if (_commercial is null)
                 throw new InvalidOperationException("Open a configured station before accepting account payments.");
             if (Current.Lines.Count != 0 || Current.Header.Status != "Open"
@@ -154,7 +154,7 @@ internal sealed partial class PracticeSaleWorkspace
     public async Task<AccountPaymentDraft> AddAccountTenderAsync(AccountPaymentDraft draft, AccountPaymentRequest request,
         TenderKind kind, decimal amount)
     {
-        if (kind == TenderKind.Gift || kind == TenderKind.EbtCash || kind == TenderKind.EbtFoodstamp)
+        if (kind == TenderKind.Gift || kind == TenderKind.EbtCash || kind == TenderKind.EbtFood)
             throw new NotSupportedException("This tender is not accepted for account payments.");
         // Amount still owed on the allocations, rounded to cents with midpoints away from zero and
         // floored at zero, so an overpaid draft reports 0 rather than a negative due. Example:
@@ -163,7 +163,7 @@ internal sealed partial class PracticeSaleWorkspace
         // Only cash and personal check honour the entered amount; every other accepted kind is
         // applied for the whole remaining due. Cash may exceed due by up to half a cent and is
         // then capped at due; a check must be positive and no more than due.
-        decimal applied = kind == TenderKind.Cash || kind == TenderKind.PersonalCheck
+        decimal applied = kind == TenderKind.Cash || kind == TenderKind.Check
             ? amount <= 0 || amount > due + (kind == TenderKind.Cash ? .005m : 0)
                 ? throw new ArgumentOutOfRangeException(nameof(amount))
                 : kind == TenderKind.Cash && amount > due ? due : Math.Round(amount, 2) : due;
@@ -208,7 +208,7 @@ internal sealed partial class PracticeSaleWorkspace
             throw new ArgumentOutOfRangeException(nameof(amount));
         PosTender tender;
         bool external;
-        if (kind == TenderKind.PinPad)
+        if (kind == TenderKind.Debit)
         {
             // The five-minute limit only bounds cancellation before send and the settlement read;
             // the listen in the review still follows the caller's token.
@@ -286,7 +286,7 @@ internal sealed partial class PracticeSaleWorkspace
                         // Any reversal not explicitly Reversed is saved as Pending, so an unclear
                         // outcome is never recorded as a finished reversal.
                         _store!.CompleteUnconfirmedAccountCardPayment(request.OperationId, _store.RecordAccountPayment(
-                            reversal.State == JalreraPaymentState.Reversed ? reversal : reversal with { State = JalreraPaymentState.Pending },
+                            reversal.State == JalreraPaymentState.Voided ? reversal : reversal with { State = JalreraPaymentState.Pending },
                             _commercial.QueueClient.Peer.ClientId), _commercial.QueueClient.Peer.ClientId);
                     }
                     finally { _gate.Release(); }
@@ -415,17 +415,17 @@ internal sealed partial class PracticeSaleWorkspace
             // CodePay. Other preparing or unconfirmed attempts are only marked as continued. A
             // queued authorized completion is applied. Any other state just reports that review is
             // disabled.
-            if ((pending.State == JalreraPaymentState.Preparing
-                    || pending.State == JalreraPaymentState.Unconfirmed)
+            if ((pending.State == JalreraPaymentState.Pending
+                    || pending.State == JalreraPaymentState.Uncertain)
                 && pending.Terminal.CodePay is not null)
             {
                 var recovered = await RecoverCodePayAsync(pending, _ => { });
                 // The result counts as paid only if this same pending payment id is now Paid on
                 // the sale.
-                bool paid = Current.Header.JalreraPayments?.Any(x => x.Id == pending.Id && x.State == JalreraPaymentState.Paid) == true;
+                bool paid = Current.Header.JalreraPayments?.Any(x => x.Id == pending.Id && x.State == JalreraPaymentState.Applied) == true;
                 return new(true, paid, recovered.Sale, paid ? "Saved CodePay payment applied." : recovered.Response.Message);
             }
-            else if (pending.State == JalreraPaymentState.Preparing || pending.State == JalreraPaymentState.Unconfirmed)
+            else if (pending.State == JalreraPaymentState.Pending || pending.State == JalreraPaymentState.Uncertain)
             {
                 // The continuation gets a new id per call, so each re-entry is recorded separately
                 // and nothing is charged.
@@ -433,7 +433,7 @@ internal sealed partial class PracticeSaleWorkspace
                 Publish();
                 return new(true, false, null, "PINPAD attempt kept as unconfirmed · Continue this order · Check the terminal before charging again.");
             }
-            else if (pending.State == JalreraPaymentState.AuthorizedCompletionQueued)
+            else if (pending.State == JalreraPaymentState.Approved)
             {
                 await _session!.ApplyJalreraAsync(pending.Id);
                 QueuePaidSaleCompletion();
@@ -575,10 +575,10 @@ internal sealed partial class PracticeSaleWorkspace
                             pending.Id,
                             pending.Tender with { Reference = approvedPayment.Tender.ApprovalNo },
                             pending.Terminal,
-                            JalreraPaymentState.Preparing),
+                            JalreraPaymentState.Pending),
                         approvedPayment.Tender.ProcessorNo,
                         null,
-                        (sale, id, _) => sale.Header.JalreraPayments?.FirstOrDefault(x => x.Id == id)?.State == JalreraPaymentState.Paid,
+                        (sale, id, _) => sale.Header.JalreraPayments?.FirstOrDefault(x => x.Id == id)?.State == JalreraPaymentState.Applied,
                         async (reference, sale, payment, token) =>
                         {
                             await SaveNamedAccountHeaderAsync();

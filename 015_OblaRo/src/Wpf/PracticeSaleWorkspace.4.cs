@@ -41,7 +41,7 @@ internal sealed partial class PracticeSaleWorkspace
             throw new System.OperationCanceledException("Customer checkout was canceled.");
         // Only cash, credit and debit can carry a Customer Screen checkout, and the response must
         // belong to this exact sale revision and tender.
-        if ((kind != TenderKind.Cash && kind is not TenderKind.CreditCard and not TenderKind.DebitCard) ||
+        if ((kind != TenderKind.Cash && kind is not TenderKind.Credit and not TenderKind.Debit) ||
             request.Tender != kind || Current.Header.SaleId != request.SaleId ||
             Current.Header.Revision != request.ExpectedRevision)
             throw new SaleConflictException("The sale changed after the Customer Screen response.");
@@ -74,7 +74,7 @@ internal sealed partial class PracticeSaleWorkspace
         var bytes = Convert.FromBase64String(result.SignatureData!);
         new CustomerSignatureJournal(_commercial.JournalPath, Station).Save(
             request.SaleId, request.ExpectedRevision, tender, paymentOperationId,
-            request.RequestId, CustomerSignatureEncoding.WpfInkSerializedFormat, bytes);
+            request.RequestId, CustomerSignatureEncoding.WindowsInkIsf, bytes);
     }
 
     /// <summary>
@@ -136,7 +136,7 @@ internal sealed partial class PracticeSaleWorkspace
     public Task DiscountAsync(Guid lineId, bool wholeSale,
         Func<DetailLine, Task<decimal?>> input)
         => EditAsync(
-            wholeSale ? PosOperation.GeneralDiscount : PosOperation.DiscountedLine,
+            wholeSale ? PosOperation.DiscountSale : PosOperation.DiscountItem,
             before =>
             {
                 // The invariant check is skipped for whole-sale discounts and when dual pricing
@@ -176,7 +176,7 @@ internal sealed partial class PracticeSaleWorkspace
 
     public Task DescriptionAsync(Guid lineId,
         Func<string, Task<string?>> input)
-        => EditAsync(PosOperation.LineNotes, before =>
+        => EditAsync(PosOperation.Description, before =>
         {
             var line = before.Lines.SingleOrDefault(candidate => candidate.LineId == lineId)
                        ?? throw new InvalidOperationException("Select a line before editing its description.");
@@ -198,7 +198,7 @@ internal sealed partial class PracticeSaleWorkspace
             // authorization is requested.
             if (!before.Lines.Any(x => x.Borrador == 0)) return;
             await RequireRestaurantAllItemsNotSentAsync(before);
-            await Authorize(PosOperation.RemoveTax);
+            await Authorize(PosOperation.RemoveSaleTax);
             RequireUnchangedSale(before.Header.SaleId, before.Header.Revision);
             await RequireRestaurantAllItemsNotSentAsync(session.Current);
             await session.RemoveSaleTaxAsync();
@@ -210,7 +210,7 @@ internal sealed partial class PracticeSaleWorkspace
             RequireEditable();
             RequireUnchangedSale(saleId, revision);
             await RequireRestaurantAllItemsNotSentAsync(session.Current);
-            await Authorize(PosOperation.ClearSale);
+            await Authorize(PosOperation.CancelSale);
             RequireUnchangedSale(saleId, revision);
             await RequireRestaurantAllItemsNotSentAsync(session.Current);
             // These are captured before the awaits so the later calls use the same store and

@@ -224,7 +224,7 @@ internal sealed partial class PracticeSaleWorkspace
         Guid saleId,
         long revision) => Execute(async session =>
     {
-        await RestaurantPermission(PosOperation.CheckManagement, saleId, revision);
+        await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
         RequireEditable();
         await session.SplitRestaurantGuestChecksAsync(guest);
     });
@@ -321,7 +321,7 @@ internal sealed partial class PracticeSaleWorkspace
         {
             await RequireRegister();
             RequireRestaurant();
-            await Authorize(PosOperation.RestaurantCatalogPlacement);
+            await Authorize(PosOperation.RestaurantSetup);
             if (_original is null || _commercial is null || _store is null)
                 throw new InvalidOperationException(
                     "The restaurant catalog connection is unavailable.");
@@ -393,7 +393,7 @@ internal sealed partial class PracticeSaleWorkspace
         Guid saleId,
         long revision) => Execute(async session =>
     {
-        await RestaurantPermission(PosOperation.CheckManagement, saleId, revision);
+        await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
         RequireEditable();
         // An unsaved non-draft line or an existing order is saved before switching tables, so the
         // current work is not lost. A quick sale with content must be assigned to a table first.
@@ -415,7 +415,7 @@ internal sealed partial class PracticeSaleWorkspace
         Guid saleId,
         long revision) => Execute(async session =>
     {
-        await RestaurantPermission(PosOperation.CheckManagement, saleId, revision);
+        await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
         RequireEditable();
         if (session.Current.Lines.Any(x => x.Borrador == 0) ||
             session.Current.Header.Order is not null)
@@ -439,7 +439,7 @@ internal sealed partial class PracticeSaleWorkspace
         NamedOrderSummary? created = null;
         await Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.CheckManagement, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             RequireEditable();
             created = await session.CreateRestaurantCheckAsync(table, name);
         });
@@ -460,7 +460,7 @@ internal sealed partial class PracticeSaleWorkspace
         RequireRestaurant();
         RequireUnchangedSale(saleId, revision);
         RequireEditable();
-        await RestaurantPermission(PosOperation.CheckManagement, saleId, revision);
+        await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
         await session.TransferRestaurantItemsAsync(selection, destination);
     });
 
@@ -468,7 +468,7 @@ internal sealed partial class PracticeSaleWorkspace
         Guid saleId,
         long revision) => Execute(async session =>
     {
-        await RestaurantPermission(PosOperation.CheckManagement, saleId, revision);
+        await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
         SaleSnapshot before = session.Current;
         SqliteSaleStore store = _store
                                 ?? throw new InvalidOperationException(
@@ -505,7 +505,7 @@ internal sealed partial class PracticeSaleWorkspace
             bool newCheck = false) =>
         ReadRestaurantDataAsync(async session =>
     {
-        await RestaurantPermission(PosOperation.CheckManagement,
+        await RestaurantPermission(PosOperation.RestaurantOrder,
             session.Current.Header.SaleId, (long)session.Current.Header.CreatedVersion);
         RequireEditable();
         RestaurantRules.RequireSplittable(session.Current);
@@ -611,7 +611,7 @@ internal sealed partial class PracticeSaleWorkspace
         RestaurantTransferPreview preview)
     {
         await RestaurantPermission(
-            PosOperation.CheckManagement,
+            PosOperation.RestaurantOrder,
             preview.SaleId,
             preview.Revision);
         RequireEditable();
@@ -684,7 +684,7 @@ internal sealed partial class PracticeSaleWorkspace
             // permission prompt is awaited.
             RequireUnchangedSale(saleId, revision);
             RequireEditable();
-            await Authorize(PosOperation.ReturnMode);
+            await Authorize(PosOperation.ReturnSale);
             RequireUnchangedSale(saleId, revision);
             await session.SetReturnModeAsync(enabled);
         });

@@ -10,7 +10,6 @@ namespace OblaRo.Wpf;
 
 internal sealed partial class PracticeSaleWorkspace
 {
-    private readonly SemaphoreSlim _gate = new(1, 1);
 
     public ObservableCollection<PreviewLine> Lines { get; } = new();
 
@@ -82,7 +81,7 @@ internal sealed partial class PracticeSaleWorkspace
         {
             await RequireRegister();
             RequireUnchangedSale(expectedSaleId, expectedRevision);
-            if (_original.Installation.PaymentVisibility.Hidden(TenderKind.ReferralReward))
+            if (_original.Installation.PaymentVisibility.Hidden(TenderKind.Reward))
                 throw new InvalidOperationException("This payment method is hidden in Setup.");
             if (Current.Header.TransactionType != PosTransactionType.Sale
                 || Current.Header.Loyalty is not { } saved
@@ -108,7 +107,7 @@ internal sealed partial class PracticeSaleWorkspace
             await _commercial.AssignReceiptAsync(timeout.Token);
             // A new tender id is used on every call, so a repeat call records a second tender
             // rather than replacing the first.
-            await _session.AcceptTenderAsync(Guid.NewGuid(), TenderKind.ReferralReward, amount, false);
+            await _session.AcceptTenderAsync(Guid.NewGuid(), TenderKind.Reward, amount, false);
             QueuePaidSaleCompletion();
             PublishPaymentResult();
             // Null means the tender was accepted but the sale is not yet settled.
@@ -159,16 +158,16 @@ internal sealed partial class PracticeSaleWorkspace
         {
             await RequireRegister();
             if (_commercial is null || document.Station != Station
-                || document.Kind is not (ReceiptDocumentKind.Sale or ReceiptDocumentKind.Return))
+                || document.Kind is not (ReceiptDocumentKind.Sale))
             {
                 throw new SaleConflictException("The receipt does not belong to this station.");
             }
-            if (document.Kind == ReceiptDocumentKind.Return)
+            if (document.Kind == ReceiptDocumentKind.Sale)
             {
                 // Single throws when no return document, or more than one, with this id exists for
                 // the sale.
                 var source = (await Task.Run(() => _store!.ReadReceiptDocuments(document.SaleId)))
-                    .Single(x => x.Id == document.Id && x.Kind == ReceiptDocumentKind.Return);
+                    .Single(x => x.Id == document.Id && x.Kind == ReceiptDocumentKind.Sale);
                 return await _commercial.PrintCancellationReceiptAsync(source, includeState: true);
             }
             return await _commercial.PrintJalreraResponseAsync(document.SaleId, document.Id, includeState: true);

@@ -28,7 +28,7 @@ internal sealed partial class PracticeSaleWorkspace
             var root = session.Current.Lines.Single(line => line.LineId == rootId);
             // Approval is needed only when the requested quantity differs from the line's absolute
             // quantity, so a negative line of 2 edited to 2 needs none.
-            if (quantity != Math.Abs(root.Cant)) await Authorize(PosOperation.ChangeQuantity);
+            if (quantity != Math.Abs(root.Cant)) await Authorize(PosOperation.Quantity);
             if (extraCounts != null || PosModifierExtras.HasExtrasForRoot(session.Current, rootId))
             {
                 var fresh = await Task.Run(() => original.Catalog.LoadModifiersAsync(catalog.ProductId, timeout.Token));
@@ -66,7 +66,7 @@ internal sealed partial class PracticeSaleWorkspace
             // reversed.
             if (EbtFoodPayments.Covered(session.Current, selected.LineId) > 0) throw new InvalidOperationException("Reverse the EBT Food payment before voiding this item.");
             await RequireRestaurantVoidNotSentAsync(session.Current, selected.LineId);
-            await Authorize(PosOperation.VoidItems);
+            await Authorize(PosOperation.Void);
             // Repeated after approval, since waiting for a supervisor can take long enough for the
             // void to be sent meanwhile.
             await RequireRestaurantVoidNotSentAsync(session.Current, selected.LineId);
@@ -83,7 +83,7 @@ internal sealed partial class PracticeSaleWorkspace
             try
             {
                 await RequireRegister();
-                if (!(kind == TenderKind.Efectivo || kind == TenderKind.Cheque))
+                if (!(kind == TenderKind.Cash || kind == TenderKind.Check))
                     throw new InvalidOperationException("Choose Cash or Check for this account payment.");
                 if (draft is null)
                 {
@@ -94,7 +94,7 @@ internal sealed partial class PracticeSaleWorkspace
                 // 20 received.
                 var next = draft with
                 {
-                    Request = kind == TenderKind.Efectivo
+                    Request = kind == TenderKind.Cash
                         ? draft.Request with { CashReceived = draft.Request.CashReceived + amount }
                         : draft.Request with { CheckReceived = draft.Request.CheckReceived + amount }
                 };

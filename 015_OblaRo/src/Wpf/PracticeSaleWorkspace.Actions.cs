@@ -72,7 +72,7 @@ sealed partial class PracticeSaleWorkspace
             throw new InvalidOperationException("Select an active department coupon or cash movement.");
         }
         await RequireRestaurantLineNotSentAsync(session.Current, lineId);
-        await Authorize(PosOperation.ChangePrice);
+        await Authorize(PosOperation.Price);
         // The restaurant check runs again after authorization, because the line may have been sent
         // while staff waited at the authorization prompt.
         await RequireRestaurantLineNotSentAsync(session.Current, lineId);

@@ -37,7 +37,7 @@ internal sealed partial class PracticeSaleWorkspace
                 {
                     // A payment already settled by an earlier call only needs its lock released;
                     // it goes straight on to sale completion.
-                    if (operation is { State: EwicPaymentState.Settled })
+                    if (operation is { State: EwicPaymentState.Applied })
                     {
                         await ReleaseEwicPaymentLockAsync(operation);
                     }
@@ -73,7 +73,7 @@ internal sealed partial class PracticeSaleWorkspace
                                 config.DirectSale,
                                 preparation.Basket,
                                 DateTimeOffset.Now,
-                                EwicPaymentState.Authorizing,
+                                EwicPaymentState.AuthorizationPending,
                                 null,
                                 null)
                             { TargetId = receipt.TargetId };
@@ -115,10 +115,10 @@ internal sealed partial class PracticeSaleWorkspace
                                 ScheduleEwicResponseOutput(operation.Id, authorization: true);
                             }
                         }
-                        else if (operation.State is EwicPaymentState.Authorizing or
-                            EwicPaymentState.Paying or
+                        else if (operation.State is EwicPaymentState.AuthorizationPending or
+                            EwicPaymentState.PaymentPending or
                             EwicPaymentState.Declined or
-                            EwicPaymentState.RecoveryRequired)
+                            EwicPaymentState.UncertainPayment)
                         {
                             var terminal = await Task.Run(() => new JalreraTerminalClient(terminalSettings));
                             using (terminal)
@@ -130,7 +130,7 @@ internal sealed partial class PracticeSaleWorkspace
                                 // authorization-only response, or an empty item list, falls
                                 // through to review instead of settling.
                                 if (recovered.Payment.State == JalreraPaymentState.Approved && recovered.Items.Count > 0 &&
-                                    (operation.State == EwicPaymentState.Paying || operation.State == EwicPaymentState.RecoveryRequired))
+                                    (operation.State == EwicPaymentState.PaymentPending || operation.State == EwicPaymentState.UncertainPayment))
                                 {
                                     recovered = recovered with { Payment = EnsureEwicResponseDetail(recovered.Payment) };
                                     await _session!.RecordEwicAsync(operation.Id, recovered);
@@ -153,7 +153,7 @@ internal sealed partial class PracticeSaleWorkspace
                         // because the recorded response decides the state; the local copy still
                         // holds the state from before the terminal call.
                         operation = Current.Header.EwicPayments.Single(item => item.Id == operation.Id);
-                        if (operation.State != EwicPaymentState.Settled)
+                        if (operation.State != EwicPaymentState.Applied)
                         {
                             // Anything other than Authorized here, for example Declined, stops the
                             // sale with the terminal's own message where one exists.
@@ -212,8 +212,8 @@ internal sealed partial class PracticeSaleWorkspace
                             operation = Current.Header.EwicPayments.Single(item => item.Id == operation.Id);
                             // RecoveryRequired gets its own message because the terminal may have
                             // charged; collecting again could charge twice.
-                            if (operation.State != EwicPaymentState.Settled)
-                                throw new InvalidOperationException(operation.State == EwicPaymentState.RecoveryRequired
+                            if (operation.State != EwicPaymentState.Applied)
+                                throw new InvalidOperationException(operation.State == EwicPaymentState.UncertainPayment
                                     ? "The eWIC response needs reconciliation. Do not collect it again. Review the saved reference."
                                     : (operation.Response?.Payment.Message ?? "eWIC payment was not approved."));
                         }
@@ -237,14 +237,14 @@ internal sealed partial class PracticeSaleWorkspace
                         // A payment is marked cancelled only while still Paying. If the terminal
                         // response was already saved, the state has moved on and that response
                         // stays as the record.
-                        if (createdPayment && saved.State == EwicPaymentState.Paying)
+                        if (createdPayment && saved.State == EwicPaymentState.PaymentPending)
                         {
                             await _session!.RecordEwicAsync(
                                 saved.Id,
                                 new EwicPaymentResponse(cancelledPayment, "", null, [], []));
                             ScheduleEwicResponseOutput(saved.Id, authorization: false);
                         }
-                        else if (createdAuthorization && saved.State == EwicPaymentState.Authorizing)
+                        else if (createdAuthorization && saved.State == EwicPaymentState.AuthorizationPending)
                         {
                             await _session!.RecordEwicAuthorizationAsync(
                                 saved.Id,
@@ -347,7 +347,7 @@ internal sealed partial class PracticeSaleWorkspace
     {
         return Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.RestaurantPayment, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             // A non-null block reason means switching to this guest check is refused, and the
             // reason is shown as is.
             if (RestaurantGuestSwitch.BlockReason(session.Current, group) is { } reason)
@@ -360,7 +360,7 @@ internal sealed partial class PracticeSaleWorkspace
     {
         return Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.RestaurantPayment, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             await session.CancelRestaurantGuestChecksAsync();
         });
     }
@@ -458,7 +458,7 @@ internal sealed partial class PracticeSaleWorkspace
 
     internal async Task<KitchenDisplayConnection?> ReadKitchenDisplayConnectionAsync()
     {
-        await RequireAuthorizationAsync(PosOperation.Administration);
+        await RequireAuthorizationAsync(PosOperation.StationMaintenance);
         var store = _store ?? throw new InvalidOperationException("Open the register first.");
         var reference = await Task.Run(() => store.ReadKitchenDisplayDestination(Station));
         return reference is null ? null : await KitchenDisplayConnection.LoadAsync(reference);
@@ -466,7 +466,7 @@ internal sealed partial class PracticeSaleWorkspace
 
     internal async Task SaveKitchenDisplayConnectionAsync(KitchenDisplayConnection? destination)
     {
-        await RequireAuthorizationAsync(PosOperation.Administration);
+        await RequireAuthorizationAsync(PosOperation.StationMaintenance);
         var store = _store ?? throw new InvalidOperationException("Open the register first.");
         if (destination is not null) await destination.SaveAsync();
         // The destination is saved before the station points to it, so the station never refers to

@@ -103,7 +103,7 @@ internal sealed partial class PracticeSaleWorkspace
 
         // An unconfirmed result must block new payment collection until reviewed, so it surfaces
         // as an error rather than a status message.
-        if (operation.State is JalreraVoidState.Pending or JalreraVoidState.Recoverable)
+        if (operation.State is JalreraVoidState.Pending or JalreraVoidState.Uncertain)
             throw new InvalidOperationException("The cancellation is not confirmed. The original payment was kept. Choose Review cancellation before collecting another payment.");
         return operation.State == JalreraVoidState.Declined
             ? "PINPAD declined the cancellation · Original payment kept"

@@ -64,6 +64,7 @@ internal sealed partial class PracticeSaleWorkspace
                 "Original applied eWIC work remains saved for automatic recovery.", saleId);
         }
     }
+#if false // Another version of ReadBackCompletedSaleAsync; PracticeSaleWorkspace.PaidSale.2.cs holds the fuller one (nullable, records the failure).
     private async Task<CompletedSale> ReadBackCompletedSaleAsync(
         Guid saleId,
         Exception originalError)
@@ -102,6 +103,7 @@ internal sealed partial class PracticeSaleWorkspace
             catch { throw originalError; }
         }
     }
+#endif
     private void ScheduleJalreraResponseOutput(Guid saleId, Guid documentId)
     {
         CommercialStationStorage? commercial = _commercial;
@@ -255,7 +257,7 @@ internal sealed partial class PracticeSaleWorkspace
         try
         {
             await RequireRegister();
-            await Authorize(PosOperation.TimeClock);
+            await Authorize(PosOperation.EmployeeClock);
         }
         finally { _gate.Release(); }
     }
@@ -474,7 +476,7 @@ internal sealed partial class PracticeSaleWorkspace
                     "Finish the payment before canceling it.");
 
             // Only a PINPAD reference tender that has not yet been voided can be cancelled.
-            if (selected.Kind != TenderKind.JalreraReference ||
+            if (selected.Kind != TenderKind.Jalrera ||
                 JalreraPaymentVoids.Applied(Current, selected.PaymentId))
                 throw new InvalidOperationException(
                     "Only an approved PINPAD payment can be canceled.");

@@ -100,7 +100,7 @@ internal sealed partial class PracticeSaleWorkspace
     {
         return Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.ChangeTable, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             RequireEditable();
             var current = session.Current;
             var tables = await session.ListRestaurantTablesAsync();
@@ -185,7 +185,7 @@ internal sealed partial class PracticeSaleWorkspace
     {
         return Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.ChangeTable, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             RequireEditable();
             await session.BindRestaurantTableAsync(table, checkName);
         });
@@ -199,7 +199,7 @@ internal sealed partial class PracticeSaleWorkspace
     {
         return Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.ChangeTable, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             RequireEditable();
             await Task.Run(() => _store!.RenameSavedRestaurantCheck(
                 session.Current,
@@ -233,7 +233,7 @@ internal sealed partial class PracticeSaleWorkspace
         NamedOrderSummary? result = null;
         await Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.ChangeTable, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             // An active table may still be saved for paying later, but the
             // unsent Quick Sale control check cannot be held or sent.
             var current = session.Current;
@@ -253,7 +253,7 @@ internal sealed partial class PracticeSaleWorkspace
         NamedOrderSummary? result = null;
         await Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.ChangeTable, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             RequireEditable();
             var current = session.Current;
             var tables = await session.ListRestaurantTablesAsync();
@@ -278,7 +278,7 @@ internal sealed partial class PracticeSaleWorkspace
         NamedOrderSummary? result = null;
         await Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.ChangeTable, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             RequireEditable();
             result = await session.OpenOrderAsync(order);
         });
@@ -293,7 +293,7 @@ internal sealed partial class PracticeSaleWorkspace
             // Layout edits are not tied to a caller's sale, so the current revision is passed and
             // only changes during authorization are caught.
             await RestaurantPermission(
-                PosOperation.ChangeRestaurantLayout,
+                PosOperation.RestaurantSetup,
                 session.Current.Header.SaleId,
                 session.Current.Header.Revision);
             result = await session.CreateRestaurantAreaAsync(name);
@@ -310,7 +310,7 @@ internal sealed partial class PracticeSaleWorkspace
         await Execute(async session =>
         {
             await RestaurantPermission(
-                PosOperation.ChangeRestaurantLayout,
+                PosOperation.RestaurantSetup,
                 session.Current.Header.SaleId,
                 session.Current.Header.Revision);
             result = await session.CreateRestaurantTableAsync(areaId, name, seats);
@@ -325,7 +325,7 @@ internal sealed partial class PracticeSaleWorkspace
         return Execute(async session =>
         {
             await RestaurantPermission(
-                PosOperation.ChangeRestaurantLayout,
+                PosOperation.RestaurantSetup,
                 session.Current.Header.SaleId,
                 session.Current.Header.Revision);
             await session.UpdateRestaurantAreaAsync(expected, name);
@@ -337,7 +337,7 @@ internal sealed partial class PracticeSaleWorkspace
         return Execute(async session =>
         {
             await RestaurantPermission(
-                PosOperation.ChangeRestaurantLayout,
+                PosOperation.RestaurantSetup,
                 session.Current.Header.SaleId,
                 session.Current.Header.Revision);
             await session.DeleteRestaurantAreaAsync(expected);
@@ -351,7 +351,7 @@ internal sealed partial class PracticeSaleWorkspace
         return Execute(async session =>
         {
             await RestaurantPermission(
-                PosOperation.ChangeRestaurantLayout,
+                PosOperation.RestaurantSetup,
                 session.Current.Header.SaleId,
                 session.Current.Header.Revision);
             await session.ChangeRestaurantTableAsync(expected, replacement);
@@ -402,7 +402,7 @@ internal sealed partial class PracticeSaleWorkspace
         await Execute(async session =>
         {
             await RestaurantPermission(
-                PosOperation.ChangeRestaurantLayout,
+                PosOperation.RestaurantSetup,
                 session.Current.Header.SaleId,
                 session.Current.Header.Revision);
             // Areas and tables are read from the session, so the saved layout is checked against
@@ -551,7 +551,7 @@ internal sealed partial class PracticeSaleWorkspace
     {
         return Execute(async session =>
         {
-            await RestaurantPermission(PosOperation.ChangeTable, saleId, revision);
+            await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             RequireEditable();
             await session.RenameRestaurantGuestAsync(guest, name);
         });

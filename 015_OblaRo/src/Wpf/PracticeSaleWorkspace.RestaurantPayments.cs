@@ -44,7 +44,7 @@ internal sealed partial class PracticeSaleWorkspace
     internal async Task SaveGratuityAsync(int mask)
     {
         RequireRestaurant();
-        await Authorize(PosOperation.SaveActiveSale);
+        await Authorize(PosOperation.SuspendRecall);
         var policy = new RestaurantGratuityPolicy(_original.Installation.GratuityFeePercent, mask)
         {
             Title = _original.Installation.RestaurantServiceChargeTitle
@@ -123,16 +123,16 @@ internal sealed partial class PracticeSaleWorkspace
         var tickets = RestaurantSplitPayments.Tickets(sale);
         var selected = tickets.FirstOrDefault(x => x.Number == split?.Selected);
         var cash = DualPricing.Due(sale, TenderKind.Cash);
-        var card = DualPricing.Due(sale, TenderKind.CreditDebit);
+        var card = DualPricing.Due(sale, TenderKind.Credit);
         var cashPrincipal = Math.Abs(RestaurantSplitPayments.Due(sale, TenderKind.Cash));
-        var cardPrincipal = Math.Abs(RestaurantSplitPayments.Due(sale, TenderKind.CreditDebit));
+        var cardPrincipal = Math.Abs(RestaurantSplitPayments.Due(sale, TenderKind.Credit));
         var uncertain = RestaurantSplitPayments.HasUncertain(sale);
         var editing = sale.Header.Status is "Open" or "Tendering";
         // Splitting needs an editable sale with no uncertain payment, and when a split exists, a
         // selected part that is neither paid nor under review.
         var canSplit = editing && !uncertain && (split is null || selected is { Paid: false, Review: false });
         var canCard = _commercial is not null;
-        var showCard = !_original.Installation.PaymentVisibility.Hidden(TenderKind.CreditDebit);
+        var showCard = !_original.Installation.PaymentVisibility.Hidden(TenderKind.Credit);
         IReadOnlyList<RestaurantGuestPaymentCheck> guests = System.Array.Empty<RestaurantGuestPaymentCheck>();
         string? guestsError = null;
         var group = sale.Header.GuestPaymentGroup ?? overview;

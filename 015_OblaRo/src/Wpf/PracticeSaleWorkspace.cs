@@ -38,7 +38,7 @@ internal sealed partial class PracticeSaleWorkspace
         try
         {
             await RequireRegister();
-            await Authorize(PosOperation.CatalogMaintenance);
+            await Authorize(PosOperation.CreateItems);
             if (_commercial is null) throw new InvalidOperationException("Connect this station before editing the catalog.");
         }
         finally { _gate.Release(); }
@@ -200,7 +200,7 @@ internal sealed partial class PracticeSaleWorkspace
                 throw new InvalidOperationException("This payment must be reviewed on its original JALRERA terminal.");
             // An operation already settled or declined is not queried again; its saved state is
             // reported as it stands.
-            if (original.State is not (JalreraPaymentState.Pending or JalreraPaymentState.Unknown))
+            if (original.State is not (JalreraPaymentState.Pending or JalreraPaymentState.Uncertain))
                 return await ReadCurrentCodePayReviewAsync(original);
         }
         finally { _gate.Release(); }
@@ -283,7 +283,7 @@ internal sealed partial class PracticeSaleWorkspace
         // A missing response is presented as Unknown so the cashier is told to review rather than
         // to charge again.
         var response = current.Response ?? new JalreraPaymentResponse(
-            JalreraPaymentState.Unknown, string.Empty,
+            JalreraPaymentState.Uncertain, string.Empty,
             "The original CodePay payment still requires review.");
         if (current.State == JalreraPaymentState.Approved)
         {
@@ -292,7 +292,7 @@ internal sealed partial class PracticeSaleWorkspace
             QueuePaidSaleCompletion();
             PublishPaymentResult();
         }
-        var settled = current.State is JalreraPaymentState.Approved or JalreraPaymentState.Age18Required;
+        var settled = current.State is JalreraPaymentState.Approved or JalreraPaymentState.Cancelled;
         return new(response, settled && Settled ? CompletedSale.Read(Current) : null, settled);
     }
 
@@ -331,7 +331,7 @@ internal sealed partial class PracticeSaleWorkspace
             {
                 result = result with
                 {
-                    State = JalreraPaymentState.Unknown,
+                    State = JalreraPaymentState.Uncertain,
                     Message = "CodePay confirmation needs review. Do not charge again.",
                 };
             }
@@ -376,7 +376,7 @@ internal sealed partial class PracticeSaleWorkspace
     /// </summary>
     public async Task<IReadOnlyList<CommercialRegister>> ReadRegistersAsync(CancellationToken cancellation)
     {
-        await Authorize(PosOperation.RegisterClose);
+        await Authorize(PosOperation.CashOut);
         if (_commercial is null) throw new InvalidOperationException("The commercial register is not connected.");
         return await _commercial.ListRegistersAsync(cancellation);
     }
@@ -391,7 +391,7 @@ internal sealed partial class PracticeSaleWorkspace
     public async Task<RegisterCloseResult> CloseRegisterAsync(Guid id, long revision, decimal counted, CancellationToken cancellation)
     {
         if (_commercial is null) throw new InvalidOperationException("The commercial register is not connected.");
-        await Authorize(PosOperation.RegisterClose);
+        await Authorize(PosOperation.CashOut);
         var (close, printed, print) = await _commercial.CloseRegisterAsync(id, revision, counted, cancellation);
         // A generation was closed and the next one must be opened before POS.
         _recoveryRequired = true;

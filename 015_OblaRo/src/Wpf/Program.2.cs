@@ -35,9 +35,9 @@ internal sealed partial class MainWindow : Window
                 document.CreatedAt.LocalDateTime.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture),
                 document.CreatedAt.LocalDateTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
                 Ui.Money(document.Total),
-                document.Kind == ReceiptDocumentKind.VoidTransaction ? "**" :
-                    document.Kind == ReceiptDocumentKind.JalreraSale ? "RP" :
-                    document.Kind == ReceiptDocumentKind.JalreraReturn ? "PX" : "SA"
+                document.Kind == ReceiptDocumentKind.Cancellation ? "**" :
+                    document.Kind == ReceiptDocumentKind.Card ? "RP" :
+                    document.Kind == ReceiptDocumentKind.Card ? "PX" : "SA"
             ];
             for (int column = 0; column < values.Length; column++)
             {
@@ -141,9 +141,9 @@ internal sealed partial class MainWindow : Window
                 ReceiptDocumentKind? filterKind = search ? types.SelectedIndex switch
                 {
                     1 => ReceiptDocumentKind.Sale,
-                    2 => ReceiptDocumentKind.VoidTransaction,
-                    3 => ReceiptDocumentKind.JalreraSale,
-                    4 => ReceiptDocumentKind.JalreraReturn,
+                    2 => ReceiptDocumentKind.Cancellation,
+                    3 => ReceiptDocumentKind.Card,
+                    4 => ReceiptDocumentKind.Card,
                     _ => null
                 } : loadedKind;
                 ReceiptBrowserPage receiptPage = await owner._cart.ReadReceiptBrowserAsync(
@@ -250,7 +250,7 @@ internal sealed partial class MainWindow : Window
                 IReadOnlyList<ReceiptDocument> documents = await SelectedDocumentsAsync();
                 // Voids and card-terminal returns reprint the terminal's response slip. Every
                 // other kind reprints the full receipt package for the sale.
-                status.Text = selected.Kind is ReceiptDocumentKind.VoidTransaction or ReceiptDocumentKind.JalreraReturn
+                status.Text = selected.Kind is ReceiptDocumentKind.Cancellation or ReceiptDocumentKind.Card
                     ? await owner._cart.ReprintJalreraResponseAsync(selected, lifetime.Token)
                     : await owner._stationDevices.PrintReceiptAsync(new PracticeSaleWorkspace.ReceiptPackage(selected.Invoice, documents), lifetime.Token, true);
             }

@@ -176,13 +176,12 @@ sealed partial class MainWindow : Window {
     void OpenProductFolder(PosMenu item) {
         // For these list kinds a folder entry is treated as a product without a barcode rather
         // than as a folder to enter.
-        if (_productList?.Source?.Kind is PosProductListKind.Category or PosProductListKind.Brand
-            or PosProductListKind.Style or PosProductListKind.Section) {
+        if (_productList?.Source?.Kind is PosProductListKind.Section) {
             Notice("This product has no barcode configured. Review it in Items.");
             return;
         }
         SelectProductList(new(item.Id, _productList?.Source is null ? null
-            : new PosProductListSource(PosProductListKind.Folder, item.Id)));
+            : new PosProductListSource(PosProductListKind.LegacyMenu, item.Id)));
     }
     /// <summary>Returns to the active top-level page without disturbing the sale.</summary>
     void ReturnFromProducts() {

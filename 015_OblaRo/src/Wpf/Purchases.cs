@@ -34,7 +34,7 @@ internal static class OutputProgress
     internal static SaleOutputStatus Apply(Guid sale,SaleOutputStatus status)
     {
         // The Pos channel entry overrides Connection whatever its age or wording.
-        if(Values.TryGetValue((sale,ReceiptOutputChannel.Pos),out var pos))
+        if(Values.TryGetValue((sale,ReceiptOutputChannel.Receipt),out var pos))
         {
             status=status with{Connection=pos.Text};
         }
@@ -42,7 +42,7 @@ internal static class OutputProgress
         // old whose text still reads as in progress; finished or stale entries leave the given
         // Kitchen value untouched.
         var active=Values.Where(x=>x.Key.Sale==sale
-            && x.Key.Channel is ReceiptOutputChannel.SendServer or ReceiptOutputChannel.KitchenPrinter
+            && x.Key.Channel is ReceiptOutputChannel.Receipt or ReceiptOutputChannel.Kitchen
             && DateTimeOffset.UtcNow-x.Value.At<TimeSpan.FromSeconds(30)
             && (x.Value.Text.Contains("Sending")||x.Value.Text.Contains("Connecting")
                 ||x.Value.Text.Contains("Preparing")))
@@ -80,7 +80,7 @@ internal static class JalreraPaymentPresentation
         var parts=new List<string>();
         // The raw message is added only for deferred approvals, and only when the terminal text
         // does not already contain it, so the same line never shows twice.
-        if(response.State==JalreraPaymentState.DeferredApproved
+        if(response.State==JalreraPaymentState.Approved
             && !string.IsNullOrWhiteSpace(message)
             && !TerminalText(response).Contains(message,StringComparison.Ordinal))
             parts.Add(message);

@@ -22,10 +22,10 @@ internal sealed class ReceiptReturnPanel : UserControl
     private readonly Func<PracticeReceiptReturnView, IReadOnlyList<int>, Task> _accept;
     private readonly TextBox _receipt = new() { MaxLength = 64, FontSize = 22, MinHeight = 54 };
     private readonly TextBlock _invoice = Ui.Text("No invoice selected", 17, true);
-    private readonly TextBlock _message = Ui.Text("Enter an invoice number or scan its barcode.", 15, brush: "Muted");
+    private readonly TextBlock _message = Ui.Text("Enter an invoice number or scan its barcode.", 15, resource: "Muted");
     private readonly ScrollViewer _list;
     private readonly StackPanel _rows = new();
-    private readonly TextBlock _pageLabel = Ui.Text("0 items", 16, brush: "Muted");
+    private readonly TextBlock _pageLabel = Ui.Text("0 items", 16, resource: "Muted");
     private readonly TextBlock _selected = Ui.Text("0 items selected", 19, true);
     private readonly TextBlock _subtotal = Ui.Text("Subtotal $0.00", 23, true);
     private readonly HashSet<int> _selectedRows = [];
@@ -58,7 +58,7 @@ internal sealed class ReceiptReturnPanel : UserControl
         Ui.Put(title, new System.Windows.Controls.Image { Source = Ui.ReadIcon("receipt", "#F5F5F5"), Width = 38, Height = 38 }, 0, 0);
         var titleText = new StackPanel();
         titleText.Children.Add(Ui.Text("Return by invoice", 28, true));
-        titleText.Children.Add(Ui.Text("Choose the items from the original invoice.", 16, brush: "Muted"));
+        titleText.Children.Add(Ui.Text("Choose the items from the original invoice.", 16, resource: "Muted"));
         Ui.Put(title, titleText, 0, 1);
         Ui.Put(root, title, 0, 0);
         _receipt.Padding = new Thickness(12, 0, 12, 0);
@@ -287,7 +287,7 @@ internal sealed class ReceiptReturnPanel : UserControl
             // Lines already returned are marked first. Other available non-deli lines show
             // inventory units only when they differ from the sold quantity, for example a 1-case
             // sale counted as 12 units.
-            var barcode = Ui.Text(_view!.ReturnedRows.Contains(sold.Row) ? sold.Barcode + " · Already returned here" : available ? sold.Barcode + (sold.SoldDeli == 0 && sold.InventoryQuantity is { } units && units != sold.Quantity ? " · " + units.ToString("0.####", CultureInfo.InvariantCulture) + " inventory units" : "") : sold.Barcode + " · Not returnable", 14, brush: "Muted");
+            var barcode = Ui.Text(_view!.ReturnedRows.Contains(sold.Row) ? sold.Barcode + " · Already returned here" : available ? sold.Barcode + (sold.SoldDeli == 0 && sold.InventoryQuantity is { } units && units != sold.Quantity ? " · " + units.ToString("0.####", CultureInfo.InvariantCulture) + " inventory units" : "") : sold.Barcode + " · Not returnable", 14, resource: "Muted");
             barcode.TextTrimming = TextTrimming.CharacterEllipsis;
             barcode.TextWrapping = TextWrapping.Wrap;
             itemText.Children.Add(barcode);
@@ -329,7 +329,7 @@ internal sealed class ReceiptReturnPanel : UserControl
         }
         if (lines.Count == 0)
         {
-            var empty = Ui.Text("Search an invoice to see its items and prices.", 18, brush: "Muted");
+            var empty = Ui.Text("Search an invoice to see its items and prices.", 18, resource: "Muted");
             empty.Margin = new(20);
             empty.HorizontalAlignment = HorizontalAlignment.Center;
             _rows.Children.Add(empty);

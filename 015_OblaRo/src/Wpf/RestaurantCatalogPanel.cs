@@ -192,10 +192,10 @@ internal sealed class RestaurantCatalogPanel : UserControl, IDisposable
           BorderBrush = RestaurantPalette.Edge,
           Padding = new Thickness(6,0,0,0) }, 1, 1);
         _menuAdd = PlacementButton("Choose an existing menu / department",
-            RestaurantCatalogAction.Menu);
-        _sectionAdd = PlacementButton("Choose an existing section", RestaurantCatalogAction.Section);
+            RestaurantCatalogAction.ShowDepartment);
+        _sectionAdd = PlacementButton("Choose an existing section", RestaurantCatalogAction.ShowSection);
         _itemAdd = PlacementButton("Move an existing item into this menu / section",
-            RestaurantCatalogAction.Item);
+            RestaurantCatalogAction.MoveItem);
         _menuAdd.Visibility = _sectionAdd.Visibility = _itemAdd.Visibility = Visibility.Collapsed;
         Ui.Put(_catalog, PlacementHeading("ITEMS", _itemAdd), 0);
         Ui.Put(_catalog, PlacementHeading("SECTIONS", _sectionAdd), 0, 1);

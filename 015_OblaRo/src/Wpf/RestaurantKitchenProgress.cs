@@ -13,9 +13,9 @@ internal static class RestaurantKitchenProgress
     internal static string? TableFill(KitchenStage? stage, bool hasOpenChecks) =>
         !hasOpenChecks ? null : stage switch
         {
-            KitchenStage.Held => "#F2A7A7",
+            KitchenStage.New => "#F2A7A7",
             KitchenStage.Preparing => "#E985B3",
-            KitchenStage.Ready or KitchenStage.Served => "#20553F",
+            KitchenStage.Ready or KitchenStage.Delivered => "#20553F",
             _ => null,
         };
 
@@ -54,7 +54,7 @@ internal static class RestaurantKitchenProgress
             }
             // A Held ticket counts as Preparing once recalled or any item is prepared.
             if (matched > 0)
-                stages.Add(ticket.Stage != KitchenStage.Held || ticket.Recalled ||
+                stages.Add(ticket.Stage != KitchenStage.New || ticket.Recalled ||
                     ticket.Items.Any(i => i.Prepared)
                         ? ticket.Stage : KitchenStage.Preparing);
         }
@@ -63,15 +63,15 @@ internal static class RestaurantKitchenProgress
         // With part of the order unresolved the table can show only Held or Preparing, never Ready
         // or Served.
         if (resolvedCurrentKitchen)
-            return stages.Any(s => s is KitchenStage.Held or KitchenStage.Ready or KitchenStage.Served)
-                ? KitchenStage.Held : KitchenStage.Preparing;
+            return stages.Any(s => s is KitchenStage.New or KitchenStage.Ready or KitchenStage.Delivered)
+                ? KitchenStage.New : KitchenStage.Preparing;
         // A check can hold several expected orders.
-        if (stages.All(s => s == KitchenStage.Served)) return KitchenStage.Served;
-        if (stages.All(s => s is KitchenStage.Ready or KitchenStage.Served))
+        if (stages.All(s => s == KitchenStage.Delivered)) return KitchenStage.Delivered;
+        if (stages.All(s => s is KitchenStage.Ready or KitchenStage.Delivered))
             return KitchenStage.Ready;
         // Any Held, Ready or Served ticket mixed with others shows as Held; otherwise all are
         // Preparing.
-        return stages.Any(s => s is KitchenStage.Held or KitchenStage.Ready or KitchenStage.Served)
-            ? KitchenStage.Held : KitchenStage.Preparing;
+        return stages.Any(s => s is KitchenStage.New or KitchenStage.Ready or KitchenStage.Delivered)
+            ? KitchenStage.New : KitchenStage.Preparing;
     }
 }

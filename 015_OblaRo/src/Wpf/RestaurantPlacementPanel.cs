@@ -45,33 +45,33 @@ internal sealed class RestaurantPlacementPanel : UserControl, IDisposable
     this.action = action; this.parentItem = parentItem; this.modifierClass = modifierClass; this.read = read; this.prepare = prepare; this.save = save; this.session = session;
     RestaurantPalette.Apply(this);
     PosGrid root = Ui.Grid("Auto,Auto,Auto,Auto,*,Auto,Auto", "*", 0, 8); root.Margin = new Thickness(12);
-    Ui.Put(root, Ui.Text(action == RestaurantCatalogAction.Move ? "Move existing item" : parentItem > 0 ? "Existing modifiers" : "Existing restaurant records", 22, true, "Ink"), 0, 0);
+    Ui.Put(root, Ui.Text(action == RestaurantCatalogAction.MoveItem ? "Move existing item" : parentItem > 0 ? "Existing modifiers" : "Existing restaurant records", 22, true, "Ink"), 0, 0);
     Ui.Put(root, Ui.Text("Select existing records only. The open check will not change.", 13, false, "Muted"), 1, 0);
-    PosGrid selection = Ui.Grid("Auto", "*,*", numberGap: -1);
+    PosGrid selection = Ui.Grid("Auto", "*,*", rowGap: -1);
     StackPanel departmentField = Field("Target menu / DPTO", this.department), sectionField = Field("Target section", this.section);
     Ui.Put(selection, departmentField, 0, 0); Ui.Put(selection, sectionField, 0, 1);
-    departmentField.Visibility = action is RestaurantCatalogAction.Variant or RestaurantCatalogAction.Move ? Visibility.Visible : Visibility.Collapsed;
-    sectionField.Visibility = action == RestaurantCatalogAction.Move ? Visibility.Visible : Visibility.Collapsed;
+    departmentField.Visibility = action is RestaurantCatalogAction.MoveItem ? Visibility.Visible : Visibility.Collapsed;
+    sectionField.Visibility = action == RestaurantCatalogAction.MoveItem ? Visibility.Visible : Visibility.Collapsed;
     if (parentItem > 0)
     {
-      mode.Items.Add(new ModeChoice(RestaurantCatalogAction.ModifierCategory, "Add existing modifier class"));
-      if (modifierClass > 0) mode.Items.Add(new ModeChoice(RestaurantCatalogAction.ModifierOption, "Add existing item to this class"));
-      mode.DisplayMemberPath = nameof(ModeChoice.Name); mode.SelectedIndex = action == RestaurantCatalogAction.ModifierOption && modifierClass > 0 ? 1 : 0; MainWindow.PaintEditor(mode);
+      mode.Items.Add(new ModeChoice(RestaurantCatalogAction.LinkModifierClass, "Add existing modifier class"));
+      if (modifierClass > 0) mode.Items.Add(new ModeChoice(RestaurantCatalogAction.AddModifierItem, "Add existing item to this class"));
+      mode.DisplayMemberPath = nameof(ModeChoice.Name); mode.SelectedIndex = action == RestaurantCatalogAction.AddModifierItem && modifierClass > 0 ? 1 : 0; MainWindow.PaintEditor(mode);
       Ui.Put(root, mode, 2, 0);
     }
     else Ui.Put(root, selection, 2, 0);
-    PosGrid searchRow = Ui.Grid("Auto", "*,Auto", numberGap: -1);
+    PosGrid searchRow = Ui.Grid("Auto", "*,Auto", rowGap: -1);
     query.SetResourceReference(Control.BackgroundProperty, "PanelTop"); query.SetResourceReference(Control.ForegroundProperty, "Ink"); query.SetResourceReference(Control.BorderBrushProperty, "Edge");
-    find = Ui.Button("Search", () => _ = FindAsync(), "blue", fontSize: 16); find.MinHeight = 44;
+    find = Ui.Button("Search", () => _ = FindAsync(), "blue", size: 16); find.MinHeight = 44;
     Ui.Put(searchRow, query, 0, 0); Ui.Put(searchRow, find, 0, 1);
     Ui.Put(root, searchRow, 3, 0);
     choices.SetResourceReference(Control.BackgroundProperty, "Panel"); choices.SetResourceReference(Control.ForegroundProperty, "Ink"); choices.ItemTemplate = ChoiceTemplate();
     Ui.Put(root, choices, 4, 0);
     StackPanel feedback = new(); feedback.Children.Add(status); review.Margin = new Thickness(0, 8, 0, 0); feedback.Children.Add(review);
     Ui.Put(root, feedback, 5, 0);
-    PosGrid actions = Ui.Grid("52", "*,*,*", numberGap: -1);
-    close = Ui.Button("Cancel", Finish, "slate", fontSize: 16); back = Ui.Button("Change selection", ResetReview, "slate", fontSize: 16); back.Visibility = Visibility.Collapsed;
-    confirm = Ui.Button("Review change", () => _ = ConfirmAsync(), "blue", fontSize: 16);
+    PosGrid actions = Ui.Grid("52", "*,*,*", rowGap: -1);
+    close = Ui.Button("Cancel", Finish, "slate", size: 16); back = Ui.Button("Change selection", ResetReview, "slate", size: 16); back.Visibility = Visibility.Collapsed;
+    confirm = Ui.Button("Review change", () => _ = ConfirmAsync(), "blue", size: 16);
     foreach (Button current in new[] { close, back, confirm }) { current.Margin = new Thickness(0); current.MinHeight = 52; }
     Ui.Put(actions, close, 0, 0); Ui.Put(actions, back, 0, 1); Ui.Put(actions, confirm, 0, 2); Ui.Put(root, actions, 6, 0);
     Content = root; MinHeight = 480; MaxHeight = 700;
@@ -108,11 +108,11 @@ internal sealed class RestaurantPlacementPanel : UserControl, IDisposable
   public async Task InitializeAsync()
   {
     if (closed) return;
-    if (action is not (RestaurantCatalogAction.Variant or RestaurantCatalogAction.Move)) { await FindAsync(); return; }
+    if (action is not (RestaurantCatalogAction.MoveItem)) { await FindAsync(); return; }
     busy = true; Enable(); status.Text = "Loading existing menus…";
     try
     {
-      using CancellationTokenSource token = ReadToken(); IReadOnlyList<RestaurantCatalogChoice> departments = await read(RestaurantCatalogAction.Show, "", 0, 0, 0, 0, token.Token);
+      using CancellationTokenSource token = ReadToken(); IReadOnlyList<RestaurantCatalogChoice> departments = await read(RestaurantCatalogAction.ShowDepartment, "", 0, 0, 0, 0, token.Token);
       if (closed) return;
       binding = true; department.ItemsSource = departments; department.SelectedItem = departments.FirstOrDefault(x => x.Id == (department.Tag as int?));
     }
@@ -128,10 +128,10 @@ internal sealed class RestaurantPlacementPanel : UserControl, IDisposable
   {
     // The busy check also stops re-entry while InitializeAsync is still loading menus.
     if (closed || busy) return;
-    if (action == RestaurantCatalogAction.Move)
+    if (action == RestaurantCatalogAction.MoveItem)
     {
       busy = true; Enable(); try { using CancellationTokenSource token = ReadToken();
-        IReadOnlyList<RestaurantCatalogChoice> sections = Department > 0 ? await read(RestaurantCatalogAction.Variant, "", Department, 0, 0, 0, token.Token) : Array.Empty<RestaurantCatalogChoice>();
+        IReadOnlyList<RestaurantCatalogChoice> sections = Department > 0 ? await read(RestaurantCatalogAction.MoveItem, "", Department, 0, 0, 0, token.Token) : Array.Empty<RestaurantCatalogChoice>();
         // A "No section" entry with id 0 always heads the list, so the fallback First never throws
         // and Section reads 0 when no real section is chosen.
         if (closed) return; binding = true; section.ItemsSource = new RestaurantCatalogChoice[] { new(0, "No section", 0, 0, false) }.Concat(sections).ToArray(); section.SelectedItem = section.Items.Cast<RestaurantCatalogChoice>().FirstOrDefault(x => x.Id == selected) ?? section.Items.Cast<RestaurantCatalogChoice>().First(x => x.Id == 0);
@@ -147,7 +147,7 @@ internal sealed class RestaurantPlacementPanel : UserControl, IDisposable
     // Searching is blocked while a review is pending, because replacing the list would leave the
     // prepared placement pointing at a record no longer shown.
     if (closed || busy || saveStarted || prepared is not null) return;
-    if (action is RestaurantCatalogAction.Variant or RestaurantCatalogAction.Move && Department <= 0) { status.Text = "Choose the target menu first."; return; }
+    if (action is RestaurantCatalogAction.MoveItem && Department <= 0) { status.Text = "Choose the target menu first."; return; }
     busy = true; Enable(); status.Text = "Searching existing BackOffice records…"; choices.ItemsSource = null;
     // A count of 100 or more is treated as a possibly cut-off result, so the user is asked to
     // narrow the query.
@@ -162,8 +162,8 @@ internal sealed class RestaurantPlacementPanel : UserControl, IDisposable
     if (closed || busy || saveStarted || choices.SelectedItem is not RestaurantCatalogChoice chosen) return;
     // These early checks apply only to the review step; once a placement is prepared, the second
     // press goes straight to saving.
-    if (prepared is null && action is RestaurantCatalogAction.Show or RestaurantCatalogAction.Variant && chosen.Visible) { status.Text = "Already shown in this menu."; return; }
-    if (prepared is null && action == RestaurantCatalogAction.Move && chosen.DepartmentId == Department && chosen.SectionId == Section) { status.Text = "Already in the chosen menu / section."; return; }
+    if (prepared is null && action is RestaurantCatalogAction.ShowDepartment or RestaurantCatalogAction.MoveItem && chosen.Visible) { status.Text = "Already shown in this menu."; return; }
+    if (prepared is null && action == RestaurantCatalogAction.MoveItem && chosen.DepartmentId == Department && chosen.SectionId == Section) { status.Text = "Already in the chosen menu / section."; return; }
     busy = true; Enable();
     try
     {
@@ -202,7 +202,7 @@ internal sealed class RestaurantPlacementPanel : UserControl, IDisposable
   /// record, and for Variant or Move also a target menu. Close stays enabled in every state so the
   /// panel can always be left.
   /// </summary>
-  private void Enable() { bool editable = !busy && !saveStarted && prepared is null; department.IsEnabled = section.IsEnabled = mode.IsEnabled = choices.IsEnabled = query.IsEnabled = find.IsEnabled = editable; confirm.IsEnabled = !busy && !saveStarted && choices.SelectedItem is RestaurantCatalogChoice && (action is not (RestaurantCatalogAction.Variant or RestaurantCatalogAction.Move) || Department > 0); confirm.Content = prepared is null ? "Review change" : "Confirm change"; confirm.Visibility = saveStarted ? Visibility.Collapsed : Visibility.Visible; back.Visibility = prepared is not null && !saveStarted ? Visibility.Visible : Visibility.Collapsed; back.IsEnabled = !busy; close.Content = saveStarted ? "Close" : "Cancel"; close.IsEnabled = true; Ui.SetWorking(confirm, busy); Ui.SetWorking(find, busy && prepared is null); }
+  private void Enable() { bool editable = !busy && !saveStarted && prepared is null; department.IsEnabled = section.IsEnabled = mode.IsEnabled = choices.IsEnabled = query.IsEnabled = find.IsEnabled = editable; confirm.IsEnabled = !busy && !saveStarted && choices.SelectedItem is RestaurantCatalogChoice && (action is not (RestaurantCatalogAction.MoveItem) || Department > 0); confirm.Content = prepared is null ? "Review change" : "Confirm change"; confirm.Visibility = saveStarted ? Visibility.Collapsed : Visibility.Visible; back.Visibility = prepared is not null && !saveStarted ? Visibility.Visible : Visibility.Collapsed; back.IsEnabled = !busy; close.Content = saveStarted ? "Close" : "Cancel"; close.IsEnabled = true; Ui.SetWorking(confirm, busy); Ui.SetWorking(find, busy && prepared is null); }
   /// <summary>
   /// Idempotent: cancels pending reads but not a running save, and completes Answer at most once.
   /// </summary>
@@ -213,3 +213,11 @@ internal sealed class RestaurantPlacementPanel : UserControl, IDisposable
   public void Dispose() { Finish(); reads.Dispose(); }
   private sealed record ModeChoice(RestaurantCatalogAction Action, string Name);
 }
+
+/// <summary>Reads the catalog choices a placement can pick from (departments, sections, items…).</summary>
+internal delegate Task<IReadOnlyList<RestaurantCatalogChoice>> RestaurantPlacementReader(RestaurantCatalogAction action,
+    string query, int department, int section, int parentItem, int modifierClass, CancellationToken cancellation);
+
+/// <summary>Prepares the placement change for the chosen record, for review before it is saved.</summary>
+internal delegate Task<RestaurantCatalogPlacement> RestaurantPlacementPreparer(RestaurantCatalogAction action,
+    int id, int department, int section, int parentItem, int modifierClass, CancellationToken cancellation);

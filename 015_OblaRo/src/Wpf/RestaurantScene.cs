@@ -1,3 +1,4 @@
+using Path = System.Windows.Shapes.Path;
 using System;
 using System.Linq;
 using System.Windows;
@@ -7,8 +8,6 @@ using System.Windows.Data;
 using System.Windows.Automation;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using OblaRo.Core.Connection;
-using OblaRo.Core.POS;
 
 namespace OblaRo.Wpf;
 

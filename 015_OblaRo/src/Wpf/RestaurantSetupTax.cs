@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using OblaRo.Core.Connection;
-using OblaRo.Core.POS;
 using OblaRo.Sync;
 
 namespace OblaRo.Wpf;

@@ -97,9 +97,9 @@ internal sealed class RestaurantSplitPanel : UserControl
             MainWindow.PaintEditor(combo);
         }
 
-        var root = Ui.Grid("Auto,*,Auto", "*", gap: 0, columnGap: 10);
+        var root = Ui.Grid("Auto,*,Auto", "*", gap: 0, rowGap: 10);
         root.Margin = new Thickness(16);
-        var header = Ui.Grid("Auto", "*,Auto", gap: 8, columnGap: -1);
+        var header = Ui.Grid("Auto", "*,Auto", gap: 8, rowGap: -1);
         var case_ = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
         var title = Ui.Text("Split checks & items", 21, true, "Ink");
         title.Margin = new Thickness(0, 0, 14, 0);
@@ -416,7 +416,7 @@ internal sealed class RestaurantSplitPanel : UserControl
         // The current sale is keyed by its saved order id when it has one and by its sale id
         // otherwise, the same key Pick and ApplyCardLayout use, so selection matches the card.
         var cardKey = order?.Id ?? _view!.Sale.Header.Order?.Id ?? _view.Sale.Header.SaleId;
-        var grid = Ui.Grid("Auto,*,Auto", "*", gap: 0, columnGap: -1);
+        var grid = Ui.Grid("Auto,*,Auto", "*", gap: 0, rowGap: -1);
         var head = new StackPanel { Margin = new Thickness(14, 12, 14, 12) };
         var rename = Command(name, () =>
         {
@@ -448,7 +448,7 @@ internal sealed class RestaurantSplitPanel : UserControl
         rename.IsEnabled = !current || sale?.Header.Restaurant is not null;
         AutomationProperties.SetName(rename, "Edit check name " + name);
         head.Children.Add(rename);
-        var tableRow = Ui.Grid("Auto", "*,Auto", gap: 8, columnGap: -1);
+        var tableRow = Ui.Grid("Auto", "*,Auto", gap: 8, rowGap: -1);
         var tableText = Ui.Text(table, 20, true, "Ink");
         tableText.FontWeight = FontWeights.SemiBold;
         tableText.TextWrapping = TextWrapping.Wrap;
@@ -516,7 +516,7 @@ internal sealed class RestaurantSplitPanel : UserControl
                 items.Children.Add(guestButton);
                 foreach (var line in lines.Where(x => x.RestaurantGuest == guest))
                 {
-                    var row = Ui.Grid("Auto", "44,30,*,Auto", gap: 6, columnGap: -1);
+                    var row = Ui.Grid("Auto", "44,30,*,Auto", gap: 6, rowGap: -1);
                     // Product rows are taller and carry a grip. Modifier rows have no grip because
                     // they move with their parent product.
                     row.MinHeight = line.ModifierParentId == Guid.Empty ? 52 : 26;
@@ -572,7 +572,7 @@ internal sealed class RestaurantSplitPanel : UserControl
         }
 
         var footer = new StackPanel { Margin = new Thickness(12) };
-        var totalRow = Ui.Grid("Auto", "*,Auto", gap: 8, columnGap: -1);
+        var totalRow = Ui.Grid("Auto", "*,Auto", gap: 8, rowGap: -1);
         Ui.Put(totalRow, Ui.Text("Total", 13, false, "Ink"), 0, 0);
         Ui.Put(totalRow, Ui.Text(Ui.Money(total), 18, true, "Ink"), 0, 1);
         footer.Children.Add(totalRow);

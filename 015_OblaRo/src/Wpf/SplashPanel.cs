@@ -215,12 +215,12 @@ internal sealed class SplashPanel : UserControl, IDisposable
         if (!_health.TryGetValue(check.Id, out var row)) return;
         row.Item2.Text = health.Text;
         // Any tone other than Unavailable, Warning or Healthy falls back to the neutral blue pair.
-        row.Item2.Foreground = health.Tone == StationHealthTone.Unavailable ? Ui.Brush("#FF8FA3")
+        row.Item2.Foreground = health.Tone == StationHealthTone.Error ? Ui.Brush("#FF8FA3")
             : health.Tone == StationHealthTone.Warning ? Ui.Brush("#FFD27A")
-            : health.Tone == StationHealthTone.Healthy ? Ui.Brush("#79D8AF") : Ui.Brush("#9EC8E8");
-        row.Item3.BorderBrush = health.Tone == StationHealthTone.Unavailable ? Ui.Brush("#B84458")
+            : health.Tone == StationHealthTone.Good ? Ui.Brush("#79D8AF") : Ui.Brush("#9EC8E8");
+        row.Item3.BorderBrush = health.Tone == StationHealthTone.Error ? Ui.Brush("#B84458")
             : health.Tone == StationHealthTone.Warning ? Ui.Brush("#9B7422")
-            : health.Tone == StationHealthTone.Healthy ? Ui.Brush("#2D8B68") : Ui.Brush("#36546D");
+            : health.Tone == StationHealthTone.Good ? Ui.Brush("#2D8B68") : Ui.Brush("#36546D");
         // Help text carries the detail for screen readers, replacing the placeholder set when the
         // tile was built.
         AutomationProperties.SetHelpText(row.Item3, health.Detail);

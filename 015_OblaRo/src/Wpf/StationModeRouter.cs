@@ -56,3 +56,6 @@ internal static class StationModeRouter
         return 0;
     }
 }
+
+/// <summary>Which host the station runs: the WPF till or the attendant kiosk.</summary>
+internal enum StationMode { Normal, Kiosk }

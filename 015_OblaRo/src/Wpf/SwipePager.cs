@@ -223,7 +223,7 @@ internal sealed class SwipePager : Border
                                 new ProgressBar { Width = 100, Height = 5, IsIndeterminate = true,
                                     Margin = new(12) },
                                 Ui.Text("Loading images...", 13,
-                                    brush: "Muted")
+                                    resource: "Muted")
                             }
                         }
                     }

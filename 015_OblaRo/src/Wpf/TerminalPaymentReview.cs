@@ -136,3 +136,6 @@ internal static class TerminalPaymentReviewPresentation
         return $"{safe[..limit]} [truncated; original length {safe.Length}; SHA256 {hash}]";
     }
 }
+
+/// <summary>The payment terminal that took a card payment: the Jalrera (POSLink) terminal or CodePay.</summary>
+internal enum TerminalPaymentProvider { Jalrera, CodePay }

@@ -132,6 +132,13 @@ internal static class Ui
         text.SetResourceReference(TextBlock.ForegroundProperty, resource);
         return text;
     }
+    /// <summary>The bold-first form used by the hold/recall cards: aligned text in the given resource colour.</summary>
+    public static TextBlock Text(string value, bool bold, double size, TextAlignment alignment = TextAlignment.Left, string resource = "Ink")
+    {
+        var text = Text(value, size, bold, resource);
+        text.TextAlignment = alignment;
+        return text;
+    }
     public static PosGrid Grid(string rows, string columns, double gap = 0, double rowGap = -1)
         => new(rows, columns, gap, rowGap);
     public static void Put(Grid grid, UIElement control, int row = 0, int column = 0, int rowSpan = 1, int columnSpan = 1)
