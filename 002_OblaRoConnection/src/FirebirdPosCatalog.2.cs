@@ -261,7 +261,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
     /// </summary>
     private static string FingerprintEmployeeFilter(FingerprintPurpose purpose) => purpose switch
     {
-        FingerprintPurpose.Enrollment => "e.ID>0 AND e.POS=1",
+        FingerprintPurpose.SignIn => "e.ID>0 AND e.POS=1",
         FingerprintPurpose.Manager => "e.ID>0 AND e.POS=1 AND e.OCCUPATION BETWEEN 1 AND 2",
         FingerprintPurpose.TimeClock => "e.ID>0 AND e.CLOCKTIME=1",
         _ => throw new ArgumentOutOfRangeException(nameof(purpose))

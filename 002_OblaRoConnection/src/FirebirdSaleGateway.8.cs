@@ -235,7 +235,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         CommercialRegisterClose close,
         CancellationToken cancellation = default)
     {
-        // Only a register on this target, still Submitting, and closed under its own number has an
+        // Only a register on this target, still CommitStarted, and closed under its own number has an
         // uncertain closeout worth reviewing.
         if (register.Number.TargetId != TargetId ||
             close.Report.Register.Number != register.Number ||

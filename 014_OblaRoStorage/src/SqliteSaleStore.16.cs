@@ -322,16 +322,16 @@ VALUES($id,$sale,$payment,$station,$cashier,$target,$invoice,$kind,$at,$total,$t
         var operation=source.Header.EwicPayments?.SingleOrDefault(x=>x.Id==operationId) ??
             throw new SaleConflictException("The original saved eWIC review operation is missing.");
         bool create;
-        // Pending and Unknown operations are still waiting on the create phase; Captured and
-        // Failed are reviewed through their completion phase.
+        // Pending and uncertain authorizations are still waiting on the create phase; pending and
+        // uncertain payments are reviewed through their completion phase.
         switch (operation.State)
         {
             case EwicPaymentState.AuthorizationPending:
-            case EwicPaymentState.UncertainPayment:
+            case EwicPaymentState.UncertainAuthorization:
                 create=true;
                 break;
-            case EwicPaymentState.Applied:
-            case EwicPaymentState.Declined:
+            case EwicPaymentState.PaymentPending:
+            case EwicPaymentState.UncertainPayment:
                 create=false;
                 break;
             default:

@@ -156,13 +156,13 @@ public sealed partial class SqliteSaleStore :
         CommercialRecoveryRules.Validate(review, previous.SaleId, previous.Receipt.TargetId,
             previous.Receipt.Invoice, part, CommercialSaleRules.Fingerprint(previous));
         // The mapping depends on which part of the posting is under review: for the sale part, an
-        // matching review marks the posting Failed and a different one Ready; for any other
-        // part, matching means Completed and different means Failed.
+        // matching review marks the posting MainCommitted and a different one Ready; for any other
+        // part, matching means Completed and different means MainCommitted (details sent again).
         var result = part == CommercialReviewPart.Main
             ? review.Result == CommercialReviewResult.Matching
-                ? SalePostingState.Failed : SalePostingState.Ready
+                ? SalePostingState.MainCommitted : SalePostingState.Ready
             : review.Result == CommercialReviewResult.Matching
-                ? SalePostingState.Completed : SalePostingState.Failed;
+                ? SalePostingState.Completed : SalePostingState.MainCommitted;
         var next = TransitionPosting(db, tx, previous, previous.State, result);
         SaveRecovery(db, tx, review, cashier, previous.Sale.Snapshot.Header.Station);
         tx.Commit(); return next;

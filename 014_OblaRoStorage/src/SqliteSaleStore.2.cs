@@ -122,9 +122,9 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
             AccountPaymentDraft draft = ReadAccountDraft(db, tx) ?? throw new SaleConflictException("The account payment draft is missing.");
             AccountPayments.ValidateDraft(draft);
             // The draft must match the request exactly and have no terminal operation still
-            // Pending or in Recovery, otherwise the receipt could be issued for money whose
+            // Pending or Uncertain, otherwise the receipt could be issued for money whose
             // approval is unresolved.
-            if (JsonSerializer.Serialize(draft.Request) != JsonSerializer.Serialize(request) || draft.Operations.Any(x => x.State is JalreraPaymentState.Pending or JalreraPaymentState.Recovered))
+            if (JsonSerializer.Serialize(draft.Request) != JsonSerializer.Serialize(request) || draft.Operations.Any(x => x.State is JalreraPaymentState.Pending or JalreraPaymentState.Uncertain))
                 throw new SaleConflictException("Resolve the saved terminal operation before finishing this account receipt.");
             var maintenance = new StationMaintenance(request.OperationId, request.TargetId, request.Station, request.Cashier, null, null, null) { AccountPayment = request };
             CatalogQueueEnvelope queued = CatalogQueueRules.Create(client, maintenance);

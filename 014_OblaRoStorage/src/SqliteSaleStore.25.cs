@@ -78,17 +78,17 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
     {
         using var db=Open();
         string Work(ReceiptOutputChannel channel)=>Scalar(db,null,"SELECT outcome FROM commercial_paid_output_work WHERE sale_id=$id AND channel=$channel",("$id",saleId.ToString()),("$channel",(int)channel)) as string ?? "";
-        var receipt=ReadReceiptOutput(saleId,ReceiptOutputChannel.Receipt);var customer=ReadReceiptOutput(saleId,ReceiptOutputChannel.CustomerDisplay);var kitchen=ReadReceiptOutput(saleId,ReceiptOutputChannel.Kitchen);
-        string kitchenText=ReceiptOutput(customer,Work(ReceiptOutputChannel.CustomerDisplay),false);
-        // A completed customer-display job with no receipt record of its own falls back to the
+        var receipt=ReadReceiptOutput(saleId,ReceiptOutputChannel.Receipt);var customer=ReadReceiptOutput(saleId,ReceiptOutputChannel.Kitchen);var kitchen=ReadReceiptOutput(saleId,ReceiptOutputChannel.KitchenSecond);
+        string kitchenText=ReceiptOutput(customer,Work(ReceiptOutputChannel.Kitchen),false);
+        // A completed first-kitchen job with no receipt record of its own falls back to the
         // kitchen print rows for this restaurant sale's lines. This tells the cashier whether an
         // earlier send already covered them, so a second ticket is not printed.
-        if(customer==null&&Work(ReceiptOutputChannel.CustomerDisplay)=="Completed"){var posting=ReadPosting(saleId);if(posting?.Sale.Snapshot.Header.Restaurant!=null){var ids=JsonSerializer.Serialize(posting.Sale.Snapshot.Lines.Select(x=>x.LineId.ToString()));using var states=Command(db,null,"SELECT DISTINCT w.state FROM restaurant_print_work w JOIN restaurant_print_line l ON l.work_id=w.id WHERE l.station=$station AND l.line_id IN (SELECT value FROM json_each($ids))",("$station",posting.Sale.Snapshot.Header.Station),("$ids",ids));using var reader=states.ExecuteReader();var values=new List<string>();while(reader.Read())values.Add(reader.GetString(0));if(values.Count>0)kitchenText=values.Contains("Review")?"Earlier Send: output unconfirmed · Check printer":values.Any(x=>x!="Accepted")?"Earlier Send: kitchen printing pending":"Earlier Send: data accepted · No duplicate ticket";}}
+        if(customer==null&&Work(ReceiptOutputChannel.Kitchen)=="Completed"){var posting=ReadPosting(saleId);if(posting?.Sale.Snapshot.Header.Restaurant!=null){var ids=JsonSerializer.Serialize(posting.Sale.Snapshot.Lines.Select(x=>x.LineId.ToString()));using var states=Command(db,null,"SELECT DISTINCT w.state FROM restaurant_print_work w JOIN restaurant_print_line l ON l.work_id=w.id WHERE l.station=$station AND l.line_id IN (SELECT value FROM json_each($ids))",("$station",posting.Sale.Snapshot.Header.Station),("$ids",ids));using var reader=states.ExecuteReader();var values=new List<string>();while(reader.Read())values.Add(reader.GetString(0));if(values.Count>0)kitchenText=values.Contains("Review")?"Earlier Send: output unconfirmed · Check printer":values.Any(x=>x!="Accepted")?"Earlier Send: kitchen printing pending":"Earlier Send: data accepted · No duplicate ticket";}}
         string printerText=receipt!=null&&receipt.State==ReceiptOutputState.Spooled?"Output session finished · Connection closed":receipt!=null&&receipt.State==ReceiptOutputState.Started?"Connection / output unconfirmed":"No active printer connection";
         string saleText=ReceiptOutput(receipt,Work(ReceiptOutputChannel.Receipt),true);
         // The second kitchen channel is added only when it has a record or a work outcome worth
         // showing, so the status text stays short otherwise.
-        if(kitchen!=null||Work(ReceiptOutputChannel.Kitchen) is "Pending" or "Review" or "Ignored")kitchenText+=" · Kitchen 2: "+ReceiptOutput(kitchen,Work(ReceiptOutputChannel.Kitchen),false);
+        if(kitchen!=null||Work(ReceiptOutputChannel.KitchenSecond) is "Pending" or "Review" or "Ignored")kitchenText+=" · Kitchen 2: "+ReceiptOutput(kitchen,Work(ReceiptOutputChannel.KitchenSecond),false);
         return new(printerText,saleText,kitchenText);
     }
     static void RequireRestaurantArea(SqliteConnection db,SqliteTransaction? tx,int station,RestaurantArea area){

@@ -35,10 +35,10 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         public bool IsCommercialCloseQueued(Guid id) => owner.IsCommercialCloseQueued(id);
         public void ChangeCommercialCloseState(Guid id, CommercialRegisterState expected, CommercialRegisterState next)
         {
-            // Only two moves are allowed: Closing to Closing (a failed close), and Closing to Closed.
+            // Only two moves are allowed: Closing to CommitStarted, and CommitStarted to Closed.
             // Any other pair throws before the database is opened.
-            if (expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Closing)
-                if (expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Closed)
+            if (expected != CommercialRegisterState.Closing || next != CommercialRegisterState.CommitStarted)
+                if (expected != CommercialRegisterState.CommitStarted || next != CommercialRegisterState.Closed)
                     throw new ArgumentException("Invalid deferred register transition.");
             using var conn = owner.Open(); using var tx = conn.BeginTransaction();
             using var cmd = Command(conn, tx, "UPDATE commercial_deferred_close SET state=$next WHERE register_id=$id AND state=$expected",

@@ -129,7 +129,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         });
         if (clientId is not null) InsertCloseoutDelivery(db, tx, close, clientId);
         // The empty cursor is rotated only once the register is actually closed, either here or on
-        // the Opening to Closed transition.
+        // the CommitStarted to Closed transition.
         if (closeLocally) RetireCommercialCloseCursor(db, tx, register.Number.Station);
         tx.Commit(); return close;
     }
@@ -159,9 +159,9 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
     public void ChangeCommercialCloseState(Guid id, CommercialRegisterState expected,
         CommercialRegisterState next)
     {
-        // Only two moves are allowed: Closing to Open, and Open to Closed.
-        if ((expected != CommercialRegisterState.Closing || next != CommercialRegisterState.Open)
-            && (expected != CommercialRegisterState.Open || next != CommercialRegisterState.Closed))
+        // Only two moves are allowed: Closing to CommitStarted, and CommitStarted to Closed.
+        if ((expected != CommercialRegisterState.Closing || next != CommercialRegisterState.CommitStarted)
+            && (expected != CommercialRegisterState.CommitStarted || next != CommercialRegisterState.Closed))
             throw new ArgumentException("Invalid closing transition.");
         using var db = Open(); using var tx = db.BeginTransaction();
         var register = ReadCommercialRegister(db, tx, id)

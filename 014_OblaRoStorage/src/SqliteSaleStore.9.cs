@@ -237,10 +237,10 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
         if (ReadCloseoutDelivery(db, tx, close.OperationId) is not null)
             throw new SaleConflictException("SClient owns this register close.");
         var register = ReadCommercialRegister(db, tx, id) ?? throw new SaleConflictException("The register is missing.");
-        // A register that is already released is left as it is, which makes repeated calls
-        // harmless.
-        if (register.State == CommercialRegisterState.DeferredLocalDeposit) { tx.Commit(); return; }
-        if (register.State is not CommercialRegisterState.CommitStarted)
+        // A register that is already released, or that the deferred freeze already closed with its
+        // background row, is left as it is, which makes repeated calls harmless.
+        if (register.State is CommercialRegisterState.DeferredLocalDeposit or CommercialRegisterState.Closed) { tx.Commit(); return; }
+        if (register.State is not (CommercialRegisterState.Closing or CommercialRegisterState.CommitStarted))
             throw new SaleConflictException("Count and save the register close before releasing it.");
         SaveDeferredClose(db, tx, close, register.State);
         SaveCommercialRegister(db, tx, register, register with
@@ -263,7 +263,7 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
                 LEFT JOIN commercial_sale_posting p ON p.sale_id=e.event_id
                 WHERE e.register_id=d.register_id AND e.kind='sale' AND (p.state IS NULL OR p.state<>$done))
             ORDER BY d.rowid LIMIT 10
-            """, ("$target", targetId), ("$ready", (int)CommercialRegisterState.CommitStarted),
+            """, ("$target", targetId), ("$ready", (int)CommercialRegisterState.Closing),
             ("$done", (int)SalePostingState.Completed));
         using var r = c.ExecuteReader();
         var result = new List<Guid>(); while (r.Read()) result.Add(Guid.Parse(r.GetString(0)));

@@ -123,3 +123,44 @@ public sealed class DeliveryRuleTests
         Assert.Empty(store.ReadPendingCloseoutDeliveries());
     }
 }
+
+public sealed class DeferredCloseJobTests
+{
+    /// <summary>Test double of the back office: records the close and commits it.</summary>
+    private sealed class BackOffice : ICommercialCloseGateway, ICommercialPostingTransaction
+    {
+        public string TargetId => Shop.Target;
+        public List<Guid> Committed { get; } = [];
+        private Guid pending;
+        public Task<ICommercialPostingTransaction> BeginCloseAsync(CommercialRegisterClose close, CancellationToken cancellation = default)
+        { pending = close.Report.Register.Number.RegisterId; return Task.FromResult<ICommercialPostingTransaction>(this); }
+        public Task CommitAsync() { Committed.Add(pending); return Task.CompletedTask; }
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task BackgroundCloseIsPublishedOnceItsSalesArePosted()
+    {
+        using var folder = new TempFolder();
+        var station = CommercialStation.Open(folder);
+        var store = station.Store;
+        var saleId = await station.SellAsync(20m, Shop.Item(11, "MILK", 2.50m));
+        var sale = store.MarkSaleSending(saleId, Assert.Single(store.ReadPendingSaleDeliveries()).Revision);
+        store.AcknowledgeSale(new CommercialSaleAcknowledgement(sale.Envelope.Version, sale.Envelope.ClientId,
+            sale.Envelope.TargetId, saleId, sale.Envelope.PayloadHash, saleId, DateTimeOffset.UtcNow));
+
+        // The till closes the register for background delivery, as it does without a sale queue.
+        var register = station.CurrentRegister();
+        store.FreezeDeferredCommercialClose(Guid.NewGuid(), register.Number.RegisterId, register.Revision, 5, 117.75m);
+        store.ReleaseDeferredCloseLocally(register.Number.RegisterId);
+
+        // The receipt dispatcher's close pass: ready closes published over the deferred journal.
+        var backOffice = new BackOffice();
+        var id = Assert.Single(store.ReadReadyDeferredCloses(Shop.Target));
+        Assert.Equal(CommercialRegisterState.Closed,
+            await new CommercialRegisterPublisher(store.DeferredCloseJournal, backOffice).PublishAsync(id));
+        Assert.Equal([register.Number.RegisterId], backOffice.Committed);
+        Assert.Equal(CommercialRegisterState.Closed, store.DeferredCloseJournal.ReadCommercialRegister(id).State);
+        Assert.Empty(store.ReadReadyDeferredCloses(Shop.Target));
+    }
+}
