@@ -180,9 +180,10 @@ public sealed partial class SqliteSaleStore :
         var current = ReadCommercialRegister(db, tx, id)
             ?? throw new SaleConflictException("The register is missing.");
         var currentClose = ReadCommercialClose(db, tx, id);
-        // The register must still be Closing, and its saved state and close must hash the same as
-        // what the reviewer saw. Otherwise the review would apply to data nobody looked at.
-        if (previous.State != CommercialRegisterState.Closing ||
+        // The register must still be CommitStarted (the state Core's review reads), and its saved state
+        // and close must hash the same as what the reviewer saw. Otherwise the review would apply to
+        // data nobody looked at.
+        if (previous.State != CommercialRegisterState.CommitStarted ||
             CommercialRecoveryRules.CloseHash(current, currentClose) !=
             CommercialRecoveryRules.CloseHash(previous, close))
             throw new SaleConflictException("The register changed before confirming this review.");
