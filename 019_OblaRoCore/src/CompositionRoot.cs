@@ -160,8 +160,7 @@ public enum ReceiptOutputChannel
     Kitchen,
     KitchenSecond,
     CashDrawer,
-    QueueLabel,
-    CustomerDisplay
+    QueueLabel
 }
 
 public enum ReceiptOutputState

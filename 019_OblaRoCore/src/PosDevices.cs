@@ -6,7 +6,7 @@ namespace OblaRo.Core;
 public enum BluetoothPrinterPhase{Discovery,Pairing,Connection,Printing}
 public enum CustomerScreenCheckoutStage{TipSelection,CustomTip,Signature,Accepted,Cancelled}
 public enum JaltaVikMode{Server,NetworkClient,SyncServer,ReplicatedStation,SyncNetworkClient,LiquorDemo,SupermarketDemo,TobaccoDemo}
-public enum FingerprintPurpose{SignIn,Manager,TimeClock,Enrollment}
+public enum FingerprintPurpose{SignIn,Manager,TimeClock}
 public interface IBluetoothPrinterConnection:IDisposable{
 /// <summary>
 /// The write returns a count as an unsigned value.
