@@ -1,8 +1,10 @@
+#if WINDOWS
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Rfcomm;
 using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
 using OblaRo.Core;
+#endif
 
 namespace OblaRo.App;
 
@@ -11,6 +13,7 @@ internal sealed class PrinterNotSentException : IOException
     public PrinterNotSentException(string message, Exception? inner = null) : base(message, inner) { }
 }
 
+#if WINDOWS
 internal static class BluetoothReceiptDevice
 {
     // Candidate list; bounded; no permission or identity side effects.
@@ -234,3 +237,4 @@ internal static class BluetoothReceiptDevice
         }
     }
 }
+#endif

@@ -13,8 +13,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
 using Sql = Microsoft.Data.Sqlite;
 
 namespace OblaRo.App;

@@ -329,9 +329,9 @@ public sealed partial class KioskShell:UserControl,System.ComponentModel.INotify
     TipSubtitle.Text=$"Subtotal before tax: {_tipBase:$0.00}. Your choice applies to Cash or card.";
     // Preset amounts come from the pre-tax tip base. For example, a base of 25.00 shows 2.50, 3.75
     // and 4.50.
-    TipTenAmount.Text=Pos01Calculator.Numeric(_tipBase*.10m).ToString("$0.00");
-    TipFifteenAmount.Text=Pos01Calculator.Numeric(_tipBase*.15m).ToString("$0.00");
-    TipEighteenAmount.Text=Pos01Calculator.Numeric(_tipBase*.18m).ToString("$0.00");
+    TipTenAmount.Text=Pos01Calculator.Numeric(_tipBase*.10m,2).ToString("$0.00");
+    TipFifteenAmount.Text=Pos01Calculator.Numeric(_tipBase*.15m,2).ToString("$0.00");
+    TipEighteenAmount.Text=Pos01Calculator.Numeric(_tipBase*.18m,2).ToString("$0.00");
     SelectedTipText.Text=_selectedTip.ToString("$0.00");
     // Cash and card can differ in amount due. The same tip is added to each.
     PaymentCashTotal.Text=(_cashDue+_selectedTip).ToString("$0.00");
@@ -579,7 +579,7 @@ private void ShowScreensaverAfterIdle()
     {
     if(sender is not Button{Tag:string raw}||!int.TryParse(raw,out var percent))return;
     // The tag is a whole percent. For example, 15 on a 40.00 base gives a tip of 6.00.
-    _selectedTip=Pos01Calculator.Numeric(_tipBase*percent/100m);
+    _selectedTip=Pos01Calculator.Numeric(_tipBase*percent/100m,2);
     UpdateTipPresentation(Pos01Calculator.UnpaidTotals([]));
     }
 

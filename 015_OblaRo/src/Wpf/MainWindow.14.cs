@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 
@@ -868,6 +869,12 @@ sealed partial class MainWindow : Window
             ColumnHeaderHeight = 42,
             FontFamily = Ui.OriginalFont,
         };
+        void tip_column(string title, string path, double width) => list.Columns.Add(new DataGridTextColumn
+        {
+            Header = title,
+            Binding = new Binding(path),
+            Width = new DataGridLength(width, DataGridLengthUnitType.Star)
+        });
         tip_column("INVOICE", "Invoice", 1.15);
         tip_column("ACCOUNT", "Account", 1.10);
         tip_column("REFERENCE", "Reference", 1.25);
@@ -898,11 +905,72 @@ sealed partial class MainWindow : Window
         SizeChanged += (_, _) => layout();
         layout();
         // Settling is possible only when idle and when the selected row is not yet settled.
-        list.SelectionChanged += (_, _) => settle!.IsEnabled = !busy && list.SelectedItem is TipSettlementRow row && !row.Settled;
+        list.SelectionChanged += (_, _) => settle!.IsEnabled = !busy && list.SelectedItem is TipRow row && row.Source.CanSettle;
         // Closing the utility cancels this screen's loads through the linked token.
         close = ShowUtility("Tips Settlement", body, () => { closed = true; lifetime.Cancel(); },
             980, false, false, false);
         _ = Load();
+
+        // Lists the saved PREAUTHs; the row given in select is reselected when it is still listed.
+        async Task Load(Guid? select = null)
+        {
+            if (busy || closed) return;
+            busy = true;
+            settle.IsEnabled = exit.IsEnabled = list.IsEnabled = false;
+            progress.Visibility = Visibility.Visible;
+            try
+            {
+                IReadOnlyList<SavedTipAuthorization> authorizations = await _cart.ReadTipAuthorizationsAsync(lifetime.Token);
+                // A result that arrives after the view was closed is thrown away.
+                if (closed) return;
+                TipRow[] tipRows = authorizations.Select(ToTipRow).ToArray();
+                list.ItemsSource = tipRows;
+                list.SelectedItem = select is null
+                    ? tipRows.FirstOrDefault()
+                    : tipRows.FirstOrDefault(x => x.Source.OperationId == select);
+                (decimal purchase, decimal tip, decimal total) = FoxProTipAuthorization.Totals(
+                    authorizations.Select(x => new FoxProTipRow(
+                        x.Invoice, "**** " + x.LastFour, x.OriginalReference, x.OriginalAuthorization,
+                        x.Purchase, x.Tip, "", "")));
+                totals.Text = $"Purchase ${purchase:0.00}     Tip ${tip:0.00}     Total ${total:0.00}";
+                status.Text = tipRows.Length == 0
+                    ? "No PREAUTH transactions are waiting for tip settlement."
+                    : "Select a PREAUTH with no tip.";
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception exception) { if (!closed) status.Text = OblaRo.App.UserFacingMessages.Text(exception.Message); }
+            finally
+            {
+                busy = false;
+                if (!closed)
+                {
+                    list.IsEnabled = exit.IsEnabled = true;
+                    settle.IsEnabled = list.SelectedItem is TipRow row && row.Source.CanSettle;
+                    progress.Visibility = Visibility.Collapsed;
+                }
+            }
+        }
+
+        // POSTAUTH of the selected PREAUTH with the tip the cashier enters, then the list is read again.
+        async Task Settle()
+        {
+            if (busy || closed || list.SelectedItem is not TipRow { Source.CanSettle: true } row) return;
+            decimal? tip = await ReadNumber("Tip", PosNumericMode.Price, "Invoice " + row.Invoice);
+            if (tip is not > 0m || closed) return;
+            busy = true;
+            settle.IsEnabled = exit.IsEnabled = list.IsEnabled = false;
+            progress.Visibility = Visibility.Visible;
+            try
+            {
+                var result = await _cart.SettleTipAuthorizationAsync(row.Source.OperationId, tip.Value,
+                    new Progress<string>(text => { if (!closed) status.Text = text; }), lifetime.Token);
+                if (!closed) status.Text = "POSTAUTH approved · Invoice " + result.Authorization.Invoice;
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception exception) { if (!closed) status.Text = OblaRo.App.UserFacingMessages.Text(exception.Message); }
+            finally { busy = false; }
+            await Load(row.Source.OperationId);
+        }
     }
 
     /// <summary>
@@ -910,7 +978,7 @@ sealed partial class MainWindow : Window
     /// amount.
     /// </summary>
     bool HasSaleDeposit => _cart.Ready && _cart.Current.Lines.Any(line =>
-        line.Borrador == DraftState.Completed && line.Idcontdep > 0 && line.Tcontdep != 0);
+        line.Borrador == Borrador.Line && line.Idcontdep > 0 && line.Tcontdep != 0);
 
     /// <summary>
     /// The dual-price layout is active when the header carries a fee above zero.
@@ -957,15 +1025,15 @@ sealed partial class MainWindow : Window
         {
             PosGrid grid = Ui.Grid("Auto", "*,*", 18);
             StackPanel state = new(), rows = new();
-            state.Children.Add(summary_row("EBT", "EBT", 16));
-            state.Children.Add(summary_row("eWIC", "WIC", 16));
+            state.Children.Add(CreateSummaryRow("EBT", "EBT", 16));
+            state.Children.Add(CreateSummaryRow("eWIC", "WIC", 16));
             // The deposit row appears only when the sale holds a completed deposit line.
-            if (HasSaleDeposit) state.Children.Add(summary_row("Deposit", "Deposit", 16));
-            rows.Children.Add(summary_row("SubTotal", "Subtotal", 16));
-            foreach (int tax in taxes) rows.Children.Add(summary_row(TaxCaption(tax), "Tax" + tax, 16));
+            if (HasSaleDeposit) state.Children.Add(CreateSummaryRow("Deposit", "Deposit", 16));
+            rows.Children.Add(CreateSummaryRow("SubTotal", "Subtotal", 16));
+            foreach (int tax in taxes) rows.Children.Add(CreateSummaryRow(TaxCaption(tax), "Tax" + tax, 16));
             // With no configured taxes a single generic "Tax" row is shown instead.
-            if (taxes.Length == 0) rows.Children.Add(summary_row("Tax", "Tax", 16));
-            rows.Children.Add(summary_row("Discount", "Discount", 16));
+            if (taxes.Length == 0) rows.Children.Add(CreateSummaryRow("Tax", "Tax", 16));
+            rows.Children.Add(CreateSummaryRow("Discount", "Discount", 16));
             Ui.Put(grid, state, 0, 0);
             Ui.Put(grid, rows, 0, 1);
             PosGrid card = Ui.Grid("Auto,Auto", "*", 0, 8);
@@ -975,7 +1043,7 @@ sealed partial class MainWindow : Window
             balance.Margin = new(9);
             _balanceCaption = Ui.Text("Balance", 36, true, "Ink");
             Ui.Put(balance, _balanceCaption, 0, 0);
-            Ui.Put(balance, value_text("Balance", 42, true), 0, 1);
+            Ui.Put(balance, CreateSummaryValue("Balance", 42, true), 0, 1);
             Ui.Put(card, Ui.Card(balance, 9), 1, 0);
             _totalsHost.Content = Ui.Card(card, 10);
             return;
@@ -983,11 +1051,11 @@ sealed partial class MainWindow : Window
         StackPanel dual = new();
         PosGrid taxHeader = Ui.Grid("Auto", "*,1,*", 12);
         taxHeader.Margin = new(8);
-        Ui.Put(taxHeader, summary_row("EBT", "EBT", 15, true), 0, 0);
+        Ui.Put(taxHeader, CreateSummaryRow("EBT", "EBT", 15, true), 0, 0);
         Border divider = new();
         divider.SetResourceReference(Border.BackgroundProperty, "Edge");
         Ui.Put(taxHeader, divider, 0, 1);
-        Ui.Put(taxHeader, summary_row("eWIC", "WIC", 15, true), 0, 2);
+        Ui.Put(taxHeader, CreateSummaryRow("eWIC", "WIC", 15, true), 0, 2);
         dual.Children.Add(Ui.Card(taxHeader, 10));
         Grid totalRows = new() { Margin = new(0, 10, 18, 10) };
         // The columns have zero star width and so take no space. The four weighted columns share
@@ -1001,13 +1069,13 @@ sealed partial class MainWindow : Window
             label.TextAlignment = TextAlignment.Right;
             label.TextWrapping = TextWrapping.Wrap;
             label.Margin = new(7, 0, 7, 4);
-            cell(label, 0, index, 1);
+            PlaceInRows(totalRows, label, 0, index, 1);
         }
-        rows_for_original_code("Subtotal", "Subtotal", false);
-        foreach (int tax in taxes) rows_for_original_code("Tax" + tax, TaxCaption(tax), false);
-        rows_for_original_code("Discount", "Discount", false);
-        rows_for_original_code("Deposit", "Deposit", false);
-        rows_for_original_code("Balance", "Balance", true);
+        AddSummaryRow(totalRows, "Subtotal", "Subtotal", false);
+        foreach (int tax in taxes) AddSummaryRow(totalRows, "Tax" + tax, TaxCaption(tax), false);
+        AddSummaryRow(totalRows, "Discount", "Discount", false);
+        AddSummaryRow(totalRows, "Deposit", "Deposit", false);
+        AddSummaryRow(totalRows, "Balance", "Balance", true);
         Border totalsCard = Ui.Card(totalRows, 10);
         totalsCard.Margin = new(0, 6, 0, 0);
         dual.Children.Add(totalsCard);

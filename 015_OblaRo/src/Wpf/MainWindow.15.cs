@@ -120,6 +120,16 @@ internal sealed partial class MainWindow : Window
     private Grid CreateSummaryRow(string caption, string key, double size = 16, bool bold = false) { var row = Ui.Grid("Auto", "*,Auto", 6, -1); Ui.Put(row, Ui.Text(caption, size, true, "Ink"), 0, 0); Ui.Put(row, CreateSummaryValue(key, size, bold), 0, 1); return row; }
     private void PlaceInRows(Grid rows, UIElement element, int row, int column, int span = 1) { Grid.SetRow(element, row); Grid.SetColumn(element, column); Grid.SetColumnSpan(element, span); rows.Children.Add(element); }
     /// <summary>
+    /// The dual-price totals columns that AddSummaryRow fills: the value (7) and the reference (8).
+    /// </summary>
+    private enum SummaryColumn { DualCashDiscount = 7, DualRegularPrice = 8 }
+    /// <summary>
+    /// Cart source columns (BuildCartColumns) that change visual slot with dual pricing: quantity,
+    /// price, total and the tax flag, so that price and total stand under the cash-discount and
+    /// regular-price totals (slots 7 and 8) and the hidden tax flag takes the empty slot 5.
+    /// </summary>
+    private enum CartColumn { FoodStampsSwitch = 5, SecondAmount = 6, SecondTaxes = 7, DiscountSwitch = 8 }
+    /// <summary>
     /// Each call appends one Auto row. The caption spans columns 0 to 6, and the value and
     /// reference go in columns 7 and 8, so the grid needs at least 9 columns.
     /// </summary>

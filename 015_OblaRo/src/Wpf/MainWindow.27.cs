@@ -103,7 +103,7 @@ sealed partial class MainWindow : Window
         _cart.RequireEditable();
         await _cart.RequireAuthorizationAsync(PosOperation.ReturnSale);
         RequireSameSale();
-        var returning = before.Header.TransactionType != SaleTransactionType.Return;
+        var returning = before.Header.TransactionType != TransactionType.Return;
         NativeReturnMethod? method = null;
         if (returning)
         {

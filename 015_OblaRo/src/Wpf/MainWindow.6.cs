@@ -310,7 +310,7 @@ internal sealed partial class MainWindow
             {
                 var snapshot = _cart.Current;
                 var action = await ChooseLoyaltyAction(snapshot);
-                if (action == NativeLoyaltyAction.Cancel) return;
+                if (action == NativeLoyaltyAction.Close) return;
                 // The dialog awaits user input, so the sale may have changed meanwhile. Sale ID
                 // and revision are compared with the snapshot before anything is written, so a
                 // stale choice never reaches the cart.
@@ -362,6 +362,13 @@ internal sealed partial class MainWindow
         var selected = sale.Header.Loyalty;
         var applied = PosLoyalty.Redeemed(sale);
         var body = new StackPanel { Margin = new Thickness(25) };
+        // One wrapped line of the card.
+        static void T(Panel panel, string text, double size, bool bold, string resource)
+        {
+            var block = Ui.Text(text, size, bold, resource);
+            block.TextWrapping = TextWrapping.Wrap;
+            panel.Children.Add(block);
+        }
         T(body, "Point Reward", 28, true, "Ink");
         T(body, selected?.Member.Name ?? "Choose a loyalty member", 25, true, "Ink");
         if (selected != null)
@@ -383,7 +390,7 @@ internal sealed partial class MainWindow
         // after that assignment.
         Action close = () => { };
         void Close(NativeLoyaltyAction action) { answer.TrySetResult(action); close(); }
-        var find = Ui.Button(selected == null ? "Find Member" : "Change Member", () => Close(NativeLoyaltyAction.FindOrChange), "blue", null, 19);
+        var find = Ui.Button(selected == null ? "Find Member" : "Change Member", () => Close(NativeLoyaltyAction.Find), "blue", null, 19);
         find.Height = 58;
         // Once rewards are applied, the member can't be changed, removed or redeemed again.
         find.IsEnabled = applied == 0;
@@ -407,10 +414,10 @@ internal sealed partial class MainWindow
             remove.Margin = new Thickness(0, 0, 0, 18);
             body.Children.Add(remove);
         }
-        var cancel = Ui.Button("Close", () => Close(NativeLoyaltyAction.Cancel), "slate", null, 19);
+        var cancel = Ui.Button("Close", () => Close(NativeLoyaltyAction.Close), "slate", null, 19);
         cancel.Height = 55;
         body.Children.Add(cancel);
-        close = ShowEmbeddedCard(body, 600, () => answer.TrySetResult(NativeLoyaltyAction.Cancel), true, null, null);
+        close = ShowEmbeddedCard(body, 600, () => answer.TrySetResult(NativeLoyaltyAction.Close), true, null, null);
         cancel.Focus();
         return answer.Task;
     }

@@ -25,7 +25,11 @@ internal sealed partial class MainWindow
     private Border _footerChrome=null!,_checkoutNotice=new();
     private Border? _headerChrome;
     private PosGrid _rail=null!;
-    private FrameworkElement _headerActions=null!,_cartActionBar=null!,_detail=null!;
+    private FrameworkElement _headerActions=null!;
+    // The item-detail layer (BuildDetail fills it) and the selected-line quick actions (Void, Repeat, Qty, Price:
+    // one column each, MainWindow.Commercial).
+    private Grid _detail=new();
+    private PosGrid _cartActionBar=new("Auto","*,*,*,*",6,-1);
     private ContentControl _totalsHost=new();
     private Panel _cartFooter=new StackPanel(),_alaCarteActions=new StackPanel(),_dots=new StackPanel(),_categoryDots=new StackPanel();
     private Image _detailImage=new();
@@ -35,6 +39,10 @@ internal sealed partial class MainWindow
         _clockText=new(),_footerDevice=new(),_customerCaption=new(),_checkoutMessage=new(),_remoteText=new(),_supportText=new(),
         _saleModeText=new(),_syncState=new(),_detailTitle=new(),_productAlaCarteTitle=new(),_alaCartePath=new(),_sku=new(),_empty=new();
     private TextBlock? _productSearchPlaceholder,_balanceCaption;
+    // Shown beside the Photos/Text buttons while product photos are prepared (UpdateCatalogProgress).
+    private readonly ProgressBar _photoProgress=new(){IsIndeterminate=true,Height=8,Width=96,Visibility=Visibility.Hidden};
+    // The pairing session the station-pairing actions (MainWindow.23) work on.
+    private NativePairingSession? _session;
     private Button _menuHome=null!,_menuNext=null!,_menuPrevious=null!,_nextPage=null!,_previousPage=null!,_productAlaCarteKeyboard=null!,
         _checkoutAction=new(),_supportAction=new(),_photoMode=null!,_textMode=null!;
     private Button? _cartModifierButton,_detailCloseButton,_syncButton,_alaCarteBack,_repeatButton,_lastTender,_keyboardToggle;
@@ -78,7 +86,7 @@ internal sealed partial class MainWindow
     private bool _onProducts,_showPhotos,_photosLoading,_photosRestartRequested,_catalogRendered,_hasCatalogWindow,_hasMenus,_bindingCatalog,
         _bindingMenus,_prefetchDisabled,_prefetchQueued,_prefetchRunning,_productEntrancePending,_suppressSearchChanged,_focusQueued,
         _layoutQueued,_mouseDown,_detailRetainedModal;
-    private int _catalogGeneration,_catalogPage,_catalogFirstPage,_catalogPageCount=1,_catalogPageSize=16,_prefetchDirection,
+    private int _catalogGeneration,_photoFailureGeneration,_catalogPage,_catalogFirstPage,_catalogPageCount=1,_catalogPageSize=16,_prefetchDirection,
         _productEntranceRevision,_detailGeneration;
     private long _prefetchGeneration;
     private int? _selectedProductSection;
@@ -89,7 +97,7 @@ internal sealed partial class MainWindow
     private CancellationTokenSource? _catalogRequest,_photoRequest,_prefetchRequest,_detailRequest;
     private readonly SemaphoreSlim _catalogReads=new(1,1);
     private readonly Dictionary<int,ProductPageView> _preparedPageViews=new();
-    private readonly List<FrameworkElement> _productPages=new(),_menuPages=new();
+    private readonly List<PosGrid> _productPages=new(),_menuPages=new();
     private readonly HashSet<string> _unavailablePhotos=new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<int> _pressedTouches=new();
     private readonly Dictionary<string,BitmapSource> _photos=new(StringComparer.OrdinalIgnoreCase);

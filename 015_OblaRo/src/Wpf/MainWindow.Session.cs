@@ -101,6 +101,12 @@ internal sealed partial class MainWindow:Window
             Dispatch(QueueSaleFocus);
         }
     }
+    /// <summary>Runs the action on the window's thread, at once when already there.</summary>
+    private void Dispatch(Action action)
+    {
+        if(Dispatcher.CheckAccess())action();
+        else Dispatcher.Invoke(action);
+    }
     private void SetCommandInteraction()
     {
         // All input surfaces stop taking hits while a command is pending; the product area also

@@ -7,6 +7,7 @@ using System.Windows.Media;
 using OblaRo.Connection;
 using OblaRo.Core;
 using OblaRo.Storage;
+using OblaRo.App;
 
 namespace OblaRo.Wpf;
 
@@ -272,7 +273,7 @@ internal sealed partial class MainWindow
                 message.Text = list.Items.Count == 0 ? "No active customer matches this search." : "Select one active customer.";
             }
             catch (OperationCanceledException) { if (!closed) message.Text = "Search cancelled."; }
-            catch (Exception ex) when (ex is IOException or DataException or InvalidOperationException or ArgumentException or UnauthorizedAccessException) { if (!closed) message.Text = UserFacingMessages.Text(ex); }
+            catch (Exception ex) when (ex is IOException or DataException or InvalidOperationException or ArgumentException or UnauthorizedAccessException) { if (!closed) message.Text = UserFacingMessages.Text(ex.Message); }
             catch (Exception) { if (!closed) message.Text = "Customer search is unavailable."; }
             finally { busy = false; if (!closed) { search.IsEnabled = query.IsEnabled = list.IsEnabled = true; UpdateChoose(); query.Focus(); } }
         }
@@ -303,4 +304,18 @@ internal sealed partial class MainWindow
         return await answer.Task;
     }
 
+    /// <summary>
+    /// The terminal history's time stamp (yyyyMMddHHmmss) as shown on the till; any other text is
+    /// shown as the terminal sent it.
+    /// </summary>
+    private static string FormatDateTime(string value)
+        => DateTime.TryParseExact(value?.Trim(), "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
+            ? at.ToString("MM/dd/yyyy h:mm tt", CultureInfo.InvariantCulture) : value ?? "";
+
+    // Relation editor fields (MainWindow.Chrome): a blank number is zero; other text must be an
+    // invariant number, else the parse error is shown on the card.
+    private static int ParseInt(string text)
+        => string.IsNullOrWhiteSpace(text) ? 0 : int.Parse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture);
+    private static decimal ParseDecimal(string text)
+        => string.IsNullOrWhiteSpace(text) ? 0m : decimal.Parse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture);
 }

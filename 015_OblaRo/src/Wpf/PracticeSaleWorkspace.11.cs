@@ -65,7 +65,7 @@ internal sealed partial class PracticeSaleWorkspace
             bool noInterface = false;
             if (kind == TenderKind.Account)
             {
-                if (Current.Header.TransactionType != SaleTransactionType.Receipt
+                if (Current.Header.TransactionType != TransactionType.Sale
                     || Current.Header.Customer?.Id is not > 0)
                 {
                     throw new InvalidOperationException(

@@ -150,9 +150,8 @@ internal sealed partial class PracticeSaleWorkspace
                 return CartSession.EditsEnabled(line)
                     ? input(line).ContinueWith(task =>
                         task.Result is { } value
-                            ? (Func<CartSession, Task>?)(session => wholeSale
-                                ? session.SetGeneralDiscountAsync(value)
-                                : session.SetLineDiscountAsync(line, DiscountMode.Amount, value))
+                            // The keypad reads a whole percentage (PosNumericMode.Percentage, 0 to 99).
+                            ? (Func<CartSession, Task>?)(session => session.DiscountAsync(line.LineId, (int)value, wholeSale))
                             : null, TaskScheduler.Default)
                     : Task.FromResult<Func<CartSession, Task>?>(null);
             },
@@ -168,7 +167,7 @@ internal sealed partial class PracticeSaleWorkspace
             return CartSession.EditsEnabled(line)
                 ? input(line).ContinueWith(task =>
                     task.Result is { } value
-                        ? (Func<CartSession, Task>?)(session => session.ApplyCouponAsync(line, value))
+                        ? (Func<CartSession, Task>?)(session => session.CouponAsync(line.LineId, value))
                         : null, TaskScheduler.Default)
                 : Task.FromResult<Func<CartSession, Task>?>(null);
         },

@@ -28,7 +28,7 @@ internal sealed partial class PracticeSaleWorkspace
             RequireEditable();
             // Only a return with no rows yet may look up a receipt; an existing row or a plain
             // sale makes the lookup fail.
-            if (Current.Header.TransactionType != PosTransactionType.Return || Current.Lines.Count > 0)
+            if (Current.Header.TransactionType != TransactionType.Return || Current.Lines.Count > 0)
                 throw new InvalidOperationException("Start an empty return before looking up its receipt.");
             // The source is checked both before and after the remote and local reads, so a receipt
             // read while the source changed underneath is never returned.
@@ -53,6 +53,7 @@ internal sealed partial class PracticeSaleWorkspace
         finally { _gate.Release(); }
     }
     public Task AddReceiptReturnAsync(PracticeReceiptReturnView view, IReadOnlyList<int> selectedRows)
+#if false // Another version's body (SaleRevision, SelectTransactionRows, ReceiptReturnBridge, AddReturnedLinesAsync exist nowhere); the current one is in PracticeSaleWorkspace.Actions.cs.
         => Execute(async session =>
         {
             RequireUnchangedSale(view.SaleId, view.SaleRevision);
@@ -62,6 +63,9 @@ internal sealed partial class PracticeSaleWorkspace
             await session.AddReturnedLinesAsync(
                 ReceiptReturnBridge.CreateRequest(view.Receipt, requested));
         });
+#else
+        => Execute(session => AddReceiptReturnAsync(session, view, selectedRows));
+#endif
     public Task CancelReceiptReturnAsync(Guid saleId, long revision)
         => Execute(async session =>
         {
@@ -83,7 +87,7 @@ internal sealed partial class PracticeSaleWorkspace
             RequireUnchangedSale(expectedSaleId, expectedRevision);
             if (_original.Installation.PaymentVisibility.Hidden(TenderKind.Reward))
                 throw new InvalidOperationException("This payment method is hidden in Setup.");
-            if (Current.Header.TransactionType != PosTransactionType.Sale
+            if (Current.Header.TransactionType != TransactionType.Sale
                 || Current.Header.Loyalty is not { } saved
                 || _original.Catalog is not IPosLoyaltyCatalog loyalty)
             {

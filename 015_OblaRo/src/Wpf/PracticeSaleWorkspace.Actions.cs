@@ -9,7 +9,7 @@ namespace OblaRo.Wpf;
 
 sealed partial class PracticeSaleWorkspace
 {
-    async Task AddReceiptReturnAsync(CartSession session)
+    async Task AddReceiptReturnAsync(CartSession session, PracticeReceiptReturnView view, IReadOnlyList<int> selectedRows)
     {
         RequireUnchangedSale(view.SaleId, view.Revision);
         RequireEditable();

@@ -508,14 +508,14 @@ internal sealed partial class PracticeSaleWorkspace
             // The previous connection is closed before a new one is opened, so two connections
             // never share the station store.
             if (_commercial is not null) await _commercial.CloseAsync();
-            _commercial = await CommercialStationStorage.OpenExistingAsync(original, ((App)System.Windows.Application.Current).Ownership);
+            _commercial = await CommercialStationStorage.OpenExistingAsync(original, ((App)System.Windows.Application.Current).Ownership, CancellationToken.None);
             // The handlers are attached to the new connection object only, since it is replaced on
             // each initialisation.
             _commercial.OperatorNotice += message => OperatorNotice?.Invoke(message);
             _commercial.RestaurantConfigurationChanged +=
                 () => RestaurantConfigurationChanged?.Invoke();
             // A register close left unfinished must complete before a new sale session is allowed.
-            if (!await _commercial.EnsureOpenRegisterAsync())
+            if (!await _commercial.EnsureOpenRegisterAsync(CancellationToken.None))
                 throw new SaleConflictException("Finish the saved register close before opening Main.");
             _store = _commercial.Store;
             _session = _commercial.Session;
@@ -523,7 +523,7 @@ internal sealed partial class PracticeSaleWorkspace
             _recoveryRequired = true;
             // A failure to queue the remembered PINPAD address is logged and does not block login;
             // other exception types still abort initialisation.
-            try { await QueueRememberedJalreraAddressAsync(); }
+            try { await QueueRememberedJalreraAddressAsync(CancellationToken.None); }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException or ArgumentException)
             {
                 LocalRecoveryEvents.Record(

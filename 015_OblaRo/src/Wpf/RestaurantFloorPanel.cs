@@ -748,7 +748,7 @@ internal sealed class RestaurantFloorPanel : UserControl
         // A zero move clamps the new object into the floor bounds.
         item = RestaurantFloorLayout.Move(item, 0, 0, EditableHeight);
         _draft = Plan with { Objects = Plan.Objects.Append(item).ToArray() };
-        IncludeDraftContent(item.Y + RestaurantFloorLayout.ObjectMargins(item).VerticalRadius);
+        IncludeDraftContent(item.Y + RestaurantFloorLayout.ObjectMargins(item).Y);
         _selected = new Selection(item.Id, Object: true);
         Render();
     }
@@ -821,7 +821,7 @@ internal sealed class RestaurantFloorPanel : UserControl
     {
         if (_draft == null) return;
         _draft = Plan with { Objects = Plan.Objects.Select(o => o.Id == item.Id ? item : o).ToArray() };
-        IncludeDraftContent(item.Y + RestaurantFloorLayout.ObjectMargins(item).VerticalRadius);
+        IncludeDraftContent(item.Y + RestaurantFloorLayout.ObjectMargins(item).Y);
         if (render) Render();
     }
 
