@@ -22,7 +22,7 @@ sealed class CatalogItemsPage : PosModalView, IPosBarcodeReceiver
     readonly Button find,create,previous,next,close,keyboardButton; readonly Button[] tabs;
     readonly ScrollView tableViewport; readonly ContentView keyboardViewport; readonly Grid resultsStage;
     PosTextKeyboard? keyboard;
-    IReadOnlyList<CatalogItemSummary> found=[]; CatalogItemSearch mode=CatalogItemSearch.Upc;
+    IReadOnlyList<CatalogItemSummary> found=[]; CatalogItemSearch mode=CatalogItemSearch.Barcode;
     bool busy,closing,hasMore; int page; public bool Changed{get;private set;}
     /// <summary>
     /// True while saves are still waiting for synchronization, including ones that were pending
@@ -68,7 +68,7 @@ sealed class CatalogItemsPage : PosModalView, IPosBarcodeReceiver
     /// <summary>
     /// Changing the mode clears the text because each mode interprets the search differently.
     /// </summary>
-    void SelectMode(CatalogItemSearch selected){if(busy||closing||mode==selected)return;mode=selected;search.Text="";search.Placeholder=mode switch{CatalogItemSearch.Upc=>"UPC, alternate barcode or item ID",CatalogItemSearch.Description=>"Description starts with",CatalogItemSearch.Reference=>"Reference starts with",_=>"Description contains"};ClearResults();RefreshTabs();status.Text="Enter your search, then press Search.";if(!search.IsReadOnly)search.Focus();}
+    void SelectMode(CatalogItemSearch selected){if(busy||closing||mode==selected)return;mode=selected;search.Text="";search.Placeholder=mode switch{CatalogItemSearch.Barcode=>"UPC, alternate barcode or item ID",CatalogItemSearch.DescriptionStartsWith=>"Description starts with",CatalogItemSearch.ReferenceStartsWith=>"Reference starts with",_=>"Description contains"};ClearResults();RefreshTabs();status.Text="Enter your search, then press Search.";if(!search.IsReadOnly)search.Focus();}
     void RefreshTabs(){for(int index=0;index<tabs.Length;index++)CatalogItemVisuals.Tab(tabs[index],index==(int)mode);Enable();}
     /// <summary>
     /// Any edit to the search text drops the current results and resets to the first page, so
@@ -127,7 +127,7 @@ sealed class CatalogItemsPage : PosModalView, IPosBarcodeReceiver
     /// Codes longer than 16 characters or empty codes are refused. A scan always switches to the
     /// UPC mode and searches the first page. While busy, the scan is rejected rather than queued.
     /// </summary>
-    public bool ReceiveBarcode(string code){if(busy||closing||code.Length<1||code.Length>16)return false;SelectMode(CatalogItemSearch.Upc);search.Text=code;_=Find();return true;}
+    public bool ReceiveBarcode(string code){if(busy||closing||code.Length<1||code.Length>16)return false;SelectMode(CatalogItemSearch.Barcode);search.Text=code;_=Find();return true;}
     protected override void OnOpened(){search.Focus();_=Find();}
     /// <summary>
     /// Closing is set before cancelling so in-flight reads see it and skip updating the screen.

@@ -19,20 +19,22 @@ namespace OblaRo.App;
    /// Subscriptions move only when an anchor instance changes, and the queued flag merges a burst
    /// of size and load events into one layout pass.
    /// </summary>
-#if WINDOWS
    public void Refresh(){if(disposed)return;VisualElement? a=resolveAnchor(),t=resolveTopAnchor?.Invoke();if(!ReferenceEquals(a,anchor)||!ReferenceEquals(t,topAnchor)){Unsubscribe();anchor=a;topAnchor=t;if(anchor is not null){anchor.SizeChanged+=AnchorChanged;anchor.Loaded+=AnchorChanged;}if(topAnchor is not null){topAnchor.SizeChanged+=AnchorChanged;topAnchor.Loaded+=AnchorChanged;}}if(queued)return;queued=true;root.Dispatcher.Dispatch(()=>{queued=false;try{if(disposed||anchor is null||anchor.Width<=0||anchor.Height<=0)return;Rect? d=Bounds();if(d is not {Width:>0,Height:>0} bounds)return;if(applied is not Rect old||Math.Abs(old.X-bounds.X)>.5||Math.Abs(old.Y-bounds.Y)>.5||Math.Abs(old.Width-bounds.Width)>.5||Math.Abs(old.Height-bounds.Height)>.5){AbsoluteLayout.SetLayoutBounds(dialog,bounds);applied=bounds;}dialog.IsVisible=true;if(!attached){attached=true;initialization.Cancel();attach();}}catch(Exception error){if(!disposed)fail(error);}});}
-#endif
    /// <summary>
    /// Any failure to measure returns no bounds, so the pass is skipped and the next anchor event
    /// retries.
    /// </summary>
+   Rect? Bounds(){
 #if WINDOWS
-   Rect? Bounds(){if(anchor?.Handler?.PlatformView is not FrameworkElement native||root.Handler?.PlatformView is not UIElement origin||native.ActualWidth<=0||native.ActualHeight<=0)return default;try{var transform=native.TransformToVisual(origin);var point=transform.TransformPoint(new());double top=point.Y;if(resolveTopAnchor is not null){
+if(anchor?.Handler?.PlatformView is not FrameworkElement native||root.Handler?.PlatformView is not UIElement origin||native.ActualWidth<=0||native.ActualHeight<=0)return default;try{var transform=native.TransformToVisual(origin);var point=transform.TransformPoint(new());double top=point.Y;if(resolveTopAnchor is not null){
                    // Only the top edge is taken from the top anchor; the two
                    // anchors need not share an X origin.
                    if(topAnchor?.Handler?.PlatformView is not FrameworkElement topNative||topNative.ActualHeight<=0)return default;double originalTop=top;var topTransform=topNative.TransformToVisual(origin);var topPoint=topTransform.TransformPoint(new());top=Math.Min(originalTop,topPoint.Y);
-              }return dialog.ResolveDockedBounds(new Rect(point.X,top,native.ActualWidth,point.Y+native.ActualHeight-top));}catch(ArgumentException){return default;}}
+              }return dialog.ResolveDockedBounds(new Rect(point.X,top,native.ActualWidth,point.Y+native.ActualHeight-top));}catch(ArgumentException){return default;}
+#else
+   return default;
 #endif
+   }
    /// <summary>
    /// The failure is raised on the UI thread and only if placement never succeeded before disposal.
    /// </summary>

@@ -88,8 +88,8 @@ internal sealed class EmployeeClockPage : PosModalView
         var buttons = new Grid { ColumnSpacing = 10 };
         buttons.ColumnDefinitions.Add(new() { Width = GridLength.Star });
         buttons.ColumnDefinitions.Add(new() { Width = GridLength.Star });
-        clockIn = new PosButton("Clock In", "green", null, 21, () => Submit(EmployeeClockAction.ClockIn)) { HeightRequest = 64 };
-        clockOut = new PosButton("Clock Out", "blue", null, 21, () => Submit(EmployeeClockAction.ClockOut)) { HeightRequest = 64 };
+        clockIn = new PosButton("Clock In", "green", null, 21, () => Submit(EmployeeClockAction.In)) { HeightRequest = 64 };
+        clockOut = new PosButton("Clock Out", "blue", null, 21, () => Submit(EmployeeClockAction.Out)) { HeightRequest = 64 };
         buttons.Add(clockIn); buttons.Add(clockOut, 1, 0);
         layout.Add(buttons);
         cancel = new PosButton("Cancel", "slate", null, 18, () => Finish(null)) { HeightRequest = 52 };

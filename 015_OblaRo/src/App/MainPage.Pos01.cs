@@ -415,7 +415,7 @@ public sealed partial class Pos01Page : ModalHostPage {
                     if (!Current()) return;
                 }
                 catch (Exception e) {
-                    if (Current()) UiDiagnostics.Record("Cart track unavailable", e: e);
+                    if (Current()) UiDiagnostics.Record("Cart track unavailable", error: e);
                 }
             }
         }
@@ -460,7 +460,7 @@ public sealed partial class Pos01Page : ModalHostPage {
                 results.Add(KitchenRoutes.Caption(route) + ": " +
                     await SendSavedOrderKitchen(saveId, false, route));
             } catch (Exception e) {
-                UiDiagnostics.Record("Kitchen route needs attention", e: e);
+                UiDiagnostics.Record("Kitchen route needs attention", error: e);
                 results.Add(KitchenRoutes.Caption(route) +
                     " needs attention · Saved preparation preserved");
             }

@@ -756,7 +756,6 @@ public partial class MainPage : ModalHostPage
         var theme = JsonSerializer.SerializeToElement((object)loginTheme!, LoginJson);
         var values = theme.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.GetString()!);
         values["status"] = StartupWebColors.Color(status.TextColor);
-#if WINDOWS
         var state = JsonSerializer.Serialize(new
         {
             Protocol = 1,
@@ -787,18 +786,13 @@ public partial class MainPage : ModalHostPage
             Buttons = new { Slate = LoginButton("slate"), Red = LoginButton("red"), Purple = LoginButton("purple"), Green = LoginButton("green") },
             Fingerprint = fingerprintStatus.Presentation
         }, LoginJson);
-#endif
         // Skips sending when the serialized state is identical to the last one delivered, so
         // repeated property changes do not flood the page.
-#if WINDOWS
         if (state == loginLastState) return;
-#endif
         // The state is recorded as sent only after a successful send. If the web view is not ready
         // yet, the next change sends it again.
-#if WINDOWS
         try { loginWeb.SendRawMessage(state); loginLastState = state; }
         catch (InvalidOperationException) { }
-#endif
     }
     void LoginWebInitialized(object? sender, MauiControls.WebViewInitializedEventArgs e)
     {
@@ -1487,9 +1481,11 @@ public partial class MainPage : ModalHostPage
         }
     }
 
+    private bool MotionEnabled() => !AppAppearance.ReduceEffects
 #if WINDOWS
-    private bool MotionEnabled() => !AppAppearance.ReduceEffects && new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
+        && new Windows.UI.ViewManagement.UISettings().AnimationsEnabled
 #endif
+        ;
     private void StartTimers()
     {
         if (!visible) return;
@@ -1502,7 +1498,6 @@ public partial class MainPage : ModalHostPage
         }
         clockTimer.Start();
         // The native animation runs only without the web login and when system animations are on.
-#if WINDOWS
         if (loginWeb is null && MotionEnabled() && animationTimer is null)
         {
             animationTimer = Dispatcher.CreateTimer();
@@ -1510,7 +1505,6 @@ public partial class MainPage : ModalHostPage
             animationTimer.Tick += AnimationTick;
         }
         if (loginWeb is null && MotionEnabled()) { elapsed.Start(); animationTimer?.Start(); }
-#endif
         // The key and activation handlers are attached once and detached in StopTimers.
 #if WINDOWS
         if (keyboardRoot is null && root.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement platformRoot) { keyboardRoot = platformRoot; keyboardRoot.PreviewKeyDown += FormKeyPress; }

@@ -39,9 +39,7 @@ public class ModalHostPage : ContentPage
         EnsureReactModals();
         // Docked panels follow their anchors, so the placement must be recomputed whenever the
         // page resizes.
-#if WINDOWS
         layers.SizeChanged += (_, _) => dockedPlacement?.Refresh();
-#endif
         Content = layers;
     }
 
@@ -133,9 +131,7 @@ public class ModalHostPage : ContentPage
     {
         AppAppearance.EnsureContrast(view);
         scene.Content = view;
-#if WINDOWS
         dockedPlacement?.Refresh();
-#endif
     }
 
     private protected Task ShowDialogAsync(PosModalView dialog)
@@ -286,9 +282,7 @@ public class ModalHostPage : ContentPage
                 mainPanels.IsVisible = true;
                 placement = new DockedModalPlacement(mainPanels, layers, dialog, anchor, Attached, error => Close(error));
                 dockedPlacement = placement;
-#if WINDOWS
                 placement.Refresh();
-#endif
             }
             else if (anchor is null)
             {
@@ -303,9 +297,7 @@ public class ModalHostPage : ContentPage
                 placement = new DockedModalPlacement(surface, layers, dialog, anchor, Attached, Close, topAnchor);
                 dockedPlacement = placement;
                 layers.Add(overlay);
-#if WINDOWS
                 placement.Refresh();
-#endif
             }
             await finished.Task;
         }
@@ -368,9 +360,7 @@ public class ModalHostPage : ContentPage
                     var restore = previousPlacement is not null && dialogs.Any(item => ReferenceEquals(item.View, below))
                         ? previousPlacement : null;
                     dockedPlacement = restore;
-#if WINDOWS
                     Try(() => restore?.Refresh());
-#endif
                 }
                 Try(() =>
                 {

@@ -170,9 +170,7 @@ public sealed partial class Pos01Page : ModalHostPage
             StopCustomerDisplay();
             StopPosDevices();
             StopKiosk();
-#if WINDOWS
             StopReactSale();
-#endif
             alaCartePlacement?.Dispose();
             alaCartePlacement = null;
             saleShortcutLayout?.Dispose();
@@ -201,7 +199,7 @@ public sealed partial class Pos01Page : ModalHostPage
             BindKeyboard();
             StartActivityClock();
             StartCustomerDisplay();
-            await StartPosDevices(false);
+            await ConnectDevicesAsync(false);
             return;
         }
         started = true;
@@ -289,7 +287,7 @@ public sealed partial class Pos01Page : ModalHostPage
         StartPaidOutputDispatcher();
         StartActivityClock();
         StartCustomerDisplay();
-        await StartPosDevices(false);
+        await ConnectDevicesAsync(false);
         await ShowCompletedSale();
     }
 

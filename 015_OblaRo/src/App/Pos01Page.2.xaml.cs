@@ -298,7 +298,7 @@ void StartDetailDispatcher()
 if(!active || !Commercial || store == null)return;
 if(detailDispatcher == null)
 {
-detailDispatcher=new CommercialDetailDispatcher(store,commercialGateway,(name,elapsed,error)=>UiDiagnostics.Record(name,elapsed:elapsed,error:error));
+detailDispatcher=new CommercialDetailDispatcher(store,commercialGateway,(name,elapsed,error)=>UiDiagnostics.Record(name,durationMs:elapsed,error:error));
 }
 if(receiptDispatcher == null)
 {

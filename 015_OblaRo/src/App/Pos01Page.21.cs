@@ -206,9 +206,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     durationMs: Stopwatch.GetElapsedTime(salePresentationStarted).TotalMilliseconds);
                 // The hosted sale is torn down before the native scene is shown, so browser
                 // messages cannot reach a scene that is no longer presented.
-#if WINDOWS
                 StopReactSale();
-#endif
                 if (saleFallback is null) return;
                 saleFallback.InputTransparent = false;
                 ConfigureProductListImages();
@@ -218,7 +216,6 @@ public sealed partial class Pos01Page : ModalHostPage
     }
 
     /// <summary>Releases superseded hosted-sale event registrations before their presentation object is replaced.</summary>
-#if WINDOWS
     void StopReactSale()
     {
         salePreparing?.Stop();
@@ -240,25 +237,23 @@ public sealed partial class Pos01Page : ModalHostPage
             saleWeb.WebViewInitialized -= SaleWebInitialized;
             saleWeb.HandlerChanged -= SaleWebHandlerChanged;
         }
+#if WINDOWS
         if (saleBrowser is not null)
         {
-#if WINDOWS
             saleBrowser.NavigationStarting -= SaleNavigation;
             saleBrowser.NewWindowRequested -= SaleNewWindow;
-#endif
             // The photo host mapping may already be gone or the browser may be closed; both
             // outcomes are accepted during teardown.
             try { saleBrowser.ClearVirtualHostNameToFolderMapping("oblaro-photos.invalid"); } catch (InvalidOperationException) { } catch (System.Runtime.InteropServices.COMException) { }
         }
-#if WINDOWS
         if (saleWindow is not null) saleWindow.Activated -= SaleWindowActivated;
+        saleBrowser = null; saleWindow = null;
 #endif
-        saleBrowser = null; saleWindow = null; saleWeb = null; saleWebReady = saleWebPainted = saleStateQueued = false;
+        saleWeb = null; saleWebReady = saleWebPainted = saleStateQueued = false;
         salePreparing = null; saleSentLines = null;
         saleProductPhotos.Clear();
         salePhotoMappingReady = false; salePhotoRoot = null; saleOrigin = ""; salePresentationId = "";
     }
-#endif
 
     /// <summary>Recalls by a short local-sale reference or by the original commercial invoice found on the receipt.</summary>
     async Task RecallReference(string scanned)
@@ -415,7 +410,7 @@ public sealed partial class Pos01Page : ModalHostPage
             }
             cancelledSale = session.CancelSale();
             return Task.CompletedTask;
-        }, focus: false);
+        });
         // With no cancelled sale, or no store, there is nothing to print.
         if (cancelledSale is not { } saleId || store is null) return;
         // The store, the gateway and the mode are captured before the background print, so later
@@ -423,7 +418,7 @@ public sealed partial class Pos01Page : ModalHostPage
         var disk = store;
         var gateway = commercialGateway;
         bool commercial = Commercial;
-        Status("Sale cancelled · Ready for the next sale.", focus: false);
+        Status("Sale cancelled · Ready for the next sale.");
         FocusCode();
         _ = Task.Run(async () =>
         {
@@ -457,7 +452,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 }
                 try { await Task.Run(() => disk.RecordCancellationReceiptAttempt(saleId, false)); } catch (SqliteException) { }
             }
-            Status("Sale cancelled · " + printed, focus: false);
+            Status("Sale cancelled · " + printed);
             FocusCode();
         });
     }
@@ -496,7 +491,7 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         if (!await Authorize(PosOperation.CommercialRecovery)) return false;
         var recovery = new CommercialRecoveryService(store, commercialGateway);
-        Status($"Checking saved receipt {posting.Receipt.Invoice}…", focus: false);
+        Status($"Checking saved receipt {posting.Receipt.Invoice}…");
         CommercialPostingReview review;
         using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
         {
@@ -529,7 +524,7 @@ public sealed partial class Pos01Page : ModalHostPage
     async Task<CommercialRegister> ReviewCommercialClose(CommercialRegister register)
     {
         var recovery = new CommercialRecoveryService(store, commercialGateway);
-        Status("Checking saved register close…", focus: false);
+        Status("Checking saved register close…");
         CommercialPostingReview review;
         using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
         {

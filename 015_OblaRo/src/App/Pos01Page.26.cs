@@ -62,7 +62,7 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         try
         {
-            var devices = StartPosDevices();
+            var devices = serialDevices;
             // A scanner control command is sent only when SerialScannerModes reports the
             // installation as inhibited.
             if (devices == null || !SerialScannerModes.IsInhibited(posInstallation)) return;
@@ -276,7 +276,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         if (scannerChanged)
         {
-            StartPosDevices(true);
+            _ = ConnectDevicesAsync(true);
         }
         if (displayChanged)
         {
@@ -609,7 +609,7 @@ public sealed partial class Pos01Page : ModalHostPage
         await Task.Delay(350);
         foreach (var element in TenderPanelTree(dialog))
         {
-            if (element is Microsoft.Maui.View view)
+            if (element is Microsoft.Maui.Controls.View view)
             {
                 view.InvalidateMeasure();
             }
@@ -661,7 +661,7 @@ public sealed partial class Pos01Page : ModalHostPage
         await Task.Delay(350);
         foreach (var element in TenderReuseTree(dialog))
         {
-            if (element is Microsoft.Maui.View view)
+            if (element is Microsoft.Maui.Controls.View view)
             {
                 view.InvalidateMeasure();
             }

@@ -181,7 +181,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         var balanceFrameBorder=FindBorder(balance);
         // Only the six last-row keypad and payment buttons are selected, matched by caption.
-        var buttons=Descendants(rightGrid).OfType<GlossyButton>().Where(button=>button.Caption is "00" or "0" or "Enter" or "Point Reward" or "On Account" or "ORDER").ToArray();
+        var buttons=DescendantViews(rightGrid).OfType<GlossyButton>().Where(button=>button.Caption is "00" or "0" or "Enter" or "Point Reward" or "On Account" or "ORDER").ToArray();
 #if WINDOWS
         var page_=new Rect(0,0,nativeRoot.ActualWidth,nativeRoot.ActualHeight);
 #endif

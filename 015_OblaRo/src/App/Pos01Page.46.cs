@@ -279,7 +279,7 @@ public sealed partial class Pos01Page : ModalHostPage
                             break;
                         case "editModifiers":
                             var editable = KioskEditableLine(root, args);
-                            if (Commercial && !await EnsureCommercialRegister(false, autoOpen: true))
+                            if (Commercial && !await EnsureCommercialRegisterAsync(false))
                                 throw new InvalidOperationException("Ask a team member to open this register.");
                             var editableModifiers = catalog is IPosModifierCatalog editableCatalog
                                 ? await editableCatalog.LoadModifiersAsync(editable.Id, ct)
@@ -311,7 +311,7 @@ public sealed partial class Pos01Page : ModalHostPage
                         {
                         if (commercialGateway is null || store is null)
                             throw new InvalidOperationException("Cash orders require a connected store register.");
-                        if (!await EnsureCommercialRegister(false, autoOpen: true))
+                        if (!await EnsureCommercialRegisterAsync(false))
                             throw new InvalidOperationException("Ask a team member to open this register.");
                         var pendingOrder = await Task.Run(
                             () => store.ReadPendingOrderSave(stationNumber), ct);
@@ -387,7 +387,7 @@ public sealed partial class Pos01Page : ModalHostPage
                                 if (args.TryGetProperty("tipPercent", out var tipPercent)) kioskTip = SaleTips.Suggested(session.Current, tipPercent.GetInt32());
                                 else if (args.TryGetProperty("tipCents", out var tipCents)) kioskTip = tipCents.GetInt64() / 100m;
                                 SaleTips.Validate(kioskTip);
-                                if (!await EnsureCommercialRegister(false, autoOpen: true))
+                                if (!await EnsureCommercialRegisterAsync(false))
                                     throw new InvalidOperationException("Ask a team member to open this register.");
                                 await session.AssignKioskDailyNumberAsync(DateOnly.FromDateTime(DateTime.Now));
                             }

@@ -64,7 +64,8 @@ public sealed partial class Pos01Page : ModalHostPage
             // An unsupported configuration message takes priority; with no inputs the till works
             // on manual weight only.
             deviceMessage = installation.Unsupported ?? (installation.Inputs.Count == 0 ? "Manual weight" : "Connecting scanner / scale…");
-            serialDevices = new(installation, Device, DeviceMessage);
+            serialDevices = new(installation, SerialEventHandler(installation, readings, deviceWeightReadings, generation),
+                SerialStateHandler(installation, readings, deviceWeightReadings, generation));
             // The timer is created once and reused across reconnects, ticking every 200 ms.
             weightTimer ??= Dispatcher.CreateTimer();
             weightTimer.Interval = TimeSpan.FromMilliseconds(200);

@@ -116,7 +116,7 @@ public sealed partial class Pos01Page : ModalHostPage {
       decimal amount = PosCashSuggestions.ForCashPanel(due)[0];
       if (grow) {
         if (clickButtons) {
-          ((IButtonController)Descendants(Descendants(page.productListPanel.Toolbar).OfType<GlossyButton>()
+          ((IButtonController)DescendantViews(DescendantViews(page.productListPanel.Toolbar).OfType<GlossyButton>()
             .Single(x => x.Caption == "Main Screen"))
             .OfType<Microsoft.Maui.Controls.Button>()
             .Single()).SendClicked();
@@ -124,11 +124,11 @@ public sealed partial class Pos01Page : ModalHostPage {
             "Main Screen did not close the product list");
         } else page.CloseProductList();
         await Task.Delay(300);
-        var cashButton = Descendants(page.normalRight).OfType<GlossyButton>().Single(x => x.Caption == "Cash");
+        var cashButton = DescendantViews(page.normalRight).OfType<GlossyButton>().Single(x => x.Caption == "Cash");
         // The Cash button is forced enabled and its inner button focused so the dialog opens from
         // the state a cashier would be in.
         cashButton.IsEnabled = true;
-        Descendants(cashButton).OfType<Microsoft.Maui.Controls.Button>().Single().Focus();
+        DescendantViews(cashButton).OfType<Microsoft.Maui.Controls.Button>().Single().Focus();
         page.editing = true;
       }
       var cases = new List<(string Name, TenderKind Kind, decimal? Amount)>();
@@ -155,11 +155,11 @@ public sealed partial class Pos01Page : ModalHostPage {
           page.editing = false;
           GlossyButton? tenderButton = !clickButtons ? null :
             test.Kind is >= TenderKind.Cash and < TenderKind.Custom
-              ? Descendants(page.normalRight).OfType<GlossyButton>().Single(GlossyButton.Owns) : null;
+              ? DescendantViews(page.normalRight).OfType<GlossyButton>().Single(GlossyButton.Owns) : null;
           if (tenderButton is not null) {
             if (!tenderButton.IsEnabled) throw new InvalidOperationException(
               "Tender button is disabled: " + test.Name);
-            var innerButton = Descendants(tenderButton).OfType<Microsoft.Maui.Controls.Button>().Single();
+            var innerButton = DescendantViews(tenderButton).OfType<Microsoft.Maui.Controls.Button>().Single();
             innerButton.Focus();
             ((IButtonController)innerButton).SendClicked(); showing = page.IsModalShown();
           } else showing = page.CommercialTender(test.Kind, test.Kind != TenderKind.Cash ? test.Amount : null,
@@ -167,7 +167,7 @@ public sealed partial class Pos01Page : ModalHostPage {
           // This polls up to 100 times at 50 ms, about 5 seconds. If the tender task finishes
           // before any dialog loads, it fails at once instead of waiting out the timeout.
           for (int attempt = 0; attempt < 100; attempt++) {
-            opened = Descendants(page).OfType<PaymentEntryDialog>().FirstOrDefault();
+            opened = DescendantViews(page).OfType<PaymentEntryDialog>().FirstOrDefault();
             if (opened?.IsLoaded == true) break;
             if (showing.IsCompleted) throw new InvalidOperationException("Commercial tender ended before opening: " + test.Name);
             await Task.Delay(50);
@@ -182,7 +182,7 @@ public sealed partial class Pos01Page : ModalHostPage {
         }
         bool quickSelected = false;
         if (test.Kind == TenderKind.Cash && test.Amount.HasValue) {
-          var panel = Descendants(opened).OfType<CashPanelLayout>().Single();
+          var panel = DescendantViews(opened).OfType<CashPanelLayout>().Single();
           // "suggested-" is 10 characters long, so Name[10..] is the 1-based suggestion number.
           // For example, "suggested-3" clicks quick button index 2.
           int index = test.Name.StartsWith("suggested-")
@@ -191,7 +191,7 @@ public sealed partial class Pos01Page : ModalHostPage {
           if (!panel.QuickAmounts.IsVisible || panel.QuickAmountButtons.Count != 5)
             throw new InvalidOperationException(
               "Cash quick amounts did not mount inside the panel.");
-          ((IButtonController)Descendants(panel.QuickAmountButtons[index])
+          ((IButtonController)DescendantViews(panel.QuickAmountButtons[index])
             .OfType<Microsoft.Maui.Controls.Button>().Single()).SendClicked();
           // The amount box must show the full value with two invariant decimals, for example 20
           // shown as "$20.00". Picking a suggestion must neither complete the dialog nor change
@@ -213,9 +213,9 @@ public sealed partial class Pos01Page : ModalHostPage {
             (Microsoft.UI.Xaml.UIElement)((IElementHandler)page.Handler!).PlatformView!,
             folder, label + ".png");
 #endif
-        ((IButtonController)Descendants(opened.UsesTenderPanel
-          ? Descendants(opened).OfType<CashPanelLayout>().Single().Cancel
-          : Descendants(opened).OfType<PaymentDialogLayout>().Single().Cancel)
+        ((IButtonController)DescendantViews(opened.UsesTenderPanel
+          ? DescendantViews(opened).OfType<CashPanelLayout>().Single().Cancel
+          : DescendantViews(opened).OfType<PaymentDialogLayout>().Single().Cancel)
           .OfType<Microsoft.Maui.Controls.Button>().Single()).SendClicked();
         await showing.WaitAsync(TimeSpan.FromSeconds(5));
         decimal? answer = await opened.Answer;
@@ -249,7 +249,7 @@ public sealed partial class Pos01Page : ModalHostPage {
             $"{test.Item1}-width-{dimensions.Item1}-fee-{fee}");
           Task showing = await NativePreviewLifecycle.ShowModalAsync(test.Item2, () => page.ShowModal(test.Item2), test.Item1);
           await Task.Delay(300);
-          ((IButtonController)Descendants(Descendants(test.Item2).OfType<PaymentDialogLayout>().Single().Cancel)
+          ((IButtonController)DescendantViews(DescendantViews(test.Item2).OfType<PaymentDialogLayout>().Single().Cancel)
             .OfType<Microsoft.Maui.Controls.Button>().Single()).SendClicked();
           await showing.WaitAsync(TimeSpan.FromSeconds(5));
           // An answer of true here would mean the payment was accepted instead of cancelled.

@@ -92,7 +92,7 @@ namespace OblaRo.App
                         null,
                         null,
                         Overpaying);
-                    CashPanelLayout panel = Descendants(preview)
+                    CashPanelLayout panel = DescendantViews(preview)
                         .OfType<CashPanelLayout>().Single();
                     Require(
                         !panel.QuickAmounts.IsVisible
@@ -252,7 +252,7 @@ namespace OblaRo.App
                             false,
                             "before-cash");
                         Require(
-                            !Descendants(refundPage.normalRight).OfType<GlossyButton>()
+                            !DescendantViews(refundPage.normalRight).OfType<GlossyButton>()
                                 .Any(button =>
                                 button.Caption == "Exact" ||
                                 button.Caption.StartsWith(
@@ -371,7 +371,7 @@ namespace OblaRo.App
                                     label + "/" + quickIndex);
                             Require(
                                 refund.IsCashPanel &&
-                                    Descendants(refund).OfType<CashPanelLayout>().Count() == 1,
+                                    DescendantViews(refund).OfType<CashPanelLayout>().Count() == 1,
                                 "Main Cash uses the right panel " + label + "/" + quickIndex);
                             Require(
                                 refundPage.IsModalOpen &&
@@ -394,14 +394,14 @@ namespace OblaRo.App
                             if (quickIndex == 0)
                             {
                                 CashPanelLayout cashControls =
-                                    Descendants(refund).OfType<CashPanelLayout>().Single();
+                                    DescendantViews(refund).OfType<CashPanelLayout>().Single();
                                 Rect beforeCard = BoundsOf(cashControls.Card);
                                 Rect beforeKeys = BoundsOf(cashControls.Keys);
                                 // Keypad digits fill from the right in cents, so typing 1, 2, 3, 4
                                 // shows $12.34. Four Del presses later remove all four digits.
                                 foreach (char digit in "1234")
                                 {
-                                    Press(Descendants(cashControls.Keys).OfType<GlossyButton>()
+                                    Press(DescendantViews(cashControls.Keys).OfType<GlossyButton>()
                                         .Single(x => x.Caption == digit.ToString()));
                                 }
                                 Require(
@@ -433,7 +433,7 @@ namespace OblaRo.App
                                             refund) &&
                                         !refund.Answer.IsCompleted &&
                                         ReferenceEquals(
-                                            Descendants(refund).OfType<CashPanelLayout>().Single(),
+                                            DescendantViews(refund).OfType<CashPanelLayout>().Single(),
                                             cashControls) &&
                                         cashControls.Amount.Text == "$12.34",
                                         "Resize preserves the same Cash controls and entered amount " +
@@ -457,7 +457,7 @@ namespace OblaRo.App
                                 RecordCashPanelMetrics(refund, "restored-size");
                                 for (int deleteIndex = 0; deleteIndex < 4; deleteIndex++)
                                 {
-                                    Press(Descendants(cashControls.Keys).OfType<GlossyButton>()
+                                    Press(DescendantViews(cashControls.Keys).OfType<GlossyButton>()
                                         .Single(button => button.Caption == "Del"));
                                 }
                                 await SettleWindow(refundPage);
@@ -472,7 +472,7 @@ namespace OblaRo.App
                                 AssertCashPanelGeometry(cashControls, beforeCard, beforeKeys, "delete");
                             }
                             Grid rootBeforeStaleCache = refundPage.root;
-                            Press(Descendants(refund).OfType<CashPanelLayout>().Single().Cancel);
+                            Press(DescendantViews(refund).OfType<CashPanelLayout>().Single().Cancel);
                             await WaitForState(
                                 () => refund.Answer.IsCompleted,
                                 "Cash cancellation");
@@ -519,7 +519,7 @@ namespace OblaRo.App
                             await SaveScreenshot(label + "/cash-panel-quick-" + quickIndex);
                             PaymentEntryDialog refund = await ShowCashPanel();
                             CashPanelLayout cashControls =
-                                Descendants(refund).OfType<CashPanelLayout>().Single();
+                                DescendantViews(refund).OfType<CashPanelLayout>().Single();
                             decimal due = DualPricing.Due(
                                 refundSale,
                                 TenderKind.Cash);
@@ -570,7 +570,7 @@ namespace OblaRo.App
                                     label + "/" + quickIndex);
                             if (quickIndex == 0)
                             {
-                                Press(Descendants(cashControls.Keys).OfType<GlossyButton>()
+                                Press(DescendantViews(cashControls.Keys).OfType<GlossyButton>()
                                     .Single(button => button.Caption == "1"));
                                 // One key after a preset starts a new amount instead of appending
                                 // to the preset's digits. That is why "1" gives $0.01.
@@ -583,7 +583,7 @@ namespace OblaRo.App
                                 // Del clears a whole preset rather than one digit, and the last
                                 // press below leaves a preset selected before cancelling.
                                 Press(cashControls.QuickAmountButtons[0]);
-                                Press(Descendants(cashControls.Keys).OfType<GlossyButton>()
+                                Press(DescendantViews(cashControls.Keys).OfType<GlossyButton>()
                                     .Single(button => button.Caption == "Del"));
                                 Require(
                                     string.IsNullOrEmpty(cashControls.Amount.Text) &&
@@ -621,15 +621,15 @@ namespace OblaRo.App
 
                             // The Check tender must open the same integrated panel, holding one
                             // cash layout, and cancel through its own cancel button.
-                            Press(Descendants(refundPage.normalRight).OfType<GlossyButton>()
+                            Press(DescendantViews(refundPage.normalRight).OfType<GlossyButton>()
                             .Single(x => x.Caption == "Check"));
                         PaymentEntryDialog surcharged =
                             await WaitForTenderPanel();
                         Require(
                             surcharged.UsesTenderPanel &&
-                                Descendants(surcharged).OfType<CashPanelLayout>().Count() == 1,
+                                DescendantViews(surcharged).OfType<CashPanelLayout>().Count() == 1,
                             "Check uses the integrated tender panel " + label);
-                        Press(Descendants(surcharged).OfType<PaymentDialogLayout>()
+                        Press(DescendantViews(surcharged).OfType<PaymentDialogLayout>()
                             .Single()
                             .Cancel);
                         await WaitForState(
@@ -715,7 +715,7 @@ namespace OblaRo.App
                             refundPage,
                             false,
                             "rejected-payment-message");
-                        Press(Descendants(refundPage.ActiveDialog!).OfType<Button>()
+                        Press(DescendantViews(refundPage.ActiveDialog!).OfType<Button>()
                             .Single(x =>
                             SemanticProperties.GetDescription(x) == "OK"));
                         // OK is pressed before this wait, so the payment task can finish. Waiting
@@ -791,7 +791,7 @@ namespace OblaRo.App
                             await SettleWindow(refundPage);
                             RecordCashPanelMetrics(paymentHistory, "previous-payment");
                             CashPanelLayout historyControls =
-                                Descendants(paymentHistory).OfType<CashPanelLayout>()
+                                DescendantViews(paymentHistory).OfType<CashPanelLayout>()
                                     .Single();
                             // The expected history is built from the saved tenders as description
                             // and amount pairs in order. The extra comparison pins it to exactly
@@ -808,7 +808,7 @@ namespace OblaRo.App
                                     })];
                             Require(
                                 historyControls.PaymentHistory.IsVisible &&
-                                    Descendants(historyControls.PaymentHistory).OfType<Label>()
+                                    DescendantViews(historyControls.PaymentHistory).OfType<Label>()
                                         .Select(x => x.Text)
                                         .SequenceEqual(expectedHistory) &&
                                     expectedHistory.SequenceEqual(new[] { "Cash", "$10.00" }),

@@ -37,7 +37,7 @@ public sealed partial class Pos01Page
 		{
 			// An output already recorded for this posting is never sent again; an ambiguous one is
 			// only logged for review.
-			var state = await Task.Run(() => OblaRo.Wpf.ReceiptOutputs.Create(posting, null, false, false, null, false, false));
+			var state = await Task.Run(() => OblaRo.Core.ReceiptOutputs.Create(posting, null, false, false, null, false, false));
 			if (state is not null)
 				return
 				state.State == ReceiptOutputState.Started
@@ -56,7 +56,7 @@ public sealed partial class Pos01Page
 			// this output.
 			if (!await Task.Run(() => disk.ClaimProductionCandidateReceiptOutput(plan)))
 			{
-				var existing = await Task.Run(() => OblaRo.Wpf.ReceiptOutputs.Create(posting, null, false, false, null, false, false));
+				var existing = await Task.Run(() => OblaRo.Core.ReceiptOutputs.Create(posting, null, false, false, null, false, false));
 				if (existing is null) throw new InvalidOperationException("The kitchen output claim could not be verified.");
 				return existing.State == ReceiptOutputState.Started
 					? RecordPaidSaleEvent(posting, KitchenRoutes.Caption(route), new InvalidOperationException("An existing kitchen output claim remains unconfirmed; no additional command was sent."), "Review", disk) ? "Review" : "Pending"

@@ -38,6 +38,38 @@ public sealed partial class Pos01Page : ModalHostPage
         Dispatcher.Dispatch(() => ApplySerialState(installation, generation, input, ready, message));
     };
 
+    Action<PosSerialInput, PosSerialEvent> SerialEventHandler(PosSerialInstallation installation, PosSerialWeightMailbox readings,
+        Dictionary<string, PosSerialWeightMailbox> healthReadings, int generation) => (input, data) =>
+    {
+        DateTimeOffset receivedAt = DateTimeOffset.UtcNow;
+        // The scale generation is read on the serial thread at receipt, so weight handling can
+        // tell readings taken before a later generation change.
+        int scopeGeneration = Volatile.Read(ref scaleInputGeneration);
+        AgeVerificationPage? ageDialog = data.IsIdentification ? Volatile.Read(ref liveAgeDialog) : null;
+        // Identification scans are meaningful only while an age dialog is open.
+        if (data.IsIdentification && ageDialog == null) return;
+        if (!data.IsIdentification) Volatile.Read(ref serialProbeObserver)?.Invoke(input, data);
+        if (data.Kind != PosSerialEventKind.Barcode)
+        {
+            // Weight events bypass the dispatch queue. The shared readings are owned, as in
+            // SerialStateHandler, by a dedicated scale, or by a scanner-scale when there is none.
+            ReceiveDeviceWeight(readings, healthReadings[input.Port.PortName], data, receivedAt, generation,
+                input.Role == PosSerialRole.Scale || input.Role == PosSerialRole.ScannerScale
+                    && !installation.Inputs.Any(x => x.Role == PosSerialRole.Scale), scopeGeneration);
+            return;
+        }
+        // At most 32 scanner dispatches wait on the UI thread; an over-limit scan is dropped and
+        // only sets the overflow flag. ApplySerialEvent releases each accepted slot.
+        if (Interlocked.Increment(ref pendingSerialDispatches) > 32)
+        {
+            Interlocked.Decrement(ref pendingSerialDispatches);
+            Interlocked.Exchange(ref serialDispatchOverflow, 1);
+            return;
+        }
+        if (!Dispatcher.Dispatch(() => ApplySerialEvent(generation, receivedAt, data, ageDialog)))
+            Interlocked.Decrement(ref pendingSerialDispatches);
+    };
+
     void ApplySerialState(PosSerialInstallation installation, int generation, PosSerialInput input, bool ready, string message)
     {
         // Events from an earlier device setup carry an older generation and are ignored. This
@@ -86,9 +118,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 if (ReferenceEquals(Volatile.Read(ref liveAgeDialog), ageDialog))
                 {
                     RecordActivity();
-#if WINDOWS
                     ageDialog?.ReceiveBarcode(data.Barcode);
-#endif
                 }
             }
             else

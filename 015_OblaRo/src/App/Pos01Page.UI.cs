@@ -333,7 +333,7 @@ public sealed partial class Pos01Page
         RestoreCartViewport(cartOffsetY);
         // Set only at the end, so a root is published only when every step has completed.
         preparedMainRoot = root;
-        UiDiagnostics.Record("Main controls prepared",gapMs:System.Diagnostics.Stopwatch
+        UiDiagnostics.Record("Main controls prepared",durationMs:System.Diagnostics.Stopwatch
             .GetElapsedTime(stageStopwatch).TotalMilliseconds);
     }
 

@@ -513,7 +513,7 @@ public sealed partial class Pos01Page : ModalHostPage
                         {
                             code = product.Barcode,
                             name = product.Name,
-                            price = product.Price,
+                            price = product.Presentation(0).Price,
                             cost = product.Cost,
                             category = product.Category,
                             punchCredits = product.PunchCredits,
@@ -545,19 +545,9 @@ public sealed partial class Pos01Page : ModalHostPage
                             requestCancel.Token);
                         RequireKioskExtraPrices(counts, modifierPrices);
                     }
-                    OblaRo.Core.DetailLine line = new()
-                    {
-                        CodigoBarras = item.Barcode,
-                        Descripcion = item.Name,
-                        Precio = item.Price,
-                        Costo = item.Cost,
-                        Impuesto0 = item.Tax0,
-                        Impuesto1 = item.Tax1,
-                        Impuesto2 = item.Tax2,
-                        PunchCredits = item.PunchCredits,
-                        Cantidad = quantity,
-                        DepartmentId = item.Category
-                    };
+                    // The kiosk sells at the item's first presentation (no station price level).
+                    var kioskPresentation = item.Presentation(0);
+                    OblaRo.Core.DetailLine line = item.Line(quantity, kioskPresentation.Price, kioskPresentation);
                     if (counts?.Values.Any(value => value != 1) == true)
                         modifierCatalog = await catalog.LoadModifiersAsync(
                             posInstallation.IncrementPercent, requestCancel.Token);
@@ -580,17 +570,7 @@ public sealed partial class Pos01Page : ModalHostPage
                             chosen, modifierPrices,
                             request.GetProperty("oneOfEach").GetBoolean());
                     }
-                    OblaRo.Core.DetailLine extraLine = new()
-                    {
-                        CodigoBarras = item.Barcode,
-                        Descripcion = item.Name,
-                        Precio = item.Price,
-                        Costo = item.Cost,
-                        Impuesto0 = item.Tax0,
-                        Impuesto1 = item.Tax1,
-                        Impuesto2 = item.Tax2,
-                        Cantidad = quantity
-                    };
+                    OblaRo.Core.DetailLine extraLine = item.Line(quantity, kioskPresentation.Price, kioskPresentation);
                     extraLine = OblaRo.Core.DetailLines.ApplyLadder(extraLine,
                         surcharge: false);
                     OblaRo.Core.PosModifierResult modifierResult = modifierCatalog == null
@@ -658,14 +638,14 @@ public sealed partial class Pos01Page : ModalHostPage
                         current.Lines.SingleOrDefault(value => value.LineId == lineId && value.Borrador == 0 &&
                         value.ModifierParentId == Guid.Empty) is { } found ? found :
                         throw new InvalidOperationException("This item is no longer in the order.");
-                    OblaRo.Core.PosProduct? parent = await catalog.FindAsync(line.CodigoBarras,
+                    OblaRo.Core.PosProduct? parent = await catalog.FindAsync(line.Barcode,
                         posInstallation, requestCancel.Token);
                     if (parent == null || !KioskProductAllowed(parent))
                         throw new InvalidOperationException("This item is unavailable at the kiosk.");
                     OblaRo.Core.PosModifierCatalog modifierCatalog = await catalog.LoadModifiersAsync(
                         posInstallation.IncrementPercent, requestCancel.Token);
                     var options = OblaRo.Core.PosModifiers.EditOptions(modifierCatalog, current,
-                        line, line.Impuesto0 > 0 && line.Impuesto1 <= 0 && line.Impuesto2 <= 0);
+                        line, line.Tax1 > 0 && line.Tax2 <= 0 && line.Tax3 <= 0);
                     IReadOnlyDictionary<string, decimal>? options2 = null;
                     if (OblaRo.Core.DetailLines.AlaCarteSet(line))
                     {
@@ -749,10 +729,10 @@ public sealed partial class Pos01Page : ModalHostPage
                         value.LineId == request.GetProperty("id").GetGuid() && value.Borrador == 0 &&
                         value.ModifierParentId == Guid.Empty) ??
                         throw new InvalidOperationException("This item is no longer in the order.");
-                    if (line.CodigoBarras != request.GetProperty("productCode").GetString())
+                    if (line.Barcode != request.GetProperty("productCode").GetString())
                         throw new OblaRo.Core.SaleConflictException(
                             "This item changed. Review it before changing options.");
-                    OblaRo.Core.PosProduct? parent = await catalog.FindAsync(line.CodigoBarras,
+                    OblaRo.Core.PosProduct? parent = await catalog.FindAsync(line.Barcode,
                         posInstallation, requestCancel.Token);
                     if (parent == null || !KioskProductAllowed(parent))
                         throw new InvalidOperationException("This item is unavailable at the kiosk.");
@@ -911,18 +891,9 @@ public sealed partial class Pos01Page : ModalHostPage
                         ElloModifiers.OneOfEachProperty).GetBoolean();
                     OblaRo.Core.PosModifiers.Validate(modifierCatalog, product.Barcode,
                         chosen, oneOfEach: oneOfEach);
-                    var kioskProduct = new OblaRo.Core.PosProduct(product.Barcode,
-                        product.Name, product.DepartmentName, product.Price, product.Cost,
-                        product.Tax0, product.Tax1, product.Tax2, product.PunchCredits,
-                        product.StockMinimum, product.StockMaximum,
-                        product.PermissionCategory, product.Category, product.MinimumAge);
-                    var kioskLine = new OblaRo.Core.DetailLine
-                    {
-                        CodigoBarras = product.Barcode, Descripcion = product.Name,
-                        Precio = product.Price, Costo = product.Cost,
-                        Impuesto0 = product.Tax0, Impuesto1 = product.Tax1, Impuesto2 = product.Tax2,
-                        PunchCredits = product.PunchCredits, Cantidad = quantity
-                    };
+                    var kioskProduct = product;
+                    var kioskPresentation = product.Presentation(0);
+                    var kioskLine = product.Line(quantity, kioskPresentation.Price, kioskPresentation);
                     IReadOnlyDictionary<string, decimal>? modifierPrices = null;
                     if (counts.Values.Any(value => value > 1))
                     {

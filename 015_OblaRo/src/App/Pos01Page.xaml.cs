@@ -806,8 +806,8 @@ public sealed partial class Pos01Page : ModalHostPage
         FocusCode();
         try
         {
-            var list = await (catalog is null ? Task.FromResult(posInstallation!.ProductLists.First(x => x.Id == menu.ProductList))
-                : Task.Run(() => catalog.GetProductListAsync(menu.ProductList)));
+            var list = await (catalog is null ? Task.FromResult(posInstallation!.ProductLists.First(x => x.Id == menu.List))
+                : Task.Run(() => catalog.GetProductListAsync(menu.List)));
             // A non-folder menu whose list hides products acts as a modifier. It applies to the
             // selected line, with the list discount truncated to an integer.
             if (!menu.IsFolder && !list.ShowProducts)
@@ -828,8 +828,8 @@ public sealed partial class Pos01Page : ModalHostPage
             if (menu.IsFolder)
             {
                 // A folder becomes the new menu parent, shown from its first page.
-                var children = await Task.Run(() => catalog!.GetMenusAsync(menu.MenuId));
-                menuParent = menu.MenuId;
+                var children = await Task.Run(() => catalog!.GetMenusAsync(menu.Id));
+                menuParent = menu.Id;
                 menuItems = children;
                 categoryPage = 0;
             }
@@ -838,7 +838,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // The a la carte path is used when an entry is pending or the menu has an active a
                 // la carte child folder.
                 if (alaCarte.Selected is not null || (posInstallation?.Menu?.Any(x =>
-                    x.AlaCarteFolder && x.Parent == menu.MenuId && x.Active) ?? false))
+                    x.AlaCarteFolder && x.Parent == menu.Id && x.Active) ?? false))
                 {
                     if (alaCarte.Selected is null)
                     {
@@ -846,14 +846,14 @@ public sealed partial class Pos01Page : ModalHostPage
                             selectedLine is null
                                 ? "Select a departmental item, or search before entering its additional keypad."
                                 : "Select/search the item to receive this department code, or browse its saved codes.",
-                            posInstallation?.Menu?.Where(x => !x.IsFolder && x.Parent == menu.MenuId &&
+                            posInstallation?.Menu?.Where(x => !x.IsFolder && x.Parent == menu.Id &&
                             (!x.AlaCarteFolder || x.Active)).Select(x => x.Id) ?? Array.Empty<int>());
                         await ShowModalAsync(choice);
                         var toggle = await choice.Answer;
                         if (toggle?.Value is DepartmentAccessChoice access && access.Choice ==
                             DepartmentAccessChoices.Browse && selectedLine is not null)
                         {
-                            var selector = new DepartmentSelectionPage(menu.MenuId.ToString(),
+                            var selector = new DepartmentSelectionPage(menu.Id.ToString(),
                                 new Dictionary<string, string>(), access.SelectedMenuIds,
                                 (reference, cancellation) => Task.Run(() => catalog!.GetMenusAsync(reference.Menu is null
                                     ? posInstallation?.Root ?? 0 : int.Parse(reference.Menu), cancellation), cancellation),
@@ -872,7 +872,7 @@ public sealed partial class Pos01Page : ModalHostPage
                         if (toggle?.Value is not DepartmentAccessChoice enter || enter.Choice !=
                             DepartmentAccessChoices.EnterProducts)
                             return;
-                        var capture = Task.Run(() => catalog!.GetProductsAsync(menu.ProductList));
+                        var capture = Task.Run(() => catalog!.GetProductsAsync(menu.List));
                         var request = new AlaCarteEntryRequest(this, menu.Name,
                             await capture, CalculatorLayout.Standard, 0.5d, null,
                             () => store?.ReadOptionsAsync() ?? Task.FromResult(
@@ -902,7 +902,7 @@ public sealed partial class Pos01Page : ModalHostPage
                                  " Select a compatible item, or clear the pending additional code before changing departments."));
                         return;
                     }
-                    var window = new AlaCarteMenuWindow(menu.Name, menu.ProductList, productListState, alaCarte, catalog,
+                    var window = new AlaCarteMenuWindow(menu.Name, menu.List, productListState, alaCarte, catalog,
                         (cart, publishedCode, code, unitValue) => cart.IncludeAsync(cart.Current.Lines.Last().LineId,
                             walkPath: unitValue == 0 ? code + "99999" : publishedCode + code,
                             description: code + " - " + AlaCartePresentation.DescriptionText(unitValue),

@@ -182,7 +182,7 @@ internal sealed class PosTextKeyboard : VerticalStackLayout
     {
         var column = row.ColumnDefinitions.Count;
         row.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(width, GridUnitType.Star)));
-        var key = new PosButton(text, tone, fontSize: KeySize(text), action: action);
+        var key = new PosButton(text, tone, fontSize: KeySize(text), clicked: action);
         key.FitContentHeight(rowHeight);
         row.Add(key, column, 0);
     }

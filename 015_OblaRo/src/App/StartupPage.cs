@@ -254,9 +254,11 @@ public sealed class StartupPage : ContentPage
         // Device checks get the shared check budget plus 350 ms of grace, after which they are
         // cancelled even if the page is still showing.
         checks.CancelAfter(StartupDeviceHealth.CheckDuration + TimeSpan.FromMilliseconds(350));
-#if WINDOWS
         var animate = !AppAppearance.ReduceEffects
-            && new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
+#if WINDOWS
+            && new Windows.UI.ViewManagement.UISettings().AnimationsEnabled
+#endif
+            ;
         if (animate)
         {
             elapsed.Start();
@@ -267,7 +269,6 @@ public sealed class StartupPage : ContentPage
             animationTimer.Start();
         }
         activity.IsRunning = animate;
-#endif
         sky?.Invalidate();
         // The splash stays up at least this long unless the operator continues earlier or the
         // preparation work ends first.

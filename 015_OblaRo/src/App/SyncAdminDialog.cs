@@ -29,15 +29,15 @@ internal sealed class SyncAdminDialog : PosModalView
         list.Add(PosTheme.Text("COMPUTERS",16,"#77D1F1",true));list.Add(clientRows);list.Add(PosTheme.Text("EVENTS · XML / TABLE / FIELD",16,"#77D1F1",true));list.Add(eventRows);
         ScrollView sv=new(){Content=list};g.Add(sv,0,4);
         Grid footer=new(){ColumnSpacing=8};footer.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(120)));footer.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));footer.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(120)));
-        previous=new PosButton("Previous","slate",fontSize:16,action:()=>{page--;Refresh();});
-        next=new PosButton("Next","slate",fontSize:16,action:()=>{page++;Refresh();});
+        previous=new PosButton("Previous","slate",fontSize:16,clicked:()=>{page--;Refresh();});
+        next=new PosButton("Next","slate",fontSize:16,clicked:()=>{page++;Refresh();});
         paging.HorizontalTextAlignment=TextAlignment.Center;paging.VerticalTextAlignment=TextAlignment.Center;footer.Add(previous);footer.Add(paging,1,0);footer.Add(next,2,0);g.Add(footer,0,5);
         Grid bottom=new(){ColumnSpacing=7};for(int i=0;i<6;i++)bottom.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-        bottom.Add(new PosButton("Z-OUT queue","blue",icon:"receipt",fontSize:16,action:()=>ShowChildDialogAsync(new SyncCloseoutQueueDialog(controls))));
-        bottom.Add(new PosButton("Sales queue","blue",icon:"receipt",fontSize:16,action:()=>ShowChildDialogAsync(new SyncSaleQueueDialog(controls))),1,0);
+        bottom.Add(new PosButton("Z-OUT queue","blue",icon:"receipt",fontSize:16,clicked:()=>ShowChildDialogAsync(new SyncCloseoutQueueDialog(controls))));
+        bottom.Add(new PosButton("Sales queue","blue",icon:"receipt",fontSize:16,clicked:()=>ShowChildDialogAsync(new SyncSaleQueueDialog(controls))),1,0);
         bottom.Add(new PosButton("History / Debug","slate","search",16,()=>ShowChildDialogAsync(new SyncDebugDialog())),2,0);
-        if(controls)bottom.Add(new PosButton("Queue setup","gold",fontSize:16,action:()=>ShowChildDialogAsync(new SyncQueueSetupDialog())),3,0);
-        bottom.Add(new PosButton("Refresh","slate","refresh",16,Refresh),4,0);bottom.Add(new PosButton("Close","red",fontSize:17,action:()=>DismissAsync()),5,0);
+        if(controls)bottom.Add(new PosButton("Queue setup","gold",fontSize:16,clicked:()=>ShowChildDialogAsync(new SyncQueueSetupDialog())),3,0);
+        bottom.Add(new PosButton("Refresh","slate","refresh",16,Refresh),4,0);bottom.Add(new PosButton("Close","red",fontSize:17,clicked:()=>DismissAsync()),5,0);
         // Typing in the search box returns to the first page before the list is rebuilt.
         g.Add(bottom,0,6);find.TextChanged+=(_,_)=>{page=0;Refresh();};SetCard(g,1100,780);
     }

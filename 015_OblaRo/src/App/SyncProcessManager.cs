@@ -117,7 +117,7 @@ internal sealed class SyncQueueSetupDialog : PosModalView {
         content.Add(status);
         content.Add(PosTheme.Text("Approve once on the server. Automatic reconnection preserves the approved identity and queued operations. Missing ordinary fields are reported in history and do not hold the queue; connection failures stay queued.", 14, "#A8C6DB"));
         panel.Add(new Microsoft.Maui.Controls.ScrollView { Content = content }, 0, 1);
-        panel.Add(new PosButton("Close", "red", fontSize: 18, onClick: () => { if (!busy) DismissAsync(); }), 0, 2);
+        panel.Add(new PosButton("Close", "red", fontSize: 18, clicked: () => { if (!busy) DismissAsync(); }), 0, 2);
         SetCard(panel, 840, 730);
     }
 
@@ -173,7 +173,7 @@ internal sealed class SyncQueueSetupDialog : PosModalView {
     }
 
     private void Add(string caption, Func<Task> action) => actions.Add(new PosButton(caption, "blue", fontSize: 17,
-        onClick: () => { _ = Run(action); }));
+        clicked: () => { _ = Run(action); }));
 
     /// <summary>
     /// Runs one action at a time. A click while busy or after closing is ignored, and the buttons
