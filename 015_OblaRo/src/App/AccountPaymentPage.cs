@@ -170,8 +170,8 @@ sealed class AccountPaymentPage : PosModalView
         // aligned with the scrolled rows below it.
         Grid grid = new() { Padding = new(6, 8, 6 + (header ? 24 : 0), 8), ColumnSpacing = 7 };
         grid.ColumnDefinitions.Add(new(40));
-        grid.ColumnDefinitions.Add(new(1.3, GridUnitType.Star));
-        grid.ColumnDefinitions.Add(new(1.1, GridUnitType.Star));
+        grid.ColumnDefinitions.Add(new(new GridLength(1.3, GridUnitType.Star)));
+        grid.ColumnDefinitions.Add(new(new GridLength(1.1, GridUnitType.Star)));
         grid.ColumnDefinitions.Add(new(GridLength.Star));
         grid.ColumnDefinitions.Add(new(GridLength.Star));
         grid.ColumnDefinitions.Add(new(GridLength.Star));

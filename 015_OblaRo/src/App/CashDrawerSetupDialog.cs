@@ -7,7 +7,7 @@ internal sealed class CashDrawerSetupDialog : PosModalView
     private readonly Func<CashDrawerClient> create;
     private readonly PosButton closedButton, openButton;
     private readonly Label status = PosTheme.Text("Connect a drawer to verify its sensor.", 18);
-    private readonly Label feedback = PosTheme.Text();
+    private readonly Label feedback = PosTheme.Text("");
     private CashDrawerClient? client;
     private OblaRo.Core.CashDrawerSignal? closedSignal;
     private IDispatcherTimer? timer;

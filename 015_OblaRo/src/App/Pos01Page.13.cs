@@ -44,10 +44,10 @@ public sealed partial class Pos01Page : ModalHostPage
             ColumnDefinitions = new ColumnDefinitionCollection([.. CartColumnWidths().Select(width => new ColumnDefinition(new GridLength(width)))])
         };
         grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        var cashHeader = L("TOTAL CASH", 13, isBold: true); cashHeader.HorizontalTextAlignment = TextAlignment.End;
+        var cashHeader = L("TOTAL CASH", 13, bold: true); cashHeader.HorizontalTextAlignment = TextAlignment.End;
         cashHeader.Margin = new Thickness(7 * factor, 0);
         grid.Add(cashHeader, 7, 0);
-        var creditHeader = L("TOTAL CREDIT", 13, isBold: true); creditHeader.HorizontalTextAlignment = TextAlignment.End;
+        var creditHeader = L("TOTAL CREDIT", 13, bold: true); creditHeader.HorizontalTextAlignment = TextAlignment.End;
         creditHeader.Margin = new Thickness(7 * factor, 0);
         grid.Add(creditHeader, 8, 0);
         cashHeader.LineBreakMode = creditHeader.LineBreakMode = LineBreakMode.NoWrap;

@@ -102,7 +102,7 @@ public sealed partial class Pos01Page : ModalHostPage
         editing = true;
         try
         {
-            NamedOrderRules.RequireSale(session.Current);
+            NamedOrderRules.RequireSale(session.Current, false);
             // A sale that already belongs to a local order is saved straight back to it without
             // showing the list.
             if (session.Current.Header.Order is not null)

@@ -115,7 +115,7 @@ public sealed partial class Pos01Page : ModalHostPage
             amount = seed.FixedOpeningCash;
             if (changeOpening)
             {
-                var dialog = new NumericEntryDialog("Cash in the drawer before sales · Enter 0 for an empty drawer", 0m, PosNumericMode.Price, allowEmpty: false, 0m, "Starting Cash Amount", showsEndShift: false, 9999999.99m);
+                var dialog = new NumericEntryDialog("Cash in the drawer before sales · Enter 0 for an empty drawer", 0m, PosNumericMode.Price, false, 0m, "Starting Cash Amount", false, 9999999.99m);
                 await ShowDialogAsync(dialog);
                 decimal? entered = await dialog.Answer;
                 if (!entered.HasValue)
@@ -131,7 +131,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         else
         {
-            var dialog = new NumericEntryDialog("Starting cash for this station's open register", register.OpeningCash, PosNumericMode.Price, allowEmpty: false, 0m, "Starting Cash Amount", showsEndShift: false, 9999999.99m);
+            var dialog = new NumericEntryDialog("Starting cash for this station's open register", register.OpeningCash, PosNumericMode.Price, false, 0m, "Starting Cash Amount", false, 9999999.99m);
             await ShowDialogAsync(dialog);
             decimal? entered = await dialog.Answer;
             if (!entered.HasValue)
@@ -191,7 +191,7 @@ public sealed partial class Pos01Page : ModalHostPage
         decimal? opening = 0m;
         if (changeOpening)
         {
-            var dialog = new NumericEntryDialog("Cash in the drawer before sales · Enter 0 for an empty drawer", register?.OpeningCash ?? 0m, PosNumericMode.Price, allowEmpty: false, 0m, "Starting Cash Amount · Practice", showsEndShift: false, 9999999.99m);
+            var dialog = new NumericEntryDialog("Cash in the drawer before sales · Enter 0 for an empty drawer", register?.OpeningCash ?? 0m, PosNumericMode.Price, false, 0m, "Starting Cash Amount · Practice", false, 9999999.99m);
             await ShowDialogAsync(dialog);
             opening = await dialog.Answer;
             if (!opening.HasValue)

@@ -59,18 +59,18 @@ public sealed partial class Pos01Page
         var top = G([135,340,650],[1],16);
         top.ColumnDefinitions[0].Width=new(Math.Clamp(268 * factor,196,340));
         var weightStack = new VerticalStackLayout{Spacing=2,VerticalOptions=LayoutOptions.Center};
-        weightLabel = L("0.00lb",35,"#FFFFFF",b:true);
+        weightLabel = L("0.00lb",35,"#FFFFFF",bold:true);
         weightLabel.HorizontalTextAlignment=TextAlignment.Center;
         weightLabel.MaxLines=1;
-        var weightScale = L("Weight Scale: 30 LBS @ 0.001 LBS",12,"#D1E7F7",b:true);
+        var weightScale = L("Weight Scale: 30 LBS @ 0.001 LBS",12,"#D1E7F7",bold:true);
         weightScale.HorizontalTextAlignment=TextAlignment.Center;
         weightScale.MaxLines=1;
         weightStack.Add(weightLabel); weightStack.Add(weightScale); top.Add(weightStack);
         invoiceLabel=null;
 
         var info=G([.55,1.4],[1],15);
-        info.Add(HeaderField("Station",L(stationNumber.ToString("00"),25,"#FFFFFF",b:true)),0,0);
-        info.Add(HeaderField("Cashier",L($"{cashier.Name} ({cashier.Id:000})",19,"#FFFFFF",b:true)),1,0);
+        info.Add(HeaderField("Station",L(stationNumber.ToString("00"),25,"#FFFFFF",bold:true)),0,0);
+        info.Add(HeaderField("Cashier",L($"{cashier.Name} ({cashier.Id:000})",19,"#FFFFFF",bold:true)),1,0);
         top.Add(info,1,0);
         ordinarySaleHeader=null;
         var ordinaryAppTools=PosHeaderActions.Create(factor,B("Options","slate","tool",11,()=>ShowOptions()),
@@ -143,10 +143,10 @@ public sealed partial class Pos01Page
             topBalance.Add(Summary(topRows.ToArray()),1,0);
             bottom.Add(topBalance);
             var balance=G([1,1],[1],7);
-            var balanceTitle=L("Balance",36,b:true);
+            var balanceTitle=L("Balance",36,bold:true);
             balanceTitle.VerticalOptions=LayoutOptions.Center;
             balanceTitleLabel=balanceTitle;
-            var moneyLabel=L("0.00",42,b:true);
+            var moneyLabel=L("0.00",42,bold:true);
             moneyLabel.HorizontalTextAlignment=TextAlignment.End;
             moneyLabel.VerticalOptions=LayoutOptions.Center;
             balanceLabel=moneyLabel;
@@ -345,7 +345,7 @@ public sealed partial class Pos01Page
             int taxSlot=rows[i].label.Length==4 && rows[i].label.StartsWith("Tax",StringComparison.Ordinal)
                 ? rows[i].label[3]-'1' : -1;
             grid.RowDefinitions[i].Height=GridLength.Auto;
-            grid.Add(L(taxSlot>=0 && taxSlot<5 ? TaxCaption(taxSlot) : rows[i].label,16,b:true),0,i);
+            grid.Add(L(taxSlot>=0 && taxSlot<5 ? TaxCaption(taxSlot) : rows[i].label,16,bold:true),0,i);
             var label=L(rows[i].value,16);label.HorizontalTextAlignment=TextAlignment.End;
             grid.Add(label,1,i);
             // Only numbered tax rows are tracked per slot, so the generic "Tax" row is reached

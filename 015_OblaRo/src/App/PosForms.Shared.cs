@@ -8,14 +8,16 @@ using Microsoft.Maui.Controls;
 
 sealed class PosButton : GlossyButton
 {
-    // Without an icon and size, a button has none and the most common button text size, 18.
+    // Without an icon and size, a button has none and the most common button text size, 18. The callers' long form
+    // is (..., horizontal, appearance, soft, centerLight, keepInputFocus), as the sale screen passes its own theme
+    // and finish; a finish not given follows the stored preferences the sale screen reads.
     public PosButton(string caption, string tone, string? icon = null, double fontSize = 18,
-        Action? clicked = null, bool horizontal = false, PosButtonColors? colors = null,
-        bool soft = false, bool centerLight = false, bool keepInputFocus = false,
-        bool? flatColors = null, bool? nativeControls = null, PosAppearance? nativeAppearance = null,
-        string? buttonStyle = null)
-        : base(caption, ActionTone(caption, tone), icon, fontSize, clicked, horizontal, colors, soft, centerLight,
-            keepInputFocus, flatColors, nativeControls, nativeAppearance, buttonStyle) { }
+        Action? clicked = null, bool horizontal = false, PosAppearance? appearance = null,
+        bool? soft = null, bool? centerLight = null, bool keepInputFocus = false)
+        : base(caption, ActionTone(caption, tone), icon, fontSize, clicked, horizontal, null,
+            soft ?? Microsoft.Maui.Storage.Preferences.Default.Get("design-soft-buttons", true),
+            centerLight ?? Microsoft.Maui.Storage.Preferences.Default.Get("pos-center-light", AppAppearance.Current.LoginColors),
+            keepInputFocus, nativeAppearance: appearance) { }
 
     static bool IsClear(string caption)
         => caption.Equals("Clear", StringComparison.OrdinalIgnoreCase);
