@@ -92,14 +92,14 @@ public sealed partial class Pos01Page : ModalHostPage
         var claimed = false;
         try
         {
-            var prior = await Task.Run(() => disk.ReadReceiptOutput(posting.Receipt.OperationId));
+            var prior = await Task.Run(() => disk.ReadReceiptOutput(posting.SaleId));
             // A recorded attempt is never sent again. Only a finished state counts as Completed. A
             // claim still in the Claimed state has no device acknowledgement, so it is flagged for
             // Review rather than risking a second print or a second drawer opening.
             if (prior is not null) return prior.State != ReceiptOutputState.Started ? "Completed" :
                     RecordPaidSaleEvent(posting, "Receipt output confirmation",
                         new InvalidOperationException("A prior output attempt has no durable device acknowledgement; it was not sent again."), "Review", disk) ? "Review" : "Pending";
-            var documents = await Task.Run(() => disk.ReadReceiptDocuments(posting.Receipt.OperationId));
+            var documents = await Task.Run(() => disk.ReadReceiptDocuments(posting.SaleId));
             // One 20 second budget covers every gateway read and the delivery, not each call on
             // its own.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
@@ -131,7 +131,7 @@ public sealed partial class Pos01Page : ModalHostPage
             bool deferred = await Task.Run(() => disk.TryReadHardware(HybridHardware.DeferredPrintingKey, out _));
             // A device fault already recorded for this operation stops the drawer from opening
             // again. Any paper is still planned.
-            if (await Task.Run(() => disk.RawOutputDeviceFault(posting.Receipt.OperationId, "RECEIPT")) is not null)
+            if (await Task.Run(() => disk.RawOutputDeviceFault(posting.SaleId, "RECEIPT")) is not null)
                 cashDrawer = false;
             if (paper)
             {
@@ -150,7 +150,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // A failed create with no readable row means the claim cannot be checked either
                 // way. Throwing sends this to the catch as an output error instead of sending
                 // without a claim.
-                var existing = await Task.Run(() => disk.ReadReceiptOutput(posting.Receipt.OperationId)) ??
+                var existing = await Task.Run(() => disk.ReadReceiptOutput(posting.SaleId)) ??
                     throw new InvalidOperationException("The receipt output claim could not be verified.");
                 return existing.State != ReceiptOutputState.Started ? "Completed" :
                         RecordPaidSaleEvent(posting, "Receipt output claim",

@@ -185,14 +185,15 @@ public sealed partial class Pos01Page : ModalHostPage
             // stored groups and skips the image prefetch.
             if (!kioskPreparedModifiers.ContainsKey(product.Id))
             {
-                // Prefetch the modifier groups' images so a dialog can open
+                // Prefetch the modifier groups' option images so a dialog can open
                 // without further loading.
                 PosModifierCatalog modifiers = catalog is IPosModifierCatalog loader
                     ? await loader.LoadModifiersAsync(product.Id, token)
                     : new(product.Id, []);
                 kioskPreparedModifiers[product.Id] = modifiers;
                 foreach (PosModifierGroup group in modifiers.Groups)
-                    _ = await KioskImage(group.Image, token, true);
+                    foreach (PosModifierOption option in group.Options)
+                        _ = await KioskImage(option.Image, token);
             }
             // Both renderings are requested so the product dialog's hero image is ready, while
             // only the tile URL is returned for the catalog.

@@ -101,7 +101,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     if (page is < 0 or > 1000 || selected is not null && !KioskCategories().Any(s => s.Id == selected)) throw new ArgumentException("Choose an available category.");
                     int pageSize = args.TryGetProperty("pageSize", out var requestedSize) ? requestedSize.GetInt32() : 12;
                     var results = await kioskCatalogPager.ReadAsync(
-                        selected, page, pageSize, (offset, token) => catalog!.ReadPageAsync(selected, offset, token), KioskProductAllowed, ct);
+                        selected, page, pageSize, (offset, token) => KioskCatalogPage(selected, offset, token), KioskProductAllowed, ct);
                     var visible = new HashSet<string>(StringComparer.Ordinal); var products = new List<object>();
                     foreach (var product in results.Items)
                     {
@@ -155,19 +155,19 @@ public sealed partial class Pos01Page : ModalHostPage
                     async Task<object> KioskModifierGroup(PosModifierGroup group)
                     {
                         var choices = new List<object>();
-                        foreach (var option in group.Choices)
+                        foreach (var option in group.Options)
                         {
                             string stored = option.Image ?? "";
                             if (!optionImages.TryGetValue(stored, out var image))
                                 optionImages[stored] = image = await KioskImage(stored, ct);
                             choices.Add(new
-                            { id = option.AdditionId, name = option.DisplayName,
-                              price = KioskPresentation.Money(modifierPrices.TryGetValue(option.AdditionId, out var extra) ? extra : option.TotalPriceIncrease),
+                            { id = option.Key, name = option.Name,
+                              price = KioskPresentation.Money(modifierPrices.TryGetValue(option.Key, out var extra) ? extra : option.Price),
                               image });
                         }
                         return new {
-                            id = group.Id, name = group.Name, minimum = group.MinimumChoices, maximum = group.MaximumChoices,
-                            multiple = group.AllowsMultiple, choices = choices.ToArray()
+                            id = group.Id, name = group.Name, minimum = group.Minimum, maximum = group.Maximum,
+                            multiple = !group.Single, choices = choices.ToArray()
                         };
                     }
                     var groups = new List<object>();
@@ -178,7 +178,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     var selectedQuantities = edit == null ? new Dictionary<string, int>()
                         : new Dictionary<string, int>(KioskModifierExtras.RestoreCounts(current, edit.LineId, modifiers));
                     SendKiosk(new { id, productId = checkedProduct.Barcode, name = checkedProduct.Name,
-                        image = await KioskImage(checkedProduct.Image, ct, showMissingImage: true), groups,
+                        image = await KioskImage(checkedProduct.Image, ct, hero: true), groups,
                         selectedModifiers = selectedExtras, selectedModifierQuantities = selectedQuantities,
                         lineId = edit?.LineId, instances = edit?.Cant ?? decimal.One,
                         revision = new { saleId = current.Header.SaleId, revision = current.Header.Revision } });
@@ -193,9 +193,9 @@ public sealed partial class Pos01Page : ModalHostPage
                         images[stored] = await KioskImage(stored, ct);
                     var modifierImages = lines.Where(x => x.ModifierParentId == Guid.Empty).Select(x => new {
                         parent = x.LineId,
-                        name = x.Nombre,
+                        name = x.Descrip,
                         names = lines.Where(m => m.ModifierParentId == x.LineId)
-                            .Select(m => new { name = m.Nombre, image = m.Imagen ?? "" }).ToArray()
+                            .Select(m => new { name = m.Descrip, image = m.Imagen ?? "" }).ToArray()
                     }).ToArray();
                     SendKiosk(new { id, imageMap = images, rootModifierDisplay = modifierImages });
                 }

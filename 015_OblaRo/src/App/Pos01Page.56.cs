@@ -72,7 +72,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 var taxes=new TaxRates(6m,4m,0,0,0);
                 SaleSnapshot starting=disk.LoadCommercialSale(gateway.TargetId,1,1,taxes);
                 var register=disk.OpenCommercialRegister(new CommercialCloseoutNumber(Guid.NewGuid(),gateway.TargetId,1,1),1,0m);
-                var session=new CartSession(disk,starting,feeC:fee,taxes:taxes);
+                var session=new CartSession(disk,starting,valueFeeC:fee,configuredTaxes:taxes);
                 await session.ConfigureSaleSettingsAsync();
                 // Each of the 200 items is added as a separate line at 40 with quantity 1. That
                 // gives the 8000 base used by the expected tender amounts further down.
@@ -122,7 +122,7 @@ public sealed partial class Pos01Page : ModalHostPage
                         Ok(ledger is not null && ledger.Remaining==0m
                             || DualPricing.Due(zero,TenderKind.Cash)==0m && DualPricing.Due(zero,TenderKind.Credit)==0m,
                             "Zero balance fixture has zero calculated amount "+tag+"/"+index);
-                        samplePage.session=new CartSession(disk,zero,feeC:fee,taxes:taxes);
+                        samplePage.session=new CartSession(disk,zero,valueFeeC:fee,configuredTaxes:taxes);
                         // The pending route is opened for every tender kind except eWIC. eWIC is
                         // covered separately through EwicTender below.
                         List<Func<Task>> methods=Enum.GetValues<TenderKind>().Where(x=>x!=TenderKind.Ewic).Select(kind=>new Func<Task>(()=>samplePage.OpenPendingTenderAsync(kind))).ToList();
@@ -313,7 +313,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 var pendingLoaded=pendingDisk.LoadCommercialSale(gateway.TargetId,1,1,taxes);
                 var pendingRegister=pendingDisk.OpenCommercialRegister(
                     new CommercialCloseoutNumber(Guid.NewGuid(),gateway.TargetId,1,99),1,0m);
-                var pendingSession=new CartSession(pendingDisk,pendingLoaded,feeC:fee,taxes:taxes);
+                var pendingSession=new CartSession(pendingDisk,pendingLoaded,valueFeeC:fee,configuredTaxes:taxes);
                 await pendingSession.ConfigureSaleSettingsAsync();
                 // The register is read again before freezing so that the freeze uses its current
                 // revision. The close-pending state is then read back as the baseline.
@@ -328,8 +328,8 @@ public sealed partial class Pos01Page : ModalHostPage
                 string stabilizedClosePayload=JsonSerializer.Serialize(pendingDisk.ReadCommercialClose(
                     pendingRegister.Number.RegisterId));
                 // The baselines deliberately differ, so any effect on settings, sale or rows would fail.
-                var newerSession=new CartSession(pendingDisk,stabilizedSale,feeC:fee+1m,
-                    taxes:new TaxRates(9m,9m,0,0,0));
+                var newerSession=new CartSession(pendingDisk,stabilizedSale,valueFeeC:fee+1m,
+                    configuredTaxes:new TaxRates(9m,9m,0,0,0));
                 // This page is not given the fixture weight mailbox or a timer. Only register
                 // entry is being exercised here.
                 samplePage=new Pos01Page(new CashierIdentity(1,"PENDING CLOSE GUARD",0),1,

@@ -147,8 +147,8 @@ namespace OblaRo.App
                         var session = new CartSession(
                             disk,
                             refundSale,
-                            valueFee: valueFee,
-                            initialTaxRates: null);
+                            valueFeeC: valueFee,
+                            configuredTaxes: null);
                         await session.ConfigureSaleSettingsAsync();
                         // Twelve identical lines at price 40 give the cart a nonzero Cash due, so
                         // suggestions and balances have something to show.
@@ -651,7 +651,7 @@ namespace OblaRo.App
                                 is_station,
                                 is_terminal,
                                 rates),
-                            valueFee: valueFee);
+                            valueFeeC: valueFee);
                         await paymentSession.ConfigureSaleSettingsAsync();
                         await paymentSession.AddAsync(new DetailLine
                         {

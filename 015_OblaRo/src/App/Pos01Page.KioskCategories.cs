@@ -24,7 +24,7 @@ public sealed partial class Pos01Page : ModalHostPage
             var configured = await categoryImages.KioskCategoryImageAsync(posInstallation, category.Id, ct);
             image = string.IsNullOrWhiteSpace(configured)
                 ? ""
-                : await KioskImage(configured, ct, allowSaleFallback: false);
+                : await KioskImage(configured, ct, false);
 
             resolved.Add(category with { Image = image });
         }

@@ -308,7 +308,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     view.CoreWebView2.Settings.IsGeneralAutofillEnabled = false;
                 #endif
             };
-            kioskWeb.RawMessageReceived += KioskMessage;
+            kioskWeb.RawMessageReceived += OnKioskMessage;
             kioskWeb.WebViewInitialized += (_, e) =>
             {
                 #if WINDOWS
@@ -349,7 +349,7 @@ public sealed partial class Pos01Page : ModalHostPage
         kioskLifetime?.Dispose();
         kioskLifetime = null;
         ReleaseKioskPreparation();
-        if (kioskWeb != null) kioskWeb.RawMessageReceived -= KioskMessage;
+        if (kioskWeb != null) kioskWeb.RawMessageReceived -= OnKioskMessage;
         kioskWeb = null;
         kioskPane = null;
         kioskCover = null;
@@ -391,6 +391,7 @@ public sealed partial class Pos01Page : ModalHostPage
         kioskWeb?.SendRawMessage(state);
     }
 
+#if REPEATED_COPY // another version of the kiosk web handler; OnKioskMessage (Pos01Page.46.cs) is built
     async void KioskMessage(object? sender, HybridWebViewRawMessageReceivedEventArgs e)
     {
         string id = "";
@@ -992,6 +993,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 JsonSerializer.Serialize(response, KioskJson) + ")");
         }
     }
+#endif
 
     bool KioskProductAllowed(OblaRo.Core.PosProduct product) =>
         OblaRo.Core.KioskCatalogRules.Allowed(product, posInstallation);
@@ -1038,7 +1040,8 @@ public sealed partial class Pos01Page : ModalHostPage
         for (int i = 0; i < kioskCategories.Count; i++)
         {
             string? image = kioskCategories[i].Id >= 0
-                ? await catalog.FindDepartmentImageAsync(kioskCategories[i].Id, ct)
+                ? catalog is IPosKioskCategoryImages categoryImages
+                    ? await categoryImages.KioskCategoryImageAsync(posInstallation, kioskCategories[i].Id, ct) : null
                 : posInstallation?.Menu.FirstOrDefault(
                     c => c.Id == -kioskCategories[i].Id)?.Image;
             string local = string.IsNullOrWhiteSpace(image) ? ""
@@ -1063,31 +1066,13 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         async Task<bool> HasVisibleProducts(int? department)
         {
-            int page = 0;
-            while (true)
-            {
-                int nextPage;
-                int pageBeforeSearch;
-                bool hasNextPage;
-                bool hasVisibleProduct;
-                bool hasMenuProduct;
-                (hasVisibleProduct,
-                    hasMenuProduct,
-                    nextPage,
-                    hasNextPage,
-                    pageBeforeSearch) =
-                    await catalog.AnyKioskProductVisibilityAsync(
-                        posInstallation, department, page, ct);
-                if (hasVisibleProduct) return true;
-                if (!hasMenuProduct) return false;
-                if (!hasNextPage || page >= 5000)
-                    throw new InvalidOperationException(
-                        "The product catalog has no readable end.");
-                if (nextPage != pageBeforeSearch + 1)
-                    throw new InvalidOperationException(
-                        "The product catalog returned an invalid page.");
-                page = nextPage;
-            }
+            if (catalog is IPosKioskMenuCatalog kioskCatalog)
+                return await kioskCatalog.HasKioskProductsAsync(posInstallation, department, ct);
+            PosProductSearchPage first = await new KioskCatalogPager().ReadAsync(department, 0, 1,
+                (p, token) => KioskCatalogPage(department, p, token), KioskProductAllowed, ct);
+            // Only one item is requested, so any page with an item proves the category is not
+            // empty.
+            return first.Items.Count > 0;
         }
         bool hasCatalog = await HasVisibleProducts(null);
         List<KioskCategory> visible = [];

@@ -153,7 +153,7 @@ internal sealed class StationDevicesDialog : PosModalView
         // Rebuilding clears the test buttons and cells too. They are recreated below from the
         // current editors.
         fields.Clear();fields.RowDefinitions.Clear();groups.Clear();testButtons.Clear();cells.Clear();fields.RowDefinitions.Add(new(GridLength.Auto));
-        foreach(var name in StationDeviceSettings.Fields.Select(f=>f.Group).Distinct()){
+        foreach(var name in StationDeviceSettings.Fields.Select(f=>f.Section).Distinct()){
             var page=new Grid{RowSpacing=14,ColumnSpacing=20,ColumnDefinitions={new(GridLength.Star),new(GridLength.Star)}};
             var hint=PosTheme.Text(name=="Station"?"Station identity is fixed. Configure and test each device in its own tab. Kiosk mode takes effect at the next sign-in. Merchant and payment processing settings remain in BackOffice.":name=="Scanner / scale"?"Datalogic and NCR use Scanner type 1. Protocol text accepts \\r, \\n, \\t and \\x03.":name==nameof(StationDeviceKind.Scale)?"Find the scale's COM port and verify its live weight. For CAS PDII, use 9600 / 7 / Even / 1.":name==nameof(StationDeviceKind.Printer)?"Seiko type 2 searches its USB printer automatically. Serial settings apply only to Serial COM.":name==nameof(StationDeviceKind.Pinpad)?"JALRERA Find & Test uses its serial number. CodePay uses IP / LAN with SN verification. Select TCP and save the station settings. No payment is sent.":name==nameof(StationDeviceKind.Fingerprint)?"None disables fingerprint access. DP4500 uses automatic USB detection for login, authorized access and employee time clock. No port or reader name is needed.":"Seiko DSP-A01 connects through the printer USB. Detection and reconnection run in the background.");
             page.RowDefinitions.Add(new(GridLength.Auto));page.Add(hint);Grid.SetColumnSpan(hint,2);
@@ -177,7 +177,7 @@ internal sealed class StationDevicesDialog : PosModalView
                 page.Add(result,0,2);Grid.SetColumnSpan(result,2);
             }
             var i=0;
-            foreach(var f in StationDeviceSettings.Fields.Where(f=>f.Group==name))
+            foreach(var f in StationDeviceSettings.Fields.Where(f=>f.Section==name))
             {
                 // A field with no editor is skipped without using a cell, so the layout has no
                 // gaps.
@@ -307,7 +307,7 @@ internal sealed class StationDevicesDialog : PosModalView
         foreach(var name in new[]{"Scanner / scale","Scale","Printer","Pinpad","Display","Scanner / scale"})
         {
             group=name;ShowGroup();await Task.Delay(220);
-            foreach(var field in StationDeviceSettings.Fields.Where(f=>f.Group==name&&f.Choices!=null))
+            foreach(var field in StationDeviceSettings.Fields.Where(f=>f.Section==name&&f.Choices!=null))
             {
                 var visible=(Picker)editors[field.Column];
 #if WINDOWS
