@@ -905,8 +905,8 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
         var prior = await Task.Run(() => _store.ReadCancellationAuthorization(document.Id));
         // A confirmed job number means the authorization already printed. Only an explicit retry
         // prints it again.
-        if (prior.Job != 0 && !retry) return "Authorization sent to the printer. Obtain the authorization signature.";
-        if (prior.Uncertain && !retry) throw new InvalidOperationException(
+        if (prior.JobId != 0 && !retry) return "Authorization sent to the printer. Obtain the authorization signature.";
+        if ((prior.Printed && prior.JobId == 0) && !retry) throw new InvalidOperationException(
             "Printing was interrupted. Check the printer before reprinting from Ticket.");
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var device = await ReadReceiptDeviceAsync(timeout.Token);
@@ -914,11 +914,11 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
         var logo = await ReadReceiptLogoAsync(device, timeout.Token);
         // An earlier uncertain attempt is passed as the copy flag, so the reprint is built as a
         // copy.
-        var bytes = FoxProReceiptPaper.Build(document, branding, device, logo, prior.Uncertain);
+        var bytes = FoxProReceiptPaper.Build(document, branding, device, logo, (prior.Printed && prior.JobId == 0));
         timeout.Token.ThrowIfCancellationRequested();
         // A new attempt is begun only when no job was confirmed. A retry of a confirmed print
         // sends paper without changing the saved authorization.
-        var attempt = prior.Job == 0 ? await Task.Run(() => _store.BeginCancellationAuthorization(document)) : Guid.Empty;
+        var attempt = prior.JobId == 0 ? await Task.Run(() => _store.BeginCancellationAuthorization(document)) : Guid.Empty;
         async Task<string> SendAuthorizationAsync()
         {
             var job = await RawReceiptDevice.SendAsync(
@@ -926,7 +926,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
                 $"OblaRo cancellation authorization {document.Invoice}",
                 bytes,
                 timeout.Token);
-            if (prior.Job == 0) await Task.Run(() => _store.ConfirmCancellationAuthorization(document.Id, attempt, job));
+            if (prior.JobId == 0) await Task.Run(() => _store.ConfirmCancellationAuthorization(document.Id, attempt, job));
             return $"Authorization sent to the station printer · {RawReceiptDevice.Acknowledgement(device, job)}. Obtain the authorization signature.";
         }
         var send = SendAuthorizationAsync();

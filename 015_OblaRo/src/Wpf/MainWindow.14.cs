@@ -401,7 +401,7 @@ sealed partial class MainWindow : Window
                 // The single permanent receipt counts only if it passes the same date, amount and
                 // type filters as the page query.
                 int permanentTotal = permanent.Found && permanent.Receipt is not null &&
-                    (filterDate is null || permanent.Receipt.Date.Date == filterDate.Value.ToDateTime(TimeOnly.MinValue)) &&
+                    (filterDate is null || permanent.Receipt.CreatedAt.Date == filterDate.Value.ToDateTime(TimeOnly.MinValue)) &&
                     (filterAmount is null || permanent.Receipt.Total == filterAmount.Value) &&
                     (filterKind is null || permanent.Receipt.Kind == filterKind.Value) ? 1 : 0;
                 // If only the permanent receipt matched, total is forced to 1. Otherwise the page
@@ -484,8 +484,8 @@ sealed partial class MainWindow : Window
                 TextBlock[] values =
                 [
                     Ui.Text("#" + ReceiptDisplayText.ByInvoice(receipt.Invoice), 16, false, "Ink"),
-                    Ui.Text(ReceiptDisplayText.ByDate(receipt.Date, CultureInfo.InvariantCulture), 14, false, "Muted"),
-                    Ui.Text(receipt.Time.ToString("hh:mm tt", CultureInfo.CurrentCulture), 14, false, "Muted"),
+                    Ui.Text(ReceiptDisplayText.ByDate(receipt.CreatedAt, CultureInfo.InvariantCulture), 14, false, "Muted"),
+                    Ui.Text(receipt.CreatedAt.ToString("hh:mm tt", CultureInfo.CurrentCulture), 14, false, "Muted"),
                     totalText,
                     Ui.Text(ReceiptDisplayText.ByKind(receipt.Kind), 14, false, "Ink")
                 ];
@@ -500,7 +500,7 @@ sealed partial class MainWindow : Window
                 tile.BorderThickness = new(1);
                 tile.SetResourceReference(Border.BorderBrushProperty, "Edge");
                 tile.MouseLeftButtonUp += (_, _) => choose_ticket_for_original_code(receipt, tile);
-                Ui.SetAutomationName(tile, $"Receipt {ReceiptDisplayText.ByInvoice(receipt.Invoice)}, {ReceiptDisplayText.ByKind(receipt.Kind)}");
+                System.Windows.Automation.AutomationProperties.SetName(tile, $"Receipt {ReceiptDisplayText.ByInvoice(receipt.Invoice)}, {ReceiptDisplayText.ByKind(receipt.Kind)}");
                 rows.Children.Add(tile);
                 tiles.Add((receipt, tile));
             }
@@ -529,7 +529,7 @@ sealed partial class MainWindow : Window
             previewText.FontSize = PracticeReceiptFormatter.FontSize(previewText.Width);
             previewText.Text = receiptView.Document(receipt);
             vouchers.IsEnabled = printButton.IsEnabled = markReturn.IsEnabled = true;
-            status.Text = $"Invoice {ReceiptDisplayText.ByInvoice(receipt.Invoice)} on {ReceiptDisplayText.ByDate(receipt.Date)} selected.";
+            status.Text = $"Invoice {ReceiptDisplayText.ByInvoice(receipt.Invoice)} on {ReceiptDisplayText.ByDate(receipt.CreatedAt)} selected.";
         }
 
         // Rebuilds the on-screen keyboard from the saved layout name.

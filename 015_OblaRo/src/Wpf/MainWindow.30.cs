@@ -28,12 +28,12 @@ internal sealed partial class MainWindow : Window {
         if (_restaurantScene != null) {
             _restaurantScene.Cart.ActiveTransferGuest = null;
         }
-        int? tableId = target.TableId;
-        if (tableId.HasValue) {
+        string? tableId = target.TableId;
+        if (!string.IsNullOrEmpty(tableId)) {
             RestaurantWorkspaceView restaurantView = _restaurantView;
             // The table is looked up again by id because the view may have been rebuilt since the
             // drag began.
-            RestaurantTable? restaurantTable = (restaurantView == null) ? null : restaurantView.Tables.FirstOrDefault((RestaurantTable candidate) => candidate.Id == tableId.GetValueOrDefault());
+            RestaurantTable? restaurantTable = (restaurantView == null) ? null : restaurantView.Tables.FirstOrDefault((RestaurantTable candidate) => candidate.Id == tableId);
             if (restaurantTable == null) {
                 Notice("The destination table changed. Select it again.");
                 return;

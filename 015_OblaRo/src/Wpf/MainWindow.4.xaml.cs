@@ -58,7 +58,7 @@ internal sealed partial class MainWindow : Window
                 lifetime.Cancel();
                 status.Text = "Cancelling balance inquiry…";
             }
-        }, "red", Ui.Glyph('\uE711'), 20);
+        }, "red", "cancel", 20);
         cancel.Height = 55;
 
         var title = Ui.Text(kind == TenderKind.EbtFood ? "EBT Food balance" : "EBT Cash balance", 24, true, "Ink");
@@ -140,7 +140,7 @@ internal sealed partial class MainWindow : Window
         var status = Ui.Text("Waiting for terminal…", 18, true, "Ink");
         status.Margin = new Thickness(0, 6, 0, 6);
         var rows = new StackPanel();
-        var cancel = Ui.Button("Cancel", Cancel, "red", Ui.Glyph('\uE711'), 19);
+        var cancel = Ui.Button("Cancel", Cancel, "red", "cancel", 19);
         card.Children.Add(Ui.Text("eWIC balance", 24, true, "Ink"));
         card.Children.Add(status);
         card.Children.Add(rows);
@@ -397,7 +397,7 @@ internal sealed partial class MainWindow : Window
             button.MinHeight = 48; Ui.Put(keyboard, button, row, col);
         }
         var controls = Ui.Grid("Auto", "*,*,*,*", 6, -1);
-        var clear = Ui.Button("Clear", () => { name.Clear(); name.Focus(); }, "control", Ui.Glyph('\uE894'), 18);
+        var clear = Ui.Button("Clear", () => { name.Clear(); name.Focus(); }, "control", "broom", 18);
         var space = Ui.Button("Space", () => Append(" "), "control", null, 18);
         var erase = Ui.Button("Backspace", () => { if (name.Text.Length > 0) name.Text = name.Text[..^1]; name.Focus(); name.CaretIndex = name.Text.Length; }, "control", Ui.Glyph('\uE750'), 18);
         var toggle = Ui.Button("Keyboard", () => { keyboard.Visibility = keyboard.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible; name.Focus(); }, null, Ui.Glyph('\uE765'), 18);
@@ -405,7 +405,7 @@ internal sealed partial class MainWindow : Window
         var message = Ui.Text("Name is optional", false, 16);
         var suspend = Ui.Button("Suspend", Suspend, null, null, 27);
         var noName = Ui.Button("No name", () => Finish(new HoldName(null)), null, null, 27);
-        var cancel = Ui.Button("Cancel", () => close(), "red", Ui.Glyph('\uE711'), 27);
+        var cancel = Ui.Button("Cancel", () => close(), "red", "cancel", 27);
         var row5 = Ui.Grid("Auto", "*,*,*", 5, -1);
         Ui.Put(row5, noName, 0, 0); Ui.Put(row5, suspend, 0, 1); Ui.Put(row5, cancel, 0, 2);
         rows.Children.Add(Ui.Text("Suspend sale", true, 28, TextAlignment.Center));
@@ -473,9 +473,9 @@ internal sealed partial class MainWindow : Window
             if (list.SelectedItem is not ListBoxItem item || item.Tag is not SuspendedSale sale) return;
             if (answer.TrySetResult(sale)) close();
         }, null, null, 28);
-        var cancel = Ui.Button("Cancel", () => close(), "red", Ui.Glyph('\uE711'));
+        var cancel = Ui.Button("Cancel", () => close(), "red", "cancel");
         var row8 = Ui.Grid("Auto", "*,*", 5, -1); Ui.Put(row8, choose, 0, 0); Ui.Put(row8, cancel, 0, 1);
-        ticket = Ui.Button("Reprint ticket", ReprintSelectedHeldTicket, null, Ui.Glyph('\uE749'), 20); ticket.MinHeight = 48;
+        ticket = Ui.Button("Reprint ticket", ReprintSelectedHeldTicket, null, "printer", 20); ticket.MinHeight = 48;
         rows.Children.Add(Ui.Text("Suspend sale", true, 28, TextAlignment.Center));
         rows.Children.Add(Ui.Text("Recall the selected sale to its station", false, 16, TextAlignment.Center));
         rows.Children.Add(search); rows.Children.Add(list); rows.Children.Add(empty);
@@ -521,9 +521,9 @@ internal sealed partial class MainWindow : Window
                 // selected sale being printed.
                 if (ticketBusy) continue;
                 // Remember the selection by id, because Reload replaces every list item.
-                string previousSale = (list.SelectedItem as ListBoxItem)?.Tag is SuspendedSale selected
+                Guid previousSale = (list.SelectedItem as ListBoxItem)?.Tag is SuspendedSale selected
                     ? selected.Id
-                    : "";
+                    : Guid.Empty;
                 Reload();
                 int index = -1;
                 for (int i = 0; i < list.Items.Count; i++)

@@ -286,7 +286,7 @@ internal sealed partial class MainWindow : Window
         var actions = Ui.Grid("52", "*,*,*", 8); actions.Margin = new Thickness(0, 15, 0, 0);
         Ui.Put(actions, Ui.Button("Test connection", async () => await run(async cancellation =>
         {
-            var diagnostic = new KitchenDisplayConnection(address.Text, storeId.Text,
+            var diagnostic = KitchenDisplayConnection.Create(address.Text, storeId.Text,
                 string.IsNullOrWhiteSpace(key.Password) ? saved?.AccessKey ?? "" : key.Password);
             var result = await _cart.TestKitchenDisplayConnectionAsync(diagnostic, false, cancellation);
             feedback.Text = result.ProposedLocations.Count == 0
@@ -298,7 +298,7 @@ internal sealed partial class MainWindow : Window
         {
             var current = saved;
             var foreign = current is not null && !current.SameGateway(address.Text);
-            var configured = new KitchenDisplayConnection(address.Text, storeId.Text,
+            var configured = KitchenDisplayConnection.Create(address.Text, storeId.Text,
                 string.IsNullOrWhiteSpace(key.Password) ? saved?.AccessKey ?? "" : key.Password);
             var result = await _cart.TestKitchenDisplayConnectionAsync(configured, false, cancellation);
             // A single suggested location replaces the entered values only when nothing was saved

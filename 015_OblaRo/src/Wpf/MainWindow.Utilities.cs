@@ -40,8 +40,8 @@ internal sealed partial class MainWindow
         }
         searchBy.Click += (_, _) => { choices.PlacementTarget = searchBy; choices.Placement = PlacementMode.Bottom; choices.IsOpen = true; };
 
-        var reference = Ui.Input("");
-        var status = Ui.MutedText("Ready · Show all or search.");
+        var reference = new TextBox();
+        var status = Ui.Text("Ready · Show all or search.", 14, false, "Muted");
         var progress = new ProgressBar { IsIndeterminate = true, Height = 18, Margin = new Thickness(0, 12, 0, 0), Visibility = Visibility.Collapsed };
         var details = new StackPanel();
         // busy stops overlapping terminal calls, closed stops writes to the panel after it is
@@ -227,14 +227,14 @@ internal sealed partial class MainWindow
             list.Items.Add(item);
         }
         list.SelectedIndex = 0;
-        var query = Ui.Input("");
+        var query = new TextBox();
         query.MinHeight = 64;
         // 50 matches the fetch limit; a full first page suggests there are more accounts, so a
         // search hint is shown.
         query.Text = customers.Count >= 50 ? "Search by matricule or name" : "";
         var search = Ui.Button("Search", () => { }, "red");
         var choose = Ui.Button("Choose", () => { }, "red");
-        var message = Ui.MutedText("Select one active customer.");
+        var message = Ui.Text("Select one active customer.", 14, false, "Muted");
         var grid = Ui.Grid("64,*,Auto,Auto,Auto", "*", 0, 10); Ui.Put(grid, query, 0, 0); Ui.Put(grid, list, 1, 0); Ui.Put(grid, message, 2, 0); Ui.Put(grid, search, 3, 0); Ui.Put(grid, choose, 4, 0);
         var closed = false;
         var busy = false;

@@ -175,7 +175,7 @@ internal sealed partial class MainWindow : Window
                 "initial product list",
                 "Main opened without the initial product page. Product loading remains available for retry.",
                 original.Station,
-                exception: exception);
+                error: exception);
             return false;
         }
         finally
@@ -401,7 +401,7 @@ internal sealed partial class MainWindow : Window
             else
             {
                 PosProductSearchPage product = await ProductListLoading.ReadAsync(
-                    token => original.Catalog.SearchPageAsync(query, PosProductSearchMode.Barcode, page, token: token),
+                    token => original.Catalog.SearchPageAsync(query, PosProductSearchMode.Barcode, page, cancellation: token),
                     request.Token);
                 if (generation != _catalogGeneration || request.IsCancellationRequested || !ReferenceEquals(_original, original))
                     return;

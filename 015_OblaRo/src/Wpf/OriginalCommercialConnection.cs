@@ -123,4 +123,29 @@ internal sealed partial class OriginalCommercialConnection
             if (!_recordedIssues.Add(area + "\n" + message)) return;
         LocalRecoveryEvents.Record(area, message, _station, Gateway.TargetId, error);
     }
+
+    /// <summary>
+    /// Builds the commercial connection of a signed-in session: the sale gateway over the DB and
+    /// DBSALE targets, then one attempt to load the saved approved pairing. A missing or failed
+    /// pairing leaves the link inactive with its status reason, and background recovery retries.
+    /// </summary>
+    internal static OriginalCommercialConnection Prepare(MsiInstallation source, int station,
+        IReadOnlyList<FirebirdTarget> targets, FirebirdSessionCredentials credentials, bool? orderOnline)
+    {
+        var gateway = new FirebirdSaleGateway(targets.Single(t => t.Name == "DB").Address,
+            targets.Single(t => t.Name == "DBSALE").Address, credentials, true, orderOnline: orderOnline);
+        var connection = new OriginalCommercialConnection(source, station, gateway, targets, null, false, null);
+        connection.TryRefreshApprovedPairingAsync(CancellationToken.None).GetAwaiter().GetResult();
+        return connection;
+    }
+
+    /// <summary>
+    /// The saved sales client of the approved pairing (host, floors, opening cash), or null while
+    /// the link has an issue, is inactive or has sales disabled (as VerifiedConnectionKey).
+    /// </summary>
+    internal SyncCloseoutClientSettings? ReadSaleClient()
+    {
+        var link = Volatile.Read(ref _syncState);
+        return link.Issue is null && link.Active && link.KnownClient?.SalesEnabled == true ? link.KnownClient : null;
+    }
 }

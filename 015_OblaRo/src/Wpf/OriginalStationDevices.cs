@@ -120,7 +120,7 @@ internal sealed class OriginalStationDevices(
             claimHash));
         _display = new(executable, folder, printer,
             session.Installation.ReceiptFormat.PrinterModel == ReceiptPrinterModel.SeikoTm,
-            StationName: claimHash);
+            storeName: claimHash);
         Set("display", "Seiko display · Searching");
     }
 

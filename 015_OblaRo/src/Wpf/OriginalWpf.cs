@@ -203,7 +203,7 @@ internal sealed record OriginalPosSession(MsiInstallation Source,CashierIdentity
         var identity=await Task.Run(()=>
             new EmployeeSignIn(new FirebirdEmployeeLookup(db,credentials)).AuthenticateAsync(code,ct),ct)
             ?? throw new InvalidOperationException("The employee key is not valid for POS access.");
-        var catalog=new FirebirdPosCatalog(db,credentials,sales,station:station);
+        var catalog=new FirebirdPosCatalog(db,credentials,sales,fingerprintStation:station);
         var installation=await Task.Run(()=>catalog.LoadCashierAsync(station,ct),ct);
         // Checked again after the slow database work so a settings file changed meanwhile fails
         // the sign-in instead of building a session from stale settings.

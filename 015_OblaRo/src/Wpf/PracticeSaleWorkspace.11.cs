@@ -43,7 +43,7 @@ internal sealed partial class PracticeSaleWorkspace
                     throw new SaleConflictException("The sale changed. Review the payment before continuing.");
                 }
                 TenderEntry? replayed = Current.Header.Tenders?.Entries.SingleOrDefault(
-                    tender => tender.ClientOperationId == operation);
+                    tender => tender.OperationId == operation);
                 // A revision mismatch is tolerated when this operation id is already recorded on
                 // the sale. That is a retry of a payment that was already saved, not a stale
                 // balance.
@@ -168,7 +168,7 @@ internal sealed partial class PracticeSaleWorkspace
                     _recoveryRequired = false;
                     PublishPaymentResult();
                     TenderEntry? recoveredTender = active.Header.Tenders?.Entries.SingleOrDefault(
-                        tender => tender.ClientOperationId == operation);
+                        tender => tender.OperationId == operation);
                     // Every recorded field must equal this request, and the tender must not be
                     // voided, before the save counts as committed. Any difference falls through to
                     // rethrow the original failure.

@@ -224,6 +224,9 @@ sealed partial class PracticeSaleWorkspace
         return accepted;
     }
 
+    /// <summary>Removes an entered tender (Entered payments list) through the tender ledger's cancel.</summary>
+    public Task RemoveTenderAsync(TenderEntry entry) => Execute(session => session.CancelTenderAsync(entry.OperationId));
+
     public Task ChangeDepartmentAmountAsync(Guid lineId, decimal amount) => Execute(async session =>
     {
         // Single throws when the line is gone, which Execute turns into a reload of the saved
@@ -269,7 +272,7 @@ sealed partial class PracticeSaleWorkspace
         => Execute(async session =>
         {
             await Authorize(PosOperation.Description);
-            await session.RenameAddedAsync(lineId, value, product);
+            await session.ChangeDescriptionAsync(lineId, value);
         });
 
     public Task RecallReferenceAsync(string reference) => Execute(async session =>
@@ -374,7 +377,7 @@ sealed partial class PracticeSaleWorkspace
             throw new RestaurantSentOrderException(
                 "The kitchen has already received this item. Create a void order for the kitchen.");
         // Single confirms the selected line still exists in the current sale before voiding it.
-        await session.VoidLineAsync(session.Current.Lines.Single(x =>
+        await session.VoidAsync(session.Current.Lines.Single(x =>
             x.LineId == selected.Calculated.LineId).LineId);
     });
 

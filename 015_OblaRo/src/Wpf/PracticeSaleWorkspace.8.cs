@@ -12,7 +12,7 @@ internal sealed partial class PracticeSaleWorkspace
     /// changed in the meantime.
     /// </summary>
     private async Task<RestaurantTransferPreview> BuildRestaurantTransferPreviewAsync(
-        CartSession session, RestaurantTable table, bool newCheck, int? target)
+        CartSession session, RestaurantTable table, bool newCheck, NamedOrderLink? target)
     {
         RestaurantRules.RequireSplittable(session.Current);
         await RequireRestaurantDestinationTable(session, table);

@@ -477,12 +477,12 @@ internal sealed partial class PracticeSaleWorkspace
 
             // Only a PINPAD reference tender that has not yet been voided can be cancelled.
             if (selected.Kind != TenderKind.Jalrera ||
-                JalreraPaymentVoids.Applied(Current, selected.PaymentId))
+                JalreraPaymentVoids.IsVoided(Current, selected.OperationId))
                 throw new InvalidOperationException(
                     "Only an approved PINPAD payment can be canceled.");
 
             await RequireRegister();
-            Guid paymentId = selected.PaymentId;
+            Guid paymentId = selected.OperationId;
             // A cancellation already pending on this payment is reused so a retry sends the same
             // operation to the terminal rather than starting a second void.
             JalreraPaymentVoidOperation operation =

@@ -460,7 +460,7 @@ internal sealed partial class PracticeSaleWorkspace
                 throw new InvalidOperationException(
                     "Finish or clear the current sale before changing gratuity taxes.");
             // All must be voided; an active payment was taken against the old gratuity base.
-            if (!snapshot.Payments.All(x => x.Voided != 0))
+            if (snapshot.Header.Tenders?.Entries.All(x => x.VoidedAt != null) == false)
                 throw new InvalidOperationException(
                     "Void all payment lines before changing gratuity taxes.");
             // Do not even accept a stale gratuity line as authority to erase

@@ -218,4 +218,7 @@ internal sealed partial class PracticeSaleWorkspace
                 new VisibleSaleLine(line.Id, line.ItemId))]),
             SplitAllocation.AdministratorNote(false, "Reopen this Guest check to reassign its held cost."));
     }
+
+    /// <summary>A money amount in the transfer summaries, for example $11.00.</summary>
+    static string Dollars(decimal amount) => "$" + Ui.Money(amount);
 }

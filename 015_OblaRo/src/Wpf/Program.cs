@@ -269,7 +269,7 @@ sealed partial class MainWindow : Window {
 
         // Both the session object and the sale id must still match, because a new sale in the same
         // session keeps the same session object.
-        bool Current() => ReferenceEquals(_original, original) && _cart.Current.Id == saleId;
+        bool Current() => ReferenceEquals(_original, original) && _cart.Current.Header.SaleId == saleId;
     }
 
     async Task<ModifierChoice?> ChooseModifiers(string name, string photo,
@@ -373,7 +373,7 @@ sealed partial class MainWindow : Window {
             || !PosModifierEditing.CanEdit(sale, rootId)) {
             Notice("Select a configured product to edit its modifiers."); return;
         }
-        var root = sale.Lines.Single(line => line.Id == rootId);
+        var root = sale.Lines.Single(line => line.LineId == rootId);
         // The session and selected line id are captured now, because the command body runs later
         // and _original or the selection may change by then.
         var original = _original;

@@ -12,10 +12,12 @@ namespace OblaRo.Wpf;
 /// </summary>
 internal static class RawReceiptDevice
 {
-    internal static Task<uint> SendAsync(ReceiptDevice device, string documentName, byte[] bytes, CancellationToken cancellation)
+    internal static Task<uint> SendAsync(ReceiptDevice device, string documentName, byte[] bytes, CancellationToken cancellation,
+        Action<string>? progress = null)
         => Task.Run(() =>
         {
             cancellation.ThrowIfCancellationRequested();
+            progress?.Invoke("Sending to " + (device.VirtualPort == 1 && device.Serial is { } port ? port.PortName : device.PrinterName) + "…");
             return device.VirtualPort == 1 && device.Serial is { } serial ? WriteSerial(serial, bytes) : Spool(device.PrinterName, documentName, bytes);
         }, cancellation);
 

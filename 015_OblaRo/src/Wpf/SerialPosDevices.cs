@@ -18,6 +18,11 @@ internal sealed class SerialPosDevices : IAsyncDisposable
     public Task ControlScannerAsync(PosScannerCommand command, CancellationToken cancellation)
         => _session.ControlScannerAsync(command, cancellation);
 
+    /// <summary>Applies the installation's scanner control: the kiosk calls it only when the
+    /// installation keeps the scanner inhibited, so the scanner is disabled.</summary>
+    public Task ApplyScannerControlAsync(CancellationToken cancellation = default)
+        => _session.ControlScannerAsync(PosScannerCommand.Disable, cancellation);
+
     public ValueTask DisposeAsync() => _session.DisposeAsync();
 
     /// <summary>One COM port; PARITY is System.IO.Ports' parity number, STOP 0 = one and 2 = two

@@ -304,7 +304,7 @@ internal sealed class SupportRequestPanel : UserControl, IDisposable
         keyboard.IsEnabled = recoveryReady && !closed;
         send.IsEnabled = !busy && !closed && recoveryReady;
     }
-    private Task<SupportLocalResponse> Request(SupportLocalRequest request) => SupportClient.SendAsync(request, lifetime.Token, serviceExecutablePath: service());
+    private Task<SupportLocalResponse> Request(SupportLocalRequest request) => SupportClient.SendAsync(request, lifetime.Token, serverExecutable: service());
 
     private async Task InitializeAsync()
     {
@@ -363,17 +363,17 @@ internal sealed class SupportRequestPanel : UserControl, IDisposable
         // requests are sent without this check.
         if (SupportCallbackLanguage.Normalize(request.language) == "en")
         {
-            SupportLocalResponse capability = await SupportClient.SendAsync(new SupportLocalRequest("callback_config"), lifetime.Token, serviceExecutablePath: executable);
+            SupportLocalResponse capability = await SupportClient.SendAsync(new SupportLocalRequest("callback_config"), lifetime.Token, serverExecutable: executable);
             if (!capability.ok) throw Failure(capability);
             if (!capability.languageSelectionSupported) throw new SupportGatewayException(null, "SUPPORT_LANGUAGE_UPDATE_REQUIRED");
         }
-        return await SupportClient.SendAsync(request, lifetime.Token, serviceExecutablePath: executable);
+        return await SupportClient.SendAsync(request, lifetime.Token, serverExecutable: executable);
     }
 
     private async Task CheckExistingAsync()
     {
         // Callers reach this only when draft and its CaseId are non-null.
-        SupportLocalResponse result = await Request(new SupportLocalRequest("case_status", CaseId: draft!.CaseId));
+        SupportLocalResponse result = await Request(new SupportLocalRequest("case_status", caseId: draft!.CaseId));
         if (!result.ok) throw Failure(result);
         draft = draft with { State = result.state };
         await Task.Run(() => RemoteProtectedFile.Write(DraftPath, draft));
@@ -446,7 +446,7 @@ internal sealed class SupportRequestPanel : UserControl, IDisposable
                 feedback.Text = "Checking your original support request…";
                 if (draft.State == "configuration_required")
                 {
-                    SupportLocalResponse retried = await Request(new SupportLocalRequest("case_retry", CaseId: draft.CaseId));
+                    SupportLocalResponse retried = await Request(new SupportLocalRequest("case_retry", caseId: draft.CaseId));
                     if (!retried.ok) throw Failure(retried);
                 }
                 await CheckExistingAsync();
