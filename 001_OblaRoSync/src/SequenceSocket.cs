@@ -105,7 +105,7 @@ public static partial class SequenceSocket
                     SyncClientReport? report = null;
                     try
                     {
-                        await using NetworkStream stream = client.GetStream();
+                        NetworkStream stream = client.GetStream();
                         await stream.WriteAsync(Encoding.ASCII.GetBytes(Format(value.Value)), timeout.Token);
                         byte[] message = new byte[MaximumPacket + 1];
                         int received = 0;

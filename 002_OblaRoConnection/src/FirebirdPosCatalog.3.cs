@@ -198,9 +198,9 @@ public sealed partial class FirebirdPosCatalog :
         {
             ("payin", installation.PayinDepartment), ("payout", installation.PayoutDepartment), ("coupon", installation.CouponDepartment),
         };
-        // Only a negative category selects a configured menu entry. Single throws if no entry or
-        // more than one entry has that list value, or if the menu list is null.
-        var menu = category is < 0 ? installation.Menu?.Single(x => x.List == category) : null;
+        // Only a negative category selects a configured menu entry, the one whose id is the negated
+        // value. Single throws if no entry or more than one entry has that id.
+        var menu = category is < 0 ? installation.Menu?.Single(x => x.Id == -category) : null;
         // Items must be visible in both their department and their section and not deleted. The
         // pay-in, pay-out and coupon departments are never offered.
         var predicate = "COALESCE(d.VIEWPOS,0)=1 AND COALESCE(s.VIEW_POS,0)=1 AND COALESCE(i.DELI,0)=0 AND i.DPTO NOT IN (@payin,@payout,@coupon)";

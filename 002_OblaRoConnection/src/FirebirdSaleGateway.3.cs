@@ -508,7 +508,7 @@ public sealed partial class FirebirdSaleGateway :
         }
         if (field.Kind == CatalogFieldKind.Date)
         {
-            parameter.Value = DateTime.ParseExact(
+            parameter.Value = value.Length == 0 ? DBNull.Value : DateTime.ParseExact(
                 value,
                 "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture);

@@ -486,7 +486,7 @@ public sealed partial class FirebirdSaleGateway
 }
 
 /// <summary>PINPAD settings held in a station device snapshot (the STATION JALRERA columns).</summary>
-internal static class StationDeviceSnapshotPinpad
+public static class StationDeviceSnapshotPinpad
 {
     public static JalreraTerminalSettings JalreraSettings(this StationDeviceSnapshot snapshot)
     {

@@ -19,9 +19,9 @@ public sealed class PosNumericBuffer
     /// <summary>
     /// Modes other than Quantity and Percentage hold hundredths, so the digits 1250 give 12.50.
     /// </summary>
-    public decimal Value => Digits.Length == 0 ? 0 :
+    public decimal Value => (Negative ? -1 : 1) * (Digits.Length == 0 ? 0 :
         decimal.Parse(Digits, System.Globalization.CultureInfo.InvariantCulture) /
-        (Mode is PosNumericMode.Quantity or PosNumericMode.Percentage ? 1 : 100);
+        (Mode is PosNumericMode.Quantity or PosNumericMode.Percentage ? 1 : 100));
 
     /// <summary>Returns <see langword="true"/> when the key confirms the entry.</summary>
     public bool KeyPress(int code)
@@ -32,12 +32,22 @@ public sealed class PosNumericBuffer
 
         // Quantity shows 0 when empty, Percentage shows the raw digits, and the other modes show
         // two decimals, prefixed with $ for money modes.
-        Display = Mode == PosNumericMode.Quantity ? (Digits.Length == 0 ? "0" : Digits) :
+        Display = (Negative ? "-" : "") + (Mode == PosNumericMode.Quantity ? (Digits.Length == 0 ? "0" : Digits) :
             Mode == PosNumericMode.Percentage ? Digits :
             Digits.Length == 0 ? string.Empty :
             (Mode is PosNumericMode.Price or PosNumericMode.DecimalQuantity or PosNumericMode.Payment
                 or PosNumericMode.Charge ? "$" : "") +
-            Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+            Math.Abs(Value).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
         return code == '\r';
+    }
+
+    /// <summary>True after the minus key; the value and the display then carry a minus sign.</summary>
+    public bool Negative { get; private set; }
+
+    /// <summary>Sets the sign of the entry: plus (<see langword="true"/>) or minus.</summary>
+    public void Toggle(bool positive)
+    {
+        Negative = !positive;
+        KeyPress(0);
     }
 }

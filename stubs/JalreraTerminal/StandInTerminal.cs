@@ -27,7 +27,7 @@ public sealed class StandInTerminal : IDisposable
     private readonly CancellationTokenSource stop = new();
     private TcpListener? listener;
     private long foodBalance = 20000, cashBalance = 10000;
-    private readonly string ewicBenefits = "19,000,400|02,001,100";
+    private readonly List<(string Code, long Left)> ewicBenefits = [("19,000", 400), ("02,001", 100)];
 
     public StandInTerminal(string serial) => this.serial = serial;
 
@@ -204,6 +204,8 @@ public sealed class StandInTerminal : IDisposable
                 return Reply(command, "000100", "DECLINED", Join(Us, "51", "INSUFFICIENT FUNDS"));
             if (ebtType != EbtWic) bucket -= approved;
         }
+        if (edc == EdcEbt && ebtType == EbtWic && type is Sale or PostAuth && !RedeemEwic(Part(Field(f, 9), 1)))
+            return Reply(command, "000100", "DECLINED", Join(Us, "51", "INSUFFICIENT BENEFITS"));
         if (type == Void) original!.Voided = true;
 
         var record = new Record(edc, type, Next(), ecrReference, approved, type == Void ? 0 : tip, type == Void ? 0 : cashBack, ebtType,
@@ -255,7 +257,28 @@ public sealed class StandInTerminal : IDisposable
     }
 
     /// <summary>The card's eWIC field: earliest benefit expiry US benefits (category,subcategory,hundredths|...).</summary>
-    private string EwicBalance() => Join(Us, DateTime.Today.AddDays(30).ToString("yyyyMMdd"), ewicBenefits);
+    private string EwicBalance() => Join(Us, DateTime.Today.AddDays(30).ToString("yyyyMMdd"),
+        string.Join("|", ewicBenefits.Select(b => b.Code + "," + b.Left)));
+
+    /// <summary>
+    /// Lowers the card's benefits by each redeemed item's quantity (hundredths). The stand-in has no
+    /// APL, so an item draws on the first benefit that still covers it; nothing is lowered unless all are covered.
+    /// </summary>
+    private bool RedeemEwic(string items)
+    {
+        var left = ewicBenefits.ToList();
+        foreach (var item in items.Split('|', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var p = item.Split(',');
+            if (p.Length < 4 || !Cents(p[3], out var quantity)) return false;
+            var index = left.FindIndex(b => b.Left >= quantity);
+            if (index < 0) return false;
+            left[index] = (left[index].Code, left[index].Left - quantity);
+        }
+        ewicBenefits.Clear();
+        ewicBenefits.AddRange(left);
+        return true;
+    }
 
     /// <summary>Every eWIC item asked for is approved at its price and quantity.</summary>
     private static string EwicDetail(string ewic)

@@ -29,6 +29,7 @@ public static class RelayServer
         public int Pings;
         public WebSocket? Requests;
         public int Polls;
+        public JsonObject? SupportRecording, SupportDeviceCheck;
     }
 
     sealed class State
@@ -39,6 +40,7 @@ public static class RelayServer
     }
 
     static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+    static JsonNode? Live(JsonObject? request) => request?["expiresAt"]?.GetValue<long>() > Now ? request.DeepClone() : null;
     static string Random(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
 
     /// <summary>
@@ -215,6 +217,8 @@ public static class RelayServer
                     ["expiresAt"] = active ? device.SessionUntil : null,
                     ["commands"] = new JsonArray([.. (active ? device.Commands : []).Select(x => (JsonNode)x.DeepClone())]),
                     ["remoteDeskCredential"] = Recovery(device),
+                    ["supportRecording"] = Live(device.SupportRecording),
+                    ["supportDeviceCheck"] = Live(device.SupportDeviceCheck),
                 });
             }
         });
@@ -236,6 +240,37 @@ public static class RelayServer
             if (wake is { State: WebSocketState.Open })
                 try { await wake.SendAsync(Encoding.UTF8.GetBytes("{\"type\":\"poll\"}"), WebSocketMessageType.Text, true, CancellationToken.None); } catch { }
             return Results.Json(new { command_id = id });
+        });
+
+        // Web console: a recording request as the support gateway issued it (caseId, commandId,
+        // expiresAt, maxSeconds, consentRequired, capability); it rides on the polls until it expires.
+        app.MapPost("/admin/devices/{pcId}/support-recording", (string pcId, JsonObject body) =>
+        {
+            lock (state.Gate)
+            {
+                if (!state.Devices.TryGetValue(pcId, out var device)) return Results.NotFound();
+                device.SupportRecording = body;
+                return Results.Ok();
+            }
+        });
+
+        // Web console: ask the station for a device report for a support case (caseId, optional
+        // component, showStatus, refresh); it rides on the polls for five minutes.
+        app.MapPost("/admin/devices/{pcId}/device-check", (string pcId, JsonObject body) =>
+        {
+            if (string.IsNullOrEmpty((string?)body["caseId"])) return Results.BadRequest();
+            lock (state.Gate)
+            {
+                if (!state.Devices.TryGetValue(pcId, out var device)) return Results.NotFound();
+                var now = Now;
+                device.SupportDeviceCheck = new JsonObject
+                {
+                    ["requestId"] = Guid.NewGuid().ToString(), ["caseId"] = (string?)body["caseId"], ["expiresAt"] = now + 5 * 60_000,
+                    ["createdAt"] = now, ["component"] = (string?)body["component"], ["showStatus"] = (bool?)body["showStatus"] ?? false,
+                    ["refresh"] = (bool?)body["refresh"] ?? false
+                };
+                return Results.Json(device.SupportDeviceCheck.DeepClone());
+            }
         });
 
         app.MapGet("/admin/devices/{pcId}", (string pcId) =>

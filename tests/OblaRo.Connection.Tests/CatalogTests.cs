@@ -103,6 +103,20 @@ public sealed class CatalogTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_item_stored_without_its_dates_can_be_edited()
+    {
+        await Store.AddItemAsync(databases, 5, "000000000055", "SODA");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET USERS=@p0 WHERE ID=5", CatalogItemRules.PosAuditUser);
+        var gateway = Store.Gateway(databases);
+        var before = await gateway.ReadCatalogItemAsync(5);
+
+        await gateway.SaveCatalogItemAsync(new CatalogItemSave(new CatalogItemChange(Guid.NewGuid(), gateway.TargetId, Store.Station, Store.Cashier,
+            before, before.Set("DESCRIP", "DIET SODA"), Taxes)), _ => { }, default);
+
+        Assert.Equal("DIET SODA", Convert.ToString(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT TRIM(DESCRIP) FROM ITEMS WHERE ID=5")));
+    }
+
+    [Fact]
     public async Task A_stock_adjustment_moves_the_balance_and_its_totals_once()
     {
         var gateway = Store.Gateway(databases);
@@ -142,6 +156,20 @@ public sealed class CatalogTests : IAsyncLifetime
         Assert.Null(await catalog.FindAsync("000000000055", await catalog.LoadAsync(Store.Station)));
         Assert.Null(await catalog.CheckPriceAsync("000000000055", Plain));
         Assert.False(await catalog.IsProductAvailableAsync(5));
+    }
+
+    [Fact]
+    public async Task A_combo_special_reads_its_picture_and_combo_price_for_the_customer_screen()
+    {
+        await Store.AddItemAsync(databases, 5, "049000000443", "COLA 12OZ", 1.25m);
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET IMAGE_PATH='cola.jpg' WHERE ID=5");
+        await FirebirdDatabases.ExecuteAsync(databases.Main,
+            "INSERT INTO ITEMS_OFFERS(ID,OFFERIN,DISCOUNT,FINAL,ICOMBO,LIMIT,DSTARTING,DENDING,HSTARTING,HENDING) VALUES(5,0,1,3.00,3,0,@p0,@p1,'00:00:00','23:59:59')",
+            DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
+
+        var special = Assert.Single(await Store.Catalog(databases).CustomerScreenSpecialsAsync());
+
+        Assert.Equal(("COLA 12OZ", "cola.jpg", "", 3, 3.00m), (special.Name, special.ImagePath, special.Offer, special.OfferQuantity, special.OfferTotal));
     }
 
     [Fact]

@@ -40,6 +40,15 @@ public class CheckoutTests
         Assert.Equal(2.16m, completed.Change);
     }
 
+    [Fact]
+    public async Task TheStoresConfiguredTenderSettlesASaleThatCanPost()
+    {
+        var cart = await CartWith(Samples.Item(1, "MILK", 2.50m));
+        await cart.AcceptTenderAsync(Guid.NewGuid(), TenderKind.Custom, 2.50m, customName: "HOUSE CHARGE");
+        Assert.Equal("TenderSettled", cart.Current.Header.Status);
+        CommercialSaleRules.ValidateFinancialEvidence(SaleFinalization.Create(cart.Current));
+    }
+
     [Theory]
     [InlineData(TenderKind.Credit, 12.00, 10.00)] // only cash and check may exceed the balance
     [InlineData(TenderKind.Cash, 12.345, 20.00)]  // three decimals

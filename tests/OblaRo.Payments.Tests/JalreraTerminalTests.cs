@@ -193,6 +193,25 @@ public sealed class JalreraTerminalTests : IDisposable
     }
 
     [Fact]
+    public async Task EwicRedemptionLowersTheCardsBenefits()
+    {
+        var operation = Ewic();
+        var authorized = new JalreraPaymentResponse(JalreraPaymentState.Approved, "000000", "Approved", 0.01m, "000001", "AUTH1",
+            "6789", "", "", "", Serial, 0, 0, operation.AuthorizationEcrReference);
+        var reviewed = operation with
+        {
+            UseSale = true,
+            State = EwicPaymentState.PaymentPending,
+            AuthorizationResponse = new EwicAuthorizationResponse(authorized, "507680", null, [new EwicBenefit("19", "000", 4.00m)])
+        };
+
+        await client.PayEwicAsync(reviewed, CancellationToken.None);
+        var balance = await client.ReadEwicBalanceAsync(CancellationToken.None);
+
+        Assert.Equal([new EwicBenefit("19", "000", 2.00m), new EwicBenefit("02", "001", 1.00m)], balance.Benefits);
+    }
+
+    [Fact]
     public async Task TipIsPreAuthorizedThenPostAuthorized()
     {
         var pre = new JalreraTipAuthorizationRequest(NewReference(), "INV2", 7, 20.00m);

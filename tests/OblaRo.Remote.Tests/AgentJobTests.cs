@@ -156,6 +156,27 @@ public class AgentJobTests
     }
 
     [Fact]
+    public async Task Poll_carries_the_support_recording_and_device_check_requests_from_the_relay_console()
+    {
+        using var station = new Station();
+        var profile = await station.PairAsync();
+        var relay = await Loopback.RelayAsync();
+        var caseId = Guid.NewGuid().ToString();
+        var recording = new SupportPending(caseId, Guid.NewGuid().ToString(), DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeMilliseconds(), 120, true,
+            Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant());
+        await Loopback.PostAsync($"{relay}/admin/devices/{profile.PcId}/support-recording", recording);
+        await Loopback.PostAsync($"{relay}/admin/devices/{profile.PcId}/device-check", new { caseId, component = "printer", showStatus = true });
+
+        using var gateway = new RemoteGatewayClient();
+        var poll = await gateway.PollAsync(new RemoteSettings(profile.PcId, profile.PartnerId, profile.DeviceToken, "", ""),
+            new Dictionary<string, string?>(), [], CancellationToken.None);
+
+        Assert.Equal(recording, poll.supportRecording);
+        Assert.True(SupportDeviceCheckRules.Valid(poll.supportDeviceCheck, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+        Assert.Equal((caseId, "printer", true), (poll.supportDeviceCheck!.caseId, poll.supportDeviceCheck.component, poll.supportDeviceCheck.showStatus));
+    }
+
+    [Fact]
     public async Task Diagnostics_outbox_delivers_the_saved_report_and_marks_it_stored()
     {
         using var station = new Station();

@@ -57,3 +57,24 @@ public sealed class LegacyReplicationTests : IAsyncLifetime
         Assert.Equal((4L, 0, 0), (again.AppliedSequence, again.AppliedChanges, again.SkippedChanges));
     }
 }
+
+/// <summary>The RECNUM socket the legacy stations ask for the server's sequence, reporting their status with it.</summary>
+public sealed class SequenceSocketTests
+{
+    [Fact]
+    public async Task A_station_report_over_the_sequence_socket_reaches_the_back_office_client_list()
+    {
+        var administration = new SyncAdministration(Path.GetTempPath());
+        using var stop = new CancellationTokenSource();
+        var serving = SequenceSocket.ServeAsync(() => 42, stop.Token, administration.Record, administration);
+        var report = new SyncClientReport(new string('A', 64), "REGISTER-01", 1, "Connected", 41, 7, "ITEMS", "PRICE1", "", 3, 3, DateTimeOffset.UtcNow);
+
+        Assert.Equal(42, await SequenceSocket.ExchangeAsync("127.0.0.1", report, CancellationToken.None));
+        for (var i = 0; i < 50 && administration.Snapshot(42).Clients.Count == 0; i++) await Task.Delay(100);
+        await stop.CancelAsync();
+        await serving;
+
+        var client = Assert.Single(administration.Snapshot(42).Clients);
+        Assert.Equal(("REGISTER-01", "127.0.0.1", 41L), (client.Computer, client.Address, client.AppliedSequence));
+    }
+}

@@ -66,6 +66,17 @@ public sealed class StationUploadTests : IAsyncLifetime
         Assert.Contains("<IPADDRESS>10.1.1.20</IPADDRESS>", published);
     }
 
+    [Fact]
+    public async Task A_station_asking_an_unconfigured_back_office_for_its_restaurant_configuration_is_told_so()
+    {
+        // ssocket's configuration receiver on the server's own installation, asked with nothing known yet.
+        var runtime = await Installation.RuntimeAsync(exchange.Databases, Path.Combine(exchange.Folder, "restaurant"), server: true);
+        var state = await new SyncRestaurantConfigurationStore(runtime).ExchangeAsync(exchange.Client.Peer,
+            new SyncRestaurantConfigurationQuery(1, "", "", "", ""), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), CancellationToken.None);
+
+        Assert.Equal(("NotConfigured", "", ""), (state.Status, state.Revision, state.QrRevision));
+    }
+
     public static TheoryData<string> Strangers => new() { "key", "pin" };
 
     /// <summary>
