@@ -32,7 +32,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     foreach (var posting in work)
                     {
                         if (token.IsCancellationRequested) break;
-                        foreach (var channel in new[] { ReceiptOutputChannel.Receipt, ReceiptOutputChannel.Receipt, ReceiptOutputChannel.KitchenSecond })
+                        foreach (var channel in new[] { ReceiptOutputChannel.Receipt, ReceiptOutputChannel.Kitchen, ReceiptOutputChannel.KitchenSecond })
                         {
                             if (token.IsCancellationRequested) break;
                             try
@@ -47,7 +47,7 @@ public sealed partial class Pos01Page : ModalHostPage
                                 var outcome = channel == ReceiptOutputChannel.Receipt
                                     ? await OutputConfirmedReceipt(posting, true, disk)
                                     : await OutputConfirmedKitchen(posting,
-                                        channel == ReceiptOutputChannel.Receipt ? KitchenRoute.First : KitchenRoute.Second, true, disk);
+                                        channel == ReceiptOutputChannel.Kitchen ? KitchenRoute.First : KitchenRoute.Second, true, disk);
                                 // Completion is saved per channel, so a failed front ticket does
                                 // not hold back the customer receipt or the back ticket of the
                                 // same sale.

@@ -452,7 +452,7 @@ public sealed partial class Pos01Page
         string script = Path.Combine(AppContext.BaseDirectory, "Devices", "CustomerDisplay",
             "OblaRo.CustomerDisplay.exe");
         return new CashDrawerClient(script, CashDrawerClient.Folder(storagePath!), printer.Name,
-            bindObservation: !setup);
+            requireCalibration: !setup);
     }
 
     private async Task ShowCashDrawerSensor()

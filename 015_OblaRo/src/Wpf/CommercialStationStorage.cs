@@ -1759,9 +1759,11 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
                 if (current.Revision != expectedRevision) throw new SaleConflictException(
                     "The register changed. Reload its summary before closing it.");
                 var preview = await Task.Run(() => _store.ReadCommercialReport(registerId), cancellation);
+                preview = preview with { Register = preview.Register with { State = CommercialRegisterState.Closed } };
                 var operation = Guid.NewGuid();
-                // The write plan is built from a preview only to check that it can be built. A
-                // close that cannot be planned throws before anything is frozen.
+                // The write plan is built from a preview of the register as the freeze leaves it
+                // (Closed) only to check that it can be built. A close that cannot be planned
+                // throws before anything is frozen.
                 FirebirdCloseoutWritePlan.Create(new CommercialRegisterClose(operation,
                     preview, _original.Cashier.Id, DateTimeOffset.Now, countedCash));
                 // When a sales queue exists, the close is frozen for queued delivery. Otherwise it
@@ -1772,7 +1774,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
                     var names = new CloseoutDepartmentNames([], []);
                     close = await Task.Run(() => _store.FreezeQueuedCommercialClose(
                         operation, registerId, current.Revision, _original.Cashier.Id, countedCash,
-                        queue.Peer.ClientId, names, immediate: true), cancellation);
+                        queue.Peer.ClientId, names, closeLocally: true), cancellation);
                 }
                 else close = await Task.Run(() => _store.FreezeDeferredCommercialClose(
                     operation,
@@ -1872,10 +1874,8 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
         try
         {
             var configured = await _connection.Gateway.ReadCloseoutReceiptProfileAsync(format, cancellation);
-            // The copy is taken before Branding is assigned, so the profile returned by the
-            // gateway is not changed.
-            var profile = configured with { };
-            profile.Branding = await _connection.Gateway.ReadReceiptBrandingAsync(cancellation);
+            // Branding is set on a copy, so the profile returned by the gateway is not changed.
+            var profile = configured with { Branding = await _connection.Gateway.ReadReceiptBrandingAsync(cancellation) };
             return profile;
         }
         catch (Exception error) when (error is
@@ -1926,8 +1926,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
                 Cashier = _original.Cashier.Id,
                 CashierName = _original.Cashier.Name
             }, cancellation);
-        var profile = configured with { };
-        profile.Branding = await _connection.Gateway.ReadReceiptBrandingAsync(cancellation);
+        var profile = configured with { Branding = await _connection.Gateway.ReadReceiptBrandingAsync(cancellation) };
         return (report, close,
             FoxProCloseoutReport.Format(report, profile, close, "PREVIEW REPORT", null, _original.Cashier.Id, true));
     }

@@ -97,6 +97,23 @@ FROM customer_signature_consent WHERE payment_operation_id=$payment
         if(tender is not (Core.TenderKind.Cash or Core.TenderKind.Credit or Core.TenderKind.Debit))throw new ArgumentException("A customer signature can be saved only for Cash, Credit or Debit.");
         if(encoding is not (CustomerSignatureEncoding.InkPngRfc2144 or CustomerSignatureEncoding.WindowsInkIsf))throw new ArgumentException("The customer signature encoding is invalid.",nameof(encoding));
     }
+    static void ValidateContent(byte[] content,CustomerSignatureEncoding encoding)
+    {
+        if(content.Length<16||content.Length>MaximumSignatureBytes)throw new InvalidDataException("The customer signature is empty or too large.");
+        if(encoding==CustomerSignatureEncoding.InkPngRfc2144)
+        {
+            // PNG signature, then the IHDR chunk with big-endian width and height.
+            ReadOnlySpan<byte> png=[137,80,78,71,13,10,26,10];
+            if(content.Length<24||!content.AsSpan(0,8).SequenceEqual(png)||!content.AsSpan(12,4).SequenceEqual("IHDR"u8))throw new InvalidDataException("The customer signature is not a PNG image.");
+            ulong width=System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(content.AsSpan(16,4)),height=System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(content.AsSpan(20,4));
+            if(width==0||height==0||width*height>MaximumSignaturePixels)throw new InvalidDataException("The customer signature image size is invalid.");
+            return;
+        }
+        System.Windows.Ink.StrokeCollection strokes;
+        try{using var stream=new MemoryStream(content,false);strokes=new System.Windows.Ink.StrokeCollection(stream);}
+        catch(Exception error)when(error is ArgumentException or InvalidOperationException or IOException or FormatException){throw new InvalidDataException("The customer signature ink is invalid.",error);}
+        if(strokes.Count==0)throw new InvalidDataException("The customer signature is empty.");
+    }
     static string EvidenceHash(Guid saleId,long saleRevision,int station,Core.TenderKind tender,Guid paymentOperationId,Guid requestId,CustomerSignatureEncoding encoding,byte[] signature)
     {
         using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);

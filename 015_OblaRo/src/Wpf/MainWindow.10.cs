@@ -96,11 +96,13 @@ internal sealed partial class MainWindow : Window
         void Type(string text)
         {
             // The on-screen keys respect the 40 character limit that MaxLength applies only to
-            // typing.
-            if (input.Text.Length >= input.MaxLength) return;
-            input.Text += text;
-            input.CaretIndex = input.Text.Length;
+            // typing; the selected text counts as replaced, and the caret lands after the
+            // inserted text.
+            if (input.Text.Length - input.SelectionLength + text.Length > 40) return;
+            int start = input.SelectionStart;
+            input.Text = input.Text.Remove(start, input.SelectionLength).Insert(start, text);
             input.Focus();
+            input.Select(start + text.Length, 0);
         }
 
         void Delete()
@@ -113,16 +115,23 @@ internal sealed partial class MainWindow : Window
 
         void Save()
         {
-            string value = input.Text.Trim();
-            // Whitespace-only names are treated as empty.
-            if (value.Length == 0 && !allowEmpty)
+            string value;
+            try
             {
-                feedback.Text = $"Enter a {kind} name.";
+                // Guest names may be empty and are normalized as guest names; other names must be
+                // 1 to 40 characters without control characters.
+                value = allowEmpty
+                    ? RestaurantGuestNaming.Normalize(input.Text)
+                    : RestaurantRules.Name(input.Text, kind);
+            }
+            catch (ArgumentException ex)
+            {
+                feedback.Text = ex.Message;
                 input.Focus();
                 return;
             }
-            answer.TrySetResult(value);
-            close();
+            // TrySetResult succeeds only once, so repeated saves cannot close the prompt twice.
+            if (answer.TrySetResult(value)) close();
         }
 
         void Cancel()
@@ -179,6 +188,16 @@ internal sealed partial class MainWindow : Window
             return;
         }
         _ = ReadRestaurantCatalogPage(_restaurantCatalogGeneration, 0, true);
+    }
+
+    /// <summary>
+    /// Starts a new catalog search with the current department, section and query: a fresh
+    /// generation sets its page reads apart from those of earlier searches.
+    /// </summary>
+    private void RefreshRestaurantCatalog(bool loading)
+    {
+        _restaurantCatalogGeneration++;
+        _ = ReadRestaurantCatalogPage(_restaurantCatalogGeneration, 0, loading);
     }
 
     private async Task ReadRestaurantCatalogPage(long generation, int page, bool loading)
@@ -307,7 +326,7 @@ internal sealed partial class MainWindow : Window
             Action close = null!;
             panel.CloseRequested += () => close();
             // The panel is disposed when the card closes as well as by the using block.
-            close = ShowEmbeddedCard( panel, 760, onClosed: () => panel.Dispose());
+            close = ShowEmbeddedCard( panel, 760, onClose: () => panel.Dispose());
             panel.InitializeAsync();
             await panel.Answer;
         }
@@ -353,7 +372,7 @@ internal sealed partial class MainWindow : Window
                     // The first check runs at once; later ones wait, and cancellation of the
                     // lifetime token ends observation.
                     if (attempt > 1) await Task.Delay(retry, _lifetime.Token);
-                    if (await _cart.ReadRestaurantPlacementVisibilityAsync(
+                    if (await ReadRestaurantPlacementVisibilityAsync(
                         saved.Completed, placement, _restaurantDepartment, _restaurantSection,
                         _restaurantQuery, _lifetime.Token))
                     {
@@ -380,6 +399,30 @@ internal sealed partial class MainWindow : Window
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Whether the local restaurant menu already shows a placement: the department or section in
+    /// the menu tree, or the moved item on the first page of its new department and section.
+    /// Modifier links do not show in the menu and count once the catalog operation is confirmed.
+    /// </summary>
+    private async Task<bool> ReadRestaurantPlacementVisibilityAsync(bool completed,
+        RestaurantCatalogPlacement placement, int department, int section, string query, CancellationToken cancellation)
+    {
+        cancellation.ThrowIfCancellationRequested();
+        if (placement.Action is RestaurantCatalogAction.LinkModifierClass or RestaurantCatalogAction.AddModifierItem)
+            return completed;
+        var move = placement.Action == RestaurantCatalogAction.MoveItem;
+        var menu = move
+            ? await _cart.ReadRestaurantCatalogAsync(placement.DepartmentId, placement.SectionId, null, 0)
+            : await _cart.ReadRestaurantCatalogAsync(department, section, query, 0);
+        cancellation.ThrowIfCancellationRequested();
+        return placement.Action switch
+        {
+            RestaurantCatalogAction.ShowDepartment => menu.Tree.Departments.Any(x => x.Id == placement.SubjectId),
+            RestaurantCatalogAction.ShowSection => menu.Tree.Sections.Any(x => x.Id == placement.SubjectId),
+            _ => menu.Page.Products.Any(x => x.Id == placement.SubjectId)
+        };
     }
 
     private void TryRefreshRestaurantPlacement()
@@ -412,7 +455,7 @@ internal sealed partial class MainWindow : Window
             && !_working && !_modal && !_restaurantLayoutEditing && _restaurantReady && _cart.Ready
             && _cart.Current.Header.SaleId == payload.SourceSaleId
             && _cart.Current.Header.Revision == payload.SourceRevision;
-        _restaurantDrag.DropRequested += RestaurantDropped;
+        _restaurantDrag.DropRequested += DropRestaurantPayload;
         Closed += (_, _) => _restaurantDrag.Dispose();
     }
 
@@ -421,12 +464,14 @@ internal sealed partial class MainWindow : Window
         OriginalPosSession original = _original!;
         await RunSaleCommand(async () =>
         {
-            // Modifier catalog reads belong to the source sale and are released before the merge
+            // Modifier catalog reads belong to the source sale and are released before the move
             // changes it.
             ReleaseRestaurantTracks();
-            await _cart.MergeRestaurantDroppedSaleAsync(payload.SourceRootLineId);
+            var preview = await _cart.PrepareRestaurantTransferAsync(table);
             if (original != _original) return;
-            // If the merge left the sale not open, there is nothing to seat at the table, so the
+            await _cart.MoveRestaurantItemAsync(preview, payload.LineId!.Value);
+            if (original != _original) return;
+            // If the move left the sale not open, there is nothing to seat at the table, so the
             // floor is shown instead.
             if (_cart.Current.Header.Status != "Open")
             {
@@ -436,15 +481,46 @@ internal sealed partial class MainWindow : Window
                 RefreshRestaurantCart();
                 return;
             }
-            _restaurantPayments.Clear();
             _restaurantTablePicker = false;
-            await _cart.SelectRestaurantTableAsync(table);
-            if (original != _original) return;
             _restaurantMode = "order";
             await RefreshRestaurantData(false);
             RefreshRestaurantCart();
             EnsureRestaurantCatalog();
         }, false, false);
+    }
+
+    /// <summary>
+    /// Makes a guest of the current check the one new items go to; guest 0 is the host and
+    /// numbers above 99 are ignored.
+    /// </summary>
+    private Task ChangeRestaurantGuest(int guest)
+    {
+        if (guest is < 0 or > 99) return Task.CompletedTask;
+        _restaurantGuest = guest;
+        RefreshRestaurantCart();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Runs a swipe action of a restaurant cart row on that line: the line and its guest are
+    /// selected first; void runs in the current command, while quantity, price and modifiers open
+    /// their prompts once the command has ended. Draft and edit-removed lines and unknown actions
+    /// do nothing.
+    /// </summary>
+    private async Task ApplyRestaurantLineAction(Guid id, string action)
+    {
+        var selected = _cart.Lines.FirstOrDefault(x => x.Calculated.LineId == id
+            && x.Calculated.Borrador == 0 && !x.Calculated.ModifierRemovedByEdit);
+        if (selected == null) return;
+        _restaurantGuest = selected.Calculated.RestaurantGuest;
+        _cartGrid.SelectedItem = selected;
+        switch (action)
+        {
+            case "void": await _cart.VoidAsync(selected); break;
+            case "quantity": _ = Dispatcher.BeginInvoke(new Action(EditQuantity)); break;
+            case "price": _ = Dispatcher.BeginInvoke(new Action(EditPrice)); break;
+            case "modify": _ = Dispatcher.BeginInvoke(new Action(EditModifiers)); break;
+        }
     }
 
     private async void RenameRestaurantGuest(int guest)
@@ -634,7 +710,7 @@ internal sealed partial class MainWindow : Window
                 {
                     // WaitAsync bounds the wait at 15 seconds even if the storage read itself
                     // ignores the token; a late result is then discarded.
-                    PosModifierCatalog catalog = await Task.Run(() => _storage.Recetas.ReadModifierCatalog(id), timeout.Token).WaitAsync(timeout.Token);
+                    PosModifierCatalog catalog = await Task.Run(() => original.Catalog.LoadModifiersAsync(id, timeout.Token), timeout.Token).WaitAsync(timeout.Token);
                     if (!RestaurantCurrent(original, sale, lifetime)) return;
                     // The lines may have changed during the read: a catalog for another product,
                     // one already cached, or one whose line was removed is skipped.
@@ -658,6 +734,9 @@ internal sealed partial class MainWindow : Window
             lifetime.Dispose();
         }
     }
+
+    private bool RestaurantCurrent(OriginalPosSession original, Guid sale, CancellationTokenSource lifetime) =>
+        !_closing && !lifetime.IsCancellationRequested && _original == original && _restaurantTrackSale == sale;
 
     private void MountRestaurantScene(RestaurantScene scene)
     {

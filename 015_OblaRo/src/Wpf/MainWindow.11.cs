@@ -59,7 +59,7 @@ internal sealed partial class MainWindow : Window
             if (original != _original || _closing || _restaurantPaymentView == null) return;
             _restaurantMode = "payment";
             _restaurantScene!.Show(_restaurantPayment);
-        }, preserveScene: true);
+        });
     }
 
     private bool CurrentRestaurantPayment()
@@ -157,7 +157,7 @@ internal sealed partial class MainWindow : Window
             _cart.Current.Header.RestaurantSplit != null) return;
         // Parts are kept within 2 to 99; for example 1 becomes 2 and 150 becomes 99.
         _restaurantPaymentParts = Math.Clamp(parts, 2, 99);
-        await RunSaleCommand(ReadRestaurantPayment, preserveScene: true);
+        await RunSaleCommand(ReadRestaurantPayment);
     }
 
     private async void ConfigureRestaurantPayment(bool clear)
@@ -178,7 +178,7 @@ internal sealed partial class MainWindow : Window
             if (original != _original) return;
             await ReadRestaurantPayment();
             Notice(clear ? "Payment tickets cleared. No payments were removed." : "Payment tickets ready. Select a ticket to pay.");
-        }, preserveScene: true);
+        });
     }
 
     private async void SelectRestaurantPaymentTicket(int ticket)
@@ -194,7 +194,7 @@ internal sealed partial class MainWindow : Window
                 view.Sale.Header.Revision);
             if (original != _original) return;
             await ReadRestaurantPayment();
-        }, preserveScene: true);
+        });
     }
 
     private async void SplitRestaurantPaymentByGuest()
@@ -210,7 +210,7 @@ internal sealed partial class MainWindow : Window
             // After the split, the active guest follows the sale's guest group, or 0 when there is
             // none.
             _restaurantGuest = _cart.Current.Header.GuestPaymentGroup?.Guest ?? 0;
-            await RefreshRestaurantData(logout: false);
+            await RefreshRestaurantData();
             if (original != _original) return;
             await ReadRestaurantPayment();
             Notice("Separate Guest checks are ready. Choose a Guest, then Cash or Card.");
@@ -227,14 +227,14 @@ internal sealed partial class MainWindow : Window
         // so the screen shows the real state rather than a half-applied switch.
         if (!await RunSaleCommand(async () =>
             {
-                await _cart.OpenRestaurantGuestCheckAsync(order, view.Sale.Header.SaleId,
+                await _cart.SelectGuestPaymentAsync(order, group, view.Sale.Header.SaleId,
                     view.Sale.Header.Revision);
                 if (original != _original) return;
-                _restaurantGuest = order.Guest;
-                await RefreshRestaurantData(logout: false);
+                _restaurantGuest = view.GuestChecks.First(x => x.Order == order).Guest;
+                await RefreshRestaurantData();
                 if (original != _original) return;
                 await ReadRestaurantPayment();
-            }, preserveScene: false) && original == _original && _restaurantMode == "payment")
+            }) && original == _original && _restaurantMode == "payment")
             await ReadRestaurantPayment();
     }
 
@@ -249,11 +249,11 @@ internal sealed partial class MainWindow : Window
             if (original != _original) return;
             _restaurantGuestOverview = null;
             _restaurantGuest = 0;
-            await RefreshRestaurantData(logout: false);
+            await RefreshRestaurantData();
             if (original != _original) return;
             await ReadRestaurantPayment();
             Notice("Guest split canceled. The original check is together again.");
-        }, preserveScene: false);
+        });
     }
 
     private bool KeepGuestOverviewAfterNext()
@@ -387,6 +387,33 @@ internal sealed partial class MainWindow : Window
         });
     }
 
+    /// <summary>
+    /// Adds a coupon or cash-in/cash-out department product through its own workflow: the amount
+    /// is the requested price or is asked for. Returns false, adding nothing, for any other
+    /// product; true once the department path took the product, even when the amount prompt was
+    /// cancelled.
+    /// </summary>
+    private async Task<bool> AddDepartmentProduct(PosProduct product, string lookupCode, decimal? requestedPrice)
+    {
+        var settings = _original!.Installation;
+        var coupon = DepartmentCoupons.Matches(product, settings.CouponDepartment);
+        var direction = DepartmentCash.Direction(product.Department, settings.PayinDepartment, settings.PayoutDepartment);
+        if (!coupon && direction == DepartmentCashDirection.None) return false;
+        var before = _cart.Current;
+        var amount = requestedPrice ?? await ReadNumber(
+            product.Name + " · Department " + product.Department.ToString(CultureInfo.InvariantCulture),
+            PosNumericMode.Price, product.Name, 0,
+            coupon ? Math.Max(.01m, Math.Abs(product.Cost)) : .01m, false, 999999.99m);
+        if (amount is not decimal value) return true;
+        var added = await _cart.AddDepartmentAsync(product, lookupCode, value, before.Header.SaleId,
+            before.Header.Revision, RestaurantActive && _restaurantMode == "order");
+        _refundNext = false;
+        _cartGrid.SelectedItem = _cart.Lines.SingleOrDefault(x => x.Calculated.LineId == added);
+        if (_cartGrid.SelectedItem is not null) _cartGrid.ScrollIntoView(_cartGrid.SelectedItem);
+        Notice(coupon ? product.Name : DepartmentCash.Caption(direction));
+        return true;
+    }
+
     private async void ShowRestaurantProductDetail(PosProduct selected)
     {
         if (_modal || _working || !_restaurantReady || !RestaurantActive || _restaurantMode != "order"
@@ -396,6 +423,6 @@ internal sealed partial class MainWindow : Window
         {
             var product = await ReadRestaurantProduct(selected, original, generation);
             ShowDetail(RestaurantProduct(product));
-        }, preserveScene: true);
+        });
     }
 }

@@ -77,8 +77,8 @@ internal sealed partial class MainWindow : Window
         var failed = "";
         try
         {
-            var sale = await _cart.ReadRestaurantSplitCheckAsync(order, 0);
-            var modifiers = RemoteSaleReader.ModifierCatalogs(_database, sale);
+            var sale = await _cart.ReadRestaurantCheckAsync(order);
+            var modifiers = await ReadRestaurantCheckCatalogs(original!, sale);
             // The sale or split generation may have changed while awaiting, or split mode may have
             // been left; a stale result is dropped instead of being bound into the current view.
             if (original != _original || generation != _restaurantSplitGeneration || _restaurantMode != "split") return;
@@ -101,6 +101,37 @@ internal sealed partial class MainWindow : Window
         // never reaches a later sale or mode.
         if (failed.Length > 0 && original == _original && generation == _restaurantSplitGeneration && _restaurantMode == "split")
             Notice(failed);
+    }
+
+    /// <summary>
+    /// Modifier catalogs of the products on a saved check that carry modifier lines, taken from
+    /// the restaurant cache where present and read from the catalog otherwise; products whose
+    /// catalog cannot be read within 12 seconds are left out.
+    /// </summary>
+    private async Task<IReadOnlyDictionary<int, PosModifierCatalog>> ReadRestaurantCheckCatalogs(
+        OriginalPosSession original, SaleSnapshot sale)
+    {
+        var roots = sale.Lines.Where(x => x.ModifierParentId != Guid.Empty).Select(x => x.ModifierRootId).ToHashSet();
+        var products = sale.Lines.Where(x => x.ModifierParentId == Guid.Empty && roots.Contains(x.LineId) && x.Id > 0)
+            .Select(x => x.Id).ToHashSet();
+        var catalogs = new Dictionary<int, PosModifierCatalog>();
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        timeout.CancelAfter(TimeSpan.FromSeconds(12));
+        foreach (var id in products)
+        {
+            if (_restaurantTracks.TryGetValue(id, out var cached)) { catalogs[id] = cached; continue; }
+            try
+            {
+                var catalog = await Task.Run(() => original.Catalog.LoadModifiersAsync(id, timeout.Token), timeout.Token)
+                    .WaitAsync(timeout.Token);
+                if (catalog.ProductId == id) catalogs[id] = catalog;
+            }
+            catch (Exception) when (!_lifetime.IsCancellationRequested)
+            {
+                if (timeout.IsCancellationRequested) break;
+            }
+        }
+        return catalogs;
     }
 
     private async void CreateRestaurantSplitCheck(RestaurantTable table, string name)
@@ -136,7 +167,7 @@ internal sealed partial class MainWindow : Window
             await _cart.OpenRestaurantSplitCheckAsync(
                 order, before.Header.SaleId, before.Header.Revision);
             if (original != _original) return;
-            _restaurantGuest = RestaurantGuestSelection.ForEntry(_cart.Current);
+            _restaurantGuest = RestaurantGuestSelection.ForEntry(_cart.Current, _restaurantGuest);
             await RefreshRestaurantData(false);
             if (original != _original) return;
             AdvanceRestaurantSplitGeneration();
@@ -196,7 +227,9 @@ internal sealed partial class MainWindow : Window
             // The rename is skipped when the prompt was canceled or a different sale was loaded
             // while it was open.
             if (name is null || original != _original) return;
-            await _cart.RenameRestaurantCheckAsync(order, name);
+            var check = _restaurantView?.Checks.FirstOrDefault(x => x.Order == order)
+                ?? throw new SaleConflictException("The check changed. Select it again.");
+            await _cart.RenameRestaurantCheckAsync(check, name, _cart.Current.Header.SaleId, _cart.Current.Header.Revision);
             await RefreshRestaurantData(false);
             if (original != _original) return;
             AdvanceRestaurantSplitGeneration();
@@ -310,25 +343,7 @@ internal sealed partial class MainWindow : Window
         if (before.Lines.Count != 0 || before.Header.EwicSale != 0) { Notice("Start an empty sale before changing Sale / Return mode."); return; }
         await RunSaleCommand(async () =>
         {
-            var restaurant = _cart.Current.Header.Restaurant;
-            await _cart.RefreshReturnPolicyAsync();
-            var policy = _cart.Current.Header.Restaurant;
-            // Refreshing the return policy must not move the sale to another table or guest; if it
-            // does, the return is refused by throwing inside the command.
-            if (restaurant?.TableId != policy?.TableId || restaurant?.Guest != policy?.Guest)
-                throw new InvalidOperationException("Clear this table's sale before starting a return. Use a separate take-out customer when restaurant sales and returns run at the same time.");
-            if (invoice is not null)
-            {
-                await ReturnByInvoiceAsync(before, original, invoice, closeSource);
-                return;
-            }
-            var method = await ChooseReturnMethod();
-            if (original != _original || _closing) return;
-            if (method is null) return;
-            // The next entered item is treated as a refund; the flag is cleared again when the
-            // sale is cancelled.
-            _refundNext = true;
-            Notice(method == NativeReturnMethod.Invoice ? "Enter the original invoice number. Use negative quantities for shipping, coupon, or discount returns." : "Enter the products being returned. Negative quantities are included. Accepting it reopens the original-price return workflow.");
+            await SwitchReturnMode(original!, before, invoice, closeSource);
         }, false);
     }
 
@@ -340,9 +355,9 @@ internal sealed partial class MainWindow : Window
         Action close = () => { };
         void Add(string label, string key, string details, NativeReturnMethod method, string tone)
         {
-            var row = new PosGrid { Height = 68, Columns = "56,*", Gap = 10 };
-            var badge = Ui.FunctionBadge(new TextBlock { Text = label }, key, new FunctionColor(tone).Brush, true); badge.Width = 48; badge.Height = 42; Ui.Put(row, badge, 0, 0, align: VerticalAlignment.Center);
-            var text = new StackPanel(); text.Children.Add(Ui.Text(label, 20, true)); var description = Ui.Text(details, 14, false, "Muted"); description.TextWrapping = TextWrapping.Wrap; text.Children.Add(description); Ui.Put(row, text, 0, 1, align: VerticalAlignment.Center);
+            var row = Ui.Grid("*", "56,*", 10); row.Height = 68;
+            var badge = new Border { Width = 48, Height = 42, CornerRadius = new CornerRadius(8), VerticalAlignment = VerticalAlignment.Center, Child = new Image { Source = Ui.ReadIcon(key, "#FFFFFF"), Margin = new Thickness(8) } }; badge.SetResourceReference(Border.BackgroundProperty, "Button." + tone + ".Edge"); AutomationProperties.SetName(badge, label); Ui.Put(row, badge, 0, 0);
+            var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center }; text.Children.Add(Ui.Text(label, 20, true)); var description = Ui.Text(details, 14, false, "Muted"); description.TextWrapping = TextWrapping.Wrap; text.Children.Add(description); Ui.Put(row, text, 0, 1);
             var button = Ui.Button("", () => { answer.TrySetResult(method); close(); }, tone); button.Height = 72; button.Content = row; body.Children.Add(button);
         }
         Add("By invoice", "receipt", "Find the invoice and select its items at the original prices.", NativeReturnMethod.Invoice, "blue");
@@ -395,6 +410,93 @@ internal sealed partial class MainWindow : Window
         if (row is null) return;
         await RunSaleCommand(() => _cart.DescriptionAsync(row.Calculated.LineId, ReadDescription), true);
     }
+    /// <summary>
+    /// Asks for an item description on an on-screen keyboard; null when cancelled. Descriptions
+    /// are at most 50 characters and are returned trimmed and in upper case.
+    /// </summary>
+    private Task<string?> ReadDescription(string current)
+    {
+        const string keys = "1234567890QWERTYUIOPASDFGHJKL-ZXCVBNM,./";
+        var answer = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var panel = new StackPanel { Margin = new Thickness(24) };
+        panel.Children.Add(Ui.Text("Item description", 27, true));
+        var input = new TextBox { Text = current, MaxLength = 50, FontSize = 23, MinHeight = 50, Margin = new Thickness(0, 14, 0, 14) };
+        panel.Children.Add(input);
+        var feedback = Ui.Text("Up to 50 characters", 14, false, "Muted");
+        panel.Children.Add(feedback);
+        Action close = () => { };
+
+        void Insert(string text)
+        {
+            if (answer.Task.IsCompleted || input.Text.Length - input.SelectionLength + text.Length > 50) return;
+            var start = input.SelectionStart;
+            input.Text = input.Text.Remove(start, input.SelectionLength).Insert(start, text);
+            input.Focus();
+            input.Select(start + text.Length, 0);
+        }
+
+        void Backspace()
+        {
+            if (input.SelectionLength > 0) { Insert(""); return; }
+            if (input.SelectionStart == 0) return;
+            var start = input.SelectionStart;
+            input.Text = input.Text.Remove(start - 1, 1);
+            input.Focus();
+            input.Select(start - 1, 0);
+        }
+
+        void Accept()
+        {
+            if (answer.Task.IsCompleted) return;
+            var description = input.Text.Trim().ToUpperInvariant();
+            if (description.Length == 0)
+            {
+                feedback.Text = "Enter an item description.";
+                input.Focus();
+                return;
+            }
+            answer.TrySetResult(description);
+            close();
+        }
+
+        var keyboard = Ui.Grid("45,45,45,45,45", "*,*,*,*,*,*,*,*,*,*", 4, 4);
+        keyboard.Margin = new Thickness(0, 12, 0, 12);
+        for (var index = 0; index < keys.Length; index++)
+        {
+            var key = keys[index].ToString();
+            Ui.Put(keyboard, Ui.Button(key, () => Insert(key), "slate", null, 17), index / 10, index % 10, 1, 1);
+        }
+        Ui.Put(keyboard, Ui.Button("Clear", () => { input.Clear(); input.Focus(); }, "red", null, 15), 4, 0, 1, 3);
+        Ui.Put(keyboard, Ui.Button("Space", () => Insert(" "), "slate", null, 15), 4, 3, 1, 4);
+        Ui.Put(keyboard, Ui.Button("Delete", Backspace, "purple", null, 15), 4, 7, 1, 3);
+        panel.Children.Add(keyboard);
+        var actions = Ui.Grid("52", "*,*", 8, -1);
+        Ui.Put(actions, Ui.Button("Save", Accept, "blue", null, 18), 0, 0, 1, 1);
+        Ui.Put(actions, Ui.Button("Cancel", () => close(), "red", null, 18), 0, 1, 1, 1);
+        panel.Children.Add(actions);
+        input.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key != System.Windows.Input.Key.Enter) return;
+            e.Handled = true;
+            if (!e.IsRepeat) Accept();
+        };
+        close = ShowEmbeddedCard(panel, 700, () => answer.TrySetResult(null));
+        input.Focus();
+        input.SelectAll();
+        return answer.Task;
+    }
+
+    /// <summary>
+    /// Moves a guest (or, with no guest, the Quick Sale items) of the current check to a check at
+    /// the table, as one sale command.
+    /// </summary>
+    private Task TransferRestaurantToTable(RestaurantTable table, int? guest, NamedOrderLink? chosen = null)
+    {
+        var original = _original!;
+        var source = _cart.Current;
+        return RunSaleCommand(() => TransferToRestaurantTable(original, table, chosen, guest, source), false);
+    }
+
     private async void RemoveSaleTax()
     {
         if (_modal || _working || !_cart.Ready) return;

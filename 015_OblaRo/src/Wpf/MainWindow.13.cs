@@ -14,7 +14,7 @@ internal sealed partial class MainWindow:Window
     private readonly PosGrid _normalHeader,_productHeader;
     private readonly CancellationTokenSource _lifetime=new();
     private bool _modal,_closing;
-    private readonly ProductViewport _productViewport=new();
+    private readonly ProductViewport _productViewport;
     private SplashPanel? _splash;
     private string? _msiPath;
     private OriginalPosSession? _original;

@@ -53,19 +53,12 @@ sealed partial class MainWindow : Window
         {
             if (busy) return;
             close();
-            ShowReceipts("Saved ticket receipts", PracticeReceiptHistory.List());
+            ShowPracticeRegisterReport();
         }, "slate", "receipt", 15), exit = Ui.Button("Exit", () =>
         {
             if (busy) return;
             close();
-            // With no original session, exiting only completes the task. Otherwise the task
-            // completes once the return to sign-in has run and the launcher is hidden.
-            if (original is null) answer.TrySetResult();
-            else RunOriginalLoop(() => original.ReturnToSignIn(), () =>
-            {
-                PosLauncher.HideForStartup();
-                answer.TrySetResult();
-            });
+            answer.TrySetResult();
         }, "red", "cancel", 17);
         Ui.HorizontalButton(other, 20);
         Ui.HorizontalButton(exit, 18);
@@ -241,7 +234,6 @@ sealed partial class MainWindow : Window
             // The 44 pixels leave room for the stage padding and border, and the width stays
             // between 240 and 620. For example, a 500-pixel stage gives a 456-pixel receipt.
             previewText.Width = Math.Max(240, Math.Min(620, previewStage.ActualWidth - 44));
-            previewText.FontSize = PracticeReceiptFormatter.FontSize(previewText.Width);
         };
         Ui.Put(preview, previewStage, 1, 0);
         PosGrid previewActions = Ui.Grid("52,56", "*,*", 10, 8);
@@ -261,7 +253,7 @@ sealed partial class MainWindow : Window
         Ui.Put(footer, keyboardButton, 0, 1);
         Ui.Put(body, footer, 2, 0);
 
-        PosGrid keyboard = Ui.Grid("*,*,*,*", "*,*,*,*,*,*,*,*,*,*", 5, 5);
+        PosGrid keyboard = Ui.Grid("*,*,*,*,*", "*,*,*,*,*,*,*,*,*,*", 5, 5);
         keyboard.Height = 210;
         keyboard.Visibility = Visibility.Collapsed;
         Ui.Put(body, keyboard, 3, 0);
@@ -287,7 +279,7 @@ sealed partial class MainWindow : Window
             if (!long.TryParse(invoiceText, out long invoiceNumber))
             {
                 clear_date_filter_for_original_code();
-                show_lookup_result_for_original_code(StoredReceipt.Empty);
+                show_lookup_result_for_original_code(null);
                 return;
             }
             // The lookup result and the busy reset are applied only if the panel is still open and
@@ -296,7 +288,7 @@ sealed partial class MainWindow : Window
             SetOriginalTicketSearchBusy(true);
             try
             {
-                StoredReceipt result = await PracticeReceiptHistory.FindFromPermanentDatabase(invoiceNumber, lifetime.Token);
+                ReceiptDocument? result = await find_receipt_for_original_code(invoiceNumber);
                 if (!closed && generation == generationAtStart)
                 {
                     show_lookup_result_for_original_code(result);
@@ -313,25 +305,8 @@ sealed partial class MainWindow : Window
         {
             string value = invoice.Text.Trim();
             if (long.TryParse(value, out long number)) return number.ToString();
-            // For partial text, the largest numeric saved invoice that contains the text wins. For
-            // example, "12" among 112, 120 and 120 gives "120".
-            IReadOnlyList<StoredReceipt> all = PracticeReceiptHistory.List();
-            List<long> matches = [];
-            for (int index = 0; index < all.Count; index++)
-            {
-                string invoiceText = all[index].Receipt.Invoice;
-                if (invoiceText.Contains(value, StringComparison.OrdinalIgnoreCase) &&
-                    long.TryParse(invoiceText, out long invoice)) matches.Add(invoice);
-            }
-            matches.Sort();
-            // Walking down from the largest entry always returns the largest value, even when it
-            // appears more than once.
-            for (int index = matches.Count - 1; index >= 0; index--)
-            {
-                if (index == 0 || matches[index] != matches[index - 1]) return matches[index].ToString();
-            }
-            // With no match the trimmed text is returned as it is. The lookup then fails to parse
-            // it and shows "No ticket found".
+            // Other text is returned as it is. The lookup then fails to parse it and shows "No
+            // ticket found".
             return value;
         }
 
@@ -374,14 +349,14 @@ sealed partial class MainWindow : Window
                     4 => ReceiptDocumentKind.JalreraResponse,
                     _ => null,
                 };
-                Task<StoredReceiptPage> historyQuery = PracticeReceiptHistory.FindPageFromPermanentDatabase(
-                    filterDate, filterAmount, filterKind, page, pageSize, lifetime.Token);
-                StoredReceiptPage result;
+                Task<ReceiptBrowserPage> historyQuery = _cart.ReadReceiptBrowserAsync(
+                    "", page, filterDate, filterAmount, filterKind, lifetime.Token);
+                ReceiptBrowserPage result;
                 string currentText = invoice.Text.Trim();
                 bool looksLikeInvoice = currentText.Length >= 3 && currentText.Any(Char.IsDigit);
-                Task<StoredReceipt> permanentQuery = looksLikeInvoice && long.TryParse(currentText, out long currentInvoiceNumber)
-                    ? PracticeReceiptHistory.FindFromPermanentDatabase(currentInvoiceNumber, lifetime.Token)
-                    : Task.FromResult(StoredReceipt.Empty);
+                Task<ReceiptDocument?> permanentQuery = looksLikeInvoice && long.TryParse(currentText, out long currentInvoiceNumber)
+                    ? find_receipt_for_original_code(currentInvoiceNumber)
+                    : Task.FromResult<ReceiptDocument?>(null);
                 // The page query and the single-invoice query run in parallel. After WhenAll the
                 // two awaits below return at once.
                 await Task.WhenAll(historyQuery, permanentQuery);
@@ -389,30 +364,30 @@ sealed partial class MainWindow : Window
                 // away during the queries.
                 if (closed || generation != generationAtStart || page != requestedPage) return;
                 result = await historyQuery;
-                StoredReceipt permanent = await permanentQuery;
+                ReceiptDocument? permanent = await permanentQuery;
                 string latestText = invoice.Text.Trim();
                 // A mismatch between what the text looked like and what the database returned, or
                 // text edited meanwhile, queues another refresh instead of showing a stale list.
-                if (looksLikeInvoice != permanent.Found || (looksLikeInvoice && latestText != currentText))
+                if (looksLikeInvoice != (permanent is not null) || (looksLikeInvoice && latestText != currentText))
                 {
                     refreshQueued = true;
                     return;
                 }
                 // The single permanent receipt counts only if it passes the same date, amount and
                 // type filters as the page query.
-                int permanentTotal = permanent.Found && permanent.Receipt is not null &&
-                    (filterDate is null || permanent.Receipt.CreatedAt.Date == filterDate.Value.ToDateTime(TimeOnly.MinValue)) &&
-                    (filterAmount is null || permanent.Receipt.Total == filterAmount.Value) &&
-                    (filterKind is null || permanent.Receipt.Kind == filterKind.Value) ? 1 : 0;
+                int permanentTotal = permanent is not null &&
+                    (filterDate is null || permanent.CreatedAt.Date == filterDate.Value.ToDateTime(TimeOnly.MinValue)) &&
+                    (filterAmount is null || permanent.Total == filterAmount.Value) &&
+                    (filterKind is null || permanent.Kind == filterKind.Value) ? 1 : 0;
                 // If only the permanent receipt matched, total is forced to 1. Otherwise the page
                 // query's count is used.
-                total = permanentTotal > 0 && result.Page.Count == 0 ? 1 : result.TotalResults;
-                List<ReceiptDocument> receipts = result.Page.Documents;
+                total = permanentTotal > 0 && result.Tickets.Count == 0 ? 1 : result.Total;
+                IReadOnlyList<ReceiptDocument> receipts = result.Tickets;
                 // With exactly one match, the list shows that single receipt and prefers the
                 // permanent copy.
-                if (total == 1 && (permanent.Receipt is not null || result.Page.Count > 0))
+                if (total == 1 && (permanent is not null || result.Tickets.Count > 0))
                 {
-                    receipts = [permanent.Receipt ?? result.Page.Documents[0]];
+                    receipts = [permanent ?? result.Tickets[0]];
                     permanentTotal = 1;
                 }
                 // There is always at least one page. For example, 23 tickets at 10 per page give 3
@@ -431,7 +406,7 @@ sealed partial class MainWindow : Window
                 selected = null;
                 scheme_ticket_tiles_for_original_code(receipts, looksLikeInvoice && total == 0);
                 status.Text = total == 0
-                    ? PracticeReceiptHistory.Count == 0 ? "No POS tickets were found in the original database." : "No POS tickets match the filters."
+                    ? filterDate is null && filterAmount is null && filterKind is null ? "No POS tickets were found in the original database." : "No POS tickets match the filters."
                     : total == 1 ? "1 POS ticket found."
                     : $"{total} POS tickets found. Showing {page * pageSize + 1}-{Math.Min(total, page * pageSize + pageSize)}.";
                 previewText.Text = "Select a ticket to view its receipt.";
@@ -459,16 +434,31 @@ sealed partial class MainWindow : Window
 
         // Shows the result of a single-invoice lookup. The pager is reset to page 0, and the page
         // label reads "Found record" or stays blank.
-        void show_lookup_result_for_original_code(StoredReceipt result)
+        void show_lookup_result_for_original_code(ReceiptDocument? result)
         {
             if (closed) return;
             selected = null;
-            total = result.Found ? 1 : 0;
+            total = result is not null ? 1 : 0;
             page = 0;
-            pageLabel.Text = result.Found ? "Found record" : "";
-            scheme_ticket_tiles_for_original_code(result.Receipt is null ? [] : [result.Receipt], true);
-            status.Text = result.Found ? "Found 1 ticket." : "No ticket found with that invoice.";
-            if (!result.Found) previewText.Text = "Select a ticket to view its receipt.";
+            pageLabel.Text = result is not null ? "Found record" : "";
+            scheme_ticket_tiles_for_original_code(result is null ? [] : [result], true);
+            status.Text = result is not null ? "Found 1 ticket." : "No ticket found with that invoice.";
+            if (result is null) previewText.Text = "Select a ticket to view its receipt.";
+        }
+
+        // Reads the saved ticket with this invoice number of the station, or null when there is
+        // none.
+        async Task<ReceiptDocument?> find_receipt_for_original_code(long invoiceNumber)
+        {
+            ReceiptBrowserPage found = await _cart.ReadReceiptBrowserAsync(
+                invoiceNumber.ToString(CultureInfo.InvariantCulture), 0, null, null, null, lifetime.Token);
+            return found.Tickets.FirstOrDefault();
+        }
+
+        void SetOriginalTicketSearchBusy(bool value)
+        {
+            busy = value;
+            list.IsEnabled = find.IsEnabled = clear.IsEnabled = previous.IsEnabled = next.IsEnabled = !value;
         }
 
         // Replaces every row. Each tile is also appended to tiles so that choosing a ticket can
@@ -523,58 +513,26 @@ sealed partial class MainWindow : Window
             selected = receipt;
             foreach ((_, Border other) in tiles) other.BorderThickness = new(1);
             tile.BorderThickness = new(2);
-            // Without an original session the formatter gets a null format.
-            PracticeReceiptFormatter receiptView = PracticeReceiptFormatter.For(original?.Installation.ReceiptFormat);
             previewText.Width = Math.Max(240, Math.Min(620, previewStage.ActualWidth - 44));
-            previewText.FontSize = PracticeReceiptFormatter.FontSize(previewText.Width);
-            previewText.Text = receiptView.Document(receipt);
+            previewText.Text = ReceiptDocuments.DisplayText(receipt);
             vouchers.IsEnabled = printButton.IsEnabled = markReturn.IsEnabled = true;
             status.Text = $"Invoice {ReceiptDisplayText.ByInvoice(receipt.Invoice)} on {ReceiptDisplayText.ByDate(receipt.CreatedAt)} selected.";
         }
 
-        // Rebuilds the on-screen keyboard from the saved layout name.
+        // Builds the on-screen keyboard: 37 keys, 10 per row, fill rows 0-3, and row 4 holds
+        // Clear, Delete and Search.
         void draw_virtual_keyboard_for_original_code()
         {
             keyboard.Children.Clear();
-            string name = Settings.Default.PracticeKeyboardLayout;
-            // Any layout name outside the five known ones falls back to "Standard".
-            if (name != "Tiny" && name != "Compact" && name != "Standard" && name != "Large" && name != "Extra Large")
+            const string keys = "1234567890QWERTYUIOPASDFGHJKL-ZXCVBNM";
+            for (int index = 0; index < keys.Length; index++)
             {
-                name = "Standard";
+                string value = keys[index].ToString();
+                Ui.Put(keyboard, Ui.Button(value, () => visual_key_pressed_for_original_code(value), "slate", null, 17), index / 10, index % 10);
             }
-            VisualKeyboardDefinition model = VisualKeyboard.Custom(name);
-            // A known layout that yields no rows also falls back to "Standard". Standard itself is
-            // not retried.
-            if (model.Rows.Count == 0 && !string.Equals(name, "Standard", StringComparison.Ordinal))
-            {
-                name = "Standard";
-                model = VisualKeyboard.Custom(name);
-            }
-            for (int row = 0; row < model.Rows.Count; row++)
-            {
-                keyboard.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
-                foreach (VisualKeyboardKey definition in model.Rows[row])
-                {
-                    keyboard.ColumnDefinitions.Add(new() { Width = new(definition.Width, GridUnitType.Star) });
-                    // The font size depends on the layout: both "Large" layouts get 22, Standard
-                    // 15, Compact 14 and Tiny 11. The "Hide" key is always a few points smaller.
-                    Button button = Ui.Button(definition.Title, () => visual_key_pressed_for_original_code(definition.Value), "panel", null,
-                        name.Contains("Large", StringComparison.Ordinal) ? definition.Title == "Hide" ? 17 : 22 :
-                        name == "Compact" ? definition.Title == "Hide" ? 10 : 14 :
-                        name == "Tiny" ? definition.Title == "Hide" ? 9 : 11 :
-                        definition.Title == "Hide" ? 12 : 15);
-                    button.SetResourceReference(Button.ForegroundProperty, "Ink");
-                    button.SetResourceReference(Button.BorderBrushProperty, "Edge");
-                    button.BorderThickness = new(1);
-                    ((Grid)button.Content).Margin = new(0);
-                    Grid.SetRow(button, row);
-                    // Each key's own column and span decide where it sits. The star column added
-                    // for every key only supplies the proportional widths.
-                    Grid.SetColumn(button, definition.Column);
-                    Grid.SetColumnSpan(button, definition.Span);
-                    keyboard.Children.Add(button);
-                }
-            }
+            Ui.Put(keyboard, Ui.Button("Clear", () => visual_key_pressed_for_original_code("Clear"), "red", null, 15), 4, 0, 1, 3);
+            Ui.Put(keyboard, Ui.Button("Delete", () => visual_key_pressed_for_original_code("Delete"), "slate", null, 15), 4, 3, 1, 3);
+            Ui.Put(keyboard, Ui.Button("Search", () => visual_key_pressed_for_original_code("Search"), "blue", null, 16), 4, 6, 1, 4);
         }
         void show_active_screen_state_for_original_code()
         {
@@ -591,15 +549,15 @@ sealed partial class MainWindow : Window
             switch (value)
             {
                 // Backspace on an empty box does nothing.
-                case Ui.Back: if (target.Text.Length > 0) target.Text = target.Text[..^1]; break;
-                case Ui.Clear: target.Text = ""; break;
-                case Ui.Hide: HideVisualKeyboard(); break;
-                case Ui.Search: find_click_for_original_code(null, new()); break;
-                case Ui.Up: list.LineUp(); break;
-                case Ui.Down: list.LineDown(); break;
-                case Ui.Previous: change_page_for_original_code(-1); break;
-                case Ui.Next: change_page_for_original_code(1); break;
-                case Ui.Shift: break;
+                case "Delete": if (target.Text.Length > 0) target.Text = target.Text[..^1]; break;
+                case "Clear": target.Text = ""; break;
+                case "Hide": keyboard.Visibility = Visibility.Collapsed; break;
+                case "Search": find_click_for_original_code(null, new()); break;
+                case "Up": list.LineUp(); break;
+                case "Down": list.LineDown(); break;
+                case "Previous": change_page_for_original_code(-1); break;
+                case "Next": change_page_for_original_code(1); break;
+                case "Shift": break;
                 default:
                     // Key values ending in a space are not typed.
                     if (!value.EndsWith(" ", StringComparison.Ordinal)) target.Text += value;
@@ -761,13 +719,80 @@ sealed partial class MainWindow : Window
             // Leaving for vouchers closes the panel first and needs a selected ticket.
             if (closed || busy || selected is null) return;
             close();
-            if (selected is not null) ShowPracticeVariance(selected);
+            if (selected is not null) _ = show_vouchers_for_original_code(selected);
+        }
+
+        // Shows every saved document of the ticket's sale, one at a time, in a card of its own.
+        async Task show_vouchers_for_original_code(ReceiptDocument ticket)
+        {
+            try
+            {
+                IReadOnlyList<ReceiptDocument> documents = await _cart.ReadReceiptDocumentsAsync(ticket.SaleId, _lifetime.Token);
+                StackPanel content = new() { Margin = new Thickness(20) };
+                content.Children.Add(Ui.Text("Vouchers", 26, true, "Ink"));
+                ComboBox choices = new()
+                {
+                    ItemsSource = documents.Select(x => $"{x.Kind} · {x.Invoice}").ToArray(),
+                    SelectedIndex = 0,
+                    MinHeight = 44
+                };
+                content.Children.Add(choices);
+                TextBox text = new()
+                {
+                    IsReadOnly = true,
+                    FontFamily = new FontFamily("Consolas"),
+                    FontSize = 15,
+                    Height = Math.Max(220, ActualHeight - 260),
+                    VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+                };
+                content.Children.Add(text);
+                void Select()
+                {
+                    if (choices.SelectedIndex >= 0) text.Text = ReceiptDocuments.DisplayText(documents[choices.SelectedIndex]);
+                }
+                choices.SelectionChanged += (_, _) => Select();
+                Select();
+                Action closeView = () => { };
+                Button closeButton = Ui.Button("Close", () => closeView(), "red", null, 18);
+                closeButton.Height = 50;
+                content.Children.Add(closeButton);
+                closeView = ShowEmbeddedCard(content, 760);
+                closeButton.Focus();
+            }
+            catch (Exception exception)
+            {
+                Notice(exception.Message);
+            }
         }
 
         void print_click_for_original_code(object? sender, RoutedEventArgs e)
         {
             if (closed || busy || selected is null) return;
-            PrintPracticeReceipt(selected);
+            _ = print_selected_for_original_code(selected);
+        }
+
+        // Voids and card-terminal returns reprint the terminal's response slip; every other kind
+        // reprints the full receipt package of the sale.
+        async Task print_selected_for_original_code(ReceiptDocument ticket)
+        {
+            if (_stationDevices is null) return;
+            SetOriginalTicketSearchBusy(true);
+            status.Text = "Sending the saved receipt…";
+            try
+            {
+                IReadOnlyList<ReceiptDocument> documents = await _cart.ReadReceiptDocumentsAsync(ticket.SaleId, lifetime.Token);
+                status.Text = ticket.Kind is ReceiptDocumentKind.Cancellation or ReceiptDocumentKind.Card
+                    ? await _cart.ReprintJalreraResponseAsync(ticket, lifetime.Token)
+                    : await _stationDevices.PrintReceiptAsync(new PracticeSaleWorkspace.ReceiptPackage(ticket.Invoice, documents), lifetime.Token, true);
+            }
+            catch (Exception exception)
+            {
+                if (!closed) status.Text = exception.Message;
+            }
+            finally
+            {
+                if (!closed) SetOriginalTicketSearchBusy(false);
+            }
         }
 
         void return_by_invoice_for_original_code()
@@ -776,7 +801,7 @@ sealed partial class MainWindow : Window
             // is closed.
             if (closed || busy || selected is null) return;
             close();
-            ShowReturnByInvoice(selected.Invoice);
+            SwitchSaleReturnMode(selected.Invoice, () => { });
         }
 
         void keyboard_button_for_original_code(object? sender, RoutedEventArgs e)
@@ -826,12 +851,37 @@ sealed partial class MainWindow : Window
         SizeChanged += resize;
         // The card may be closed while a query runs. The callback sets closed, which stops later
         // results from touching the controls.
-        close = ShowEmbeddedCard(body, 1220, () => closed = true,
-            closeWhileBusy: true);
+        close = ShowEmbeddedCard(body, 1220, () => closed = true);
         // Loads the first page as soon as the panel is shown.
         open_page_for_original_code(0, true);
         exit.Focus();
         return answer.Task;
+    }
+
+    // A text box with a muted hint laid over it; BindPlaceholder shows the hint while the box is
+    // empty.
+    TextBox PosTextBox(string placeholder, double size, int maxLength, out TextBlock hint)
+    {
+        TextBox box = new()
+        {
+            FontSize = size,
+            MaxLength = maxLength,
+            Padding = new(12, 0, 12, 0),
+            VerticalContentAlignment = VerticalAlignment.Center,
+        };
+        PaintEditor(box);
+        Ui.SetCornerRadius(box, new(6));
+        hint = Ui.Text(placeholder, size, false, "Muted");
+        hint.IsHitTestVisible = false;
+        hint.VerticalAlignment = VerticalAlignment.Center;
+        hint.Margin = new(14, 0, 14, 0);
+        return box;
+    }
+
+    static void BindPlaceholder(TextBox box, TextBlock hint)
+    {
+        hint.Visibility = box.Text.Length == 0 ? Visibility.Visible : Visibility.Hidden;
+        box.TextChanged += (_, _) => hint.Visibility = box.Text.Length == 0 ? Visibility.Visible : Visibility.Hidden;
     }
 
     static PosGrid TicketGrid()

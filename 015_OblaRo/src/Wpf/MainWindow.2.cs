@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -169,9 +170,9 @@ internal sealed partial class MainWindow : Window
         // The submit delegates capture the sale id and revision from the moment of preparation. A
         // payment is therefore tied to the snapshot the panel shows, not to whatever the cart
         // holds when the payment is submitted.
-        panel.SubmitPaymentAsync = (operation, kind, amount, progress) =>
-            _cart.PayAsync(operation, kind, amount, sale.Header.SaleId, sale.Header.Revision, progress,
-                customerRequest, customerResult);
+        panel.SubmitPaymentAsync = async (operation, kind, amount, progress) =>
+            await _cart.PayAsync(operation, kind, amount, _lifetime.Token, progress, sale.Header.SaleId, null,
+                sale.Header.Revision, customerRequest, customerResult) ?? CompletedSale.Read(_cart.Current);
         // Only card and EBT kinds get a terminal submit path. For every other kind the delegate is
         // null.
         panel.SubmitTerminalPaymentAsync = panel.Kind is TenderKind.Credit or TenderKind.Debit
@@ -205,7 +206,7 @@ internal sealed partial class MainWindow : Window
         // handled, it is either completed or reported, and the panel is never shown.
         if (panel.Kind is TenderKind.Credit or TenderKind.Debit or TenderKind.EbtCash or TenderKind.EbtFood)
         { var pending = null as PracticeSaleWorkspace.WpfPendingJalreraResult;
-          if (!await RunSaleCommand(async () => pending = await _cart.ContinuePendingJalreraOnEntryAsync(_lifetime.Token), forceRefresh:false))
+          if (!await RunSaleCommand(async () => pending = await _cart.ContinuePendingJalreraOnEntryAsync(_lifetime.Token)))
               return;
           if (pending is { Handled: true })
           { if (pending.Completion is not null) Complete(pending.Completion); else Notice(pending.Message); return;} }
@@ -218,7 +219,7 @@ internal sealed partial class MainWindow : Window
         if (PaymentEntryDue(_cart.Current, panel.Kind) == 0)
         {
             if (panel.Kind == TenderKind.Cash && (DepartmentCash.HasActive(_cart.Current) || DepartmentCoupons.HasActive(_cart.Current)))
-                await RunSaleCommand(ConfirmDepartmentBalance, forceRefresh:false);
+                await RunSaleCommand(ConfirmDepartmentBalance);
             else Notice("Add items with a balance before entering a payment.");
             return;
         }
@@ -228,7 +229,7 @@ internal sealed partial class MainWindow : Window
         // The customer tip screen is offered only for a fresh sale: transaction type 1, status
         // Open, no restaurant split, and nothing yet received in tenders or cash.
         if ((panel.Kind == TenderKind.Cash || panel.Kind is TenderKind.Credit or TenderKind.Debit) &&
-            CustomerCheckoutAvailable && paymentSale.Header.TransactionType == 1 &&
+            _stationDevices?.CustomerCheckoutAvailable == true && paymentSale.Header.TransactionType == 1 &&
             paymentSale.Header.Status == "Open" && paymentSale.Header.RestaurantSplit is null &&
             (paymentSale.Header.Tenders?.Received ?? 0m) == 0 && (paymentSale.Header.Cash?.Received ?? 0m) == 0)
         {
@@ -242,7 +243,7 @@ internal sealed partial class MainWindow : Window
             _customerCheckout.Begin(requested, Math.Abs(PaymentEntryDue(paymentSale, TenderKind.Cash)),
                 Math.Abs(PaymentEntryDue(paymentSale, TenderKind.Credit)), customerCancellation.Cancel);
             Present(_customerCheckout);
-            if (!await RunSaleCommand(async () => customerResult = await RequestCustomerCheckoutAsync(requested, customerCancellation.Token, progress), forceRefresh:false))
+            if (!await RunSaleCommand(async () => customerResult = await _stationDevices!.RequestCustomerCheckoutAsync(requested, customerCancellation.Token, progress)))
             { ShowMain(); return; }
             // A null or cancelled result means no payment was sent, so the flow returns to the
             // main screen without opening the panel.
@@ -328,6 +329,47 @@ internal sealed partial class MainWindow : Window
         Balance(_tenderStack, true, lower); Balance(_tenderPrimary, false, gap);
         Balance(_tenderSecond, false, gap); Balance(_tenderThird, false, gap);
         Balance(_tenders, true, gap, TenderRowExtent);
+    }
+    /// <summary>A tender group stays in the layout while any of its buttons is shown.</summary>
+    static bool ThreeColumn(Panel group) => group.Children.OfType<UIElement>().Any(child => child.Visibility == Visibility.Visible);
+    /// <summary>Row weights of the three tender rows (130*, 80*, 80*).</summary>
+    static double TenderRowExtent(int row) => row == 0 ? 130 : 80;
+    /// <summary>
+    /// Gives each shown track its star share (1, or the extent) and collapses hidden tracks with
+    /// the gaps beside them, so the shown buttons fill the group.
+    /// </summary>
+    static void Balance(PosGrid grid, bool vertical, double gap, Func<int, double>? extent = null)
+    {
+        var tracks = vertical ? grid.RowDefinitions.Count : grid.ColumnDefinitions.Count;
+        var shown = new bool[(tracks + 1) / 2];
+        foreach (UIElement child in grid.Children)
+        {
+            var index = (vertical ? Grid.GetRow(child) : Grid.GetColumn(child)) / 2;
+            if (child.Visibility != Visibility.Collapsed && index < shown.Length) shown[index] = true;
+        }
+        var earlier = false;
+        for (var index = 0; index < shown.Length; index++)
+        {
+            if (index > 0) Set(index * 2 - 1, new GridLength(earlier && shown[index] ? gap : 0));
+            Set(index * 2, shown[index] ? new GridLength(extent?.Invoke(index) ?? 1, GridUnitType.Star) : new GridLength(0));
+            earlier |= shown[index];
+        }
+        void Set(int track, GridLength length)
+        {
+            if (vertical) grid.RowDefinitions[track].Height = length;
+            else grid.ColumnDefinitions[track].Width = length;
+        }
+    }
+    /// <summary>
+    /// With nothing due, a zero cash tender confirms the pending department cash or coupon
+    /// movements through the tender ledger and completes the sale.
+    /// </summary>
+    async Task ConfirmDepartmentBalance()
+    {
+        var sale = _cart.Current;
+        var completed = await _cart.PayAsync(Guid.NewGuid(), TenderKind.Cash, 0m, _lifetime.Token, null,
+            sale.Header.SaleId, null, sale.Header.Revision);
+        if (completed is not null) { Lock(); Complete(completed); }
     }
     void RefreshSaleMode()
     {
@@ -438,6 +480,122 @@ internal sealed partial class MainWindow : Window
         _empty.Visibility = _cart.Lines.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         RefreshRestaurantCart(); PublishOriginalDevices();
     }
+    private readonly PaymentPanel _wic = new(TenderKind.Wic, "WIC");
+    private readonly EwicPaymentPanel _ewic = new();
+    /// <summary>
+    /// WIC: a saved eWIC operation resumes first; otherwise the payment interface decides between
+    /// an external WIC payment (no interface) and the integrated eWIC workflow (interface 3).
+    /// </summary>
+    async void OpenWicPayment()
+    {
+        var origin = Ui.InvokingButton;
+        if (_modal || _working || !_cart.Ready) return;
+        var sale = _cart.Current;
+        if (EwicPayments.Pending(sale) is not null) { OpenEwicPayment(); return; }
+        if (JalreraPayments.Pending(sale) is not null) { Notice("Review the saved PINPAD payment before entering WIC."); return; }
+        if (_original.Installation.PaymentVisibility.Hidden(TenderKind.Wic)) { Notice("WIC is hidden in Setup."); return; }
+        var typeServer = 0;
+        if (!await RunSaleCommand(async () =>
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+            timeout.CancelAfter(TimeSpan.FromSeconds(15));
+            typeServer = await _cart.ReadWicPaymentInterfaceAsync(timeout.Token);
+        })) return;
+        if (ExternalCardPayments.NoInterface(typeServer)) OpenPayment(_wic, origin!);
+        else if (typeServer == 3) OpenEwicPayment();
+        else Notice("Select None to record an external WIC payment, or PINPAD Payment for integrated eWIC.");
+    }
+    void OpenEwicPayment()
+    {
+        if (_cart.Settled) return;
+        _ewic.PrepareAsync = _cart.PrepareEwicAsync;
+        _ewic.SubmitAsync = (preparation, review, progress, setCancel, cancellation) =>
+            _cart.PayEwicAsync(preparation, review, progress, setCancel, cancellation);
+        _ewic.Completed -= EwicCompleted; _ewic.Completed += EwicCompleted;
+        _ewic.PaymentRecorded -= EwicRecorded; _ewic.PaymentRecorded += EwicRecorded;
+        _ewic.CancelRequested -= EwicCancelled; _ewic.CancelRequested += EwicCancelled;
+        _lastTender = Ui.InvokingButton ?? _lastTender;
+        Lock();
+        Present(_ewic);
+        _ewic.Begin(_cart.Current);
+        _ewic.Focus();
+        Notice("eWIC payment");
+    }
+    void EwicCompleted(CompletedSale sale) { Lock(); Complete(sale); }
+    void EwicRecorded() => ReturnFromPayment("eWIC payment saved · Choose a payment for the remaining balance.");
+    void EwicCancelled() => ReturnFromPayment("eWIC canceled · Sale and product page retained");
+    private readonly CustomerCheckoutPanel _customerCheckout = new();
+    string? _totalsShape;
+    /// <summary>
+    /// Rebuilds the totals panel when its shape (configured taxes, dual pricing, deposit row)
+    /// changes, then writes the current sale's figures into it.
+    /// </summary>
+    void RefreshSaleTotals()
+    {
+        var rates = ConfiguredRates();
+        var taxes = Enumerable.Range(0, 5).Where(index => rates[index] != 0).ToArray();
+        var shape = string.Join(",", taxes) + "|" + DualActive + "|" + HasSaleDeposit;
+        if (shape != _totalsShape) { _totalsShape = shape; BuildTotalsShape(taxes); }
+        if (!_cart.Ready) return;
+        var sale = _cart.Current;
+        void Set(string key, decimal value, decimal? reference = null)
+        {
+            if (!_summaryValues.TryGetValue(key, out var cell)) return;
+            cell.Value.Text = Ui.Money(value);
+            if (cell.Reference is { } other && reference is { } second) other.Text = Ui.Money(second);
+        }
+        // Each rate's exact tax (with gratuity taxes) is truncated to cents, and the pennies lost
+        // go to the shown rates with the largest truncation so the rows add up to the total tax.
+        decimal[] DisplayTaxes(IReadOnlyList<DetailLine> rows, decimal total)
+        {
+            var exact = new[] { rows.Sum(x => x.Taxvalue1), rows.Sum(x => x.Taxvalue2), rows.Sum(x => x.Taxvalue3), rows.Sum(x => x.Taxvalue4), rows.Sum(x => x.Taxvalue5) };
+            var gratuity = RestaurantGratuity.Quote(sale, Pos01Calculator.UnpaidTotals(rows));
+            for (var index = 0; index < 5; index++) exact[index] += gratuity.Taxes[index];
+            var shown = exact.Select(x => decimal.Truncate(x * 100) / 100).ToArray();
+            var remainder = (int)((total - shown.Sum()) * 100);
+            var order = taxes.OrderByDescending(index => Math.Sign(remainder) * (exact[index] - shown[index])).ToArray();
+            for (var cent = 0; cent < Math.Abs(remainder) && order.Length != 0; cent++) shown[order[cent % order.Length]] += Math.Sign(remainder) / 100m;
+            return shown;
+        }
+        Set("EBT", sale.Lines.Sum(x => x.Fsvalue));
+        Set("WIC", sale.Lines.Sum(x => x.Wicvalue));
+        // Received tenders take precedence over the cash amount received; cash figures count
+        // only once the sale has left Open.
+        var cash = sale.Header.Status == "Open" ? null : sale.Header.Cash;
+        var tenders = sale.Header.Tenders is { Received: > 0 } received ? received : null;
+        if (DualActive)
+        {
+            var quote = DualPricing.Quote(sale, sale.Header.ValueFeeC);
+            Set("Subtotal", quote.Cash.Subtotal, quote.Credit.Subtotal);
+            Set("Discount", quote.Cash.Discount, quote.Credit.Discount);
+            Set("Deposit", quote.Cash.Deposit, quote.Credit.Deposit);
+            var cashTaxes = DisplayTaxes(quote.CashLines, quote.Cash.Tax);
+            var creditTaxes = DisplayTaxes(quote.CreditLines, quote.Credit.Tax);
+            foreach (var index in taxes) Set("Tax" + index, cashTaxes[index], creditTaxes[index]);
+            var paid = sale.Header.Tenders?.Received ?? sale.Header.Cash?.Received ?? 0;
+            Set("Balance", DualPricing.Remaining(quote, TenderKind.Cash, paid), DualPricing.Remaining(quote, TenderKind.Credit, paid));
+            return;
+        }
+        var totals = SaleTips.Include(sale, Pos01Calculator.UnpaidTotals(sale.Lines));
+        Set("Subtotal", totals.Subtotal);
+        var shownTaxes = DisplayTaxes(sale.Lines, totals.Tax);
+        foreach (var index in taxes) Set("Tax" + index, shownTaxes[index]);
+        Set("Tax", totals.Tax);
+        Set("Discount", totals.Discount);
+        Set("Deposit", totals.Deposit);
+        Set("Balance", tenders is not null
+            ? tenders.Remaining > 0 ? tenders.SignedBalance : tenders.Change
+            : cash is null ? totals.Total : cash.Balance > 0 ? cash.Balance : cash.Change);
+        if (_balanceCaption is not null)
+            _balanceCaption.Text = tenders is not null && tenders.Remaining == 0
+                ? tenders.SaleTotal < 0 ? "Refund complete" : "Change"
+                : cash is null || cash.Balance != 0 ? "Balance" : "Change";
+    }
+    /// <summary>Sends the sale to the pole display and the customer screen.</summary>
+    void PublishOriginalDevices()
+    {
+        if (_cart.Ready) _stationDevices?.Publish(_cart.Current, _cart.Totals);
+    }
     void Notice(string message)
     {
         message = TechnicalAlerts.Include(message);
@@ -458,9 +616,268 @@ internal sealed partial class MainWindow : Window
                 before.Header.Revision != _cart.Current.Header.Revision)
             { Notice("The sale changed. Choose the customer again."); return; }
             if (!await RunSaleCommand(() => _cart.SelectCustomerAsync(choice.Search, choice.Customer,
-                (_cartGrid.SelectedItem as PreviewLine)?.Calculated.LineId), forceRefresh:false)) return;
+                (_cartGrid.SelectedItem as PreviewLine)?.Calculated.LineId))) return;
         }
         OpenPayment(_account, origin);
+    }
+    /// <summary>
+    /// Customer search card: a name search with an optional on-screen keyboard. Completes with the
+    /// chosen customer and the search it came from, or null when the card closes.
+    /// </summary>
+    Task<CustomerChoice?> ChooseCustomer()
+    {
+        var answer = new TaskCompletionSource<CustomerChoice?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var lifetime = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        var compact = ActualWidth <= 1100 || ActualHeight <= 800;
+        bool busy = false, closed = false;
+        PracticeCustomerSearch? result = null;
+        Action close = () => { };
+        Button? search = null, toggle = null, choose = null;
+        ListBox? list = null;
+        TextBlock? message = null;
+        PosGrid? keyboard = null;
+        var body = Ui.Grid("Auto,54,Auto,*,Auto,54", "*", 0, compact ? 6 : 9);
+        body.Margin = new Thickness(compact ? 10 : 16);
+        body.Height = BodyHeight();
+        Ui.Put(body, Ui.Text("Customer", compact ? 23 : 27, true, "Ink"), 0, 0);
+        var searchRow = Ui.Grid("54", "*,130,130", 8);
+        var query = new TextBox { FontSize = compact ? 17 : 19, MaxLength = 64 };
+        PaintEditor(query);
+        Ui.SetCornerRadius(query, new CornerRadius(7));
+        AutomationProperties.SetName(query, "Customer name");
+        search = Ui.Button("Search", Search, "blue", "search", 16);
+        toggle = Ui.Button("Keyboard", ToggleKeyboard, "slate", null, 15);
+        Ui.Put(searchRow, query, 0, 0); Ui.Put(searchRow, search, 0, 1); Ui.Put(searchRow, toggle, 0, 2);
+        Ui.Put(body, searchRow, 1, 0);
+        message = Ui.Text("Enter a name and press Search.", 14, false, "Muted");
+        Ui.Put(body, message, 2, 0);
+        list = new ListBox { BorderThickness = new Thickness(0), Background = Ui.Brush("#00000000"), HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
+        Ui.Put(body, list, 3, 0);
+        keyboard = Ui.Grid("*,*,*,*", "*", 4, 4);
+        keyboard.Visibility = Visibility.Collapsed;
+        foreach (var (keys, rowIndex) in new[] { ("1234567890", 0), ("QWERTYUIOP", 1), ("ASDFGHJKL'", 2) })
+        {
+            var row = Ui.Grid("*", string.Join(",", keys.Select(_ => "*")), 4);
+            for (var index = 0; index < keys.Length; index++)
+            {
+                var key = keys[index].ToString();
+                var button = Ui.Button(key, () => Insert(key), "slate", null, 16);
+                button.Focusable = false;
+                Ui.Put(row, button, 0, index);
+            }
+            Ui.Put(keyboard, row, rowIndex, 0);
+        }
+        var last = Ui.Grid("*", "*,*,*,*,*,*,*,2*,*", 4);
+        var lastKeys = "ZXCVBNM";
+        for (var index = 0; index < lastKeys.Length; index++)
+        {
+            var key = lastKeys[index].ToString();
+            var button = Ui.Button(key, () => Insert(key), "slate", null, 16);
+            button.Focusable = false;
+            Ui.Put(last, button, 0, index);
+        }
+        foreach (var (caption, action, tone, column) in new (string, Action, string, int)[] {
+            ("Space", InsertSpace, "slate", 7), ("⌫", Backspace, "purple", 8) })
+        {
+            var button = Ui.Button(caption, action, tone, null, 15);
+            button.Focusable = false;
+            Ui.Put(last, button, 0, column);
+        }
+        Ui.Put(keyboard, last, 3, 0);
+        Ui.Put(body, keyboard, 4, 0);
+        keyboard.Height = Math.Max(compact ? 145 : 120, Math.Min(compact ? 180 : 230, body.Height * (compact ? 0.3 : 0.35)));
+        var buttons = Ui.Grid("54", "*,*,*", 8);
+        choose = Ui.Button("Choose", Choose, "green", null, 18);
+        Ui.Put(buttons, choose, 0, 0);
+        Ui.Put(buttons, Ui.Button("Clear", ClearQuery, "slate", null, 18), 0, 1);
+        Ui.Put(buttons, Ui.Button("Cancel", () => close(), "red", null, 18), 0, 2);
+        Ui.Put(body, buttons, 5, 0);
+        query.TextChanged += QueryChanged;
+        query.KeyDown += QueryKeyDown;
+        list.SelectionChanged += (_, _) => UpdateButtons();
+        list.MouseDoubleClick += (_, _) => Choose();
+        SizeChanged += Resize;
+        close = ShowEmbeddedCard(body, compact ? 760 : 900, Closed);
+        UpdateButtons();
+        query.Focus();
+        return answer.Task;
+
+        double BodyHeight() =>
+            // Compact layout keeps the body between 500 and 620 and leaves 120 for the window
+            // frame. Otherwise the range is 320 to 720 with 100 left. For example, a 700-high
+            // window gives max(320, min(720, 600)) = 600.
+            Math.Max(compact ? 500 : 320, Math.Min(compact ? 620 : 720, ActualHeight - (compact ? 120 : 100)));
+
+        void UpdateButtons()
+        {
+            bool enabled = !busy && !closed;
+            toggle.IsEnabled = keyboard.IsEnabled = enabled;
+            search.IsEnabled = enabled;
+            query.IsEnabled = enabled;
+            choose.IsEnabled = !busy && !closed && result is not null && list.SelectedItem is ListBoxItem selected && selected.Tag is PosCustomer;
+        }
+
+        async Task SearchAsync()
+        {
+            if (busy || closed) return;
+            string text = query.Text.Trim();
+            list.SelectedItem = null;
+            list.Items.Clear();
+            result = null;
+            if (text.Length == 0)
+            {
+                message.Text = "Enter a name and press Search.";
+                UpdateButtons();
+                query.Focus();
+                return;
+            }
+            busy = true;
+            UpdateButtons();
+            Ui.SetWorking(search, true);
+            message.Text = "Searching…";
+            try
+            {
+                // If the search is cancelled by Closed, the OperationCanceledException handler
+                // skips updating the closed dialog.
+                PracticeCustomerSearch found = await _cart.FindCustomersAsync(text, lifetime.Token);
+                // The dialog may have closed during the search. Its list must not be filled after
+                // close.
+                if (closed) return;
+                result = found;
+                foreach (PosCustomer customer in found.Customers)
+                {
+                    StackPanel content = new StackPanel { Margin = new Thickness(compact ? 10 : 14) };
+                    content.Children.Add(Ui.Text(customer.Name, compact ? 18 : 21, true, "Ink"));
+                    TextBlock details = Ui.Text($"#{customer.Id}  ·  {customer.Address}  ·  Discount {customer.DiscountPercent.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)}%", compact ? 13 : 16, false, "Muted");
+                    details.Margin = new Thickness(0, compact ? 3 : 6, 0, 0);
+                    content.Children.Add(details);
+                    Border frame = new Border
+                    {
+                        Child = content,
+                        Background = Ui.Brush("#102A3E"),
+                        BorderBrush = Ui.Brush("#36546D"),
+                        BorderThickness = new Thickness(1),
+                        CornerRadius = new CornerRadius(9),
+                        Margin = new Thickness(0, 0, 0, 6)
+                    };
+                    ListBoxItem item = new ListBoxItem { Tag = customer, Content = frame, Padding = new Thickness(0), HorizontalContentAlignment = HorizontalAlignment.Stretch };
+                    item.Selected += (_, _) => frame.Background = Ui.Brush("#24587C");
+                    item.Unselected += (_, _) => frame.Background = Ui.Brush("#102A3E");
+                    list.Items.Add(item);
+                }
+                // 80 or more results are shown as a capped count, so the user is told to refine
+                // the search instead of being given an exact total.
+                message.Text = found.Customers.Count == 0 ? "No matches found." : found.Customers.Count >= 80 ? "80 or more matches · Refine the search if needed." : found.Customers.Count.ToString() + " match(es) · Select one to continue.";
+                if (list.Items.Count > 0) list.ScrollIntoView(list.Items[0]);
+            }
+            catch (OperationCanceledException)
+            {
+                if (!closed) message.Text = "The search timed out. Try again.";
+            }
+            catch (Exception error)
+            {
+                if (!closed) message.Text = OblaRo.App.UserFacingMessages.Text(error.Message);
+            }
+            finally
+            {
+                busy = false;
+                Ui.SetWorking(search, false);
+                if (!closed)
+                {
+                    UpdateButtons();
+                    query.Focus();
+                }
+            }
+        }
+
+        void Search() => _ = SearchAsync();
+
+        void Choose()
+        {
+            // TrySetResult succeeds only once, so a second tap cannot close the dialog twice or
+            // swap the customer.
+            if (!busy && result is not null && list.SelectedItem is ListBoxItem selected && selected.Tag is PosCustomer customer && answer.TrySetResult(new CustomerChoice(result, customer)))
+                close();
+        }
+
+        void ToggleKeyboard()
+        {
+            keyboard.Visibility = keyboard.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+            query.Focus();
+        }
+
+        void Insert(string value)
+        {
+            // The query is capped at 64 characters after the selection is replaced. For example,
+            // 60 characters with 2 selected plus 6 typed gives 64, which is allowed.
+            if (busy || closed || query.Text.Length - query.SelectionLength + value.Length > 64) return;
+            int start = query.SelectionStart;
+            query.Text = query.Text.Remove(start, query.SelectionLength).Insert(start, value);
+            query.Focus();
+            query.Select(start + value.Length, 0);
+        }
+
+        void ClearQuery()
+        {
+            if (!busy) query.Clear();
+        }
+
+        void InsertSpace() => Insert(" ");
+
+        void Backspace()
+        {
+            // Backspace over a selection deletes the selection. Otherwise it selects the single
+            // character before the caret and deletes it through Insert, so the busy/closed guard
+            // still applies.
+            if (query.SelectionLength > 0)
+            {
+                Insert("");
+                return;
+            }
+            if (query.SelectionStart > 0)
+            {
+                int start = query.SelectionStart;
+                query.Select(start - 1, 1);
+                Insert("");
+            }
+        }
+
+        // Any edit makes the earlier results stale, so they are cleared and Choose is disabled
+        // until the next search.
+        void QueryChanged(object sender, TextChangedEventArgs e)
+        {
+            if (closed) return;
+            list.SelectedItem = null;
+            list.Items.Clear();
+            result = null;
+            UpdateButtons();
+        }
+
+        void QueryKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key == System.Windows.Input.Key.Enter)
+            {
+                e.Handled = true;
+                if (!e.IsRepeat) _ = SearchAsync();
+            }
+        }
+
+        void Resize(object sender, SizeChangedEventArgs e)
+        {
+            body.Height = BodyHeight();
+            // The keyboard height is 30% of the body in compact layout (145 to 180) and 35%
+            // otherwise (120 to 230).
+            keyboard.Height = Math.Max(compact ? 145 : 120, Math.Min(compact ? 180 : 230, body.Height * (compact ? 0.3 : 0.35)));
+        }
+
+        void Closed()
+        {
+            closed = true;
+            lifetime.Cancel();
+            SizeChanged -= Resize;
+            answer.TrySetResult(null);
+        }
     }
     async void ShowCustomerSelection()
     {
@@ -481,6 +898,6 @@ internal sealed partial class MainWindow : Window
                 throw new SaleConflictException("The sale changed. Choose the customer again.");
             await _cart.SelectCustomerAsync(chosen.Search, chosen.Customer, selectedLine);
             Notice("Customer · " + chosen.Customer.Name);
-        }, forceRefresh:false);
+        });
     }
 }

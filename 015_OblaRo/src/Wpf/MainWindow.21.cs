@@ -117,11 +117,8 @@ internal sealed partial class MainWindow : Window
             }, HandoffBehavior.SnapshotAndReplace);
         }
 
-        return ModifierPopup.CreateChoicePanel(
+        return ModifierChoiceSurface(
             panel,
-            ChooseModifiers,
-            ManageRestaurantModifiers,
-            ToggleAdditionalPhotos,
             restaurantCart is not null ? RestaurantPalette.Apply : null,
             CloseOpenModifierPanel,
             (_, _) =>
@@ -137,18 +134,59 @@ internal sealed partial class MainWindow : Window
             () => retired = true);
     }
 
+    /// <summary>
+    /// Hosts a modifier panel in a surface: the restaurant palette is applied when given, a tap on
+    /// the surface outside the panel closes it, and unloading the surface detaches the handlers
+    /// and retires the panel's callbacks.
+    /// </summary>
+    private static (Border Surface, Grid Body) ModifierChoiceSurface(ModifierPanel panel,
+        Action<FrameworkElement>? palette, Action close, RoutedEventHandler loaded,
+        SizeChangedEventHandler resized, Action retire)
+    {
+        var body = new Grid();
+        body.Children.Add(panel);
+        var surface = new Border { Child = body };
+        palette?.Invoke(surface);
+        panel.Loaded += loaded;
+        panel.SizeChanged += resized;
+        body.PreviewMouseDown += (_, e) =>
+        {
+            if (ReferenceEquals(e.OriginalSource, body)) close();
+        };
+        surface.Unloaded += (_, _) =>
+        {
+            panel.Loaded -= loaded;
+            panel.SizeChanged -= resized;
+            retire();
+        };
+        return (surface, body);
+    }
+
+    private void CloseOpenModifierPanel() => _modifierPanel?.Dispose();
+
+    private bool CanOpenModifiers => !_modal && !_working && _cart.Ready && _original is not null && _modifierPanel is null;
+
+    /// <summary>The line that owns the modifiers of a cart line: the line itself or its root line.</summary>
+    private DetailLine? ModifierRootLine(Guid lineId)
+    {
+        var line = _cart.Current.Lines.SingleOrDefault(x => x.LineId == lineId);
+        if (line is null) return null;
+        var rootId = line.ModifierRootId != Guid.Empty ? line.ModifierRootId : line.LineId;
+        return _cart.Current.Lines.SingleOrDefault(x => x.LineId == rootId);
+    }
+
     private void OpenSelectedModifiers()
     {
         if (!CanOpenModifiers)
         {
-            PlayFeedback(PosFeedback.Blocked);
-            Notice.Show("Modifiers are not available right now.", success: false);
+            try { System.Media.SystemSounds.Hand.Play(); }
+            catch (SystemException) { }
+            Notice("Modifiers are not available right now.");
             return;
         }
 
         if (_cartGrid.SelectedItem is not PreviewLine selected ||
-            !_cart.TryRootLine(selected.Calculated.LineId, out var root) ||
-            root is null)
+            ModifierRootLine(selected.Calculated.LineId) is not { } root)
         {
             return;
         }
@@ -317,7 +355,7 @@ internal sealed partial class MainWindow : Window
 
         void CallSupport() => CloseThen(RequestSupportCall);
 
-        var buttons = new PosGrid();
+        var buttons = Ui.Grid("Auto,Auto,Auto,Auto,Auto,Auto,Auto,Auto,Auto", "*,*,*,*", 6);
         var visible = new List<Button>();
         bool additional = false;
         Button? page = null;
@@ -408,7 +446,7 @@ internal sealed partial class MainWindow : Window
         {
             additional = !additional;
             Show();
-        }, "black", Ui.DrawHundreds, 17);
+        }, "black", null, 17);
         Ui.HorizontalButton(page, 25);
         void HandleResize(object? sender, SizeChangedEventArgs _)
         {
@@ -427,8 +465,7 @@ internal sealed partial class MainWindow : Window
 
         body.Children.Add(buttons);
         return (
-            Ui.Surface(body, RestaurantActive ? RestaurantPalette.Menu : Ui.Page,
-                black: !RestaurantActive, background: RestaurantActive),
+            DrawerSurface(body),
             body
         );
     }
@@ -443,7 +480,7 @@ internal sealed partial class MainWindow : Window
         bool compact = false,
         TimeSpan? idleTimeout = null)
     {
-        var buffer = new PosNumericBuffer();
+        var buffer = new PosNumericBuffer(choice.Mode);
         var mode = choice.Mode;
         var allowZero = choice.AllowZero;
         var minimum = choice.Minimum;
@@ -451,27 +488,27 @@ internal sealed partial class MainWindow : Window
         var display = new TextBox
         {
             Text = buffer.Display,
-            Width = Ui.Absolute(130),
+            Width = 130,
             Height = 42,
-            FontSize = Ui.Scale(25),
+            FontSize = 25,
             IsReadOnly = true,
             Focusable = false,
             TextAlignment = TextAlignment.Center,
             TextWrapping = TextWrapping.NoWrap,
             VerticalContentAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(0, 0, Ui.Absolute(12), 0),
+            Margin = new Thickness(0, 0, 12, 0),
         };
         AutomationProperties.SetName(display, title);
 
         var feedback = new TextBlock
         {
-            Width = Ui.Absolute(220),
-            Height = Ui.Absolute(42),
-            FontSize = Ui.Scale(13),
-            Foreground = new SolidColorBrush(Ui.Error),
+            Width = 220,
+            Height = 42,
+            FontSize = 13,
             FontWeight = FontWeights.SemiBold,
             TextAlignment = TextAlignment.Center
         };
+        feedback.SetResourceReference(TextBlock.ForegroundProperty, "Button.red.Edge");
 
         void Choose(decimal? value)
         {
@@ -573,7 +610,7 @@ internal sealed partial class MainWindow : Window
             return button;
         }
 
-        var body = new PosGrid { Width = Ui.FormContentWidth };
+        var body = Ui.Grid("Auto,Auto,Auto,Auto,Auto,Auto,Auto", "*,*,*", 6);
         Ui.Put(body, display, 0, 0);
         Ui.Put(body, feedback, 0, 1, 1, 2);
 
@@ -668,12 +705,30 @@ internal sealed partial class MainWindow : Window
 
         var content = new StackPanel();
         content.Children.Add(body);
-        return (Ui.Surface(content,
-                RestaurantActive ? RestaurantPalette.Operation : Ui.White,
-                black: !RestaurantActive,
-                ChooseClearingAnswer,
-                background: RestaurantActive),
+        return (DrawerSurface(content, ChooseClearingAnswer),
             content);
+    }
+
+    /// <summary>
+    /// The card around a drawer or keypad: the restaurant panel colours in restaurant mode,
+    /// otherwise the appearance's panel; Escape on the card runs dismiss when one is given.
+    /// </summary>
+    private Border DrawerSurface(FrameworkElement body, Action? dismiss = null)
+    {
+        var surface = Ui.Card(body, 14);
+        if (RestaurantActive)
+        {
+            surface.Background = RestaurantPalette.Panel;
+            surface.BorderBrush = RestaurantPalette.Edge;
+        }
+        if (dismiss is not null)
+            surface.PreviewKeyDown += (_, e) =>
+            {
+                if (e.Key != Key.Escape) return;
+                e.Handled = true;
+                dismiss();
+            };
+        return surface;
     }
 }
 

@@ -43,8 +43,8 @@ internal sealed partial class MainWindow : Window
         bool closed = false;
         // Price lookups run on the thread pool so a slow catalog does not block the UI thread; the
         // token cancels both queueing and the lookup.
-        PriceCheckPanel panel = new((code, token) => Task.Run(() =>
-            original.Catalog.CheckPriceAsync(code, original.Installation.Barcodes, token), token));
+        PriceCheckPanel panel = new(original.Installation.Barcodes, (code, token) => Task.Run(() =>
+            original.Catalog.CheckPriceAsync(code, original.Installation.Barcodes, token), token), _lifetime.Token);
         var below = OverlayBelow(panel);
         void HandleSelection(string? selected)
         {
@@ -68,8 +68,21 @@ internal sealed partial class MainWindow : Window
         void HandlePreviewClosed(object? sender, EventArgs e) => HandleSelection(null);
         panel.CloseRequested += HandleSelection;
         Closed += HandlePreviewClosed;
-        panel.BindBarcodeFocus(); panel.InitializeKeyboard(); Add(panel, 0, 0);
+        Ui.Put(_root, panel, 0, 0, Math.Max(1, _root.RowDefinitions.Count));
         return answer.Task;
+    }
+
+    /// <summary>
+    /// Disables every root child under a full-window overlay and marks the window modal; returns
+    /// each child with the enabled state it had, for the overlay to restore.
+    /// </summary>
+    (UIElement, bool)[] OverlayBelow(FrameworkElement overlay)
+    {
+        var below = _root.Children.OfType<UIElement>().Select(x => (x, x.IsEnabled)).ToArray();
+        foreach (var (view, _) in below) view.IsEnabled = false;
+        _modal = true;
+        Panel.SetZIndex(overlay, 20000 + _embeddedClosers.Count + 1);
+        return below;
     }
 
     private sealed class PasswordEntry

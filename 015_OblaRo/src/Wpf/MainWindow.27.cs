@@ -20,7 +20,10 @@ sealed partial class MainWindow : Window
         var name = await ReadRestaurantCheckName(assignment.CheckName, "Check name", "check", false);
         if (name is null || SplitChanged()) return;
         if (saved is not null)
-            await _cart.RenameRestaurantCheckAsync(saved, name, before.Header.SaleId, before.Header.Revision);
+            await _cart.RenameRestaurantCheckAsync(
+                _restaurantView?.Checks.FirstOrDefault(x => x.Order == saved)
+                    ?? throw new SaleConflictException("The check changed. Select it again."),
+                name, before.Header.SaleId, before.Header.Revision);
         else
             await _cart.BindRestaurantTableAsync(table, name, before.Header.SaleId, before.Header.Revision);
         // Each await can let the user leave split mode or start another split, so the guard is
@@ -159,7 +162,7 @@ sealed partial class MainWindow : Window
             SizeChanged -= ResizeReturnPanel;
             close();
         };
-        close = ShowEmbeddedCard(panel, 1160, () => panel.RequestClose(), activate: false);
+        close = ShowEmbeddedCard(panel, 1160, () => panel.HostClosed());
         var accepted = await panel.Answer;
         if (original != _original || _closing) return;
         if (!accepted)

@@ -57,7 +57,10 @@ internal sealed partial class MainWindow : Window {
                 return;
             }
             int guest = targetGuest.GetValueOrDefault();
-            await RunSaleCommand(() => SendOrderLineToChef(lineId, guest), awaitSave: false);
+            // The sale id and revision seen at the drop go with the move, so it applies only to
+            // that sale.
+            SaleHeader header = _cart.Current.Header;
+            await RunSaleCommand(() => _cart.AssignRestaurantGuestAsync(lineId, guest, header.SaleId, header.Revision));
         }
     }
 
@@ -95,7 +98,7 @@ internal sealed partial class MainWindow : Window {
                 } catch {
                 }
                 using CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromMinutes(7.0));
-                await SupportProtocol.WriteAsync(recorder.StandardInput.BaseStream, new SupportLocalRequest(retry ? "retry_upload" : "record", caseId, null, null, null, null, Final: false, capture), timeout.Token);
+                await SupportProtocol.WriteAsync(recorder.StandardInput.BaseStream, new SupportLocalRequest(retry ? "retry_upload" : "record", caseId, captureId: capture), timeout.Token);
                 // The seven-minute token covers the whole exchange, including the final wait for
                 // exit, leaving room beyond the five-minute recording for saving and upload.
                 while (!timeout.IsCancellationRequested) {
@@ -142,7 +145,7 @@ internal sealed partial class MainWindow : Window {
                 }
                 await recorder.WaitForExitAsync(timeout.Token);
             } catch (Exception exception) {
-                NativeSupportEvent(caseId, "native_recorder_unavailable", exception);
+                OblaRo.Support.SupportClient.Event(caseId, "native_recorder_unavailable", exception);
                 if (!finished) {
                     SupportBar("Recording stopped or unavailable. Saved evidence is retained for support.", "Dismiss");
                 }
@@ -157,6 +160,78 @@ internal sealed partial class MainWindow : Window {
             _recorder = null;
             _supportWorkerBusy = false;
             ReleaseSupportHotkey();
+        }
+    }
+
+    // Ctrl+Alt+F10 (modifiers 0x4003 with no-repeat, key 0x79) stops a recording, the same
+    // shortcut the support helper announces.
+    private const int SupportStopHotkey = 0x4753;
+    private bool _supportHotkey;
+    private string? _supportCapture;
+    private HwndSource? _supportHotkeySource;
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool UnregisterHotKey(IntPtr window, int id);
+
+    private bool RegisterSupportHotKey(IntPtr window, int id, uint modifiers, uint key) {
+        if (!RegisterHotKey(window, id, modifiers, key)) {
+            return false;
+        }
+        _supportHotkeySource = HwndSource.FromHwnd(window);
+        _supportHotkeySource?.AddHook(SupportHotkeyMessage);
+        return true;
+    }
+
+    private IntPtr SupportHotkeyMessage(IntPtr window, int message, IntPtr id, IntPtr _, ref bool handled) {
+        // 0x0312 is WM_HOTKEY; wParam carries the registered id.
+        if (message == 0x0312 && id == SupportStopHotkey) {
+            BlockSupportCapture();
+            handled = true;
+        }
+        return IntPtr.Zero;
+    }
+
+    private void ReleaseSupportHotkey() {
+        if (!_supportHotkey) {
+            return;
+        }
+        _supportHotkey = false;
+        _supportHotkeySource?.RemoveHook(SupportHotkeyMessage);
+        _supportHotkeySource = null;
+        UnregisterHotKey(new WindowInteropHelper(this).Handle, SupportStopHotkey);
+    }
+
+    /// <summary>
+    /// Shows the recorder's state and its one action: Stop recording while recording, Retry
+    /// delivery after a failed upload, Dismiss once it has ended.
+    /// </summary>
+    private void SupportBar(string text, string action) {
+        _supportText.Text = text;
+        _supportAction.Content = action;
+        _supportAction.IsEnabled = true;
+        _supportAction.Tag = action;
+        if (_supportAction.Visibility != Visibility.Visible) {
+            _supportAction.Click -= SupportBarAction;
+            _supportAction.Click += SupportBarAction;
+        }
+        _supportText.Visibility = _supportAction.Visibility = Visibility.Visible;
+    }
+
+    private void SupportBarAction(object sender, RoutedEventArgs e) {
+        switch (_supportAction.Tag as string) {
+            case "Stop recording":
+                BlockSupportCapture();
+                break;
+            case "Retry delivery" when _supportCase is { } caseId && _supportCapture is { } capture:
+                _ = RunSupportRecorder(caseId, capture, true);
+                break;
+            case "Dismiss":
+                _supportText.Text = "";
+                _supportText.Visibility = _supportAction.Visibility = Visibility.Collapsed;
+                break;
         }
     }
 
@@ -286,21 +361,17 @@ internal sealed partial class MainWindow : Window {
 #endif
 
     private async void SwitchSaleReturnMode(string invoice, Action closeSource) {
-        SaleReturnModeChange change = new SaleReturnModeChange();
-        change.owner = this;
-        change.invoice = invoice;
-        change.closeSource = closeSource;
         if (_working || _modal || !_cart.Ready) {
             return;
         }
-        change.before = _cart.Current;
-        change.original = _original;
+        SaleSnapshot before = _cart.Current;
+        OriginalPosSession original = _original!;
         // The mode switch is allowed only on a sale with no lines and no EwicSale value.
-        if (change.before.Lines.Count != 0 || change.before.Header.EwicSale != 0) {
+        if (before.Lines.Count != 0 || before.Header.EwicSale != 0) {
             Notice("Start an empty sale before changing Sale / Return mode.");
             return;
         }
-        await RunSaleCommand(change.Apply, awaitSave: false);
+        await RunSaleCommand(() => SwitchReturnMode(original, before, invoice, closeSource));
     }
 
     private enum NativeLoyaltyAction {

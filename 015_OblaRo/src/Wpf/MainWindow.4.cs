@@ -181,6 +181,16 @@ internal sealed partial class MainWindow : Window
         };
     }
 
+    /// <summary>Moves the cart selection one line up (-1) or down (1), staying within the cart.</summary>
+    private void SelectLine(int step)
+    {
+        if (_cart.Lines.Count == 0) return;
+        var index = _cartGrid.SelectedItem is PreviewLine line ? _cart.Lines.IndexOf(line) : step > 0 ? -1 : _cart.Lines.Count;
+        var next = Math.Clamp(index + step, 0, _cart.Lines.Count - 1);
+        _cartGrid.SelectedItem = _cart.Lines[next];
+        _cartGrid.ScrollIntoView(_cartGrid.SelectedItem);
+    }
+
     private void QuantityKey()
     {
         if (_modal || _working || !_cart.Ready) return;
@@ -221,9 +231,9 @@ internal sealed partial class MainWindow : Window
     {
         if (_modal || _working || _original is null || !_cart.Ready) return;
         var original = _original; var sale = _cart.Current.Header.SaleId;
-        // Saves the order before opening the panel. The checks below stop if the session or sale
-        // changed while awaiting.
-        if (!await RunSaleCommand(async () => { await _cart.SaveOrderAsync(); Clear(); })) return;
+        // Waits for any sale command still running before opening the panel. The checks below
+        // stop if the session or sale changed while awaiting.
+        if (!await RunSaleCommand(() => Task.CompletedTask)) return;
         if (_modal || _closing || !ReferenceEquals(_original, original) || !_cart.Ready || _cart.Current.Header.SaleId != sale) return;
         var answer = new TaskCompletionSource<PosProduct?>(TaskCreationOptions.RunContinuationsAsynchronously);
         using var panel = new ItemSearchPanel((text, mode, page, token) => original.Catalog.SearchPageAsync(text, mode, page, null, token), original.Installation.PriceLevel, _lifetime.Token, PracticeDimDialogBackground);

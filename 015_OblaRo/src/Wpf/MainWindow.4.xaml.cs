@@ -131,6 +131,8 @@ internal sealed partial class MainWindow : Window
         }
     }
 
+    private static string BalanceText(decimal? value) => value is decimal amount ? "$" + Ui.Money(amount) : "Not reported";
+
     private void ShowEwicBalance()
     {
         var closed = false;
@@ -376,8 +378,8 @@ internal sealed partial class MainWindow : Window
 
     private Task<HoldName?> ReadHoldName()
     {
-        ClearTransientCards();
-        ClearMenuTransient();
+        CloseEmbeddedCards(this, EventArgs.Empty);
+        ClearAlaCarte();
         var answer = new TaskCompletionSource<HoldName?>();
         // Closing the card by any path completes the prompt with null. When Finish has already set
         // a result, this TrySetResult does nothing.
@@ -399,8 +401,9 @@ internal sealed partial class MainWindow : Window
         var controls = Ui.Grid("Auto", "*,*,*,*", 6, -1);
         var clear = Ui.Button("Clear", () => { name.Clear(); name.Focus(); }, "control", "broom", 18);
         var space = Ui.Button("Space", () => Append(" "), "control", null, 18);
-        var erase = Ui.Button("Backspace", () => { if (name.Text.Length > 0) name.Text = name.Text[..^1]; name.Focus(); name.CaretIndex = name.Text.Length; }, "control", Ui.Glyph('\uE750'), 18);
-        var toggle = Ui.Button("Keyboard", () => { keyboard.Visibility = keyboard.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible; name.Focus(); }, null, Ui.Glyph('\uE765'), 18);
+        var erase = Ui.Button("Backspace", () => { if (name.Text.Length > 0) name.Text = name.Text[..^1]; name.Focus(); name.CaretIndex = name.Text.Length; }, "control", null, 18);
+        var toggle = Ui.Button("Keyboard", () => { keyboard.Visibility = keyboard.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible; name.Focus(); }, null, null, 18);
+        CatalogButtonGlyph(erase, "\uE750", "Backspace", 18); CatalogButtonGlyph(toggle, "\uE765", "Keyboard", 18);
         Ui.Put(controls, clear, 0, 0); Ui.Put(controls, space, 0, 1); Ui.Put(controls, erase, 0, 2); Ui.Put(controls, toggle, 0, 3);
         var message = Ui.Text("Name is optional", false, 16);
         var suspend = Ui.Button("Suspend", Suspend, null, null, 27);
@@ -438,7 +441,7 @@ internal sealed partial class MainWindow : Window
 
     private Task<SuspendedSale?> ChooseHeldSale()
     {
-        ClearTransientCards(); ClearMenuTransient();
+        CloseEmbeddedCards(this, EventArgs.Empty); ClearAlaCarte();
         var answer = new TaskCompletionSource<SuspendedSale?>();
         bool ticketBusy = false; bool closed = false;
         // Closing the card marks it closed for the polling loop and answers null if no sale was
@@ -450,20 +453,22 @@ internal sealed partial class MainWindow : Window
         // Both buttons are assigned before the first Reload or Update can run.
         Button choose = null!, ticket = null!;
         var empty = Ui.Text("No suspended sales stored on this station", true, 20, TextAlignment.Center, "Muted");
-        void Reload() {
+        async Task Reload() {
             string query = search.Text;
+            var stored = await _cart.ListHeldAsync();
+            if (closed) return;
             // Newest sales come first. Unnamed sales are searched by the same "Unnamed" date label
             // the list displays.
-            var held = _cart.HeldSales.OrderByDescending(x => x.SavedAt).Where(x => string.IsNullOrWhiteSpace(query) || (x.Name ?? $"Unnamed {x.SavedAt.LocalDateTime:MM/dd/yyyy hh:mm tt}").Contains(query, StringComparison.CurrentCultureIgnoreCase)).ToArray();
+            var held = stored.OrderByDescending(x => x.SavedAt).Where(x => string.IsNullOrWhiteSpace(query) || (x.Name ?? $"Unnamed {x.SavedAt.LocalDateTime:MM/dd/yyyy hh:mm tt}").Contains(query, StringComparison.CurrentCultureIgnoreCase)).ToArray();
             sales = held;
             list.Items.Clear();
             foreach (var candidate in held) {
-                var item = new ListBoxItem { Tag = candidate, Content = $"{candidate.Name ?? $"Unnamed {candidate.SavedAt.LocalDateTime:MM/dd/yyyy hh:mm tt}"}\n{candidate.Lines.Sum(x => x.Quantity):0.###} items · {candidate.Tender?.Label() ?? "No tender selected"} · {candidate.SavedAt.LocalDateTime:MM/dd/yyyy hh:mm tt}", Padding = new Thickness(8) };
+                var item = new ListBoxItem { Tag = candidate, Content = $"{candidate.Name ?? $"Unnamed {candidate.SavedAt.LocalDateTime:MM/dd/yyyy hh:mm tt}"}\n{candidate.ItemCount} items · ${Ui.Money(candidate.Total)} · {candidate.SavedAt.LocalDateTime:MM/dd/yyyy hh:mm tt}", Padding = new Thickness(8) };
                 list.Items.Add(item);
             }
             // The empty-state text distinguishes a station with no stored sales from a filter that
             // matches none.
-            empty.Text = _cart.HeldSales.Any() ? "No matching sales" : "No suspended sales stored on this station";
+            empty.Text = stored.Count > 0 ? "No matching sales" : "No suspended sales stored on this station";
             Update();
         }
         // Reprint follows Recall's enabled state, so neither works without a selection, while a
@@ -481,7 +486,7 @@ internal sealed partial class MainWindow : Window
         rows.Children.Add(search); rows.Children.Add(list); rows.Children.Add(empty);
         var row7 = Ui.Grid("Auto", "*", 5, -1); Ui.Put(row7, ticket, 0, 0); rows.Children.Add(row7); rows.Children.Add(row8);
         search.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) close(); };
-        search.TextChanged += (_, _) => Reload();
+        search.TextChanged += (_, _) => _ = Reload();
         list.PreviewKeyDown += (_, e) => {
             if (e.Key is not (Key.Enter or Key.Space) || list.SelectedItem is not ListBoxItem item || item.Tag is not SuspendedSale sale) return;
             e.Handled = true;
@@ -494,7 +499,8 @@ internal sealed partial class MainWindow : Window
             ticket.IsEnabled = false;
             try
             {
-                await ReprintHeldSaleTicketAsync();
+                if ((list.SelectedItem as ListBoxItem)?.Tag is SuspendedSale selected)
+                    await ReprintHeldSaleTicketAsync(selected);
             }
             finally
             {
@@ -505,7 +511,7 @@ internal sealed partial class MainWindow : Window
             }
         }
         search.Focus();
-        Reload();
+        _ = Reload();
         _ = ReloadWhileHeldSalesChangeAsync();
         return answer.Task;
 
@@ -524,7 +530,7 @@ internal sealed partial class MainWindow : Window
                 Guid previousSale = (list.SelectedItem as ListBoxItem)?.Tag is SuspendedSale selected
                     ? selected.Id
                     : Guid.Empty;
-                Reload();
+                await Reload();
                 int index = -1;
                 for (int i = 0; i < list.Items.Count; i++)
                 {
@@ -540,6 +546,23 @@ internal sealed partial class MainWindow : Window
                 // Reprint.
                 list.SelectedIndex = index;
             }
+        }
+    }
+
+    /// <summary>Prints the stored ticket of a suspended sale on the station's POS printer.</summary>
+    private async Task ReprintHeldSaleTicketAsync(SuspendedSale hold)
+    {
+        try
+        {
+            var devices = _stationDevices ?? throw new InvalidOperationException("No receipt printer is configured for this station.");
+            var ticket = await _cart.ReadHeldTicketAsync(hold);
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+            timeout.CancelAfter(TimeSpan.FromSeconds(20));
+            Notice(await devices.PrintRegisterTextAsync("Hold " + hold.Reference, ticket.Format(), timeout.Token));
+        }
+        catch (Exception error)
+        {
+            Notice(UserFacingMessages.Text(error.Message));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using OblaRo.Connection;
 using OblaRo.Core;
+using OblaRo.Kitchen;
 
 namespace OblaRo.Wpf;
 
@@ -115,12 +116,11 @@ internal sealed partial class MainWindow : Window
         if (_kioskShell?.IsVisible == true && _cart.Ready) _kioskShell.BindSale(_cart.Current, _cart.Lines);
     }
 
-    private void OpenKioskStaff()
+    private async void OpenKioskStaff()
     {
         var authority = _original?.Catalog;
         if (authority is null || _kioskShell is null) return;
-        var pin = new MasterPinDialog(this, authority.AuthorizeMasterAsync);
-        if (pin.ShowDialog() != true) return;
+        if (!await RequestMasterAuthorization("Staff menu", authority.AuthorizeMasterAsync)) return;
         _kioskShell.ShowStaffMenu();
     }
 
@@ -235,7 +235,7 @@ internal sealed partial class MainWindow : Window
         var search = Ui.Button("Search", () => { }, "blue", null, 16);
         search.Margin = new Thickness(0, 0, 0, 12);
         layout.Children.Add(search);
-        var choices = new ComboBox { MinHeight = 42, DisplayMemberPath = nameof(KitchenDisplayLocation.Caption),
+        var choices = new ComboBox { MinHeight = 42, DisplayMemberPath = nameof(KitchenDiscoveredDisplay.DisplayName),
             Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 12) };
         layout.Children.Add(choices);
         var storeId = ownedEditor(layout, "Store ID", saved?.StoreId ?? "");
@@ -245,6 +245,7 @@ internal sealed partial class MainWindow : Window
         var feedback = Ui.Text(saved is null ? "Not connected. Orders are sent only after you save this connection." : "Configured. Delivery retries automatically while OblaRo is open.", 14, false, "Muted");
         feedback.TextWrapping = TextWrapping.Wrap; layout.Children.Add(feedback);
         Action close = () => { };
+        PosGrid actions = null!;
         var busy = false; var searchLifetime = new CancellationTokenSource();
         // Closing the card cancels a running search, whose call uses this source rather than the
         // 20 second timeout.
@@ -262,7 +263,7 @@ internal sealed partial class MainWindow : Window
             catch (Exception ex) { _cart.RecordSaleFailure("kds.settings.save", ex, "KitchenHub connection could not be checked."); Notice("KitchenHub connection could not be checked. Your sale is unchanged."); }
             finally { busy = false; localModalSurface(true); }
         }
-        void proposed(IReadOnlyList<KitchenDisplayLocation> values)
+        void proposed(IReadOnlyList<KitchenDiscoveredDisplay> values)
         {
             choices.ItemsSource = values; choices.Visibility = values.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             if (values.Count > 0) { choices.SelectedIndex = 0; key.Focus(); }
@@ -270,25 +271,25 @@ internal sealed partial class MainWindow : Window
         }
         choices.SelectionChanged += (_, _) =>
         {
-            if (choices.SelectedItem is KitchenDisplayLocation location) { address.Text = location.Address; storeId.Text = location.StoreId; }
+            if (choices.SelectedItem is KitchenDiscoveredDisplay location) { address.Text = location.Endpoint; storeId.Text = location.StoreId; }
         };
         search.Click += async (_, _) =>
         {
             await run(async cancellation =>
             {
-                var values = await _cart.DiscoverKitchenDisplayLocationsAsync(address.Text, searchLifetime.Token);
+                var values = await KitchenDiscovery.FindAsync(searchLifetime.Token);
                 // The search call does not see the timeout, so a late reply is turned into the
                 // timeout notice here instead of filling the list.
                 if (cancellation.IsCancellationRequested) throw new OperationCanceledException(cancellation);
                 proposed(values);
             });
         };
-        var actions = Ui.Grid("52", "*,*,*", 8); actions.Margin = new Thickness(0, 15, 0, 0);
+        actions = Ui.Grid("52", "*,*,*", 8); actions.Margin = new Thickness(0, 15, 0, 0);
         Ui.Put(actions, Ui.Button("Test connection", async () => await run(async cancellation =>
         {
             var diagnostic = KitchenDisplayConnection.Create(address.Text, storeId.Text,
                 string.IsNullOrWhiteSpace(key.Password) ? saved?.AccessKey ?? "" : key.Password);
-            var result = await _cart.TestKitchenDisplayConnectionAsync(diagnostic, false, cancellation);
+            var result = await TestKitchenDisplayConnectionAsync(diagnostic, cancellation);
             feedback.Text = result.ProposedLocations.Count == 0
                 ? "Connected. No location change is offered."
                 : $"Connected. {result.ProposedLocations.Count} suggested destination(s) are ready below; nothing was saved.";
@@ -297,20 +298,21 @@ internal sealed partial class MainWindow : Window
         Ui.Put(actions, Ui.Button("Save", async () => await run(async cancellation =>
         {
             var current = saved;
-            var foreign = current is not null && !current.SameGateway(address.Text);
+            var foreign = current is not null && !SameKitchenGateway(current, address.Text);
             var configured = KitchenDisplayConnection.Create(address.Text, storeId.Text,
                 string.IsNullOrWhiteSpace(key.Password) ? saved?.AccessKey ?? "" : key.Password);
-            var result = await _cart.TestKitchenDisplayConnectionAsync(configured, false, cancellation);
+            var result = await TestKitchenDisplayConnectionAsync(configured, cancellation);
             // A single suggested location replaces the entered values only when nothing was saved
             // or the saved entry has no known location.
-            if (result.ProposedLocations.Count == 1 && (current is null || !current.KnowsLocation))
+            if (result.ProposedLocations.Count == 1 && (current is null || string.IsNullOrWhiteSpace(current.StoreId)))
                 configured = result.Location;
             // The warning appears only when a saved connection points at a different gateway;
             // otherwise verified stays false.
             var verified = foreign && MessageBox.Show(this,
                 "KDS recognized a different gateway ID. Save only if this screen is the replacement device for this store. Existing orders keep their original destination, but new orders and KDS commands will use the new screen. Save?",
                 Title, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK;
-            await _cart.SaveKitchenDisplayConnectionAsync(configured, verified, cancellation);
+            if (foreign && !verified) return;
+            await _cart.SaveKitchenDisplayConnectionAsync(configured);
             close();
             Notice("Saved. New orders will use this KDS destination.");
         }), "blue", null, 17), 0, 1);
@@ -320,7 +322,7 @@ internal sealed partial class MainWindow : Window
         {
             var unpair = Ui.Button("Disable new submissions", async () => await run(async cancellation =>
             {
-                await _cart.ClearKitchenDisplayConnectionAsync(cancellation);
+                await _cart.SaveKitchenDisplayConnectionAsync(null);
                 close(); Notice("KDS is disabled for new submissions. Existing pending orders keep their destination until KDS removes them.");
             }), "black", null, 15);
             unpair.Margin = new Thickness(0, 12, 0, 0);
@@ -328,7 +330,7 @@ internal sealed partial class MainWindow : Window
         }
         // Until the card is shown, close does nothing; it is replaced here with the real close for
         // the buttons above.
-        close = ShowEmbeddedCard(layout, 770, enforceLost: true);
+        close = ShowEmbeddedCard(layout, 770);
         address.Focus();
 
         void localModalSurface(bool enabled)
@@ -344,6 +346,26 @@ internal sealed partial class MainWindow : Window
             PaintEditor(editor); panel.Children.Add(editor); return editor;
         }
     }
+
+    /// <summary>
+    /// Asks the kitchen display at the connection's address for its identity with the
+    /// connection's key. A display that reports another Store ID is offered as the one location
+    /// to use, with the connection carrying that Store ID.
+    /// </summary>
+    private static async Task<(IReadOnlyList<KitchenDiscoveredDisplay> ProposedLocations, KitchenDisplayConnection Location)>
+        TestKitchenDisplayConnectionAsync(KitchenDisplayConnection connection, CancellationToken cancellation)
+    {
+        using var client = new KitchenHttpClient(connection.Endpoint, connection.AccessKey);
+        var health = await client.GetHealthAsync(cancellation);
+        if (string.Equals(health.StoreId, connection.StoreId, StringComparison.Ordinal))
+            return (Array.Empty<KitchenDiscoveredDisplay>(), connection);
+        return ([new KitchenDiscoveredDisplay(connection.Endpoint, health.StoreId, health.StoreId)],
+            connection with { StoreId = health.StoreId });
+    }
+
+    private static bool SameKitchenGateway(KitchenDisplayConnection saved, string address) =>
+        Uri.TryCreate(address.Trim(), UriKind.Absolute, out var uri)
+        && string.Equals(saved.Endpoint, uri.AbsoluteUri.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase);
 
     private void ShowKitchenHubMenu()
     {
@@ -383,7 +405,7 @@ internal sealed partial class MainWindow : Window
         }, "blue", null, 17), 0, 0);
         Ui.Put(buttons, Ui.Button("Cancel", () => close(), "red", null, 17), 0, 1);
         layout.Children.Add(buttons);
-        close = ShowEmbeddedCard(layout, 720, enforceLost: true);
+        close = ShowEmbeddedCard(layout, 720);
         address.Focus();
     }
 

@@ -294,6 +294,13 @@ internal sealed partial class MainWindow
         InitializeCartInteractions();
     }
     /// <summary>
+    /// The sale the cart's amounts were last quoted for; the description and amount cells bind to
+    /// it, so a new quote redraws them even when a line itself is unchanged.
+    /// </summary>
+    private static readonly DependencyProperty SaleProjectionProperty = DependencyProperty.Register(
+        "SaleProjection", typeof(SaleSnapshot), typeof(MainWindow), new PropertyMetadata(null));
+
+    /// <summary>
     /// Runs the Point Reward dialog in a loop until the user cancels, removes the member, redeems
     /// rewards, or the sale is replaced or the window closes. The _original reference identifies
     /// the sale the dialog was opened for.
@@ -352,6 +359,88 @@ internal sealed partial class MainWindow
         }, true, false);
         if (completion != null) Complete(completion);
     }
+    /// <summary>
+    /// Searches loyalty members by name, phone or card and completes with the chosen member and
+    /// the search it came from, or null when the card is closed.
+    /// </summary>
+    private Task<LoyaltyChoice?> ChooseLoyaltyMember()
+    {
+        var answer = new TaskCompletionSource<LoyaltyChoice?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var lifetime = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        PracticeLoyaltySearch? result = null;
+        var busy = false;
+        var closed = false;
+        var body = new StackPanel { Margin = new Thickness(20) };
+        body.Children.Add(Ui.Text("Find loyalty member", 26, true, "Ink"));
+        var query = new TextBox { FontSize = 20, MinHeight = 46, MaxLength = 60, Margin = new Thickness(0, 12, 0, 8) };
+        PaintEditor(query);
+        body.Children.Add(query);
+        var message = Ui.Text("Enter a name, phone or card and press Search.", 15, false, "Muted");
+        message.TextWrapping = TextWrapping.Wrap;
+        body.Children.Add(message);
+        var list = new ListBox { Height = 320, Margin = new Thickness(0, 8, 0, 8) };
+        body.Children.Add(list);
+        var buttons = Ui.Grid("52", "*,*,*", 8);
+        Button search = null!, choose = null!;
+        Action close = () => { };
+        void Update()
+        {
+            search.IsEnabled = query.IsEnabled = !busy && !closed;
+            choose.IsEnabled = !busy && !closed && result is not null && list.SelectedItem is ListBoxItem { Tag: LoyaltyMember };
+        }
+        async void Search()
+        {
+            if (busy || closed) return;
+            var text = query.Text.Trim();
+            list.Items.Clear();
+            result = null;
+            if (text.Length == 0) { message.Text = "Enter a name, phone or card and press Search."; Update(); query.Focus(); return; }
+            busy = true; Update(); message.Text = "Searching…";
+            try
+            {
+                var found = await _cart.FindLoyaltyAsync(text, lifetime.Token);
+                if (closed) return;
+                result = found;
+                foreach (var member in found.Members)
+                    list.Items.Add(new ListBoxItem { Tag = member, Padding = new Thickness(8),
+                        Content = member.Name + "\n#" + member.Id.ToString(CultureInfo.InvariantCulture) + " · " + member.Phone + " · " + member.Card });
+                message.Text = found.Members.Count == 0 ? "No loyalty members match." : "Choose the member for this sale.";
+            }
+            catch (OperationCanceledException) when (closed) { return; }
+            catch (Exception error) { if (!closed) message.Text = OblaRo.App.UserFacingMessages.Text(error.Message); }
+            finally { busy = false; if (!closed) Update(); }
+        }
+        void Choose()
+        {
+            if (!busy && result is not null && list.SelectedItem is ListBoxItem { Tag: LoyaltyMember member }
+                && answer.TrySetResult(new LoyaltyChoice(result, member))) close();
+        }
+        search = Ui.Button("Search", Search, "blue", null, 17);
+        choose = Ui.Button("Choose", Choose, "green", null, 17);
+        Ui.Put(buttons, search, 0, 0);
+        Ui.Put(buttons, choose, 0, 1);
+        Ui.Put(buttons, Ui.Button("Cancel", () => close(), "red", null, 17), 0, 2);
+        body.Children.Add(buttons);
+        list.SelectionChanged += (_, _) => Update();
+        list.MouseDoubleClick += (_, _) => Choose();
+        query.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key != System.Windows.Input.Key.Enter) return;
+            e.Handled = true;
+            if (!e.IsRepeat) Search();
+        };
+        close = ShowEmbeddedCard(body, 640, () =>
+        {
+            closed = true;
+            lifetime.Cancel();
+            lifetime.Dispose();
+            answer.TrySetResult(null);
+        });
+        Update();
+        query.Focus();
+        return answer.Task;
+    }
+
     /// <summary>
     /// Builds the Point Reward card and completes with the chosen action. Dismissing the card
     /// completes with Cancel. TrySetResult means whichever of button or dismissal comes first wins.

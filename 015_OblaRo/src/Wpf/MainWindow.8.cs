@@ -160,7 +160,7 @@ internal sealed partial class MainWindow : Window
         _productAlaCarteTitle.TextTrimming = TextTrimming.CharacterEllipsis;
         Ui.Put(_productAlaCarteHeading, _productAlaCarteTitle, 0, 0);
         _productAlaCarteKeyboard = Ui.Button("Show Keyboard", ToggleProductKeyboard,
-            "slate", iconSize: 13);
+            "slate");
         _productAlaCarteKeyboard.MinWidth = 112;
         _productAlaCarteKeyboard.Height = 44;
         _productAlaCarteKeyboard.Padding = new Thickness(12, 0, 12, 0);
@@ -259,8 +259,7 @@ internal sealed partial class MainWindow : Window
                 // Math.Abs keeps a negative Color in range. For example, -3 % 10 is -3, which
                 // gives index 3. An int.MinValue color would overflow Math.Abs.
                 var button = Ui.Button(menu.Name, () => ChooseProductSection(menu),
-                    fallbackColors[Math.Abs(menu.Color % fallbackColors.Length)],
-                    iconSize: 11);
+                    fallbackColors[Math.Abs(menu.Color % fallbackColors.Length)]);
                 button.Padding = new Thickness(3);
                 button.Margin = new Thickness(0);
                 var cell = new Grid();
@@ -455,7 +454,7 @@ internal sealed partial class MainWindow : Window
         if (_working || _modal || !_cart.Ready) return;
         var amount = await ReadNumber("Starting Cash Amount", PosNumericMode.Price,
             "Cash in the drawer before sales · Enter 0 for an empty drawer",
-            _cart.OpeningCash, notBelow: 0, canBeEmpty: true);
+            _cart.OpeningCash, minimum: 0, allowZero: true);
         // Null means the entry was cancelled, so nothing is saved. An empty entry is allowed, and
         // zero is a valid empty drawer.
         if (amount is null) return;

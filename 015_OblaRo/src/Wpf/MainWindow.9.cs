@@ -15,9 +15,8 @@ internal sealed partial class MainWindow : Window
 {
     private void OpenRegisterPicker(IReadOnlyList<CommercialRegister> registers)
     {
-        var page = 0;
-        var closed = false;
-        var close = new Action(() => { });
+        var list = new RegisterList { owner = this, registers = registers, close = () => { } };
+        var close = new Action(() => list.close());
         var body = Ui.Grid("Auto,Auto,*,Auto", "*", 0, 8);
         body.Margin = new(16);
         body.Height = Math.Max(330, Math.Min(720, ActualHeight - 45));
@@ -51,50 +50,19 @@ internal sealed partial class MainWindow : Window
         range.TextAlignment = pageLabel.TextAlignment = TextAlignment.Center;
         var center = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         center.Children.Add(range); center.Children.Add(pageLabel);
-        previous = Ui.Button("← Previous", () => show(page - 1), "slate", null, 16);
-        next = Ui.Button("Next →", () => show(page + 1), "blue", null, 16);
+        previous = Ui.Button("← Previous", list.ShowPrevious, "slate", null, 16);
+        next = Ui.Button("Next →", list.ShowNext, "blue", null, 16);
         Ui.Put(footer, previous, 0, 0); Ui.Put(footer, center, 0, 1); Ui.Put(footer, next, 0, 2); Ui.Put(body, footer, 3, 0);
 
-        void resize(object? sender, SizeChangedEventArgs? e)
-        {
-            show(Math.Min(page, registers.Count / PosMatrixLimits.ColumnsPerPage), false);
-        }
-        SizeChangedEventHandler resizeEvent = resize; SizeChanged += resizeEvent;
-        close = ShowEmbeddedCard(body, 880, () => { }, true);
-        show(0);
+        list.rows = rows; list.scroll = scroll; list.body = body;
+        list.range = range; list.pageLabel = pageLabel; list.previous = previous; list.next = next;
+        list.resize = list.ResizeBody; SizeChanged += list.resize;
+        list.close = ShowEmbeddedCard(body, 880, list.Detach, true);
+        list.ShowPage(0);
         back.Focus();
     }
 
-    async void OpenRegisterPreview(CommercialRegister selected)
-    {
-        if (DocumentPreview.IsActive) return;
-        Work(true);
-        var original = _original;
-        try
-        {
-            DocumentResult? result = null;
-            var generation = new PrinterAdapterGeneration();
-            await Native(generation, () => result = _cart.RegisterPreviewDocument(selected));
-            // A newer session replaced _original while the document was built; this result belongs
-            // to the old session, so it is dropped without touching the busy state or alerting.
-            if (_original != original) return;
-            if (result is null || !result.Ok)
-            {
-                Work(false);
-                Alert(OblaRo.Printing.DocumentPresentation.FailureText(result), false);
-                return;
-            }
-            Work(false);
-                OpenReceiptPreview(result.Value with { ReportTransport = true, Title = "Register 1" }, async (_, _, _) =>
-                {
-                    return DocumentResult.Succeeded();
-                }, async (_, _) =>
-                {
-                    return DocumentResult.Succeeded();
-                });
-        }
-        catch (Exception error) { if (_original == original) { Work(false); Alert(OblaRo.Printing.DocumentPresentation.FailureText(Cart.Optional(error)), false); } }
-    }
+    void OpenRegisterPreview(CommercialRegister selected) => ShowRegisterReport(selected);
 
     bool RestaurantActive => _original?.Installation.Restaurant == true;
     RestaurantScene EnsureRestaurantScene()
@@ -102,18 +70,17 @@ internal sealed partial class MainWindow : Window
         StartRestaurantKitchenProgress();
         if (_restaurantScene is not null) return _restaurantScene;
         var scene = _restaurantScene = new RestaurantScene();
-        _cart.RestaurantConfigurationChanged += () =>
+        _cart.RestaurantConfigurationChanged += () => Dispatch(() =>
         {
-            if (_restaurantScene is not null)
-                _restaurantScene.Cart.MoveVoidProductButtonMode =
-                    _cart.MoveVoidProductButtonMode;
+            _restaurantCentralChanged = true;
             if (RestaurantActive && _restaurantReady) SetRestaurantInteraction();
-            if (_restaurantCachedCatalog is not null)
-                ReleaseRestaurantTracksExcept(_restaurantCachedCatalog.Value.Tracks);
-            RenderRestaurantEditAside();
-        };
+        });
         scene.Cart.ResolveTableName = id => _restaurantView?.Tables.FirstOrDefault(x => x.Id == id)?.Name;
-        scene.TablesRequested += () => _ = RunSaleCommand(ShowRestaurantTables, modal: true);
+        scene.TablesRequested += () =>
+        {
+            if (_modal || _working || _restaurantLayoutEditing) return;
+            ShowRestaurantTables();
+        };
         scene.QuickSaleRequested += StartRestaurantQuickSale;
         scene.OptionsRequested += ShowOptions;
         scene.LogoutRequested += TryLogOff;
@@ -123,38 +90,51 @@ internal sealed partial class MainWindow : Window
         scene.Cart.SplitRequested += ShowRestaurantSplit;
         scene.Cart.TransferRequested += BeginRestaurantGuestTransfer;
         scene.Cart.GuestNameEditRequested += RenameRestaurantGuest;
-        scene.Cart.GuestDragEnded += () => _ = RunSaleCommand(() => FinishRestaurantGuestTransfer(false), navigateAfter: false, modal: true);
-        scene.Cart.ChecksRequested += () => _ = RunSaleCommand(() => ShowRestaurantChecks(_cart.Current.Header.Restaurant?.TableId), modal: true);
-        scene.Cart.GuestSelected += guest => _ = RunSaleCommand(() => ChangeRestaurantGuest(guest), navigateAfter: false, modal: true);
+        scene.Cart.GuestDragEnded += () =>
+        {
+            ClearRestaurantTransferGesture();
+            if (_restaurantMode == "tables") scene.Show(_restaurantFloor);
+        };
+        scene.Cart.ChecksRequested += () => ShowRestaurantChecks(_cart.Ready ? _cart.Current.Header.Restaurant?.TableId : null);
+        scene.Cart.GuestSelected += guest => _ = RunSaleCommand(() => ChangeRestaurantGuest(guest));
         scene.Cart.AddGuestRequested += () =>
         {
-            if (!_restaurantReady || _modal || _working || _restaurantLayoutEditing) return;
-            var next = _cart.Current.Header.Restaurant is { } x ? RestaurantGuestNumbering.NextForRelationship(x) : _restaurantView?.Sale.Header.Restaurant is { } y ? RestaurantGuestNumbering.NextForRelationship(y) : 2;
-            if (next > RestaurantOrderInfo.MaximumGuests) { Alert("Restaurant checks support up to 999 guests.", false); return; }
-            _ = RunSaleCommand(() => ChangeRestaurantGuest(RestaurantGuestNumbering.RetainForTransfer(_restaurantGuest, next)), navigateAfter: false, modal: true);
+            if (!_restaurantReady || _modal || _working || _restaurantLayoutEditing || !_cart.Ready) return;
+            var used = _cart.Current.Lines.Where(x => x.Borrador == 0 && !x.ModifierRemovedByEdit)
+                .Select(x => x.RestaurantGuest).ToHashSet();
+            var next = Enumerable.Range(1, 99).FirstOrDefault(x => !used.Contains(x));
+            if (next == 0) { Notice("This check already has 99 guests."); return; }
+            _ = RunSaleCommand(() => ChangeRestaurantGuest(next));
         };
-        scene.Cart.LineSelected += id => _ = RunSaleCommand(() => { _restaurantTransfer = null; scene.Cart.ActiveTransferGuest = null; return _cart.LocalEditAsync(lines => lines.SelectQuantity(id)); }, navigateAfter: false);
-        scene.Cart.LineActionRequested += (id, action) => _ = RunSaleCommand(() => ApplyRestaurantLineAction(id, action), navigateAfter: false, modal: true);
+        scene.Cart.LineSelected += id =>
+        {
+            if (_working || _modal) return;
+            _restaurantTransfer = null; scene.Cart.ActiveTransferGuest = null;
+            var line = _cart.Lines.FirstOrDefault(x => x.Calculated.LineId == id
+                && x.Calculated.Borrador == 0 && !x.Calculated.ModifierRemovedByEdit);
+            if (line == null) return;
+            _restaurantGuest = line.Calculated.RestaurantGuest;
+            _cartGrid.SelectedItem = line;
+            RefreshRestaurantCart();
+        };
+        scene.Cart.LineActionRequested += (id, action) => _ = RunSaleCommand(() => ApplyRestaurantLineAction(id, action));
         scene.Cart.PayRequested += ShowRestaurantTenderChoices;
         _restaurantFloor.TableSelected += SelectRestaurantTable;
         _restaurantFloor.AreaSelected += area =>
         {
-            if (_modal || _working) { SyncRestaurantFloorArea(); return; }
+            if (_modal || _working || _restaurantLayoutEditing) { BindRestaurantPanels(); return; }
             if (!_restaurantReady || area == _restaurantArea) return;
-            _restaurantArea = area; _restaurantSelectedTable = null; if (_restaurantView is not null) _restaurantFloor.Bind(_restaurantView.Areas, _restaurantView.Tables, _restaurantView.Checks, _restaurantLayout, _restaurantArea, null, UpdateRestaurantInteractionState);
+            _restaurantArea = area; _restaurantSelectedTable = null; BindRestaurantPanels();
         };
         _restaurantFloor.EditingChanged += editing =>
         {
-            if (_modal || _working) { _restaurantFloor.BeginLayoutEdit(_restaurantLayoutEditing); return; }
             _restaurantLayoutEditing = editing;
-            _restaurantScene.Cart.MoveVoidProductButtonMode =
-                _cart.MoveVoidProductButtonMode;
             SetRestaurantInteraction();
         };
         _restaurantFloor.SaveLayoutRequested += SaveRestaurantLayout;
         _restaurantChecks.CheckSelected += OpenRestaurantCheck;
         _restaurantChecks.RenameRequested += RenameRestaurantCheck;
-        _restaurantChecks.CurrentSelected += () => _ = RunSaleCommand(ShowRestaurantProducts, modal: true);
+        _restaurantChecks.CurrentSelected += () => ShowRestaurantProducts();
         _restaurantChecks.CurrentRenameRequested += RenameCurrentRestaurantCheck;
         _restaurantChecks.AreaFilterChanged += area =>
         {
@@ -163,29 +143,29 @@ internal sealed partial class MainWindow : Window
         };
         _restaurantChecks.TableFilterChanged += id =>
         {
-            if (_modal || _working) { _restaurantChecks.SelectTable(_restaurantSelectedTable ?? ""); return; }
+            if (_modal || _working) { if (_restaurantView is not null) _restaurantChecks.Bind(_restaurantView.Areas, _restaurantView.Tables, _restaurantView.Checks, _restaurantSelectedTable); return; }
             if (_restaurantView?.Tables.FirstOrDefault(x => x.Id == id) is { } x) _restaurantArea = x.AreaId; _restaurantSelectedTable = id;
             if (_restaurantView is not null) _restaurantChecks.Bind(_restaurantView.Areas, _restaurantView.Tables, _restaurantView.Checks, id);
         };
-        _restaurantChecks.StatusFilterChanged += status => { _restaurantChecks.Status = status is "completed" or "voided" ? status : "current"; ReadRestaurantHistory(false); };
+        _restaurantChecks.StatusFilterChanged += status => ReadRestaurantHistory(false);
         _restaurantChecks.HistoryMoreRequested += () => ReadRestaurantHistory(true);
         _restaurantChecks.HistoryRetryRequested += () => ReadRestaurantHistory(false);
         _restaurantChecks.HistorySelected += OpenRestaurantReceipt;
         _restaurantCatalog.FilterRequested += (department, section, search) =>
         {
-            if (_modal || _working) { _restaurantCatalog.SetFilters(_restaurantDepartment, _restaurantSection, _restaurantQuery); return; }
-            _restaurantDepartment = department; _restaurantSection = section; _restaurantQuery = search; RefreshRestaurantCatalog(true);
+            if (_modal || _working) return;
+            _restaurantDepartment = department; _restaurantSection = section; _restaurantQuery = search;
+            // Each search takes a new generation, so page reads of an earlier search are set apart.
+            _restaurantCatalogGeneration++;
+            _ = ReadRestaurantCatalogPage(_restaurantCatalogGeneration, 0, true);
         };
-        _restaurantCatalog.PageRequested += (department, section, skip, amount) => ReadRestaurantCatalogPage(department != -1 || string.IsNullOrWhiteSpace(_restaurantQuery), department, section, skip, amount);
+        _restaurantCatalog.PageRequested += (generation, page, windowStart, windowEnd) => _ = ReadRestaurantCatalogPage(generation, page, false);
         _restaurantCatalog.ProductSelected += AddRestaurantProduct;
         _restaurantCatalog.ItemDetailRequested += ShowRestaurantProductDetail;
-        _restaurantCatalog.PlacementRequested += action =>
-        {
-            var move = action == RestaurantCatalogAction.MoveItem;
-            if (_restaurantScene is null || _modal || _working || !_cart.MovingEnabled || _cart.ActiveRestaurantLineEd(move) is null) return;
-            ToggleRestaurantProductMode(move ? _restaurantScene.Cart.MoveButton : _restaurantScene.Cart.VoidButton);
-        };
-        _restaurantCatalog.PriceText = product => RestaurantProduct(product).Formatted;
+        _restaurantCatalog.PlacementRequested += action => _ = ShowRestaurantPlacementAsync(action, 0, 0, false);
+        _restaurantCatalog.PriceText = product => Ui.Money(_cart.Ready && _cart.Current.Header.ValueFeeC > 0m
+            ? product.Presentations[0].Price
+            : product.Presentation(_original?.Installation.PriceLevel ?? 1).Price);
         MountRestaurantScene(scene);
         return scene;
     }
@@ -420,79 +400,36 @@ internal sealed partial class MainWindow : Window
             if (_original != original) return;
             await RefreshRestaurantData();
             if (_original == original) ShowRestaurantProducts();
-        }, navigateAfter: false, modal: false);
+        });
     }
     async void OpenRestaurantCheck(NamedOrderLink order)
     {
         if (_working || _modal || !_restaurantReady) return;
         var before = _cart.Current;
         var original = _original;
-        var opened = false;
-        var workspaceCommand = false;
-        // The exclusive flow must be ended in finally, on every path including cancellation, or
-        // later flows stay blocked.
-        var lifecycle = _cart.BeginCancelableExclusiveFlow();
-        var cancellation = lifecycle.Token;
-        Hide();
-        try
+        await RunSaleCommand(async () =>
         {
-            await Native(async cancelApi =>
-            {
-                var prepared = await _cart.OpenRestaurantCheckAsync(
-                    order,
-                    before.Header.SaleId,
-                    before.Header.Revision,
-                    reportProgress: false,
-                    cancellationToken: cancellation);
-                // A prepared but uncommitted workspace must be abandoned when the window closes,
-                // the session changes or the flow is cancelled, otherwise it stays open.
-                if (_closing ||
-                    _original != original ||
-                    cancellation.IsCancellationRequested)
-                {
-                    await _cart.AbandonOpenedRestaurantCheckWorkspaceAsync(prepared);
-                    await cancelApi();
-                    return;
-                }
-                _cart.CommitOpenedRestaurantCheck(prepared);
-                opened = true;
-                workspaceCommand = prepared.WorkspaceProcedure;
-            });
-            // After commit a session change requires rolling back the opened check, since it now
-            // belongs to a session that is gone.
-            if (_original != original)
-            {
-                if (opened) await _cart.RollbackCommittedRestaurantCheckOpenAsync();
-                return;
-            }
+            await _cart.RecallRestaurantCheckAsync(order, before.Header.SaleId, before.Header.Revision);
+            if (_original != original) return;
             await RefreshRestaurantData();
-            if (_original != original)
-            {
-                if (opened) await _cart.RollbackCommittedRestaurantCheckOpenAsync();
-                return;
-            }
+            if (_original != original) return;
             if (_onProducts) ShowRestaurantProducts();
             else ShowRestaurantMain();
-        }
-        catch (Exception error) when (error is not OperationCanceledException)
+        });
+    }
+    async void RenameCurrentRestaurantCheck()
+    {
+        if (_working || _modal || !_restaurantReady || !_cart.Ready || _cart.Current.Header.Restaurant is not { } current) return;
+        if (_restaurantView?.Tables.FirstOrDefault(x => x.Id == current.TableId) is not { } table) return;
+        var before = _cart.Current;
+        var original = _original;
+        await RunSaleCommand(async () =>
         {
-            if (opened) await _cart.RollbackCommittedRestaurantCheckOpenAsync();
-            else if (workspaceCommand && _original == original)
-                await _cart.ReloadSessionRestaurantHistoryAsync();
-            if (_original == original)
-                Alert(OblaRo.Printing.DocumentPresentation.FailureText(Cart.Optional(error)), false);
-        }
-        finally
-        {
-            _cart.EndExclusiveFlow(cancellationSource: lifecycle);
-            if (!_closing)
-            {
-                // The window is shown again only when it is not closing, since Hide was called
-                // before the flow.
-                Show();
-                _products.Focus();
-            }
-        }
+            var name = await ReadRestaurantCheckName(current.CheckName);
+            if (name is null || _original != original) return;
+            await _cart.BindRestaurantTableAsync(table, name, before.Header.SaleId, before.Header.Revision);
+            await RefreshRestaurantData(false);
+        });
     }
     async void StartRestaurantQuickSale()
     {
@@ -504,7 +441,7 @@ internal sealed partial class MainWindow : Window
             if (_original != original) return;
             await RefreshRestaurantData();
             if (_original == original) ShowRestaurantProducts();
-        }, navigateAfter: false, modal: false);
+        });
     }
     async void HoldRestaurantCheck()
     {
@@ -520,7 +457,7 @@ internal sealed partial class MainWindow : Window
             if (_original != original) return;
             _restaurantMode = "tables"; _restaurantScene!.Show(_restaurantFloor);
             Notice("Check held · No kitchen order sent.");
-        }, navigateAfter: false, modal: false);
+        });
     }
     void ClearRestaurantTransferGesture()
     {

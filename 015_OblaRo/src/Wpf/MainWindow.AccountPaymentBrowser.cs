@@ -43,14 +43,15 @@ sealed partial class MainWindow
         ScrollViewer.SetVerticalScrollBarVisibility(list, ScrollBarVisibility.Auto);
         Ui.Put(grid, list, 3, 0, 1, 1);
         var buttons = Ui.Grid("54", "*,*", 8);
-        var choose = Ui.Button("Choose", Complete, "green", size: 18);
+        Button? choose = null;
+        choose = Ui.Button("Choose", Complete, "green", size: 18);
         var cancel = Ui.Button("Cancel", () => Dispatcher.Invoke(close), "red", size: 18);
         Ui.Put(buttons, choose, 0, 0, 1, 1); Ui.Put(buttons, cancel, 0, 1, 1, 1); Ui.Put(grid, buttons, 4, 0, 1, 1);
         // Each keystroke starts a search. The busy check drops keystrokes that arrive while one is
         // running.
         search.Click += delegate { Search(); }; query.TextChanged += delegate { Search(); };
         query.KeyDown += (_, e) => { if (e.Key == Key.Escape) Dispatcher.Invoke(close); };
-        list.SelectionChanged += delegate { choose.IsEnabled = !busy && list.SelectedItem is AccountCustomerOption { Local: true }; };
+        list.SelectionChanged += delegate { choose.IsEnabled = !busy && list.SelectedItem is AccountCustomerOption; };
         // Closing the card any other way completes the task with null, so the caller never waits
         // forever.
         close = ShowEmbeddedCard(grid, 760, () => answer.TrySetResult(null));
@@ -62,31 +63,27 @@ sealed partial class MainWindow
         {
             if (busy) return;
             busy = true; search.IsEnabled = choose.IsEnabled = false; list.Items.Clear(); message.Text = "Searching accounts…";
-            // The customer search runs only when ReadyTextAsync returns text. A failed or empty
-            // result gets the privacy message and no search.
-            TextInputSafety.ReadyTextAsync(query, ["0-9", 40])
-                .ContinueWith(previous => Dispatcher.BeginInvoke(async () =>
+            var text = query.Text;
+            _ = Dispatcher.BeginInvoke(async () =>
                 {
                     if (closed) return;
-                    var masked = previous.IsCompletedSuccessfully && previous.Result is { };
-                    var prefix = masked ? Core.CreditAccountNameSearch.Prefix(previous.Result!) : "";
-                    // A prefix that is empty after CreditAccountNameSearch.Prefix stops the search
-                    // before any account lookup.
-                    if (prefix.Length == 0) { busy = false; search.IsEnabled = true; message.Text = masked ? "Enter a name beginning (at least two letters) before searching." : "Turn on name privacy and enter a name beginning before searching."; return; }
+                    var prefix = text.Trim();
+                    // An empty name stops the search before any account lookup.
+                    if (prefix.Length == 0) { busy = false; search.IsEnabled = true; message.Text = "Enter a name beginning before searching."; return; }
                     try
                     {
                         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-                        timeout.CancelAfter(MainSyncService.RemoteCallTimeout);
-                        var customers = await Task.Run(() => _cart.SearchAccountCustomers(prefix, timeout.Token), timeout.Token);
+                        timeout.CancelAfter(AccountLookupTimeout);
+                        var customers = await _cart.FindAccountCustomersAsync(prefix, timeout.Token);
                         // The card may close while the search is running, and its results are then
                         // dropped.
                         if (closed) return;
                         foreach (var customer in customers) list.Items.Add(new AccountCustomerOption(customer));
-                        message.Text = customers.Length == 0 ? "No account customer begins with that name." : customers.Length == 1 ? "Choose or highlight Choose." : "Select a local row. Other stores can add their current terminal review.";
+                        message.Text = customers.Count == 0 ? "No account customer begins with that name." : customers.Count == 1 ? "Choose or highlight Choose." : "Select a row. A customer without local invoices is read from the store first.";
                     }
                     catch (Exception error) { if (!closed) message.Text = UserFacingMessages.Text(error.Message); }
                     finally { if (!closed) { busy = false; search.IsEnabled = choose.IsEnabled = true; if (list.Items.Count == 1 && list.Items[0] is AccountCustomerOption option) list.SelectedItem = option; } }
-                }));
+                });
         }
         void Complete()
         {
@@ -100,16 +97,16 @@ sealed partial class MainWindow
         {
             busy = true; search.IsEnabled = choose.IsEnabled = false; message.Text = "Collecting this customer's most recent account information…";
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-            timeout.CancelAfter(MainSyncService.RemoteCallTimeout);
+            timeout.CancelAfter(AccountLookupTimeout);
             try
             {
-                var review = await _cart.RequestRemoteAccountReviewAsync(candidate, timeout.Token);
-                // Remote invoices are sorted oldest first, then by number. The balance is their
-                // sum, and a review with no invoices gives null.
-                var updated = review.Invoices.Select(invoice => new Core.CustomerAccountInvoice(invoice.Invoice.Header.ReceiptNumber, invoice.Invoice.Header.CompletedAt!.Value, invoice.Balance)).OrderBy(invoice => invoice.Date).ThenBy(invoice => invoice.Number).ToArray();
-                answer.TrySetResult(updated.Length is 0 ? null : new Core.CustomerAccount(candidate.CustomerId, candidate.Name, updated.Aggregate(0m, (total, invoice) => total + invoice.Balance), updated)); close();
+                var review = await _cart.ReadAccountCustomerAsync(candidate.CustomerId, timeout.Token);
+                // The invoices are sorted oldest first, then by number. An account with no
+                // invoices gives null.
+                var updated = review.Invoices.OrderBy(invoice => invoice.Date).ThenBy(invoice => invoice.Number).ToArray();
+                answer.TrySetResult(updated.Length is 0 ? null : review with { Invoices = updated }); close();
             }
-            catch (Exception error) { if (!closed) { message.Text = UserFacingMessages.Text(error.Message); busy = false; search.IsEnabled = true; choose.IsEnabled = list.SelectedItem is AccountCustomerOption selected && (selected.Local || selected.RequestReady); } }
+            catch (Exception error) { if (!closed) { message.Text = UserFacingMessages.Text(error.Message); busy = false; search.IsEnabled = true; choose.IsEnabled = list.SelectedItem is AccountCustomerOption; } }
         }
     }
 
@@ -120,10 +117,12 @@ sealed partial class MainWindow
     Task<Core.AccountPaymentRecord?> OpenAccountPayment(Core.CustomerAccount account, Core.AccountPaymentDraft? initial, string clientId)
     {
         var answer = new TaskCompletionSource<Core.AccountPaymentRecord?>();
-        var allocations = account.Invoices.OrderBy(x => x.Date).ThenBy(x => x.Number).Select(x => new Core.AccountAllocation(x, "")).ToList();
+        // Each invoice takes its saved allocation when a draft is resumed; otherwise it starts
+        // with nothing paid.
+        var allocations = account.Invoices.OrderBy(x => x.Date).ThenBy(x => x.Number).Select(x => initial?.Request.Allocations.FirstOrDefault(a => a.Invoice.Number == x.Number) ?? new Core.AccountAllocation(x, 0)).ToList();
+        var draft = initial;
         Action close = () => { };
         bool busy = false, closed = false;
-        Func<Task>? cancelTerminal = null;
         var grid = Ui.Grid("Auto,Auto,48,*,Auto,60,Auto", "*", 0, 10);
         grid.Margin = new Thickness(20);
         grid.Height = Math.Max(560, Math.Min(800, ActualHeight - 35));
@@ -134,9 +133,9 @@ sealed partial class MainWindow
         Button? done = null;
         var methodButtons = new List<Button>();
         var selection = Ui.Grid("48", "*,*,*", 8);
-        var addAmount = Ui.Button("Add amount", () => RunInvoiceSelection(allocations, AccountInvoiceSelectionAction.AddAmount, () => close(), () => closed, () => _lifetime.IsCancellationRequested), "blue", size: 16);
-        var selectAll = Ui.Button("Select all", () => RunInvoiceSelection(allocations, AccountInvoiceSelectionAction.SelectAll, () => close(), () => closed, () => _lifetime.IsCancellationRequested), "slate", size: 16);
-        var clearSelection = Ui.Button("Clear selection", () => RunInvoiceSelection(allocations, AccountInvoiceSelectionAction.ClearSelection, () => close(), () => closed, () => _lifetime.IsCancellationRequested), "slate", size: 15);
+        var addAmount = Ui.Button("Add amount", () => RunInvoiceSelection(allocations, AccountInvoiceSelectionAction.AddAmount), "blue", size: 16);
+        var selectAll = Ui.Button("Select all", () => RunInvoiceSelection(allocations, AccountInvoiceSelectionAction.SelectAll), "slate", size: 16);
+        var clearSelection = Ui.Button("Clear selection", () => RunInvoiceSelection(allocations, AccountInvoiceSelectionAction.ClearSelection), "slate", size: 15);
         Ui.Put(selection, addAmount, 0, 0, 1, 1); Ui.Put(selection, selectAll, 0, 1, 1, 1); Ui.Put(selection, clearSelection, 0, 2, 1, 1);
         Ui.Put(grid, selection, 2, 0, 1, 1);
         rowPanel = new StackPanel();
@@ -144,72 +143,37 @@ sealed partial class MainWindow
         Ui.Put(grid, scroll, 3, 0, 1, 1);
         summary = Ui.Text("", 21, true, "Ink");
         Ui.Put(grid, summary, 4, 0, 1, 1);
-        var tenderKinds = _cart.AccountPaymentTenders();
+        var tenderKinds = new[] { Core.TenderKind.Cash, Core.TenderKind.Credit, Core.TenderKind.Debit, Core.TenderKind.Gift, Core.TenderKind.Check }
+            .Where(kind => !_original!.Installation.PaymentVisibility.Hidden(kind)).ToList();
         var tenders = Ui.Grid("60", string.Join(',', Enumerable.Repeat("*", tenderKinds.Count)), 8);
         // Takes one tender for the checked invoices. Once the remaining amount reaches 0 with at
         // least one invoice checked, the payment is completed and the card closes.
         async void StartTender(Core.TenderKind kind)
         {
-            if (busy) return;
-            var invoices = allocations.Where(x => x.IsChecked).Select(x => new Core.AccountPaymentApplication(x.Invoice.Number, x.Amount)).ToArray();
+            if (busy || closed || Applied() <= 0) return;
+            var remaining = Remaining();
+            // Cash may exceed the remaining balance so that change can be given; other tenders are
+            // limited to it.
+            var amount = await ReadNumber(Core.TenderCheckout.Caption(kind), Core.PosNumericMode.Price, account.Name, remaining, 0.01m,
+                false, kind == Core.TenderKind.Cash ? 99999.99m : remaining);
+            if (closed || amount is null or <= 0) return;
             busy = true; done!.IsEnabled = false; foreach (var button in methodButtons) button.IsEnabled = false;
             try
             {
-                await _cart.RunCancellableSaleCommand(async () =>
+                // The draft is built from the checked invoices before the first tender is taken.
+                draft ??= new Core.AccountPaymentDraft(_cart.NewAccountPaymentRequest(account, allocations.Where(Selectors.HasPayment).ToArray()), []);
+                if (kind is Core.TenderKind.Cash or Core.TenderKind.Check)
+                    draft = await _cart.AddAccountTenderAsync(draft, draft.Request, kind, amount.Value);
+                else
                 {
-                    // The draft is saved before any tender is taken, and the call returns the
-                    // delegate used to cancel a terminal payment.
-                    cancelTerminal = await _cart.SaveAccountPaymentDraftAsync(account, invoices, initial);
-                    // Account payment passes are paused while a tender runs. The finally block
-                    // turns them on again on every path.
-                    _cart.RequestAccountPaymentPasses = false;
-                    try
-                    {
-                        Core.TenderEntry? entry = null;
-                        if (kind == Core.TenderKind.Cash)
-                        {
-                            var requested = CashTenderedDisplay.Remaining(_cart.Current);
-                            // The cash and check dialogs must run on the UI thread because this
-                            // code runs inside a sale command.
-                            var cash = InvokeOnUi(() => ShowCashPayment(requested));
-                            if (cash is not null)
-                            {
-                                var captured = new InsideCashPaymentService(_cart.Post, cash.Amount, clientId)
-                                {
-                                    AllowNegativeBalance = true,
-                                    RequireNegativeBalanceReview = RequireNegativeBalanceConfirmation
-                                };
-                                try { entry = await captured.CaptureAsync(_lifetime.Token); }
-                                catch (InvalidOperationException error) { Notice("No change is due. " + UserFacingMessages.Text(error.Message)); }
-                            }
-                        }
-                        else if (kind == Core.TenderKind.Check)
-                        {
-                            var reference = InvokeOnUi(() => ShowCheckPayment(_cart.Current.Header.Tenders?.Remaining ?? 0));
-                            if (reference is not null) entry = new Core.TenderEntry(Core.TenderKind.Check, reference.Amount, reference.Description);
-                        }
-                        else
-                        {
-                            var displayedAmount = _cart.Current.Header.Tenders?.Remaining ?? 0;
-                            var response = await PaymentPinPadService.CaptureCardPaymentAsync(displayedAmount, _cart.Post.StoreCode, _lifetime.Token);
-                            entry = response.Entry;
-                        }
-                        if (entry is not null)
-                            EndInsideKeyboardWork(_cart.Current, new RegisterInputSessionOptions { AappCameraRequired = _cart.PolicyValueRequiresCamera("AappScanPass") });
-                        // A cash transaction is recorded only if no active cash tender exists yet,
-                        // so a second cash entry does not record a second one.
-                        if (entry is not null && _cart.Input is not null && initial?.CashTransactionId != "" && _cart.Current.Header.Tenders?.Active.Any(t => t.Kind == Core.TenderKind.Cash) != true)
-                            _cart.Input.RecordAccountPaymentCashTransaction(clientId);
-                        if (entry is not null) await _cart.AddTenderAsync(entry);
-                    }
-                    finally { _cart.RequestAccountPaymentPasses = true; }
-                });
-                var paid = allocations.Where(x => x.IsChecked).ToArray();
-                // A 0 remaining amount with no invoice checked does not complete the payment.
-                if (paid.Length > 0 && _cart.Current.Header.Tenders?.Remaining == 0)
+                    using var payment = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                    draft = (await _cart.AddAccountCardAsync(draft, draft.Request, kind, amount.Value, false,
+                        text => Dispatcher.BeginInvoke(() => { if (!closed) feedback!.Text = text; }), _ => { }, payment.Token)).Draft;
+                }
+                // Completion needs both a zero remaining balance and no unresolved card operation.
+                if (draft.Request.Allocations.Count > 0 && Remaining() == 0 && !Unresolved())
                 {
-                    ClearAccountPaymentEntryState(paid, _lifetime.Token);
-                    var record = await _cart.CompleteAccountPaymentAsync(clientId);
+                    var record = await _cart.CompleteAccountPaymentAsync(draft, clientId);
                     // closed is set before the result, so the finally block and Refresh leave the
                     // card alone after completion.
                     closed = true;
@@ -217,14 +181,11 @@ sealed partial class MainWindow
                     close();
                     return;
                 }
-                cancelTerminal = null;
-                Notice(_cart.Current.Header.Tenders?.Remaining is > 0 ? "Payment entered. Add another tender type for the remaining balance." : "Payment entered. Choose this or another tender type.");
-                await Task.Delay(150);
-                if (!closed) Refresh();
+                Notice(Remaining() > 0 ? "Payment entered. Add another tender type for the remaining balance." : "Payment entered. Choose this or another tender type.");
             }
             catch (OperationCanceledException ex) when (_lifetime.IsCancellationRequested || ex.CancellationToken == _lifetime.Token) { return; }
             catch (Exception error) { Notice(UserFacingMessages.Text(error.Message)); }
-            finally { foreach (var button in methodButtons) button.IsEnabled = !closed && _cart.Current.Header.Tenders?.Remaining > 0; busy = false; if (!closed) Refresh(); }
+            finally { busy = false; if (!closed) { done!.IsEnabled = true; Refresh(); } }
         }
         for (int index = 0; index < tenderKinds.Count; index++)
         {
@@ -245,5 +206,110 @@ sealed partial class MainWindow
         close = ShowEmbeddedCard(grid, 1120, () => { closed = true; answer.TrySetResult(null); });
         Refresh();
         return answer.Task;
+
+        decimal Applied() => allocations.Sum(x => x.Payment);
+        // Remaining is floored at zero, so cash overpayment never shows as a negative balance.
+        decimal Remaining() => Math.Max(0, Applied() - (draft?.Request.CashReceived ?? 0)
+            - (draft?.Request.CheckReceived ?? 0) - (draft?.Request.Electronic ?? 0));
+        // A card operation still Pending or Uncertain keeps the tenders closed, so the customer is
+        // not charged twice.
+        bool Unresolved() => draft?.Operations.Any(x => x.State is Core.JalreraPaymentState.Pending or Core.JalreraPaymentState.Uncertain) == true;
+        // Selection is locked once a draft exists, because the draft already holds the allocations.
+        bool CanSelect() => !busy && !closed && draft is null;
+
+        async void RunInvoiceSelection(List<Core.AccountAllocation> rows, AccountInvoiceSelectionAction action)
+        {
+            if (!CanSelect()) return;
+            try
+            {
+                switch (action)
+                {
+                    case AccountInvoiceSelectionAction.AddAmount:
+                        var amount = await ReadNumber("Amount to apply · oldest invoices first", Core.PosNumericMode.Price, account.Name, Applied());
+                        if (amount is null || !CanSelect()) return;
+                        var applied = Core.AccountPayments.Allocate(account, amount.Value);
+                        rows.Clear(); rows.AddRange(applied);
+                        break;
+                    case AccountInvoiceSelectionAction.SelectAll:
+                        for (var index = 0; index < rows.Count; index++) rows[index] = new(rows[index].Invoice, rows[index].Invoice.Outstanding, 0);
+                        break;
+                    default:
+                        for (var index = 0; index < rows.Count; index++) rows[index] = new(rows[index].Invoice, 0, 0);
+                        break;
+                }
+            }
+            catch (Exception error) { feedback!.Text = UserFacingMessages.Text(error.Message); }
+            Refresh();
+        }
+
+        async void EditPayment(int index)
+        {
+            if (!CanSelect()) return;
+            var current = allocations[index];
+            var amount = await ReadNumber("Payment · " + current.Invoice.Number, Core.PosNumericMode.Price, account.Name, current.Payment, 0, true);
+            if (amount is null || !CanSelect()) return;
+            // A payment plus the existing discount may not exceed the invoice's outstanding balance.
+            if (amount > current.Invoice.Outstanding - current.Discount) { feedback!.Text = "The payment exceeds this invoice's balance."; return; }
+            allocations[index] = current with { Payment = amount.Value };
+            Refresh();
+        }
+
+        void Refresh()
+        {
+            static string M(decimal value) => value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+            rowPanel!.Children.Clear();
+            foreach (var (allocation, index) in allocations.Select(Selectors.Indexed))
+            {
+                var row = Ui.Grid("44", "40,1.3*,1.1*,*,*,*,*,*", 7);
+                row.Background = Ui.Brush(index % 2 == 0 ? "#12283B" : "#0C2032");
+                var check = new CheckBox { IsChecked = allocation.Payment > 0, IsEnabled = CanSelect(), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
+                // Checking the box pays the full outstanding amount and clears any discount.
+                check.Click += delegate
+                {
+                    if (!CanSelect()) return;
+                    allocations[index] = new(allocation.Invoice, check.IsChecked == true ? allocation.Invoice.Outstanding : 0, 0);
+                    Refresh();
+                };
+                Ui.Put(row, check, 0, 0);
+                string[] values = [allocation.Invoice.Number, allocation.Invoice.Date.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture),
+                    M(allocation.Invoice.Original), M(allocation.Invoice.Outstanding), M(allocation.Payment), M(allocation.Discount), M(allocation.Payment + allocation.Discount)];
+                for (var column = 0; column < values.Length; column++)
+                {
+                    if (column == 4)
+                    {
+                        var pay = Ui.Button(values[column], () => EditPayment(index), "slate", size: 16);
+                        pay.IsEnabled = CanSelect();
+                        Ui.Put(row, pay, 0, column + 1);
+                        continue;
+                    }
+                    var cell = Ui.Text(values[column], 15, column == 3, column == 3 ? "Ink" : "Muted");
+                    cell.VerticalAlignment = VerticalAlignment.Center;
+                    if (column >= 2) cell.TextAlignment = TextAlignment.Right;
+                    Ui.Put(row, cell, 0, column + 1);
+                }
+                rowPanel.Children.Add(row);
+            }
+            summary!.Text = "Selected $" + M(Applied()) + "     ·     Remaining $" + M(Remaining())
+                + (draft is null ? "" : "\nCash $" + M(draft.Request.CashReceived) + "   Check $" + M(draft.Request.CheckReceived)
+                + "   Cards $" + M(draft.Request.Electronic) + (draft.Request.Change > 0 ? "   Change $" + M(draft.Request.Change) : ""));
+            selection.IsEnabled = CanSelect();
+            foreach (var button in methodButtons) button.IsEnabled = !busy && !closed && Applied() > 0 && !Unresolved();
+        }
+    }
+
+    /// <summary>How long the account search and the account read may take.</summary>
+    static readonly TimeSpan AccountLookupTimeout = TimeSpan.FromSeconds(15);
+
+    private enum AccountInvoiceSelectionAction { AddAmount, SelectAll, ClearSelection }
+
+    /// <summary>
+    /// A customer row of the account search. A row without cached invoices is read from the store
+    /// before it is chosen.
+    /// </summary>
+    private sealed record AccountCustomerOption(Core.CustomerAccount Customer)
+    {
+        public bool Local => Customer.Invoices.Count > 0;
+        public override string ToString() =>
+            $"{Customer.Name} · #{Customer.CustomerId} · Balance ${Customer.Balance.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}";
     }
 }

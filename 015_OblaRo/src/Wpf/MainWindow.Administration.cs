@@ -88,7 +88,7 @@ internal sealed partial class MainWindow
                 // A timeout is not treated as failure: the cash may already be out and the receipt
                 // printed, so the stored decision is read back before the cashier is allowed to
                 // retry.
-                answer.TrySetResult(await _cart.RecordPaidOutAsync(record));
+                answer.TrySetResult(await _cart.PublishPaidOutAsync(record.Request, work.Token));
                 closed = true; close();
             }
             catch (OperationCanceledException) when (!_lifetime.IsCancellationRequested)
@@ -363,8 +363,8 @@ internal sealed partial class MainWindow
             try
             {
                 status.Text = "Reconnecting to this server…";
-                await _cart.RepairPairingAsync(cancel.Token, _ => { });
-                closed = true; close(); ShowPairingResults();
+                var result = await _cart.ManualPairingAsync(true, cancel.Token);
+                closed = true; close(); Notice(UserFacingMessages.Text(result));
             }
             catch (OperationCanceledException) when (closed)
             {
@@ -376,7 +376,7 @@ internal sealed partial class MainWindow
             }
             finally { busy = false; retry.IsEnabled = true; }
         }, "blue", "refresh", 16);
-        refresh = Ui.Button("Refresh", () => information.Text = _cart.PairingStatusText(), "slate", "refresh", 16);
+        refresh = Ui.Button("Refresh", () => _ = readStatus(false), "slate", "refresh", 16);
         var close2 = Ui.Button("Close", () =>
         {
             // Cancel may meet an already disposed source when the close callback ran first.
@@ -392,9 +392,22 @@ internal sealed partial class MainWindow
             try { cancel.Cancel(); } catch (ObjectDisposedException) { }
             cancel.Dispose();
         });
-        information.Text = _cart.PairingStatusText();
-        status.Text = UserFacingMessages.Text(information.Text);
+        _ = readStatus(true);
         close2.Focus();
+
+        async Task readStatus(bool first)
+        {
+            try
+            {
+                information.Text = await _cart.ManualPairingAsync(false, cancel.Token);
+            }
+            catch (OperationCanceledException) when (closed) { return; }
+            catch (Exception error)
+            {
+                information.Text = UserFacingMessages.Text(error.Message);
+            }
+            if (first && !closed) status.Text = UserFacingMessages.Text(information.Text);
+        }
     }
     private Task<bool> ConfirmPairing(string title, string message, string accept)
     {

@@ -259,7 +259,7 @@ internal sealed partial class MainWindow
         var answer = new TaskCompletionSource<Core.CashOutRecord?>(TaskCreationOptions.RunContinuationsAsynchronously);
         var buffer = new Core.PosNumericBuffer(Core.PosNumericMode.CashOut);
         IReadOnlyList<Core.CashCount>? counts = null;
-        var pending = default(CashDrawerMonitor.BillPayloadScan);
+        Core.CashOutRequest? pending = null;
         bool busy = false,
              closed = false;
         Action close = () => { };
@@ -290,376 +290,143 @@ internal sealed partial class MainWindow
             // The digit is copied per iteration, so each button's lambda keeps its own character.
             var digit = digits[i][0];
             // The nine digit keys fill a 3x3 grid in calculator order: 7-8-9 on the top row.
-            Ui.Put(keys, Ui.Button(digits[i], () => add(digit), "slate", null, 28), i / 3, i % 3);
+            Ui.Put(keys, Ui.Button(digits[i], () => press(digit), "slate", null, 28), i / 3, i % 3);
         }
-        Ui.Put(keys, Ui.Button("Clear", clear, "red", null, 18), 3);
-        Ui.Put(keys, Ui.Button("0", () => add('0'), "slate", null, 28), 3, 1);
-        Ui.Put(keys, Ui.Button("Del", del, "purple", null, 18), 3, 2);
+        Ui.Put(keys, Ui.Button("Clear", () => press(-1), "red", null, 18), 3);
+        Ui.Put(keys, Ui.Button("0", () => press('0'), "slate", null, 28), 3, 1);
+        Ui.Put(keys, Ui.Button("Del", () => press(127), "purple", null, 18), 3, 2);
         Button? tally = null,
                 submit = null,
                 cancel = null;
-        tally = Ui.Button("Tally Cash", () => _ = tallyCash(), "blue", null, 19);
-        submit = Ui.Button("Record cash out", () => _ = submitCashOut(), "green", null, 19);
-        cancel = Ui.Button("Cancel", () => finish(null), "red", null, 19);
+        tally = Ui.Button("Tally Cash", tallyCash, "blue", null, 19);
+        submit = Ui.Button("Record cash out", submitCashOut, "green", null, 19);
+        cancel = Ui.Button("Cancel", cancelCashOut, "red", null, 19);
         Ui.Put(body, tally, 5);
         Ui.Put(body, submit, 6);
         Ui.Put(body, cancel, 7);
         KeyEventHandler key = (_, e) =>
         {
-            // Top-row digits count only without modifiers, so Shift+digit is not taken as a
-            // number. Numpad digits have no such check.
-            if (e.Key >= Key.D0 && e.Key <= Key.D9 && KeyboardState.NoModifiers())
-                add((char)('0' + e.Key - Key.D0));
-            else if (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9)
-                add((char)('0' + e.Key - Key.NumPad0));
-            else if (e.Key == Key.Back)
-                del();
-            else if (e.Key == Key.Delete)
-                clear();
-            else if (e.Key == Key.Enter)
-                _ = submitCashOut();
-            else if (e.Key == Key.Escape)
-                finish(null);
-            else return;
+            // Shortcut chords with Alt, Ctrl or Windows pass through and are not read as keypad
+            // input.
+            if ((Keyboard.Modifiers & (ModifierKeys.Alt | ModifierKeys.Control | ModifierKeys.Windows)) != 0) return;
+            // Top-row and numpad digits map to '0' to '9' and Backspace to 127; Enter submits.
+            var code = e.Key >= Key.D0 && e.Key <= Key.D9 ? e.Key - Key.D0 + '0'
+                : e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9 ? e.Key - Key.NumPad0 + '0'
+                : e.Key == Key.Back ? 127
+                : e.Key == Key.Enter ? 13
+                : 0;
+            if (code == 0) return;
             // Only keys handled above are marked handled; any other key continues to other
             // handlers.
             e.Handled = true;
+            if (code == 13) submitCashOut();
+            else press(code);
         };
         body.PreviewKeyDown += key;
         // close is assigned only once the card is shown. Dismissing the card resolves the dialog
         // with null.
-        close = ShowEmbeddedCard(body, 560, () => finish(null)); body.Focus();
+        close = ShowEmbeddedCard(body, 560, onClosed); body.Focus();
         return answer.Task;
-        void add(char digit)
-        {
-            // A rejected digit beeps and leaves the display unchanged.
-            if (!buffer.TryAdd(digit))
-            {
-                SystemSounds.Beep.Play();
-                Notice("");
-                return;
-            }
-            // Any new digit drops an earlier tally, because the count no longer matches the
-            // amount.
-            centavosToCash();
-            display.Text = buffer.Display;
-            feedback.Text = "";
-        }
 
-        void clear()
+        void press(int code)
         {
-            // An empty buffer makes Clear a silent no-op.
-            if (buffer.Unsigned.Length == 0 && buffer.Amount == 0) return;
-            // Clear is checked against the denominations blocked by the current tally. On failure
-            // the tally is replaced with the fallback set.
-            if (!buffer.Clear(new Core.BillDenominationGuard().Resolve(CashDenominationsOf(counts))))
-            {
-                SystemSounds.Beep.Play();
-                clearInvalidTally();
-                display.Text = "";
-                feedback.Text = "";
-                Notice("");
-                return;
-            }
+            // Once a request is pending the amount is frozen, so the amount sent can never differ
+            // from what was shown. Any key edit also drops the cash count, because the count no
+            // longer matches the typed amount.
+            if (busy || closed || pending is not null) return;
+            if (code == -1) buffer = new Core.PosNumericBuffer(Core.PosNumericMode.CashOut);
+            else buffer.KeyPress(code);
             display.Text = buffer.Display;
             feedback.Text = "";
             counts = null;
         }
 
-        void del()
+        void updateEnabled()
         {
-            if (buffer.Unsigned.Length == 0 && buffer.Amount == 0) return;
-            if (!buffer.Delete(new Core.BillDenominationGuard().Resolve(CashDenominationsOf(counts))))
-            {
-                SystemSounds.Beep.Play();
-                clearInvalidTally();
-                display.Text = buffer.Display;
-                feedback.Text = "";
-                Notice("");
-                return;
-            }
-            // An empty buffer shows a blank display rather than the formatted zero.
-            display.Text = buffer.Unsigned.Length == 0 ? "" : buffer.Display;
-            feedback.Text = "";
-            counts = null;
+            keys.IsEnabled = tally!.IsEnabled = submit!.IsEnabled = cancel!.IsEnabled = !busy;
         }
 
-        async Task submitCashOut()
+        async void tallyCash()
         {
-            if (busy) return;
-            if (!ValidCashRequest())
-            {
-                updateState();
-                return;
-            }
-            // busy blocks re-entry and keeps the card open if finish is called during the drain.
+            if (busy || closed || pending is not null) return;
             busy = true;
-            pending = CashDrawerMonitor.BillPayloadScan.None;
-            await drainPendingPayload();
-            // Still busy means no step finished the dialog, so the buttons are enabled again.
-            if (busy)
-                submit.IsEnabled = cancel.IsEnabled = true;
-        }
-
-        void updateState()
-        {
-            // Buttons are enabled first, then disabled again below if the amount fails validation.
-            submit.IsEnabled = cancel.IsEnabled = true;
-            if (!ValidCashRequest())
-            {
-                submit.IsEnabled = false;
-                // The message names the accepted range of $0.01 through $99,999.99.
-                feedback.Text = buffer.Text.Length == 0
-                    ? "Enter cash out"
-                    : "Enter a valid cash out: from $0.01 through $99,999.99";
-                return;
-            }
-            var blocked = new Core.BillDenominationGuard().Resolve(CashDenominationsOf(counts));
-            // Digits the tally blocks are removed; the result is validated again after that.
-            if (buffer.Delete(blocked))
-            {
-                display.Text = buffer.Unsigned.Length == 0 ? "" : buffer.Display;
-                if (!ValidCashRequest())
-                    submit.IsEnabled = false;
-            }
-        }
-
-        bool ValidCashRequest()
-        {
+            updateEnabled();
             try
             {
-                // Validation works by building a request: the constructor throws
-                // InvalidOperationException when the request is rejected.
-                new Core.CashOutRequest(Sale.MovementPrincipalId,
-                                        buffer.Amount,
-                                        c => ValidateRequest(c,
-                                                             new Core.BillDenominationGuard().Resolve(
-                                                                 CashDenominationsOf(counts)),
-                                                             new CashReasonEvidence(false, false, false)),
-                                        clearInvalidTally);
-                return true;
+                if (await OpenCashTally(counts) is not { } result) return;
+                (counts, buffer) = (result, new Core.PosNumericBuffer(Core.PosNumericMode.CashOut));
+                // The tally total is typed into a fresh buffer as whole cents with no separator,
+                // for example 12.50 becomes "1250". The invariant culture keeps locale digits and
+                // separators out of the key stream.
+                foreach (var c in (Core.CashTally.Total(result) * 100m).ToString("0", CultureInfo.InvariantCulture))
+                    buffer.KeyPress(c);
+                display.Text = buffer.Display;
+                feedback.Text = "Cash count accepted · Confirm the cash-out amount";
             }
-            catch (InvalidOperationException)
+            finally
             {
-                return false;
+                busy = false;
+                if (!closed) updateEnabled();
             }
         }
 
-        async Task<bool> confirmCleanBill(Core.BillReceiptScan scan)
+        async void submitCashOut()
         {
-            // Counts active CASHLOG folio rows for the bill identity rule, where mot_anu is 0 or
-            // null. None means clean-bill identities are not configured.
-            if (Schema.CreateCommand(
-                 _cart.DatabasePath,
-                 "select count(*) from folio where coalesce(code_system,'')='CASHLOG' and coalesce(razon,'')=@rule and coalesce(mot_anu,'0')='0'")
-                .Set("@rule", Core.DetailRules.BillIdentityRuleId).Int() == 0)
+            if (busy || closed) return;
+            if (buffer.Value <= 0)
             {
-                _ = await Confirmation("No clean bill required",
-                               "Clean-bill identities are required before cash can be recorded.",
-                               "blue");
-                return false;
+                feedback.Text = "Enter an amount greater than zero.";
+                return;
             }
-            var text = "Accepted bill\n\n"
-                       + $"Code: {scan.Code}\n\n"
-                       + scan.UnitValue.ToString("C2", CultureInfo.GetCultureInfo("en-US"))
-                       + (scan.Count == 1 ? "" : $" × {scan.Count}")
-                       + " · "
-                       + scan.AggregateValue.ToString("C2", CultureInfo.GetCultureInfo("en-US"))
-                       + "\n\nDrop it, collect any returned original, then press Accept clean bill.";
-            // Only an explicit Accept returns true; Cancel or dismissing the prompt counts as
-            // refusal.
-            return await Confirmation("Collect bill", text, "blue", "Accept clean bill", "Cancel") == true;
-        }
-
-        async Task requestDrawer()
-        {
-            pending = CashDrawerMonitor.BillPayloadScan.None;
-            if (_stationDevices is not null)
-                try
-                {
-                    using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-                    // The drawer request is limited to 10 seconds and also stops when the window
-                    // closes.
-                    timeout.CancelAfter(TimeSpan.FromSeconds(10));
-                    var receipt = await _stationDevices.PrimaryPrinter.AcceptCashDropAsync(
-                        Sale.MovementPrincipalId,
-                        timeout.Token);
-                    // A pending payload is drained only if the dialog is still submitting.
-                    if (receipt.Accepted && busy)
-                        await drainPendingPayload();
-                    else if (!receipt.Accepted)
-                        Notice("The drawer did not confirm cash drop.");
-                }
-                catch (OperationCanceledException) { return; }
-                catch (Exception)
-                {
-                    Notice("Could not open the drawer · Check the printer");
-                    return;
-                }
-        }
-
-        async Task drainPendingPayload()
-        {
-            // Each accepted scan is taken and cleared before its await, so the same scan is never
-            // handled twice.
-            while (busy && pending.Accepted)
-            {
-                var scan = pending.Scan!;
-                pending = CashDrawerMonitor.BillPayloadScan.None;
-                if (!await confirmCleanBill(scan))
-                {
-                    // On a refused bill, submission stops and the drawer is asked for again.
-                    busy = false;
-                    await requestDrawer();
-                    return;
-                }
-                var record = await _cart.RecordCashOutAsync(Sale.MovementPrincipalId,
-                                                            buffer.Amount,
-                                                            content => ValidateRequest(content,
-                                                                new Core.BillDenominationGuard().Resolve(
-                                                                    CashDenominationsOf(counts)),
-                                                                new CashReasonEvidence(default, true, true)),
-                                                            clearInvalidTally,
-                                                            scan.Code);
-                var target = await ResolvePrintTarget(_stationDevices);
-                // When the target is blocked, the cash out stays recorded and the dialog closes
-                // without printing.
-                if (target?.Blocked == true)
-                {
-                    Notice(ReceiptUnavailable);
-                    finish(record);
-                    return;
-                }
-                if (target is null)
-                {
-                    // With no print target chosen, the owned output is resolved with a reason, so
-                    // the operation is not left waiting for a receipt.
-                    await _cart.ResolveOwnedOutputAsync(Core.ExternalMovementOperation.CashOut,
-                                                        record.Request.OperationId,
-                                                        0x4f50_4445,
-                                                        "Operator chose not to print the clean-bill receipt copy.");
-                    Notice("Cash out recorded · No receipt printed");
-                    finish(record);
-                    return;
-                }
-                // Another path may already own this receipt's output. When the claim fails,
-                // printing is skipped.
-                if (!await _cart.TryBeginExternalMovementOutputAsync(
-                     Core.ExternalMovementOperation.CashOut,
-                     record.Request.OperationId))
-                {
-                    Notice("Cash out recorded · Receipt already confirmed");
-                    finish(record);
-                    return;
-                }
-                try
-                {
-                    var document = new Core.TextReceiptDocument(
-                        CloudCore.MakeKey(),
-                        "Cash Out",
-                        record.PrintableText,
-                        "COBRO EN EFECTIVO",
-                        Sale.LocationId);
-                    using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-                    timeout.CancelAfter(TimeSpan.FromSeconds(20));
-                    var outcome = await target.Devices.PrimaryPrinter.PrintReceiptAsync(document, timeout.Token);
-                    // The print outcome is recorded against the document token even when the
-                    // printer reports a failure.
-                    await _cart.RecordExternalMovementOutputAsync(Core.ExternalMovementOperation.CashOut,
-                                                                  record.Request.OperationId,
-                                                                  document.Token,
-                                                                  outcome.Detail);
-                    // Outcome stages outside the enum are shown as receipt unavailable.
-                    Notice(Enum.IsDefined(typeof(Core.ReceiptPrintFailureStage), outcome.Stage)
-                               ? MapReceiptOutcome(outcome)
-                               : ReceiptUnavailable);
-                }
-                catch (OperationCanceledException)
-                {
-                    Notice(ReceiptUnavailable);
-                }
-                catch (Exception)
-                {
-                    Notice(ReceiptUnavailable);
-                }
-                finally
-                {
-                    // Runs after every print attempt, including failures. A device name is passed
-                    // only for a saved printer.
-                    await _cart.RollbackDetachedPeersAsync(
-                        target.Devices,
-                        target.Kind == "Saved printer" ? target.Name : null);
-                }
-                finish(record);
-            }
-        }
-
-        bool ValidateRequest(string content,
-                             IReadOnlySet<int> blocked,
-                             CashReasonEvidence reason)
-        {
+            // The request, including its Guid, is built once and reused while pending is set, so
+            // pressing Enter again or submitting after a slow reply sends the same request instead
+            // of a second withdrawal. It is cleared only when recording fails.
+            pending ??= new Core.CashOutRequest(Guid.NewGuid(), _original!.Station, _original.Cashier.Id, buffer.Value, counts);
+            busy = true;
+            updateEnabled();
+            Ui.SetWorking(submit!, true);
             try
             {
-                // 0.01 is the smallest valid amount, so this checks the content and blocked set
-                // without depending on the entered amount.
-                new Core.CashOutRequest(Sale.MovementPrincipalId, 0.01, content, _ => { }, blocked, reason);
-                return true;
-            }
-            catch (InvalidOperationException)
-            {
-                return false;
-            }
-        }
-
-        async Task tallyCash()
-        {
-            if (!ValidCashRequest())
-                return;
-            counts = await OpenCashTally(counts);
-            if (counts is not null)
-            {
-                updateState();
-                if (!ValidCashRequest())
-                    submit.IsEnabled = false;
-            }
-            if (counts is not null)
-                feedback.Text = "";
-        }
-
-        void clearInvalidTally()
-        {
-            // Fallback tally: the first six entries are flagged true and the coin values false.
-            counts = new[]
-            {
-                new Core.CashCount(0, null, true),
-                new Core.CashCount(50, null, true),
-                new Core.CashCount(20, null, true),
-                new Core.CashCount(10, null, true),
-                new Core.CashCount(5, null, true),
-                new Core.CashCount(1, null, true),
-                new Core.CashCount(0.5, null, false),
-                new Core.CashCount(0.25, null, false),
-                new Core.CashCount(0.10, null, false),
-                new Core.CashCount(0.05, null, false),
-                new Core.CashCount(0.01, null, false)
-            };
-        }
-
-        // Any digit entry discards the tally.
-        void centavosToCash() => counts = null;
-
-        void finish(Core.CashOutRecord? record)
-        {
-            // finish is idempotent; only the first call sets the result.
-            if (closed) return;
-            closed = true;
-            // While a submission is in progress the card stays open and only the result is set.
-            if (!busy)
-            {
-                body.PreviewKeyDown -= key;
+                var record = await _cart.RecordCashOutAsync(pending);
+                // closed is set before close() so that the card's close callback does not also
+                // complete the answer with null.
+                closed = true;
                 close();
+                answer.TrySetResult(record);
             }
-            answer.TrySetResult(record);
+            catch (Exception exception)
+            {
+                feedback.Text = UserFacingMessages.Text(exception.Message);
+                pending = null;
+            }
+            finally
+            {
+                busy = false;
+                Ui.SetWorking(submit!, false);
+                if (!closed) updateEnabled();
+            }
+        }
+
+        void cancelCashOut()
+        {
+            // Cancel is ignored while a submit is in flight, so a withdrawal being recorded cannot
+            // be reported as cancelled.
+            if (closed || busy) return;
+            closed = true;
+            close();
+            answer.TrySetResult(null);
+        }
+
+        void onClosed()
+        {
+            // The key handler is removed on close so the body no longer holds a reference to this
+            // dialog.
+            body.PreviewKeyDown -= key;
+            if (!closed)
+            {
+                closed = true;
+                answer.TrySetResult(null);
+            }
         }
     }
 
@@ -788,5 +555,23 @@ internal sealed partial class MainWindow
         panel.Children.Add(closeButton);
         close = ShowEmbeddedCard(panel, 720, null, true);
         closeButton.Focus();
+    }
+
+    /// <summary>
+    /// Height the cart's description cell needs: its description line at the row font, plus the
+    /// 11-point regular-price line that CartDescriptionCell shows while dual pricing is active and
+    /// the credit line's amount differs.
+    /// </summary>
+    private static class CartDetailLayout
+    {
+        internal static double MinimumHeight(Core.DetailLine line, bool dualActive, Core.DetailLine? credit,
+                                             bool modifier, double fontSize)
+        {
+            var spacing = SystemFonts.MessageFontFamily.LineSpacing;
+            var height = Math.Ceiling(fontSize * spacing) + (modifier ? 6 : 12);
+            if (dualActive && credit is not null && credit.Priceext != line.Priceext)
+                height += Math.Ceiling(11 * spacing);
+            return height;
+        }
     }
 }

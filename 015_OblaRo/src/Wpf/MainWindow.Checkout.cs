@@ -84,19 +84,8 @@ sealed partial class MainWindow
         {
             var row = Ui.Button(entry.Description + "   $" + Ui.Money(entry.Amount), () =>
             {
-                var edit = _cart.Current.Header.Tenders?.RemovalDecision(entry);
-                // A removal the tender ledger blocks switches to refund-next mode and clears the
-                // entry field instead of removing the tender.
-                if (edit is not null)
-                {
-                    var changeOwing = PasswordLockoutGuard.IsPasswordSuppressed(edit);
-                    Notice(UserFacingMessages.Tendering.RemovalBlocked(changeOwing));
-                    _refundNext = true;
-                    close();
-                    _sku.Text = "";
-                    QueueSaleFocus();
-                    return;
-                }
+                // A removal the tender ledger refuses (eWIC, applied PINPAD, completed sale) fails
+                // in the command with the ledger's message and keeps the tender.
                 _ = RunSaleCommand(() => _cart.RemoveTenderAsync(entry), true);
                 close();
             }, "slate", size: 17);
@@ -129,64 +118,11 @@ sealed partial class MainWindow
             Notice("Finish or void this transaction before checking prices.");
             return;
         }
-        string code = _sku.Text.Trim();
-        int quantity = 1;
-        string weightText = "";
-        if (code.Contains('*', StringComparison.Ordinal))
-        {
-            var parts = code.Split('*');
-            // "q*w" needs a whole quantity from 1 to 999 before the star. For example, "3*5" gives
-            // quantity 3 and code "*5".
-            if (parts.Length != 2 || parts[0].Trim().Length == 0 || parts[1].Trim().Length == 0 || !decimal.TryParse(parts[0].Trim(), out decimal decimalQuantity) || decimalQuantity < 1 || decimal.Round(decimalQuantity) != decimalQuantity || decimalQuantity > 999)
-            {
-                Notice("Enter a whole quantity from 1 to 999 in front of *, or leave * with no number before it.");
-                return;
-            }
-            quantity = decimal.ToInt32(decimalQuantity);
-            weightText = parts[1].Trim();
-            code = "*" + weightText;
-        }
-        if (code.Length == 0) return;
-        await RunSaleCommand(async () =>
-        {
-            string detail;
-            if (code.StartsWith('*'))
-            {
-                decimal pounds;
-                try { pounds = Core.ScaleWeightCodes.PriceLookupPounds(weightText); }
-                catch (ArgumentOutOfRangeException) { throw new InvalidOperationException("Enter a weighed-item code such as *5, *5.5, or *.5 pounds."); }
-                // Weights above the terminal's set maximum are refused before any price lookup.
-                if (pounds > _cart.Posting.Settings.MaximumScaleWeightPounds)
-                    throw new InvalidOperationException("That weighed-item price is outside this terminal's setup limit.");
-                var match = await _cart.CalculateByPriceCodeAsync(pounds, CancellationToken.None);
-                var weighed = match as ByPriceMatch.WeightedItem ?? throw new InvalidOperationException("That price code is not set up for a single weighed item — check Layout Studio.");
-                var option = await ChooseWeightedCodePriceOption(weighed, "Price *" + weightText);
-                if (option == WeightedCodePriceOption.Cancel) return;
-                match = option == WeightedCodePriceOption.EntireSale ? await _cart.CalculateEntireSaleWeightCodeAsync(pounds, CancellationToken.None) : ByPriceMatch.WeightedItem.LocalWeightCode(weighed.ProductCode, weighed.Description, pounds, weighed.Price);
-                var title = match is ByPriceMatch.EntireSaleTotal ? "Calculated total" : match is ByPriceMatch.WeighedPackPluTotal wp ? wp.PluCode : match is ByPriceMatch.WeightedItem w ? w.ProductCode : "Item lookup";
-                if (match is ByPriceMatch.EntireSaleTotal) { await ShowWeightCodePriceCheck(title, match.Description, match.Price); return; }
-                await AddLookupToSale(match, "Price *" + weightText, quality: ScanQuality.Good);
-                return;
-            }
-            var found = await _cart.FindAsync(code, quantity);
-            switch (found)
-            {
-                case SaleFind.Single single:
-                    // StoredSplit items are added to the sale. Every other pricing mode only shows
-                    // the price.
-                    if (single.Product.SalePricing.Mode == Core.ProductCatalog.ProductPricingMode.StoredSplit)
-                        await AddLookupToSale(new ByPriceMatch.ExactCatalogItem(single.Product), "Price " + code, quantity, quality: ScanQuality.Good);
-                    else
-                        await ShowPriceCheck(single.Product.Sku, single.Product.Description, single.Product.Part, single.Product.StartsAt, single.Product.ExpiresAt, single.Product.Soh, single.Product.ItemCategoryRule, single.Product.ItemPromotion);
-                    break;
-                case SaleFind.PriceCheck priceCheck:
-                    await ShowPriceCheck(priceCheck.Title, priceCheck.Description, priceCheck.Identifier, priceCheck.StartsAt, priceCheck.ExpiresAt, null);
-                    break;
-                case SaleFind.None:
-                    await RunWithChargeAsSold(_sku.Text);
-                    break;
-            }
-        }, true, false);
+        if (_original is null) return;
+        // The price check screen looks codes up in the original catalog; a code chosen there goes
+        // through the normal scan path, with all of its checks.
+        var code = await ShowOriginalPosClient(_original);
+        if (code is not null) Add(new PreviewProduct(0, code, 0m, "", "") { Code = code }, null, false, true, false);
     }
     async void ToggleRefund()
     {

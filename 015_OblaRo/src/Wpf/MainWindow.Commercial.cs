@@ -43,55 +43,68 @@ internal sealed partial class MainWindow
     private void ShowAppearance()
     {
         if (_working || _modal || _original is null) { return; }
+        var original = _original;
         var panel = new AppearancePanel();
-        var selected = _practiceAppearanceIdentity == _original.Identity ? _practiceAppearance : null;
+        var selected = _practiceAppearanceIdentity == original.Identity ? _practiceAppearance : null;
         var closed = false; var saving = false;
         var close = () => { }; // Replaced after the shared card action is created.
         panel.CancelRequested += () => { if (!saving) { close(); } };
-        panel.ApplyRequested += selection =>
+        panel.ApplyRequested += async selection =>
         {
-            if (saving) { return; }
-            saving = true; _search.IsEnabled = _left.IsEnabled = false; panel.Working(true);
-            _ = RunAsync(async token =>
+            // Ignored if the card has closed, a save is already running, or the window has moved
+            // to another session since the card opened.
+            if (closed || saving || original != _original) { return; }
+            saving = true; var stored = false; panel.SetBusy(true);
+            try
             {
-                var appearance = OriginalAppearance(_original) with
+                var validated = PracticeAppearanceStore.Validate(selection);
+                await Task.Run(() => PracticeAppearanceStore.SaveForNextStart(original.Identity, validated));
+                // From here on the choice is on disk, so a later failure must not say that nothing
+                // was saved.
+                stored = true;
+                if (closed || original != _original || _closing) { return; }
+                close();
+                Notice("Appearance saved. Close OblaRo completely and reopen it to apply the change.");
+            }
+            catch (Exception error)
+            {
+                // Validation and data errors carry messages meant for the user; any other failure
+                // gets a generic text, because the save may or may not have happened.
+                if (!closed)
                 {
-                    Theme = selection.ThemeId,
-                    FlatColors = selection.FlatColors,
-                    ButtonStyle = selection.ButtonStyle,
-                    LoginButtons = selection.LoginButtons,
-                    Superlite = selection.SuperloginMode,
-                    UiZoom = selection.UiZoom,
-                    ProductImages = selection.ProductImages
-                };
-                // The appearance is saved first and then reread, so the change checks below
-                // compare against what the session now reports.
-                await OriginalSessionStore.SavePracticeAppearanceAsync(PracticeLocation, false, appearance, token);
-                appearance = OriginalAppearance(_original);
-                var changedTree = selection.ShowModifierTree != appearance.CartModifierTree;
-                var changedModifier = selection.ModifierIndent != appearance.ModifierIndent
-                    || selection.ModifierColor != appearance.ModifierColor
-                    || selection.ModifierSize != appearance.ModifierSize;
-                _original = _original with { Appearance = appearance };
-                ApplyPracticeAppearance(_original, selection); panel.Bind(selection);
-                closed = true; close();
-                RefreshCartPresentation();
-                // When the tree or modifier styling changed, the group is not revealed here; the
-                // detail width change from the restyle queues it instead.
-                if (!changedTree && !changedModifier) {
-                    base.Dispatcher.BeginInvoke(QueueSelectedModifierGroup);
+                    panel.ReportError(stored
+                        ? "Appearance was saved. Close OblaRo completely and reopen it to apply the change."
+                        : error is ArgumentException or System.IO.InvalidDataException
+                            ? error.Message
+                            : "Appearance saving could not be confirmed. Reopen Appearance before trying again.");
                 }
-            }, _ => { saving = false; _search.IsEnabled = _left.IsEnabled = true; panel.Working(false); });
+            }
+            finally
+            {
+                saving = false;
+                if (!closed) { panel.SetBusy(false); }
+            }
         };
-        panel.Bind(selected ?? OriginalAppearance(_original));
+        if (selected is null)
+        {
+            // An unreadable saved appearance leaves the panel on its own default selection.
+            try { selected = PracticeAppearanceStore.Read(original.Identity); }
+            catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException
+                                              or System.Text.Json.JsonException) { }
+        }
+        if (selected is not null) { panel.Bind(selected); }
         // Panel height tracks the window minus 100, clamped to 320..900. ActualHeight is 0 before
         // the first layout, so the declared Height is used then.
         panel.Height = Math.Max(320, Math.Min(900, (ActualHeight <= 0 ? Height : ActualHeight) - 100));
-        SizeChanged += (_, _) => panel.Height = Math.Max(320, Math.Min(900, (ActualHeight <= 0 ? Height : ActualHeight) - 100));
-        // Closing is ignored while a save runs, so the modal flag stays set until the save
-        // finishes.
-        close = ShowEmbeddedCard(panel, 960, () => { if (!saving) { _modal = false; ResumeAdmissionAfterClosedOwnerDispose(closed); } });
-        panel.PreviewKeyDown += PracticeKey;
+        void resize(object sender, SizeChangedEventArgs e) =>
+            panel.Height = Math.Max(320, Math.Min(900, (ActualHeight <= 0 ? Height : ActualHeight) - 100));
+        SizeChanged += resize;
+        // Escape is handled by the panel, so closing is ignored while a save runs.
+        close = ShowEmbeddedCard(panel, 960, () => { closed = true; SizeChanged -= resize; }, false);
+        panel.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Escape && !saving) { e.Handled = true; close(); }
+        };
     }
 
     private Task<bool> RequestAuthorization(PosOperation operation,
@@ -124,15 +137,24 @@ internal sealed partial class MainWindow
             Ui.Put(keys, Ui.Button(key, () =>
             {
                 if (busy) { return; }
-                var result = key == "⌫" ? buffer.Backspace() : buffer.Append(key);
-                display.Text = result.Mask;
+                press(key);
             }, key == "⌫" ? "purple" : "slate", null, 26), i / 3, i % 3);
         }
         Ui.Put(keys, Ui.Button("CLS", () =>
         {
             if (busy) { return; }
-            display.Text = buffer.Clear().Mask; feedback.Text = "";
+            press("CLS"); feedback.Text = "";
         }, "red", null, 18), 0, 3);
+
+        void press(string key)
+        {
+            // "CLS" clears the code and "⌫" deletes the last digit; any other text is typed one
+            // character at a time. Only one dot per entered character is shown, never the digits.
+            if (key == "CLS") { buffer.Clear(); }
+            else if (key == "⌫") { buffer.KeyPress(127); }
+            else { foreach (var character in key) { buffer.KeyPress(character); } }
+            display.Text = new string('●', buffer.Text.Length);
+        }
 
         async void Submit()
         {
@@ -140,10 +162,11 @@ internal sealed partial class MainWindow
             busy = true;
             // An incomplete code leaves the prompt open with a warning and does not call the
             // authorizer.
-            if (!buffer.TryComplete(out var code)) { busy = false; progress.Visibility = Visibility.Hidden; feedback.Text = "Enter authorization code."; feedback.Foreground = Ui.Brush("Warning"); return; }
+            var code = buffer.Text;
+            if (code.Length == 0) { busy = false; progress.Visibility = Visibility.Hidden; feedback.Text = "Enter authorization code."; feedback.Foreground = Ui.Brush("Warning"); return; }
             // The entered code is cleared before checking, so a failed attempt always starts from
             // an empty buffer.
-            display.Text = buffer.Clear().Mask; feedback.Text = "Checking authorization...";
+            press("CLS"); feedback.Text = "Checking authorization...";
             feedback.Foreground = Ui.Brush("Muted"); progress.Visibility = Visibility.Visible;
             try
             {
@@ -152,7 +175,7 @@ internal sealed partial class MainWindow
                 // Set before closing so the finally block leaves the progress bar alone on a
                 // prompt that is going away.
                 finished = true;
-                Cancel(lifetime); CloseUtility(); answer.TrySetResult(true);
+                answer.TrySetResult(true); _closeUtility?.Invoke();
             }
             catch (OperationCanceledException) { }
             catch { feedback.Text = "Authorization failed."; feedback.Foreground = Ui.Brush("Danger"); }
@@ -186,18 +209,17 @@ internal sealed partial class MainWindow
                     // on-screen keypad.
                     var value = args.Key is Key.OemPeriod or Key.Decimal ? "00" :
                         (args.Key - (args.Key >= Key.NumPad0 ? Key.NumPad0 : Key.D0)).ToString();
-                    var result = buffer.Append(value);
-                    display.Text = result.Mask;
+                    press(value);
                 }
             }
-            else if (args.Key is Key.Back or Key.Delete) { args.Handled = true; display.Text = buffer.Backspace().Mask; }
-            else if (args.Key == Key.Escape) { args.Handled = true; display.Text = buffer.Clear().Mask; }
+            else if (args.Key is Key.Back or Key.Delete) { args.Handled = true; press("⌫"); }
+            else if (args.Key == Key.Escape) { args.Handled = true; press("CLS"); }
         };
         ShowUtility("Requires Authorized Access", root, () =>
         {
             // A dismissed prompt cancels its request-linked token instead of
             // leaving a waiting request behind.
-            Cancel(lifetime); answer.TrySetCanceled();
+            lifetime.Cancel(); answer.TrySetCanceled();
         }, 680, true, true, false);
         root.Focus(); return answer.Task;
     }

@@ -18,7 +18,8 @@ internal sealed partial class MainWindow
     // Layout built for the sale screen.
     private Grid _root=new(),_layers=new();
     private PosGrid _body=null!,_menuPanel=null!,_productArea=null!,_products=null!,_productViewChrome=null!,_productAlaCarteHeading=null!,
-        _headerGrid=null!,_footerGrid=null!,_controls=null!,_categoryNavigation=new("Auto","*",0,-1),_keyboard=null!;
+        _headerGrid=null!,_footerGrid=null!,_controls=null!,_categoryNavigation=new("Auto","*",0,-1);
+    private StackPanel _keyboard=null!;
     private PosGrid? _tenders,_tenderPrimary,_tenderSecond,_tenderThird,_tenderStack,_productKeyboardBottom;
     private Grid _productSectionButtons=new();
     private ScrollViewer _productSectionScroll=new(),_detailViewport=new();

@@ -304,6 +304,17 @@ internal sealed partial class MainWindow
         _restaurantSplitMetadata = null;
         CancelAndDisposeOwned(ref old);
     }
+
+    /// <summary>Cancels and disposes a token source this window owns, and clears the reference.</summary>
+    private static void CancelAndDisposeOwned(ref CancellationTokenSource? owned)
+    {
+        var source = owned;
+        owned = null;
+        if (source is null) return;
+        try { source.Cancel(); }
+        catch (ObjectDisposedException) { }
+        source.Dispose();
+    }
     private void WireRestaurantSplit()
     {
         if (_restaurantSplitWired) return;

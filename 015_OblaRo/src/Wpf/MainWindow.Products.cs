@@ -324,7 +324,7 @@ internal sealed partial class MainWindow : Window
         // flight.
         var lifetime=CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         var busy=false;var finished=false;
-        var grid=Ui.Grid("60,Auto,272,54","*",padding:0,gap:10);
+        var grid=Ui.Grid("60,Auto,272,54","*",gap:10);
         var password=new PasswordBox{MaxLength=20,FontSize=26};
         Ui.Put(grid,password,0,0,1,1);
         var message=Ui.Text("Enter the store master password",16,false,"Muted");
@@ -389,7 +389,7 @@ internal sealed partial class MainWindow : Window
         if(tare<0||tare>=999||tare!=Pos01Calculator.Numeric(tare,4))
             throw new ArgumentException("The configured tare weight is invalid.");
         var answer=new TaskCompletionSource<WeightChoice?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var panel=Ui.Grid("Auto,130,Auto,Auto,52,Auto,Auto,50,Auto,Auto,52,46","*",padding:0,gap:7);
+        var panel=Ui.Grid("Auto,130,Auto,Auto,52,Auto,Auto,50,Auto,Auto,52,46","*",gap:7);
         Ui.Put(panel,Ui.Text(product,23,true,"Ink"),0,0,1,1);
         var photo=new Image{Height=130,Stretch=Stretch.Uniform};
         var photoFrame=new Border{Height=130,Background=Brushes.White,Child=photo};
@@ -404,7 +404,7 @@ internal sealed partial class MainWindow : Window
                 var stream=new TaskCompletionSource();preview.Freeze();
                 preview.DownloadCompleted+=(_,_)=>stream.TrySetResult();
                 preview.DownloadFailed+=(_,e)=>stream.TrySetException(e.ErrorException??
-                    new InvalidDataException(e.ErrorMessage));
+                    new InvalidDataException("The product photo could not be loaded."));
                 // Waits up to about 3 seconds in 25 ms steps for the frozen image to start or
                 // finish downloading.
                 for(var waited=0;waited<3000&&!preview.IsDownloading&&
@@ -413,7 +413,7 @@ internal sealed partial class MainWindow : Window
                     Dispatcher.Invoke(()=>{if(imageActive){photo.Source=preview;photoFrame.Visibility=Visibility.Visible;}},
                         System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             },TaskScheduler.Default);
-        var priceGrid=Ui.Grid("Auto","*,*",padding:8);
+        var priceGrid=Ui.Grid("Auto","*,*");
         Ui.Put(priceGrid,Ui.Text("Price / lb",18,false,"Muted"),0,0,1,1);
         var priceLabel=Ui.Text("$"+Ui.Money(price),21,true,"Ink");priceLabel.TextAlignment=TextAlignment.Right;Ui.Put(priceGrid,priceLabel,0,1,1,1);
         Ui.Put(panel,priceGrid,2,0,1,1);
@@ -429,7 +429,7 @@ internal sealed partial class MainWindow : Window
         decimal? chosen=null;Button? accept=null;
         var total=Ui.Text("$0.00",28,true,"Ink");var manual=!useLiveScale;var usable=false;var finished=false;
         var editing=false;DispatcherTimer? timer=null;
-        var actions=Ui.Grid("58",allowsPriceEntry?"*,*":"*",padding:8);
+        var actions=Ui.Grid("58",allowsPriceEntry?"*,*":"*");
         if(allowsPriceEntry)
         {
             // Entering edit mode stops scale polling so a live reading cannot overwrite what the
@@ -454,7 +454,7 @@ internal sealed partial class MainWindow : Window
                 "blue",size:16),0,0,1,1);
         }
         Ui.Put(panel,actions,7,0,1,1);
-        var finalPrice=Ui.Grid("Auto","*,*",padding:8);
+        var finalPrice=Ui.Grid("Auto","*,*");
         Ui.Put(finalPrice,Ui.Text("Final Price",19,true,"Ink"),0,0,1,1);total.TextAlignment=TextAlignment.Right;
         Ui.Put(finalPrice,total,0,1,1,1);Ui.Put(panel,finalPrice,8,0,1,1);
         var automatic=Ui.Text("Stable weight is added automatically",15,false,"Accent");
@@ -512,6 +512,36 @@ internal sealed partial class MainWindow : Window
         }
         ShowUtility("",panel,()=>{usable=false;finished=true;StopScale();answer.TrySetResult(null);},420,false,true,false);
         input.Focus();return answer.Task;
+        System.Windows.Media.Imaging.BitmapSource? LoadPosterImage(string path)
+        {
+            try{return Ui.Bitmap(path,520);}
+            catch(Exception){return null;}
+        }
+        void StopScale()
+        {
+            timer?.Stop();
+            if(finished) imageActive=false;
+        }
+        bool Process(string text,decimal unitPrice,string priceText,out decimal weight,out decimal value)
+        {
+            value=decimal.TryParse(priceText.Trim().TrimStart('$'),System.Globalization.NumberStyles.AllowDecimalPoint,
+                System.Globalization.CultureInfo.InvariantCulture,out var shown)?shown:unitPrice;
+            var parsed=decimal.TryParse(text.Trim(),System.Globalization.NumberStyles.AllowDecimalPoint,
+                System.Globalization.CultureInfo.InvariantCulture,out weight)&&weight==Pos01Calculator.Numeric(weight,4);
+            decimal? quantity=null;
+            if(parsed&&weight>tare)
+            {
+                try{quantity=PosTare.NetWeight(weight,tare);}catch(ArgumentException){parsed=false;}
+            }
+            net.Tag=quantity;
+            net.Text="Net weight   "+quantity.GetValueOrDefault().ToString("0.0000",System.Globalization.CultureInfo.InvariantCulture)+" lb";
+            total.Text="$"+Ui.Money(Pos01Calculator.Numeric(quantity.GetValueOrDefault()*value,2));
+            if(manual&&accept is not null)
+            {
+                accept.IsEnabled=quantity>0&&value>0;accept.Opacity=accept.IsEnabled?1:.5;
+            }
+            return parsed;
+        }
     }
 
     private bool CanPrefetchProducts=>!_closing&&_root.IsVisible&&_onProducts&&_original!=null&&!_alaCarte.Browsing&&

@@ -85,11 +85,11 @@ internal sealed partial class MainWindow
             var label = rows[index];
             Ui.Put(pad, PadButton(label, () => buffer.KeyPress(label[0]), "slate"), index / 3, index % 3);
         }
-        Ui.Put(pad, PadButton("Del", () => buffer.Backspace(), "red"), 0, 3);
+        Ui.Put(pad, PadButton("Del", () => buffer.KeyPress(127), "red"), 0, 3);
         Ui.Put(pad, PadButton("0", () => buffer.KeyPress('0'), "slate"), 3, 1);
         // Only price and weight get the 00 and 000 keys; quantity uses those two bottom pad cells
         // for the sign keys instead.
-        if (mode is PosNumericMode.Price or PosNumericMode.ScaleValue) { Ui.Put(pad, PadButton("00", () => buffer.KeyPress('0', '0'), "slate"), 3, 0); Ui.Put(pad, PadButton("000", () => buffer.KeyPress('0', '0', '0'), "slate"), 3, 2); }
+        if (mode is PosNumericMode.Price or PosNumericMode.ScaleValue) { Ui.Put(pad, PadButton("00", () => { buffer.KeyPress('0'); buffer.KeyPress('0'); }, "slate"), 3, 0); Ui.Put(pad, PadButton("000", () => { buffer.KeyPress('0'); buffer.KeyPress('0'); buffer.KeyPress('0'); }, "slate"), 3, 2); }
         if (mode == PosNumericMode.Quantity) { Ui.Put(pad, PadButton("−", () => buffer.Toggle(false), "blue"), 3, 0); Ui.Put(pad, PadButton("+", () => buffer.Toggle(true), "blue"), 3, 2); }
         Ui.Put(pad, PadButton("Enter", Submit, "green"), 1, 3, 3, 1);
         Ui.Put(body, pad, 5, 0);
@@ -111,7 +111,9 @@ internal sealed partial class MainWindow
             }
             if (keyboard.Key is Key.OemPlus or Key.Add) buffer.Toggle(true);
             else if (keyboard.Key is Key.OemMinus or Key.Subtract) buffer.Toggle(false);
-            else buffer.KeyPress(keyboard.Key, keyboard.KeyboardDevice.Modifiers);
+            else if (keyboard.Key is >= Key.D0 and <= Key.D9 && keyboard.KeyboardDevice.Modifiers == ModifierKeys.None) buffer.KeyPress('0' + (keyboard.Key - Key.D0));
+            else if (keyboard.Key is >= Key.NumPad0 and <= Key.NumPad9) buffer.KeyPress('0' + (keyboard.Key - Key.NumPad0));
+            else if (keyboard.Key is Key.Back or Key.Delete) buffer.KeyPress(127);
             display.Text = buffer.Display;
             keyboard.Handled = true;
         };
@@ -123,7 +125,7 @@ internal sealed partial class MainWindow
         var seconds = price ? 60 : mode == PosNumericMode.ScaleValue ? 10 : 0;
         timer = seconds == 0 ? null : new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
         // A timeout resolves the entry as cancelled (null) and then shows a banner saying so.
-        if (timer is not null) timer.Tick += (_, _) => { Settle(null); ShowTransientBanner(NumericPostMessage(title)); };
+        if (timer is not null) timer.Tick += (_, _) => { Settle(null); Notice(title + " · No entry, cancelled"); };
         Action cancel = () => Settle(null);
         // close is assigned here, after Settle was defined against the placeholder. The cancel
         // callback passed in lets the host's own dismissal also resolve the task.
@@ -235,7 +237,7 @@ internal sealed partial class MainWindow
         Ui.HorizontalButton(exit, 22);
         AlignOptionLeft(exit);
         Ui.Put(optionsHead, exit, 0, 3);
-        var phone = Ui.Button("Request support call", () => { if (closed) return; closed = true; close(); Execute(_cart.SupportPhoneCallAsync(Guid.NewGuid())); Focus(); }, "blue", null, 17);
+        var phone = Ui.Button("Request support call", () => { if (closed) return; closed = true; close(); RequestSupportCall(); Focus(); }, "blue", null, 17);
         Ui.Put(optionsHead, phone, 0, 2);
         List<Button> visible = [];
         Button page = null!;
@@ -363,7 +365,7 @@ internal sealed partial class MainWindow
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
             summaries = await _cart.ReadOriginalOrdersAsync(timeout.Token);
-        }, remote: true)) return;
+        })) return;
         // Creating a new order is offered only when adding items and allowNew is set.
         var choice = await ChooseOriginalOrder(summaries, allowNew && addingItems);
         if (choice.Cancelled) return;
@@ -375,7 +377,7 @@ internal sealed partial class MainWindow
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
             order = await _cart.ReadOriginalOrderAsync(choice.Order.Name, timeout.Token);
-        }, remote: true)) return;
+        })) return;
         // A null order, such as one no longer found, ends the flow without changing the cart.
         if (order is null) return;
         if (addingItems)

@@ -22,26 +22,20 @@ internal sealed partial class MainWindow : Window
             return;
         }
         var chosen = _restaurantView?.Checks.FirstOrDefault(item =>
-            item.LinkedOrder?.Id == order.Id);
+            item.Order == order);
         var table = _restaurantView?.Tables.FirstOrDefault(item =>
-                !item.IsInactive && item.OrderId == order.Id);
+                item.Id == chosen?.Restaurant.TableId);
         // A quick sale to the check's table takes over and nothing else runs.
         if (table != null && TryRestaurantQuickSaleToTable(table, order)) return;
         await RunSaleCommand(async () =>
         {
-            await _cart.EditRestaurantCheckAsync(
-                copy => copy.Header.Order = order, _lifetime.Token);
-            // If the cart was replaced while editing, the product view and save belong to another
-            // sale and are skipped.
-            if (!SameCart(original, before)) return;
-            ShowRestaurantProducts();
-            try { await RestaurantPersistSilentlyAsync(); }
-            catch (Exception ex)
-            {
-                // A failed background save is reported without aborting; the edited check stays on
-                // screen.
-                Notice(ex.Message + " The unsaved Split check is restored.", false);
-            }
+            await _cart.OpenRestaurantSplitCheckAsync(order, before.Header.SaleId, before.Header.Revision);
+            // The session may change during the await. Guest and product updates run only while
+            // the same session is still active, and this is checked again after the refresh.
+            if (_original != original) return;
+            _restaurantGuest = RestaurantGuestSelection.ForEntry(_cart.Current, 0);
+            await RefreshRestaurantData(false);
+            if (_original == original) ShowRestaurantProducts();
         }, false, false);
     }
 }

@@ -91,7 +91,7 @@ internal sealed partial class MainWindow
             var gateway=new FirebirdSaleGateway(main.Address,sales.Address,connection.Credentials,true);
             var snapshot=await gateway.ReadStationDevicesAsync(connection.Station,cancellation);
             var indicators=StartupDeviceHealth.Indicators(snapshot);
-            Dispatcher.Invoke(()=>StationDeviceGrid.ItemsSource=indicators);
+            Dispatcher.Invoke(()=>splash.SetConfiguration(snapshot));
             // Device probes share what is left of CheckDuration; once it has run out they are
             // skipped.
             var remaining=StartupDeviceHealth.CheckDuration-clock.Elapsed;
@@ -128,7 +128,7 @@ internal sealed partial class MainWindow
         if(_entryMetadataRead is not null)return _entryMetadataRead;
         var selectedPath=_msiPath;
         // A null path is passed on as an empty string.
-        return _entryMetadataRead=Task.Run(()=>MsiPropertyReader.Read(selectedPath??""));
+        return _entryMetadataRead=Task.Run(()=>MsiInstallation.ReadAsync(selectedPath??""));
     }
     internal static void PaintEditor(Control editor)
     {

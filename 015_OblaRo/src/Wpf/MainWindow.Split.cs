@@ -14,7 +14,7 @@ internal sealed partial class MainWindow : Window
         if (_restaurantMode != "split" || !_restaurantReady) return;
         RestaurantWorkspaceView? available = _restaurantView;
         if (available == null || !available.Checks.Any(item =>
-            item.LinkedOrder?.Id == order.Id)) return;
+            item.Order == order)) return;
         // One read per order and generation; a duplicate request returns at once.
         if (!_restaurantSplitReads.Add((order,
                 _restaurantSplitGeneration))) return;
@@ -25,6 +25,8 @@ internal sealed partial class MainWindow : Window
             CancellationTokenSource.CreateLinkedTokenSource(
                 _lifetime.Token);
         var token = _restaurantSplitMetadata.Token;
+        bool Current() => original == _original &&
+            generation == _restaurantSplitGeneration && _restaurantMode == "split";
         try
         {
             var snapshot = await _cart.ReadRestaurantCheckAsync(order);
@@ -37,10 +39,8 @@ internal sealed partial class MainWindow : Window
                 item => item.ModifierParentId != Guid.Empty)
                 .Select(item => item.ModifierRootId).ToHashSet();
             var products = snapshot.Lines.Where(item =>
-                    item.Menu is not { Track.Configured: true,
-                        KitchenRequired: true } &&
                     roots.Contains(item.ModifierRootId) &&
-                    item.ProductId > 0)
+                    item.Id > 0)
                 .Select(item => item.Id).ToHashSet();
             // Drops cached catalogs for products not on this check so only relevant ones are kept.
             foreach (var found in missing.Keys.Where(
@@ -57,7 +57,7 @@ internal sealed partial class MainWindow : Window
                 try
                 {
                     var catalog = await Task.Run(
-                        () => _modifierCatalogs.Read(id),
+                        () => original!.Catalog.LoadModifiersAsync(id, timeout.Token),
                         timeout.Token).WaitAsync(timeout.Token);
                     if (!Current()) return;
                     // Catalogs whose product id does not match the request are not kept.

@@ -16,14 +16,15 @@ internal sealed partial class MainWindow : Window
         var assignment = _cart.Current.Header.Restaurant;
         if (assignment == null) return;
         var table = _restaurantView?.Tables.FirstOrDefault(
-            item => item.TableId == assignment.Table.TableId);
+            item => item.Id == assignment.TableId);
         if (table == null) return;
         var before = _cart.Current;
         var original = _original;
-        await RunSaleCommand(() => _cart.EditRestaurantCheckAsync(source =>
+        await RunSaleCommand(async () =>
         {
-            if (source.Lines.Count == 0 || source.ReadOnly) return;
-            source.Lines.RemoveAt(source.Lines.Count - 1);
-        }, _lifetime.Token), true, false);
+            if (original != _original || _cart.Current.Header.SaleId != before.Header.SaleId
+                || _cart.Lines.Count == 0) return;
+            await _cart.VoidAsync(_cart.Lines[^1]);
+        }, true, false);
     }
 }

@@ -7,8 +7,14 @@ namespace OblaRo.Wpf;
 internal sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// With no order, defines a check from the current sale's table; with an order, copies that
-    /// saved check's split lines and switches to products.
+    /// True while the session is the one captured and the cart still holds the captured sale.
+    /// </summary>
+    private bool SameCart(OriginalPosSession? original, SaleSnapshot before) =>
+        original == _original && _cart.Ready && _cart.Current.Header.SaleId == before.Header.SaleId;
+
+    /// <summary>
+    /// With no order, names the current sale's check and binds it to its table; with an order,
+    /// opens that saved check. Both then switch to products.
     /// </summary>
     private async void DefineSplitCheck(NamedOrderLink? order)
     {
@@ -19,13 +25,13 @@ internal sealed partial class MainWindow : Window
         var generation = _restaurantSplitGeneration;
         var saved = order == null ? null
             : _restaurantView?.Checks.FirstOrDefault(
-                item => item.LinkedOrder?.Id == order.Id);
+                item => item.Order == order);
         var assignment = order == null ? before.Header.Restaurant
             : saved?.Restaurant;
         if (assignment == null) return;
         var table = order != null ? null
             : _restaurantView?.Tables.FirstOrDefault(
-                item => item.TableId == assignment.Table.TableId);
+                item => item.Id == assignment.TableId);
         if (order == null && table == null) return;
         await RunSaleCommand(async () =>
         {
@@ -33,34 +39,20 @@ internal sealed partial class MainWindow : Window
             // means the result belongs to a different state.
             if (original != _original || !SameCart(original, before) ||
                 generation != _restaurantSplitGeneration) return;
-            RestaurantLineMetadata[]? lines = null;
-            if (order != null)
+            if (order == null)
             {
-                var snapshot = await _cart.ReadRestaurantCheckAsync(order,
-                    _lifetime.Token);
-                if (original != _original || !SameCart(original, before) ||
-                    generation != _restaurantSplitGeneration) return;
-                lines = splitRestaurantLines(snapshot);
-                // A saved check yielding no split lines defines nothing.
-                if (lines.Length == 0) return;
+                // The current sale's check is named and bound to its table.
+                await NameRestaurantSplitCheck(original!, generation,
+                    new RestaurantSplitAssignment(assignment.CheckName), null, table!, before);
+                if (original != _original || generation != _restaurantSplitGeneration) return;
+                ShowRestaurantProducts();
+                return;
             }
-            await _cart.DefineRestaurantCheckAsync(assignment,
-                order == null ? before.Header.Restaurant?.LinkedOrder : order, lines,
-                _cart.Current.Header.SaleType, _lifetime.Token);
-            if (original != _original || !SameCart(original, before) ||
-                generation != _restaurantSplitGeneration) return;
-            if (order == null) ShowRestaurantProducts();
-            else
-            {
-                _restaurantMode = "products";
-                UpdateRestaurantChrome();
-                BuildBody();
-                // Set before the refreshes so they can offer the pending print decision for the
-                // newly defined check.
-                _restaurantPendingPrintDecision = true;
-                await RefreshRestaurantInfoAsync();
-                await RefreshRestaurantReadOnlyPrintingAsync();
-            }
+            await _cart.OpenRestaurantSplitCheckAsync(order, before.Header.SaleId, before.Header.Revision);
+            if (original != _original) return;
+            _restaurantGuest = RestaurantGuestSelection.ForEntry(_cart.Current, 0);
+            await RefreshRestaurantData(false);
+            if (original == _original) ShowRestaurantProducts();
         }, false, false);
     }
 }

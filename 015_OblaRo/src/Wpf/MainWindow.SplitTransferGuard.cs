@@ -12,6 +12,7 @@ internal sealed partial class MainWindow : Window
     private async void SplitStockMoveAsync(RestaurantDragPayload payload,
         RestaurantDropTarget target)
     {
+#if LEGACY_SPLIT_TRANSFER // Another version's split transfer (BeginSplitTransferAsync, RestaurantCartTransferResult, Restaurant.Core) over types that exist nowhere.
         try
         {
             if (_working || _modal || _restaurantMode != "split" ||
@@ -79,5 +80,12 @@ internal sealed partial class MainWindow : Window
             }, null);
         }
         catch (Exception ex) { Notice(ex.Message, false); }
+#else
+        // The split panel moves items dropped on its own checks (MoveRequested, then
+        // MoveRestaurantSplitItems); a drop on a table or a guest goes the way of any restaurant drop.
+        if (_working || _modal || _restaurantMode != "split" ||
+            _openingSplitPayment) return;
+        DropRestaurantPayload(payload, target);
+#endif
     }
 }

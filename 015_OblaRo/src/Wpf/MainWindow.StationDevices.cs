@@ -4,22 +4,39 @@ using System.Windows;
 using System.Windows.Controls;
 using OblaRo.App;
 using OblaRo.Core;
+using OblaRo.Connection;
+using OblaRo.Storage;
 using Microsoft.Win32;
 
 namespace OblaRo.Wpf;
 
 internal sealed partial class MainWindow
 {
-    private void ShowStationDevices()
+    private async void ShowStationDevices()
     {
-        // Opening is skipped while the processor is being set or another dialog covers the window,
-        // so a second editor never stacks over the first.
-        if (_settingStationProcessor || DialogCover.Visibility == Visibility.Visible) return;
-        var current = _cart.StationDeviceSettings();
-        var baseline = CurrentStationDeviceSnapshot(current);
-        // The editable values start as a copy of the saved snapshot, with one entry per declared
-        // field column. A duplicate column in the field list would make ToDictionary throw.
-        var values = StationDeviceSettings.Fields.ToDictionary(field => field.Column, field => baseline.Values[field.Column], StringComparer.Ordinal);
+        // Opening is skipped while the processor is being set, the sale is busy or another dialog
+        // covers the window, so a second editor never stacks over the first.
+        if (_settingStationProcessor || _working || _modal || !_cart.Ready) return;
+        PracticeSaleWorkspace.WpfStationDeviceDraft station;
+        try
+        {
+            using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+            timeout.CancelAfter(TimeSpan.FromSeconds(15));
+            station = await _cart.ReadStationDeviceSettingsAsync(timeout.Token);
+        }
+        catch (Exception ex)
+        {
+            Notice(UserFacingMessages.Text(ex.Message));
+            return;
+        }
+        if (_closing) return;
+        // A pending local edit that is neither applied nor in Review or Ignored is laid over the
+        // read values, so the editors show the desired values.
+        var values = new Dictionary<string, string?>(station.Snapshot.Values, StringComparer.Ordinal);
+        if (station.Edit is { Applied: false, State: not ("Review" or "Ignored") })
+            foreach (var change in station.Edit.Patch.Changes) values[change.Key] = change.Value.Desired;
+        // The baseline copies the merged values, so pending edits count as unchanged.
+        var baseline = new StationDeviceSnapshot(station.Snapshot.Station, new Dictionary<string, string?>(values, StringComparer.Ordinal));
         var editors = new Dictionary<string, Control>(StringComparer.Ordinal);
         var groups = new Dictionary<string, Panel>(StringComparer.Ordinal);
         Dictionary<string, Panel> pinpadCells = [];
@@ -40,16 +57,142 @@ internal sealed partial class MainWindow
         Button? pinpadTest = null;
         TextBlock? pinpadHint = null;
         ScrollViewer scroll = null!;
-        Button save = null!;
+        Button save = null!, reload = null!;
+        Action close = null!;
+        SizeChangedEventHandler resize = null!;
         // This is the shared minimum height for editors. Smaller controls subtract a few pixels
         // from it.
         const int rowHeight = 48;
+
+        PosGrid body = Ui.Grid("Auto,Auto,*,Auto,56", "*", 0, 10);
+        body.Margin = new Thickness(18);
+        Resize(this, null!);
+        StackPanel heading = new();
+        heading.Children.Add(Ui.Text($"Station {baseline.Station:00} · Devices", 27, true, "Ink"));
+        heading.Children.Add(Ui.Text("Current station with local SQLite changes · SClient sends them through LOGSERVER in the background.", 14, false, "Accent"));
+        Ui.Put(body, heading, 0, 0);
+        PosGrid tabs = Ui.Grid("48,48,48", "*,*,*", 8, 8);
+        string[] names = ["Station", "Scanner / scale", "Scale", "Printer", "Pinpad", "Display", "Fingerprint"];
+        for (int i = 0; i < names.Length; i++)
+        {
+            string name = names[i];
+            // Only the caption is renamed; the tab keeps the name "Display" as its key.
+            Button tab = Ui.Button(name == "Display" ? "Customer display" : name, () => ShowGroup(name), "slate", null, 15);
+            tabButtons[name] = tab;
+            // Seven tabs fill a three-column grid row by row; index 4 lands at row 1, column 1.
+            Ui.Put(tabs, tab, i / 3, i % 3);
+        }
+        Ui.Put(body, tabs, 1, 0);
+        Grid pages = new();
+        scroll = new ScrollViewer { Content = pages, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, PanningMode = PanningMode.VerticalOnly };
+        Ui.Put(body, scroll, 2, 0);
+        status = Ui.Text(StationDeviceStatusText(station.Edit), 14, false, "Accent");
+        Ui.Put(body, status, 3, 0);
+        PosGrid footer = Ui.Grid("56", "*,*,*", 10, -1);
+        reload = Ui.Button("Reload", Reload, "slate", "refresh", 17);
+        Ui.HorizontalButton(reload, 23);
+        save = Ui.Button("Save / Send", SaveDevices, "green", null, 17);
+        Button exit = Ui.Button("Exit", () => close(), "red", null, 17);
+        Ui.Put(footer, reload, 0, 0);
+        Ui.Put(footer, save, 0, 1);
+        Ui.Put(footer, exit, 0, 2);
+        Ui.Put(body, footer, 4, 0);
+        foreach (string name in names)
+        {
+            Panel panel = DeviceGroup(name);
+            panel.Visibility = Visibility.Collapsed;
+            groups[name] = panel;
+            pages.Children.Add(panel);
+        }
+        ShowGroup(active);
+        RefreshPinpadProtocol();
+        resize = Resize;
+        SizeChanged += resize;
+        close = ShowEmbeddedCard(body, 930, Close);
+        exit.Focus();
+
+        void Resize(object sender, SizeChangedEventArgs e)
+        {
+            // Keeps the body between 560 and 820 pixels; a 700 pixel window gives 665.
+            body.Height = Math.Max(560, Math.Min(820, ActualHeight - 35));
+        }
+
+        void Close()
+        {
+            // Set first so async handlers still awaiting see it and stop touching controls.
+            closed = true;
+            // Cancels whichever device operation is running; its finally block then clears
+            // deviceTest and busy.
+            deviceTest?.Cancel();
+            SizeChanged -= resize;
+        }
+
+        void Apply()
+        {
+            // Save, reload, device actions and pickers share one busy flag, so only one operation
+            // runs at a time.
+            save.IsEnabled = reload.IsEnabled = !busy;
+            foreach (Control editor in editors.Values) editor.IsEnabled = !busy;
+            foreach (Button action in deviceActions) action.IsEnabled = !busy;
+            foreach (Control selector in devicePickers) selector.IsEnabled = !busy;
+        }
+
+        async void Reload()
+        {
+            // A reload is refused while any other device action holds busy, and after Close.
+            if (busy || closed) return;
+            busy = true; Apply();
+            try
+            {
+                using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                timeout.CancelAfter(TimeSpan.FromSeconds(15));
+                PracticeSaleWorkspace.WpfStationDeviceDraft reloaded = await _cart.ReadStationDeviceSettingsAsync(timeout.Token);
+                if (closed) return;
+                // The editor stays tied to the station it was opened for; a reload from another
+                // station is reported as an error instead of being merged into these editors.
+                if (reloaded.Snapshot.Station != baseline.Station)
+                    throw new InvalidOperationException("The station changed. Close and reopen Devices.");
+                var reloadedValues = new Dictionary<string, string?>(reloaded.Snapshot.Values, StringComparer.Ordinal);
+                // A pending edit is shown as if applied, unless it was already applied or sits in
+                // Review or Ignored, so the editors show what a save would store.
+                if (reloaded.Edit is { Applied: false, State: not ("Review" or "Ignored") })
+                    foreach (var change in reloaded.Edit.Patch.Changes) reloadedValues[change.Key] = change.Value.Desired;
+                // Any printer chosen from the Bluetooth list belongs to the old values.
+                clearChosenPrinter();
+                // While binding is set, selection handlers skip their side effects, so filling the
+                // combos does not rewrite PPORT or apply the scale profile.
+                binding = true;
+                try
+                {
+                    int processor = new StationDeviceSnapshot(baseline.Station, reloadedValues).Number("PROCESSOR");
+                    foreach (StationDeviceField field in StationDeviceSettings.Fields)
+                        if (editors.TryGetValue(field.Column, out Control? editor))
+                        {
+                            string? stored = reloadedValues.GetValueOrDefault(field.Column);
+                            if (editor is ComboBox combo) BindDeviceChoice(combo, field, stored, processor);
+                            else if (editor is TextBox text) text.Text = field.Protocol ? StationDeviceSettings.Encode(stored ?? "") : stored ?? "";
+                        }
+                    // values and baseline are replaced together only after every editor is bound;
+                    // the baseline gets its own copy so later edits to values do not move it.
+                    values = reloadedValues;
+                    baseline = new StationDeviceSnapshot(reloaded.Snapshot.Station, new Dictionary<string, string?>(reloadedValues, StringComparer.Ordinal));
+                }
+                finally { binding = false; }
+                RefreshPinpadProtocol();
+                status.Text = "Station settings reloaded. " + StationDeviceStatusText(reloaded.Edit);
+            }
+            catch (Exception exception)
+            {
+                if (!closed) status.Text = UserFacingMessages.Text(exception.Message);
+            }
+            finally { busy = false; if (!closed) Apply(); }
+        }
 
         Panel DeviceGroup(string group)
         {
             StackPanel panel = new() { Margin = new Thickness(0, 4, 0, 4) };
             panel.Children.Add(Ui.Text(group == "Scale" ? "CAS PDII: select its COM port. Live weight uses 9600 / 7 / Even / 1 and W + CR every 400 ms." : GroupNote(group), 14, false, "Muted"));
-            var fields = StationDeviceSettings.Fields.Where(field => field.Group == group).ToArray();
+            var fields = StationDeviceSettings.Fields.Where(field => field.Section == group && field.Column != "KIOSK").ToArray();
             // Fields are laid out two per row, so the row count rounds up. For example, 5 fields
             // give (5 + 1) / 2 = 3 Auto rows.
             var grid = Ui.Grid(string.Join(',', Enumerable.Repeat("Auto", (fields.Length + 1) / 2)), "*,*", 18, 10);
@@ -74,10 +217,18 @@ internal sealed partial class MainWindow
                         // keeps a device found for one type from being saved under another.
                         if (field.Column == "PRINTER") {
                             clearChosenPrinter();
-                            status.Text = changedCombo.SelectedValue is "2" ? "RP-F10 selected · Use selected, then Save / Send. Target reads 1090x1090 when available. No German rewrite is possible." : "Printer type updated · Select a device and press Use selected before Save / Send.";
+                            status.Text = Selected(changedCombo) == "2" ? "RP-F10 selected · Use selected, then Save / Send. Target reads 1090x1090 when available. No German rewrite is possible." : "Printer type updated · Select a device and press Use selected before Save / Send.";
                         }
-                        else if (field.Column == "DISPLAY") status.Text = changedCombo.SelectedValue is "3" ? "DSP-A01 selected · Test display, then Save / Send." : "Display type updated · Order display remains a safe local mirror.";
-                        else if (field.Column == "PROCESSOR") RefreshPinpadProtocol();
+                        else if (field.Column == "DISPLAY") status.Text = Selected(changedCombo) == "3" ? "DSP-A01 selected · Test display, then Save / Send." : "Display type updated · Order display remains a safe local mirror.";
+                        else if (field.Column == "SCALE" && Selected(changedCombo) == "2") ApplyCasScaleProfile();
+                        else if (field.Column == "PROCESSOR")
+                        {
+                            // Changing the processor rewrites the pinpad port: 2 and 1 map
+                            // directly and any other selection maps to 0.
+                            if (editors.GetValueOrDefault("PPORT") is TextBox portText)
+                                portText.Text = StationDeviceSettings.PinpadPortForProcessor(portText.Text, Selected(changedCombo) == "2" ? 2 : Selected(changedCombo) == "1" ? 1 : 0);
+                            RefreshPinpadProtocol();
+                        }
                     };
                 }
                 else
@@ -104,7 +255,7 @@ internal sealed partial class MainWindow
             }
             panel.Children.Add(grid);
             if (group == "Printer") {
-                ComboBox found = new() { MinHeight = rowHeight - 2, FontSize = 16, DisplayMemberPath = "Caption", Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 8) };
+                ComboBox found = new() { MinHeight = rowHeight - 2, FontSize = 16, DisplayMemberPath = "Name", Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 8) };
                 PaintEditor(found);
                 panel.Children.Add(found);
                 ComboBox destination = new() { MinHeight = rowHeight - 4, FontSize = 16, ItemsSource = new[] {
@@ -116,216 +267,166 @@ internal sealed partial class MainWindow
                 panel.Children.Add(destination);
                 devicePickers.Add(found);
                 devicePickers.Add(destination);
-                // selectionPending marks a fresh detection pick that the destination selector has
-                // not applied yet. updatingPrinterList silences the manual-edit handlers while
-                // staging rewrites the editors.
+                // selectionPending marks a printer picked from the list that Save has not applied
+                // yet. updatingPrinterList silences the selection handlers while code replaces the
+                // list.
                 bool selectionPending = false, updatingPrinterList = false;
-                // This resets the receipt destination and clears the PRINTER, VPORT and
-                // PRINTERNAME values. When the list's Tag holds an exact (Item3) device, that
-                // device stays as the only selectable entry. Otherwise the list is emptied.
-                clearChosenPrinter = delegate {
-                    selectionPending = true;
-                    if (found.Tag is Tuple<StationPrinterDevice, string, bool> locked && locked.Item3) { found.ItemsSource = new[] { locked.Item1 }; found.SelectedIndex = 0; }
-                    else { found.ClearValue(ItemsControl.ItemsSourceProperty); found.SelectedIndex = -1; }
-                    destination.SelectedIndex = 0;
-                    if (values.ContainsKey("PRINTER")) values["PRINTER"] = "";
-                    if (values.ContainsKey("VPORT")) values["VPORT"] = "";
-                    if (values.ContainsKey("PRINTERNAME")) values["PRINTERNAME"] = "";
-                };
-                found.SelectionChanged += delegate {
-                    selectionPending = true;
-                    destination.SelectedIndex = 0;
-                    Tuple<StationPrinterDevice, string, bool>? current = found.SelectedItem as Tuple<StationPrinterDevice, string, bool>;
-                    status.Text = current is not null && string.Equals(current.Item1.Driver, "Blue", StringComparison.OrdinalIgnoreCase) ? "Bluetooth device found. Windows already has a saved printer for it — use that printer and press Use selected." : current is null ? "No device selected." : "Device found. Use the receipt destination selector to apply it later, then Save / Send.";
-                };
-                destination.SelectionChanged += delegate {
-                    // The destination change only applies a device after a new detection pick.
-                    // Ordinary destination browsing does nothing.
-                    if (!selectionPending) return;
-                    if (destination.SelectedValue is not "PRINTERNAME" and not "PRINTERNET" and not "PRINTERAUX") return;
-                    selectionPending = false;
-                    // The dialog is opened again here while this one is still open, and the status
-                    // text is written afterwards.
-                    ShowStationDevices();
-                    status.Text = "Device applied. Review the step below, then press Save / Send when this station is ready.";
-                };
-                // Typing into any manual printer target discards the detected pick. Staging itself
-                // sets updatingPrinterList, so its own writes do not undo the pick.
+                clearChosenPrinter = delegate { selectionPending = false; };
+                void PrinterSelectionChanged()
+                {
+                    // Selection changes caused by refilling the list, during busy work or after
+                    // close, must not mark a pending choice.
+                    if (updatingPrinterList || busy || closed) return;
+                    // A pending choice exists only while a real printer item is selected.
+                    selectionPending = found.SelectedItem is PairedBluetoothPrinter;
+                    if (selectionPending && found.SelectedItem is PairedBluetoothPrinter chosen && destination.SelectedItem is DeviceSettingChoice purpose)
+                        status.Text = "Selected for " + purpose.Label + ": " + chosen.Target + ". Press Save / Send to keep it. No pairing or print was started.";
+                }
+                found.SelectionChanged += delegate { PrinterSelectionChanged(); };
+                destination.SelectionChanged += delegate { PrinterSelectionChanged(); };
+                // Typing into the chosen destination's own printer name discards the pending pick.
                 foreach (string name in new[] { "PRINTERNAME", "PRINTERNET", "PRINTERAUX" }) if (editors.GetValueOrDefault(name) is TextBox manualText) manualText.TextChanged += delegate {
-                    if (!updatingPrinterList) clearChosenPrinter();
+                    if (!busy && !binding && destination.SelectedItem is DeviceSettingChoice chosen && chosen.Value == name) clearChosenPrinter();
                 };
+                // Choosing a printer type or connection by hand while the receipt printer is the
+                // destination discards the pending pick, which would set both to 0 on save.
                 foreach (string name in new[] { "PRINTER", "VPORT" }) if (editors.GetValueOrDefault(name) is ComboBox manualCombo) manualCombo.SelectionChanged += delegate {
-                    if (!updatingPrinterList) clearChosenPrinter();
+                    if (!busy && !binding && destination.SelectedItem is DeviceSettingChoice chosen && chosen.Value == "PRINTERNAME") clearChosenPrinter();
                 };
-                // Staging runs first on Save. An unrecognised destination leaves everything
-                // unchanged. A recognised destination with no detected device throws, so Save
-                // stops before anything is written.
+                // Staging runs first on Save. It applies only on the Printer tab and only for a
+                // choice made since the last list refresh; only the destination's own value is
+                // written back.
                 stageChosenPrinter = delegate {
-                    if (destination.SelectedValue is not "PRINTERNAME" and not "PRINTERNET" and not "PRINTERAUX") return;
-                    if (found.SelectedItem is not Tuple<StationPrinterDevice, string, bool> picked) throw new InvalidOperationException("Detect printer BT, select the exact printer, and press Use selected first.");
-                    updatingPrinterList = true;
+                    if (active != "Printer" || !selectionPending) return;
+                    if (found.SelectedItem is not PairedBluetoothPrinter printer || destination.SelectedItem is not DeviceSettingChoice purpose) return;
+                    StationDeviceSnapshot updated = StationBluetoothSelection.Apply(new StationDeviceSnapshot(baseline.Station, measuredEffectiveValues()), purpose.Value, printer.Target);
+                    SetText(purpose.Value, updated.Text(purpose.Value));
+                    if (purpose.Value == "PRINTERNAME")
+                    {
+                        // A Bluetooth receipt route turns off the other routes, so PRINTER and
+                        // VPORT are set to 0 and the named printer takes over.
+                        SelectChoice("PRINTER", "0");
+                        SelectChoice("VPORT", "0");
+                    }
+                    selectionPending = false;
+                };
+                // Both pairing buttons: with useDestination the PIN 0000 path runs within 30 seconds
+                // and the paired printer is placed in the chosen destination; without it Windows
+                // shows its own pairing prompt, which waits for the user, and no setting changes.
+                async void PairSelected(bool useDestination)
+                {
+                    if (busy || closed) return;
+                    if (found.SelectedItem is not PairedBluetoothPrinter selectedPrinter || destination.SelectedItem is not DeviceSettingChoice target)
+                    {
+                        status.Text = "Choose the printer and its destination first.";
+                        return;
+                    }
+                    busy = true; Apply();
+                    using CancellationTokenSource pairing = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                    if (useDestination) pairing.CancelAfter(TimeSpan.FromSeconds(30));
+                    deviceTest = pairing;
                     try
                     {
-                        // Clearing the list and rebinding the editors from values happens inside
-                        // the try, so updatingPrinterList is always reset even if rebinding
-                        // throws.
-                        found.ClearValue(ItemsControl.ItemsSourceProperty);
-                        foreach (string item in new[] { "PRINTER", "PRINTERNAME", "PRINTERNET", "PRINTERAUX", "VPORT" })
-                            if (editors.TryGetValue(item, out Control? control) && control is ComboBox comboBox) BindDeviceChoice(comboBox, StationDeviceSettings.Fields.First(field => field.Column == item), values.GetValueOrDefault(item), 2);
-                            else if (editors.TryGetValue(item, out control) && control is TextBox text) text.Text = values.GetValueOrDefault(item) ?? "";
+                        status.Text = useDestination ? $"Preparing {selectedPrinter.Name} with PIN 0000 if pairing is needed." : $"Preparing {selectedPrinter.Name}. Complete the Windows pairing prompt for this device.";
+                        nint owner = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+                        string canonical = await BluetoothReceiptDevice.PrepareAsync(selectedPrinter.Target, owner, pairing.Token, useDestination);
+                        if (closed) return;
+                        if (useDestination)
+                        {
+                            SetText(target.Value, canonical);
+                            selectionPending = false;
+                        }
+                        if (useDestination && target.Value == "PRINTERNAME")
+                        {
+                            SelectChoice("VPORT", "0");
+                            SelectChoice("PRINTER", "0");
+                        }
+                        // Only the entry whose target equals the canonical address returned by
+                        // pairing is marked as paired.
+                        PairedBluetoothPrinter[] refreshed = found.Items.Cast<PairedBluetoothPrinter>().Select(x => x.Target == canonical ? x with { IsPaired = true } : x).ToArray();
+                        updatingPrinterList = true;
+                        try
+                        {
+                            found.ItemsSource = refreshed;
+                            found.SelectedItem = refreshed.First(x => x.Target == canonical);
+                        }
+                        finally { updatingPrinterList = false; }
+                        status.Text = useDestination ? $"Bluetooth paired and connection confirmed. No receipt printed. Press Save / Send to keep {canonical}." : "Windows pairing and connection confirmed. No driver or receipt was installed/printed. Use Pair / Use selected to place this printer in the draft.";
                     }
-                    finally { updatingPrinterList = false; }
-                    // The target is stored as "Printer\" followed by the driver name. Both kitchen
-                    // destinations also force VPORT to "5", while the receipt destination leaves
-                    // VPORT as it was.
-                    values[(string)destination.SelectedValue!] = "Printer\\" + picked.Item1.DriverName; if (destination.SelectedValue is "PRINTERNET" or "PRINTERAUX") values["VPORT"] = "5";
-                    selectionPending = false;
-                    ((ComboBox)editors["PRINTER"]).SelectedValue = "2";
-                    SelectDeviceSetting(editors, "COMMTYPE", 1);
-                    SetText("PSRIAL", picked.Item1.Address);
-                    values["PRINTER"] = "2"; values["COMMTYPE"] = "1"; values["PSRIAL"] = picked.Item1.Address;
-                    // BTCHOICE is recorded only for an exact match (Item3 true), so a looser match
-                    // does not overwrite the saved choice.
-                    if (picked.Item3) values["BTCHOICE"] = picked.Item2;
-                };
+                    catch (OperationCanceledException)
+                    {
+                        if (!closed) status.Text = "Pairing cancelled or interrupted. Complete or cancel any pending Windows prompt. Printer settings unchanged.";
+                    }
+                    catch (Exception ex)
+                    {
+                        if (!closed) status.Text = $"{BluetoothPrinterNotice.Failure(BluetoothPrinterPhase.Pairing, ex)} Printer settings unchanged.";
+                        _cart.RecordSaleFailure("printer.bluetooth.pair", ex, "Bluetooth pairing/connection not confirmed; station printer settings were not changed.");
+                    }
+                    finally { deviceTest = null; busy = false; if (!closed) Apply(); }
+                }
 
                 Grid detect = Ui.Grid("Auto", "*,*,*", 8);
                 detect.Margin = new Thickness(0, 8, 0, 0);
                 // Detection only fills the found list. Saved targets change only when staff later
                 // apply and save a device.
                 Button detectButton = Ui.Button("Detect printer BT", async delegate {
-                    if (busy) return;
-                    busy = true;
-                    found.Visibility = Visibility.Visible;
-                    foreach (Button button in deviceActions) button.IsEnabled = false;
-                    found.SelectedIndex = -1;
-                    destination.SelectedIndex = 0;
-                    status.Text = "Searching Bluetooth Classic for ESC/POS names starting with Printer… Your saved targets are unchanged until you choose a device.";
+                    if (busy || closed) return;
+                    busy = true; Apply();
+                    status.Text = "Detecting nearby Classic Bluetooth printers…";
+                    using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                    timeout.CancelAfter(TimeSpan.FromSeconds(15));
+                    deviceTest = timeout;
                     try
                     {
-                        // Product rule: this button only returns devices whose current Bluetooth
-                        // device name begins with Printer. We deliberately start the search even
-                        // when the fixed address is occupied by a keyboard/another peripheral:
-                        // a busy saved kitchen printer should not prevent discovering a spare.
-                        foreach (string item in new[] { "PRINTER", "PRINTERNAME", "PRINTERNET", "PRINTERAUX", "VPORT" })
-                            if (editors.TryGetValue(item, out Control? control) && control is ComboBox comboBox) BindDeviceChoice(comboBox, StationDeviceSettings.Fields.First(field => field.Column == item), values.GetValueOrDefault(item), 2);
-                            else if (editors.TryGetValue(item, out control) && control is TextBox text) text.Text = values.GetValueOrDefault(item) ?? "";
-                        clearChosenPrinter();
-                        // The snapshot reflects the editors as they stand, not the saved baseline.
-                        // This way validation checks what staff currently see.
-                        StationDeviceSnapshot current = new(baseline.Station, measuredEffectiveValues());
-                        using CancellationTokenSource discovery = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-                        // The whole detection is capped at 40 seconds and also ends when the
-                        // window lifetime ends. The discovery service has its own 18 second total
-                        // and 7 second per-pass limits inside that cap.
-                        discovery.CancelAfter(TimeSpan.FromSeconds(40));
-                        // Protocol devices are validated before any radio search starts. A failure
-                        // skips discovery and goes to the catch, which hides the list.
-                        current.ValidateProtocolDevices();
-                        var bluetoothDrivers = StationPrinterInventory.Drivers().ToDictionary(driver => StationPrinterInventory.Signature(driver.Driver, driver.DriverName), driver => driver.Status);
-                        Tuple<StationPrinterDevice, string, bool>[] maintainedChoices = OblaRo.Connection.StationPrinterRuntimeHealth.ChoiceSnapshots();
-                        // The native discovery runs on the thread pool so the UI thread stays
-                        // responsive. Ranking receives the installed driver statuses and the
-                        // currently assigned printer names.
-                        var candidates = StationPrinterInventory.RankBluetoothReceiptCandidates(await Task.Run(async delegate {
-                            Blue.Data.CommonNativeBluetoothPrinterDiscoveryService service = new();
-                            Blue.Data.NativeBluetoothPrinterDiscoveryConfiguration configuration = new(IpcGuard.Current, timeout: TimeSpan.FromSeconds(18), perPassTimeout: TimeSpan.FromSeconds(7));
-                            IReadOnlyList<Blue.Data.BluetoothPrinterDiscoveryCandidate> discovered = await service.DiscoverAsync(configuration, discovery.Token);
-                            return discovered.ToArray();
-                        }), bluetoothDrivers, savedReceiptNames: current.PrinterAssignments().Values);
-                        var assigned = current.PrinterAssignments();
-                        var choices = maintainedChoices
-                            .Concat(candidates.Select(candidate => Tuple.Create(candidate.Device, candidate.Exact ? "Same connection · " + candidate.Status : "Bluetooth match · " + candidate.Status, candidate.Exact)))
-                            .ToArray();
-                        // Choices are ordered in three bands: maintained choices first, then
-                        // devices whose driver name is already assigned (case-insensitive), then
-                        // the rest. GroupBy keeps the original order within each band.
-                        var grouped = choices.GroupBy(choice => maintainedChoices.Contains(choice) ? 0 : assigned.Values.Contains(choice.Item1.DriverName, StringComparer.OrdinalIgnoreCase) ? 1 : 2).OrderBy(rank => rank.Key).SelectMany(rank => rank).ToArray();
-                        // When nothing is found, the list shows a single text item instead of
-                        // devices. No tuple can then be picked, so Use selected and Check
-                        // connection refuse to act.
-                        found.ItemsSource = grouped.Length == 0 ? new object[] { Ui.ValueItem("No Bluetooth device that begins with Printer was found nearby. Make sure the printer is powered, selected on its own screen, and not connected to a phone/tablet.") } : grouped;
-                        // The first exact match is preselected. Without one, the first entry is
-                        // chosen, or nothing when the list is empty.
-                        found.SelectedIndex = grouped.Select((item, index) => new { item, index }).FirstOrDefault(item => item.item.Item3)?.index ?? (grouped.Length == 0 ? -1 : 0);
-                        status.Text = grouped.Length == 0 ? "No nearby Bluetooth printer was found. Save remains available but incomplete until the printer is present." : "Detected. Showing Bluetooth Classic devices such as ESC/POS, SPP, SerialPort and COM names. Select the exact printer, then press Use selected.";
-                        // A Blue-driver device whose driver name matches no installed Windows
-                        // printer (ordinal comparison) gets a stronger warning, because it cannot
-                        // be printed to until it is repaired.
-                        if (found.SelectedItem is Tuple<StationPrinterDevice, string, bool> chosen && string.Equals(chosen.Item1.Driver, "Blue", StringComparison.OrdinalIgnoreCase) && StationPrinterInventory.Drivers().All(driver => !string.Equals(driver.DriverName, chosen.Item1.DriverName, StringComparison.Ordinal)))
-                            status.Text = "Bluetooth endpoint found, but no trusted native printer name is available. Nothing was changed; complete the guided repair before Save / Send.";
+                        IReadOnlyList<PairedBluetoothPrinter> printers = await BluetoothReceiptDevice.FindAsync(timeout.Token);
+                        if (closed) return;
+                        updatingPrinterList = true;
+                        try
+                        {
+                            found.ItemsSource = printers;
+                            found.SelectedIndex = -1;
+                            selectionPending = false;
+                        }
+                        finally { updatingPrinterList = false; }
+                        // An empty result hides the list instead of showing an empty drop-down.
+                        found.Visibility = printers.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+                        status.Text = printers.Count == 0
+                            ? "No Bluetooth device whose name starts with Printer was found. Turn the printer on and detect again."
+                            : "Choose a Printer device and its destination, then Save / Send. Pair / Use selected pairs only when requested. Nothing is saved until Save / Send.";
                     }
-                    catch (Exception ex) { found.Visibility = Visibility.Collapsed; status.Text = "Detection did not finish cleanly · " + UserFacingMessages.Text(ex.Message) + " Nothing was changed; select the printer again or choose the guided repair."; }
-                    finally { busy = false; if (!closed) foreach (Button button in deviceActions) button.IsEnabled = !busy; }
+                    catch (Exception ex)
+                    {
+                        if (!closed) status.Text = BluetoothPrinterNotice.Failure(BluetoothPrinterPhase.Discovery, ex, timeout.IsCancellationRequested && !_lifetime.IsCancellationRequested) + " Printer settings unchanged.";
+                        _cart.RecordSaleFailure("printer.bluetooth.discovery", ex, "Bluetooth discovery did not complete. Existing settings retained.");
+                    }
+                    finally { deviceTest = null; busy = false; if (!closed) Apply(); }
                 }, "blue", null, 15);
                 detectButton.MinHeight = 52;
                 deviceActions.Add(detectButton);
                 Button test = Ui.Button("Check connection", async delegate {
-                    if (busy) return;
-                    // The test needs both a tuple selection and a visible list. A stale selection
-                    // left in a hidden list is not used.
-                    Tuple<StationPrinterDevice, string, bool>? selected = found.SelectedItem as Tuple<StationPrinterDevice, string, bool>;
-                    if (selected is null || found.Visibility != Visibility.Visible) { status.Text = "Detect the device first, then select the printer before checking the connection."; return; }
-                    StationPrinterDevice candidate = selected.Item1;
-                    busy = true;
-                    foreach (Button button in deviceActions) button.IsEnabled = false;
-                    status.Text = "Checking the selected printer's Bluetooth connection…";
+                    if (busy || closed) return;
+                    if (found.SelectedItem is not PairedBluetoothPrinter printer) { status.Text = "Choose a paired Bluetooth printer first."; return; }
+                    // A connection check needs an existing pairing; pairing is a separate step.
+                    if (!printer.IsPaired) { status.Text = "Press Pair / Use selected to pair this device first."; return; }
+                    busy = true; Apply();
+                    using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                    timeout.CancelAfter(TimeSpan.FromSeconds(10));
+                    deviceTest = timeout;
                     try
                     {
-                        // Communication is set to "1" through the editor's SelectedValue property
-                        // so the measured values below already carry it.
-                        editors["COMMTYPE"].GetType().GetProperty("SelectedValue")!.SetValue(editors["COMMTYPE"], "1");
-                        SetText("PSRIAL", candidate.Address);
-                        // The test runs on a copy with the candidate's address forced in. These
-                        // overrides are not written to values and are not saved.
-                        var checkedSettings = new Dictionary<string, string>(measuredEffectiveValues(), StringComparer.Ordinal);
-                        checkedSettings["PRINTER"] = "2";
-                        checkedSettings["COMMTYPE"] = "1";
-                        checkedSettings["PSRIAL"] = candidate.Address;
-                        checkedSettings["PSRIALNUMBER"] = candidate.Address;
-                        // Bluetooth identity fields are added only for the Blue driver. Other
-                        // drivers are tested with the address alone.
-                        if (candidate.Driver == "Blue")
-                        {
-                            checkedSettings["BTID"] = candidate.Address;
-                            checkedSettings["BTCHOICE"] = selected.Item2;
-                        }
-                        StationDeviceSnapshot current = new(baseline.Station, checkedSettings);
-                        using CancellationTokenSource test = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-                        test.CancelAfter(TimeSpan.FromSeconds(30));
-                        Task<string> result = _cart.PrintPrinterTestAsync(current, baseline.Station.TerminalId, candidate, test.Token);
-                        status.Text = await result + " · Bluetooth connection verified.";
+                        await BluetoothReceiptDevice.CheckConnectionAsync(printer.Target, timeout.Token);
+                        if (!closed) status.Text = "Bluetooth connection confirmed and closed after this check. No receipt was printed.";
                     }
-                    catch (OperationCanceledException) when (!_lifetime.IsCancellationRequested) { status.Text = "Printer test timed out. The active Bluetooth job was released; another kitchen printer must not switch automatically."; }
-                    catch (Exception ex) { status.Text = "Connection test failed · " + UserFacingMessages.Text(ex.Message); }
-                    finally { busy = false; if (!closed) foreach (Button button in deviceActions) button.IsEnabled = !busy; }
+                    catch (Exception ex)
+                    {
+                        if (!closed) status.Text = BluetoothPrinterNotice.Failure(BluetoothPrinterPhase.Connection, ex, timeout.IsCancellationRequested && !_lifetime.IsCancellationRequested) + " No test receipt was sent.";
+                        _cart.RecordSaleFailure("printer.bluetooth.connection", ex, "Bluetooth connection check failed. No receipt sent.");
+                    }
+                    finally { deviceTest = null; busy = false; if (!closed) Apply(); }
                 }, "slate", null, 15);
                 test.MinHeight = 52;
                 deviceActions.Add(test);
-                Button repair = Ui.Button("Pair / Use selected", delegate {
-                    if (busy) return;
-                    Tuple<StationPrinterDevice, string, bool>? selected = found.SelectedItem as Tuple<StationPrinterDevice, string, bool>;
-                    if (selected is null || found.Visibility != Visibility.Visible) { status.Text = "Detect first, choose its exact printer, then pair or repair that selected device."; return; }
-                    StationPrinterDevice candidate = selected.Item1;
-                    busy = true;
-                    foreach (Button button in deviceActions) button.IsEnabled = false;
-                    status.Text = "Pairing selected printer if needed, then selecting its Windows printer · PIN 0000…";
-                    try
-                    {
-                        // Pairing uses the fixed name "Printer" and PIN "0000" and runs on the UI
-                        // thread. No other button can start meanwhile, because busy is set.
-                        Tuple<bool, string> result = StationPrinterInventory.EnsureBluetoothPairedAndInstalled(candidate, "Printer", "0000");
-                        // A false result is raised as an exception so its message goes through the
-                        // same user-facing catch as any other failure.
-                        if (!result.Item1) throw new Exception(result.Item2);
-                        // Health is recorded only after pairing succeeds. Maintained choices come
-                        // from this record and are listed first in later detections.
-                        OblaRo.Connection.StationPrinterRuntimeHealth.Record(candidate, success: true);
-                        status.Text = result.Item2 + " · Bluetooth device is paired to Windows, readable and named Printer. Repair connection recreates this selected printer only.";
-                    }
-                    catch (Exception ex) { status.Text = "Pair / Use selected · " + UserFacingMessages.Text(ex.Message); }
-                    finally { busy = false; if (!closed) foreach (Button button in deviceActions) button.IsEnabled = !busy; }
-                }, "slate", null, 15);
+                Button repair = Ui.Button("Pair / Use selected", () => PairSelected(true), "slate", null, 15);
                 repair.MinHeight = 52;
                 deviceActions.Add(repair);
                 Ui.Put(detect, detectButton, 0, 0, 1, 1);
@@ -334,69 +435,42 @@ internal sealed partial class MainWindow
                 panel.Children.Add(detect);
                 Grid advanced = Ui.Grid("Auto", "*,*", 8);
                 advanced.Margin = new Thickness(0, 8, 0, 6);
-                Button repairConnection = Ui.Button("Install / Pair in Windows", async delegate {
-                    if (busy) return;
-                    busy = true;
-                    foreach (Button button in deviceActions) button.IsEnabled = false;
-                    status.Text = "Preparing the selected Bluetooth printer… Follow only the guided Windows steps; nearby devices will not be rebound.";
-                    try
-                    {
-                        // Power off / remove Bluetooth / power on can legitimately keep
-                        // silence while its BluetoothSerialPort waits. Bound every send
-                        // attempt tightly, back off between failures, and validate a real
-                        // ESC/POS response instead of treating TCP open as readiness.
-                        StationDeviceSnapshot current = new(baseline.Station, measuredEffectiveValues());
-                        // Installation is allowed only when the current communication setting
-                        // parses (ignoring case) to Bluetooth. Any other medium is rejected with
-                        // the mismatch description.
-                        if (!Enum.TryParse(current.Text("COMMTYPE"), ignoreCase: true, out StationDeviceCommunication communication) || communication != StationDeviceCommunication.Bluetooth) throw new InvalidOperationException(StationPrinterInventory.Describe(OblaRo.Connection.DemoPrinterHardwareState.MediumMismatch));
-                        // Validation runs on a copy with PSRIAL, PSRIALNUMBER and BTID blanked, so
-                        // a missing or stale address does not block installing the printer.
-                        new StationDeviceSnapshot(current.Station, new Dictionary<string, string>(current.Values, StringComparer.Ordinal) { ["PSRIAL"] = "", ["PSRIALNUMBER"] = "", ["BTID"] = "" }).ValidateProtocolDevices();
-                        Tuple<bool, string> result = StationPrinterInventory.InstallBluetooth(requireBuild2: true);
-                        using CancellationTokenSource validation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-                        validation.CancelAfter(TimeSpan.FromSeconds(30));
-                        status.Text = result.Item2 + " Verifying it with a required 35 mm test…";
-                        // The install counts as verified only when the test print completes within
-                        // 30 seconds. A null device means the configured printer is tested.
-                        string probe = await _cart.PrintPrinterTestAsync(current, current.Station.TerminalId, null, validation.Token);
-                        status.Text = result.Item2 + " " + probe + ".";
-                    }
-                    catch (Exception ex) { status.Text = "Install / Pair in Windows · " + UserFacingMessages.Text(ex.Message); }
-                    finally { busy = false; if (!closed) foreach (Button button in deviceActions) button.IsEnabled = !busy; }
-                }, "blue", null, 15);
+                Button repairConnection = Ui.Button("Install / Pair in Windows", () => PairSelected(false), "blue", null, 15);
                 repairConnection.MinHeight = 52;
                 deviceActions.Add(repairConnection);
                 Button advancedRepair = Ui.Button("Repair connection · PIN 0000", async delegate {
-                    if (busy) return;
-                    busy = true;
-                    foreach (Button button in deviceActions) button.IsEnabled = false;
-                    status.Text = "Repairing the selected Printer-named Bluetooth connection without changing or deleting its hardware address… PIN 0000.";
+                    if (busy || closed) return;
+                    if (found.SelectedItem is not PairedBluetoothPrinter printer) { status.Text = "Detect and select the exact printer to repair first."; return; }
+                    Guid operation = Guid.NewGuid();
+                    busy = true; Apply();
+                    using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                    timeout.CancelAfter(TimeSpan.FromSeconds(30));
+                    deviceTest = timeout;
+                    status.Text = "Repairing only " + printer.Name + " with PIN 0000. No receipt will be sent.";
                     try
                     {
-                        StationDeviceSnapshot current = new(baseline.Station, measuredEffectiveValues());
-                        // Repair works from the current editor values, not the saved baseline, so
-                        // it targets the printer selected on screen.
-                        Tuple<bool, string> result = StationPrinterInventory.RepairSelectedPrinterConnection(current);
-                        if (!result.Item1) throw new Exception(result.Item2);
-                        // The identity fields are validated after the repair and before the test
-                        // print, so a bad value stops the check before anything is printed.
-                        StationDeviceSettings.ValidateValue("BTID", current.Text("BTID"));
-                        StationDeviceSettings.ValidateValue("BTCHOICE", current.Text("BTCHOICE"));
-                        StationDeviceSettings.ValidateValue("PSRIAL", current.Text("PSRIAL"));
-                        deviceTest?.Dispose();
-                        using CancellationTokenSource validation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-                        validation.CancelAfter(TimeSpan.FromSeconds(30));
-                        // The test is started before the status text changes and is awaited
-                        // afterwards. Its failure still reaches the catches below.
-                        Task<string> ownershipTest = _cart.PrintPrinterTestAsync(current, current.Station.TerminalId, null, validation.Token);
-                        status.Text = result.Item2 + " Verifying the repaired printer with a required 35 mm test…";
-                        string probe = await ownershipTest;
-                        status.Text = result.Item2 + " " + probe + ".";
+                        nint hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+                        string canonical = await BluetoothReceiptDevice.RepairAsync(printer.Target, hwnd, timeout.Token);
+                        if (closed) return;
+                        // Only the repaired entry is marked paired; First throws when the
+                        // canonical target is not in the list, and the catch reports the repair as
+                        // not confirmed.
+                        PairedBluetoothPrinter[] repaired = found.Items.Cast<PairedBluetoothPrinter>().Select(x => x.Target == canonical ? x with { IsPaired = true } : x).ToArray();
+                        updatingPrinterList = true;
+                        try
+                        {
+                            found.ItemsSource = repaired;
+                            found.SelectedItem = repaired.First(x => x.Target == canonical);
+                        }
+                        finally { updatingPrinterList = false; }
+                        status.Text = "Selected printer paired and connection checked, then closed. No receipt sent or resent. Station settings unchanged.";
                     }
-                    catch (OperationCanceledException) when (!_lifetime.IsCancellationRequested) { status.Text = "Printer repair test timed out. No cash drawer was opened; another kitchen printer must not switch automatically."; }
-                    catch (Exception ex) { status.Text = "Printer repair failed · " + UserFacingMessages.Text(ex.Message); }
-                    finally { busy = false; if (!closed) foreach (Button button in deviceActions) button.IsEnabled = !busy; }
+                    catch (Exception ex)
+                    {
+                        if (!closed) status.Text = BluetoothPrinterNotice.Failure(BluetoothPrinterPhase.Pairing, ex, timeout.IsCancellationRequested && !_lifetime.IsCancellationRequested) + " Repair was not confirmed; detect the printer again. Saved station settings unchanged. No receipt was sent.";
+                        _cart.RecordSaleFailure("printer.bluetooth.repair", ex, "Manual repair " + operation.ToString("N") + " for " + printer.Target + " was not confirmed. Its pairing may have been removed; saved destination unchanged. No automatic retry or receipt resend.", Guid.Empty);
+                    }
+                    finally { deviceTest = null; busy = false; if (!closed) Apply(); }
                 }, "slate", null, 15);
                 advancedRepair.MinHeight = 52;
                 deviceActions.Add(advancedRepair);
@@ -404,23 +478,29 @@ internal sealed partial class MainWindow
                 Ui.Put(advanced, advancedRepair, 0, 1);
                 panel.Children.Add(advanced);
                 Button direct = Ui.Button("Print test", async delegate {
-                    if (busy) return;
-                    busy = true;
-                    foreach (Button button in deviceActions) button.IsEnabled = false;
-                    status.Text = "Testing saved Bluetooth printer…";
+                    if (busy || closed) return;
+                    if (found.SelectedItem is not PairedBluetoothPrinter printer || !printer.IsPaired) { status.Text = "Choose a paired Bluetooth printer, or use Pair / Use selected first."; return; }
+                    Guid testId = Guid.NewGuid();
+                    // The ticket is built before busy is set, so a failure here leaves no lock.
+                    byte[] command = BluetoothPrinterTest.Create(printer.Target, testId, DateTimeOffset.Now);
+                    busy = true; Apply();
+                    using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                    timeout.CancelAfter(TimeSpan.FromSeconds(18));
+                    deviceTest = timeout;
+                    status.Text = "Connecting and sending one test ticket…";
                     try
                     {
-                        // The test prints from the current editors, including unsaved edits, but
-                        // never saves them.
-                        StationDeviceSnapshot current = new(baseline.Station, measuredEffectiveValues());
-                        using CancellationTokenSource test = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-                        test.CancelAfter(TimeSpan.FromSeconds(30));
-                        Task<string> result = _cart.PrintPrinterTestAsync(current, current.Station.TerminalId, null, test.Token);
-                        status.Text = await result + " · Save unchanged unless you edited settings.";
+                        // Sends straight to the selected Bluetooth target; the station settings are
+                        // neither read nor written.
+                        await RawReceiptDevice.SendAsync(new ReceiptDevice(printer.Target, 0, 0, false, "", "", false, true), "OblaRo Bluetooth test " + testId.ToString("N"), command, timeout.Token);
+                        if (!closed) status.Text = "Test data sent; connection closed. Check that the test ticket printed. Station settings were not changed.";
                     }
-                    catch (OperationCanceledException) when (!_lifetime.IsCancellationRequested) { status.Text = "Printer test timed out. The Bluetooth job was released; another kitchen printer must not switch automatically."; }
-                    catch (Exception ex) { status.Text = "Test failed · " + UserFacingMessages.Text(ex.Message); }
-                    finally { busy = false; if (!closed) foreach (Button button in deviceActions) button.IsEnabled = !busy; }
+                    catch (Exception ex)
+                    {
+                        if (!closed) status.Text = BluetoothPrinterNotice.Failure(BluetoothPrinterPhase.Printing, ex, timeout.IsCancellationRequested && !_lifetime.IsCancellationRequested) + " Check the paper before printing another test. No automatic resend.";
+                        _cart.RecordSaleFailure("printer.bluetooth.test", ex, "Test " + testId.ToString("N") + " to " + printer.Target + " was not fully confirmed. No automatic resend; station settings unchanged.", Guid.Empty);
+                    }
+                    finally { deviceTest = null; busy = false; if (!closed) Apply(); }
                 }, "blue", null, 16);
                 direct.MinHeight = 52;
                 direct.Margin = new Thickness(0, 0, 0, 6);
@@ -448,27 +528,68 @@ internal sealed partial class MainWindow
             return panel;
         }
 
+        // The guidance shown at the top of each device group.
+        string GroupNote(string group) => group == "Station" ? "Station identity is fixed. Configure and test each device in its own tab. Kiosk mode takes effect at the next sign-in. Merchant and payment processing settings remain in BackOffice."
+            : group == "Scanner / scale" ? "Datalogic and NCR use Scanner type 1. Protocol text accepts \\r, \\n, \\t and \\x03."
+            : group == "Printer" ? "Seiko type 2 searches its USB printer automatically. Serial settings apply only to Serial COM."
+            : group == "Pinpad" ? "JALRERA Find & Test uses its serial number. CodePay uses IP / LAN with SN verification. Select TCP and save the station settings. No payment is sent."
+            : group == "Fingerprint" ? "None disables fingerprint access. DP4500 uses automatic USB detection for login, authorized access and employee time clock. No port or reader name is needed."
+            : "Seiko DSP-A01 connects through the printer USB. Detection and reconnection run in the background.";
+
         async void TestInvoicePrinter()
         {
-            if (busy) return;
-            busy = true;
-            foreach (Button button in deviceActions) button.IsEnabled = false;
-            status.Text = "Testing station invoice printer… No receipt or stored sale is created.";
+            // One operation at a time and none after Close.
+            if (busy || closed) return;
+            // One id ties the printed ticket, the spooler job name and any failure record together.
+            Guid testId = Guid.NewGuid();
+            busy = true; Apply();
+            using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+            timeout.CancelAfter(TimeSpan.FromSeconds(25));
+            deviceTest = timeout;
+            status.Text = "Reading the saved invoice printer and No receipt setting…";
             try
             {
-                StationDeviceSnapshot current = new(baseline.Station, measuredEffectiveValues());
-                // At least one of PSRIAL or PSRIALNUMBER must be set. The test never falls back to
-                // a Windows default printer.
-                if (current.Text("PSRIAL").Length == 0 && current.Text("PSRIALNUMBER").Length == 0) throw new InvalidOperationException("Select and save this station's invoice printer before Test invoice printer. Windows default printers are not used.");
-                using CancellationTokenSource test = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-                test.CancelAfter(TimeSpan.FromSeconds(30));
-                // A 30 second limit applies, tied to the window lifetime.
-                Task<string> result = _cart.PrintStationInvoiceTestAsync(current, current.Station.TerminalId, test.Token);
-                status.Text = await result + " · Invoice printer identity and communication tested; no invoice was stored or printed for a sale.";
+                // The test uses the saved route, never the dialog selection or a Windows default
+                // printer.
+                PracticeSaleWorkspace.SavedReceiptPrinter loaded = await _cart.ReadSavedReceiptPrinterAsync(timeout.Token);
+                string saved = loaded.Device.VirtualPort == 1 ? loaded.Device.Serial?.PortName ?? ""
+                    : loaded.Device.AutoDetectSeikoUsb ? "Seiko USB (automatic route)"
+                    : loaded.Device.PrinterName;
+                if (string.IsNullOrWhiteSpace(saved))
+                    throw new InvalidOperationException("The saved invoice printer is empty. Pair / Use selected, then Save / Send.");
+                // Only printable ASCII and at most 90 characters, so the name cannot inject control
+                // bytes into the raw printer stream.
+                string safeName = new(saved.Where(c => c is >= ' ' and <= '~').Take(90).ToArray());
+                string text = "OBLARO INVOICE PRINTER TEST\n" +
+                    "TEST ONLY - NOT A SALE\n\n" +
+                    "Saved route: " + safeName + "\n" +
+                    "Test: " + testId.ToString("N") + "\n" +
+                    DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture) +
+                    "\n\nNo drawer or cutter command\n\n\n\n";
+                // ESC @ (27, 64) initializes the printer first; the ticket adds no drawer or cutter
+                // command.
+                byte[] bytes = System.Text.Encoding.ASCII.GetBytes(text);
+                byte[] command = new byte[2 + bytes.Length];
+                command[0] = 27; command[1] = 64;
+                bytes.CopyTo(command, 2);
+                uint receiptBytes = await RawReceiptDevice.SendAsync(loaded.Device, "OblaRo invoice printer test " + testId.ToString("N"), command, timeout.Token);
+                if (!closed)
+                    status.Text = "Saved invoice printer: " + saved + ". " +
+                        RawReceiptDevice.Acknowledgement(loaded.Device, receiptBytes) + ". Check the test paper. " +
+                        (loaded.NoReceipt ? "No receipt is ON: ordinary automatic sale paper is disabled. " : "No receipt is OFF. ") +
+                        (loaded.LocalChangeUnconfirmed ? "A local printer change has not been confirmed; this test used the saved local invoice route. " : "") +
+                        "No settings changed; no automatic resend.";
             }
-            catch (OperationCanceledException) when (!_lifetime.IsCancellationRequested) { status.Text = "Invoice printer test timed out. Its device usage was released; kitchen printers were not changed."; }
-            catch (Exception ex) { status.Text = UserFacingMessages.Text(ex.Message); }
-            finally { busy = false; if (!closed) foreach (Button button in deviceActions) button.IsEnabled = !busy; }
+            catch (Exception ex)
+            {
+                if (!closed) status.Text = "Invoice printer test not confirmed. Check the saved printer and any paper output before retrying. Review Events; no settings changed.";
+                // Recorded even if the window has closed. Nothing is resent automatically, because
+                // a partial print may already be on paper.
+                _cart.RecordSaleFailure("printer.invoice-test", ex,
+                    "Manual invoice printer test " + testId.ToString("N") + " was not confirmed. Used the saved gateway route, not the dialog selection. No automatic resend; saved receipts unchanged.",
+                    Guid.Empty);
+            }
+            finally { deviceTest = null; busy = false; if (!closed) Apply(); }
         }
 
         void ShowGroup(string group)
@@ -498,7 +619,7 @@ internal sealed partial class MainWindow
             // The processor comes from the on-screen combo when one exists, otherwise from the
             // saved value. Processor "2" switches to the CodePay wording and port.
             string processor = pinpadProcessor is not null ? Selected(pinpadProcessor) : baseline.Text("PROCESSOR");
-            if (pinpadTest is not null) SetButtonLabel(pinpadTest, processor == "2" ? "Find / Test CodePay PINPAD" : "Find / Test JALRERA PINPAD");
+            if (pinpadTest is not null) SetButtonText(pinpadTest, processor == "2" ? "Find / Test CodePay PINPAD" : "Find / Test JALRERA PINPAD");
             if (pinpadHint is not null) pinpadHint.Text = processor == "2" ? "CodePay: checks IP and finds the terminal by SN. Confirms its identity without a payment. Default port: 35779." : "JALRERA: checks the saved IP first, then searches by terminal serial if needed. No payment is sent. Default port: 10009.";
             // The current protocol choice is kept, falling back to the saved one, so rebinding the
             // list does not lose the staff's choice.
@@ -626,15 +747,15 @@ internal sealed partial class MainWindow
                 }
                 if (current.Number("PRINTER") != 2 && current.Number("DISPLAY") != 3) throw new InvalidOperationException("Select Seiko printer type 2 or Seiko SII DSP before detection.");
                 status.Text = "Detecting the RP-F10 and DSP-A01…";
-                var result = await DetectAndTestDisplayAsync(current, timeout.Token);
+                var result = await TestCustomerDisplayAsync(current, timeout.Token);
                 // The display registration is repaired once, and detection retried, only for
                 // printer type 2 in an offline-setup state. Any later failure ends the check.
-                if (!result.Item1 && current.Number("PRINTER") == 2 && DisplayHasOfflineSetupState(result.Item2))
+                if (!result.Item1 && current.Number("PRINTER") == 2 && IsDisplayPreparationError(result.Item2))
                 {
                     status.Text = "Preparing DSP-A01 Line Display in Windows…";
-                    await RepairDisplayRegistrationAsync(timeout.Token);
+                    await PrepareCustomerDisplayAsync(timeout.Token);
                     status.Text = "Preparation completed · Confirming physical display communication…";
-                    result = await DetectAndTestDisplayAsync(current, timeout.Token);
+                    result = await TestCustomerDisplayAsync(current, timeout.Token);
                 }
                 if (!result.Item1) throw new IOException(result.Item2);
                 SelectChoice("DISPLAY", "3");
@@ -713,6 +834,14 @@ internal sealed partial class MainWindow
             }
             finally { busy = false; if (!closed) foreach (Button button in deviceActions) button.IsEnabled = !busy; }
         }
-
     }
+
+    /// <summary>The state of the last local station device edit, as the devices screen reports it.</summary>
+    private static string StationDeviceStatusText(StationDeviceEdit? edit) =>
+        edit is { Applied: false, State: "Ignored" } ? "Previous change was not applied. Current values reloaded; you can save a correction."
+        : edit is { Applied: false, State: "Review" } ? "Previous change needs review. Reloaded current values; correct them before saving again."
+        : edit?.Applied == true ? "Settings applied to this station."
+        : edit is { State: "Committed" } ? "Showing your saved settings · Server confirmed. Exit to apply them at the next empty sale."
+        : edit is { Applied: false } ? "Showing saved settings · Synchronization pending. You can keep making changes."
+        : "Only this station can be edited. No device test runs when opening this screen.";
 }

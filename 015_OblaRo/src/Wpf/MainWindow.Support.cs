@@ -1,15 +1,18 @@
 using OblaRo.Core;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Media;
+using OblaRo.App;
 
 namespace OblaRo.Wpf;
 
 internal sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// Shows a register's report text in an embedded card, with X-OUT, Z-OUT, drawer, cash tally
-    /// and exit actions; cancellation is swallowed and other failures become a notice.
+    /// Shows a register's report text in an embedded card, with X-OUT, Z-OUT (close with a cash
+    /// count), drawer, cash tally and exit actions; cancellation is swallowed and other failures
+    /// become a notice.
     /// </summary>
     private async void ShowRegisterReport(CommercialRegister selected)
     {
@@ -22,9 +25,9 @@ internal sealed partial class MainWindow : Window
             if (_closing) return;
             bool closed = false;
             bool busy = false;
-            TextBlock? counts = null;
+            IReadOnlyList<CashCount>? counts = null;
             // Starts as a no-op so actions fired before the card is shown have something to call;
-            // later reassigned by the card, the Z-OUT dialog and the cash tally.
+            // later reassigned by the card.
             Action close = () => { };
             TextBlock? status = null;
             Button? zout = null;
@@ -78,13 +81,7 @@ internal sealed partial class MainWindow : Window
             zout = Ui.Button("Z-OUT Report", Zout, "red", "receipt", 17);
             // A closed register cannot be Z-OUT again, so the button starts disabled for it.
             zout.IsEnabled = selected.State != CommercialRegisterState.Closed;
-            // Opening the inline count marks the report as closed, which blocks X-OUT, Z-OUT and
-            // the drawer from this card afterwards.
-            cash = Ui.Button("Tally Cash", () => _ = TallyCashAsync(
-                selected, (_, closure, handle) => close =
-                    ShowInlineDenominationCount(
-                        selected.Number.Closeout.ToString("00000000"),
-                        handle, closed = true, closure)), "gold", "money", 17);
+            cash = Ui.Button("Tally Cash", StartCashCount, "gold", "money", 17);
             Ui.HorizontalButton(
                     zout, 21); Ui.HorizontalButton(cash, 21);
             Ui.Put(utility, zout, 0, 0); Ui.Put(utility, cash, 0, 1);
@@ -93,86 +90,177 @@ internal sealed partial class MainWindow : Window
             void Resize(object? sender, SizeChangedEventArgs __)
             {
                 body.Height = Math.Max(430, Math.Min(800, ActualHeight - 35));
+                paper.Width = PaperWidth(paper.Text);
                 _ = sender;
             }
             // Resize is unsubscribed by the card's close callback below, so the handler lives only
-            // as long as the card.
+            // as long as the card. Setting closed stops any pending action from touching the card.
             SizeChanged += Resize;
-            close = ShowEmbeddedCard(body, 1020, () => SizeChanged -= Resize, true);
+            close = ShowEmbeddedCard(body, 1020, () => { closed = true; SizeChanged -= Resize; }, true);
             back.Focus();
-            void Xout()
+            void RefreshButtons()
             {
-                // Ignored while a Z-OUT is running or after the card was closed by a count or a
-                // Z-OUT.
-                if (busy || closed) return;
-                _ = RunBusyAsync(status, buttons, Xout, async () =>
-                {
-                    close();
-                    // Kitchen orders are captured before printing so the kitchen reprint uses the
-                    // same set, at most 80.
-                    var ordered = _restaurantReady
-                        ? _restaurantKitchen.Orders.Take(80).ToArray()
-                        : [];
-                    await _cart.PrintXoutAsync(selected.Number.RegisterId,
-                        _lifetime.Token);
-                    if (_restaurantReady && ordered.Length > 0)
-                        await RunSupportAsync(status, null, () =>
-                            printRestaurantPendingAsync(
-                                printKitchenAsync(ordered)), true);
-                }, async () =>
-                {
-                    Notice("X-OUT printed.", false);
-                    await Task.Delay(1200, _lifetime.Token);
-                    var refreshed =
-                        await _cart.ReadRegisterViewAsync(
-                            selected.Number.RegisterId, _lifetime.Token);
-                    // The refresh runs after a delay, so it is dropped if the card closed or
-                    // another action or modal took over meanwhile.
-                    if (_closing || closed || _working || _modal) return;
-                    paper.Width = PaperWidth(refreshed.Text);
-                    paper.Text = refreshed.Text;
-                    status.Inlines.Clear();
-                    status.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
-                    status.Text = "";
-                });
+                foreach (var button in buttons) button.IsEnabled = !busy;
+                // Z-OUT stays off for a register that is already closed, as well as while busy.
+                zout.IsEnabled = !busy && selected.State != CommercialRegisterState.Closed;
             }
-            void Zout()
+            async void Xout()
+            {
+                // Ignored while another action runs or after the card was closed.
+                if (busy || closed) return;
+                busy = true;
+                var printed = "";
+                try
+                {
+                    await RunBusyAsync(status, buttons, Xout, async () =>
+                    {
+                        // The print is cancelled when the window lifetime ends or after 25 seconds.
+                        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                        timeout.CancelAfter(TimeSpan.FromSeconds(25));
+                        // A manual print is not claimed, so it can be repeated as a copy.
+                        printed = await _cart.PrintRegisterAsync(view.Report, view.Close, false, timeout.Token);
+                    }, async () =>
+                    {
+                        status.Text = printed;
+                        await Task.Delay(1200, _lifetime.Token);
+                        var refreshed =
+                            await _cart.ReadRegisterViewAsync(
+                                selected.Number.RegisterId, _lifetime.Token);
+                        // The refresh runs after a delay, so it is dropped if the card closed
+                        // meanwhile.
+                        if (_closing || closed) return;
+                        view = refreshed;
+                        paper.Width = PaperWidth(refreshed.Text);
+                        paper.Text = refreshed.Text;
+                    });
+                }
+                catch (OperationCanceledException) { }
+                catch (Exception error) { if (!closed) status.Text = UserFacingMessages.Text(error.Message); }
+                finally
+                {
+                    busy = false;
+                    if (!closed) RefreshButtons();
+                }
+            }
+            async Task CountCash()
+            {
+                var values = await OpenCashTally(counts);
+                // A null result means the tally was dismissed, so the previous counts are kept.
+                if (values == null) return;
+                counts = values;
+                status.Text = "COUNTED CASH  $" + CashTally.Total(values).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+            }
+            async void StartCashCount()
             {
                 if (busy || closed) return;
-                // The dialog's cancel calls the previous close, so close is replaced only after
-                // the dialog captures the card close it wraps.
-                close = ShowInlineDialog("Z-OUT Report",
-                    "Print and close this register?", () => close(),
-                    () =>
+                busy = true;
+                RefreshButtons();
+                try
+                {
+                    await CountCash();
+                }
+                finally
+                {
+                    busy = false;
+                    if (!closed) RefreshButtons();
+                }
+            }
+            async void Zout()
+            {
+                // Closing runs under the shared busy flag, so a second tap or any other action is
+                // ignored until the close ends, whether it succeeds, fails or is cancelled.
+                if (busy || closed) return;
+                busy = true;
+                RefreshButtons();
+                try
+                {
+                    // With no count yet, the tally opens first. If it is dismissed, counts stays
+                    // null and the close stops before anything is confirmed or saved.
+                    if (counts == null) await CountCash();
+                    if (counts == null) return;
+                    // Over/short is counted minus expected: expected 100.00 and counted 95.50
+                    // shows -4.50.
+                    decimal countedCash = CashTally.Total(counts);
+                    if (!await ConfirmInMain("Confirm register close", $"Expected ${view.Report.ExpectedCash:0.00}\n"
+                        + $"Counted ${countedCash:0.00}\nOver / short ${(countedCash - view.Report.ExpectedCash):0.00}\n\n"
+                        + "The count will be saved and OblaRo will return to employee login.",
+                        "Close & log out")) return;
+                    using var closeTimeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                    // The close allows 45 seconds, longer than printing, because it saves and may
+                    // synchronize.
+                    closeTimeout.CancelAfter(TimeSpan.FromSeconds(45));
+                    // The register revision is sent with the close, so the save is tied to the
+                    // register state this card last loaded.
+                    var saved = await _cart.CloseRegisterAsync(selected.Number.RegisterId,
+                        selected.Revision, countedCash, closeTimeout.Token);
+                    view = new(saved.Close.Report, saved.Close, saved.Text);
+                    // The local copy is marked Closed whatever state the returned report carries.
+                    selected = saved.Close.Report.Register with { State = CommercialRegisterState.Closed };
+                    paper.Text = saved.Text;
+                    paper.Width = PaperWidth(saved.Text);
+                    ConfigureCaption(xout, "Print Z-OUT", "receipt", "blue");
+                    ConfigureCaption(zout, "Register closed", "receipt", "red");
+                    status.Text = saved.SyncPending
+                        ? "Register closed locally · Synchronization pending"
+                        : "Register closed · Z-OUT saved";
+                    // A printer failure is reported in the status and still lets the cashier
+                    // session end and login appear.
+                    try
                     {
-                        // Set before the work starts so repeated taps cannot start a second Z-OUT;
-                        // cleared by the completion callback.
-                        busy = true;
-                        _ = RunBusyAsync(status, buttons,
-                            () => _ = ExecuteSupportAsync(
-                                status, buttons, () => { busy = false; },
-                                () => _cart.PrintZoutAsync(selected.Number.RegisterId,
-                                    null, _lifetime.Token),
-                                async () =>
-                                {
-                                    // Marked closed before closing the card so no further actions
-                                    // run against a register that was just closed out.
-                                    closed = true;
-                                    close();
-                                    await RefreshRegistersAsync(
-                                        null, "Z-OUT printed.");
-                                }), null,
-                            () => { });
-                    }, "PRINT Z-OUT", "KEEP OPEN");
+                        using var printTimeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                        printTimeout.CancelAfter(TimeSpan.FromSeconds(25));
+                        // The automatic Z-OUT print is claimed once per close operation.
+                        status.Text = await _cart.PrintRegisterAsync(saved.Close.Report, saved.Close, true, printTimeout.Token);
+                    }
+                    catch (Exception)
+                    {
+                        status.Text = "Z-OUT saved · Printer confirmation unavailable. Use Print Z-OUT.";
+                    }
+                    status.Text = "Register closed · Preparing login for the next cashier…";
+                    // Errors from ending the session are ignored: the count is already saved and
+                    // the window must still move on to login.
+                    try { await _cart.EndCashierSessionAsync(); } catch { }
+                    closed = true;
+                    CloseEmbeddedCards(this, EventArgs.Empty);
+                    ShowLogin();
+                }
+                catch (Exception ex)
+                {
+                    status.Text = UserFacingMessages.Text(ex.Message);
+                }
+                finally
+                {
+                    busy = false;
+                    if (!closed) RefreshButtons();
+                }
             }
             void Back()
             {
                 // Exit is blocked only while busy, so it still works after the register is closed.
                 if (busy) return;
                 close();
-                _ = RefreshRegistersAsync(selected);
             }
-            void Drawer() { if (!busy && !closed) _ = OpenCashDrawerAsync(); }
+            async void Drawer()
+            {
+                // This returns without a message when no station devices are configured.
+                if (busy || closed || _stationDevices == null) return;
+                busy = true;
+                RefreshButtons();
+                try
+                {
+                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+                    status.Text = await _stationDevices.OpenDrawerAsync(timeout.Token);
+                }
+                catch (Exception ex)
+                {
+                    status.Text = ex.Message;
+                }
+                finally
+                {
+                    busy = false;
+                    if (!closed) RefreshButtons();
+                }
+            }
         }
         catch (OperationCanceledException)
         {
@@ -181,5 +269,61 @@ internal sealed partial class MainWindow : Window
         {
             Notice(ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Paper width is about 9.65 per character of the longest line plus 68, held to 420–520 and
+    /// never beyond the window width less 120 (at least 360). Empty text counts as 38 characters.
+    /// </summary>
+    private double PaperWidth(string text) =>
+        Math.Min(Math.Clamp(text.Replace("\r", "").Split('\n', StringSplitOptions.None)
+            .Select(x => x.Length).DefaultIfEmpty(38).Max() * 9.65 + 68, 420, 520),
+            Math.Max(360, ActualWidth - 120));
+
+    /// <summary>
+    /// Runs work with the buttons disabled and a working status. A failure is shown in the status
+    /// with a Retry link that runs retry; completed runs only after the work succeeded. Each
+    /// button gets back the enabled state it had before.
+    /// </summary>
+    private async Task RunBusyAsync(TextBlock status, Button[] buttons, Action? retry, Func<Task>? work,
+        Func<Task>? completed)
+    {
+        var enabled = buttons.Select(button => button.IsEnabled).ToArray();
+        void restore()
+        {
+            for (var i = 0; i < buttons.Length; i++) buttons[i].IsEnabled = enabled[i];
+        }
+        foreach (var button in buttons) button.IsEnabled = false;
+        status.Inlines.Clear();
+        status.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+        status.Text = "Working…";
+        try
+        {
+            if (work is not null) await work();
+        }
+        catch (OperationCanceledException)
+        {
+            restore();
+            status.Text = "";
+            return;
+        }
+        catch (Exception error)
+        {
+            restore();
+            status.SetResourceReference(TextBlock.ForegroundProperty, "Button.red.Edge");
+            status.Text = UserFacingMessages.Text(error.Message);
+            if (retry is not null)
+            {
+                var link = new Hyperlink(new Run("Retry"));
+                link.Click += (_, _) => retry();
+                status.Inlines.Add(new Run("  "));
+                status.Inlines.Add(link);
+            }
+            return;
+        }
+        restore();
+        status.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
+        status.Text = "";
+        if (completed is not null) await completed();
     }
 }

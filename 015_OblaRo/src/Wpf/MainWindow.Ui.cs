@@ -731,7 +731,7 @@ internal sealed partial class MainWindow
         // synchronization file without starting a worker.
         if (!OblaRo.Sync.MsiExchange.TryRead(_msiPath, out _))
         {
-            _msiPath = OblaRo.App.PosBootstrap.PrimaryPath;
+            _msiPath = OriginalPosSession.DefaultMsiPath();
             _loginConnection = null;
             _entryMetadataRead = null;
             _databaseHealthy = null;
@@ -765,6 +765,77 @@ internal sealed partial class MainWindow
             if (_loginPanel is { IsVisible: true })
                 _loginPanel.SetBusy(false,
                     "Synchronization could not be started. Check MSI.DAT and try again.");
+        }
+    }
+}
+
+internal sealed partial class MainWindow
+{
+    private bool PracticeDimDialogBackground => _practiceAppearance?.DimDialogBackground ?? true;
+
+    /// <summary>
+    /// Login, payment and covered views are never recorded: a support recording still running
+    /// when the screen the caller is switching to turns out to be one of them is stopped through
+    /// the worker's input, which saves it. The check runs once the caller has made its switch.
+    /// </summary>
+    private void BlockSupportCapture()
+    {
+        if (_recorder is null || _supportStopSent || _supportLastState != "recording") return;
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, () =>
+        {
+            if (SupportCaptureExcluded()) StopSupportCapture();
+        });
+    }
+
+    private bool SupportCaptureExcluded()
+    {
+        if (_modal || _root.Visibility != Visibility.Visible) return true;
+        if (RestaurantActive && (_restaurantPayment.Parent is not null || _restaurantBorrowed.Keys.Any(page => page.Parent is not null)))
+            return true;
+        return _layers.Children.OfType<FrameworkElement>()
+            .Any(page => page.Visibility == Visibility.Visible && page != _main && page != _products);
+    }
+
+    private void StopSupportCapture()
+    {
+        if (_recorder is not { } recorder || _supportStopSent || _supportLastState != "recording") return;
+        _supportStopSent = true;
+        try { recorder.StandardInput.Close(); }
+        catch (Exception error) when (error is InvalidOperationException or IOException) { }
+        _supportText.Text = "Stopping and saving the recording…";
+        _supportAction.IsEnabled = false;
+    }
+
+    private void StartOriginalDevices(OriginalPosSession original)
+    {
+        StopOriginalDevices();
+        OriginalStationDevices? devices = null;
+        devices = new OriginalStationDevices(original,
+            code => Dispatcher.BeginInvoke(() =>
+            {
+                if (_closing || _stationDevices != devices || !ReferenceEquals(_original, original)) return;
+                Add(new PreviewProduct(0, code, 0m, "", "") { Code = code }, null, false, true);
+            }),
+            (weight, status) => Dispatcher.BeginInvoke(() =>
+            {
+                if (!_closing && _stationDevices == devices)
+                    _footerDevice.Text = string.IsNullOrWhiteSpace(weight) ? status : weight + " · " + status;
+            }));
+        _stationDevices = devices;
+        devices.Start();
+    }
+
+    private async void StopOriginalDevices()
+    {
+        var devices = _stationDevices;
+        _stationDevices = null;
+        _footerDevice.Text = "";
+        if (devices is null) return;
+        try { await devices.DisposeAsync(); }
+        catch (Exception error)
+        {
+            LocalRecoveryEvents.Record("station devices", "The station devices did not stop cleanly.",
+                _original?.Station ?? 0, null, error);
         }
     }
 }

@@ -215,7 +215,7 @@ internal sealed partial class MainWindow
     private async Task<CustomerAccount?> ChooseCustomerAccountAsync(CancellationToken cancel)
     {
         _receiptNeeded = false;
-        var customers = await Task.Run(() => new SqliteLocalStore(_registry, _station, _username).FindCustomerAccountsAsync("", 50, cancel), cancel);
+        var customers = (await _cart.FindAccountCustomersAsync("", cancel)).Take(50).ToList();
         cancel.ThrowIfCancellationRequested();
         if (customers.Count == 0) throw new InvalidOperationException("No customer account is available.");
         var answer = new TaskCompletionSource<CustomerAccount?>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -223,7 +223,7 @@ internal sealed partial class MainWindow
         foreach (var customer in customers)
         {
             var item = new ListBoxItem { Tag = customer };
-            item.Content = new StackPanel { Children = { Ui.Text(customer.CustomerNo, 19, true), Ui.Text($"{customer.Name} · {customer.Phone}", 15, false, "Muted") } };
+            item.Content = new StackPanel { Children = { Ui.Text(customer.CustomerId.ToString(CultureInfo.InvariantCulture), 19, true), Ui.Text(customer.Name, 15, false, "Muted") } };
             list.Items.Add(item);
         }
         list.SelectedIndex = 0;
@@ -241,7 +241,7 @@ internal sealed partial class MainWindow
         Action close = () => { };
         // ShowUtility is given a null close callback, so closing here always goes through
         // ChooseListed or the cancel registration, and both set closed first.
-        close = ShowUtility("Customer account required", grid, null, BillingKeyboardWidth, true, true, false);
+        close = ShowUtility("Customer account required", grid, null, mobile: true, keyboardOverlay: true, persistent: false);
         void UpdateChoose()
         {
             search.IsEnabled = list.IsEnabled = query.IsEnabled = !busy && !closed;
@@ -257,7 +257,7 @@ internal sealed partial class MainWindow
             try
             {
                 var text = query.Text.Trim();
-                var found = await Task.Run(() => new SqliteLocalStore(_registry, _station, _username).FindCustomerAccountsAsync(text, 50, cancel), cancel);
+                var found = (await _cart.FindAccountCustomersAsync(text, cancel)).Take(50).ToList();
                 cancel.ThrowIfCancellationRequested();
                 // The dialog can be closed while the search runs; the list is left alone once that
                 // has happened.
@@ -266,7 +266,7 @@ internal sealed partial class MainWindow
                 foreach (var customer in found)
                 {
                     var item = new ListBoxItem { Tag = customer };
-                    item.Content = new StackPanel { Children = { Ui.Text(customer.CustomerNo, 19, true), Ui.Text($"{customer.Name} · {customer.Phone}", 15, false, "Muted") } };
+                    item.Content = new StackPanel { Children = { Ui.Text(customer.CustomerId.ToString(CultureInfo.InvariantCulture), 19, true), Ui.Text(customer.Name, 15, false, "Muted") } };
                     list.Items.Add(item);
                 }
                 if (list.Items.Count > 0) list.SelectedIndex = 0;
@@ -302,6 +302,49 @@ internal sealed partial class MainWindow
         ActivateBillingKeyboard(grid, query);
         list.Focus();
         return await answer.Task;
+    }
+
+    /// <summary>
+    /// Adds an on-screen keyboard as a new last row of the host grid; its keys type into the input
+    /// (Clear empties it, Delete removes the character before the caret).
+    /// </summary>
+    private static void ActivateBillingKeyboard(Grid host, TextBox input)
+    {
+        const string keys = "1234567890QWERTYUIOPASDFGHJKL-ZXCVBNM,. ";
+        var keyboard = Ui.Grid("42,42,42,42,42", "*,*,*,*,*,*,*,*,*,*", 4, 4);
+        void Type(string text)
+        {
+            var start = input.SelectionStart;
+            input.Text = input.Text.Remove(start, input.SelectionLength).Insert(start, text);
+            input.Focus();
+            input.Select(start + text.Length, 0);
+        }
+        for (var index = 0; index < keys.Length; index++)
+        {
+            var key = keys[index].ToString();
+            Ui.Put(keyboard, Ui.Button(key == " " ? "␣" : key, () => Type(key), "slate", null, 16), index / 10, index % 10, 1, 1);
+        }
+        Ui.Put(keyboard, Ui.Button("Clear", () => { input.Clear(); input.Focus(); }, "red", null, 14), 4, 0, 1, 3);
+        Ui.Put(keyboard, Ui.Button("Space", () => Type(" "), "slate", null, 14), 4, 3, 1, 4);
+        Ui.Put(keyboard, Ui.Button("Delete", () =>
+        {
+            var start = input.SelectionStart;
+            if (input.SelectionLength > 0) Type("");
+            else if (start > 0) { input.Text = input.Text.Remove(start - 1, 1); input.Focus(); input.Select(start - 1, 0); }
+        }, "purple", null, 14), 4, 7, 1, 3);
+        if (host is PosGrid spaced) host.RowDefinitions.Add(new RowDefinition { Height = new GridLength(spaced.DesignRowGap) });
+        host.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Grid.SetRow(keyboard, host.RowDefinitions.Count - 1);
+        host.Children.Add(keyboard);
+    }
+
+    /// <summary>Names of the button icons (Assets/Icons/pos_*.svg) used by the history navigation.</summary>
+    private static class ActionIcons
+    {
+        internal const string List = "list";
+        internal const string ChevronLeft = "chevron_left";
+        internal const string ChevronRight = "chevron_right";
+        internal const string Last = "last";
     }
 
     /// <summary>

@@ -16,6 +16,191 @@ namespace OblaRo.Wpf;
 
 internal sealed partial class MainWindow : Window
 {
+    internal MainWindow()
+    {
+        Title = "OblaRo";
+        MinWidth = 1024;
+        MinHeight = 700;
+        WindowState = WindowState.Maximized;
+        SetResourceReference(BackgroundProperty, "Background");
+        _msiPath = OriginalPosSession.DefaultMsiPath();
+
+        // Header: the company name, station and cashier, and the header actions over the sale
+        // area (the sale tools, or the way back from the product list).
+        _headerGrid = Ui.Grid("Auto", "268,*,Auto", 15);
+        _companyText.FontSize = 20;
+        _companyText.FontWeight = FontWeights.Bold;
+        _companyText.VerticalAlignment = VerticalAlignment.Center;
+        _companyText.TextTrimming = TextTrimming.CharacterEllipsis;
+        Ui.Put(_headerGrid, _companyText, 0, 0);
+        var info = Ui.Grid("Auto", ".55*,1.4*", 15);
+        foreach (var (caption, value, size, column) in new[] { ("Station", _stationText, 25d, 0), ("Cashier", _cashierText, 19d, 1) })
+        {
+            var field = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            field.Children.Add(Ui.Text(caption, 12, false, "Muted"));
+            value.FontSize = size;
+            value.FontWeight = FontWeights.Bold;
+            value.TextTrimming = TextTrimming.CharacterEllipsis;
+            field.Children.Add(value);
+            Ui.Put(info, field, 0, column);
+        }
+        Ui.Put(_headerGrid, info, 0, 1);
+        _normalHeader = Ui.Grid("Auto", "*,*,*,*,*,*", 7);
+        var tools = new (string Caption, string Tone, string Icon, Action Action)[]
+        {
+            ("Options", "slate", "tool", ShowOptions), ("Register Report", "red", "receipt", ShowPracticeRegisterReport),
+            ("Open Drawer", "gold", "drawer", OpenOriginalDrawer), ("Ticket", "purple", "receipt", ShowPracticeTickets),
+            ("Scan Price", "red", "barcode", CheckPrice), ("Log Off", "gold", "power", TryLogOff)
+        };
+        for (var index = 0; index < tools.Length; index++)
+            Ui.Put(_normalHeader, Ui.Button(tools[index].Caption, tools[index].Action, tools[index].Tone, tools[index].Icon, 11), 0, index);
+        _productHeader = Ui.Grid("Auto", "*,Auto", 7);
+        _productHeader.Visibility = Visibility.Hidden;
+        var back = Ui.Button("Main", ReturnFromProducts, "blue", "home", 13);
+        Ui.HorizontalButton(back);
+        Ui.Put(_productHeader, back, 0, 0);
+        _keyboardToggle = Ui.Button("Show Keyboard", ToggleProductKeyboard, "slate", "keyboard", 13);
+        Ui.HorizontalButton(_keyboardToggle);
+        Ui.Put(_productHeader, _keyboardToggle, 0, 1);
+        var actions = new Grid { HorizontalAlignment = HorizontalAlignment.Right };
+        actions.Children.Add(_normalHeader);
+        actions.Children.Add(_productHeader);
+        _headerActions = actions;
+        Ui.Put(_headerGrid, _headerActions, 0, 2);
+        _headerChrome = Ui.Card(_headerGrid, 18);
+        _headerChrome.SetResourceReference(Border.BackgroundProperty, "Chrome");
+
+        // The cart column: the shortcut rail beside the cart, the totals under it.
+        _cartGrid = new DataGrid
+        {
+            AutoGenerateColumns = false,
+            IsReadOnly = true,
+            HeadersVisibility = DataGridHeadersVisibility.Column,
+            SelectionMode = DataGridSelectionMode.Single,
+            SelectionUnit = DataGridSelectionUnit.FullRow,
+            Background = System.Windows.Media.Brushes.Transparent,
+            RowBackground = System.Windows.Media.Brushes.Transparent
+        };
+        _cartGrid.SetResourceReference(ForegroundProperty, "Ink");
+        _cartGrid.ItemsSource = _cart.Lines;
+        BuildCartColumns();
+        var cart = new Grid();
+        cart.Children.Add(_cartGrid);
+        _empty.Text = "No items in the sale";
+        _empty.HorizontalAlignment = HorizontalAlignment.Center;
+        _empty.VerticalAlignment = VerticalAlignment.Center;
+        _empty.IsHitTestVisible = false;
+        _empty.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+        cart.Children.Add(_empty);
+        var cartColumn = Ui.Grid("*,Auto", "*", 0, 10);
+        Ui.Put(cartColumn, Ui.Card(BuildCartInteractionHost(cart), 10), 0, 0);
+        Ui.Put(cartColumn, _totalsHost, 1, 0);
+        _rail = Ui.Grid("*,*,*,*,*,*,*", "*", 0, 6);
+        _repeatButton = Ui.Button("Repeat Items", () =>
+        {
+            if (_original?.Installation.CustomerButton == true) ShowCustomerSelection(); else RepeatItem();
+        }, "green", "refresh", 12);
+        var rail = new[]
+        {
+            Ui.Button("Void", () => Execute(CancelMarkedLines()), "slate", "void", 12),
+            Ui.Button("Search", OpenItemSearch, "blue", "search", 12),
+            Ui.Button("Qty", QuantityKey, "purple", "edit", 12),
+            Ui.Button("Refund Cash", ToggleRefund, "green", "money", 12),
+            _repeatButton,
+            Ui.Button("▲", () => MoveCartSelection(-1), "gold", null, 22),
+            Ui.Button("▼", () => MoveCartSelection(1), "gold", null, 22)
+        };
+        for (var row = 0; row < rail.Length; row++) Ui.Put(_rail, rail[row], row, 0);
+        _left = Ui.Grid("*", "Auto,*", 12);
+        Ui.Put(_left, _rail, 0, 0);
+        Ui.Put(_left, cartColumn, 0, 1);
+
+        // The sale area: menus and keypad, tenders, the paid-sale screen and the payment panels,
+        // one shown at a time by Present.
+        _main = Ui.Grid("325*,Auto,385*", "*", 0, 10);
+        _controls = Ui.Grid("*", "42*,58*", 10);
+        BuildMain();
+        BuildComplete();
+        _layers.Children.Add(_main);
+        foreach (var panel in new FrameworkElement[] { _cash, _credit, _debit, _check, _ebtFood, _ebtCash, _account, _custom, _complete, _customerCheckout, _ewic })
+        {
+            panel.Visibility = Visibility.Hidden;
+            _layers.Children.Add(panel);
+        }
+        _body = Ui.Grid("*", "*,*", 12);
+        Ui.Put(_body, _left, 0, 0);
+        Ui.Put(_body, _layers, 0, 1);
+
+        // The product list, framed over the sale area by the product viewport.
+        _products = Ui.Grid("Auto,54,*,48,Auto", "*", 0, 8);
+        _productViewChrome = Ui.Grid("Auto,Auto", "*", 0, 0);
+        _productAlaCarteHeading = Ui.Grid("Auto", "*,Auto", 10);
+        _productArea = Ui.Grid("*", "25*,75*", 7);
+        _keyboard = new StackPanel();
+        _keyboard.Visibility = Visibility.Collapsed;
+        BuildProducts();
+        _productViewport = new ProductViewport(_products, _layers, _headerActions);
+
+        _footerGrid = Ui.Grid("Auto", "*,2*,155,*", 12);
+        BuildFooter();
+        BuildDetail();
+        _detail.Visibility = Visibility.Hidden;
+
+        _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto, MinHeight = 70 });
+        _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        _body.Margin = new Thickness(0, 10, 0, 10);
+        Ui.Put(_root, _headerChrome, 0, 0);
+        Ui.Put(_root, _body, 1, 0);
+        Ui.Put(_root, _footerChrome, 2, 0);
+        Grid.SetRowSpan(_productViewport, 3);
+        _root.Children.Add(_productViewport);
+        Grid.SetRowSpan(_detail, 3);
+        Panel.SetZIndex(_detail, 10000);
+        _root.Children.Add(_detail);
+
+        _restaurantFloor = new RestaurantFloorPanel();
+        _restaurantChecks = new RestaurantChecksPanel();
+        _restaurantPayment = new RestaurantPaymentPanel();
+        _restaurantSetup = new RestaurantSetupPanel();
+        _restaurantCatalog = new RestaurantCatalogPanel();
+        _restaurantSplit = new RestaurantSplitPanel();
+        _restaurantDrag = new RestaurantDragCoordinator();
+
+        _cart.RequestAuthorizationAsync = RequestAuthorization;
+        _cart.OperatorNotice += message => Dispatch(() => Notice(message));
+        BindScanKeys();
+        _search.TextChanged += (_, _) => SearchChanged();
+        SizeChanged += (_, _) => QueueSourceLayout();
+        Loaded += (_, _) => QueueSourceLayout();
+        Closing += (_, e) =>
+        {
+            // An exit check or sign-in still running keeps the window open; it closes the window
+            // itself once it is done.
+            if (_signingIn || _working) { e.Cancel = true; return; }
+            _closing = true;
+            _lifetime.Cancel();
+        };
+        Closed += (_, _) => StopOriginalDevices();
+        _root.Visibility = Visibility.Collapsed;
+        Content = _root;
+        MountEntryScreens();
+    }
+
+    /// <summary>The height of a full-height dialog body, kept inside the window.</summary>
+    private double DialogBodyHeight() =>
+        Math.Max(320, Math.Min(900, (ActualHeight <= 0 ? Height : ActualHeight) - 100));
+
+    /// <summary>Moves the cart selection one line up or down (the rail's ▲ and ▼).</summary>
+    private void MoveCartSelection(int step)
+    {
+        if (_modal || _working || _cartGrid.Items.Count == 0) return;
+        var index = Math.Clamp(_cartGrid.SelectedIndex < 0 ? (step > 0 ? -1 : _cartGrid.Items.Count) + step
+            : _cartGrid.SelectedIndex + step, 0, _cartGrid.Items.Count - 1);
+        _cartGrid.SelectedIndex = index;
+        _cartGrid.ScrollIntoView(_cartGrid.SelectedItem);
+    }
+
     private Task<IReadOnlyList<CashCount>?> OpenCashTally(IReadOnlyList<CashCount>? previous = null)
     {
         // Continuations run asynchronously so code awaiting the tally does not run inline inside
@@ -465,7 +650,7 @@ internal sealed partial class MainWindow : Window
     {
         if (_working || _modal || !_cart.Ready)
             return;
-        if (!await RunSaleCommand(_cart.AuthorizeCatalogMaintenanceAsync, suspendCatalog: true))
+        if (!await RunSaleCommand(_cart.AuthorizeCatalogMaintenanceAsync))
             return;
         ShowCatalogBrowser();
     }

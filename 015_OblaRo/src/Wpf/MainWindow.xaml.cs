@@ -721,13 +721,9 @@ internal sealed partial class MainWindow : Window
             try
             {
                 PaidOutParty[] parties =
-                    vendor
-                    ? await _cart
-                        .ReadPaidOutVendorsAsync(
-                            filter)
-                    : await _cart
-                        .ReadPaidOutDepartmentsAsync(
-                            filter);
+                    (await _cart
+                        .FindPaidOutPartiesAsync(
+                            vendor, filter, _lifetime.Token)).ToArray();
                 if (closed ||
                     value !=
                     _paidOutPartyRequest ||

@@ -140,7 +140,10 @@ internal sealed class ModifierPanel : UserControl, IDisposable
         IReadOnlyDictionary<string, decimal>? extraUnitPrices = null, bool compactRestaurant = false,
         Func<int?, Task>? manageCatalog = null)
     {
-        _navigation = new CashierModifierNavigation(catalog, quantity, existingKeys);
+        // Saved keys mean every group was answered before, so its steps start as completed.
+        var selection = new PosModifierSelection(catalog, existingKeys);
+        _navigation = new CashierModifierNavigation(selection,
+            existingKeys is null ? Array.Empty<PosModifierStep>() : selection.Steps, quantity);
         // The caller's price map is copied with ordinal keys, so later changes to the caller's
         // dictionary do not affect this panel.
         _extraPrices = new ReadOnlyDictionary<string, decimal>((extraUnitPrices is null
@@ -364,6 +367,9 @@ internal sealed class ModifierPanel : UserControl, IDisposable
         if (HeroEnabled) LoadHero(productPhoto);
     }
     public Task<ModifierChoice?> Answer => _answer.Task;
+
+    /// <summary>The catalog the panel chooses from, normalized by its selection.</summary>
+    internal PosModifierCatalog Catalog => _navigation.Selection.Catalog;
     /// <summary>
     /// SuperLite appearance forces photos off no matter what the user picked. HeroEnabled ignores
     /// only the user's Photos/Text choice.

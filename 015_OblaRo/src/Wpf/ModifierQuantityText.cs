@@ -42,7 +42,7 @@ internal static class ModifierQuantityText
             // A root counts only when the chain is consistent: the extra hangs off its base line,
             // the base is itself a modifier under the same root, and the root is a top-level line
             // whose root id is its own id.
-            if (!KioskModifierExtras.TryGetExtraBaseLineId(row, ref baseId)
+            if (!KioskModifierExtras.TryGetExtraBaseLineId(row, out baseId)
                 || row.ModifierParentId != baseId || row.ModifierRootId == Guid.Empty
                 || !rows.TryGetValue(baseId, out var parent)
                 || parent.ModifierParentId == Guid.Empty

@@ -32,12 +32,12 @@ internal sealed partial class PracticeSaleWorkspace
                 candidate => candidate.OperationId == selected.OperationId)
                 ?? throw new SaleConflictException(
                     "The selected payment changed. Select its saved entry again.");
-            // Change returned on an unvoided card payment cannot be cancelled locally, so the card
-            // payment itself is voided instead.
+            // An entry of an applied, unvoided card payment cannot be cancelled locally, so the
+            // card payment itself is voided instead.
             if (Current.Header.JalreraPayments?.Any(operation =>
-                    operation.ReturnedChangeAmount is { } returned
-                    && returned.LineId == current.OperationId
-                    && !operation.VoidedAt.HasValue) == true)
+                    operation.Id == current.OperationId
+                    && operation.State == JalreraPaymentState.Applied
+                    && !JalreraPaymentVoids.IsVoided(Current, operation.Id)) == true)
             {
                 return await ProcessJalreraVoidAsync(current.OperationId, null,
                     progress, cancellation);
@@ -56,9 +56,23 @@ internal sealed partial class PracticeSaleWorkspace
         var operation = Guid.NewGuid();
         try
         {
-            await Execute(session => cash
-                ? session.PayWithCashAsync(saleId, revision, operation)
-                : session.PayWithJalreraAsync(saleId, revision, operation));
+            await Execute(async session =>
+            {
+                RequireUnchangedSale(saleId, revision);
+                if (cash)
+                {
+                    await session.AcceptTenderAsync(operation, TenderKind.Cash,
+                        DualPricing.Due(session.Current, TenderKind.Cash));
+                    return;
+                }
+                // The approved PINPAD payment is applied under its own operation id, which
+                // becomes the id of its tender entry.
+                var approved = session.Current.Header.JalreraPayments?.SingleOrDefault(
+                    candidate => candidate.State == JalreraPaymentState.Approved)
+                    ?? throw new InvalidOperationException("No approved PINPAD payment is waiting.");
+                operation = approved.Id;
+                await session.ApplyJalreraAsync(approved.Id);
+            });
         }
         catch when (Ready && Current.Header.SaleId == saleId && Settled
             && Current.Header.Tenders?.Active.Any(
@@ -81,20 +95,18 @@ internal sealed partial class PracticeSaleWorkspace
         // sale gate, so a slow/empty search cannot freeze the visible sale;
         // Execute/CompleteSale will queue and publish their own fresh choices.
         if (_store is null) throw new InvalidOperationException("Open the account workspace first.");
-        // Settles the payment journal off the UI thread before searching.
-        await Task.Run(() => { if (_cloud) _jalrera.Journal.CompleteFinished(); else _jalrera.Journal.ReconcilePending(); }, cancellation);
         // At most 12 retries 400 ms apart, roughly 4.8 s, then one final search whose result is
         // returned even if empty.
         for (var attempt = 0; attempt < 12; attempt++)
         {
             var hits = await Task.Run(()
-                => (_cloud ? _customers : _store).FindAccounts(query), cancellation);
+                => _store.FindCachedAccounts(query ?? string.Empty), cancellation);
             // An empty result only triggers a retry while a lookup is still pending; with no
             // pending lookup, the empty list is the answer.
             if (hits.Count > 0 ||
                 await Task.Run(_store.ReadAccountLookup, cancellation) is null) return hits;
             await Task.Delay(400, cancellation);
         }
-        return await Task.Run(() => (_cloud ? _customers : _store).FindAccounts(query), cancellation);
+        return await Task.Run(() => _store.FindCachedAccounts(query ?? string.Empty), cancellation);
     }
 }

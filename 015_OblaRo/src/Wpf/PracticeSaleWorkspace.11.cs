@@ -149,7 +149,7 @@ internal sealed partial class PracticeSaleWorkspace
                 {
                     // The save may have committed before the response was
                     // lost; reconcile before anything else is attempted.
-                    SaleSnapshot? active = await Task.Run(() => _session.ResumeActiveSale());
+                    SaleSnapshot? active = await Task.Run(() => _store!.ReadSavedActiveSale(before.Header.SaleId));
                     if (active is null)
                     {
                         throw new SaleConflictException(

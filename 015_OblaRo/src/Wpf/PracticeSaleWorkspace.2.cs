@@ -292,56 +292,11 @@ sealed partial class PracticeSaleWorkspace
             // authorization prompt.
             if (quantity < 0.01m || quantity > 99_999.99m)
                 throw new InvalidOperationException("Product quantity must be between 0.01 and 99999.99.");
-            var selection = extraCounts == null
-                ? AcceptedModifierSelection.Exact(choices)
-                : new AcceptedModifierSelection(choices, extraCounts);
             // Authorization comes after the quantity check but before any change, so a refused
             // code leaves the sale untouched.
-            await Authorize(DepartmentRules.PriceModifierOperation);
-            if (extraCounts == null)
-                await session.ChangeModifierSelectionAsync(rootId, catalog, choices, revision);
-            else
-            {
-                var extraPrices = extraCounts.Any(item => item.Value > 1)
-                    ? await Task.Run(() => _original!.Catalog.LoadModifierExtraUnitPricesAsync(
-                        catalog, CancellationToken.None))
-                    : quotedPrices ?? new Dictionary<string, decimal>();
-                ModifierExtraRequests.RequireQuotedPrices(extraCounts, quotedPrices, extraPrices);
-                await session.ChangeModifierSelectionAsync(rootId, catalog, choices, extraCounts,
-                    extraPrices, revision);
-            }
-            // The first unit is the one edited above; the remaining quantity minus one is added as
-            // extra configured units.
-            if (quantity > 1m)
-            {
-                var context = _original!;
-                var selected = context.Installation.RestaurantMode
-                    ? await Task.Run(() => context.Catalog.RestaurantProductAsync(
-                        catalog.ProductId, CancellationToken.None))
-                    : null;
-                // Outside restaurant mode the product is looked up by its id as a seven-digit
-                // code, e.g. 42 becomes "0000042".
-                var product = selected ?? await Task.Run(() => context.Catalog.FindAsync(
-                    catalog.ProductId.ToString("0000000", System.Globalization.CultureInfo.InvariantCulture),
-                    context.Installation, CancellationToken.None))
-                    ?? throw new InvalidOperationException("The selected product is no longer available.");
-                DetailLine template = new(product, quantity,
-                    session.Current.Header.Date, session.Current.Header.Time,
-                    context.Installation.CompanyState, session.Current.Header, copyCant: true);
-                // With extras, the exact modifier catalog is reloaded for the added units instead
-                // of reusing the edited one.
-                PosModifierCatalog? quantityCatalog = extraCounts == null
-                    ? catalog
-                    : await Task.Run(() => context.Catalog.LoadExactModifiersAsync(
-                        catalog.ProductId, CancellationToken.None));
-                await session.AddConfiguredProductQuantityUnitsAsync(
-                    template, quantityCatalog, selection.BaseChoices,
-                    selection.ExtraCounts ?? new Dictionary<string, int>(),
-                    quantity - 1m, revision + (extraCounts == null ? 1 : 2));
-            }
-            else if (selection.HasExtras)
-                await session.AddConfiguredProductUnitAsync(Guid.Empty, catalog, selection.BaseChoices,
-                    selection.ExtraCounts!, quotedPrices ?? new Dictionary<string, decimal>());
+            await Authorize(PosOperation.Modify);
+            await UpdateConfiguredProductAsync(session, rootId, catalog, choices, extraCounts, quotedPrices,
+                quantity, revision);
         });
     public void RequireLineEdit(PreviewLine selected, bool price)
     {
@@ -369,13 +324,9 @@ sealed partial class PracticeSaleWorkspace
         const PosOperation voidLine = PosOperation.Void;
         // The kitchen check runs before and after authorization because an order can be sent while
         // the manager code is being entered.
-        if (await RestaurantLineSentToKitchenAsync(session.Current, selected.Calculated.LineId))
-            throw new RestaurantSentOrderException(
-                "This restaurant item was already transmitted. Create a void order so the kitchen gets the reason.");
+        await RequireRestaurantVoidNotSentAsync(session.Current, selected.Calculated.LineId);
         await Authorize(voidLine);
-        if (await RestaurantLineSentToKitchenAsync(session.Current, selected.Calculated.LineId))
-            throw new RestaurantSentOrderException(
-                "The kitchen has already received this item. Create a void order for the kitchen.");
+        await RequireRestaurantVoidNotSentAsync(session.Current, selected.Calculated.LineId);
         // Single confirms the selected line still exists in the current sale before voiding it.
         await session.VoidAsync(session.Current.Lines.Single(x =>
             x.LineId == selected.Calculated.LineId).LineId);
@@ -403,7 +354,8 @@ sealed partial class PracticeSaleWorkspace
     public Task SuspendAsync() => Execute(async session =>
     {
         await Authorize(PosOperation.SuspendRecall);
-        await session.SuspendAsync();
+        // Without a name the hold is saved under its reference.
+        await session.SuspendAsync(null);
     });
 
     public Task RecallAsync(Guid id) => Execute(async session =>

@@ -123,7 +123,7 @@ internal sealed partial class PracticeSaleWorkspace
     public async Task<IReadOnlyList<CustomerAccount>> FindAccountCustomersAsync(string query, CancellationToken cancellation)
     {
         if (_store is null) throw new InvalidOperationException("Connect the station first.");
-        var result = await Task.Run(() => _store.FindAccountCustomers(query), cancellation);
+        var result = await Task.Run(() => _store.FindCachedAccounts(query), cancellation);
         await Task.Run(() => _store.RequestAccountLookup(query), cancellation);
         return result;
     }
@@ -159,7 +159,7 @@ internal sealed partial class PracticeSaleWorkspace
         // Amount still owed on the allocations, rounded to cents with midpoints away from zero and
         // floored at zero, so an overpaid draft reports 0 rather than a negative due. Example:
         // allocations 100.00, tenders 60.004 gives 39.996, which rounds to 40.00.
-        decimal due = Math.Max(0m, Math.Round(allocationsTotal(request) - draft.Tenders.Sum(x => x.Amount), 2, MidpointRounding.AwayFromZero));
+        decimal due = Math.Max(0m, Math.Round(allocationsTotal(request) - AccountReceived(draft.Request), 2, MidpointRounding.AwayFromZero));
         // Only cash and personal check honour the entered amount; every other accepted kind is
         // applied for the whole remaining due. Cash may exceed due by up to half a cent and is
         // then capped at due; a check must be positive and no more than due.
@@ -167,18 +167,26 @@ internal sealed partial class PracticeSaleWorkspace
             ? amount <= 0 || amount > due + (kind == TenderKind.Cash ? .005m : 0)
                 ? throw new ArgumentOutOfRangeException(nameof(amount))
                 : kind == TenderKind.Cash && amount > due ? due : Math.Round(amount, 2) : due;
-        // The first argument is the running total of earlier tenders, which this tender's position
-        // follows.
-        var appliedTender = new Tender(draft.Tenders.Sum(x => x.Amount), kind, applied);
-        // A non-separate tender kind may appear only once in a draft, so a second cash or check
-        // entry is refused instead of being summed in.
-        if (draft.Tenders.Any(x => !x.CountsSeparately && x.Kind == kind)) throw new SaleConflictException("Review the existing account tender.");
-        var tenders = draft.Tenders.Append(appliedTender).ToArray();
-        return new(draft.Request with { Tenders = tenders });
+        // Cash and check each have one field on the request, so a second cash or check entry is
+        // refused instead of being summed in; every other kind is a card line of its own.
+        if (kind == TenderKind.Cash && draft.Request.CashReceived != 0 || kind == TenderKind.Check && draft.Request.CheckReceived != 0)
+            throw new SaleConflictException("Review the existing account tender.");
+        var settings = await Task.Run(() => _store!.ReadAccountSettings());
+        return draft with
+        {
+            Request = kind switch
+            {
+                TenderKind.Cash => draft.Request with { CashReceived = applied },
+                TenderKind.Check => draft.Request with { CheckReceived = applied },
+                _ => draft.Request with { Cards = [.. draft.Request.Cards ?? [], new AccountCardPayment(Guid.NewGuid(), kind, applied, settings?.Interface ?? 0)] }
+            }
+        };
         // Local helper; the due calculation above depends on this being the plain sum of
         // allocation amounts.
-        decimal allocationsTotal(AccountPaymentRequest value) => value.Allocations.Sum(x => x.Amount);
+        decimal allocationsTotal(AccountPaymentRequest value) => value.Allocations.Sum(x => x.Payment);
     }
+
+    private static decimal AccountReceived(AccountPaymentRequest request) => request.CashReceived + request.CheckReceived + request.Electronic;
 
     public async Task<AccountPaymentRecord> CompleteAccountPaymentAsync(AccountPaymentDraft draft, string clientId)
     {
@@ -198,124 +206,54 @@ internal sealed partial class PracticeSaleWorkspace
         AccountPaymentRequest request, TenderKind kind, decimal amount, bool externalConfirmed,
         Action<string> progress, Action<Func<bool>> setCancel, CancellationToken cancellation)
     {
-        decimal due = Math.Max(0m, Math.Round(request.Allocations.Sum(x => x.Amount) - draft.Tenders.Sum(x => x.Amount), 2, MidpointRounding.AwayFromZero));
+        decimal due = Math.Max(0m, Math.Round(request.Allocations.Sum(x => x.Payment) - AccountReceived(draft.Request), 2, MidpointRounding.AwayFromZero));
         // When nothing is left to pay on a draft that already has tenders, this adds a zero cash
         // tender through the ordinary path rather than opening a terminal charge.
-        if (due <= 0m && draft.Tenders.Count > 0) return (await AddAccountTenderAsync(draft, request, TenderKind.Cash, 0m), false);
+        if (due <= 0m && AccountReceived(draft.Request) > 0) return (await AddAccountTenderAsync(draft, request, TenderKind.Cash, 0m), false);
         // Card amounts are never capped like cash: a value above the remaining due is rejected
         // outright.
         if (amount <= 0 || amount > due)
             throw new ArgumentOutOfRangeException(nameof(amount));
-        PosTender tender;
-        bool external;
+        var settings = await Task.Run(() => _store!.ReadAccountSettings(), cancellation)
+            ?? throw new InvalidOperationException("SClient has not cached the station payment settings yet. Search the customer again.");
         if (kind == TenderKind.Debit)
         {
-            // The five-minute limit only bounds cancellation before send and the settlement read;
-            // the listen in the review still follows the caller's token.
+            // The five-minute limit bounds locating the terminal and cancellation before send.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
             timeout.CancelAfter(TimeSpan.FromMinutes(5));
-            async Task<TerminalPaymentReview> reviewAsync(JalreraHistoryApproval approval)
+            var resolved = await ResolveJalreraAsync(settings.Terminal, new Progress<string>(progress), timeout.Token);
+            var paymentId = Guid.NewGuid();
+            var operation = new JalreraPaymentOperation(paymentId, "A" + TerminalEcrReference.Jalrera(paymentId, 1), kind, amount,
+                false, draft.Request.LocalReceipt ?? "", Cashier, resolved, DateTimeOffset.UtcNow, JalreraPaymentState.Pending);
+            JalreraPaymentResponse response;
+            using (var terminal = await Task.Run(() => new StationPaymentTerminal(resolved), CancellationToken.None))
             {
-                using var history = new JalreraTerminalClient(_commercial!.QueueClient!.Jalrera!, null);
-                var outcome = await history.ListenAsync(cancellation);
-                var entries = (await Task.Run(() => history.ReadSettlement(outcome.Identity, default, timeout.Token),
-                        CancellationToken.None))
-                    .Select(x => x.MaterialCopy())
-                    .ToArray();
-                return TerminalPaymentReview.Create(approval, outcome.Identity, entries, _commercial.Register!.Number, SystemClock.Instance);
-            }
-            var jalrera = new JalreraTerminalClient(_commercial!.QueueClient.Jalrera!, progress,
-                abortAfterTotalSent: true, cancelBeforeSend: timeout.Token,
-                paymentReviewAsync: reviewAsync,
-                certifiedReversalTransaction: Current.Header.JalreraPayments?.Select(OblaRo.Core.JalreraPayments.ProcessorKey)
-                    .LastOrDefault(id => !string.IsNullOrWhiteSpace(id)) ?? request.OperationId.ToString());
-            var plan = jalrera.PrepareCharge(request.OperationId, amount);
-            setCancel(JalreraCancel(jalrera, timeout));
-            try
-            {
-                var approved = await jalrera.ChargeAsync(plan, async operation =>
+                setCancel(JalreraCancel(terminal, timeout));
+                try { response = await terminal.PayAsync(operation, timeout.Token); }
+                catch (Exception ex) when (ex is not OperationCanceledException && ex is not ArgumentOutOfRangeException)
                 {
-                    // A partial approval lowers the amount recorded in the tender to what the
-                    // terminal actually approved.
-                    amount = operation.Amount < amount ? operation.Amount : amount;
-                    // The approval callback runs while the charge is in flight, so it takes the
-                    // shared lock itself; the outer method does not hold it.
-                    await _gate.WaitAsync(cancellation);
-                    try
-                    {
-                        await RequireRegister();
-                        if (_commercial is null || _commercial.QueueClient is null)
-                            throw new InvalidOperationException("Open a configured station before accepting an external account payment.");
-                        // A completed account payment on this station with the same kind, an
-                        // amount within half a cent and the same reference (case-insensitive)
-                        // counts as the same money. It is attached to this operation instead of
-                        // being recorded a second time.
-                        var recovered = _store!.ReadAccountPayments(null, true)
-                            .FirstOrDefault(x => x.Completed && x.Request.Station == Station && x.Tenders.Any(t =>
-                                t.Kind == operation.Tender.Kind && Math.Abs(t.Amount - operation.Tender.Amount) <= .005m
-                                && string.Equals(t.Reference, operation.Tender.Reference, StringComparison.OrdinalIgnoreCase)));
-                        if (recovered is not null)
-                        {
-                            // Queue the recovered payment first if it was never queued, so
-                            // completing it below does not leave it unsent.
-                            if (!_store.IsAccountQueued(recovered.Request.OperationId))
-                                _store.QueueExistingAccountPayment(recovered.Request.OperationId, _commercial.QueueClient.Peer.ClientId);
-                            _store.CompleteUnconfirmedAccountCardPayment(request.OperationId, recovered, _commercial.QueueClient.Peer.ClientId);
-                        }
-                        else
-                        {
-                            var reference = operation.Tender.Reference;
-                            // The processor reference must be reserved before the attempt is
-                            // stored. The call may rewrite the reference, and the rewritten value
-                            // is what gets saved on the tender.
-                            if (!_store.TryReserveAccountCardProcessor(operation.Id, operation.Tender.Kind, ref reference))
-                                throw new SaleConflictException("CodePay returned a processor reference already used by another payment.");
-                            operation.Tender = operation.Tender with { Reference = reference };
-                            _store.RecordAccountPaymentAttempt(request.OperationId, operation);
-                        }
-                    }
-                    finally { _gate.Release(); }
-                }, async (operation, reversal) =>
-                {
-                    await _gate.WaitAsync(cancellation);
-                    try
-                    {
-                        await RequireRegister();
-                        if (_commercial is null || _commercial.QueueClient is null)
-                            throw new InvalidOperationException("Open a configured station before recording an external account reversal.");
-                        // Any reversal not explicitly Reversed is saved as Pending, so an unclear
-                        // outcome is never recorded as a finished reversal.
-                        _store!.CompleteUnconfirmedAccountCardPayment(request.OperationId, _store.RecordAccountPayment(
-                            reversal.State == JalreraPaymentState.Voided ? reversal : reversal with { State = JalreraPaymentState.Pending },
-                            _commercial.QueueClient.Peer.ClientId), _commercial.QueueClient.Peer.ClientId);
-                    }
-                    finally { _gate.Release(); }
-                }, cancellation);
-                cancellation.ThrowIfCancellationRequested();
-                // The payment counts as external when the terminal identity is known, or when
-                // history confirmed a completed payment with exactly this message text.
-                external = approved.Identity != TerminalIdentity.Unknown || string.Equals(approved.Message,
-                    "History confirmed completed PINPAD payment.", StringComparison.Ordinal);
-                tender = new(draft.Tenders.Sum(x => x.Amount), kind, amount) { Reference = approved.Tender.Reference,
-                    AuthorizationNo = approved.Tender.AuthorizationNo, AccountNo = approved.Tender.AccountNo,
-                    TerminalIdentity = approved.Tender.TerminalIdentity, ProcessorNo = approved.Tender.ProcessorNo,
-                    PrimaryHost = approved.Tender.PrimaryHost, SecondaryHost = approved.Tender.SecondaryHost,
-                    ApprovalExtended = approved.Tender.ApprovalExtended, TerminalToken = approved.Tender.TerminalToken,
-                    CountsSeparately = true };
+                    // Any failure after sending is kept as unconfirmed rather than charged again.
+                    response = new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "",
+                        "The payment was not confirmed. Use Check payment before trying again.");
+                }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException && ex is not ArgumentOutOfRangeException)
+            cancellation.ThrowIfCancellationRequested();
+            progress(response.Message);
+            var updated = operation with { State = response.State, Response = response };
+            // Only an approved response adds a card line. A partial approval lowers the amount
+            // recorded to what the terminal actually approved.
+            if (response.State != JalreraPaymentState.Approved)
+                return (draft with { Operations = [.. draft.Operations, updated] }, false);
+            JalreraPayments.ValidateApproval(operation, response);
+            return (draft with
             {
-                if (_op == 0) throw new OblaRo.Core.JalreraUnconfirmedPaymentException(ex.Message, ex);
-                throw;
-            }
-            return (draft with { Tenders = draft.Tenders.Append(tender).ToArray() }, external);
+                Request = draft.Request with { Cards = [.. draft.Request.Cards ?? [], new AccountCardPayment(updated.Id, kind, Math.Min(amount, response.ApprovedAmount), 3, updated)] },
+                Operations = [.. draft.Operations, updated]
+            }, true);
         }
-        tender = new(draft.Tenders.Sum(x => x.Amount), kind, amount);
-        // The tender is built before this check, but a non-PINPAD kind that is not enabled never
-        // reaches the draft.
-        if (!kind.IsSupportedBySerially()) throw new NotSupportedException("This tender is not enabled.");
-        external = false;
-        return (draft with { Tenders = draft.Tenders.Append(tender).ToArray() }, external);
+        // A kind hidden in Setup is not enabled and never reaches the draft.
+        if (_original!.Installation.PaymentVisibility.Hidden(kind)) throw new NotSupportedException("This tender is not enabled.");
+        return (draft with { Request = draft.Request with { Cards = [.. draft.Request.Cards ?? [], new AccountCardPayment(Guid.NewGuid(), kind, amount, settings.Interface)] } }, false);
     }
 
     public async Task<ReceiptPackage> ReadCurrentReceiptAsync(CancellationToken cancellation = default)
@@ -382,7 +320,7 @@ internal sealed partial class PracticeSaleWorkspace
             try
             {
                 var payment = review.Require(Current);
-                if (review.Provider != ProcessorProvider.Jalrera)
+                if (review.Provider != TerminalPaymentProvider.Jalrera)
                     throw new InvalidOperationException("Use CodePay payment review to check this original payment.");
                 settings = payment.Terminal;
             }
@@ -454,26 +392,13 @@ internal sealed partial class PracticeSaleWorkspace
         var operation = Guid.NewGuid();
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         timeout.CancelAfter(TimeSpan.FromMinutes(2));
-        // An approved balance occupies the same Galaxy lane the subsequent EBT sale or refund payout must use.
-        await OpenLaneAsync(timeout.Token);
         var settings = await ReadEffectiveJalreraSettingsAsync(timeout.Token);
         if (settings.CodePay is not null)
             throw new InvalidOperationException("CodePay does not provide terminal EBT balance inquiry.");
-        settings = await ResolveJalreraAsync(settings, progress, timeout.Token);
-        TerminalLaneConnection? lane = null;
-        try
-        {
-            lane = await _commercial.Gateway.AcquireTerminalLaneAsync(settings,
-                new Progress<string>(value => progress?.Report(value)), timeout.Token);
-            var jalrera = new JalreraTerminalClient(lane.Terminal, terminalProgress, transactionOperation: operation);
-            var balance = await jalrera.CheckBalanceAsync(operation, kind, new Progress<string>(_ => { }), timeout.Token);
-            return balance;
-        }
-        finally
-        {
-            if (lane is not null)
-                await lane.DisposeAsync();
-        }
+        settings = await ResolveJalreraAsync(settings, new Progress<string>(value => progress?.Report(value)), timeout.Token);
+        using var jalrera = new JalreraTerminalClient(settings, terminalProgress, transactionOperation: operation);
+        var balance = await jalrera.ReadEbtBalanceAsync(kind, timeout.Token);
+        return balance;
     }
 
     public async Task<int> ReadWicPaymentInterfaceAsync(CancellationToken cancellation)
@@ -497,106 +422,107 @@ internal sealed partial class PracticeSaleWorkspace
         CancellationToken cancellation = default, CustomerScreenCheckoutRequest? customerRequest = null,
         CustomerScreenCheckoutResult? customerResult = null)
     {
-        // Called from PayAsync while PayAsync still holds the shared lock, so nothing here may
-        // wait on that lock before the charge.
+        // The shared lock is taken only around the session writes, never across the charge.
         if (!Ready || _commercial is null) throw new InvalidOperationException("Open the sale workspace before taking a PINPAD payment.");
-        Task ack(CustomerScreenCheckoutRequest request, CancellationToken token) =>
-            _customerAck is null ? Task.CompletedTask : _customerAck(request, token);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         timeout.CancelAfter(TimeSpan.FromMinutes(5));
-        async Task<TerminalPaymentReview> reviewAsync(JalreraHistoryApproval approval)
-        {
-            using var history = new JalreraTerminalClient(_commercial!.QueueClient!.Jalrera!, null);
-            var outcome = await history.ListenAsync(timeout.Token);
-            var entries = await Task.Run(() => history.ReadSettlement(
-                outcome.Identity, default, timeout.Token), CancellationToken.None);
-            return TerminalPaymentReview.Create(approval, outcome.Identity, entries,
-                _commercial.Register!.Number, SystemClock.Instance);
-        }
-        var snapshot = await ReadCurrentAsync();
+        var snapshot = Current;
         // The cart must still match the sale id and revision the customer saw; any edit since then
         // stops the charge.
         if (snapshot.Header.SaleId != expectedSaleId || snapshot.Header.Revision != expectedRevision)
             throw new SaleConflictException("The cart changed before payment. Review the latest total.");
         var settings = await ReadEffectiveJalreraSettingsAsync(timeout.Token);
-        if (settings.CodePay is not null)
-            return await PayCodePayAsync(operation, kind, amount, expectedSaleId, expectedRevision, snapshot,
-                progress, setCancel, timeout, customerRequest, customerResult);
-        settings = await ResolveJalreraAsync(settings, new Progress<string>(progress), timeout.Token);
-        var jalrera = new OblaRo.Connection.JalreraTerminalClient(settings, cancelBeforeSend: timeout.Token,
-            paymentReviewAsync: reviewAsync,
-            certifiedReversalTransaction: snapshot.Header.JalreraPayments?.Select(OblaRo.Core.JalreraPayments.ProcessorKey)
-                .LastOrDefault(id => !string.IsNullOrWhiteSpace(id)));
-        setCancel(JalreraCancel(jalrera, timeout));
-        var plan = await Task.Run(() => jalrera.PrepareCharge(operation, amount), CancellationToken.None);
-        var approved = await jalrera.ChargeAsync(plan, async approvedPayment =>
-        {
-            // Approval restarts the five-minute window, so the customer display and recording get
-            // fresh time.
-            timeout.CancelAfter(TimeSpan.FromMinutes(5));
-            // The customer can still press Cancel until the terminal reports approval. Keep the queued cart fixed in
-            // that window; after approval the sale revision becomes a durable, matchable pending-settlement marker.
-            if (_customerShow is not null)
-            {
-                var request = customerRequest ?? CustomerScreenCheckoutRequest.FromSnapshot(snapshot);
-                var response = customerResult ?? CustomerScreenCheckoutResult.From(snapshot, approvedPayment.Tender.ApprovalNo);
-                await _customerShow(request, response, timeout.Token);
-                await ack(request, timeout.Token);
-            }
-            // Waits without cancellation: once the terminal has approved, the result must be
-            // recorded.
-            await _gate.WaitAsync(CancellationToken.None);
-            try
-            {
-                await RequireRegister();
-                if (_commercial is null || _commercial.QueueClient is null || _session is null)
-                    throw new InvalidOperationException("Open a configured sale station before accepting an external payment result.");
-                try
-                {
-                    // Reconcile processor settlement without ever overwriting or advancing a newer cart.
-                    await _session.RestoreAuthorizedJalreraApprovalAsync(approvedPayment, _commercial.QueueClient.Peer.ClientId);
-                    Publish();
-                }
-                catch (SaleConflictException recovery)
-                    when (recovery.Message == "A different cart is already open on this station.")
-                {
-                    var current = _store!.ReadCurrentSale(Station, Cashier)
-                        ?? _store.ReadOpenSale(Station, Cashier)
-                        ?? throw recovery;
-                    // Diversion needs an empty cart that has PINPAD payments and allows
-                    // unconfirmed continuation; otherwise the original conflict is rethrown.
-                    if (current.Lines.Count > 0 || current.Header.JalreraPayments is null
-                        || !current.Capabilities.Contains(PosCapability.ContinueUnconfirmedJalrera))
-                        throw;
-                    var pending = JalreraPayments.Pending(current)
-                        ?? throw new SaleConflictException("The approved PINPAD result did not match its waiting sale.", current, recovery);
-                    await UnconfirmedJalreraRecovery.DivertReturnedPaymentAsync(_gate, _store, current, pending,
-                        new JalreraPaymentOperation(
-                            pending.Id,
-                            pending.Tender with { Reference = approvedPayment.Tender.ApprovalNo },
-                            pending.Terminal,
-                            JalreraPaymentState.Pending),
-                        approvedPayment.Tender.ProcessorNo,
-                        null,
-                        (sale, id, _) => sale.Header.JalreraPayments?.FirstOrDefault(x => x.Id == id)?.State == JalreraPaymentState.Applied,
-                        async (reference, sale, payment, token) =>
-                        {
-                            await SaveNamedAccountHeaderAsync();
-                            await RelayPreparedCheckoutAsync(_commercial, reference, sale, payment.Id, "wpf-variance", token);
-                        },
-                        snapshot, expectedSaleId, expectedRevision);
-                }
-            }
-            finally { _gate.Release(); }
-        }, (completed, continuation) => DivertApprovedJalreraVarianceAsync(completed, settings, continuation),
-            timeout.Token);
+        if (settings.CodePay is null)
+            settings = await ResolveJalreraAsync(settings, new Progress<string>(progress), timeout.Token);
+        var approved = await PayStationTerminalAsync(settings, operation, kind, amount, expectedSaleId, expectedRevision,
+            progress, setCancel, timeout, customerRequest, customerResult);
         // The caller's own cancellation is checked after the charge returns; the internal timeout
         // alone does not raise here.
         cancellation.ThrowIfCancellationRequested();
         return approved;
     }
 
-    private static Func<bool> JalreraCancel(OblaRo.Connection.JalreraTerminalClient client, CancellationTokenSource beforeSend)
+    /// <summary>
+    /// One card charge on the station terminal (CodePay or JALRERA): the operation is saved as
+    /// pending before the terminal is contacted, the terminal's answer is saved before it is
+    /// applied, and only a validated approval is applied to the sale.
+    /// </summary>
+    private async Task<OblaRo.Core.CompletedSale> PayStationTerminalAsync(JalreraTerminalSettings found, Guid operation,
+        TenderKind kind, decimal amount, Guid expectedSaleId, long expectedRevision, Action<string> progress,
+        Action<Func<bool>> setCancel, CancellationTokenSource timeout, CustomerScreenCheckoutRequest? customerRequest,
+        CustomerScreenCheckoutResult? customerResult)
+    {
+        JalreraPaymentOperation payment;
+        await _gate.WaitAsync(timeout.Token);
+        try
+        {
+            await RequireRegister();
+            RequireUnchangedSale(expectedSaleId, expectedRevision);
+            var tip = ValidateCustomerCheckout(customerRequest, customerResult, kind, amount);
+            var receipt = await _commercial!.AssignReceiptAsync(CancellationToken.None);
+            // A negative balance makes the operation a refund.
+            bool refund = (Current.Header.Tenders?.SignedBalance ?? Totals.Total) < 0m;
+            payment = new JalreraPaymentOperation(operation, TerminalEcrReference.Create(operation, found), kind, amount,
+                refund, receipt.Invoice, Cashier, found, DateTimeOffset.UtcNow, JalreraPaymentState.Pending) { Tip = tip };
+            timeout.Token.ThrowIfCancellationRequested();
+            SaveCustomerSignature(operation, kind, customerRequest, customerResult);
+            await _session!.BeginJalreraAsync(payment);
+            Publish();
+        }
+        finally { _gate.Release(); }
+        JalreraPaymentResponse response;
+        using (var terminal = await Task.Run(() => new StationPaymentTerminal(found,
+            (phase, error) => RecordSaleFailure("payment.terminal", error, "PINPAD " + phase + " failed.", expectedSaleId)), CancellationToken.None))
+        {
+            setCancel(JalreraCancel(terminal, timeout));
+            progress("Sending to PINPAD…");
+            response = await terminal.PayAsync(payment, timeout.Token);
+            response = ValidatedApproval(payment, response);
+            // A new CodePay payment left unconfirmed is checked once against its original
+            // reference before it is saved as final.
+            if (found.CodePay is not null && response.State == JalreraPaymentState.Uncertain)
+            {
+                progress("Checking the original CodePay payment…");
+                response = ValidatedApproval(payment, await terminal.RecoverAsync(payment));
+            }
+        }
+        // Once the terminal has answered, the result must be recorded.
+        await _gate.WaitAsync(CancellationToken.None);
+        try
+        {
+            await _session!.RecordJalreraAsync(payment.Id, response);
+            if (response.State == JalreraPaymentState.Approved)
+            {
+                await _session.ApplyJalreraAsync(payment.Id);
+                QueuePaidSaleCompletion();
+            }
+            PublishPaymentResult();
+        }
+        finally { _gate.Release(); }
+        progress(response.Message);
+        if (response.State != JalreraPaymentState.Approved)
+            throw new WpfJalreraFlowException(string.IsNullOrWhiteSpace(response.Message) ? "The card payment was not approved." : response.Message,
+                response.State is JalreraPaymentState.Declined or JalreraPaymentState.Failed or JalreraPaymentState.Cancelled);
+        return OblaRo.Core.CompletedSale.Read(Current);
+
+        // An approval that does not match the saved operation is kept as unconfirmed instead of
+        // being applied.
+        static JalreraPaymentResponse ValidatedApproval(JalreraPaymentOperation payment, JalreraPaymentResponse response)
+        {
+            if (response.State != JalreraPaymentState.Approved) return response;
+            try { JalreraPayments.ValidateApproval(payment, response); return response; }
+            catch (SaleConflictException)
+            {
+                return response with
+                {
+                    State = JalreraPaymentState.Uncertain,
+                    Message = "PINPAD returned an approval that needs review. Do not collect this payment again."
+                };
+            }
+        }
+    }
+
+    private static Func<bool> JalreraCancel(IJalreraPaymentControl client, CancellationTokenSource beforeSend)
         => () =>
         {
             // Stop the background payment first, then ask the terminal to cancel before a card is read.
@@ -623,83 +549,8 @@ internal sealed partial class PracticeSaleWorkspace
         Guid? expectedSaleId, long? expectedRevision, Action<string>? progress = null,
         CustomerScreenCheckoutRequest? customerRequest = null,
         CustomerScreenCheckoutResult? customerResult = null)
-    {
-        await _gate.WaitAsync();
-        try
-        {
-            await RequireRegister();
-            if (_commercial is null) throw new NotSupportedException("Open a configured sale station before taking a payment.");
-            // An eWIC pending authorization is completed whatever amount is passed in.
-            if (kind.IsEwic() && EwicPayments.Pending(Current) is not null)
-            {
-                // A prior AUTH is terminal external money movement, not a resumable draft or a new EWIC tender.
-                await _session!.ApplyEwicAsync(Current.EwicPayments![^1].Id);
-                QueuePaidSaleCompletion();
-                PublishPaymentResult();
-                return OblaRo.Core.CompletedSale.Read(Current);
-            }
-            // eWIC must equal the exact sale total; partial WIC tenders are refused before any
-            // tender is added.
-            if (kind.IsEwic() && amount != Current.Calculations.Total)
-                throw new NotSupportedException("WIC approval must cover the entire national Conduent bill; add cash or contact the store for any additional tender separately.");
-            var outcome = await _session!.AddTenderAsync(operation, kind, amount, expectedSaleId, expectedRevision);
-            if (kind.IsEwic())
-            {
-                if (!outcome.Return) throw new NotSupportedException("eWic card reading is not configured on this Galaxy station.");
-                var authorization = await _commercial.Gateway.ExecutePaymentAuthorizationAsync(new PaymentAuthorizationRequestPayload
-                {
-                    RequestId = operation,
-                    TargetId = _commercial.TargetId,
-                    RegisterId = _commercial.Register!.Number.RegisterId,
-                    Station = Station,
-                    Cashier = Cashier,
-                    Kind = kind,
-                    Amount = outcome.Applied,
-                    PreferEwic = true
-                });
-                // All three identifiers are required before the authorization is recorded on the
-                // sale.
-                if (authorization.AuthorizationNo == null || authorization.ApprovalNo == null
-                    || authorization.TransactionId == null)
-                    throw new SaleConflictException("The WIC AUTH did not return an approval and transaction identifier.");
-                var paid = await _session.RecordEwicAuthAsync(operation, authorization.AuthorizationNo,
-                    authorization.ApprovalNo, authorization.AccountSuffix, authorization.TransactionId,
-                    ProcessorProvider.Conduent, authorization.EwicRemittanceOnly, authorization.EwicServices);
-                var approved = new PaymentAuthorizationResponse();
-                approved.Tender = paid.Tender;
-                approved.PartialApproval = paid.PartialApproval;
-                UnconfirmedJalreraRecovery.Return(
-                    _session.UnconfirmedJalrera(!string.IsNullOrWhiteSpace(approved.ApprovalNo)),
-                    () => _session.UnconfirmedJalrera(!string.IsNullOrWhiteSpace(approved.ApprovalNo)),
-                    Current.Calculations.Total, "EWIC APPROVED", approved.ApprovalNo);
-                QueuePaidSaleCompletion();
-                PublishPaymentResult();
-                return OblaRo.Core.CompletedSale.Read(Current);
-            }
-            // A terminal-bound tender continues in PayJalreraAsync with the remaining amount and the
-            // revision just produced, so the cart check there matches this tender.
-            if (outcome.Return)
-            {
-                progress?.Invoke("Sending to PINPAD…");
-                var result = await PayJalreraAsync(operation, kind, outcome.Remaining, outcome.Snapshot.Header.SaleId,
-                    outcome.Snapshot.Header.Revision, progress ?? (_ => { }), _ => { },
-                    customerRequest: customerRequest, customerResult: customerResult);
-                // The terminal/host settlement, not the CodePay cloud callback, is the receipt's
-                // amount and change authority. Silent tender capture finalizes synchronously.
-                var last = result.Payments.Last();
-                // Settled cash is captured again when the last cash change disagrees with the
-                // computed change, or when the first payment shows CodePay confirmation failures.
-                if (last.Kind.IsCash() && (OblaRo.Core.CashChange.DueForCashTender(result.Total, last.AmountTendered) != last.Change
-                    || result.Payments[0].Terminal?.CodePay?.TenderConfirmationFailures > 0))
-                    await _session.CaptureSettledCashAsync();
-                return result;
-            }
-            QueuePaidSaleCompletion();
-            PublishPaymentResult();
-            return OblaRo.Core.CompletedSale.Read(Current);
-        }
-        finally { _gate.Release(); }
-    }
+        => await PayAsync(operation, kind, amount, CancellationToken.None, progress, expectedSaleId, null,
+            expectedRevision, customerRequest, customerResult) ?? OblaRo.Core.CompletedSale.Read(Current);
 
     private void Publish()
     {

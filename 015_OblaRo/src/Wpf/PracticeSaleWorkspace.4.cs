@@ -139,15 +139,11 @@ internal sealed partial class PracticeSaleWorkspace
             wholeSale ? PosOperation.DiscountSale : PosOperation.DiscountItem,
             before =>
             {
-                // The invariant check is skipped for whole-sale discounts and when dual pricing
-                // ignores discount lines.
-                if (!wholeSale && !DualPricing.IgnoresDiscountLines(before))
-                    SaleWriter.EnsureInvariants(before);
                 var line = before.Lines.SingleOrDefault(candidate => candidate.LineId == lineId)
                            ?? throw new InvalidOperationException("Select a line before discounting.");
                 // A line that does not allow edits yields no change, so the edit flow ends without
                 // writing.
-                return CartSession.EditsEnabled(line)
+                return line.Borrador == 0
                     ? input(line).ContinueWith(task =>
                         task.Result is { } value
                             // The keypad reads a whole percentage (PosNumericMode.Percentage, 0 to 99).
@@ -155,23 +151,22 @@ internal sealed partial class PracticeSaleWorkspace
                             : null, TaskScheduler.Default)
                     : Task.FromResult<Func<CartSession, Task>?>(null);
             },
-            requireKitchenEdit: before => EnsureLineReadyForEditAsync(lineId));
+            requireKitchenEdit: before => RequireRestaurantLineNotSentAsync(before, lineId));
 
     public Task CouponAsync(Guid lineId,
         Func<DetailLine, Task<decimal?>> input)
         => EditAsync(PosOperation.Coupon, before =>
         {
-            SaleWriter.EnsureInvariants(before);
             var line = before.Lines.SingleOrDefault(candidate => candidate.LineId == lineId)
                        ?? throw new InvalidOperationException("Select a line before applying a coupon.");
-            return CartSession.EditsEnabled(line)
+            return line.Borrador == 0
                 ? input(line).ContinueWith(task =>
                     task.Result is { } value
                         ? (Func<CartSession, Task>?)(session => session.CouponAsync(line.LineId, value))
                         : null, TaskScheduler.Default)
                 : Task.FromResult<Func<CartSession, Task>?>(null);
         },
-        before => EnsureLineReadyForEditAsync(lineId));
+        before => RequireRestaurantLineNotSentAsync(before, lineId));
 
     public Task DescriptionAsync(Guid lineId,
         Func<string, Task<string?>> input)
@@ -179,14 +174,14 @@ internal sealed partial class PracticeSaleWorkspace
         {
             var line = before.Lines.SingleOrDefault(candidate => candidate.LineId == lineId)
                        ?? throw new InvalidOperationException("Select a line before editing its description.");
-            return CartSession.EditsEnabled(line)
-                ? RequestDescriptionAsync(line.Description, input).ContinueWith(task =>
+            return line.Borrador == 0
+                ? input(line.Descrip).ContinueWith(task =>
                     task.Result is { } value
-                        ? (Func<CartSession, Task>?)(session => session.SetLineDescriptionAsync(line, value))
+                        ? (Func<CartSession, Task>?)(session => session.ChangeDescriptionAsync(line.LineId, value))
                         : null, TaskScheduler.Default)
                 : Task.FromResult<Func<CartSession, Task>?>(null);
         },
-        before => EnsureLineReadyForEditAsync(lineId));
+        before => RequireRestaurantLineNotSentAsync(before, lineId));
 
     public Task RemoveTaxAsync()
         => Execute(async session =>
@@ -391,7 +386,8 @@ internal sealed partial class PracticeSaleWorkspace
                 balance,
                 categories,
                 basket,
-                found);
+                found,
+                null);
         } finally { _gate.Release(); }
     }
 }

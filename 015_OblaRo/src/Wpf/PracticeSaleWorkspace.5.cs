@@ -101,8 +101,25 @@ internal sealed partial class PracticeSaleWorkspace
     {
         SqliteSaleStore store = _store ?? throw new InvalidOperationException(
             "Local journal unavailable.");
-        return Task.Run(() => RestaurantKitchenProgress.ReadFromPrinted(
-            store.ReadRestaurantPrintedKitchenOrders(view.Sale.Header.Station)), token);
+        return Task.Run(() =>
+        {
+            var sales = new List<SaleSnapshot>();
+            if (view.Sale.Header.Restaurant is not null)
+                sales.Add(view.Sale);
+            foreach (RestaurantCheckSummary check in view.Checks.Take(128))
+                if (check.Order.Id != view.Sale.Header.Order?.Id)
+                    sales.Add(store.ReadOrder(
+                        view.Sale.Header.Station, check.Order.Id, check.Order.Version));
+            var printed = new Dictionary<string, KitchenStage>();
+            // A table counts as received by the kitchen only when every check with kitchen items
+            // there has its kitchen print accepted.
+            foreach (var group in sales.Where(sale => sale.Header.Restaurant is not null &&
+                         KitchenRoutes.HasItems(sale))
+                     .GroupBy(sale => sale.Header.Restaurant!.TableId))
+                if (group.All(store.RestaurantKitchenPrintAccepted))
+                    printed[group.Key] = KitchenStage.New;
+            return (IReadOnlyDictionary<string, KitchenStage>)printed;
+        }, token);
     }
 
     internal async Task<IReadOnlyDictionary<string, KitchenStage>>
@@ -164,43 +181,14 @@ internal sealed partial class PracticeSaleWorkspace
     public Task<RestaurantPaymentView> ReadRestaurantPaymentAsync(
         int parts = 2,
         RestaurantGuestPaymentGroup? overview = null) =>
-        ReadRestaurantDataAsync(async session =>
+        ReadRestaurantDataAsync(session =>
         {
-            RestaurantPaymentView original =
-                await session.ReadRestaurantPaymentAsync(parts);
-            // The gratuity is shown only for the workspace's own session when no guest overview
-            // was requested.
-            if (overview is null && ReferenceEquals(session, _session))
-            {
-                PracticeRestaurantGratuity gratuity =
-                    await PreparePracticeRestaurantGratuityAsync(session);
-                IReadOnlyList<RestaurantCheckSummary> checks =
-                    await session.ListRestaurantChecksAsync();
-                IReadOnlyList<RestaurantTable> tableSource =
-                    await session.ListRestaurantTablesAsync();
-                RestaurantCheckSummary? check = checks.Where(x =>
-                        x.Order == original.SourceOrder)
-                    .DefaultIfEmpty(checks.FirstOrDefault()).Single()!;
-                if (check.Restaurant.DiningOption == RestaurantDiningOption.Gratuity &&
-                    check.Restaurant.GratuityPercent is > 0)
-                    original = original with
-                    {
-                        SourceCheck = check,
-                        DiningOption = check.Restaurant.DiningOption,
-                        GratuityPercent = check.Restaurant.GratuityPercent,
-                        GratuityAmount = gratuity.Amount + gratuity.PromotionAmount
-                    };
-            }
-            // An overview for a grouped check is not rebuilt per guest; the original view is
-            // returned instead.
-            if (original.GroupedChecks || overview is null) return original;
-            IReadOnlyList<RestaurantCheckSummary> groupedChecks =
-                await session.ListRestaurantChecksAsync();
-            IReadOnlyList<RestaurantTable> groupedTables =
-                await session.ListRestaurantTablesAsync();
-            return RestaurantPaymentView.FromGuest(
-                overview, original.SourceCheck);
+            // The requested part count is remembered for a sale without a stored split.
+            _restaurantParts = parts;
+            return ReadRestaurantPaymentAsync(session, overview);
         });
+
+    private int _restaurantParts = 2;
 
     public Task ConfigureRestaurantPaymentSplitAsync(int parts, Guid saleId, long revision) => Execute(async session =>
     {
@@ -506,95 +494,9 @@ internal sealed partial class PracticeSaleWorkspace
         ReadRestaurantDataAsync(async session =>
     {
         await RestaurantPermission(PosOperation.RestaurantOrder,
-            session.Current.Header.SaleId, (long)session.Current.Header.CreatedVersion);
+            session.Current.Header.SaleId, session.Current.Header.Revision);
         RequireEditable();
-        RestaurantRules.RequireSplittable(session.Current);
-        // Only seated dining options can move. Delivery checks are rejected, and a dine-in guest
-        // may go only to a dine-in table.
-        if (session.Current.Header.Restaurant is not { DiningOption: not
-            RestaurantDiningOption.Delivery } sourceRestaurant)
-            throw new InvalidOperationException(
-                "Only a seated Guest can move to or combine with a table check.");
-        IReadOnlyList<RestaurantTable> values =
-            await session.ListRestaurantTablesAsync();
-        RestaurantTable? existing = values.FirstOrDefault(x => x.Id == table.Id);
-        if (existing is null)
-            throw new OblaRo.Core.SaleConflictException(
-                "This table changed. Choose it again.");
-        if (sourceRestaurant.DiningOption == RestaurantDiningOption.DineIn &&
-            existing.TableType != RestaurantTableType.DineIn)
-            throw new InvalidOperationException(
-                "This seated Guest can move only to a Dine-In table.");
-        SaleSnapshot source = session.Current;
-        NamedOrderSummary? shared = await session.ReserveSaleNumberAsync(
-            source.Header.Station, source.Header.SaleId);
-        // A sale that has no order yet gets the reserved number first, so the preview has a source
-        // order. Quick sales are left unassigned.
-        if (source.Header.Order is null && shared is not null &&
-            !IsPracticeQuickSale(source, values))
-        {
-            source = await session.AssignRestaurantReservationAsync(shared,
-                source.Header.SaleId, (long)source.Header.CreatedVersion);
-        }
-        IReadOnlyList<RestaurantCheckSummary> values2 =
-            await session.ListRestaurantChecksAsync();
-        RestaurantTransferPreview value;
-        if (newCheck)
-        {
-            // A new check first reuses the oldest open, seatless check of the same dining option
-            // at the table, with ties broken by number.
-            NamedOrderLink? reuse = values2.Where(x =>
-                    x.Restaurant.TableId == table.Id &&
-                    x.Restaurant.DiningOption == sourceRestaurant.DiningOption &&
-                    x.Status == NamedOrderStatus.Open &&
-                    x.Restaurant.Seats.Count == 0 &&
-                    x.Order != source.Header.Order)
-                .OrderBy(x => x.CreatedAt).ThenBy(x => x.Number)
-                .Select(x => x.Order).FirstOrDefault();
-            if (reuse is null)
-            {
-                // Dine-in is capped by the table's seat count. Other options allow one more than
-                // the table's live checks of that option. For example, 2 open To Go checks give a
-                // maximum of 3.
-                int maximum = sourceRestaurant.DiningOption ==
-                              RestaurantDiningOption.DineIn
-                    ? table.SeatCount
-                    : values2.Count(x => x.Restaurant.TableId == table.Id &&
-                                         x.Restaurant.DiningOption ==
-                                         sourceRestaurant.DiningOption &&
-                                         x.Order != source.Header.Order &&
-                                         x.Status != NamedOrderStatus.Deleted &&
-                                         x.Status != NamedOrderStatus.Combined &&
-                                         x.Status != NamedOrderStatus.Transferred &&
-                                         x.Status != NamedOrderStatus.Paid &&
-                                         x.Status != NamedOrderStatus.Voided) + 1;
-                // A zero-seat table, or a count above the table-check limit, leaves no check to
-                // create.
-                if (maximum <= 0 || maximum > TableCheckRules.MaximumChecks)
-                    throw new InvalidOperationException(
-                        "This table has no available check.");
-                reuse = (await session.SaveRestaurantCheckAsync(
-                    maximumSeats: maximum)).Order;
-            }
-            value = new(source.Header.SaleId,
-                (long)source.Header.CreatedVersion, source.Header.Order!, table, reuse);
-            await ValidateRestaurantTransfer(session, value);
-        }
-        else if (target is { } targetLink)
-        {
-            value = new(source.Header.SaleId,
-                (long)source.Header.CreatedVersion, source.Header.Order!, table,
-                targetLink);
-            await ValidateRestaurantTransfer(session, value);
-        }
-        else
-        {
-            value = new(source.Header.SaleId,
-                (long)source.Header.CreatedVersion, source.Header.Order!, table,
-                null);
-            await ValidateRestaurantTransfer(session, value);
-        }
-        return value;
+        return await BuildRestaurantTransferPreviewAsync(session, table, newCheck, target);
     });
 
     private static async Task RequireRestaurantDestinationTable(
@@ -637,13 +539,8 @@ internal sealed partial class PracticeSaleWorkspace
     {
         if (guest <= 0)
             throw new ArgumentOutOfRangeException(nameof(guest));
-        await ValidateRestaurantTransfer(session, preview);
-        // This path is only for a preview whose source is still a quick sale.
-        if (!IsPracticeQuickSale(preview.SourceOrder))
-            throw new OblaRo.Core.SaleConflictException(
-                "Quick Sale changed. Review the table again.");
-        await session.TransferSeatedGuestToCheckAsync(
-            preview.SourceOrder, guest, preview.Target);
+        // The transfer checks that the source is still a quick sale.
+        await ApplyRestaurantTransferToOrderAsync(session, preview, guest);
     });
 
     public Task TransferRestaurantGuestAsync(
@@ -652,9 +549,7 @@ internal sealed partial class PracticeSaleWorkspace
     {
         if (guest <= 0)
             throw new ArgumentOutOfRangeException(nameof(guest));
-        await ValidateRestaurantTransfer(session, preview);
-        await session.TransferSeatedGuestToCheckAsync(
-            preview.SourceOrder, guest, preview.Target);
+        await ApplyRestaurantGuestMoveToOrderAsync(session, preview, guest);
     });
 
     public async Task<NamedOrderSummary?> MoveRestaurantItemAsync(
@@ -664,15 +559,7 @@ internal sealed partial class PracticeSaleWorkspace
         NamedOrderSummary? moved = null;
         await Execute(async session =>
         {
-            await ValidateRestaurantTransfer(session, preview);
-            // Only dine-in checks can move single items. Quick Sale and To Go move as whole
-            // checks.
-            if (session.Current.Header.Restaurant?.DiningOption !=
-                RestaurantDiningOption.DineIn)
-                throw new InvalidOperationException(
-                    "A Quick Sale or To Go item moves with the whole check.");
-            moved = await session.MoveRestaurantItemToOrderAsync(
-                preview.SourceOrder, lineId, preview.Target);
+            moved = await ApplyRestaurantLineMoveToOrderAsync(session, preview, lineId);
         });
         return moved;
     }

@@ -172,9 +172,9 @@ internal sealed partial class PracticeSaleWorkspace
                 // the sale.
                 var source = (await Task.Run(() => _store!.ReadReceiptDocuments(document.SaleId)))
                     .Single(x => x.Id == document.Id && x.Kind == ReceiptDocumentKind.Sale);
-                return await _commercial.PrintCancellationReceiptAsync(source, includeState: true);
+                return await _commercial.PrintCancellationReceiptAsync(source, retry: true);
             }
-            return await _commercial.PrintJalreraResponseAsync(document.SaleId, document.Id, includeState: true);
+            return await _commercial.PrintJalreraResponseAsync(document.SaleId, document.Id, copy: true);
         }
         finally { _gate.Release(); }
     }

@@ -81,10 +81,10 @@ internal sealed partial class PracticeSaleWorkspace
             || (!guests.Contains(guest) && (nextGuest == 0 || guest != nextGuest)))
             throw new SaleConflictException("Choose an existing Guest or the next new Guest.");
         await session.TransferRestaurantItemsAsync(
-            new RestaurantSplitSelection(NamedOrder: null),
+            new RestaurantSplitSelection(Check: null, LineId: null, Guest: null),
             new RestaurantSplitDestination(
-                New: false,
-                Target: preview.Target,
+                Current: false,
+                Check: preview.Target,
                 NewTable: preview.Target == null ? preview.Table : null,
                 Guest: guest));
     }
@@ -106,14 +106,14 @@ internal sealed partial class PracticeSaleWorkspace
         // Moving to the table the check already sits on does nothing.
         if (source.TableId == preview.Table.Id) return;
         await session.TransferRestaurantItemsAsync(
-            new RestaurantSplitSelection(NamedOrder: null, Guest: guest),
+            new RestaurantSplitSelection(Check: null, LineId: null, Guest: guest),
             new RestaurantSplitDestination(
-                New: false,
-                Target: preview.Target,
+                Current: false,
+                Check: preview.Target,
                 NewTable: preview.Target == null ? preview.Table : null));
     }
 
-    internal async Task ApplyRestaurantLineMoveToOrderAsync(
+    internal async Task<NamedOrderSummary?> ApplyRestaurantLineMoveToOrderAsync(
         CartSession session, RestaurantTransferPreview preview, Guid lineId)
     {
         await ValidateRestaurantTransfer(session, preview);
@@ -123,8 +123,7 @@ internal sealed partial class PracticeSaleWorkspace
         // together.
         if (line.ModifierParentId != Guid.Empty)
             throw new InvalidOperationException("Move the product handle with all its modifiers.");
-        if (session.Current.Header.Restaurant?.TableId == preview.Table.Id) return;
-        var moved = await session.MoveRestaurantLineAsync(lineId, preview.Table, preview.Target);
-        lastRestaurantPreservationSummary = moved;
+        if (session.Current.Header.Restaurant?.TableId == preview.Table.Id) return null;
+        return await session.MoveRestaurantLineAsync(lineId, preview.Table, preview.Target);
     }
 }

@@ -16,7 +16,7 @@ namespace OblaRo.Wpf;
 
 internal sealed partial class PracticeSaleWorkspace
 {
-        public async Task UpdateConfiguredProductAsync(CartSession session, long rootId, PosModifierCatalog catalog, IReadOnlyDictionary<int, int[]> choices,
+        public async Task UpdateConfiguredProductAsync(CartSession session, Guid rootId, PosModifierCatalog catalog, IReadOnlyList<string> choices,
             IReadOnlyDictionary<string, int>? extraCounts, IReadOnlyDictionary<string, decimal>? quotedPrices, decimal quantity, long revision)
         {
             RequireEditable();
@@ -57,10 +57,10 @@ internal sealed partial class PracticeSaleWorkspace
             }
         }
 
-        public async Task RemoveSelectedLineAsync(CartSession session)
+        public async Task RemoveSelectedLineAsync(CartSession session, PreviewLine line)
         {
             RequireEditable();
-            var selected = session.Current.Lines.Single(x => x.LineId == _selected!.Calculated.LineId);
+            var selected = session.Current.Lines.Single(x => x.LineId == line.Calculated.LineId);
             if (selected.Borrador != 0 || selected.Nosaver != 1) throw new InvalidOperationException("This line cannot be voided.");
             // A line still covered by an EBT Food payment cannot be voided until that payment is
             // reversed.
@@ -87,9 +87,9 @@ internal sealed partial class PracticeSaleWorkspace
                     throw new InvalidOperationException("Choose Cash or Check for this account payment.");
                 if (draft is null)
                 {
-                    draft = await Task.Run(() => _original!.Store.ReserveAccountPaymentAsync(
-                        request.CustomerId, request.Description, request.StoreId, request.RegisterId));
+                    draft = await Task.Run(() => _store!.BeginAccountDraft(request));
                 }
+                var previous = draft;
                 // The amount adds to what the draft already holds, so two cash entries of 10 give
                 // 20 received.
                 var next = draft with
@@ -98,8 +98,17 @@ internal sealed partial class PracticeSaleWorkspace
                         ? draft.Request with { CashReceived = draft.Request.CashReceived + amount }
                         : draft.Request with { CheckReceived = draft.Request.CheckReceived + amount }
                 };
-                return await Task.Run(() => _original!.Store.SaveAccountPaymentDraftAsync(next));
+                return await Task.Run(() => _store!.SaveAccountDraft(previous, next));
             }
             finally { _gate.Release(); }
         }
+
+    public bool TryRootLine(Guid lineId, out DetailLine? root)
+    {
+        root = null;
+        var rootId = Ready ? PosModifierEditing.EditableRoot(Current, lineId) : Guid.Empty;
+        if (rootId == Guid.Empty) return false;
+        root = Current.Lines.Single(line => line.LineId == rootId);
+        return true;
+    }
 }

@@ -101,40 +101,42 @@ sealed partial class PracticeSaleWorkspace
         Guid rootId,
         PosModifierCatalog catalog,
         decimal quantity,
-        IReadOnlyDictionary<string, int> extraCounts,
-        IReadOnlyDictionary<string, decimal> quotedPrices,
+        IReadOnlyDictionary<string, int>? extraCounts,
+        IReadOnlyDictionary<string, decimal>? quotedPrices,
         IReadOnlyList<string> choices,
         long revision)
     {
         RequireEditable();
         var line = session.Current.Lines.SingleOrDefault(x => x.LineId == rootId);
         // Modifier parts belong to their root line and are edited only through it.
-        if (line?.Modifier?.ParentRow is not null)
+        if (line is not null && line.ModifierParentId != Guid.Empty)
         {
             throw new InvalidOperationException("Modifier parts cannot be edited separately.");
         }
-        IReadOnlyDictionary<string, decimal> prices = quotedPrices;
+        IReadOnlyDictionary<string, decimal>? prices = quotedPrices;
         // A new line has no stored revision to compare, so the caller's catalog is checked against
-        // the current one for the view's category instead.
+        // the current one for the product instead.
         if (line is null)
         {
-            if (await _original.Catalog.GetModifierCatalogAsync(view.Category) != catalog)
+            if (System.Text.Json.JsonSerializer.Serialize(await Task.Run(() =>
+                    _original!.Catalog.LoadModifiersAsync(catalog.ProductId, CancellationToken.None))) !=
+                System.Text.Json.JsonSerializer.Serialize(catalog))
             {
                 throw new SaleConflictException("Modifier prices changed. Edit again.");
             }
         }
         else
         {
-            var current = line.Modifier;
-            if (current is null || revision != current.Revision)
+            if (revision != session.Current.Header.Revision)
             {
                 throw new SaleConflictException("Modifier prices changed. Edit again.");
             }
             // Repricing needs every part of the line to be a choice or an extra, and the message
             // lists the descriptions of the parts that are not.
-            var missing = line.Lines.Where(x =>
-                x.Modifier?.Role is not (ModifierRole.Choice or ModifierRole.Extra))
-                .Select(x => x.Description)
+            var missing = session.Current.Lines.Where(x =>
+                x.Borrador == 0 && x.ModifierRootId == rootId && x.LineId != rootId &&
+                !KioskModifierExtras.IsExtraRow(x) && string.IsNullOrWhiteSpace(x.ModifierOptionKey))
+                .Select(x => x.Descrip)
                 .ToArray();
             if (missing.Length != 0)
             {
@@ -142,25 +144,25 @@ sealed partial class PracticeSaleWorkspace
                     "This item needs full modifier setup before it can be repriced: " +
                     string.Join(", ", missing));
             }
-            // Existing lines ignore the prices quoted by the caller and are priced again from the
-            // catalog: the root line first, then every part that has a modifier.
-            prices = await _original.Catalog.QuoteModifierPricesAsync(catalog, new[]
+            // Counts above one are priced again from the catalog; otherwise the prices quoted at
+            // selection are used, and both must agree.
+            if (extraCounts is not null)
             {
-                new ModifierPriceRequest(line.ProductId, line.Description,
-                    line.Modifier?.Role ?? ModifierRole.Product)
+                prices = extraCounts.Any(item => item.Value > 1)
+                    ? await Task.Run(() => _original!.Catalog.LoadModifierExtraUnitPricesAsync(
+                        catalog, CancellationToken.None))
+                    : quotedPrices ?? new Dictionary<string, decimal>();
+                ModifierExtraRequests.RequireQuotedPrices(extraCounts, quotedPrices, prices);
             }
-                .Concat(line.Lines.Where(x => x.Modifier is not null).Select(x =>
-                    new ModifierPriceRequest(x.ProductId, x.Description, x.Modifier!.Role)))
-                .ToArray());
         }
-        await session.SetModifiersAsync(
+        await session.UpdateConfiguredProductWithExtrasAsync(
             rootId,
             catalog,
+            choices,
+            revision,
             quantity,
             extraCounts,
-            prices,
-            choices,
-            revision);
+            prices);
     }
 
     async Task ConfirmTenderAsync(

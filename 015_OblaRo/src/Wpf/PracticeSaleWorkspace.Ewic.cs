@@ -35,11 +35,10 @@ internal sealed partial class PracticeSaleWorkspace
                 var createdPayment = false;
                 try
                 {
-                    // A payment already settled by an earlier call only needs its lock released;
-                    // it goes straight on to sale completion.
+                    // A payment already settled by an earlier call goes straight on to sale
+                    // completion.
                     if (operation is { State: EwicPaymentState.Applied })
                     {
-                        await ReleaseEwicPaymentLockAsync(operation);
                     }
                     else
                     {
@@ -62,7 +61,7 @@ internal sealed partial class PracticeSaleWorkspace
                             var id = Guid.NewGuid();
                             operation = new EwicPaymentOperation(
                                 id,
-                                TerminalEcrReference.Jalrera(id),
+                                TerminalEcrReference.Jalrera(id, 1),
                                 receipt.Invoice,
                                 Cashier,
                                 terminalSettings,
@@ -77,10 +76,10 @@ internal sealed partial class PracticeSaleWorkspace
                                 null,
                                 null)
                             { TargetId = receipt.TargetId };
-                            // The lock and the session record are written before the terminal is
-                            // contacted, so an interrupted authorization leaves a saved reference
-                            // that recovery can find.
-                            await LockEwicPaymentAsync(operation);
+                            // The program is checked and the session record written before the
+                            // terminal is contacted, so an interrupted authorization leaves a saved
+                            // reference that recovery can find.
+                            await CheckEwicProgramAsync(operation, cancellation);
                             await _session!.BeginEwicAsync(operation);
                             // Set only after the operation is saved, so the cancel handler never
                             // records a response for an operation this call did not persist.
@@ -180,9 +179,9 @@ internal sealed partial class PracticeSaleWorkspace
                                 await _session!.CancelEwicReviewAsync(operation.Id);
                                 throw new OperationCanceledException("Review cancelled. No eWIC payment was submitted.");
                             }
-                            // Lock again before moving to Paying, so the payment step is recorded
-                            // under lock before the terminal is contacted.
-                            await LockEwicPaymentAsync(operation);
+                            // The program is checked again before moving to Paying, since the
+                            // review may take time.
+                            await CheckEwicProgramAsync(operation, cancellation);
                             await _session!.SendEwicPaymentAsync(operation.Id, basket);
                             // Set after the Paying state is saved; the cancel handler relies on
                             // this to know a payment record exists.
@@ -217,7 +216,6 @@ internal sealed partial class PracticeSaleWorkspace
                                     ? "The eWIC response needs reconciliation. Do not collect it again. Review the saved reference."
                                     : (operation.Response?.Payment.Message ?? "eWIC payment was not approved."));
                         }
-                        await ReleaseEwicPaymentLockAsync(operation);
                     }
                 }
                 catch (OperationCanceledException)
@@ -283,6 +281,18 @@ internal sealed partial class PracticeSaleWorkspace
         finally { ReleasePaymentGate(setCancel); }
     }
 
+    private async Task CheckEwicProgramAsync(EwicPaymentOperation operation, CancellationToken cancellation)
+    {
+        // The operation must continue on the same store connection it began on.
+        if (operation.TargetId != _commercial!.TargetId) throw new SaleConflictException("Restore the saved store connection before continuing this eWIC operation.");
+        var configuration = await _commercial.Gateway.ReadEwicConfigurationAsync(cancellation);
+        configuration.RequireTerminal();
+        var program = EwicProgram.Resolve(configuration.Programs, operation.Bin);
+        var catalog = await Task.Run(() => _store!.ReadEwicCatalogVersion(program.Id), cancellation);
+        if (program != operation.Program || configuration.DirectSale != operation.UseSale || catalog != operation.Catalog)
+            throw new SaleConflictException("The eWIC program or its catalog changed. Close this authorization and review the sale again.");
+    }
+
     /// <summary>
     /// Responses that already have detail are returned unchanged; otherwise detail is built from
     /// the code and message alone.
@@ -290,7 +300,7 @@ internal sealed partial class PracticeSaleWorkspace
     private static JalreraPaymentResponse EnsureEwicResponseDetail(JalreraPaymentResponse response) => response.Detail is not null ? response :
         response with
         {
-            Detail = JalreraResponseDetail.Create(response.Code, response.Message)
+            Detail = JalreraResponseDetail.Create(response.Code, response.Message, "", "", "")
         };
 
     private void ScheduleEwicResponseOutput(Guid operationId, bool authorization)
@@ -350,7 +360,7 @@ internal sealed partial class PracticeSaleWorkspace
             await RestaurantPermission(PosOperation.RestaurantOrder, saleId, revision);
             // A non-null block reason means switching to this guest check is refused, and the
             // reason is shown as is.
-            if (RestaurantGuestSwitch.BlockReason(session.Current, group) is { } reason)
+            if (RestaurantGuestSwitch.BlockReason(session.Current) is { } reason)
                 throw new InvalidOperationException(reason);
             await session.SelectRestaurantGuestCheckAsync(order, group);
         });

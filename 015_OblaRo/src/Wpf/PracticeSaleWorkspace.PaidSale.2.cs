@@ -53,10 +53,7 @@ internal sealed partial class PracticeSaleWorkspace
         // mismatch stops here and the payment is kept.
         if (found.SerialNumber != terminal.SerialNumber)
             throw new SaleConflictException("The located terminal does not match the original payment. The payment was kept.");
-        using var terminalClient = await Task.Run(() => new StationPaymentTerminal(
-                [found],
-                Timeouts.Locate,
-                Timeouts.Transaction))
+        using var terminalClient = await Task.Run(() => new StationPaymentTerminal(found))
             .ConfigureAwait(false);
         JalreraPaymentResponse response;
         if (operation is null)
@@ -124,10 +121,10 @@ internal sealed partial class PracticeSaleWorkspace
             saleId);
         try
         {
-            var final = await Task.Run(() => _store.ReadValidatedFinalization(saleId)).ConfigureAwait(false);
+            var final = await Task.Run(() => _store.ReadFinalization(saleId)).ConfigureAwait(false);
             if (final is null)
                 return null;
-            var active = await Task.Run(() => _store.ReadActiveSale()).ConfigureAwait(false);
+            var active = await Task.Run(() => _store.ReadSavedActiveSale(saleId)).ConfigureAwait(false);
             // The active sale must serialize identically to the completed snapshot, otherwise
             // restoring the session could discard state the snapshot lacks.
             if (active is null

@@ -485,10 +485,9 @@ internal sealed partial class PracticeSaleWorkspace
             Guid paymentId = selected.OperationId;
             // A cancellation already pending on this payment is reused so a retry sends the same
             // operation to the terminal rather than starting a second void.
-            JalreraPaymentVoidOperation operation =
-                JalreraPaymentVoids.Pending(Current, paymentId)
-                ?? await Task.Run(() =>
-                    _store.BeginJalreraPaymentVoid(paymentId), cancellation);
+            JalreraPaymentVoidOperation? operation =
+                JalreraPaymentVoids.Pending(Current) is { } pending && pending.OriginalPaymentId == paymentId
+                ? pending : null;
             return await ProcessJalreraVoidAsync(
                 paymentId, operation,
                 progress, cancellation);
@@ -512,82 +511,12 @@ internal sealed partial class PracticeSaleWorkspace
         finally { _gate.Release(); }
     }
     private async Task<string> ProcessJalreraVoidAsync(
-        Guid paymentId, JalreraPaymentVoidOperation operation,
-        Action<string> progress,
+        Guid paymentId, JalreraPaymentVoidOperation? operation,
+        Action<string>? progress,
         CancellationToken cancellation)
     {
         RequireLocalWorkspace();
-        PinPad device = new(_store, operation);
-        JalreraPayment cancellationPayment = await device.VoidRequestAsync(
-            operation.OriginalAmount, progress, cancellation,
-            "Cancel card on PINPAD",
-            operation.OriginalReferenceNo, operation.MerchantNo);
-        TerminalPaymentResult response = new(
-            JalreraPaymentVoids.CancellationTender(operation, cancellationPayment),
-            null, cancellationPayment, cancellationPayment);
-        try
-        {
-            SaleSnapshot archived = await Task.Run(() => _store.ApplyJalreraPaymentVoid(
-                paymentId, operation.Id, operation.OriginalAmount, response,
-                null, OfflinePolicySnapshot.Workflow(_original!.Policy)),
-                cancellation);
-            // The recovered session is swapped in only if the workspace still shows the same sale
-            // the void was applied to.
-            if (_session is not null && _session.Current.Header.SaleId == Current.Header.SaleId)
-            {
-                ReplaceRecoveredSession(archived);
-                Publish();
-            }
-        }
-        catch (ApprovalRequiredException)
-        {
-            throw;
-        }
-        catch (Exception error)
-        {
-            bool saved;
-            try
-            {
-                // The terminal has already accepted the void, so after an apply failure the store
-                // is checked for the saved operation to decide between success and the
-                // confirmation-unavailable error.
-                saved = await Task.Run(
-                    () => _store.ReadJalreraPaymentVoid(operation.Id) is not null, cancellation);
-            }
-            catch (Exception checkError)
-            {
-                RecordSaleFailure(
-                    "payment.void-confirmation-check",
-                    checkError,
-                    "The card cancellation result was retained for staff review after a confirmation failure.");
-                // An unreadable store counts as not saved, which surfaces the terminal reference
-                // for staff review rather than reporting success.
-                saved = false;
-            }
-            if (saved)
-            {
-                RecordSaleFailure(
-                    "payment.void-applied-post-save",
-                    error,
-                    "Card cancellation was saved durably. Local confirmation did not complete, so the terminal result is preserved for recovery.");
-                // The saved void counts as done even though the session was not refreshed; receipt
-                // output is skipped on this path.
-                return "Card payment cancelled";
-            }
-            RecordSaleFailure(
-                "payment.void-apply-failed",
-                error,
-                "The terminal accepted the cancellation, but its local result could not be confirmed as saved.");
-            throw new TerminalCommandConfirmationUnavailableException(
-                "The terminal cancellation may have completed, but its local result could not be confirmed. The original transaction details were retained for the administrator.",
-                operation.Id,
-                SaleTerminalStates.Voiding,
-                cancellationPayment.ReferenceNo,
-                null);
-        }
-        // Output uses the operation as passed in, so its saved response detail decides whether a
-        // receipt is scheduled.
-        return await PrintAppliedJalreraVoidAsync(operation);
+        return await CancelJalreraPaymentAsync(paymentId, operation, cancellation, progress ?? (_ => { }));
     }
     private Task<string> PrintAppliedJalreraVoidAsync(JalreraPaymentVoidOperation operation)
     {

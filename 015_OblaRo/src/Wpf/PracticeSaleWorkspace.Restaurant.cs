@@ -265,7 +265,7 @@ internal sealed partial class PracticeSaleWorkspace
                 session.Current.Header.Order == null)
                 return;
             result = await session.SaveRestaurantCheckAsync(
-                sendKitchenTickets: true);
+                sendToKitchen: true);
         });
         return result;
     }
@@ -451,11 +451,10 @@ internal sealed partial class PracticeSaleWorkspace
             // lifecycle.  Keep the authoritative write behind an explicit
             // checkpoint instead; nothing has been durably applied on refusal.
             var snapshot = session.Current;
-            // Empty means no lines and either no table or a reset sale; a bound table with no
-            // lines still blocks the change.
+            // Empty means no lines and no table; a bound table with no lines still blocks the
+            // change.
             var safeEmpty = snapshot.Lines.Count == 0 &&
-                (snapshot.Header.Restaurant == null ||
-                 snapshot.Header.Status == StatusCodes.SaleReset);
+                snapshot.Header.Restaurant == null;
             if (!safeEmpty)
                 throw new InvalidOperationException(
                     "Finish or clear the current sale before changing gratuity taxes.");
@@ -467,64 +466,16 @@ internal sealed partial class PracticeSaleWorkspace
             // an arbitrary local setting.  The checkbox path is unreachable while
             // dirty; this direct request must preserve the fail-closed rule too.
             if (snapshot.Lines.Any(x =>
-                    x.IsRestaurantGratuity &&
-                    string.Equals(x.Code, "GLXGRAT", StringComparison.OrdinalIgnoreCase)))
+                    string.Equals(x.Barcode, "GLXGRAT", StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidOperationException(
                     "Void the visible Tip line before changing gratuity taxes.");
 
             // The expected mask lets the store refuse the write if the stored setting changed
             // after the form read it.
-            var saveSetting = new Func<int>(() => _store!.WriteRestaurantGratuityTaxes(
+            await Task.Run(() => _store!.SaveRestaurantGratuityTaxes(
                 Station,
                 expectedMask,
                 mask));
-            int displayed;
-            // Without SQLite administration the setting is written directly; otherwise it waits
-            // for the store operation below.
-            if (_commercial == null ||
-                !_commercial.Identity.SqliteAdministrationRequested)
-            {
-                displayed = await Task.Run(saveSetting);
-            }
-            else
-            {
-                // One selected administration proves this POS has no member with
-                // a newer owned-file identity, then protects the weaker local
-                // Firebird and SQLite files through the private closed filesystem
-                // epoch.  The epoch covers explicit product writers; ordinary
-                // backup-maintenance readers stay compatible.  Stop any visible
-                // kiosk input so its worker cannot wait on or use the replaced
-                // store.  Closing live writer connections outside the owner's
-                // private guaranteed-stop request is outside this filesystem-root
-                // authority and is not claimed.
-                await CommitCatalogRefreshGuardAsync();
-                // The generation is captured before the maintenance scope opens; any bump while
-                // waiting shows up as a mismatch below.
-                var guardReference = BumpSaleGeneration();
-                var original = session;
-                using (await CurrentComputerStoreOperationAsync(
-                    PosOperation.StationMaintenance))
-                {
-                    // The session, the original, and the snapshot must all be the same objects
-                    // seen at the start, or the emptiness checks above no longer hold.
-                    if (!ReferenceEquals(_original, original) ||
-                        !ReferenceEquals(_session, original) ||
-                        !ReferenceEquals(original.Current, snapshot))
-                        throw new InvalidOperationException(
-                            "The active POSIT sale changed before this gratuity " +
-                            "setting could be read. Nothing was changed.");
-                    if (!ReferenceEquals(guardReference, _saleWorkGeneration))
-                        throw new InvalidOperationException(
-                            "SQLite changed while the original system files were " +
-                            "opened. No tax setting was changed.");
-                    // Admission is renewed inside the same scope, so the write below runs under
-                    // it.
-                    await RenewComputerAdmissionDuringCurrentScopeAsync(
-                        original.Installation,
-                        "FINISHING THE LOCAL GRATUITY TAX SETTING");
-                    displayed = await Task.Run(saveSetting);
-                }
-            }
         });
     }
 

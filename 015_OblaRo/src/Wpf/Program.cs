@@ -165,7 +165,7 @@ sealed partial class MainWindow : Window {
             _menuNotes.Navigate(menu);
             SelectProductSection(menu);
             SelectProductList(OriginalProductListRequest.FromMenu(menu));
-        } else if (menu.Code.Length > 0) Add(Project(menu), _menuNotes.Capture(menu), requireConfirmation: true);
+        } else if (menu.Code.Length > 0) Add(Project(menu), _menuNotes.Capture(menu));
         else if (menu.Lottery) Notice("Lottery authorization and entry are not connected to WPF yet.");
         else {
             _menuNotes.Navigate(menu); _menuParent = menu.Id;
@@ -253,7 +253,7 @@ sealed partial class MainWindow : Window {
         if (!Current()) return;
         Notice("");
         if (!await AskToCreateMissingProduct(code) || !Current()) return;
-        if (!await RunSaleCommand(_cart.AuthorizeCatalogMaintenanceAsync, hideCart: true)
+        if (!await RunSaleCommand(_cart.AuthorizeCatalogMaintenanceAsync)
             || !Current()) return;
         try {
             var result = await ShowCatalogEditor(null, code);
@@ -408,6 +408,147 @@ sealed partial class MainWindow : Window {
             // is selected now.
             _cart.ApplyModifierReconfiguration(selectedIdentity, catalog, choice);
             if (RestaurantActive) OblaRo.Wpf.RestaurantScreen.ScheduleInvalidation();
-        }, hideCart: false);
+        });
+    }
+
+    int? _alaCarteRoot;
+
+    void OpenAlaCarte(PosMenu menu) {
+        if (_original?.Installation.Menu is not { } menus || !_alaCarte.Start(menus, menu)) return;
+        _alaCarteRoot = menu.Id;
+        SetProductKeyboard(false);
+        _menuNotes.Clear();
+        _productList = null;
+        ShowAlaCarteFolder();
+    }
+
+    /// <summary>Shows the current à la carte folder at the filter and page it was left on.</summary>
+    void ShowAlaCarteFolder() {
+        if (!_alaCarte.Browsing) return;
+        var (filter, page) = _alaCarte.Position;
+        RetireCatalogRequest();
+        _originalProductWindow.Load(_alaCarte.Items);
+        _originalProductWindow.SetFilter(filter);
+        while (_originalProductWindow.Page < Math.Min(page, _originalProductWindow.PageCount - 1))
+            _originalProductWindow.Move(1);
+        _suppressSearchChanged = true;
+        try { _search.Text = filter; } finally { _suppressSearchChanged = false; }
+        RefreshAlaCartePath();
+        if (!_onProducts) ShowProducts();
+        BindAlaCarteWindow();
+    }
+
+    /// <summary>Projects the three pages around the current à la carte page into the product tiles.</summary>
+    void BindAlaCarteWindow() {
+        if (_original is not { } original || !_alaCarte.Browsing) return;
+        int first = Math.Max(0, _originalProductWindow.Page - 1);
+        _catalogProducts = [.. Enumerable.Range(first, 3).SelectMany(_originalProductWindow.PageItems)
+            .Select(item => Project(item, original))];
+        _catalogKey = SelectedListKey;
+        _catalogFilter = NormalizeFilter(_search.Text);
+        _hasCatalogWindow = true;
+        _catalogFirstPage = first;
+        _catalogPage = _originalProductWindow.Page;
+        _catalogPageCount = Math.Max(1, _originalProductWindow.PageCount);
+        _catalogPageSize = SaleProductListState.PageSize;
+        _catalogEmptyText = "No matching items in this menu.";
+        ReleaseRetiredPhotos();
+        _bindingCatalog = true;
+        try { PopulateProducts(false); } finally { _bindingCatalog = false; }
+        RefreshProductPaging();
+    }
+
+    /// <summary>Drops the product read in flight, so its late result is not applied.</summary>
+    void RetireCatalogRequest() {
+        CancelProductPrefetch();
+        _catalogGeneration++;
+        _catalogRequest?.Cancel();
+        _catalogRequest = null;
+        _photoRequest?.Cancel();
+        UpdateCatalogProgress();
+    }
+
+    void ChooseAlaCarteEntry(PreviewProduct product) {
+        if (_modal || _working || product.Menu is not { } selected || _alaCarte.Entry(selected.Id) is not { } entry
+            || entry != selected) return;
+        _alaCarte.Remember(_originalProductWindow.Filter, _originalProductWindow.Page);
+        if (entry.ProductSource is not null) {
+            if (!_alaCarte.EnterProducts(entry)) return;
+            RefreshAlaCartePath();
+            SelectProductList(OriginalProductListRequest.FromMenu(entry), fromAlaCarte: true);
+            return;
+        }
+        if (_alaCarte.EnterFolder(entry.Id)) ShowAlaCarteFolder();
+    }
+
+    /// <summary>Back steps out of a product list or folder; from the root folder it closes à la carte.</summary>
+    void BackAlaCarte() {
+        if (!_alaCarte.Open || _modal || _working) return;
+        SetProductKeyboard(false);
+        _alaCarte.Remember(_originalProductWindow.Filter, _originalProductWindow.Page);
+        if (_alaCarte.Back()) { ShowAlaCarteFolder(); return; }
+        ClearAlaCarte();
+        ReturnFromProducts();
+    }
+
+    void HomeAlaCarte() {
+        if (!_alaCarte.Open || _modal || _working) return;
+        ClearAlaCarte();
+        ReturnFromProducts();
+    }
+
+    void ClearAlaCarte() {
+        if (!_alaCarte.Open) return;
+        _alaCarte.Clear();
+        _alaCarteRoot = null;
+        RetireCatalogRequest();
+        _originalProductWindow.Load([]);
+        _productList = null;
+        _hasCatalogWindow = false;
+        _catalogKey = null;
+        RefreshAlaCartePath();
+    }
+
+    void BuildAlaCarteActions() {
+        var actions = Ui.Grid("48", "Auto,*,Auto", 10);
+        Ui.Put(actions, Ui.Button("Home", HomeAlaCarte, "blue", null, 14), 0, 0);
+        _alaCartePath.VerticalAlignment = VerticalAlignment.Center;
+        _alaCartePath.TextTrimming = TextTrimming.CharacterEllipsis;
+        Ui.Put(actions, _alaCartePath, 0, 1);
+        _alaCarteBack = Ui.Button("Main Screen", BackAlaCarte, "slate", null, 17);
+        Ui.Put(actions, _alaCarteBack, 0, 2);
+        actions.Margin = new Thickness(6);
+        actions.Visibility = Visibility.Collapsed;
+        _alaCarteActions = actions;
+        Ui.Put(_products, actions, 4, 0);
+    }
+
+    /// <summary>The breadcrumb and the Back caption of the open à la carte tree.</summary>
+    void RefreshAlaCartePath() {
+        var menus = _original?.Installation.Menu ?? Array.Empty<PosMenu>();
+        var parts = new List<string>();
+        var seen = new HashSet<int>();
+        for (int? current = _alaCarte.Open ? _alaCarte.FolderId : null;
+             current is { } id && id != _alaCarteRoot && seen.Add(id);) {
+            var folder = menus.FirstOrDefault(x => x.Id == id);
+            if (folder is null) break;
+            parts.Add(folder.Name);
+            current = folder.Parent;
+        }
+        parts.Reverse();
+        parts.Insert(0, "A la Carte");
+        if (_alaCarte.Open && !_alaCarte.Browsing) parts.Add(_alaCarte.Title);
+        _alaCartePath.Text = _alaCarte.Open ? string.Join(" - ", parts) : "";
+        if (_alaCarteBack is not null) {
+            var destination = !_alaCarte.Browsing ? _alaCarte.FolderId
+                : menus.FirstOrDefault(x => x.Id == _alaCarte.FolderId)?.Parent;
+            _alaCarteBack.Content = !_alaCarte.Open || (_alaCarte.Browsing && _alaCarte.FolderId == _alaCarteRoot)
+                ? "Main Screen"
+                : destination != _alaCarteRoot ? menus.FirstOrDefault(x => x.Id == destination)?.Name ?? "A la Carte" : "A la Carte";
+        }
+        _alaCarteActions.Visibility = _alaCarte.Open && _keyboard.Visibility != Visibility.Visible
+            ? Visibility.Visible : Visibility.Collapsed;
+        RefreshAlaCarteProductToolbar();
+        RefreshProductSections();
     }
 }

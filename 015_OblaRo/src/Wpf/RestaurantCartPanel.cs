@@ -769,6 +769,8 @@ internal sealed partial class RestaurantCartPanel : UserControl
         public Action<string>? Action;
         public DetailLine Line { get; }
         public FrameworkElement? DragHandle { get; }
+        /// <summary>True while a finger or the mouse pressed on this row has not been released.</summary>
+        public bool HasActivePointer => _down;
         private readonly Border _front;
         private readonly TranslateTransform _position = new();
         private readonly Button _void, _qty, _price, _modify;

@@ -814,3 +814,23 @@ internal sealed class RestaurantCatalogPanel : UserControl, IDisposable
         _products.Clear(); _prices.Clear(); _items.Children.Clear();
     }
 }
+
+/// <summary>A border whose content is clipped to its rounded inner edge, so photos and scrolled
+/// content do not show past the corners.</summary>
+internal sealed class RoundedSurface : Border
+{
+    protected override Size ArrangeOverride(Size finalSize)
+    {
+        var arranged = base.ArrangeOverride(finalSize);
+        if (Child is { } child)
+        {
+            var border = BorderThickness;
+            var padding = Padding;
+            var width = Math.Max(0, arranged.Width - border.Left - border.Right);
+            var height = Math.Max(0, arranged.Height - border.Top - border.Bottom);
+            var radius = Math.Max(0, CornerRadius.TopLeft - Math.Max(border.Left, border.Top) / 2);
+            child.Clip = new RectangleGeometry(new Rect(-padding.Left, -padding.Top, width, height), radius, radius);
+        }
+        return arranged;
+    }
+}

@@ -9,10 +9,10 @@ namespace OblaRo.Wpf;
 internal static class RestaurantCentralLayoutAdapter
 {
     /// <summary>
-    /// Version is always written as 1 while Revision comes from the central document.
+    /// Format is always written as 1 while Revision comes from the central document.
     /// </summary>
     internal static RestaurantLayoutDocument ToLocal(RestaurantCentralDocument doc) => new(
-        Version: 1,
+        Format: 1,
         Revision: doc.Revision,
         Areas: doc.Layout.Areas.ToDictionary(
             x => x.Key,

@@ -410,7 +410,7 @@ internal sealed class RestaurantChecksPanel : UserControl
         outer.Children.Add(button);
         if (row.Open is not null || row.Key.StartsWith("current:", StringComparison.Ordinal))
         {
-            var rename = new Path
+            var rename = new System.Windows.Shapes.Path
             {
                 Data = Geometry.Parse("M15,5 L19,9 M4,20 L8,19 L20,7 C22,3 18,1 16,3 L4,15 Z"),
                 Stroke = RestaurantPalette.Ink, StrokeThickness = 1.8,

@@ -129,7 +129,7 @@ internal sealed class RestaurantFloorPanel : UserControl
                 ? "Kitchen status not confirmed"
                 : state switch
                 {
-                    KitchenStage.Received => "Kitchen received · Printer acceptance does not confirm physical paper",
+                    KitchenStage.New => "Kitchen received · Printer acceptance does not confirm physical paper",
                     KitchenStage.Preparing => "Preparing · Items remain to prepare",
                     _ => "Ready · All current items prepared"
                 };
@@ -1291,5 +1291,29 @@ internal sealed class RestaurantFloorPanel : UserControl
             Replace(RestaurantFloorLayout.Move(table, direction.Item1 * step, direction.Item2 * step, EditableHeight, key.Chair), false);
         }
         UpdatePositions(); RenderTools();
+    }
+}
+
+/// <summary>Keeps a table button's text dark on light fills and white on dark fills whenever its background changes.</summary>
+internal static class RestaurantTableTextContrast
+{
+    private static readonly System.ComponentModel.DependencyPropertyDescriptor BackgroundChange =
+        System.ComponentModel.DependencyPropertyDescriptor.FromProperty(Control.BackgroundProperty, typeof(Control));
+
+    internal static void Bind(Control button)
+    {
+        void Apply(object? sender, EventArgs args)
+        {
+            if (button.Background is not SolidColorBrush { Color: var color }) return;
+            static double Linear(byte channel)
+            {
+                var normalized = channel / 255.0;
+                return normalized <= .04045 ? normalized / 12.92 : Math.Pow((normalized + .055) / 1.055, 2.4);
+            }
+            var luminance = .2126 * Linear(color.R) + .7152 * Linear(color.G) + .0722 * Linear(color.B);
+            button.Foreground = Ui.Brush(luminance > .179 ? "#141414" : "#FFFFFF");
+        }
+        BackgroundChange.AddValueChanged(button, Apply);
+        Apply(null, EventArgs.Empty);
     }
 }

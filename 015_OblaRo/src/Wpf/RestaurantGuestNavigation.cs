@@ -37,7 +37,7 @@ internal sealed class RestaurantGuestNavigation
                 source.Header.Revision != expectedRevision)
                 throw new SaleConflictException(
                     "The Guest balance changed. Select the Guest again.");
-            if (RestaurantGuestSwitch.BlockReason(source, group) is { } reason)
+            if (RestaurantGuestSwitch.BlockReason(source) is { } reason)
                 throw new InvalidOperationException(reason);
 
             // Verify the audited, conflict-checked paid source first, then
@@ -75,5 +75,23 @@ internal sealed class RestaurantGuestNavigation
                 throw new SaleConflictException("The selected Guest could not be verified.");
         }
         finally { IsBusy = false; }
+    }
+}
+
+internal static class RestaurantGuestSwitch
+{
+    /// <summary>Why the cashier cannot move from this check to another Guest now; null when the check is editable.</summary>
+    internal static string? BlockReason(SaleSnapshot sale)
+    {
+        try
+        {
+            RestaurantRules.RequireEditable(sale);
+            return null;
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException
+            or System.IO.InvalidDataException or SaleConflictException)
+        {
+            return exception.Message;
+        }
     }
 }

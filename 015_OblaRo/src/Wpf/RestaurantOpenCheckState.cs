@@ -14,4 +14,6 @@ internal static partial class RestaurantOpenCheckState
         }
         return Array.AsReadOnly(checks.Where(check => check.Order.Id != order.Id).ToArray());
     }
+
+    internal static bool IsCompleted(SaleSnapshot sale) => sale.Header.Status is "CashSettled" or SaleStatus.Settled;
 }

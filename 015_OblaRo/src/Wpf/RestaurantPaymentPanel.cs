@@ -63,7 +63,7 @@ namespace OblaRo.Wpf; internal sealed class RestaurantPaymentPanel:UserControl {
   // If the sale is already inside a Guest group but no checks were listed, a single "Current"
   // check is built from the sale itself, so the Guest still appears and can be selected.
   if(checks.Count==0&&view.Sale.Header is{Order:{} parentOrder,GuestPaymentGroup:{} group})
-   checks=[new RestaurantGuestPaymentCheck(parentOrder,group.Guest,view.Sale.Header.Restaurant?.CheckName??RestaurantGuestPayments.Caption(group.Guest),view.CashDue,view.CardDue,"Current",Current:true){GuestName=RestaurantGuestNaming.Name(view.Sale,group.Guest)}];
+   checks=[new RestaurantGuestPaymentCheck(parentOrder,group.Guest,view.Sale.Header.Restaurant?.CheckName??RestaurantGuestPayments.Caption(group.Guest),view.CashDue,view.CardDue,"Current",Current:true,Available:true){GuestName=RestaurantGuestNaming.Name(view.Sale,group.Guest)}];
   foreach(var check in checks)
   {var labels=new StackPanel{VerticalAlignment=VerticalAlignment.Center};void L(string value,double size,bool bold=false){var t=Ui.Text(value,size,bold);t.TextAlignment=TextAlignment.Center;t.TextWrapping=TextWrapping.Wrap;t.Margin=new(0,0,0,7);labels.Children.Add(t);}
    // A negative Guest number marks a check that belongs to no Guest, so it gets the generic

@@ -124,7 +124,7 @@ internal sealed class RestaurantSplitPanel : UserControl
 
         _scroll.Content = _cards;
         Ui.Put(root, _scroll, 1, 0);
-        _drag.RegisterViewport(this, _scroll);
+        _drag.RegisterViewport(this, _scroll, false);
         _drag.DropRequested += (payload, target) =>
         {
             _selectionDrag = null;

@@ -81,7 +81,7 @@ internal static class SchemaMaintenanceHost
     private static async Task RunCoreAsync(string referencePath, string runDirectory, List<TargetSummary> results, Action<string> stage, CancellationToken cancellation)
     {
         var profilePath = OriginalConnectionProfile.DefaultMsiPath();
-        var original = await OriginalLoginConnection.ReadAsync(profilePath, cancellation, requireFreshAtoms: true).ConfigureAwait(false);
+        var original = await OriginalLoginConnection.ReadAsync(profilePath, cancellation).ConfigureAwait(false);
         await AssertSameConfiguration(original, cancellation).ConfigureAwait(false);
         var local = new List<LocalTarget>();
         foreach (string name in new[] { "DB", "DBSALE", "LOGSERVER" })

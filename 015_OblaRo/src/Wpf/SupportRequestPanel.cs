@@ -473,9 +473,9 @@ internal sealed class SupportRequestPanel : UserControl, IDisposable
             }
             string requestLanguage = SupportCallbackLanguage.Normalize(draft.PendingLanguage ?? draft.Language);
             SupportLocalResponse result = await RequestCallback(new SupportLocalRequest(
-                edited ? "revise" : "create", Name: draft.PendingName ?? draft.Name, Phone: draft.PendingPhone ?? draft.Phone,
-                Issue: draft.Issue, RequestId: draft.RequestId, Requested: true, StoreName: draft.StoreName,
-                AudioConsent: draft.AudioConsent) { language = requestLanguage });
+                edited ? "revise" : "create", name: draft.PendingName ?? draft.Name, phone: draft.PendingPhone ?? draft.Phone,
+                issue: draft.Issue, requestId: draft.RequestId, consented: true, storeName: draft.StoreName,
+                audioConsent: draft.AudioConsent) { language = requestLanguage });
             // Any reply without a valid case id, even ok, is a failure and leaves the draft
             // unchanged.
             if (!SupportProtocol.IsGuid(result.caseId)) throw Failure(result);
