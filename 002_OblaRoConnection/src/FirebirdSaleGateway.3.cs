@@ -778,4 +778,23 @@ public sealed partial class FirebirdSaleGateway :
         CatalogItemRelationKind.Modifiers => value.Modifiers.Count,
         _ => throw new ArgumentException("Choose a supported item relation.")
     };
+
+    public async Task<CatalogSign> ReadCatalogSignAsync(int itemId, string imageDirectory,
+        CancellationToken cancellation = default)
+    {
+        var item = await ReadCatalogItemAsync(itemId, cancellation);
+        var relations = await ReadCatalogItemRelationsAsync(itemId, cancellation);
+        var culture = System.Globalization.CultureInfo.InvariantCulture;
+        var today = DateTime.Today.ToString("yyyy-MM-dd", culture);
+        var promotion = relations.Promotions.LastOrDefault(x =>
+            x.StartingDate.Length > 0 && x.EndingDate.Length > 0 &&
+            string.CompareOrdinal(x.StartingDate, today) <= 0 && string.CompareOrdinal(x.EndingDate, today) >= 0);
+        string SignDate(string value) => DateTime.ParseExact(value, "yyyy-MM-dd", culture).ToString("MM/dd/yyyy", culture);
+        var offer = promotion is null ? null : new CatalogSignOffer(
+            promotion.SplitPrice.Trim().Length > 0 ? promotion.SplitPrice.Trim() : promotion.Price.ToString("0.00", culture),
+            SignDate(promotion.StartingDate), SignDate(promotion.EndingDate),
+            promotion.MinimumPurchase > 0 ? promotion.MinimumPurchase.ToString("0.00", culture) : "",
+            promotion.LimitPurchase > 0 ? promotion.LimitPurchase.ToString(culture) : "");
+        return CatalogSignRules.FromItem(item, imageDirectory, offer);
+    }
 }

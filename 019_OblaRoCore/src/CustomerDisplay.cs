@@ -176,6 +176,24 @@ public static class CustomerDisplayView
         return CustomerDisplayGraphicFrame.Encode(items);
     }
 
+    /// <summary>A notice to the customer on the amber "pending" screen: the store, a title and one detail line.</summary>
+    public static string GraphicNotice(string store, string title, string detail)
+    {
+        static string Short(string value)
+        {
+            value = Clean(value);
+            return value[..Math.Min(value.Length, Columns)];
+        }
+        var items = Enumerable.Repeat("", 22).ToArray();
+        var clean = Clean(store);
+        items[0] = clean[..Math.Min(clean.Length, 32)];
+        items[1] = Short(title);
+        items[19] = Short(detail);
+        items[20] = "pending";
+        items[21] = Frame(Center(clean), "", Center(title), "", Center(detail), "", "", "");
+        return CustomerDisplayGraphicFrame.Encode(items);
+    }
+
     private static string Money(decimal value) =>
         value.ToString("$0.00;-$0.00", CultureInfo.InvariantCulture);
 

@@ -233,7 +233,7 @@ internal sealed class AppearanceEffectsPreviewPage : ModalHostPage {
         if (AppAppearance.NativeControls) {
             int clicked = 0;
             string hit = "Native action";
-            var button = new PosButton(hit, "green", ink: 20, onClick: () => clicked++);
+            var button = new PosButton(hit, "green", clicked: () => clicked++);
             Check(button.Content is Button && button.Caption == "Native action",
                 "Standard buttons retain their action caption");
             button.Caption = "Updated action";

@@ -50,7 +50,8 @@ internal sealed class CashierModifierDialog : PosModalView
         this.quantityEditable = quantityEditable;
         this.allowPhotos = allowPhotos;
         this.fillRestaurantPane = fillRestaurantPane;
-        navigation = new CashierModifierNavigation(catalog, quantity, existingKeys);
+        var selection = new PosModifierSelection(catalog, existingKeys);
+        navigation = new CashierModifierNavigation(selection, existingKeys is null ? Array.Empty<PosModifierStep>() : selection.Steps, quantity);
         // The existing option is focused only when editing an existing selection.
         if (existingKeys != null) navigation.FocusExistingOption(initialOptionKey);
         body = new CashierModifierPanel

@@ -157,7 +157,7 @@ internal sealed class CatalogBarcodesPage : PosModalView, IPosBarcodeReceiver
         };
         card.Add(list, 0, 3);
 
-        var keyboard = new PosTextKeyboard(code, prices: false)
+        var keyboard = new PosTextKeyboard(code)
         {
             IsVisible = false
         };

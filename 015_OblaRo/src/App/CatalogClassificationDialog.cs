@@ -62,7 +62,7 @@ internal sealed class CatalogClassificationDialog : PosModalView
             }
         };
         AppAppearance.Preserve(stack);
-        stack.Add(CatalogItemVisuals.Label(title, 25, semibold: true));
+        stack.Add(CatalogItemVisuals.Label(title, 25, bold: true));
 
         search = new Entry
         {
@@ -111,7 +111,7 @@ internal sealed class CatalogClassificationDialog : PosModalView
                     new ColumnDefinition(GridLength.Auto)
                 }
             };
-            var name = CatalogItemVisuals.Label("", 17, semibold: true);
+            var name = CatalogItemVisuals.Label("", 17, bold: true);
             name.SetBinding(Label.TextProperty, nameof(CatalogItemChoice.Name));
             name.LineBreakMode = LineBreakMode.TailTruncation;
             var code = CatalogItemVisuals.Label("", 14, muted: true);

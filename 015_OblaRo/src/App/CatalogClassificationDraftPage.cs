@@ -111,7 +111,7 @@ internal sealed class CatalogClassificationDraftPage : PosModalView
         this.body.Add(bottom, 0, 4);
 
         this.body.SizeChanged += (_, _) => Reflow();
-        SetCard(this.body, maximumWidth: 960, maximumHeight: 780);
+        SetCard(this.body, 960, 780);
         Reflow();
     }
 
@@ -272,7 +272,7 @@ internal sealed class CatalogClassificationDraftPage : PosModalView
         // early when the form has no entries.
         Entry entry = this.focused ?? this.entries.Values.FirstOrDefault(x => !x.IsReadOnly) ?? null!;
         if (entry is null) return;
-        PosInputDialog prompt = new("Enter value", "", "Apply", "Cancel", maximumLength: entry.MaxLength, keyboard: entry.Keyboard, initialText: entry.Text ?? "");
+        PosInputDialog prompt = new("Enter value", "", "Apply", "Cancel", "", entry.MaxLength, entry.Keyboard, entry.Text ?? "");
         await ShowChildDialogAsync(prompt);
         string? value = await prompt.Answer;
         // A null value means the prompt was cancelled, so the entry is left unchanged.

@@ -99,7 +99,7 @@ internal sealed class CatalogInventoryPage : PosModalView
         busy = true;
         try
         {
-            var page = new NumericEntryDialog(initial.Desired.Text("DESCRIP"), entered, PosNumericMode.InventoryQuantity, false, .01m, "Adjustment quantity", maximumValue: 99999.99m);
+            var page = new NumericEntryDialog(initial.Desired.Text("DESCRIP"), entered, PosNumericMode.InventoryQuantity, false, .01m, "Adjustment quantity", maximum: 99999.99m);
             await ShowChildDialogAsync(page);
             var value = await page.Answer;
             if (value is not null)

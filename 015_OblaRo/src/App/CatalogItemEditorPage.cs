@@ -203,7 +203,7 @@ sealed class CatalogItemEditorPage : PosModalView, IPosBarcodeReceiver
 
     private static PosKeyboardMode KeyboardMode(CatalogItemField spec) => spec.Kind switch
     {
-        CatalogFieldKind.Decimal => PosKeyboardMode.Numeric,
+        CatalogFieldKind.Integer => PosKeyboardMode.Numeric,
         CatalogFieldKind.Decimal => PosKeyboardMode.Decimal,
         _ => PosKeyboardMode.Text
     };
@@ -541,8 +541,8 @@ sealed class CatalogItemEditorPage : PosModalView, IPosBarcodeReceiver
         feedback!.Text = "Checking barcode…";
         try
         {
-            var matches = await gateway.FindCatalogItemsAsync(value,
-                CatalogItemSearch.Barcode, timeout.Token, false);
+            var matches = (await gateway.ReadCatalogItemsPageAsync(value,
+                CatalogItemSearch.Barcode, 0, timeout.Token)).Items;
             // More than one match is ambiguous, so nothing is loaded.
             if (matches.Count > 1)
                 throw new SaleConflictException(

@@ -104,7 +104,7 @@ internal sealed class CatalogItemRelationRowDialog : PosModalView
             // chosen. A new row starts at id 0.
             selectedId = original is CatalogItemVendor v ? v.VendorId
                 : original is CatalogItemModifier m ? m.ModifierId : 0;
-            selectedName = original is CatalogItemVendor vendor ? vendor.VendorName
+            selectedName = original is CatalogItemVendor chosenVendor ? chosenVendor.VendorName
                 : original is CatalogItemModifier modifier ? modifier.Description : "";
             var chooser = CatalogItemVisuals.Button(selectedId == 0 ? "Choose" : selectedName,
                 () => { }, "neutral", 16);

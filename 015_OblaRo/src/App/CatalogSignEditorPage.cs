@@ -160,7 +160,7 @@ internal sealed class CatalogSignEditorPage : PosModalView, IPosBarcodeReceiver
             if (barcode.Length > 0)
             {
                 var prepared = CatalogBarcodeRules.Prepare(barcode, rules);
-                var matches = await gateway.FindCatalogItemsAsync(prepared, CatalogItemSearch.Exact, timeout.Token);
+                var matches = (await gateway.ReadCatalogItemsPageAsync(prepared, CatalogItemSearch.Exact, 0, timeout.Token)).Items;
                 // An exact barcode match with one row loads directly; no match falls through to
                 // the name search, and more than one row is reported as a conflict instead of
                 // guessing.
@@ -170,7 +170,7 @@ internal sealed class CatalogSignEditorPage : PosModalView, IPosBarcodeReceiver
             if (selected is null)
             {
                 var picker = new PosLookupDialog<CatalogItemSummary>("Find item for sign", "Item name contains…", async (query, cancellation) =>
-                    (await gateway.FindCatalogItemsAsync(query, CatalogItemSearch.Contains, cancellation))
+                    (await gateway.ReadCatalogItemsPageAsync(query, CatalogItemSearch.Contains, 0, cancellation)).Items
                         .Select(x => new LookupItem<CatalogItemSummary>(x, x.Description, x.Barcode)).ToArray(),
                     "Enter a name and press Search.", "Choose", "green");
                 await ShowChildDialogAsync(picker);

@@ -162,7 +162,7 @@ internal sealed class CatalogSignsPage : PosModalView
     busy = true;
     try
     {
-      var keypad = new NumericEntryDialog(selected.Description, selected.Copies, PosNumericMode.Quantity, integerOnly: true, maximum: 99, label: "Number of copies", showAffordability: false);
+      var keypad = new NumericEntryDialog(selected.Description, selected.Copies, PosNumericMode.Quantity, title: "Number of copies", maximum: 99);
       await ShowChildDialogAsync(keypad);
       var value = await keypad.Answer;
       if (value == null) return;

@@ -34,10 +34,8 @@ internal sealed class ConfirmRegisterClosePage : PosModalView
         content.Add(PosTheme.Text(
             "The summary will be saved. The next register starts separately; receipts stay available.",
             17, "#A8C8DE", false));
-        content.Add(new PosButton("Save register close", "green", null, 19, () => Finish(true),
-            loadingOnClick: true) { HeightRequest = 62 });
-        content.Add(new PosButton("Keep register open", "red", null, 19, () => Finish(false),
-            loadingOnClick: true) { HeightRequest = 58 });
+        content.Add(new PosButton("Save register close", "green", null, 19, () => Finish(true)) { HeightRequest = 62 });
+        content.Add(new PosButton("Keep register open", "red", null, 19, () => Finish(false)) { HeightRequest = 58 });
         SetCard(content, 610);
     }
 

@@ -76,15 +76,15 @@ internal sealed class CustomerDisplayDialog : PosModalView
                     detail.Text = UserFacingMessages.Text(error.Message);
                 }
                 finally { busy = false; }
-            }, autoSelectLayout: true);
+            });
         buttons.Add(detectButton);
         testButton = new PosButton(
-            "Display test", "green", "terminal", 16, test, autoSelectLayout: true);
+            "Display test", "green", "terminal", 16, test);
         Grid.SetColumn(testButton, 1);
         buttons.Add(testButton);
         content.Add(buttons);
         content.Add(PosTheme.Text("The test only displays a message. It does not create a sale or print a receipt.", 14, "#A8C6DB"));
-        content.Add(new PosButton("Close", "red", null, 17, () => DismissAsync(), autoSelectLayout: true));
+        content.Add(new PosButton("Close", "red", null, 17, () => DismissAsync()));
         SetCard(content, 700);
     }
 

@@ -104,22 +104,19 @@ internal sealed class EbtBalanceDialog : PosModalView
                 // dialog has closed.
                 if (!closed) status.Text = message;
             }), lifetime.Token);
-            var result = await client.CheckEbtBalanceAsync(kind, lifetime.Token,
-                out var consentAnswered);
+            var result = await client.ReadEbtBalanceAsync(kind, lifetime.Token);
             // The dialog may have closed during either await, and its views must not be filled
             // after that.
             if (closed) return;
             balances.Children.Clear();
-            if (consentAnswered is not null)
-                Add(TenderCheckout.JalreraConsentCaption(kind), consentAnswered, true);
-            Add("Cash Balance", result.CashBalance, kind == TenderKind.EbtCash);
-            Add("Food Balance", result.FoodBalance, kind == TenderKind.EbtFood);
+            Add("Cash Balance", result.Cash, kind == TenderKind.EbtCash);
+            Add("Food Balance", result.Food, kind == TenderKind.EbtFood);
             status.Text = "Balance inquiry complete. Close this window when finished.";
             waiting.IsVisible = false;
         }
         catch (Exception exc)
         {
-            if (!closed) status.Text = TenderCheckout.JalreraMessage(exc);
+            if (!closed) status.Text = UserFacingMessages.Text(exc.Message);
         }
         finally
         {
@@ -146,7 +143,7 @@ internal sealed class EbtBalanceDialog : PosModalView
         {
             close.IsEnabled = false;
             status.Text = "Cancelling EBT balance inquiry…";
-            await client.AbortAsync();
+            await Task.Run(client.RequestCancelBeforeCard);
             return;
         }
         timer.Stop();

@@ -350,7 +350,7 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
                 : digits.Value;
             TenderCheckout.ValidateAmount(TenderKind.EbtFood, expected,
                 Math.Abs(due));
-            EbtFoodPayments.ValidatePreview(sale, expected);
+            if (food) EbtFoodPayments.PreviewLines(sale, expected);
         }
         catch (Exception exception) when (exception is ArgumentException or
             InvalidOperationException)
@@ -361,7 +361,7 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
         }
         working = true;
         keys.IsEnabled = false;
-        body.SetBusy(true);
+        body.SetActionBusy(true);
         Report("Sending to PINPAD… Keep this screen open.");
         beforeSend = new CancellationTokenSource();
         // Validation uses positive amounts, and the refund sign is restored only for the amount
@@ -377,11 +377,11 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
             return;
         }
         working = false;
-        body.SetBusy(false);
+        body.SetActionBusy(false);
         bool paid;
         try
         {
-            paid = TenderCheckout.IsApproved(response.Status);
+            paid = response.State == JalreraPaymentState.Applied;
         }
         // The dialog remains responsible for retrying a weak/missing saved
         // operation instead of propagating a checkout exception.
@@ -392,7 +392,7 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
         Report(response.Message);
         // A response that needs cancel confirmation keeps the dialog open with a Close button
         // instead of finishing.
-        if (response.RequiresCancelConfirmation)
+        if (response.State == JalreraPaymentState.Uncertain)
         {
             cancel.Caption = "Close";
             cancel.IsEnabled = true;

@@ -268,7 +268,7 @@ internal sealed class LocalJournalPage : PosModalView
                 ? await Task.Run(() => journal.ReadPosting(row.Sale.Header.SaleId))
                 : null;
             await ShowChildDialogAsync(new PosTextReportPage("Kitchen ticket", KitchenTicket.FormatAllPreviews(row.Sale),
-                printKitchen is not null && posting?.State is SalePostingState.Accepted
+                printKitchen is not null && posting?.State is SalePostingState.Completed
                     ? () => printKitchen(posting)
                     : null, "Print receipt"));
         }

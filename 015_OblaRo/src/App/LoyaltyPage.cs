@@ -60,25 +60,25 @@ internal sealed class LoyaltyPage : PosModalView
         if (commercial && member is not null && sale.Header.TransactionType == 1)
         {
             card.Add(new PosButton("Use available rewards", "green", "gift", 19,
-                () => _ = Finish(LoyaltyAction.Redeem), font: true) { HeightRequest = 58 });
+                () => _ = Finish(LoyaltyAction.Redeem)) { HeightRequest = 58 });
         }
         // Once rewards are applied, the member cannot be changed, removed or replaced by a new one
         // until that redemption is gone.
         card.Add(new PosButton(member is null ? "Find Member" : "Change Member", "blue", null, 19,
-            () => _ = Finish(LoyaltyAction.FindMember), font: true) { HeightRequest = 58, IsEnabled = redeemed == 0m });
+            () => _ = Finish(LoyaltyAction.FindMember)) { HeightRequest = 58, IsEnabled = redeemed == 0m });
         if (member is not null)
         {
-            card.Add(new PosButton("Remove from this sale", "red", null, 18, () => _ = Finish(LoyaltyAction.RemoveMember), font: true) { HeightRequest = 55, IsEnabled = redeemed == 0m });
+            card.Add(new PosButton("Remove from this sale", "red", null, 18, () => _ = Finish(LoyaltyAction.RemoveMember)) { HeightRequest = 55, IsEnabled = redeemed == 0m });
         }
         if (commercial)
         {
-            card.Add(new PosButton("Create Member", "blue", null, 18, () => _ = Finish(LoyaltyAction.CreateMember), font: true) { HeightRequest = 55, IsEnabled = redeemed == 0m });
+            card.Add(new PosButton("Create Member", "blue", null, 18, () => _ = Finish(LoyaltyAction.CreateMember)) { HeightRequest = 55, IsEnabled = redeemed == 0m });
             if (member is not null)
             {
-                card.Add(new PosButton("Edit Member", "slate", null, 18, () => _ = Finish(LoyaltyAction.EditMember), font: true) { HeightRequest = 55 });
+                card.Add(new PosButton("Edit Member", "slate", null, 18, () => _ = Finish(LoyaltyAction.EditMember)) { HeightRequest = 55 });
             }
         }
-        card.Add(new PosButton("Close", "slate", null, 19, () => _ = Finish(LoyaltyAction.Close), font: true) { HeightRequest = 55 });
+        card.Add(new PosButton("Close", "slate", null, 19, () => _ = Finish(LoyaltyAction.Close)) { HeightRequest = 55 });
         SetCard(card, 600);
     }
 

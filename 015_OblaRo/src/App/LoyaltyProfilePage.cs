@@ -58,16 +58,16 @@ internal sealed class LoyaltyProfilePage : PosModalView
         {
             keyboard.IsVisible = !keyboard.IsVisible;
             keyboardTarget?.Focus();
-        }, font: true) { HeightRequest = 44 });
+        }) { HeightRequest = 44 });
         panel.Add(keyboard);
         var actions = new Grid { ColumnSpacing = 10, HeightRequest = 57 };
         actions.ColumnDefinitions.Add(new(GridLength.Star));
         actions.ColumnDefinitions.Add(new(GridLength.Star));
-        accept = new PosButton("Save member", "green", null, 19, () => _ = Submit(), font: true);
+        accept = new PosButton("Save member", "green", null, 19, () => _ = Submit());
         actions.Add(accept);
         // Close is ignored while a save is in flight so the result of that save is not lost.
         actions.Add(new PosButton("Close", "slate", null, 19,
-            () => { if (!busy) _ = Finish(null); }, font: true), 1);
+            () => { if (!busy) _ = Finish(null); }), 1);
         panel.Add(actions);
         SetCard(panel, 780);
         // Each call puts one labelled entry in the next cell and adds a new row on every even

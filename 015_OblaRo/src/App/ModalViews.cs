@@ -213,7 +213,7 @@ internal sealed class PosLookupDialog<T> : PosModalView, IPosBarcodeReceiver whe
             HeightRequest = 55
         }, 2, 0);
         GridExtensions.Add(content, actions, 0, 5);
-        SetCard(content, 760, 720, dynamicHeight: false);
+        SetCard(content, 760, 720);
     }
 
     /// <summary>

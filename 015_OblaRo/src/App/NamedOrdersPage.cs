@@ -88,8 +88,8 @@ internal sealed class NamedOrdersPage : PosModalView
             ReturnType = ReturnType.Go
         };
         filter.Add(search);
-        filter.Add(new PosButton("▲", "gold", null, 22, () => MoveSelection(-1), false, repeat: true), 1);
-        filter.Add(new PosButton("▼", "gold", null, 22, () => MoveSelection(1), false, repeat: true), 2);
+        filter.Add(new PosButton("▲", "gold", null, 22, () => MoveSelection(-1), false), 1);
+        filter.Add(new PosButton("▼", "gold", null, 22, () => MoveSelection(1), false), 2);
         var keyboard = new PosTextKeyboard(search, false, 42) { IsVisible = false };
         filter.Add(new PosButton("Keyboard", "blue", null, 15,
             () =>
@@ -222,7 +222,7 @@ internal sealed class NamedOrdersPage : PosModalView
         empty.IsVisible = rows.Length == 0;
         if (rows.Length > 0) list.SelectedItem = rows[0];
         EnableSelection();
-        SetCard(root, 860, 820, showDismiss: false);
+        SetCard(root, 860, 820);
     }
 
     private void EnableSelection()

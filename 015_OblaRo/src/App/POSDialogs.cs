@@ -40,7 +40,7 @@ internal sealed class PriceCheckPage : PosModalView, IPosBarcodeReceiver {
   content.Children.Add(keypad);
   Grid final=new() { ColumnDefinitions={ new ColumnDefinition(GridLength.Star),new ColumnDefinition(GridLength.Star) },ColumnSpacing=8 };
   choose=Button("Choose","green",()=>{ if(!busy&&chosenCode!=null) _=Finish(chosenCode); }); SetChoose(false); final.Add(choose); final.Add(Button("Cancel","red",()=>_=Finish(null)),1,0); content.Children.Add(final);
-  SetCard(content,580,opaque:false);
+  SetCard(content,580);
  }
  static GlossyButton Button(string text,string tone,Action action)=>new PosButton(text,tone,null,18,action,false) { HeightRequest=54 };
  void SetChoose(bool enabled) { choose.IsEnabled=enabled; choose.Opacity=enabled?1:.45; }

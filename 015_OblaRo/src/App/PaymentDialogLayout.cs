@@ -128,16 +128,16 @@ sealed class PaymentDialogLayout : ContentView
                 // Multi-digit keys send one press per character, so "000" produces three presses
                 // of the character code for zero.
                 foreach (char character in number) press((int)character);
-            }, dialog: true);
+            });
             amountButtons.Add(button);
             Keys.Add(button, i % 3, i / 3);
         }
         // 127 is the ASCII DEL code, which the press handler receives in the same character-code
         // form as the digits.
-        var delete = new PosButton("Del", "red", fontSize: 19, clicked: () => press(127), dialog: true);
+        var delete = new PosButton("Del", "red", fontSize: 19, clicked: () => press(127));
         amountButtons.Add(delete);
         Keys.Add(delete, 3, 0);
-        Enter = new PosButton(enterCaption, "green", fontSize: 20, clicked: submit, dialog: true);
+        Enter = new PosButton(enterCaption, "green", fontSize: 20, clicked: submit);
         actionProgress = new PaymentButtonProgress(Enter);
         Keys.Add(Enter, 3, 1);
         // Enter sits in column 3 from row 1 and spans rows 1 to 3, below Del.
@@ -149,7 +149,7 @@ sealed class PaymentDialogLayout : ContentView
         right.Add(keySlot);
         body.Add(right, 1);
         root.Add(body);
-        Cancel = new PosButton("Cancel", "red", fontSize: 20, clicked: cancel, dialog: true) { HeightRequest = 56 };
+        Cancel = new PosButton("Cancel", "red", fontSize: 20, clicked: cancel) { HeightRequest = 56 };
         root.Add(Cancel);
     }
 
@@ -317,7 +317,7 @@ sealed class PaymentDialogLayout : ContentView
     internal static string MethodImage(TenderKind kind) => "payment_" + kind switch {
         TenderKind.Cash => "cash", TenderKind.Credit => "credit", TenderKind.Debit => "debit",
         TenderKind.EbtCash => "ebtcash", TenderKind.EbtFood => "ebtfood",
-        TenderKind.EbtFood or TenderKind.EbtFood => "ewic", TenderKind.Check => "check",
+        TenderKind.Ewic or TenderKind.Wic => "ewic", TenderKind.Check => "check",
         TenderKind.Account => "account", TenderKind.Voucher => "voucher",
         TenderKind.Gift => "gift", TenderKind.Reward => "reward", _ => "other"
     } + ".png";

@@ -102,7 +102,7 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
         var notices = new List<string>();
         // The pattern matches only a tip above zero, so a null or zero tip adds no notice.
         if (sale?.Header.OrderTip is > 0)
-            notices.Add($"Includes voluntary tip: ${N(sale.Header.OrderTip!.Value)}");
+            notices.Add($"Includes voluntary tip: ${N(sale.Header.OrderTip)}");
         if (accountPayment) notices.Add("Account payment");
         if (practice) notices.Add("Practice transaction");
         if (externalCard) notices.Add("External terminal · Interface None");
@@ -265,7 +265,7 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
         if (IsCashPanel)
             instructions = "";
         var notices = new List<string>();
-        if (sale?.Header.OrderTip is > 0m) notices.Add("Includes voluntary tip: $" + N(sale.Header.OrderTip!.Value));
+        if (sale?.Header.OrderTip is > 0m) notices.Add("Includes voluntary tip: $" + N(sale.Header.OrderTip));
         if (accountPayment) notices.Add("Account payment");
         if (practice) notices.Add("Practice transaction");
         if (externalCard) notices.Add("External terminal · Interface None");

@@ -59,7 +59,7 @@ public sealed partial class Pos01Page : ModalHostPage
     private readonly Dictionary<string, bool> deviceAvailability = [];
     private Dictionary<string, PosSerialWeightMailbox> deviceWeightReadings = new(StringComparer.Ordinal);
     private readonly Queue<(string Code, Guid ScaleBarcode)> serialCodes = new();
-    private readonly Dictionary<string, (Label Value, Label Caption)> dualSummaryLabels = [];
+    private readonly Dictionary<string, (Label Cash, Label Credit)> dualSummaryLabels = [];
     private readonly Dictionary<int, Label> standardTaxLabels = [];
     private readonly Dictionary<int, PosModifierCatalog> cartTrackCatalogs = [];
     private readonly HashSet<int> cartTrackAttempted = [];
@@ -314,19 +314,35 @@ public sealed partial class Pos01Page : ModalHostPage
 
     private async Task<ReceiptFormatProfile> ReadCloseoutReceiptProfile()
     {
-        if (installationDirectory is null) return ReceiptFormatProfile.Reference;
+        var reference = (posInstallation?.ReceiptFormat ?? new ReceiptFormatProfile())
+            with { Cashier = cashier.Id, CashierName = cashier.Name };
+        if (commercialGateway is null) return reference;
         try
         {
-            var workstation = await WindowsWorkstationStore.ReadAsync(installationDirectory);
-            var profile = ReceiptFormatProfile.FromCode(
-                workstation?.ReceiptProfile,
-                ReceiptFormatProfile.Reference);
-            // A staged receipt preference overrides box drawing only when one is available. Any
-            // read failure falls back to the reference profile.
-            var staged = TransactionalWorkstationReceiptPreferenceStore.ReadStaged(installationDirectory);
-            return staged.Available ? profile.WithBoxDrawing(staged.ReceiptBoxDrawing) : profile;
+            return await CloseoutReceiptProfileAsync();
         }
-        catch { return ReceiptFormatProfile.Reference; }
+        catch { return reference; }
+    }
+    private async Task Reload()
+    {
+        loading = true;
+        try
+        {
+            if (catalog is not null && (posInstallation is null || !saleEntryPrepared))
+                posInstallation = await LoadCatalog();
+            var (disk, snapshot) = await Task.Run(OpenState);
+            store = disk;
+            session = new(disk, snapshot,
+                posInstallation?.DepartmentDiscounts, posInstallation?.MixMatch, posInstallation?.ValueFeeC ?? 0, posInstallation?.Taxes);
+            selectedLine = null;
+            Render();
+        }
+        catch (Exception failure)
+        {
+            UiDiagnostics.Record("POS sale unavailable", error: failure);
+            session = null;
+        }
+        finally { loading = false; }
     }
     private async Task ReloadAfterCommercialClose(string number)
     {

@@ -504,6 +504,328 @@ public sealed partial class Pos01Page : ModalHostPage
         return false;
     }
 
+    /// <summary>
+    /// Adds a catalog product through the steps it needs: department workflows, age, weight,
+    /// quantity, price, offer, surcharge and modifiers. The kiosk screen passes the modifier
+    /// choices, quantity and extra counts it collected; the other callers leave them null.
+    /// </summary>
+    async Task AddCatalogProduct(PosProduct product, PosMenuNote? note = null,
+        PosModifierCatalog? modifiers = null, IReadOnlyList<string>? selected = null, int? quantity = null,
+        IReadOnlyDictionary<string, int>? counts = null, IReadOnlyDictionary<string, decimal>? extraPrices = null)
+    {
+        if (editing || session == null || catalog == null || posInstallation == null) return;
+        if (!await PrepareForNewItem()) return;
+        var config = posInstallation;
+        // Coupon and cash-in or cash-out departments build their own lines.
+        if (DepartmentCoupons.Matches(product, config.CouponDepartment)) { await AddDepartmentCoupon(product); return; }
+        var direction = DepartmentCash.Direction(product.Department, config.PayinDepartment, config.PayoutDepartment);
+        if (direction != DepartmentCashDirection.None) { await AddDepartmentCash(product, direction); return; }
+        if (!await CatalogProductAvailable(product.Id)) return;
+        // The snapshot taken here is what the final conflict check and the offer count refer to.
+        var before = session.Current;
+        decimal requested = quantity ?? pendingQuantity;
+        pendingQuantity = 0;
+        // A tare id of 0 means no container; an id that is not found leaves null.
+        var tare = product.TareId == 0 ? 0m : config.Tares?.SingleOrDefault(x => x.Id == product.TareId)?.Weight;
+        if (tare is null || tare > 0 && product.Deli == 0)
+            throw new InvalidOperationException("This item's tare is missing or assigned to an item that is not sold by weight. Review it in Items.");
+        // Embedded-price labels already carry the net amount, so no container tare is taken off.
+        var enteredTare = product.EmbeddedPrice.HasValue ? 0m : tare.Value;
+        var deposit = config.Deposits?.SingleOrDefault(x => x.Id == product.DepositId);
+        var surcharge = config.Surcharges?.SingleOrDefault(x => x.Section == product.Section);
+        if (product.SectionCharge > 0 && surcharge is null)
+            throw new InvalidOperationException("Reopen OblaRo to load this section's surcharge schedule.");
+        if (product.DepositId != 0 && deposit is null)
+            throw new InvalidOperationException("The item's configured container deposit was not found.");
+
+        async Task<decimal?> Ask(NumericEntryDialog dialog)
+        {
+            editing = true;
+            try
+            {
+                await ShowDialogAsync(dialog);
+                return await dialog.Answer;
+            }
+            finally
+            {
+                editing = false;
+                FocusCode();
+            }
+        }
+
+        DateTimeOffset? ageAuthorizedAt = null;
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        // A verified age is remembered only for the day it was checked.
+        if (ageVerifiedOn != today) verifiedAge = 0;
+        if (config.AskAge && product.MinimumAge > verifiedAge)
+        {
+            var ageDialog = new AgeVerificationPage(product.Name, product.MinimumAge,
+                config.ReceiptFormat.Departments?.GetValueOrDefault(product.Department) ?? "Department " + product.Department,
+                catalog is IPosMasterAccess master ? master.AuthorizeMasterAsync : null);
+            int? age;
+            editing = true;
+            // Identification scans reach only the age dialog published here.
+            Volatile.Write(ref liveAgeDialog, ageDialog);
+            try
+            {
+                await ShowDialogAsync(ageDialog);
+                age = await ageDialog.Answer;
+            }
+            finally
+            {
+                Volatile.Write(ref liveAgeDialog, null);
+                editing = false;
+                FocusCode();
+            }
+            // Cancelling also clears the remembered age, so the next restricted item asks again.
+            if (age == null)
+            {
+                verifiedAge = 0;
+                return;
+            }
+            // A manager override approves only this item; only a customer's age is remembered.
+            if (ageDialog.ManagerAuthorizedAt == null)
+            {
+                verifiedAge = age.Value;
+                ageVerifiedOn = today;
+            }
+            ageAuthorizedAt = ageDialog.ManagerAuthorizedAt;
+        }
+
+        // With ValueFeeC set, Price 1 is both price and Vprice whatever the price level.
+        var presentation = config.ValueFeeC > 0
+            ? new ItemPresentation(product.Presentations[0].Price, product.Presentations[0].Price, 1, "")
+            : product.Presentation(config.PriceLevel);
+        bool hadQuantity = requested > 0;
+        decimal count = hadQuantity ? requested : 1m;
+        decimal price = presentation.Price;
+        // Any of these makes the line more than a plain scan, so it is not posted line by line.
+        bool special = product.AskQuantity || product.AskPrice || product.Deli != 0 || hadQuantity ||
+            product.SelectedPresentation != 0 || config.PriceLevel > 1 || surcharge is not null;
+        bool acceptedLiveWeight = false;
+        if (product.Deli != 0)
+        {
+            if (product.EmbeddedPrice is { } embedded)
+            {
+                // The label value divided by the unit price gives the weight, e.g. 7.50 at 2.50 per
+                // lb is 3.0000 lb. With no unit price the label value is the price of one unit.
+                count = price == 0 ? 1m : Pos01Calculator.Numeric(embedded / price, 4);
+                if (price == 0) price = embedded;
+            }
+            else
+            {
+                var plan = PosWeightEntry.Plan(config.ScannerMode, config.ScaleMode, product.AskPrice, price, CurrentGrossWeight);
+                price = plan.InitialPrice;
+                // The current reading is taken directly only when it exceeds the tare.
+                if (plan.AcceptCurrentWeight && plan.InitialWeight > enteredTare)
+                {
+                    count = PosTare.NetWeight(plan.InitialWeight, enteredTare);
+                    acceptedLiveWeight = true;
+                }
+                else
+                {
+                    var weightPage = new WeightEntryPage(product.Name, plan,
+                        ProductImages.Resolve(config.ImageRoot, product.Image), enteredTare,
+                        plan.Mode != WeightEntryMode.Manual ? () => CurrentDeviceGrossWeight : null);
+                    decimal? measured;
+                    editing = true;
+                    // Scale readings reach the weight dialog only while it is the live one.
+                    liveWeightDialog = weightPage;
+                    try
+                    {
+                        await ShowDialogAsync(weightPage);
+                        measured = await weightPage.Answer;
+                    }
+                    finally
+                    {
+                        liveWeightDialog = null;
+                        editing = false;
+                        FocusCode();
+                    }
+                    if (measured == null) return;
+                    count = measured.Value;
+                    price = weightPage.UnitPrice;
+                    acceptedLiveWeight = weightPage.AcceptedLiveWeight;
+                    presentation = presentation with { Vprice = price };
+                }
+            }
+        }
+        else if (product.AskQuantity && !hadQuantity)
+        {
+            var entered = await Ask(new NumericEntryDialog(product.Name, 0m, PosNumericMode.Quantity, false, 0m, "Quantity"));
+            if (entered == null) return;
+            count = entered.Value;
+        }
+        if (product.Deli == 0 && product.AskPrice)
+        {
+            // The price may not be set below the product's absolute cost.
+            var entered = await Ask(new NumericEntryDialog(product.Name, price, PosNumericMode.Price, false,
+                Math.Abs(product.Cost), "Price"));
+            if (entered == null) return;
+            price = entered.Value;
+        }
+
+        PosSplitOffer? configuredOffer = null, splitOffer = null;
+        int splitUnits = 0;
+        string splitPrice = "";
+        if (product.HasOffer && product.EmbeddedPrice == null)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            configuredOffer = await catalog.OfferAsync(product.Id, timeout.Token);
+            if (configuredOffer != null)
+            {
+                // The offer price depends on how many of this product the sale already holds.
+                price = configuredOffer.NextPrice(before.Lines.Count(x => x.Id == product.Id));
+                presentation = presentation with { Vprice = price };
+                splitPrice = configuredOffer.SplitPrice;
+                special = true;
+                // Only a whole quantity above 1 of an item not sold by weight is split across offer
+                // units.
+                if (hadQuantity && product.Deli == 0 && count > 1m)
+                {
+                    splitOffer = configuredOffer;
+                    splitUnits = (int)count;
+                }
+            }
+        }
+        if (surcharge != null)
+        {
+            // The surcharge follows the local time of day; Price is kept to 2 places, Vprice to 5.
+            var at = TimeOnly.FromDateTime(DateTime.Now);
+            price = Pos01Calculator.Numeric(surcharge.Apply(price, at), 2);
+            presentation = presentation with { Vprice = Pos01Calculator.Numeric(surcharge.Apply(presentation.Vprice, at), 5) };
+        }
+        ZeroPriceChoice? zeroPrice = null;
+        // Split-price offers are left out because they expect a zero base price.
+        if (config.AskZeroPrice && product.Deli == 0 && price == 0 && splitPrice.Length == 0)
+        {
+            var entered = await Ask(new NumericEntryDialog(product.Name, 0m, PosNumericMode.Price, false,
+                Math.Abs(product.Cost), "Set item price"));
+            // Zero or a cancelled entry keeps the item at price zero instead of stopping the add.
+            if (entered is > 0m)
+            {
+                zeroPrice = ZeroPriceChoice.Create(product, config.Taxes, entered.Value);
+                price = zeroPrice.Price;
+                presentation = presentation with { Vprice = zeroPrice.Vprice };
+                special = true;
+            }
+        }
+        // The kiosk screen brings its own choices; elsewhere they are chosen here.
+        if (modifiers == null && !Kiosk && product.Deli == 0 && catalog is IPosModifierCatalog modifierCatalog)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            modifiers = await modifierCatalog.LoadModifiersAsync(product.Id, timeout.Token);
+            if (modifiers.Groups.Count > 0)
+            {
+                if (count < 1m || count > 99m || count != decimal.Truncate(count))
+                    throw new InvalidOperationException("Choose a whole quantity from 1 to 99 for an item with modifiers.");
+                var dialog = new CashierModifierDialog(product.Name, modifiers, config.ImageRoot, product.Image, count,
+                    fillRestaurantPane: Restaurant);
+                IReadOnlyList<string>? chosen;
+                editing = true;
+                try
+                {
+                    var show = ShowModifierPanelAsync(dialog);
+                    chosen = await dialog.Answer;
+                    await show;
+                }
+                finally
+                {
+                    editing = false;
+                    FocusCode();
+                }
+                if (chosen == null) return;
+                count = dialog.Quantity;
+                selected = chosen;
+                // A single unit has nothing to split across the offer.
+                if (count == 1m) splitOffer = null;
+            }
+        }
+        // The dialogs above wait on people, so the line is added only to the sale they started on.
+        if (session.Current.Header.SaleId != before.Header.SaleId || session.Current.Header.Revision != before.Header.Revision)
+        {
+            Status("Sale changed during product entry · Choose the item again when ready");
+            return;
+        }
+        if (modifiers != null) RememberCartTrack(modifiers);
+        var item = product.Line(count, price, presentation, deposit) with
+        {
+            Splitprice = splitPrice, Cparent = note?.Text ?? "", Tweight = enteredTare, AgeAuthorizedAt = ageAuthorizedAt,
+            RestaurantGuest = Restaurant ? RestaurantGuestSelection.ForEntry(before, restaurantGuest) : 0
+        };
+        if (refundNext)
+        {
+            // Refund lines are flagged and prefixed so they never post as plain scans.
+            item = item with { Refund = 1, Descrip = "* REFUND * " + item.Descrip };
+            special = true;
+        }
+        Guid? acceptedId = null;
+        await Write(async cart =>
+        {
+            // The branch order matters. Kiosk per-modifier quantities come first. Multi-quantity
+            // configured products are split next, then split offers. Only the fallback ScanAsync
+            // path honours line-by-line or fee settings.
+            if (Kiosk && modifiers?.Groups.Count > 0 && counts != null)
+                acceptedId = await cart.AddKioskConfiguredProductsAsync(item, modifiers, selected ?? Array.Empty<string>(),
+                    (int)count, counts, extraPrices!, splitOffer ?? configuredOffer);
+            else if (modifiers?.Groups.Count > 0 && count > 1)
+                acceptedId = await cart.AddKioskConfiguredProductsAsync(item, modifiers, selected ?? Array.Empty<string>(),
+                    (int)count, splitOffer ?? configuredOffer);
+            else if (splitOffer != null)
+            {
+                await cart.AddSplitOfferAsync(item, splitOffer, splitUnits, item.Price, item.Vprice);
+                // AddSplitOfferAsync returns no id, so the accepted line is the one appended last.
+                acceptedId = cart.Current.Lines.Last().LineId;
+            }
+            else if (modifiers?.Groups.Count > 0)
+                acceptedId = await cart.AddConfiguredProductAsync(item, modifiers, selected ?? Array.Empty<string>());
+            else if (Kiosk && quantity.HasValue && !product.Rename && !product.AskPrice && !product.AskQuantity)
+                acceptedId = await cart.ScanKioskProductAsync(item);
+            else
+                acceptedId = await cart.ScanAsync(item, config.ValueFeeC > 0 ? item.Deli == 0 : config.LineByLine && !special);
+            // Single throws if the accepted id is not in the cart, so the later steps run only
+            // after the line is confirmed present.
+            selectedLine = cart.Current.Lines.Single(x => x.LineId == acceptedId).Noline;
+            if (note != null) menuNotes.Accepted(note);
+            refundNext = false;
+            // The confirmation sound plays only for a live weight read through a Legacy-protocol
+            // scale input.
+            var inputs = config.SerialInput?.Inputs;
+            if (acceptedLiveWeight && (inputs?.FirstOrDefault(x => x.Role == PosSerialRole.Scale)
+                    ?? inputs?.FirstOrDefault(x => x.Role == PosSerialRole.Scanner))?.Protocol == PosSerialProtocol.Legacy)
+                PosWeightSound.Confirm();
+        }, true);
+        if (acceptedId is not { } accepted || session.Current.Lines.FirstOrDefault(x => x.LineId == accepted) is not { } added) return;
+        if (product.Rename)
+        {
+            string? name;
+            editing = true;
+            try
+            {
+                var entry = new DescriptionEntryDialog(added.Descrip);
+                await ShowDialogAsync(entry);
+                name = await entry.Answer;
+            }
+            finally
+            {
+                editing = false;
+                FocusCode();
+            }
+            if (name != null) await Write(cart => cart.ChangeDescriptionAsync(added.LineId, name));
+        }
+        if (zeroPrice != null) await SaveZeroCatalogPrice(zeroPrice);
+    }
+
+    /// <summary>
+    /// A completed sale is closed the same way as the Next sale button before a new item starts
+    /// the next one; the item is refused while the sale cannot take items.
+    /// </summary>
+    async Task<bool> PrepareForNewItem()
+    {
+        if (session?.Current.Header.Status is "CashSettled" or "TenderSettled") await ResolveCheckout();
+        return CanEditItems();
+    }
+
     async Task AddProduct(TrialProduct product)
     {
         if (editing || session == null) return;
@@ -517,7 +839,7 @@ public sealed partial class Pos01Page : ModalHostPage
             editing = true;
             try
             {
-                var weightPage = new WeightEntryPage(product.Name, PosWeightEntry.Plan(0, 0, false, product.Price));
+                var weightPage = new WeightEntryPage(product.Name, PosWeightEntry.Plan(0, 0, false, product.Price), null);
                 await ShowDialogAsync(weightPage);
                 var measured = await weightPage.Answer;
                 if (measured == null) return;

@@ -153,7 +153,7 @@ public sealed partial class Pos01Page
 		}
 		catch (Exception ex) when (ex is IOException or InvalidOperationException)
 		{
-			await ShowAuthorizationDialogAsync(new PosChoiceDialog("Authorization unavailable", UserFacingMessages.Text(ex.Message), "OK", "OK", allowCancel: false));
+			await ShowAuthorizationDialogAsync(new PosChoiceDialog("Authorization unavailable", UserFacingMessages.Text(ex.Message), ["OK"], "OK"));
 			return false;
 		}
 		finally

@@ -47,7 +47,7 @@ public sealed partial class Pos01Page : ModalHostPage
                                 var outcome = channel == ReceiptOutputChannel.Receipt
                                     ? await OutputConfirmedReceipt(posting, true, disk)
                                     : await OutputConfirmedKitchen(posting,
-                                        channel == ReceiptOutputChannel.Kitchen ? KitchenRoute.First : KitchenRoute.Second, true, disk);
+                                        channel == ReceiptOutputChannel.Kitchen ? KitchenRoute.First : KitchenRoute.Second, disk, true);
                                 // Completion is saved per channel, so a failed front ticket does
                                 // not hold back the customer receipt or the back ticket of the
                                 // same sale.

@@ -127,25 +127,35 @@ public sealed partial class Pos01Page : ModalHostPage
             // The device is read only when paper or the drawer is needed. Otherwise it stays null
             // in the plan.
             if (paper || cashDrawer) device = await commercialGateway.ReadReceiptDeviceAsync(stationNumber, timeout.Token);
-            bool queued = await Task.Run(() => disk.RawOutputQueueEnabled());
-            bool deferred = await Task.Run(() => disk.TryReadHardware(HybridHardware.DeferredPrintingKey, out _));
-            // A device fault already recorded for this operation stops the drawer from opening
-            // again. Any paper is still planned.
-            if (await Task.Run(() => disk.RawOutputDeviceFault(posting.SaleId, "RECEIPT")) is not null)
+            bool queued = await Task.Run(() => disk.IsCommercialSaleQueued(posting.SaleId) ||
+                disk.HasDeferredReceipt(posting.SaleId));
+            bool deferred = await Task.Run(() => disk.HasDeferredDetails(posting.SaleId));
+            // A drawer output already recorded for this sale stops the drawer from opening again.
+            // Any paper is still planned.
+            if (await Task.Run(() => disk.ReadReceiptOutput(posting.SaleId, ReceiptOutputChannel.CashDrawer)) is not null)
                 cashDrawer = false;
             if (paper)
             {
                 var brand = await commercialGateway.ReadReceiptBrandingAsync(timeout.Token);
                 var logo = await ReadReceiptLogo(device!, timeout.Token);
-                paperBytes = await Task.Run(() => ReceiptOutputs.BuildPaper(posting, device!, documents,
-                    itemPaper, cardPaper, brand, logo));
+                paperBytes = await Task.Run(() =>
+                {
+                    var bytes = new List<byte>();
+                    if (itemPaper)
+                        bytes.AddRange(FoxProReceiptPaper.Build(
+                            documents.Single(x => x.Kind == ReceiptDocumentKind.Sale), brand, device!, logo));
+                    if (cardPaper)
+                        foreach (var card in cardDocuments)
+                            bytes.AddRange(FoxProReceiptPaper.Build(card, brand, device!, logo));
+                    return bytes.ToArray();
+                });
             }
             var plan = ReceiptOutputs.Create(posting, device,
                 paper, cashDrawer, paperBytes, queued, deferred);
             // The claim row is written before any byte goes to the device. If another caller
             // already holds it, that caller's state is read back and nothing is sent, so two
             // racing paths cannot both print.
-            if (!await Task.Run(() => disk.TryCreateReceiptOutput(plan)))
+            if (!await Task.Run(() => disk.TryBeginReceiptOutput(plan)))
             {
                 // A failed create with no readable row means the claim cannot be checked either
                 // way. Throwing sends this to the catch as an output error instead of sending
@@ -164,7 +174,9 @@ public sealed partial class Pos01Page : ModalHostPage
             // hands this flag to OutputOutcome so that case is kept apart from a failure before
             // anything was sent.
             claimed = true;
-            await ReceiptOutputs.Deliver(plan, commercialGateway, disk).WaitAsync(timeout.Token);
+            var job = await RawReceiptDevice.SendAsync(plan.Device!, $"OblaRo {plan.Invoice}", plan.Bytes,
+                timeout.Token).WaitAsync(timeout.Token);
+            await Task.Run(() => disk.ConfirmReceiptOutput(plan, job));
             return "Completed";
         }
         catch (Exception error)
@@ -213,7 +225,7 @@ public sealed partial class Pos01Page : ModalHostPage
             // once per close. A repeat call only gets the notice.
             claimed = await Task.Run(() => disk.TryBeginCommercialCloseOutput(close.Report.Register.Number.RegisterId, close.OperationId));
             if (!claimed) return (false, "Automatic output was already attempted. Use Print report if another copy is needed, or Exit to login.");
-            var body = FoxProCloseoutReport.Format(close.Report, profile, close, "Z-OUT CLOSE REPORT", closedBy: close.ClosedBy);
+            var body = FoxProCloseoutReport.Format(close.Report, profile, close, "Z-OUT CLOSE REPORT", cashier: close.ClosedBy);
             var notice = await PrintCloseoutReport(close.Report.Register.Number.TargetId, "Z-OUT " + close.Number, body, profile);
             await Task.Run(() => disk.CompleteCommercialCloseOutput(close.OperationId, true, notice));
             return (true, notice);

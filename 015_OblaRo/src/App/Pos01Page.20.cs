@@ -31,11 +31,11 @@ public sealed partial class Pos01Page : ModalHostPage
                 shortcuts = showSaleShortcuts,
                 factor,
                 tokenCompact = Width <= 1200,
-                normal = hdu(this),
-                web = hdu(saleWeb),
-                columns = hdu(columns),
-                right = hdu(right),
-                left = hdu(left),
+                normal = SaleBounds(this),
+                web = SaleBounds(saleWeb),
+                columns = SaleBounds(columns),
+                right = SaleBounds(right),
+                left = SaleBounds(left),
                 width = width?.ToString(),
                 space = columns?.ColumnSpacing,
                 sale = CaptureSaleLayout()
@@ -200,8 +200,8 @@ public sealed partial class Pos01Page : ModalHostPage
                     id = x.Key,
                     caption = x.Key.StartsWith("Tax", StringComparison.Ordinal)
                         ? TaxCaption(int.Parse(x.Key[3..], CultureInfo.InvariantCulture) - 1) : x.Key,
-                    cash = x.Value.cash.Text,
-                    debit = x.Value.debit.Text
+                    cash = x.Value.Cash.Text,
+                    debit = x.Value.Credit.Text
                 }).ToArray()
             },
             ["checkout"] = new { visible = checkoutNotice?.IsVisible ?? false, text = SaleText(checkoutMessage),

@@ -12,6 +12,7 @@ using OblaRo.Connection;
 using OblaRo.Storage;
 using OblaRo.DatabaseUpgrade;
 using OblaRo.Sync;
+using OblaRo.Wpf;
 #if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Input;
@@ -321,7 +322,7 @@ public sealed partial class Pos01Page : ModalHostPage
             || document.TargetId.Length > 0 && document.TargetId != commercialGateway.TargetId)
             throw new SaleConflictException("This receipt belongs to a different station connection.");
         var current = (await Task.Run(() => store.ReadReceiptDocuments(document.SaleId)))
-            .SingleOrDefault(x => x.Kind == document.Kind && x.Entry == document.Entry);
+            .SingleOrDefault(x => x.Kind == document.Kind && x.Id == document.Id);
         // The caller's copy must match the stored document field-for-field when both are
         // serialized. Any edit made since it was listed raises a conflict instead of printing
         // stale content.
@@ -335,25 +336,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 throw new SaleConflictException("This sale receipt is not saved for this station.");
         }
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        return document.Kind == ReceiptDocumentKind.Sale
-            ? await ((Func<Task<string>>)(async () => { string result = await Task.Run(() => store.ReadHistoricalRetailReceiptPaper(
-                    document.SaleId, document.Entry, document.KioskBranch, new FoxProStringDecoding(commercialGateway.FoxProCharacterSet)));
-                // History paper is claimed before sending only when the store reports Ready or
-                // Suppressed. Otherwise it is printed without a claim, and printing is still
-                // recorded with the confirming mode.
-                return await PrintDocumentCopies([document], timeout.Token, true,
-                    result is "Ready" or "Suppressed" ? () => Task.Run(() => store.ClaimHistoricalRetailReceiptPaper(document.SaleId)) : null,
-                    mode => Task.Run(() => store.MarkHistoricalRetailReceiptPrinted(document.SaleId, mode))); }))()
-            : document.Kind == ReceiptDocumentKind.Sale
-            ? await ((Func<Task<string>>)(async () => { string result = await Task.Run(() => store.PrepareReturnedGoodsPaper(document.SaleId));
-                // Returned-goods paper finishes its preparation step only on a fresh Ready. Any
-                // result other than Ready or Started prints a plain copy that does not record
-                // anything.
-                return result is "Ready" or "Started"
-                    ? await PrintDocumentCopies([document], timeout.Token, true, result == "Ready" ? () => { store.FinishReturnedGoodsPaperPreparation(document.SaleId); return Task.CompletedTask; } : null,
-                        mode => Task.Run(() => store.MarkReturnedGoodsPaperPrinted(document.SaleId, mode)))
-                    : await PrintDocumentCopies([document], timeout.Token); }))()
-            : await PrintDocumentCopies([document], timeout.Token);
+        return await PrintDocumentCopies([document], timeout.Token);
     }
 
     /// <summary>Outputs the fixed station length, the branch logo, and every saved copy before acknowledging one of them.</summary>
@@ -374,23 +357,9 @@ public sealed partial class Pos01Page : ModalHostPage
 
         async Task<string> SendToChannels()
         {
-            // With no channels configured, one channel is built from the device port, type and
-            // default values.
-            var channels = device.Channels.Count == 0 ? [new ReceiptDeviceChannel(1, device.Port, device.PortType, 0)] : device.Channels;
-            string[] outcomes = new string[channels.Count];
-            for (int channel = 0; channel < channels.Count; channel++)
-            {
-                outcomes[channel] = await (channels[channel].Transport == 1
-                    ? RawPrinter.SendAsync(channels[channel].UsbName, bytes, cancellation)
-                    : Task.Run(() => PrintReceiptData(channels[channel].Port, channels[channels[channel].Transport == 3 ? 0 : channel].Speed,
-                        channels[channel].AutoCutter, bytes, cancellation))).WaitAsync(cancellation);
-            }
-            // First() throws when no channel completed or confirmed, so the confirmation is
-            // recorded only when at least one channel succeeded.
-            if (confirmed is not null) await confirmed(outcomes.First(outcome => outcome is "Completed" or "Confirmed"));
-            return outcomes.All(outcome => outcome is "Completed" or "Confirmed") ? "Receipt printed"
-                : outcomes.Contains("Started") ? "Printer on the copies output channel could not be confirmed; no duplicate output was attempted"
-                : "Receipt printed because at least one configured channel confirmed it";
+            var job = await RawReceiptDevice.SendAsync(device, "OblaRo " + documents[0].Invoice, bytes, cancellation).WaitAsync(cancellation);
+            if (confirmed is not null) await confirmed("Completed");
+            return "Receipt printed · " + RawReceiptDevice.Acknowledgement(device, job);
         }
     }
 
@@ -399,17 +368,17 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         Guid? cancelledSale = null;
         var oldIds = new HashSet<Guid>();
-        await Write(s =>
+        await Write(async s =>
         {
-            if (s.Cart.Count > 0)
+            if (s.Current.Lines.Count > 0)
             {
-                // The original ids of the loaded order are gathered inside the write, before the
+                // The ids of the sale's saved receipts are gathered inside the write, before the
                 // cart is cancelled and cleared.
-                foreach (var row in store.ReadLoadedOrder(s.Cart.Select(x => x.ProductCode)))
-                    oldIds.Add(row.OriginalId);
+                foreach (var row in store.ReadReceiptDocuments(s.Current.Header.SaleId))
+                    oldIds.Add(row.Id);
+                cancelledSale = s.Current.Header.SaleId;
             }
-            cancelledSale = session.CancelSale();
-            return Task.CompletedTask;
+            await s.ResetTrialAsync();
         });
         // With no cancelled sale, or no store, there is nothing to print.
         if (cancelledSale is not { } saleId || store is null) return;
@@ -427,30 +396,22 @@ public sealed partial class Pos01Page : ModalHostPage
             {
                 if (commercial && gateway is null) throw new InvalidOperationException("The commercial-database connection is unavailable.");
                 var documents = await Task.Run(() => disk.ReadReceiptDocuments(saleId));
-                // Only the newest cancellation entry is printed.
-                var document = documents.SingleOrDefault(x => x.Kind == ReceiptDocumentKind.Cancellation && x.Entry == x.MaximumEntry);
+                // Only the cancellation entry this reset created is printed.
+                var document = documents.SingleOrDefault(x => x.Kind == ReceiptDocumentKind.Cancellation && !oldIds.Contains(x.Id));
                 printed = document is null && commercial ? "No receipt was printed"
-                    : document is null ? "Receipt printer was not configured"
-                    : await PrintSavedDocument(document);
-                await Task.Run(() => disk.RecordCancellationReceiptAttempt(saleId, true));
-                _ = PrintCancellationReceiptCopies(disk, gateway, saleId, false, CancellationToken.None);
+                    : document is null || gateway is null ? "Receipt printer was not configured"
+                    : await OutputCancellationReceipt(document, false, CancellationToken.None, disk, gateway);
             }
             catch (Exception exception)
             {
-                // Printing, timeout, failed and unknown database errors are reported as suspended,
-                // while other errors are reported as not printed.
-                printed = exception is PrintingFailureException
-                    || exception is FirebirdCommandException { Category: FirebirdCommandCategory.Timeout or FirebirdCommandCategory.Failed or FirebirdCommandCategory.Unknown }
+                // Printer, timeout and database errors are reported as suspended, while other
+                // errors are reported as not printed.
+                printed = exception is IOException or TimeoutException or OperationCanceledException
+                    or System.ComponentModel.Win32Exception or FirebirdSql.Data.FirebirdClient.FbException
                     ? "Receipt printing is suspended"
                     : "Receipt was not printed";
-                // When it is not certain that the command failed without applying, operations
-                // alerts are projected for the target; a failure to project is ignored.
-                if (exception is FirebirdCommandException { CertainNonApplication: false } && gateway is not null)
-                {
-                    try { (await Task.Run(() => disk.ProjectOperationsAlerts(gateway.TargetId, gateway.TargetId))).ThrowOnFailure(); }
-                    catch { }
-                }
-                try { await Task.Run(() => disk.RecordCancellationReceiptAttempt(saleId, false)); } catch (SqliteException) { }
+                try { await Task.Run(() => disk.RecordCancellationPrinterEvent(saleId, exception.GetType().Name)); }
+                catch (Exception error) when (error is SqliteException or SaleConflictException) { }
             }
             Status("Sale cancelled · " + printed);
             FocusCode();
@@ -462,13 +423,13 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         var disk = outputStore ?? store;
         var gateway = outputGateway ?? commercialGateway;
-        var prior = await Task.Run(() => disk.ReadCancellationReceiptAttempt(document.SaleId));
+        var prior = await Task.Run(() => disk.ReadCancellationAuthorization(document.Id));
         // A receipt that has already been issued is never sent again; the operator is pointed to
         // the signature.
-        if (prior.Receipt != 0) return "Authorization sent to the printer. Obtain the authorization signature.";
+        if (prior.JobId != 0 && !retry) return "Authorization sent to the printer. Obtain the authorization signature.";
         // An interrupted attempt is resumed only through an explicit retry, because the earlier
         // copy may still print.
-        if (prior.Printing && !retry)
+        if (prior.Printed && prior.JobId == 0 && !retry)
             throw new InvalidOperationException("Printing was interrupted. Check the printer before using Retry print; an earlier copy may still print.");
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         timeout.CancelAfter(TimeSpan.FromSeconds(20));
@@ -478,12 +439,14 @@ public sealed partial class Pos01Page : ModalHostPage
         var logo = await ReadReceiptLogo(device, timeout.Token);
         // The copy flag is set when an earlier attempt was interrupted, so the reprint is marked
         // as a copy.
-        var bytes = FoxProReceiptPaper.Build(document, brand, device, logo, prior.Printing);
+        var bytes = FoxProReceiptPaper.Build(document, brand, device, logo, prior.Printed && prior.JobId == 0);
         timeout.Token.ThrowIfCancellationRequested();
-        // The rendered bytes are stored as started before sending, so an interrupted print can be
-        // identified afterward.
-        await Task.Run(() => disk.StartCancellationReceiptAttempt(document.SaleId, bytes));
-        return await PrintCancellationReceiptCopies(disk, gateway, document.SaleId, true, timeout.Token).WaitAsync(timeout.Token);
+        // The attempt is stored as started before sending, so an interrupted print can be
+        // identified afterward. A retry of a confirmed print keeps the saved authorization.
+        var attempt = prior.JobId == 0 ? await Task.Run(() => disk.BeginCancellationAuthorization(document)) : Guid.Empty;
+        var job = await RawReceiptDevice.SendAsync(device, $"OblaRo cancellation authorization {document.Invoice}", bytes, timeout.Token).WaitAsync(timeout.Token);
+        if (prior.JobId == 0) await Task.Run(() => disk.ConfirmCancellationAuthorization(document.Id, attempt, job));
+        return $"Authorization sent to the station printer · {RawReceiptDevice.Acknowledgement(device, job)}. Obtain the authorization signature.";
     }
 
     /// <summary>Reviews one saved commercial receipt and resolves it once the operator confirms.</summary>
@@ -545,68 +508,7 @@ public sealed partial class Pos01Page : ModalHostPage
     }
 
     /// <summary>Loads the open custom-DB session behind the starting-cash and count/close keys.</summary>
-    async Task<bool> EnsurePracticeRegister(bool changeOpening = false)
-    {
-        // Once the register is loaded, only the practice sales need ensuring unless the opening is
-        // being changed.
-        if (practiceRegisterReady && !changeOpening) return await EnsurePracticeSales();
-        LocalDaySession day;
-        RegisterSummary prior;
-        decimal? starting;
-        if (changeOpening)
-        {
-            if (!await Authorize(PosOperation.CashOut)) return false;
-            var opening = await PracticeOpeningPage.EnterAsync(this, store, stationNumber, cashier.Id);
-            day = opening.Day; prior = opening.Summary; starting = opening.Day.StartingCash;
-            await LoadPracticeDayAsync(day.Id);
-        }
-        else
-        {
-            day = await Task.Run(() => store.LoadLocalDay(stationNumber));
-            if (day is null)
-            {
-                // A bootstrap day may create the day record, so the day is read again before
-                // asking for an opening.
-                if (await LocalEnvironmentPage.HasBootstrapDayAsync(store)) day = await Task.Run(() => store.LoadLocalDay(stationNumber));
-                if (day is null)
-                {
-                    var opening = await PracticeOpeningPage.EnterAsync(this, store, stationNumber, cashier.Id);
-                    day = opening.Day; prior = opening.Summary; starting = opening.Day.StartingCash;
-                    await LoadPracticeDayAsync(day.Id); return await EnsurePracticeSales();
-                }
-            }
-            prior = await Task.Run(() => store.ReadPriorLocalSummary(day));
-            starting = day.StartingCash;
-            // The operator is asked for starting cash only when the day has none; the prior cash
-            // in the register is offered as the default.
-            if (starting is null)
-                starting = (await PracticeRegisterPage.OpeningValueAsync(this, changeOpening ? "Change Starting Cash Amount" : "Starting Cash Amount",
-                    changeOpening ? "Change the customer-entered starting amount:" : "Type the starting cash amount:",
-                    prior?.CashInRegister.ToString("0.00") ?? "  0.00"))?.Value;
-            if (starting is null) { await Message("Starting cash required", "A custom-DB session starts with a (nonnegative) entered amount."); return false; }
-            var opened = new RegisterSummary(starting.Value, 0, 0, 0, 0, 0, 0, 0);
-            // The old and the new starting cash are both passed to the upsert.
-            day = await Task.Run(() => store.UpsertLocalDay(day.SalePrefix, day.Sale, day.StartingCash, starting.Value, DateTime.UtcNow));
-            await LoadPracticeDayAsync(day.Id);
-            store.AppendSaleQueue(100L, cashier.Id, DateTime.UtcNow, new LocalDayRecover(day.Sale, day.StartingCash), changeOpening ? "Cashier opened the business day" : "Cashier entered the starting cash amount", "Manual");
-            // The summary record's sequence is offset from the recover record by the encoded
-            // detail count, so the two queue entries do not collide.
-            store.AppendSaleQueue(100L + RegisterSummaryCodec.EncodeDetail(opened).Count, cashier.Id, DateTime.UtcNow, new LocalDaySummary(day.Sale, opened), changeOpening ? "Cashier opened the business day" : "Cashier entered the starting cash amount", "Manual");
-        }
-        practiceRegisterReady = true;
-        await Write(async s =>
-        {
-            // The next sale id is set only on an empty session, so a cart or history in progress
-            // keeps its numbering.
-            if (s.Cart.Count == 0 && s.History.Count == 0) s.SetNextSaleId(day.Sale);
-        });
-        // A SQLite failure while loading practice sales is ignored here, so the register still
-        // opens.
-        try { await EnsurePracticeSales(); } catch (SqliteException) { }
-        ApplySecurity();
-        QueueRemoteDeskIdAfterNavigation();
-        return true;
-    }
+    async Task<bool> EnsurePracticeRegister(bool changeOpening = false) => await EnsurePracticeRegisterAsync(changeOpening);
 
     async Task ChangeStartingCash()
     {
@@ -727,23 +629,6 @@ public sealed partial class Pos01Page : ModalHostPage
     }
 
     /// <summary>Reads the kitchen detail lines belonging to the saved restaurant check being recalled.</summary>
-    async Task ReadRestaurantCheckItemsAsync(NamedOrderLink order, IReadOnlySet<Guid> visibleCheckIds = null)
-    {
-        if (Commercial && commercialGateway is not null)
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-            await session.SetRestaurantCheckItemsAsync(
-                order.Items.Select(item => new SuspendedRestaurantItem(item.Product, item.Quantity, item.KitchenRemark)));
-            await session.SetRestaurantCheckAvailabilityAsync(await commercialGateway.ReadRestaurantCheckAvailabilityAsync(
-                order.Items.Select(item => item.ProductCode).ToArray(), visibleCheckIds, timeout.Token));
-            return;
-        }
-        using var sqliteTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-        // The timeout bounds both the start of the background read and the read itself.
-        var items = await Task.Run(() => store.ReadSuspendedRestaurantItems(order.Id, sqliteTimeout.Token), sqliteTimeout.Token);
-        await session.SetRestaurantCheckItemsAsync(items.Select(item => new SuspendedRestaurantItem(item.Product, item.Quantity, item.KitchenRemark)));
-        // Without a commercial connection, availability is cleared rather than left over from an
-        // earlier check.
-        await session.SetRestaurantCheckAvailabilityAsync((IReadOnlyDictionary<string, bool>)null);
-    }
+    Task ReadRestaurantCheckItemsAsync(NamedOrderLink order, IReadOnlySet<Guid> visibleCheckIds = null)
+        => MergeNamedDetailsForDisplayAsync(order, visibleCheckIds);
 }

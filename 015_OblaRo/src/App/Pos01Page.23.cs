@@ -86,31 +86,27 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         var checks = await session.ListRestaurantChecksAsync();
         var tableChecks = checks.Where(x => x.Restaurant.TableId == table.Id).ToArray();
-        if (selectedCheck is not null && tableChecks.All(x => x.Order != selectedCheck.Order))
+        if (selectedCheck is not null && tableChecks.All(x => x.Order.Id != selectedCheck.Id))
             throw new SaleConflictException("The selected check is no longer available at " + table.Name + ".");
         if (selectedCheck is null && tableChecks.Length > 0)
         {
             var labels = tableChecks.Select((check, index) =>
-                $"{index + 1}. {check.Restaurant.CheckName} · {(check.RestaurantTransferredInZone ? "received from another area" : "$" + N(check.Total))}").ToArray();
+                $"{index + 1}. {check.Restaurant.CheckName} · ${N(check.Total)}").ToArray();
             var selected = await DisplayActionSheetAsync("Choose the check before adding products", "Cancel", null, labels);
             if (selected is null || selected == "Cancel") return false;
             var index = Array.IndexOf(labels, selected);
             // Unlike the move dialogs, there is no "New check" entry here, so an unknown answer is
             // a conflict rather than a silent return.
             if (index < 0) throw new SaleConflictException("Choose one of the current checks.");
-            selectedCheck = new NamedOrderLink(tableChecks[index].Total, tableChecks[index].Order);
+            selectedCheck = tableChecks[index].Order;
         }
-        // With no check chosen and none at the table, a link with null total and order means the
-        // table starts a new check.
-        selectedCheck ??= new NamedOrderLink(null, null);
-        var area = restaurantAreas.FirstOrDefault(x => x.Id == table.AreaId);
-        var target = await SelectRestaurantTargetZoneAsync(checks, area?.Id,
-            "Choose the area or station where this priced order begins.");
-        if (target is null) return false;
-        await session.ConfigureRestaurantServiceAreaAsync(target.AreaId, target.AreaName);
-        await session.BindRestaurantTableAsync(
-            table, new RestaurantBindingGuards(selectedCheck.Total, selectedCheck.Order,
-            target.AreaId ?? "", target.AreaName ?? ""));
+        // With no check chosen and none at the table, the table starts a new check under the
+        // current check name; a chosen check receives the items.
+        if (selectedCheck is null)
+            await session.BindRestaurantTableAsync(
+                table, session.Current.Header.Restaurant?.CheckName ?? "Check " + session.Current.Header.SaleId.ToString("N")[..12].ToUpperInvariant());
+        else
+            await session.AppendToOrderAsync(selectedCheck);
         return true;
     }
     /// <summary>
@@ -609,7 +605,7 @@ public sealed partial class Pos01Page : ModalHostPage
         var receipt = await Task.Run(() => disk.ReadRestaurantHistoryReceipt(
             stationNumber, commercialGateway?.TargetId ?? "", restaurantHistoryArea, selected));
         if (!active || generation != restaurantHistoryGeneration) return;
-        await ShowDialogAsync(new PosSavedReceiptDialog(new Repechaje<ReceiptDocument>(receipt)));
+        await ShowDialogAsync(new PosSavedReceiptDialog([receipt]));
     }
     private string RestaurantLayoutPath => Path.ChangeExtension(storagePath, ".restaurant-layout.json");
     private static RestaurantLayoutDocument ReadRestaurantLayout(string path)

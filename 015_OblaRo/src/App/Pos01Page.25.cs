@@ -115,6 +115,19 @@ public sealed partial class Pos01Page : ModalHostPage
             centerPrivateGrid = Snapshot(normalRight?.Parent as VisualElement),
             normalRight = Snapshot(normalRight)
         };
+
+        // Unmeasured sizes are NaN or infinite, which JSON cannot hold; they are written as null.
+        static double? LayoutValue(double value) => double.IsFinite(value) ? Math.Round(value, 2) : null;
+
+        static object? Snapshot(VisualElement? view) => view is null ? null : new
+        {
+            type = view.GetType().Name,
+            x = LayoutValue(view.X),
+            y = LayoutValue(view.Y),
+            width = LayoutValue(view.Width),
+            height = LayoutValue(view.Height),
+            visible = view.IsVisible
+        };
     }
 
     internal static async Task VerifySaleStress(Microsoft.Maui.Controls.Window owner,
@@ -137,7 +150,7 @@ public sealed partial class Pos01Page : ModalHostPage
         var loaded = await Task.Run(() =>
         {
             var store = new SqliteSaleStore(database);
-            var sale = AdvancedSaleRules.NewSale();
+            var sale = SaleSnapshot.Create(1, 1, fixtureCatalog.Installation.Taxes);
             return (store, sale);
         });
         page.store = loaded.store;
@@ -195,7 +208,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 cartViewportHeight = ((VisualElement)page.cartScroll!).Height, scrollY = page.cartScroll.ScrollY,
                 selected_row = row, lastLine = last is null ? null : new
                 {
-                    quantity = last.Cant, amount = last.Importe,
+                    quantity = last.Cant, amount = last.Priceext,
                     expectedText = "S/ " + (last.Cant * last.Price).ToString("N2")
                 }, heartbeatTicks, maximumHeartbeatGap, cpuPercent = cpu,
                 processingMb = Environment.WorkingSet / 1048576.0,

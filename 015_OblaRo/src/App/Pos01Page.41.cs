@@ -167,8 +167,8 @@ internal PosMenu WithMissingPhoto(PosMenu m){return m with{Image=this.categoryPh
 /// must use a white surface, whether set as a color or as a solid brush.
 /// </summary>
 internal void CheckFlatSurface(IVisualTreeElement root,string label)
-{Check(Pos01Page.gzf(root).OfType<VisualElement>().All(x=>x.Background is not GradientBrush && x.Shadow==null),label+" has no gradient or shadow");
-Check(Pos01Page.gzf(root).OfType<Border>().Any(x=>Colors.White.Equals(x.BackgroundColor)||(x.Background is SolidColorBrush b&&Colors.White.Equals(b.Color))),label+" uses the kiosk white surface");}
+{Check(Pos01Page.EnumerateVisualTree(root).OfType<VisualElement>().All(x=>x.Background is not GradientBrush && x.Shadow==null),label+" has no gradient or shadow");
+Check(Pos01Page.EnumerateVisualTree(root).OfType<Border>().Any(x=>Colors.White.Equals(x.BackgroundColor)||(x.Background is SolidColorBrush b&&Colors.White.Equals(b.Color))),label+" uses the kiosk white surface");}
 internal List<string> checks; internal Window owner; internal string categoryPhoto; internal Func<PosMenu,PosMenu> missingPhoto;
 }
 
@@ -345,21 +345,21 @@ internal async Task OpenStaffMenuAsync(bool rejectFirst=false){
  // opened.
  this.proof.Check(await this.IsTrueAsync("!document.querySelector('.staff-menu')"),"Active order does not expose staff settings");
  this.page.KioskStaff();
- await Pos01Page.gze(()=>Task.FromResult(this.page.ActiveDialog is ManagerApprovalPage),"staff authorization");
+ await Pos01Page.WaitForKiosk(()=>Task.FromResult(this.page.ActiveDialog is ManagerApprovalPage),"staff authorization");
  ManagerApprovalPage auth=(ManagerApprovalPage)this.page.ActiveDialog;
  this.proof.CheckFlatSurface(auth,"Authorization");
- var entry=Pos01Page.gzf(auth).OfType<Entry>().Single();
+ var entry=Pos01Page.EnumerateVisualTree(auth).OfType<Entry>().Single();
  // A wrong key is tried first; the check waits for at least one counted attempt and the
  // wrong-password label, then requires that the same dialog is still open and that nothing
  // returned to the register.
- if(rejectFirst){entry.Text="incorrect";Pos01Page.gzg(auth,"ENTER");await Pos01Page.gze(()=>Task.FromResult(this.source.AuthorizationAttempts>0&&Pos01Page.gzf(auth).OfType<Label>().Any(x=>x.Text?.Contains("Wrong Password")==true)),"rejected authorization");this.proof.Check(this.page.ActiveDialog==auth&&!this.returned,"A wrong staff key cannot open the menu or log out");}
+ if(rejectFirst){entry.Text="incorrect";Pos01Page.ClickVisitButton(auth,"ENTER");await Pos01Page.WaitForKiosk(()=>Task.FromResult(this.source.AuthorizationAttempts>0&&Pos01Page.EnumerateVisualTree(auth).OfType<Label>().Any(x=>x.Text?.Contains("Wrong Password")==true)),"rejected authorization");this.proof.Check(this.page.ActiveDialog==auth&&!this.returned,"A wrong staff key cannot open the menu or log out");}
  // The correct key is entered last, so the settings dialog can open only after any rejection check
  // has finished.
- entry.Text="2468";Pos01Page.gzg(auth,"ENTER");
- await Pos01Page.gze(()=>Task.FromResult(this.page.ActiveDialog is KioskSettingsDialog),"kiosk menu");
+ entry.Text="2468";Pos01Page.ClickVisitButton(auth,"ENTER");
+ await Pos01Page.WaitForKiosk(()=>Task.FromResult(this.page.ActiveDialog is KioskSettingsDialog),"kiosk menu");
  this.proof.CheckFlatSurface(this.page.ActiveDialog,"Kiosk menu");
  // Every listed button must be present; the check passes even if extra buttons are shown.
- this.proof.Check(new[]{"Automatic","Landscape","Portrait","Saved order tickets","Register Report","Log out","Return to kiosk"}.All(name=>Pos01Page.gzf(this.page.ActiveDialog).OfType<Button>().Any(b=>b.Text==name)),"Staff menu exposes all settings and Log out");}
+ this.proof.Check(new[]{"Automatic","Landscape","Portrait","Saved order tickets","Register Report","Log out","Return to kiosk"}.All(name=>Pos01Page.EnumerateVisualTree(this.page.ActiveDialog).OfType<Button>().Any(b=>b.Text==name)),"Staff menu exposes all settings and Log out");}
 
 internal Task<bool>IsIdle()
 {return Task.FromResult(!this.page.kioskBusy&&!this.page.IsModalOpen);}

@@ -164,7 +164,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // With reusePaired:false the root must change, but the sale object and the stored
                 // register must stay the same. Preparing the register must not write the sale
                 // again.
-                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:false,confirmClosed:false)
+                Ok(await samplePage.EnsureCommercialRegisterAsync(false,reuseMountedLayout:false)
                     && !ReferenceEquals(dueBeforeChangedEntry,samplePage.root) &&
                     ReferenceEquals(changedSale,session.Current) && samplePage.lines.Single(x=>x.LineId==firstLine).Price==50m
                     && StateFingerprint()==changedFingerprint && disk.ReadCommercialRegister()==freshRegister,
@@ -175,13 +175,13 @@ public sealed partial class Pos01Page : ModalHostPage
                 changedWatch.Restart();
                 // The second call comes right after the rebuild, with reusePaired:true. Nothing
                 // has changed, so the same root must be kept.
-                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                Ok(await samplePage.EnsureCommercialRegisterAsync(false,reuseMountedLayout:true)
                     && ReferenceEquals(dueBeforePairedEntry,samplePage.root) && ReferenceEquals(changedSale,session.Current)
                     && StateFingerprint()==changedFingerprint && disk.ReadCommercialRegister()==freshRegister,
                     "Fresh unchanged sale and register reuse Main after preparation "+tag);
                 latency.Add(new{fee,check="UnchangedSaleReuse",ok=true,ms=changedWatch.Elapsed.TotalMilliseconds});
                 await session.ChangePriceAsync(firstLine,40m);
-                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:false,confirmClosed:false),
+                Ok(await samplePage.EnsureCommercialRegisterAsync(false,reuseMountedLayout:false),
                     "Restored fixture price refreshes Main "+tag);
                 await HostLayout();
 
@@ -192,7 +192,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // expects the saved register to be reloaded while Main stays in place.
                 samplePage.commercialRegister=savedRegister with{Revision=savedRegister.Revision-1};
                 changedWatch.Restart();
-                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                Ok(await samplePage.EnsureCommercialRegisterAsync(false,reuseMountedLayout:true)
                     && ReferenceEquals(revalidatedRoot,samplePage.root)
                     && samplePage.commercialRegister==savedRegister
                     && ReferenceEquals(revalidatedSale,session.Current)
@@ -206,7 +206,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 samplePage.commercialRegister=savedRegister with{Number=savedRegister.Number with{
                     Closeout=savedRegister.Number.Closeout+1}};
                 changedWatch.Restart();
-                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                Ok(await samplePage.EnsureCommercialRegisterAsync(false,reuseMountedLayout:true)
                     && !ReferenceEquals(identityRoot,samplePage.root) && samplePage.commercialRegister==savedRegister
                     && ReferenceEquals(revalidatedSale,session.Current) && StateFingerprint()==revalidationFingerprint,
                     "Changed complete register identity is reloaded and Main rebuilt "+tag);
@@ -218,7 +218,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // stale case.
                 samplePage.commercialRegister=savedRegister with{Revision=savedRegister.Revision+1};
                 changedWatch.Restart();
-                Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                Ok(await samplePage.EnsureCommercialRegisterAsync(false,reuseMountedLayout:true)
                     && !ReferenceEquals(rollbackRoot,samplePage.root)
                     && samplePage.commercialRegister==savedRegister
                     && ReferenceEquals(revalidatedSale,session.Current) && StateFingerprint()==revalidationFingerprint,
@@ -261,7 +261,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     // Entering the register must clear the pending JALRERA lock and leave the sale and
                     // its lines unchanged. The operation must also gain a Continuation, so it can
                     // still be resolved later.
-                    Ok(await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                    Ok(await samplePage.EnsureCommercialRegisterAsync(false,reuseMountedLayout:true)
                         && JalreraPayments.Pending(session.Current) is null && samplePage.CanEditItems()
                         && session.Current.Header.SaleId==saleBeforeAttempt.Header.SaleId
                         && JsonSerializer.Serialize(session.Current.Lines)==JsonSerializer.Serialize(saleBeforeAttempt.Lines)
@@ -348,7 +348,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // The call must return false and leave everything unchanged: the root, the newer
                 // session, the frozen register and the serialized sale and close. No modal may
                 // open, and the working scene must stay enabled.
-                Ok(!await samplePage.EnsureCommercialRegister(refresh:false,reusePaired:true,confirmClosed:false)
+                Ok(!await samplePage.EnsureCommercialRegisterAsync(false,reuseMountedLayout:true)
                     && ReferenceEquals(pendingRoot,samplePage.root) && ReferenceEquals(stabilizedSale,newerSession.Current)
                     && samplePage.commercialRegister==stabilizedClose
                     && stabilizedClose.State==CommercialRegisterState.Closing

@@ -35,8 +35,8 @@ public sealed partial class Pos01Page : ModalHostPage {
       var sale = SaleSnapshot.Create(1, 1, new TaxRates(6,4,0,0,0));
       sale = sale with { Header = sale.Header with { ValueFeeC = fee } };
       sale = sale with {
-        Lines = Enumerable.Range(1, 201).Select(i => new DetailLine(i, "CASH PANEL LABEL STRESS", 1,
-          1 + (i % 10) * .37m, .08m * (1 + i % 6), false, 0, "C", 0, 1 + (i % 10) * .37m)).ToArray()
+        Lines = Enumerable.Range(1, 201).Select(i => new DetailLine { Id = i, Descrip = "CASH PANEL LABEL STRESS",
+          Cant = 1, Qty = 1, Price = 1 + (i % 10) * .37m, Vprice = 1 + (i % 10) * .37m, Price1 = 1 + (i % 10) * .37m }).ToArray()
       };
       var fixtureCatalog = new SaleStressCatalog(64, paths);
       fixtureCatalog.AddCashReproductionProduct();
@@ -155,7 +155,7 @@ public sealed partial class Pos01Page : ModalHostPage {
           page.editing = false;
           GlossyButton? tenderButton = !clickButtons ? null :
             test.Kind is >= TenderKind.Cash and < TenderKind.Custom
-              ? DescendantViews(page.normalRight).OfType<GlossyButton>().Single(GlossyButton.Owns) : null;
+              ? DescendantViews(page.normalRight).OfType<GlossyButton>().Single(x => x.Caption == TenderCheckout.Caption(test.Kind)) : null;
           if (tenderButton is not null) {
             if (!tenderButton.IsEnabled) throw new InvalidOperationException(
               "Tender button is disabled: " + test.Name);
@@ -178,7 +178,7 @@ public sealed partial class Pos01Page : ModalHostPage {
             sale, test.Kind != TenderKind.Cash ? test.Amount : null, false, null,
             test.Kind == TenderKind.Cash, true);
           opened = created;
-          showing = await NativePreviewLifecycle.ShowModalAsync(created, () => page.ShowModal(created), label);
+          showing = await NativePreviewLifecycle.ShowModalAsync(created, () => page.ShowDialogAsync(created), label);
         }
         bool quickSelected = false;
         if (test.Kind == TenderKind.Cash && test.Amount.HasValue) {
@@ -247,7 +247,7 @@ public sealed partial class Pos01Page : ModalHostPage {
         foreach (var test in pending) {
           await File.WriteAllTextAsync(Path.Combine(folder, "cash-layout-current.txt"),
             $"{test.Item1}-width-{dimensions.Item1}-fee-{fee}");
-          Task showing = await NativePreviewLifecycle.ShowModalAsync(test.Item2, () => page.ShowModal(test.Item2), test.Item1);
+          Task showing = await NativePreviewLifecycle.ShowModalAsync(test.Item2, () => page.ShowDialogAsync(test.Item2), test.Item1);
           await Task.Delay(300);
           ((IButtonController)DescendantViews(DescendantViews(test.Item2).OfType<PaymentDialogLayout>().Single().Cancel)
             .OfType<Microsoft.Maui.Controls.Button>().Single()).SendClicked();
@@ -267,5 +267,11 @@ public sealed partial class Pos01Page : ModalHostPage {
         new JsonSerializerOptions { WriteIndented = true });
       await File.WriteAllTextAsync(Path.Combine(folder, "results.json"), result);
     } finally { owner.Page = original; }
+  }
+
+  // Completes once a dialog has opened on this page and closed again.
+  async Task IsModalShown() {
+    while (!IsModalOpen) await Task.Delay(25);
+    while (IsModalOpen) await Task.Delay(25);
   }
 }

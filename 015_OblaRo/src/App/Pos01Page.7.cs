@@ -321,7 +321,7 @@ public sealed partial class Pos01Page
         editing = true;
         try
         {
-            if (Commercial ? !await EnsureCommercialRegister(startup: false, requireUser: true, allowActiveSale: false)
+            if (Commercial ? !await EnsureCommercialRegisterAsync(false)
                 : !await EnsurePracticeRegister(startup: false)) return;
             var disk = store;
             var page = new CashOutPage(stationNumber, cashier.Id,

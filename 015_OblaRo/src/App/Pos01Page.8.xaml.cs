@@ -10,7 +10,7 @@ public sealed partial class Pos01Page : ModalHostPage
     /// </summary>
     private static async Task VerifyKioskPinpadAsync(OblaRo.Core.SaleSnapshot original, Action<bool, string> check, decimal fee, Pos01Page page, string folder)
     {
-        var review = new Pos01Page.aia();
+        var review = new Pos01Page.PaymentFixtureScope();
         var due = OblaRo.Core.DualPricing.Due(original, OblaRo.Core.TenderKind.Credit);
         var operation = new OblaRo.Core.JalreraPaymentOperation(Guid.NewGuid(), Guid.NewGuid().ToString("N"), OblaRo.Core.TenderKind.Credit, due, false, "01-00000001", 2,
             new OblaRo.Core.JalreraTerminalSettings("TCP", "127.0.0.1", 10009, "", 0, "ISOLATED-NO-DEVICE", 120000), DateTimeOffset.Now, OblaRo.Core.JalreraPaymentState.Pending, null);
@@ -19,7 +19,7 @@ public sealed partial class Pos01Page : ModalHostPage
         // and the response source never carry over from one pass to the next.
         foreach (var outcome in new[] { "cancel", "approved", "uncertain" })
         {
-            var pinpad = new Pos01Page.aib();
+            var pinpad = new Pos01Page.PinpadCancelScope();
             // Only the approved pass marks the order as a kiosk order with a 3 tip. The cancel
             // pass still passes a tip of 3, so the expected amount is due + 3 there as well; the
             // uncertain pass expects due alone.
@@ -34,13 +34,13 @@ public sealed partial class Pos01Page : ModalHostPage
             pinpad.response = new TaskCompletionSource<OblaRo.Core.JalreraPaymentResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
             pinpad.sends = 0;
             pinpad.sentAmount = decimal.Zero;
-            var dialog = new JalreraPaymentDialog(OblaRo.Core.TenderKind.Credit, snapshot, pinpad.kdp, true, tip, true, null);
+            var dialog = new JalreraPaymentDialog(OblaRo.Core.TenderKind.Credit, snapshot, pinpad.SendToPinpad, true, tip, true, null);
             pinpad.body = TenderPanelTree(dialog).OfType<CashPanelLayout>().Single();
             // This check runs before the panel is shown. A request or a visible keypad at this
             // point would mean construction alone had started a payment.
             check(pinpad.sends == 0 && !pinpad.body.Keys.IsVisible, $"Kiosk hides amount confirmation before mounting without starting a request {fee}/{outcome}");
             var shown = page.ShowTenderPanelAsync(dialog);
-            await gzd(pinpad.kdq);
+            await WaitUntil(pinpad.IsWaitingOnPinpad);
             // The short delay lets the artwork start its animation before it is inspected.
             await Task.Delay(150);
             var artwork = TenderPanelTree(dialog).OfType<KioskPinpadArtwork>().Single();
@@ -49,7 +49,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 $"Kiosk starts one exact full-balance request including tip without End or amount focus {fee}/{outcome}");
             // Pressing Enter while the request is in flight must leave the send count at 1. A
             // second send here would be a duplicate charge request.
-            gzc(pinpad.body.Enter);
+            Press(pinpad.body.Enter);
             await Task.Delay(50);
             check(pinpad.sends == 1, $"Kiosk repeated submission during PINPAD processing cannot duplicate the request {fee}/{outcome}");
             if (outcome == "cancel")
@@ -59,9 +59,9 @@ public sealed partial class Pos01Page : ModalHostPage
 #endif
                 // Cancel is pressed twice on purpose. The dialog must still wait for the
                 // terminal's own response and must not complete from either press.
-                gzc(pinpad.body.Cancel);
-                gzc(pinpad.body.Cancel);
-                await gzd(pinpad.kdr);
+                Press(pinpad.body.Cancel);
+                Press(pinpad.body.Cancel);
+                await WaitUntil(pinpad.HasSingleRequest);
                 check(!dialog.Answer.IsCompleted && !pinpad.body.Cancel.IsEnabled && !artwork.AnimationRunning, $"Kiosk cancellation waits for the PINPAD response and stops contactless activity {fee}");
 #if WINDOWS
                 await AgeVerificationPreviewPage.CaptureElement((Microsoft.UI.Xaml.UIElement)page.Handler!.PlatformView!, folder, $"kiosk-direct-pinpad-fee-{fee}.png");
@@ -73,8 +73,8 @@ public sealed partial class Pos01Page : ModalHostPage
                 // bank processing. From then on a Cancel press must send no request and must turn
                 // off contactless.
                 pinpad.control.Status = 3;
-                await gzd(pinpad.kds);
-                gzc(pinpad.body.Cancel);
+                await WaitUntil(pinpad.IsCancelDisabled);
+                Press(pinpad.body.Cancel);
                 await Task.Delay(100);
                 check(pinpad.control.Requests == 0 && !dialog.Answer.IsCompleted && !artwork.AnimationRunning && !artwork.ContactlessActive,
                     $"Kiosk automatic payment cannot cancel or show active contactless after bank processing starts {fee}");
@@ -95,9 +95,9 @@ public sealed partial class Pos01Page : ModalHostPage
             }
             else
             {
-                await gzd(pinpad.kdt);
+                await WaitUntil(pinpad.IsBackToPayment);
                 check(!pinpad.body.Keys.IsVisible && pinpad.sends == 1 && pinpad.body.Information.Text.Contains("TIMEOUT"), $"Kiosk preserves exact response without amount keypad or automatic retry {fee}/{outcome}");
-                gzc(pinpad.body.Cancel);
+                Press(pinpad.body.Cancel);
                 await shown.WaitAsync(TimeSpan.FromSeconds(8));
                 check(!await dialog.Answer, $"Kiosk nonapproval returns without reporting payment {fee}/{outcome}");
             }
@@ -109,32 +109,44 @@ public sealed partial class Pos01Page : ModalHostPage
         // The dialog is given the order that already holds the pending operation. It must offer no
         // review action, and even a press on the hidden Enter must leave that same operation
         // pending.
-        review.saved = new JalreraPaymentDialog(OblaRo.Core.TenderKind.Credit, pending, review.kdl, true, decimal.Zero, true, null);
+        review.saved = new JalreraPaymentDialog(OblaRo.Core.TenderKind.Credit, pending, review.ReviewNotFound, true, decimal.Zero, true, null);
         var savedShown = page.ShowTenderPanelAsync(review.saved);
-        await gzd(review.kdm);
+        await WaitUntil(review.IsSavedLoaded);
         await Task.Delay(250);
         var savedBody = TenderPanelTree(review.saved).OfType<CashPanelLayout>().Single();
         check(review.reviews == 0 && !savedBody.Keys.IsVisible && !savedBody.Keys.IsEnabled, $"Pending kiosk payment has no automatic or manual review action {fee}");
-        gzc(savedBody.Enter);
+        Press(savedBody.Enter);
         await Task.Delay(250);
         check(review.reviews == 0 && OblaRo.Core.JalreraPayments.Pending(pending)?.Id == operation.Id,
             $"Invoking a hidden review control cannot dispatch a terminal request or change the saved payment {fee}");
-        gzc(savedBody.Cancel);
+        Press(savedBody.Cancel);
         await savedShown.WaitAsync(TimeSpan.FromSeconds(8));
         review.manualSends = 0;
         // Passing false in the kiosk position gives the cashier layout. This pass checks that it
         // keeps its visible amount keypad and shows no kiosk artwork.
-        review.manual = new JalreraPaymentDialog(OblaRo.Core.TenderKind.Credit, original, review.kdn, true, decimal.Zero, false, null);
+        review.manual = new JalreraPaymentDialog(OblaRo.Core.TenderKind.Credit, original, review.SendManual, true, decimal.Zero, false, null);
         var manualShown = page.ShowTenderPanelAsync(review.manual);
-        await gzd(review.kdo);
+        await WaitUntil(review.IsManualLoaded);
         await Task.Delay(150);
         var manualBody = TenderPanelTree(review.manual).OfType<CashPanelLayout>().Single();
         check(review.manualSends == 0 && manualBody.Keys.IsVisible && !TenderPanelTree(review.manual).OfType<KioskPinpadArtwork>().Any(),
             $"Cashier PINPAD retains its existing manual confirmation and artwork {fee}");
-        gzc(manualBody.Cancel);
+        Press(manualBody.Cancel);
         await manualShown.WaitAsync(TimeSpan.FromSeconds(8));
         // The check uses reference equality. Any replacement of the session's current order during
         // the run counts as a change.
         check(ReferenceEquals(original, page.session.Current), $"Direct PINPAD UI fixture changes no saved order or payment {fee}");
+
+        // Polls every 25 ms and gives up after 8 seconds.
+        static async Task WaitUntil(Func<bool> ready)
+        {
+            var timer = System.Diagnostics.Stopwatch.StartNew();
+            while (!ready())
+            {
+                if (timer.Elapsed > TimeSpan.FromSeconds(8))
+                    throw new TimeoutException("Kiosk PINPAD state was not reached: " + ready.Method.Name);
+                await Task.Delay(25);
+            }
+        }
     }
 }

@@ -14,7 +14,7 @@ public sealed partial class Pos01Page : ModalHostPage
         if (Commercial)
         {
             var verified = store == null ? null
-                : await Task.Run(() => CommercialSaleWorkflow.ReadFinalized(store, saleId));
+                : await Task.Run(() => store.ReadFinalization(saleId));
             // A missing saved sale, or one whose revision, station or cashier differs from the
             // open session, stops here with the payment left untouched rather than showing a sale
             // that does not match what was stored.
@@ -55,11 +55,11 @@ public sealed partial class Pos01Page : ModalHostPage
             else
             {
                 var presentation = new SaleCompleteDialog(frozen, invoice,
-                    !Commercial, () => CashAsync(frozen.Totals.Due), Commercial ?
-                        () => Task.Run(() => FiscalAgreementPreview(saleId)) : null,
-                    Commercial ? SpoolInvoiceAsync : null,
+                    !Commercial, () => StartNextSavedSale(saleId, invoice), Commercial ?
+                        PrintClick : null!,
+                    Commercial ? () => PrintSavedReceipt(saleId) : null!,
                     Commercial ? () => CreateCashDrawerMonitor() : null,
-                    printOnInactive: true, presentedSaleId: saleId);
+                    saleId: saleId);
                 try
                 {
                     await ShowTenderPanelAsync(presentation);

@@ -50,7 +50,7 @@ public sealed partial class Pos01Page
 
     private async Task ConfirmDepartmentCouponBalance()
     {
-        if (session == null || !await EnsureCommercialRegister(false, allowBankPickup: true)) return;
+        if (session == null || !await EnsureCommercialRegisterAsync(false)) return;
         // The receipt is saved with no tender only after the operator confirms that the coupon
         // leaves a zero balance.
         if (!await DisplayAlertAsync("Confirm receipt", "The department coupon leaves no balance due. Save this receipt without receiving money?", "Save receipt", "Cancel")) return;

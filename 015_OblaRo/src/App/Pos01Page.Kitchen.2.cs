@@ -37,7 +37,7 @@ public sealed partial class Pos01Page
 		{
 			// An output already recorded for this posting is never sent again; an ambiguous one is
 			// only logged for review.
-			var state = await Task.Run(() => OblaRo.Core.ReceiptOutputs.Create(posting, null, false, false, null, false, false));
+			var state = await Task.Run(() => disk.ReadReceiptOutput(posting.SaleId, KitchenRoutes.Channel(route)));
 			if (state is not null)
 				return
 				state.State == ReceiptOutputState.Started
@@ -50,13 +50,14 @@ public sealed partial class Pos01Page
 			var target = routeHasLines ? await PrepareKitchenTarget(stationNumber, route, timeout.Token, background) : null;
 			var device = target?.Device;
 			var productionImage = routeHasLines ? KitchenPaper.Build(posting.Sale.Snapshot, posting.Receipt, device, route) : null;
-			var hasPreviousAttempt = await Task.Run(DatabaseInstallation.DetectUpgrade);
-			var plan = OblaRo.Core.ReceiptOutputs.Create(posting, device, routeHasLines, false, productionImage, hasPreviousAttempt, hasPreviousAttempt) with { Channel = KitchenRoutes.Channel(route) };
+			var queued = await Task.Run(() => disk.IsCommercialSaleQueued(posting.SaleId) || disk.HasDeferredReceipt(posting.SaleId));
+			var deferredDetails = await Task.Run(() => disk.HasDeferredDetails(posting.SaleId));
+			var plan = OblaRo.Core.ReceiptOutputs.Create(posting, device, routeHasLines, false, productionImage, queued, deferredDetails) with { Channel = KitchenRoutes.Channel(route) };
 			// The claim must succeed before printing; losing it means another attempt already owns
 			// this output.
-			if (!await Task.Run(() => disk.ClaimProductionCandidateReceiptOutput(plan)))
+			if (!await Task.Run(() => disk.TryBeginReceiptOutput(plan)))
 			{
-				var existing = await Task.Run(() => OblaRo.Core.ReceiptOutputs.Create(posting, null, false, false, null, false, false));
+				var existing = await Task.Run(() => disk.ReadReceiptOutput(posting.SaleId, KitchenRoutes.Channel(route)));
 				if (existing is null) throw new InvalidOperationException("The kitchen output claim could not be verified.");
 				return existing.State == ReceiptOutputState.Started
 					? RecordPaidSaleEvent(posting, KitchenRoutes.Caption(route), new InvalidOperationException("An existing kitchen output claim remains unconfirmed; no additional command was sent."), "Review", disk) ? "Review" : "Pending"
@@ -66,7 +67,8 @@ public sealed partial class Pos01Page
 			// From here a failure may follow a command the printer received, so the outcome is
 			// judged as uncertain.
 			recovering = true;
-			await target!.PrintAsync(productionImage!).WaitAsync(timeout.Token);
+			var job = await KitchenEthernetPrinter.SendAsync(target!, $"OblaRo {KitchenRoutes.Caption(route)} {plan.Invoice}", plan.Bytes, timeout.Token, null).WaitAsync(timeout.Token);
+			await Task.Run(() => disk.ConfirmReceiptOutput(plan, job));
 			return "Completed";
 		}
 		catch (Exception failure)

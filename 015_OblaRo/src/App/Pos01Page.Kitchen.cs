@@ -152,18 +152,18 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         var ticket = await Task.Run(() => disk.ReadHoldTicket(hold));
         var prior = await Task.Run(() => disk.ReadHeldKitchenOutput(hold.Id, route));
-        var plan = HeldKitchenPlanner.Plan(ticket, route, SqliteSaleStore.CurrentWorkstation, DateTimeOffset.UtcNow,
-            disk.List());
-        // A null plan, or a failed begin claim, means nothing will be printed for this hold on
-        // this route, and the method returns quietly.
-        if (plan == null || !await Task.Run(() => disk.TryBeginHeldKitchen(plan)))
+        // A route without lines, or a failed begin claim, means nothing will be printed for this
+        // hold on this route, and the method returns quietly.
+        if (KitchenTicket.Lines(ticket.Sale, route).Count == 0)
         {
             return;
         }
-
-        if (KitchenOutput.KitchenPrinter(SqliteSaleStore.CurrentWorkstation, route) is not { } target)
+        using var preparation = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var target = await PrepareKitchenTarget(stationNumber, route, preparation.Token, true);
+        var plan = HeldKitchen.Create(ticket, target.Device, route);
+        if (!await Task.Run(() => disk.TryBeginHeldKitchen(plan)))
         {
-            throw new InvalidOperationException(SharedText.Keep(SharedText.KitchenNotSetUp, KitchenRoutes.Caption(route)));
+            return;
         }
 
         // The 2-second token bounds the printer send. If the send is cancelled, the await throws
@@ -188,9 +188,9 @@ public sealed partial class Pos01Page : ModalHostPage
         var kitchenAttempt = await Task.Run(() => disk.ReadReceiptOutput(posting.SaleId, KitchenRoutes.Channel(route)));
         // When an earlier attempt is still awaiting confirmation, that confirmation is delivered
         // instead of starting a new print.
-        if (kitchenAttempt?.Status == ReceiptOutputStatus.ConfirmationPending)
+        if (kitchenAttempt?.State == ReceiptOutputState.Started)
         {
-            await DeliverOutputConfirmationAsync(kitchenAttempt.ConfirmationOwner ?? "", disk);
+            RecordPaidSaleEvent(posting, KitchenRoutes.Caption(route), new InvalidOperationException("A prior kitchen output has no durable acknowledgement; it was not sent again."), "Review", disk);
             return;
         }
         // A queued or deferred sale is printed through the normal commercial receipt path. It
@@ -200,9 +200,9 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             if (!await Task.Run(() => disk.HasDeferredDetails(posting.SaleId)))
             {
-                throw new InvalidOperationException(SharedText.CheckOperation(SharedText.Remove(SharedText.Register, SharedText.ReceiptQueue)));
+                throw new InvalidOperationException("Check the operation: remove the register from the receipt queue.");
             }
-            _ = PrintCommercialSaleAsync(posting.SaleId);
+            _ = PrintSavedReceipt(posting.SaleId);
             return;
         }
         // The output row is read again after the queue check. A missing row means this route has
@@ -213,14 +213,13 @@ public sealed partial class Pos01Page : ModalHostPage
             return;
         }
 
-        var plan = disk.ClaimReceiptOutput(posting.SaleId, KitchenRoutes.Channel(route), SqliteSaleStore.CurrentWorkstation, DateTimeOffset.UtcNow);
-        if (plan == null || !await Task.Run(() => disk.TryBeginReceiptOutput(plan)))
+        var plan = output.Plan;
+        if (!await Task.Run(() => disk.TryBeginReceiptOutput(plan)))
         {
             return;
         }
-        var target = KitchenOutput.KitchenPrinter(SqliteSaleStore.CurrentWorkstation, route) is { } configured
-            ? configured
-            : throw new InvalidOperationException(SharedText.Keep(SharedText.KitchenNotSetUp, KitchenRoutes.Caption(route)));
+        using var preparation = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var target = await PrepareKitchenTarget(stationNumber, route, preparation.Token, true);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
         await Task.Run(async () =>
         {

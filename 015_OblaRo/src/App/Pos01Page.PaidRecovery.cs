@@ -10,16 +10,16 @@ public sealed partial class Pos01Page
     {
         try
         {
-            var current = session?.Current.Header.EwicPayments?.SingleOrDefault(p => p.OperationId == operationId);
-            var committed = await Task.Run(() => store!.GetPaidSale(saleId));
-            var operation = committed?.Header.EwicPayments?.SingleOrDefault(p => p.OperationId == operationId);
+            var current = session?.Current.Header.EwicPayments?.SingleOrDefault(p => p.Id == operationId);
+            var committed = await Task.Run(() => store!.ReadSavedActiveSale(saleId));
+            var operation = committed?.Header.EwicPayments?.SingleOrDefault(p => p.Id == operationId);
             // Recovery goes ahead only when the saved sale still matches the open one: same sale,
             // station and cashier, and an operation with the same reference, invoice, target and
             // terminal. Terminal is compared by its serialized JSON rather than by reference
             // equality.
             if (current is null || committed is null
                 || operation is null
-                || operation.State is not (EwicPaymentState.Applied or EwicPaymentState.Applied)
+                || operation.State is not (EwicPaymentState.Approved or EwicPaymentState.Applied)
                 || operation.Response is null
                 || committed.Header.Station != stationNumber
                 || session?.Current.Header.SaleId != saleId
@@ -33,12 +33,12 @@ public sealed partial class Pos01Page
             // A Paid operation is approved but not yet applied. The saved sale becomes the
             // session, the payment is applied, and the result is reread, so that only a Completed
             // operation passes on.
-            if (operation.State == EwicPaymentState.Applied)
+            if (operation.State == EwicPaymentState.Approved)
             {
                 session = RecoveredSession(committed);
                 await ApplySavedEwic(operationId);
                 committed = session.Current;
-                operation = committed.Header.EwicPayments.Single(p => p.OperationId == operationId);
+                operation = committed.Header.EwicPayments.Single(p => p.Id == operationId);
             }
             if (operation.State != EwicPaymentState.Applied) return null;
             EwicPayments.ValidateCompleted(committed!);
@@ -50,8 +50,8 @@ public sealed partial class Pos01Page
         {
             // Any failure, including a validation throw, is reported and turns into null, so the
             // caller treats the payment as not recovered.
-            PaidSaleDiagnostics.Report("Kiosk.EwicAppliedResponseReadback", saleId,
-                source: "Review", exception: ex);
+            PaidSaleDiagnostics.Report("Kiosk.EwicAppliedResponseReadback", saleId, "",
+                "Review", ex);
             return null;
         }
     }
@@ -66,14 +66,14 @@ public sealed partial class Pos01Page
             // if the fields change during the await.
             if (currentSale is null || disk is null || currentSale.Header.SaleId != saleId)
                 return null;
-            var current = currentSale.Header.JalreraPayments?.SingleOrDefault(p => p.OperationId == operationId);
-            var committed = await Task.Run(() => disk.GetPaidSale(saleId));
-            var operation = committed?.Header.JalreraPayments?.SingleOrDefault(p => p.OperationId == operationId);
+            var current = currentSale.Header.JalreraPayments?.SingleOrDefault(p => p.Id == operationId);
+            var committed = await Task.Run(() => disk.ReadSavedActiveSale(saleId));
+            var operation = committed?.Header.JalreraPayments?.SingleOrDefault(p => p.Id == operationId);
             // Amount, tip and kind are also compared here, so a saved approval is never applied to
             // a jalrera payment whose figures changed after it was saved.
             if (current is null || committed is null
                 || operation is null
-                || operation.State is not (JalreraPaymentState.Applied or JalreraPaymentState.Applied)
+                || operation.State is not (JalreraPaymentState.Approved or JalreraPaymentState.Applied)
                 || operation.Response is null
                 || committed.Header.Station != stationNumber
                 || session?.Current.Header.SaleId != saleId
@@ -86,12 +86,12 @@ public sealed partial class Pos01Page
                 || JsonSerializer.Serialize(operation.Terminal) != JsonSerializer.Serialize(current.Terminal))
                 return null;
             JalreraPayments.ValidateApproval(operation, operation.Response);
-            if (operation.State == JalreraPaymentState.Applied)
+            if (operation.State == JalreraPaymentState.Approved)
             {
                 session = RecoveredSession(committed);
                 await ApplySavedJalrera(operationId);
                 committed = session?.Current;
-                operation = committed?.Header.JalreraPayments?.SingleOrDefault(p => p.OperationId == operationId);
+                operation = committed?.Header.JalreraPayments?.SingleOrDefault(p => p.Id == operationId);
             }
             // Applying the saved jalrera payment replaces the session, so the sale, station, cashier
             // and operation fields are checked again against the values captured before the apply.
@@ -119,8 +119,8 @@ public sealed partial class Pos01Page
         }
         catch (Exception ex)
         {
-            PaidSaleDiagnostics.Report("Kiosk.JalreraAppliedResponseReadback", saleId,
-                source: "Review", exception: ex);
+            PaidSaleDiagnostics.Report("Kiosk.JalreraAppliedResponseReadback", saleId, "",
+                "Review", ex);
             return null;
         }
     }
@@ -170,15 +170,13 @@ public sealed partial class Pos01Page
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
                 foreach (var product in snapshot.Lines.Where(x => !x.ModifierRemovedByEdit && x.ModifierParentId == Guid.Empty
                              && x.ModifierRootId == Guid.Empty
-                             && x.Line.Number is not SaleSnapshot.PaymentLineNumber
-                                 and not SaleSnapshot.EwicLineNumber
                              && !roots.Contains(x.LineId))
                              .Select(x => x.Id).Distinct())
                 {
                     if (catalogs.ContainsKey(product)) continue;
                     try
                     {
-                        var loaded = await Task.Run(() => modifierCatalog.Read(product), timeout.Token)
+                        var loaded = await modifierCatalog.LoadModifiersAsync(product, timeout.Token)
                             .WaitAsync(timeout.Token);
                         if (!IsSameSale()) return;
                         // A catalog returned for a different product id is ignored.

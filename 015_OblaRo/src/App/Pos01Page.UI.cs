@@ -1,10 +1,43 @@
 using OblaRo.Core;
 using OblaRo.Storage;
+using Microsoft.Maui.Layouts;
 
 namespace OblaRo.App;
 
 public sealed partial class Pos01Page
     {
+    private GlossyButton SingleLine(GlossyButton button)
+    {
+        button.UseCompactSingleLineCaption();
+        return button;
+    }
+
+    /// <summary>
+    /// One row (or, stacked, one column) of the given buttons, leaving out the hidden ones; with
+    /// none left the group itself is hidden.
+    /// </summary>
+    private Grid hbg(bool stacked, params View?[] views)
+    {
+        var spacing = Math.Max(6, 7 * factor);
+        var group = new Grid { ColumnSpacing = spacing, RowSpacing = spacing };
+        var shown = views.OfType<View>().ToArray();
+        for (var i = 0; i < shown.Length; i++)
+        {
+            if (stacked)
+            {
+                group.RowDefinitions.Add(new RowDefinition(GridLength.Star));
+                group.Add(shown[i], 0, i);
+            }
+            else
+            {
+                group.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+                group.Add(shown[i], i, 0);
+            }
+        }
+        group.IsVisible = shown.Length != 0;
+        return group;
+    }
+
     private void Render()
     {
         // Cleared first so an early return or a failure partway through never leaves a root from
@@ -73,7 +106,7 @@ public sealed partial class Pos01Page
         info.Add(HeaderField("Cashier",L($"{cashier.Name} ({cashier.Id:000})",19,"#FFFFFF",bold:true)),1,0);
         top.Add(info,1,0);
         ordinarySaleHeader=null;
-        var ordinaryAppTools=PosHeaderActions.Create(factor,B("Options","slate","tool",11,()=>ShowOptions()),
+        var ordinaryAppTools=PosHeaderActions.Create(factor,B("Options","slate","tool",11,()=>OnOptions()),
             B("Register Report","red","receipt",11,()=>ShowPracticeRegister()),
             B("Open Drawer","gold","drawer",11,()=>OpenCashDrawer()),
             B("Ticket","purple","receipt",11,()=>ShowJournal(false)),
@@ -193,21 +226,20 @@ public sealed partial class Pos01Page
             ?? new PosTenderVisibility(false, false, false, false,
                 false, false, false, false, false, false);
         var primary = hbg(true,
-            paymentRules.HideWic ? null : B(paymentRules.EwicEnabled ? "eWIC" : "Wic", "yellow", "card", 16,
-                Commercial ? () => WicTender() : null, singleLineCaption: true),
-            paymentRules.HideDebit ? null : B("Debit Swipe", "red", "card", 12,
-                Commercial ? () => JalreraTender(TenderKind.CreditDebit) : null,
-                singleLineCaption: true));
+            paymentRules.HideWic ? null : SingleLine(B(paymentRules.EwicEnabled ? "eWIC" : "Wic", "yellow", "card", 16,
+                Commercial ? () => WicTender() : null)),
+            paymentRules.HideDebit ? null : SingleLine(B("Debit Swipe", "red", "card", 12,
+                Commercial ? () => JalreraTender(TenderKind.CreditDebit) : null)));
         tenders.Add(hbg(false,
             B("Cash", "green", "cash", 21,
-                catalog == null || Commercial ? () => PracticeCash()
+                catalog == null || Commercial ? () => PracticeCash(null)
                     : null),
             paymentRules.HideCredit ? null : B(DualActive ? "Credit Card" : "Credit & Debit", "red", "card", 15,
                 Commercial ? () => JalreraTender(TenderKind.Credit) : null),
             primary.IsVisible ? primary : null), 0, 0);
         var normal = hbg(false,
             paymentRules.HideCheck ? null : B("Check", "yellow", "check", 16,
-                catalog == null || Commercial ? () => PracticeTender(TenderKind.Check) : null,
+                catalog == null || Commercial ? () => PracticeTender(TenderKind.Check, null) : null,
                 true),
             paymentRules.HideEbtFood ? null : B("EBT Food", "blue", "card", 14,
                 Commercial ? () => JalreraTender(TenderKind.EbtFood) : null, true),
@@ -221,13 +253,12 @@ public sealed partial class Pos01Page
         // A blank or missing custom tender caption falls back to "ORDER" with the receipt icon.
         string orderButton = posInstallation?.CustomTender.Trim() ?? "";
         var extra=hbg(false,
-            B("Point Reward","silver","gift",12,()=>ShowLoyalty(),singleLineCaption:true),
-            paymentRules.HideAccount ? null : B("On Account","purple","account_payment",14,
-                ()=>ChargeCustomerAccount(),singleLineCaption:true),
-            paymentRules.HideCustom ? null : B(string.IsNullOrEmpty(orderButton)
+            SingleLine(B("Point Reward","silver","gift",12,()=>ShowLoyalty())),
+            paymentRules.HideAccount ? null : SingleLine(B("On Account","purple","account_payment",14,
+                ()=>ChargeCustomerAccount())),
+            paymentRules.HideCustom ? null : SingleLine(B(string.IsNullOrEmpty(orderButton)
                 ? "ORDER" : orderButton,"slate",
-                string.IsNullOrEmpty(orderButton) ? "receipt" : "card",15,()=>ConfiguredOrderButton(),
-                singleLineCaption:true));
+                string.IsNullOrEmpty(orderButton) ? "receipt" : "card",15,()=>ConfiguredOrderButton())));
         tenders.Add(extra,0,2);
         entry.Add(tenders,1,0);
         rightColumn.Add(entry,0,1);

@@ -116,8 +116,8 @@ public sealed partial class Pos01Page : ModalHostPage
                 await ShowMainPanelAsync(prompt, () => new Border
                 {
                     BackgroundColor = appearance.SuperLite
-                        ? appearance.BackgroundFor(PosRegion.BuilderFrame)
-                        : Theme.NavyDark.WithAlpha(0.96f),
+                        ? PosTheme.C(appearance.Background)
+                        : PosTheme.C("#102238").WithAlpha(0.96f),
                     Padding = 16,
                     Content = new VerticalStackLayout
                     {
@@ -147,6 +147,25 @@ public sealed partial class Pos01Page : ModalHostPage
                 UpdateCashHeaderVisibility();
             }
         }
+    }
+
+    private void UpdateCashHeaderVisibility()
+    {
+        if (ordinaryToolsHeader is not { } toolbar) return;
+        var saleId = session?.Current.Header.SaleId ?? Guid.Empty;
+        var invoice = commercialReceipt?.Invoice ?? "";
+        // A failing header update is reported against the sale rather than thrown, so one broken
+        // component does not stop the other.
+        void Guard(Action update, string component)
+        {
+            try { update(); }
+            catch (Exception exception)
+            {
+                PaidSaleDiagnostics.Report("Kiosk.CashHeader." + component, saleId, invoice, "Review", exception);
+            }
+        }
+        Guard(() => toolbar.Opacity = cashPanelPresented || modifierPanelPresented ? 0 : 1, "Opacity");
+        Guard(() => toolbar.InputTransparent = cashPanelPresented || modifierPanelPresented, "InputTransparent");
     }
 
     private void UpdateModifierHeaderVisibility()
@@ -180,23 +199,19 @@ public sealed partial class Pos01Page : ModalHostPage
                 // FsPay is 0, the amount is 0. Otherwise it is the total less the a la carte
                 // portion, floored at zero. For example, a total of 20.00 with 25.00 a la carte
                 // gives 0, not -5.00.
-                value = current.Header.TransactionType == 2
-                    ? Math.Abs(current.Header.SaleTk)
-                    : current.Header.Customer.FsPay == 0
-                        ? 0
-                        : Math.Max(current.Header.Total - current.Header.AlaCarte.Total, 0);
+                var due = Pos01Calculator.UnpaidTotals(lines).Total;
+                value = current.Header.TransactionType == -1
+                    ? Math.Abs(due)
+                    : Math.Max(due, 0);
             }
             else
             {
-                // A tender that is not exact needs an amount, and the exception below becomes the
-                // alert text.
-                value = amount ?? throw new InvalidOperationException("Enter a payment amount first.");
+                // Without an amount the dialog opens on the unpaid total with the typed digits.
+                value = amount ?? Pos01Calculator.UnpaidTotals(lines).Total;
             }
             var title = kind == TenderKind.Cash ? "Cash"
                 : kind == TenderKind.Credit ? "Credit / Debit" : "Check";
-            var prompt = cashPanel
-                ? PaymentEntryDialog.RequestPanel(title, kind, value)
-                : PaymentEntryDialog.Request(title, kind, value);
+            var prompt = new PaymentEntryDialog(kind, value, amount is null && !exact ? buffer : null, practice: true, caption: title, cashPanel: cashPanel);
             if (cashPanel)
             {
                 await ShowTenderPanelAsync(prompt);
@@ -209,7 +224,9 @@ public sealed partial class Pos01Page : ModalHostPage
             var request = await prompt.Answer;
             // A null answer means the dialog was dismissed, and no tender is written.
             if (request is null) return;
-            await Write(cart => cart.ApplyTenderAsync(request), false);
+            await Write(cart => kind == TenderKind.Cash
+                ? cart.AcceptCashAsync(Guid.NewGuid(), request.Value)
+                : cart.AcceptTenderAsync(Guid.NewGuid(), kind, request.Value), false);
         }
         catch (Exception exception)
         {
@@ -500,14 +517,14 @@ public sealed partial class Pos01Page : ModalHostPage
             {
                 var tickets = new PosTicketsPage(store, stationNumber, commercialGateway.TargetId,
                     PrintSavedDocument, PrintSavedReceipt,
-                    () => new PosJournalPage(store, stationNumber, false, PrintSavedDocument));
+                    () => NewJournalPage(false));
                 await ShowDialogAsync(tickets);
                 // The tickets page may ask for a return from a chosen invoice. That request is
                 // carried out after the finally block, because ToggleReturn refuses to run while
                 // editing is set.
                 returnInvoice = tickets.ReturnInvoice;
             }
-            else await ShowDialogAsync(new PosJournalPage(store, stationNumber, report));
+            else await ShowDialogAsync(NewJournalPage(report));
         }
         finally
         {
@@ -517,74 +534,11 @@ public sealed partial class Pos01Page : ModalHostPage
         if (returnInvoice is not null) await ToggleReturn(returnInvoice);
     }
 
-    private async Task ShowOptions()
-    {
-        if (editing || loading || pendingWrites != 0 || store is null) return;
-        if (!await Authorize(PosOperation.StationMaintenance)) return;
-        editing = true;
-        try
-        {
-            var options = await store.ReadOptionsAsync();
-            // SingleOrDefault throws if more than one line has the selected number.
-            var item = session?.Current.Lines.SingleOrDefault(x => x.Noline == selectedLine);
-            var pickup = new OrderPickupPage(options.PickupAnnouncementMethod);
-            await ShowDialogAsync(pickup);
-            // A changed pickup announcement is saved first, and the buttons page is then built
-            // from the updated options.
-            if (await pickup.Answer is PickupAnnouncementChanged change)
-            {
-                options = await store.SaveOptionsAsync(options with
-                { PickupAnnouncementMethod = change.Method });
-            }
-            var page = new OrderButtonsPage(moveX: item?.MovX ?? 0, moveY: item?.MovY ?? 0,
-                options: options);
-            await ShowDialogAsync(page);
-            // A null answer means the buttons page was dismissed, so no action runs.
-            if ((await page.Answer) is null) return;
-            switch (page.Result)
-            {
-                case OrderButtonAction.SendTicket:
-                    await SendSelectedToKitchen();
-                    break;
-                case OrderButtonAction.SendAll:
-                    await SendAllToKitchen();
-                    break;
-                case OrderButtonAction.CreateA1:
-                    await Message("Auto1", "Enter this department's employee number to start Auto mode at the menu.");
-                    if (operators is not null) await UseOperator();
-                    break;
-                case OrderButtonAction.SelectPickup:
-                    await ToggleHelp();
-                    break;
-                case OrderButtonAction.SaveLayout:
-                    // -1 is passed when no line is selected.
-                    var move = await store.SaveMovementAsync(willCall, selectedLine ?? -1);
-                    await Message("Layout Preset",
-                        "Saved Move X " + move.X + (willCall ? " and Arrow Y " : " and Move Y ") + move.Y +
-                        ". OblaRo restores them when this ticket is selected.");
-                    break;
-                case OrderButtonAction.Move:
-                    var request = await PercentagePositionDialog.RequestAsync(
-                        "Move", N(item?.MovX ?? default), N(item?.MovY ?? default),
-                        PosNumericMode.Percentage, true);
-                    await ShowDialogAsync(request);
-                    var result = await request.Answer;
-                    // A dismissed move dialog returns before the write, so positions are
-                    // unchanged.
-                    if (result?.Value is null) return;
-                    await Write(cart => cart.MoveAsync(
-                        selectedLine ?? -1, result.Value.X, result.Value.Y));
-                    // The last line is selected after the move.
-                    selectedLine = lines.LastOrDefault()?.Noline;
-                    RebuildRows();
-                    ScrollToSelected(false);
-                    Status("Move X " + result.Value.X +
-                        (willCall ? " and Order Y " : " and Move Y ") + result.Value.Y + " saved");
-                    break;
-            }
-        }
-        finally { editing = false; FocusCode(); }
-    }
+    private LocalJournalPage NewJournalPage(bool report) =>
+        new(store!, stationNumber, cashier.Id, catalog == null, report, Commercial,
+            Commercial ? PrintRegisterText : null, commercialGateway?.TargetId,
+            Commercial ? ReprintKitchen : null, Commercial ? PrintSavedDocument : null,
+            Commercial ? PrintSavedReceipt : null);
 
     private async Task SuspendRecall(string? reference = null)
     {
@@ -762,210 +716,56 @@ public sealed partial class Pos01Page : ModalHostPage
         if (editing || loading || loadingProductList || pendingWrites != 0 || (catalog is null && !layoutPreview)) return;
         // Changing department needs authorization only while the sale or an entry is in progress:
         // active lines, refund-next, an a la carte entry or menu notes.
-        if ((lines.Any(x => x.Borrador == 0) || refundNext || alaCarte.Active || menuNotes.Active) &&
+        if ((lines.Any(x => x.Borrador == 0) || refundNext || alaCarte.Open || menuNotes.Text.Length != 0) &&
             !await Authorize(PosOperation.CreateItems)) return;
-        // An a la carte entry left without touch is cleared first. If the operator chooses to
-        // continue, its timer restarts and the menu click is dropped.
-        if (alaCarte.Timeout(EffectiveAlaCarteSeconds, out var total))
+        if (menu.AlaCarteFolder)
         {
-            await ClearAbandonedPreview(Environment.TickCount64);
-            if (await TimeoutCancelPage.RequestContinueAsync(this,
-                "A la carte entry timed out. OblaRo will clear the unfinished entry and return to the main menu in ",
-                total))
-            Status($"A la carte ended after {total} seconds without touch · Main menu restored");
-            else
-            {
-                alaCarte.Restart(Environment.TickCount64);
-                Status("A la carte continued at your request");
-                return;
-            }
+            OpenAlaCarte(menu);
+            return;
         }
-        // This follows the same timeout rule as a la carte, applied to unfinished menu notes.
-        if (menuNotes.Timeout(EffectiveNoteSeconds, out total))
+        if (menu.HeadPage > 0) mainHeadPage = menu.Id;
+        // A menu with a product source or a list opens that list; one with a code sells it; any
+        // other menu is a folder.
+        var source = menu.ProductSource == PosProductListSource.Normal ? null : menu.ProductSource;
+        if (source is not null || menu.List > 0)
         {
-            await ClearAbandonedPreview(Environment.TickCount64);
-            if (await TimeoutCancelPage.RequestContinueAsync(this,
-                "Menu note entry timed out. OblaRo will clear the unfinished entry and return to the main menu in ",
-                total))
-            Status($"Note ended after {total} seconds without touch · Main menu restored");
-            else
-            {
-                menuNotes.Restart(Environment.TickCount64);
-                Status("Menu note continued at your request");
-                return;
-            }
+            menuNotes.Navigate(menu);
+            await OpenProductList(source is null ? menu.List : menu.Id, false, source);
+            return;
+        }
+        if (menu.Code.Length > 0)
+        {
+            await ChooseProductTile(menu);
+            return;
+        }
+        if (menu.Lottery)
+        {
+            await ShowLottery();
+            return;
         }
         editing = true;
         loading = true;
         QueueSaleState();
-        loadingProductList = true;
-        OnPropertyChanged(nameof(ProductListBlockEnabled));
-        // The progress dialog must be completed on every path, and the finally block does that.
-        var productListProgress = BlockProgressDialog.Required(this, BusyMessage,
-            BlockProgressDialog.RemainingFrom(session));
-        FocusCode();
         try
         {
-            var list = await (catalog is null ? Task.FromResult(posInstallation!.ProductLists.First(x => x.Id == menu.List))
-                : Task.Run(() => catalog.GetProductListAsync(menu.List)));
-            // A non-folder menu whose list hides products acts as a modifier. It applies to the
-            // selected line, with the list discount truncated to an integer.
-            if (!menu.IsFolder && !list.ShowProducts)
-            {
-                var selected = lines.FirstOrDefault(x => x.Noline == selectedLine && x.Borrador == 0);
-                if (selected is null) SelectHint();
-                else await Write(cart => cart.IncludeAsync(selected.LineId, menu, (int)list.DiscountPercentage));
-                return;
-            }
-            productListState.Open(list);
-            productListOpen = true;
-            // The loading flag is cleared and the thread yields so the product list draws before
-            // any folder or modifier work that follows.
-            loadingProductList = false;
-            UpdateProductListVisibility();
-            OnPropertyChanged(nameof(ProductListBlockEnabled));
-            await Task.Yield();
-            if (menu.IsFolder)
-            {
-                // A folder becomes the new menu parent, shown from its first page.
-                var children = await Task.Run(() => catalog!.GetMenusAsync(menu.Id));
-                menuParent = menu.Id;
-                menuItems = children;
-                categoryPage = 0;
-            }
-            else
-            {
-                // The a la carte path is used when an entry is pending or the menu has an active a
-                // la carte child folder.
-                if (alaCarte.Selected is not null || (posInstallation?.Menu?.Any(x =>
-                    x.AlaCarteFolder && x.Parent == menu.Id && x.Active) ?? false))
-                {
-                    if (alaCarte.Selected is null)
-                    {
-                        var choice = await DepartmentAccessDialog.RequestAsync(
-                            selectedLine is null
-                                ? "Select a departmental item, or search before entering its additional keypad."
-                                : "Select/search the item to receive this department code, or browse its saved codes.",
-                            posInstallation?.Menu?.Where(x => !x.IsFolder && x.Parent == menu.Id &&
-                            (!x.AlaCarteFolder || x.Active)).Select(x => x.Id) ?? Array.Empty<int>());
-                        await ShowModalAsync(choice);
-                        var toggle = await choice.Answer;
-                        if (toggle?.Value is DepartmentAccessChoice access && access.Choice ==
-                            DepartmentAccessChoices.Browse && selectedLine is not null)
-                        {
-                            var selector = new DepartmentSelectionPage(menu.Id.ToString(),
-                                new Dictionary<string, string>(), access.SelectedMenuIds,
-                                (reference, cancellation) => Task.Run(() => catalog!.GetMenusAsync(reference.Menu is null
-                                    ? posInstallation?.Root ?? 0 : int.Parse(reference.Menu), cancellation), cancellation),
-                                (menuId, _) => Task.Run(() => catalog!.GetProductListAsync(menuId)));
-                            await ShowModalAsync(selector);
-                            var selectedProduct = await selector.Answer as PosProduct;
-                            if (selectedProduct is not null)
-                            {
-                                await Write(cart => cart.IncludeAsync(selectedLine!.Value,
-                                    product: selectedProduct, walkPath: selectedProduct.Tree));
-                                return;
-                            }
-                        }
-                        // Any choice other than Enter Products ends the click here, including a
-                        // browse that selected nothing.
-                        if (toggle?.Value is not DepartmentAccessChoice enter || enter.Choice !=
-                            DepartmentAccessChoices.EnterProducts)
-                            return;
-                        var capture = Task.Run(() => catalog!.GetProductsAsync(menu.List));
-                        var request = new AlaCarteEntryRequest(this, menu.Name,
-                            await capture, CalculatorLayout.Standard, 0.5d, null,
-                            () => store?.ReadOptionsAsync() ?? Task.FromResult(
-                                new SalesmanOptionsSnapshot()), null, true, false, AlaCarteMode.Products);
-                        await ShowModalAsync(request);
-                        var additional = await request.Answer;
-                        if (additional is null) return;
-                        await Write(cart => cart.AdditionalProductRequestAsync(lines.DetailId(selectedLine),
-                            additional.Product.ProductId, additional.Product.Tree,
-                            additional.Weight, additional.Publish, -1, additional.Name,
-                            additional.List, additional.Source), false);
-                        return;
-                    }
-                    var currentLine = lines.FirstOrDefault(x => x.Noline == selectedLine);
-                    // A prepared a la carte code must be attached to a line or cleared before
-                    // another department is opened.
-                    if (currentLine is not null && alaCarte.Selected is not null)
-                    {
-                        var selected = alaCarte.Selected;
-                        var attach = selected.Voice ? "With" : selected.Verbal ? "Check-off value" : "No";
-                        await Message("A la carte already prepared",
-                            attach + (selected.Verbal ? " to " : " → ") + currentLine.Descrip +
-                            (selected.Verbal
-                                ? ": " + selected.Description + "."
-                                : " → " + selected.Description +
-                                  (selected.UnitValue == 0 ? "." : " → $" + N(selected.UnitValue) + ".") +
-                                 " Select a compatible item, or clear the pending additional code before changing departments."));
-                        return;
-                    }
-                    var window = new AlaCarteMenuWindow(menu.Name, menu.List, productListState, alaCarte, catalog,
-                        (cart, publishedCode, code, unitValue) => cart.IncludeAsync(cart.Current.Lines.Last().LineId,
-                            walkPath: unitValue == 0 ? code + "99999" : publishedCode + code,
-                            description: code + " - " + AlaCartePresentation.DescriptionText(unitValue),
-                            quantity: NumericInput.Value(buffer, 1), fixedPrice: true,
-                            usePluPrice: true, pluValue: unitValue, holdQuantity: code == 999),
-                        getMainMenuPage: store is null ? null : () => Task.Run(() => store.ReadMainMenuPageAsync()),
-                        getOptions: store is null ? null : () => store.ReadOptionsAsync(),
-                        getSalesman: store is null ? null : () => store.ReadSalesmanPolicyAsync(saveCount: false),
-                        adjustSalesmanDailyItems: store is null ? null : delta =>
-                            Task.Run(() => store.AdjustSalesmanDailyItemCountAsync(delta)));
-                    await ShowModalAsync(window);
-                    if (await window.Answer is EwicVendorCodeSelection focus)
-                    {
-                        var openLine = lines.LastOrDefault()?.Noline;
-                        await RecallReference(focus.SaleReference);
-                        // The vendor selection's line is used when it still exists. Otherwise the
-                        // line that was open is used, then the nearest line numbered at or below
-                        // it, then the last line.
-                        if (focus.LineNumber is int fresh && lines.Any(x => x.Noline == fresh))
-                            selectedLine = fresh;
-                        else
-                        {
-                            var preferred = lines.FirstOrDefault(x => x.Noline == openLine);
-                            var nearest = lines.Where(x => openLine is not null && x.Noline <= openLine.Value)
-                                .OrderBy(x => Math.Abs(x.Noline - openLine ?? x.Noline)).FirstOrDefault();
-                            selectedLine = preferred?.Noline ?? nearest?.Noline ?? lines.LastOrDefault()?.Noline;
-                        }
-                        RebuildRows();
-                        UpdateTotals();
-                        ScrollToSelected(false);
-                        Status($"Opened suspended sale {focus.SaleReference}, line {focus.LineNumber ?? selectedLine ?? 1}");
-                        return;
-                    }
-                }
-                else
-                {
-                    // The selection is read before the write, which adds a line.
-                    var selected = selectedLine.HasValue;
-                    await Write(cart => cart.IncludeAsync(
-                        cart.Current.Lines.Last().LineId, menu));
-                    if (selected) return;
-                }
-            }
+            menuNotes.Navigate(menu);
+            // A folder becomes the new menu parent, shown from its first page.
+            menuParent = menu.Id;
+            menuItems = null;
+            categoryPage = 0;
         }
         catch (Exception exception) when (
             exception is TimeoutException or InvalidOperationException or OperationCanceledException)
         {
-            // A failed folder resets browsing to the root. A failed product menu clears
-            // refund-next so the flag does not apply to a later item.
-            if (menu.IsFolder)
-            {
-                menuParent = 0;
-                menuItems = null;
-            }
-            else refundNext = false;
+            // A failed folder resets browsing to the root.
+            menuParent = 0;
+            menuItems = null;
             await Message("Departmental menu unavailable",
                 "The requested menu is unavailable. Choose another department or try again.");
         }
         finally
         {
-            productListProgress.Complete();
             loading = false;
-            loadingProductList = false;
             editing = false;
             // All busy flags are cleared before the categories are rebuilt, so the panel renders
             // as enabled.

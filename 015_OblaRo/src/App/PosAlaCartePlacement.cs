@@ -91,6 +91,12 @@ internal sealed partial class PosAlaCartePlacement : IDisposable
 
     void GeometryChanged(object? sender, EventArgs args) => Refresh();
 
+    // Only a change of the panel's visibility needs another pass; Refresh copies it to the frame.
+    void PanelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        if (args.PropertyName == VisualElement.IsVisibleProperty.PropertyName) Refresh();
+    }
+
     /// Set a direct, clipped viewport only when the committed bounds change.
     void Refresh()
     {

@@ -13,11 +13,14 @@ sealed class PosButton : GlossyButton
     // and finish; a finish not given follows the stored preferences the sale screen reads.
     public PosButton(string caption, string tone, string? icon = null, double fontSize = 18,
         Action? clicked = null, bool horizontal = false, PosAppearance? appearance = null,
-        bool? soft = null, bool? centerLight = null, bool keepInputFocus = false)
+        bool? soft = null, bool? centerLight = null, bool keepInputFocus = false, bool compact = false)
         : base(caption, ActionTone(caption, tone), icon, fontSize, clicked, horizontal, null,
             soft ?? Microsoft.Maui.Storage.Preferences.Default.Get("design-soft-buttons", true),
             centerLight ?? Microsoft.Maui.Storage.Preferences.Default.Get("pos-center-light", AppAppearance.Current.LoginColors),
-            keepInputFocus, nativeAppearance: appearance) { }
+            keepInputFocus, nativeAppearance: appearance)
+    {
+        if (compact) UseCompactSingleLineCaption();
+    }
 
     static bool IsClear(string caption)
         => caption.Equals("Clear", StringComparison.OrdinalIgnoreCase);

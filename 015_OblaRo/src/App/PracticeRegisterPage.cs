@@ -77,12 +77,9 @@ internal sealed class PracticeRegisterPage : PosModalView
         actions.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
         actions.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
         actions.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
-        summary = new PosButton("View summary", "blue", "receipt", 18, () => ViewSummary(),
-            loadingOnClick: true) { HeightRequest = 60 };
-        closeRegister = new PosButton("Close register", "green", clicked: () => CloseRegister(),
-            loadingOnClick: true) { HeightRequest = 60 };
-        close = new PosButton("Back", "red", clicked: () => { if (!busy) _ = DismissAsync(); },
-            loadingOnClick: true) { HeightRequest = 60 };
+        summary = new PosButton("View summary", "blue", "receipt", 18, () => ViewSummary()) { HeightRequest = 60 };
+        closeRegister = new PosButton("Close register", "green", clicked: () => CloseRegister()) { HeightRequest = 60 };
+        close = new PosButton("Back", "red", clicked: () => { if (!busy) _ = DismissAsync(); }) { HeightRequest = 60 };
         actions.Add(summary);
         actions.Add(closeRegister, 1);
         actions.Add(close, 2);
@@ -144,7 +141,7 @@ internal sealed class PracticeRegisterPage : PosModalView
             var report = await Task.Run(() => store.ReadRegister(row.Register.Id));
             await ShowChildDialogAsync(new PosTextReportPage("Register summary",
                 PracticeRegisterRules.Format(report),
-                null, "Print receipt", false, closeText: "Close"));
+                null, "Print receipt", false, closeCaption: "Close"));
         }
         catch (Exception)
         {
@@ -195,7 +192,7 @@ internal sealed class PracticeRegisterPage : PosModalView
             saved = true;
             await ShowChildDialogAsync(new PosTextReportPage("Saved register close",
                 PracticeRegisterRules.Format(closedReport),
-                null, "Print receipt", false, closeText: "Close"));
+                null, "Print receipt", false, closeCaption: "Close"));
         }
         catch (Exception exception) when (exception is SaleConflictException
             or InvalidOperationException or ArgumentException)

@@ -25,7 +25,7 @@ internal sealed class ProductListPreviewPage : ContentPage
         BackgroundColor = Color.FromArgb(AppAppearance.Current.Background);
         panel = new ProductListPanel(products, _ => status.Text = "Sample product selected · No sale",
             () => panel.SetOpen(false),
-            (text, tone, icon, size, action) => new PosButton(text, tone, icon, size, action));
+            (text, tone, icon, size, action) => new PosButton(text, tone, icon, size, action), 1);
         // Passing an output folder means an unattended run, so the panel's live input is locked
         // before anything is shown.
         if (Environment.GetCommandLineArgs().Any(x => x.StartsWith("--product-ui-output=", StringComparison.Ordinal)))
@@ -156,8 +156,7 @@ internal sealed class ProductListPreviewPage : ContentPage
                 // body is restored for the viewport check.
                 var mainMenu = new MainMenuPanel(items, 0, 0.8,
                     (item, action) => new PosButton(item.Name, "blue", "basket", 14, action),
-                    _ => { }, _ => { }, () => { },
-                    requirePermission: false);
+                    _ => { }, _ => { }, () => { });
                 Content = mainMenu;
                 await Task.Delay(300);
                 await mainMenu.VerifyMemoryAndMotion(folder);

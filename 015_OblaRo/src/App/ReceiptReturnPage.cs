@@ -218,7 +218,7 @@ internal sealed class ReceiptReturnPage : PosModalView, IPosBarcodeReceiver
         content.Add(actions, 0, 6);
         UpdateSelection();
         AppAppearance.Preserve(content);
-        SetCard(content, 1160, 840, dismissOnBackdrop: true);
+        SetCard(content, 1160, 840);
     }
 
     /// <summary>

@@ -132,7 +132,7 @@ internal sealed class SavedOrderTicketsPage : PosModalView
                     ? null
                     : () => send(ticket.Saved.Command.Id),
                 "Print kitchen ticket", false,
-                secondaryText: "Close"));
+                closeCaption: "Close"));
         }
         finally
         {

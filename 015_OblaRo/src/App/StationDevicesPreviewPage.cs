@@ -113,7 +113,7 @@ internal sealed class StationDevicesPreviewPage: ModalHostPage
     async Task VerifyReportOutput(string folder)
     {
         // An unsupported device kind must come back from the isolated diagnostic as a bounded failure.
-        var diagnostic=await StationDeviceProbeWorker.RunAsync(new StationDeviceProbeRequest((StationDeviceKind)999,new StationDeviceSnapshot(1,new()),Array.Empty<string>(),"Fixture"),CancellationToken.None);
+        var diagnostic=await StationDeviceProbeWorker.RunAsync(new StationDeviceProbeRequest((StationDeviceKind)999,new StationDeviceSnapshot(1,new Dictionary<string,string?>()),Array.Empty<string>(),"Fixture"),CancellationToken.None);
         if(diagnostic.Passed||!diagnostic.Message.Contains("supported device test")) throw new InvalidOperationException("The isolated diagnostic did not return its bounded result.");
 
         // A successful print must close the report on its own.

@@ -78,8 +78,8 @@ sealed class TenderReviewPanelLayout : ContentView
         Details = Caption("", 14);
         Details.IsVisible = false;
         card.Add(Details, 0, 5);
-        Primary = new(primaryCaption, "green", null, 18, submit, confirm: true) { MinimumHeightRequest = 44 };
-        Cancel = new("Cancel", "red", null, 18, cancel, confirm: true) { MinimumHeightRequest = 44 };
+        Primary = new(primaryCaption, "green", null, 18, submit) { MinimumHeightRequest = 44 };
+        Cancel = new("Cancel", "red", null, 18, cancel) { MinimumHeightRequest = 44 };
         card.Add(Primary, 0, 6);
         card.Add(Cancel, 0, 7);
         Content = new ScrollView { Content = card, Orientation = ScrollOrientation.Vertical,
@@ -204,9 +204,9 @@ sealed class CashTallyPage : PosModalView
             entries[i].Completed += (_, _) => entries[Math.Min(index + 1, entries.Length - 1)].Focus();
             // Decrement stops at zero, and increment at 186 stops at 9,999,999, the same range
             // typed input accepts.
-            row.Add(new PosButton("−", "slate", null, 22, () => SetCount(index, Math.Max(0, counts[index] - 1)), confirm: true), 1, 0);
+            row.Add(new PosButton("−", "slate", null, 22, () => SetCount(index, Math.Max(0, counts[index] - 1))), 1, 0);
             row.Add(entries[i], 2, 0);
-            row.Add(new PosButton("+", "slate", null, 22, () => SetCount(index, Math.Min(9_999_999, counts[index] + 1)), confirm: true), 3, 0);
+            row.Add(new PosButton("+", "slate", null, 22, () => SetCount(index, Math.Min(9_999_999, counts[index] + 1))), 3, 0);
             amounts[i] = PosTheme.Text("", 18, "#A8C8DE", false);
             amounts[i].HorizontalTextAlignment = TextAlignment.End;
             amounts[i].VerticalTextAlignment = TextAlignment.Center;
@@ -223,9 +223,9 @@ sealed class CashTallyPage : PosModalView
         feedback = PosTheme.Text("Select a count. Use the keypad or + and −.", 16, "#A8C8DE", false);
         panel.Add(feedback, 0, 3);
         var commands = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new(GridLength.Star), new(GridLength.Star) } };
-        accept = new("Accept count", "green", null, 19, () => Finish(Capture()), confirm: true) { HeightRequest = 56 };
+        accept = new("Accept count", "green", null, 19, () => Finish(Capture())) { HeightRequest = 56 };
         commands.Add(accept);
-        commands.Add(new PosButton("Cancel", "red", null, 19, () => Finish(null), confirm: true) { HeightRequest = 56 }, 1, 0);
+        commands.Add(new PosButton("Cancel", "red", null, 19, () => Finish(null)) { HeightRequest = 56 }, 1, 0);
         panel.Add(commands, 0, 4);
         SetCard(panel, 840, 800);
         Update();

@@ -199,3 +199,47 @@ internal static class UiDiagnostics
         pending.Writer.TryComplete();
     }
 }
+
+internal static class WindowsUiFailureEvents
+{
+    private static string Marker => Path.Combine(UiDiagnostics.Folder, "windows-failures.txt");
+
+    /// <summary>
+    /// Reads the Windows Application log's "Application Error" events (id 1000) for this executable
+    /// that are newer than the last import, and records each as an unexpected exit.
+    /// </summary>
+    internal static async Task Import()
+    {
+        if (!OperatingSystem.IsWindows()) return;
+        try
+        {
+            var since = File.Exists(Marker) && DateTimeOffset.TryParse(await File.ReadAllTextAsync(Marker), out var last)
+                ? last : DateTimeOffset.Now.AddDays(-7);
+            var start = new ProcessStartInfo("wevtutil", "qe Application /q:\"*[System[Provider[@Name='Application Error'] and (EventID=1000)]]\" /f:xml /c:64 /rd:true")
+            {
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+                CreateNoWindow = true
+            };
+            using var process = Process.Start(start);
+            if (process is null) return;
+            var output = await process.StandardOutput.ReadToEndAsync();
+            await process.WaitForExitAsync();
+            var exe = Path.GetFileName(Environment.ProcessPath ?? "OblaRo.JALTAVIK.exe");
+            var newest = since;
+            var document = System.Xml.Linq.XDocument.Parse("<Events>" + output + "</Events>");
+            foreach (var entry in document.Root!.Elements().Where(x => x.Name.LocalName == "Event"))
+            {
+                var created = entry.Descendants().FirstOrDefault(x => x.Name.LocalName == "TimeCreated")?.Attribute("SystemTime")?.Value;
+                if (!DateTimeOffset.TryParse(created, out var at) || at <= since) continue;
+                var data = entry.Descendants().Where(x => x.Name.LocalName == "Data").Select(x => x.Value).ToArray();
+                if (data.Length == 0 || !string.Equals(data[0], exe, StringComparison.OrdinalIgnoreCase)) continue;
+                UiDiagnostics.WindowsFailure(at, data.Length > 3 ? data[3] : null, data.Length > 6 ? data[6] : null);
+                if (at > newest) newest = at;
+            }
+            Directory.CreateDirectory(UiDiagnostics.Folder);
+            await File.WriteAllTextAsync(Marker, newest.ToString("O"));
+        }
+        catch (Exception ex) { UiDiagnostics.Record("Windows failure history unavailable", error: ex); }
+    }
+}

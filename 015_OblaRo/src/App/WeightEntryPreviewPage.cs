@@ -143,11 +143,19 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
     /// </summary>
     private Task DrainNativeDispatcher()
     {
+#if WINDOWS
         var dispatcher = (Handler?.PlatformView as DependencyObject)?.DispatcherQueue
             ?? throw new InvalidOperationException("Native dispatcher is required for lifecycle checks");
+#else
+        if (Handler?.PlatformView is null)
+            throw new InvalidOperationException("Native dispatcher is required for lifecycle checks");
+#endif
         var drained = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 #if WINDOWS
         if (!dispatcher.TryEnqueue(DispatcherQueuePriority.Low, () => drained.TrySetResult()))
+            throw new InvalidOperationException("Native dispatcher refused the lifecycle barrier");
+#else
+        if (!Dispatcher.Dispatch(() => drained.TrySetResult()))
             throw new InvalidOperationException("Native dispatcher refused the lifecycle barrier");
 #endif
         return drained.Task.WaitAsync(TimeSpan.FromSeconds(3));

@@ -168,6 +168,30 @@ internal sealed partial class LoginSynchronizationDialog : Window
     }
 
     /// <summary>
+    /// Reads the installation's saved synchronization connection from its active marker; the
+    /// worker role is SSocket when the saved closeout configuration names a server, else SClient.
+    /// A missing, oversized or unreadable marker leaves the dialog without a connection.
+    /// </summary>
+    private void LoadConfiguration()
+    {
+        _bootstrap = null;
+        _role = null;
+        try
+        {
+            var activePath = ActivePath(_connection.Source.FilePath);
+            if (!File.Exists(activePath) || new FileInfo(activePath).Length is <= 0 or > 1024) return;
+            var bootstrap = SyncBootstrap.LoadProtected(File.ReadAllText(activePath).Trim());
+            if (bootstrap.Fingerprint != _connection.Source.Fingerprint) return;
+            _bootstrap = bootstrap;
+            _role = bootstrap.ReadCloseoutConfiguration()?.Server is not null ? "ssocket" : "sclient";
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException
+            or PlatformNotSupportedException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException)
+        {
+        }
+    }
+
+    /// <summary>
     /// The marker name is the SHA-256 hex of the full, upper-cased MSI path, so different spellings
     /// or letter cases of one path map to the same ".active" file.
     /// </summary>

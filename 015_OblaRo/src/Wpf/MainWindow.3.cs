@@ -161,7 +161,7 @@ internal sealed partial class MainWindow : Window
                 // failure goes to the outer catch.
                 await _cart.InitializeAsync(original);
             }
-            catch (CommercialJournalOpenException)
+            catch (CommercialJournalOpenException journal)
             {
                 _loginPanel.SetBusy(false, "Your key was accepted. Choose how to repair the local journal.");
                 var recovery = MessageBox.Show(this, "The local commercial journal could not be opened.\n\n" +
@@ -187,7 +187,7 @@ internal sealed partial class MainWindow : Window
                     // The journal is recreated with the navigation token and no timeout, so
                     // recreating a large journal is not cut off by the 30-second limit. A null
                     // backup means there was no earlier journal to keep.
-                    var backup = await CommercialJournalRecovery.RecreateAsync(original, navigation.Token);
+                    var backup = await RecreateCommercialJournalAsync(journal.JournalPath, navigation.Token);
                     _loginPanel.SetBusy(true, backup is null
                         ? "Clean local journal created · Continuing to Main…"
                         : "Previous journal backed up · Continuing to Main…", 52);
@@ -234,6 +234,7 @@ internal sealed partial class MainWindow : Window
             RefreshOriginalMenus();
             ApplyTenderVisibility();
             StartOriginalDevices(original);
+            RefreshSaleProjection();
             UpdateCart();
             RefreshSynchronizationIndicator();
             if (original.Installation.Restaurant)
@@ -369,6 +370,34 @@ internal sealed partial class MainWindow : Window
                 ShowSplash();
             }
         }
+    }
+
+    /// <summary>
+    /// Moves the journal that could not be opened, with its SQLite side files, to a backup beside
+    /// it (journal.backup-yyyyMMdd-HHmmssfff-xxxxxx), so the next open creates a clean journal.
+    /// Returns the backup path, or null when there was no journal file to keep.
+    /// </summary>
+    private static Task<string?> RecreateCommercialJournalAsync(string journalPath, CancellationToken cancellation) => Task.Run(() =>
+    {
+        cancellation.ThrowIfCancellationRequested();
+        var full = Path.GetFullPath(journalPath);
+        if (!File.Exists(full)) return null;
+        var backup = full + ".backup-" + DateTime.Now.ToString("yyyyMMdd-HHmmssfff", System.Globalization.CultureInfo.InvariantCulture)
+            + "-" + Guid.NewGuid().ToString("N")[..6];
+        File.Move(full, backup);
+        foreach (var suffix in new[] { "-wal", "-shm", "-journal" })
+            if (File.Exists(full + suffix)) File.Move(full + suffix, backup + suffix);
+        return (string?)backup;
+    }, cancellation);
+
+    private void ApplySessionAppearance(OriginalPosSession original)
+    {
+        AppearancePanelSelection? selected = null;
+        // An unreadable saved appearance leaves the one applied at start-up.
+        try { selected = PracticeAppearanceStore.Read(original.Identity); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException
+                                          or InvalidDataException or System.Text.Json.JsonException) { }
+        if (selected is not null) ApplyPracticeAppearance(original, selected);
     }
 
     /// <summary>

@@ -78,6 +78,9 @@ internal sealed partial class MainWindow : Window {
         try {
             try {
                 string path = Path.Combine(Path.GetDirectoryName(SupportServiceExecutable())!, "OblaRo.Support.exe");
+                if (!retry) {
+                    MarkSupportCapture();
+                }
                 using Process recorder = new Process {
                     StartInfo = new ProcessStartInfo(path, "--recording-worker") {
                         UseShellExecute = false,
@@ -111,6 +114,7 @@ internal sealed partial class MainWindow : Window {
                     }
                     _supportLastState = msg.state;
                     if (msg.state == "recording") {
+                        MarkSupportCapture();
                         if (!_supportHotkey) {
                             _supportHotkey = RegisterSupportHotKey(new WindowInteropHelper(this).Handle, SupportStopHotkey, 0x4003u, 121u);
                         }
@@ -160,7 +164,110 @@ internal sealed partial class MainWindow : Window {
             _recorder = null;
             _supportWorkerBusy = false;
             ReleaseSupportHotkey();
+            ClearSupportCapture();
         }
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern bool SetProp(IntPtr window, string name, IntPtr value);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern IntPtr RemoveProp(IntPtr window, string name);
+
+    private long _supportCaptureRevision;
+    private bool _supportCaptureShown;
+
+    /// <summary>
+    /// Marks this window for the support recorder, which records only a window carrying
+    /// CaptureReady = 1 and a positive CaptureRevision, and blanks a frame whose revision changed
+    /// while it was copied. The revision is 0 while a login, payment or covered view shows, and
+    /// takes a new value each time the recordable screen comes back.
+    /// </summary>
+    private void MarkSupportCapture() {
+        IntPtr window = new WindowInteropHelper(this).Handle;
+        if (window == IntPtr.Zero) {
+            return;
+        }
+        SetProp(window, SupportProtocol.CaptureReadyProperty, 1);
+        if (SupportCaptureExcluded()) {
+            _supportCaptureShown = false;
+            SetProp(window, SupportProtocol.CaptureRevisionProperty, IntPtr.Zero);
+        } else if (!_supportCaptureShown) {
+            _supportCaptureShown = true;
+            SetProp(window, SupportProtocol.CaptureRevisionProperty, (IntPtr)(++_supportCaptureRevision));
+        }
+    }
+
+    private void ClearSupportCapture() {
+        _supportCaptureShown = false;
+        IntPtr window = new WindowInteropHelper(this).Handle;
+        if (window == IntPtr.Zero) {
+            return;
+        }
+        RemoveProp(window, SupportProtocol.CaptureRevisionProperty);
+        RemoveProp(window, SupportProtocol.CaptureReadyProperty);
+    }
+
+    private bool _supportWatching;
+
+    /// <summary>
+    /// After a callback request, asks the local support service every 5 seconds, for at most 20
+    /// minutes as the support helper does, whether support requests a recording. The cashier's
+    /// answer is sent as consent with this window's handle, the window the recording worker's
+    /// capture grant then records; an authorized consent starts the recorder.
+    /// </summary>
+    private async Task WatchSupportRecordingAsync() {
+        if (_supportWatching) {
+            return;
+        }
+        _supportWatching = true;
+        try {
+            DateTimeOffset until = DateTimeOffset.UtcNow.AddMinutes(20.0);
+            while (!_closing && DateTimeOffset.UtcNow < until && !_supportWorkerBusy) {
+                // A request is answered only on a free sale screen; otherwise it stays pending
+                // for the next check.
+                if (!_modal && !_working && _root.IsVisible) {
+                    try {
+                        string service = SupportServiceExecutable();
+                        SupportLocalResponse pending = await OblaRo.Support.SupportClient.SendAsync(new SupportLocalRequest("pending_local"), _lifetime.Token, serverExecutable: service);
+                        if (pending is { ok: true, state: "consent_required" } && SupportProtocol.IsGuid(pending.caseId) && !_modal && !_working) {
+                            await AnswerSupportRecording(service, pending.caseId!);
+                            return;
+                        }
+                    } catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) {
+                        return;
+                    } catch (Exception error) {
+                        OblaRo.Support.SupportClient.Event("", "recording_request_check_failed", error);
+                    }
+                }
+                await Task.Delay(TimeSpan.FromSeconds(5.0), _lifetime.Token);
+            }
+        } catch (OperationCanceledException) {
+        } finally {
+            _supportWatching = false;
+        }
+    }
+
+    private async Task AnswerSupportRecording(string service, string caseId) {
+        bool allow = await ConfirmInMain("Support recording", "Support requests a recording of up to 5 minutes in MP4 format. Only this OblaRo window is recorded while active. Payment, login, other apps and covered views are excluded. Stop at any time with Ctrl+Alt+F10 or the Stop recording button.", "Allow recording");
+        string capture = Guid.NewGuid().ToString();
+        try {
+            // A decline is sent as consent without a window, under its own capture id.
+            SupportLocalResponse reply = await OblaRo.Support.SupportClient.SendAsync(new SupportLocalRequest("consent", caseId, consented: allow, captureId: capture,
+                captureWindow: allow ? new WindowInteropHelper(this).Handle.ToInt64() : 0L), _lifetime.Token, serverExecutable: service);
+            if (!allow) {
+                Notice("Recording declined. Your support call can continue.");
+                return;
+            }
+            if (!reply.ok || reply.state != "authorized" || reply.caseId != caseId || reply.captureId != capture) {
+                throw new IOException("Recording not authorized.");
+            }
+        } catch (Exception error) when (error is not OperationCanceledException || !_lifetime.IsCancellationRequested) {
+            OblaRo.Support.SupportClient.Event(caseId, allow ? "consent_unconfirmed" : "decline_unconfirmed", error);
+            Notice("No recording was started.");
+            return;
+        }
+        await RunSupportRecorder(caseId, capture, false);
     }
 
     // Ctrl+Alt+F10 (modifiers 0x4003 with no-repeat, key 0x79) stops a recording, the same
@@ -209,6 +316,7 @@ internal sealed partial class MainWindow : Window {
     /// delivery after a failed upload, Dismiss once it has ended.
     /// </summary>
     private void SupportBar(string text, string action) {
+        PlaceSupportBar();
         _supportText.Text = text;
         _supportAction.Content = action;
         _supportAction.IsEnabled = true;
@@ -218,6 +326,20 @@ internal sealed partial class MainWindow : Window {
             _supportAction.Click += SupportBarAction;
         }
         _supportText.Visibility = _supportAction.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>The support bar sits under the remote-desk caption in the footer's support column.</summary>
+    private void PlaceSupportBar() {
+        if (_supportText.Parent != null || _remoteText.Parent is not Panel support) {
+            return;
+        }
+        StackPanel bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 0) };
+        _supportText.VerticalAlignment = VerticalAlignment.Center;
+        _supportText.Margin = new Thickness(0, 0, 8, 0);
+        _supportText.SetResourceReference(TextBlock.ForegroundProperty, "Ink");
+        bar.Children.Add(_supportText);
+        bar.Children.Add(_supportAction);
+        support.Children.Insert(support.Children.IndexOf(_remoteText) + 1, bar);
     }
 
     private void SupportBarAction(object sender, RoutedEventArgs e) {
@@ -234,131 +356,6 @@ internal sealed partial class MainWindow : Window {
                 break;
         }
     }
-
-#if false // Closure-class form of ShowStationDevices (StationDeviceCard exists nowhere); MainWindow.StationDevices.cs holds the fuller one.
-    private async void ShowStationDevices() {
-        StationDeviceCard card = new StationDeviceCard();
-        card.owner = this;
-        // The card object is created before this check but is simply discarded when the sale is
-        // busy, modal or not ready.
-        if (_working || _modal || !_cart.Ready) {
-            return;
-        }
-        PracticeSaleWorkspace.WpfStationDeviceDraft station;
-        try {
-            using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-            // The read is cancelled after 15 seconds or when the window lifetime ends, whichever
-            // comes first.
-            timeout.CancelAfter(TimeSpan.FromSeconds(15.0));
-            station = await _cart.ReadStationDeviceSettingsAsync(timeout.Token);
-        } catch (Exception ex) {
-            Notice(UserFacingMessages.Text(ex.Message));
-            return;
-        }
-        // The window may have started closing during the read; building the card then would attach
-        // it to a closing window.
-        if (_closing) {
-            return;
-        }
-        card.values = new Dictionary<string, string>(station.Snapshot.Values, StringComparer.Ordinal);
-        StationDeviceEdit? edit = station.Edit;
-        // Pending local edits that are not yet applied are overlaid on the snapshot so the card
-        // shows the desired values; edits in Review or Ignored state leave the stored values as
-        // shown.
-        if (edit != null && !edit.Applied) {
-            string state = edit.State;
-            if (!(state == "Review") && !(state == "Ignored")) {
-                foreach (KeyValuePair<string, StationDeviceValue> change in edit.Patch.Changes) {
-                    string item;
-                    StationDeviceValue stationDeviceValue;
-                    change.Deconstruct(out item, out stationDeviceValue);
-                    string key = item;
-                    StationDeviceValue stationDeviceValue2 = stationDeviceValue;
-                    card.values[key] = stationDeviceValue2.Desired;
-                }
-            }
-        }
-        // The baseline copies the merged values, so pending edits count as unchanged and only new
-        // changes are treated as edits.
-        card.baseline = new StationDeviceSnapshot(station.Snapshot.Station, new Dictionary<string, string>(card.values, StringComparer.Ordinal));
-        card.editors = new Dictionary<string, Control>(StringComparer.Ordinal);
-        card.groups = new Dictionary<string, Panel>(StringComparer.Ordinal);
-        card.busy = false;
-        card.closed = false;
-        card.binding = false;
-        card.active = "Station";
-        card.close = delegate {
-        };
-        card.save = null;
-        card.reload = null;
-        card.scroll = null;
-        card.deviceActions = new List<Button>();
-        card.devicePickers = new List<Control>();
-        card.stageChosenPrinter = delegate {
-        };
-        card.clearChosenPrinter = delegate {
-        };
-        card.pinpadTest = null;
-        card.pinpadHint = null;
-        card.deviceTest = null;
-        card.pinpadCells = new Dictionary<string, Panel>(StringComparer.Ordinal);
-        card.body = Ui.Grid("Auto,Auto,*,Auto,56", "*", 0.0, 10.0);
-        card.body.Margin = new Thickness(18.0);
-        // Card height follows the window but stays within 560 to 820; a 700-high window gives 665.
-        card.body.Height = Math.Max(560.0, Math.Min(820.0, ActualHeight - 35.0));
-        StackPanel children = new StackPanel();
-        children.Children.Add(Ui.Text($"Station {card.baseline.Station:00} · Devices", 27.0, bold: true, "Ink"));
-        children.Children.Add(Ui.Text("Current station with local SQLite changes · SClient sends them through LOGSERVER in the background.", 14.0, bold: false, "Accent"));
-        Ui.Put(card.body, children, 0, 0);
-        PosGrid grid = Ui.Grid("48,48,48", "*,*,*", 8.0, 8.0);
-        string[] array = new string[7] { "Station", "Scanner / scale", "Scale", "Printer", "Pinpad", "Display", "Fingerprint" };
-        card.tabButtons = new Dictionary<string, Button>();
-        for (int i = 0; i < array.Length; i++) {
-            StationDeviceTab tab = new StationDeviceTab();
-            tab.card = card;
-            tab.name = array[i];
-            // Only the button caption is renamed; the tab keeps the name "Display" as its key.
-            Button button = Ui.Button((tab.name == "Display") ? "Customer display" : tab.name, tab.Select, "slate", null, 15.0);
-            tab.card.tabButtons[tab.name] = button;
-            // Seven tabs fill a three-column grid row by row; index 4 lands at row 1, column 1.
-            Ui.Put(grid, button, i / 3, i % 3);
-        }
-        Ui.Put(card.body, grid, 1, 0);
-        Grid grid2 = new Grid();
-        card.scroll = new ScrollViewer {
-            Content = grid2,
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            PanningMode = PanningMode.VerticalOnly
-        };
-        Ui.Put(card.body, card.scroll, 2, 0);
-        card.status = Ui.Text(StatusText(station.Edit), 14.0, bold: false, "Accent");
-        Ui.Put(card.body, card.status, 3, 0);
-        PosGrid grid3 = Ui.Grid("56", "*,*,*", 10.0, -1.0);
-        card.reload = Ui.Button("Reload", card.OnReload, "slate", "refresh", 17.0);
-        Ui.HorizontalButton(card.reload, 23.0);
-        card.save = Ui.Button("Save / Send", card.OnSave, "green", null, 17.0);
-        Button button2 = Ui.Button("Exit", card.OnExit, "red", null, 17.0);
-        Ui.Put(grid3, card.reload, 0, 0);
-        Ui.Put(grid3, card.save, 0, 1);
-        Ui.Put(grid3, button2, 0, 2);
-        Ui.Put(card.body, grid3, 4, 0);
-        string[] array2 = array;
-        foreach (string text in array2) {
-            Panel panel = card.PlaceTab(text);
-            panel.Visibility = Visibility.Collapsed;
-            card.groups[text] = panel;
-            grid2.Children.Add(panel);
-        }
-        card.SelectTab();
-        card.SelectType("Scale");
-        card.resize = new SizeChangedEventHandler(card.OnResize);
-        SizeChanged += card.resize;
-        // The placeholder close delegate set earlier is replaced here by the one returned when the
-        // card is shown.
-        card.close = ShowEmbeddedCard(card.body, 930.0, card.OnClosed, allowBackdropClose: true);
-        button2.Focus();
-    }
-#endif
 
     private async void SwitchSaleReturnMode(string invoice, Action closeSource) {
         if (_working || _modal || !_cart.Ready) {

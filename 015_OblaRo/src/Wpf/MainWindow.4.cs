@@ -173,22 +173,12 @@ internal sealed partial class MainWindow : Window
             else if (e.Key == Key.Divide || (e.Key == Key.OemQuestion && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))) EnterKey("/");
             else if (e.Key == Key.Enter) EnterKey("Enter");
             else if (e.Key == Key.Back) EnterKey("Backspace");
-            else if (e.Key == Key.Up) SelectLine(-1);
-            else if (e.Key == Key.Down) SelectLine(1);
+            else if (e.Key == Key.Up) MoveCartSelection(-1);
+            else if (e.Key == Key.Down) MoveCartSelection(1);
             else if (e.Key != Key.Escape) return;
             // Escape is swallowed without any action.
             e.Handled = true;
         };
-    }
-
-    /// <summary>Moves the cart selection one line up (-1) or down (1), staying within the cart.</summary>
-    private void SelectLine(int step)
-    {
-        if (_cart.Lines.Count == 0) return;
-        var index = _cartGrid.SelectedItem is PreviewLine line ? _cart.Lines.IndexOf(line) : step > 0 ? -1 : _cart.Lines.Count;
-        var next = Math.Clamp(index + step, 0, _cart.Lines.Count - 1);
-        _cartGrid.SelectedItem = _cart.Lines[next];
-        _cartGrid.ScrollIntoView(_cartGrid.SelectedItem);
     }
 
     private void QuantityKey()

@@ -362,7 +362,7 @@ internal sealed partial class MainWindow : Window
                 button.Content = content;
                 // The tag carries the tap action and the context-menu action, for code that reads
                 // the tile's Tag.
-                button.Tag = new TileAction(() => Add(tileProduct), () => OpenContextMenu(tileProduct!));
+                button.Tag = new TileAction(() => Add(tileProduct), () => ShowDetail(tileProduct!));
                 _productTiles.Add((content, border, textBorder));
                 // Four columns per row: item 5 goes to row 1, column 1. _catalogPageSize is
                 // assumed not to exceed the 16 cells of the grid.

@@ -469,5 +469,5 @@ internal sealed partial class MainWindow
         return JsonSerializer.Deserialize<T>(bytes) ?? throw new InvalidDataException("The pairing file is empty.");
     }
 
-    private void ShowJalreraHistory() => ShowJalreraHistory(null, null, null);
+    private void ShowJalreraHistory() => ShowJalreraHistory(null, null);
 }

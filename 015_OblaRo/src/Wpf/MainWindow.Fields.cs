@@ -73,6 +73,8 @@ internal sealed partial class MainWindow
     private CartQuickActionTarget? _cartQuickTarget,_cartSwipeTarget;
     private IReadOnlyDictionary<int,CartModifierTreeInfo> _cartTree=new Dictionary<int,CartModifierTreeInfo>();
     private readonly Dictionary<Guid,DetailLine> _creditDetailLines=new();
+    private readonly Dictionary<Guid,decimal> _creditLineTotals=new();
+    private SaleSnapshot? _quoteSource;
     private Guid? _selectedCartLineId;
     private Guid _displayedSale;
     private double _cartScale=1;
@@ -167,6 +169,7 @@ internal sealed partial class MainWindow
     private bool _signingIn,_returnToSplash,_loggingOff,_allowWindowClose,_settingStationProcessor,_syncReading,_supportWorkerBusy,
         _supportStopSent;
     private int _synchronizationConfigurationGeneration;
+    private CancellationTokenSource? _synchronizationStart;
     private string _runningVersion=typeof(MainWindow).Assembly.GetName().Version?.ToString()??"";
     private string? _supportCase,_supportLastState;
     private Process? _recorder;

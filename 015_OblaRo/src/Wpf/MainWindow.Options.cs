@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using OblaRo.App;
@@ -75,10 +76,38 @@ internal sealed partial class MainWindow
     {
         SupportRequestPanel panel;
         try { panel = new SupportRequestPanel(SupportServiceExecutable); }
-        catch (Exception error) { Notice(UserFacingMessages.Text(error.Message)); return; }
-        var close = ShowUtility("Request support call", panel, panel.Dispose, 760);
+        catch (Exception error)
+        {
+            LocalRecoveryEvents.Record("support.callback.launch", "Support request window could not be opened. Checkout remains available.", 0, null, error);
+            if (!StartSupportHelper()) Notice(UserFacingMessages.Text(error.Message));
+            return;
+        }
+        // The panel's height follows the window: an 850-pixel window gives 690, a 400-pixel one 420.
+        void Fit() => panel.Height = Math.Max(420, Math.Min(690, ActualHeight - 100));
+        SizeChangedEventHandler resize = (_, _) => Fit();
+        Fit();
+        SizeChanged += resize;
+        var close = ShowUtility("Request support call", panel, () => { SizeChanged -= resize; panel.Dispose(); }, 760);
         panel.CloseRequested += close;
-        panel.Completed += message => { close(); Notice(message); };
+        panel.Completed += message => { close(); Notice(message); _ = WatchSupportRecordingAsync(); };
+    }
+
+    /// <summary>
+    /// Starts the support helper's own request window (OblaRo.Support.exe --request-support, beside
+    /// the support service) when the till's panel cannot be opened; false when it cannot start.
+    /// </summary>
+    private static bool StartSupportHelper()
+    {
+        try
+        {
+            var helper = Path.Combine(Path.GetDirectoryName(SupportServiceExecutable())!, "OblaRo.Support.exe");
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(helper, "--request-support") { UseShellExecute = false });
+            return process is not null;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
     }
 
     /// <summary>

@@ -271,9 +271,10 @@ internal sealed partial class MainWindow
                     continue;
                 }
                 // With no Action the Caption is used as the key. An option with no mapped command
-                // only shows a preview notice.
+                // only shows a preview notice. A mapped command runs after the menu closes, since
+                // its screen does not open over another card.
                 var action = option.Action ?? option.Caption;
-                OptionButton(option.Caption, actions.TryGetValue(action, out var command) ? command : () => Notice(action + " preview"), option.Number is 24 or 28 or 39 ? "blue" : option.Number is 29 or 61 ? "amber" : option.Number is 2 or 4 or 7 or 9 ? "green" : option.Number is 16 or 21 or 26 or 30 or 31 or 35 ? "red" : option.Number is 33 or 48 ? "amber" : "slate", OptionIcon(action), 13);
+                OptionButton(option.Caption, actions.TryGetValue(action, out var command) ? () => { if (closed) return; closed = true; close(); command(); } : () => Notice(action + " preview"), option.Number is 24 or 28 or 39 ? "blue" : option.Number is 29 or 61 ? "amber" : option.Number is 2 or 4 or 7 or 9 ? "green" : option.Number is 16 or 21 or 26 or 30 or 31 or 35 ? "red" : option.Number is 33 or 48 ? "amber" : "slate", OptionIcon(action), 13);
             }
             visible.Add(page);
             // The second page fits columns to the width. For example, a width of 1200 gives

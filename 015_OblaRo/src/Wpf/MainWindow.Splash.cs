@@ -80,7 +80,6 @@ internal sealed partial class MainWindow
                 var database=targets.Where(x=>x.Name=="DB").ToArray();
                 var databaseCheck=await new ConnectionHealthChecker().CheckAsync(database,connection.Credentials,databaseTimeout.Token);
                 _databaseHealthy=!databaseCheck.CanConfigure;
-                Dispatcher.Invoke(UpdateStationButton);
                 // Device checks need the database, so an unhealthy database ends preparation here.
                 if(_databaseHealthy!=true){splash.FinishPreparation("Database connection failed · Continue to login and repair");return;}
             }
@@ -98,12 +97,16 @@ internal sealed partial class MainWindow
             if(remaining>TimeSpan.Zero)
             {
                 var pinpad=indicators.FirstOrDefault(x=>x.Id=="pinpad"&&x.IsConfigured);
+                // The scanner's serial port opens only after sign-in, so before it only the
+                // printer is checked.
                 var peripherals=StartupDeviceHealth.RunAsync(
-                    [.. indicators.Where(x=>x.Id is "cash_drawer"or"printer"or"scanner"&&x.IsConfigured)],
-                    StartupPeripheralProbe.ReadAsync,
+                    [.. indicators.Where(x=>x.Id is "printer"&&x.IsConfigured)],
+                    ReadStartupPrinterAsync,
                     (check,result)=>splash.SetHealth(check,result),remaining,cancellation);
                 var pinpadCheck=pinpad is null?Task.CompletedTask:ReadPinpadAsync(pinpad);
                 await Task.WhenAll(peripherals,pinpadCheck);
+                Task ReadPinpadAsync(StartupDeviceCheck device)=>StartupDeviceHealth.RunAsync([device],ReadStartupPinpadAsync,
+                    (check,result)=>splash.SetHealth(check,result),remaining,cancellation);
             }
             splash.FinishPreparation("Health check complete · Continue at login");
         }
@@ -111,11 +114,36 @@ internal sealed partial class MainWindow
         catch(Exception)
         {
             _databaseHealthy=false;
-            Dispatcher.Invoke(UpdateStationButton);
             splash.FinishPreparation("Database connection failed · Continue to login and repair");
         }
         // Keeps the final splash message visible for 2 seconds; cancellation ends the wait early.
         await Task.Delay(TimeSpan.FromSeconds(2),cancellation);
+    }
+    /// <summary>
+    /// The station's own printer check: only a Seiko USB printer is looked up; any other printer
+    /// is reported as configured without contacting it.
+    /// </summary>
+    private static async Task<StationDeviceProbeResult> ReadStartupPrinterAsync(StationDeviceProbeRequest request,CancellationToken cancellation)
+    {
+        var settings=request.Settings;
+        var name=settings.Text("PRINTERNAME");
+        if(settings.Number("PRINTER")!=2||settings.Number("VPORT")!=0||BluetoothPrinterTarget.IsAlias(name))
+            return new(true,"Receipt printer configured"){Health=new("Configured","Receipt printer configured. It is contacted when a receipt prints.",StationHealthTone.Neutral)};
+        var queue=await Task.Run(()=>OblaRo.Devices.SeikoUsbPrinter.Resolve(name,true,false),cancellation);
+        return new(true,"Seiko "+queue.Name+" · "+queue.Port);
+    }
+    /// <summary>
+    /// Confirms the configured PINPAD by its identity, as Station / devices does; no payment is
+    /// sent. CodePay is confirmed by its serial number on the network.
+    /// </summary>
+    private static async Task<StationDeviceProbeResult> ReadStartupPinpadAsync(StationDeviceProbeRequest request,CancellationToken cancellation)
+    {
+        if(request.Settings.Number("PROCESSOR")==2)return await CodePayTerminalClient.DetectLanAsync(request.Settings,cancellation);
+        var found=await JalreraTerminalLocator.ResolveAsync(request.Settings.JalreraSettings(),null,cancellation);
+        using var client=new JalreraTerminalClient(found with{TimeoutMilliseconds=1500});
+        var identity=client.Identify(found.Communication=="UART"?found.SerialPort:found.Address);
+        return identity is null?new(false,"The PINPAD answered without a readable identity.")
+            :new(true,identity.Model+" · Serial "+identity.SerialNumber+" · No payment sent.");
     }
     private static async Task ObservePreparation(Task preparation)
     {

@@ -836,6 +836,40 @@ internal sealed partial class MainWindow
         }
     }
 
+    /// <summary>The states the station's running device helpers report, one line per device.</summary>
+    private void ShowStationDeviceStatus()
+    {
+        if (_working || _modal) return;
+        Action close = () => { };
+        var body = new StackPanel { Margin = new Thickness(24) };
+        body.Children.Add(Ui.Text("Device status", 27, true, "Ink"));
+        var lines = new StackPanel { Margin = new Thickness(0, 16, 0, 16) };
+        body.Children.Add(lines);
+        void Refresh()
+        {
+            lines.Children.Clear();
+            // The device helpers start with the signed-in session; before that there is nothing to
+            // report.
+            IReadOnlyList<string> states = _stationDevices?.StatusSnapshot() ?? ["Devices start after sign-in."];
+            foreach (string state in states)
+            {
+                var line = Ui.Text(state, 17, false, "Ink");
+                line.Margin = new Thickness(0, 4, 0, 4);
+                lines.Children.Add(line);
+            }
+        }
+        var buttons = Ui.Grid("54", "*,*", 8);
+        var refresh = Ui.Button("Refresh", Refresh, "slate", "refresh");
+        Ui.HorizontalButton(refresh);
+        var exit = Ui.Button("Close", () => close(), "red");
+        Ui.Put(buttons, refresh, 0, 0);
+        Ui.Put(buttons, exit, 0, 1);
+        body.Children.Add(buttons);
+        Refresh();
+        close = ShowEmbeddedCard(body, 700);
+        exit.Focus();
+    }
+
     /// <summary>The state of the last local station device edit, as the devices screen reports it.</summary>
     private static string StationDeviceStatusText(StationDeviceEdit? edit) =>
         edit is { Applied: false, State: "Ignored" } ? "Previous change was not applied. Current values reloaded; you can save a correction."

@@ -82,6 +82,39 @@ internal sealed partial class MainWindow
             card, health, configured, evidenceKind, observed, fresh);
     }
 
+    /// <summary>
+    /// The reading a card shows: its state and detail as displayed, the configuration flag, and
+    /// the time of a local observation (an earlier reading's time when this one was not observed
+    /// here).
+    /// </summary>
+    private static DeviceHealthReading ObserveSupportDeviceHealth(HealthCard card, StationHealth health,
+        bool? configured, string evidenceKind, bool observed, bool? fresh) =>
+        new(health, configured, health.Text, health.Detail,
+            evidenceKind ?? card.Reading?.EvidenceKind ?? "",
+            observed ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : card.Reading?.ObservedAt ?? 0,
+            fresh ?? observed);
+
+    private void ShowSupportDeviceHealthDetail(HealthCard view)
+    {
+        var body = new StackPanel { Margin = new Thickness(20) };
+        body.Children.Add(Ui.Text(view.Label, 24, true));
+        var state = Ui.Text(view.State.Text, 16, true, "Accent");
+        state.Margin = new Thickness(0, 8, 0, 4);
+        body.Children.Add(state);
+        var detail = Ui.Text(view.Detail.Text, 14, resource: "Muted");
+        detail.TextWrapping = TextWrapping.Wrap;
+        body.Children.Add(detail);
+        if (view.Reading is { ObservedAt: > 0 } reading)
+            body.Children.Add(Ui.Text((reading.Fresh ? "Observed " : "Last observed ") + DateTimeOffset
+                .FromUnixTimeMilliseconds(reading.ObservedAt).ToLocalTime().ToString("g"), 13, resource: "Muted"));
+        Action close = () => { };
+        var done = Ui.Button("Close", () => close(), "slate", null, 16);
+        done.Height = 48;
+        done.Margin = new Thickness(0, 16, 0, 0);
+        body.Children.Add(done);
+        close = ShowEmbeddedCard(body, 480);
+    }
+
     private void ShowRemoteDesk()
     {
         if (_working || _modal) return;
@@ -727,45 +760,94 @@ internal sealed partial class MainWindow
     private async void StartConfiguredSynchronization(
         bool openProgress, string savedAction = null)
     {
-        // An unreadable MSI.DAT makes this fall back to the primary path and drop the
-        // synchronization file without starting a worker.
-        if (!OblaRo.Sync.MsiExchange.TryRead(_msiPath, out _))
+        // An unreadable MSI.DAT makes this fall back to the primary path and stop the
+        // synchronization start without starting a worker.
+        MsiInstallation installation;
+        try
+        {
+            installation = await MsiInstallation.ReadAsync(_msiPath);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException
+            or FormatException or InvalidDataException or ArgumentException)
         {
             _msiPath = OriginalPosSession.DefaultMsiPath();
             _loginConnection = null;
             _entryMetadataRead = null;
             _databaseHealthy = null;
-            _synchronizationFile?.Dispose();
-            _synchronizationFile = null;
+            CancelSynchronizationBootstrap();
             ReadEntryMetadata();
             return;
         }
-        if (openProgress)
-            ShowSyncProgress("<s405>Synchronization");
+        CancelSynchronizationBootstrap();
+        var start = _synchronizationStart = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         try
         {
-            var startup = await _synchronizationFile!
-                .EnsureStartedAsync(CancellationToken.None);
-            // After the await, the file may have been disposed or the login screen left. Status is
+            bool started = await StartSavedSynchronizationAsync(installation, start.Token);
+            // After the await, the start may have been replaced or the login screen left. Status is
             // only shown while both are still current.
-            if (_synchronizationFile is not { IsDisposed: false }
-                || _loginPanel is not { IsVisible: true })
+            if (start.IsCancellationRequested || _loginPanel is not { IsVisible: true })
                 return;
             if (savedAction != null)
                 _loginPanel.SetBusy(false,
                     "MSI.DAT " + savedAction + ". Secure synchronization is running in the background.");
-            else if (startup != null)
+            else if (started)
                 _loginPanel.SetBusy(false,
                     "MSI.DAT loaded. Secure synchronization is running in the background.");
+            if (openProgress)
+                OpenLoginSynchronization();
         }
-        catch (Exception)
+        catch (Exception error) when (error is not OperationCanceledException)
         {
-            _synchronizationFile?.Dispose();
-            _synchronizationFile = null;
-            if (_loginPanel is { IsVisible: true })
+            if (!start.IsCancellationRequested && _loginPanel is { IsVisible: true })
                 _loginPanel.SetBusy(false,
                     "Synchronization could not be started. Check MSI.DAT and try again.");
         }
+        catch (OperationCanceledException) { }
+    }
+
+    /// <summary>
+    /// Starts the installation's saved synchronization worker in the background; a newer start,
+    /// or the window closing, cancels an older one that has not finished.
+    /// </summary>
+    private void StartSynchronizationInBackground(OriginalLoginConnection connection)
+    {
+        CancelSynchronizationBootstrap();
+        var start = _synchronizationStart = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        _ = Task.Run(async () =>
+        {
+            try { await StartSavedSynchronizationAsync(connection.Source, start.Token); }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                LocalRecoveryEvents.Record("synchronization", "The saved synchronization worker could not be started.",
+                    connection.Station, null, error);
+            }
+            catch (OperationCanceledException) { }
+        });
+    }
+
+    private void CancelSynchronizationBootstrap()
+    {
+        _synchronizationStart?.Cancel();
+        _synchronizationStart = null;
+    }
+
+    /// <summary>
+    /// The saved connection of an installation is the one its active marker names (the
+    /// SHA-256 of the upper-cased full MSI path); it is used only when it belongs to this MSI.DAT
+    /// and already carries its POS journal, and then its SClient is started unless running.
+    /// False when there is no such connection.
+    /// </summary>
+    private static async Task<bool> StartSavedSynchronizationAsync(MsiInstallation installation, CancellationToken cancellation)
+    {
+        var key = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(installation.FilePath).ToUpperInvariant())));
+        var activePath = Path.Combine(OblaRo.Sync.SyncBootstrap.StateRoot, key + ".active");
+        if (!File.Exists(activePath) || new FileInfo(activePath).Length is <= 0 or > 1024) return false;
+        var connectionKey = (await File.ReadAllTextAsync(activePath, cancellation)).Trim();
+        var bootstrap = await Task.Run(() => OblaRo.Sync.SyncBootstrap.LoadProtected(connectionKey), cancellation);
+        if (bootstrap.Fingerprint != installation.Fingerprint || bootstrap.SaleStorePath is not { } journal) return false;
+        await OriginalSyncWorkerManager.AttachSaleStoreAsync(journal, cancellation, connectionKey);
+        return true;
     }
 }
 
@@ -813,7 +895,7 @@ internal sealed partial class MainWindow
         devices = new OriginalStationDevices(original,
             code => Dispatcher.BeginInvoke(() =>
             {
-                if (_closing || _stationDevices != devices || !ReferenceEquals(_original, original)) return;
+                if (_closing || _stationDevices != devices || !ReferenceEquals(_original, original) || _scanHolds > 0) return;
                 Add(new PreviewProduct(0, code, 0m, "", "") { Code = code }, null, false, true);
             }),
             (weight, status) => Dispatcher.BeginInvoke(() =>

@@ -169,6 +169,7 @@ internal sealed partial class MainWindow : Window
 
         _cart.RequestAuthorizationAsync = RequestAuthorization;
         _cart.OperatorNotice += message => Dispatch(() => Notice(message));
+        _cart.Changed += () => Dispatch(() => { RefreshSaleProjection(); UpdateCart(); });
         BindScanKeys();
         _search.TextChanged += (_, _) => SearchChanged();
         SizeChanged += (_, _) => QueueSourceLayout();
@@ -190,6 +191,24 @@ internal sealed partial class MainWindow : Window
     /// <summary>The height of a full-height dialog body, kept inside the window.</summary>
     private double DialogBodyHeight() =>
         Math.Max(320, Math.Min(900, (ActualHeight <= 0 ? Height : ActualHeight) - 100));
+
+    /// <summary>
+    /// Takes the current sale as the one the cart's amount columns show; with dual pricing its
+    /// credit lines and their totals are kept by line id for the regular-price columns.
+    /// </summary>
+    private void RefreshSaleProjection()
+    {
+        _creditDetailLines.Clear();
+        _creditLineTotals.Clear();
+        _quoteSource = _cart.Ready ? _cart.Current : null;
+        if (_quoteSource is { } sale && DualActive)
+            foreach (var line in DualPricing.Quote(sale, sale.Header.ValueFeeC).CreditLines)
+            {
+                _creditDetailLines[line.LineId] = line;
+                _creditLineTotals[line.LineId] = line.Priceext;
+            }
+        SetValue(SaleProjectionProperty, _quoteSource);
+    }
 
     /// <summary>Moves the cart selection one line up or down (the rail's ▲ and ▼).</summary>
     private void MoveCartSelection(int step)

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using OblaRo.App;
 using OblaRo.Connection;
 using OblaRo.Core;
 
@@ -57,7 +58,7 @@ internal sealed partial class MainWindow : Window
         Ui.Put(toolbar, search, 0, 0);
         Ui.Put(toolbar, clear, 0, 1);
         Ui.Put(body, toolbar, 1);
-        PosGrid header = OrderHeaderGrid();
+        PosGrid header = OrderColumns();
         string[] names = ["NAME", "DATE", "TIME", "TOTAL"];
         for (int column = 0; column < names.Length; column++)
         {
@@ -86,10 +87,13 @@ internal sealed partial class MainWindow : Window
         range.TextAlignment = TextAlignment.Center;
 
         PosGrid navigation = Ui.Grid("38", "100,*,100,48,48", 6);
-        Button previous = Ui.Button("Previous", () => Go(-OrderSlots), "slate", null, 14);
-        Button next = Ui.Button("Next", () => Go(OrderSlots), "slate", null, 14);
-        Button up = Ui.Button("▲", () => Go(-1), "gold", null, 18);
-        Button down = Ui.Button("▼", () => Go(1), "gold", null, 18);
+        // Declared first: the list's local functions reach every button.
+        Button select = null!, create = null!, print = null!, keyboard = null!, view = null!, exit = null!;
+        Button previous = null!, next = null!, up = null!, down = null!;
+        previous = Ui.Button("Previous", () => Move(-1), "slate", null, 14);
+        next = Ui.Button("Next", () => Move(1), "slate", null, 14);
+        up = Ui.Button("▲", () => MoveSelection(-1), "gold", null, 18);
+        down = Ui.Button("▼", () => MoveSelection(1), "gold", null, 18);
         Ui.Put(navigation, previous, 0);
         Ui.Put(navigation, range, 0, 1);
         Ui.Put(navigation, next, 0, 2);
@@ -133,95 +137,221 @@ internal sealed partial class MainWindow : Window
         keyboardPanel.Children.Add(lower);
 
         PosGrid actions = Ui.Grid("50,45", "*,2*,1.3*", 8, 7);
-        Button select = null!;
-        select = Ui.Button(allowNew ? "Add items" : "Select", () =>
-        {
-            // A selection is accepted only when exactly one order is visible and no status message
-            // is showing. Otherwise searching and selecting are locked and the user is told to use
-            // ▲ ▼.
-            if (visible.Length == 1 && status.Text.Length == 0)
-            {
-                answer.TrySetResult(new(visible[0], false));
-                close();
-                return;
-            }
-            search.IsEnabled = false;
-            select.IsEnabled = false;
-            status.Text = "Multiple matches · Use ▲ ▼, then select the highlighted name.";
-            status.Foreground = Ui.Brush("Muted");
-        }, "green", null, 17);
-        Button create = Ui.Button("New order save by name", () =>
-        {
-            search.IsEnabled = false;
-            select.IsEnabled = false;
-            // The continuation runs on the default scheduler and then returns to the UI thread
-            // through the dispatcher. The `closed` check stops it from touching controls after the
-            // card has gone.
-            _ = CreateOriginalOrder(source)
-                .ContinueWith(_ => Dispatcher.InvokeAsync(() =>
-                {
-                    if (closed)
-                    {
-                        return;
-                    }
-                    search.IsEnabled = true;
-                    select.IsEnabled = true;
-                }), TaskScheduler.Default);
-        }, "blue", null, 16);
-        Button print = Ui.Button("Print order", () => answer.TrySetResult(new(null, true)), "gold",
+        select = Ui.Button(allowNew ? "Add items" : "Select", ChooseSelected, "green", null, 17);
+        create = Ui.Button("New order save by name", () => Resolve(new(null, true, false)), "blue", null, 16);
+        print = Ui.Button("Print order", PrintSelected, "gold",
             "receipt", 16);
         Ui.HorizontalButton(print, 22);
         Ui.Put(actions, select, 0, 0);
         Ui.Put(actions, create, 0, 1);
         Ui.Put(actions, print, 0, 2);
-        Button keyboard = Ui.Button("Keyboard", () => ToggleOrderSearchKeyboard(search, body, keyboardPanel), "slate", null, 14);
-        Button view = Ui.Button("View items", () => ShowNamedOrderItems(visible), "slate", null, 14);
-        Button exit = Ui.Button("Exit", () => answer.TrySetResult(new(null, false)), "red", null, 16);
+        keyboard = Ui.Button("Keyboard", () =>
+        {
+            keyboardPanel.Visibility = keyboardPanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+            search.Focus();
+        }, "slate", null, 14);
+        view = Ui.Button("View items", ViewSelected, "slate", null, 14);
+        exit = Ui.Button("Exit", () => Resolve(new(null, false, true)), "red", null, 16);
         Ui.Put(actions, keyboard, 1);
         Ui.Put(actions, view, 1, 1);
         Ui.Put(actions, exit, 1, 2);
         Ui.Put(body, actions, 7);
 
-        search.TextChanged += (_, _) =>
-        {
-            IEnumerable<LegacyNamedOrderSummary> matches = search.Text.Length == 0
-                ? source
-                : source.Where(x => x.Name.Contains(search.Text, StringComparison.OrdinalIgnoreCase));
-            // Remembers the single visible order so it stays highlighted after the filter changes.
-            // FindIndex returns -1 when that order no longer matches, and Math.Max turns that into
-            // 0.
-            int current = visible.Length == 1 ? visible[0].Number : 0;
-            filtered = [.. matches];
-            page = filtered.Length == 0
-                ? 0
-                : Math.Max(0, current > 0
-                    ? Array.FindIndex(filtered, x => x.Number == current)
-                    : 0);
-            // Any pending "Multiple matches" message is cleared, so Select can succeed again on
-            // the new result.
-            status.Text = "";
-            Show(page);
-        };
+        // The filter is not recomputed while a read or print runs, so the list under it stays put.
+        search.TextChanged += (_, _) => { if (!busy && !closed) ApplyFilter(); };
         list.SelectionChanged += (_, _) =>
         {
-            if (list.SelectedIndex >= 0 && list.SelectedIndex < visible.Length)
-            {
-                // `page` holds an absolute index into `filtered`. Dividing and multiplying by
-                // OrderSlots finds the first row of the current page, and the selected row is then
-                // added. For example, if OrderSlots were 8, a page value of 13 with row 2 selected
-                // gives 8 + 2 = 10.
-                page = page / OrderSlots * OrderSlots + list.SelectedIndex;
-                UpdateRange();
-            }
+            if (busy || closed) return;
+            UpdateDetail();
+            UpdateButtons();
         };
         // Hidden rather than Collapsed, so the action grid keeps its column layout.
         create.Visibility = allowNew ? Visibility.Visible : Visibility.Hidden;
-        close = ShowEmbeddedCard(body, 940,
-            () => answer.TrySetResult(new(null, false)));
-        Show(0);
+        // Closing the card any other way counts as Exit; a choice already made stays.
+        close = ShowEmbeddedCard(body, 940, () =>
+        {
+            closed = true;
+            answer.TrySetResult(new(null, false, true));
+        });
+        Render();
         search.Focus();
         return answer.Task;
+
+        PosGrid OrderColumns() => Ui.Grid("Auto", "2*,1.1*,*,1.1*", 10);
+
+        void Resolve(OriginalOrderChoice value)
+        {
+            // A second press or a late close never replaces the first answer.
+            if (!answer.TrySetResult(value)) return;
+            closed = true;
+            close();
+        }
+
+        void ApplyFilter()
+        {
+            // A blank search matches every name; each new filter goes back to the first page.
+            string prefix = search.Text.Trim();
+            filtered = [.. source.Where(order => order.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))];
+            page = 0;
+            Render();
+        }
+
+        void Render(int selected = 0)
+        {
+            list.Items.Clear();
+            visible = [.. filtered.Skip(page * OrderPageSize).Take(OrderPageSize)];
+            foreach (LegacyNamedOrderSummary order in visible)
+            {
+                PosGrid grid = OrderColumns();
+                TextBlock total = Ui.Text("$" + order.Total.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture),
+                    20, true, "Accent");
+                total.TextAlignment = TextAlignment.Right;
+                Ui.Put(grid, Ui.Text(order.Name, 18, true), 0, 0);
+                Ui.Put(grid, Ui.Text(order.Date.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture)), 0, 1);
+                Ui.Put(grid, Ui.Text(order.Time), 0, 2);
+                Ui.Put(grid, total, 0, 3);
+                Border row = new()
+                {
+                    Child = grid,
+                    Padding = new Thickness(12, 9, 12, 9),
+                    BorderThickness = new Thickness(0, 0, 0, 1),
+                    BorderBrush = Ui.Brush("#36546D")
+                };
+                list.Items.Add(new ListBoxItem { Tag = order, Content = row, Padding = new Thickness(0), HorizontalContentAlignment = HorizontalAlignment.Stretch });
+            }
+            // A requested row past a short last page selects its last row.
+            if (list.Items.Count > 0) list.SelectedIndex = Math.Clamp(selected, 0, list.Items.Count - 1);
+            range.Text = filtered.Length == 0 ? "0 orders"
+                : $"{page * OrderPageSize + 1}–{page * OrderPageSize + visible.Length} of {filtered.Length} · Page {page + 1}/{(filtered.Length + OrderPageSize - 1) / OrderPageSize}";
+            UpdateDetail();
+            UpdateButtons();
+        }
+
+        LegacyNamedOrderSummary? Selected() =>
+            list.SelectedItem is ListBoxItem { Tag: LegacyNamedOrderSummary order } ? order : null;
+
+        void UpdateDetail()
+        {
+            LegacyNamedOrderSummary? order = Selected();
+            status.Text = order is null ? "Choose a saved order."
+                : $"Order {order.Number} · {order.Rows} items" + (allowNew ? " · Add the current items to this order." : string.Empty);
+        }
+
+        void UpdateButtons()
+        {
+            bool ready = !busy && !closed;
+            LegacyNamedOrderSummary? selection = Selected();
+            select.IsEnabled = view.IsEnabled = ready && selection is not null;
+            print.IsEnabled = ready && selection is not null && _stationDevices is not null;
+            create.IsEnabled = ready && allowNew;
+            keyboard.IsEnabled = exit.IsEnabled = ready;
+            list.IsEnabled = search.IsEnabled = clear.IsEnabled = ready;
+            previous.IsEnabled = ready && page > 0;
+            next.IsEnabled = ready && (page + 1) * OrderPageSize < filtered.Length;
+            // The position in the whole filtered list, so ▲ ▼ work across page edges; -1 with no
+            // selection.
+            int absolute = selection is null ? -1 : page * OrderPageSize + Array.IndexOf(visible, selection);
+            up.IsEnabled = ready && absolute > 0;
+            down.IsEnabled = ready && absolute >= 0 && absolute < filtered.Length - 1;
+        }
+
+        void Move(int direction)
+        {
+            int nextPage = page + direction;
+            if (busy || nextPage < 0 || nextPage * OrderPageSize >= filtered.Length) return;
+            page = nextPage;
+            Render();
+        }
+
+        void MoveSelection(int direction)
+        {
+            if (busy || filtered.Length == 0) return;
+            LegacyNamedOrderSummary? current = Selected();
+            int absolute = Math.Clamp((current is null ? 0 : page * OrderPageSize + Array.IndexOf(visible, current)) + direction,
+                0, filtered.Length - 1);
+            page = absolute / OrderPageSize;
+            Render(absolute % OrderPageSize);
+        }
+
+        void ChooseSelected()
+        {
+            if (Selected() is { } order) Resolve(new(order, false, false));
+        }
+
+        async Task<LegacyNamedOrder?> LoadSelectedAsync()
+        {
+            if (Selected() is not { } summary) return null;
+            busy = true;
+            UpdateButtons();
+            status.Text = "Reading saved items…";
+            try
+            {
+                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                timeout.CancelAfter(TimeSpan.FromSeconds(15));
+                return await _cart.ReadOriginalOrderAsync(summary.Name, timeout.Token);
+            }
+            catch (Exception error)
+            {
+                status.Text = UserFacingMessages.Text(error.Message);
+                return null;
+            }
+            finally
+            {
+                busy = false;
+                UpdateButtons();
+            }
+        }
+
+        async void ViewSelected()
+        {
+            LegacyNamedOrder? result = await LoadSelectedAsync();
+            // The chooser may have closed during the read; no card opens over it then.
+            if (result is null || closed) return;
+            StackPanel stack = new() { Margin = new Thickness(18) };
+            stack.Children.Add(Ui.Text(result.Origin.Name, 25, true));
+            stack.Children.Add(new TextBox
+            {
+                Text = result.Format(), IsReadOnly = true, FontFamily = new System.Windows.Media.FontFamily("Consolas"),
+                FontSize = 15, MinHeight = 360, VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+            });
+            Action closeReport = () => { };
+            Button done = Ui.Button("Close", () => closeReport(), "red", null, 17);
+            done.Height = 50;
+            stack.Children.Add(done);
+            closeReport = ShowEmbeddedCard(stack, 700, dimOverride: true);
+        }
+
+        async void PrintSelected()
+        {
+            LegacyNamedOrder? order = await LoadSelectedAsync();
+            if (order is null || closed || _stationDevices is null) return;
+            busy = true;
+            // The body takes no hits while printing, so the selection cannot change mid-print.
+            body.IsHitTestVisible = false;
+            print.IsEnabled = false;
+            status.Text = "Printing order…";
+            try
+            {
+                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                timeout.CancelAfter(TimeSpan.FromSeconds(20));
+                status.Text = await _stationDevices.PrintRegisterTextAsync(
+                    "Order " + order.Origin.Name, order.Format(), timeout.Token);
+            }
+            catch (Exception error)
+            {
+                status.Text = UserFacingMessages.Text(error.Message);
+            }
+            finally
+            {
+                busy = false;
+                body.IsHitTestVisible = true;
+                UpdateButtons();
+            }
+        }
     }
+
+    /// <summary>Saved orders shown per page of the order chooser.</summary>
+    private const int OrderPageSize = 10;
 
     Task<bool> CreateOriginalOrder(IEnumerable<LegacyNamedOrderSummary> existing)
     {
@@ -293,16 +423,16 @@ internal sealed partial class MainWindow : Window
             {
                 string value = letter.ToString();
                 Button key = Ui.Button(value,
-                    () => InsertOrderName(input, value),
+                    () => Type(value),
                     "slate", null, 15);
                 Ui.Put(letters, key, 0, index);
             }
             keyboard.Children.Add(letters);
         }
         PosGrid lower = Ui.Grid("46", "*,2*,*", 7);
-        Button clear = Ui.Button("Clear", () => input.Text = "", "orange", null, 15);
-        Button space = Ui.Button("Space", () => InsertOrderName(input, " "), "slate", null, 15);
-        Button backspace = Ui.Button("Delete", () => RemoveOrderName(input), "purple", null, 15);
+        Button clear = Ui.Button("Clear", () => { input.Clear(); input.Focus(); }, "orange", null, 15);
+        Button space = Ui.Button("Space", () => Type(" "), "slate", null, 15);
+        Button backspace = Ui.Button("Delete", Backspace, "purple", null, 15);
         CatalogButtonGlyph(clear, "\uE738", "Clear", 17);
         CatalogButtonGlyph(backspace, "\uE74D", "Delete", 17);
         Ui.Put(lower, clear, 0, 0);
@@ -312,10 +442,10 @@ internal sealed partial class MainWindow : Window
         PosGrid actions = Ui.Grid("56", "*,*", 9);
         Ui.Put(body, actions, 4);
         Button save = null!;
-        save = Ui.Button("Create order", () => TrySave(), "green", null, 18);
+        save = Ui.Button("Create order", SaveAsync, "green", null, 18);
         Button cancel = Ui.Button("Cancel", () =>
         {
-            answer.TrySetResult(false);
+            if (!busy) close();
         }, "red", null, 18);
         CatalogButtonGlyph(save, "\uE73E", "Create order", 18);
         CatalogButtonGlyph(cancel, "\uE711", "Cancel", 18);
@@ -323,129 +453,145 @@ internal sealed partial class MainWindow : Window
         Ui.Put(actions, cancel, 0, 1);
         input.TextChanged += (_, _) =>
         {
-            // The lookup uses trim and invariant upper case, which matches the fallback key used
-            // when building `orders`.
-            string value = input.Text.Trim().ToUpperInvariant();
-            orders.TryGetValue(value, out LegacyNamedOrderSummary? existing);
-            // Create stays disabled while a save is running or while the trimmed name is empty. A
-            // duplicate is reported in the message but does not disable the button; TrySave
-            // refuses it instead.
-            save.IsEnabled = !busy && value.Length > 0;
-            message.Text = busy
-                ? "Checking order name…"
-                : existing is null
-                    ? "Enter a unique order name (maximum 20 characters)."
-                    : $"Duplicate: created {LocalTime(existing.Created)}. Enter another name.";
+            if (busy) return;
+            string value = input.Text.Trim();
+            // A blank name disables Create without validation, so guidance shows instead of an
+            // exception message.
+            if (value.Length == 0)
+            {
+                message.Text = "Enter a unique order name (maximum 20 characters).";
+                save.IsEnabled = false;
+                return;
+            }
+            try
+            {
+                string name = NamedOrderRules.Name(value);
+                bool duplicate = orders.ContainsKey(name);
+                message.Text = duplicate ? Duplicate(name) : "Order name is available.";
+                save.IsEnabled = !duplicate;
+            }
+            catch (ArgumentException error)
+            {
+                message.Text = error.Message;
+                save.IsEnabled = false;
+            }
         };
-        // Enter saves without the button, which is why TrySave repeats the empty and duplicate
-        // checks.
+        // A held Enter submits once; Enter is taken even while Create is disabled.
         input.KeyDown += (_, e) =>
         {
-            if (e.Key == Key.Enter && !busy)
+            if (e.Key == Key.Enter && !e.IsRepeat)
             {
                 e.Handled = true;
-                TrySave();
+                if (save.IsEnabled) SaveAsync();
             }
         };
-
-        void TrySave()
+        body.PreviewKeyDown += (_, e) =>
         {
-            // Ignored while another modal is open or while a check is already running, so a double
-            // press cannot create two orders.
-            if (_modal || busy)
+            if (e.Key == Key.Escape && !busy)
             {
-                return;
+                e.Handled = true;
+                close();
             }
-            string value = input.Text.Trim().ToUpperInvariant();
-            orders.TryGetValue(value, out LegacyNamedOrderSummary? existing);
-            if (value.Length == 0 || existing is not null)
-            {
-                input.SelectAll();
-                input.Focus();
-                return;
-            }
-            // Input, keyboard and actions are all locked while the name is rechecked, so the value
-            // being checked cannot change underneath.
-            busy = true;
-            input.IsEnabled = false;
-            keyboard.IsEnabled = false;
-            actions.IsEnabled = false;
-            save.Content = "Checking…";
-            // The orders are read again off the UI thread. The list shown in the dialog may be
-            // stale if another station created the same name in the meantime.
-            _ = Task.Run(() => CurrentLegacyNamedOrdersAsync())
-                .ContinueWith(task => Dispatcher.InvokeAsync(async () =>
-                {
-                    // On failure the card stays open and every control is restored, so the user
-                    // can retry or cancel.
-                    if (task.IsFaulted)
-                    {
-                        ChoiceProblem(
-                            "Could not prepare original orders",
-                            task.Exception?.GetBaseException().Message
-                                ?? "The station database or backup could not be read.",
-                            true);
-                        busy = false;
-                        input.IsEnabled = true;
-                        keyboard.IsEnabled = true;
-                        actions.IsEnabled = true;
-                        save.Content = "Create order";
-                        input.Focus();
-                        return;
-                    }
-
-                    LegacyNamedOrderSummary[] live = task.Result;
-                    // Replaces the cached orders with the fresh list, so any further typing is
-                    // checked against current data.
-                    orders = live
-                        .GroupBy(value => NamedOrderRules.Name(value.Name), StringComparer.Ordinal)
-                        .Select(group => group
-                            .OrderByDescending(value => value.Date)
-                            .ThenByDescending(value => value.Time, StringComparer.Ordinal)
-                            .First())
-                        .ToDictionary(
-                            value => NamedOrderRules.Name(value.Name),
-                            StringComparer.Ordinal);
-                    existing = orders.GetValueOrDefault(value);
-                    if (existing is not null)
-                    {
-                        busy = false;
-                        input.IsEnabled = true;
-                        keyboard.IsEnabled = true;
-                        actions.IsEnabled = true;
-                        save.Content = "Create order";
-                        input.SelectAll();
-                        input.Focus();
-                        MessageBox.Show(
-                            "The original Orders changed before Save. No order was created.",
-                            "Galaxy",
-                            MessageBoxButton.OK,
-                            MessageBoxImage.Error);
-                        return;
-                    }
-
-                    // The order is created and then closed under the same name. A close whose
-                    // outcome is SucceededUnverified is still counted as created, but the notice
-                    // says verification is pending.
-                    LegacyNamedOrderCreated? created = await _cart
-                        .LegacyCreateNamedOrderAsync(value);
-                    LegacyNamedOrderClosed? closed = await _cart
-                        .LegacyCloseNamedOrderAsync(created.Number, "", value);
-                    Notice(closed.Outcome == NamedOrderOperation.SucceededUnverified
-                        ? value + " created · original close verification pending"
-                        : value + " created · Press Enter to start the transaction");
-                    answer.TrySetResult(true);
-                }, DispatcherPriority.Input));
-        }
+        };
 
         close = ShowEmbeddedCard(body, 700,
             () => answer.TrySetResult(false),
-            closeWhenClickedOutside: false,
-            focusSurface: true);
+            escapeCloses: false);
         // Create starts disabled because the box is empty.
         save.IsEnabled = false;
         input.Focus();
         return answer.Task;
+
+        void Type(string value)
+        {
+            // Typing replaces the selection, so the space left counts it; longer input is cut to fit.
+            int capacity = input.MaxLength - input.Text.Length + input.SelectionLength;
+            if (capacity <= 0) return;
+            if (value.Length > capacity) value = value[..capacity];
+            int caret = input.SelectionStart;
+            input.Text = input.Text.Remove(caret, input.SelectionLength).Insert(caret, value);
+            input.CaretIndex = caret + value.Length;
+            input.Focus();
+        }
+
+        void Backspace()
+        {
+            if (input.SelectionLength > 0) input.SelectedText = string.Empty;
+            else if (input.CaretIndex > 0)
+            {
+                int index = input.CaretIndex;
+                input.Text = input.Text.Remove(index - 1, 1);
+                input.CaretIndex = index - 1;
+            }
+            input.Focus();
+        }
+
+        string Duplicate(string name)
+        {
+            LegacyNamedOrderSummary existing = orders[name];
+            return $"Duplicate order name: \"{existing.Name}\" is already saved ({existing.Rows} item{(existing.Rows == 1 ? "" : "s")}, ${existing.Total:0.00}). A second copy was not created. Cancel and select it from Orders, or choose another name.";
+        }
+
+        async void SaveAsync()
+        {
+            if (busy) return;
+            string name;
+            try
+            {
+                // The duplicate check uses the normalized name, not the raw text.
+                name = NamedOrderRules.Name(input.Text);
+                if (orders.ContainsKey(name))
+                {
+                    message.Text = Duplicate(name);
+                    input.Focus();
+                    input.SelectAll();
+                    return;
+                }
+            }
+            catch (ArgumentException exception)
+            {
+                message.Text = exception.Message;
+                input.Focus();
+                return;
+            }
+            // Input, keyboard and actions stay disabled until the save ends; Cancel and Escape
+            // check busy, so the card cannot close mid-save.
+            busy = true;
+            input.IsEnabled = keyboard.IsEnabled = actions.IsEnabled = false;
+            message.Text = "Saving order \"" + name + "\"…";
+            SavedOriginalOrder? saved = null;
+            string? error = null;
+            if (await RunSaleCommand(async () =>
+            {
+                try
+                {
+                    using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                    timeout.CancelAfter(TimeSpan.FromSeconds(25));
+                    saved = await _cart.SaveOriginalOrderAsync(name, timeout.Token);
+                }
+                catch (Exception exception)
+                {
+                    error = UserFacingMessages.Text(exception.Message);
+                    throw;
+                }
+            }) && saved is not null)
+            {
+                // The answer is set before closing, so the close handler cannot turn it into false.
+                answer.TrySetResult(true);
+                close();
+                _cartGrid.SelectedItem = null;
+                _pendingQuantity = 0m;
+                _refundNext = false;
+                ClearScan();
+                Notice("Original order saved · " + saved.Origin.Name + " · Ready for the next customer");
+                return;
+            }
+            busy = false;
+            input.IsEnabled = keyboard.IsEnabled = actions.IsEnabled = true;
+            message.Text = error ?? "The order was not saved. Check the connection and try again.";
+            input.Focus();
+            input.SelectAll();
+        }
     }
 
     async Task SaveOriginalOrder(string? newName = null)
@@ -642,6 +788,25 @@ internal sealed partial class MainWindow : Window
         Ui.Put(steps,
             PaidOutStep(3, "Amount"), 0, 2);
         Ui.Put(content, steps, 1);
+
+        Border PaidOutStep(int number, string caption)
+        {
+            // The current step is highlighted, earlier steps show as done in green, later ones are
+            // muted.
+            TextBlock text = Ui.Text(number + "  " + caption, 13, true,
+                number == currentStep ? "SelectionInk" : number < currentStep ? "Button.green.Text" : "Muted");
+            text.TextAlignment = TextAlignment.Center;
+            Border border = new()
+            {
+                Child = text,
+                CornerRadius = new CornerRadius(7),
+                BorderThickness = new Thickness(0.65)
+            };
+            border.SetResourceReference(Border.BackgroundProperty,
+                number == currentStep ? "Selection" : number < currentStep ? "Button.green.Fill" : "PanelTop");
+            border.SetResourceReference(Border.BorderBrushProperty, number <= currentStep ? "Accent" : "Edge");
+            return border;
+        }
         TextBox search = new()
         {
             FontSize = 18,

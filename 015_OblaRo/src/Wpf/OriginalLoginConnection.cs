@@ -116,7 +116,7 @@ internal sealed record OriginalLoginConnection(
                     .Where(t => t.Name is "DB" or "DBSALE")
                     .Select(t => t with { Required = true })
                     .ToArray();
-                ConnectionHealthReport health = await new ConnectionHealthChecker().CheckAsync(
+                ConnectionHealth health = await new ConnectionHealthChecker().CheckAsync(
                     preliminary, candidate, cancellation).ConfigureAwait(false);
                 // The standard login is adopted and saved only when the health check reports that
                 // no configuration is needed.
@@ -185,9 +185,9 @@ internal sealed record OriginalLoginConnection(
     {
         await Source.EnsureUnchangedAsync(cancellation).ConfigureAwait(false);
         bool approved = await Task.Run(async () =>
-            await new FirebirdLoginExitAccess(
+            await new EmployeeSignIn(new FirebirdEmployeeLookup(
                 Targets.Single(t => t.Name == "DB").Address,
-                Credentials).AuthorizeAsync(code, cancellation), cancellation).ConfigureAwait(false);
+                Credentials)).AuthenticateAsync(code, cancellation) is not null, cancellation).ConfigureAwait(false);
         await Source.EnsureUnchangedAsync(cancellation).ConfigureAwait(false);
         return approved;
     }

@@ -184,6 +184,15 @@ internal sealed class OriginalStationDevices(
         => CustomerCheckoutAvailable && _customerScreen is { } client
             ? client.RequestCheckoutAsync(request, cancellation, progress)
             : throw new InvalidOperationException("The Customer Screen is not active on the secondary monitor.");
+    /// <summary>Shows a notice on the Seiko customer display; nothing is shown while the display is off.</summary>
+    internal Task ShowCustomerDisplayMessageAsync(string title, string detail)
+    {
+        if (_stop.IsCancellationRequested || _display is not { } display) return Task.CompletedTask;
+        var branding = CustomerDisplayView.Clean(session.Installation.ReceiptFormat.Branding?.Name ?? "OblaRo");
+        display.Publish(CustomerDisplayView.GraphicNotice(branding, title, detail));
+        return Task.CompletedTask;
+    }
+
     internal PosLiveWeight? ReadWeight() => _weight.Read();
 
     internal IReadOnlyList<string> StatusSnapshot()

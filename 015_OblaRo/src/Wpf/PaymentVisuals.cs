@@ -25,6 +25,24 @@ internal static class PaymentVisuals
         }
     }
 
+    /// <summary>
+    /// The counterpart of SingleLineCaption for long option captions: they wrap onto further lines
+    /// instead of being cut.
+    /// </summary>
+    internal static void LongCaption(Button button)
+    {
+        if (button.Content is not Panel panel)
+        {
+            return;
+        }
+
+        foreach (var text in panel.Children.OfType<TextBlock>())
+        {
+            text.TextWrapping = TextWrapping.Wrap;
+            text.TextTrimming = TextTrimming.None;
+        }
+    }
+
     internal static bool IsLightFor(FrameworkElement owner)
     {
         // A missing or non-solid "Panel" resource falls back to the application-wide theme check.

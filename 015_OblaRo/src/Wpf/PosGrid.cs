@@ -63,6 +63,46 @@ internal sealed class PosGrid : Grid
 
     internal void SetRow(int index, GridLength height) => RowDefinitions[index * 2].Height = height;
 
+    /// <summary>
+    /// The number of content rows. Setting it rebuilds the rows with the first row's height and the
+    /// current gap between them.
+    /// </summary>
+    internal int Rows
+    {
+        get => (RowDefinitions.Count + 1) / 2;
+        set
+        {
+            var height = RowDefinitions.Count > 0 ? RowDefinitions[0].Height : GridLength.Auto;
+            var gap = RowDefinitions.Count > 1 ? RowDefinitions[1].Height : new GridLength(DesignRowGap);
+            RowDefinitions.Clear();
+            for (var index = 0; index < value; index++)
+            {
+                if (index > 0) RowDefinitions.Add(new RowDefinition { Height = gap });
+                RowDefinitions.Add(new RowDefinition { Height = height });
+            }
+        }
+    }
+
+    /// <summary>
+    /// The number of content columns. Setting it rebuilds the columns with the first column's width
+    /// and the current gap between them.
+    /// </summary>
+    internal int Columns
+    {
+        get => (ColumnDefinitions.Count + 1) / 2;
+        set
+        {
+            var width = ColumnDefinitions.Count > 0 ? ColumnDefinitions[0].Width : new GridLength(1, GridUnitType.Star);
+            var gap = ColumnDefinitions.Count > 1 ? ColumnDefinitions[1].Width : new GridLength(DesignColumnGap);
+            ColumnDefinitions.Clear();
+            for (var index = 0; index < value; index++)
+            {
+                if (index > 0) ColumnDefinitions.Add(new ColumnDefinition { Width = gap });
+                ColumnDefinitions.Add(new ColumnDefinition { Width = width });
+            }
+        }
+    }
+
     /// <summary>Places a child in a content cell, as Ui.Put does for this grid.</summary>
     internal void Put(UIElement control, int row = 0, int column = 0, int rowSpan = 1, int columnSpan = 1)
         => Ui.Put(this, control, row, column, rowSpan, columnSpan);

@@ -222,7 +222,7 @@ sealed partial class MainWindow : Window {
         });
         var sounded = false;
         body.Loaded += (_, _) => {
-            FirstFocusable(body)?.Focus();
+            body.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.First));
             if (sounded) return;
             // Loaded can be raised more than once, so play the alert only
             // once while the modal is waiting.
@@ -233,12 +233,12 @@ sealed partial class MainWindow : Window {
         // Scans are blocked while the question is open. The block is released either when the card
         // closes or, below, when showing it throws, so a failed modal never leaves the scanner
         // stuck.
-        var scannerBlock = _missingProductScans.Block(this, ClearScan);
+        var scannerBlock = HoldScans();
         try {
             close = ShowEmbeddedCard(body, 620, () => {
                 scannerBlock.Dispose();
                 answer.TrySetResult(false);
-            }, accent: "#EF4444");
+            }, borderColor: "#EF4444");
         } catch {
             scannerBlock.Dispose();
             throw;
@@ -281,68 +281,26 @@ sealed partial class MainWindow : Window {
             "The sale session is not ready.");
         using var panel = new ModifierPanel(name, catalog, quantity,
             original.PhotoPath, photo, ShowDetail, true, existing, quantityEditable,
-            focusedOption, _showPhotos, show => { _showPhotos = show; if (!RestaurantActive) ApplyDisplay(); }, false,
+            focusedOption, _showPhotos, show => { _showPhotos = show; if (!RestaurantActive) { RefreshPhotoMode(); ApplyProductSizing(); } }, false,
             _kioskPromptActive, existingExtraCounts, extraUnitPrices,
-            compactProducts: RestaurantActive && !_kioskPromptActive,
-            loadMoreProducts: RestaurantActive && !_kioskPromptActive
-                ? async cursor => await OblaRo.Wpf.RestaurantScreen.AddProductPageAsync(cursor) : null);
-        var entrance = new TranslateTransform(10, 0);
+            compactRestaurant: RestaurantActive && !_kioskPromptActive);
         var restaurantCart = RestaurantActive ? _restaurantScene?.Cart : null;
-        var retired = false;
-        void reposition(object? sender, SizeChangedEventArgs e) => AnimateIn();
-        void reveal(object sender, RoutedEventArgs e) => AnimateIn();
-        // This runs again on every size change of the root, body or restaurant cart, so the entry
-        // offset is recomputed for the new layout. Once retired it does nothing, so a late event
-        // after closing cannot restart the animation.
-        void AnimateIn() {
-            if (retired || !panel.IsLoaded) return;
-            var cartRight = _cartGrid.TransformToAncestor(_body)
-                .Transform(new Point(_cartGrid.ActualWidth, 0)).X;
-            // The cart edge is used as the starting point only when it is unmeasured or leaves at
-            // least 80px of body to its right. Otherwise NaN is passed and the model chooses the
-            // start.
-            var startRight = _cartGrid.ActualWidth <= 0 || _body.ActualWidth - cartRight >= 80
-                ? cartRight
-                : double.NaN;
-            var delta = RotateMenuPanelModel.Exit(panel.ActualWidth, _root.ActualWidth,
-                startRight, _body.ActualWidth,
-                _showPhotos && !RestaurantActive, RestaurantActive);
-            entrance.X = delta;
-            panel.BeginAnimation(OpacityProperty,
-                new DoubleAnimation(1, TimeSpan.FromMilliseconds(50)));
-            entrance.BeginAnimation(TranslateTransform.XProperty,
-                new DoubleAnimation(delta, 0, TimeSpan.FromMilliseconds(
-                    RotateMenuPanelModel.DurationMilliseconds))
-                { EasingFunction = new ExponentialEase { EasingMode = EasingMode.EaseOut } });
-        }
+        // The surface aligns the panel beside the cart and runs its entrance once it is loaded.
+        var (surface, _) = ModifierChoicePanel(panel, restaurantCart);
         try {
             _modifierPanel = panel;
             panel.Opacity = 0;
-            panel.RenderTransform = entrance;
-            Ui.Put(_root, panel, 0, 0, 3);
+            Ui.Put(_root, surface, 0, 0, 3);
             // The panel is moved to sit just below the detail overlay in z-order, so a detail
             // opened from the panel draws above it.
             var index = _root.Children.IndexOf(_detail);
-            if (index >= 0) { _root.Children.Remove(panel); _root.Children.Insert(index, panel); }
-            _root.SizeChanged += reposition;
-            _body.SizeChanged += reposition;
-            if (restaurantCart is not null) restaurantCart.SizeChanged += reposition;
-            panel.Loaded += reveal;
-            AnimateIn();
+            if (index >= 0) { _root.Children.Remove(surface); _root.Children.Insert(index, surface); }
             Lock();
             if (!RestaurantActive) Present(panel);
             panel.RestoreFocus();
             return await panel.Answer;
         }
         finally {
-            // Cleanup detaches every handler and stops both animations before the panel is
-            // removed, so no callback touches a panel that has left the tree.
-            retired = true;
-            _root.SizeChanged -= reposition; _body.SizeChanged -= reposition;
-            if (restaurantCart is not null) restaurantCart.SizeChanged -= reposition;
-            panel.Loaded -= reveal;
-            panel.BeginAnimation(OpacityProperty, null);
-            entrance.BeginAnimation(TranslateTransform.XProperty, null);
             // Shared state is restored only if this panel is still the current one. A newer panel
             // may have replaced it, and then only this panel's element is removed.
             if (ReferenceEquals(_modifierPanel, panel)) {
@@ -352,64 +310,16 @@ sealed partial class MainWindow : Window {
                     if (_detail.Visibility == Visibility.Visible) CloseDetail();
                 }
                 finally {
-                    _modifierPanel = null; _root.Children.Remove(panel);
+                    _modifierPanel = null; _root.Children.Remove(surface);
                     // During window shutdown the screen is neither unlocked nor re-shown.
                     if (!_closing) { Unlock(); if (_onProducts) ShowProducts(); else ShowMain(); QueueSaleFocus(); }
                 }
-            } else _root.Children.Remove(panel);
+            } else _root.Children.Remove(surface);
         }
     }
 
-    async void EditModifiers() {
-        if (_modal || _working || _original is null
-            || _cartGrid.SelectedItem is not PreviewLine selected) return;
-        var sale = _cart.Current;
-        // Component rows carry their owner line. Resolve that root before
-        // opening the picker so shared components cannot become the target.
-        var rootId = selected.Calculated.ModifierRootId;
-        // A line with no modifier root, or one the editor refuses, is rejected before any catalog
-        // loading.
-        if (rootId == Guid.Empty
-            || !PosModifierEditing.CanEdit(sale, rootId)) {
-            Notice("Select a configured product to edit its modifiers."); return;
-        }
-        var root = sale.Lines.Single(line => line.LineId == rootId);
-        // The session and selected line id are captured now, because the command body runs later
-        // and _original or the selection may change by then.
-        var original = _original;
-        var selectedIdentity = selected.Calculated.LineId;
-        await RunSaleCommand(async () => {
-            var catalogPath = EnvironmentResolver.CatalogFolderPath(original.Environment);
-            var (database, catalog) = await Task.Run(() => {
-                var installation = DatabaseInstallationResolver.CreatePaths(
-                    catalogPath, Database.PrimaryName)
-                    ?? throw new InvalidOperationException(
-                        "The catalog database was not found.");
-                // Open the catalog lookup read-only.
-                var connection = DatabaseSettings.ConnectionString(
-                    installation.DataPath, readOnly: true);
-                // Options are loaded for the line's catalog source when one is found, otherwise
-                // for the sale line itself.
-                var source = ModifierRootLookup.Find(connection, root) ?? root;
-                return (connection, PosModifierCatalog.Load(connection, source));
-            });
-            // With no published options there is nothing to choose, so the panel is not shown.
-            if (catalog.Options.Count == 0) {
-                Notice("This product has no published options."); return;
-            }
-            var choice = await ChooseModifiers(root.Calculated.Name, root.Product.Image,
-                catalog, root.Quantity, ModifierRoutedProductSale.FormerOptionIds(root),
-                quantityEditable: ModifierRoutedProductSale.ManualQuantityEditable(root),
-                focusedOption: root.Calculated.ModifierTriggerOptionId,
-                existingExtraCounts: ModifierRoutedProductSale.ExtraCounts(root),
-                extraUnitPrices: ModifierRoutedProductSale.ExtraPrices(root));
-            if (choice is null) return;
-            // The change is applied by the line id captured before the awaits, not by whatever row
-            // is selected now.
-            _cart.ApplyModifierReconfiguration(selectedIdentity, catalog, choice);
-            if (RestaurantActive) OblaRo.Wpf.RestaurantScreen.ScheduleInvalidation();
-        });
-    }
+    /// <summary>Edits the modifiers of the selected cart line (the modifier editor of the sale).</summary>
+    void EditModifiers() => OpenSelectedModifiers();
 
     int? _alaCarteRoot;
 
@@ -550,5 +460,53 @@ sealed partial class MainWindow : Window {
             ? Visibility.Visible : Visibility.Collapsed;
         RefreshAlaCarteProductToolbar();
         RefreshProductSections();
+    }
+}
+
+internal sealed partial class MainWindow
+{
+    private int _scanHolds;
+
+    /// <summary>
+    /// Station scans are ignored and the scan entry is cleared until the returned hold is disposed,
+    /// so a scan made while a question is open never lands on the sale.
+    /// </summary>
+    private IDisposable HoldScans()
+    {
+        _scanHolds++;
+        ClearScan();
+        return new ScanHold(this);
+    }
+
+    private sealed class ScanHold(MainWindow owner) : IDisposable
+    {
+        private bool _released;
+
+        public void Dispose()
+        {
+            if (_released) return;
+            _released = true;
+            owner._scanHolds--;
+            owner.ClearScan();
+        }
+    }
+
+    /// <summary>The question shown when a scanned code is not in the catalog.</summary>
+    private static class MissingProductAlert
+    {
+        internal static FrameworkElement Create(string code, Action<bool> choose)
+        {
+            var body = new StackPanel { Margin = new Thickness(22) };
+            body.Children.Add(Ui.Text("Product not found", 27, true, "Ink"));
+            var text = Ui.Text("This product could not be found.\nCode: " + code, 17, false, "Muted");
+            text.TextWrapping = TextWrapping.Wrap;
+            text.Margin = new Thickness(0, 10, 0, 18);
+            body.Children.Add(text);
+            var actions = Ui.Grid("54", "*,*", 10);
+            Ui.Put(actions, Ui.Button("Create item", () => choose(true), "green", null, 18), 0, 0);
+            Ui.Put(actions, Ui.Button("OK", () => choose(false), "slate", null, 18), 0, 1);
+            body.Children.Add(actions);
+            return body;
+        }
     }
 }

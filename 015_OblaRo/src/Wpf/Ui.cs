@@ -210,6 +210,17 @@ internal static class Ui
         button.Click += (_, _) => InvokeButton(button, action);
         return button;
     }
+    /// <summary>
+    /// Sets the caption size of a button built by Button, as its design size too, and the caption
+    /// weight when one is given.
+    /// </summary>
+    internal static void TextButton(Button button, double size, FontWeight? weight = null)
+    {
+        button.FontSize = size;
+        button.SetValue(DesignFontSizeProperty, size);
+        if (weight is not { } captionWeight || button.Content is not Panel layout) return;
+        foreach (var label in layout.Children.OfType<TextBlock>()) label.FontWeight = captionWeight;
+    }
     internal static void HorizontalButton(Button button, double iconSize = 22)
     {
         // Only content built by Button, which is a StackPanel, is rearranged. Any other content is
