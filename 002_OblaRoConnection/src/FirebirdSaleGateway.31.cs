@@ -483,6 +483,14 @@ public sealed partial class FirebirdSaleGateway
         if (code.Length is < 1 or > 17 || code.Any(c => c is < '0' or > '9'))
             throw new ArgumentException("Enter the numeric time-clock key.");
     }
+
+    public async Task<InventoryBalance> ReadCatalogInventoryAsync(int itemId, CancellationToken cancellation = default)
+    {
+        await using var db = NewConnection(main);
+        await db.OpenAsync(cancellation);
+        await using var tx = ReadTransaction(db);
+        return await ReadCatalogInventory(db, tx, itemId, cancellation);
+    }
 }
 
 /// <summary>PINPAD settings held in a station device snapshot (the STATION JALRERA columns).</summary>

@@ -239,4 +239,31 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
         }
         return name;
     }
+
+    public IFingerprintAccess ClockFingerprints(int station) =>
+        new FirebirdPosCatalog(main, credentials, sales, fingerprintStation: station);
+
+    public Task<EmployeeTimeCard> ReadEmployeeClockAsync(string code, CancellationToken cancellation)
+    {
+        ValidateClockIdentity(code, null);
+        return ReadEmployeeClock(code, null, 0, cancellation);
+    }
+
+    public Task<EmployeeTimeCard> ReadEmployeeClockByFingerprintAsync(int employee, int station, CancellationToken cancellation)
+    {
+        ValidateClockIdentity("", employee);
+        return ReadEmployeeClock("", employee, station, cancellation);
+    }
+
+    private async Task<EmployeeTimeCard> ReadEmployeeClock(string code, int? fingerprintEmployee, int station, CancellationToken cancellation)
+    {
+        await using var connection = NewConnection(main);
+        await connection.OpenAsync(cancellation);
+        await using var transaction = connection.BeginTransaction(new FbTransactionOptions
+        {
+            TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Concurrency
+        });
+        var card = await ReadClockEmployee(connection, transaction, code, false, cancellation, fingerprintEmployee, station);
+        return card with { Current = await ReadClockEntry(connection, transaction, card.EmployeeId, card.Sequence, cancellation) };
+    }
 }

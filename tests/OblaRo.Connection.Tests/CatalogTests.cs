@@ -133,6 +133,8 @@ public sealed class CatalogTests : IAsyncLifetime
         Assert.Equal(12m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT BALANCE FROM ITEMS_BAL WHERE ID=@p0", id)));
         Assert.Equal(12m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT QGEN FROM ITEMS_ADJ WHERE ID=@p0", id)));
         Assert.Equal(1, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM ADJUST WHERE IDITEM=@p0", id)));
+        var balance = await gateway.ReadCatalogInventoryAsync(id);
+        Assert.Equal((12m, 12m), (balance.OnHand, balance.GeneralQuantity));
     }
 
     [Fact]
@@ -170,6 +172,42 @@ public sealed class CatalogTests : IAsyncLifetime
         var special = Assert.Single(await Store.Catalog(databases).CustomerScreenSpecialsAsync());
 
         Assert.Equal(("COLA 12OZ", "cola.jpg", "", 3, 3.00m), (special.Name, special.ImagePath, special.Offer, special.OfferQuantity, special.OfferTotal));
+    }
+
+    [Fact]
+    public async Task A_kiosk_category_asks_the_menu_entry_with_its_id()
+    {
+        await Store.AddItemAsync(databases, 5, "000000000055", "SODA");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO TOITEM(IDMENU,DESCRIP,CMD,CODMENU,BTNCOLOR,IMG) VALUES(11,'SODA','000000000055',3,2,'')");
+        var catalog = Store.Catalog(databases);
+        var installation = await catalog.LoadAsync(Store.Station) with
+        {
+            Kiosk = true,
+            Menu = [new PosMenu(4, "DRINKS", "", 0, 0, 3, false), new PosMenu(5, "SNACKS", "", 0, 0, 6, false)]
+        };
+
+        Assert.True(await catalog.HasKioskProductsAsync(installation, -4));
+        Assert.False(await catalog.HasKioskProductsAsync(installation, -5));
+        // With section touch the entry's list is a section.
+        var sections = installation with { SectionTouch = true, Menu = [new PosMenu(4, "DRY GOODS", "", 0, 0, 1, false)] };
+        Assert.True(await catalog.HasKioskProductsAsync(sections, -4));
+    }
+
+    [Fact]
+    public async Task A_shelf_sign_takes_the_current_promotion()
+    {
+        await Store.AddItemAsync(databases, 5, "000000000055", "SODA");
+        var today = DateTime.Today;
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO ITEMS_SPECIAL(ID,DSTARTING,DENDING,PRICE,SPLITPRICE,MINPUR,LIMITPUR) VALUES(5,@p0,@p1,1.50,1.50,0,0)",
+            today.AddDays(-20), today.AddDays(-10));
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO ITEMS_SPECIAL(ID,DSTARTING,DENDING,PRICE,SPLITPRICE,MINPUR,LIMITPUR) VALUES(5,@p0,@p1,1.99,1.99,10,4)",
+            today.AddDays(-1), today.AddDays(6));
+
+        var sign = await Store.Gateway(databases).ReadCatalogSignAsync(5, "");
+
+        var culture = System.Globalization.CultureInfo.InvariantCulture;
+        Assert.Equal(("SODA", "1.99", "2.50", today.AddDays(-1).ToString("MM/dd/yyyy", culture), today.AddDays(6).ToString("MM/dd/yyyy", culture), "10.00", "4"),
+            (sign.Description, sign.Price, sign.RegularPrice, sign.Starting, sign.Ending, sign.MinimumPurchase, sign.LimitQuantity));
     }
 
     [Fact]

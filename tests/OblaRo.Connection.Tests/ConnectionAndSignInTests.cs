@@ -69,6 +69,42 @@ public sealed class ConnectionAndSignInTests : IAsyncLifetime
     }
 
     [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task With_no_POS_employee_USER_gets_key_123_once(bool userRowExists)
+    {
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE EMPLOYEE SET POS=0");
+        if (userRowExists) await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO EMPLOYEE(ID,DESCRIP,PWD,POS) VALUES(40,' user ','999',0)");
+        var bootstrap = new FirebirdEmployeeBootstrap(databases.Main, databases.Credentials);
+        Assert.True(await bootstrap.NeedsAccessRecoveryAsync(default));
+
+        var created = await bootstrap.CreateDefaultAsync(default);
+
+        Assert.Equal(userRowExists ? 40 : Store.Cashier + 1, created!.Id);
+        Assert.Equal(created.Id, (await new EmployeeSignIn(new FirebirdEmployeeLookup(databases.Main, databases.Credentials)).AuthenticateAsync("123"))!.Id);
+        Assert.Equal(2, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM EMPLOYEE")));
+        Assert.False(await bootstrap.NeedsAccessRecoveryAsync(default));
+        Assert.Null(await bootstrap.CreateDefaultAsync(default));
+    }
+
+    [Fact]
+    public async Task The_time_clock_reads_the_employee_and_the_open_entry()
+    {
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE EMPLOYEE SET SEQ=3 WHERE ID=@p0", Store.Cashier);
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO CLOCKTIME(ID,EMPLOYEE,NAME,DATEIN,TIMEIN) VALUES(3,@p0,'ANA',@p1,'2:05:09 PM')", Store.Cashier, DateTime.Today);
+
+        var gateway = Store.Gateway(databases);
+        var card = await gateway.ReadEmployeeClockAsync(Store.CashierCode, default);
+
+        Assert.Equal((Store.Cashier, "ANA", 3), (card.EmployeeId, card.Name, card.Sequence));
+        Assert.Equal((DateTime.Today.AddHours(14).AddMinutes(5).AddSeconds(9), (DateTime?)null), (card.Current!.ClockIn, card.Current.ClockOut));
+        // A station with the fingerprint reader on reads the same card for the matched employee.
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE STATION SET OFFBOFFICE=1 WHERE ID=@p0", Store.Station);
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO FINGERP(ID,EMPLOYEE,TEMPLATE) VALUES(@p0,@p0,@p1)", Store.Cashier, new byte[] { 1, 2, 3 });
+        Assert.Equal(card, await gateway.ReadEmployeeClockByFingerprintAsync(Store.Cashier, Store.Station, default));
+    }
+
+    [Theory]
     [InlineData("777", true)]
     [InlineData(" 777 ", true)]   // the entered code is trimmed
     [InlineData("778", false)]

@@ -28,6 +28,22 @@ public class CartTests
         Assert.Equal(11.56m, Pos01Calculator.UnpaidTotals(cart.Current.Lines).Total);
         Assert.True(store.Commits >= 6);
     }
+
+    [Fact]
+    public void TheMinusKeySignsAKeypadEntryAndThePlusKeyClearsIt()
+    {
+        var quantity = new PosNumericBuffer(PosNumericMode.Quantity);
+        quantity.KeyPress('3');
+        quantity.Toggle(false);
+        Assert.Equal((-3m, "-3"), (quantity.Value, quantity.Display));
+        quantity.Toggle(true);
+        Assert.Equal((3m, "3"), (quantity.Value, quantity.Display));
+
+        var price = new PosNumericBuffer(PosNumericMode.Price);
+        price.Toggle(false);
+        foreach (var key in "1250") price.KeyPress(key);
+        Assert.Equal((-12.50m, "-$12.50"), (price.Value, price.Display));
+    }
 }
 
 public class SuspendTests

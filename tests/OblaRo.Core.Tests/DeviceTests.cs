@@ -36,6 +36,18 @@ public class DeviceTests
         Assert.True(patch.Matches(edited with { Values = new Dictionary<string, string?>(station.Values) { ["PRINTERNAME"] = "kitchen" } }));
         Assert.Throws<ArgumentException>(() => new StationDevicePatch(new Dictionary<string, StationDeviceValue> { ["SCALE"] = new("0", "7") }).Validate());
     }
+
+    [Fact]
+    public void ACustomerNoticeShowsOnThePendingScreenCutToTheDisplayWidth()
+    {
+        var frame = CustomerDisplayView.GraphicNotice("Café Corner", "Card payment", "Insert, tap or swipe the card on the PINPAD now");
+
+        Assert.True(OblaRo.Devices.CustomerDisplayGraphicFrame.TryParse(frame, out var fields));
+        Assert.Equal(("Cafe Corner", "Card payment", "Insert, tap or swipe the card on the PIN", "pending"),
+            (fields[0], fields[1], fields[19], fields[20]));
+        // The text layout carries the same notice for a text-only display, one centred 40-column row each.
+        Assert.Equal("              Card payment              ", fields[21].Substring(80, 40));
+    }
 }
 
 public sealed class ImageTests : IDisposable

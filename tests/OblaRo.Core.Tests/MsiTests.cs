@@ -40,6 +40,22 @@ public sealed class MsiTests : IDisposable
         Assert.Throws<FormatException>(() => (draft with { LogServer = "" }).Serialize());
     }
 
+    [Fact]
+    public void PreparedDraftIsReadOnlyForItsOwnMsiDat()
+    {
+        var msi = Path.Combine(folder, "MSI.DAT");
+        var draft = new JaltaVikDraft(JaltaVikMode.NetworkClient, folder, "pos-server", 3051,
+            @"C:\POS\DAT\DATA.FDB", @"C:\POS\DAT\DATASALE.FDB", "", 4, "P-77");
+        var file = Path.Combine(folder, "installation.json");
+        File.WriteAllText(file, System.Text.Json.JsonSerializer.Serialize(new { MsiPath = msi, Configuration = draft, DatabaseUser = "SYSDBA" }));
+
+        Assert.Equal(new PreparedInstallation(draft, "SYSDBA"), PreparedInstallation.Read(file, msi));
+        Assert.Null(PreparedInstallation.Read(file, Path.Combine(folder, "OTHER", "MSI.DAT")));
+        // The installer's own file names the MSI.DAT but carries a profile, not a draft.
+        File.WriteAllText(file, System.Text.Json.JsonSerializer.Serialize(new { MsiPath = msi, Profile = new { } }));
+        Assert.Null(PreparedInstallation.Read(file, msi));
+    }
+
     [Theory]
     [InlineData("<DB>a</DB><DBSALE>b</DBSALE><STATUS>ONLINE</STATUS>")]                 // no station
     [InlineData("<DB>a</DB><DBSALE>b</DBSALE><STATION>1</STATION><STATUS>online</STATUS>")] // status is case-sensitive

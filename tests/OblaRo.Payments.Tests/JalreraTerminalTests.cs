@@ -42,6 +42,54 @@ public sealed class JalreraTerminalTests : IDisposable
         Assert.Equal(new JalreraTerminalIdentity(Serial, "STAND-IN", "127.0.0.1"), identity);
     }
 
+    // The locator's network search (a saved serial that does not answer at the saved address)
+    // scans the station's own LAN, so only the rules decided at the saved loopback address run here.
+    [Fact]
+    public async Task LocatorKeepsTheSavedTerminalWhenItAnswersWithTheSavedSerial()
+    {
+        var found = await JalreraTerminalLocator.ResolveAsync(settings, null, CancellationToken.None);
+
+        Assert.Equal(settings, found);
+    }
+
+    [Fact]
+    public async Task LocatorTakesTheSerialOfTheTerminalAtTheSavedAddressWhenNoneIsSaved()
+    {
+        var unsaved = settings with { SerialNumber = "" };
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var closed = unsaved with { Port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port };
+        free.Stop();
+
+        var found = await JalreraTerminalLocator.ResolveAsync(unsaved, null, CancellationToken.None);
+        var silent = await JalreraTerminalLocator.ResolveAsync(closed, null, CancellationToken.None);
+
+        Assert.Equal(unsaved with { SerialNumber = Serial }, found);
+        // Nothing answering leaves the settings as saved.
+        Assert.Equal(closed, silent);
+    }
+
+    [Fact]
+    public async Task LocatorReturnsSerialPortSettingsWithoutAskingTheTerminal()
+    {
+        var serial = settings with { Communication = "UART", SerialPort = "COM3", BaudRate = 9600, SerialNumber = "OTHER-SN" };
+
+        Assert.Equal(serial, await JalreraTerminalLocator.ResolveAsync(serial, null, CancellationToken.None));
+        Assert.Empty(device.Received);
+    }
+
+    [Fact]
+    public async Task StationTerminalPaysThroughThePosLinkTerminalItsSettingsName()
+    {
+        using var terminal = new StationPaymentTerminal(settings);
+        var operation = Payment(TenderKind.Credit, 9.00m);
+
+        var response = await terminal.PayAsync(operation, CancellationToken.None);
+
+        Assert.Equal((JalreraPaymentState.Approved, 9.00m, Serial), (response.State, response.ApprovedAmount, response.TerminalSerial));
+        JalreraPayments.ValidateApproval(operation, response);
+    }
+
     [Theory]
     [InlineData(TenderKind.Credit, false)]
     [InlineData(TenderKind.Debit, false)]

@@ -90,7 +90,13 @@ public sealed partial class Pos01Page : ModalHostPage
                     var bounds = element.TransformToVisual(nativeRoot).TransformBounds(new Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
                     return new(bounds.X, bounds.Y, bounds.Width, bounds.Height);
 #else
-                    return default!;
+                    // Without the native tree, X/Y and translations are summed up to the page, as
+                    // PosAlaCartePlacement does.
+                    if (target.Width <= 0 || target.Height <= 0) return Rect.Zero;
+                    double x = 0, y = 0;
+                    for (Element? node = target; node is not null && node != preview; node = node.Parent)
+                        if (node is VisualElement visual) { x += visual.X + visual.TranslationX; y += visual.Y + visual.TranslationY; }
+                    return new(x, y, target.Width, target.Height);
 #endif
                 }
                 var frame = GroupBounds((View)preview.root.Children[0]);
@@ -105,7 +111,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // When the panel is null this records an empty array, which matches the check
                 // below that expects no indicators on the sale screen.
                 var stationIndicators = (preview.stationStatusPanel?.StatusButtons ?? Array.Empty<Button>()).Select(button => new { button.Text, Bounds = GroupBounds(button) }).ToArray();
-                var normalButtons = AllElements(preview.normalRight).OfType<GlossyButton>().Where(x => x.Caption is "00" or "0" or "Enter" or "Point Reward" or "On Account" or "ORDER").Select(x => new { x.Caption, Bounds = GroupBounds(x) }).ToArray();
+                var normalButtons = EnumerateVisualTree(preview.normalRight).OfType<GlossyButton>().Where(x => x.Caption is "00" or "0" or "Enter" or "Point Reward" or "On Account" or "ORDER").Select(x => new { x.Caption, Bounds = GroupBounds(x) }).ToArray();
                 // Persist this main-screen shell under every aspect ratio for independent review mapping.
                 var screenJson = Path.Combine(folder, "bottom-" + width + ".json");
                 var screenGroups = new { shellHeight = preview.Height, main, status, fingerprint, stationIndicators, normal = GroupBounds(normalRight), dialog = GroupBounds(preview.normalRight), normalButtons };
@@ -130,7 +136,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     await encoder.FlushAsync();
                 }
 #endif
-                check(preview.stationStatusPanel == null && !AllElements(preview.root).OfType<PosStationStatusPanel>().Any(), "Device indicators are absent from the main sale screen at " + width);
+                check(preview.stationStatusPanel == null && !EnumerateVisualTree(preview.root).OfType<PosStationStatusPanel>().Any(), "Device indicators are absent from the main sale screen at " + width);
                 // The one-pixel slack allows for sub-pixel rounding at the edges; for example a
                 // bottom of 900.6 against a main bottom of 900 still passes.
                 check(fingerprint.Bottom <= main.Bottom + 1 && GroupBounds(normalRight).Bottom <= main.Bottom + 1 && normalButtons.All(button => button.Bounds.Bottom <= main.Bottom + 1), "Fingerprint and bottom buttons stay within the main workspace at " + width);

@@ -42,19 +42,15 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
                 var live = new AgeVerificationPage("SCANNER TEST · NO SALE", 21, "Scan your ID when instructed");
                 // The whole list is rewritten on every observation, so the file always holds every
                 // scan so far even if the window is closed mid-test.
-#if WINDOWS
                 live.ScanObservation = observation =>
                 {
                     observations.Add(observation);
                     File.WriteAllText(Path.Combine(liveFolder, "scan-structure.json"),
                         JsonSerializer.Serialize(observations, new JsonSerializerOptions { WriteIndented = true }));
                 };
-#endif
                 File.WriteAllText(Path.Combine(liveFolder, "ready.txt"),
                     "Scanner test ready. No database or hardware commands. Raw identification is not saved.");
-#if WINDOWS
                 await ShowDialogAsync(live);
-#endif
                 Microsoft.Maui.Controls.Application.Current!.CloseWindow(Window!);
                 return;
             }
@@ -173,17 +169,12 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
     {
         var today = DateOnly.FromDateTime(DateTime.Today);
         var page = new AgeVerificationPage("AGE-RESTRICTED ITEM", 21, "LIQUOR · Department 3");
-#if WINDOWS
         var shown = ShowDialogAsync(page);
-#endif
         // A short delay lets the dialog load and lay out before its controls are inspected.
         await Task.Delay(200);
-#if WINDOWS
         Check(!Approve(page).IsEnabled && !page.Answer.IsCompleted,
             "An empty age dialog never approves a default calendar date");
-#endif
         await Capture(folder, "age-ready.png");
-#if WINDOWS
         var resultPanel = All(page).OfType<Border>().Single(
             x => SemanticProperties.GetDescription(x) == "Age verification result");
         var initialResultHeight = resultPanel.Height;
@@ -197,6 +188,7 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
         Click(page, "Manual entry");
         Check(!Birth(page).IsReadOnly && calendar.IsEnabled && !editor.IsEnabled,
             "Explicit Manual entry enables the date controls without scanner focus stealing");
+#if WINDOWS
         var nativeCalendar = calendar.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.CalendarDatePicker;
         if (nativeCalendar is not null)
         {
@@ -223,11 +215,8 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
 #endif
         // This sets a birth date exactly 21 years back, so today is the birthday. The next step
         // moves it one day later, which makes the customer still 20.
-#if WINDOWS
         calendar.Date = today.AddYears(-21).ToDateTime(TimeOnly.MinValue);
-#endif
         await Task.Delay(80);
-#if WINDOWS
         Check(Approve(page).IsEnabled && Birth(page).Text == today.AddYears(-21).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture),
             "Calendar selection fills the birth date and checks the configured age");
         Birth(page).Text = today.AddYears(-21).AddDays(1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
@@ -235,27 +224,21 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
         page.ReceiveBarcode(SampleId(today.AddYears(-18), today.AddYears(5)));
         Check(!Approve(page).IsEnabled && !page.Answer.IsCompleted,
             "Scanned underage ID leaves the item unapproved");
-#endif
         await Capture(folder, "age-underage.png");
         // The ID expires today. Expiry on the current date counts as expired and blocks approval.
-#if WINDOWS
         page.ReceiveBarcode(SampleId(today.AddYears(-30), today));
         Check(!Approve(page).IsEnabled,
             "Expiration on the current date follows the original AGECHECK rejection");
         Check(!Birth(page).IsEnabled && !calendar.IsEnabled,
             "An expired ID cannot be bypassed through the manual date controls");
-#endif
         await Capture(folder, "age-expired.png");
-#if WINDOWS
         Check(Math.Abs(resultPanel.Height - initialResultHeight) < 1,
             "The expired ID message uses the same result area height as the initial state");
         Birth(page).Text = today.AddYears(-40).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
         Check(!Approve(page).IsEnabled,
             "Changing a date programmatically cannot approve an expired identification");
         Click(page, "Scan again");
-#endif
         // An unreadable rescan after a reset must not lift the expired block that came before it.
-#if WINDOWS
         page.ReceiveBarcode("invalid");
         Birth(page).Text = today.AddYears(-40).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
         Check(!Approve(page).IsEnabled,
@@ -272,21 +255,15 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
                 x => x.Text.Contains("Age: 30 years") && x.Text.Contains("Birth date:") &&
                     x.Text.Contains("Expiration date:")),
             "The scan result displays age, birth date and expiration together");
-#endif
         await Capture(folder, "age-approved.png");
-#if WINDOWS
         Check(Math.Abs(resultPanel.Height - initialResultHeight) < 1,
             "The successful ID message does not enlarge the result area");
-#endif
         // The invalid code also empties the birth date, so no earlier approval survives.
-#if WINDOWS
         page.ReceiveBarcode("123456789");
         Check(!Approve(page).IsEnabled && Birth(page).Text == "",
             "An invalid rescan clears a previous approval");
-#endif
         // This legacy string has no country field and mixes the two date orders. The parser must
         // infer each order on its own.
-#if WINDOWS
         page.ReceiveBarcode("?DBA" + today.AddYears(4).ToString("yyyyMMdd", CultureInfo.InvariantCulture) +
             "?DBB" + today.AddYears(-25).ToString("MMddyyyy", CultureInfo.InvariantCulture) + "?");
         Check(Approve(page).IsEnabled && !page.Answer.IsCompleted,
@@ -295,45 +272,38 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
             "DBB" + today.AddYears(-25).ToString("yyyyMMdd", CultureInfo.InvariantCulture));
         Check(!Approve(page).IsEnabled, "Legacy scan expiring today cannot approve the item");
         Click(page, "Scan again");
-#endif
         var formattedScan = SampleId(today.AddYears(-25), today.AddYears(4));
         // Removing the record separator and turning carriage returns into line feeds imitates how
         // a keyboard-wedge scanner types the same payload.
-#if WINDOWS
         editor.Text = formattedScan.Replace("\u001e", "").Replace("\r", "\n");
-#endif
         // The 2300 ms waits are longer than the scanner capture wait, so the page has already
         // evaluated and cleared the editor when the check runs. Shorter delays would read a
         // half-processed state.
         await Task.Delay(2300);
-#if WINDOWS
         Check(Approve(page).IsEnabled && editor.Text == "",
             "Keyboard scanners that retain the ANSI header and line separators still read the ID");
         Click(page, "Scan again");
-#endif
         // Five is the length of "ANSI ", so this keeps only what follows the header. Stripping the
         // line breaks then gives one unbroken run of fields.
-#if WINDOWS
         editor.Text = formattedScan[(formattedScan.IndexOf("ANSI ", StringComparison.Ordinal) + 5)..]
             .Replace("\r", "").Replace("\n", "");
-#endif
         await Task.Delay(2300);
-#if WINDOWS
         Check(Approve(page).IsEnabled && editor.Text == "",
             "Keyboard scanner input without ANSI header or line separators is evaluated locally and its raw ID is cleared");
         editor.Text = "\r\n";
-#endif
         // The bare Enter suffix arrives after a successful read. The birth date must still match
         // the earlier scan, not be reset to empty.
         await Task.Delay(600);
-#if WINDOWS
         Check(Approve(page).IsEnabled && Birth(page).Text == today.AddYears(-25).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture),
             "A delayed scanner Enter suffix cannot replace a successful ID reading with an empty-code error");
         page.ReceiveBarcode("\r\n\t");
         Check(Approve(page).IsEnabled,
             "A terminator-only device callback does not invalidate the accepted ID");
         Click(page, "Scan again");
+#if WINDOWS
         var nativeEditor = (Microsoft.UI.Xaml.Controls.TextBox)editor.Handler!.PlatformView!;
+#else
+        var nativeEditor = editor;
 #endif
         var compact = formattedScan[(formattedScan.IndexOf("ANSI ", StringComparison.Ordinal) + 5)..]
             .Replace("\r", "").Replace("\n", "");
@@ -341,56 +311,41 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
         // added. The first fragment therefore holds an incomplete date field that must not be
         // evaluated yet.
         var split = compact.IndexOf("DBB", StringComparison.Ordinal) + 6;
-#if WINDOWS
         nativeEditor.Text = compact[..split];
-#endif
         // 800 ms is meant to act as a reader pause. The fragment must still be sitting in the
         // editor afterwards, so this delay has to stay below the page's completion timeout.
         await Task.Delay(800);
-#if WINDOWS
         Check(!Approve(page).IsEnabled && editor.Text == compact[..split],
             "A reader pause keeps an incomplete native input fragment until the remaining ID arrives");
+#if WINDOWS
         Check(progress.IsVisible &&
             progress.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ProgressBar { IsIndeterminate: true },
             "The progress bar animates while the native scanner is receiving an incomplete ID");
 #endif
         await Capture(folder, "age-reading.png");
-#if WINDOWS
         nativeEditor.Text += compact[split..];
-#endif
         await Task.Delay(1000);
-#if WINDOWS
         Check(!Approve(page).IsEnabled && editor.Text.Contains("DBA"),
             "Receiving DOB and expiration alone does not finish a scan while further fields may still arrive");
         Check(progress.IsVisible,
             "The progress bar stays visible between scanner bursts until completion");
-#endif
         // 12000 filler characters make the final burst far longer than a typical field. This
         // checks that the joined input is still parsed without a length limit, consistent with the
         // earlier MaxLength check.
-#if WINDOWS
         nativeEditor.Text += "DAG" + new string('X', 12000) + "DCGUSA\r\n";
-#endif
         await Task.Delay(2300);
-#if WINDOWS
         Check(Approve(page).IsEnabled && editor.Text == "",
             "The completed native scanner fragments are joined and validated once");
         Check(!progress.IsVisible,
             "The progress bar ends only after the complete ID has been evaluated");
         nativeEditor.Text = "123456789";
-#endif
         await Task.Delay(2300);
-#if WINDOWS
         Check(!Approve(page).IsEnabled && editor.Text == "" && !progress.IsVisible,
             "A new invalid scan disables an earlier approval and exits the bounded capture wait");
-#endif
         // An incomplete fragment is left pending on purpose, so Manual entry has a capture to
         // cancel.
-#if WINDOWS
         nativeEditor.Text = compact[..split];
-#endif
         await Task.Delay(100);
-#if WINDOWS
         Click(page, "Manual entry");
         Check(!progress.IsVisible && editor.Text == "" && !editor.IsEnabled && !Birth(page).IsReadOnly,
             "Manual entry explicitly cancels an incomplete capture and its waiting bar");
@@ -398,26 +353,19 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
         Check(editor.IsEnabled && Birth(page).IsReadOnly && !calendar.IsEnabled && !Approve(page).IsEnabled,
             "Use scanner restores exclusive capture without retaining a manual approval");
         nativeEditor.Text = compact;
-#endif
         await Task.Delay(2300);
-#if WINDOWS
         Check(Approve(page).IsEnabled, "The scanner can recover after an invalid input without closing the POS");
         Click(page, "Approve & add item");
         await shown.WaitAsync(TimeSpan.FromSeconds(2));
-#endif
         // The expected answer of 25 matches the birth date from formattedScan.
-#if WINDOWS
         Check((await page.Answer) == 25 && Birth(page).Text == "",
             "Approval returns only age and clears dates from the closed dialog");
-#endif
 
         var cancel = new AgeVerificationPage("CANCEL TEST", 18, "");
-#if WINDOWS
         var cancelShown = ShowDialogAsync(cancel);
-#endif
         await Task.Delay(80);
-#if WINDOWS
         Click(cancel, "Manual entry");
+#if WINDOWS
         var otherCalendar = (Microsoft.UI.Xaml.Controls.CalendarDatePicker)All(cancel).OfType<DatePicker>().Single()
             .Handler!.PlatformView!;
         otherCalendar.IsCalendarOpen = true;
@@ -430,8 +378,8 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
         otherCalendar.IsCalendarOpen = false;
 #endif
         await Task.Delay(300);
-#if WINDOWS
         Birth(cancel).Text = today.AddYears(-40).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+#if WINDOWS
         otherCalendar.IsCalendarOpen = true;
 #endif
         await Task.Delay(200);
@@ -439,16 +387,14 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
         CheckCalendarMonth(otherCalendar, today.AddYears(-40),
             "Reopening the calendar keeps the customer's entered birth month");
         otherCalendar.IsCalendarOpen = false;
+#endif
         cancel.ReceiveBarcode(SampleId(today.AddYears(-30), today.AddYears(5)));
         Click(cancel, "Cancel item");
         await cancelShown;
-#endif
         // ReceiveBarcode returns false after the dialog closes, which shows that late scanner data
         // is ignored.
-#if WINDOWS
         Check((await cancel.Answer) is null && !cancel.ReceiveBarcode(SampleId(today.AddYears(-30), today.AddYears(5))),
             "Cancel exits immediately and ignores late scanner data");
-#endif
 
         var authorizationRequests = 0;
         var authorized = new AgeVerificationPage(
@@ -460,41 +406,31 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
                 authorizationRequests++;
                 return Task.FromResult(pin == "SampleOnly42");
             });
-#if WINDOWS
         var authorizedShown = ShowDialogAsync(authorized);
-#endif
         await Task.Delay(100);
         // The expiry is yesterday, so the ID starts blocked and only manager authorization can
         // open it.
-#if WINDOWS
         authorized.ReceiveBarcode(SampleId(today.AddYears(-30), today.AddDays(-1)));
-        Check(!Approve(authorized).IsEnabled && !authorized.ManagerAuthorized,
+        Check(!Approve(authorized).IsEnabled && authorized.ManagerAuthorizedAt is null,
             "An expired ID starts blocked before manager authorization");
         Click(authorized, "Manager authorization");
-#endif
         await Task.Delay(100);
         var manager = All(this).OfType<ManagerApprovalPage>().Single();
         await Capture(folder, "age-manager.png");
         Click(manager, "ENTER");
         await Task.Delay(80);
         // The zero request count shows that an empty PIN never reaches the authorization callback.
-#if WINDOWS
-        Check(authorizationRequests == 0 && !manager.Answer.IsCompleted && !authorized.ManagerAuthorized,
+        Check(authorizationRequests == 0 && !manager.Answer.IsCompleted && authorized.ManagerAuthorizedAt is null,
             "An empty Master PIN cannot request or receive authorization");
-#endif
         manager.ReceiveBarcode("incorrect");
         await Task.Delay(80);
-#if WINDOWS
-        Check(!manager.Answer.IsCompleted && !authorized.Answer.IsCompleted && !authorized.ManagerAuthorized,
+        Check(!manager.Answer.IsCompleted && !authorized.Answer.IsCompleted && authorized.ManagerAuthorizedAt is null,
             "An incorrect Master PIN cannot approve an age exception");
-#endif
         Click(manager, "Exit");
         await Task.Delay(100);
-#if WINDOWS
-        Check(!authorized.Answer.IsCompleted && !authorized.ManagerAuthorized && !Approve(authorized).IsEnabled,
+        Check(!authorized.Answer.IsCompleted && authorized.ManagerAuthorizedAt is null && !Approve(authorized).IsEnabled,
             "Leaving manager authorization retains the expired ID block");
         Click(authorized, "Manager authorization");
-#endif
         await Task.Delay(100);
         manager = All(this).OfType<ManagerApprovalPage>().Single();
         var pinEntry = All(manager).OfType<Entry>().Single();
@@ -502,11 +438,9 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
             "Store Setup Master PIN input is masked and supports its configured password length");
         pinEntry.Text = "SampleOnly42";
         Click(manager, "ENTER");
-#if WINDOWS
         await authorizedShown.WaitAsync(TimeSpan.FromSeconds(2));
-        Check(authorized.ManagerAuthorized && (await authorized.Answer) == 30 && pinEntry.Text == "",
+        Check(authorized.ManagerAuthorizedAt is not null && (await authorized.Answer) == 30 && pinEntry.Text == "",
             "A correct Master PIN grants one explicit exception without falsifying age or retaining the PIN");
-#endif
 
         // Asynchronous continuations keep SetResult from running the page's handler inline, before
         // the delay and check below.
@@ -516,14 +450,10 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
             21,
             "",
             (_, _) => pending.Task);
-#if WINDOWS
         var lateShown = ShowDialogAsync(late);
-#endif
         await Task.Delay(100);
-#if WINDOWS
         late.ReceiveBarcode(SampleId(today.AddYears(-30), today.AddDays(-1)));
         Click(late, "Manager authorization");
-#endif
         await Task.Delay(100);
         manager = All(this).OfType<ManagerApprovalPage>().Single();
         manager.ReceiveBarcode("SampleOnly42");
@@ -533,64 +463,46 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
         await Task.Delay(100);
         pending.SetResult(true);
         await Task.Delay(100);
-#if WINDOWS
-        Check(!late.ManagerAuthorized && !late.Answer.IsCompleted,
+        Check(late.ManagerAuthorizedAt is null && !late.Answer.IsCompleted,
             "A late PIN response after Exit cannot authorize the item");
         Click(late, "Cancel item");
         await lateShown;
-#endif
 
         var unavailable = new AgeVerificationPage(
             "AUTHORIZATION FAILURE TEST",
             21,
             "",
             (_, _) => Task.FromException<bool>(new IOException("Simulated unavailable authorization")));
-#if WINDOWS
         var unavailableShown = ShowDialogAsync(unavailable);
-#endif
         await Task.Delay(100);
-#if WINDOWS
         unavailable.ReceiveBarcode(SampleId(today.AddYears(-30), today.AddDays(-1)));
         Click(unavailable, "Manager authorization");
-#endif
         await Task.Delay(100);
         manager = All(this).OfType<ManagerApprovalPage>().Single();
         manager.ReceiveBarcode("SampleOnly42");
         await Task.Delay(100);
-#if WINDOWS
-        Check(!manager.Answer.IsCompleted && !unavailable.ManagerAuthorized && !unavailable.Answer.IsCompleted,
+        Check(!manager.Answer.IsCompleted && unavailable.ManagerAuthorizedAt is null && !unavailable.Answer.IsCompleted,
             "An unavailable Master PIN service leaves the item blocked and the modal responsive");
-#endif
         Click(manager, "Exit");
         await Task.Delay(100);
-#if WINDOWS
         Click(unavailable, "Cancel item");
         await unavailableShown;
-#endif
 
         var exception = new AgeVerificationPage(
             "MANUAL EXCEPTION TEST",
             21,
             "",
             (pin, _) => Task.FromResult(pin == "SampleOnly42"));
-#if WINDOWS
         var exceptionShown = ShowDialogAsync(exception);
-#endif
         await Task.Delay(100);
-#if WINDOWS
         Click(exception, "Manager authorization");
-#endif
         await Task.Delay(100);
         manager = All(this).OfType<ManagerApprovalPage>().Single();
         manager.ReceiveBarcode("SampleOnly42");
-#if WINDOWS
         await exceptionShown;
-#endif
         // With no scan, the answer is 0 rather than an invented age.
-#if WINDOWS
-        Check(exception.ManagerAuthorized && (await exception.Answer) == 0,
+        Check(exception.ManagerAuthorizedAt is not null && (await exception.Answer) == 0,
             "Explicit Master PIN approval allows an exception without inventing a birth date or age");
-#endif
 
         await Pos01Page.VerifyAgeAuthorizationPreview(Window!, folder, Check);
     }

@@ -164,8 +164,8 @@ internal sealed class AppearanceEffectsPreviewPage : ModalHostPage {
         bool flat = AppAppearance.FlatColors;
 
         foreach (string id in new[] { "green", "red", "blue", "gold", "slate" }) {
-            var pressed = PosButtonFinish.Create(id, gloss: true, enabled: true, flat: true);
-            var idle = PosButtonFinish.Create(id, gloss: true, enabled: true, flat: false);
+            var pressed = PosButtonFinish.Create(id, null, soft: false, centerLight: false, flatColors: true);
+            var idle = PosButtonFinish.Create(id, null, soft: false, centerLight: false, flatColors: false);
             // Under IsSuperLite the idle finish may also be solid, so only the flat finish is
             // required to be a solid brush.
             Check(pressed.Background is SolidColorBrush &&
@@ -334,7 +334,7 @@ internal sealed class AppearanceEffectsPreviewPage : ModalHostPage {
                 "Receipt progress restores input before completion or printer error");
         }
 
-        var ordinary = new PosChoiceDialog("Sample", "No sale or device access", ["OK"], cancelAnswer: "OK");
+        var ordinary = new PosChoiceDialog("Sample", "No sale or device access", ["OK"], cancel: "OK");
         Task ordinaryShowing = ShowDialogAsync(ordinary);
         await Until(() => ordinary.IsLoaded);
         if (flat) {

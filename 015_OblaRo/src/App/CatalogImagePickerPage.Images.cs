@@ -247,7 +247,7 @@ internal sealed partial class CatalogItemImagePickerPage
                 selected, library.ImagePath, station, cashier, lifetime.Token);
             // Finish runs before the finally block, so SetBusy(false) then touches controls of a
             // closed dialog. This is harmless but happens every time.
-            await Finish(saved.FileName);
+            await Finish(saved.Name);
         }
         catch (Exception error)
         {
@@ -351,16 +351,14 @@ internal sealed partial class CatalogItemImagePickerPage
         message.Text = "Reading the copied image…";
         try
         {
-            var content = Clipboard.GetContent();
 #if WINDOWS
+            var content = Clipboard.GetContent();
             if (!content.Contains(StandardDataFormats.Bitmap))
             {
                 throw new InvalidOperationException(
                     "The clipboard has no image. Use Copy image, not Copy link, or import the picture.");
             }
-#endif
             using var stream = await (await content.GetBitmapAsync()).OpenReadAsync();
-#if WINDOWS
             var decoder = await BitmapDecoder.CreateAsync(stream);
 #endif
             // Rejects images over 25 megapixels before decoding their pixels. The ulong cast keeps
@@ -425,7 +423,7 @@ internal sealed partial class CatalogItemImagePickerPage
         message.Text = "Saving picture in the library…";
         var saved = await gateway.ImportCatalogImageAsync(
             name, content, library.ImagePath, station, cashier, lifetime.Token);
-        await Finish(saved.FileName);
+        await Finish(saved.Name);
     }
 
     internal static async Task<ImageSource?> CreatePreviewAsync(

@@ -181,8 +181,8 @@ internal sealed class EmployeeClockPage : PosModalView
             // changes later.
             var operation = pending;
             var card2 = await Task.Run(() => fingerprintEmployee is { } employee
-                ? gateway.SaveEmployeeClockByFingerprintAsync(operation, employee, station, timeout.Token)
-                : gateway.SaveEmployeeClockAsync(operation, digits, timeout.Token));
+                ? gateway.ClockChangeAsync("", employee, operation, station, timeout.Token)
+                : gateway.ClockChangeAsync(digits, null, operation, station, timeout.Token));
             await Task.Run(() => journal.ConfirmClock(operation, card2));
             // busy is cleared before Finish, because Finish returns early while busy is set.
             busy = false;

@@ -136,37 +136,26 @@ internal sealed class EwicBalanceDialog : PosModalView
         {
             // Progress callbacks may arrive off the UI thread, so status updates are dispatched;
             // UpdateStatus ignores them after close.
-            var connection = await connect(new Progress<string>(value => Dispatch(() => UpdateStatus(value))), lifetime.Token);
+            var connection = await connect(new Progress<string>(value => Dispatcher.Dispatch(() => UpdateStatus(value))), lifetime.Token);
             client = connection.Client;
             // Set before the request so Cancel forwards to the terminal instead of asking to close
             // the dialog.
             busy = true;
             timer.Start();
 
-            var balance = await client.GetEwicBalanceAsync();
+            var balance = await client.ReadEwicBalanceAsync(lifetime.Token);
             busy = false;
             panel?.ShowCompletedStep("PINPAD connected");
             panel?.ShowCompletedStep("Saved merchant record");
             panel?.ShowCompletedStep("Request sent");
-            // A successful status without benefit data is treated as a failure; the
-            // InvalidOperationException still lets a payment flow continue from the catch block.
-            if (balance.Status == JalreraBackendStatus.Success)
-            {
-                if (balance.Balance is null)
-                    throw new InvalidOperationException("eWIC balance response did not include benefit data.");
-                if (panel is not null) panel.SetInformation("Plenty-to-online request completed. Finalizing balance information…");
-                else status.Text = "Plenty-to-online request completed. Finalizing balance information…";
-            }
-            // resolve runs even for a non-success status; a null view closes the dialog with no
-            // result.
-            result = await resolve(balance.Balance!, connection.Settings);
+            status.Text = "Plenty-to-online request completed. Finalizing balance information…";
+            // A null view closes the dialog with no result.
+            result = await resolve(balance, connection.Settings);
             if (result is null)
             {
                 await Finish(null);
                 return;
             }
-            if (balance.Balance is null)
-                throw new InvalidOperationException("eWIC balance response did not include benefit data.");
             Display(result);
             next.IsVisible = true;
             // Continue is enabled only for 1 to 50 item groups, for example 51 groups leaves it
@@ -185,7 +174,6 @@ internal sealed class EwicBalanceDialog : PosModalView
             // Only InvalidOperationException in a payment flow allows continuing; Continue then
             // passes result, which may still be null.
             next.IsEnabled = forPayment && error is InvalidOperationException;
-            next.Action = next.IsEnabled ? () => Finish(result) : () => _ = Finish(null);
             next.Caption = next.IsEnabled ? "Continue to authorization" : "Close";
         }
         finally
@@ -252,13 +240,19 @@ internal sealed class EwicBalanceDialog : PosModalView
         {
             cancel.IsEnabled = false;
             cancel.Caption = "Cancelling…";
-            client?.RequestCancellation();
+            _ = client?.RequestCancelBeforeCard();
             return;
         }
         bool cancelled = await ConfirmCancelAsync(
             "Cancel eWIC request?",
             "This action cannot be undone.\n\nYour card benefits will not be updated only if you cancel now.");
         if (cancelled) await Finish(null);
+    }
+    async Task<bool> ConfirmCancelAsync(string title, string message)
+    {
+        var confirm = new PosChoiceDialog(title, message, ["Cancel request", "Go back"], "Go back");
+        await ShowChildDialogAsync(confirm);
+        return await confirm.Answer == "Cancel request";
     }
     async Task Finish(EwicBalanceView? value)
     {

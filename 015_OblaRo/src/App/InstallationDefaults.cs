@@ -17,6 +17,6 @@ internal static class InstallationDefaults
     /// <summary>
     /// Reads installation.json from the application folder, paired with the given MSI path.
     /// </summary>
-    internal static PreparedInstallation Draft(string msiPath) =>
+    internal static PreparedInstallation? Draft(string msiPath) =>
         PreparedInstallation.Read(Path.Combine(AppContext.BaseDirectory, "installation.json"), msiPath);
 }

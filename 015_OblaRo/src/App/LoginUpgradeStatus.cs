@@ -16,8 +16,30 @@ internal sealed partial record LoginUpgradeStatus(
             "OblaRoUpdates", Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
                 Path.GetFullPath(installRoot).TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant())))
             .ToLowerInvariant());
-    internal static LoginUpgradeStatus Read(string installRoot, DateTimeOffset now) =>
+    internal static LoginUpgradeStatus? Read(string installRoot, DateTimeOffset now) =>
         ReadFolder(Folder(installRoot), now);
+
+    /// <summary>
+    /// Null while no update owner holds update.lock or pending.json names no valid job and
+    /// command; otherwise the pending request's fields, with its start time defaulting to now.
+    /// </summary>
+    private static LoginUpgradeStatus? ReadFolder(string folder, DateTimeOffset now)
+    {
+        var owner = Path.Combine(folder, "update.lock");
+        if (!File.Exists(owner) || !Owned(owner)) return null;
+        using var pending = ReadJson(Path.Combine(folder, "pending.json"));
+        if (pending is null) return null;
+        var root = pending.RootElement;
+        string? Text(string name) =>
+            root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        var job = Text(nameof(Job));
+        var command = Text(nameof(CommandId));
+        if (!ValidId(job) || !ValidId(command)) return null;
+        var started = root.TryGetProperty(nameof(StartedAt), out var at) && at.ValueKind == JsonValueKind.String
+            && at.TryGetDateTimeOffset(out var value) ? value : now;
+        return new(Text(nameof(State)) ?? "", Text(nameof(Detail)) ?? "", started, command!, job!,
+            root.TryGetProperty(nameof(CanHandoff), out var handoff) && handoff.ValueKind == JsonValueKind.True);
+    }
     private static bool ValidId(string? value) =>
         value is not null && Regex.IsMatch(value, "^[A-Za-z0-9_-]{1,128}$");
 

@@ -15,7 +15,7 @@ internal sealed class MainMenuPreviewPage : ModalHostPage
         // Creates 26 menus so the panel has more than the twelve named ones; colour index i % 4
         // stays within the four button colours used below.
         var menus = Enumerable.Range(0, 26)
-            .Select(i => new PosMenu(i + 1, i < ordinary.Length ? ordinary[i] : $"Menu {i+1}", "", 0, i % 4))
+            .Select(i => new PosMenu(i + 1, i < ordinary.Length ? ordinary[i] : $"Menu {i+1}", "", 0, i % 4, 0, false))
             .ToArray();
         var layout = new Grid { Padding = 14, ColumnSpacing = 12, WidthRequest = 1024, HeightRequest = 768, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
         layout.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
@@ -52,6 +52,7 @@ internal sealed class MainMenuPreviewPage : ModalHostPage
             var cash = CashCheckout.Accept(snapshot with { Lines = [line] }, Guid.NewGuid(), 40, DateTimeOffset.UtcNow);
             _ = ShowDialogAsync(new SaleCompleteDialog(CompletedSale.Read(cash), "SAMPLE", false,
                 () => Task.CompletedTask,
+                async () => { await Task.Delay(10000); return "Simulated command finished"; },
                 async () => { await Task.Delay(10000); return "Simulated command finished"; }));
         }));
         layout.Add(controls, 0, 2);

@@ -65,7 +65,7 @@ sealed class StoreCreditLookupPage: PosModalView,IPosBarcodeReceiver
         body.Add(actions);
         // A new entry invalidates any prior lookup until the store explicitly checks it again.
         code.TextChanged+=(_,_)=>{selected=null;choose.IsEnabled=false;};
-        SetCard(body,630,center:false);
+        SetCard(body,630);
     }
 
     async Task Lookup()

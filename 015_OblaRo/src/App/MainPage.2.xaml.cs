@@ -180,9 +180,9 @@ internal sealed class PosSaleShortcutLayout : IDisposable
             if (changed)
             {
                 saleArea.InvalidateMeasure();
-                saleArea.InvalidateArrange();
+                ((Microsoft.Maui.IView)saleArea).InvalidateArrange();
                 main.InvalidateMeasure();
-                main.InvalidateArrange();
+                ((Microsoft.Maui.IView)main).InvalidateArrange();
             }
         }))
             queued = false;
@@ -290,7 +290,7 @@ internal sealed class PosSavedReceiptDialog : PosModalView
                 preview.Text = ReceiptDocuments.DisplayText(documents[selection.SelectedIndex]);
         };
         selection.SelectedIndex = 0;
-        SetCard(content, 860, width: 740, true);
+        SetCard(content, 740, 860, true);
     }
 
     private async Task Send(bool all)

@@ -14,7 +14,7 @@ public sealed partial class Pos01Page : ModalHostPage {
     /// <summary>
     /// Input-transparent preview instance, so it cannot take touches while it is displayed.
     /// </summary>
-    private static MainPage NewLoginReturnPreview() => new(preview: true) { InputTransparent = true };
+    private static MainPage NewLoginReturnPreview() => new(designPreview: true) { InputTransparent = true };
 
     private static IDispatcherTimer? ReadLoginPreviewTimer(MainPage page, string name)
         => (IDispatcherTimer?)typeof(MainPage)
@@ -71,7 +71,7 @@ public sealed partial class Pos01Page : ModalHostPage {
                     async () => { var sell = new LotteryBookPage(); await ShowDialogAsync(sell); return await sell.Answer; },
                     async text => await ShowDialogAsync(new PosTextReportPage("Lottery inventory",
                         text, () => PrintRegisterText(commercialGateway.TargetId,
-                            "Lottery inventory", text), showCancel: false))));
+                            "Lottery inventory", text)))));
             }
             catch (Exception e) when (e is IOException or InvalidOperationException or ArgumentException or SaleConflictException or OperationCanceledException) {
                 await Message("Instant games", e is OperationCanceledException
@@ -240,7 +240,7 @@ public sealed partial class Pos01Page : ModalHostPage {
             QueueSaleState();
         }
     }
-    private async Task EditSelectedModifiers(int expectedLine, bool quantityOnly = false) {
+    private async Task EditSelectedModifiers(int expectedLine) {
         if (editing || loading || loadingProductList || pendingWrites != 0 ||
             Kiosk || catalog is not IPosModifierCatalog source || session is null) {
             RefreshCartModifierEditButton();
@@ -253,64 +253,35 @@ public sealed partial class Pos01Page : ModalHostPage {
             // modifier parent is itself a modifier.
             if (current is not ({ Borrador: 0 } and { ModifierParentId: var parent })
                 || parent != Guid.Empty) return;
-            var configuration = await source.ReadModifierConfigurationAsync(current.Id);
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            var configuration = await source.LoadModifiersAsync(current.Id, timeout.Token);
             // Guards against the catalog answering for a different product than the cart line.
             if (configuration.ProductId != current.Id)
                 throw new InvalidOperationException("The product catalog lookup failed.");
-            var dialog = new CashierModifierDialog(session.Current, expectedLine,
-                configuration,
-                async request => {
-                    if (catalog is not IPosInventoryCatalog inventory) return;
-                    await SetToggleAsync(inventory, store!,
-                        session.Current.Header.SaleId, cashier.Id, request);
-                },
-                quantityOnly);
-            if (!Restaurant) CompactCashierModifierDialog(dialog);
-            // The panel is started first and awaited after the dialog completes, so the finally
+            var sale = session.Current;
+            var rootId = current.LineId;
+            var currentKeys = PosModifierEditing.CurrentKeys(sale, rootId, configuration);
+            var dialog = new CashierModifierDialog(current.Descrip, configuration,
+                posInstallation?.ImageRoot ?? "", current.Imagen, Math.Abs(current.Cant), currentKeys,
+                PosModifierEditing.CanChangeQuantity(sale, rootId), fillRestaurantPane: Restaurant);
+            // The panel is started first and awaited after the dialog answers, so the finally
             // block that restores the header runs before the sale is updated.
             var show = ShowModifierPanelAsync(dialog);
-            var queued = await dialog.Completion;
+            var chosen = await dialog.Answer;
             await show;
-            if (!queued) return;
-            if (catalog is IPosProductInformationCatalog information &&
-                dialog.AddOns.Any(group => group.IsBeverage)) {
-                await GuideBeverageRecipe(information, session.Current,
-                    expectedLine, current.Nameart, dialog.DisplayedName,
-                    dialog.DisplayedPrice, dialog.ManualPrice, dialog.Addons.Count > 0);
-                var recipe = session.Current.Lines.FirstOrDefault(
-                    line => line.Noline == expectedLine)?.RecipeText;
-                if (!string.IsNullOrWhiteSpace(recipe)) {
-                    dialog.SetRecipeText(recipe);
-                    // Any recipe other than the default "select ice : normal" clears an earlier
-                    // recorded ice result for this line.
-                    if (!recipe.Equals("select ice : normal", StringComparison.OrdinalIgnoreCase))
-                        await session.RecordBeverageIceResultAsync(expectedLine, null);
-                }
-            }
-            var recorded = false;
-            await ConfigureProductQuantityAsync(catalog, session, expectedLine,
-                current.Nameart, current.Id, OptionalQuantity(dialog.Price),
-                current.Price, dialog.ManualPrice, "", dialog.Addons.Count > 0, true,
-                beverage: dialog.AddOns.Any(group => group.IsBeverage),
-                paymentBeverageSelection: dialog.UsedPaymentBeverageSelection,
-                beverageDueToday: dialog.BeverageAvailableToday,
-                beverageAdvance: dialog.BeverageAdvance,
-                paymentBeverageHandled: dialog.PaymentBeverageHandled,
-                onBeverageResult: result => { recorded = true; return session.RecordBeverageIceResultAsync(expectedLine, result); },
-                sourceRestaurant: Restaurant);
-            // When the payment beverage selection was used but no result callback fired, the
-            // stored result is still cleared so no stale value stays.
-            if (!recorded && dialog.UsedPaymentBeverageSelection)
-                await session.RecordBeverageIceResultAsync(expectedLine, null);
+            if (chosen is null) return;
+            // The revision from the start of the edit is passed so the cart turns down a save
+            // against a newer sale.
+            await session.UpdateConfiguredProductAsync(rootId, configuration, chosen,
+                sale.Header.Revision, dialog.Quantity);
+            RebuildRows();
             UpdateTotals();
-            PreviewSaleRows();
             Status("Modifiers queued with the sale.");
         }
         catch (Exception e) {
             await Message("Modifiers", e is SaleConflictException
                 ? "This sale changed. Reopen the saved sale and try again."
-                : UserFacingMessages.From(e, "Could not read modifiers. The sale was not changed.",
-                    Commercial ? CommercialServerProfile.PreviousHost() : null));
+                : UserFacingMessages.From(e, "Could not read modifiers. The sale was not changed."));
         }
         finally {
             editing = false;
@@ -395,7 +366,7 @@ public sealed partial class Pos01Page : ModalHostPage {
                     // WaitAsync bounds the wait even if the catalog call ignores cancellation; the
                     // read is started through Task.Run with the same token so an already-cancelled
                     // token skips it entirely.
-                    var catalog = await Task.Run(() => source.ReadModifierConfigurationAsync(id),
+                    var catalog = await Task.Run(() => source.LoadModifiersAsync(id, timeout.Token),
                         timeout.Token).WaitAsync(timeout.Token);
                     if (!Current()) return;
                     // Skip results for the wrong product, ones already filled in by
@@ -497,11 +468,20 @@ public sealed partial class Pos01Page : ModalHostPage {
         var first = ticket.Kitchen is null;
         // Only the first print claims the journal entry; if another path already claimed it,
         // nothing is sent, which prevents two automatic kitchen tickets for one save.
-        if (first && !await Task.Run(() => disk.TryRecordOriginalOrderKitchenAttempt(plan))) {
+        if (first && !await Task.Run(() => disk.TryBeginOriginalOrderKitchen(plan))) {
             return "Kitchen ticket already claimed · Check the printer before sending another copy";
         }
-        var acknowledgement = await SendKitchenPlanAsync(device, plan, target).WaitAsync(timeout.Token);
+        var acknowledgement = await SendKitchenPlanAsync().WaitAsync(timeout.Token);
         return "Order saved · " + KitchenPrinterRouting.SentNotice(device, route) +
             " · " + RawReceiptDevice.Acknowledgement(device, (uint)acknowledgement);
+
+        async Task<uint> SendKitchenPlanAsync() {
+            uint job = await KitchenEthernetPrinter.SendAsync(target, "OblaRo Order " + saved.Origin.Number + " " + saved.Origin.Name,
+                plan.Bytes, timeout.Token, null);
+            // Only the first send confirms the kitchen plan on disk; a reprint returns its job
+            // without recording it again.
+            if (first) await Task.Run(() => disk.ConfirmOriginalOrderKitchen(plan, job));
+            return job;
+        }
     }
 }

@@ -20,7 +20,7 @@ public sealed partial class Pos01Page
         if (assignment is null || quickSale is null || !string.Equals(quickSale.Name.Trim(), "Quick Sale", StringComparison.OrdinalIgnoreCase) || table.Name.Trim().Equals("Quick Sale", StringComparison.OrdinalIgnoreCase) || sale.Lines.Count == 0 && sale.Header.Order is null)
             return false;
         RestaurantRules.RequireSplittable(sale);
-        var checks = (await current.ListRestaurantChecksAsync()).Where(check => check.TableId == table.Id).ToArray();
+        var checks = (await current.ListRestaurantChecksAsync()).Where(check => check.Restaurant.TableId == table.Id).ToArray();
         // With several checks on the table and none chosen, the cashier must pick one first, so
         // the table's checks are shown instead of guessing.
         if (selectedCheck is null && checks.Length > 1)
@@ -73,7 +73,7 @@ public sealed partial class Pos01Page
         try { await RefreshRestaurantChecksAsync(); }
         catch (Exception ex)
         {
-            UiDiagnostics.Record("Quick Sale Guest addition refresh unavailable", ex);
+            UiDiagnostics.Record("Quick Sale Guest addition refresh unavailable", error: ex);
             restaurantNotice = "Quick Sale added to " + location + " · " + guestText + ". Reopen Tables to refresh the checks.";
         }
         return true;

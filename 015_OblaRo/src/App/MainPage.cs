@@ -794,6 +794,57 @@ public partial class MainPage : ModalHostPage
         try { loginWeb.SendRawMessage(state); loginLastState = state; }
         catch (InvalidOperationException) { }
     }
+    void LoginWebMessage(object? sender, MauiControls.HybridWebViewRawMessageReceivedEventArgs e)
+    {
+        // Messages are limited to 256 characters and three levels of nesting, and must carry
+        // protocol 1 and a string type; anything else is ignored.
+        if (loginWeb is null || e.Message is not { Length: > 0 and <= 256 }) return;
+        try
+        {
+            using var document = JsonDocument.Parse(e.Message, new JsonDocumentOptions { MaxDepth = 3 });
+            var message = document.RootElement;
+            if (!message.TryGetProperty("protocol", out var protocol) || !protocol.TryGetInt32(out var value) || value != 1
+                || !message.TryGetProperty("type", out var type) || type.ValueKind != JsonValueKind.String) return;
+            switch (type.GetString())
+            {
+                case "ready":
+                    loginWebReady = true;
+                    SendLoginState();
+                    break;
+                case "painted":
+                    // A "painted" message before "ready" is ignored, so the web view is never
+                    // revealed before it has received state.
+                    if (!loginWebReady || loginWebPainted) break;
+                    loginWebPainted = true;
+                    loginPaintLifetime?.Cancel();
+                    if (loginPreparing is not null)
+                    {
+                        loginPreparing.IsRunning = false;
+                        if (loginPreparing.Parent?.Parent is MauiControls.VisualElement cover) cover.IsVisible = false;
+                    }
+                    loginWeb.InputTransparent = false;
+                    UiDiagnostics.Record("Login presentation painted");
+                    FocusReactLogin();
+                    break;
+                case "key" when loginWebPainted && message.TryGetProperty("code", out var code) && code.TryGetInt32(out var key):
+                    ProcessCodeKey(key);
+                    break;
+                case "clear" when loginWebPainted:
+                    ClearLoginCode();
+                    break;
+                case "exit" when loginWebPainted:
+                    _ = ExitWithKeyAsync();
+                    break;
+                case "settings" when loginWebPainted && settings.IsEnabled:
+                    _ = OpenLoginSettingsAsync();
+                    break;
+                case "synchronization" when loginWebPainted && synchronization.IsVisible:
+                    _ = OpenLoginSynchronizationAsync();
+                    break;
+            }
+        }
+        catch (Exception error) when (error is JsonException or InvalidOperationException or FormatException) { }
+    }
     void LoginWebInitialized(object? sender, MauiControls.WebViewInitializedEventArgs e)
     {
         UiDiagnostics.Record("Login presentation initialized");
@@ -1625,4 +1676,175 @@ public partial class MainPage : ModalHostPage
     private static Action CreateLoginReturn(MauiControls.Window window, MsiInstallation source, IReadOnlyList<FirebirdTarget> targets, DateTimeOffset? verifiedAtUtc, FirebirdSessionCredentials? credentials) =>
         () => window.Page = new MainPage(source, false, targets, verifiedAtUtc, false, credentials);
     private async void OnEnter(object? sender, EventArgs e) => await SignInAsync(null);
+
+    /// <summary>
+    /// Loads the synchronization connection saved for this installation and starts its workers
+    /// unless they already run; the Synchronization button shows only when there is one.
+    /// </summary>
+    private async Task PrepareLoginSynchronizationAsync(MsiInstallation source)
+    {
+        initialCatalogLifetime?.Cancel();
+        var lifetime = new CancellationTokenSource();
+        initialCatalogLifetime = lifetime;
+        try
+        {
+            await SyncProcessManager.ReadSavedHealthAsync(source.FilePath, lifetime.Token);
+            if (lifetime.IsCancellationRequested || !visible) return;
+            if (SyncProcessManager.Current is { } bootstrap && bootstrap.Fingerprint == source.Fingerprint)
+            {
+                SyncProcessManager.Start(false);
+                synchronization.IsVisible = true;
+            }
+            QueueLoginState();
+        }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+        catch (Exception exception) { UiDiagnostics.Record("Login synchronization unavailable", error: exception); }
+        finally
+        {
+            if (ReferenceEquals(initialCatalogLifetime, lifetime)) initialCatalogLifetime = null;
+            lifetime.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Closes the application only after the entered key is authorized for exit. It shares the
+    /// sign-in busy flag, so the two operations cannot overlap.
+    /// </summary>
+    private async Task ExitWithKeyAsync()
+    {
+        if (loginBusy || dialogOpen || designPreview || Window is not { } window) return;
+        var code = codeBuffer.Text;
+        loginBusy = true;
+        StopLoginFingerprint();
+        message.Text = "Checking exit access…";
+        QueueLoginState();
+        try
+        {
+            // The limit of 12 seconds covers both reading the connection and the exit
+            // authorization.
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
+            var context = await Task.Run(() => FingerprintContextAsync(timeout.Token))
+                ?? throw new InvalidOperationException("Configure the database connection first.");
+            var db = context.Targets.Single(t => t.Name == "DB").Address;
+            var allowed = await Task.Run(async () => await new EmployeeSignIn(new FirebirdEmployeeLookup(db,
+                context.Credentials)).AuthenticateAsync(code, timeout.Token) is not null, timeout.Token);
+            await context.Source.EnsureUnchangedAsync(timeout.Token);
+            code = "";
+            if (!allowed)
+            {
+                message.Text = "Access denied. Check your employee key and press Exit again.";
+                return;
+            }
+            MauiControls.Application.Current!.CloseWindow(window);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException
+            or InvalidOperationException or ArgumentException or OperationCanceledException or JsonException)
+        {
+            message.Text = "Cannot verify exit access. Check the connection and try again.";
+        }
+        finally
+        {
+            code = "";
+            codeBuffer.Clear(); pin.Text = "";
+            loginBusy = false;
+            QueueLoginState();
+            ReturnToCode();
+            StartLoginFingerprint();
+        }
+    }
+
+    /// <summary>
+    /// Signs in with the typed key, or with the employee a fingerprint matched, and opens the sale
+    /// screen once it is prepared. The key is dropped as soon as authentication finishes.
+    /// </summary>
+    private async Task SignInAsync(FingerprintLogin? fingerprint)
+    {
+        if (loginBusy || dialogOpen || designPreview || Window is not { } window) return;
+        var code = codeBuffer.Text;
+        if (fingerprint is null && code.Length == 0) return;
+        loginBusy = true;
+        StopLoginFingerprint();
+        message.Text = "Authenticating employee and POS access…";
+        QueueLoginState();
+        saleEntryLifetime?.Cancel();
+        using var lifetime = new CancellationTokenSource();
+        saleEntryLifetime = lifetime;
+        var opened = false;
+        var accepted = false;
+        try
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+            // The 30-second limit applies only to reading the connection and authenticating.
+            timeout.CancelAfter(TimeSpan.FromSeconds(30));
+            MsiInstallation source;
+            IReadOnlyList<FirebirdTarget> targets;
+            FirebirdSessionCredentials credentials;
+            if (fingerprint is not null)
+                (source, targets, credentials) = (fingerprint.Source, fingerprint.Targets, fingerprint.Credentials);
+            else
+            {
+                var context = await Task.Run(() => FingerprintContextAsync(timeout.Token))
+                    ?? throw new InvalidOperationException("Configure the database connection first.");
+                (source, targets, credentials) = (context.Source, context.Targets, context.Credentials);
+            }
+            await source.EnsureUnchangedAsync(timeout.Token);
+            var station = configuration?.Station ?? source.Configuration.Station;
+            // Station numbers outside 1 to 99 are rejected before any database is contacted.
+            if (station is < 1 or > 99)
+                throw new InvalidOperationException("Select an installed register with a station number from 1 to 99.");
+            // Both DB and DBSALE are forced to Required for the health check, so either one being
+            // unreachable counts against it.
+            var required = targets.Where(t => t.Name is "DB" or "DBSALE").Select(t => t with { Required = true }).ToArray();
+            if (required.Length != 2)
+                throw new InvalidDataException("The working database connections are incomplete.");
+            var health = await Task.Run(() => connectionHealth.CheckAsync(required, credentials, timeout.Token), timeout.Token);
+            signInConnectionFailed = health.CanConfigure;
+            if (health.CanConfigure) throw new InvalidOperationException(health.Message);
+            var db = targets.Single(t => t.Name == "DB").Address;
+            var sales = targets.Single(t => t.Name == "DBSALE").Address;
+            var catalog = new FirebirdPosCatalog(db, credentials, sales, fingerprintStation: station);
+            // A null identity means the key matched no employee with POS access.
+            var identity = await Task.Run(() => fingerprint is not null
+                    ? catalog.FindFingerprintEmployeeAsync(fingerprint.EmployeeId, timeout.Token)
+                    : new EmployeeSignIn(new FirebirdEmployeeLookup(db, credentials)).AuthenticateAsync(code, timeout.Token),
+                    timeout.Token)
+                ?? throw new InvalidOperationException("The employee key is not valid for POS access.");
+            code = "";
+            accepted = true;
+            codeBuffer.Clear(); pin.Text = "";
+            await source.EnsureUnchangedAsync(timeout.Token);
+            message.Text = identity.Name + " authenticated · Opening your sale…";
+            var page = new Pos01Page(identity, station, source.Fingerprint,
+                CreateLoginReturn(window, source, targets, verifiedAtUtc, credentials),
+                catalog, new FirebirdSaleGateway(db, sales, credentials), Path.GetDirectoryName(source.FilePath));
+            await page.PrepareBeforeMainAsync(lifetime.Token);
+            if (!ReferenceEquals(window.Page, this)) return;
+            opened = true;
+            window.Page = page;
+        }
+        catch (Exception exception)
+        {
+            UiDiagnostics.Record("Sign in unavailable", error: exception);
+            // Leaving the page cancels the sale preparation; nothing is reported then.
+            if (!lifetime.IsCancellationRequested)
+                message.Text = exception is InvalidOperationException or FormatException or SaleConflictException
+                    ? UserFacingMessages.Text(exception.Message)
+                    : exception is OperationCanceledException ? "Sign-in timed out. Check the selected installation and connection."
+                    : accepted ? "Your key was accepted, but OblaRo could not open the sale. Your saved data was preserved."
+                    : "The installation could not be opened. Verify the connection and local data access.";
+        }
+        finally
+        {
+            code = "";
+            if (ReferenceEquals(saleEntryLifetime, lifetime)) saleEntryLifetime = null;
+            loginBusy = false;
+            if (!opened)
+            {
+                codeBuffer.Clear(); pin.Text = "";
+                QueueLoginState();
+                ReturnToCode();
+                StartLoginFingerprint();
+            }
+        }
+    }
 }

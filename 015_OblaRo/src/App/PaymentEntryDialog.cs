@@ -638,8 +638,8 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
 #if WINDOWS
             if (!Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread()?.TryEnqueue(
                     Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, ClearIfClosed) ?? true)
-                Dispatcher.Dispatch(ClearIfClosed);
 #endif
+                Dispatcher.Dispatch(ClearIfClosed);
         }
     }
 }

@@ -31,9 +31,9 @@ public sealed partial class Pos01Page : ModalHostPage
                 new ColumnDefinition(GridLength.Star)
             }
         };
-        benefits.Add(BenefitBalance("EBT", out ebtLabel), 0, 0);
+        benefits.Add(TotalsTextRow("EBT", out ebtLabel), 0, 0);
         benefits.Add(new BoxView { Color = Color.FromArgb(appearance.Border), WidthRequest = 1 }, 1, 0);
-        benefits.Add(BenefitBalance("WIC / eWIC", out wicLabel), 2, 0);
+        benefits.Add(TotalsTextRow("WIC / eWIC", out wicLabel), 2, 0);
         SemanticProperties.SetDescription(benefits, "Benefit balances");
 
         var grid = new Grid
@@ -52,13 +52,13 @@ public sealed partial class Pos01Page : ModalHostPage
         grid.Add(creditHeader, 8, 0);
         cashHeader.LineBreakMode = creditHeader.LineBreakMode = LineBreakMode.NoWrap;
         creditHeader.MaxLines = cashHeader.MaxLines = 1;
-        Row("Subtotal", "Subtotal");
+        AddTotalsRow("Subtotal", "Subtotal", grid);
         var taxes = ConfiguredTaxRates();
         // Only tax rates that are not zero get a row, so the tax label keys can skip numbers.
-        for (var i = 0; i < taxes.Length; i++) if (taxes[i] != 0) Row("Tax" + (i + 1), TaxCaption(i));
-        Row("Discount", "Discount");
-        Row("Deposit", "Deposit");
-        Row("Balance", "Balance", highlight: true);
+        for (var i = 0; i < taxes.Length; i++) if (taxes[i] != 0) AddTotalsRow("Tax" + (i + 1), TaxCaption(i), grid);
+        AddTotalsRow("Discount", "Discount", grid);
+        AddTotalsRow("Deposit", "Deposit", grid);
+        AddTotalsRow("Balance", "Balance", grid, bold: true);
         return new VerticalStackLayout
         {
             Spacing = 6 * factor,
@@ -137,7 +137,7 @@ public sealed partial class Pos01Page : ModalHostPage
         } finally { editing = false; FocusCode(); }
         // With no interface configured the payment is recorded externally, with the interface
         // value passed as the reference; value 3 routes to integrated eWIC.
-        if (ExternalCardPayments.NoInterface(typeServer)) await CommercialTender(TenderKind.Wic, interfaceOwner: false, referenceNumber: typeServer);
+        if (ExternalCardPayments.NoInterface(typeServer)) await CommercialTender(TenderKind.Wic, referenceNumber: typeServer);
         else if (typeServer == 3) await EwicTender();
         else await Message("WIC payment", "Select None to record an external WIC payment, or PINPAD Payment for integrated eWIC.");
     }
@@ -157,7 +157,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // The catalog version is read before and after looking up items so that a catalog
                 // update during the lookup cannot mix items from two versions.
                 var version = store.ReadEwicCatalogVersion(estimated.Program.Id);
-                if (version != estimated.Catalog) throw new InvalidDataException("The APL catalog changed.");
+                if (version != estimated.Version) throw new InvalidDataException("The APL catalog changed.");
                 var items = store.FindEwicItems(estimated.Program, current.Lines.Select(x => x.Barcode));
                 // A catalog change before calculation invalidates the whole estimate.
                 if (store.ReadEwicCatalogVersion(estimated.Program.Id) != version) throw new InvalidDataException("The APL catalog changed.");
@@ -182,5 +182,30 @@ public sealed partial class Pos01Page : ModalHostPage
         // with; any change ends the operation with a conflict.
         if (program != operation.Program || configuration.DirectSale != operation.UseSale || catalog != operation.Catalog)
             throw new SaleConflictException("The eWIC program or its catalog changed. Close this authorization and review the sale again.");
+    }
+
+    private async Task EwicTender()
+    {
+        if (!Commercial || store is null || session is null || editing || loading || pendingWrites != 0) return;
+        editing = true;
+        try
+        {
+            EwicBalanceView? selected = null;
+            if (!HasPendingEwic())
+            {
+                if (!HasNewPaymentBalance(TenderKind.Ewic)) return;
+                selected = await QueryEwicBalance(true);
+                if (selected is null) return;
+            }
+            var dialog = new EwicPaymentDialog(session.Current, selected?.Basket ?? new EwicBasket([], []), HasPendingEwic,
+                EwicPayment(selected!), CancelPendingEwicReviewAsync, true);
+            await ShowTenderPanelAsync(dialog);
+            await dialog.Answer;
+        }
+        catch (Exception exception)
+        {
+            await Message("eWIC payment", UserFacingMessages.Text(exception.Message));
+        }
+        finally { editing = false; FocusCode(); }
     }
 }

@@ -30,8 +30,8 @@ public sealed partial class Pos01Page : ModalHostPage
                 throw new SaleConflictException("Restore the saved store connection before reviewing this eWIC operation.");
             // An already applied operation skips the terminal entirely and only finishes applying
             // locally.
-            if (operation?.State == EwicPaymentState.Applied)
-                return await ApplyEwic(operation, dialog);
+            if (operation?.State == EwicPaymentState.Approved)
+                return await SaveApprovedEwicAsync(operation, dialog);
             dialog.Report(commercialResolved ? "Locating the original PINPAD terminal…" : "Checking the eWIC program…");
             var settings = await commercialGateway.ReadJalreraSettingsAsync(stationNumber, cancellation);
             // A pending operation must go back to the terminal it was started on, so its saved
@@ -56,7 +56,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 await AssignCommercialInvoice();
                 var id = Guid.NewGuid();
                 operation = new(id, TerminalEcrReference.Jalrera(id, 1), commercialReceipt!.Invoice,
-                    cashier.Id, located, selected.Program, selected.Catalog, selected.Balance.Bin,
+                    cashier.Id, located, selected.Program, selected.Version, selected.Balance.Bin,
                     selected.Balance.LastFour, config.DirectSale, selected.Basket,
                     DateTimeOffset.Now, EwicPaymentState.AuthorizationPending, null, null)
                 { TargetId = commercialReceipt!.TargetId };
@@ -111,8 +111,8 @@ public sealed partial class Pos01Page : ModalHostPage
             // session owns the state transitions and the local copy is stale once a response is
             // saved.
             operation = session!.Current.Header.EwicPayments.Single(x => x.Id == operation.Id);
-            if (operation.State == EwicPaymentState.Applied)
-                return await ApplyEwic(operation, dialog);
+            if (operation.State == EwicPaymentState.Approved)
+                return await SaveApprovedEwicAsync(operation, dialog);
             if (operation.State != EwicPaymentState.Authorized)
             {
                 dialog.Report(operation.Response?.Payment.Message ??
@@ -160,8 +160,8 @@ public sealed partial class Pos01Page : ModalHostPage
             }
             finally { client?.Dispose(); }
             operation = session.Current.Header.EwicPayments.Single(x => x.Id == operation.Id);
-            if (operation.State == EwicPaymentState.Applied)
-                return await ApplyEwic(operation, dialog);
+            if (operation.State == EwicPaymentState.Approved)
+                return await SaveApprovedEwicAsync(operation, dialog);
             // PendingIrreversible means the terminal may have taken the benefits; the message
             // forbids collecting again.
             dialog.Report(operation.State == EwicPaymentState.PaymentPending
@@ -177,7 +177,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     operation.Invoice, "Review", exception);
                 // A cancellation may arrive after the terminal already approved; reading back the
                 // saved response keeps an applied payment from being reported as cancelled.
-                var readback = await ReadAppliedEwicResponse(session.Current.Header.SaleId, operation.Id);
+                var readback = await ReadAppliedEwicResponseAsync(operation.Id, session.Current.Header.SaleId);
                 if (readback is not null)
                 {
                     // Not awaited, so the card removal prompt does not delay returning the saved
@@ -211,7 +211,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // Any failure after the operation exists may still have left an applied response
                 // on disk; finding one turns the failure into success instead of inviting a second
                 // collection.
-                var readback = await ReadAppliedEwicResponse(session.Current.Header.SaleId, operation.Id);
+                var readback = await ReadAppliedEwicResponseAsync(operation.Id, session.Current.Header.SaleId);
                 if (readback is not null)
                 {
                     NotifySavedEwicCardRemoval(readback, dialog, session.Current.Header.SaleId);
@@ -481,7 +481,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         var disk = store;
         var ticket = await Task.Run(() => disk.ReadHoldTicket(hold));
-        var prior = await Task.Run(() => disk.ReadHeldKitchenOutput(hold.SaleId, route));
+        var prior = await Task.Run(() => disk.ReadHeldKitchenOutput(hold.Id, route));
         // An earlier output record means the kitchen may already have the ticket. Automatic sends
         // stop, and manual reprints need confirmation.
         if (prior is not null)
@@ -502,7 +502,7 @@ public sealed partial class Pos01Page : ModalHostPage
         var plan = HeldKitchen.Create(ticket, target.Device, route);
         // The claim is taken only for a first send; a false result means another writer already
         // claimed this sale and route.
-        if (prior is null && !await Task.Run(() => disk.ClaimHeldKitchenOutput(plan)))
+        if (prior is null && !await Task.Run(() => disk.TryBeginHeldKitchen(plan)))
             return "Kitchen ticket already claimed · Check the printer";
         var acknowledgement = await Write().WaitAsync(timeout.Token);
         return KitchenPrinterRouting.SentNotice(target.Device, route) + " · "
@@ -510,26 +510,13 @@ public sealed partial class Pos01Page : ModalHostPage
 
         async Task<uint> Write()
         {
-            uint written;
-            try { written = await target.WriteAsync(plan.Bytes); }
-            catch (OperationCanceledException) { throw; }
-            catch (Exception exception)
-            {
-                // A failed write is saved as Indeterminate, since the printer may have printed
-                // part of it. A failure to save that state is logged so the original error is
-                // still rethrown.
-                try { await Task.Run(() => disk.UpdateHeldKitchenOutput(
-                    plan with { State = ReceiptOutputState.Started, Detail = exception.Message })); }
-                catch (Exception saveException)
-                {
-                    UiDiagnostics.Record("Kitchen ticket state needs review",
-                        new() { ["Station"] = stationNumber, ["Sale id"] = hold.SaleId }, null, saveException);
-                }
-                throw;
-            }
-            // Confirmed only after the write returns without error.
-            await Task.Run(() => disk.UpdateHeldKitchenOutput(
-                plan with { State = ReceiptOutputState.Spooled, Detail = null }));
+            // A failed write leaves the claim Started, which the journal reads as unconfirmed,
+            // since the printer may have printed part of it.
+            uint written = await KitchenEthernetPrinter.SendAsync(target,
+                "OblaRo Suspended " + hold.Reference, plan.Bytes, timeout.Token);
+            // Confirmed only after the write returns without error; a reprint keeps the first
+            // confirmation.
+            if (prior is null) await Task.Run(() => disk.ConfirmHeldKitchen(plan, written));
             return written;
         }
     }

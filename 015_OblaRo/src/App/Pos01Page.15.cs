@@ -30,16 +30,16 @@ public sealed partial class Pos01Page : ModalHostPage
         return "Suspended sale ticket sent · " + RawReceiptDevice.Acknowledgement(device, acknowledgement);
     }
 
-    private async Task<KitchenOutputTarget> PrepareKitchenTarget(int station, KitchenRoute route, CancellationToken cancellation, bool background = false)
+    private async Task<KitchenEthernetPrinter.Target> PrepareKitchenTarget(int station, KitchenRoute route, CancellationToken cancellation, bool background = false)
     {
         var preparation = await KitchenEthernetPrinter.PrepareAsync(commercialGateway.TargetId, station, route,
             token => commercialGateway.ReadKitchenDeviceAsync(station, route, token),
             token => commercialGateway.ReadReceiptDeviceAsync(station, token),
             cancellation);
         var warning = preparation.Warning;
-        // Only warnings that ShouldNotify accepts are shown. A background preparation records a
-        // diagnostic instead, so it never writes to the status line.
-        if (!string.IsNullOrEmpty(warning) && KitchenEthernetPrinter.ShouldNotify(warning))
+        // A background preparation records a diagnostic instead, so it never writes to the status
+        // line.
+        if (!string.IsNullOrEmpty(warning))
         {
             if (!background)
                 Status(warning, false);
@@ -110,6 +110,9 @@ public sealed partial class Pos01Page : ModalHostPage
         // kitchen copy.
         return index >= 0 ? routes[index] : null;
     }
+
+    private static Label? FindAgeAuthorizationNote(Pos01Page page) =>
+        DescendantViews(page).OfType<Label>().FirstOrDefault(label => SemanticProperties.GetDescription(label) == "Item manager authorization date");
 
     internal static async Task VerifyAgeAuthorizationPreview(Window owner, string folder, Action<bool, string> check)
     {

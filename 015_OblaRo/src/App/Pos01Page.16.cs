@@ -74,7 +74,7 @@ public sealed partial class Pos01Page : ModalHostPage
             }
             else
             {
-                await CommercialTender(TenderKind.Custom, null, false, null, false, true);
+                await CommercialTender(TenderKind.Custom);
             }
             return;
         }
@@ -388,6 +388,11 @@ public sealed partial class Pos01Page : ModalHostPage
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
                 orders = await commercialGateway.ReadNamedOrdersAsync(timeout.Token);
             }
+            async Task<LegacyNamedOrder> ReadOrder(string name)
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                return await commercialGateway.ReadNamedOrderAsync(name, timeout.Token);
+            }
             var page = new LegacyNamedOrdersPage(orders, ReadOrder, addingItems,
                 async order => (await ReadOrder(order.Origin.Name)).Origin != order.Origin
                     ? throw new SaleConflictException("This order changed. Reopen Orders before printing its current items.")
@@ -648,7 +653,7 @@ public sealed partial class Pos01Page : ModalHostPage
         string text = PaidOutRules.Format(record);
         return ShowDialogAsync(new PosTextReportPage(
             "Paid-out receipt", text,
-            record.Completed ? () => PrintCashMovement(PaidOutRules.Format(record)) : null,
+            record.Completed ? () => PrintRegisterText(commercialGateway!.TargetId, "Paid Out", text) : null,
             "Print copy", false, null, null, "Close"));
     }
 
@@ -747,7 +752,7 @@ public sealed partial class Pos01Page : ModalHostPage
             await Task.WhenAll(
                 RunPaidOutputLoop(disk, target, token),
                 RunAppliedEwicLoop(disk, target, token),
-                RunKitchenDisplayLoop(disk, token));
+                RunKitchenDisplayLoopAsync(disk, token));
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {

@@ -335,6 +335,9 @@ public sealed partial class Pos01Page : ModalHostPage
         StartCheckoutPresentation();
     }
 #endif
+    // Repeat of ReadAppliedJalreraResponseAsync and ReadAppliedEwicResponseAsync in
+    // Pos01Page.PaidRecovery.cs (the copies on the current parts, built); kept out of the build.
+#if REPEATED_COPY
     /// <summary>
     /// Polls the saved customer response up to 200 times: 20 ms after the first check, then 50 ms.
     /// That is about 20 + 199 × 50 = 9,970 ms before asking the gateway. Read errors and parse
@@ -403,6 +406,7 @@ public sealed partial class Pos01Page : ModalHostPage
         if (commercialGateway is null) throw new InvalidOperationException("PINPAD settings are unavailable.");
         return await commercialGateway.ReadPendingEwicAsync(saleId, operationId);
     }
+#endif
     /// <summary>
     /// Runs only when no PINPAD request, response save or modal is active. A pending operation that
     /// carries a CodePay terminal is left alone.
@@ -437,7 +441,7 @@ public sealed partial class Pos01Page : ModalHostPage
             var prompt = new EbtBalanceDialog(kind, async (progress, cancellation) =>
             {
                 if (await commercialGateway!.ReadPaymentInterfaceAsync(cancellation)
-                    != PaymentInterfaceIntegration.JalreraEthernet)
+                    != 3)
                     throw new InvalidOperationException(
                         "PINPAD Ethernet must be selected before a balance inquiry.");
                 var settings = await commercialGateway.ReadJalreraSettingsAsync(
@@ -464,7 +468,7 @@ public sealed partial class Pos01Page : ModalHostPage
             var prompt = new JalreraHistoryDialog(async (progress, cancellation) =>
             {
                 if (await commercialGateway!.ReadPaymentInterfaceAsync(cancellation)
-                    != PaymentInterfaceIntegration.JalreraEthernet)
+                    != 3)
                     throw new InvalidOperationException(
                         "PINPAD Manager requires payment interface PINPAD Payment.");
                 var settings = await commercialGateway.ReadJalreraSettingsAsync(
@@ -482,6 +486,9 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         finally { editing = false; FocusCode(); }
     }
+    // Repeat of JalreraTender in Pos01Page.Jalrera.2.cs (the copy on the current parts, built); kept
+    // out of the build.
+#if REPEATED_COPY
     private async Task JalreraTender(TenderKind kind, decimal kioskTip = 0, decimal? initialAmount = null)
     {
         var paymentInterface = await commercialGateway!.ReadPaymentInterfaceAsync();
@@ -600,70 +607,47 @@ public sealed partial class Pos01Page : ModalHostPage
         }
     }
 
+#endif
+
     private async Task IntegratedJalreraTender(TenderKind kind, decimal kioskTip = 0, decimal? initialAmount = null)
     {
-        Request request;
+        if (session is null) return;
+        var pending = OblaRo.Core.JalreraPayments.Pending(session.Current);
+        var completionSaleId = session.Current.Header.SaleId;
+        string? jalreraPrintWarning = null;
+        // An applied payment leaves the dialog open with its result until the checkout below closes it.
+        var applied = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        JalreraPaymentDialog dialog;
         try
         {
-            request = JalreraPaymentDialog.TenderRequest(session!, kind, change: 0);
+            dialog = new JalreraPaymentDialog(kind, session.Current,
+                async (amount, cancellation, prompt) =>
+                {
+                    var response = (await CollectJalreraPaymentAsync(prompt, amount, cancellation,
+                        kind, kioskTip, pending, completionSaleId, notice => jalreraPrintWarning = notice))!;
+                    if (response.State == JalreraPaymentState.Applied) applied.TrySetResult();
+                    return response;
+                },
+                true, kioskTip, Kiosk, initialAmount);
         }
         catch (Exception error)
         {
             await Message("PINPAD request could not start", error.Message);
             return;
         }
-        // Cents become currency. Example: 1234 becomes 12.34.
-        var baseAmount = request.AmountCents / 100m;
-        var valueTotal = JalreraPaymentDialog.ValueTenderTotal(session!);
-        // Example: a value total of 50.00 with 20.00 already paid gives a maximum of 30.00.
-        var maxTendered = decimal.Round(valueTotal - session!.Totals.Paid, 2, MidpointRounding.AwayFromZero);
-        initialAmount = decimal.Round(initialAmount ?? baseAmount, 2, MidpointRounding.AwayFromZero);
-        if (initialAmount <= 0)
-        { await Message("Nothing is due", "This PINPAD payment cannot exceed the order balance."); return; }
-        if (kioskTip > 0 && !posInstallation!.HasValidGratuityAmount(
-            kioskTip, null, session.Current, initialAmount.Value))
-        { await Message("PINPAD request stopped", "Selected gratuity is no longer valid."); return; }
-        // Example: maximum 30.00, amount 10.00, base 15.00. The 20.00 left exceeds the base, so
-        // the request stops.
-        var remainingAfterTender = maxTendered - initialAmount.Value;
-        if (remainingAfterTender > baseAmount)
-        { await Message("PINPAD request stopped", "The selected PINPAD amount can no longer be covered."); return; }
-        if (initialAmount.Value > maxTendered)
-        { await Message("PINPAD request stopped", "The selected PINPAD amount changed."); return; }
-        TimeSpan timeout;
-        try
-        {
-            var settings = await commercialGateway!.ReadJalreraSettingsAsync(stationNumber);
-            // The terminal timeout is capped at 100 seconds plus 15 seconds of margin. Example: 30
-            // gives 45 seconds and 120 gives 115 seconds.
-            timeout = TimeSpan.FromSeconds(Math.Min(settings.TimeoutSeconds, 100) + 15);
-        }
-        catch (Exception error)
-        {
-            await Message("PINPAD request could not start", error.Message);
-            return;
-        }
-        OblaRo.Core.JalreraPaymentOperation operation;
-        try
-        {
-            // The attempt is recorded before the terminal is contacted, so a failure after this
-            // point leaves a saved pending operation to recover.
-            operation = await session!.BeginJalreraAsync(kind,
-                new JalreraBeginOptions(kioskTip, request, initialAmount),
-                cashier.Id, DateTimeOffset.UtcNow);
-        }
-        catch (Exception error)
-        {
-            await Message("Payment attempt could not be recorded", error.Message);
-            return;
-        }
-        var dialog = new IntegratedJalreraPaymentDialog(operation);
+        if (checkoutPanel is not null)
+        { await Message("PINPAD request could not start", "A payment is already being saved."); return; }
         editing = true;
         pinpadRequestActive = true;
-        JalreraPaymentResult result;
+        bool paid;
         try
         {
-            result = await LockForTendering(() => dialog.ShowAsync(DialogHost));
+            var showing = ShowTenderPanelAsync(dialog);
+            await Task.WhenAny(dialog.Answer, applied.Task, showing);
+            paid = applied.Task.IsCompleted;
+            // The approved dialog is parked as the checkout panel; EndCheckoutProgress closes it.
+            if (paid && !showing.IsCompleted) { checkoutPanel = dialog; checkoutPanelShowing = showing; }
+            else await showing;
         }
         finally
         {
@@ -671,20 +655,19 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         try
         {
-            if (result.Resolved)
+            if (jalreraPrintWarning is not null) ShowPrinterNotice(jalreraPrintWarning);
+            if (paid)
             {
-                await ApplySavedJalrera(result.SavedOperationId!.Value);
+                // The response was applied from disk by the send; a settled sale is presented here.
+                await ShowCompletedSale();
             }
-            else
-            {
-                UpdateTotals();
-                FocusCode();
-                StartCheckoutPresentation();
-            }
+            await EndCheckoutProgress();
+            RebuildRows();
+            UpdateTotals();
+            FocusCode();
         }
         finally
         {
-            RetryPendingRefreshes();
             pinpadRequestActive = false;
             editing = false;
         }
@@ -712,12 +695,12 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         try
         {
-            var outputs = await Task.Run(() => store!.ReadJalreraPaidOutputs(saleId));
-            var document = outputs.Single(candidate => candidate.DocumentId == documentId);
+            var outputs = await Task.Run(() => store!.ReadReceiptDocuments(saleId));
+            var document = outputs.Single(candidate => candidate.Id == documentId
+                && candidate.Kind == ReceiptDocumentKind.JalreraResponse);
             // Possible outcomes: Suppressed means nothing more to print, Spooled means already
             // sent, and Ready means print now. Anything else leaves the print attempt unconfirmed.
-            var outcome = await Task.Run(() => store!.ReserveEwicOutput("Front", outputs,
-                ReceiptOutputChannel.Receipt));
+            var outcome = await Task.Run(() => store!.ReadJalreraResponseOutput(documentId));
             if (outcome == "Suppressed")
                 return (true, "Approved response saved. No additional PINPAD response receipt.");
             if (outcome == "Spooled")
@@ -731,8 +714,12 @@ public sealed partial class Pos01Page : ModalHostPage
                 new[] { document },
                 timeout.Token,
                 false,
-                () => Task.Run(() => store!.MarkEwicOutputSpooling(documentId)),
-                error => Task.Run(() => store!.MarkEwicOutputConfirmed(documentId)));
+                async () =>
+                {
+                    if (!await Task.Run(() => store!.TryBeginJalreraResponseOutput(documentId)))
+                        throw new InvalidOperationException("The PINPAD response print attempt was already claimed.");
+                },
+                acknowledgement => Task.Run(() => store!.ConfirmJalreraResponseOutput(documentId, acknowledgement)));
             return (true, "PINPAD response receipt sent to printer.");
         }
         catch (Exception)
@@ -761,29 +748,11 @@ public sealed partial class Pos01Page : ModalHostPage
         editing = true;
         try
         {
-            if (!await AuthorizePaymentCancellationAsync()) return;
-            if (posInstallation is null || catalog is null) return;
-            var cancellation = new PaymentCancellationApplication(session, posInstallation,
-                catalog, commercialGateway, cashier.Id, stationNumber);
-            // Card payments skip the generic cancellation and go to a terminal void. The tender is
-            // matched by its semantic id.
-            if (payment.Kind == TenderKind.Jalrera)
-            {
-                await ProcessJalreraVoidAsync(session.Current.Tenders
-                    .Single(candidate => candidate.Draft.SemanticTenderId == payment.Draft.SemanticTenderId).Draft.Id);
-                return;
-            }
-            var result = await cancellation.CancelAsync(payment, DateTimeOffset.UtcNow);
-            // A cancellation that needs a card void hands off to the terminal void for the
-            // original payment.
-            if (result.RequiresCardVoid)
-            {
-                await ProcessJalreraVoidAsync(result.CardVoid!.OriginalPaymentId);
-                return;
-            }
+            // Authorization, the card void of a PINPAD payment and the tender cancel all run in
+            // the entry cancellation.
+            await CancelPaymentEntryAsync(payment);
             RebuildRows();
             UpdateTotals();
-            Status("Payment cancelled and requested stock returned.", false);
         }
         catch (Exception error)
         {
@@ -820,31 +789,67 @@ public sealed partial class Pos01Page : ModalHostPage
     private async Task ProcessJalreraVoidAsync(Guid paymentId, OblaRo.Core.JalreraPaymentVoidOperation? recovery = null)
     {
         if (session is null) return;
-        var original = session.Current.Tenders.Single(candidate =>
-            candidate.Draft.SemanticTenderId == paymentId).Draft;
-        var settings = await commercialGateway!.ReadJalreraSettingsAsync(stationNumber);
-        // Recovery validates the saved void against the current sale instead of starting a new
-        // one.
-        var operation = recovery is null
-            ? await session.BeginJalreraVoidAsync(paymentId, cashier.Id, DateTimeOffset.UtcNow)
-            : OblaRo.Core.Sale.ValidateJalreraVoidRecovery(session.Current, recovery);
-        var dialog = new JalreraVoidDialog(operation, original, settings);
-        var result = await ShowDialogAsync(dialog);
+        var original = session.Current.Header.JalreraPayments?.SingleOrDefault(candidate => candidate.Id == paymentId)
+            ?? throw new SaleConflictException("The original PINPAD payment was not found.");
         try
         {
-            // No saved void id means the outcome is unknown. The payment stays in the sale and a
-            // review message is shown.
-            if (result.SavedOperationId is not { } voidId)
+            var operation = recovery;
+            // A void the terminal already approved only needs its saved local update.
+            if (operation?.State != JalreraVoidState.Approved)
+            {
+                // A new cancellation targets the terminal that took the payment; recovery reuses
+                // the terminal saved with the void.
+                var terminal = operation?.Terminal ?? original.Terminal with { SerialNumber = original.Response?.TerminalSerial ?? "" };
+                if (terminal.CodePay is null && string.IsNullOrWhiteSpace(terminal.SerialNumber))
+                    throw new SaleConflictException("The original terminal serial number is unavailable. The payment was kept.");
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+                Status(operation is null ? "Locating the original PINPAD…" : "Checking the saved cancellation…", false);
+                var found = await JalreraTerminalLocator.ResolveAsync(terminal, new Progress<string>(text => Status(text, false)), timeout.Token);
+                // Voiding on another device could leave the original charge standing.
+                if (found.SerialNumber != terminal.SerialNumber)
+                    throw new SaleConflictException("The located terminal does not match the original payment. The payment was kept.");
+                using var client = await Task.Run(() => new StationPaymentTerminal(found,
+                    (phase, error) => UiDiagnostics.Record(string.Concat("PINPAD ", phase, " failed"), error: error)));
+                JalreraPaymentResponse response;
+                if (operation is null)
+                {
+                    // The intent is saved before the terminal is contacted, so an interrupted void
+                    // is recovered instead of sent twice.
+                    var voidId = Guid.NewGuid();
+                    await session.BeginJalreraVoidAsync(paymentId, voidId, TerminalEcrReference.Create(voidId, found),
+                        DateTimeOffset.UtcNow);
+                    operation = OblaRo.Core.JalreraPaymentVoids.Pending(session.Current)
+                        ?? throw new SaleConflictException("The cancellation intent could not be saved.");
+                    UpdateTotals();
+                    Status("Cancelling the card payment on PINPAD…", false);
+                    response = await client.VoidAsync(operation, timeout.Token);
+                }
+                else
+                {
+                    Status("Checking the original cancellation result…", false);
+                    response = await client.RecoverVoidAsync(operation);
+                }
+                Status("Saving the terminal cancellation result…", false);
+                await session.RecordJalreraVoidResponseAsync(operation.Id, response);
+                if (response.Detail is { } detail && JalreraResponseDetail.RequiresAutomaticReceipt(response))
+                    _ = PrintJalreraResponse(session.Current.Header.SaleId, detail.Id);
+                operation = session.Current.Header.JalreraVoids!.Single(item => item.Id == operation.Id);
+            }
+            // No approved void means the outcome is unknown or refused. The payment stays in the
+            // sale.
+            if (operation.State != JalreraVoidState.Approved)
             {
                 UpdateTotals();
-                Status("Cancellation needs review. The payment remains in the sale.", false);
+                Status(operation.State == JalreraVoidState.Declined
+                    ? "PINPAD declined the cancellation · Original payment kept"
+                    : "Cancellation needs review. The payment remains in the sale.", false);
                 return;
             }
-            await ApplySavedJalreraVoid(voidId, dialog);
+            await session.ApplyJalreraVoidAsync(operation.Id, DateTimeOffset.UtcNow);
         }
         finally
         {
-            RetryPendingRefreshes();
+            RebuildRows();
             UpdateTotals();
             FocusCode();
         }
@@ -866,12 +871,12 @@ public sealed partial class Pos01Page : ModalHostPage
     }
     private async Task CorrectSavedPayments()
     {
-        var confirmation = new VerifiedCompletionConfirmationDialog(
+        var confirmation = new PosChoiceDialog(
             "Correct completed payments",
-            new[] {"This reverses accounting while preserving the original rows.",
+            string.Join("\n", new[] {"This reverses accounting while preserving the original rows.",
                 "Stock only returns when a JALRERA void or eWIC clear succeeds.",
-                "An unreconciled card payment remains continuity."},
-            "Correct", session!.Current);
+                "An unreconciled card payment remains continuity."}),
+            ["Correct", "Cancel"], "Cancel");
         await ShowDialogAsync(confirmation);
         await confirmation.Answer;
     }

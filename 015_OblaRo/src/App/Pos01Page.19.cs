@@ -245,7 +245,7 @@ namespace OblaRo.App; public sealed partial class Pos01Page : ModalHostPage
         // Handlers are detached and the list cleared first, so repeated calls never subscribe the
         // same element twice.
         foreach(var item in saleObserved) item.PropertyChanged-=SaleModelChanged;saleObserved.Clear();
-        foreach(var item in new BindableObject?[]{hint,subtotalLabel,taxLabel,balanceLabel,balanceTitleLabel,discountLabel,ebtLabel,wicLabel,depositLabel,saleModeLabel,customerLabel,weightLabel,deviceLabel,clockLabel,checkoutNotice,checkoutMessage,checkoutAction}.OfType<BindableObject>().Concat(standardTaxLabels.Values).Concat(dualSummaryLabels.Values.SelectMany(pair=>new[]{pair.Household,pair.Store})).Distinct())
+        foreach(var item in new BindableObject?[]{hint,subtotalLabel,taxLabel,balanceLabel,balanceTitleLabel,discountLabel,ebtLabel,wicLabel,depositLabel,saleModeLabel,customerLabel,weightLabel,deviceLabel,clockLabel,checkoutNotice,checkoutMessage,checkoutAction}.OfType<BindableObject>().Concat(standardTaxLabels.Values).Concat(dualSummaryLabels.Values.SelectMany(pair=>new[]{pair.Cash,pair.Credit})).Distinct())
         {saleObserved.Add(item);item.PropertyChanged+=SaleModelChanged;}
         foreach(var item in saleLayoutObserved) item.SizeChanged-=SaleLayoutChanged;saleLayoutObserved.Clear();
         foreach(var item in new[]{root,saleWeb,normalRight,normalRight?.Parent as VisualElement}.OfType<VisualElement>().Concat(root.Children.OfType<VisualElement>()).Distinct())

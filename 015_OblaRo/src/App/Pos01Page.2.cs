@@ -227,41 +227,16 @@ public sealed partial class Pos01Page : ModalHostPage
             {
                 try
                 {
-                    ProductImages.DecodedBitmap? bitmap = null;
-                    try
-                    {
-                        bitmap = await ProductImages.DecodeBitmapAsync(source, lifetime);
-                        if (bitmap is null) return;
-                        double frameSize = hero
-                            ? KioskLayout.ProductImageSide(
-                                KioskOrientationMode.Auto, 480, 560)
-                            : KioskLayout.ProductTileSlotSide(
-                                KioskOrientationMode.Auto, 900, 656, 98, 216, 450);
-                        if (hero)
-                        {
-                            // The hero crop takes the centred square: a 1200x800 bitmap becomes an
-                            // 800x800 square starting at x = 200.
-                            double edge = Math.Min(bitmap.Width, bitmap.Height);
-                            double at = Math.Max(0,
-                                (bitmap.Width - edge) / 2);
-                            bitmap.Crop(at, Math.Max(0,
-                                (bitmap.Height - edge) / 2), edge, edge);
-                        }
-                        // The side is never below 96 device-independent pixels at the current
-                        // screen density.
-                        int side = (int)Math.Ceiling(Math.Max(
-                            ProductImages.PosFillSide(frameSize), ProductImages.ScreenDensity * 96));
-                        bitmap.Resize(side, side);
-                        Directory.CreateDirectory(folder);
-                        string file = Path.Combine(folder, name);
-                        lifetime.ThrowIfCancellationRequested();
-                        byte[] png = KioskThumbnailPng.Encode(bitmap);
-                        WriteCompletely(file, png, lifetime);
-                        // The URL is marked ready only after the PNG has been written completely,
-                        // so a failed or cancelled job never marks its URL ready.
-                        kioskReadyImages[url] = 1;
-                    }
-                    finally { bitmap?.Dispose(); }
+                    string? rendered = await ProductThumbnailCache.GetAsync(source, lifetime, hero);
+                    if (rendered is null) return;
+                    Directory.CreateDirectory(folder);
+                    string file = Path.Combine(folder, name);
+                    lifetime.ThrowIfCancellationRequested();
+                    byte[] png = await File.ReadAllBytesAsync(rendered, lifetime);
+                    await File.WriteAllBytesAsync(file, png, lifetime);
+                    // The URL is marked ready only after the PNG has been written completely,
+                    // so a failed or cancelled job never marks its URL ready.
+                    kioskReadyImages[url] = 1;
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception error)

@@ -284,12 +284,15 @@ if(instance==null)
 var storeName=posInstallation?.ReceiptFormat.Branding?.Name??"OblaRo";
 // The captured instance is compared again at save time, because ownership can move to another POS
 // window while the dialog is open.
-var dialog=new CustomerDisplayDialog(()=>instance.LastState,async()=>
+var dialog=new CustomerDisplayDialog(()=>instance.State,()=>
 {
 // Do not restart a display this window no longer holds.
-if(customerDisplay!=instance)return false;
-return await Task.Run(()=>customerDisplayOwner?.RequestSave(this,storeName)==true);
-},()=>Task.Run(()=>instance.RequestClose()));
+if(customerDisplay!=instance)return Task.FromResult(false);
+customerDisplay=null;
+StartCustomerDisplay();
+instance=customerDisplay??instance;
+return Task.FromResult(customerDisplay is not null&&!customerDisplay.Completion.IsCompleted);
+},()=>instance.Publish(CustomerDisplayView.GraphicTest(storeName)));
 try{await ShowDialogAsync(dialog);}
 finally{UpdateCustomerDisplay(Pos01Calculator.UnpaidTotals(lines));}
 }
@@ -373,27 +376,33 @@ finally {editing=false;StartDetailDispatcher();FocusCode();}
 }
 async Task AddDepartmentCash(PosProduct product,DepartmentCashDirection direction)
 {
-var value=RefundRequestForDirectedItem.Resolve(refundNext,direction,
-OblaRo.Core.PosCodeInput.RequestedPrice(buffer),posInstallation!.RefundLookupDays,posInstallation.ReceiptFormat.Locale);
-// Failures and refunds whose authority check is refused both stop here with the refund status
-// message.
-if(value.Kind==RefundLookupKind.Failure||!await RequiresAuthorityForRefund(value))
-{
-Status(Pos01Page.RefundStatus(value),false);
-FocusCode();return;
-}
-if(value.Kind==RefundLookupKind.BrowseRequested)
-{
-await ShowRefundDialog();return;
-}
-if(value.Kind==RefundLookupKind.LookupRequired)
-{
-await OpenRefundOriginalFirst();return;
-}
+if(session is null||editing)return;
+var header=session.Current.Header;
+if(refundNext){Status("Turn off Refund Next Item before entering a cash movement.",false);return;}
+if(header.TransactionType!=1||header.EwicSale!=0||header.Order is not null||header.LegacyOrder is not null)
+{Status("Finish the return, WIC sale or saved order before entering a cash movement.",false);return;}
+// Only cash tenders may already be on the sale.
+if(header.Tenders?.Active.Any(x=>x.Kind!=TenderKind.Cash)??false)
+{Status("Remove other entered payments before adding a cash movement.",false);return;}
+var requested=OblaRo.Core.PosCodeInput.RequestedPrice(buffer);
 buffer="";
 pendingQuantity=0;
+refundNext=false;
 UpdateInput();
-await Write(cart=>cart.AddAsync(DepartmentCash.Create(product,direction,value.Request)));
+decimal? value=requested;
+if(value is null)
+{
+editing=true;
+try
+{
+var entry=new NumericEntryDialog(product.Name+" · Department "+product.Department,0m,PosNumericMode.Price,false,.01m,
+OblaRo.Core.DepartmentCash.Caption(direction),false,999999.99m,null,false);
+await ShowDialogAsync(entry);value=await entry.Answer;
+}
+finally{editing=false;FocusCode();}
+}
+if(value is not decimal amount||!await CatalogProductAvailable(product.Id))return;
+await Write(async cart=>{await cart.AddAsync(DepartmentCash.Create(product,direction,amount));selectedLine=cart.Current.Lines.Last().Noline;},true);
 }
 async Task EditDepartmentCash(DetailLine item)
 {

@@ -426,8 +426,8 @@ public sealed partial class Pos01Page : ModalHostPage
             browser.SetVirtualHostNameToFolderMapping(
                 "oblaro-photos.invalid", thumbnails,
                 Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.DenyCors);
-#endif
             salePhotoMappingReady = true;
+#endif
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or
             InvalidOperationException or System.Runtime.InteropServices.COMException)

@@ -93,13 +93,6 @@ public sealed partial class Pos01Page : ModalHostPage
                     return;
                 }
                 saleWebReady = true;
-                if (saleWeb is not null && saleFallback is not null && salePhotoRoot?.Length > 0)
-                {
-                    foreach (var lease in saleProductPhotos.Restore(salePhotoRoot, session?.Cart.Select(line => line.Product) ?? []))
-                    {
-                        PushSaleProductPhoto(lease);
-                    }
-                }
                 try
                 {
                     // The settle delays and the exact-product flag go to the renderer as JSON
@@ -123,7 +116,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     await Task.WhenAny(saleWeb!.ShowAsync(), Task.Delay(1200));
                     saleFallback.InputTransparent = true;
                     saleWebPainted = true;
-                    SceneChanged();
+                    QueueSaleState();
                 }
                 FocusReactSale();
             }
@@ -158,7 +151,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 restaurantProductEnd = restaurantProductFailedPage = null;
                 restaurantProductSpan = 0;
                 restaurantCatalogGeneration++;
-                SceneChanged();
+                QueueSaleState();
             }
             else if (message == "scrollRestaurant" && root.TryGetProperty("value", out var scroll)
                 && scroll.TryGetProperty("page", out var page)
@@ -177,7 +170,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     && restaurantProductFailedPage == page.GetInt32())
                 {
                     restaurantProductFailedPage = null;
-                    SceneChanged();
+                    QueueSaleState();
                 }
             }
             else if (message == "showCheck" && root.TryGetProperty("id", out var id))
@@ -337,6 +330,27 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         return await PrintDocumentCopies([document], timeout.Token);
+#if false // Another version's history and returned-goods paper claims (ReadHistoricalRetailReceiptPaper, MarkHistoricalRetailReceiptPrinted, PrepareReturnedGoodsPaper exist nowhere in 014).
+        return document.Kind == ReceiptDocumentKind.Sale
+            ? await ((Func<Task<string>>)(async () => { string result = await Task.Run(() => store.ReadHistoricalRetailReceiptPaper(
+                    document.SaleId, document.Entry, document.KioskBranch, new FoxProStringDecoding(commercialGateway.FoxProCharacterSet)));
+                // History paper is claimed before sending only when the store reports Ready or
+                // Suppressed. Otherwise it is printed without a claim, and printing is still
+                // recorded with the confirming mode.
+                return await PrintDocumentCopies([document], timeout.Token, true,
+                    result is "Ready" or "Suppressed" ? () => Task.Run(() => store.ClaimHistoricalRetailReceiptPaper(document.SaleId)) : null,
+                    mode => Task.Run(() => store.MarkHistoricalRetailReceiptPrinted(document.SaleId, mode))); }))()
+            : document.Kind == ReceiptDocumentKind.Sale
+            ? await ((Func<Task<string>>)(async () => { string result = await Task.Run(() => store.PrepareReturnedGoodsPaper(document.SaleId));
+                // Returned-goods paper finishes its preparation step only on a fresh Ready. Any
+                // result other than Ready or Started prints a plain copy that does not record
+                // anything.
+                return result is "Ready" or "Started"
+                    ? await PrintDocumentCopies([document], timeout.Token, true, result == "Ready" ? () => { store.FinishReturnedGoodsPaperPreparation(document.SaleId); return Task.CompletedTask; } : null,
+                        mode => Task.Run(() => store.MarkReturnedGoodsPaperPrinted(document.SaleId, mode)))
+                    : await PrintDocumentCopies([document], timeout.Token); }))()
+            : await PrintDocumentCopies([document], timeout.Token);
+#endif
     }
 
     /// <summary>Outputs the fixed station length, the branch logo, and every saved copy before acknowledging one of them.</summary>
@@ -399,7 +413,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // Only the cancellation entry this reset created is printed.
                 var document = documents.SingleOrDefault(x => x.Kind == ReceiptDocumentKind.Cancellation && !oldIds.Contains(x.Id));
                 printed = document is null && commercial ? "No receipt was printed"
-                    : document is null || gateway is null ? "Receipt printer was not configured"
+                    : document is null ? "Receipt printer was not configured"
                     : await OutputCancellationReceipt(document, false, CancellationToken.None, disk, gateway);
             }
             catch (Exception exception)
@@ -509,6 +523,70 @@ public sealed partial class Pos01Page : ModalHostPage
 
     /// <summary>Loads the open custom-DB session behind the starting-cash and count/close keys.</summary>
     async Task<bool> EnsurePracticeRegister(bool changeOpening = false) => await EnsurePracticeRegisterAsync(changeOpening);
+#if false // Another version's body (LocalDaySession, RegisterSummary, LoadLocalDay, UpsertLocalDay, AppendSaleQueue exist nowhere); EnsurePracticeRegisterAsync (Pos01Page.45.cs) holds the current one.
+    async Task<bool> EnsurePracticeRegister(bool changeOpening = false)
+    {
+        // Once the register is loaded, only the practice sales need ensuring unless the opening is
+        // being changed.
+        if (practiceRegisterReady && !changeOpening) return await EnsurePracticeSales();
+        LocalDaySession day;
+        RegisterSummary prior;
+        decimal? starting;
+        if (changeOpening)
+        {
+            if (!await Authorize(PosOperation.CashOut)) return false;
+            var opening = await PracticeOpeningPage.EnterAsync(this, store, stationNumber, cashier.Id);
+            day = opening.Day; prior = opening.Summary; starting = opening.Day.StartingCash;
+            await LoadPracticeDayAsync(day.Id);
+        }
+        else
+        {
+            day = await Task.Run(() => store.LoadLocalDay(stationNumber));
+            if (day is null)
+            {
+                // A bootstrap day may create the day record, so the day is read again before
+                // asking for an opening.
+                if (await LocalEnvironmentPage.HasBootstrapDayAsync(store)) day = await Task.Run(() => store.LoadLocalDay(stationNumber));
+                if (day is null)
+                {
+                    var opening = await PracticeOpeningPage.EnterAsync(this, store, stationNumber, cashier.Id);
+                    day = opening.Day; prior = opening.Summary; starting = opening.Day.StartingCash;
+                    await LoadPracticeDayAsync(day.Id); return await EnsurePracticeSales();
+                }
+            }
+            prior = await Task.Run(() => store.ReadPriorLocalSummary(day));
+            starting = day.StartingCash;
+            // The operator is asked for starting cash only when the day has none; the prior cash
+            // in the register is offered as the default.
+            if (starting is null)
+                starting = (await PracticeRegisterPage.OpeningValueAsync(this, changeOpening ? "Change Starting Cash Amount" : "Starting Cash Amount",
+                    changeOpening ? "Change the customer-entered starting amount:" : "Type the starting cash amount:",
+                    prior?.CashInRegister.ToString("0.00") ?? "  0.00"))?.Value;
+            if (starting is null) { await Message("Starting cash required", "A custom-DB session starts with a (nonnegative) entered amount."); return false; }
+            var opened = new RegisterSummary(starting.Value, 0, 0, 0, 0, 0, 0, 0);
+            // The old and the new starting cash are both passed to the upsert.
+            day = await Task.Run(() => store.UpsertLocalDay(day.SalePrefix, day.Sale, day.StartingCash, starting.Value, DateTime.UtcNow));
+            await LoadPracticeDayAsync(day.Id);
+            store.AppendSaleQueue(100L, cashier.Id, DateTime.UtcNow, new LocalDayRecover(day.Sale, day.StartingCash), changeOpening ? "Cashier opened the business day" : "Cashier entered the starting cash amount", "Manual");
+            // The summary record's sequence is offset from the recover record by the encoded
+            // detail count, so the two queue entries do not collide.
+            store.AppendSaleQueue(100L + RegisterSummaryCodec.EncodeDetail(opened).Count, cashier.Id, DateTime.UtcNow, new LocalDaySummary(day.Sale, opened), changeOpening ? "Cashier opened the business day" : "Cashier entered the starting cash amount", "Manual");
+        }
+        practiceRegisterReady = true;
+        await Write(async s =>
+        {
+            // The next sale id is set only on an empty session, so a cart or history in progress
+            // keeps its numbering.
+            if (s.Cart.Count == 0 && s.History.Count == 0) s.SetNextSaleId(day.Sale);
+        });
+        // A SQLite failure while loading practice sales is ignored here, so the register still
+        // opens.
+        try { await EnsurePracticeSales(); } catch (SqliteException) { }
+        ApplySecurity();
+        QueueRemoteDeskIdAfterNavigation();
+        return true;
+    }
+#endif
 
     async Task ChangeStartingCash()
     {
@@ -631,4 +709,83 @@ public sealed partial class Pos01Page : ModalHostPage
     /// <summary>Reads the kitchen detail lines belonging to the saved restaurant check being recalled.</summary>
     Task ReadRestaurantCheckItemsAsync(NamedOrderLink order, IReadOnlySet<Guid> visibleCheckIds = null)
         => MergeNamedDetailsForDisplayAsync(order, visibleCheckIds);
+#if false // Another version's body (SetRestaurantCheckItemsAsync, SuspendedRestaurantItem, ReadSuspendedRestaurantItems exist nowhere); MergeNamedDetailsForDisplayAsync (Pos01Page.PaidRecovery.cs) holds the current one.
+    async Task ReadRestaurantCheckItemsAsync(NamedOrderLink order, IReadOnlySet<Guid> visibleCheckIds = null)
+    {
+        if (Commercial && commercialGateway is not null)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+            await session.SetRestaurantCheckItemsAsync(
+                order.Items.Select(item => new SuspendedRestaurantItem(item.Product, item.Quantity, item.KitchenRemark)));
+            await session.SetRestaurantCheckAvailabilityAsync(await commercialGateway.ReadRestaurantCheckAvailabilityAsync(
+                order.Items.Select(item => item.ProductCode).ToArray(), visibleCheckIds, timeout.Token));
+            return;
+        }
+        using var sqliteTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+        // The timeout bounds both the start of the background read and the read itself.
+        var items = await Task.Run(() => store.ReadSuspendedRestaurantItems(order.Id, sqliteTimeout.Token), sqliteTimeout.Token);
+        await session.SetRestaurantCheckItemsAsync(items.Select(item => new SuspendedRestaurantItem(item.Product, item.Quantity, item.KitchenRemark)));
+        // Without a commercial connection, availability is cleared rather than left over from an
+        // earlier check.
+        await session.SetRestaurantCheckAvailabilityAsync((IReadOnlyDictionary<string, bool>)null);
+    }
+#endif
+
+    /// <summary>Shows the open commercial register's summary and closes it with the counted cash.</summary>
+    async Task ShowCommercialRegister()
+    {
+        if (editing || loading || pendingWrites != 0 || loadingProductList || store is null || session is null || commercialGateway is null) return;
+        if (!await Authorize(PosOperation.PrintZReport)) return;
+        editing = true;
+        try
+        {
+            if (!await EnsureCommercialRegisterAsync(false)) return;
+            var disk = store;
+            var selected = await Task.Run(disk.ReadCommercialRegister)
+                ?? throw new SaleConflictException("The register is missing.");
+            var id = selected.Number.RegisterId;
+            var format = await ReadCloseoutReceiptProfile();
+            CommercialRegisterClose closed;
+            if (selected.State is CommercialRegisterState.Open)
+            {
+                var report = await Task.Run(() => disk.ReadCommercialReport(id));
+                var title = "X-OUT " + report.Register.Number.Closeout.ToString("00000000");
+                await ShowDialogAsync(new PosTextReportPage(title,
+                    FoxProCloseoutReport.Format(report, format, null, "X-OUT CLOSE REPORT", null, cashier.Id, true),
+                    () => PrintCloseoutReport(report.Register.Number.TargetId, title,
+                        FoxProCloseoutReport.Format(report, format, null, "X-OUT CLOSE REPORT", null, cashier.Id, false), format),
+                    "Print receipt", false, null, null, "Continue"));
+                var count = new NumericEntryDialog("Counted cash in the drawer · Enter 0 for an empty drawer", 0m,
+                    PosNumericMode.Price, false, 0m, "Close Register", false, 9999999.99m, null, true);
+                await ShowDialogAsync(count);
+                decimal? counted = await count.Answer;
+                if (counted is null) return;
+                if (!await DisplayAlertAsync("Confirm register close", $"Expected ${N(report.ExpectedCash)}\n"
+                    + $"Counted ${N(counted.Value)}\nOver / short ${N(counted.Value - report.ExpectedCash)}",
+                    "Close register", "Cancel")) return;
+                if (!await Authorize(PosOperation.CashOut)) return;
+                var operation = Guid.NewGuid();
+                // With a paired closeout queue the close is frozen for queued delivery; otherwise it
+                // is frozen as deferred work for the local dispatchers.
+                var queueClient = SyncProcessManager.CloseoutClient(commercialGateway.TargetId, stationNumber);
+                if (queueClient is not null)
+                {
+                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                    var names = await commercialGateway.ReadCloseoutDepartmentNamesAsync(report, timeout.Token);
+                    closed = await Task.Run(() => disk.FreezeQueuedCommercialClose(operation, id, selected.Revision, cashier.Id,
+                        counted.Value, queueClient.Peer.ClientId, names, true));
+                }
+                else closed = await Task.Run(() => disk.FreezeDeferredCommercialClose(operation, id, selected.Revision, cashier.Id, counted.Value));
+            }
+            else closed = await Task.Run(() => disk.ReadCommercialClose(id));
+            var delivery = await Task.Run(() => disk.ReadCloseoutDelivery(closed.OperationId));
+            if (delivery is not null) await Task.Run(() => disk.CompleteQueuedCloseLocally(id));
+            else await Task.Run(() => disk.ReleaseDeferredCloseLocally(id));
+            closed = await Task.Run(() => disk.ReadCommercialClose(id));
+            if (delivery is not null) SyncProcessManager.Start(false);
+            await ReloadAfterCommercialClose(closed.Number);
+            await ShowClosedRegisterOutput(disk, closed, format, delivery is not null);
+        }
+        finally { editing = false; FocusCode(); }
+    }
 }

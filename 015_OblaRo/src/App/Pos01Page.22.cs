@@ -12,10 +12,9 @@ void RetainRestaurantCheckItems(NamedOrderLink order, RestaurantCheckItems items
 {
     // Retains a copy made by a with-expression, so setting RetainedAt below does not touch the
     // record the caller passed in.
-    var retained = items with { };
     // Each retain takes the next sequence number, so a lower RetainedAt means older; checked makes
     // overflow throw instead of wrapping and breaking that order.
-    retained.RetainedAt = restaurantCheckItemSequence = checked(restaurantCheckItemSequence + 1);
+    var retained = items with { RetainedAt = restaurantCheckItemSequence = checked(restaurantCheckItemSequence + 1) };
     restaurantCheckItems[order.Id] = retained;
     // Cap is at least 16 entries, raised to the number of visible checks so every visible check
     // can stay cached at once.
@@ -139,17 +138,14 @@ object? CaptureRestaurantState()
 {
     if (!Restaurant || session == null) return null;
     var tableSetup = restaurantTables.ToDictionary(table => table.Id);
-    // Built only for a Quick Sale whose table and order versions still match the sale header, so a
-    // renamed, changed or stale assignment produces no current request.
-    RestaurantCheckRequest? currentRequest = session.Current.Header.Restaurant is { } currentAssignment
-        && session.Current.Header.Order is { } currentOrder
+    // Built only for a saved Quick Sale whose table still exists under that name, so a renamed,
+    // changed or stale assignment produces no current request.
+    RestaurantOrderInfo? currentRequest = session.Current.Header.Restaurant is { } currentAssignment
+        && session.Current.Header.Order is not null
         && IsRestaurantQuickSale(session.Current)
         && tableSetup.TryGetValue(currentAssignment.TableId, out var currentTable)
-        && currentTable.Version == currentAssignment.TableVersion
         && string.Equals(currentTable.Name.Trim(), "Quick Sale", StringComparison.OrdinalIgnoreCase)
-        && currentOrder.Version == session.Current.Header.RestaurantVersion
-            ? new RestaurantCheckRequest(currentAssignment.TableId, currentAssignment.CheckName, session.Current.Header.WaiterId, session.Current.Header.RestaurantVersion,
-                currentTable.Version, currentOrder.Version, session.Current.Header.Version)
+            ? currentAssignment
             : null;
     var currentOpen = session.Current.Header.Status == "Open";
     var currentItems = lines.Count(x => x.Borrador == 0 && !x.ModifierRemovedByEdit);
@@ -168,14 +164,14 @@ object? CaptureRestaurantState()
         station = "This station", initializing = !restaurantInitialized,
         size = new { width = 306d, height = 42.0, font = 28.0 },
         areas = restaurantAreas.Select(x => new { id = x.Id, name = x.Name }).ToArray(),
-        tables = restaurantTables.Select(x => new { id = x.Id, area = x.AreaId, name = x.Name, seats = x.Seats, version = x.Version, unit = x.Unit }).ToArray(),
+        tables = restaurantTables.Select(x => new { id = x.Id, area = x.AreaId, name = x.Name, seats = x.Seats }).ToArray(),
         history = CaptureRestaurantHistory(),
         layout = CaptureRestaurantLayout(),
         checks = restaurantChecks.Select(x => new {
-            table = x.Order.TableId, version = x.Order.Version, status = x.Order.Status, server = x.Order.WaiterId,
-            name = x.CheckName, tableName = x.TableName, area = x.AreaId, unit = x.Unit, correlation = x.CorrelationId.ToString("D"),
+            table = x.Restaurant.TableId, version = x.Order.Version,
+            name = x.Restaurant.CheckName, tableName = x.Restaurant.TableName, area = x.Restaurant.AreaId, id = x.Order.Id.ToString("D"),
             created = RestaurantCheckDate(x.Order.CreatedAt),
-            guest = x.GuestCount, lines = CaptureRestaurantLines([.. x.Lines], false)
+            lines = restaurantCheckItems.TryGetValue(x.Order.Id, out var items) && items.Version == x.Order.Version ? items.Lines : null
         }).ToArray(),
         current = currentRequest == null ? null : new
         {
@@ -280,5 +276,10 @@ async Task StartRestaurantQuickSaleAsync()
     restaurantView = "order";
     RestaurantCurrentChanged("Quick Sale opened. You can move this check to a table later.");
     await RefreshRestaurantChecksAsync();
+}
+object CaptureRestaurantProduct(PosProduct product)
+{
+    var presentation = product.Presentation(posInstallation?.PriceLevel ?? 1);
+    return new { productId = product.Id, code = product.Barcode, name = product.Name, price = N(presentation.Price), image = product.Image };
 }
 }

@@ -254,7 +254,6 @@ public sealed partial class Pos01Page : ModalHostPage
     /// MAUI page and the visible branch is the real WebView first-paint path, but the session and
     /// store are immutable in-memory objects outside the POS application tree.
     /// </summary>
-#if WINDOWS
     internal static async Task VerifySaleShortcutPreview(Window owner, string folder)
     {
         // Both preview flags are required, so this check can never run in a normal register
@@ -268,7 +267,10 @@ public sealed partial class Pos01Page : ModalHostPage
 #endif
         // The page, presenter and window size are captured so the finally block can restore the
         // window.
-        var original = owner.Page; var presenter = nativeWindow.AppWindow.Presenter.Kind; var size = nativeWindow.AppWindow.Size;
+        var original = owner.Page;
+#if WINDOWS
+        var presenter = nativeWindow.AppWindow.Presenter.Kind; var size = nativeWindow.AppWindow.Size;
+#endif
         var preferenceBefore = Preferences.Default.Get("pos-show-sale-shortcuts", true);
         var cases = new List<object>(); var checks = new List<object>(); bool passed = true;
         string stage = "initializing"; Pos01Page? page = null;
@@ -283,10 +285,10 @@ public sealed partial class Pos01Page : ModalHostPage
                 nativeWindow.AppWindow.SetPresenter(fullscreen
                     ? global::Microsoft.UI.Windowing.AppWindowPresenterKind.FullScreen
                     : global::Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped);
-#endif
                 // Only the windowed case is resized, to a fixed 1024x768; full screen takes the
                 // monitor size.
                 if (!fullscreen) nativeWindow.AppWindow.Resize(new global::Windows.Graphics.SizeInt32(1024, 768));
+#endif
                 foreach (var scenario in new[] { (visible: true, late: false), (visible: false, late: false), (visible: false, late: true) })
                 {
                     var visible = scenario.visible;
@@ -377,13 +379,13 @@ public sealed partial class Pos01Page : ModalHostPage
         finally
         {
             if (page is not null) { page.active = false; page.UnbindKeyboard(); page.StopReactSale(); page.saleShortcutLayout?.Dispose(); }
-            owner.Page = original; nativeWindow.AppWindow.SetPresenter(presenter);
+            owner.Page = original;
+#if WINDOWS
+            nativeWindow.AppWindow.SetPresenter(presenter);
             // The saved size is only restored for an overlapped window; a full-screen window keeps
             // the monitor size.
-#if WINDOWS
             if (presenter == global::Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped) nativeWindow.AppWindow.Resize(size);
 #endif
         }
     }
-#endif
 }

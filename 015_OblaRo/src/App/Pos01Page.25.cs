@@ -150,7 +150,7 @@ public sealed partial class Pos01Page : ModalHostPage
         var loaded = await Task.Run(() =>
         {
             var store = new SqliteSaleStore(database);
-            var sale = SaleSnapshot.Create(1, 1, fixtureCatalog.Installation.Taxes);
+            var sale = store.LoadOrCreate(1, 1, fixtureCatalog.Installation.Taxes);
             return (store, sale);
         });
         page.store = loaded.store;
@@ -349,7 +349,7 @@ public sealed partial class Pos01Page : ModalHostPage
             Mark(500);
             await Sample("after-cart-scroll-500");
             await EnterStage("verify-isolated-persistence");
-            var persisted = await Task.Run(() => loaded.store.Load(page.session.Current.Header.SaleId!));
+            var persisted = await Task.Run(() => loaded.store.LoadOrCreate(page.session.Current.Header.Station, page.session.Current.Header.Cashier, page.session.Current.Header.Taxes));
             Check(persisted.Header.SaleId == page.session.Current.Header.SaleId &&
                 persisted.Lines.SequenceEqual(page.session.Current.Lines),
                 "All 500 lines persisted in isolated SQLite and read back unchanged");

@@ -121,14 +121,19 @@ public sealed partial class Pos01Page : ModalHostPage
         editing = true;
         try
         {
-            var updated = await ShowDialogAsync(new PosServiceSettingsDialog(cashier.HomeService));
-            // A cancelled dialog returns null, and picking the current service needs no write.
-            if (updated == null || updated == cashier.HomeService)
+            if (session is null || !CanEditItems()) return;
+            SaleService[] services = [SaleService.Counter, SaleService.ToStay, SaleService.ToGo];
+            var current = session.Current.Header.Service;
+            var dialog = new PosChoiceDialog("Service", SaleServices.Caption(current), services.Select(SaleServices.Caption).ToArray(), "Cancel");
+            await ShowDialogAsync(dialog);
+            int chosen = Array.IndexOf(services.Select(SaleServices.Caption).ToArray(), await dialog.Answer);
+            // A cancelled dialog, and picking the current service, need no write.
+            if (chosen < 0 || services[chosen] == current)
             {
                 return;
             }
-            await Task.Run(() => state.ChangeDefaultService(updated));
-            await Message("Service type changed", "New drafts at this station will use " + updated.Name() + ".");
+            await session.ChangeServiceAsync(services[chosen]);
+            Status(SaleServices.Caption(services[chosen]), false);
         }
         catch (Exception e)
         {
@@ -159,10 +164,43 @@ public sealed partial class Pos01Page : ModalHostPage
         var disk = store;
         try
         {
+            async Task<(StationDeviceSnapshot, StationDeviceEdit?)> ReadDevices()
+            {
+                if (!await stationDeviceReads.WaitAsync(0)) throw new IOException("Another station settings request is still finishing.");
+                try
+                {
+                    return await Task.Run(async () =>
+                    {
+                        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+                        var snapshot = await gateway.ReadStationDevicesAsync(stationNumber, timeout.Token);
+                        gateway.PinStationReceipt(snapshot);
+                        return (snapshot, disk.ReadStationDeviceEdit(gateway.TargetId, stationNumber));
+                    });
+                }
+                finally { stationDeviceReads.Release(); }
+            }
+            async Task SaveDevicePatch(StationDevicePatch patch)
+            {
+                await Task.Run(async () =>
+                {
+                    await SyncProcessManager.EnsureCatalogQueueAsync(gateway.TargetId, stationNumber);
+                    var transport = SyncProcessManager.CloseoutClient(gateway.TargetId, stationNumber)
+                        ?? throw new IOException("Pair the station synchronization queue before saving settings.");
+                    var saved = disk.CompleteStationDevicePatch(gateway.TargetId, stationNumber, patch);
+                    disk.RecordStationMaintenance(new StationMaintenance(Guid.NewGuid(), gateway.TargetId, stationNumber, cashier.Id, null, null, null) { DeviceSettings = saved }, transport.Peer.ClientId);
+                    try { SyncProcessManager.Start(false); } catch (Exception) { }
+                });
+                deviceEditGeneration++;
+                pendingDeviceSnapshot = null;
+                pendingDeviceEdit = null;
+                deviceEditStatus = "Device settings saved locally · Sending in the background";
+                if (active) Status(deviceEditStatus, false);
+                nextDeviceEditCheck = DateTimeOffset.MinValue;
+            }
             await ShowDialogAsync(new StationDevicesDialog(
                 stationNumber,
-                async () => (await gateway.ReadStationDevicesAsync(stationNumber), await Task.Run(() => disk.ReadStationDeviceEdit(gateway.TargetId, stationNumber))),
-                patch => Task.Run(() => disk.QueueStationDeviceEdit(gateway.TargetId, gateway.CurrentDefinitionVersion, stationNumber, patch, cashier.Id, cashier.Name)),
+                ReadDevices,
+                SaveDevicePatch,
                 TestStationDevice));
         }
         finally
@@ -533,7 +571,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 SetStationHealth(2, new StationHealth("Not set", "The station printer configuration is unavailable.", StationHealthTone.Neutral));
                 return;
             }
-            var health = await StationPrinterHealth.ReadAsync(printer, posInstallation?.ReceiptFormat.PrinterModel == 2);
+            var health = await StationPrinterHealth.ReadAsync(printer);
             // The result is stored only if the printer did not change during the await, so a stale
             // read cannot overwrite the current printer's health.
             if (printer == posInstallation?.ReceiptPrinter)

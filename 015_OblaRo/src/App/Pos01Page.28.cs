@@ -137,7 +137,7 @@ public sealed partial class Pos01Page : ModalHostPage
             Kiosk = true,
             Taxes = new TaxRates(6, 4, 0, 0, 0),
             Sections = [],
-            Menu = [new(10, "Meals", "", 0, 1, 99, false, CategoryPhoto, CategoryId: 0, DepartmentTouchVisible: true)],
+            Menu = [new(10, "Meals", "", 0, 1, 99, false, CategoryPhoto)],
             ReceiptFormat = new ReceiptFormatProfile(0, 0, 0, "STATE TAX", "LOCAL TAX", "TAX 3", "TAX 4", "TAX 5", 0, "")
         };
         public Task<PosInstallation> LoadAsync(int station, CancellationToken cancellation = default) => Task.FromResult(Installation);

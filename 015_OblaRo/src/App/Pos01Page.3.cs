@@ -46,7 +46,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         if (session.Current.Header.Customer is not null)
         {
-            await CommercialTender(TenderKind.Account, null, false, null, false, true);
+            await CommercialTender(TenderKind.Account, null, false, null, false);
         }
     }
 
@@ -82,6 +82,47 @@ public sealed partial class Pos01Page : ModalHostPage
     private void RecordActivity()
     {
         lastActivity = Stopwatch.GetTimestamp();
+    }
+
+    private async void ActivityTick(object? sender, EventArgs e)
+    {
+        if (!active)
+            return;
+        RefreshStationHealth();
+        // The clock is formatted with the invariant culture. Its text is assigned only when it
+        // changes, so repeated ticks within the same second do not touch the label.
+        string now = DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture);
+        if (clockLabel is not null && clockLabel.Text != now)
+            clockLabel.Text = now;
+        // A null or zero LogoutSeconds disables idle logout. The inactivityLogout flag stops a
+        // later tick from starting a second logoff while one is still awaited.
+        if (Kiosk || inactivityLogout || posInstallation?.LogoutSeconds is not > 0)
+            return;
+        // Any sign of work, such as an open dialog, pending writes, entered lines or received
+        // tenders, counts as activity. This restarts the idle interval, so the logout countdown
+        // begins only once the register is truly idle.
+        if (!(!editing && !loading && !loadingProductList && !processingSerialCodes && !IsModalOpen
+            && pendingWrites == 0 && !unresolvedStationOperation && scans.CurrentCount != 0
+            && session is not null && session.Current.Header.Status == "Open" && lines.Count == 0
+            && !(session.Current.Header.Tenders?.Received > 0)))
+        {
+            RecordActivity();
+            return;
+        }
+        if (Stopwatch.GetElapsedTime(lastActivity).TotalSeconds <= posInstallation!.LogoutSeconds)
+            return;
+        // This handler is async void, so the flag and the finally block are what keep overlapping
+        // ticks apart. Activity is recorded afterward so the next countdown starts fresh.
+        inactivityLogout = true;
+        try
+        {
+            await LogOffAsync();
+        }
+        finally
+        {
+            inactivityLogout = false;
+            RecordActivity();
+        }
     }
 
     private void StartActivityClock()

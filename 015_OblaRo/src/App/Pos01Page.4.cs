@@ -34,6 +34,18 @@ public sealed partial class Pos01Page : ModalHostPage
         var checks=new List<string>(); var measurements=new List<object>(); var screenMeasurements=new List<object>();
         var json=new JsonSerializerOptions { WriteIndented=true };
         string stage="starting"; string? failedCheck=null;
+        // A failed check is kept apart and becomes the exception message; passed checks go to the
+        // list.
+        void Expect(bool condition,string text)
+        {
+            if(!condition){failedCheck=text;throw new InvalidOperationException(text);}
+            checks.Add(text);
+        }
+        async Task ReportProgress(string value)
+        {
+            stage=value;
+            await File.WriteAllTextAsync(Path.Combine(folder,"progress.txt"),value);
+        }
         try
         {
             // Every cart size runs in both layouts: the 1024x768 window first, then fullscreen.
@@ -42,7 +54,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 string sizeName=fullscreen ? "fullscreen" : "small";
                 foreach(int count in new[] { 1,22,100,500 })
                 {
-                    await SaveVerificationPng(sizeName+"-"+count+"-mount");
+                    await ReportProgress(sizeName+"-"+count+"-mount");
                     // A fresh page with a synthetic cashier is built for each scenario, so no
                     // state carries over from the previous cart size.
                     var page=new Pos01Page(new CashierIdentity(1,"SYNTHETIC",0),1,"cart-inset-only",()=>{}){layoutPreview=true};
@@ -53,12 +65,61 @@ public sealed partial class Pos01Page : ModalHostPage
                     page.stationHealth[5]=new("Connected","Synthetic scale state",StationHealthTone.Good);
                     page.stationHealth[6]=new("Unavailable","Synthetic fingerprint state",StationHealthTone.Error);
                     var authorization=new DateTimeOffset(2026,09,24,12,0,0,TimeSpan.FromHours(-4));
-                    // Lines alternate FOOD and DRINK by index parity and get codes SYNTH-0001,
-                    // SYNTH-0002 and so on, so each row can be identified in screenshots.
-                    var snapshot=SaleSnapshot.Create(1,1,new TaxRates(0,0,0,0,0))with{Lines=Enumerable.Range(1,count).Select(i=>new DetailLine(i,i%2==0?"FOOD":"DRINK",true,i%2==0,false,true,0,0m,0m,null,null,i,1,0m,1m,5,null,null,null,"SYNTH-"+i.ToString("0000"),SaleDetailEntryMethod.DeviceScannerKeyboard,1m,null)).ToArray()};
+                    // Lines get codes SYNTH1, SYNTH2 and so on, so each row can be identified in
+                    // screenshots; only the last line carries the manager authorization date.
+                    var snapshot=SaleSnapshot.Create(1,1,new TaxRates(0,0,0,0,0))with{Lines=Enumerable.Range(1,count).Select(i=>new DetailLine{LineId=Guid.NewGuid(),Noline=i,Nparent=i,Id=i,Barcode="SYNTH"+i,Descrip="SYNTHETIC ROW "+i,Cant=1m,Qty=1m,Totitem=1,Price=1m,Vprice=1m,Priceext=1m,Nosaver=1,AgeAuthorizedAt=i!=count?null:authorization}).ToArray()};
                     // Selecting the last line makes the first scroll target the cart bottom.
                     page.session=new(new AgePreviewStore(snapshot),snapshot);page.selectedLine=count;
                     owner.Page=page;
+                    async Task WaitForPosition(int target,string phase,bool requireBottomGap)
+                    {
+                        await ReportProgress(sizeName+"-"+count+"-"+phase);
+                        CartInsetMeasurement? measured=null;
+                        // Polls up to 35 times at 40 ms, because handler layout lags behind the
+                        // managed tree.
+                        for(int attempt=0;attempt<35;attempt++)
+                        {
+                            await Task.Delay(40);
+#if WINDOWS
+                            (page.Handler?.PlatformView as UIElement)?.UpdateLayout();
+#endif
+                            measured=MeasureCartInset(page,target);
+                            if(measured is not null && measured.RowHeight>0 && measured.Row.Top>=measured.Viewport.Top-1 && measured.Row.Bottom<=measured.VisibleViewport.Bottom+1
+                                && measured.Viewport.Bottom<=measured.CartFrameInner.Bottom+1
+                                && (!requireBottomGap || measured.VisibleBottomGap>=page.CartBottomInset-1 && Math.Abs(measured.VerticalOffset-measured.ScrollableHeight)<=1))
+                                break;
+                        }
+                        string where=sizeName+"/"+count+"/"+phase;
+                        Expect(measured is not null,"Native cart row and viewport exist: "+where);
+                        measurements.Add(new { size=sizeName,count,target,phase,cartBottomInset=page.CartBottomInset,measurements=measured });
+                        await File.WriteAllTextAsync(Path.Combine(folder,"measurements.json"),JsonSerializer.Serialize(measurements,json));
+                        Expect(measured!.ManagedAncestors.All(parent=>parent.Bounds.Bottom<=parent.LayoutSlot.Bottom+1 && parent.Bounds.Height<=parent.LayoutSlot.Height+1),"SaleBox ancestors remain within their assigned screen areas: "+where);
+                        Expect(measured.Viewport.Top>=measured.CartFrameInner.Top-1 && measured.Viewport.Bottom<=measured.CartFrameInner.Bottom+1,"Native scroll viewport stays inside the real SaleBox border: "+where);
+                        Expect(measured.Row.Top>=measured.VisibleViewport.Top-1 && measured.Row.Bottom<=measured.VisibleViewport.Bottom+1,"Complete native row stays inside the visible SaleBox viewport: "+where);
+                        Expect(Math.Abs(measured.Viewport.Height-measured.ViewportHeight)<=2,"Native presenter agrees with the scroll viewport height: "+where);
+                        if(requireBottomGap)
+                        {
+                            Expect(measured.VisibleBottomGap>=page.CartBottomInset-1,"Last row leaves the required gap above the real SaleBox border: "+where);
+                            Expect(Math.Abs(measured.VerticalOffset-measured.ScrollableHeight)<=1,"Last row reaches the actual native scroll end: "+where);
+                            Expect(measured.Authorization is { } annotation && annotation.Top>=measured.Row.Top-1 && annotation.Bottom<=measured.Row.Bottom+1
+                                && annotation.Bottom<=measured.VisibleViewport.Bottom-page.CartBottomInset+1,"Last authorization annotation remains fully inside its row and real SaleBox border: "+where);
+                        }
+                        int cartViewportRows=(int)Math.Ceiling(measured.ViewportHeight/Math.Max(48,40*page.factor));
+                        Expect(page.swipeRows.Count<=cartViewportRows+10,"Mounted rows remain bounded by the viewport: "+where);
+                        Expect(ReferenceEquals(page.session.Current,snapshot),"Viewport changes preserve the entire synthetic sale: "+where);
+                        await CaptureCartScreen(phase);
+                    }
+                    async Task<CartScreenMeasurement> CaptureCartScreen(string phase)
+                    {
+#if WINDOWS
+                        (page.Handler?.PlatformView as UIElement)?.UpdateLayout();
+#endif
+                        var measurement=MeasureCartScreen(page);
+                        screenMeasurements.Add(new { size=sizeName,count,phase,measurement });
+                        await File.WriteAllTextAsync(Path.Combine(folder,"screen-measurements.json"),JsonSerializer.Serialize(screenMeasurements,json));
+                        ValidateCartScreen(measurement,(condition,message)=>Expect(condition,message+": "+sizeName+"/"+count+"/"+phase));
+                        return measurement;
+                    }
 #if WINDOWS
                     nativeWindow.AppWindow.SetPresenter(fullscreen?AppWindowPresenterKind.FullScreen:AppWindowPresenterKind.Overlapped);
 #endif
@@ -130,7 +191,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     page.active=false;
                 }
             }
-            await SaveVerificationPng("complete");
+            await ReportProgress("complete");
             var results=new { success=true,scenarios=new[] { 1,22,100,500},sizes=new[] { "1024x768","fullscreen"},checks,measurements,screenMeasurements,createdSales=false,createdReceiptCopies=false,note="In-memory synthetic store only",persistedStore=false };
             await File.WriteAllTextAsync(Path.Combine(folder,"results.json"),JsonSerializer.Serialize(results,json));
         }
@@ -185,6 +246,17 @@ public sealed partial class Pos01Page : ModalHostPage
 #if WINDOWS
         var page_=new Rect(0,0,nativeRoot.ActualWidth,nativeRoot.ActualHeight);
 #endif
+        Rect ScreenBounds(View view)
+        {
+#if WINDOWS
+            if(view.Handler?.PlatformView is FrameworkElement native)
+            {
+                var origin=native.TransformToVisual(nativeRoot).TransformPoint(new Windows.Foundation.Point());
+                return new(origin.X,origin.Y,native.ActualWidth,native.ActualHeight);
+            }
+#endif
+            return Rect.Zero;
+        }
         var main=ScreenBounds(bodyGrid);var right=ScreenBounds(rightGrid);var stage=ScreenBounds(rightStage);
         var cart=ScreenBounds(sideBorder);
         var balanceFrame=ScreenBounds(balanceFrameBorder);

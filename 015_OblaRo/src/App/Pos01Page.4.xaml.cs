@@ -28,8 +28,8 @@ public sealed partial class Pos01Page : ModalHostPage
 
         public void Dispose()
         {
-            // Records whether disposal ran on a thread other than the one whose id is held in hlb.
-            DisposeOffUi = Environment.CurrentManagedThreadId != hlb;
+            // Records whether disposal ran on a thread other than the one whose id is held in uiThread.
+            DisposeOffUi = Environment.CurrentManagedThreadId != uiThread;
             Interlocked.Increment(ref disposeCount);
         }
     }

@@ -66,10 +66,8 @@ public sealed partial class Pos01Page : ModalHostPage
                 failure);
             // When applying throws, the payment may still have been committed to storage, so the
             // sale is reloaded by id off the UI thread and trusted only if it matches.
-            SaleSnapshot? durable = await Task.Run(() => LoadSaleSnapshot(
-                original.Header.SaleId,
-                saleControl,
-                mobileMode));
+            SaleSnapshot? durable = await Task.Run(() => store!.ReadSavedActiveSale(
+                original.Header.SaleId));
             EwicPaymentOperation? recovered = durable?.Header.EwicPayments?
                 .SingleOrDefault(item => item.Id == operationId);
             if (durable == null
@@ -112,10 +110,8 @@ public sealed partial class Pos01Page : ModalHostPage
                 operation.Invoice,
                 "Review",
                 failure);
-            SaleSnapshot? durable = await Task.Run(() => LoadSaleSnapshot(
-                original.Header.SaleId,
-                saleControl,
-                mobileMode));
+            SaleSnapshot? durable = await Task.Run(() => store!.ReadSavedActiveSale(
+                original.Header.SaleId));
             JalreraPaymentOperation? recovered = durable?.Header.JalreraPayments?
                 .SingleOrDefault(item => item.Id == operationId);
             if (durable == null

@@ -109,7 +109,7 @@ public sealed partial class Pos01Page : ModalHostPage
             // Loading the number seed is cancelled after 20 seconds so a stalled read cannot hold
             // the opening forever.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20.0));
-            seed = await Task.Run(() => LoadCommercialNumberSeedAsync(disk, timeout.Token));
+            seed = await Task.Run(() => ReadSaleNumberSeed(timeout.Token));
             // Without an opening change the seed's fixed cash is used; a cancelled dialog returns
             // false before any number is reserved.
             amount = seed.FixedOpeningCash;
@@ -126,8 +126,8 @@ public sealed partial class Pos01Page : ModalHostPage
             }
             // The closeout number is reserved before the register is opened, and the chosen amount
             // is passed to both.
-            CommercialCloseoutNumber number = await Task.Run(() => ReserveCloseoutNumber(seed, amount));
-            commercialRegister = await Task.Run(() => OpenCommercialRegister(disk, seed, number, amount));
+            CommercialCloseoutNumber number = await Task.Run(() => commercialNumbers.ReserveCloseout(Guid.NewGuid(), seed));
+            commercialRegister = await Task.Run(() => disk.OpenCommercialRegister(number, cashier.Id, amount));
         }
         else
         {
@@ -142,7 +142,7 @@ public sealed partial class Pos01Page : ModalHostPage
             // The command carries the register's current revision, so the change applies to the
             // version read above; a fresh id is made for each request.
             var request = new OpeningCashCommand(Guid.NewGuid(), stationNumber, cashier.Id, register.Number.RegisterId, register.Revision, amount);
-            commercialRegister = await Task.Run(() => ChangeCommercialOpeningCash(disk, request));
+            commercialRegister = await Task.Run(() => disk.ChangeCommercialOpening(request));
         }
 
         await session.ConfigureSaleSettingsAsync();
@@ -165,7 +165,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
 
         var disk = store;
-        PracticeRegister register = await Task.Run(() => ReadPracticeRegister(disk));
+        PracticeRegister register = await Task.Run(() => disk.ReadOpenRegister(stationNumber, cashier.Id));
         practiceRegisterReady = register != null;
         if (register != null && !changeOpening)
         {
@@ -207,7 +207,7 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             try
             {
-                await Task.Run(() => SavePracticeOpeningCash(disk, command));
+                await Task.Run(() => disk.SetOpeningCash(command));
                 practiceRegisterReady = true;
                 Status("Practice starting cash saved · $" + N(opening.Value, "0.00"), false);
                 return true;

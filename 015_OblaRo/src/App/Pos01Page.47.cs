@@ -20,7 +20,7 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         if (Commercial)
         {
-            await CommercialTender(TenderKind.Cash, amount, exact, null, cashPanel, true);
+            await CommercialTender(TenderKind.Cash, amount, exact, null, cashPanel);
             return;
         }
         var status = session?.Current.Header.Status;
@@ -157,5 +157,75 @@ public sealed partial class Pos01Page : ModalHostPage
             }
         }
         return CanEditItems();
+    }
+
+    private async Task CommercialTender(TenderKind kind, decimal? amount = null, bool exact = false,
+        int? referenceNumber = null, bool cashPanel = false)
+    {
+        if (!Commercial || store is null || session is null || loading || pendingWrites != 0) return;
+        if (posInstallation?.PaymentVisibility.Hidden(kind) ?? false) { Status("This payment method is hidden in Setup.", false); return; }
+        if (!HasNewPaymentBalance(kind)) return;
+        bool externalCard = referenceNumber is int paymentInterface && ExternalCardPayments.NoInterface(paymentInterface);
+        try
+        {
+            string? customName = null;
+            if (kind == TenderKind.Custom)
+            {
+                using var configured = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                customName = await commercialGateway!.ReadConfiguredTenderAsync(configured.Token);
+                if (session.Current.Header.Tenders?.Active.Any(x => x.Kind == kind && x.Description != customName) == true)
+                    throw new SaleConflictException("The configured tender changed. Review the saved payment before continuing.");
+            }
+            else if (kind == TenderKind.Account)
+            {
+                if (session.Current.Header.TransactionType != 1 || session.Current.Header.Customer?.Id is not > 0)
+                    throw new InvalidOperationException("Choose a customer for this sale before charging an account.");
+                using var account = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                await commercialGateway!.ReadCustomerAccountAsync(session.Current.Header.Customer.Id, account.Token);
+            }
+            else if (kind == TenderKind.StoreCredit && session.Current.Header.StoreCredit is null)
+            {
+                StoreCreditVoucher voucher;
+                using var credit = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+                if (session.Current.Header.TransactionType == 2)
+                {
+                    var creditSeed = await commercialGateway!.ReadStoreCreditSeedAsync(stationNumber, credit.Token);
+                    commercialNumbers ??= await Task.Run(() => new CommercialNumberStore(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "commercial-numbers.sqlite")));
+                    voucher = await Task.Run(() => commercialNumbers.ReserveStoreCredit(session.Current.Header, creditSeed));
+                }
+                else
+                {
+                    var prompt = new PosInputDialog("Store Credit", "Scan or enter the store credit code.", "Apply", "Cancel", "", 20, Keyboard.Default, "");
+                    editing = true;
+                    await ShowDialogAsync(prompt);
+                    var code = await prompt.Answer;
+                    if (string.IsNullOrWhiteSpace(code)) return;
+                    voucher = await commercialGateway!.ReadStoreCreditAsync(StoreCredits.Code(code), credit.Token);
+                }
+                await Write(cart => cart.SelectStoreCreditAsync(voucher), false);
+            }
+            decimal due = DualPricing.Due(session.Current, kind);
+            decimal value = exact ? Math.Abs(due) : amount ?? due;
+            var title = customName ?? TenderCheckout.Caption(kind);
+            var entry = new PaymentEntryDialog(kind, value, amount is null && !exact ? buffer : null, caption: title,
+                sale: session.Current, externalCard: externalCard, cashPanel: cashPanel);
+            if (cashPanel) await ShowTenderPanelAsync(entry);
+            else
+            {
+                editing = true;
+                await ShowDialogAsync(entry);
+            }
+            var request = await entry.Answer;
+            if (request is null) return;
+            await AssignCommercialInvoice();
+            await Write(cart => kind == TenderKind.Cash
+                ? cart.AcceptCashAsync(Guid.NewGuid(), request.Value)
+                : cart.AcceptTenderAsync(Guid.NewGuid(), kind, request.Value, externalCard, customName), false);
+        }
+        catch (Exception exception)
+        {
+            await Message("Unable to apply payment", UserFacingMessages.Text(exception.Message));
+        }
+        finally { editing = false; FocusCode(); }
     }
 }

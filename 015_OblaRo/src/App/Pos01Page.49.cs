@@ -111,7 +111,7 @@ public sealed partial class Pos01Page
                         // Department 0 means no department, so no section is picked; otherwise the
                         // first section of that department is used, or 0 when none matches.
                         var section = department != 0
-                            ? restaurantTree.Sections.FirstOrDefault(candidate => candidate.Department == department)?.Id ?? 0
+                            ? restaurantTree.Sections.FirstOrDefault(candidate => candidate.DepartmentId == department)?.Id ?? 0
                             : 0;
                         await ReadRestaurantProductsAsync(department, section, "", 0);
                         break;
@@ -147,7 +147,7 @@ public sealed partial class Pos01Page
                         using (var detailTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(12)))
                         {
                             var detail = await Task.Run(() =>
-                                detailCatalog.ReadRestaurantProductAsync(detailChoice, detailTimeout.Token));
+                                detailCatalog.RestaurantProductAsync(detailChoice.Id, detailTimeout.Token));
                             // The page may have closed or the catalog moved on while the read ran,
                             // so both are checked again before a dialog is shown.
                             if (!active || RestaurantInt(message, "generation") != restaurantCatalogGeneration)
@@ -176,7 +176,7 @@ public sealed partial class Pos01Page
                             // below as an unavailable item.
                             var product = catalog is IRestaurantCatalog restaurantCatalog
                                 ? await Task.Run(() =>
-                                    restaurantCatalog.ReadRestaurantProductAsync(selected, timeout.Token))
+                                    restaurantCatalog.RestaurantProductAsync(selected.Id, timeout.Token))
                                 : null;
                             if (product is null || product.Id != selected.Id || product.Barcode != selected.Barcode)
                                 throw new InvalidOperationException("This item is no longer available.");
@@ -197,7 +197,7 @@ public sealed partial class Pos01Page
                         // exist, so an edit aimed at a line that moved or was removed is refused
                         // instead of hitting another line.
                         if (!Guid.TryParse(RestaurantText(message, "identity"), out var itemIdentity)
-                            || !lines.Any(line => line.Identity == itemIdentity))
+                            || !lines.Any(line => line.LineId == itemIdentity))
                             throw new SaleConflictException("This item changed. Select it again.");
                         // The line is selected before the action runs because the edits below work
                         // on the selected line.
@@ -214,7 +214,7 @@ public sealed partial class Pos01Page
                                 await EditLine(RestaurantInt(message, "line"), true);
                                 break;
                             case "modify":
-                                await EditSelectedModifiers(RestaurantInt(message, "line"), false);
+                                await EditSelectedModifiers(RestaurantInt(message, "line"));
                                 break;
                         }
                         break;
@@ -224,7 +224,7 @@ public sealed partial class Pos01Page
                         if (!Guid.TryParse(RestaurantText(message, "lineId"), out var selectedIdentity)) return;
                         // Selecting a line also makes its guest the active guest, so later adds go
                         // to the same guest.
-                        var selectedLine = lines.FirstOrDefault(line => line.Identity == selectedIdentity)
+                        var selectedLine = lines.FirstOrDefault(line => line.LineId == selectedIdentity)
                             ?? throw new SaleConflictException("This item changed. Select it again.");
                         restaurantGuest = selectedLine.RestaurantGuest;
                         SelectLine(selectedLine.Noline);
@@ -265,7 +265,7 @@ public sealed partial class Pos01Page
                         // there.
                         RebuildRows();
                         UpdateTotals();
-                        var assigned = lines.FirstOrDefault(line => line.Identity == lineId);
+                        var assigned = lines.FirstOrDefault(line => line.LineId == lineId);
                         if (assigned is not null)
                             SelectLine(assigned.Noline);
                         break;
@@ -453,7 +453,7 @@ public sealed partial class Pos01Page
                         else
                         {
                             // A saved check is renamed through the store off the UI thread.
-                            await Task.Run(() => renameStore.RenameRestaurantCheck(renameLink!, renamed));
+                            await Task.Run(() => renameStore.RenameSavedRestaurantCheck(renameSource, renameLink!, renamed));
                         }
                         restaurantNotice = "Check name saved.";
                         await RefreshRestaurantChecksAsync();
@@ -774,6 +774,12 @@ public sealed partial class Pos01Page
         return restaurantChecks.SingleOrDefault(x => x.Order.Id.ToString("D") == id && x.Order.Version == expected)?.Order
             ?? throw new SaleConflictException("This check changed. Open the refreshed check list.");
     }
+    private static bool IsRequestedRestaurantProduct(JsonElement message, PosProduct product) =>
+        product.Id == RestaurantInt(message, "productId") && product.Barcode == RestaurantText(message, "code");
+    private static bool IsRequestedRestaurantTable(JsonElement message, RestaurantTable table) =>
+        table.Id == RestaurantText(message, "tableId");
+    private static bool IsRequestedRestaurantArea(JsonElement message, RestaurantArea area) =>
+        area.Id == RestaurantText(message, "areaId");
     private RestaurantTable RequestedRestaurantTable(JsonElement message) =>
         restaurantTables.SingleOrDefault(x => x.Id == RestaurantText(message, "tableId"))
         ?? throw new InvalidOperationException("Choose an available table.");

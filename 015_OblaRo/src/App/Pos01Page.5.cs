@@ -289,16 +289,18 @@ public sealed partial class Pos01Page
 				}
 				if (accepted)
 				{
-					PulseCartAcceptance(scroll, table, target, viewport, CartRowHeight(cartViewportLines[target]),
-						!ReducedMotion.Enabled && TryReadCartScrollPosition(scroll, table, out _));
+					var acceptedRows = cartViewportLines.Where(line => cartAdditionIdentities.Contains(line.LineId.ToString()) && line.Borrador != 1).ToArray();
+					for (var row = 0; row < acceptedRows.Length; row++)
+						if (swipeRows.TryGetValue(acceptedRows[row].Noline, out var acceptedRow))
+							acceptedRow.HighlightAcceptedItem(row == 0, row == acceptedRows.Length - 1);
 				}
 				if (Math.Abs(scroll.ScrollY - centered) > 2)
 				{
 					await RequestCartOffset(scroll, centered);
 					// The waits let the jump and the pulse finish before the loop ends.
-					await Task.Delay(ReducedMotion.Enabled ? 90 : 390);
+					await Task.Delay(!SalePreparationText.Animate ? 90 : 390);
 				}
-				await Task.Delay(ReducedMotion.Enabled ? 120 : 300);
+				await Task.Delay(!SalePreparationText.Animate ? 120 : 300);
 				return;
 			}
 		});

@@ -19,14 +19,14 @@ public sealed partial class Pos01Page : ModalHostPage
 		    // it cannot mix with the lines of a sale.
 		    if(session.Current.Lines.Count!=0 || session.Current.Header.Status!="Open" || session.Current.Header.Order!=null) { Status("Finish, suspend or cancel the current sale before accepting an account payment.", false); return; }
 		    await SyncProcessManager.EnsureCatalogQueueAsync(commercialGateway!.TargetId, stationNumber);
-		    PeerAdvertisement paired = SyncProcessManager.CloseoutClient(commercialGateway!.TargetId, stationNumber) ?? throw new InvalidOperationException("Connect this station to its configured SSocket server before accepting account payments.");
+		    OblaRo.Sync.SyncCloseoutClientSettings paired = SyncProcessManager.CloseoutClient(commercialGateway!.TargetId, stationNumber) ?? throw new InvalidOperationException("Connect this station to its configured SSocket server before accepting account payments.");
 		    if(!await EnsureCommercialRegisterAsync(false,true,false)) return;
 		    SqliteSaleStore disk=store!;
-		    IReadOnlyList<AccountPaymentRecord> pending=await Task.Run(disk.AccountPaymentRecords);
+		    IReadOnlyList<AccountPaymentRecord> pending=await Task.Run(()=>disk.ReadAccountPayments(null,true));
 		    // Payments already queued for this server but not yet in a closeout are marked
 		    // deferred before the sync process restarts, so they are not sent again on top of the
 		    // new request.
-		    foreach(AccountPaymentRecord old in pending.Where(x=>x.PeerClientId==paired.Peer.ClientId && x.Lifecycle=="Outbox" && x.CloseoutId==null)) await Task.Run(()=>disk.MarkAccountPaymentDeliveryDeferred(old.PaymentId,x=>x with { LastError="Reconfigured server."}));
+		    foreach(AccountPaymentRecord old in pending) await Task.Run(()=>{ if(!disk.IsAccountQueued(old.Request.OperationId)) disk.QueueExistingAccountPayment(old.Request.OperationId,paired.Peer.ClientId); });
 		    SyncProcessManager.Start(false);
 		    AccountPaymentDraft? saved=await Task.Run(disk.ReadAccountDraft);
 		    CustomerAccount? account;
@@ -40,17 +40,17 @@ public sealed partial class Pos01Page : ModalHostPage
 		    }
 		    else
 		    {
-			    PosLookupDialog<CustomerAccount> lookup=new("Choose account customer","Customer name starts with…",async(term,cancellation)=>(await Task.Run(()=>disk.SearchCustomerAccounts(term,64),cancellation)).Select(x=>new LookupItem<CustomerAccount>(x.CustomerId,x.Name,x.Name+(string.IsNullOrWhiteSpace(x.Site)?"":" · "+x.Site),x,"green")).ToArray(),"Enter a name and press Search.","Choose","green",64,false,false);
+			    PosLookupDialog<CustomerAccount> lookup=new("Choose account customer","Customer name starts with…",async(term,cancellation)=>(await Task.Run(()=>{ var found=disk.FindCachedAccounts(term); disk.RequestAccountLookup(term); return found; },cancellation)).Select(x=>new LookupItem<CustomerAccount>(x,x.Name,"Balance $"+x.Balance.ToString("0.00"))).ToArray(),"Enter a name and press Search.","Choose","green",64,false,false);
 		    await ShowDialogAsync(lookup); CustomerAccount? chosen=await lookup.Answer;
 		    if(chosen is null) return;
-		    await Task.Run(()=>SyncProcessManager.Pull(SyncEntities.CustomerAccounts,FilterElement.CustomerAccountName,chosen.CustomerId));
+		    await Task.Run(()=>disk.RequestAccountLookup(string.Empty,chosen.CustomerId));
 		    SyncProcessManager.Start(false);
 		    account=null;
 		    // The pull only asks for the account; it lands locally later. This waits up to 20
 		    // tries of 400 ms, about 8 seconds, before giving up.
 		    for(int attempt=0; attempt<20; attempt++)
 		    {
-			    account=await Task.Run(() => disk!.AccountDetail(CaseAccountRepository.SalesLedgerKey(SyncEntities.CustomerAccounts,chosen!.CustomerId), chosen!.CustomerId));
+			    account=await Task.Run(() => disk!.ReadCachedAccount(chosen!.CustomerId));
 			    if(account != null) break;
 			    await Task.Delay(400);
 		    }
@@ -58,7 +58,7 @@ public sealed partial class Pos01Page : ModalHostPage
 		    if(account.Invoices.Count==0) { await Message("Pay Account", "This customer has no locally outstanding invoices."); return; }
 		    }
 		    // Each confirmation builds a new request with a fresh id and the current UTC time.
-		    AccountPaymentPage page=new(account,store!,paired.Peer.ClientId,allocations=>new AccountPaymentRequest(Guid.NewGuid(),DateTimeOffset.UtcNow,cashier!.Id,commercialRegister!.Number.RegisterId,account!,allocations),ReceiveAccountCard,posInstallation?.PaymentVisibility??new PosTenderVisibility(false,false,false,false,false,false,false,false,false,false),restored);
+		    AccountPaymentPage page=new(account,store!,paired.Peer.ClientId,allocations=>new AccountPaymentRequest(Guid.NewGuid(),commercialGateway!.TargetId,commercialRegister!.Number.RegisterId,stationNumber,cashier!.Id,account! with { Invoices=allocations.Select(x=>x.Invoice).ToArray() },allocations,decimal.Zero,decimal.Zero,EmployeeClockRules.LocalSecond(DateTime.Now)),(draft,kind,amount,accountPage)=>RunAccountJalreraAsync(draft,accountPage,kind,amount),posInstallation?.PaymentVisibility??new PosTenderVisibility(false,false,false,false,false,false,false,false,false,false),restored);
 		    await ShowDialogAsync(page);
 		    AccountPaymentRecord? done=await page.Answer;
 		    if(done!=null)

@@ -157,7 +157,11 @@ public sealed partial class Pos01Page : ModalHostPage
             }
             else if (selected == "Synchronization") await ShowDialogAsync(new SyncNoticeDialog());
             else if (selected == "Device status") await ShowDeviceStatus();
-            else if (selected == "RemoteDesk") await ShowDialogAsync(new PosRemoteDeskIdDialog());
+            else if (selected == "RemoteDesk")
+            {
+                var remote = await RemoteDeskIdReader.GetSharedAsync(true);
+                await ShowDialogAsync(new PosChoiceDialog("RemoteDesk", "RemoteDesk ID: " + (remote.Id ?? "Unavailable") + "\n\n" + remote.Message, ["OK"], "OK"));
+            }
             else if (selected == "Update OblaRo") await ShowDialogAsync(new PosSoftwareUpdateDialog());
             else if (selected == "POS health & events") await ShowDialogAsync(new PosDiagnosticsDialog(store, commercialGateway?.TargetId));
             else if (selected == "Customer display") await ShowCustomerDisplay();
@@ -219,7 +223,7 @@ public sealed partial class Pos01Page : ModalHostPage
         if (action == "Starting Cash Amount") await ChangeStartingCash();
         if (action == "Daily report") await ShowJournal(true);
         if (action == "Clock In / Clock Out") await ShowEmployeeClock();
-        if (action == "Pay Account") await ShowAccountPayment();
+        if (action == "Pay Account") await AccountPayment();
         if (action == "On Account") await ChargeCustomerAccount();
         if (action == "Other tender") await CommercialTender(TenderKind.Custom);
         if (action == "Store Credit") await CommercialTender(TenderKind.StoreCredit);
@@ -234,5 +238,49 @@ public sealed partial class Pos01Page : ModalHostPage
         // authorized for DeleteOrder. CanEditItems is checked first, so no authorization prompt
         // appears when the sale cannot be changed.
         if (confirmed && CanEditItems() && await Authorize(PosOperation.SuspendRecall)) await CancelSaleWithReceipt();
+    }
+
+    private async Task EditLine(int id, bool price)
+    {
+        if (editing || loading || pendingWrites != 0 || session is null || !CanEditItems()) return;
+        var item = session.Current.Lines.FirstOrDefault(x => x.Noline == id);
+        if (item is null) return;
+        if (price && OblaRo.Core.DepartmentCash.IsMovement(item)) { await EditDepartmentCash(item); return; }
+        if (price && item.DepartmentCoupon) { await EditDepartmentCoupon(item); return; }
+        if (item.Borrador == 0 && !await Authorize(price ? PosOperation.Price : PosOperation.Quantity)) return;
+        var requested = price ? PosCodeInput.RequestedPrice(buffer) : null;
+        buffer = "";
+        pendingQuantity = 0m;
+        UpdateInput();
+        SelectLine(item.Noline);
+        foreach (var open in swipeRows.Values) open.Close();
+        if (requested is decimal directPrice)
+        {
+            await Write(cart => cart.ChangePriceAsync(item.LineId, directPrice));
+            return;
+        }
+        decimal number;
+        editing = true;
+        try
+        {
+            var entry = new NumericEntryDialog(item.Descrip, price ? Math.Abs(item.Price) : item.Cant,
+                price ? PosNumericMode.Price : PosNumericMode.Quantity, false, price ? Math.Abs(item.Cost) : 0m,
+                overrideChoice: price && Commercial && item.Id > 0 ? new PriceOverrideChoice(item.Id, Math.Abs(item.Price), item.Fs, item.Wic, item.Tax1) : null);
+            await ShowDialogAsync(entry);
+            if (await entry.Answer is not decimal value) return;
+            number = value;
+            if (entry.OverrideSelection is { } choice)
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                await commercialGateway!.OverrideCatalogPriceAsync(choice, cashier.Id, timeout.Token);
+            }
+        }
+        catch (Exception exception)
+        {
+            await Message(price ? "Change price" : "Change quantity", UserFacingMessages.Text(exception.Message));
+            return;
+        }
+        finally { editing = false; FocusCode(); }
+        await Write(cart => price ? cart.ChangePriceAsync(item.LineId, number) : cart.ChangeQuantityAsync(item.LineId, number));
     }
 }

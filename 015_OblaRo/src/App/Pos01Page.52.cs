@@ -122,6 +122,18 @@ public sealed partial class Pos01Page : ModalHostPage
             if (!passed) throw new InvalidOperationException(name);
             checks.Add(name);
         }
+        static void InvokeGesture(CartSwipeRow row, string name, object[] arguments) =>
+            typeof(CartSwipeRow).GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(row, arguments);
+        // A full-width drag in the given direction: right (1) opens Void, left (-1) opens Price and
+        // Quantity.
+        static void RevealRow(CartSwipeRow row, int direction)
+        {
+            InvokeGesture(row, "Begin", []);
+            InvokeGesture(row, "Move", [direction * 200d, 0d]);
+            InvokeGesture(row, "End", []);
+        }
+        static IEnumerable<View> RowActions(CartSwipeRow row) => DescendantViews(row);
 
         try
         {

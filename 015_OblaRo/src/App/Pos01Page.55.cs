@@ -1,4 +1,3 @@
-#if WINDOWS
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -17,15 +16,64 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         public List<string> checks;
     }
-    private static async Task<IReadOnlyList<string>> RunScaleScopeChecksAsync(Window owner, string folder)
+
+    // One fee pass of the scale scope checks: the mounted page, its synthetic health mailbox and the
+    // dialogs each tender case shows.
+    private sealed class ScaleScopeFixture
     {
-        var host = new ScaleScopeHost { owner = owner };
+        public Window owner = null!;
+        public Pos01Page page = null!;
+        public SaleSnapshot snapshot = null!;
+        public PosSerialWeightMailbox health = null!;
+        public List<(string, PosModalView, Func<Task<bool>>)> cases = null!;
+        public EwicPaymentDialog ewic = null!;
+        public PosChoiceDialog options = null!;
+        public WeightEntryPage weight = null!;
+
+        internal void ShowPage() => owner.Page = page;
+
+        internal async Task<bool> EwicCancelledAsync() => !await ewic.Answer;
+
+        internal async Task<bool> OptionsCancelledAsync() => await options.Answer == "Cancel";
+
+        internal decimal? GrossWeight() => page.CurrentDeviceGrossWeight;
+
+        internal Task ShowWeightAsync() => page.ShowDialogAsync(weight);
+
+        // Every reading carries the page's current device and scale-input generations.
+        internal void SendReading(decimal gross, PosScaleReadingState state = PosScaleReadingState.Stable, DateTimeOffset? at = null) =>
+            page.ReceiveDeviceWeight(page.weightMailbox, health, new PosSerialEvent(PosSerialEventKind.Weight, "", gross) { State = state },
+                at ?? DateTimeOffset.UtcNow, page.deviceGeneration, true, Volatile.Read(in page.scaleInputGeneration));
+
+        internal void AddPaymentCase(string name, TenderKind kind, decimal? amount = null)
+        {
+            var dialog = new PaymentEntryDialog(kind, DualPricing.Due(snapshot, kind), null, false, null, null, false, snapshot, amount, false, null, false, true);
+            cases.Add((name, dialog, async () => await dialog.Answer is null));
+        }
+
+        // The device thread asks for a display refresh, as a new reading would.
+        internal void QueueWeightRefresh() => page.RequestWeightRefresh(page.deviceGeneration);
+
+        // A reply and a refresh request arrive from the device thread while a dialog owns input.
+        internal void DeliverQueuedReadings()
+        {
+            SendReading(0.25m);
+            page.RequestWeightRefresh(page.deviceGeneration);
+        }
+
+        internal void PushReadingDuringEditor() => SendReading(0.7m);
+
+        // A late reply from the device thread as the page is left.
+        internal void LeavePos() => SendReading(0.45m);
+    }
+    internal static async Task<IReadOnlyList<string>> RunScaleScopeChecksAsync(Window owner, string folder)
+    {
         if (!global::System.MemoryExtensions.Contains(Environment.GetCommandLineArgs(), "--weight-entry-preview"))
         {
             throw new InvalidOperationException("Scale scope checks require the isolated weight preview.");
         }
-        var main = host.owner.Page;
-        ScopeChecks check = new ScopeChecks { checks = new List<string>() };
+        var main = owner.Page;
+        ScaleSurface check = new ScaleSurface { checks = new List<string>() };
         try
         {
             decimal[] feeValues = new[] { 0m, new decimal(35e-1) };
@@ -36,7 +84,7 @@ public sealed partial class Pos01Page : ModalHostPage
             {
                 wholeFee = feeValues[index];
                 fixture = new ScaleScopeFixture();
-                fixture.host = host;
+                fixture.owner = owner;
                 fixture.snapshot = SaleSnapshot.Create(1, 1, new TaxRates(6, 4, 0, 0, 0));
                 fixture.snapshot = fixture.snapshot with { Header = fixture.snapshot.Header with { ValueFeeC = wholeFee } };
                 fixture.snapshot = fixture.snapshot with
@@ -51,7 +99,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 };
                 device = new PosSerialInput(
                     new SerialReceiptSettings(6, 5, 7, 2, 0),
-                    PosSerialRole.Scale, string.Empty, string.Empty, 1m, "W\r", string.Empty, string.Empty) { Protocol = PosSerialProtocol.CasPlu, FlowCode = 78 };
+                    PosSerialRole.Scale, string.Empty, string.Empty, 1m, "W\r", string.Empty, string.Empty) { Protocol = PosSerialProtocol.CasPdii, FlowCode = 78 };
                 fixture.page = new Pos01Page(
                     new CashierIdentity(1, "SCALE SCOPE TEST", 0), 1, "scale-scope-no-sale", () => { }, null, null, null) 
                 {
@@ -70,7 +118,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 fixture.page.deviceAvailability[device.Port.PortName] = true;
                 fixture.page.deviceStates[device.Port.PortName] = "Synthetic device ready";
                 fixture.page.deviceMessage = "Synthetic device ready";
-                await NativePreviewLifecycle.MountAsync(fixture.page, fixture.OnHostClosed, "Scale scope host");
+                await NativePreviewLifecycle.MountAsync(fixture.page, fixture.ShowPage, "Scale scope host");
                 fixture.page.Render();
                 fixture.page.UnbindKeyboard();
                 fixture.page.weightTimer = fixture.page.Dispatcher.CreateTimer();
@@ -78,22 +126,22 @@ public sealed partial class Pos01Page : ModalHostPage
                 fixture.page.weightTimer.Tick += fixture.page.WeightTick;
                 fixture.page.RefreshScaleInputScope();
                 fixture.page.weightTimer.Start();
-                await DrainScaleWorkAsync(fixture.page);
-                ScopeCheck(fixture.page.scaleInputEnabled, $"Main enables scale at VALUEFEEC={wholeFee}", ref check);
-                fixture.PushReading(0.125m, PosScaleReadingState.Stable, null);
-                await DrainScaleWorkAsync(fixture.page);
-                ScopeCheck(fixture.page.weightLabel.Text == "0.125lb", $"Main displays a fresh scale response at VALUEFEEC={wholeFee}", ref check);
+                await DrainScaleDispatcherAsync(fixture.page);
+                Check(fixture.page.scaleInputEnabled, $"Main enables scale at VALUEFEEC={wholeFee}", ref check);
+                fixture.SendReading(0.125m, PosScaleReadingState.Stable, null);
+                await DrainScaleDispatcherAsync(fixture.page);
+                Check(fixture.page.weightLabel.Text == "0.125lb", $"Main displays a fresh scale response at VALUEFEEC={wholeFee}", ref check);
                 fixture.cases = new List<(string, PosModalView, Func<Task<bool>>)>();
                 var cash = PosCashSuggestions.ForCashPanel(DualPricing.Due(fixture.snapshot, TenderKind.Cash));
                 for (int index1 = 0; index1 < cash.Count; index1++)
                 {
-                    fixture.AddTenderCase("suggested-" + (index1 + 1).ToString(), TenderKind.Cash, cash[index1]);
+                    fixture.AddPaymentCase("suggested-" + (index1 + 1).ToString(), TenderKind.Cash, cash[index1]);
                 }
                 foreach (var kind in Enum.GetValues<TenderKind>().Where(x => x != TenderKind.Ewic))
                 {
-                    fixture.AddTenderCase(kind.ToString(), kind, null);
+                    fixture.AddPaymentCase(kind.ToString(), kind, null);
                 }
-                foreach (TenderKind kind in new[] { TenderKind.Debit, TenderKind.CreditCard, TenderKind.GiftCard, TenderKind.LoyaltyPoints })
+                foreach (TenderKind kind in new[] { TenderKind.Debit, TenderKind.Credit, TenderKind.Gift, TenderKind.Reward })
                 {
                     var snapshot = fixture.snapshot;
                     JalreraPaymentDialog dialog = new JalreraPaymentDialog(kind, snapshot, (_, _, _) => throw new InvalidOperationException("No terminal allowed in scale fixture"), true, 0m, false, null);
@@ -107,7 +155,6 @@ public sealed partial class Pos01Page : ModalHostPage
                 fixture.cases.Add(("other-options", choice, fixture.OptionsCancelledAsync));
                 foreach (var test in fixture.cases)
                 {
-                    var scope = new ScaleScopeCase { fixture = fixture, test = test };
                     var safe = test.Item1 + "/VALUEFEEC=" + wholeFee;
                     await File.WriteAllTextAsync(Path.Combine(folder, "scale-scope-current.txt"), safe);
                     var text = fixture.page.weightLabel.Text;
@@ -115,91 +162,92 @@ public sealed partial class Pos01Page : ModalHostPage
                     var health = fixture.page.stationHealth.ToArray();
                     var background = Task.Run((global::System.Action)fixture.QueueWeightRefresh);
                     background.GetAwaiter().GetResult();
-                    ScopeCheck(fixture.page.pendingWeightRefresh == 1, $"One scale refresh queued before {safe}", ref check);
-                    Task tender = await NativePreviewLifecycle.ShowModalAsync(test.Item2, scope.CloseAsync, $"Scale suspension/{safe}");
-                    ScopeCheck(!fixture.page.scaleInputEnabled && !fixture.page.weightTimer.IsRunning, $"Tender pauses scale consumption and timer: {safe}", ref check);
+                    Check(fixture.page.pendingWeightRefresh == 1, $"One scale refresh queued before {safe}", ref check);
+                    Task tender = await NativePreviewLifecycle.ShowModalAsync(test.Item2,
+                        () => test.Item2.UsesTenderPanel ? fixture.page.ShowTenderPanelAsync(test.Item2) : fixture.page.ShowDialogAsync(test.Item2),
+                        $"Scale suspension/{safe}");
+                    Check(!fixture.page.scaleInputEnabled && !fixture.page.weightTimer.IsRunning, $"Tender pauses scale consumption and timer: {safe}", ref check);
                     var generation = fixture.page.scaleInputGeneration;
                     var restore = Task.Run((global::System.Action)fixture.DeliverQueuedReadings);
                     await restore;
                     fixture.page.WeightTick(null, EventArgs.Empty);
                     fixture.page.UpdateDeviceDisplay();
                     fixture.page.RefreshSerialHealth();
-                    await DrainScaleWorkAsync(fixture.page);
-                    ScopeCheck(fixture.page.weightLabel.Text == text && fixture.page.deviceLabel.Text == device1 && fixture.page.stationHealth.SequenceEqual(health), $"Queued and incoming scale readings cannot repaint the background: {safe}", ref check);
-                    ScopeCheck(!fixture.page.CurrentDeviceGrossWeight.HasValue && fixture.page.weightMailbox.Read() is null && fixture.page.pendingWeightRefresh == 0, $"Tender neither retains a payable weight nor queues scale UI work: {safe}", ref check);
-                    var dialog1 = DescendantsOf(test.Item2).OfType<PaymentDialogLayout>().FirstOrDefault();
+                    await DrainScaleDispatcherAsync(fixture.page);
+                    Check(fixture.page.weightLabel.Text == text && fixture.page.deviceLabel.Text == device1 && fixture.page.stationHealth.SequenceEqual(health), $"Queued and incoming scale readings cannot repaint the background: {safe}", ref check);
+                    Check(!fixture.page.CurrentDeviceGrossWeight.HasValue && fixture.page.weightMailbox.Read() is null && fixture.page.pendingWeightRefresh == 0, $"Tender neither retains a payable weight nor queues scale UI work: {safe}", ref check);
+                    var dialog1 = Visual(test.Item2).OfType<PaymentDialogLayout>().FirstOrDefault();
                     if (dialog1 is not null)
                     {
-                        PressButton(dialog1.Cancel, "Cancel");
+                        ButtonExact(dialog1.Cancel, "Cancel");
                     }
                     else
                     {
-                        PressButton(test.Item2, "Cancel");
+                        ButtonExact(test.Item2, "Cancel");
                     }
                     await tender.WaitAsync(TimeSpan.FromSeconds(3));
                     bool cancelled = await test.Item3();
-                    ScopeCheck(cancelled && fixture.page.session.Current == fixture.snapshot && !fixture.page.IsModalOpen, $"Cancellation preserves the sale: {safe}", ref check);
-                    ScopeCheck(fixture.page.scaleInputEnabled && fixture.page.weightTimer.IsRunning && !fixture.page.CurrentDeviceGrossWeight.HasValue, $"Main resumes scale but discards all readings from the tender: {safe}", ref check);
+                    Check(cancelled && fixture.page.session.Current == fixture.snapshot && !fixture.page.IsModalOpen, $"Cancellation preserves the sale: {safe}", ref check);
+                    Check(fixture.page.scaleInputEnabled && fixture.page.weightTimer.IsRunning && !fixture.page.CurrentDeviceGrossWeight.HasValue, $"Main resumes scale but discards all readings from the tender: {safe}", ref check);
                     fixture.page.ReceiveDeviceWeight(fixture.page.weightMailbox, fixture.health, new PosSerialEvent(PosSerialEventKind.Weight, string.Empty, 0.99m), DateTimeOffset.UtcNow, fixture.page.deviceGeneration, true, generation);
-                    ScopeCheck(fixture.page.weightMailbox.Read() is null, $"A reply captured in the retired tender scope cannot enter Main: {safe}", ref check);
-                    await DrainScaleWorkAsync(fixture.page);
+                    Check(fixture.page.weightMailbox.Read() is null, $"A reply captured in the retired tender scope cannot enter Main: {safe}", ref check);
+                    await DrainScaleDispatcherAsync(fixture.page);
                 }
 
-                var weight = new WeightEntryPage("SAMPLE WEIGHT", PosWeightEntry.Plan(0, 2, false, 0.99m, 0m, null), null, 0m, fixture.LiveWeight);
+                var weight = new WeightEntryPage("SAMPLE WEIGHT", PosWeightEntry.Plan(0, 2, false, 0.99m, 0m, null), null, 0m, fixture.GrossWeight);
                 fixture.weight = weight;
                 fixture.page.liveWeightDialog = fixture.weight;
-                Task liveWait = await NativePreviewLifecycle.ShowModalAsync(fixture.weight, fixture.CancelWeightAsync, "Scale live wait");
-                ScopeCheck(fixture.page.scaleInputEnabled && fixture.page.weightTimer.IsRunning, $"Weight-wait window enables scale at VALUEFEEC={wholeFee}", ref check);
+                Task liveWait = await NativePreviewLifecycle.ShowModalAsync(fixture.weight, fixture.ShowWeightAsync, "Scale live wait");
+                Check(fixture.page.scaleInputEnabled && fixture.page.weightTimer.IsRunning, $"Weight-wait window enables scale at VALUEFEEC={wholeFee}", ref check);
                 var liveText = fixture.page.weightLabel.Text;
                 var liveDevice = fixture.page.deviceLabel.Text;
-                fixture.PushReading(0.68m, PosScaleReadingState.Stable, null);
-                await DrainScaleWorkAsync(fixture.page);
-                ScopeCheck(DescendantsOf(fixture.weight).OfType<Entry>().Single().Text == "0.6800" && !fixture.weight.Answer.IsCompleted, $"Weight-wait receives moving readings without accepting them at VALUEFEEC={wholeFee}", ref check);
-                ScopeCheck(fixture.page.weightLabel.Text == liveText && fixture.page.deviceLabel.Text == liveDevice, $"Weight-wait updates only its foreground controls at VALUEFEEC={wholeFee}", ref check);
-                PressButton(fixture.weight, "Change Weight");
-                await DrainScaleWorkAsync(fixture.page);
-                NumericEntryDialog editor = DescendantsOf(fixture.page).OfType<NumericEntryDialog>().Single();
-                ScopeCheck(!fixture.page.scaleInputEnabled && !fixture.page.weightTimer.IsRunning, $"Nested weight editor suspends scale at VALUEFEEC={wholeFee}", ref check);
+                fixture.SendReading(0.68m, PosScaleReadingState.Stable, null);
+                await DrainScaleDispatcherAsync(fixture.page);
+                Check(Visual(fixture.weight).OfType<Entry>().Single().Text == "0.6800" && !fixture.weight.Answer.IsCompleted, $"Weight-wait receives moving readings without accepting them at VALUEFEEC={wholeFee}", ref check);
+                Check(fixture.page.weightLabel.Text == liveText && fixture.page.deviceLabel.Text == liveDevice, $"Weight-wait updates only its foreground controls at VALUEFEEC={wholeFee}", ref check);
+                ButtonExact(fixture.weight, "Change Weight");
+                await DrainScaleDispatcherAsync(fixture.page);
+                NumericEntryDialog editor = Visual(fixture.page).OfType<NumericEntryDialog>().Single();
+                Check(!fixture.page.scaleInputEnabled && !fixture.page.weightTimer.IsRunning, $"Nested weight editor suspends scale at VALUEFEEC={wholeFee}", ref check);
                 await Task.Run((global::System.Action)fixture.PushReadingDuringEditor);
-                await DrainScaleWorkAsync(fixture.page);
-                ScopeCheck(!fixture.weight.Answer.IsCompleted && fixture.page.CurrentDeviceGrossWeight is null, $"Scale cannot accept through a nested editor at VALUEFEEC={wholeFee}", ref check);
-                PressButton(editor, "×");
-                await DrainScaleWorkAsync(fixture.page);
-                ScopeCheck(fixture.page.scaleInputEnabled && fixture.page.CurrentDeviceGrossWeight is null && !fixture.weight.Answer.IsCompleted, $"Closing the nested editor resumes without a cached weight at VALUEFEEC={wholeFee}", ref check);
+                await DrainScaleDispatcherAsync(fixture.page);
+                Check(!fixture.weight.Answer.IsCompleted && fixture.page.CurrentDeviceGrossWeight is null, $"Scale cannot accept through a nested editor at VALUEFEEC={wholeFee}", ref check);
+                ButtonExact(editor, "×");
+                await DrainScaleDispatcherAsync(fixture.page);
+                Check(fixture.page.scaleInputEnabled && fixture.page.CurrentDeviceGrossWeight is null && !fixture.weight.Answer.IsCompleted, $"Closing the nested editor resumes without a cached weight at VALUEFEEC={wholeFee}", ref check);
                 DateTimeOffset burstStart = DateTimeOffset.UtcNow;
-                fixture.PushReading(0.7m, PosScaleReadingState.Motion, burstStart.AddMilliseconds(-800));
-                fixture.PushReading(0.7m, PosScaleReadingState.Motion, burstStart.AddMilliseconds(-400));
-                await DrainScaleWorkAsync(fixture.page);
-                ScopeCheck(!fixture.weight.Answer.IsCompleted, $"CAS must confirm new replies after resume at VALUEFEEC={wholeFee}", ref check);
-                fixture.PushReading(0.7m, PosScaleReadingState.Motion, burstStart);
+                fixture.SendReading(0.7m, PosScaleReadingState.InMotion, burstStart.AddMilliseconds(-800));
+                fixture.SendReading(0.7m, PosScaleReadingState.InMotion, burstStart.AddMilliseconds(-400));
+                await DrainScaleDispatcherAsync(fixture.page);
+                Check(!fixture.weight.Answer.IsCompleted, $"CAS must confirm new replies after resume at VALUEFEEC={wholeFee}", ref check);
+                fixture.SendReading(0.7m, PosScaleReadingState.InMotion, burstStart);
                 await liveWait.WaitAsync(TimeSpan.FromSeconds(3));
                 decimal? accepted = await fixture.weight.Answer;
-                ScopeCheck(accepted == 0.7m && fixture.weight.AcceptedLiveWeight, $"Three fresh CAS replies complete the weight wait once at VALUEFEEC={wholeFee}", ref check);
+                Check(accepted == 0.7m && fixture.weight.AcceptedLiveWeight, $"Three fresh CAS replies complete the weight wait once at VALUEFEEC={wholeFee}", ref check);
                 fixture.page.liveWeightDialog = null;
-                await DrainScaleWorkAsync(fixture.page);
+                await DrainScaleDispatcherAsync(fixture.page);
                 fixture.page.weightMailbox.Clear();
                 fixture.page.ReceiveDeviceWeight(fixture.page.weightMailbox, fixture.health, new PosSerialEvent(PosSerialEventKind.Weight, string.Empty, 0.5m), DateTimeOffset.UtcNow, fixture.page.deviceGeneration - 1, true, fixture.page.scaleInputGeneration);
-                ScopeCheck(fixture.page.weightMailbox.Read() is null, $"Retired device generation cannot supply weight at VALUEFEEC={wholeFee}", ref check);
+                Check(fixture.page.weightMailbox.Read() is null, $"Retired device generation cannot supply weight at VALUEFEEC={wholeFee}", ref check);
                 fixture.page.productListOpen = true;
                 fixture.page.UpdateProductListVisibility();
-                ScopeCheck(!fixture.page.scaleInputEnabled, $"Product list does not consume Main scale readings at VALUEFEEC={wholeFee}", ref check);
+                Check(!fixture.page.scaleInputEnabled, $"Product list does not consume Main scale readings at VALUEFEEC={wholeFee}", ref check);
                 fixture.page.CloseProductList();
-                ScopeCheck(fixture.page.scaleInputEnabled, $"Main Screen restores scale scope at VALUEFEEC={wholeFee}", ref check);
+                Check(fixture.page.scaleInputEnabled, $"Main Screen restores scale scope at VALUEFEEC={wholeFee}", ref check);
                 var final = Task.Run((global::System.Action)fixture.LeavePos);
                 final.GetAwaiter().GetResult();
-                fixture.host.owner.Page = main;
-                await DrainScaleWorkAsync(fixture.page);
-                ScopeCheck(!fixture.page.scaleInputEnabled && fixture.page.CurrentDeviceGrossWeight is null && fixture.page.weightTimer is null, $"Leaving POS detaches scale work and stops its timer at VALUEFEEC={wholeFee}", ref check);
-                ScopeCheck(fixture.page.session.Current == fixture.snapshot && fixture.page.serialDevices is null, $"Scale scope fixture never writes a sale or opens hardware at VALUEFEEC={wholeFee}", ref check);
+                owner.Page = main;
+                await DrainScaleDispatcherAsync(fixture.page);
+                Check(!fixture.page.scaleInputEnabled && fixture.page.CurrentDeviceGrossWeight is null && fixture.page.weightTimer is null, $"Leaving POS detaches scale work and stops its timer at VALUEFEEC={wholeFee}", ref check);
+                Check(fixture.page.session.Current == fixture.snapshot && fixture.page.serialDevices is null, $"Scale scope fixture never writes a sale or opens hardware at VALUEFEEC={wholeFee}", ref check);
             }
             return check.checks;
         }
         finally
         {
-            host.owner.Page = main;
+            owner.Page = main;
             await File.WriteAllTextAsync(Path.Combine(folder, "scale-scope-results.json"), global::System.Text.Json.JsonSerializer.Serialize(new { passed = false, complete = false, checks = check.checks }, new global::System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         }
     }
 
 }
-#endif

@@ -33,7 +33,9 @@ public sealed partial class Pos01Page : ModalHostPage
             || args.Any(value=>value.StartsWith("--product-image-folder=")))
             throw new InvalidOperationException("Tender reuse requires an isolated preview without product photos.");
         Microsoft.Maui.Controls.Page? previousPage=owner.Page;
+#if WINDOWS
         var window=(Window)owner.Handler!.PlatformView!;
+#endif
         var checks=new System.Collections.Generic.List<string>();
         var cases=new System.Collections.Generic.List<object>();
         var latency=new System.Collections.Generic.List<object>();
@@ -41,6 +43,72 @@ public sealed partial class Pos01Page : ModalHostPage
         var jsonOptions=new System.Text.Json.JsonSerializerOptions{WriteIndented=true};
         bool fixtureCompleted=false;Pos01Page? samplePage=null;string latestWindowActivation="Unknown";
         void Ok(bool ok,string name)=>checks.Add((ok?"PASS: ":"FAIL: ")+name);
+        // The current stage is written before each step, so a stalled run shows where it stopped.
+        Task SnapshotAsync(string stage)=>File.WriteAllTextAsync(Path.Combine(folder,"tender-reuse-current.txt"),stage);
+        void OpenSyntheticPendingCloseMainEntry()=>owner.Page=samplePage;
+        // Two dispatcher frames with a short pause each let the mounted page finish its layout.
+        async Task HostLayout()
+        {
+            for(int frame=0;frame<2;frame++)
+            {
+                TaskCompletionSource finished=new(TaskCreationOptions.RunContinuationsAsynchronously);
+#if WINDOWS
+                if(!((DependencyObject)samplePage!.Handler!.PlatformView!).DispatcherQueue.TryEnqueue(
+                    Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,()=>finished.TrySetResult()))
+#else
+                if(!samplePage!.Dispatcher.Dispatch(()=>finished.TrySetResult()))
+#endif
+                    throw new InvalidOperationException("Tender reuse dispatcher is unavailable.");
+                await finished.Task.WaitAsync(TimeSpan.FromSeconds(3));
+                await Task.Delay(30);
+            }
+        }
+        // Polls every 25 ms for up to 10 seconds. A route task that ends before the condition holds
+        // rethrows its fault, or is reported as ended before mounting.
+        async Task WaitUntil(Func<bool> ready,string phase,Task? work)
+        {
+            Stopwatch watch=Stopwatch.StartNew();
+            while(!ready())
+            {
+                if(work is not null && work.IsCompleted)
+                {
+                    await work;
+                    throw new InvalidOperationException("Tender route ended before mounting: "+phase);
+                }
+                if(watch.Elapsed>TimeSpan.FromSeconds(10))
+                    throw new TimeoutException("Tender reuse "+phase+"; editing="+samplePage?.editing+"; modal="+samplePage?.IsModalOpen+"; scene="+samplePage?.IsWorkingSceneEnabled+
+                        "; scale="+samplePage?.scaleInputEnabled+"; timer="+samplePage?.weightTimer?.IsRunning+"; focused="+samplePage?.codeEntry?.IsFocused+"; active="+samplePage?.active+
+                        "; owner="+(owner.Page==samplePage)+"; activation="+latestWindowActivation);
+                await Task.Delay(25);
+            }
+        }
+        // A single 40.00 line gives fixed expected figures for the cash and credit projections and
+        // for the credit processor settlement.
+        void FinancialSettlementChecks(SaleSnapshot fullSale,CommercialRegister register,decimal fee,string tag)
+        {
+            DetailLine line=Pos01Calculator.CalculateLine(fullSale.Lines[0] with{Price=40m,Vprice=40m,Price1=40m},fullSale.Header);
+            SaleSnapshot sale=new(fullSale.Header with{SaleId=Guid.NewGuid()},[line]);
+            DualPriceQuote quote=DualPricing.Quote(sale,fee);
+            decimal creditTotal=fee>0?45.54m:44m;
+            Ok(quote.Cash.Subtotal==40m && quote.Cash.Total==44m && quote.CashLines[0].Taxvalue1==2.40m && quote.CashLines[0].Taxvalue2==1.60m,"Cash retains PRICE1 and both configured taxes "+tag);
+            decimal creditTax1=Pos01Calculator.Numeric(quote.CreditLines[0].Taxvalue1,2);
+            decimal creditTax2=Pos01Calculator.Numeric(quote.CreditLines[0].Taxvalue2,2);
+            Ok(quote.Credit.Total==creditTotal && creditTax1==(fee>0?2.48m:2.40m) && creditTax2==(fee>0?1.66m:1.60m) && sale.Lines[0].Price1==40m,
+                "Credit fee changes only its projection and keeps Tax1 and Tax2 "+tag);
+            foreach(TenderKind kind in Enum.GetValues<TenderKind>())
+                Ok(DualPricing.TotalForTender(sale,kind)==(kind==TenderKind.Credit?creditTotal:44m),"Only Credit uses the fee projection "+tag+"/"+kind);
+            SaleSnapshot credit=ExternalCardPayments.Accept(sale,Guid.NewGuid(),TenderKind.Credit,creditTotal,0,DateTimeOffset.UtcNow,null,null);
+            CreditCloseoutSettlement? settlement=CreditCloseoutSettlement.Freeze(new CommercialRegisterReport(register,new RegisterJournal([credit],Array.Empty<SaleAuditEvent>(),null),null));
+            Ok(fee>0
+                ? settlement is not null && settlement.Collected==45.54m && settlement.ProcessingFees==1.59m && settlement.NetDeposit==43.95m
+                : settlement is null,
+                "Credit processor estimate and bank deposit obey saved VALUEFEEC "+tag);
+            SaleSnapshot debit=ExternalCardPayments.Accept(sale,Guid.NewGuid(),TenderKind.Debit,44m,0,DateTimeOffset.UtcNow,null,null);
+            Ok(CreditCloseoutSettlement.Freeze(new CommercialRegisterReport(register,new RegisterJournal([debit],Array.Empty<SaleAuditEvent>(),null),null)) is null,
+                "Debit is excluded from processor fees and bank deposit summary "+tag);
+            financial.Add(new{Fee=fee,CashTotal=44m,CashTax1=2.40m,CashTax2=1.60m,CreditTotal=creditTotal,CreditTax1=creditTax1,CreditTax2=creditTax2,
+                Settled=settlement is not null,ProcessingFees=settlement?.ProcessingFees??0m,NetDeposit=settlement?.NetDeposit??0m});
+        }
 #if WINDOWS
         void WindowActivated(object sender,WindowActivatedEventArgs e)=>latestWindowActivation=e.WindowActivationState.ToString();
         window.Activated+=WindowActivated;
@@ -74,6 +142,65 @@ public sealed partial class Pos01Page : ModalHostPage
                 var register=disk.OpenCommercialRegister(new CommercialCloseoutNumber(Guid.NewGuid(),gateway.TargetId,1,1),1,0m);
                 var session=new CartSession(disk,starting,valueFeeC:fee,configuredTaxes:taxes);
                 await session.ConfigureSaleSettingsAsync();
+                string PersistedSale()=>JsonSerializer.Serialize(disk.LoadCommercialSale(gateway.TargetId,1,1,taxes));
+                // The saved sale and register as JSON: equal fingerprints mean nothing was written.
+                string StateFingerprint()=>PersistedSale()+JsonSerializer.Serialize(disk.ReadCommercialRegister());
+                // Opens a real tender route, checks it owns input and shows the expected due, then
+                // cancels it and checks Main, the sale and the register are as they were.
+                async Task ManualTendersTest(string name,string route,TenderKind kind,decimal expectedDue,Func<Task> open)
+                {
+                    await SnapshotAsync(tag+"/"+name);
+                    var beforeRoot=samplePage!.root;
+                    SaleSnapshot beforeSale=session.Current;
+                    string beforePersisted=PersistedSale();
+                    CommercialRegister beforeRegister=disk.ReadCommercialRegister();
+                    Stopwatch elapsed=Stopwatch.StartNew();
+                    // The route's task completes only after its dialog answers, so it is awaited
+                    // after Cancel is pressed.
+                    Task showing=open();
+                    await WaitUntil(()=>samplePage.ActiveDialog is PosModalView shown && shown.IsLoaded,name+" opening",showing);
+                    PosModalView dialog=samplePage.ActiveDialog!;
+                    bool expectedDialog=route switch
+                    {
+                        "CommercialTender"=>dialog is PaymentEntryDialog,
+                        "IntegratedJalreraTender"=>dialog is JalreraPaymentDialog,
+                        "EwicTender.PendingReview"=>dialog is EwicPaymentDialog,
+                        _=>false
+                    };
+                    Ok(expectedDialog,"Real route opens its expected tender dialog "+tag+"/"+name);
+                    await HostLayout();
+                    double openMilliseconds=elapsed.Elapsed.TotalMilliseconds;
+                    Ok(ReferenceEquals(beforeRoot,samplePage.root),"Opening tender preserves mounted Main "+tag+"/"+name);
+                    Ok(samplePage.IsModalOpen && !samplePage.IsWorkingSceneEnabled && !samplePage.scaleInputEnabled && !samplePage.weightTimer.IsRunning,
+                        "Tender exclusively owns input and suspends scale "+tag+"/"+name);
+                    CashPanelLayout? cash=TenderReuseTree(dialog).OfType<CashPanelLayout>().SingleOrDefault();
+                    Ok(dialog.UsesTenderPanel && cash is not null,"Real tender route uses the integrated panel "+tag+"/"+name);
+                    PaymentDialogLayout? legacy=TenderReuseTree(dialog).OfType<PaymentDialogLayout>().SingleOrDefault();
+                    string dueText=cash?.Due.Text ?? legacy!.Due.Text;
+                    Ok(dueText.EndsWith("$"+expectedDue.ToString("0.00",System.Globalization.CultureInfo.InvariantCulture),StringComparison.Ordinal),
+                        "Tender displays the correct fee and benefit balance "+tag+"/"+name);
+                    PosButton cancel=cash?.Cancel ?? legacy!.Cancel;
+                    elapsed.Restart();
+                    ((IButtonController)TenderReuseTree(cancel).OfType<Button>().Single()).SendClicked();
+                    await showing.WaitAsync(TimeSpan.FromSeconds(10));
+                    await WaitUntil(()=>!samplePage.editing && !samplePage.IsModalOpen && samplePage.IsWorkingSceneEnabled && samplePage.scaleInputEnabled &&
+                        samplePage.weightTimer.IsRunning && (samplePage.codeEntry?.IsFocused ?? false),name+" automatic Main recovery",null);
+                    double cancelMilliseconds=elapsed.Elapsed.TotalMilliseconds;
+                    bool closed=dialog switch
+                    {
+                        PaymentEntryDialog payment=>!(await payment.Answer).HasValue,
+                        JalreraPaymentDialog jalrera=>!await jalrera.Answer,
+                        EwicPaymentDialog ewic=>!await ewic.Answer,
+                        _=>false
+                    };
+                    Ok(closed && ReferenceEquals(beforeRoot,samplePage.root),"Cancelling tender preserves mounted Main "+tag+"/"+name);
+                    Ok(ReferenceEquals(beforeSale,session.Current) && beforePersisted==PersistedSale() && beforeRegister==disk.ReadCommercialRegister() &&
+                        disk.ReadCommercialReceipt(session.Current.Header.SaleId) is null,
+                        "Cancelled real tender preserves memory and SQLite sale and register "+tag+"/"+name);
+                    cases.Add(new{Fee=fee,Name=name,Route=route,Kind=kind.ToString(),Lines=session.Current.Lines.Count,ExpectedDue=expectedDue,DueText=dueText,
+                        OpenMilliseconds=openMilliseconds,CancelMilliseconds=cancelMilliseconds,Opened=true,PreservedOnOpen=true,OwnedInput=true,
+                        PreservedOnCancel=true,Recovered=true,Commercial=kind!=TenderKind.Ewic});
+                }
                 // Each of the 200 items is added as a separate line at 40 with quantity 1. That
                 // gives the 8000 base used by the expected tender amounts further down.
                 for(int item=1;item<=200;item++)await session.AddAsync(new DetailLine{
@@ -87,8 +214,8 @@ public sealed partial class Pos01Page : ModalHostPage
                     commercialRegister=register,
                     posInstallation=catalog.Installation with{Taxes=taxes,ValueFeeC=fee},
                     // No UI task owns this fixture mailbox, so no serial hardware is connected or awaited.
-                    weightMailbox=new PosSerialWeightMailbox(openHardware:false) };
-                await NativePreviewLifecycle.MountAsync(samplePage,static()=>{},"Tender reuse host");
+                    weightMailbox=new PosSerialWeightMailbox() };
+                await NativePreviewLifecycle.MountAsync(samplePage,()=>owner.Page=samplePage,"Tender reuse host");
                 samplePage.Render();samplePage.UnbindKeyboard();
                 // The page would normally wire the weight timer itself. Here it is attached by
                 // hand after mounting so that WeightTick runs against the fixture mailbox that
@@ -123,9 +250,9 @@ public sealed partial class Pos01Page : ModalHostPage
                             || DualPricing.Due(zero,TenderKind.Cash)==0m && DualPricing.Due(zero,TenderKind.Credit)==0m,
                             "Zero balance fixture has zero calculated amount "+tag+"/"+index);
                         samplePage.session=new CartSession(disk,zero,valueFeeC:fee,configuredTaxes:taxes);
-                        // The pending route is opened for every tender kind except eWIC. eWIC is
+                        // The commercial tender route is opened for every kind except eWIC. eWIC is
                         // covered separately through EwicTender below.
-                        List<Func<Task>> methods=Enum.GetValues<TenderKind>().Where(x=>x!=TenderKind.Ewic).Select(kind=>new Func<Task>(()=>samplePage.OpenPendingTenderAsync(kind))).ToList();
+                        List<Func<Task>> methods=Enum.GetValues<TenderKind>().Where(x=>x!=TenderKind.Ewic).Select(kind=>new Func<Task>(()=>samplePage.CommercialTender(kind,null,false,null,false))).ToList();
                         foreach(TenderKind kind in new[]{TenderKind.Credit,TenderKind.Debit,TenderKind.EbtFood,TenderKind.EbtCash})
                         {
                             methods.Add(()=>samplePage.CommercialTender(kind));
@@ -155,7 +282,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // A changed sale rebuilds Main; an unchanged sale and register reuse it.
                 await SnapshotAsync(tag+"/changed-sale-guard");
                 var dueBeforeChangedEntry=samplePage.root;
-                long firstLine=session.Current.Lines[0].LineId;
+                Guid firstLine=session.Current.Lines[0].LineId;
                 // Changing the price to 50 creates a new snapshot, so the next register check has
                 // to rebuild Main. The price is set back to 40 after the reuse check.
                 await session.ChangePriceAsync(firstLine,50m);
@@ -337,8 +464,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 { layoutPreview=true,session=newerSession,store=pendingDisk,
                     commercialRegister=pendingRegister,
                     posInstallation=catalog.Installation with{Taxes=taxes,ValueFeeC=fee}};
-                // The mount callback is OpenSyntheticPendingCloseMainEntry instead of a no-op, so
-                // mounting goes through the main entry path while the close is pending.
+                // Mounting puts this page in the window while the close is pending.
                 await NativePreviewLifecycle.MountAsync(samplePage,OpenSyntheticPendingCloseMainEntry,
                     "Pending close guard host");
                 samplePage.Render();samplePage.UnbindKeyboard();

@@ -163,7 +163,7 @@ public sealed partial class Pos01Page : ModalHostPage {
             innerButton.Focus();
             ((IButtonController)innerButton).SendClicked(); showing = page.IsModalShown();
           } else showing = page.CommercialTender(test.Kind, test.Kind != TenderKind.Cash ? test.Amount : null,
-            false, null, test.Kind == TenderKind.Cash, true);
+            false, null, test.Kind == TenderKind.Cash);
           // This polls up to 100 times at 50 ms, about 5 seconds. If the tender task finishes
           // before any dialog loads, it fails at once instead of waiting out the timeout.
           for (int attempt = 0; attempt < 100; attempt++) {

@@ -68,10 +68,55 @@ public sealed partial class Pos01Page
         var timings = new List<object>();
         var json = new JsonSerializerOptions { WriteIndented = true };
         Pos01Page? page = null;
-        Sale? sale = null;
+        SaleSnapshot? sale = null;
         object? collectability = null;
         int cycles = 0, rebuilds = 0;
         bool completed = false, naturalCompleted = false;
+        void Check(bool condition, string text)
+        {
+            if (!condition) throw new InvalidOperationException("Cash memory: " + text);
+            checks.Add(text);
+        }
+        void Rebuild()
+        {
+            owner.Page = page;
+            rebuilds++;
+        }
+        Task WaitForMemoryIdle() => DrainLayoutDispatcherAsync(page!);
+        void Snapshot(string label, int cycle)
+        {
+            samples.Add(new
+            {
+                label, cycle, managedBytes = GC.GetTotalMemory(false), workingSet = Environment.WorkingSet,
+                collections = new[] { GC.CollectionCount(0), GC.CollectionCount(1), GC.CollectionCount(2) },
+                visualNodes = page is null ? 0 : CashMemoryTree(page).Count()
+            });
+        }
+        async Task<IReadOnlyList<CashMemoryTarget>> Cycle(int index)
+        {
+            var opening = Stopwatch.StartNew();
+            var current = page!.session!.Current;
+            var dialog = new PaymentEntryDialog(tender, DualPricing.Due(current, tender), sale: current, embeddedPanel: isPanel);
+            Task showing = await NativePreviewLifecycle.ShowModalAsync(dialog, () =>
+            {
+                if (isPanel) return page.ShowTenderPanelAsync(dialog);
+                page.editing = true;
+                return page.ShowDialogAsync(dialog);
+            }, "Cash memory " + modeName + " cycle " + index);
+            await WaitForMemoryIdle();
+            double ready = opening.Elapsed.TotalMilliseconds;
+            var cancel = CashMemoryTree(dialog).OfType<CashPanelLayout>().SingleOrDefault()?.Cancel
+                ?? CashMemoryTree(dialog).OfType<PaymentDialogLayout>().Single().Cancel;
+            var closing = Stopwatch.StartNew();
+            ((IButtonController)CashMemoryTree(cancel).OfType<Button>().Single()).SendClicked();
+            await showing.WaitAsync(TimeSpan.FromSeconds(10));
+            page.editing = false;
+            Check(await dialog.Answer is null, "Cancelled opening records no payment: " + index);
+            timings.Add(new { cycle = index, readyMilliseconds = ready, closedMilliseconds = closing.Elapsed.TotalMilliseconds });
+            var retired = new List<CashMemoryTarget> { new(index, "dialog", new WeakReference<object>(dialog)) };
+            if (dialog.Handler?.PlatformView is { } native) retired.Add(new(index, "native", new WeakReference<object>(native)));
+            return retired;
+        }
         try
         {
             // The Firebird address points at port 1 and a file named as absent, and the
@@ -322,7 +367,7 @@ public sealed partial class Pos01Page
         try
         {
             if (Commercial ? !await EnsureCommercialRegisterAsync(false)
-                : !await EnsurePracticeRegister(startup: false)) return;
+                : !await EnsurePracticeRegister(false)) return;
             var disk = store;
             var page = new CashOutPage(stationNumber, cashier.Id,
                 request => Task.Run(() => Commercial ? disk.RecordCommercialCashOut(request)
@@ -341,7 +386,7 @@ public sealed partial class Pos01Page
                 try
                 {
                     await PrintCashMovementOnce("Cash Out",
-                        CashOutRules.Format(saved, operationalCopy: false),
+                        CashOutRules.Format(saved, practice: false),
                         () => disk.ClaimCashOutOutput(saved.Request.OperationId, stationNumber));
                 }
                 catch (Exception)
@@ -383,7 +428,7 @@ public sealed partial class Pos01Page
     {
         // Practice mode formats an operational copy and offers no print action, so reprinting is
         // only possible for commercial cash outs.
-        string report = CashOutRules.Format(record, operationalCopy: !Commercial);
+        string report = CashOutRules.Format(record, practice: !Commercial);
         return ShowDialogAsync(new PosTextReportPage("Cash-out receipt", report,
             Commercial ? async () => {
                 // The reprint asks for confirmation above the receipt dialog, and the prompt

@@ -70,6 +70,99 @@ namespace OblaRo.App
             var previousPaymentViews = 0;
             var resizeInputChecks = 0;
             var statusIconChecks = 0;
+            // A view's frame relative to its page, from the layout positions of its ancestors.
+            static Rect BoundsOf(VisualElement view)
+            {
+                double x = view.X + view.TranslationX, y = view.Y + view.TranslationY;
+                for (var parent = view.Parent as VisualElement; parent is not null and not Page; parent = parent.Parent as VisualElement)
+                {
+                    x += parent.X + parent.TranslationX;
+                    y += parent.Y + parent.TranslationY;
+                    if (parent is ScrollView scroll)
+                    {
+                        x -= scroll.ScrollX;
+                        y -= scroll.ScrollY;
+                    }
+                }
+                return new Rect(x, y, view.Width, view.Height);
+            }
+            // A passed check is traced; a failed one stops the run with its description.
+            void Check(bool condition, string text)
+            {
+                Require(condition, text);
+                trace.Add(text);
+            }
+            // The window is put in its overlapped frame, so the per-variant sizes apply.
+            void PrepareWindow()
+            {
+#if WINDOWS
+                nativeWindow.AppWindow.SetPresenter(
+                    Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped);
+                nativeWindow.Activate();
+#endif
+                trace.Add("Window prepared for the cash panel checks");
+            }
+            // Three dispatcher frames with a short pause each let layout finish before measuring.
+            async Task SettleWindow(Pos01Page? page)
+            {
+                var dispatcher = page?.Dispatcher ?? owner.Dispatcher;
+                for (int frame = 0; frame < 3; frame++)
+                {
+                    TaskCompletionSource finished = new(TaskCreationOptions.RunContinuationsAsynchronously);
+                    if (!dispatcher.Dispatch(() => finished.TrySetResult()))
+                        throw new InvalidOperationException("Cash panel dispatcher is unavailable.");
+                    await finished.Task.WaitAsync(TimeSpan.FromSeconds(3));
+                    await Task.Delay(30);
+                }
+            }
+            // Polls every 25 ms for up to 10 seconds and records how long each wait took.
+            async Task WaitForState(Func<bool> ready, string phase)
+            {
+                var timer = System.Diagnostics.Stopwatch.StartNew();
+                while (!ready())
+                {
+                    if (timer.Elapsed > TimeSpan.FromSeconds(10))
+                        throw new TimeoutException("Cash panel " + phase);
+                    await Task.Delay(25);
+                }
+                waits.Add(new { phase, waitedMilliseconds = timer.ElapsedMilliseconds });
+            }
+            // The stage is written before each step and a memory sample is taken with it.
+            async Task SaveScreenshot(string stage)
+            {
+                await File.WriteAllTextAsync(Path.Combine(folder, "cash-panel-current.txt"), stage);
+                using var process = System.Diagnostics.Process.GetCurrentProcess();
+                process.Refresh();
+                screenshots.Add(new
+                {
+                    stage,
+                    at = DateTimeOffset.UtcNow,
+                    process.WorkingSet64,
+                    process.PrivateMemorySize64,
+                    managed = GC.GetTotalMemory(false),
+                    process.HandleCount
+                });
+            }
+            void AssertNativeChrome(string phase)
+            {
+#if WINDOWS
+                Check(nativeWindow.AppWindow.IsVisible &&
+                    nativeWindow.AppWindow.Presenter.Kind == Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped,
+                    "Native window stays visible in its overlapped frame " + phase);
+#endif
+                trace.Add("Window " + phase + " activation " + latestActivationState + " at " + latestActivationAt);
+            }
+            // The toolbar is hidden only while Cash owns the edit surface, and keeps its space.
+            void AssertCashPanelShellState(Pos01Page page, bool hidden, string phase)
+            {
+                var toolbar = page.ordinaryToolsHeader;
+                Check(toolbar is not null && toolbar.IsVisible && toolbar.InputTransparent == hidden &&
+                    (hidden ? !toolbar.IsEnabled : page.IsModalOpen || toolbar.IsEnabled) &&
+                    Math.Abs(toolbar.Opacity - (hidden ? 0d : 1d)) < 0.001d && page.cashPanelPresented == hidden,
+                    "Cash hides only the toolbar and restores it on exit " + phase);
+                Check(toolbar is not null && BoundsOf(toolbar) is { Width: > 0, Height: > 0 },
+                    "Cash toolbar keeps its layout space during state changes " + phase);
+            }
             try
             {
                 PrepareWindow();
@@ -182,7 +275,7 @@ namespace OblaRo.App
                             new CashierIdentity(
                                 1,
                                 "CASH PANEL TEST",
-                                BackOfficeAccess.None),
+                                0),
                             is_terminal,
                             "cash-panel-no-sale",
                             () => { },
@@ -223,16 +316,11 @@ namespace OblaRo.App
                                 viewportWidth,
                                 viewportHeight));
 #endif
-                        // The teardown callback releases the sale suspension, disarms confirmation
-                        // revocations and disposes the weight timer when the host is unmounted.
+                        // Mounting shows the page in the window; its own unload stops the weight
+                        // timer and devices when the original page is put back.
                         await NativePreviewLifecycle.MountAsync(
                             refundPage,
-                            async () =>
-                            {
-                                await refundPage.ReleaseSaleSuspensionForShutdownAsync();
-                                refundPage.DisarmConfirmationRevocations();
-                                refundPage.DisposeWeightTimer();
-                            },
+                            () => owner.Page = refundPage,
                             "Cash panel host");
                         refundPage.Render();
                         // The keyboard is unbound and a fresh 200 ms weight timer is attached. The
@@ -314,7 +402,8 @@ namespace OblaRo.App
                                 DualPricing.Due(
                                     refundSale,
                                     TenderKind.Cash),
-                                currentSale: refundSale);
+                                sale: refundSale,
+                                cashPanel: true);
                             var rejectedAnchor = false;
                             try
                             {
@@ -385,7 +474,7 @@ namespace OblaRo.App
                             {
 #if WINDOWS
                                 await AgeVerificationPreviewPage.CaptureElement(
-                                    refundPage.Handler!.PlatformView!,
+                                    (Microsoft.UI.Xaml.UIElement)refundPage.Handler!.PlatformView!,
                                     folder,
                                     "cash-panel-" + label + ".png");
 #endif
@@ -686,7 +775,7 @@ namespace OblaRo.App
                         SubmitPartialAmount(await WaitForTenderPanel());
                         await WaitForState(
                             () => refundPage.ActiveDialog != null &&
-                                Descendants(refundPage.ActiveDialog).OfType<Button>()
+                                DescendantViews(refundPage.ActiveDialog).OfType<Button>()
                                     .Any(x => SemanticProperties.GetDescription(x) == "OK"),
                             "Synthetic write rejection message");
                         // After the failed write, the in-memory snapshot must still be the same
@@ -784,7 +873,8 @@ namespace OblaRo.App
                                 DualPricing.Due(
                                     afterPayment,
                                     TenderKind.Cash),
-                                currentSale: afterPayment);
+                                sale: afterPayment,
+                                cashPanel: true);
                             Task showingHistory =
                                 refundPage.ShowCashPanelAsync(paymentHistory);
                             await WaitForTenderPanel();
@@ -879,7 +969,7 @@ namespace OblaRo.App
                                 "previous-payment-fifth-suggestion");
 #if WINDOWS
                             await AgeVerificationPreviewPage.CaptureElement(
-                                refundPage.Handler!.PlatformView!,
+                                (Microsoft.UI.Xaml.UIElement)refundPage.Handler!.PlatformView!,
                                 folder,
                                 "cash-panel-history-" + label + ".png");
 #endif
@@ -964,6 +1054,343 @@ namespace OblaRo.App
                         // variant mounts a new page.
                         owner.Page = originalPage;
                         await SettleWindow(null);
+
+                        async Task<PaymentEntryDialog> WaitForTenderPanel()
+                        {
+                            await WaitForState(
+                                () => refundPage.ActiveDialog is PaymentEntryDialog dialog && dialog.IsLoaded,
+                                "Payment panel load");
+                            return (PaymentEntryDialog)refundPage.ActiveDialog!;
+                        }
+                        // Cash is opened from the normal Main input state, through its button.
+                        async Task<PaymentEntryDialog> ShowCashPanel()
+                        {
+                            refundPage.codeEntry?.Focus();
+                            Press(DescendantViews(refundPage.normalRight).OfType<GlossyButton>()
+                                .Single(x => x.Caption == "Cash"));
+                            var dialog = await WaitForTenderPanel();
+                            await SettleWindow(refundPage);
+                            return dialog;
+                        }
+                        void AssertCashPanelGeometry(CashPanelLayout body, Rect beforeCard, Rect beforeKeys, string phase)
+                        {
+                            static bool Same(Rect first, Rect second) =>
+                                Math.Abs(first.X - second.X) <= 1 && Math.Abs(first.Y - second.Y) <= 1 &&
+                                Math.Abs(first.Width - second.Width) <= 1 && Math.Abs(first.Height - second.Height) <= 1;
+                            Check(Same(beforeCard, BoundsOf(body.Card)) && Same(beforeKeys, BoundsOf(body.Keys)),
+                                "Cash card and keypad remain fixed while typing or deleting " + label + "/" + phase);
+                        }
+                        bool InputReady() =>
+                            !refundPage.editing && !refundPage.IsModalOpen && refundPage.IsWorkingSceneEnabled &&
+                            refundPage.scaleInputEnabled && refundPage.weightTimer?.IsRunning == true &&
+                            refundPage.codeEntry?.IsFocused == true;
+                        // Waits up to two seconds for Main to take input again; only waits that were
+                        // needed are recorded.
+                        async Task AssertInputReturned(string phase, string description)
+                        {
+                            if (InputReady())
+                            {
+                                Check(true, description);
+                                return;
+                            }
+                            var timer = System.Diagnostics.Stopwatch.StartNew();
+                            while (!InputReady() && timer.Elapsed < TimeSpan.FromSeconds(2))
+                                await Task.Delay(25);
+                            waits.Add(new
+                            {
+                                Window = label,
+                                Phase = phase,
+                                Ready = InputReady(),
+                                WaitedMilliseconds = timer.ElapsedMilliseconds,
+                                refundPage.editing,
+                                modalOpen = refundPage.IsModalOpen,
+                                refundPage.IsWorkingSceneEnabled,
+                                refundPage.scaleInputEnabled,
+                                weightTimerRunning = refundPage.weightTimer?.IsRunning,
+                                codeEntryFocus = refundPage.codeEntry?.IsFocused
+                            });
+                            await File.WriteAllTextAsync(
+                                Path.Combine(folder, "cash-panel-recovery.json"),
+                                JsonSerializer.Serialize(waits, serializationOptions));
+                            Check(InputReady(), description);
+                        }
+                        // Records and checks the Cash panel geometry for one presentation phase.
+                        void RecordCashPanelMetrics(PaymentEntryDialog dialog, string phase)
+                        {
+                            AssertCashPanelShellState(refundPage, true, phase);
+                            Check(refundPage.stationStatusPanel == null &&
+                                !DescendantViews(refundPage.root).OfType<PosStationStatusPanel>().Any(),
+                                "Device indicators remain in Options while Cash is open " + label + "/" + phase);
+                            var right = BoundsOf(refundPage.normalRight);
+                            var panel = BoundsOf(dialog);
+                            var cart = BoundsOf((VisualElement)refundPage.cartScroll!);
+                            Check(panel.Width > 0 && panel.Height > 0 &&
+                                Math.Abs(panel.Left - right.Left) <= 2 && Math.Abs(panel.Top - right.Top) <= 2 &&
+                                Math.Abs(panel.Right - right.Right) <= 2 && Math.Abs(panel.Bottom - right.Bottom) <= 2,
+                                "Cash panel follows the actual right pane " + label + "/" + phase);
+                            Check(cart.Right <= panel.Left + 2d && cart.Width > 0d && cart.Height > 0d,
+                                "Sale remains visible beside Cash without overlap " + label + "/" + phase);
+                            var content = DescendantViews(dialog).OfType<CashPanelLayout>().Single();
+                            var row = BoundsOf(content.Card);
+                            var keypad = BoundsOf(content.Keys);
+                            Check(content.QuickAmounts.IsVisible && content.QuickAmountButtons.Count == 5 &&
+                                content.QuickAmountButtons.All(button => !string.IsNullOrWhiteSpace(button.Caption)) &&
+                                !DescendantViews(dialog).OfType<GlossyButton>().Any(button => button.Caption == "Exact"),
+                                "Cash contains five suggested amounts and no Exact button " + label + "/" + phase);
+                            var expectedVisualScale = Math.Clamp(Math.Min(panel.Width / 490d, panel.Height / 560d), 1d, 2.25d);
+                            var expectedCardWidth = Math.Max(0d, Math.Min(362.6d * expectedVisualScale, panel.Width - 16d));
+                            Check(Math.Abs(content.VisualScale - expectedVisualScale) <= 0.01,
+                                "Cash scales from available right-pane width and height " + label + "/" + phase);
+                            if (phase == "open-0" || phase == "restored-size")
+                                Check(viewportWidth == 1024 ? Math.Abs(content.VisualScale - 1) < 0.03 : content.VisualScale >= 1.7,
+                                    "Cash keeps 1024 base size and grows on the 2560 display " + label + "/" + phase);
+                            Check(row.Width > 0 && Math.Abs(row.Width - expectedCardWidth) <= 2 && row.Height > 0 && row.Height <= panel.Height - 12 &&
+                                Math.Abs((row.Left + row.Right) / 2 - (panel.Left + panel.Right) / 2) <= 3 &&
+                                Math.Abs((row.Top + row.Bottom) / 2 - (panel.Top + panel.Bottom) / 2) <= 3,
+                                "Cash card stays proportionally sized and centered " + label + "/" + phase);
+                            Check(Math.Abs(keypad.Height - 188 * expectedVisualScale) <= 2 && keypad.Left >= row.Left - 2 && keypad.Right <= row.Right + 2 &&
+                                Math.Abs(content.Amount.FontSize - 28 * expectedVisualScale) <= 0.3,
+                                "Cash keypad and amount font grow with the responsive card " + label + "/" + phase);
+                            var dueCaption = BoundsOf(content.DueCaption);
+                            var due = BoundsOf(content.Due);
+                            var entry = BoundsOf(content.Amount);
+                            var entryCaption = BoundsOf(content.AmountCaption);
+                            Check(Math.Abs(dueCaption.Left - entryCaption.Left) <= 2 && Math.Abs(due.Right - entry.Right) <= 2 &&
+                                Math.Abs(dueCaption.Top - due.Top) <= 2 && Math.Abs(entryCaption.Center.Y - entry.Center.Y) <= 2 &&
+                                entryCaption.Right <= entry.Left + 2 && content.Due.HorizontalTextAlignment == TextAlignment.End &&
+                                content.Balance.HorizontalTextAlignment == TextAlignment.End,
+                                "Cash Received and entry share one aligned row " + label + "/" + phase);
+#if WINDOWS
+                            Check(((VisualElement)content.Amount).Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBox amountEntry &&
+                                amountEntry.Padding.Right == 0,
+                                "Cash amount entry keeps its text edge on the Due column " + label + "/" + phase);
+#endif
+                            if (content.ShowBalance)
+                            {
+                                var balanceCaption = BoundsOf(content.BalanceCaption);
+                                var balance = BoundsOf(content.Balance);
+                                Check(Math.Abs(balanceCaption.Left - entryCaption.Left) <= 2 &&
+                                    Math.Abs(balance.Right - entry.Right) <= 2 && Math.Abs(balanceCaption.Top - balance.Top) <= 2 &&
+                                    entry.Bottom <= balanceCaption.Top + 2,
+                                    "Projected balance stays aligned below the entered amount " + label + "/" + phase);
+                            }
+                            Check(content.ShowSaleTotal == content.PaymentHistory.IsVisible,
+                                "Cash omits a duplicate total unless earlier payments need context " + label + "/" + phase);
+                            if (content.ShowSaleTotal)
+                            {
+                                var totalCaption = BoundsOf(content.TotalCaption);
+                                var total = BoundsOf(content.Total);
+                                Check(Math.Abs(totalCaption.Left - dueCaption.Left) <= 2 && Math.Abs(total.Right - due.Right) <= 2 &&
+                                    Math.Abs(totalCaption.Top - total.Top) <= 2,
+                                    "Cash Total uses the same complete row alignment as Balance " + label + "/" + phase);
+                            }
+                            if (phase == "open-0" || phase.StartsWith("resized-") || phase == "restored-size" || phase == "previous-payment")
+                                visualMetrics.Add(new { Window = label, Phase = phase, PanelWidth = panel.Width, PanelHeight = panel.Height,
+                                    content.VisualScale, CardWidth = row.Width, CardHeight = row.Height, KeypadHeight = keypad.Height,
+                                    AmountFontSize = content.Amount.FontSize });
+                            if (!AppAppearance.IsSuperLite)
+                            {
+                                var artwork = BoundsOf(content.Artwork);
+                                Check(content.Artwork.IsVisible && artwork.Width > 0 && artwork.Height > 0 &&
+                                    artwork.Left >= row.Left - 2 && artwork.Right <= row.Right + 2 &&
+                                    artwork.Top >= row.Top - 2 && artwork.Bottom <= row.Bottom + 2,
+                                    "Cash artwork is visible inside the compact card " + label + "/" + phase);
+                            }
+                            var children = new List<VisualElement> { content.AmountCaption, content.Amount, content.DueCaption, content.Due, content.Enter, content.Cancel };
+                            children.AddRange(content.QuickAmountButtons);
+                            if (content.ShowSaleTotal)
+                                children.AddRange([content.TotalCaption, content.Total]);
+                            if (content.ShowBalance)
+                                children.AddRange([content.BalanceCaption, content.Balance]);
+                            Check(children.All(child =>
+                            {
+                                var childBounds = BoundsOf(child);
+                                return childBounds.Left >= panel.Left && childBounds.Right <= panel.Right &&
+                                    childBounds.Top >= panel.Top && childBounds.Bottom <= panel.Bottom;
+                            }), "Cash amount, balance, End and Cancel fit inside the panel " + label + "/" + phase);
+                            File.WriteAllText(Path.Combine(folder, "cash-panel-bounds.json"),
+                                JsonSerializer.Serialize(new { Window = label, Phase = phase, RightPane = right, Panel = panel,
+                                    Row = row, Keypad = keypad, Content = BoundsOf(content) }, serializationOptions));
+                            MeasureHorizontalActionRail(phase);
+                        }
+                        // The seven-button sale action rail of windows up to 1200 wide while Cash is open.
+                        void MeasureHorizontalActionRail(string phase)
+                        {
+                            if (refundPage.Width > 1200)
+                                return;
+                            var grid = DescendantViews(refundPage.root).OfType<Grid>().Single(candidate =>
+                            {
+                                var candidateButtons = candidate.Children.OfType<GlossyButton>().ToArray();
+                                return candidateButtons.Length == 7 && candidateButtons.Any(button => button.Caption == "Void") &&
+                                    candidateButtons.Any(button => button.Caption == "Refund Cash");
+                            });
+                            var buttons = grid.Children.OfType<GlossyButton>().Select(button => new { button.Caption, Bounds = BoundsOf(button) }).ToArray();
+                            var barBounds = BoundsOf(grid);
+                            var cartBounds = BoundsOf((VisualElement)refundPage.cartScroll!);
+                            Check(Math.Abs(barBounds.Left - buttons[0].Bounds.Left) <= 1d && Math.Abs(barBounds.Right - buttons[0].Bounds.Right) <= 1d,
+                                "Vertical function rail has no unused side gutters " + label + "/" + phase);
+                            File.WriteAllText(Path.Combine(folder, "cash-panel-rail-bounds.json"),
+                                JsonSerializer.Serialize(new { Window = label, Phase = phase, ActionBar = barBounds, Cart = cartBounds, Buttons = buttons }, serializationOptions));
+                            Check(buttons.All(button => Math.Abs(button.Bounds.Width - button.Bounds.Height) <= 1d && button.Bounds.Width >= 43d && button.Bounds.Width <= 65d) &&
+                                buttons.All(button => Math.Abs(button.Bounds.Center.X - barBounds.Center.X) <= 1d) &&
+                                buttons.Zip(buttons.Skip(1), (first, next) => first.Bounds.Bottom <= next.Bounds.Top + 1d).All(value => value) &&
+                                buttons.Select(button => button.Caption).SequenceEqual(["Void", "Search", "Qty", "Refund Cash",
+                                    refundPage.posInstallation?.CustomerButton == true ? "Customer" : "Repeat Items", "▲", "▼"]),
+                                "1024 sale action rail keeps seven square touch buttons in one ordered vertical column " + label + "/" + phase);
+                            Check(buttons.All(button => button.Bounds.Left >= barBounds.Left - 1d && button.Bounds.Right <= barBounds.Right + 1d &&
+                                    button.Bounds.Top >= barBounds.Top - 1d && button.Bounds.Bottom <= barBounds.Bottom + 1d) &&
+                                barBounds.Right <= cartBounds.Left + 1d,
+                                "Square sale buttons stay separate from each other, the cart and device status " + label + "/" + phase);
+                            if (phase == "open-0" || phase == "restored-size" || phase == "previous-payment")
+                                railMetrics.Add(new { Window = label, Phase = phase, ActionBar = barBounds, Buttons = buttons });
+                        }
+                        // An isolated Cash answer: the chosen amount is returned exactly and nothing is
+                        // accepted or saved.
+                        async Task AssertCashAmountScenario(string name, decimal due, int index, decimal expected)
+                        {
+                            await SaveScreenshot(label + "/isolated-cash-answer/" + name);
+                            var before = refundPage.session.Current;
+                            var registerBefore = disk.ReadCommercialRegister();
+                            refundPage.editing = true;
+                            try
+                            {
+                                var dialog = new PaymentEntryDialog(TenderKind.Cash, due, cashPanel: true);
+                                var showing = refundPage.ShowCashPanelAsync(dialog);
+                                await WaitForTenderPanel();
+                                await SettleWindow(refundPage);
+                                var body = DescendantViews(dialog).OfType<CashPanelLayout>().Single();
+                                Check(body.QuickAmountButtons.Count == 5 && body.QuickAmountButtons.All(button => button.Caption != "Exact") &&
+                                    (index < 0 || body.QuickAmountButtons[index].IsEnabled),
+                                    "Isolated Cash answer exposes five suggestions without an Exact button " + name);
+                                if (name == "maximum-empty")
+                                    Check(body.QuickAmountButtons.All(button => !button.IsEnabled) &&
+                                        string.IsNullOrEmpty(body.Amount.Text) && body.Amount.Placeholder == "$999999.99",
+                                        "All five Cash suggestions above $999999.99 are disabled while empty End accepts the due amount");
+                                if (index >= 0) Press(body.QuickAmountButtons[index]);
+                                else if (index == -1)
+                                    foreach (char digit in "717")
+                                        Press(DescendantViews(body.Keys).OfType<GlossyButton>().Single(x => x.Caption == digit.ToString()));
+                                Check((index == -2 ? string.IsNullOrEmpty(body.Amount.Text)
+                                        : body.Amount.Text == "$" + expected.ToString("0.00", CultureInfo.InvariantCulture)) &&
+                                    !dialog.Answer.IsCompleted && refundPage.ActiveDialog == dialog,
+                                    "Isolated Cash selection retains its complete decimal until End " + name);
+                                Press(body.Enter);
+                                await showing.WaitAsync(TimeSpan.FromSeconds(5));
+                                Check(await dialog.Answer == expected, "Cash End returns the exact selected decimal " + name);
+                                Check(refundPage.session.Current == before &&
+                                    JsonSerializer.Serialize(disk.LoadCommercialSale(gateway.TargetId, is_station, is_terminal, rates)) == persisted &&
+                                    disk.ReadCommercialRegister() == registerBefore && disk.ReadCommercialReceipt(refundSale.Header.SaleId) is null,
+                                    "Isolated Cash answer never accepts or persists a commercial payment " + name);
+                            }
+                            finally
+                            {
+                                refundPage.editing = false;
+                                refundPage.FocusCode();
+                            }
+                            await AssertInputReturned("isolated-answer-" + name, "Isolated Cash answer restores Main input and scale " + name);
+                        }
+                        // The largest amount the keypad takes stays on one line inside the card.
+                        async Task AssertCustomAmountFitsOneLine()
+                        {
+                            await SaveScreenshot(label + "/custom-amount-one-line");
+                            refundPage.editing = true;
+                            try
+                            {
+                                var dialog = new PaymentEntryDialog(TenderKind.Cash, DualPricing.Due(refundSale, TenderKind.Cash), cashPanel: true);
+                                var showing = refundPage.ShowCashPanelAsync(dialog);
+                                await WaitForTenderPanel();
+                                var body = DescendantViews(dialog).OfType<CashPanelLayout>().Single();
+                                foreach (char digit in "99999999")
+                                    Press(DescendantViews(body.Keys).OfType<GlossyButton>().Single(x => x.Caption == digit.ToString()));
+                                await SettleWindow(refundPage);
+                                var amount = BoundsOf(body.Amount);
+                                var card = BoundsOf(body.Card);
+                                Check(body.Amount.Text == "$999999.99" && amount.Width > 0 &&
+                                    amount.Left >= card.Left - 2 && amount.Right <= card.Right + 2 &&
+                                    amount.Height < body.Amount.FontSize * 2.5,
+                                    "Largest custom Cash amount fits one line " + label);
+                                Press(body.Cancel);
+                                await showing.WaitAsync(TimeSpan.FromSeconds(5));
+                                Check(await dialog.Answer == null && ReferenceEquals(refundPage.session.Current, refundSale),
+                                    "Cancelling the custom amount preserves the sale " + label);
+                            }
+                            finally
+                            {
+                                refundPage.editing = false;
+                                refundPage.FocusCode();
+                            }
+                            await AssertInputReturned("custom-amount-cancelled", "Custom amount cancellation restores Main input and scale " + label);
+                        }
+                        // A Cash payment on the separate payment session through the page's panel; a
+                        // rejected write is reported in a message and stores nothing.
+                        async Task EnterPartialPayment()
+                        {
+                            refundPage.editing = true;
+                            try
+                            {
+                                var dialog = new PaymentEntryDialog(TenderKind.Cash,
+                                    DualPricing.Due(paymentSession.Current, TenderKind.Cash), null, false,
+                                    null, null, false, paymentSession.Current, null, false, null, true, false);
+                                await refundPage.ShowCashPanelAsync(dialog);
+                                var amount = await dialog.Answer
+                                    ?? throw new InvalidOperationException("Synthetic payment was unexpectedly cancelled.");
+                                try
+                                {
+                                    await paymentSession.AcceptTenderAsync(Guid.NewGuid(), TenderKind.Cash, amount,
+                                        false, null, 0m, null, null);
+                                }
+                                catch (IOException)
+                                {
+                                    await refundPage.Message("Payment needs attention",
+                                        "Synthetic save failure. The payment was not stored.");
+                                }
+                            }
+                            finally
+                            {
+                                refundPage.editing = false;
+                                refundPage.FocusCode();
+                            }
+                        }
+                        // Types $10.00 on the keypad and presses End.
+                        void SubmitPartialAmount(PaymentEntryDialog dialog)
+                        {
+                            var body = DescendantViews(dialog).OfType<CashPanelLayout>().Single();
+                            foreach (char digit in "1000")
+                                Press(DescendantViews(body.Keys).OfType<GlossyButton>().Single(x => x.Caption == digit.ToString()));
+                            Press(body.Enter);
+                        }
+                        // Each tender family opens the integrated panel with its own caption and
+                        // artwork, and cancelling returns Main unchanged.
+                        async Task AssertCashPanelChromeForTenderFamilies(Pos01Page page, SaleSnapshot sale, string phase)
+                        {
+                            foreach (TenderKind kind in new[] { TenderKind.Cash, TenderKind.Check })
+                            {
+                                page.editing = true;
+                                try
+                                {
+                                    var dialog = new PaymentEntryDialog(kind, DualPricing.Due(sale, kind), sale: sale,
+                                        cashPanel: kind == TenderKind.Cash, embeddedPanel: kind != TenderKind.Cash);
+                                    var showing = page.ShowCashPanelAsync(dialog);
+                                    await WaitForTenderPanel();
+                                    await SettleWindow(page);
+                                    var body = DescendantViews(dialog).OfType<CashPanelLayout>().Single();
+                                    Check(dialog.UsesTenderPanel && body.Artwork.IsVisible != AppAppearance.IsSuperLite &&
+                                        SemanticProperties.GetDescription(body.Artwork) == TenderCheckout.Caption(kind),
+                                        "Tender panel shows its own family artwork " + phase + "/" + kind);
+                                    Press(body.Cancel);
+                                    await showing.WaitAsync(TimeSpan.FromSeconds(5));
+                                    Check(await dialog.Answer == null && ReferenceEquals(page.session.Current, sale),
+                                        "Cancelling a tender family preserves the sale " + phase + "/" + kind);
+                                }
+                                finally
+                                {
+                                    page.editing = false;
+                                    page.FocusCode();
+                                }
+                                await AssertInputReturned("tender-family-" + kind, "Tender family cancellation restores Main input " + phase + "/" + kind);
+                                AssertCashPanelShellState(page, false, "tender-family-" + kind);
+                            }
+                        }
                     }
                 }
 

@@ -39,7 +39,7 @@ public sealed partial class Pos01Page : ModalHostPage
             // Any saved catalog edit for this target has to be resolved before a new one can
             // start, so the recovery dialogs open ahead of both the item creator and the Items
             // list.
-            var saved = await Task.Run(() => disk.ReadPendingCatalogItem(commercialGateway.TargetId));
+            var saved = await ReadPendingCatalogItemAsync();
             if (saved is not null)
             {
                 var relations = saved.Change.Relations;
@@ -93,7 +93,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 // The pending edit is read again after the dialog closes, because closing it does
                 // not prove the edit was confirmed; if it is still on disk the status says so and
                 // the list is not refreshed.
-                var verified = await Task.Run(() => disk.ReadPendingCatalogItem(commercialGateway.TargetId));
+                var verified = await ReadPendingCatalogItemAsync();
                 if (verified is not null)
                 {
                     Status("Catalog edit remains saved · Open Create Items to check confirmation", false);
@@ -109,7 +109,7 @@ public sealed partial class Pos01Page : ModalHostPage
                         : "Catalog item saved · " + recovered.Result.Text("DESCRIP"), false);
                     // A completed recovery can leave a further pending edit behind, such as a
                     // family price update, so the disk is checked a third time before going on.
-                    if (await Task.Run(() => disk.ReadPendingCatalogItem(commercialGateway.TargetId)) is not null)
+                    if (await ReadPendingCatalogItemAsync() is not null)
                     {
                         Status("Family price update remains saved · Open Create Items to check confirmation", false);
                         return;
@@ -142,10 +142,10 @@ public sealed partial class Pos01Page : ModalHostPage
                 CreateFamilyPricesPage,
                 CreateCatalogDeletePage,
                 posInstallation.Barcodes,
-                CreateCatalogDeviceImagesPage,
+                CreateCatalogSignsPage,
                 null,
                 null,
-                WaitForCatalogItemSave
+                FindCatalogItemSave
             );
             catalogStage = "Opening the Items list";
             await ShowDialogAsync(browser);
@@ -173,6 +173,150 @@ public sealed partial class Pos01Page : ModalHostPage
             editing = false;
             FocusCode();
         }
+
+        async Task<OblaRo.Core.CatalogItemSave> SaveCatalogChange(OblaRo.Core.CatalogItemChange change)
+        {
+            await SyncProcessManager.EnsureCatalogQueueAsync(gateway.TargetId, stationNumber);
+            var pairedQueue = SyncProcessManager.CloseoutClient(gateway.TargetId, stationNumber)
+                ?? throw new InvalidOperationException("Pair this station with its configured SSocket server before saving maintenance.");
+            var result = await Task.Run(() => disk.RecordCatalogItemSave(change, pairedQueue.Peer.ClientId));
+            SyncProcessManager.Start(false);
+            Status("Maintenance saved in local queue · Waiting for SSocket confirmation", false);
+            return result;
+        }
+        async Task CancelCatalogChange(Guid id)
+        {
+            if (await Task.Run(() => disk.FindCatalogItemSave(id)) is null) return;
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            await Task.Run(() => OblaRo.Core.CatalogItemSaveRules.CancelAsync(disk, gateway, id, timeout.Token));
+        }
+        async Task<OblaRo.Core.CatalogItemSave?> ReadPendingCatalogItemAsync()
+        {
+            var value = await Task.Run(() => disk.ReadPendingCatalogItemSave(stationNumber));
+            if (value is not null && (value.Change.Cashier != cashier.Id || value.Change.TargetId != gateway.TargetId))
+                throw new InvalidOperationException($"Check the saved catalog edit using its original connection and cashier {value.Change.Cashier:000}.");
+            return value;
+        }
+        async Task<CatalogItemEditorPage> CreateCatalogItemEditor(OblaRo.Core.CatalogItem? original, bool rollOver)
+        {
+            var pending = await ReadPendingCatalogItemAsync();
+            if (pending?.Change.Delete == true) throw new InvalidOperationException("Check the saved catalog deletion first.");
+            if (pending?.Change.FamilyPrices is not null) throw new InvalidOperationException("Open Family prices to check the saved group update first.");
+            if (pending?.Change.Inventory is not null) throw new InvalidOperationException("Open Adjustment to check the saved inventory movement first.");
+            if (pending?.Change.Barcodes is not null) throw new InvalidOperationException("Open Barcodes to check the saved alternate-code edit first.");
+            if (pending?.Change.Relations is not null) throw new InvalidOperationException("Open the saved item tab to check confirmation first.");
+            var before = pending is not null ? pending.Change.Before : rollOver ? null : original;
+            var draft = pending?.Change.Desired ?? (rollOver && original is not null
+                ? OblaRo.Core.CatalogItemRules.RollOver(original, DateOnly.FromDateTime(DateTime.Today))
+                : before ?? OblaRo.Core.CatalogItemRules.New(DateOnly.FromDateTime(DateTime.Today)));
+            if (pending is null && before is null && newBarcode is not null) draft = draft.Set("BARCODE", newBarcode);
+            if (pending is null) draft = draft.Set("USERS", 999.ToString(CultureInfo.InvariantCulture));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            var context = pending is null ? await gateway.ReadCatalogItemContextAsync(draft, timeout.Token) : null;
+            return new CatalogItemEditorPage(gateway, before, draft,
+                pending?.Change.Taxes ?? posInstallation.Taxes, stationNumber,
+                cashier.Id, SaveCatalogChange, CancelCatalogChange, pending,
+                context?.SectionMarkup ?? 0m, context?.Names, posInstallation.Barcodes,
+                CreateCatalogBarcodesPage, CreateCatalogRelationsPanel);
+        }
+        async Task<CatalogBarcodesPage> CreateCatalogBarcodesPage(int itemId)
+        {
+            var pending = await ReadPendingCatalogItemAsync();
+            if (pending?.Change.Inventory is not null) throw new InvalidOperationException("Open Adjustment to check the saved inventory movement first.");
+            if (pending is not null && pending.Change.Barcodes is null) throw new InvalidOperationException("Open Edit item to check the saved catalog edit first.");
+            OblaRo.Core.CatalogItemChange change;
+            if (pending is not null) change = pending.Change;
+            else
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                var parent = await gateway.ReadCatalogItemAsync(itemId, timeout.Token)
+                    ?? throw new InvalidOperationException("This item is no longer available.");
+                var barcodes = await gateway.ReadCatalogBarcodesAsync(itemId, timeout.Token);
+                change = new OblaRo.Core.CatalogItemChange(Guid.NewGuid(), gateway.TargetId, stationNumber, cashier.Id, parent, parent,
+                    posInstallation.Taxes, new OblaRo.Core.CatalogBarcodeEdit(barcodes, barcodes));
+            }
+            return new CatalogBarcodesPage(change, posInstallation.Barcodes, SaveCatalogChange, CancelCatalogChange, pending);
+        }
+        async Task<CatalogItemRelationsPanel> CreateCatalogRelationsPanel(int itemId, OblaRo.Core.CatalogItemRelationKind kind, Func<PosModalView, Task> show, Action changed)
+        {
+            var pending = await ReadPendingCatalogItemAsync();
+            if (pending is not null && (pending.Change.Relations?.Kind != kind || pending.Change.Before?.Id != itemId))
+                throw new InvalidOperationException("Check the saved catalog operation before editing another tab.");
+            OblaRo.Core.CatalogItemChange change;
+            if (pending is not null) change = pending.Change;
+            else
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                var item = await gateway.ReadCatalogItemAsync(itemId, timeout.Token)
+                    ?? throw new InvalidOperationException("This item is no longer available.");
+                var section = await gateway.ReadCatalogItemRelationsAsync(itemId, timeout.Token);
+                change = new OblaRo.Core.CatalogItemChange(Guid.NewGuid(), gateway.TargetId, stationNumber, cashier.Id, item, item,
+                    posInstallation.Taxes, Relations: new OblaRo.Core.CatalogItemRelationsEdit(kind, section, section));
+            }
+            return new CatalogItemRelationsPanel(gateway, change, show, SaveCatalogChange, CancelCatalogChange, changed, pending);
+        }
+        async Task<CatalogInventoryPage> CreateCatalogInventoryPage(int itemId)
+        {
+            var pending = await ReadPendingCatalogItemAsync();
+            if (pending is not null && pending.Change.Inventory is null) throw new InvalidOperationException("Check the saved item or barcode edit before adjusting inventory.");
+            OblaRo.Core.CatalogItemChange change;
+            if (pending is not null) change = pending.Change;
+            else
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                var parent = await gateway.ReadCatalogItemAsync(itemId, timeout.Token)
+                    ?? throw new InvalidOperationException("This item is no longer available.");
+                var balance = await gateway.ReadCatalogInventoryAsync(itemId, timeout.Token);
+                change = new OblaRo.Core.CatalogItemChange(Guid.NewGuid(), gateway.TargetId, stationNumber, cashier.Id, parent, parent,
+                    posInstallation.Taxes, Inventory: new OblaRo.Core.InventoryAdjustment(balance, OblaRo.Core.InventoryReason.General,
+                        OblaRo.Core.InventoryDirection.Add, 0, OblaRo.Core.EmployeeClockRules.LocalSecond(DateTime.Now)));
+            }
+            return new CatalogInventoryPage(change, SaveCatalogChange, CancelCatalogChange, pending);
+        }
+        async Task<CatalogFamilyPricesPage?> CreateFamilyPricesPage(int itemId)
+        {
+            var pending = await ReadPendingCatalogItemAsync();
+            if (pending is not null && pending.Change.FamilyPrices is null) throw new InvalidOperationException("Check the saved catalog operation before updating a family.");
+            OblaRo.Core.CatalogItemChange change;
+            if (pending is not null) change = pending.Change;
+            else
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                var source = await gateway.ReadCatalogItemAsync(itemId, timeout.Token)
+                    ?? throw new InvalidOperationException("This item is no longer available.");
+                var items = await Task.Run(() => gateway.ReadCatalogFamilyAsync(source, timeout.Token));
+                if (items.Count == 0) return null;
+                change = new OblaRo.Core.CatalogItemChange(Guid.NewGuid(), gateway.TargetId, stationNumber, cashier.Id, source, source,
+                    posInstallation.Taxes, FamilyPrices: new OblaRo.Core.CatalogFamilyPrices(items));
+            }
+            return new CatalogFamilyPricesPage(change, SaveCatalogChange, CancelCatalogChange, pending);
+        }
+        async Task<CatalogDeletePage> CreateCatalogDeletePage(int itemId)
+        {
+            var pending = await ReadPendingCatalogItemAsync();
+            if (pending is not null && !pending.Change.Delete) throw new InvalidOperationException("Check the saved catalog operation before deleting an item.");
+            OblaRo.Core.CatalogItemChange change;
+            if (pending is not null) change = pending.Change;
+            else
+            {
+                if (session.Current.Header.Status != "Completed" && session.Current.Lines.Any(x => x.Id == itemId && x.Borrador == 0))
+                    throw new InvalidOperationException("This item is in the active sale. Finish the sale or remove its line before deleting it from the catalog.");
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                var item = await gateway.ReadCatalogItemAsync(itemId, timeout.Token)
+                    ?? throw new InvalidOperationException("This item is no longer in the catalog.");
+                change = new OblaRo.Core.CatalogItemChange(Guid.NewGuid(), gateway.TargetId, stationNumber, cashier.Id, item, item,
+                    posInstallation.Taxes, Delete: true);
+            }
+            return new CatalogDeletePage(change, SaveCatalogChange, CancelCatalogChange, pending);
+        }
+        async Task<CatalogSignsPage> CreateCatalogSignsPage(int? itemId)
+        {
+            var signs = await Task.Run(() => disk.ReadCatalogSigns(gateway.TargetId, stationNumber));
+            return new CatalogSignsPage(gateway, signs, posInstallation.Barcodes, posInstallation.ImageRoot,
+                (before, changed) => Task.Run(() => disk.SaveCatalogSigns(gateway.TargetId, stationNumber, cashier.Id, before, changed)),
+                itemId);
+        }
+        Task<OblaRo.Core.CatalogItemSave?> FindCatalogItemSave(Guid id) => Task.Run(() => disk.FindCatalogItemSave(id));
     }
     private void CatalogListChanged(OblaRo.Core.CatalogItemSave saved)
     {
@@ -275,6 +419,11 @@ public sealed partial class Pos01Page : ModalHostPage
         if (panelShowing is not null) await RecordPaidHandoffPhase(() => panelShowing, "TenderHost", saleId, invoice);
         if (dialog is not null) await RecordPaidHandoffPhase(dialog.CompleteAsync, "Progress", saleId, invoice);
         if (showing is not null) await RecordPaidHandoffPhase(() => showing, "ProgressHost", saleId, invoice);
+    }
+    private static async Task RecordPaidHandoffPhase(Func<Task> cleanup, string component, Guid saleId, string invoice)
+    {
+        try { await cleanup(); }
+        catch (Exception exception) { PaidSaleDiagnostics.Report("Kiosk.CheckoutPresentation." + component, saleId, invoice, "Review", exception); }
     }
     private View HeaderField(string title, Label value)
     {

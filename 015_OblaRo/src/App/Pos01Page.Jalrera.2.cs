@@ -27,8 +27,6 @@ namespace OblaRo.App;
 
 public sealed partial class Pos01Page
 {
-	// Repeat of JalreraTender in Pos01Page.17.cs (the fuller copy, built); kept out of the build.
-#if REPEATED_COPY
 	/// <summary>
 	/// Starts a card or terminal tender, but only when the page is idle with no unsaved writes.
 	/// </summary>
@@ -81,7 +79,7 @@ public sealed partial class Pos01Page
 			{
 				// The amount goes into the entry buffer in cents, e.g. 12.50 becomes "1250".
 				if (initialAmount is decimal initial) { buffer = (initial * 100m).ToString("0", CultureInfo.InvariantCulture); UpdateInput(); }
-				await CommercialTender(kind, null, false, paymentInterface, false, true);
+				await CommercialTender(kind, null, false, paymentInterface, false);
 			}
 			else if (paymentInterface == 3 || paymentInterface == 6)
 			{
@@ -93,5 +91,4 @@ public sealed partial class Pos01Page
 			}
 		}
 	}
-#endif
 }

@@ -18,7 +18,12 @@ public sealed partial class Pos01Page
     private async Task<JalreraPaymentResponse?> CollectJalreraPaymentAsync(
         JalreraPaymentDialog dialog,
         decimal amount,
-        CancellationToken cancellation)
+        CancellationToken cancellation,
+        TenderKind kind,
+        decimal kioskTip,
+        JalreraPaymentOperation? pending,
+        Guid completionSaleId,
+        Action<string> printWarning)
     {
         JalreraPaymentOperation? operation = JalreraPayments.Pending(session.Current);
         // A CodePay review is open but the session has no pending operation any more, so the
@@ -154,7 +159,7 @@ public sealed partial class Pos01Page
                     // A failed print leaves the payment untouched. The notice is kept so a warning
                     // can be shown.
                     response = response with { PrintNotice = notice };
-                    if (!printed) jalreraPrintWarning = notice;
+                    if (!printed) printWarning(notice);
                 }
             }
             if (response.State == JalreraPaymentState.Approved)
@@ -179,7 +184,7 @@ public sealed partial class Pos01Page
             {
                 // The payment may already have been applied before the cancellation arrived, and
                 // an applied payment is returned as it is.
-                JalreraPaymentResponse? applied = await ReadAppliedJalreraResponse(completionSaleId, operation.Id);
+                JalreraPaymentResponse? applied = await ReadAppliedJalreraResponseAsync(operation.Id, completionSaleId);
                 if (applied is not null) return applied;
             }
             if (operation is not null && JalreraPayments.Pending(session.Current) is not null)
@@ -199,9 +204,9 @@ public sealed partial class Pos01Page
             {
                 PaidSaleDiagnostics.Report(
                     "Kiosk.JalreraAfterResponse", session.Current.Header.SaleId, operation.Invoice,
-                    "Review", ex, context: "IntegratedJalreraTender");
-                JalreraPaymentResponse? applied = await ReadAppliedJalreraResponse(
-                    session.Current.Header.SaleId, operation.Id);
+                    "Review", ex);
+                JalreraPaymentResponse? applied = await ReadAppliedJalreraResponseAsync(
+                    operation.Id, session.Current.Header.SaleId);
                 if (applied is not null) return applied;
             }
             // After the terminal has answered, an error never becomes a retry. The payment is

@@ -144,9 +144,11 @@ public sealed partial class Pos01Page : ModalHostPage
     static Func<EwicPaymentOperation, bool> SameEwicOperation(EwicPaymentOperation operation) =>
         x => x.Id == operation.Id;
 
+#if false // Another version of the terminal client factory (ValidatedJalreraTerminal exists nowhere); ConnectJalreraTerminalAsync (Pos01Page.4.xaml.cs) holds the current one.
     Func<JalreraTerminalClient>? JalreraTerminalClientFactory() => ValidatedJalreraTerminal() is { } found
         ? () => new JalreraTerminalClient(found, null)
         : null;
+#endif
 
     async Task DeliverHeldKitchenAsync(SqliteSaleStore disk, SuspendedSale hold, KitchenRoute route)
     {

@@ -229,7 +229,7 @@ public sealed partial class Pos01Page
             paymentRules.HideWic ? null : SingleLine(B(paymentRules.EwicEnabled ? "eWIC" : "Wic", "yellow", "card", 16,
                 Commercial ? () => WicTender() : null)),
             paymentRules.HideDebit ? null : SingleLine(B("Debit Swipe", "red", "card", 12,
-                Commercial ? () => JalreraTender(TenderKind.CreditDebit) : null)));
+                Commercial ? () => JalreraTender(TenderKind.Credit) : null)));
         tenders.Add(hbg(false,
             B("Cash", "green", "cash", 21,
                 catalog == null || Commercial ? () => PracticeCash(null)
@@ -355,7 +355,7 @@ public sealed partial class Pos01Page
         // added by the placement.
         if(appearance.SuperLite || appearance.NativeControls)
             AppAppearance.Apply(alaCartePlacement.Scene);
-        SetSaleScene(alaCartePlacement.Scene);
+        SetScene(alaCartePlacement.Scene);
         UpdateDeviceDisplay();
         UpdateTotals();
         BindKeyboard();

@@ -52,8 +52,7 @@ public sealed partial class Pos01Page : ModalHostPage
                         {
                             // Copy the saved terminal with `with` so setting the serial below does
                             // not change the payment's own record.
-                            expected = payment.Terminal with { };
-                            expected.SerialNumber = payment.Response?.TerminalSerial ?? "";
+                            expected = payment.Terminal with { SerialNumber = payment.Response?.TerminalSerial ?? "" };
                         }
                         // Without a CodePay entry or a serial there is nothing to match the
                         // located terminal against.

@@ -743,34 +743,11 @@ public sealed partial class Pos01Page : ModalHostPage
             await ShowLottery();
             return;
         }
-        editing = true;
-        loading = true;
-        QueueSaleState();
-        try
-        {
-            menuNotes.Navigate(menu);
-            // A folder becomes the new menu parent, shown from its first page.
-            menuParent = menu.Id;
-            menuItems = null;
-            categoryPage = 0;
-        }
-        catch (Exception exception) when (
-            exception is TimeoutException or InvalidOperationException or OperationCanceledException)
-        {
-            // A failed folder resets browsing to the root.
-            menuParent = 0;
-            menuItems = null;
-            await Message("Departmental menu unavailable",
-                "The requested menu is unavailable. Choose another department or try again.");
-        }
-        finally
-        {
-            loading = false;
-            editing = false;
-            // All busy flags are cleared before the categories are rebuilt, so the panel renders
-            // as enabled.
-            QueueSaleState();
-            RefreshCategories();
-        }
+        // A folder becomes the new menu parent, shown from its first page.
+        menuNotes.Navigate(menu);
+        menuParent = menu.Id;
+        menuItems = null;
+        categoryPage = 0;
+        RefreshCategories();
     }
 }

@@ -175,7 +175,7 @@ sealed class ProductListPanel : ContentView {
             InputTransparent = true
         };
         AbsoluteLayout.SetLayoutBounds(empty, new Rect(0, 0, 1, 1));
-        AbsoluteLayout.SetLayoutFlags(empty, AbsoluteLayoutFlags.All);
+        AbsoluteLayout.SetLayoutFlags(empty, Microsoft.Maui.Layouts.AbsoluteLayoutFlags.All);
         stage.Add(empty);
         InitializePagingGesture();
         keyboard = new Border {

@@ -116,7 +116,7 @@ internal sealed class ProductListPreviewPage : ContentPage
                 }
                 if (args.Contains("--layout-cycle-preview"))
                 {
-                    await Pos01Page.VerifyLayoutCyclePreview(owner!, paths, folder);
+                    await Pos01Page.WriteLayoutCyclePreviewAsync(owner!, paths, folder);
                     Application.Current!.CloseWindow(owner!);
                     return;
                 }
@@ -128,7 +128,7 @@ internal sealed class ProductListPreviewPage : ContentPage
                 }
                 if (args.Contains("--cart-dismiss-preview"))
                 {
-                    await Pos01Page.VerifyCartDismissPreview(owner!, folder);
+                    await Pos01Page.CaptureCartDismissPreviewAsync(folder, owner!);
                     Application.Current!.CloseWindow(owner!);
                     return;
                 }

@@ -35,6 +35,22 @@ internal sealed class ProductThumbnailPins
         }
     }
 
+    internal ProductThumbnailLease? TryAcquire(string path, string preview, string smallPath, int width, int smallWidth)
+    {
+        lock (gate)
+        {
+            if (!File.Exists(path) || smallPath.Length > 0 && !File.Exists(smallPath))
+                return null;
+            retained[path] = retained.GetValueOrDefault(path) + 1;
+            if (smallPath.Length > 0) retained[smallPath] = retained.GetValueOrDefault(smallPath) + 1;
+            return new ProductThumbnailLease(path, () =>
+            {
+                Release(path);
+                if (smallPath.Length > 0) Release(smallPath);
+            }, preview, smallPath, width, smallWidth);
+        }
+    }
+
     /// <summary>
     /// Paths in retained are never deleted and don't count toward either limit.
     /// </summary>
@@ -87,5 +103,22 @@ internal sealed class ProductThumbnailPins
             return;
         try { preview.Delete(); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+    }
+}
+
+internal static class SafeCacheFile
+{
+    internal static void TouchIfRecentlyUsed(string path)
+    {
+        try { File.SetLastWriteTimeUtc(path, DateTime.UtcNow); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+    }
+
+    /// <summary>Null when the file is missing, a link, or larger than maximumBytes.</summary>
+    internal static string? ReadTextIfSafe(string path, int maximumBytes)
+    {
+        FileInfo file = new(path);
+        if (!file.Exists || file.LinkTarget is not null || file.Length > maximumBytes) return null;
+        return File.ReadAllText(path);
     }
 }

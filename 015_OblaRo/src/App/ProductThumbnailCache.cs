@@ -261,7 +261,7 @@ internal static class ProductThumbnailCache
     {
         try
         {
-            var json = await Task.Run(() => SafeCacheFile.ReadTextIfSafe(path, 65_536, 8), cancellation).ConfigureAwait(false);
+            var json = await Task.Run(() => SafeCacheFile.ReadTextIfSafe(path, 65_536), cancellation).ConfigureAwait(false);
             return json is null ? null : JsonSerializer.Deserialize<CompactMetadata>(json);
         }
         catch (OperationCanceledException) { throw; }

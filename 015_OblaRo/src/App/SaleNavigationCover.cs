@@ -185,8 +185,8 @@ internal sealed class SaleNavigationCover : IDisposable
 
     private void CoverRendering(object? sender, object args)
     {
-        if (surface is not { ActualWidth: > 0, ActualHeight: > 0 }) return;
 #if WINDOWS
+        if (surface is not { ActualWidth: > 0, ActualHeight: > 0 }) return;
         CompositionTarget.Rendering -= CoverRendering;
 #endif
         firstFrame.TrySetResult();

@@ -290,7 +290,7 @@ public sealed class StartupPage : ContentPage
                 checks.Cancel();
                 // Without a prepared destination, for example when checks were cut short, a
                 // default MainPage is used.
-                var target = destination ?? new MainPage(healthPreview: healthPreview);
+                var target = destination ?? new MainPage(designPreview: healthPreview);
                 var displayVisible = devices.CustomerDisplayResultShownAt is { } display
                     ? Stopwatch.GetElapsedTime(display) as TimeSpan? : null;
                 var allResultsVisible = resultsShownAt is { } allResults
@@ -463,7 +463,7 @@ public sealed class StartupPage : ContentPage
         try
         {
             // Preview always ends on a preview MainPage, whatever the checks report.
-            destination = new MainPage(healthPreview: true);
+            destination = new MainPage(designPreview: true);
             if (PreviewFolder is { } initialFolder)
             {
                 Directory.CreateDirectory(initialFolder);
@@ -485,8 +485,10 @@ public sealed class StartupPage : ContentPage
             {
                 // The unconfigured preview sets printer and scanner to "0" to show how
                 // unconfigured devices look.
-                sample.Values["PRINTER"] = "0";
-                sample.Values["SCANNER"] = "0";
+                sample = sample with { Values = new Dictionary<string, string?>(sample.Values)
+                {
+                    ["PRINTER"] = "0", ["SCANNER"] = "0",
+                } };
             }
             devices.SetConfiguration(sample);
             var checks = StartupDeviceHealth.AllIndicators(sample);

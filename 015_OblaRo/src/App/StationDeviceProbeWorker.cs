@@ -355,7 +355,7 @@ internal static class StationDeviceProbeWorker
             return new StationDeviceProbeResult(false, "Automatic communication testing supports the Seiko DSP-A01. Select Seiko printer type 2 or customer display type 3 first.");
         var executable = Path.Combine(AppContext.BaseDirectory, "Devices", "CustomerDisplay", "OblaRo.CustomerDisplay.exe");
         var display = new CustomerDisplayClient(executable, Path.Combine(folder, "display"),
-            request.Settings.Text("PRINTERNAME"), request.Settings.Number("PRINTER") == 2, companyName: request.Company);
+            request.Settings.Text("PRINTERNAME"), request.Settings.Number("PRINTER") == 2, storeName: request.Company);
         try
         {
             display.Publish(CustomerDisplayView.GraphicTest(request.Company));

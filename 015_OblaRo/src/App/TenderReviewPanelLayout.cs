@@ -103,6 +103,8 @@ sealed class TenderReviewPanelLayout : ContentView
         rowCaptions.Add((label, size));
         rows.Add(label);
     }
+    public void ShowCompletedStep(string step) => AddRow("✓ " + step);
+    public void MarkCurrentRequestFailed() => AddRow("Request failed", color: PosTheme.C("#FFA94D"), bold: true);
     public void ApplyScale(double scale)
     {
         // Non-finite scales fall back to 1, and others are clamped to 1 through 2.25. Every size

@@ -51,7 +51,7 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
             {
                 passed.AddRange(await ModalHostLifecycleChecks.RunAsync(Window));
                 passed.AddRange(await ModalWindowLifecycleChecks.RunAsync(Window));
-                passed.AddRange(await Pos01Page.VerifyScaleScopePreview(Window, folder));
+                passed.AddRange(await Pos01Page.RunScaleScopeChecksAsync(Window, folder));
                 await VerifyModalLifetime(folder);
 
                 // Profile-only runs stop after the lifetime measurement, so the later screens do
@@ -125,13 +125,15 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
         // and any hold on native focus are recorded to explain what keeps it reachable.
 #if WINDOWS
         var retained = DescribeRetained(references, (Handler?.PlatformView as FrameworkElement)?.XamlRoot);
+#else
+        var retained = DescribeRetained(references);
+#endif
         var alive = retained.Count;
         await File.WriteAllTextAsync(Path.Combine(folder, "modal-lifetime.json"),
             JsonSerializer.Serialize(new { iterations = references.Count, alive, hostMounted = false, hostVisible = false, nativeDrainBarriers = true, drainCount = 3, dispatcherLowerThanContentRender = true, dispatcherPriority = "Low priority before and after each collection", retained }));
         if (alive > 0 && Environment.GetCommandLineArgs().Contains("--modal-profile-on-failure"))
             await ProfileCheckpoint(folder, "retained");
         Check(alive == 0, "Closed choice/input dialogs are collectible after repeated native open/close cycles");
-#endif
         if (profiling)
             await ProfileCheckpoint(folder, "after");
     }
@@ -165,12 +167,19 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
     /// This is kept out of line so the strong references it takes from WeakReference.Target end
     /// with this frame and do not stay alive in the caller's frame during later checks.
     /// </summary>
-#if WINDOWS
     [MethodImpl(MethodImplOptions.NoInlining)]
+#if WINDOWS
     private static IReadOnlyList<RetainedModal> DescribeRetained(IReadOnlyList<WeakReference> references, XamlRoot? root)
+#else
+    private static IReadOnlyList<RetainedModal> DescribeRetained(IReadOnlyList<WeakReference> references)
+#endif
     {
         var retained = new List<RetainedModal>();
+#if WINDOWS
         var focused = root is null ? null : FocusManager.GetFocusedElement(root);
+#else
+        object? focused = null;
+#endif
         for (var i = 0; i < references.Count; i++)
         {
             var target = references[i].Target;
@@ -196,7 +205,6 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
         }
         return retained;
     }
-#endif
 
     /// <summary>
     /// Handshake with an external profiler. It writes the process id to phase.ready, then polls
@@ -724,5 +732,5 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
     }
 
     private Task VerifyHeader(string folder)
-        => Pos01Page.VerifyHeaderPreview(Window, folder, Check);
+        => Pos01Page.LayoutSmoke(Window, Check, folder);
 }

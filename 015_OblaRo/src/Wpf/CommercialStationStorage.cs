@@ -2021,16 +2021,14 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
                             null,
                             source.OrderNumber,
                             source.KitchenPaymentState ?? (source.Paid ? "Paid" : "Unpaid"));
-                        using var client = new KitchenHttpClient(destination.Endpoint, destination.AccessKey);
-                        foreach (var submission in submissions)
-                        {
-                            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stop);
-                            timeout.CancelAfter(TimeSpan.FromSeconds(8));
-                            await client.SubmitAsync(submission, timeout.Token).ConfigureAwait(false);
-                        }
-                        // The source is completed only after every submission is accepted. A
-                        // partial failure sends them all again on the next pass.
-                        _store.CompleteKitchenSource(source.Id);
+                        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stop);
+                        timeout.CancelAfter(TimeSpan.FromSeconds(8));
+                        var held = await destination.DeliverAsync(Path.GetDirectoryName(JournalPath)!, submissions, timeout.Token)
+                            .ConfigureAwait(false);
+                        // The source is completed only after every submission is delivered. The
+                        // rest wait in the outbox for the next pass.
+                        if (held is null) _store.CompleteKitchenSource(source.Id);
+                        else _store.RecordKitchenSourceFailure(source.Id, held.Reason ?? held.Outcome, held.Outcome == "Review");
                     }
                     catch (OperationCanceledException) when (stop.IsCancellationRequested)
                     {

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using OblaRo.App;
+using OblaRo.Kitchen;
 
 namespace OblaRo.Wpf;
 
@@ -60,5 +61,24 @@ internal sealed record KitchenDisplayConnection(
         // caller.
         Create(connection.Endpoint, connection.StoreId, connection.AccessKey);
         return connection;
+    }
+
+    /// <summary>
+    /// Queues the submissions in this display's outbox in the folder and sends what is due; null
+    /// once every one is delivered, else the status that holds the rest (Review before Pending).
+    /// </summary>
+    public async Task<KitchenDeliveryStatus?> DeliverAsync(
+        string folder, IReadOnlyList<KitchenSubmission> submissions, CancellationToken cancellation)
+    {
+        var outbox = new KitchenStore(Path.Combine(folder, "kds-" + Id + ".sqlite"), StoreId);
+        foreach (var submission in submissions) outbox.Enqueue(Endpoint, submission);
+        using (var client = new KitchenHttpClient(Endpoint, AccessKey))
+            await outbox.PumpAsync(client, cancellation).ConfigureAwait(false);
+        var ids = submissions.Select(x => x.SubmissionId).ToHashSet();
+        var status = outbox.ReadDeliveryStatus().Where(x => ids.Contains(x.SubmissionId)).ToArray();
+        if (status.Length == ids.Count && status.All(x => x.Outcome == "Delivered")) return null;
+        return status.FirstOrDefault(x => x.Outcome == "Review")
+            ?? status.FirstOrDefault(x => x.Outcome != "Delivered")
+            ?? new(ids.First(id => status.All(x => x.SubmissionId != id)), "Pending", 0, null);
     }
 }

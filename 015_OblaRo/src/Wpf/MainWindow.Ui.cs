@@ -709,10 +709,24 @@ internal sealed partial class MainWindow
 
     private async void SelectInstallation()
     {
-        string path = await _loginConnection!.ChooseRemoteStoreAsync();
+        if (_signingIn || _loginPanel?.IsVisible != true) return;
+        var chooser = new OpenFileDialog
+        {
+            Title = "Select the installation's MSI.DAT",
+            Filter = "MSI.DAT|MSI.DAT|All files|*.*",
+            FileName = "MSI.DAT",
+            CheckFileExists = false
+        };
+        try
+        {
+            var folder = Path.GetDirectoryName(Path.GetFullPath(_msiPath));
+            if (Directory.Exists(folder)) chooser.InitialDirectory = folder;
+        }
+        catch (Exception error) when (error is ArgumentException or NotSupportedException or PathTooLongException) { }
+        string path = chooser.ShowDialog(this) == true ? chooser.FileName : null;
         if (path == null)
             return;
-        // A choice that is not a full path, or one MsiExchange.Create rejects, opens the manual
+        // A choice that is not a full path, or an MSI.DAT that cannot be read, opens the manual
         // editor instead of being saved.
         if (!Path.IsPathFullyQualified(path))
         {
@@ -721,11 +735,11 @@ internal sealed partial class MainWindow
         }
         try
         {
-            OblaRo.Core.MsiExchange.Create(path);
+            await MsiInstallation.ReadAsync(path);
         }
         catch (Exception)
         {
-            OpenConnectionEditor();
+            OpenConnectionEditor(path);
             return;
         }
         // The running bootstrap is cancelled and cached connection and metadata state is cleared
@@ -741,9 +755,9 @@ internal sealed partial class MainWindow
         StartConfiguredSynchronization(true, "identity saved");
     }
 
-    private void OpenConnectionEditor()
+    private void OpenConnectionEditor(string path = null)
     {
-        var editor = new CreateMsiDialog(this, _msiPath);
+        var editor = new CreateMsiDialog(this, path ?? _msiPath);
         if (editor.ShowDialog() != true || editor.CreatedPath == null) return;
         CancelSynchronizationBootstrap();
         _msiPath = editor.CreatedPath;

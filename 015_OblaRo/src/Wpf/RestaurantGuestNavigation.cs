@@ -37,12 +37,12 @@ internal sealed class RestaurantGuestNavigation
                 source.Header.Revision != expectedRevision)
                 throw new SaleConflictException(
                     "The Guest balance changed. Select the Guest again.");
-            if (RestaurantGuestSwitch.BlockReason(source) is { } reason)
+            var paid = source.Header.Status is "CashSettled" or "TenderSettled" or "Paid";
+            if (!paid && RestaurantGuestSwitch.BlockReason(source) is { } reason)
                 throw new InvalidOperationException(reason);
 
             // Verify the audited, conflict-checked paid source first, then
             // advance to the next Open check if the cleared check was current.
-            var paid = source.Header.Status is "CashSettled" or "TenderSettled" or "Paid";
             if (paid)
             {
                 // The check is verified before advancing, and afterwards its id and revision must

@@ -1,0 +1,235 @@
+// Headless stand-in for the kiosk's Windows head (src/App/Platforms/Windows), which needs WinUI and cannot run here.
+// It does the platform's part and no more: builds the kiosk's MauiApp, runs it on one UI thread with a dispatcher,
+// creates App's window as the platform does (App.CreateWindow reads the switches given on this command line, so
+// --login-preview, --pos01-preview, --startup-health-preview ... route as on Windows), raises the window's start and
+// the page's appearing, and then acts on typed lines from stdin as the user would:
+//   tap <text>                        a button or tile by its text (Clicked, Command or TapGestureRecognizer)
+//   type <entry> <text> [enter]       Entry.Text of the entry named by its placeholder or its number in `show`;
+//                                     a last word "enter" then raises Completed, as the Enter key does
+//   enter <entry>                     Completed alone
+//   show                              what the current page and a modal on top show
+//   wait <ms>                         lets the kiosk work that long
+//   quit                              (end of input too)
+// There are no platform handlers: nothing is drawn or measured, so sizes stay unset.
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Hosting;
+
+namespace OblaRo.KioskHost;
+
+public static class Program
+{
+    public static int Main()
+    {
+        var loop = new UiLoop();
+        SynchronizationContext.SetSynchronizationContext(loop);
+        DispatcherProvider.SetCurrent(new LoopDispatcherProvider(loop, new LoopDispatcher(loop)));
+        HeadlessEssentials.Register(loop);
+
+        var mauiApp = OblaRo.App.MauiProgram.CreateMauiApp();
+        var app = mauiApp.Services.GetRequiredService<IApplication>();
+        IPlatformApplication.Current = new HeadlessPlatform(mauiApp.Services, app);
+        var window = (Window)app.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
+        var screen = new Screen(window);
+        ((IWindow)window).Created();
+        ((IWindow)window).Activated();
+        screen.Present();
+
+        var input = new Thread(() =>
+        {
+            while (Console.ReadLine() is { } line)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith('#')) continue;
+                Console.WriteLine("> " + line);
+                var (verb, rest) = Screen.Word(line);
+                if (verb == "quit") break;
+                if (verb == "wait") { Thread.Sleep(int.Parse(rest)); continue; }
+                loop.Send(_ => screen.Act(verb, rest), null);
+            }
+            loop.Quit();
+        }) { IsBackground = true, Name = "stdin" };
+        input.Start();
+        loop.Run();
+        return 0;
+    }
+}
+
+sealed class HeadlessPlatform(IServiceProvider services, IApplication application) : IPlatformApplication
+{
+    public IServiceProvider Services { get; } = services;
+    public IApplication Application { get; } = application;
+}
+
+/// <summary>The user's side: what the window shows and the taps and keys on it.</summary>
+sealed class Screen
+{
+    private static readonly MethodInfo SendTapped = Internal(typeof(TapGestureRecognizer), "SendTapped");
+    private readonly Window window;
+    private Page? shown;
+
+    public Screen(Window window)
+    {
+        this.window = window;
+        window.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Window.Page)) Present(); };
+        window.ModalPushed += (_, _) => Present();
+        window.ModalPopped += (_, _) => Present();
+    }
+
+    private Page? Top => window.Page?.Navigation.ModalStack.LastOrDefault() ?? window.Page;
+
+    /// <summary>As the platform does when a page comes on screen: the old one disappears, the new one appears. (Views
+    /// load by themselves once they are in the window.)</summary>
+    public void Present()
+    {
+        if (ReferenceEquals(shown, Top)) return;
+        shown?.SendDisappearing();
+        shown = Top;
+        if (shown is null) return;
+        shown.SendAppearing();
+    }
+
+    public void Act(string verb, string rest)
+    {
+        if (Top is not { } page) { Console.WriteLine("no page"); return; }
+        switch (verb)
+        {
+            case "show": Show(page); break;
+            case "tap": Tap(page, rest); break;
+            case "type": Type(page, rest); break;
+            case "enter": Type(page, rest + " enter", setText: false); break;
+            default: Console.WriteLine("unknown command: " + verb + " (tap, type, enter, show, wait, quit)"); break;
+        }
+    }
+
+    private void Show(Page page)
+    {
+        Console.WriteLine($"window: {window.Title} · page: {window.Page?.GetType().Name} {window.Page?.Title}");
+        if (!ReferenceEquals(page, window.Page)) Console.WriteLine($"modal: {page.GetType().Name} {page.Title}");
+        var entries = 0;
+        foreach (var (element, kind, text) in Visible(page))
+        {
+            var off = kind != "label" && !Enabled((VisualElement)element) ? " (off)" : "";
+            Console.WriteLine(kind switch
+            {
+                "entry" => $"  entry {entries++}: {((InputView)element).Placeholder} = \"{Masked((InputView)element)}\"{off}",
+                _ => $"  {kind}: {text}{off}",
+            });
+        }
+    }
+
+    private static string Masked(InputView input)
+        => input is Entry { IsPassword: true } ? new string('*', input.Text?.Length ?? 0) : input.Text ?? "";
+
+    private static void Tap(Page page, string text)
+    {
+        var target = Find(Visible(page).Where(x => x.Kind is "button" or "tile" && Enabled((VisualElement)x.Element)), text);
+        if (target is null) { Console.WriteLine($"no \"{text}\" to tap"); return; }
+        if (Press(target)) return;
+        Console.WriteLine($"\"{text}\" takes no tap");
+    }
+
+    private static bool Press(Element target)
+    {
+        if (target is Button button)
+        {
+            var native = (IButton)button;
+            native.Pressed(); native.Released(); native.Clicked();
+            return true;
+        }
+        if (target is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap)
+        {
+            SendTapped.Invoke(tap, [view, null]);
+            return true;
+        }
+        // A captioned tile: its caption labels sit over the button or the tapped view that takes the tap.
+        return ((IVisualTreeElement)target).GetVisualChildren().OfType<Element>().Any(Press);
+    }
+
+    private static void Type(Page page, string rest, bool setText = true)
+    {
+        var (name, text) = Word(rest);
+        var enter = text == "enter" || text.EndsWith(" enter");
+        if (enter) text = text[..^"enter".Length].TrimEnd();
+        var inputs = Visible(page).Where(x => x.Kind == "entry").Select(x => (InputView)x.Element).ToList();
+        var input = int.TryParse(name, out var index) && index >= 0 && index < inputs.Count ? inputs[index]
+            : Find(inputs.Select(x => ((Element)x, "entry", x.Placeholder ?? "")), name) as InputView;
+        if (input is null) { Console.WriteLine($"no entry \"{name}\""); return; }
+        input.Focus();
+        if (setText) input.Text = text;
+        if (enter && input is Entry entry) ((IEntry)entry).Completed();
+    }
+
+    /// <summary>The element whose text matches: whole text first, then a part; the last one in tree order (the
+    /// topmost layer, where dialogs sit).</summary>
+    private static Element? Find(IEnumerable<(Element Element, string Kind, string Text)> items, string text)
+    {
+        var list = items.ToList();
+        bool Whole((Element, string, string Text) x) => x.Text.Equals(text, StringComparison.OrdinalIgnoreCase)
+            || x.Text.Split(" · ").Any(part => part.Equals(text, StringComparison.OrdinalIgnoreCase));
+        return (list.LastOrDefault(Whole).Element)
+            ?? list.LastOrDefault(x => x.Text.Contains(text, StringComparison.OrdinalIgnoreCase)).Element;
+    }
+
+    /// <summary>Labels, buttons (a Button, or a view with a Caption), tiles (a view with a tap recognizer, shown by
+    /// its labels) and entries of the visible tree, in tree order.</summary>
+    private static IEnumerable<(Element Element, string Kind, string Text)> Visible(Element element)
+    {
+        if (element is VisualElement { IsVisible: false }) yield break;
+        switch (element)
+        {
+            case Label label:
+                var text = label.Text ?? string.Concat(label.FormattedText?.Spans.Select(x => x.Text) ?? []);
+                if (!string.IsNullOrWhiteSpace(text)) yield return (label, "label", Flat(text));
+                yield break;
+            case Button button:
+                if (!string.IsNullOrWhiteSpace(button.Text)) yield return (button, "button", Flat(button.Text));
+                yield break;
+            case InputView input and (Entry or Editor):
+                yield return (input, "entry", input.Placeholder ?? "");
+                yield break;
+        }
+        if (element.GetType().GetProperty("Caption")?.GetValue(element) is string caption && caption.Length > 0)
+        {
+            yield return (element, "button", Flat(caption));
+            yield break;
+        }
+        if (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+        {
+            var parts = ((IVisualTreeElement)view).GetVisualChildren().OfType<Element>().SelectMany(Visible)
+                .Where(x => x.Kind is "label" or "button").Select(x => x.Text);
+            yield return (view, "tile", string.Join(" · ", parts));
+            yield break;
+        }
+        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().ToArray())
+            foreach (var item in Visible(child))
+                yield return item;
+    }
+
+    private static bool Enabled(VisualElement view)
+    {
+        for (Element? at = view; at is not null; at = at.Parent)
+            if (at is VisualElement { IsEnabled: false }
+                || at is VisualElement { InputTransparent: true } && (ReferenceEquals(at, view) || at is Layout { CascadeInputTransparent: true }))
+                return false;
+        return true;
+    }
+
+    private static string Flat(string text) => string.Join(" ", text.Split((char[])['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)).Trim();
+
+    /// <summary>The first word (or a "quoted phrase") and the rest.</summary>
+    public static (string First, string Others) Word(string line)
+    {
+        line = line.TrimStart();
+        if (line.StartsWith('"') && line.IndexOf('"', 1) is > 0 and var close)
+            return (line[1..close], line[(close + 1)..].Trim());
+        var space = line.IndexOf(' ');
+        return space < 0 ? (line, "") : (line[..space], line[(space + 1)..].Trim());
+    }
+
+    private static MethodInfo Internal(Type type, string name)
+        => type.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic) ?? throw new MissingMethodException(type.FullName, name);
+}
