@@ -330,7 +330,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         return await PrintDocumentCopies([document], timeout.Token);
-#if false // Another version's history and returned-goods paper claims (ReadHistoricalRetailReceiptPaper, MarkHistoricalRetailReceiptPrinted, PrepareReturnedGoodsPaper exist nowhere in 014).
+#if false // Another version's history and returned-goods paper claims (ReadHistoricalRetailReceiptPaper, MarkHistoricalRetailReceiptPrinted, PrepareReturnedGoodsPaper exist nowhere in 014); the copy above prints through PrintDocumentCopies like every other kind.
         return document.Kind == ReceiptDocumentKind.Sale
             ? await ((Func<Task<string>>)(async () => { string result = await Task.Run(() => store.ReadHistoricalRetailReceiptPaper(
                     document.SaleId, document.Entry, document.KioskBranch, new FoxProStringDecoding(commercialGateway.FoxProCharacterSet)));

@@ -63,10 +63,11 @@ public sealed partial class Pos01Page : ModalHostPage
         try
         {
             var devices = serialDevices;
-            // A scanner control command is sent only when SerialScannerModes reports the
-            // installation as inhibited.
-            if (devices == null || !SerialScannerModes.IsInhibited(posInstallation)) return;
-            await devices.ApplyScannerControlAsync();
+            if (devices == null) return;
+            string[] captions = ["Enable scanner", "Pause scanner", "Reset scanner"];
+            PosScannerCommand[] commands = [PosScannerCommand.Enable, PosScannerCommand.Disable, PosScannerCommand.Reset];
+            int chosen = Array.IndexOf(captions, await DisplayActionSheetAsync("Scanner / scale", "Cancel", null, captions));
+            if (chosen >= 0) await SendScannerControl(devices, commands[chosen], deviceGeneration);
         }
         catch (Exception e) when (e is IOException or InvalidOperationException or ArgumentException or TimeoutException) { }
     }

@@ -1,23 +1,27 @@
 // Headless stand-in for the kiosk's Windows head: the MAUI Essentials that the kiosk's own code reads and that have
 // no implementation on plain net10.0 (they throw NotImplementedInReferenceAssemblyException). Each is set through
 // the Essentials class's own hook (internal, so by reflection), with what the unpackaged Windows head would give:
-// folders under the user's local application data, preferences kept in a JSON file there, the UI thread of the loop.
+// folders under the user's local application data, preferences kept in a JSON file there, the screen the window fills,
+// the UI thread of the loop.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
+using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 
 namespace OblaRo.KioskHost;
 
 static class HeadlessEssentials
 {
-    public static void Register(UiLoop loop)
+    public static void Register(UiLoop loop, Size screen)
     {
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OblaRo.JALTAVIK");
         var files = new HeadlessFileSystem(Path.Combine(root, "Data"), Path.Combine(root, "Cache"));
         Hook(typeof(FileSystem), "SetCurrent", files);
         Hook(typeof(Preferences), "SetDefault", new FilePreferences(Path.Combine(root, "Settings", "preferences.dat")));
+        Hook(typeof(DeviceDisplay), "SetCurrent", new HeadlessDisplay(new DisplayInfo(screen.Width, screen.Height, 1, DisplayOrientation.Landscape, DisplayRotation.Rotation0)));
         Hook(typeof(MainThread), "SetCustomImplementation",
             (Func<bool>)(() => Thread.CurrentThread == loop.Thread), (Action<Action>)(action => loop.Post(_ => action(), null)));
     }
@@ -38,6 +42,13 @@ sealed class HeadlessFileSystem(string appData, string cache) : IFileSystem
 
     public Task<bool> AppPackageFileExistsAsync(string filename)
         => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
+}
+
+sealed class HeadlessDisplay(DisplayInfo display) : IDeviceDisplay
+{
+    public bool KeepScreenOn { get; set; }
+    public DisplayInfo MainDisplayInfo { get; } = display;
+    public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
 }
 
 sealed class FilePreferences(string path) : IPreferences

@@ -10,12 +10,14 @@
 //   show                              what the current page and a modal on top show
 //   wait <ms>                         lets the kiosk work that long
 //   quit                              (end of input too)
-// There are no platform handlers: nothing is drawn or measured, so sizes stay unset.
+// There are no platform handlers: nothing is drawn, and text and controls measure as empty (see Screen.Layout).
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Hosting;
 
 namespace OblaRo.KioskHost;
@@ -27,7 +29,7 @@ public static class Program
         var loop = new UiLoop();
         SynchronizationContext.SetSynchronizationContext(loop);
         DispatcherProvider.SetCurrent(new LoopDispatcherProvider(loop, new LoopDispatcher(loop)));
-        HeadlessEssentials.Register(loop);
+        HeadlessEssentials.Register(loop, Screen.Display);
 
         var mauiApp = OblaRo.App.MauiProgram.CreateMauiApp();
         var app = mauiApp.Services.GetRequiredService<IApplication>();
@@ -68,12 +70,17 @@ sealed class HeadlessPlatform(IServiceProvider services, IApplication applicatio
 sealed class Screen
 {
     private static readonly MethodInfo SendTapped = Internal(typeof(TapGestureRecognizer), "SendTapped");
+    public static readonly Size Display = new(1920, 1080);
     private readonly Window window;
+    private readonly Size size;
     private Page? shown;
 
     public Screen(Window window)
     {
         this.window = window;
+        // Full screen, or the size App gives a preview window.
+        size = new Size(window.Width > 0 ? window.Width : Display.Width, window.Height > 0 ? window.Height : Display.Height);
+        ((IWindow)window).FrameChanged(new Rect(Point.Zero, size));
         window.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Window.Page)) Present(); };
         window.ModalPushed += (_, _) => Present();
         window.ModalPopped += (_, _) => Present();
@@ -81,8 +88,8 @@ sealed class Screen
 
     private Page? Top => window.Page?.Navigation.ModalStack.LastOrDefault() ?? window.Page;
 
-    /// <summary>As the platform does when a page comes on screen: the old one disappears, the new one appears. (Views
-    /// load by themselves once they are in the window.)</summary>
+    /// <summary>As the platform does when a page comes on screen: the old one disappears, the new one appears and is
+    /// laid out in the window. (Views load by themselves once they are in the window.)</summary>
     public void Present()
     {
         if (ReferenceEquals(shown, Top)) return;
@@ -90,11 +97,42 @@ sealed class Screen
         shown = Top;
         if (shown is null) return;
         shown.SendAppearing();
+        Layout(shown);
+    }
+
+    /// <summary>The platform's layout pass: the page gets the window's size and each layout arranges its children in
+    /// its own size, again while sizes still change (SizeChanged handlers build content). Text and other controls
+    /// have no platform view to measure, so they measure as empty and only what fills its space gets a size.</summary>
+    private void Layout(Page page)
+    {
+        ((IView)page).Measure(size.Width, size.Height);
+        ((IView)page).Arrange(new Rect(Point.Zero, size));
+        var last = double.NaN;
+        for (var pass = 0; pass < 5; pass++)
+        {
+            var sizes = Arrange(page);
+            if (sizes == last) break;
+            last = sizes;
+        }
+    }
+
+    private static double Arrange(IView view)
+    {
+        if (view is ICrossPlatformLayout layout && view.Frame is { Width: > 0, Height: > 0 } frame)
+        {
+            layout.CrossPlatformMeasure(frame.Width, frame.Height);
+            layout.CrossPlatformArrange(new Rect(Point.Zero, frame.Size));
+        }
+        var sum = view.Frame.Width + view.Frame.Height;
+        foreach (var child in ((IVisualTreeElement)view).GetVisualChildren().OfType<IView>().Where(x => x.Visibility == Visibility.Visible).ToArray())
+            sum += Arrange(child) + 1;
+        return sum;
     }
 
     public void Act(string verb, string rest)
     {
         if (Top is not { } page) { Console.WriteLine("no page"); return; }
+        Layout(page);
         switch (verb)
         {
             case "show": Show(page); break;
@@ -109,24 +147,23 @@ sealed class Screen
     {
         Console.WriteLine($"window: {window.Title} · page: {window.Page?.GetType().Name} {window.Page?.Title}");
         if (!ReferenceEquals(page, window.Page)) Console.WriteLine($"modal: {page.GetType().Name} {page.Title}");
-        var entries = 0;
+        var inputs = 0;
         foreach (var (element, kind, text) in Visible(page))
         {
             var off = kind != "label" && !Enabled((VisualElement)element) ? " (off)" : "";
-            Console.WriteLine(kind switch
+            Console.WriteLine(element switch
             {
-                "entry" => $"  entry {entries++}: {((InputView)element).Placeholder} = \"{Masked((InputView)element)}\"{off}",
+                Entry { IsPassword: true } entry => $"  entry {inputs++}: {text} = \"{new string('*', entry.Text?.Length ?? 0)}\"{off}",
+                InputView input => $"  entry {inputs++}: {text} = \"{input.Text}\"{off}",
+                Picker picker => $"  picker {inputs++}: {text} = \"{picker.SelectedItem}\" [{string.Join(" | ", picker.Items)}]{off}",
                 _ => $"  {kind}: {text}{off}",
             });
         }
     }
 
-    private static string Masked(InputView input)
-        => input is Entry { IsPassword: true } ? new string('*', input.Text?.Length ?? 0) : input.Text ?? "";
-
     private static void Tap(Page page, string text)
     {
-        var target = Find(Visible(page).Where(x => x.Kind is "button" or "tile" && Enabled((VisualElement)x.Element)), text);
+        var target = Find(Visible(page).Where(x => x.Kind is "button" or "tile" or "row" && Enabled((VisualElement)x.Element)), text);
         if (target is null) { Console.WriteLine($"no \"{text}\" to tap"); return; }
         if (Press(target)) return;
         Console.WriteLine($"\"{text}\" takes no tap");
@@ -134,6 +171,12 @@ sealed class Screen
 
     private static bool Press(Element target)
     {
+        if (target.Parent is SelectableItemsView list && target.BindingContext is { } item && list.SelectionMode != SelectionMode.None)
+        {
+            if (list.SelectionMode == SelectionMode.Single) list.SelectedItem = item;
+            else if (!list.SelectedItems.Remove(item)) list.SelectedItems.Add(item);
+            return true;
+        }
         if (target is Button button)
         {
             var native = (IButton)button;
@@ -154,13 +197,18 @@ sealed class Screen
         var (name, text) = Word(rest);
         var enter = text == "enter" || text.EndsWith(" enter");
         if (enter) text = text[..^"enter".Length].TrimEnd();
-        var inputs = Visible(page).Where(x => x.Kind == "entry").Select(x => (InputView)x.Element).ToList();
-        var input = int.TryParse(name, out var index) && index >= 0 && index < inputs.Count ? inputs[index]
-            : Find(inputs.Select(x => ((Element)x, "entry", x.Placeholder ?? "")), name) as InputView;
-        if (input is null) { Console.WriteLine($"no entry \"{name}\""); return; }
-        input.Focus();
-        if (setText) input.Text = text;
-        if (enter && input is Entry entry) ((IEntry)entry).Completed();
+        var inputs = Visible(page).Where(x => x.Kind == "input").ToList();
+        var input = int.TryParse(name, out var index) && index >= 0 && index < inputs.Count ? inputs[index].Element : Find(inputs, name);
+        if (input is not VisualElement field) { Console.WriteLine($"no entry \"{name}\""); return; }
+        field.Focus();
+        if (setText && field is InputView typed) typed.Text = text;
+        if (setText && field is Picker picker)
+        {
+            var choice = picker.Items.IndexOf(picker.Items.FirstOrDefault(x => x.Equals(text, StringComparison.OrdinalIgnoreCase)) ?? "");
+            if (choice < 0) { Console.WriteLine($"no \"{text}\" in {picker.Title}"); return; }
+            picker.SelectedIndex = choice;
+        }
+        if (enter && field is Entry entry) ((IEntry)entry).Completed();
     }
 
     /// <summary>The element whose text matches: whole text first, then a part; the last one in tree order (the
@@ -175,7 +223,8 @@ sealed class Screen
     }
 
     /// <summary>Labels, buttons (a Button, or a view with a Caption), tiles (a view with a tap recognizer, shown by
-    /// its labels) and entries of the visible tree, in tree order.</summary>
+    /// its labels), rows of lists and inputs (entries by placeholder, pickers by title) of the visible tree, in tree
+    /// order.</summary>
     private static IEnumerable<(Element Element, string Kind, string Text)> Visible(Element element)
     {
         if (element is VisualElement { IsVisible: false }) yield break;
@@ -189,7 +238,19 @@ sealed class Screen
                 if (!string.IsNullOrWhiteSpace(button.Text)) yield return (button, "button", Flat(button.Text));
                 yield break;
             case InputView input and (Entry or Editor):
-                yield return (input, "entry", input.Placeholder ?? "");
+                yield return (input, "input", input.Placeholder ?? "");
+                yield break;
+            case Picker picker:
+                yield return (picker, "input", picker.Title ?? "");
+                yield break;
+            case ItemsView list:
+                foreach (var row in Rows(list))
+                {
+                    yield return (row, "row", string.Join(" · ", Visible(row).Where(x => x.Kind is "label").Select(x => x.Text)));
+                    foreach (var item in Visible(row).Where(x => x.Kind != "label")) yield return item;
+                }
+                if (list.ItemsSource?.Cast<object>().Any() != true && list.EmptyView is string empty)
+                    yield return (list, "label", empty);
                 yield break;
         }
         if (element.GetType().GetProperty("Caption")?.GetValue(element) is string caption && caption.Length > 0)
@@ -207,6 +268,31 @@ sealed class Screen
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().ToArray())
             foreach (var item in Visible(child))
                 yield return item;
+    }
+
+    private static readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> Realized = new();
+
+    /// <summary>The rows of a list, made from its item template as the platform's list does (and kept while their
+    /// item stays in the list).</summary>
+    private static List<View> Rows(ItemsView list)
+    {
+        var rows = Realized.GetOrCreateValue(list);
+        var items = list.ItemsSource?.Cast<object>().ToList() ?? [];
+        foreach (var gone in rows.Keys.Except(items).ToList())
+        {
+            list.RemoveLogicalChild(rows[gone]);
+            rows.Remove(gone);
+        }
+        foreach (var item in items.Where(x => !rows.ContainsKey(x)))
+        {
+            var template = list.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, list) : list.ItemTemplate;
+            var content = template?.CreateContent();
+            var row = content as View ?? new Label { Text = item.ToString() };
+            row.BindingContext = item;
+            list.AddLogicalChild(row);
+            rows[item] = row;
+        }
+        return items.Select(x => rows[x]).ToList();
     }
 
     private static bool Enabled(VisualElement view)
