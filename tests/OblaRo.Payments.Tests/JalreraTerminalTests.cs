@@ -27,6 +27,9 @@ public sealed class JalreraTerminalTests : IDisposable
     {
         client.Dispose();
         device.Dispose();
+        // A disposed client retires its terminal in the background under the shared PINPAD gate,
+        // which the next test's balance inquiry refuses at once while it is held.
+        Thread.Sleep(200);
     }
 
     private static string NewReference() => "T" + Interlocked.Increment(ref references).ToString("D6");
