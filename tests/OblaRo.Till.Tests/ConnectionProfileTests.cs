@@ -4,10 +4,10 @@ using OblaRo.Wpf;
 namespace OblaRo.Till.Tests;
 
 /// <summary>
-/// The targets sign-in connects to (OriginalConnectionProfile; the rest of sign-in and the station-mode router need
-/// OriginalPosSession of the WPF file OriginalWpf.cs and the WinRT store of OriginalLegacySecureStorage.cs).
-/// The installer's installation.json is written where the till reads it, its ProgramDirectory.
+/// The targets sign-in connects to (OriginalConnectionProfile). The installer's installation.json is written where
+/// the till reads it, its ProgramDirectory, so these tests share the "Installation" collection with sign-in.
 /// </summary>
+[Collection("Installation")]
 public sealed class ConnectionProfileTests : IDisposable
 {
     readonly string folder = Directory.CreateTempSubdirectory("oblaro-till-").FullName;

@@ -4,8 +4,8 @@ using OblaRo.Storage;
 namespace OblaRo.Till.Tests;
 
 /// <summary>
-/// The till's register close (CommercialStationStorage.CloseRegisterAsync, not linkable: it needs the WPF file's
-/// OriginalPosSession) taken through the same parts: the Firebird plan checked on the preview as the freeze leaves it,
+/// The till's register close (CommercialStationStorage.CloseRegisterAsync, which cannot be opened here: its
+/// CommercialOwnership holds a named EventWaitHandle, which Linux does not support) taken through the same parts: the Firebird plan checked on the preview as the freeze leaves it,
 /// then the close frozen for background delivery, released and published to the back office.
 /// </summary>
 public sealed class RegisterCloseTests : IAsyncLifetime
