@@ -291,7 +291,8 @@ public sealed class KitchenStore
                 delivered++;
             }
             catch (KitchenConflictException ex) { SetDelivery(row.Destination, row.Id, "Review", row.Attempts + 1, ex.Message); }
-            catch (KitchenRemoteException ex) { SetDelivery(row.Destination, row.Id, "Review", row.Attempts + 1, ex.Message); }
+            catch (KitchenRemoteException ex) when (ex is { Authenticated: true, StatusCode: 400 or 409 or 422 }) { SetDelivery(row.Destination, row.Id, "Review", row.Attempts + 1, ex.Message); }
+            catch (KitchenRemoteException) { SetDelivery(row.Destination, row.Id, "Pending", row.Attempts + 1, "Waiting for the network or kitchen display."); }
             catch (Http.HttpRequestException) { SetDelivery(row.Destination, row.Id, "Pending", row.Attempts + 1, "Waiting for the network or kitchen display."); }
             catch (TaskCanceledException) { SetDelivery(row.Destination, row.Id, "Pending", row.Attempts + 1, "Waiting for the network or kitchen display."); }
         }

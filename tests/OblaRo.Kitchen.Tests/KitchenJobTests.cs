@@ -98,6 +98,19 @@ public sealed class KitchenJobTests
         Assert.Equal("Paid", Assert.Single(kds.Store.ListTickets()).PaymentState);
     }
 
+    [Fact]
+    public async Task A_submission_refused_without_the_kitchens_own_answer_waits_to_be_sent_again()
+    {
+        using var kds = new KitchenTestHost();
+        using var stranger = new KitchenHttpClient(kds.Endpoint, KitchenHttpClient.CreateSharedKey());
+        var outbox = new KitchenStore(Path.Combine(Path.GetDirectoryName(kds.DatabasePath)!, "till.sqlite"), kds.StoreId);
+        outbox.Enqueue(kds.Endpoint, Order(kds.StoreId, "s1", "Paid", Line("a", "Tea")));
+
+        Assert.Equal(0, await outbox.PumpAsync(stranger));
+
+        Assert.Equal("Pending", Assert.Single(outbox.ReadDeliveryStatus()).Outcome);
+    }
+
     private static int FreeUdpPort()
     {
         using var socket = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
