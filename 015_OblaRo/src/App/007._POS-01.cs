@@ -34,7 +34,7 @@ public sealed partial class Pos01Page : ModalHostPage
     /// folder; check receives each pass or fail with its message. The owner's original page is
     /// always restored in the finally block, even when a step throws.
     /// </summary>
-    private static async Task LayoutSmoke(Microsoft.Maui.Controls.Window owner, Action<bool, string> check, string folder)
+    internal static async Task LayoutSmoke(Microsoft.Maui.Controls.Window owner, Action<bool, string> check, string folder)
     {
         var ownerPage = owner.Page;
         var layouts = new List<object>();

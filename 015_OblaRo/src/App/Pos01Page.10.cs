@@ -58,7 +58,7 @@ public sealed partial class Pos01Page : ModalHostPage
     private readonly Dictionary<string, string> deviceStates = [];
     private readonly Dictionary<string, bool> deviceAvailability = [];
     private Dictionary<string, PosSerialWeightMailbox> deviceWeightReadings = new(StringComparer.Ordinal);
-    private readonly Queue<(string Code, Guid ScaleBarcode)> serialCodes = new();
+    private readonly Queue<(string Code, Guid SaleId)> serialCodes = new();
     private readonly Dictionary<string, (Label Cash, Label Credit)> dualSummaryLabels = [];
     private readonly Dictionary<int, Label> standardTaxLabels = [];
     private readonly Dictionary<int, PosModifierCatalog> cartTrackCatalogs = [];

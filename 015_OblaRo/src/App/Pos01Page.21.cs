@@ -75,6 +75,7 @@ public sealed partial class Pos01Page : ModalHostPage
         return true;
     }
 
+#if REPEATED_COPY // the React sale input of another version, subscribed by nothing; sale input is the native keyboard and scanner (Pos01Page.2.xaml FormKeyPress, ReceiveSerialBarcode -> AddCode)
     async void SaleWebMessage(object sender, HybridWebViewRawMessageReceivedEventArgs e)
     {
         try
@@ -180,6 +181,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         catch (Exception) { }
     }
+#endif
 
     /// <summary>
     /// Keeps native fallback designated until the rendered browser paints its first frame. The native scene still remains authoritative.
@@ -227,7 +229,9 @@ public sealed partial class Pos01Page : ModalHostPage
         saleLayoutObserved.Clear();
         if (saleWeb is not null)
         {
+#if REPEATED_COPY
             saleWeb.RawMessageReceived -= SaleWebMessage;
+#endif
             saleWeb.WebViewInitialized -= SaleWebInitialized;
             saleWeb.HandlerChanged -= SaleWebHandlerChanged;
         }

@@ -628,10 +628,9 @@ public sealed partial class Pos01Page : ModalHostPage
 
     internal static async Task VerifyTenderPanelPreview(Microsoft.Maui.Controls.Window owner, string folder)
     {
-        // TickCount & 3 yields an index from 0 to 3, so the preview picks one of the first four
-        // states and never shows Error.
-        var dialog = new PosTenderPanelDialog(new[] { PosTenderPanelState.Disconnected, PosTenderPanelState.Loading, PosTenderPanelState.Loaded, PosTenderPanelState.Empty, PosTenderPanelState.Error }[Environment.TickCount & 3]);
-        Microsoft.Maui.Controls.ContentPage host = new() { BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#071424"), Content = dialog };
+        ArgumentException.ThrowIfNullOrWhiteSpace(folder);
+        Directory.CreateDirectory(folder);
+        Microsoft.Maui.Controls.ContentPage host = new() { BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#071424") };
         Microsoft.Maui.Controls.Window window = new(host) { Title = "OblaRo.JALTAVIK tender-panel verification", Width = 1233, Height = 909, MinimumWidth = 1233, MinimumHeight = 909 };
         // The private MAUI field is set by reflection, and the null-forgiving operator means a
         // framework that lacks the field fails right here.
@@ -642,34 +641,48 @@ public sealed partial class Pos01Page : ModalHostPage
             window.X = Microsoft.Maui.Storage.Preferences.Default.Get<double>("pos-multistore-settings-x", 260);
             window.Y = Microsoft.Maui.Storage.Preferences.Default.Get<double>("pos-multistore-settings-y", 36);
         };
+        TaskCompletionSource closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        window.Destroying += (_, _) => closed.TrySetResult();
         Microsoft.Maui.Controls.Application.Current!.OpenWindow(window);
         // The delays give the platform window time to be created and laid out before its
         // measurements are forced.
         await Task.Delay(350);
-        foreach (var element in TenderPanelTree(dialog))
+        try
         {
-            if (element is Microsoft.Maui.Controls.View view)
+            // The embedded tender panel is rendered for every tender it takes; eWIC has its own dialog.
+            foreach (var kind in Enum.GetValues<TenderKind>().Where(x => x != TenderKind.Ewic))
             {
-                view.InvalidateMeasure();
+                var dialog = new PaymentEntryDialog(kind, 44m, embeddedPanel: true);
+                host.Content = dialog;
+                await Task.Delay(80);
+                foreach (var element in TenderPanelTree(dialog))
+                {
+                    if (element is Microsoft.Maui.Controls.View view)
+                    {
+                        view.InvalidateMeasure();
+                    }
+                }
+                // Layout runs three times with pauses so nested views settle before the capture.
+                for (var pass = 0; pass < 3; pass++)
+                {
+                    dialog.Layout(new Microsoft.Maui.Graphics.Rect(16, 16, 1201, 877));
+                    await Task.Delay(80);
+                }
+#if WINDOWS
+                var native = (Microsoft.UI.Xaml.UIElement)host.Handler!.PlatformView!;
+                native.UpdateLayout();
+                await AgeVerificationPreviewPage.CaptureElement(native, folder, "Operator Tender Panel " + kind + ".png");
+#endif
+                host.Content = null;
+                dialog.NotifyClosed();
             }
         }
-        // Layout runs three times with pauses so nested views settle before the capture.
-        for (var pass = 0; pass < 3; pass++)
+        finally
         {
-            dialog.Layout(new Microsoft.Maui.Graphics.Rect(16, 16, 1201, 877));
-            await Task.Delay(80);
+            // The method returns only after the preview window is fully closed.
+            Microsoft.Maui.Controls.Application.Current!.CloseWindow(window);
+            await closed.Task.WaitAsync(TimeSpan.FromSeconds(5));
         }
-        // The capture is taken from the owner window's page and not from the preview window.
-        var rendered = await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() => owner.Page!.CaptureImageAsync());
-        ArgumentException.ThrowIfNullOrWhiteSpace(folder);
-        Directory.CreateDirectory(folder);
-        rendered.SaveAsJpeg(Path.Combine(folder, "Operator Tender Panel.jpg"), 0.86f);
-        rendered.Dispose();
-        // The window task is taken before Destroy so the method waits until the window is fully
-        // closed.
-        var done = window.Task;
-        window.Destroy();
-        await done;
     }
 
     private static IEnumerable<IVisualTreeElement> TenderPanelTree(IVisualTreeElement root)
@@ -684,6 +697,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
     }
 
+#if REPEATED_COPY // another version's tender-reuse dialog render; the --tender-reuse-preview switch runs RunEwicPaymentPreviewAsync (Pos01Page.56.cs)
     internal static async Task VerifyTenderReusePreview(Microsoft.Maui.Controls.Window owner, string folder)
     {
         var dialog = new PosTenderReuseDialog(new(TenderReuseTarget.Retail, true, true));
@@ -718,6 +732,7 @@ public sealed partial class Pos01Page : ModalHostPage
         window.Destroy();
         await done;
     }
+#endif
 
     private static IEnumerable<IVisualTreeElement> TenderReuseTree(IVisualTreeElement root)
     {

@@ -22,7 +22,7 @@ public sealed partial class Pos01Page : ModalHostPage
     /// always written, even when the body throws, and the exception is then rethrown with its
     /// original stack.
     /// </summary>
-    private static async Task RunEwicPaymentPreviewAsync(MauiWindow owner,string folder)
+    internal static async Task RunEwicPaymentPreviewAsync(MauiWindow owner,string folder)
     {
         // The fixture refuses to run unless both preview switches are present and no product image
         // folder is given. Without this guard it could run against a normal session or load real

@@ -1,10 +1,58 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 namespace OblaRo.App;
 public sealed partial class Pos01Page : ModalHostPage
 {
+    /// <summary>
+    /// Runs the kiosk on its isolated sample catalog: the native bridge, a catalog page, an item
+    /// added with its modifiers, the PINPAD screen, no scale, the staff menu behind the staff key,
+    /// and Log out back to the register. Stops at the first failed check.
+    /// </summary>
+    internal static async Task VerifyKioskPreview(Window owner, string folder)
+    {
+        if (!Environment.GetCommandLineArgs().Any(x => x.StartsWith("--kiosk-output=")))
+            throw new InvalidOperationException("Kiosk verification requires the isolated preview flag.");
+        var proof = new KioskProofChecks { checks = [], owner = owner, categoryPhoto = "" };
+        proof.missingPhoto = proof.WithMissingPhoto;
+        var run = new KioskProofRun { proof = proof, source = new KioskPreviewCatalog { CategoryPhoto = proof.categoryPhoto } };
+        var previous = owner.Page;
+        run.page = new Pos01Page(new OblaRo.Connection.CashierIdentity(1, "KIOSK TEST", 0), 1, "kiosk-preview", run.ReturnToRegister, run.source);
+        try
+        {
+            await NativePreviewLifecycle.MountAsync(run.page, run.ShowKiosk, "Kiosk");
+            await WaitForKiosk(() => Task.FromResult(run.page.kioskReady && run.page.session is not null && !run.page.kioskBusy), "native kiosk bridge");
+            run.cart = run.page.session!;
+            proof.Check(run.page.Kiosk && !run.page.scaleInputEnabled && run.page.weightTimer?.IsRunning != true, "Kiosk runs without scale input");
+            var catalogPage = await run.ReadCatalogPage(0, CancellationToken.None);
+            proof.Check(catalogPage.Items.Count > 0, "Kiosk catalog page lists the sample products");
+            var product = await run.source.FindAsync(catalogPage.Items[0].Product.Barcode, run.source.Installation)
+                ?? throw new InvalidOperationException("Sample product not found");
+            var modifiers = await run.source.LoadModifiersAsync(product.Id);
+            string[] selected = ["cheese"];
+            OblaRo.Core.PosModifiers.Validate(modifiers, selected);
+            var revision = run.cart.Current.Header.Revision;
+            await run.page.AddCatalogProduct(product, null, modifiers, selected, 1);
+            proof.Check(run.cart.Current.Header.Revision != revision && run.cart.Current.Lines.Count > 0, "Kiosk adds an item with its modifier choice");
+            await WaitForKiosk(run.IsIdle, "idle after add");
+            var original = run.cart.Current;
+            await VerifyKioskPinpadAsync(original, proof.Check, original.Header.ValueFeeC, run.page, folder);
+            await WaitForKiosk(run.IsIdle, "idle after PINPAD");
+            await run.OpenStaffMenuAsync(true);
+            ClickVisitButton(run.page.ActiveDialog!, "Log out");
+            await WaitForKiosk(run.ReturnedToRegister, "log out");
+            await File.WriteAllLinesAsync(Path.Combine(folder, "checks.txt"), proof.checks);
+        }
+        finally
+        {
+            // The register page set by Log out is left in place; otherwise the window's page is put back.
+            if (!run.returned) owner.Page = previous;
+        }
+    }
+
     /// <summary>
     /// Verifies the kiosk PINPAD screen against cancel, approval and uncertain terminal responses, and confirms pending and manual cashier payments dispatch nothing and change no saved order.
     /// </summary>

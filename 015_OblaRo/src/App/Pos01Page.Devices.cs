@@ -12,9 +12,9 @@ public sealed partial class Pos01Page
     void RefreshDepositSummary()
     {
         bool visible = HasSaleDeposit;
-        Show(depositLabel, visible);
+        if (depositLabel != null) ApplyHardwareExtentionVisibility(depositLabel, visible);
         // The dual-pricing summary label follows the deposit label's visibility when it exists.
-        if (dualSummaryLabels.TryGetValue("Deposit", out var dualLabels)) Show(dualLabels.Item1, visible);
+        if (dualSummaryLabels.TryGetValue("Deposit", out var dualLabels)) ApplyHardwareExtentionVisibility(dualLabels.Item1, visible);
     }
 
     PosLiveWeight? liveWeight => weightMailbox?.Read();
@@ -215,17 +215,9 @@ public sealed partial class Pos01Page
     {
         if (!active || !scaleInputEnabled || IsModalOpen || posInstallation == null) return;
         IReadOnlyList<PosSerialInput> inputs = posInstallation.SerialInput?.Inputs ?? [];
-        bool Fresh(bool scanner)
-        {
-            // Only the scanner check falls back to a Waiting-role port; the scale check does not.
-            PosSerialInput? owner = inputs.FirstOrDefault(input => input.Role == (scanner ? PosSerialRole.Scanner : PosSerialRole.Scale)) ?? (scanner
-                ? inputs.FirstOrDefault(input => input.Role == PosSerialRole.Scanner) : null);
-            return owner != null && deviceWeightReadings.TryGetValue(owner.Port.PortName, out PosSerialWeightMailbox? readings)
-                && readings.Health.Health.IsFresh(DateTimeOffset.UtcNow);
-        }
-        // Station health slots 4 and 5 are the scale and the scanner.
-        SetStationHealth(4, Fresh(false));
-        SetStationHealth(5, Fresh(true));
+        // Station health slots 4 and 5 are the scanner / scale and the scale.
+        SetStationHealth(4, SerialHealth(false, inputs));
+        SetStationHealth(5, SerialHealth(true, inputs));
     }
 
     void ReceiveSerialBarcode(string code)

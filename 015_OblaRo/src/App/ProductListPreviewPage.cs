@@ -98,7 +98,7 @@ internal sealed class ProductListPreviewPage : ContentPage
                 }
                 if (args.Contains("--tender-reuse-preview"))
                 {
-                    await Pos01Page.VerifyTenderReusePreview(owner!, folder);
+                    await Pos01Page.RunEwicPaymentPreviewAsync(owner!, folder);
                     Application.Current!.CloseWindow(owner!);
                     return;
                 }

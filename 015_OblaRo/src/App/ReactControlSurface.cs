@@ -1350,6 +1350,112 @@ internal sealed partial class ReactControlSurface : Grid, IDisposable
     private void SendFocus(string id)
         => web.SendRawMessage(JsonSerializer.Serialize(new { type = "focus", nonce, id }, json));
 
+    private void Message(object sender, HybridWebViewRawMessageReceivedEventArgs args)
+    {
+        if (disposed || string.IsNullOrEmpty(args.Message)) return;
+        try
+        {
+            using var document = JsonDocument.Parse(args.Message);
+            var message = document.RootElement;
+            if (!message.TryGetProperty("type", out var type) || type.ValueKind != JsonValueKind.String) return;
+            if (type.GetString() == "ready")
+            {
+                browserReady = true;
+                systemReduceMotion = message.TryGetProperty("reduceMotion", out var reduce) && reduce.ValueKind == JsonValueKind.True;
+                Ready?.Invoke(this, EventArgs.Empty);
+                Refresh();
+                return;
+            }
+            // Everything else belongs to one binding; a message under an older nonce is stale.
+            if (!modelAvailable || !message.TryGetProperty("nonce", out var generation) || generation.GetString() != nonce) return;
+            if (type.GetString() == "presented")
+            {
+                if (presented) return;
+                StopPreparationWatch();
+                PrepareEntrance();
+                presented = true;
+                handoff = false;
+                nativeFallbackPresented = false;
+                if (nativeLayer is not null) nativeLayer.Opacity = 0;
+                web.Opacity = 1;
+                web.InputTransparent = false;
+                if (externalModel)
+                {
+                    InputTransparent = false;
+                    ApplyBrowserBounds(false);
+                    StartEntrance();
+                }
+                if (pendingFocus is not null) SendFocus(pendingFocus);
+                Refresh();
+                return;
+            }
+            if (!presented || !canInteract()) return;
+            if (type.GetString() == "key")
+            {
+                if (keyboard is not null && message.TryGetProperty("code", out var code) && code.TryGetInt32(out var key)) keyboard(key);
+                return;
+            }
+            // A command names a projected control; it is applied only while the control is still
+            // enabled and visible in the bound tree, and its number is acknowledged in the next state.
+            if (!message.TryGetProperty("id", out var id) || id.GetString() is not { } target
+                || !controls.TryGetValue(target, out var control) || !Allowed(control)) return;
+            if (message.TryGetProperty("command", out var command) && command.TryGetInt64(out var number) && number > lastCommand)
+                lastCommand = number;
+            message.TryGetProperty("value", out var value);
+            switch (type.GetString(), control)
+            {
+                case ("click", Microsoft.Maui.Controls.Button button):
+                    button.SendClicked();
+                    break;
+                case ("tap", _):
+                    foreach (var tap in control.GestureRecognizers.OfType<TapGestureRecognizer>())
+                        if (tap.Command?.CanExecute(tap.CommandParameter) == true) tap.Command.Execute(tap.CommandParameter);
+                    break;
+                case ("input", Microsoft.Maui.Controls.InputView input) when !input.IsReadOnly && value.ValueKind == JsonValueKind.String:
+                    input.Text = value.GetString();
+                    break;
+                case ("submit", Microsoft.Maui.Controls.Entry entry):
+                    entry.SendCompleted();
+                    break;
+                case ("submit", Microsoft.Maui.Controls.Editor editor):
+                    editor.SendCompleted();
+                    break;
+                case ("check", Microsoft.Maui.Controls.CheckBox check) when value.ValueKind is JsonValueKind.True or JsonValueKind.False:
+                    check.IsChecked = value.GetBoolean();
+                    break;
+                case ("check", Microsoft.Maui.Controls.Switch toggle) when value.ValueKind is JsonValueKind.True or JsonValueKind.False:
+                    toggle.IsToggled = value.GetBoolean();
+                    break;
+                case ("select", Microsoft.Maui.Controls.Picker picker) when value.TryGetInt32(out var selected) && selected >= -1 && selected < picker.Items.Count:
+                    picker.SelectedIndex = selected;
+                    break;
+                case ("input", Microsoft.Maui.Controls.DatePicker date) when DateTime.TryParseExact(value.GetString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day):
+                    date.Date = day;
+                    break;
+                case ("input", Microsoft.Maui.Controls.TimePicker time) when TimeSpan.TryParseExact(value.GetString(), @"hh\:mm", CultureInfo.InvariantCulture, out var clock):
+                    time.Time = clock;
+                    break;
+                case ("input", Microsoft.Maui.Controls.Slider slider) when value.TryGetDouble(out var amount):
+                    slider.Value = Math.Clamp(amount, slider.Minimum, slider.Maximum);
+                    break;
+                case ("input", Microsoft.Maui.Controls.Stepper stepper) when value.TryGetDouble(out var amount):
+                    stepper.Value = Math.Clamp(amount, stepper.Minimum, stepper.Maximum);
+                    break;
+                case ("window", Microsoft.Maui.Controls.CollectionView collection) when rows.TryGetValue(collection, out var window)
+                    && message.TryGetProperty("generation", out var rowsGeneration) && message.TryGetProperty("offset", out var offset)
+                    && message.TryGetProperty("count", out var count):
+                    window.MoveWindow(rowsGeneration.GetString(), offset.GetInt32(), count.GetInt32());
+                    break;
+                case ("select", Microsoft.Maui.Controls.CollectionView collection) when rows.TryGetValue(collection, out var window)
+                    && message.TryGetProperty("generation", out var rowsGeneration) && value.TryGetInt32(out var index):
+                    window.TrySelect(rowsGeneration.GetString(), index);
+                    break;
+            }
+            Refresh();
+        }
+        catch (Exception error) when (error is JsonException or InvalidOperationException or FormatException) { }
+    }
+
     /// <summary>
     /// While preparing, the web view sits its own width plus 64 to the left of the origin. The
     /// copied native chrome stays hidden until the dialog is presented.

@@ -9,7 +9,7 @@
 //   enter <entry>                     Completed alone
 //   show                              what the current page and a modal on top show
 //   wait <ms>                         lets the kiosk work that long
-//   quit                              (end of input too)
+//   quit                              closes the window, which ends the kiosk (end of input too)
 // There are no platform handlers: nothing is drawn, and text and controls measure as empty (see Screen.Layout).
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -32,9 +32,20 @@ public static class Program
         HeadlessEssentials.Register(loop, Screen.Display);
 
         var mauiApp = OblaRo.App.MauiProgram.CreateMauiApp();
-        var app = mauiApp.Services.GetRequiredService<IApplication>();
+        var context = new MauiContext(mauiApp.Services);
+        var app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
         IPlatformApplication.Current = new HeadlessPlatform(mauiApp.Services, app);
-        var window = (Window)app.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
+        var ended = false;
+        app.Handler = new HeadlessApplicationHandler(context, closed =>
+        {
+            // As on Windows, closing the kiosk's only window ends it.
+            if (ended) return;
+            ended = true;
+            closed.Destroying();
+            Console.WriteLine("window closed");
+            loop.Quit();
+        });
+        var window = (Window)((IApplication)app).CreateWindow(new ActivationState(context));
         var screen = new Screen(window);
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
@@ -49,10 +60,12 @@ public static class Program
                 Console.WriteLine("> " + line);
                 var (verb, rest) = Screen.Word(line);
                 if (verb == "quit") break;
-                if (verb == "wait") { Thread.Sleep(int.Parse(rest)); continue; }
-                loop.Send(_ => screen.Act(verb, rest), null);
+                if (verb == "wait") { Thread.Sleep(int.TryParse(rest, out var ms) ? ms : 0); continue; }
+                try { loop.Send(_ => screen.Act(verb, rest), null); }
+                catch (Exception error) { Console.Error.WriteLine("unhandled: " + error); }
             }
-            loop.Quit();
+            // quit, or the end of input: the user closes the window.
+            loop.Post(_ => app.CloseWindow(window), null);
         }) { IsBackground = true, Name = "stdin" };
         input.Start();
         loop.Run();
@@ -64,6 +77,24 @@ sealed class HeadlessPlatform(IServiceProvider services, IApplication applicatio
 {
     public IServiceProvider Services { get; } = services;
     public IApplication Application { get; } = application;
+}
+
+/// <summary>The application's platform side as far as the kiosk reaches it: Application.CloseWindow (the setup page's
+/// Exit, the end of the preview checks). Property updates have nothing to draw.</summary>
+sealed class HeadlessApplicationHandler(IMauiContext context, Action<IWindow> close) : IElementHandler
+{
+    public object? PlatformView => null;
+    public IElement? VirtualView { get; private set; }
+    public IMauiContext? MauiContext { get; private set; } = context;
+    public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
+    public void SetVirtualView(IElement view) => VirtualView = view;
+    public void UpdateValue(string property) { }
+    public void DisconnectHandler() { }
+
+    public void Invoke(string command, object? args = null)
+    {
+        if (command == nameof(IApplication.CloseWindow) && args is IWindow window) close(window);
+    }
 }
 
 /// <summary>The user's side: what the window shows and the taps and keys on it.</summary>
@@ -200,6 +231,7 @@ sealed class Screen
         var inputs = Visible(page).Where(x => x.Kind == "input").ToList();
         var input = int.TryParse(name, out var index) && index >= 0 && index < inputs.Count ? inputs[index].Element : Find(inputs, name);
         if (input is not VisualElement field) { Console.WriteLine($"no entry \"{name}\""); return; }
+        if (field is InputView { IsReadOnly: true }) { Console.WriteLine($"\"{name}\" is read-only"); return; }
         field.Focus();
         if (setText && field is InputView typed) typed.Text = text;
         if (setText && field is Picker picker)
@@ -227,7 +259,7 @@ sealed class Screen
     /// order.</summary>
     private static IEnumerable<(Element Element, string Kind, string Text)> Visible(Element element)
     {
-        if (element is VisualElement { IsVisible: false }) yield break;
+        if (element is VisualElement { IsVisible: false } or VisualElement { Opacity: <= 0 }) yield break;
         switch (element)
         {
             case Label label:

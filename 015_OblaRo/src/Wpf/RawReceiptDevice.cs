@@ -18,8 +18,25 @@ internal static class RawReceiptDevice
         {
             cancellation.ThrowIfCancellationRequested();
             progress?.Invoke("Sending to " + (device.VirtualPort == 1 && device.Serial is { } port ? port.PortName : device.PrinterName) + "…");
-            return device.VirtualPort == 1 && device.Serial is { } serial ? WriteSerial(serial, bytes) : Spool(device.PrinterName, documentName, bytes);
+            try
+            {
+                uint sent = device.VirtualPort == 1 && device.Serial is { } serial ? WriteSerial(serial, bytes) : Spool(device.PrinterName, documentName, bytes);
+                if (lastFault?.Printer == device.PrinterName) lastFault = null;
+                return sent;
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                lastFault = new(device.PrinterName, error.Message);
+                throw;
+            }
         }, cancellation);
+
+    internal sealed record SendFault(string Printer, string Detail);
+
+    private static volatile SendFault? lastFault;
+
+    /// <summary>The last failed send, kept until a send to the same printer succeeds.</summary>
+    internal static SendFault? LastFault => lastFault;
 
     /// <summary>What the printer accepted, for the receipt's output record and the cashier's notice.</summary>
     internal static string Acknowledgement(ReceiptDevice device, uint job)
