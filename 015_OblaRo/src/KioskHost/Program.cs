@@ -3,7 +3,8 @@
 // creates App's window as the platform does (App.CreateWindow reads the switches given on this command line, so
 // --login-preview, --pos01-preview, --startup-health-preview ... route as on Windows), raises the window's start and
 // the page's appearing, and then acts on typed lines from stdin as the user would:
-//   tap <text>                        a button or tile by its text (Clicked, Command or TapGestureRecognizer)
+//   tap <text>                        a button or tile by its text (Clicked, Command or TapGestureRecognizer), a list
+//                                     row (selects it), a check box or switch by the label beside it (toggles it)
 //   type <entry> <text> [enter]       Entry.Text of the entry named by its placeholder or its number in `show`;
 //                                     a last word "enter" then raises Completed, as the Enter key does
 //   enter <entry>                     Completed alone
@@ -187,6 +188,8 @@ sealed class Screen
                 Entry { IsPassword: true } entry => $"  entry {inputs++}: {text} = \"{new string('*', entry.Text?.Length ?? 0)}\"{off}",
                 InputView input => $"  entry {inputs++}: {text} = \"{input.Text}\"{off}",
                 Picker picker => $"  picker {inputs++}: {text} = \"{picker.SelectedItem}\" [{string.Join(" | ", picker.Items)}]{off}",
+                CheckBox box => $"  check: {text} = {(box.IsChecked ? "on" : "off")}{off}",
+                Switch toggle => $"  check: {text} = {(toggle.IsToggled ? "on" : "off")}{off}",
                 _ => $"  {kind}: {text}{off}",
             });
         }
@@ -194,7 +197,7 @@ sealed class Screen
 
     private static void Tap(Page page, string text)
     {
-        var target = Find(Visible(page).Where(x => x.Kind is "button" or "tile" or "row" && Enabled((VisualElement)x.Element)), text);
+        var target = Find(Visible(page).Where(x => x.Kind is "button" or "tile" or "row" or "check" && Enabled((VisualElement)x.Element)), text);
         if (target is null) { Console.WriteLine($"no \"{text}\" to tap"); return; }
         if (Press(target)) return;
         Console.WriteLine($"\"{text}\" takes no tap");
@@ -208,6 +211,8 @@ sealed class Screen
             else if (!list.SelectedItems.Remove(item)) list.SelectedItems.Add(item);
             return true;
         }
+        if (target is CheckBox box) { box.IsChecked = !box.IsChecked; return true; }
+        if (target is Switch toggle) { toggle.IsToggled = !toggle.IsToggled; return true; }
         if (target is Button button)
         {
             var native = (IButton)button;
@@ -255,8 +260,8 @@ sealed class Screen
     }
 
     /// <summary>Labels, buttons (a Button, or a view with a Caption), tiles (a view with a tap recognizer, shown by
-    /// its labels), rows of lists and inputs (entries by placeholder, pickers by title) of the visible tree, in tree
-    /// order.</summary>
+    /// its labels), rows of lists, checks and inputs (entries by placeholder, pickers by title) of the visible tree, in
+    /// tree order. What is invisible or fully transparent is not seen.</summary>
     private static IEnumerable<(Element Element, string Kind, string Text)> Visible(Element element)
     {
         if (element is VisualElement { IsVisible: false } or VisualElement { Opacity: <= 0 }) yield break;
@@ -274,6 +279,11 @@ sealed class Screen
                 yield break;
             case Picker picker:
                 yield return (picker, "input", picker.Title ?? "");
+                yield break;
+            case CheckBox or Switch:
+                var name = SemanticProperties.GetDescription(element) ?? (element.Parent as IVisualTreeElement)?.GetVisualChildren()
+                    .OfType<Label>().Select(x => x.Text).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
+                yield return (element, "check", Flat(name ?? ""));
                 yield break;
             case ItemsView list:
                 foreach (var row in Rows(list))
