@@ -60,10 +60,8 @@ public sealed partial class Pos01Page : ModalHostPage
                 var appWindow = ((Microsoft.Maui.Controls.Element)owner).Handler?.PlatformView as Microsoft.UI.Xaml.Window;
                 if (appWindow != null)
                 {
-#if WINDOWS
                     appWindow.AppWindow.SetPresenter(maximize ? AppWindowPresenterKind.FullScreen : AppWindowPresenterKind.Overlapped);
                     if (!maximize) appWindow.AppWindow.Resize(new Windows.Graphics.SizeInt32(width, height));
-#endif
                 }
 #endif
                 // The delays give the window time to apply the new size and lay out before Render

@@ -196,11 +196,9 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
             await Task.Delay(200);
             Check(nativeCalendar.IsCalendarOpen,
                 "The native birth-date calendar opens without closing the age dialog");
-#if WINDOWS
             if (Microsoft.UI.Xaml.Media.VisualTreeHelper
                 .GetOpenPopupsForXamlRoot(nativeCalendar.XamlRoot).LastOrDefault()?.Child is { } popup)
                 await CaptureElement(popup, folder, "age-calendar.png");
-#endif
             CheckCalendarMonth(nativeCalendar,
                 PosAgeCheck.BirthDateCutoff(today, 21),
                 "Calendar initially shows the month 21 years ago");

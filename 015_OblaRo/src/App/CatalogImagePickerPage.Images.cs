@@ -439,6 +439,8 @@ internal sealed partial class CatalogItemImagePickerPage
            gets the same EXIF-oriented pipeline. */
 #if WINDOWS
         var decoder = await BitmapDecoder.CreateAsync(random);
+#else
+        throw new PlatformNotSupportedException("Catalog image previews need Windows imaging.");
 #endif
         /* This bounded preview also avoids decoding a very large original for what is only
            a 400-pixel thumbnail. */
@@ -481,8 +483,6 @@ internal sealed partial class CatalogItemImagePickerPage
         // a consumed stream.
 #if WINDOWS
         return ImageSource.FromStream(() => new MemoryStream(small, false));
-#else
-        return default!;
 #endif
     }
 

@@ -32,7 +32,12 @@ if(anchor?.Handler?.PlatformView is not FrameworkElement native||root.Handler?.P
                    if(topAnchor?.Handler?.PlatformView is not FrameworkElement topNative||topNative.ActualHeight<=0)return default;double originalTop=top;var topTransform=topNative.TransformToVisual(origin);var topPoint=topTransform.TransformPoint(new());top=Math.Min(originalTop,topPoint.Y);
               }return dialog.ResolveDockedBounds(new Rect(point.X,top,native.ActualWidth,point.Y+native.ActualHeight-top));}catch(ArgumentException){return default;}
 #else
-   return default;
+   // Without native views the offsets are summed up the MAUI parent chain to root; an anchor
+   // outside root gives no bounds.
+   Point? Offset(VisualElement view){double x=0,y=0;for(Element? node=view;node is not null;node=node.Parent){if(node==root)return new(x,y);if(node is VisualElement visual){x+=visual.X+visual.TranslationX;y+=visual.Y+visual.TranslationY;}}return null;}
+   if(anchor is null||anchor.Width<=0||anchor.Height<=0||Offset(anchor) is not Point point)return default;double top=point.Y;if(resolveTopAnchor is not null){
+                   if(topAnchor is null||topAnchor.Height<=0||Offset(topAnchor) is not Point topPoint)return default;top=Math.Min(top,topPoint.Y);
+              }return dialog.ResolveDockedBounds(new Rect(point.X,top,anchor.Width,point.Y+anchor.Height-top));
 #endif
    }
    /// <summary>

@@ -59,7 +59,7 @@ internal sealed record KioskNetworkStatus(string Connection, string Access, int?
 #if WINDOWS
             return new(connection, access, bars is >= 0 and <= 5 ? bars : null, mbps);
 #else
-            return default!;
+            return Unknown;
 #endif
         }
         catch { return Unknown; }

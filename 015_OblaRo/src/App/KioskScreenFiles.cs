@@ -126,6 +126,8 @@ internal sealed class KioskScreenFiles
         if (decoder.DecoderInformation.CodecId != BitmapDecoder.PngDecoderId &&
             decoder.DecoderInformation.CodecId != BitmapDecoder.JpegDecoderId)
             throw new InvalidOperationException("Choose a PNG or JPG image.");
+#else
+        throw new PlatformNotSupportedException("Checking a screen image needs Windows imaging.");
 #endif
         // Multiplied as ulong so large dimensions cannot overflow; for example 6000 × 6000 is
         // exactly the 36,000,000 limit.
@@ -148,8 +150,6 @@ internal sealed class KioskScreenFiles
         // width and height.
 #if WINDOWS
         return new(true, name, (int)decoder.OrientedPixelWidth, (int)decoder.OrientedPixelHeight, 1);
-#else
-        return default!;
 #endif
     }
 

@@ -527,13 +527,15 @@ sealed class MainMenuPanel : ContentView
         }
         // When reduced effects or system animations are off, the page jumps straight to the
         // target.
+        if (AppAppearance.ReduceEffects
 #if WINDOWS
-        if (AppAppearance.ReduceEffects || !new UISettings().AnimationsEnabled)
+            || !new UISettings().AnimationsEnabled
+#endif
+            )
         {
             PositionPages(destination);
             return Task.FromResult(true);
         }
-#endif
         var finished = new TaskCompletionSource<bool>();
         var revision = pageMotionRevision;
         var animation = new Animation(x =>

@@ -973,10 +973,8 @@ public partial class MainPage : ModalHostPage
 #if WINDOWS
         if (loginBrowser is not null)
         {
-#if WINDOWS
             loginBrowser.NavigationStarting -= LoginNavigation;
             loginBrowser.NewWindowRequested -= LoginNewWindow;
-#endif
         }
         loginBrowser = null;
 #endif

@@ -612,9 +612,7 @@ internal sealed class PaymentEntryDialog : TenderPaymentDialog
 #if WINDOWS
         if (keyRoot is not null)
         {
-#if WINDOWS
             keyRoot.PreviewKeyDown -= KeyPress;
-#endif
             keyRoot = null;
         }
 #endif

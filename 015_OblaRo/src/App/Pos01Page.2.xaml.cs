@@ -165,7 +165,6 @@ var handler=((Microsoft.Maui.IElementHandler)root.Handler)?.PlatformView as Micr
 if(handler!=null)
 {
 keyboardRoot=handler;
-#if WINDOWS
 keyboardRoot.PreviewKeyDown+=FormKeyPress;
 #endif
 BindScanFocus();
@@ -174,7 +173,6 @@ BindScanFocus();
 #if WINDOWS
 handler.AddHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent,new Microsoft.UI.Xaml.Input.PointerEventHandler(ActivityPointer),true);
 handler.AddHandler(Microsoft.UI.Xaml.UIElement.PointerMovedEvent,new Microsoft.UI.Xaml.Input.PointerEventHandler(ActivityPointer),true);
-#endif
 }
 else root.Loaded+=RootLoaded;
 #endif

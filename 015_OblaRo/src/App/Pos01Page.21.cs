@@ -54,9 +54,7 @@ public sealed partial class Pos01Page : ModalHostPage
 #if WINDOWS
         if (window is not null && window != saleWindow)
         {
-#if WINDOWS
             if (saleWindow is not null) saleWindow.Activated -= SaleWindowActivated;
-#endif
             saleWindow = window; window.Activated += SaleWindowActivated;
         }
 #endif

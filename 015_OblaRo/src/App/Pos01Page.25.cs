@@ -477,12 +477,10 @@ public sealed partial class Pos01Page : ModalHostPage
         var surface = keyboardRoot;
         if (surface is not null)
         {
-#if WINDOWS
             surface.RemoveHandler(UIElement.PointerPressedEvent, new WinPointer(ScanPointerPressed));
             surface.RemoveHandler(UIElement.PointerReleasedEvent, new WinPointer(ScanPointerFinished));
             surface.RemoveHandler(UIElement.PointerCanceledEvent, new WinPointer(ScanPointerFinished));
             surface.RemoveHandler(UIElement.TappedEvent, new Microsoft.UI.Xaml.Input.TappedEventHandler(ScanSurfaceTapped));
-#endif
         }
         if (scanFocusWindow is not null) scanFocusWindow.Activated -= ScanWindowActivated;
         scanFocusWindow = null;

@@ -64,24 +64,18 @@ public sealed partial class Pos01Page : ModalHostPage
         foreach(var button in buttons.Where(x=>x.Caption is"Cash"or"Enter"))
         {
             var label=DescendantViews(button).OfType<Label>().Single();
-#if WINDOWS
             var native=(Microsoft.UI.Xaml.Controls.TextBlock)label.Handler!.PlatformView!;
-#endif
             // A copy of the caption with the same font, measured with no width limit, gives the
             // width the text needs on one line. Comparing it with the real width finds clipping or
             // ellipsis.
-#if WINDOWS
             var unconstrained=new Microsoft.UI.Xaml.Controls.TextBlock{Text=native.Text,FontFamily=native.FontFamily,FontSize=native.FontSize,FontWeight=native.FontWeight};
             unconstrained.Measure(new(double.PositiveInfinity,double.PositiveInfinity));
             bool overflow=native.ActualWidth+1<unconstrained.DesiredSize.Width;
-#endif
             var labelRect=NativeBounds(label,ref a);var buttonRect=NativeBounds(button,ref a);
             // The caption is also checked for running past the right edge of its button, which the
             // width test alone would miss.
             bool escapes=labelRect.Right>buttonRect.Right+1;
-#if WINDOWS
             if(overflow||escapes||(button.Caption=="Enter"&&native.TextWrapping!=Microsoft.UI.Xaml.TextWrapping.NoWrap))throw new Exception($"Cash/keypad caption must fit completely on one line: {button.Caption}, available {native.ActualWidth}, needed {unconstrained.DesiredSize.Width}");
-#endif
         }
         if(cart.Bottom>footer.Top+1||footer.Bottom>a.page.Height+1)throw new Exception("Workspace overlaps footer");
         foreach(var button in DescendantViews(a.page.normalRight).OfType<GlossyButton>().Where(x=>x.Caption is"00"or"0"or"Enter"or"Point Reward"or"On Account"or"ORDER"))
@@ -105,12 +99,10 @@ public sealed partial class Pos01Page : ModalHostPage
             if(sideHeadings.Length!=4)throw new Exception("Both table and summary must have single-line Cash/Credit headings");
             foreach(var heading in sideHeadings)
             {
-#if WINDOWS
                 var native=(Microsoft.UI.Xaml.Controls.TextBlock)heading.Handler!.PlatformView!;
                 var unconstrained=new Microsoft.UI.Xaml.Controls.TextBlock{Text=native.Text,FontFamily=native.FontFamily,FontSize=native.FontSize,FontWeight=native.FontWeight};
                 unconstrained.Measure(new(double.PositiveInfinity,double.PositiveInfinity));
                 if(native.ActualWidth+1<unconstrained.DesiredSize.Width||native.TextWrapping!=Microsoft.UI.Xaml.TextWrapping.NoWrap)throw new Exception($"Total heading must fit completely on one line: {heading.Text}, available {native.ActualWidth}, needed {unconstrained.DesiredSize.Width}");
-#endif
             }
             // Only row-0 header labels placed straight in a Grid are taken. Columns 7 and 8 must
             // exist, or First throws.
@@ -138,14 +130,12 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             // Single-column mode: the price, total and quantity headings, plus header columns 6
             // and 7, are checked. Only QTY may use an alignment other than End.
-#if WINDOWS
             foreach(var column in DescendantViews(a.page.root).OfType<Label>().Where(x=>x.Text is"PRICE"or"TOTAL"or"QTY").Concat(DescendantViews(a.page.cartTable).OfType<Label>().Where(x=>x.Parent is Grid&&Grid.GetRow(x)==0&&Grid.GetColumn(x)is>=6 and<=7)))
             {
                 if(column.Text!="QTY"&&column.HorizontalTextAlignment!=TextAlignment.End)throw new Exception("Standard price/total values and headings must align to the right");
                 var native=(Microsoft.UI.Xaml.Controls.TextBlock)column.Handler!.PlatformView!;var unconstrained=new Microsoft.UI.Xaml.Controls.TextBlock{Text=native.Text,FontFamily=native.FontFamily,FontSize=native.FontSize,FontWeight=native.FontWeight};unconstrained.Measure(new(double.PositiveInfinity,double.PositiveInfinity));
                 if(native.ActualWidth+1<unconstrained.DesiredSize.Width)throw new Exception($"Standard quantity/price/total must remain readable: {column.Text}, available {native.ActualWidth}, needed {unconstrained.DesiredSize.Width}");
             }
-#endif
         }
         // The station status panel must not be on the sale screen, neither as a field nor anywhere
         // in the tree.
@@ -153,17 +143,11 @@ public sealed partial class Pos01Page : ModalHostPage
     }
     static Rect NativeBounds(View view,ref SaleLayoutProbe a)
     {
-#if WINDOWS
         var native=(Microsoft.UI.Xaml.FrameworkElement)view.Handler!.PlatformView!;
-#endif
         // The element's origin is mapped into root coordinates. Size is ActualWidth/ActualHeight,
         // which reads zero before layout.
-#if WINDOWS
         var location=native.TransformToVisual(a.root).TransformPoint(new());
         return new(location.X,location.Y,native.ActualWidth,native.ActualHeight);
-#else
-        return default!;
-#endif
     }
 #endif
 
@@ -194,7 +178,6 @@ public sealed partial class Pos01Page : ModalHostPage
     {
         if(view is null)return null;
         object? native=null;
-#if WINDOWS
         if(view.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement element)
         {
             double? x=null,y=null;
@@ -205,7 +188,6 @@ public sealed partial class Pos01Page : ModalHostPage
                 }
             native=new{X=x,Y=y,ActualWidth=element.ActualWidth,ActualHeight=element.ActualHeight,DesiredWidth=element.DesiredSize.Width,DesiredHeight=element.DesiredSize.Height};
         }
-#endif
         return new{X=view.X,Y=view.Y,Width=view.Width,Height=view.Height,
             WidthRequest=view.WidthRequest,HeightRequest=view.HeightRequest,
             IsVisible=view.IsVisible,

@@ -269,7 +269,7 @@ public sealed partial class Pos01Page : ModalHostPage
         return new(page_,main,right,stage,cart,Rect.Zero,Rect.Zero,balanceFrame,CartScreenRectangle(balanceFrameBorder),
             panelsVisible,new[]{MeasureControl(balanceTitle,balanceTitle.Text),MeasureControl(balance,balance.Text)},Array.Empty<CartScreenControl>(),buttons.Select(button=>MeasureControl(button,button.Caption)).ToArray(),buttons.SelectMany(button=>Descendants(button).OfType<Label>().Cast<VisualElement>()).Select((view,index)=>MeasureControl(view,view.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBlock text?text.Text:"Button/payment text "+index)).ToArray(),Descendants(sideBorder).OfType<Label>().Cast<VisualElement>().Select((view,index)=>MeasureControl(view,view.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBlock text?text.Text:"Summary/footer text "+index)).ToArray(),checkoutNotice,checkoutAction,page.checkoutNotice is{IsVisible:true}?Descendants(page.checkoutNotice).OfType<Label>().Cast<VisualElement>().Select((view,index)=>MeasureControl(view,view.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBlock text?text.Text:"Checkout notice text "+index)).ToArray():Array.Empty<CartScreenControl>());
 #else
-        return default!;
+        throw new PlatformNotSupportedException("The cart screen is measured on its native WinUI elements.");
 #endif
 #if WINDOWS
         CartScreenControl? MeasureControl(VisualElement view,string name){
@@ -387,7 +387,7 @@ public sealed partial class Pos01Page : ModalHostPage
         FrameworkElement? authorizationLabel=LogicalDescendants(row).OfType<Label>().Cast<VisualElement>().FirstOrDefault(label=>SemanticProperties.GetDescription(label)=="Item manager authorization date")?.Handler?.PlatformView as FrameworkElement;
         return new(nativeRowBounds,presenterBounds,authorizationLabel is null?null:MeasureNative(authorizationLabel,nativeRoot),presenterBounds.Bottom-nativeRowBounds.Bottom,row.Height,nativeScroll.ViewportHeight,nativeScroll.ExtentHeight,nativeScroll.ScrollableHeight,nativeScroll.VerticalOffset,page.cartScroll.ScrollY,((VisualElement)page.cartScroll).Height,page.cartScroll.ContentSize.Height,((VisualElement)page.cartTable).Height,page.CartContentHeight,((VisualElement)page.cartBeforeSpace).HeightRequest,((VisualElement)page.cartAfterSpace).HeightRequest,page.swipeRows.Count,presenter.GetType().Name,sideFrame,sideFrameInner,clippedPresenter,clippedPresenter.Bottom-nativeRowBounds.Bottom,layout,scrollParentAncestors,nativeAncestors);
 #else
-        return default!;
+        return null;
 #endif
     }
 

@@ -40,10 +40,8 @@ public sealed partial class Pos01Page : ModalHostPage
         var dialogRoot = ((Microsoft.Maui.Controls.Element)owner).Handler?.PlatformView as Microsoft.UI.Xaml.Window;
         if (dialogRoot is not null)
         {
-#if WINDOWS
             dialogRoot.AppWindow.SetPresenter(Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped);
             dialogRoot.AppWindow.Resize(new Windows.Graphics.SizeInt32(1024, 768));
-#endif
         }
 #endif
         await Task.Delay(500);

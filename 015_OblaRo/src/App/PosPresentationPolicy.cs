@@ -76,9 +76,7 @@ static class PosPresentationPolicy
         if (!registrations.TryGetValue(browser, out _))
         {
             registrations.Add(browser, new Registration());
-#if WINDOWS
             browser.CoreWebView2Initialized += Initialized;
-#endif
         }
         // A core created before observation never raises CoreWebView2Initialized, so installation
         // is also tried directly here.
@@ -97,9 +95,7 @@ static class PosPresentationPolicy
         var core = browser.CoreWebView2;
         // Installation is coalesced: one persistent document script, one
         // now script. Never execute a persistent script from every update.
-#if WINDOWS
         if (core is null || registration.Installing || registration.Installed == core) return;
-#endif
         registration.Installing = true;
         try
         {
@@ -111,9 +107,7 @@ static class PosPresentationPolicy
             await core.ExecuteScriptAsync(Script);
             // Recorded only after both scripts succeed, so a failed attempt can be retried on a
             // later update.
-#if WINDOWS
             registration.Installed = core;
-#endif
         }
         catch (Exception error) when (error is InvalidOperationException or System.Runtime.InteropServices.COMException)
         {

@@ -718,7 +718,10 @@ sealed class ProductListPanel : ContentView {
             .TransformPoint(default);
         return new Rect(point.X, point.Y, element.ActualWidth, element.ActualHeight);
 #else
-        return default!;
+        double x = 0, y = 0;
+        for (Element? node = pageDots; node is not null && node != this; node = node.Parent)
+            if (node is VisualElement visual) { x += visual.X + visual.TranslationX; y += visual.Y + visual.TranslationY; }
+        return new Rect(x, y, pageDots.Width, pageDots.Height);
 #endif
     }
 
@@ -1050,13 +1053,15 @@ sealed class ProductListPanel : ContentView {
         }
         // With reduced effects or system animations turned off, the pages jump straight to the
         // destination and the slide counts as arrived.
+        if (AppAppearance.ReduceEffects
 #if WINDOWS
-        if (AppAppearance.ReduceEffects || !new Windows.UI.ViewManagement.UISettings()
-            .AnimationsEnabled) {
+            || !new Windows.UI.ViewManagement.UISettings()
+            .AnimationsEnabled
+#endif
+            ) {
             PositionPages(destination);
             return Task.FromResult(true);
         }
-#endif
         var finished = new TaskCompletionSource<bool>();
         int revision = pageMotionRevision;
         // The task reports false when the animation is cancelled, so callers treat an aborted

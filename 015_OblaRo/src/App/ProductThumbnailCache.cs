@@ -136,6 +136,8 @@ internal static class ProductThumbnailCache
 #if WINDOWS
             using IRandomAccessStream stream = input.AsRandomAccessStream();
             var decoder = await BitmapDecoder.CreateAsync(stream);
+#else
+            throw new PlatformNotSupportedException("Product thumbnails need Windows imaging.");
 #endif
             cancellation.ThrowIfCancellationRequested();
             // Multiply in ulong so large dimensions cannot overflow. Images over 40 million pixels
@@ -167,6 +169,8 @@ internal static class ProductThumbnailCache
 #if WINDOWS
                 var scale = Math.Min(1, Math.Min((double)edge / width, (double)maxHeight / height));
                 var pngBytes = await EncodeCompactPixels(pixels, width, height, true, edge, maxHeight, 0f, cancellation).ConfigureAwait(false);
+#else
+                throw new PlatformNotSupportedException("Product thumbnails need Windows imaging.");
 #endif
                 cancellation.ThrowIfCancellationRequested();
                 // Recording the temp path lets the finally block delete a partial file if
@@ -183,8 +187,6 @@ internal static class ProductThumbnailCache
                 temporary = null;
 #if WINDOWS
                 return (int)Math.Max(1, (uint)Math.Round(width * scale));
-#else
-                return default!;
 #endif
             }
 
@@ -210,8 +212,6 @@ internal static class ProductThumbnailCache
             UiDiagnostics.Record("Compact product thumbnails prepared", durationMs: System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
 #if WINDOWS
             return new CompactProductThumbnail(resultPath, smallPath, preview, mediumWidth, smallWidth);
-#else
-            return default!;
 #endif
         }
         catch (OperationCanceledException) { throw; }

@@ -407,8 +407,8 @@ internal sealed partial class ReactControlSurface : Grid, IDisposable
                 photoFolder,
                 CoreWebView2HostResourceAccessKind.DenyCors);
             photoBrowser = candidate;
-#endif
             photoMappingReady = true;
+#endif
             Refresh();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException

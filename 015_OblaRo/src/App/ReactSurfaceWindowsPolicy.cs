@@ -213,14 +213,10 @@ internal static class ReactSurfaceWindowsPolicy
                 args.TryCancel();
                 return;
             }
-#if WINDOWS
             var platform = ((IElementHandler?)web.Handler)?.PlatformView as WebView2;
-#endif
             // If the WebView cannot take the focus, the move is cancelled, so focus never reaches
             // the native field.
-#if WINDOWS
             if (platform is null || !args.TrySetNewFocusedElement(platform)) args.TryCancel();
-#endif
             // The ordinary GotFocus re-check is normally detached; this fresh-visual recheck is the
             // remaining containment if authority changed between steps.
             web.Dispatcher.Dispatch(() =>
@@ -249,12 +245,10 @@ internal static class ReactSurfaceWindowsPolicy
                     natives.TryAdd(native, candidate);
             // The walk starts at the focused element itself and climbs, so the closest enclosing
             // MAUI view wins.
-#if WINDOWS
             for (var current = element; current is not null;
                  current = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(current))
                 if (natives.TryGetValue(current, out var result))
                     return result;
-#endif
             // The map is rebuilt on every call, so children added after attach are still matched.
             return null;
         }

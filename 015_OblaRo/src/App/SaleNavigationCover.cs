@@ -39,17 +39,15 @@ internal sealed class SaleNavigationCover : IDisposable
 
     internal SaleNavigationCover(Microsoft.Maui.Controls.Window window)
     {
+#if WINDOWS
         static SolidColorBrush Brush(string hex)
         {
             var c = Microsoft.Maui.Graphics.Color.FromArgb(hex);
             // Converts MAUI's 0..1 channels to bytes, e.g. 0.5 becomes 128; alpha is always forced
             // opaque.
-#if WINDOWS
             return new(Windows.UI.Color.FromArgb(255, (byte)Math.Round(c.Red * 255), (byte)Math.Round(c.Green * 255), (byte)Math.Round(c.Blue * 255)));
-#else
-            return default!;
-#endif
         }
+#endif
 
         // Refreshed before the kiosk check, so the window surface is updated even when no cover is
         // shown.
@@ -128,9 +126,7 @@ internal sealed class SaleNavigationCover : IDisposable
 
     internal async Task ReadyAsync()
     {
-#if WINDOWS
-        if (popup is null || disposed) return;
-#endif
+        if (surface is null || disposed) return;
         // Waits at most one second for the first frame, so a cover that never renders cannot hold
         // up the handoff.
         await Task.WhenAny(firstFrame.Task, Task.Delay(TimeSpan.FromSeconds(1)));
@@ -148,8 +144,8 @@ internal sealed class SaleNavigationCover : IDisposable
     {
         // A second call is ignored once closing has begun, so destination and handlers are
         // attached only once.
+        if (disposed || surface is null || closing) return;
 #if WINDOWS
-        if (disposed || popup is null || closing) return;
         destination = page.Handler?.PlatformView as FrameworkElement;
         if (destination is null)
         {

@@ -33,7 +33,7 @@ internal static class SalePreparationText
 #if WINDOWS
             return new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
 #else
-            return default!;
+            return true;
 #endif
 #pragma warning restore CA1416
         }

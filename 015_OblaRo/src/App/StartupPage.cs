@@ -631,9 +631,11 @@ public sealed class StartupPage : ContentPage
         var appearance = AppAppearance.Current;
         startupPalette = new(appearance, AppAppearance.Accent);
         startupFlat = AppAppearance.ReduceEffects;
+        startupMotion = !startupFlat
 #if WINDOWS
-        startupMotion = !startupFlat && new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
+            && new Windows.UI.ViewManagement.UISettings().AnimationsEnabled
 #endif
+            ;
         var button = PosButtonFinish.Current("slate");
         startupTheme = new
         {
@@ -855,10 +857,8 @@ public sealed class StartupPage : ContentPage
 #if WINDOWS
         if (startupBrowser is not null)
         {
-#if WINDOWS
             startupBrowser.NavigationStarting -= StartupNavigation;
             startupBrowser.NewWindowRequested -= StartupNewWindow;
-#endif
         }
         startupBrowser = null;
 #endif

@@ -325,9 +325,7 @@ internal sealed class StationDevicesDialog : PosModalView
 #if WINDOWS
             if(name=="Scanner / scale"&&scanner.SelectedIndex==0)
             {
-#if WINDOWS
                 var combo=(Microsoft.UI.Xaml.Controls.ComboBox)scanner.Handler!.PlatformView!;
-#endif
                 combo.IsDropDownOpen=true;await Task.Delay(100);
                 if(!combo.IsDropDownOpen)throw new InvalidOperationException("Scanner dropdown did not open.");
                 combo.SelectedIndex=1;combo.IsDropDownOpen=false;await Task.Delay(60);

@@ -192,31 +192,23 @@ internal sealed class StationSettingPicker: Picker
 #if WINDOWS
     void StyleNative()
     {
-#if WINDOWS
         Microsoft.UI.Xaml.Media.SolidColorBrush Brush(Microsoft.Maui.Graphics.Color color)
         {
             return new(Windows.UI.Color.FromArgb(255,(byte)Math.Round(color.Red*255),(byte)Math.Round(color.Green*255),(byte)Math.Round(color.Blue*255)));
         }
-#endif
         // Styling runs on both HandlerChanged and Loaded and does nothing until the WinUI ComboBox
         // exists.
-#if WINDOWS
         if(Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.ComboBox native) return;
-#endif
         native.Header=null;
         native.PlaceholderText = "Select…";
         native.MinHeight=48; native.Padding=new(12,8,34,8);
-#if WINDOWS
         native.HorizontalContentAlignment=Microsoft.UI.Xaml.HorizontalAlignment.Left;
         native.VerticalContentAlignment=Microsoft.UI.Xaml.VerticalAlignment.Center;
-#endif
         native.CornerRadius=new(8); native.BorderThickness=new(1);
         native.Background=Brush(Microsoft.Maui.Graphics.Color.FromArgb(AppAppearance.Current.PanelTop));
         native.Foreground=Brush(AppAppearance.Text);
         native.BorderBrush=Brush(Microsoft.Maui.Graphics.Color.FromArgb(AppAppearance.Current.Border));
-#if WINDOWS
         native.RequestedTheme=AppAppearance.IsLight ? Microsoft.UI.Xaml.ElementTheme.Light : Microsoft.UI.Xaml.ElementTheme.Dark;
-#endif
     }
 #endif
 }
