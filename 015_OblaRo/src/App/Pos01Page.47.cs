@@ -218,9 +218,7 @@ public sealed partial class Pos01Page : ModalHostPage
             var request = await entry.Answer;
             if (request is null) return;
             await AssignCommercialInvoice();
-            await Write(cart => kind == TenderKind.Cash
-                ? cart.AcceptCashAsync(Guid.NewGuid(), request.Value)
-                : cart.AcceptTenderAsync(Guid.NewGuid(), kind, request.Value, externalCard, customName), false);
+            await Write(cart => cart.AcceptTenderAsync(Guid.NewGuid(), kind, request.Value, externalCard, customName), false);
         }
         catch (Exception exception)
         {

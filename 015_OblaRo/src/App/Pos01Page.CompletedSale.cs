@@ -59,7 +59,7 @@ public sealed partial class Pos01Page : ModalHostPage
                         PrintClick : null!,
                     Commercial ? () => PrintSavedReceipt(saleId) : null!,
                     Commercial ? () => CreateCashDrawerMonitor() : null,
-                    saleId: saleId);
+                    embeddedPanel: true, saleId: saleId);
                 try
                 {
                     await ShowTenderPanelAsync(presentation);

@@ -113,21 +113,7 @@ public sealed partial class Pos01Page : ModalHostPage
             }
             else
             {
-                await ShowMainPanelAsync(prompt, () => new Border
-                {
-                    BackgroundColor = appearance.SuperLite
-                        ? PosTheme.C(appearance.Background)
-                        : PosTheme.C("#102238").WithAlpha(0.96f),
-                    Padding = 16,
-                    Content = new VerticalStackLayout
-                    {
-                        Spacing = 10,
-                        Children =
-                        {
-                            prompt
-                        }
-                    }
-                }, () =>
+                await ShowMainPanelAsync(prompt, () => normalRight!, () =>
                 {
                     // This runs when the panel closes. It marks the state as restored so the
                     // finally block does not restore it a second time.
@@ -183,7 +169,7 @@ public sealed partial class Pos01Page : ModalHostPage
     private async Task PracticeCash(decimal? amount, bool exact = false,
         bool cashPanel = false)
     {
-        await PracticeTender(TenderKind.Cash, amount, exact, cashPanel);
+        await ChargePractice(amount, exact, cashPanel);
     }
 
     private async Task PracticeTender(TenderKind kind, decimal? amount,
