@@ -20,7 +20,7 @@ public sealed partial class Pos01Page : ModalHostPage
             ? posInstallation.Menu?.Single(x => x.Id == -section)
             : null;
         if (menu is null)
-            return await catalog.SearchPageAsync("", PosProductSearchMode.Barcode, page, section, ct);
+            return await catalog.SearchPageAsync("", PosProductSearchMode.Containing, page, section, ct);
 
         PosMenuPage selections;
         if (menu.List > 0 &&

@@ -1,0 +1,92 @@
+using System.Globalization;
+using System.Reflection;
+using OblaRo.App;
+using OblaRo.Connection.Tests;
+
+namespace OblaRo.Kiosk.Tests;
+
+/// <summary>
+/// The sale screen (Pos01Page) as the sign-in opens it: the Firebird catalog and gateway, the station's commercial SQLite
+/// journal, PrepareBeforeMainAsync, then the window's appearing; items are keyed on its keypad.
+/// </summary>
+public sealed class SaleScreenTests : IAsyncLifetime
+{
+    readonly FirebirdDatabases databases = new();
+    Pos01Page page = null!;
+
+    public async Task InitializeAsync()
+    {
+        await databases.InitializeAsync();
+        await Store.SeedAsync(databases);
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE SETUP SET DOBID=1");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO DPTO(ID,NUM,DESCRIP,VIEWPOS,AGECHECK) VALUES(2,2,'BEER',1,21)");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO SECTION(ID,DPTO,DESCRIP,VIEW_POS) VALUES(2,2,'LAGER',1)");
+        await Store.AddItemAsync(databases, 1001, "1001", "LAGER SIX PACK", 9.99m);
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET DPTO=2,SECTION=2 WHERE ID=1001");
+
+        _ = new Headless();
+        // As the start does: the station's kiosk flag sets the appearance before the sale page opens.
+        await AppAppearance.ReadStationKioskAsync(databases.Main, databases.Credentials, Store.Station, CancellationToken.None);
+        page = new Pos01Page(new CashierIdentity(Store.Cashier, "ANA", 0), Store.Station, "kiosk-tests", () => { },
+            Store.Catalog(databases), Store.Gateway(databases), Path.GetTempPath());
+        await page.PrepareBeforeMainAsync(CancellationToken.None);
+        _ = new Window(page);
+        // The platform raises the page's appearing once its window is activated.
+        typeof(Pos01Page).GetMethod("OnAppearing", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)!.Invoke(page, null);
+        Headless.Layout(page);
+        await Headless.Until(() => Texts.Contains("Register open · Starting cash $0.00"), "sale screen with its register");
+    }
+
+    public Task DisposeAsync()
+    {
+        // Closing the window unloads the page, which stops its timers and screens.
+        page.Window.Page = new ContentPage();
+        return databases.DisposeAsync();
+    }
+
+    IEnumerable<string> Texts => Headless.Descendants(page).OfType<Label>().Select(x => x.Text ?? "");
+
+    async Task<AgeVerificationPage> Key(string code)
+    {
+        AgeVerificationPage? dialog = null;
+        // Keys are ignored while the start's register check still holds the screen: the cashier keys again.
+        for (var attempt = 0; dialog is null; attempt++)
+        {
+            foreach (var key in code) Headless.Tap(page, key.ToString(), first: true);
+            Headless.Tap(page, "Enter", first: true);
+            try { await Headless.Until(() => (dialog = Headless.Descendants(page).OfType<AgeVerificationPage>().FirstOrDefault()) is not null, "age check", 3000); }
+            catch (TimeoutException) when (attempt < 5) { }
+        }
+        Headless.Tap(dialog!, "Manual entry");
+        return dialog!;
+    }
+
+    static Entry Birth(AgeVerificationPage dialog)
+        => Headless.Descendants(dialog).OfType<Entry>().Single(x => SemanticProperties.GetDescription(x) == "Manual date of birth");
+
+    static string Born(int yearsAgo) => DateTime.Today.AddYears(-yearsAgo).AddDays(-1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+
+    [Fact]
+    public async Task AnAgeCheckedCatalogItemIsAddedForAnAdult()
+    {
+        var dialog = await Key("1001");
+        Birth(dialog).Text = Born(30);
+        Headless.Tap(dialog, "Approve & add item");
+        await Headless.Until(() => Texts.Contains("LAGER SIX PACK"), "line added");
+        Assert.Empty(Headless.Descendants(page).OfType<AgeVerificationPage>());
+    }
+
+    [Fact]
+    public async Task AnUnderAgeCustomerCannotBeApprovedAndTheItemIsNotAdded()
+    {
+        var dialog = await Key("1001");
+        Birth(dialog).Text = Born(20);
+        Assert.Contains("Age requirement not met", Headless.Descendants(dialog).OfType<Label>().Select(x => x.Text));
+        Assert.Throws<InvalidOperationException>(() => Headless.Tap(dialog, "Approve & add item"));
+        ((IEntry)Birth(dialog)).Completed();
+
+        Headless.Tap(dialog, "Cancel item");
+        await Headless.Until(() => !Headless.Descendants(page).OfType<AgeVerificationPage>().Any(), "dialog closed");
+        Assert.DoesNotContain("LAGER SIX PACK", Texts);
+    }
+}
