@@ -144,7 +144,7 @@ public static class JalreraPayments
         // This call's result is discarded; it runs only so that the tender checks can throw before
         // anything is recorded. The tip that is not included is left out of the amount, because it
         // is not owed to the sale.
-        TenderCheckout.AcceptManual(sale, operation.Id, operation.Kind, operation.Amount - saleDue, operation.CreatedAt);
+        TenderCheckout.AcceptManual(sale, operation.Id, operation.Kind, operation.Amount - saleDue, operation.CreatedAt, true);
         sale = RestaurantSplitPayments.Allocate(
             sale,
             operation.Id,
@@ -173,9 +173,7 @@ public static class JalreraPayments
         var operation = Pending(sale) ?? throw new SaleConflictException("There is no pending PINPAD transaction.");
         if (operation.Id != id || operation.State == JalreraPaymentState.Approved)
             throw new SaleConflictException("Apply the saved terminal response before continuing.");
-        // Approved is not in this list, so Record never stores an approval. The later approval
-        // check in this method therefore never runs from here.
-        if (response.State is not (JalreraPaymentState.Uncertain or JalreraPaymentState.NotSent
+        if (response.State is not (JalreraPaymentState.Approved or JalreraPaymentState.Uncertain or JalreraPaymentState.NotSent
             or JalreraPaymentState.Declined or JalreraPaymentState.Cancelled or JalreraPaymentState.Failed))
             throw new ArgumentException("The PINPAD response is invalid.");
         // Once a CodePay charge is uncertain, a later not-sent result could hide a real charge, so
@@ -236,7 +234,7 @@ public static class JalreraPayments
             }
         };
         var result = TenderCheckout.AcceptManual(sale, id, operation.Kind, response.ApprovedAmount,
-            DateTimeOffset.UtcNow);
+            DateTimeOffset.UtcNow, true);
         // AcceptManual returns a new snapshot built from the sale, so the Applied state is written
         // again on its payments to keep the approval marked as applied in what is returned.
         return result with

@@ -49,6 +49,21 @@ public class CheckoutTests
         CommercialSaleRules.ValidateFinancialEvidence(SaleFinalization.Create(cart.Current));
     }
 
+    [Fact]
+    public async Task AnApprovedCardPaymentIsRecordedAndSettlesTheSale()
+    {
+        var cart = await CartWith(Samples.Item(1, "MILK", 2.50m));
+        var terminal = new JalreraTerminalSettings("TCP", "127.0.0.1", 10009, "", 0, "SN1", 5000);
+        var card = new JalreraPaymentOperation(Guid.NewGuid(), "T000001", TenderKind.Credit, 2.50m, false, "INV1", 7, terminal, DateTimeOffset.UtcNow);
+
+        await cart.BeginJalreraAsync(card);
+        await cart.RecordJalreraAsync(card.Id, new JalreraPaymentResponse(JalreraPaymentState.Approved, "000000", "Approved", 2.50m,
+            "000001", "AUTH1", "6789", "", "", "", "SN1", EcrReference: card.EcrReference));
+        await cart.ApplyJalreraAsync(card.Id);
+
+        Assert.Equal("TenderSettled", cart.Current.Header.Status);
+    }
+
     [Theory]
     [InlineData(TenderKind.Credit, 12.00, 10.00)] // only cash and check may exceed the balance
     [InlineData(TenderKind.Cash, 12.345, 20.00)]  // three decimals

@@ -27,10 +27,12 @@ public sealed class EmployeeClockTests : IAsyncLifetime
         Directory.Delete(folder, true);
     }
 
-    EmployeeClockPage Open(string key)
+    async Task<EmployeeClockPage> Open(string key)
     {
         var page = new EmployeeClockPage(gateway, journal, Store.Station);
         _ = host.Show(page);
+        // A page shown right after another one closes takes its keys once the first has gone.
+        await Headless.Until(() => host.CanTap(key[..1]), "the clock keypad");
         foreach (var digit in key) host.Tap(digit.ToString());
         return page;
     }
@@ -40,7 +42,7 @@ public sealed class EmployeeClockTests : IAsyncLifetime
     [Fact]
     public async Task AnEmployeeKeyClocksInThroughTheJournalIntoTheBackOffice()
     {
-        var page = Open(Store.CashierCode);
+        var page = await Open(Store.CashierCode);
         host.Tap("Clock In");
         var entry = await page.Answer.WaitAsync(TimeSpan.FromSeconds(30));
 
@@ -53,8 +55,8 @@ public sealed class EmployeeClockTests : IAsyncLifetime
     [Fact]
     public async Task ASecondClockInTheSameDayIsRefusedBeforeItIsJournaled()
     {
-        await Open(Store.CashierCode).Also(() => host.Tap("Clock In")).Answer.WaitAsync(TimeSpan.FromSeconds(30));
-        var page = Open(Store.CashierCode);
+        await (await Open(Store.CashierCode)).Also(() => host.Tap("Clock In")).Answer.WaitAsync(TimeSpan.FromSeconds(30));
+        var page = await Open(Store.CashierCode);
         host.Tap("Clock In");
         await Headless.Until(() => host.Texts.Contains("This employee is already clocked in."), "refusal");
 
@@ -66,7 +68,7 @@ public sealed class EmployeeClockTests : IAsyncLifetime
     [Fact]
     public async Task AnUnknownKeyIsRefusedAndNothingIsSaved()
     {
-        var page = Open("9999");
+        var page = await Open("9999");
         host.Tap("Clock In");
         await Headless.Until(() => host.Texts.Contains("The key is incorrect or time clock is not enabled for this employee."), "refusal");
 

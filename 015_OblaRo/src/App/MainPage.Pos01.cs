@@ -68,8 +68,8 @@ public sealed partial class Pos01Page : ModalHostPage {
                     return;
                 }
                 await ShowDialogAsync(new LotteryPage(lottery, batch, cashier.Id,
-                    async () => { var sell = new LotteryBookPage(); await ShowDialogAsync(sell); return await sell.Answer; },
-                    async text => await ShowDialogAsync(new PosTextReportPage("Lottery inventory",
+                    async () => { var sell = new LotteryBookPage(); await ShowAuthorizationDialogAsync(sell); return await sell.Answer; },
+                    async text => await ShowAuthorizationDialogAsync(new PosTextReportPage("Lottery inventory",
                         text, () => PrintRegisterText(commercialGateway.TargetId,
                             "Lottery inventory", text)))));
             }
