@@ -709,7 +709,7 @@ public sealed partial class Pos01Page
                             case "check":
                                 if ((catalog is null || Commercial)
                                     && posInstallation?.PaymentVisibility.HideCheck != true)
-                                    await (Commercial ? CommercialTender(TenderKind.Check) : PracticeTender(TenderKind.Check, null, false, false));
+                                    await PracticeTender(TenderKind.Check, null, false, false);
                                 break;
                         }
                         // Checks are refreshed after any payment kind, including kinds that were

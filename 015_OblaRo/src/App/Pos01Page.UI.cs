@@ -239,7 +239,7 @@ public sealed partial class Pos01Page
             primary.IsVisible ? primary : null), 0, 0);
         var normal = hbg(false,
             paymentRules.HideCheck ? null : B("Check", "yellow", "check", 16,
-                catalog == null || Commercial ? () => _ = Commercial ? CommercialTender(TenderKind.Check) : PracticeTender(TenderKind.Check, null) : null,
+                catalog == null || Commercial ? () => PracticeTender(TenderKind.Check, null) : null,
                 true),
             paymentRules.HideEbtFood ? null : B("EBT Food", "blue", "card", 14,
                 Commercial ? () => JalreraTender(TenderKind.EbtFood) : null, true),

@@ -175,6 +175,12 @@ public sealed partial class Pos01Page : ModalHostPage
     private async Task PracticeTender(TenderKind kind, decimal? amount,
         bool exact = false, bool cashPanel = false)
     {
+        // A store register takes the tender through its invoice and the commercial cart.
+        if (Commercial)
+        {
+            await CommercialTender(kind, amount, exact, null, cashPanel);
+            return;
+        }
         try
         {
             decimal value;
