@@ -15,7 +15,7 @@ public sealed record CommercialSalePosting(
 
 public static class CommercialSaleRules
 {
-    public static bool SupportsTender(TenderKind kind) => kind is TenderKind.Cash
+    public static bool SupportsTender(TenderKind kind) => kind is TenderKind.Cash or TenderKind.Check
         or TenderKind.Credit or TenderKind.Debit or TenderKind.StoreCredit or TenderKind.Voucher or TenderKind.Gift or TenderKind.Jalrera
         or TenderKind.DirectAccepted or TenderKind.EbtFood or TenderKind.Reward or TenderKind.Account or TenderKind.Wic or TenderKind.EbtCash or TenderKind.Custom;
 

@@ -40,11 +40,13 @@ public class CheckoutTests
         Assert.Equal(2.16m, completed.Change);
     }
 
-    [Fact]
-    public async Task TheStoresConfiguredTenderSettlesASaleThatCanPost()
+    [Theory]
+    [InlineData(TenderKind.Custom, "HOUSE CHARGE")] // the store's configured tender
+    [InlineData(TenderKind.Check, null)]
+    public async Task AManualTenderTheBackOfficeRecordsSettlesASaleThatCanPost(TenderKind kind, string? customName)
     {
         var cart = await CartWith(Samples.Item(1, "MILK", 2.50m));
-        await cart.AcceptTenderAsync(Guid.NewGuid(), TenderKind.Custom, 2.50m, customName: "HOUSE CHARGE");
+        await cart.AcceptTenderAsync(Guid.NewGuid(), kind, 2.50m, customName: customName);
         Assert.Equal("TenderSettled", cart.Current.Header.Status);
         CommercialSaleRules.ValidateFinancialEvidence(SaleFinalization.Create(cart.Current));
     }
