@@ -60,6 +60,13 @@ sealed class Headless : ModalHostPage
         }
     }
 
+    /// <summary>Until the sale page's start has settled: it refuses input while loading, editing or writing.</summary>
+    public static Task Idle(Pos01Page page) =>
+        Until(() => !Field<bool>(page, "loading") && !Field<bool>(page, "editing") && Field<int>(page, "pendingWrites") == 0, "sale page idle");
+
+    static T Field<T>(Pos01Page page, string name) =>
+        (T)typeof(Pos01Page).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+
     public static IEnumerable<Element> Descendants(Element root)
     {
         foreach (var child in ((IVisualTreeElement)root).GetVisualChildren().OfType<Element>().ToArray())

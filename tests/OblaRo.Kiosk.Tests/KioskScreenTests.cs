@@ -44,6 +44,7 @@ public sealed class KioskScreenTests : IAsyncLifetime
         view!.Handler = web;
         web.Screen = view;
         await Headless.Until(() => page.IsLoaded, "loaded");
+        await Headless.Idle(page);
         started = await Ask("init", new { });
     }
 

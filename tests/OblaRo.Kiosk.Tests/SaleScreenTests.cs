@@ -35,6 +35,7 @@ public sealed class SaleScreenTests : IAsyncLifetime
         typeof(Pos01Page).GetMethod("OnAppearing", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)!.Invoke(page, null);
         Headless.Layout(page);
         await Headless.Until(() => Texts.Contains("Register open · Starting cash $0.00"), "sale screen with its register");
+        await Headless.Idle(page);
     }
 
     public Task DisposeAsync()
