@@ -161,7 +161,7 @@ internal sealed partial class MainWindow : Window
         if (panel.Kind == TenderKind.Wic)
         {
             // The suggested WIC amount is negated for transaction type 2, the return mode shown by
-            // RefreshSaleMode, so refunds go out as negative amounts.
+            // RefreshSaleMode, so the panel shows it as a refund.
             panel.Prepare(ExternalWicPayments.SuggestedAmount(sale) * (sale.Header.TransactionType == 2 ? -1 : 1),
                 DualPricing.TotalForTender(sale, TenderKind.Wic), sale.Header.Tenders?.Active, initialDigits, "WIC");
             panel.SetBenefitSale(sale, true);

@@ -115,14 +115,8 @@ internal sealed class PaymentPanel : UserControl
         ShowEntry();
     }
 
-    private decimal Amount
-    {
-        get
-        {
-            var entered = _exactOnly || _buffer.Digits.Length == 0 ? Math.Abs(_dueAmount) + _tip : _buffer.Value;
-            return _dueAmount < 0 ? -entered : entered;
-        }
-    }
+    /// <summary>The amount entered, above zero for a refund too: Core takes the refund's sign from the sale's due.</summary>
+    private decimal Amount => _exactOnly || _buffer.Digits.Length == 0 ? Math.Abs(_dueAmount) + _tip : _buffer.Value;
 
     private void ShowEntry() => _entry.Text = "$" + Ui.Money(Math.Abs(Amount));
 
