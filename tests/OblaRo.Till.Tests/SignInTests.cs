@@ -7,8 +7,9 @@ namespace OblaRo.Till.Tests;
 /// A local installation: MSI.DAT with its databases in its DAT folder, on the Firebird server at 127.0.0.1, where
 /// sign-in adopts the standard login (the saved-login stores are Windows-only and empty here).
 /// </summary>
-public sealed class LocalInstallation : IAsyncLifetime
+public class LocalInstallation : IAsyncLifetime
 {
+    protected virtual JaltaVikMode Mode => JaltaVikMode.Server;
     public readonly FirebirdDatabases Databases = new();
     readonly string folder = Directory.CreateTempSubdirectory("oblaro-till-").FullName;
     public string MsiPath => Path.Combine(folder, "MSI.DAT");
@@ -21,7 +22,7 @@ public sealed class LocalInstallation : IAsyncLifetime
         if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(folder, (UnixFileMode)0x1FF);
         string dat = Path.Combine(folder, "DAT");
         Directory.CreateSymbolicLink(dat, Path.GetDirectoryName(Databases.Main.Database)!);
-        await MsiInstallationWriter.CreateAsync(MsiPath, new JaltaVikDraft(JaltaVikMode.Server, folder, "", FirebirdDatabases.Port,
+        await MsiInstallationWriter.CreateAsync(MsiPath, new JaltaVikDraft(Mode, folder, "127.0.0.1", FirebirdDatabases.Port,
             Path.Combine(dat, "DB.fdb"), Path.Combine(dat, "DBSALE.fdb"), Path.Combine(dat, "LOGSERVER.fdb"), Store.Station, "P-1"));
     }
 

@@ -59,4 +59,18 @@ internal sealed partial class MainWindow
         SyncBootstrap.AtomicText(output, JsonSerializer.Serialize(approval, new JsonSerializerOptions { WriteIndented = true }), true);
         return $"Station approved. Import this encrypted file on the requesting station:\n{output}";
     }
+
+    /// <summary>
+    /// Runs on the requesting station: the server's approval is previewed, confirmed by the
+    /// operator, then saved as this station's pairing.
+    /// </summary>
+    private async Task<string> ImportStationApprovalAsync(CancellationToken ct)
+    {
+        var approval = await ImportPairingFile<SyncCloseoutPairingApproval>("Select the server approval", ct);
+        if (approval is null) return "No approval selected.";
+        var settings = _session!.PreviewApproval(approval);
+        if (!await ConfirmPairing("Activate approved pairing", $"Confirm the server:\n{settings.Host}:{settings.Port}\nServer database: {settings.Peer.ServerTargetId}\nCertificate: {settings.ServerCertificateSha256}", "Activate pairing"))
+            return "No pairing activated.";
+        return await _session!.ImportApprovalAsync(approval, ct);
+    }
 }

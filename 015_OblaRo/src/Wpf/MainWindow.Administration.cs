@@ -351,7 +351,6 @@ internal sealed partial class MainWindow
         Button? refresh = null;
         Action close = () => { };
         bool busy = false, closed = false;
-        object? session = null;
         // This source is cancelled and disposed exactly once, either by the Close button or by the
         // close callback, each guarded by closed.
         var cancel = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
@@ -359,7 +358,7 @@ internal sealed partial class MainWindow
         {
             if (busy || closed || !_cart.Ready) { return; }
             // Clearing session drops any earlier exchange state before a new repair attempt.
-            busy = true; session = null; retry!.IsEnabled = false;
+            busy = true; _session = null; retry!.IsEnabled = false;
             try
             {
                 status.Text = "Reconnecting to this server…";
@@ -406,7 +405,62 @@ internal sealed partial class MainWindow
             {
                 information.Text = UserFacingMessages.Text(error.Message);
             }
+            // The initial pairing session gives the first-pairing actions of this station's role.
+            try
+            {
+                var value = await _cart.ReadInitialPairingAsync(cancel.Token);
+                if (closed) return;
+                _session = value;
+                if (!value.Paired) information.Text = value.Information;
+                fillSetup(value);
+            }
+            catch (OperationCanceledException) when (closed) { return; }
+            catch (Exception) { setup.Children.Clear(); }
             if (first && !closed) status.Text = UserFacingMessages.Text(information.Text);
+        }
+
+        // The server prepares itself and approves station requests for the address in its box; a
+        // station exports its request and imports the server's approval.
+        void fillSetup(NativePairingSession value)
+        {
+            setup.Children.Clear();
+            if (value.IsServer)
+            {
+                setup.Children.Add(Ui.Text("SSocket server address", 14, true, "Muted"));
+                var host = new TextBox { Text = value.Host, FontSize = 17, MaxLength = 253, MinHeight = 44 };
+                PaintEditor(host);
+                setup.Children.Add(host);
+                add("Prepare server", PrepareLocalServerAsync);
+                add("Approve station request", ct => ApprovePairingAsync(host, ct));
+            }
+            else
+            {
+                add("Export station request", ExportStationRequestAsync);
+                add("Import server approval", ImportStationApprovalAsync);
+            }
+
+            void add(string caption, Func<CancellationToken, Task<string>> action)
+            {
+                var button = Ui.Button(caption, async () =>
+                {
+                    if (busy || closed) { return; }
+                    busy = true; setup.IsEnabled = false;
+                    try
+                    {
+                        status.Text = UserFacingMessages.Text(await action(cancel.Token));
+                        information.Text = value.Information;
+                    }
+                    catch (OperationCanceledException) when (closed) { }
+                    catch (Exception error)
+                    {
+                        var recorded = await Task.Run(() => value.RecordInterfaceFailure(error));
+                        if (!closed) status.Text = UserFacingMessages.Text(error.Message) + (recorded ? "\nRecorded in History / Debug." : "");
+                    }
+                    finally { busy = false; setup.IsEnabled = true; }
+                }, "blue", null, 16);
+                button.Margin = new Thickness(0, 6, 0, 0);
+                setup.Children.Add(button);
+            }
         }
     }
     private Task<bool> ConfirmPairing(string title, string message, string accept)
