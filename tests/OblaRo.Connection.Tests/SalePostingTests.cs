@@ -77,6 +77,20 @@ public sealed class SalePostingRuleTests : IAsyncLifetime
         Assert.Equal(10m + posting.Sale.Totals.Total, account.Balance);
         Assert.Equal(posting.Sale.Totals.Total, account.Invoices.Single(x => x.Number == "01-00000004").Outstanding);
     }
+
+    [Fact]
+    public async Task A_customer_sale_paid_in_cash_posts_with_an_empty_invoice_and_leaves_the_balance()
+    {
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO CUSTOMER(ID,DESCRIP) VALUES(40,'JOHN DOE')");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO CUSTOMER_BAL(ID,BALANCE) VALUES(40,10)");
+        var gateway = Store.Gateway(databases);
+        var sale = await Sales.OpenSaleAsync(databases, ("000000000017", 2m));
+        sale = sale with { Header = sale.Header with { Customer = new PosCustomer(40, "JOHN DOE", "", 0m) } };
+        await PostAsync(gateway, Sales.Posting(gateway.TargetId, CashCheckout.Accept(sale, Guid.NewGuid(), DualPricing.SettlementTotals(sale).Total, DateTimeOffset.Now), 5));
+        Assert.Equal(1, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM HEADSALE WHERE NUMINV='01-00000005'")));
+        Assert.Equal(0m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT CREDITO FROM DETFACLI WHERE NUMCLI=40 AND NUMFAC='01-00000005' AND TIPO=1")));
+        Assert.Equal(10m, (await gateway.ReadCustomerAccountAsync(40)).Balance);
+    }
 }
 
 public sealed class CompatibleInsertTests
