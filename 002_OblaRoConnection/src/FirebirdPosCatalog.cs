@@ -154,10 +154,14 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             cancellation, ("station", station)), "station").Int("KIOSK") == 1, cancellation);
 
     /// <summary>
-    /// Each operation maps to its own PWDPOS column; an unmapped operation throws instead of
-    /// reading a wrong column.
+    /// Each operation named below maps to its own PWDPOS column; any other operation whose Core
+    /// code is 36 or less reads the column of its own code, OP&lt;code&gt; (the arms leave OP22, OP29,
+    /// OP30 and OP32 to those codes). Station maintenance, restaurant order and setup and
+    /// commercial recovery (codes past 36) have no switch in PWDPOS: null, so no code is asked of
+    /// anyone and only a master password authorizes them. Anything else throws instead of reading
+    /// a wrong column.
     /// </summary>
-    static string OperationColumn(PosOperation operation) => operation switch
+    static string? OperationColumn(PosOperation operation) => operation switch
     {
         PosOperation.CancelSale => "OP1",
         PosOperation.NoSale => "OP2",
@@ -191,6 +195,8 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
         PosOperation.VoucherScan => "OP27",
         PosOperation.ChangeDesign => "OP28",
         PosOperation.ItemAudit => "OP31",
+        PosOperation.StationMaintenance or PosOperation.RestaurantOrder or PosOperation.RestaurantSetup or PosOperation.CommercialRecovery => null,
+        _ when Enum.IsDefined(operation) && (int)operation <= 36 => "OP" + (int)operation,
         _ => throw new ArgumentOutOfRangeException(nameof(operation))
     };
 
@@ -201,7 +207,7 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
         {
             var column = OperationColumn(operation);
             var rows = await Query(db, tx,
-                $"SELECT CASE WHEN COALESCE(TRIM({column}),'')='' THEN 0 ELSE 1 END AS HASCODE " +
+                $"SELECT CASE WHEN COALESCE(TRIM({column ?? "''"}),'')='' THEN 0 ELSE 1 END AS HASCODE " +
                 "FROM PWDPOS WHERE ID=1", cancellation);
             // Authorization settings come from the single PWDPOS row with ID 1; a missing row is
             // an error, not a silent "no code required".
@@ -225,6 +231,8 @@ public sealed partial class FirebirdPosCatalog : IPosProductListCatalog, IPosCat
             // operation's own code in PWDPOS row 1 is checked.
             if (master.Count > 0 && PosAuthorization.MasterAllows(operation, 0))
                 return true;
+            if (column is null)
+                return false;
             return (await Query(db, tx,
                 $"SELECT ID FROM PWDPOS WHERE ID=1 AND {column}=@code", cancellation, ("code", code.Trim()))).Count == 1;
         }, cancellation);

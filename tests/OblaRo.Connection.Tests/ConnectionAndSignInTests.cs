@@ -115,4 +115,20 @@ public sealed class ConnectionAndSignInTests : IAsyncLifetime
         var catalog = Store.Catalog(databases);
         Assert.Equal(authorized, await catalog.AuthorizeAsync(PosOperation.CancelSale, code));
     }
+
+    [Fact]
+    public async Task Operations_without_an_arm_read_the_column_of_their_code_or_none()
+    {
+        const int cashier = 3, manager = 1;
+        var catalog = Store.Catalog(databases);
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE PWDPOS SET OP33='555' WHERE ID=1");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO PWDMASTER(PWD) VALUES('999')");
+        Assert.True(await catalog.RequiresCodeAsync(PosOperation.EmployeeClock, cashier));
+        Assert.True(await catalog.AuthorizeAsync(PosOperation.EmployeeClock, "555"));
+        Assert.False(await catalog.RequiresCodeAsync(PosOperation.EmployeeClock, manager));
+        // A restaurant order has no switch: no code is asked, and only the master password authorizes it.
+        Assert.False(await catalog.RequiresCodeAsync(PosOperation.RestaurantOrder, cashier));
+        Assert.False(await catalog.AuthorizeAsync(PosOperation.RestaurantOrder, "555"));
+        Assert.True(await catalog.AuthorizeAsync(PosOperation.RestaurantOrder, "999"));
+    }
 }
