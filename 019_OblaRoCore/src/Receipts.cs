@@ -88,9 +88,10 @@ public static class ReceiptOutputs
     }
     public static void Validate(ReceiptOutputPlan plan, CommercialSalePosting posting, bool savedInQueue = false, bool detailsDeferred = false)
     {
-        // Receipt and queue-label channels may not open the drawer, and the cash-drawer channel
-        // must open the drawer without printing paper.
-        if (!Enum.IsDefined(plan.Channel) || plan.Channel is ReceiptOutputChannel.Receipt or ReceiptOutputChannel.QueueLabel && plan.Drawer
+        // The receipt channel may open the drawer (Create puts the drawer command ahead of the
+        // receipt bytes), the queue-label channel may not, and the cash-drawer channel must open
+        // the drawer without printing paper.
+        if (!Enum.IsDefined(plan.Channel) || plan.Channel is ReceiptOutputChannel.QueueLabel && plan.Drawer
             || plan.Channel is ReceiptOutputChannel.CashDrawer && (plan.Paper || !plan.Drawer))
             throw new ArgumentException("The printer output channel does not match the requested operation.");
         if (posting.State != SalePostingState.Completed && !savedInQueue && !(detailsDeferred && posting.State is SalePostingState.Failed or SalePostingState.Declined)

@@ -46,6 +46,16 @@ public class ReceiptTests
     }
 
     [Fact]
+    public async Task ACompletedCashSaleOpensTheDrawerAheadOfItsReceipt()
+    {
+        var posting = new CommercialSalePosting(new CommercialReceipt(new string('a', 64), "01-00000001", 1, 1, DateTimeOffset.Now),
+            SaleFinalization.Create(await PaidSale()), SalePostingState.Completed, 1);
+        var plan = ReceiptOutputs.Create(posting, new ReceiptDevice("P", 1, 0, false, "", ""), paper: true, drawer: true, paperBytes: "RECEIPT"u8.ToArray());
+        Assert.Equal(ReceiptOutputChannel.Receipt, plan.Channel);
+        Assert.Equal([0x07, .. "RECEIPT"u8.ToArray()], plan.Bytes);
+    }
+
+    [Fact]
     public void DeviceCommandsFollowTheConfiguredExpressionOrTheModel()
     {
         var star = new ReceiptDevice("P", 1, 0, false, "", "");
