@@ -368,9 +368,11 @@ public sealed partial class CartSession
         if (selectedLine.Borrador != 0 || selectedLine.Deal != 0 || state.Header.EwicSale != 0
             || (!wholeSale && (DepartmentCash.IsMovement(selectedLine) || selectedLine.DepartmentCoupon)))
             throw new InvalidOperationException("Select an active item before applying a discount.");
-        // Offers are not re-applied after a discount, unlike quantity or price edits.
+        // Offers are not re-applied after a discount, unlike quantity or price edits. The percent
+        // replaces the line's earlier one, so it is taken from the extension without that earlier
+        // Discamt.
         return state.Lines.Select(line => line.Borrador != 0 || DepartmentCash.IsMovement(line) || line.DepartmentCoupon || (!wholeSale && line.LineId != selected) ? line
-            : Pos01Calculator.CalculateLine(line with { Discountp = percent, Discamt = Pos01Calculator.Numeric(line.Priceext * percent / 100m, 5) }, state.Header)).ToArray();
+            : Pos01Calculator.CalculateLine(line with { Discountp = percent, Discamt = Pos01Calculator.Numeric(Pos01Calculator.CalculateLine(line with { Discamt = 0 }, state.Header).Priceext * percent / 100m, 5) }, state.Header)).ToArray();
     });
 
     public Task CouponAsync(Guid selected, decimal amount) => MutateAsync(state =>

@@ -69,3 +69,19 @@ public class SuspendTests
         await Assert.ThrowsAsync<NotSupportedException>(() => cart.SuspendAsync("X"));
     }
 }
+
+public class PercentDiscountTests
+{
+    [Fact]
+    public async Task APercentIsTakenFromTheLineBeforeItsEarlierPercent()
+    {
+        var cart = Samples.Cart(out _);
+        var rice = await cart.ScanAsync(Samples.Item(1, "RICE", 2.99m), accumulate: false);
+        DetailLine Rice() => cart.Current.Lines.Single(x => x.LineId == rice);
+        await cart.DiscountAsync(rice, 10, wholeSale: false);
+        await cart.DiscountAsync(rice, 10, wholeSale: false);
+        Assert.Equal(2.69m, Rice().Priceext);
+        await cart.DiscountAsync(rice, 5, wholeSale: true);
+        Assert.Equal((0.1495m, 2.84m), (Rice().Discamt, Rice().Priceext));
+    }
+}
