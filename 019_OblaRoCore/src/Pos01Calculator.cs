@@ -142,7 +142,11 @@ public static class Pos01Calculator
         {
             net += line.Priceext;
             taxes += line.Taxvalue;
-            discounts += line.Discount + line.Discamt + line.Coupon;
+            // What a line takes off, in cents: its price times quantity less its extension, which
+            // Calculate rounds to cents. Cash-movement and department-coupon lines keep their
+            // own amounts.
+            discounts += DepartmentCash.IsMovement(line) || line.DepartmentCoupon ? line.Discount + line.Discamt + line.Coupon
+                : Math.Sign(line.Price) * (Numeric(A(line.Price) * A(line.Cant), 2) - A(line.Priceext));
             deposits += line.Tcontdep;
         }
 

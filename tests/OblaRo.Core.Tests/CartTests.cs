@@ -84,4 +84,13 @@ public class PercentDiscountTests
         await cart.DiscountAsync(rice, 5, wholeSale: true);
         Assert.Equal((0.1495m, 2.84m), (Rice().Discamt, Rice().Priceext));
     }
+
+    [Fact]
+    public void TheSaleDiscountIsWhatItsLinesTakeOffInCents()
+    {
+        var header = SaleSnapshot.Create(1, 1, Samples.Taxes).Header;
+        DetailLine Line(int id, decimal price, decimal discamt) => Pos01Calculator.CalculateLine(Samples.Item(id, "ITEM", price) with { Discamt = discamt }, header);
+        var totals = Pos01Calculator.UnpaidTotals([Line(1, 3.25m, 0.1625m), Line(2, 2.99m, 0.1345m)]);
+        Assert.Equal((5.95m, 0.29m), (totals.Subtotal, totals.Discount));
+    }
 }
