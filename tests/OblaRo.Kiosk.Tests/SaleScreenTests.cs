@@ -90,4 +90,25 @@ public sealed class SaleScreenTests : IAsyncLifetime
         await Headless.Until(() => !Headless.Descendants(page).OfType<AgeVerificationPage>().Any(), "dialog closed");
         Assert.DoesNotContain("LAGER SIX PACK", Texts);
     }
+
+    [Fact]
+    public async Task ExitInAPriceEntryLeavesThePriceAsItWas()
+    {
+        await Store.AddItemAsync(databases, 1002, "1002", "RICE", 2.99m);
+        foreach (var key in "1002") Headless.Tap(page, key.ToString(), first: true);
+        Headless.Tap(page, "Enter", first: true);
+        await Headless.Until(() => Texts.Contains("RICE"), "line added");
+        await Headless.Idle(page);
+        Headless.Tap(page, "Options");
+        await Headless.Until(() => Headless.Descendants(page).OfType<PosOptionsDialog>().Any(), "options");
+        Headless.Tap(page, "2 -. CHANGE PRICE");
+        NumericEntryDialog? entry = null;
+        await Headless.Until(() => (entry = Headless.Descendants(page).OfType<NumericEntryDialog>().FirstOrDefault()) is not null, "price entry");
+        // The exit button heads the dialog.
+        Headless.Tap(entry!, Headless.Descendants(entry!).OfType<GlossyButton>().First().Caption);
+        await entry!.Answer;
+        await Headless.Idle(page);
+        var session = (CartSession)typeof(Pos01Page).GetField("session", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+        Assert.Equal(2.99m, session.Current.Lines.Single().Price);
+    }
 }

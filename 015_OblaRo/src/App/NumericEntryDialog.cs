@@ -49,15 +49,15 @@ namespace OblaRo.App
             }
             // Only Price and Weight time out; every other mode waits indefinitely.
             timeoutSeconds = mode switch { OblaRo.Core.PosNumericMode.Price => 60, OblaRo.Core.PosNumericMode.ScaleValue => 10, _ => 0 };
-            bool discount = mode == OblaRo.Core.PosNumericMode.Price, coupon = mode == OblaRo.Core.PosNumericMode.Coupon, clear = discount || coupon;
-            bool money = mode is OblaRo.Core.PosNumericMode.Price or OblaRo.Core.PosNumericMode.Price or OblaRo.Core.PosNumericMode.Price;
+            bool discount = mode == OblaRo.Core.PosNumericMode.Percentage, coupon = mode == OblaRo.Core.PosNumericMode.Coupon, clear = discount || coupon;
+            bool money = mode == OblaRo.Core.PosNumericMode.Price;
             bool priceChange = mode == OblaRo.Core.PosNumericMode.Price || pricePerPound;
             VerticalStackLayout content = new() { Padding = 24, Spacing = 12 };
             Grid header = new() { ColumnSpacing = 10 };
             header.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             header.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
             header.Add(PosTheme.Text(title ?? (priceChange ? "Change Price" : (discount ? "Discount" : "Change Quantity")), 27, "#FFFFFF", true));
-            // In Discount and CouponValue modes Exit answers 0, which removes the existing value;
+            // In Percentage and Coupon modes Exit answers 0, which removes the existing value;
             // elsewhere it cancels with null.
             var exit = new PosButton(clear ? "Exit" : "×", "red", fontSize: clear ? 16 : 26, clicked: () => Finish(clear ? 0m : null))
             { WidthRequest = 52, HeightRequest = 48, IsVisible = !adding || priceChange };
@@ -166,12 +166,11 @@ namespace OblaRo.App
             display.Text = buffer.Display;
             if (changed)
             {
-                // A zero entry cancels, except where zero is meaningful: Discount and CouponValue
-                // remove the value, and ReceivingAmount accepts it.
+                // A zero entry cancels, except where zero is meaningful: Percentage and Coupon
+                // remove the value, and a caller that allows zero accepts it.
                 if (buffer.Value == 0 && !allowZero &&
-                    buffer.Mode is not OblaRo.Core.PosNumericMode.Price and
-                        not OblaRo.Core.PosNumericMode.Coupon and
-                        not OblaRo.Core.PosNumericMode.Price)
+                    buffer.Mode is not OblaRo.Core.PosNumericMode.Percentage and
+                        not OblaRo.Core.PosNumericMode.Coupon)
                 { Finish(null); return; }
                 // Out-of-range values keep the dialog open so the user can correct the entry.
                 if (buffer.Value < minimum) { feedback.Text = buffer.Mode == OblaRo.Core.PosNumericMode.Price ? "The price cannot be less than the cost." : "Enter a value of at least " + minimum.ToString(System.Globalization.CultureInfo.InvariantCulture) + "."; FocusDisplay(); return; }
