@@ -9,9 +9,12 @@
 //                                     a last word "enter" then raises Completed, as the Enter key does
 //   enter <entry>                     Completed alone
 //   show                              what the current page and a modal on top show
+//   web <json>                        the topmost visible HybridWebView of the page (or modal) gets the message as its
+//                                     page's script sends it (window.HybridWebView.SendRawMessage); what the kiosk sends
+//                                     to any HybridWebView (SendRawMessage, EvaluateJavaScriptAsync) prints as `web> ...`
 //   wait <ms>                         lets the kiosk work that long
 //   quit                              closes the window, which ends the kiosk (end of input too)
-// There are no platform handlers: nothing is drawn, and text and controls measure as empty (see Screen.Layout).
+// There are no platform handlers but the web views' stand-in (HeadlessWebView): nothing is drawn, and text and controls measure as empty (see Screen.Layout).
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
@@ -98,6 +101,39 @@ sealed class HeadlessApplicationHandler(IMauiContext context, Action<IWindow> cl
     }
 }
 
+/// <summary>HybridWebView's platform side as far as the kiosk reaches it: what the kiosk sends to the page's script
+/// prints on stdout; the page's messages come from `web` lines (Screen.Web). Nothing is drawn.</summary>
+sealed class HeadlessWebView : IViewHandler
+{
+    public static void Attach(Element element)
+    {
+        if (element is HybridWebView { Handler: null } web) web.Handler = new HeadlessWebView();
+    }
+
+    public object? PlatformView => null;
+    public object? ContainerView => null;
+    public bool HasContainer { get; set; }
+    public IView? VirtualView { get; private set; }
+    IElement? IElementHandler.VirtualView => VirtualView;
+    public IMauiContext? MauiContext { get; private set; }
+    public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
+    public void SetVirtualView(IElement view) => VirtualView = (IView)view;
+    public void UpdateValue(string property) { }
+    public void DisconnectHandler() => VirtualView = null;
+    public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
+    public void PlatformArrange(Rect frame) { }
+
+    public void Invoke(string command, object? args = null)
+    {
+        if (args is HybridWebViewRawMessage raw) Console.WriteLine("web> " + raw.Message);
+        if (args is EvaluateJavaScriptAsyncRequest script)
+        {
+            Console.WriteLine("web> " + script.Script);
+            script.SetResult(null);
+        }
+    }
+}
+
 /// <summary>The user's side: what the window shows and the taps and keys on it.</summary>
 sealed class Screen
 {
@@ -116,6 +152,7 @@ sealed class Screen
         window.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Window.Page)) Present(); };
         window.ModalPushed += (_, _) => Present();
         window.ModalPopped += (_, _) => Present();
+        window.DescendantAdded += (_, e) => HeadlessWebView.Attach(e.Element);
     }
 
     private Page? Top => window.Page?.Navigation.ModalStack.LastOrDefault() ?? window.Page;
@@ -128,6 +165,7 @@ sealed class Screen
         shown?.SendDisappearing();
         shown = Top;
         if (shown is null) return;
+        foreach (var element in ((IVisualTreeElement)shown).GetVisualTreeDescendants().OfType<Element>()) HeadlessWebView.Attach(element);
         shown.SendAppearing();
         Layout(shown);
     }
@@ -171,7 +209,8 @@ sealed class Screen
             case "tap": Tap(page, rest); break;
             case "type": Type(page, rest); break;
             case "enter": Type(page, rest + " enter", setText: false); break;
-            default: Console.WriteLine("unknown command: " + verb + " (tap, type, enter, show, wait, quit)"); break;
+            case "web": Web(page, rest); break;
+            default: Console.WriteLine("unknown command: " + verb + " (tap, type, enter, show, web, wait, quit)"); break;
         }
     }
 
@@ -226,6 +265,17 @@ sealed class Screen
         }
         // A captioned tile: its caption labels sit over the button or the tapped view that takes the tap.
         return ((IVisualTreeElement)target).GetVisualChildren().OfType<Element>().Any(Press);
+    }
+
+    /// <summary>The message of the page's script to the topmost visible web view (a hidden kiosk screen fades in on
+    /// uiReady, so transparency does not hide it), raised as its platform handler does.</summary>
+    private static void Web(Page page, string message)
+    {
+        var web = ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<HybridWebView>()
+            .LastOrDefault(x => { for (Element? at = x; at is not null; at = at.Parent) if (at is VisualElement { IsVisible: false }) return false; return true; });
+        if (web is null) { Console.WriteLine("no web view"); return; }
+        HeadlessWebView.Attach(web);
+        ((IHybridWebView)web).RawMessageReceived(message);
     }
 
     private static void Type(Page page, string rest, bool setText = true)
