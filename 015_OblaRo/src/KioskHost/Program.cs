@@ -267,12 +267,13 @@ sealed class Screen
         return ((IVisualTreeElement)target).GetVisualChildren().OfType<Element>().Any(Press);
     }
 
-    /// <summary>The message of the page's script to the topmost visible web view (a hidden kiosk screen fades in on
-    /// uiReady, so transparency does not hide it), raised as its platform handler does.</summary>
+    /// <summary>The message of the page's script to the topmost visible web view, raised as its platform handler does.
+    /// A screen that fades in once ready is transparent but takes input, one that shows before it takes input is
+    /// opaque; the dialogs' surface waits both transparent and input-transparent while no dialog is up.</summary>
     private static void Web(Page page, string message)
     {
         var web = ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<HybridWebView>()
-            .LastOrDefault(x => { for (Element? at = x; at is not null; at = at.Parent) if (at is VisualElement { IsVisible: false }) return false; return true; });
+            .LastOrDefault(x => (x.Opacity > 0 || !x.InputTransparent) && Shown(x));
         if (web is null) { Console.WriteLine("no web view"); return; }
         HeadlessWebView.Attach(web);
         ((IHybridWebView)web).RawMessageReceived(message);
@@ -385,6 +386,13 @@ sealed class Screen
             rows[item] = row;
         }
         return items.Select(x => rows[x]).ToList();
+    }
+
+    private static bool Shown(Element view)
+    {
+        for (Element? at = view; at is not null; at = at.Parent)
+            if (at is VisualElement { IsVisible: false }) return false;
+        return true;
     }
 
     private static bool Enabled(VisualElement view)
