@@ -364,8 +364,8 @@ public sealed partial class FirebirdPosCatalog :
             var code = row.Text("CMD");
             if (code.Length is < 1 or > FbTable.MaximumKeyLength) throw new InvalidOperationException("The selected product has an invalid code.");
             // Only products flagged with VARMOD equal to 1 read the modifier tree. All others get
-            // the empty catalog.
-            return row.Number("VARMOD") == 1 ? await ReadModifiers(db, tx, code, cancellation) : PosModifierCatalog.Empty;
+            // an empty catalog of this product (PosModifiers.Validate refuses a catalog of no product).
+            return row.Number("VARMOD") == 1 ? await ReadModifiers(db, tx, code, cancellation) : new PosModifierCatalog(productId, []);
         }, cancellation);
     }
     #pragma warning restore CS9107 // Parameter is captured into the state of the enclosing type and its members (CS9107) - async closure
