@@ -109,7 +109,9 @@ public sealed partial class Pos01Page : ModalHostPage
             UpdateCashHeaderVisibility();
             if (Kiosk)
             {
-                await ShowDockedDialogAsync(prompt, () => prompt, null);
+                // Docked over the kiosk's screen: the placement hides the panel until its anchor has a size, so the
+                // panel cannot be its own anchor.
+                await ShowDockedDialogAsync(prompt, () => root, null);
             }
             else
             {
