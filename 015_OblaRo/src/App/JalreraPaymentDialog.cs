@@ -343,9 +343,9 @@ internal sealed class JalreraPaymentDialog : TenderPaymentDialog
         decimal expected;
         try
         {
-            // Only food treats an empty entry as the full due; a card payment uses the buffer
-            // value as typed.
-            expected = food
+            // Food, and an automatic (kiosk) payment whose entry is locked, treat an empty entry as
+            // the full due; a manual card payment uses the buffer value as typed.
+            expected = food || autoConfirm
                 ? digits.Digits.Length == 0 ? Math.Abs(due) : digits.Value
                 : digits.Value;
             TenderCheckout.ValidateAmount(TenderKind.EbtFood, expected,
