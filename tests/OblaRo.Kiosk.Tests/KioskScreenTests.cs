@@ -132,6 +132,31 @@ public sealed class KioskScreenTests : IAsyncLifetime
         Assert.DoesNotContain("BREAD", web.State);
     }
 
+    [Fact]
+    public async Task AKioskOrderPaidByCashIsSavedForTheRegister()
+    {
+        await Store.Gateway(databases).EnsureKioskOrderSchemaAsync();
+        await Ask("catalog", new { page = 0, section = 1, pageSize = 12 });
+        await Change("add", new { code = "1001", choices = Array.Empty<string>() });
+        await Headless.Until(() => web.State.Contains("APPLE"), "sale shows the item");
+
+        var paid = await Change("cash", new { });
+        Assert.Equal("$2.50", paid.GetProperty("cashOrder").GetProperty("total").GetString());
+        Assert.Equal(1, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM GALAXY_KIOSK_ORDER")));
+    }
+
+    /// <summary>A cart action, on the sale and revision of the last state.</summary>
+    async Task<JsonElement> Change(string command, object args)
+    {
+        var sale = JsonDocument.Parse(web.State).RootElement.GetProperty("sale");
+        var id = Guid.NewGuid().ToString("N");
+        ((IHybridWebView)web.Screen!).RawMessageReceived(JsonSerializer.Serialize(new
+            { id, command, args, saleId = sale.GetProperty("saleId").GetGuid(), revision = sale.GetProperty("revision").GetInt64() }));
+        JsonElement reply = default;
+        await Headless.Until(() => web.Replies.TryGetValue(id, out reply), command + " answered");
+        return reply;
+    }
+
     sealed class WebScreen : IViewHandler
     {
         public readonly System.Collections.Concurrent.ConcurrentDictionary<string, JsonElement> Replies = new();
