@@ -135,7 +135,6 @@ public sealed class KioskScreenTests : IAsyncLifetime
     [Fact]
     public async Task AKioskOrderPaidByCashIsSavedForTheRegister()
     {
-        await Store.Gateway(databases).EnsureKioskOrderSchemaAsync();
         await Ask("catalog", new { page = 0, section = 1, pageSize = 12 });
         await Change("add", new { code = "1001", choices = Array.Empty<string>() });
         await Headless.Until(() => web.State.Contains("APPLE"), "sale shows the item");
