@@ -4,7 +4,8 @@
 // --login-preview, --pos01-preview, --startup-health-preview ... route as on Windows), raises the window's start and
 // the page's appearing, and then acts on typed lines from stdin as the user would:
 //   tap <text>                        a button or tile by its text (Clicked, Command or TapGestureRecognizer), a list
-//                                     row (selects it), a check box or switch by the label beside it (toggles it)
+//                                     row (selects it), a check box or switch by the label beside it (toggles it);
+//                                     tap #<n> the one numbered n in `show` (of several with the same text)
 //   type <entry> <text> [enter]       Entry.Text of the entry named by its placeholder or its number in `show`;
 //                                     a last word "enter" then raises Completed, as the Enter key does
 //   enter <entry>                     Completed alone
@@ -218,7 +219,7 @@ sealed class Screen
     {
         Console.WriteLine($"window: {window.Title} · page: {window.Page?.GetType().Name} {window.Page?.Title}");
         if (!ReferenceEquals(page, window.Page)) Console.WriteLine($"modal: {page.GetType().Name} {page.Title}");
-        var inputs = 0;
+        var inputs = 0; var taps = 0;
         foreach (var (element, kind, text) in Visible(page))
         {
             var off = kind != "label" && !Enabled((VisualElement)element) ? " (off)" : "";
@@ -227,16 +228,22 @@ sealed class Screen
                 Entry { IsPassword: true } entry => $"  entry {inputs++}: {text} = \"{new string('*', entry.Text?.Length ?? 0)}\"{off}",
                 InputView input => $"  entry {inputs++}: {text} = \"{input.Text}\"{off}",
                 Picker picker => $"  picker {inputs++}: {text} = \"{picker.SelectedItem}\" [{string.Join(" | ", picker.Items)}]{off}",
-                CheckBox box => $"  check: {text} = {(box.IsChecked ? "on" : "off")}{off}",
-                Switch toggle => $"  check: {text} = {(toggle.IsToggled ? "on" : "off")}{off}",
+                CheckBox box => $"  check #{taps++}: {text} = {(box.IsChecked ? "on" : "off")}{off}",
+                Switch toggle => $"  check #{taps++}: {text} = {(toggle.IsToggled ? "on" : "off")}{off}",
+                _ when Tappable(kind) => $"  {kind} #{taps++}: {text}{off}",
                 _ => $"  {kind}: {text}{off}",
             });
         }
     }
 
+    private static bool Tappable(string kind) => kind is "button" or "tile" or "row" or "check";
+
     private static void Tap(Page page, string text)
     {
-        var target = Find(Visible(page).Where(x => x.Kind is "button" or "tile" or "row" or "check" && Enabled((VisualElement)x.Element)), text);
+        var numbered = Visible(page).Where(x => Tappable(x.Kind)).ToList();
+        var target = text.StartsWith('#') && int.TryParse(text[1..], out var index) && index >= 0 && index < numbered.Count
+            ? Enabled((VisualElement)numbered[index].Element) ? numbered[index].Element : null
+            : Find(numbered.Where(x => Enabled((VisualElement)x.Element)), text);
         if (target is null) { Console.WriteLine($"no \"{text}\" to tap"); return; }
         if (Press(target)) return;
         Console.WriteLine($"\"{text}\" takes no tap");
