@@ -73,7 +73,34 @@ public sealed partial class Pos01Page : ModalHostPage
         return true;
     }
 
-#if REPEATED_COPY // the React sale input of another version, subscribed by nothing; sale input is the native keyboard and scanner (Pos01Page.2.xaml FormKeyPress, ReceiveSerialBarcode -> AddCode)
+    /// <summary>
+    /// The restaurant sale page's messages: ready (state follows), painted (the page takes over from the native scene
+    /// beneath) and the restaurant-* requests. Sale input stays the native keyboard and scanner.
+    /// </summary>
+    async void SaleWebMessage(object? sender, HybridWebViewRawMessageReceivedEventArgs e)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(e.Message ?? "");
+            var root = document.RootElement;
+            if (!root.TryGetProperty("protocol", out var protocol) || protocol.GetInt32() != 1
+                || !root.TryGetProperty("type", out var type) || type.GetString() is not { } message) return;
+            if (message == "ready") { saleWebReady = true; QueueSaleState(); }
+            else if (message == "painted" && saleWebReady && !saleWebPainted && saleWeb is not null)
+            {
+                saleWebPainted = true;
+                saleWeb.TranslationX = 0;
+                if (saleFallback is not null) saleFallback.InputTransparent = true;
+                salePreparing?.Stop();
+                FocusReactSale();
+            }
+            else if (message.StartsWith("restaurant-", StringComparison.Ordinal))
+                await HandleRestaurantMessageAsync(message, root);
+        }
+        catch (Exception error) { UiDiagnostics.Record("Sale presentation message refused", error: error); }
+    }
+
+#if REPEATED_COPY // the React sale input of another version (its scan, confirm and catalog-window steps exist nowhere); SaleWebMessage above is the current one
     async void SaleWebMessage(object sender, HybridWebViewRawMessageReceivedEventArgs e)
     {
         try
@@ -209,6 +236,34 @@ public sealed partial class Pos01Page : ModalHostPage
             });
     }
 
+    /// <summary>
+    /// A restaurant station's sale: the hosted page (Resources/Raw/sale) over the native scene, which stays beneath as
+    /// its fallback until the page paints. A new render keeps the page and replaces only the scene beneath.
+    /// </summary>
+    void PresentReactSale(View fallback)
+    {
+        if (saleWeb is null)
+        {
+            salePresentationStarted = Stopwatch.GetTimestamp();
+            saleWebLifetime = new();
+            saleWeb = new HybridWebView { HybridRoot = "sale", DefaultFile = "index.html", BackgroundColor = BackgroundColor, ZIndex = 1 };
+            saleWeb.RawMessageReceived += SaleWebMessage;
+            saleWeb.WebViewInitialized += SaleWebInitialized;
+            saleWeb.HandlerChanged += SaleWebHandlerChanged;
+            RemoteDeskIdReader.Changed += QueueSaleState;
+            saleWebScene = new Grid();
+            saleWebScene.Add(saleWeb);
+            _ = RecoverSalePresentation();
+        }
+        if (saleFallback is not null) saleWebScene!.Remove(saleFallback);
+        saleFallback = fallback;
+        fallback.InputTransparent = saleWebPainted;
+        saleWebScene!.Insert(0, fallback);
+        SetScene(saleWebScene);
+        ObserveSaleModels();
+        ParkPreparingSaleWeb();
+    }
+
     /// <summary>Releases superseded hosted-sale event registrations before their presentation object is replaced.</summary>
     void StopReactSale()
     {
@@ -227,9 +282,7 @@ public sealed partial class Pos01Page : ModalHostPage
         saleLayoutObserved.Clear();
         if (saleWeb is not null)
         {
-#if REPEATED_COPY
             saleWeb.RawMessageReceived -= SaleWebMessage;
-#endif
             saleWeb.WebViewInitialized -= SaleWebInitialized;
             saleWeb.HandlerChanged -= SaleWebHandlerChanged;
         }
@@ -245,6 +298,7 @@ public sealed partial class Pos01Page : ModalHostPage
         if (saleWindow is not null) saleWindow.Activated -= SaleWindowActivated;
         saleBrowser = null; saleWindow = null;
 #endif
+        saleWebScene?.Clear(); saleWebScene = null;
         saleWeb = null; saleWebReady = saleWebPainted = saleStateQueued = false;
         salePreparing = null; saleSentLines = null;
         saleProductPhotos.Clear();

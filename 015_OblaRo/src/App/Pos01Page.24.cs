@@ -140,7 +140,7 @@ public sealed partial class Pos01Page : ModalHostPage
             parts = split?.Parts ?? restaurantPaymentParts,
             selected = split?.Selected ?? 0,
             tickets = tickets.Select(x => new {
-                n = x.Number, cash = code(x.CashDue), card = code(x.CardDue), paid = code(x.PaidAmount), change = code(x.CashChange), method = x.Method, x.Paid, x.Review,
+                n = x.Number, cash = code(x.CashDue), card = code(x.CardDue), paid = code(x.PaidAmount), change = code(x.CashChange), method = x.Method, isPaid = x.Paid, x.Review,
                 openCash = !x.Paid && x.PaidAmount > 0, different = x.CashDue != x.CardDue }).ToArray(),
             notice = RestaurantSplitPayments.HasUncertain(sale) ? "A card payment needs review. It is not marked Paid." :
                 split is null ? "Choose a method, or select a ticket count and press Split." :

@@ -347,7 +347,7 @@ public sealed partial class Pos01Page
                         }
                         // A quick sale may be placed on this table by the confirmation dialog;
                         // when that handles it, nothing more is opened.
-                        if (await ConfirmQuickSaleTableAsync(table, null)) break;
+                        if (IsRestaurantQuickSale(session.Current) && await ConfirmQuickSaleTableAsync(table, null)) break;
                         // Any unsaved live lines or a saved order are held before switching so the
                         // current items stay saved.
                         if (lines.Any(line => line.Borrador == 0) || session.Current.Header.Order is not null)

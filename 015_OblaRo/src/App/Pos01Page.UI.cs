@@ -355,7 +355,8 @@ public sealed partial class Pos01Page
         // added by the placement.
         if(appearance.SuperLite || appearance.NativeControls)
             AppAppearance.Apply(alaCartePlacement.Scene);
-        SetScene(alaCartePlacement.Scene);
+        if(Restaurant) PresentReactSale(alaCartePlacement.Scene);
+        else SetScene(alaCartePlacement.Scene);
         UpdateDeviceDisplay();
         UpdateTotals();
         BindKeyboard();
