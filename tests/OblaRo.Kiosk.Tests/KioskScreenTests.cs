@@ -156,7 +156,7 @@ public sealed class KioskScreenTests : IAsyncLifetime
         return reply;
     }
 
-    sealed class WebScreen : IViewHandler
+    internal sealed class WebScreen : IViewHandler
     {
         public readonly System.Collections.Concurrent.ConcurrentDictionary<string, JsonElement> Replies = new();
         public HybridWebView? Screen;
