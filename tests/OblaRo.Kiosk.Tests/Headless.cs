@@ -60,6 +60,23 @@ sealed class Headless : ModalHostPage
         }
     }
 
+    /// <summary>
+    /// The sale page as the sign-in opens it for the seeded cashier: the station's kiosk flag sets the appearance first,
+    /// then the page is prepared, put in its window and appears (the platform raises appearing once its window is
+    /// activated).
+    /// </summary>
+    public static async Task<Pos01Page> OpenSaleAsync(OblaRo.Connection.Tests.FirebirdDatabases databases, int occupation)
+    {
+        _ = new Headless();
+        await AppAppearance.ReadStationKioskAsync(databases.Main, databases.Credentials, OblaRo.Connection.Tests.Store.Station, CancellationToken.None);
+        var page = new Pos01Page(new CashierIdentity(OblaRo.Connection.Tests.Store.Cashier, "ANA", occupation), OblaRo.Connection.Tests.Store.Station,
+            "kiosk-tests", () => { }, OblaRo.Connection.Tests.Store.Catalog(databases), OblaRo.Connection.Tests.Store.Gateway(databases), Path.GetTempPath());
+        await page.PrepareBeforeMainAsync(CancellationToken.None);
+        _ = new Window(page);
+        typeof(Pos01Page).GetMethod("OnAppearing", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)!.Invoke(page, null);
+        return page;
+    }
+
     /// <summary>Until the sale page's start has settled: it refuses input while loading, editing or writing.</summary>
     public static Task Idle(Pos01Page page) =>
         Until(() => !Field<bool>(page, "loading") && !Field<bool>(page, "editing") && Field<int>(page, "pendingWrites") == 0, "sale page idle");

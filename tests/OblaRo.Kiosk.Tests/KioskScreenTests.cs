@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
@@ -31,18 +30,8 @@ public sealed class KioskScreenTests : IAsyncLifetime
         await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO ITEMS_MODI(ID,IDITEM,IDMODIFIER,XACTIVE) VALUES(1,1002,5,1)");
         await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO TOMODIFIER(IDMENU,CODMENU,DESCRIP,CMD,PRICE,XACTIVE) VALUES(51,5,'BUTTER','B1',0.50,1)");
 
-        _ = new Headless();
-        // As the start does: the station's kiosk flag sets the appearance before the sale page opens.
-        await AppAppearance.ReadStationKioskAsync(databases.Main, databases.Credentials, Store.Station, CancellationToken.None);
-        page = new Pos01Page(new CashierIdentity(Store.Cashier, "ANA", 0), Store.Station, "kiosk-tests", () => { },
-            Store.Catalog(databases), Store.Gateway(databases), Path.GetTempPath());
-        await page.PrepareBeforeMainAsync(CancellationToken.None);
-        _ = new Window(page);
-        typeof(Pos01Page).GetMethod("OnAppearing", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)!.Invoke(page, null);
-        HybridWebView? view = null;
-        await Headless.Until(() => { Headless.Layout(page); return (view = Headless.Descendants(page).OfType<HybridWebView>().FirstOrDefault(x => x.HybridRoot == "kiosk")) is not null; }, "kiosk screen");
-        view!.Handler = web;
-        web.Screen = view;
+        page = await Headless.OpenSaleAsync(databases, 0);
+        await web.AttachAsync(page, "kiosk");
         await Headless.Until(() => page.IsLoaded, "loaded");
         await Headless.Idle(page);
         started = await Ask("init", new { });
@@ -57,14 +46,7 @@ public sealed class KioskScreenTests : IAsyncLifetime
         return databases.DisposeAsync();
     }
 
-    async Task<JsonElement> Ask(string command, object args)
-    {
-        var id = Guid.NewGuid().ToString("N");
-        ((IHybridWebView)web.Screen!).RawMessageReceived(JsonSerializer.Serialize(new { id, command, args }));
-        JsonElement reply = default;
-        await Headless.Until(() => web.Replies.TryGetValue(id, out reply), command + " answered");
-        return reply;
-    }
+    Task<JsonElement> Ask(string command, object args) => web.Send(new { command, args }, command + " answered");
 
     static string[] Names(JsonElement reply) => [.. reply.GetProperty("products").EnumerateArray().Select(x => x.GetProperty("name").GetString()!)];
 
@@ -96,16 +78,12 @@ public sealed class KioskScreenTests : IAsyncLifetime
         return (product, new { saleId = revision.GetProperty("saleId").GetGuid(), revision = revision.GetProperty("revision").GetInt64() });
     }
 
-    async Task<JsonElement> Add(object revision, params string[] choices)
+    Task<JsonElement> Add(object revision, params string[] choices)
     {
-        var id = Guid.NewGuid().ToString("N");
         var request = JsonSerializer.SerializeToNode(revision)!.AsObject();
-        request["id"] = id; request["command"] = "add";
+        request["command"] = "add";
         request["args"] = JsonSerializer.SerializeToNode(new { code = "1002", choices });
-        ((IHybridWebView)web.Screen!).RawMessageReceived(request.ToJsonString());
-        JsonElement reply = default;
-        await Headless.Until(() => web.Replies.TryGetValue(id, out reply), "add answered");
-        return reply;
+        return web.Send(request, "add answered");
     }
 
     [Fact]
@@ -145,15 +123,11 @@ public sealed class KioskScreenTests : IAsyncLifetime
     }
 
     /// <summary>A cart action, on the sale and revision of the last state.</summary>
-    async Task<JsonElement> Change(string command, object args)
+    Task<JsonElement> Change(string command, object args)
     {
         var sale = JsonDocument.Parse(web.State).RootElement.GetProperty("sale");
-        var id = Guid.NewGuid().ToString("N");
-        ((IHybridWebView)web.Screen!).RawMessageReceived(JsonSerializer.Serialize(new
-            { id, command, args, saleId = sale.GetProperty("saleId").GetGuid(), revision = sale.GetProperty("revision").GetInt64() }));
-        JsonElement reply = default;
-        await Headless.Until(() => web.Replies.TryGetValue(id, out reply), command + " answered");
-        return reply;
+        return web.Send(new { command, args, saleId = sale.GetProperty("saleId").GetGuid(), revision = sale.GetProperty("revision").GetInt64() },
+            command + " answered");
     }
 
     internal sealed class WebScreen : IViewHandler
@@ -161,6 +135,25 @@ public sealed class KioskScreenTests : IAsyncLifetime
         public readonly System.Collections.Concurrent.ConcurrentDictionary<string, JsonElement> Replies = new();
         public HybridWebView? Screen;
         public volatile string State = "";
+
+        /// <summary>The page's web view, found once the sale page shows it, answers through this handler.</summary>
+        public async Task AttachAsync(Pos01Page page, string root)
+        {
+            await Headless.Until(() => { Headless.Layout(page); return (Screen = Headless.Descendants(page).OfType<HybridWebView>().FirstOrDefault(x => x.HybridRoot == root)) is not null; }, root + " web view");
+            Screen!.Handler = this;
+        }
+
+        /// <summary>What the page's script sends, under a new id, and the kiosk's answer to it.</summary>
+        public async Task<JsonElement> Send(object request, string what)
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var message = JsonSerializer.SerializeToNode(request)!.AsObject();
+            message["id"] = id;
+            ((IHybridWebView)Screen!).RawMessageReceived(message.ToJsonString());
+            JsonElement reply = default;
+            await Headless.Until(() => Replies.TryGetValue(id, out reply), what);
+            return reply;
+        }
         public void Invoke(string command, object? args = null)
         {
             if (args is not HybridWebViewRawMessage { Message: { } message }) return;

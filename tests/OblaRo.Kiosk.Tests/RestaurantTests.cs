@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 using OblaRo.App;
 using OblaRo.Connection.Tests;
@@ -22,18 +21,8 @@ public sealed class RestaurantTests : IAsyncLifetime
         await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE COMPANY SET STORE_TYPE=3");
         await Store.AddItemAsync(databases, 2001, "2001", "SOUP", 4.00m);
 
-        _ = new Headless();
-        await AppAppearance.ReadStationKioskAsync(databases.Main, databases.Credentials, Store.Station, CancellationToken.None);
-        // The seeded cashier's occupation (1) needs no manager code.
-        page = new Pos01Page(new CashierIdentity(Store.Cashier, "ANA", 1), Store.Station, "kiosk-tests", () => { },
-            Store.Catalog(databases), Store.Gateway(databases), Path.GetTempPath());
-        await page.PrepareBeforeMainAsync(CancellationToken.None);
-        _ = new Window(page);
-        typeof(Pos01Page).GetMethod("OnAppearing", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)!.Invoke(page, null);
-        HybridWebView? view = null;
-        await Headless.Until(() => { Headless.Layout(page); return (view = Headless.Descendants(page).OfType<HybridWebView>().FirstOrDefault(x => x.HybridRoot == "sale")) is not null; }, "restaurant page");
-        view!.Handler = web;
-        web.Screen = view;
+        page = await Headless.OpenSaleAsync(databases, 1);
+        await web.AttachAsync(page, "sale");
         await Headless.Until(() => Headless.Descendants(page).OfType<Label>().Any(x => x.Text == "Register open · Starting cash $0.00"), "sale screen with its register");
         await Headless.Idle(page);
     }

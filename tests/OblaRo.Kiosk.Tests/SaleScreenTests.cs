@@ -24,15 +24,7 @@ public sealed class SaleScreenTests : IAsyncLifetime
         await Store.AddItemAsync(databases, 1001, "1001", "LAGER SIX PACK", 9.99m);
         await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET DPTO=2,SECTION=2 WHERE ID=1001");
 
-        _ = new Headless();
-        // As the start does: the station's kiosk flag sets the appearance before the sale page opens.
-        await AppAppearance.ReadStationKioskAsync(databases.Main, databases.Credentials, Store.Station, CancellationToken.None);
-        page = new Pos01Page(new CashierIdentity(Store.Cashier, "ANA", 0), Store.Station, "kiosk-tests", () => { },
-            Store.Catalog(databases), Store.Gateway(databases), Path.GetTempPath());
-        await page.PrepareBeforeMainAsync(CancellationToken.None);
-        _ = new Window(page);
-        // The platform raises the page's appearing once its window is activated.
-        typeof(Pos01Page).GetMethod("OnAppearing", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)!.Invoke(page, null);
+        page = await Headless.OpenSaleAsync(databases, 0);
         Headless.Layout(page);
         await Headless.Until(() => Texts.Contains("Register open · Starting cash $0.00"), "sale screen with its register");
         await Headless.Idle(page);
