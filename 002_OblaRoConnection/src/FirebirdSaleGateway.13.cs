@@ -126,8 +126,8 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                     else
                         await FirebirdInventoryOmissions.RecordAsync(connection, transaction, posting, plan.Inventory, inventoryBefore.Omitted, cancellation);
                 }
-                // Only lines with a positive quantity change stock balances here.
-                await FirebirdBalanceProcedures.ExecuteInventoryAsync(connection, transaction, plan.Inventory.Where(x => x.Quantity > 0).ToArray(),
+                // Only lines with a positive quantity and a stock row change stock balances here.
+                await FirebirdBalanceProcedures.ExecuteInventoryAsync(connection, transaction, plan.Inventory.Where(x => x.Quantity > 0 && !inventoryBefore.Omitted.Contains(x.ItemId)).ToArray(),
                     inventoryBefore.Balances, cancellation);
             }
             else foreach (var detail in plan.Details) await Insert(connection, transaction, detail, cancellation);

@@ -336,12 +336,12 @@ public sealed partial class FirebirdSaleGateway
                                         inventoryBefore.Omitted,
                                         cancellation);
                                 }
-                                // Kit components are left out of the balance update; they are only
-                                // used above for locks and omission records.
+                                // Kit components and omitted items are left out of the balance update;
+                                // they are only used above for locks and omission records.
                                 await FirebirdBalanceProcedures.ExecuteInventoryAsync(
                                     connection,
                                     transaction,
-                                    plan.Inventory.Where(x => !x.IsKitComponent).ToArray(),
+                                    plan.Inventory.Where(x => !x.IsKitComponent && !inventoryBefore.Omitted.Contains(x.ItemId)).ToArray(),
                                     inventoryBefore.Balances,
                                     cancellation);
                                 break;

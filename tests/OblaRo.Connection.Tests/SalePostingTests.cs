@@ -91,6 +91,20 @@ public sealed class SalePostingRuleTests : IAsyncLifetime
         Assert.Equal(0m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT CREDITO FROM DETFACLI WHERE NUMCLI=40 AND NUMFAC='01-00000005' AND TIPO=1")));
         Assert.Equal(10m, (await gateway.ReadCustomerAccountAsync(40)).Balance);
     }
+
+    [Fact]
+    public async Task A_modifier_without_a_stock_row_is_recorded_for_review_and_the_sale_posts()
+    {
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "UPDATE ITEMS SET VARMOD=1 WHERE ID=1");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO MODIFIER(ID,DESCRIP,MINSELECT,MAXSELECT,OPTIONBOX,JUMPGMS,XACTIVE,XSORT) VALUES(20,'SPREAD',0,1,1,0,1,1)");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO ITEMS_MODI(IDITEM,IDMODIFIER,DESCRIP) VALUES(1,20,'SPREAD')");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO TOMODIFIER(IDMENU,DESCRIP,CMD,IMG,PRICE,COST,XCHECK,CKAWAL,TAX1,TAX2,TAX3,MODI,CODMENU,XACTIVE,XSORT) VALUES(52,'BUTTER','BUT','',0.30,0.10,0,0,1,0,0,0,20,1,1)");
+        var gateway = Store.Gateway(databases);
+        await PostAsync(gateway, Sales.Posting(gateway.TargetId, await Sales.CashSaleWithModifiersAsync(databases, "000000000017", "BUTTER"), 6));
+        Assert.Equal(1, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM HEADSALE WHERE NUMINV='01-00000006'")));
+        Assert.Equal(9m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT BALANCE FROM ITEMS_BAL WHERE ID=1")));
+        Assert.Equal(1m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT QTY FROM GALAXY_SYNC_INV_OMIT WHERE ITEM_ID=52")));
+    }
 }
 
 public sealed class CompatibleInsertTests

@@ -23,6 +23,20 @@ public static class Sales
         return TenderCheckout.AcceptManual(sale, Guid.NewGuid(), TenderKind.Account, DualPricing.SettlementTotals(sale).Total, DateTimeOffset.Now);
     }
 
+    /// <summary>A completed cash sale of one product with the named modifier options, as the kiosk adds it.</summary>
+    public static async Task<SaleSnapshot> CashSaleWithModifiersAsync(FirebirdDatabases databases, string code, params string[] options)
+    {
+        var catalog = Store.Catalog(databases);
+        var installation = await catalog.LoadAsync(Store.Station);
+        var cart = new CartSession(new MemoryStore(), SaleSnapshot.Create(Store.Station, Store.Cashier, installation.Taxes));
+        var product = await catalog.FindAsync(code, installation);
+        var modifiers = await catalog.LoadModifiersAsync(product.Id);
+        await cart.AddKioskConfiguredProductsAsync(product.Line(1m, product.Presentations[0].Price, product.Presentations[0]),
+            modifiers, modifiers.Groups.SelectMany(x => x.Options).Where(x => options.Contains(x.Name)).Select(x => x.Key).ToArray(), 1);
+        var sale = cart.Current;
+        return CashCheckout.Accept(sale, Guid.NewGuid(), DualPricing.SettlementTotals(sale).Total, DateTimeOffset.Now);
+    }
+
     /// <summary>An unpaid sale holding the given products.</summary>
     public static async Task<SaleSnapshot> OpenSaleAsync(FirebirdDatabases databases, params (string Code, decimal Quantity)[] lines)
     {
