@@ -81,7 +81,7 @@ sealed class Headless : ModalHostPage
     public static Task Idle(Pos01Page page) =>
         Until(() => !Field<bool>(page, "loading") && !Field<bool>(page, "editing") && Field<int>(page, "pendingWrites") == 0, "sale page idle");
 
-    static T Field<T>(Pos01Page page, string name) =>
+    public static T Field<T>(Pos01Page page, string name) =>
         (T)typeof(Pos01Page).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
 
     public static IEnumerable<Element> Descendants(Element root)
