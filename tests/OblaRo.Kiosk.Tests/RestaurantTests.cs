@@ -33,12 +33,14 @@ public sealed class RestaurantTests : IAsyncLifetime
         return databases.DisposeAsync();
     }
 
-    /// <summary>What the page's script sends; then the restaurant part of the state, once it shows the request done.</summary>
+    /// <summary>What the page's script sends; then the restaurant part of the state, once it shows the request done and the sale
+    /// no longer blocked (its write saved).</summary>
     async Task<JsonElement> Send(object message, Func<JsonElement, bool> done, string what)
     {
         ((IHybridWebView)web.Screen!).RawMessageReceived(JsonSerializer.Serialize(message));
         JsonElement restaurant = default;
-        await Headless.Until(() => web.State.Length > 0 && done(restaurant = JsonDocument.Parse(web.State).RootElement.GetProperty("restaurant").Clone()), what);
+        await Headless.Until(() => web.State.Length > 0 && JsonDocument.Parse(web.State).RootElement is var state
+            && !state.GetProperty("blocked").GetBoolean() && done(restaurant = state.GetProperty("restaurant").Clone()), what);
         return restaurant;
     }
 

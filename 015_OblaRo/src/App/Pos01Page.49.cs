@@ -180,11 +180,13 @@ public sealed partial class Pos01Page
                                 : null;
                             if (product is null || product.Id != selected.Id || product.Barcode != selected.Barcode)
                                 throw new InvalidOperationException("This item is no longer available.");
+                            // The view moves to the order once the item is found, before it is added:
+                            // the state showing the new line goes out while the add still runs, and a
+                            // request sent on it (Pay) must not be overwritten by a later move. A failed
+                            // lookup above leaves the view as it was.
+                            restaurantView = "order";
                             await AddCatalogProduct(product, null, null, null, null, null, null);
                         }
-                        // The view moves to the order only after the item was added; any failure
-                        // above leaves the view as it was.
-                        restaurantView = "order";
                         break;
                     }
                     case "restaurant-line":
