@@ -81,6 +81,10 @@ sealed class Headless : ModalHostPage
     public static Task Idle(Pos01Page page) =>
         Until(() => !Field<bool>(page, "loading") && !Field<bool>(page, "editing") && Field<int>(page, "pendingWrites") == 0, "sale page idle");
 
+    /// <summary>A dialog takes taps once it is open (its host attached it); until then its buttons' dismissal goes nowhere.</summary>
+    public static bool Opened(PosModalView dialog) =>
+        (bool)typeof(PosModalView).GetField("opened", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
+
     public static T Field<T>(Pos01Page page, string name) =>
         (T)typeof(Pos01Page).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
 

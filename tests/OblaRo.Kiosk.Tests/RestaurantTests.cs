@@ -59,8 +59,9 @@ public sealed class RestaurantTests : IAsyncLifetime
         await Send(new { protocol = 1, type = "restaurant-payment-open" }, x => x.GetProperty("payment").ValueKind == JsonValueKind.Object, "payment");
         ((IHybridWebView)web.Screen!).RawMessageReceived("""{"protocol":1,"type":"restaurant-payment-submit","method":"cash"}""");
 
-        // The cash panel opens on the check's balance (laid out, as the platform does, so that it docks).
-        await Headless.Until(() => { Headless.Layout(page); return Headless.Descendants(page).OfType<Label>().Any(x => x.Text == "$4.00"); }, "cash panel");
+        // The cash panel opens on the check's balance (laid out, as the platform does, so that it docks) and takes taps.
+        await Headless.Until(() => { Headless.Layout(page); return Headless.Descendants(page).OfType<PaymentEntryDialog>().Any(x => Headless.Opened(x)
+            && Headless.Descendants(x).OfType<Label>().Any(l => l.Text == "$4.00")); }, "cash panel");
         Headless.Tap(page, "End");
         await Headless.Until(() => Convert.ToInt32(FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM HEADSALE").Result) == 1, "paid check posted");
         Assert.Equal(4.00m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT SUBTOTAL FROM HEADSALE")));

@@ -47,7 +47,7 @@ public sealed class SaleScreenTests : IAsyncLifetime
         {
             foreach (var key in code) Headless.Tap(page, key.ToString(), first: true);
             Headless.Tap(page, "Enter", first: true);
-            try { await Headless.Until(() => (dialog = Headless.Descendants(page).OfType<AgeVerificationPage>().FirstOrDefault()) is not null, "age check", 3000); }
+            try { await Headless.Until(() => (dialog = Headless.Descendants(page).OfType<AgeVerificationPage>().FirstOrDefault(Headless.Opened)) is not null, "age check", 3000); }
             catch (TimeoutException) when (attempt < 5) { }
         }
         Headless.Tap(dialog!, "Manual entry");
@@ -92,10 +92,10 @@ public sealed class SaleScreenTests : IAsyncLifetime
         await Headless.Until(() => Texts.Contains("RICE"), "line added");
         await Headless.Idle(page);
         Headless.Tap(page, "Options");
-        await Headless.Until(() => Headless.Descendants(page).OfType<PosOptionsDialog>().Any(), "options");
+        await Headless.Until(() => Headless.Descendants(page).OfType<PosOptionsDialog>().Any(Headless.Opened), "options");
         Headless.Tap(page, "2 -. CHANGE PRICE");
         NumericEntryDialog? entry = null;
-        await Headless.Until(() => (entry = Headless.Descendants(page).OfType<NumericEntryDialog>().FirstOrDefault()) is not null, "price entry");
+        await Headless.Until(() => (entry = Headless.Descendants(page).OfType<NumericEntryDialog>().FirstOrDefault(Headless.Opened)) is not null, "price entry");
         // The exit button heads the dialog.
         Headless.Tap(entry!, Headless.Descendants(entry!).OfType<GlossyButton>().First().Caption);
         await entry!.Answer;
