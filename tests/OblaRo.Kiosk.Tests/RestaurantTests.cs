@@ -63,6 +63,9 @@ public sealed class RestaurantTests : IAsyncLifetime
         await Headless.Until(() => { Headless.Layout(page); return Headless.Descendants(page).OfType<PaymentEntryDialog>().Any(x => Headless.Opened(x)
             && Headless.Descendants(x).OfType<Label>().Any(l => l.Text == "$4.00")); }, "cash panel");
         Headless.Tap(page, "End");
+        // The sale ends on its completed-sale panel (docked too); closing the page before it opens leaves it undocked, and the kiosk
+        // then reports a technical alert that marks every later status line.
+        await Headless.Until(() => { Headless.Layout(page); return Headless.Descendants(page).OfType<SaleCompleteDialog>().Any(Headless.Opened); }, "sale complete");
         await Headless.Until(() => Convert.ToInt32(FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM HEADSALE").Result) == 1, "paid check posted");
         Assert.Equal(4.00m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT SUBTOTAL FROM HEADSALE")));
     }
