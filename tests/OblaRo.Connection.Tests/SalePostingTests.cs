@@ -86,7 +86,7 @@ public sealed class SalePostingRuleTests : IAsyncLifetime
         var gateway = Store.Gateway(databases);
         var sale = await Sales.OpenSaleAsync(databases, ("000000000017", 2m));
         sale = sale with { Header = sale.Header with { Customer = new PosCustomer(40, "JOHN DOE", "", 0m) } };
-        await PostAsync(gateway, Sales.Posting(gateway.TargetId, CashCheckout.Accept(sale, Guid.NewGuid(), DualPricing.SettlementTotals(sale).Total, DateTimeOffset.Now), 5));
+        await PostAsync(gateway, Sales.Posting(gateway.TargetId, Sales.PaidInCash(sale), 5));
         Assert.Equal(1, Convert.ToInt32(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM HEADSALE WHERE NUMINV='01-00000005'")));
         Assert.Equal(0m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT CREDITO FROM DETFACLI WHERE NUMCLI=40 AND NUMFAC='01-00000005' AND TIPO=1")));
         Assert.Equal(10m, (await gateway.ReadCustomerAccountAsync(40)).Balance);

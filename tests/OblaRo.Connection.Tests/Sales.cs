@@ -9,11 +9,12 @@ public static class Sales
         public void Commit(SaleSnapshot previous, SaleSnapshot next, Guid operationId) { }
     }
 
-    public static async Task<SaleSnapshot> CashSaleAsync(FirebirdDatabases databases, params (string Code, decimal Quantity)[] lines)
-    {
-        var sale = await OpenSaleAsync(databases, lines);
-        return CashCheckout.Accept(sale, Guid.NewGuid(), DualPricing.SettlementTotals(sale).Total, DateTimeOffset.Now);
-    }
+    public static async Task<SaleSnapshot> CashSaleAsync(FirebirdDatabases databases, params (string Code, decimal Quantity)[] lines) =>
+        PaidInCash(await OpenSaleAsync(databases, lines));
+
+    /// <summary>The sale completed with its total in cash.</summary>
+    public static SaleSnapshot PaidInCash(SaleSnapshot sale) =>
+        CashCheckout.Accept(sale, Guid.NewGuid(), DualPricing.SettlementTotals(sale).Total, DateTimeOffset.Now);
 
     /// <summary>A completed sale charged to the customer's account.</summary>
     public static async Task<SaleSnapshot> AccountSaleAsync(FirebirdDatabases databases, PosCustomer customer, params (string Code, decimal Quantity)[] lines)
@@ -26,29 +27,32 @@ public static class Sales
     /// <summary>A completed cash sale of one product with the named modifier options, as the kiosk adds it.</summary>
     public static async Task<SaleSnapshot> CashSaleWithModifiersAsync(FirebirdDatabases databases, string code, params string[] options)
     {
-        var catalog = Store.Catalog(databases);
-        var installation = await catalog.LoadAsync(Store.Station);
-        var cart = new CartSession(new MemoryStore(), SaleSnapshot.Create(Store.Station, Store.Cashier, installation.Taxes));
+        var (catalog, installation, cart) = await CartAsync(databases);
         var product = await catalog.FindAsync(code, installation);
         var modifiers = await catalog.LoadModifiersAsync(product.Id);
         await cart.AddKioskConfiguredProductsAsync(product.Line(1m, product.Presentations[0].Price, product.Presentations[0]),
             modifiers, modifiers.Groups.SelectMany(x => x.Options).Where(x => options.Contains(x.Name)).Select(x => x.Key).ToArray(), 1);
-        var sale = cart.Current;
-        return CashCheckout.Accept(sale, Guid.NewGuid(), DualPricing.SettlementTotals(sale).Total, DateTimeOffset.Now);
+        return PaidInCash(cart.Current);
     }
 
     /// <summary>An unpaid sale holding the given products.</summary>
     public static async Task<SaleSnapshot> OpenSaleAsync(FirebirdDatabases databases, params (string Code, decimal Quantity)[] lines)
     {
-        var catalog = Store.Catalog(databases);
-        var installation = await catalog.LoadAsync(Store.Station);
-        var cart = new CartSession(new MemoryStore(), SaleSnapshot.Create(Store.Station, Store.Cashier, installation.Taxes));
+        var (catalog, installation, cart) = await CartAsync(databases);
         foreach (var (code, quantity) in lines)
         {
             var product = await catalog.FindAsync(code, installation);
             await cart.AddAsync(product.Line(quantity, product.Presentations[0].Price, product.Presentations[0]) with { LineId = Guid.NewGuid() });
         }
         return cart.Current;
+    }
+
+    /// <summary>An empty cart of the store's station and cashier, with the catalog and installation it sells from.</summary>
+    static async Task<(FirebirdPosCatalog Catalog, PosInstallation Installation, CartSession Cart)> CartAsync(FirebirdDatabases databases)
+    {
+        var catalog = Store.Catalog(databases);
+        var installation = await catalog.LoadAsync(Store.Station);
+        return (catalog, installation, new CartSession(new MemoryStore(), SaleSnapshot.Create(Store.Station, Store.Cashier, installation.Taxes)));
     }
 
     /// <summary>The invoice is the station and the receipt sequence: station 1, sequence 42 is "01-00000042".</summary>

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using OblaRo.App;
 using OblaRo.Connection.Tests;
 
@@ -100,7 +99,7 @@ public sealed class SaleScreenTests : IAsyncLifetime
         Headless.Tap(entry!, Headless.Descendants(entry!).OfType<GlossyButton>().First().Caption);
         await entry!.Answer;
         await Headless.Idle(page);
-        var session = (CartSession)typeof(Pos01Page).GetField("session", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+        var session = Headless.Field<CartSession>(page, "session");
         Assert.Equal(2.99m, session.Current.Lines.Single().Price);
     }
 }
