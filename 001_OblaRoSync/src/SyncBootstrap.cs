@@ -51,7 +51,7 @@ public sealed record SyncBootstrap(string MsiPath,string Fingerprint,IReadOnlyLi
                 var preserved=SyncDatabasePathCase.Preserve(targets,saved.Targets,logical);
                 if(preserved!=null)return preserved;
             }
-            catch(Exception exception) when(exception is IOException or UnauthorizedAccessException or CryptographicException or JsonException or ArgumentException or InvalidOperationException){}
+            catch(Exception exception) when(exception is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or JsonException or ArgumentException or InvalidOperationException){}
         }
         return targets;
     }
