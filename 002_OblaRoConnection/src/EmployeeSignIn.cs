@@ -44,7 +44,7 @@ public sealed class FirebirdEmployeeLookup(FirebirdAddress address, FirebirdSess
         // FIRST 2 is enough to tell one match from a duplicate. The second test strips leading
         // zeroes on both sides, so "007" matches a stored "7".
         await using var command = new FbCommand(
-            "SELECT FIRST 2 ID, DESCRIP, OCCUPATION FROM EMPLOYEE WHERE (TRIM(PWD) = @code OR TRIM(LEADING '0' FROM TRIM(PWD)) = TRIM(LEADING '0' FROM @code)) AND POS = 1 AND " + active, db, tx)
+            "SELECT FIRST 2 ID, DESCRIP, OCCUPATION FROM EMPLOYEE WHERE TRIM(PWD) <> '' AND (TRIM(PWD) = @code OR TRIM(LEADING '0' FROM TRIM(PWD)) = TRIM(LEADING '0' FROM @code)) AND POS = 1 AND " + active, db, tx)
         { CommandTimeout = 5 };
         // The code is passed as a parameter; only the active-row filter is joined into the SQL
         // text.
