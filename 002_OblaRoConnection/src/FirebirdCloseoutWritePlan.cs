@@ -220,6 +220,8 @@ public static class FirebirdCloseoutWritePlan
         var account = totals.Tenders.SingleOrDefault(x => x.Kind == TenderKind.Account);
         Add("Q_ACC", account?.SaleCount ?? 0);
         AddNumber("T_ACC", account?.Sales ?? 0m);
+        Add("Q_RACC", account?.RefundCount ?? 0);
+        AddNumber("T_RACC", account?.Refunds ?? 0m);
         var tender1 = totals.Tenders.SingleOrDefault(x => x.Kind == TenderKind.Custom);
         Add("QTENDER1", tender1?.SaleCount ?? 0);
         AddNumber("TTENDER1", tender1?.Sales ?? 0m);
