@@ -177,7 +177,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                     "SELECT " + string.Join(',', PlacementOptionColumns) +
                     " FROM TOMODIFIER WHERE CODMENU=@id", classId, ct);
                 before["options"] = options;
-                if (!allowExisting && options.Any(row => PlacementInt(row[1]) == id))
+                if (!allowExisting && options.Any(row => PlacementInt(row[2]) == id))
                 {
                     throw new SaleConflictException(
                         "This item already exists in the selected modifier class.");
@@ -250,7 +250,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
                 break;
             case RestaurantCatalogAction.AddModifierItem:
                 if (!after["options"].Any(row =>
-                    PlacementInt(row[1]) == id))
+                    PlacementInt(row[2]) == id))
                 {
                     after["options"].Add(option!.Values());
                 }
