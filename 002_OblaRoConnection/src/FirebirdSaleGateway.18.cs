@@ -82,10 +82,10 @@ public sealed partial class FirebirdSaleGateway :
         await connection.OpenAsync(cancellation);
         await using var transaction = connection.BeginTransaction(new FbTransactionOptions
         {
-            TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Consistency |
+            TransactionBehavior = FbTransactionBehavior.Read | FbTransactionBehavior.Concurrency |
                 FbTransactionBehavior.Wait,
         });
-        // The count and the page share one consistency snapshot, so the total matches the rows
+        // The count and the page share one concurrency snapshot, so the total matches the rows
         // that were paged even while writes go on.
         try
         {
