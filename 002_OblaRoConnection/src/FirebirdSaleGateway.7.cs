@@ -326,7 +326,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             {
                 // Offline, a failed receipt spool does not stop the posting, and the cash drawer
                 // stays closed. Online, the failure propagates.
-                if (!Online) throw;
+                if (Online) throw;
             }
             cancellation.ThrowIfCancellationRequested();
             if (await CheckSale(connection, response.Invoice, queued.Request, cancellation, transaction) == null)
