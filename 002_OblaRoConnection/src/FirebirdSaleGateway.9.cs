@@ -183,7 +183,7 @@ public sealed partial class FirebirdSaleGateway :
                 // following check can match it.
                 var options = await PlacementRows(db, tx,
                     (childId == addedClass && addedOption.ClassId != childId
-                        ? "SELECT IDITEM AS IDMENU,0 AS CATEGORY,0 AS XORDER,1 AS XACTIVE,1 AS MODI,"
+                        ? "SELECT IDITEM AS IDMENU,0 AS CATEGORY,0 AS XORDER,1 AS XACTIVE,1 AS MODI FROM ITEMS_MODI WHERE IDMODIFIER=@id "
                         : "SELECT IDMENU,CATEGORY,XORDER,XACTIVE,MODI FROM TOMODIFIER WHERE CODMENU=@id ") +
                     @"AND COALESCE(" + (childId == addedClass && addedOption.ClassId != childId
                         ? "1" : "XACTIVE") + @",0)=1 ORDER BY XORDER,IDMENU", childId, ct);
