@@ -87,7 +87,7 @@ static class SupportClient {
   static bool LocalFailure(Exception error)=>
     error is IOException or TimeoutException or OperationCanceledException or
       System.ComponentModel.Win32Exception or UnauthorizedAccessException or
-      System.Text.Json.JsonException;
+      System.Text.Json.JsonException or InvalidDataException;
   internal static Remote.SupportGatewayException Classify(Exception error,LocalStage stage,
       bool mayHaveBeenSent,bool timedOut=false) {
     int nativeError=NativeError(error);
