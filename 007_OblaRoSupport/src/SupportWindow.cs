@@ -385,6 +385,7 @@ internal sealed class SupportWindow : Window {
     private async Task RecordAsync(CaptureTarget target) {
         busy = true; start.IsEnabled = false;
         captureId = Guid.NewGuid().ToString();
+        retainedVideo = null;
         RecordingStopKey? stopKey = null;
         var videoComplete = false;
         try {
