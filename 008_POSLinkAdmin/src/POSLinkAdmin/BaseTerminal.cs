@@ -293,9 +293,10 @@ namespace POSLinkAdmin
 
                         if (sftp.IsConnected)
                         {
+                            FileStream uploadfileStream = null;
                             try
                             {
-                                FileStream uploadfileStream = new FileStream((logReal + @".zip"),FileMode.OpenOrCreate,FileAccess.ReadWrite);
+                                uploadfileStream = new FileStream((logReal + @".zip"),FileMode.OpenOrCreate,FileAccess.ReadWrite);
 
                                 // Normalises the remote folder to a leading and a trailing "/", so
                                 // "logs" becomes "/logs/" and the target becomes "/logs/<Sn>/<zip
@@ -322,6 +323,13 @@ namespace POSLinkAdmin
                             {
                                 POSLinkCommon.Common.Log.WriteLog(POSLinkCommon.Log.LogTypeEnum.ERROR, e.Message, POSLinkCommon.Log.ConvertMessageTypeEnum.Empty, false);
                                 uploadResult.posLinkUploadErrorCode = "2";
+                            }
+                            finally
+                            {
+                                if (uploadfileStream != null)
+                                {
+                                    uploadfileStream.Dispose();
+                                }
                             }
                         }
                         else
