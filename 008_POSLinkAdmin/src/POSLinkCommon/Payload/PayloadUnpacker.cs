@@ -18,11 +18,11 @@ namespace POSLinkCommon.Payload
             string[] parts = Common.FillStringArray(message.Split('\u001C'), 5);
             response.ResponseCode = parts[2];
             response.ResponseMessage = parts[3];
-            // Reverses the packer's Base64 step, but decodes the bytes as ISO-8859-1, not UTF-8.
+            // Reverses the packer's Base64 step and decodes the bytes as UTF-8.
             // An empty field gives an empty string, not null.
             if (!string.IsNullOrEmpty(parts[4]))
             {
-                response.Payload = Encoding.GetEncoding("iso-8859-1").GetString(Common.DecodeBase64Data(parts[4]));
+                response.Payload = Encoding.UTF8.GetString(Common.DecodeBase64Data(parts[4]));
             }
             else
             {
