@@ -126,7 +126,8 @@ internal sealed class MonitorInstance : IDisposable
         {
             // Waits for the listener to stop so the pipe is closed before the mutex is released.
             try { listener.GetAwaiter().GetResult(); }
-            catch (OperationCanceledException) { }
+            catch (Exception exception)
+                when (exception is OperationCanceledException or InvalidOperationException) { }
         }
         // ReleaseMutex throws for a non-owner, so only the creator releases it.
         if (IsOwner) owner.ReleaseMutex();
