@@ -47,9 +47,10 @@ public sealed partial class SqliteSaleStore:IAccountPaymentJournal,ICatalogItemJ
  {
   RestaurantRules.RequireEditable(previous);
   checkName=RestaurantRules.Name(checkName,"check");
-  return ChangeRestaurantMetadata(previous,"restaurant-bind",JsonSerializer.Serialize(new{Table=table,Name=checkName}),(_,_)=>
+  return ChangeRestaurantMetadata(previous,"restaurant-bind",JsonSerializer.Serialize(new{Table=table,Name=checkName}),(db,tx)=>
   {
-   return previous with{Header=previous.Header with{Restaurant=new RestaurantOrderInfo(table.Id,table.Name,table.AreaId,checkName)}};
+   var name=AvailableRestaurantCheckName(db,tx,previous.Header.Station,checkName,checkName,excludeSale:previous.Header.SaleId,excludeOrder:previous.Header.Order?.Id);
+   return previous with{Header=previous.Header with{Restaurant=new RestaurantOrderInfo(table.Id,table.Name,table.AreaId,name)}};
   });
  }
  public SaleSnapshot AssignRestaurantGuest(SaleSnapshot previous,Guid lineId,int guest)
