@@ -61,8 +61,8 @@ public sealed partial class SqliteSaleStore : IAccountPaymentJournal, ICatalogIt
             members.Add(new(selectedSnapshot, row.State));
         }
         // Every listed member must have been read, and the current guest must be among them. Extra
-        // rows found through the payload match are allowed.
-        if (!expected.IsSubsetOf(selectedIds) || !selectedIds.Contains(current.Header.Order.Id))
+        // rows found through the payload match are rejected.
+        if (!expected.SetEquals(selectedIds) || !selectedIds.Contains(current.Header.Order.Id))
             throw new InvalidDataException("An original Guest check is missing; keep the separate checks for review.");
         var original = ReadGuestOriginal(db, tx, current, group, out var insertOriginal);
         var restaurant = original.Header.Restaurant ?? throw new InvalidDataException("The original restaurant assignment is missing.");
