@@ -156,8 +156,8 @@ public sealed partial class SqliteSaleStore :
                 // Destination lines are re-sorted by Created so moved lines land in their original
                 // time order among the target's own lines.
                 ApplySnapshot(db, tx, destinationPrevious, destinationPrevious with {
-                    Lines = [.. destinationPrevious.Lines, .. previous.Lines.Where(x => moved.Contains(x.LineId))]
-                        .OrderBy(x => x.Created), Header = destinationPrevious.Header with { Revision = destinationPrevious.Header.Revision + 1 }
+                    Lines = destinationPrevious.Lines.Concat(previous.Lines.Where(x => moved.Contains(x.LineId)))
+                        .OrderBy(x => x.Created).ToArray(), Header = destinationPrevious.Header with { Revision = destinationPrevious.Header.Revision + 1 }
                 });
                 SaleSnapshot remaining = previous with { Lines = [.. previous.Lines.Where(x => !moved.Contains(x.LineId))],
                     Header = previous.Header with { Revision = previous.Header.Revision + 1 } };
