@@ -198,7 +198,7 @@ public sealed partial class SqliteSaleStore :
         StationDeviceEdit? saved = ReadStationDeviceEdit(target, station);
         // No merge is needed when nothing is pending: there is no saved edit, it is applied, or it
         // is parked in Review or Ignored.
-        if (saved is null || saved.Applied || saved.State is "Review" or "Ignored") return patch;
+        if (saved is null || saved.Applied || saved.State is "Review" or "Ignored" or "LocalReview" or "LocalIgnored") return patch;
         var changes = new Dictionary<string, StationDeviceValue>(saved.Patch.Changes, StringComparer.Ordinal);
         foreach ((string field, StationDeviceValue value) in patch.Changes)
         {
