@@ -163,11 +163,11 @@ public sealed partial class SqliteSaleStore : ICatalogItemJournal
         CatalogItemSave next = update(previous);
         CatalogItemSaveRules.Validate(next);
         string json = JsonSerializer.Serialize(next);
-        // This update never writes state 3, so a queued save that is prepared or completed moves
-        // to 0 or 1, and its payload must yield the same state for the next decode to pass.
+        // The state column is derived from the flags in the same order as the decode, so the
+        // payload yields the same state for the next decode to pass.
         Execute(db, tx,
             "UPDATE catalog_item_save SET state=$state,payload=$payload,content_hash=$hash " +
-            "WHERE id=$id", ("$state", next.Completed ? 1 : next.Cancelled ? 2 : 0),
+            "WHERE id=$id", ("$state", next.Completed ? 1 : next.Cancelled ? 2 : next.Queued ? 3 : 0),
             ("$payload", json), ("$hash", ContentHash(json)), ("$id", id.ToString()));
         tx.Commit();
     }
