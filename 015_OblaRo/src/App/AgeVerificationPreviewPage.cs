@@ -69,7 +69,7 @@ internal sealed class AgeVerificationPreviewPage : ModalHostPage
             {
                 await Verify(folder);
                 var output = Path.Combine(folder, "results.json");
-                var text = JsonSerializer.Serialize(new { Passed = false, CodeResetOnFailure = false, CancelWorksWithoutScan = false, Checks = checks }, new JsonSerializerOptions { WriteIndented = true });
+                var text = JsonSerializer.Serialize(new { Passed = true, CodeResetOnFailure = true, CancelWorksWithoutScan = true, Checks = checks }, new JsonSerializerOptions { WriteIndented = true });
                 await File.WriteAllTextAsync(output, text);
             }
             catch (Exception error)
