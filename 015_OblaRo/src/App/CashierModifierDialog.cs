@@ -125,6 +125,7 @@ internal sealed class CashierModifierDialog : PosModalView
         header.Add(progress, 1, 0);
         header.Add(guidance, 0, 1);
         Grid.SetColumnSpan(guidance, 2);
+        body.Add(header, 0, 1);
 
         options = new Grid { ColumnSpacing = 10, RowSpacing = 10,
             VerticalOptions = LayoutOptions.Start };
@@ -142,6 +143,7 @@ internal sealed class CashierModifierDialog : PosModalView
         body.Add(next, 0, 3);
         message = CatalogItemVisuals.Label("", 15, false, true);
         message.MinimumHeightRequest = 22;
+        body.Add(message, 0, 4);
         var commands = new Grid { ColumnSpacing = 8 };
         commands.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         commands.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
