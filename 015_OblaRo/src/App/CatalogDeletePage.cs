@@ -60,14 +60,14 @@ internal sealed class CatalogDeletePage : PosModalView
         // and the caption switches to a confirmation check.
         try { pending??=new(initial,null,false,false); status.Text="Deleting and checking this item…"; pending=await save(pending.Change); if(pending.Completed||pending.Queued) await Finish(pending); }
         catch(Exception ex){status.Text=UserFacingMessages.Text(ex.Message);}
-        finally{busy=false;submit.IsEnabled=close.IsEnabled=true;submit.Caption=pending is null?"Delete item":"Check confirmation";}
+        finally{busy=false;submit.IsEnabled=close.IsEnabled=true;submit.Caption=pending is null?"Delete item":"Check confirmation";if(closing)answer.TrySetResult(pending);}
     }
 
     private async Task Cancel()
     {
         // With nothing saved there is nothing to cancel, so the page simply closes with no result.
         if (busy || closing) return; if(pending is null){await Finish(null);return;} busy=true;
-        try{await cancel(pending.Change.OperationId);await Finish(null);}catch(Exception ex){status.Text=UserFacingMessages.Text(ex.Message);}finally{busy=false;}
+        try{await cancel(pending.Change.OperationId);pending=null;await Finish(null);}catch(Exception ex){status.Text=UserFacingMessages.Text(ex.Message);}finally{busy=false;if(closing)answer.TrySetResult(pending);}
     }
 
     /// <summary>
@@ -81,10 +81,11 @@ internal sealed class CatalogDeletePage : PosModalView
         answer.TrySetResult(result);
     }
     /// <summary>
-    /// A close from outside the page resolves the answer to null unless Finish already started.
+    /// A close from outside the page resolves the answer to null unless Finish already started; a
+    /// save or cancel still in flight resolves it when that call returns.
     /// </summary>
     protected override void OnClosed()
     {
-        if(closing)return;closing=true;answer.TrySetResult(null);
+        if(closing)return;closing=true;if(!busy)answer.TrySetResult(null);
     }
 }
