@@ -217,6 +217,7 @@ public sealed class CreateMsiPage : AppearancePage
       };
     }
     catch (ArgumentException) { modeHelp.Text = "Enter a valid MSI.DAT path."; }
+    catch (FormatException error) { modeHelp.Text = UserFacingMessages.Text(error.Message); }
   }
 
   JaltaVikDraft ReadDraft()
