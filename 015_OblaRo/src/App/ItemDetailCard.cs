@@ -57,11 +57,12 @@ internal sealed class ItemDetailDialog : PosModalView
         string? thumbnail = null;
         try
         {
-            // Linked to the dialog lifetime so closing cancels resolution and thumbnail loading as
-            // well as the timeout.
+            // Linked to the dialog lifetime so closing abandons the wait for resolution and cancels
+            // thumbnail loading as well as the timeout.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             timeout.CancelAfter(TimeSpan.FromSeconds(10));
-            var source = await Task.Run(() => ProductImages.Resolve(imageRoot, imageName), timeout.Token);
+            var source = await Task.Run(() => ProductImages.Resolve(imageRoot, imageName), timeout.Token)
+                .WaitAsync(timeout.Token);
             if (source is not null)
                 thumbnail = await ProductThumbnailCache.GetAsync(source, timeout.Token);
         }
