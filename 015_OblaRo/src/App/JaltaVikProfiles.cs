@@ -21,7 +21,9 @@ internal static class JaltaVikProfiles
         // Falls back to defaults when nothing is stored, when the stored profile belongs to a
         // different package fingerprint, or when Resolve rejects it.
         if (json.Length == 0) return InstallationDefaults.Profile(source);
-        var profile = JsonSerializer.Deserialize<VerifiedInstallationProfile>(json);
+        VerifiedInstallationProfile? profile;
+        try { profile = JsonSerializer.Deserialize<VerifiedInstallationProfile>(json); }
+        catch (JsonException) { return InstallationDefaults.Profile(source); }
         if (profile?.Fingerprint != source.Fingerprint) return InstallationDefaults.Profile(source);
         try { profile.Resolve(source); return profile; }
         catch (Exception ex) when (ex is FormatException or InvalidOperationException or ArgumentException)
