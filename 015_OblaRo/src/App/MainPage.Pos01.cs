@@ -442,7 +442,7 @@ public sealed partial class Pos01Page : ModalHostPage {
     private async Task<string> SendSavedOrderKitchen(
         Guid saveId, bool manual, KitchenRoute route) {
         var disk = store ?? throw new InvalidOperationException("The saved order journal is unavailable.");
-        var ticket = await Task.Run(() => disk.ReadOriginalOrderTicket(saveId));
+        var ticket = await Task.Run(() => disk.ReadOriginalOrderTicket(saveId, route));
         var saved = ticket.Saved;
         // A saved order prints only through the connection it was saved under, so its kitchen
         // routing and devices match the original store.
