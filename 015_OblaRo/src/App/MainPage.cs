@@ -1418,7 +1418,8 @@ public partial class MainPage : ModalHostPage
         // Fields are assigned only after every read has succeeded, so a failed reload leaves the
         // previous context in place.
         installation = source;
-        configuration = source.Configuration;
+        var environmentStation = Environment.GetEnvironmentVariable("station");
+        configuration = !string.IsNullOrWhiteSpace(environmentStation) && int.TryParse(environmentStation, out var overrideStation) && overrideStation >= 0 ? source.Configuration with { Station = overrideStation } : source.Configuration;
         savedTargets = targets;
         verifiedAtUtc = profile?.VerifiedAtUtc;
         sessionCredentials = credentials;
