@@ -103,6 +103,8 @@ public sealed partial class Pos01Page
 		}
 		finally { editing = false; FocusCode(); }
 		if (chosen is null) return;
+		if (session is not null && EbtFoodPayments.Covered(session.Current, chosen.LineId) > 0)
+		{ Status("This item is covered by an EBT Food payment. Reverse that payment before voiding it.", false); return; }
 		// Clears typed input so a leftover barcode is not submitted after the void.
 		buffer = "";
 		UpdateInput();
