@@ -307,7 +307,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 await RestaurantTaxRatesChangedAsync(message);
                 break;
             case "decrementRestaurantQty":
-                await LocalRestaurantQuantityAsync(message, 1m);
+                await LocalRestaurantQuantityAsync(message, -1m);
                 restaurantNotice = "";
                 break;
             case "incrementRestaurantQty":
