@@ -124,7 +124,7 @@ public sealed partial class Pos01Page : ModalHostPage
         string code(decimal x) => N(x, "0.00");
         return new {
             cash = N(cash, "0.00"),
-            card = code(Math.Abs(cashBalanced)),
+            card = code(card),
             cardPosted = code(Math.Abs(cardDue)),
             tenderedCash = code(cash),
             tenderedCard = code(card),
