@@ -159,10 +159,10 @@ namespace OblaRo.App
                 {
                     // The image cache is shared across the whole recursive build, so each image
                     // key is fetched at most once. A blank key is cached as "" without a fetch.
-                    if (!images.TryGetValue(option.Image, out var image))
+                    if (!images.TryGetValue(option.Image ?? "", out var image))
                     {
                         image = string.IsNullOrWhiteSpace(option.Image) ? "" : await catalog.page.KioskImage(option.Image, catalog.ct, false);
-                        images[option.Image] = image;
+                        images[option.Image ?? ""] = image;
                     }
                     var children = new List<object>();
                     // Nested groups are built one at a time with await, so images are fetched in
