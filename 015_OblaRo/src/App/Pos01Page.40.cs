@@ -114,13 +114,13 @@ public sealed partial class Pos01Page : ModalHostPage
                 var childProducts = new HashSet<ProductPhotoTarget> { ProductPhotoTarget.Tender };
                 foreach (var child in item.Groups) await LoadGroupPhotosAsync(child, childProducts, lifetime);
                 attachedModifiers[item.ProductId] = childProducts.Select(x => x.ProductId).ToList();
-                var childPhotos = ProductPhotoTarget.Tender.Photo.Concat(childProducts.Select(x => x.Photo)).ToList();
+                var childPhotos = new[] { ProductPhotoTarget.Tender.Photo }.Concat(childProducts.Select(x => x.Photo)).ToList();
                 var key = item.ProductId.ToString("N");
                 // The overview is stored under the same N-format key that is passed to the
                 // renderer.
                 ModifierKioskOverview[key] = await ModifierProductPhoto.RenderAsync(photoRoot, childPhotos, key, lifetime);
             }
-        foreach (var target in products) products.Add(target);
+        foreach (var item in group.Options) products.Add(new ProductPhotoTarget(item.ProductId, item.Image));
         _ = await KioskImage(group.Image, lifetime);
         foreach (var item in group.Options)
         {
@@ -156,7 +156,9 @@ public sealed partial class Pos01Page : ModalHostPage
                 if (cached is null) return;
                 // The copy overwrites any existing file, so a photo copied again replaces the
                 // older one.
-                File.Copy(cached, Path.Combine(folder, name), true);
+                var destination = productId is null ? folder : Path.Combine(folder, productId.Value.ToString("N"));
+                Directory.CreateDirectory(destination);
+                File.Copy(cached, Path.Combine(destination, name), true);
                 lifetime.ThrowIfCancellationRequested();
                 kioskReadyImages[url] = 0;
                 await MainThread.InvokeOnMainThreadAsync(() =>
