@@ -142,8 +142,18 @@ public sealed partial class Pos01Page : ModalHostPage
         // differ from the requested amount.
         if (response.State == JalreraPaymentState.Approved)
         {
-            JalreraPayments.ValidateApproval(existing, response);
+            try
+            {
+                JalreraPayments.ValidateApproval(existing, response);
+            }
+            catch (Exception)
+            {
+                updated = updated with { State = JalreraPaymentState.Uncertain };
+            }
+        }
 
+        if (updated.State == JalreraPaymentState.Approved)
+        {
             cardLines = cardLines.Append(new AccountCardPayment(
                 updated.Id,
                 kind,
