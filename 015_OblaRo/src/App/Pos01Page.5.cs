@@ -257,7 +257,7 @@ public sealed partial class Pos01Page
 					continue;
 				}
 				if (Math.Abs(table.Height - CartContentHeight) > 1 ||
-					(target >= mountedCartIndexes.GetValueOrDefault(id, target + 1) &&
+					!(target >= mountedCartIndexes.GetValueOrDefault(id, target + 1) &&
 					 target < mountedCartIndexes.GetValueOrDefault(id, 0) + table.Children.Count - 2))
 				{
 					RealizeCartRows(scroll.ScrollY);
