@@ -10,6 +10,9 @@ public sealed partial class Pos01Page : ModalHostPage
         // Only settled sales are shown, and only once at a time.
         if (showingCompletedSale || session == null ||
             session.Current.Header.Status is not ("TenderSettled" or "CashSettled")) return;
+        showingCompletedSale = true;
+        try
+        {
         var sale = session.Current; var saleId = sale.Header.SaleId; var sealedSale = sale;
         if (Commercial)
         {
@@ -102,5 +105,7 @@ public sealed partial class Pos01Page : ModalHostPage
             }
         }
         finally { showingCompletedSale = false; editing = savedSale; try { FocusCode(); } catch (Exception focusFailure) { PaidSaleDiagnostics.Report("Kiosk.NextSaleInputFocus", saleId, invoice, "Review", focusFailure); } }
+        }
+        catch { showingCompletedSale = false; throw; }
     }
 }
