@@ -152,7 +152,7 @@ public sealed partial class Pos01Page : ModalHostPage
             var summary = await consumeSplitRequest()
                 ?? throw new InvalidOperationException("The named order is no longer available.");
 
-            if (type != "OPEN_TABLE"
+            if (type != "SPLIT_CHECK"
                 || active != currentOrderSequence
                 || kioskCardCheckoutSessionId is not null)
             {
