@@ -549,7 +549,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     // The kiosk sells at the item's first presentation (no station price level).
                     var kioskPresentation = item.Presentation(0);
                     OblaRo.Core.DetailLine line = item.Line(quantity, kioskPresentation.Price, kioskPresentation);
-                    if (counts?.Values.Any(value => value != 1) == true)
+                    if (modifierCatalog == null)
                         modifierCatalog = await catalog.LoadModifiersAsync(
                             posInstallation.IncrementPercent, requestCancel.Token);
                     if (modifierCatalog != null &&
@@ -596,7 +596,6 @@ public sealed partial class Pos01Page : ModalHostPage
                             KioskOrderTaxSelection.Standard ?
                             OblaRo.Core.KioskPresentation.OrderQuestion(posInstallation) :
                             KioskOrderTaxQuestions.Text(questions[question]);
-                    if (questions.Length > 0) kioskHasCatalog = false;
                     ItemOrderDeposits.RequireOnlyForIssuer(modifierResult.Lines);
                     session.CreateSale([], mappedItems: [new() { Lines = modifierResult.Lines,
                         Notice = quote == null || quote.Verified ? null :
