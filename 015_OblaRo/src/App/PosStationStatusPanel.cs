@@ -47,7 +47,7 @@ internal sealed class PosStationStatusPanel : ContentView
         var square = Math.Clamp(36 * factor, 26, 44);
         var gap = Math.Clamp(3 * factor, 2, 4);
         var icon = Math.Min(24, square - 6);
-        WidthRequest = 100;
+        WidthRequest = square + 8;
         // Six squares, five gaps, plus 8 for the 3-pixel padding and 1-pixel stroke on each side.
         // At factor 1: 6*36 + 5*3 + 8 = 239.
         HeightRequest = visibleStates.Length * square + (visibleStates.Length - 1) * gap + 8;
