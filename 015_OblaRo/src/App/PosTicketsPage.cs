@@ -425,8 +425,8 @@ internal sealed class PosTicketsPage : PosModalView
             if (!busy && !filtersDirty)
             {
                 Select(document);
-                // Select sets this flag for any ticket, but setting it here marks the row as a
-                // deliberate user choice for return.
+                // Select clears this flag, so setting it here marks the row as a deliberate user
+                // choice for return.
                 selectedForReturn = true;
                 Enable();
             }
@@ -439,9 +439,8 @@ internal sealed class PosTicketsPage : PosModalView
     private void Select(ReceiptDocument? document)
     {
         selected = document;
-        // Select clears or sets the return flag. Load calls Select for the first row and then
-        // relies on this value.
-        selectedForReturn = document is not null;
+        // Select always clears the return flag. Only a row tap sets it again afterwards.
+        selectedForReturn = false;
         preview.Text = document is null ? "Select a ticket to view its receipt." : ReceiptDocuments.DisplayText(document);
         var colors = AppAppearance.Current;
         foreach (var tile in tiles)
