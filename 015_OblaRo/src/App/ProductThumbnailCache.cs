@@ -471,7 +471,7 @@ internal static class ProductThumbnailCache
             var height = Math.Max(1, (uint)Math.Round(decoder.PixelHeight * scale));
             var provider = await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight,
                 new BitmapTransform { ScaledWidth = width, ScaledHeight = height, InterpolationMode = BitmapInterpolationMode.Fant },
-                ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.ColorManageToSRgb);
+                ExifOrientationMode.RespectExifOrientation, ColorManagementMode.ColorManageToSRgb);
 #endif
             cancellation.ThrowIfCancellationRequested();
             temporary = Path.Combine(Folder, hash + "." + Guid.NewGuid().ToString("N") + ".tmp");
