@@ -293,6 +293,7 @@ internal sealed partial class ReactControlSurface : Grid, IDisposable
         if (!externalModel || disposed || !modelAvailable)
             return;
         nonce = Guid.NewGuid().ToString("N");
+        pendingPictures.Clear();
         lastJson = null;
         pendingFocus = null;
         Refresh();
