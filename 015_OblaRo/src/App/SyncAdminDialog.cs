@@ -83,7 +83,8 @@ internal sealed class SyncAdminDialog : PosModalView
         // One page index drives both lists, so the page count follows the longer one: 23 clients
         // and 5 events give (23+9)/10 = 3 pages. Empty lists still give one page, and the clamp
         // pulls the page back when filtering shrinks the results.
-        int pages=Math.Max(1,(Math.Max(clients.Length,events.Length)+9)/10);page=Math.Clamp(page,0,pages-1);
+        var workerEvents=snapshot is null&&SyncProcessManager.Current is {} current?SyncWorkerEvents.Read(Path.Combine(current.WorkingDirectory,"sclient-events.json")).ToArray():[];
+        int pages=Math.Max(1,(Math.Max(clients.Length,events.Length+workerEvents.Length)+9)/10);page=Math.Clamp(page,0,pages-1);
         clientRows.Clear();eventRows.Clear();
         foreach(var c in clients.Skip(page*10).Take(10))
         {
@@ -107,7 +108,7 @@ internal sealed class SyncAdminDialog : PosModalView
             if(workerStatus is not null)
             {
                 string eventsPath=Path.Combine(workerStatus.WorkingDirectory,"sclient-events.json");
-                foreach(var ev in SyncWorkerEvents.Read(eventsPath).Skip(page*10).Take(10))
+                foreach(var ev in workerEvents.Skip(page*10).Take(10))
                     eventRows.Add(PosTheme.Text(ev.At.ToLocalTime().ToString("MM/dd HH:mm:ss")+" · "+ev.Channel+" · "+ev.State+"\n"+UserFacingMessages.Text(ev.Message),15,"#DBEEFF"));
             }
         }
