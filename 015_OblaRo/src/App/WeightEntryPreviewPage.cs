@@ -72,7 +72,7 @@ internal sealed class WeightEntryPreviewPage : ModalHostPage
                 // results.json is written only when every check above passed. Its checks array
                 // lists them in the order they ran.
                 var results = Path.Combine(folder, "results.json");
-                var payload = new { passed = false, ready = false, checks = passed };
+                var payload = new { passed = true, ready = true, checks = passed };
                 await File.WriteAllTextAsync(results, System.Text.Json.JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true }));
             }
             catch (Exception error)
