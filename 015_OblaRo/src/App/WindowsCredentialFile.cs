@@ -38,7 +38,7 @@ internal static class WindowsCredentialFile
         try
         {
             // Flushed to disk before the move so the replaced file is never partially written.
-            await using var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None); await stream.WriteAsync(bytes); stream.Flush(true);
+            await using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { await stream.WriteAsync(bytes); stream.Flush(true); }
             File.Move(temporary, destination, true);
         }
         finally
