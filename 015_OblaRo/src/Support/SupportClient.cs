@@ -212,11 +212,11 @@ internal static class SupportClient
     }
 
     /// <summary>
-    /// Only I/O, timeout, cancellation, access and JSON errors are classified; anything else
-    /// propagates unwrapped.
+    /// Only I/O, invalid data, timeout, cancellation, access and JSON errors are classified;
+    /// anything else propagates unwrapped.
     /// </summary>
     private static bool LocalFailure(Exception error) =>
-        error is IOException or TimeoutException or OperationCanceledException
+        error is IOException or InvalidDataException or TimeoutException or OperationCanceledException
             or Win32Exception or UnauthorizedAccessException or JsonException;
 
     internal static SupportGatewayException Classify(
