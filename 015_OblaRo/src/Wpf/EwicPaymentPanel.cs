@@ -174,6 +174,7 @@ internal sealed class EwicPaymentPanel : UserControl
         // there, so this path only switches the panel back to the processing view.
         if (_reviewing)
         {
+            if (!_primary.IsEnabled) return;
             _reviewing = false;
             _reviewAnswer?.TrySetResult(true);
             _reviewAnswer = null;
