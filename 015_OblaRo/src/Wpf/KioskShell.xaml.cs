@@ -607,9 +607,9 @@ private void ShowScreensaverAfterIdle()
     {
     // The current culture is tried first, then the invariant culture, so "4.50" is accepted even
     // where the comma is the decimal mark.
-    if(!decimal.TryParse(CustomTipBox.Text,System.Globalization.NumberStyles.Number,
+    if(!decimal.TryParse(CustomTipBox.Text,System.Globalization.NumberStyles.Number&~System.Globalization.NumberStyles.AllowThousands,
             System.Globalization.CultureInfo.CurrentCulture,out var tip) &&
-        !decimal.TryParse(CustomTipBox.Text,System.Globalization.NumberStyles.Number,
+        !decimal.TryParse(CustomTipBox.Text,System.Globalization.NumberStyles.Number&~System.Globalization.NumberStyles.AllowThousands,
             System.Globalization.CultureInfo.InvariantCulture,out tip))
     {
         CustomTipError.Text="Enter a valid amount.";
@@ -825,6 +825,8 @@ private void SetServiceButtons(SaleService service)
             if(Cart.Count>0 && ClearRequested is not null)
                 await ClearRequested();
 
+            _selectedTip=0;
+            UpdateTipPresentation(Pos01Calculator.UnpaidTotals([]));
             ShowPage(DiningPage,-1);
         },"Starting over…");
     }
@@ -856,10 +858,12 @@ private void SetServiceButtons(SaleService service)
     private void OnKeyDown(object sender,KeyEventArgs e)
     {
         RestartIdleTimer();
-        // Enter jumps back to the menu from every page except the dining choice and the
-        // screensaver.
+        // Enter jumps back to the menu from every page except the dining choice, the order name,
+        // the completion page and the screensaver.
         if(e.Key==Key.Enter
             && _current!=DiningPage
+            && _current!=OrderNamePage
+            && _current!=CompletionPage
             && _current!=ScreensaverPage)
         {
             ShowPage(MenuPage,-1);
