@@ -321,6 +321,7 @@ sealed partial class MainWindow : Window
                 return;
             }
             refreshQueued = false;
+            busy = true;
             int generationAtStart = generation;
             // The page is captured so that an answer for a page the user has already left is
             // dropped at the check after the queries.
@@ -337,7 +338,7 @@ sealed partial class MainWindow : Window
                     return;
                 }
                 DateOnly? filterDate = allDates.IsChecked == true
-                    ? null : DateOnly.TryParse(dateText.Text, out DateOnly parsedDate) ? parsedDate : DateOnly.FromDateTime(DateTime.Today);
+                    ? null : DateOnly.TryParseExact(dateText.Text, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateOnly parsedDate) ? parsedDate : DateOnly.FromDateTime(DateTime.Today);
                 // The amount is read in the current culture. Empty or unparsable text means no
                 // amount filter.
                 decimal? filterAmount = decimal.TryParse(amount.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out decimal parsedAmount) ? parsedAmount : null;
@@ -419,7 +420,9 @@ sealed partial class MainWindow : Window
             }
             finally
             {
+                busy = false;
                 if (!closed && generation == generationAtStart) SetOriginalTicketSearchBusy(false);
+                if (refreshQueued && !closed) _ = refresh_ticket_page_for_original_code();
             }
         }
 
@@ -482,7 +485,7 @@ sealed partial class MainWindow : Window
                 for (int index = 0; index < values.Length; index++) Ui.Put(rowGrid, values[index], 0, index);
                 TextBlock chevron = Ui.Text("›", 24, false, "Muted");
                 chevron.TextAlignment = TextAlignment.Center;
-                Ui.Put(rowGrid, chevron, 0, 4);
+                Ui.Put(rowGrid, chevron, 0, 5);
                 Border tile = Ui.Card(rowGrid, 7);
                 tile.Padding = new(6);
                 tile.Focusable = true;
@@ -888,7 +891,7 @@ sealed partial class MainWindow : Window
     {
         // Gives the heading row and the ticket rows the same column widths so that they line up.
         // The last column, 34 pixels wide, holds the chevron.
-        PosGrid row = Ui.Grid("*", "1.1*,1.15*,.9*,.95*,34", 6);
+        PosGrid row = Ui.Grid("*", "1.1*,1.15*,.9*,.95*,*,34", 6);
         row.Margin = new Thickness(10, 0, 10, 0);
         return row;
     }
