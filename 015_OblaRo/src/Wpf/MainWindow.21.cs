@@ -456,10 +456,16 @@ internal sealed partial class MainWindow : Window
         SizeChanged += HandleResize;
         // Unhooks the window SizeChanged handler so a discarded drawer is not kept alive by the
         // window and stops resizing.
-        Unloaded += (_, _) =>
+        body.Unloaded += (_, _) =>
         {
             closed = true;
             SizeChanged -= HandleResize;
+        };
+        body.Loaded += (_, _) =>
+        {
+            SizeChanged -= HandleResize;
+            SizeChanged += HandleResize;
+            ResizeVisibleOptions();
         };
         Show();
 
