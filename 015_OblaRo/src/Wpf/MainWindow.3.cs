@@ -27,6 +27,7 @@ internal sealed partial class MainWindow : Window
             return;
         }
 
+        var failed = false;
         _signingIn = true;
         _loginPanel.SetBusy(true, "Opening Synchronization…");
         try
@@ -55,6 +56,7 @@ internal sealed partial class MainWindow : Window
             ArgumentException or OperationCanceledException or System.Text.Json.JsonException or
             BadImageFormatException)
         {
+            failed = true;
             // Once closing has begun, the login panel must not be touched.
             if (!_closing)
             {
@@ -66,7 +68,7 @@ internal sealed partial class MainWindow : Window
             _signingIn = false;
             // The error branch sets its own message through SetBusy(false, …). This call only
             // clears the busy state when the dialog path returned normally or returned early.
-            if (!_closing && _loginPanel.IsVisible)
+            if (!failed && !_closing && _loginPanel.IsVisible)
             {
                 _loginPanel.SetBusy(false);
             }
