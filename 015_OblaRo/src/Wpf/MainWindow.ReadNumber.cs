@@ -182,10 +182,10 @@ internal sealed partial class MainWindow
             new(16,"DISCOUNT SALE","Discount sale","discount"), new(17,"PAID OUT","Paid Out","cash_out"), new(18,"CLOSING REGISTER","Closing register","register_close"),
             new(19,"REPEAT ITEM","Repeat item","refresh"), new(20,"CHANGE DESCRIPTION","Change description","edit"), new(21,"ADD / EDIT ITEMS","Create Items","item_edit"),
             new(22,"TIPS SETTLEMENT","Tips Settlement","receipt_check"), new(23,"PINPAD MANAGER","PINPAD Manager","terminal"), new(24,"SCANNER SETUP","Scanner / scale","barcode"),
-            new(25,"EWIC BALANCE",null,"leaf"), new(26,"EBT-FOOD BALANCE","EBT Food Balance","basket"), new(27,"EBT-CASH BALANCE","EBT Cash Balance","money"),
+            new(25,"EWIC BALANCE","eWIC Balance","leaf"), new(26,"EBT-FOOD BALANCE","EBT Food Balance","basket"), new(27,"EBT-CASH BALANCE","EBT Cash Balance","money"),
             new(28,"APL DOWNLOAD","APL Download","download"), new(29,"DOWNLOAD IMAGE",null,"download"), new(30,"PAIR SSocket / SClient","Pair SSocket / SClient","refresh"),
             new(31,"EWIC REVERSAL (VOID) SALE","eWIC Reversal review","benefit_return"), new(32,"",null,""),
-            new(33,"CLOCK TIME IN / OUT","Clock In / Clock Out","clock"), new(34,"LOYALTY MEMBER",null,"member"), new(35,"CASH OUT","Cash Out","cash_out"),
+            new(33,"CLOCK TIME IN / OUT","Clock In / Clock Out","clock"), new(34,"LOYALTY MEMBER","Loyalty member","member"), new(35,"CASH OUT","Cash Out","cash_out"),
         ];
         // Keys are the option's action text, compared ordinally, so a key must match the Action or
         // Label string exactly, including case.
