@@ -35,7 +35,7 @@ sealed partial class MainWindow
         // Cash counts are small and already normalized. Select the first
         // nonzero preset, otherwise the largest denomination, so a keypad press
         // always lands in an obvious active count without a phantom $0 count.
-        var active = counts.Length == 0 ? -1 : Array.FindIndex(counts, x => x > 0);
+        var active = counts.Length == 0 ? -1 : Array.FindIndex(counts, 0, Math.Min(counts.Length, 6), x => x > 0);
         // When FindIndex finds no nonzero count, or there are no denominations, active falls back
         // to 0. With an empty list, a keypad press would then index past the end of entries.
         if (active < 0) active = 0;
