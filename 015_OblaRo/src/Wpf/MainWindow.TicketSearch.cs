@@ -361,7 +361,7 @@ sealed partial class MainWindow
             if (invoiceText.Length == 0 && allDates.IsChecked != true && requested is null)
             {
                 total = 0;
-                loadedInvoice = "";
+                loadedInvoice = null!;
                 loadedDate = null;
                 loadedAmount = null;
                 loadedKind = null;
@@ -430,7 +430,7 @@ sealed partial class MainWindow
                 // A failed search clears dirty and the loaded criteria, so pressing Search with
                 // the same values retries instead of being skipped.
                 dirty = false;
-                loadedInvoice = "";
+                loadedInvoice = null!;
                 loadedDate = null;
                 loadedAmount = null;
                 loadedKind = null;
