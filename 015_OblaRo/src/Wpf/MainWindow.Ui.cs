@@ -359,7 +359,7 @@ internal sealed partial class MainWindow
                     .Contains("WAITING_WEB_REQUEST", StringComparison.Ordinal);
             }
         }
-        catch (IOException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
         }
         return new RemoteSupportState(
