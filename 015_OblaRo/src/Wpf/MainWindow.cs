@@ -327,7 +327,7 @@ internal sealed partial class MainWindow : Window
         // The changing flag stops the TextChanged raised by SetCount from re-entering here. Typed
         // text is cut back to ASCII digits and at most 7 of them, then written back so the box
         // always holds a canonical number ("007" becomes "7", "" becomes "0").
-        void Entered(int index) { if (changing) return; string digits = new(entries[index].Text.Where(char.IsAsciiDigit).Take(7).ToArray()); if (!int.TryParse(digits, NumberStyles.Integer, CultureInfo.InvariantCulture, out int count)) count = 0; SetCount(index, count); }
+        void Entered(int index) { if (changing) return; string digits = new(entries[index].Text.Where(char.IsAsciiDigit).Take(7).ToArray()); if (!int.TryParse(digits, NumberStyles.Integer, CultureInfo.InvariantCulture, out int count)) count = 0; SetCount(index, count); entries[index].CaretIndex = entries[index].Text.Length; }
         // Row amounts use invariant two-decimal text while the total uses the current culture's
         // currency format. The accept button is enabled only when Validation reports no errors.
         void Refresh() { var value = Count(); decimal sum = 0; for (int row = 0; row < denominations.Count; row++) { int count = int.TryParse(entries[row].Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed) ? parsed : 0; decimal amount = denominations[row] * count; sum += amount; amounts[row].Text = amount.ToString("0.00", CultureInfo.InvariantCulture); } total.Text = "Total " + sum.ToString("C", CultureInfo.CurrentCulture); var errors = Validation(value); feedback.Text = errors.FirstOrDefault() ?? "Count is ready to accept."; accept.IsEnabled = errors.Count == 0; }
@@ -523,8 +523,7 @@ internal sealed partial class MainWindow : Window
                 int direction = Math.Sign(_pager.Page - _originalProductWindow.Page);
                 // Each step uses the cache when it can, and stops if an asynchronous move fails,
                 // so the loop cannot spin forever.
-                if (!_originalProductWindow.CanMoveFromCache(direction) &&
-                    !await _originalProductWindow.MoveAsync(direction))
+                if (!await _originalProductWindow.MoveAsync(direction))
                     break;
             }
         }
