@@ -299,7 +299,7 @@ internal sealed class ModifierPanel : UserControl, IDisposable
             _catalogAdd = Ui.Button("+", () => _ = ManageCatalogAsync(), "slate", null, 22);
             _catalogAdd.Width = 36; _catalogAdd.MinHeight = 36; _catalogAdd.Padding = new(0);
             _catalogAdd.Margin = new(0);
-            _catalogAdd.Visibility = Visibility.Collapsed;
+            _catalogAdd.Visibility = Visibility.Visible;
             _catalogAdd.ToolTip = "Choose an existing modifier class or item";
             Automation.AutomationProperties.SetName(_catalogAdd, "Choose an existing modifier class or item");
             Ui.Put(navigationBand, _catalogAdd, 0, 1);
