@@ -194,6 +194,7 @@ internal sealed class PriceCheckPanel : UserControl, IDisposable
         // Editing the text invalidates a previous result so Choose can't submit a barcode that no
         // longer matches the screen; during a lookup Find clears it itself.
         if(!_busy){_chosen=null;SetChoose(false);}
+        if(!_closing) ResetDeadline();
     }
 
     private void InputKey(object sender,KeyEventArgs e)
