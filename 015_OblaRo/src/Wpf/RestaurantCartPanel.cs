@@ -527,7 +527,7 @@ internal sealed partial class RestaurantCartPanel : UserControl
             StringComparison.OrdinalIgnoreCase);
         _hold.IsEnabled = realTable && HoldRequested is not null;
         // Quick Sale has no physical place; Send lets it choose a destination table.
-        _send.Visibility = IsQuickSale ? Visibility.Collapsed : Visibility.Visible;
+        _send.Visibility = Visibility.Visible;
         _send.IsEnabled = open && SendRequested is not null
             && (realTable || _sale!.Lines.Any(x => x.Borrador == 0 && !x.ModifierRemovedByEdit));
         _send.ToolTip = IsQuickSale ? "Choose an area and destination table" : "Save this table's check";
