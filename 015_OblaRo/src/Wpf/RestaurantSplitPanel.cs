@@ -220,6 +220,7 @@ internal sealed class RestaurantSplitPanel : UserControl
         // Tag null) is chosen.
         _filter.SelectedItem = _filter.Items.Cast<ComboBoxItem>()
             .FirstOrDefault(x => x.Tag as string == _tableFilter) ?? _filter.Items[0];
+        _tableFilter = (_filter.SelectedItem as ComboBoxItem)?.Tag as string;
         _binding = false;
         RenderCards();
     }
