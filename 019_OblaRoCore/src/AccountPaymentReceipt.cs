@@ -33,7 +33,7 @@ public static class AccountPaymentReceipt
     }
     /// <summary>
     /// The total is paid plus discount, the full amount cleared from invoices. The fallback number
-    /// here takes 11 hex digits, while the printed text takes 12.
+    /// here takes 12 hex digits, as the printed text does.
     /// </summary>
-    public static ReceiptDocument Document(AccountPaymentRequest request, ReceiptFormatProfile format) => new(request.OperationId, request.OperationId, null, request.Station, request.Cashier, request.TargetId, request.LocalReceipt ?? request.OperationId.ToString("N")[..11], ReceiptDocumentKind.AccountPayment, new(request.At), request.Paid + request.Discount, "PAYMENT RECEIPTS", Format(request)) { Format = format };
+    public static ReceiptDocument Document(AccountPaymentRequest request, ReceiptFormatProfile format) => new(request.OperationId, request.OperationId, null, request.Station, request.Cashier, request.TargetId, request.LocalReceipt ?? request.OperationId.ToString("N")[..12], ReceiptDocumentKind.AccountPayment, new(request.At), request.Paid + request.Discount, "PAYMENT RECEIPTS", Format(request)) { Format = format };
 }
