@@ -39,7 +39,7 @@ public static class CashCheckout
         // been accepted, even if later voided, its detail remains part of
         // the settlement audit and cannot be discarded by accident.
         if (sale.Header.Status == "Open" &&
-            sale.Header.Cash is { Received: 0 }) return sale;
+            sale.Header.Cash is null or { Received: 0 }) return sale;
 
         // Only a sale that is partly paid in cash can be cancelled. A settled sale is rejected
         // here.
