@@ -54,6 +54,7 @@ public static class CatalogItemEditorRules
             var qty = next.Number("CASEQTY");
             if (qty <= 0) throw new ArgumentException(
                 "Enter units per case before entering case cost.");
+            if (next.Number("CASECOST") <= 0m) return next;
             next = next.Set("COST", Pos01Calculator.Numeric(next.Number("CASECOST")
                 / qty, 2).ToString("0.00",
                 System.Globalization.CultureInfo.InvariantCulture));
