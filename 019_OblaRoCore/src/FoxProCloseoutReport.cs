@@ -86,8 +86,8 @@ public static class FoxProCloseoutReport
         decimal cashRefunds = cash.Refunds;
         // Sales that have active department cash are re-counted by merchandise direction. Each one
         // is first taken out of the cash counts by its own kind, then added back by the sign of
-        // its merchandise total. A refund whose payments come to -5 and whose merchandise is -8
-        // moves cashRefunds by +5 and then by +8. A zero merchandise total leaves the sale out of
+        // its merchandise total. A refund whose payments come to 5 and whose merchandise is -8
+        // moves cashRefunds by -5 and then by +8. A zero merchandise total leaves the sale out of
         // both counts.
         foreach (var item in completed.Where(x => DepartmentCash.HasActive(x.Snapshot)))
         {
