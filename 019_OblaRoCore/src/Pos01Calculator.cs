@@ -91,6 +91,7 @@ public static class Pos01Calculator
                 Vpriceext = -A(result.Vpriceext),
                 Costext = -A(result.Costext),
                 Discount = -A(result.Discount),
+                Discamt = -A(result.Discamt),
                 Coupon = -A(result.Coupon),
                 Fsvalue = -A(result.Fsvalue),
                 Wicvalue = -A(result.Wicvalue),
