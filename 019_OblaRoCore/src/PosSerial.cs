@@ -124,7 +124,7 @@ public sealed class PosSerialDecoder
             {
                 // The parsed value is scaled by WeightFactor and must still be 0 to 999 with at
                 // most four decimals, e.g. 1234 with factor 0.001 gives 1.234.
-                bool ok = Number(value[settings.WeightPrefix.Length..], out decimal factory); decimal kg = ok ? factory * settings.WeightFactor : -1;
+                bool ok = decimal.TryParse(value[settings.WeightPrefix.Length..].Trim(' '), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out decimal factory) && factory >= 0 && factory <= 999 / settings.WeightFactor; decimal kg = ok ? factory * settings.WeightFactor : -1;
                 output.Add(ok && kg is >= 0 and <= 999 && kg == decimal.Round(kg, 4)
                     ? new PosSerialEvent(PosSerialEventKind.Weight, "", kg) : new PosSerialEvent(PosSerialEventKind.InvalidWeight));
                 return;
