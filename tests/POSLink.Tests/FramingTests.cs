@@ -75,6 +75,14 @@ public sealed class FramingTests
         Assert.Equal("", response.Sn);
     }
 
+    [Fact]
+    public void PayloadReplyTextIsReadBackAsUtf8()
+    {
+        var reply = Common.AddStxAndLrc("0\u001CB01\u001C1.65\u001C000000\u001COK\u001C" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Café №5")) + "\u0003");
+
+        Assert.Equal("Café №5", POSLinkCommon.Payload.PayloadUnpacker.UnPack(reply).Payload);
+    }
+
     public static TheoryData<string, ExecutionResult.Code> BrokenReplies => new()
     {
         { "no ack", ExecutionResult.Code.RecvAckTimeout },
