@@ -68,6 +68,14 @@ public sealed class ConnectionAndSignInTests : IAsyncLifetime
         Assert.Null(await signIn.AuthenticateAsync("1234"));
     }
 
+    [Fact]
+    public async Task An_employee_with_a_blank_code_is_not_signed_in_by_zeroes()
+    {
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO EMPLOYEE(ID,DESCRIP,PWD,POS,OCCUPATION) VALUES(8,'BOB','',1,1)");
+        var signIn = new EmployeeSignIn(new FirebirdEmployeeLookup(databases.Main, databases.Credentials));
+        Assert.Null(await signIn.AuthenticateAsync("00"));
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
