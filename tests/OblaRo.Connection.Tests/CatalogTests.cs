@@ -78,6 +78,20 @@ public sealed class CatalogTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_item_already_in_a_modifier_class_is_not_added_again()
+    {
+        await Store.AddItemAsync(databases, 5, "000000000055", "BURGER");
+        await Store.AddItemAsync(databases, 21, "000000000021", "CHEDDAR");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO MODIFIER(ID,DESCRIP,MINSELECT,MAXSELECT,OPTIONBOX,JUMPGMS,XACTIVE,XSORT) VALUES(20,'CHEESE',0,1,1,0,1,1)");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO ITEMS_MODI(IDITEM,IDMODIFIER,DESCRIP) VALUES(5,20,'CHEESE')");
+        await FirebirdDatabases.ExecuteAsync(databases.Main, "INSERT INTO TOMODIFIER(IDMENU,DESCRIP,CMD,IMG,PRICE,COST,XCHECK,CKAWAL,TAX1,TAX2,TAX3,MODI,CODMENU,NAMEMENU,XACTIVE,XORDER) VALUES(21,'CHEDDAR','CHD','',0.75,0.10,0,0,1,0,0,0,20,'CHEESE',1,1)");
+
+        var conflict = await Assert.ThrowsAsync<SaleConflictException>(() => Store.Gateway(databases)
+            .PrepareRestaurantPlacementAsync(RestaurantCatalogAction.AddModifierItem, 21, parentItemId: 5, modifierClassId: 20));
+        Assert.Equal("This item already exists in the selected modifier class.", conflict.Message);
+    }
+
+    [Fact]
     public async Task A_la_carte_lists_read_their_department_and_sections()
     {
         await Store.AddItemAsync(databases, 31, "000000000311", "SOUP");
