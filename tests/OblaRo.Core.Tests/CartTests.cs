@@ -93,4 +93,12 @@ public class PercentDiscountTests
         var totals = Pos01Calculator.UnpaidTotals([Line(1, 3.25m, 0.1625m), Line(2, 2.99m, 0.1345m)]);
         Assert.Equal((5.95m, 0.29m), (totals.Subtotal, totals.Discount));
     }
+
+    [Fact]
+    public void AReturnedLineTakesEveryDiscountWithTheReturnSign()
+    {
+        var header = SaleSnapshot.Create(1, 1, Samples.Taxes).Header with { TransactionType = TransactionType.Return };
+        var line = Pos01Calculator.CalculateLine(Samples.Item(1, "ITEM", 10m) with { Discount = 1m, Discamt = 0.5m }, header);
+        Assert.Equal((-1m, -0.5m, -8.5m), (line.Discount, line.Discamt, line.Priceext));
+    }
 }
