@@ -19,6 +19,15 @@ public class CatalogTests
         Assert.Same(item.GetType(), CatalogItemRules.ValidateForSave(item).GetType());
     }
 
+    [Fact]
+    public void UnitsPerCaseWithoutACaseCostKeepTheUnitCost()
+    {
+        var item = CatalogItemRules.New(Today).Set("BARCODE", "012345").Set("DESCRIP", "COLA 12PK").Set("DPTO", "2")
+            .Set("SECTION", "3").Set("COST", "2.00").Set("PRICE1", "3.00").Set("MARKUPDEF", "50").Set("CASEQTY", "12");
+        item = CatalogItemEditorRules.Apply(item, item, "CASEQTY", Samples.Taxes, 0m);
+        Assert.Equal((2.00m, 3.00m), (item.Number("COST"), item.Number("PRICE1")));
+    }
+
     [Theory]
     [InlineData("BARCODE", "", "Barcode is required.")]
     [InlineData("DPTO", "0", "Choose a department and a section.")]
