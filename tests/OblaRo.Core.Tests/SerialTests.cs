@@ -24,6 +24,14 @@ public class SerialTests
     }
 
     [Fact]
+    public void AScannerScaleWeightIsScaledBeforeItIsChecked()
+    {
+        var decoder = new PosSerialDecoder(new PosSerialInput(Port, PosSerialRole.ScannerScale, "S08", "S11", 0.001m));
+        var weight = Assert.Single(Feed(decoder, "S111234\r"));
+        Assert.Equal((PosSerialEventKind.Weight, 1.234m), (weight.Kind, weight.Weight));
+    }
+
+    [Fact]
     public void LegacyScaleReadsTheFixedWidthFrame()
     {
         var decoder = new PosSerialDecoder(new PosSerialInput(Port, PosSerialRole.Scale, Request: "W\r"));
