@@ -236,7 +236,7 @@ public sealed partial class Pos01Page : ModalHostPage
             // edit cycle began is discarded. An edit already marked Applied is never applied a
             // second time.
             if (!active || generation != deviceEditGeneration || edit == null || edit.Applied) return;
-            if (edit.State is "Review" or "Ignored")
+            if (edit.State is "Review" or "Ignored" or "LocalReview" or "LocalIgnored")
             {
                 deviceEditStatus = "Device settings need review · Open Station / devices";
                 return;

@@ -83,7 +83,7 @@ internal sealed class StationDevicesDialog : PosModalView
             // A pending edit that is neither under review nor ignored is laid over the stored
             // values, so the form shows the queued draft. That merged set becomes the baseline, so
             // Save sends only what differs from the draft.
-            if(edit is{Applied:false,State:not("Review"or"Ignored")})foreach(var(column,change)in edit.Patch.Changes)values[column]=change.Desired;
+            if(edit is{Applied:false,State:not("Review"or"Ignored"or"LocalReview"or"LocalIgnored")})foreach(var(column,change)in edit.Patch.Changes)values[column]=change.Desired;
             // From here on the snapshot holds the merged values. Every later comparison uses this
             // snapshot, not the raw read.
             snapshot=new StationDeviceSnapshot(snapshot.Station,values);
@@ -137,7 +137,7 @@ internal sealed class StationDevicesDialog : PosModalView
                 editors.Add(field.Column,new Entry{Text=field.Protocol?StationDeviceSettings.Encode(value??""):value??"",FontSize=16,HeightRequest=46,TextColor=AppAppearance.Text,ClearButtonVisibility=ClearButtonVisibility.WhileEditing,MaxLength=field.Protocol?24:field.Length>0?field.Length:16});
             }
             BuildGroups();ShowGroup();
-            status.Text=edit is{Applied:false,State:"Ignored"}?"Previous change was not applied. Current values reloaded; you can save a correction.":edit is{Applied:false,State:"Review"}?"Previous change needs review. Reloaded current values; correct them before saving again.":edit?.Applied==true?"Settings applied to this station.":edit is{State:"Committed"}?"Showing your saved settings · Server confirmed. Exit to apply them at the next empty sale.":edit is{Applied:false}?"Showing saved settings · Synchronization pending. You can keep making changes.":"Only this station can be edited. No device test runs when opening this screen.";
+            status.Text=edit is{Applied:false,State:"Ignored"or"LocalIgnored"}?"Previous change was not applied. Current values reloaded; you can save a correction.":edit is{Applied:false,State:"Review"or"LocalReview"}?"Previous change needs review. Reloaded current values; correct them before saving again.":edit?.Applied==true?"Settings applied to this station.":edit is{State:"Committed"}?"Showing your saved settings · Server confirmed. Exit to apply them at the next empty sale.":edit is{Applied:false}?"Showing saved settings · Synchronization pending. You can keep making changes.":"Only this station can be edited. No device test runs when opening this screen.";
         }catch(Exception ex){if(!closed)status.Text="Settings unavailable · "+UserFacingMessages.Text(ex.Message)+" You can exit and continue selling.";}
         finally{busy=false;if(!closed)UpdateButtons();}
     }

@@ -48,7 +48,7 @@ internal sealed partial class MainWindow
                     // A pending automatic edit is shown as if applied, unless it was already
                     // applied or sits in Review or Ignored, so the editors show what a save would
                     // store.
-                    if (reloadedAutomatic is { Applied: false, State: not ("Review" or "Ignored") })
+                    if (reloadedAutomatic is { Applied: false, State: not ("Review" or "Ignored" or "LocalReview" or "LocalIgnored") })
                     {
                         foreach (var change in reloadedAutomatic.Patch.Changes)
                             reloadedValues[change.Key] = change.Value.Desired;

@@ -33,7 +33,7 @@ internal sealed partial class MainWindow
         // A pending local edit that is neither applied nor in Review or Ignored is laid over the
         // read values, so the editors show the desired values.
         var values = new Dictionary<string, string?>(station.Snapshot.Values, StringComparer.Ordinal);
-        if (station.Edit is { Applied: false, State: not ("Review" or "Ignored") })
+        if (station.Edit is { Applied: false, State: not ("Review" or "Ignored" or "LocalReview" or "LocalIgnored") })
             foreach (var change in station.Edit.Patch.Changes) values[change.Key] = change.Value.Desired;
         // The baseline copies the merged values, so pending edits count as unchanged.
         var baseline = new StationDeviceSnapshot(station.Snapshot.Station, new Dictionary<string, string?>(values, StringComparer.Ordinal));
@@ -155,7 +155,7 @@ internal sealed partial class MainWindow
                 var reloadedValues = new Dictionary<string, string?>(reloaded.Snapshot.Values, StringComparer.Ordinal);
                 // A pending edit is shown as if applied, unless it was already applied or sits in
                 // Review or Ignored, so the editors show what a save would store.
-                if (reloaded.Edit is { Applied: false, State: not ("Review" or "Ignored") })
+                if (reloaded.Edit is { Applied: false, State: not ("Review" or "Ignored" or "LocalReview" or "LocalIgnored") })
                     foreach (var change in reloaded.Edit.Patch.Changes) reloadedValues[change.Key] = change.Value.Desired;
                 // Any printer chosen from the Bluetooth list belongs to the old values.
                 clearChosenPrinter();
@@ -872,8 +872,8 @@ internal sealed partial class MainWindow
 
     /// <summary>The state of the last local station device edit, as the devices screen reports it.</summary>
     private static string StationDeviceStatusText(StationDeviceEdit? edit) =>
-        edit is { Applied: false, State: "Ignored" } ? "Previous change was not applied. Current values reloaded; you can save a correction."
-        : edit is { Applied: false, State: "Review" } ? "Previous change needs review. Reloaded current values; correct them before saving again."
+        edit is { Applied: false, State: "Ignored" or "LocalIgnored" } ? "Previous change was not applied. Current values reloaded; you can save a correction."
+        : edit is { Applied: false, State: "Review" or "LocalReview" } ? "Previous change needs review. Reloaded current values; correct them before saving again."
         : edit?.Applied == true ? "Settings applied to this station."
         : edit is { State: "Committed" } ? "Showing your saved settings · Server confirmed. Exit to apply them at the next empty sale."
         : edit is { Applied: false } ? "Showing saved settings · Synchronization pending. You can keep making changes."
