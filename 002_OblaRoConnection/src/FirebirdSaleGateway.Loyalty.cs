@@ -67,7 +67,7 @@ public sealed partial class FirebirdSaleGateway
         }
         return profile;
     }
-#if LEGACY_LOYALTY_SAVE // older copy of SaveLoyaltyProfileAsync; the one built is in FirebirdSaleGateway.28.cs
+#if LEGACY_LOYALTY_SAVE // older copy of SaveLoyaltyProfileAsync; the one built is in FirebirdSaleGateway.LoyaltySave.cs
     /// <summary>
     /// Optimistic update: the stored row must still equal before, or the save is refused as a
     /// conflict. The ID may not change between before and desired.

@@ -141,7 +141,7 @@ public sealed partial class FirebirdSaleGateway
         CancellationToken cancellation,
         string? orderTargetId = null)
         => GetOriginalOrderAsync(orderTargetId, name, db, tx, kitchen, cancellation);
-#if LEGACY_SCHEMA // older copy of the NTABLE reader; GetOriginalOrderAsync (.20) rebuilds the order's origin and fingerprint
+#if LEGACY_SCHEMA // older copy of the NTABLE reader; GetOriginalOrderAsync (FirebirdSaleGateway.OriginalOrder.cs) rebuilds the order's origin and fingerprint
     private async Task<LegacyNamedOrder?> ReadNamedOrderRows(
         FbConnection db,
         FbTransaction tx,

@@ -12,7 +12,7 @@ namespace OblaRo.Connection;
 /// </summary>
 public sealed partial class FirebirdSaleGateway
 {
-    // Field readers over an open data reader, used by the Text/Number/Bool/Int overloads of .12.
+    // Field readers over an open data reader, used by the Text/Number/Bool/Int overloads of FirebirdSaleGateway.PostingTypesAndReaders.cs.
     private struct JsonReader { public DbDataReader reader; }
     private struct RecordReader { public DbDataReader r; }
     private struct MoneyReader { public DbDataReader r; }

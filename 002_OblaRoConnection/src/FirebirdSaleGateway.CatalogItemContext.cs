@@ -73,7 +73,7 @@ public sealed partial class FirebirdSaleGateway :
         return new CatalogItemContext(values, sectionTaxPercent);
     }
 
-#if LEGACY_SCHEMA // older copy of SearchItemsAsync (.19); nothing calls it
+#if LEGACY_SCHEMA // older copy of ReadCatalogItemsPageAsync (FirebirdSaleGateway.CatalogItemsPage.cs); nothing calls it
     public async Task<CatalogItemSearchPage> SearchCatalogItemsAsync(
         string? query, int page, CatalogItemSearch mode, CancellationToken cancellation)
     {

@@ -65,7 +65,7 @@ public sealed partial class FirebirdSaleGateway : IAccountPaymentGateway, ICatal
             throw new IOException("The receipt's store information could not be read.");
         }
     }
-#if LEGACY_PRINTERS_TABLE // another version's ReadReceiptDeviceAsync over a PRINTERS table; the one built (STATION columns) is in FirebirdSaleGateway.8.cs
+#if LEGACY_PRINTERS_TABLE // another version's ReadReceiptDeviceAsync over a PRINTERS table; the one built (STATION columns) is in FirebirdSaleGateway.PostingReview.cs
     public async Task<ReceiptDevice?> ReadReceiptDeviceAsync(int station, CancellationToken cancellation = default)
     {
         try

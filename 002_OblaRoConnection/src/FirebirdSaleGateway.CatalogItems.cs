@@ -16,7 +16,7 @@ public sealed partial class FirebirdSaleGateway :
     ILegacyNamedOrderGateway,
     IStationMaintenanceGateway
 {
-#if LEGACY_SCHEMA // another version's choice search over a different ITEMS layout (DESCRIPT, DEPARTMENT, TYPE); FindCatalogItemChoicesAsync is in .16
+#if LEGACY_SCHEMA // another version's choice search over a different ITEMS layout (DESCRIPT, DEPARTMENT, TYPE); FindCatalogItemChoicesAsync is in FirebirdSaleGateway.CatalogChoices.cs
     public async Task<IReadOnlyList<CatalogItemChoice>> FindCatalogItemChoicesAsync(string field, string prefix, CancellationToken cancellation = default, int? department = null)
     {
         List<string> fields = [
@@ -149,7 +149,7 @@ public sealed partial class FirebirdSaleGateway :
     }
 
 #endif
-#if LEGACY_CATALOG_SAVE // another version's item save and cancel (CatalogItemSave.Item/Original/OpeningStock); the newer ones are in .26 and .15
+#if LEGACY_CATALOG_SAVE // another version's item save and cancel (CatalogItemSave.Item/Original/OpeningStock); the newer ones are in FirebirdSaleGateway.CatalogItemSave.cs and .CatalogItemCancel.cs
     public async Task<int> SaveCatalogItemAsync(
         CatalogItemSave save,
         Action<int> prepared,
