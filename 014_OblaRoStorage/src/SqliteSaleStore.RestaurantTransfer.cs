@@ -65,7 +65,7 @@ public sealed partial class SqliteSaleStore :
         // A name is only accepted when a new table check is being created.
         if (name is not null && destination.NewTable is null)
             throw new ArgumentException("A name is only needed for a new check.");
-        // The move itself is SplitRestaurantGuest's (SqliteSaleStore.29.cs), written for the
+        // The move itself is SplitRestaurantGuest's (SqliteSaleStore.RestaurantSplit.cs), written for the
         // current check model; the transfer below is kept from an earlier model and not built.
         return SaveRestaurantCursor(previous, SplitRestaurantGuest(previous.Header.Station, previous, selection, destination, name));
 #if LEGACY_RESTAURANT_TRANSFER
@@ -191,7 +191,7 @@ public sealed partial class SqliteSaleStore :
             (destination.Check is null) == (destination.NewTable is null) ||
             !string.IsNullOrWhiteSpace(destination.Name))
             throw new ArgumentException("Choose a table and its Host or Guest.");
-        // As above: AddQuickSaleToRestaurantTable (SqliteSaleStore.29.cs) does this move.
+        // As above: AddQuickSaleToRestaurantTable (SqliteSaleStore.RestaurantSplit.cs) does this move.
         return SaveRestaurantCursor(previous, AddQuickSaleToRestaurantTable(previous.Header.Station, previous, destination, guest));
 #if LEGACY_RESTAURANT_TRANSFER
         return ChangeRestaurantMetadata(previous, "restaurant-quick-sale-guest",
