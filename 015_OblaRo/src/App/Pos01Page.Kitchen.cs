@@ -144,7 +144,7 @@ public sealed partial class Pos01Page : ModalHostPage
     static Func<EwicPaymentOperation, bool> SameEwicOperation(EwicPaymentOperation operation) =>
         x => x.Id == operation.Id;
 
-#if false // Another version of the terminal client factory (ValidatedJalreraTerminal exists nowhere); ConnectJalreraTerminalAsync (Pos01Page.4.xaml.cs) holds the current one.
+#if false // Another version of the terminal client factory (ValidatedJalreraTerminal exists nowhere); ConnectJalreraTerminalAsync (Pos01Page.TerminalConnectAndDrains.xaml.cs) holds the current one.
     Func<JalreraTerminalClient>? JalreraTerminalClientFactory() => ValidatedJalreraTerminal() is { } found
         ? () => new JalreraTerminalClient(found, null)
         : null;

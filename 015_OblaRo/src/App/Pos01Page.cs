@@ -391,7 +391,7 @@ public sealed partial class Pos01Page : ModalHostPage
         kioskWeb?.SendRawMessage(state);
     }
 
-#if REPEATED_COPY // another version of the kiosk web handler; OnKioskMessage (Pos01Page.46.cs) is built
+#if REPEATED_COPY // another version of the kiosk web handler; OnKioskMessage (Pos01Page.KioskMessages.cs) is built
     async void KioskMessage(object? sender, HybridWebViewRawMessageReceivedEventArgs e)
     {
         string id = "";

@@ -697,7 +697,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
     }
 
-#if REPEATED_COPY // another version's tender-reuse dialog render; the --tender-reuse-preview switch runs RunEwicPaymentPreviewAsync (Pos01Page.56.cs)
+#if REPEATED_COPY // another version's tender-reuse dialog render; the --tender-reuse-preview switch runs RunEwicPaymentPreviewAsync (Pos01Page.EwicPaymentPreview.cs)
     internal static async Task VerifyTenderReusePreview(Microsoft.Maui.Controls.Window owner, string folder)
     {
         var dialog = new PosTenderReuseDialog(new(TenderReuseTarget.Retail, true, true));

@@ -264,7 +264,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
     }
 
-    // Repeat of ApplySavedJalrera in Pos01Page.44.cs (the fuller copy, built); kept out of the build.
+    // Repeat of ApplySavedJalrera in Pos01Page.SavedPaymentApply.cs (the fuller copy, built); kept out of the build.
 #if REPEATED_COPY
     /// <summary>
     /// The pending JALRERA operation must still be the one shown before the response is read. After the
@@ -305,7 +305,7 @@ public sealed partial class Pos01Page : ModalHostPage
         StartCheckoutPresentation();
     }
 #endif
-    // Repeat of ApplySavedEwic in Pos01Page.44.cs (the fuller copy, built); kept out of the build.
+    // Repeat of ApplySavedEwic in Pos01Page.SavedPaymentApply.cs (the fuller copy, built); kept out of the build.
 #if REPEATED_COPY
     private async Task ApplySavedEwic(Guid operationId)
     {
@@ -486,7 +486,7 @@ public sealed partial class Pos01Page : ModalHostPage
         }
         finally { editing = false; FocusCode(); }
     }
-    // Repeat of JalreraTender in Pos01Page.Jalrera.2.cs (the copy on the current parts, built); kept
+    // Repeat of JalreraTender in Pos01Page.Jalrera.Tender.cs (the copy on the current parts, built); kept
     // out of the build.
 #if REPEATED_COPY
     private async Task JalreraTender(TenderKind kind, decimal kioskTip = 0, decimal? initialAmount = null)

@@ -182,7 +182,7 @@ public sealed partial class Pos01Page : ModalHostPage
 
     private sealed record CartScreenControl(string Name, Rect Bounds, bool Visible, bool WithinAncestors);
 
-    // Repeat of CartScreenMeasurement in Pos01Page.29.cs (the copy built); kept out of the build.
+    // Repeat of CartScreenMeasurement in Pos01Page.CartMeasurements.cs (the copy built); kept out of the build.
 #if REPEATED_COPY
     private sealed partial record CartScreenMeasurement(
         Rect Page, Rect Main, Rect Right, Rect RightStage, Rect Footer, Rect Status,

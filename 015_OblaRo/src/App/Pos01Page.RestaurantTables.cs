@@ -167,7 +167,7 @@ public sealed partial class Pos01Page : ModalHostPage
             restaurantNotice = guestName + " transferred to " + destination + ". Reopen Tables to refresh the checks.";
         }
     }
-#if false // Another version of the restaurant command dispatcher (camelCase messages; its floor plan, shared payment, dumbwaiter, gift, split-plan and schedule steps exist nowhere); HandleRestaurantMessageAsync (Pos01Page.49.cs) holds the current one.
+#if false // Another version of the restaurant command dispatcher (camelCase messages; its floor plan, shared payment, dumbwaiter, gift, split-plan and schedule steps exist nowhere); HandleRestaurantMessageAsync (Pos01Page.RestaurantMessages.cs) holds the current one.
     /// <summary>
     /// Authorization runs for every gated command type before the switch. A failed check returns
     /// without touching any state.

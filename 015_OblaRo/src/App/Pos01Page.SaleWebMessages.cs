@@ -579,7 +579,7 @@ public sealed partial class Pos01Page : ModalHostPage
 
     /// <summary>Loads the open custom-DB session behind the starting-cash and count/close keys.</summary>
     async Task<bool> EnsurePracticeRegister(bool changeOpening = false) => await EnsurePracticeRegisterAsync(changeOpening);
-#if false // Another version's body (LocalDaySession, RegisterSummary, LoadLocalDay, UpsertLocalDay, AppendSaleQueue exist nowhere); EnsurePracticeRegisterAsync (Pos01Page.45.cs) holds the current one.
+#if false // Another version's body (LocalDaySession, RegisterSummary, LoadLocalDay, UpsertLocalDay, AppendSaleQueue exist nowhere); EnsurePracticeRegisterAsync (Pos01Page.RegisterOpening.cs) holds the current one.
     async Task<bool> EnsurePracticeRegister(bool changeOpening = false)
     {
         // Once the register is loaded, only the practice sales need ensuring unless the opening is
