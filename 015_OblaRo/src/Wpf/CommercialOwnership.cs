@@ -3,7 +3,7 @@ using System.Threading;
 namespace OblaRo.Wpf;
 
 /// <summary>
-/// Single ownership of the station by one till process (Program.3, SchemaMaintenanceHost,
+/// Single ownership of the station by one till process (Program.Main, SchemaMaintenanceHost,
 /// CommercialStationStorage). The first process holds a named mutex; a later launch forwards an
 /// activation request through a named event that the owner listens to.
 /// </summary>

@@ -42,7 +42,7 @@ internal sealed partial class MainWindow
     private TextBlock? _productSearchPlaceholder,_balanceCaption;
     // Shown beside the Photos/Text buttons while product photos are prepared (UpdateCatalogProgress).
     private readonly ProgressBar _photoProgress=new(){IsIndeterminate=true,Height=8,Width=96,Visibility=Visibility.Hidden};
-    // The pairing session the station-pairing actions (MainWindow.23) work on.
+    // The pairing session the station-pairing actions (MainWindow.StationPairing) work on.
     private NativePairingSession? _session;
     private Button _menuHome=null!,_menuNext=null!,_menuPrevious=null!,_nextPage=null!,_previousPage=null!,_productAlaCarteKeyboard=null!,
         _checkoutAction=new(),_supportAction=new(),_photoMode=null!,_textMode=null!;

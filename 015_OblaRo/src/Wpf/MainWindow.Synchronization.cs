@@ -7,7 +7,7 @@ namespace OblaRo.Wpf;
 /// <summary>
 /// The Synchronization option and the footer sync button: the station's synchronization status
 /// (target, mode, station, SClient, SSocket endpoint, pending work) with a banner that judges it.
-/// The refresh body is the one kept in MainWindow.20's SynchronizationStatusDialog closure class.
+/// The refresh body is the one kept in MainWindow.SupportDialogClosures.cs's SynchronizationStatusDialog closure class.
 /// </summary>
 internal sealed partial class MainWindow
 {

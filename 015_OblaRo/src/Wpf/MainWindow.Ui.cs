@@ -371,7 +371,7 @@ internal sealed partial class MainWindow
             detail);
     }
 
-#if false // Another version of ShowEbtBalance (OblaRo.App.PaymentOrchestrator, a MAUI kiosk class); MainWindow.4.xaml.cs holds the current one.
+#if false // Another version of ShowEbtBalance (OblaRo.App.PaymentOrchestrator, a MAUI kiosk class); MainWindow.BalanceAndHoldRecall.xaml.cs holds the current one.
     private void ShowEbtBalance(TenderKind kind)
     {
         if (_working || _modal || !_cart.Ready) return;

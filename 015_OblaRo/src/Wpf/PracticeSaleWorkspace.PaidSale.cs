@@ -64,7 +64,7 @@ internal sealed partial class PracticeSaleWorkspace
                 "Original applied eWIC work remains saved for automatic recovery.", saleId);
         }
     }
-#if false // Another version of ReadBackCompletedSaleAsync; PracticeSaleWorkspace.PaidSale.2.cs holds the fuller one (nullable, records the failure).
+#if false // Another version of ReadBackCompletedSaleAsync; PracticeSaleWorkspace.PaidSale.JalreraCancel.cs holds the fuller one (nullable, records the failure).
     private async Task<CompletedSale> ReadBackCompletedSaleAsync(
         Guid saleId,
         Exception originalError)

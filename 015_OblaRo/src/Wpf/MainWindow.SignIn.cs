@@ -474,7 +474,7 @@ internal sealed partial class MainWindow : Window
         return shell;
     }
 
-#if false // Another version of ShowEwicBalance (EwicBalanceClient); MainWindow.4.xaml.cs holds the current one.
+#if false // Another version of ShowEwicBalance (EwicBalanceClient); MainWindow.BalanceAndHoldRecall.xaml.cs holds the current one.
     /// <summary>
     /// Shows eWIC benefit balances in an embedded card. Closing the card or pressing Cancel cancels
     /// the query through the linked lifetime source.
@@ -592,7 +592,7 @@ internal sealed partial class MainWindow : Window
         {
             return;
         }
-#if false // The suspend-only flow of another version; ShowHoldRecallAsync (MainWindow.4.xaml.cs) suspends or recalls.
+#if false // The suspend-only flow of another version; ShowHoldRecallAsync (MainWindow.BalanceAndHoldRecall.xaml.cs) suspends or recalls.
         var original = _original;
         var before = _cart.Current;
         await RunSaleCommand(async () =>
@@ -613,7 +613,7 @@ internal sealed partial class MainWindow : Window
 #endif
     }
 
-#if false // Another version of ReadHoldName/ChooseHeldSale (HoldName(name, accepted)); MainWindow.4.xaml.cs holds the current ones.
+#if false // Another version of ReadHoldName/ChooseHeldSale (HoldName(name, accepted)); MainWindow.BalanceAndHoldRecall.xaml.cs holds the current ones.
     /// <summary>
     /// Asks for the name of a held sale. The result is sent once through TrySetResult, so a later
     /// click, an Enter press or the card closing has no effect. Suspend may be pressed with an
