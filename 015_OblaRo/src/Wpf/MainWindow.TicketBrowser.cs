@@ -237,7 +237,7 @@ sealed partial class MainWindow : Window
         };
         Ui.Put(preview, previewStage, 1, 0);
         PosGrid previewActions = Ui.Grid("52,56", "*,*", 10, 8);
-        Button vouchers = Ui.Button("Vouchers", () => { }, "purple", "card", 16), printButton = Ui.Button("Print", () => { }, "green", "printer", 17), markReturn = Ui.Button("Return by invoice", return_by_invoice_for_original_code, "blue", "sale_return", 18);
+        Button vouchers = Ui.Button("Vouchers", () => { }, "purple", "card", 16), printButton = Ui.Button("Print", () => { }, "green", "printer", 17), markReturn = Ui.Button("Return by invoice", ReturnByInvoice, "blue", "sale_return", 18);
         Ui.HorizontalButton(vouchers, 21);
         Ui.HorizontalButton(printButton, 21);
         Ui.HorizontalButton(markReturn, 22);
@@ -263,7 +263,7 @@ sealed partial class MainWindow : Window
         bool refreshQueued = false;
         // Resets the date and amount filters without starting a refresh, because changing is
         // raised around the edits.
-        void clear_date_filter_for_original_code()
+        void ClearDateAndAmountFilters()
         {
             changing = true;
             allDates.IsChecked = true;
@@ -272,14 +272,14 @@ sealed partial class MainWindow : Window
             changing = false;
         }
 
-        async Task lookup_by_invoice_for_original_code(string invoiceText)
+        async Task LookupByInvoice(string invoiceText)
         {
             // Text that is not a whole number shows the empty result right away and never touches
             // the database.
             if (!long.TryParse(invoiceText, out long invoiceNumber))
             {
-                clear_date_filter_for_original_code();
-                show_lookup_result_for_original_code(null);
+                ClearDateAndAmountFilters();
+                ShowLookupResult(null);
                 return;
             }
             // The lookup result and the busy reset are applied only if the panel is still open and
@@ -288,10 +288,10 @@ sealed partial class MainWindow : Window
             SetOriginalTicketSearchBusy(true);
             try
             {
-                ReceiptDocument? result = await find_receipt_for_original_code(invoiceNumber);
+                ReceiptDocument? result = await FindReceiptByInvoice(invoiceNumber);
                 if (!closed && generation == generationAtStart)
                 {
-                    show_lookup_result_for_original_code(result);
+                    ShowLookupResult(result);
                 }
             }
             finally
@@ -301,7 +301,7 @@ sealed partial class MainWindow : Window
         }
 
         // Returns the invoice number to look up. Numeric text is normalised, so "007" becomes "7".
-        string invoice_lookup_text_for_original_code()
+        string InvoiceLookupText()
         {
             string value = invoice.Text.Trim();
             if (long.TryParse(value, out long number)) return number.ToString();
@@ -312,7 +312,7 @@ sealed partial class MainWindow : Window
 
         // Runs one page query for the current filters. A call made while a query is running only
         // sets refreshQueued and returns.
-        async Task refresh_ticket_page_for_original_code()
+        async Task RefreshTicketPage()
         {
             if (closed) return;
             if (busy)
@@ -334,7 +334,7 @@ sealed partial class MainWindow : Window
                 // at most one ticket.
                 if (invoiceText.Length > 0)
                 {
-                    await lookup_by_invoice_for_original_code(invoice_lookup_text_for_original_code());
+                    await LookupByInvoice(InvoiceLookupText());
                     return;
                 }
                 DateOnly? filterDate = allDates.IsChecked == true
@@ -356,7 +356,7 @@ sealed partial class MainWindow : Window
                 string currentText = invoice.Text.Trim();
                 bool looksLikeInvoice = currentText.Length >= 3 && currentText.Any(Char.IsDigit);
                 Task<ReceiptDocument?> permanentQuery = looksLikeInvoice && long.TryParse(currentText, out long currentInvoiceNumber)
-                    ? find_receipt_for_original_code(currentInvoiceNumber)
+                    ? FindReceiptByInvoice(currentInvoiceNumber)
                     : Task.FromResult<ReceiptDocument?>(null);
                 // The page query and the single-invoice query run in parallel. After WhenAll the
                 // two awaits below return at once.
@@ -399,13 +399,13 @@ sealed partial class MainWindow : Window
                 if (page >= pages && (total > 0 || looksLikeInvoice))
                 {
                     page = pages - 1;
-                    await refresh_ticket_page_for_original_code();
+                    await RefreshTicketPage();
                     return;
                 }
                 // Rebuilding the tiles drops the selection. The preview text and action buttons
                 // are reset to match further down.
                 selected = null;
-                scheme_ticket_tiles_for_original_code(receipts, looksLikeInvoice && total == 0);
+                ShowTicketTiles(receipts, looksLikeInvoice && total == 0);
                 status.Text = total == 0
                     ? filterDate is null && filterAmount is null && filterKind is null ? "No POS tickets were found in the original database." : "No POS tickets match the filters."
                     : total == 1 ? "1 POS ticket found."
@@ -422,36 +422,36 @@ sealed partial class MainWindow : Window
             {
                 busy = false;
                 if (!closed && generation == generationAtStart) SetOriginalTicketSearchBusy(false);
-                if (refreshQueued && !closed) _ = refresh_ticket_page_for_original_code();
+                if (refreshQueued && !closed) _ = RefreshTicketPage();
             }
         }
 
         // The refresh is started without awaiting, so the scroll to the top happens before the new
         // rows arrive.
-        void open_page_for_original_code(int target, bool scrollToTop)
+        void OpenTicketPage(int target, bool scrollToTop)
         {
             page = target;
-            _ = refresh_ticket_page_for_original_code();
+            _ = RefreshTicketPage();
             if (scrollToTop) list.ScrollToTop();
         }
 
         // Shows the result of a single-invoice lookup. The pager is reset to page 0, and the page
         // label reads "Found record" or stays blank.
-        void show_lookup_result_for_original_code(ReceiptDocument? result)
+        void ShowLookupResult(ReceiptDocument? result)
         {
             if (closed) return;
             selected = null;
             total = result is not null ? 1 : 0;
             page = 0;
             pageLabel.Text = result is not null ? "Found record" : "";
-            scheme_ticket_tiles_for_original_code(result is null ? [] : [result], true);
+            ShowTicketTiles(result is null ? [] : [result], true);
             status.Text = result is not null ? "Found 1 ticket." : "No ticket found with that invoice.";
             if (result is null) previewText.Text = "Select a ticket to view its receipt.";
         }
 
         // Reads the saved ticket with this invoice number of the station, or null when there is
         // none.
-        async Task<ReceiptDocument?> find_receipt_for_original_code(long invoiceNumber)
+        async Task<ReceiptDocument?> FindReceiptByInvoice(long invoiceNumber)
         {
             ReceiptBrowserPage found = await _cart.ReadReceiptBrowserAsync(
                 invoiceNumber.ToString(CultureInfo.InvariantCulture), 0, null, null, null, lifetime.Token);
@@ -466,7 +466,7 @@ sealed partial class MainWindow : Window
 
         // Replaces every row. Each tile is also appended to tiles so that choosing a ticket can
         // reset the borders of all of them.
-        void scheme_ticket_tiles_for_original_code(IReadOnlyList<ReceiptDocument> receipts, bool scrollToTop = false)
+        void ShowTicketTiles(IReadOnlyList<ReceiptDocument> receipts, bool scrollToTop = false)
         {
             rows.Children.Clear();
             foreach (ReceiptDocument receipt in receipts)
@@ -492,7 +492,7 @@ sealed partial class MainWindow : Window
                 tile.Cursor = Cursors.Hand;
                 tile.BorderThickness = new(1);
                 tile.SetResourceReference(Border.BorderBrushProperty, "Edge");
-                tile.MouseLeftButtonUp += (_, _) => choose_ticket_for_original_code(receipt, tile);
+                tile.MouseLeftButtonUp += (_, _) => ChooseTicket(receipt, tile);
                 System.Windows.Automation.AutomationProperties.SetName(tile, $"Receipt {ReceiptDisplayText.ByInvoice(receipt.Invoice)}, {ReceiptDisplayText.ByKind(receipt.Kind)}");
                 rows.Children.Add(tile);
                 tiles.Add((receipt, tile));
@@ -511,7 +511,7 @@ sealed partial class MainWindow : Window
         // Marks the chosen tile with a 2-pixel border and every recorded tile with 1 pixel. It
         // then renders the receipt in the installation's receipt format and enables the actions
         // that need a selection.
-        void choose_ticket_for_original_code(ReceiptDocument receipt, Border tile)
+        void ChooseTicket(ReceiptDocument receipt, Border tile)
         {
             selected = receipt;
             foreach ((_, Border other) in tiles) other.BorderThickness = new(1);
@@ -524,29 +524,29 @@ sealed partial class MainWindow : Window
 
         // Builds the on-screen keyboard: 37 keys, 10 per row, fill rows 0-3, and row 4 holds
         // Clear, Delete and Search.
-        void draw_virtual_keyboard_for_original_code()
+        void BuildOnScreenKeyboard()
         {
             keyboard.Children.Clear();
             const string keys = "1234567890QWERTYUIOPASDFGHJKL-ZXCVBNM";
             for (int index = 0; index < keys.Length; index++)
             {
                 string value = keys[index].ToString();
-                Ui.Put(keyboard, Ui.Button(value, () => visual_key_pressed_for_original_code(value), "slate", null, 17), index / 10, index % 10);
+                Ui.Put(keyboard, Ui.Button(value, () => OnScreenKeyPressed(value), "slate", null, 17), index / 10, index % 10);
             }
-            Ui.Put(keyboard, Ui.Button("Clear", () => visual_key_pressed_for_original_code("Clear"), "red", null, 15), 4, 0, 1, 3);
-            Ui.Put(keyboard, Ui.Button("Delete", () => visual_key_pressed_for_original_code("Delete"), "slate", null, 15), 4, 3, 1, 3);
-            Ui.Put(keyboard, Ui.Button("Search", () => visual_key_pressed_for_original_code("Search"), "blue", null, 16), 4, 6, 1, 4);
+            Ui.Put(keyboard, Ui.Button("Clear", () => OnScreenKeyPressed("Clear"), "red", null, 15), 4, 0, 1, 3);
+            Ui.Put(keyboard, Ui.Button("Delete", () => OnScreenKeyPressed("Delete"), "slate", null, 15), 4, 3, 1, 3);
+            Ui.Put(keyboard, Ui.Button("Search", () => OnScreenKeyPressed("Search"), "blue", null, 16), 4, 6, 1, 4);
         }
-        void show_active_screen_state_for_original_code()
+        void ShowReadyStatus()
         {
             if (original is not null) status.Text = "Ready to read saved original POS tickets.";
             else if (_cart.Ready) status.Text = "Practice mode. No POS database has been pulled from a backup.";
             else status.Text = "Ready. Choose a practice cashier, or sign in with an original POS cashier.";
         }
 
-        void visual_key_pressed_for_original_code(string value)
+        void OnScreenKeyPressed(string value)
         {
-            show_active_screen_state_for_original_code();
+            ShowReadyStatus();
             // Keys type into whichever box last got focus, which is the invoice box at first.
             TextBox target = keyboardInput ?? invoice;
             switch (value)
@@ -555,11 +555,11 @@ sealed partial class MainWindow : Window
                 case "Delete": if (target.Text.Length > 0) target.Text = target.Text[..^1]; break;
                 case "Clear": target.Text = ""; break;
                 case "Hide": keyboard.Visibility = Visibility.Collapsed; break;
-                case "Search": find_click_for_original_code(null, new()); break;
+                case "Search": FindButtonClicked(null, new()); break;
                 case "Up": list.LineUp(); break;
                 case "Down": list.LineDown(); break;
-                case "Previous": change_page_for_original_code(-1); break;
-                case "Next": change_page_for_original_code(1); break;
+                case "Previous": ChangePage(-1); break;
+                case "Next": ChangePage(1); break;
                 case "Shift": break;
                 default:
                     // Key values ending in a space are not typed.
@@ -570,7 +570,7 @@ sealed partial class MainWindow : Window
 
         // Moves one page in the given direction, clamped to the existing pages. For example, page
         // 0 with -1 stays at 0.
-        void change_page_for_original_code(int direction)
+        void ChangePage(int direction)
         {
             int pages = Math.Max(1, (int)Math.Ceiling(total / (double)pageSize));
             int next = Math.Max(0, Math.Min(pages - 1, page + direction));
@@ -579,11 +579,11 @@ sealed partial class MainWindow : Window
             if (next != page || total == 0)
             {
                 page = next;
-                _ = refresh_ticket_page_for_original_code();
+                _ = RefreshTicketPage();
             }
         }
 
-        void input_changed_for_original_code(TextBox box, TextBlock hint)
+        void SearchTextChanged(TextBox box, TextBlock hint)
         {
             // Typing an amount turns "All dates" back on, so amount and date filters are never
             // combined. The changing flag stops the Checked handler from clearing the amount just
@@ -599,13 +599,13 @@ sealed partial class MainWindow : Window
             if (!changing)
             {
                 page = 0;
-                _ = refresh_ticket_page_for_original_code();
+                _ = RefreshTicketPage();
             }
         }
 
         // A change of date or type clears the invoice and amount text first, so that text cannot
         // override the new filter.
-        void filter_changed_for_original_code()
+        void FilterChanged()
         {
             if (changing) return;
             if (invoice.Text.Length > 0 || amount.Text.Length > 0)
@@ -616,35 +616,35 @@ sealed partial class MainWindow : Window
                 changing = false;
             }
             page = 0;
-            _ = refresh_ticket_page_for_original_code();
+            _ = RefreshTicketPage();
         }
 
-        void invoice_changed_for_original_code(object? sender, TextChangedEventArgs e)
+        void InvoiceTextChanged(object? sender, TextChangedEventArgs e)
         {
-            input_changed_for_original_code(invoice, invoiceHint);
+            SearchTextChanged(invoice, invoiceHint);
         }
 
-        void amount_changed_for_original_code(object? sender, TextChangedEventArgs e)
+        void AmountTextChanged(object? sender, TextChangedEventArgs e)
         {
-            input_changed_for_original_code(amount, amountHint);
+            SearchTextChanged(amount, amountHint);
         }
 
-        void type_changed_for_original_code(object? sender, SelectionChangedEventArgs e)
+        void TypeSelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
-            filter_changed_for_original_code();
+            FilterChanged();
         }
 
-        void all_dates_checked_for_original_code(object? sender, RoutedEventArgs e)
+        void AllDatesChecked(object? sender, RoutedEventArgs e)
         {
-            filter_changed_for_original_code();
+            FilterChanged();
         }
 
-        void all_dates_unchecked_for_original_code(object? sender, RoutedEventArgs e)
+        void AllDatesUnchecked(object? sender, RoutedEventArgs e)
         {
-            filter_changed_for_original_code();
+            FilterChanged();
         }
 
-        void calendar_date_changed_for_original_code(object? sender, SelectionChangedEventArgs e)
+        void CalendarDateChanged(object? sender, SelectionChangedEventArgs e)
         {
             if (calendar.SelectedDate is not DateTime date) return;
             // Unchecking "All dates" here must not start its own refresh. A single refresh follows
@@ -654,10 +654,10 @@ sealed partial class MainWindow : Window
             dateText.Text = date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
             datePopup.IsOpen = false;
             changing = false;
-            filter_changed_for_original_code();
+            FilterChanged();
         }
 
-        void date_picker_open_for_original_code(object? sender, MouseButtonEventArgs e)
+        void OpenDatePicker(object? sender, MouseButtonEventArgs e)
         {
             // The calendar does not open while a query runs or the list is disabled.
             if (!list.IsEnabled || busy) return;
@@ -665,36 +665,36 @@ sealed partial class MainWindow : Window
             datePopup.IsOpen = true;
         }
 
-        void invoice_focus_for_original_code(object? sender, RoutedEventArgs e)
+        void InvoiceGotFocus(object? sender, RoutedEventArgs e)
         {
             keyboardInput = invoice;
-            show_active_screen_state_for_original_code();
+            ShowReadyStatus();
         }
 
-        void amount_focus_for_original_code(object? sender, RoutedEventArgs e)
+        void AmountGotFocus(object? sender, RoutedEventArgs e)
         {
             keyboardInput = amount;
-            show_active_screen_state_for_original_code();
+            ShowReadyStatus();
         }
 
         // Enter in either box refreshes the current page without resetting it to 0.
-        void invoice_keyboard_for_original_code(object? sender, KeyEventArgs e)
+        void SearchBoxKeyDown(object? sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
             {
                 e.Handled = true;
-                _ = refresh_ticket_page_for_original_code();
+                _ = RefreshTicketPage();
             }
         }
 
-        void find_click_for_original_code(object? sender, RoutedEventArgs e)
+        void FindButtonClicked(object? sender, RoutedEventArgs e)
         {
             if (closed || busy) return;
             page = 0;
-            _ = refresh_ticket_page_for_original_code();
+            _ = RefreshTicketPage();
         }
 
-        void clear_search_for_original_code(object? sender, RoutedEventArgs e)
+        void ClearSearch(object? sender, RoutedEventArgs e)
         {
             // All inputs are reset under the changing flag, so exactly one refresh runs
             // afterwards.
@@ -704,29 +704,29 @@ sealed partial class MainWindow : Window
             types.SelectedIndex = 0;
             changing = false;
             page = 0;
-            _ = refresh_ticket_page_for_original_code();
+            _ = RefreshTicketPage();
         }
 
-        void previous_page_for_original_code(object? sender, RoutedEventArgs e)
+        void PreviousPageClicked(object? sender, RoutedEventArgs e)
         {
-            change_page_for_original_code(-1);
+            ChangePage(-1);
         }
 
-        void next_page_for_original_code(object? sender, RoutedEventArgs e)
+        void NextPageClicked(object? sender, RoutedEventArgs e)
         {
-            change_page_for_original_code(1);
+            ChangePage(1);
         }
 
-        void vouchers_click_for_original_code(object? sender, RoutedEventArgs e)
+        void VouchersButtonClicked(object? sender, RoutedEventArgs e)
         {
             // Leaving for vouchers closes the panel first and needs a selected ticket.
             if (closed || busy || selected is null) return;
             close();
-            if (selected is not null) _ = show_vouchers_for_original_code(selected);
+            if (selected is not null) _ = ShowVouchers(selected);
         }
 
         // Shows every saved document of the ticket's sale, one at a time, in a card of its own.
-        async Task show_vouchers_for_original_code(ReceiptDocument ticket)
+        async Task ShowVouchers(ReceiptDocument ticket)
         {
             try
             {
@@ -768,15 +768,15 @@ sealed partial class MainWindow : Window
             }
         }
 
-        void print_click_for_original_code(object? sender, RoutedEventArgs e)
+        void PrintButtonClicked(object? sender, RoutedEventArgs e)
         {
             if (closed || busy || selected is null) return;
-            _ = print_selected_for_original_code(selected);
+            _ = PrintSavedTicket(selected);
         }
 
         // Voids and card-terminal returns reprint the terminal's response slip; every other kind
         // reprints the full receipt package of the sale.
-        async Task print_selected_for_original_code(ReceiptDocument ticket)
+        async Task PrintSavedTicket(ReceiptDocument ticket)
         {
             if (_stationDevices is null) return;
             SetOriginalTicketSearchBusy(true);
@@ -798,7 +798,7 @@ sealed partial class MainWindow : Window
             }
         }
 
-        void return_by_invoice_for_original_code()
+        void ReturnByInvoice()
         {
             // The return screen receives only the invoice of the selected ticket, after the panel
             // is closed.
@@ -807,13 +807,13 @@ sealed partial class MainWindow : Window
             SwitchSaleReturnMode(selected.Invoice, () => { });
         }
 
-        void keyboard_button_for_original_code(object? sender, RoutedEventArgs e)
+        void KeyboardButtonClicked(object? sender, RoutedEventArgs e)
         {
             if (closed || busy) return;
             keyboard.Visibility = keyboard.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
         }
 
-        void keep_preview_size_for_original_code(object? sender, SizeChangedEventArgs e)
+        void FitPanelToWindow(object? sender, SizeChangedEventArgs e)
         {
             // After the panel closes, the next window resize detaches this handler and cancels any
             // query still running.
@@ -827,36 +827,36 @@ sealed partial class MainWindow : Window
             body.Height = Math.Max(520, Math.Min(820, ActualHeight - 70));
         }
 
-        draw_virtual_keyboard_for_original_code();
+        BuildOnScreenKeyboard();
         // The placeholder hints are bound before the change handlers are attached.
         BindPlaceholder(invoice, invoiceHint);
         BindPlaceholder(amount, amountHint);
-        invoice.TextChanged += invoice_changed_for_original_code;
-        amount.TextChanged += amount_changed_for_original_code;
-        types.SelectionChanged += type_changed_for_original_code;
-        allDates.Checked += all_dates_checked_for_original_code;
-        allDates.Unchecked += all_dates_unchecked_for_original_code;
-        calendar.SelectedDatesChanged += calendar_date_changed_for_original_code;
-        dateText.MouseLeftButtonUp += date_picker_open_for_original_code;
+        invoice.TextChanged += InvoiceTextChanged;
+        amount.TextChanged += AmountTextChanged;
+        types.SelectionChanged += TypeSelectionChanged;
+        allDates.Checked += AllDatesChecked;
+        allDates.Unchecked += AllDatesUnchecked;
+        calendar.SelectedDatesChanged += CalendarDateChanged;
+        dateText.MouseLeftButtonUp += OpenDatePicker;
         dateText.Opacity = 0.55;
-        invoice.GotFocus += invoice_focus_for_original_code;
-        amount.GotFocus += amount_focus_for_original_code;
-        invoice.KeyDown += invoice_keyboard_for_original_code;
-        amount.KeyDown += invoice_keyboard_for_original_code;
-        find.Click += find_click_for_original_code;
-        clear.Click += clear_search_for_original_code;
-        previous.Click += previous_page_for_original_code;
-        next.Click += next_page_for_original_code;
-        vouchers.Click += vouchers_click_for_original_code;
-        printButton.Click += print_click_for_original_code;
-        keyboardButton.Click += keyboard_button_for_original_code;
-        resize = keep_preview_size_for_original_code;
+        invoice.GotFocus += InvoiceGotFocus;
+        amount.GotFocus += AmountGotFocus;
+        invoice.KeyDown += SearchBoxKeyDown;
+        amount.KeyDown += SearchBoxKeyDown;
+        find.Click += FindButtonClicked;
+        clear.Click += ClearSearch;
+        previous.Click += PreviousPageClicked;
+        next.Click += NextPageClicked;
+        vouchers.Click += VouchersButtonClicked;
+        printButton.Click += PrintButtonClicked;
+        keyboardButton.Click += KeyboardButtonClicked;
+        resize = FitPanelToWindow;
         SizeChanged += resize;
         // The card may be closed while a query runs. The callback sets closed, which stops later
         // results from touching the controls.
         close = ShowEmbeddedCard(body, 1220, () => closed = true);
         // Loads the first page as soon as the panel is shown.
-        open_page_for_original_code(0, true);
+        OpenTicketPage(0, true);
         exit.Focus();
         return answer.Task;
     }
