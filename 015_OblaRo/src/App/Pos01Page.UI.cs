@@ -16,7 +16,7 @@ public sealed partial class Pos01Page
     /// One row (or, stacked, one column) of the given buttons, leaving out the hidden ones; with
     /// none left the group itself is hidden.
     /// </summary>
-    private Grid hbg(bool stacked, params View?[] views)
+    private Grid ButtonGroup(bool stacked, params View?[] views)
     {
         var spacing = Math.Max(6, 7 * factor);
         var group = new Grid { ColumnSpacing = spacing, RowSpacing = spacing };
@@ -225,19 +225,19 @@ public sealed partial class Pos01Page
         var paymentRules=posInstallation?.PaymentVisibility
             ?? new PosTenderVisibility(false, false, false, false,
                 false, false, false, false, false, false);
-        var primary = hbg(true,
+        var primary = ButtonGroup(true,
             paymentRules.HideWic ? null : SingleLine(B(paymentRules.EwicEnabled ? "eWIC" : "Wic", "yellow", "card", 16,
                 Commercial ? () => WicTender() : null)),
             paymentRules.HideDebit ? null : SingleLine(B("Debit Swipe", "red", "card", 12,
                 Commercial ? () => JalreraTender(TenderKind.Credit) : null)));
-        tenders.Add(hbg(false,
+        tenders.Add(ButtonGroup(false,
             B("Cash", "green", "cash", 21,
                 catalog == null || Commercial ? () => PracticeCash(null)
                     : null),
             paymentRules.HideCredit ? null : B(DualActive ? "Credit Card" : "Credit & Debit", "red", "card", 15,
                 Commercial ? () => JalreraTender(TenderKind.Credit) : null),
             primary.IsVisible ? primary : null), 0, 0);
-        var normal = hbg(false,
+        var normal = ButtonGroup(false,
             paymentRules.HideCheck ? null : B("Check", "yellow", "check", 16,
                 catalog == null || Commercial ? () => PracticeTender(TenderKind.Check, null) : null,
                 true),
@@ -252,7 +252,7 @@ public sealed partial class Pos01Page
             tenders.RowDefinitions[1].Height=new GridLength(0);
         // A blank or missing custom tender caption falls back to "ORDER" with the receipt icon.
         string orderButton = posInstallation?.CustomTender.Trim() ?? "";
-        var extra=hbg(false,
+        var extra=ButtonGroup(false,
             SingleLine(B("Point Reward","silver","gift",12,()=>ShowLoyalty())),
             paymentRules.HideAccount ? null : SingleLine(B("On Account","purple","account_payment",14,
                 ()=>ChargeCustomerAccount())),
