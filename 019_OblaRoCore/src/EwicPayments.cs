@@ -279,7 +279,7 @@ public static class EwicPayments
             AppliedLineHashes = lines.ToDictionary(x => x.LineId, CommercialSaleRules.Fingerprint)
         };
         // Status and CompletedAt depend on whether the eWIC tender settles the whole balance.
-        var ack = sale with { Lines = lines, Header = sale.Header with
+        return sale with { Lines = lines, Header = sale.Header with
         {
             Revision = sale.Header.Revision + 1,
             Status = tenders.Remaining == 0 ? "TenderSettled" : "Tendering",
@@ -289,7 +289,6 @@ public static class EwicPayments
             CompletedAt = tenders.Remaining == 0 ? DateTimeOffset.UtcNow : null,
             EwicPayments = sale.Header.EwicPayments.Select(x => x.Id == id ? operation : x).ToArray()
         } };
-        return ack;
     }
     public static IReadOnlyList<DetailLine> PreviewLines(SaleSnapshot sale, EwicBasket basket)
     {
@@ -455,13 +454,12 @@ public static class EwicPayments
     }
     private static SaleSnapshot Replace(SaleSnapshot sale, EwicPaymentOperation operation)
     {
-        var copy = sale with { Header = sale.Header with
+        return sale with { Header = sale.Header with
         {
             Revision = sale.Header.Revision + 1,
             Status = Unresolved(operation.State) ? "EwicPending" :
                 sale.Header.Tenders?.Received > 0 ? "Tendering" : "Open",
             EwicPayments = sale.Header.EwicPayments.Select(x => x.Id == operation.Id ? operation : x).ToArray()
         } };
-        return copy;
     }
 }

@@ -155,7 +155,7 @@ public static class TenderCheckout
                 CustomerCheckoutExpectedRevision = customerCheckoutExpectedRevision
             }).ToArray()
         };
-        var result = sale with
+        return sale with
         {
             Header = sale.Header with
             {
@@ -166,7 +166,6 @@ public static class TenderCheckout
                 CompletedAt = ledger.Remaining == 0 ? now : null
             }
         };
-        return result;
     }
 
     public static SaleSnapshot CancelEntry(SaleSnapshot sale, Guid operationId, DateTimeOffset now) =>
@@ -315,7 +314,7 @@ public static class TenderCheckout
                 throw new InvalidOperationException("Cancel or reverse the affected tender before reducing this balance.");
         }
         ledger = ledger with { SaleTotal = total };
-        var result = sale with
+        return sale with
         {
             Header = sale.Header with
             {
@@ -326,6 +325,5 @@ public static class TenderCheckout
                     ? DateTimeOffset.UtcNow : null
             }
         };
-        return result;
     }
 }

@@ -58,12 +58,11 @@ internal sealed class CustomerDisplayOwner
         }
         route = nextRoute;
         page = new WeakReference<object>(current);
-        CustomerDisplayClient display = client ??= new CustomerDisplayClient(
+        return client ??= new CustomerDisplayClient(
             Path.Combine(AppContext.BaseDirectory, "Devices", "CustomerDisplay",
                 "OblaRo.CustomerDisplay.exe"),
             directory, printer, throughPrinter,
             storeName: storeName);
-        return display;
     }
 
     internal void ShowLogin(object current, string directory,

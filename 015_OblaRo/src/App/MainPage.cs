@@ -290,8 +290,7 @@ public partial class MainPage : ModalHostPage
                 if (enabled == false) return FingerprintHealth.Disabled;
                 var helper = Path.Combine(AppContext.BaseDirectory, "Devices", "Fingerprint", "OblaRo.Fingerprint.exe");
                 var probe = await new FingerprintReaderProcess(helper).ProbeAsync(timeout.Token);
-                var health = probe.Health ?? new StationHealth(probe.Passed ? "Connected" : "Unavailable", probe.Message, probe.Passed ? StationHealthTone.Good : StationHealthTone.Error);
-                return health;
+                return probe.Health ?? new StationHealth(probe.Passed ? "Connected" : "Unavailable", probe.Message, probe.Passed ? StationHealthTone.Good : StationHealthTone.Error);
             });
             if (!visible) return;
             ShowLoginFingerprintState(enabled, state);

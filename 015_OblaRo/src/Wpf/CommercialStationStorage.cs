@@ -1875,8 +1875,7 @@ internal sealed class CommercialStationStorage : IDisposable, IAsyncDisposable
         {
             var configured = await _connection.Gateway.ReadCloseoutReceiptProfileAsync(format, cancellation);
             // Branding is set on a copy, so the profile returned by the gateway is not changed.
-            var profile = configured with { Branding = await _connection.Gateway.ReadReceiptBrandingAsync(cancellation) };
-            return profile;
+            return configured with { Branding = await _connection.Gateway.ReadReceiptBrandingAsync(cancellation) };
         }
         catch (Exception error) when (error is
             System.Data.Common.DbException or IOException or UnauthorizedAccessException

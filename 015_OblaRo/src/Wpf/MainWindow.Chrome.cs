@@ -360,8 +360,7 @@ internal sealed partial class MainWindow : Window
             // hung drawer or printer cannot block the after-sale actions forever.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
             timeout.CancelAfter(TimeSpan.FromSeconds(20));
-            var drawer = await _stationDevices.OpenDrawerAsync(timeout.Token);
-            return drawer;
+            return await _stationDevices.OpenDrawerAsync(timeout.Token);
         };
         _complete.PrintReceiptAsync = async () =>
         {

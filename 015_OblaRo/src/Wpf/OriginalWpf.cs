@@ -238,8 +238,7 @@ internal sealed record OriginalPosSession(MsiInstallation Source,CashierIdentity
         if(string.IsNullOrWhiteSpace(name))return "";
         try
         {
-            string full=Path.GetFullPath(Path.IsPathFullyQualified(name)?name:Path.Combine(Installation.ImageRoot,name));
-            return full;
+            return Path.GetFullPath(Path.IsPathFullyQualified(name)?name:Path.Combine(Installation.ImageRoot,name));
         }
         catch(Exception exception)when(exception is ArgumentException or NotSupportedException or IOException){return "";}
     }

@@ -397,8 +397,7 @@ internal sealed partial class PracticeSaleWorkspace
             throw new InvalidOperationException("CodePay does not provide terminal EBT balance inquiry.");
         settings = await ResolveJalreraAsync(settings, new Progress<string>(value => progress?.Report(value)), timeout.Token);
         using var jalrera = new JalreraTerminalClient(settings, terminalProgress, transactionOperation: operation);
-        var balance = await jalrera.ReadEbtBalanceAsync(kind, timeout.Token);
-        return balance;
+        return await jalrera.ReadEbtBalanceAsync(kind, timeout.Token);
     }
 
     public async Task<int> ReadWicPaymentInterfaceAsync(CancellationToken cancellation)
