@@ -77,10 +77,10 @@ public static class EwicPayments
     {
         ValidateRequest(operation);
         // Both a non-sale transaction type and a negative sale total are treated as refunds.
-        if (sale.Header.TransactionType != (int)TransactionType.Sale || sale.Header.Tenders?.SaleTotal < 0m)
+        if (sale.Header.TransactionType != TransactionType.Sale || sale.Header.Tenders?.SaleTotal < 0m)
             throw new InvalidOperationException("eWIC does not support refunds. Use Void / Reversal for the original approved transaction.");
         if (sale.Header.Status is not ("Open" or "Tendering") ||
-            sale.Header.TransactionType != (int)TransactionType.Sale ||
+            sale.Header.TransactionType != TransactionType.Sale ||
             (sale.Header.Cash?.Received ?? 0) > 0 || Pending(sale) is not null ||
             JalreraPayments.Pending(sale) is not null || HasApplied(sale) ||
             DepartmentCash.HasActive(sale) || DepartmentCoupons.HasActive(sale))
@@ -292,7 +292,7 @@ public static class EwicPayments
     }
     public static IReadOnlyList<DetailLine> PreviewLines(SaleSnapshot sale, EwicBasket basket)
     {
-        if (sale.Header.TransactionType != (int)TransactionType.Sale ||
+        if (sale.Header.TransactionType != TransactionType.Sale ||
             basket.Items.Count > 50 ||
             basket.Items.Select(x => x.LineId).Distinct().Count() != basket.Items.Count ||
             sale.Lines.Select(x => x.LineId).Distinct().Count() != sale.Lines.Count)
@@ -404,7 +404,7 @@ public static class EwicPayments
         // Sales with no eWIC operation and no eWIC tender skip all further checks.
         if (applied.Length == 0 && sale.Header.Tenders?.Active.Any(x => x.Kind == TenderKind.Ewic) != true)
             return;
-        if (sale.Header.TransactionType != (int)TransactionType.Sale ||
+        if (sale.Header.TransactionType != TransactionType.Sale ||
             sale.Header.Tenders?.SaleTotal < 0m ||
             Pos01Calculator.UnpaidTotals(sale.Lines).Total < 0)
             throw new SaleConflictException("eWIC does not support refunds. Review the original transaction through Void / Reversal.");

@@ -473,7 +473,7 @@ public sealed partial class Pos01Page : ModalHostPage {
         }
         var acknowledgement = await SendKitchenPlanAsync().WaitAsync(timeout.Token);
         return "Order saved · " + KitchenPrinterRouting.SentNotice(device, route) +
-            " · " + RawReceiptDevice.Acknowledgement(device, (uint)acknowledgement);
+            " · " + RawReceiptDevice.Acknowledgement(device, acknowledgement);
 
         async Task<uint> SendKitchenPlanAsync() {
             uint job = await KitchenEthernetPrinter.SendAsync(target, "OblaRo Order " + saved.Origin.Number + " " + saved.Origin.Name,

@@ -58,7 +58,7 @@ namespace OblaRo.Wpf
             /// Both converters are one-way: ConvertBack leaves every source untouched.
             /// </summary>
             public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
-                => targetTypes.Select(_ => (object)Binding.DoNothing).ToArray();
+                => targetTypes.Select(_ => Binding.DoNothing).ToArray();
         }
 
         private sealed class CartAmountProjection : IMultiValueConverter
@@ -97,7 +97,7 @@ namespace OblaRo.Wpf
             }
 
             public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
-                => targetTypes.Select(_ => (object)Binding.DoNothing).ToArray();
+                => targetTypes.Select(_ => Binding.DoNothing).ToArray();
         }
 
         private async Task KioskGestureAsync(KioskCategoryItem category)

@@ -38,7 +38,7 @@ sealed partial class PracticeSaleWorkspace
             throw new SaleConflictException("A selected receipt item was already returned. Reload the invoice.");
         }
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var products = await ((IPosReturnCatalog)_original.Catalog).FindReturnProductsAsync(
+        var products = await _original.Catalog.FindReturnProductsAsync(
             lines.Select(x => x.ProductId).ToArray(), timeout.Token);
         var refunds = new List<(ReceiptSaleLine Line, PosProduct Product)>();
         // Every selected line must still exist in the catalog. One missing product stops the whole
