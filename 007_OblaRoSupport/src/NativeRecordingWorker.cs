@@ -104,7 +104,7 @@ internal static class NativeRecordingWorker
                     });
                     // The stop timer is clamped to 1–300 seconds, the same range ValidGrant
                     // enforces.
-                    stop.CancelAfter(TimeSpan.FromSeconds(Math.Clamp(authorized.maxSeconds, 1, 300)));
+                    stop.CancelAfter(TimeSpan.FromSeconds(Math.Clamp(authorized.maxSeconds, 1, SupportProtocol.MaxRecordingSeconds)));
                     Send("recording");
                     var last = -1;
                     var frames = await Task.Run(() => WindowCapture.RecordAsync(
@@ -187,7 +187,7 @@ internal static class NativeRecordingWorker
             try
             {
                 SupportProtocol.WriteAsync(output, new SupportLocalResponse(true, state,
-                    caseId, captureId, maxSeconds: 300, detail: elapsed.ToString()), CancellationToken.None).GetAwaiter().GetResult();
+                    caseId, captureId, maxSeconds: SupportProtocol.MaxRecordingSeconds, detail: elapsed.ToString()), CancellationToken.None).GetAwaiter().GetResult();
             }
             catch
             {
@@ -204,7 +204,7 @@ internal static class NativeRecordingWorker
     /// </summary>
     internal static bool ValidGrant(SupportLocalResponse grant, string? caseId, string? captureId) =>
         grant.ok && grant.state == "authorized" && grant.caseId == caseId && grant.captureId == captureId
-        && grant.captureWindow > 0 && grant.captureProcessId > 0 && grant.maxSeconds is > 0 and <= 300
+        && grant.captureWindow > 0 && grant.captureProcessId > 0 && grant.maxSeconds is > 0 and <= SupportProtocol.MaxRecordingSeconds
         && grant.expiresAt > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
         && !string.IsNullOrWhiteSpace(grant.captureExecutable);
 }

@@ -401,15 +401,15 @@ internal sealed class SupportWindow : Window {
             retainedVideo = Path.Combine(directory, captureId + ".mp4");
             // The server's limit is clamped to 1–300 seconds. For example, 600 becomes 300, and 0
             // becomes 1. The same clamp is passed to the recorder and the title.
-            recording.CancelAfter(TimeSpan.FromSeconds(Math.Clamp(permission.maxSeconds, 1, 300)));
+            recording.CancelAfter(TimeSpan.FromSeconds(Math.Clamp(permission.maxSeconds, 1, SupportProtocol.MaxRecordingSeconds)));
             stop.Visibility = Visibility.Visible; Title = "● Recording · OblaRo Support";
             feedback.Text = "Recording. Return to OblaRo and reproduce the issue. Press Ctrl+Alt+F10 to stop from any screen.";
             var frames = await Task.Run(() => WindowCapture.RecordAsync(
                 target,
                 retainedVideo,
-                Math.Clamp(permission.maxSeconds, 1, 300),
+                Math.Clamp(permission.maxSeconds, 1, SupportProtocol.MaxRecordingSeconds),
                 recording.Token,
-                elapsed => Dispatcher.BeginInvoke(new Action(() => Title = $"● Recording {elapsed}s / {Math.Clamp(permission.maxSeconds, 1, 300)}s · OblaRo Support"))));
+                elapsed => Dispatcher.BeginInvoke(new Action(() => Title = $"● Recording {elapsed}s / {Math.Clamp(permission.maxSeconds, 1, SupportProtocol.MaxRecordingSeconds)}s · OblaRo Support"))));
             // The stop shortcut is released as soon as capture ends, before the upload begins.
             stopKey.Dispose(); stopKey = null;
             Title = "OblaRo · Support"; stop.Visibility = Visibility.Collapsed;

@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.Text.Json;
 namespace OblaRo.Remote;
 public sealed record SupportLocalResponse(bool ok,string state,string? caseId=null,string? captureId=null,
-int maxSeconds=300,long expiresAt=0,string? detail=null,string? captureExecutable=null,
+int maxSeconds=SupportProtocol.MaxRecordingSeconds,long expiresAt=0,string? detail=null,string? captureExecutable=null,
 string? storeName=null,long captureWindow=0,int captureProcessId=0)
 {
  public bool languageSelectionSupported{get;init;}
