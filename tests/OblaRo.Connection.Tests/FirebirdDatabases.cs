@@ -64,7 +64,7 @@ public sealed class FirebirdDatabases : IAsyncLifetime
         {
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
             {
-                var candidate = Path.Combine(dir.FullName, "006_OblaRoProvision", "bundle", "templates");
+                var candidate = Path.Combine(dir.FullName, "OblaRo.Provision", "bundle", "templates");
                 if (Directory.Exists(candidate)) return candidate;
             }
             throw new DirectoryNotFoundException("The schema templates were not found.");

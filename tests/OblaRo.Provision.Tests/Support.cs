@@ -16,15 +16,15 @@ public sealed class Scratch : IDisposable
     public static int Port => int.Parse(Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_PORT") ?? "3050");
     public static string Password => Environment.GetEnvironmentVariable("OBLARO_TEST_FIREBIRD_PASSWORD") ?? "masterkey";
 
-    /// <summary>The installation package shipped in 006_OblaRoProvision/bundle.</summary>
+    /// <summary>The installation package shipped in OblaRo.Provision/bundle.</summary>
     public static string Bundle
     {
         get
         {
             for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
-                if (Directory.Exists(Path.Combine(directory.FullName, "006_OblaRoProvision", "bundle")))
-                    return Path.Combine(directory.FullName, "006_OblaRoProvision", "bundle");
-            throw new DirectoryNotFoundException("006_OblaRoProvision/bundle");
+                if (Directory.Exists(Path.Combine(directory.FullName, "OblaRo.Provision", "bundle")))
+                    return Path.Combine(directory.FullName, "OblaRo.Provision", "bundle");
+            throw new DirectoryNotFoundException("OblaRo.Provision/bundle");
         }
     }
 
