@@ -107,7 +107,6 @@ internal sealed class SyncAdminDialog : PosModalView
             var workerStatus=SyncProcessManager.Current;
             if(workerStatus is not null)
             {
-                string eventsPath=Path.Combine(workerStatus.WorkingDirectory,"sclient-events.json");
                 foreach(var ev in workerEvents.Skip(page*10).Take(10))
                     eventRows.Add(PosTheme.Text(ev.At.ToLocalTime().ToString("MM/dd HH:mm:ss")+" · "+ev.Channel+" · "+ev.State+"\n"+UserFacingMessages.Text(ev.Message),15,"#DBEEFF"));
             }
