@@ -102,15 +102,8 @@ internal sealed class SyncAdminDialog : PosModalView
         // Without an administration snapshot, which happens whenever the role is not "ssocket",
         // the local worker's own event file is paged with the same index, after any snapshot
         // events.
-        if(snapshot is null)
-        {
-            var workerStatus=SyncProcessManager.Current;
-            if(workerStatus is not null)
-            {
-                foreach(var ev in workerEvents.Skip(page*10).Take(10))
-                    eventRows.Add(PosTheme.Text(ev.At.ToLocalTime().ToString("MM/dd HH:mm:ss")+" · "+ev.Channel+" · "+ev.State+"\n"+UserFacingMessages.Text(ev.Message),15,"#DBEEFF"));
-            }
-        }
+        foreach(var ev in workerEvents.Skip(page*10).Take(10))
+            eventRows.Add(PosTheme.Text(ev.At.ToLocalTime().ToString("MM/dd HH:mm:ss")+" · "+ev.Channel+" · "+ev.State+"\n"+UserFacingMessages.Text(ev.Message),15,"#DBEEFF"));
         // With no events at all, the status message takes the place of the list, falling back to a
         // fixed text when there is no status.
         if(eventRows.Count==0)eventRows.Add(PosTheme.Text(UserFacingMessages.Text(status?.Message??"No events recorded."),16,"#AEC9DE"));
