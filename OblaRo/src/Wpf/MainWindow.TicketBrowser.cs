@@ -321,7 +321,6 @@ sealed partial class MainWindow : Window
                 return;
             }
             refreshQueued = false;
-            busy = true;
             int generationAtStart = generation;
             // The page is captured so that an answer for a page the user has already left is
             // dropped at the check after the queries.
