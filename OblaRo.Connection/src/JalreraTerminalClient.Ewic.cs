@@ -237,9 +237,12 @@ public sealed partial class JalreraTerminalClient
                         TransactionResultType = TransactionResultType.SUMMARY
                     };
                     var execution = terminal.Report.LocalDetailReport(request, out var response);
+                    // The report code only says a record was found; the record's host code must be
+                    // an approval (00) as well.
                     if (execution.GetErrorCode() != ExecutionResult.Code.Ok ||
                         response?.ResponseCode != "000000" || response.TransactionType != transactionType ||
-                        !int.TryParse(response.TotalRecord, out var matches) || matches != 1)
+                        !int.TryParse(response.TotalRecord, out var matches) || matches != 1 ||
+                        response.HostInformation?.HostResponseCode?.Trim() != "00")
                         return EmptyEwic(new JalreraPaymentResponse(JalreraPaymentState.Uncertain, "", "PINPAD did not confirm one matching eWIC transaction. Do not send it again.", 0, "", "", "", "", "", "", "", 0, 0, ""));
                     var payment = Map(execution, response, response.AmountInformation, response.TraceInformation,
                         response.HostInformation, response.AccountInformation);

@@ -167,11 +167,12 @@ public sealed partial class JalreraTerminalClient
         ExecutionResult result, LocalDetailReportResponse? response)
     {
         var expectedEdc = operation.Kind == OblaRo.Core.TenderKind.Credit ? EdcType.Credit : EdcType.Debit;
-        // Exactly one matching VOID record of the expected card type is required; anything else
-        // leaves the VOID unconfirmed.
+        // Exactly one matching VOID record of the expected card type, approved by its host (host
+        // code 00), is required; anything else leaves the VOID unconfirmed.
         if (result.GetErrorCode() != ExecutionResult.Code.Ok || response?.ResponseCode != "000000" ||
             !int.TryParse(response.TotalRecord, out var matches) || matches != 1 ||
-            response.EdcType != expectedEdc || response.TransactionType != TransactionType.VOID)
+            response.EdcType != expectedEdc || response.TransactionType != TransactionType.VOID ||
+            response.HostInformation?.HostResponseCode?.Trim() != "00")
             return VoidUncertain("A unique matching VOID was not confirmed. Keep the payment; do not send another VOID.") with
             {
                 Detail = ResponseDetail(result, response, response?.HostInformation)

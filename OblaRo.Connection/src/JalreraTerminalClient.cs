@@ -350,10 +350,11 @@ public sealed partial class JalreraTerminalClient : IDisposable, IJalreraPayment
                 };
                 var execution = terminal.Report.LocalDetailReport(query, out var response);
                 var expectedType = operation.Refund ? TransactionType.RETURN : TransactionType.SALE;
-                // Exactly one record of the expected sale or return type must match; zero, several
-                // or an unreadable count leave the payment uncertain.
+                // Exactly one record of the expected sale or return type, approved by its host
+                // (host code 00), must match; zero, several, an unreadable count or a record the
+                // host did not approve leave the payment uncertain.
                 if (!int.TryParse(response?.TotalRecord, out var total) || total != 1 ||
-                    response.TransactionType != expectedType)
+                    response.TransactionType != expectedType || response.HostInformation?.HostResponseCode?.Trim() != "00")
                     return new JalreraPaymentResponse(JalreraPaymentState.Uncertain,
                         response?.ResponseCode ?? "",
                         "A unique matching payment was not confirmed. Do not collect it again.",

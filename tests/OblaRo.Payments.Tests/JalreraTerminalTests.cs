@@ -123,6 +123,23 @@ public sealed class JalreraTerminalTests : IDisposable
         Assert.Equal(JalreraPaymentState.Uncertain, unknown.State);
     }
 
+    [Fact]
+    public async Task RecoveryOfAReportRecordItsHostDeclinedIsNotApproved()
+    {
+        const char fs = '\u001C', us = '\u001F';
+        var operation = Payment(TenderKind.Credit, 8.00m);
+        // The report finds one SALE record (report code 000000) whose host result is a decline.
+        var reply = string.Join(fs, "0", "R03", "1.65", "000000", "OK", "1", "0", "1", "0", string.Join(us, "51", "DECLINED", "", "1"),
+            "800", string.Join(us, "************1111", "411111", "0", "4"), string.Join(us, "000042", operation.EcrReference, "20260101120000", Serial));
+        using var peer = new ScriptedTerminal(reply);
+        var scripted = settings with { Port = peer.Port };
+        using var scriptedClient = new JalreraTerminalClient(scripted);
+
+        var recovered = await scriptedClient.RecoverAsync(operation with { Terminal = scripted });
+
+        Assert.Equal(JalreraPaymentState.Uncertain, recovered.State);
+    }
+
     private JalreraPaymentVoidOperation VoidOf(JalreraPaymentOperation original, JalreraPaymentResponse paid) =>
         new(Guid.NewGuid(), original.Id, NewReference(), original.Kind, original.Amount, paid.Reference,
             original.EcrReference, original.Invoice, original.Cashier, settings, DateTimeOffset.UtcNow, JalreraVoidState.NotSent);
