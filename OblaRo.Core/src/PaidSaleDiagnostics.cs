@@ -76,7 +76,7 @@ public static class PaidSaleDiagnostics
     {
         // Events reported afterwards are keyed and filed under the new host; queued events keep
         // the host captured when they were reported.
-        Volatile.Write(ref host, kiosk ? "kios" : "Wpf");
+        Volatile.Write(ref host, kiosk ? "Kiosk" : "Wpf");
         // The exit handler is added once however many times the host is reconfigured.
         if (Interlocked.Exchange(ref shutdownRegistered, 1) == 0)
             AppDomain.CurrentDomain.ProcessExit += (_, _) =>

@@ -95,4 +95,18 @@ public class CheckoutTests
         Assert.Equal(10.70m, DualPricing.Due(cart.Current, TenderKind.Cash));
         Assert.Throws<ArgumentOutOfRangeException>(() => DualPricing.CreditUnitPrice(1m, 101m));
     }
+
+    [Fact]
+    public void KioskPaidSaleCheckpointsAreFiledUnderTheKioskHost()
+    {
+        PaidSaleDiagnostics.ConfigureHost(kiosk: true);
+        try
+        {
+            var sale = Guid.NewGuid();
+            Assert.True(PaidSaleDiagnostics.RecordCheckpoint("kiosk test", sale, "INV1", "Ok"));
+            var folder = Path.Combine("C:\\OblaRo\\dat", "Kiosk", "Events");
+            Assert.Contains(Directory.GetFiles(folder), file => File.ReadAllText(file).Contains(sale.ToString()));
+        }
+        finally { PaidSaleDiagnostics.ConfigureHost(kiosk: false); }
+    }
 }
