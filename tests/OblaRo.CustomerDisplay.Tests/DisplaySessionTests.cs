@@ -69,6 +69,21 @@ public class DisplaySessionTests
             "CLR", "TXT Corner Shop", "TXT Corner Shop"], station.ColourCommands());
     }
 
+    [Fact]
+    public void AColourSessionDrawsAPlainTextFrameAsTextRows()
+    {
+        using var station = new Station();
+        station.LineDisplays(Seiko);
+        station.ColourDisplays("Direct USB");
+        using var helper = station.Start([.. Direct(), "--modern", "--store-base64", B64("Corner Shop")]);
+        Assert.StartsWith("READY\t", helper.Read());
+        helper.Send($"FRAME\t4\t{B64("THANK YOU".PadRight(320))}");
+        Assert.Equal("OK\t4", helper.Read());
+        Assert.Equal(0, helper.Exit());
+
+        Assert.Equal(["FNT", "CLR", "TXT THANK YOU", "TXT THANK YOU", "CLR", "TXT Corner Shop", "TXT Corner Shop"], station.ColourCommands());
+    }
+
     [Theory]
     [InlineData("FRAME\t-1\t{0}", "Invalid local display message.")]
     [InlineData("FRAME\t 1\t{0}", "Invalid local display message.")]

@@ -212,7 +212,9 @@ namespace OblaRo.CustomerDisplay {
                             drawerLine = frame.Substring(280, 40);
                         }
                     } else {
-                        Call(display, "DisplayTextAt", 0, 0, frame, 0);
+                        // Colour mode opens no POS LineDisplay, so a plain text frame is drawn as
+                        // text rows on the colour screen instead.
+                        if (graphicLayout != null) SendGraphic(graphicLayout.RenderText(frame)); else Call(display, "DisplayTextAt", 0, 0, frame, 0);
                         drawerLine = frame.Substring(280, 40);
                         if (communication != null) communication.Confirm();
                     }

@@ -56,6 +56,20 @@ namespace OblaRo.CustomerDisplay
             }
         }
 
+        /// <summary>
+        /// A plain 40 x 8 text frame, which has no GFX1 fields: its eight rows one under another on
+        /// the neutral background.
+        /// </summary>
+        internal byte[] RenderText(string frame)
+        {
+            using (MemoryStream commands = new MemoryStream())
+            {
+                Begin(commands, Background(""));
+                for (int row = 0; row < 8; row++) Text(commands, row, frame.Substring(row * 40, 40), "");
+                return commands.ToArray();
+            }
+        }
+
         /// <summary>The screen left behind when the session ends: the store name alone.</summary>
         internal byte[] StandbyCommands()
         {
