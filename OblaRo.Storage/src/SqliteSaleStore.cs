@@ -181,9 +181,9 @@ public sealed partial class SqliteSaleStore :
             // Only the state and response of a terminal request may change. Completed or declined
             // requests must stay identical.
             if (saved is null || op with { State = saved.State, Response = saved.Response } != saved || (op.State is JalreraPaymentState.Applied or JalreraPaymentState.Declined && saved != op)) throw new SaleConflictException("The saved terminal request identity changed.");
-            // Once a request leaves None or Unknown, it is frozen, so one terminal result cannot
+            // Once a request leaves Pending or Uncertain, it is frozen, so one terminal result cannot
             // be attached to a different payment.
-            if (op.State is not JalreraPaymentState.NotSent and not JalreraPaymentState.Uncertain && saved != op)
+            if (op.State is not JalreraPaymentState.Pending and not JalreraPaymentState.Uncertain && saved != op)
                 throw new SaleConflictException("A resolved terminal request cannot be reused for another payment.");
         }
         WriteAccountDraft(c, tx, next);

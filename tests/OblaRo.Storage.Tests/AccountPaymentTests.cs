@@ -57,6 +57,21 @@ public sealed class AccountPaymentTests
     }
 
     [Fact]
+    public void APreparedTerminalRequestTakesItsResult()
+    {
+        using var folder = new TempFolder();
+        var station = CommercialStation.Open(folder);
+        var draft = station.Store.BeginAccountDraft(Request(station, 30m));
+        var prepared = new JalreraPaymentOperation(Guid.NewGuid(), "A1", TenderKind.Gift, 30m, false, draft.Request.LocalReceipt!, 5,
+            new JalreraTerminalSettings("TCP", "127.0.0.1", 10009, "", 0), DateTimeOffset.UtcNow);
+        draft = station.Store.SaveAccountDraft(draft, draft with { Operations = [prepared] });
+        var unconfirmed = prepared with { State = JalreraPaymentState.Uncertain, Response = new JalreraPaymentResponse(
+            JalreraPaymentState.Uncertain, "", "The payment was not confirmed.", 0m, "", "", "", "", "", "", "", 0m, 0m, "") };
+        station.Store.SaveAccountDraft(draft, draft with { Operations = [unconfirmed] });
+        Assert.Equal(JalreraPaymentState.Uncertain, Assert.Single(station.Store.ReadAccountDraft()!.Operations).State);
+    }
+
+    [Fact]
     public void AccountPaymentNeedsTheOpenRegisterAndAnIdleSale()
     {
         using var folder = new TempFolder();

@@ -44,10 +44,10 @@ public sealed partial class Pos01Page : ModalHostPage
                 new AccountCardPayment(Guid.NewGuid(), kind, amount, settings.Interface, null))
                 .ToArray();
 
-            return await Task.Run(() => draft with
+            return await Task.Run(() => store!.SaveAccountDraft(draft, draft with
             {
                 Request = draft.Request with { Cards = cards }
-            });
+            }));
         }
 
         // Only interface 3 drives the networked terminal, and approved lines below are stored with
@@ -94,7 +94,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 Operations = draft.Operations.Append(existing).ToArray()
             };
 
-            draft = await Task.Run(() => next);
+            draft = await Task.Run(() => store!.SaveAccountDraft(draft, next));
         }
 
         using var jalreraClient = new JalreraTerminalClient(existing!.Terminal, null);
@@ -174,7 +174,7 @@ public sealed partial class Pos01Page : ModalHostPage
                 .ToArray()
         };
 
-        draft = await Task.Run(() => saved);
+        draft = await Task.Run(() => store!.SaveAccountDraft(draft, saved));
         // The terminal is detached from the page before the card-removal prompt is shown.
         page.AttachTerminal(null);
         page.Report(response.Message);
