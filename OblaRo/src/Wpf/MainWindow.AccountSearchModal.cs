@@ -259,12 +259,11 @@ sealed partial class MainWindow : Window
                 if (Remaining() == 0 && !draft.Operations.Any(x => x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.Pending))
                 {
                     var record = await _cart.CompleteAccountPaymentAsync(draft, clientId);
-                    // The closed flag is set before Close, so the Closed handler's
-                    // TrySetResult(null) runs first but does not block the record. TrySetResult
-                    // here is then a no-op.
+                    // The record is set before Close, so the Closed handler's
+                    // TrySetResult(null) is then a no-op.
                     closed = true;
-                    frame.Dialog.Close();
                     answer.TrySetResult(record);
+                    frame.Dialog.Close();
                 }
                 else feedback.Text = draft.Operations.Any(x => x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.Pending) ? "Payment not confirmed · Use the same method to check it." : "Payment saved. Choose a method for the remaining balance.";
             }
