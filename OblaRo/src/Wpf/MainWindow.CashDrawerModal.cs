@@ -467,8 +467,8 @@ internal sealed partial class MainWindow
         {
             if (list.SelectedItem is Core.CashOutRecord record)
             {
-                close();
                 answer.TrySetResult(record);
+                close();
             }
         }, "blue", null, 18);
         var closeButton = Ui.Button("Close", () =>

@@ -80,10 +80,11 @@ internal sealed partial class MainWindow : Window
                 else
                     row = CatalogItemRelationRules.Normalize(new CatalogItemModifier(ParseInt(entries[0].Text),
                         entries[1].Text));
-                close();
                 // TrySetResult, not SetResult, because cancel, save and the card's own dismiss
-                // callback can each try to complete the same task; only the first one wins.
+                // callback can each try to complete the same task; only the first one wins, so
+                // the row is set before close runs the dismiss callback.
                 answer.TrySetResult(row);
+                close();
             }
             catch (Exception error)
             {

@@ -36,11 +36,11 @@ internal sealed partial class MainWindow : Window
 						relation = CatalogItemRelationRules.Normalize(new CatalogItemModifier(ParseRelationNumber(entries[0].Text), entries[1].Text));
 						break;
 				}
-				// Close before setting the result, so whoever awaits the answer never sees the
-				// editor still open. If Normalize or parsing throws, the editor stays open and
+				// Set the result before closing: Closed answers null, and TrySetResult keeps the
+				// first answer. If Normalize or parsing throws, the editor stays open and
 				// shows the message.
-				close();
 				answer.TrySetResult(relation);
+				close();
 			}
 			catch (Exception error)
 			{

@@ -22,9 +22,9 @@ internal sealed partial class MainWindow:Window
         for(var i=0;i<labels.Length;i++)
         {
             var value=values[i];
-            // Every button both closes the card and completes the answer; TrySetResult keeps a
+            // Every button both completes the answer and closes the card; TrySetResult keeps a
             // second click or the dismiss callback from throwing once a result exists.
-            var button=Ui.Button(labels[i],()=>{close();answer.TrySetResult(value);},value==selected?"blue":"slate",size:20d);
+            var button=Ui.Button(labels[i],()=>{answer.TrySetResult(value);close();},value==selected?"blue":"slate",size:20d);
             button.Height=58;
             button.Margin=new Thickness(0,12,0,0);
             System.Windows.Automation.AutomationProperties.SetItemStatus(button,value==selected?"Selected":"");

@@ -331,9 +331,9 @@ internal sealed partial class MainWindow : Window
         // Row amounts use invariant two-decimal text while the total uses the current culture's
         // currency format. The accept button is enabled only when Validation reports no errors.
         void Refresh() { var value = Count(); decimal sum = 0; for (int row = 0; row < denominations.Count; row++) { int count = int.TryParse(entries[row].Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed) ? parsed : 0; decimal amount = denominations[row] * count; sum += amount; amounts[row].Text = amount.ToString("0.00", CultureInfo.InvariantCulture); } total.Text = "Total " + sum.ToString("C", CultureInfo.CurrentCulture); var errors = Validation(value); feedback.Text = errors.FirstOrDefault() ?? "Count is ready to accept."; accept.IsEnabled = errors.Count == 0; }
-        // Validation runs again on accept instead of trusting the button state, and the dialog
-        // closes before the result is set so the caller resumes with the card already gone.
-        void Accept() { var value = Count(); var errors = Validation(value); feedback.Text = errors.FirstOrDefault() ?? "Count is ready to accept."; accept.IsEnabled = errors.Count == 0; if (errors.Count > 0) return; close(); answer.TrySetResult(value); }
+        // Validation runs again on accept instead of trusting the button state, and the result is
+        // set before the dialog closes, so the dismiss callback cannot turn it into null.
+        void Accept() { var value = Count(); var errors = Validation(value); feedback.Text = errors.FirstOrDefault() ?? "Count is ready to accept."; accept.IsEnabled = errors.Count == 0; if (errors.Count > 0) return; answer.TrySetResult(value); close(); }
         // An empty normalized count is an error, so a tally that is all zeros can never be
         // accepted.
         List<string> Validation(IReadOnlyList<CashCount> value) { var errors = new List<string>(); if (value.Count == 0) errors.Add("Add at least one denomination before accepting the cash count."); for (int index = 0; index < entries.Length; index++) { if (!int.TryParse(entries[index].Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int count) || count < 0) errors.Add($"Count must be a number of zero or more for ${denominations[index]:0.00}."); } return errors; }
