@@ -175,8 +175,9 @@ sealed partial class MainWindow
             // Mode 1 takes its window from the collected search, and other modes take it from the
             // result. The review action is offered only for POS reference searches or values that
             // pass IsSaleWithOptionalMarker, and it reopens history with "300" placed before the
-            // match remainder.
-            Show(task, t => { var searchWindow = searchMode == 1 ? completeWindow! : t.Result.Window; BusyUi(false, DescribeSearch_(t.Result.Matches, value, searchMode, searchWindow)); RenderDetails(details, t.Result.Matches, Dispatcher, null, null, null, searchMode == 1 || RecoverySalesReference.IsSaleWithOptionalMarker(value) ? c => ShowJalreraHistory("300" + c.Remainder, null, TerminalPaymentSearch.Review(completeSearch!)) : null, searchWindow); }, error => { BusyUi(false, UserFacingMessages.Text(error.Message)); RenderError(error.Message); });
+            // match remainder. Only mode 1 collects the complete search; other modes review the
+            // matches they found.
+            Show(task, t => { var searchWindow = searchMode == 1 ? completeWindow! : t.Result.Window; BusyUi(false, DescribeSearch_(t.Result.Matches, value, searchMode, searchWindow)); RenderDetails(details, t.Result.Matches, Dispatcher, null, null, null, searchMode == 1 || RecoverySalesReference.IsSaleWithOptionalMarker(value) ? c => ShowJalreraHistory("300" + c.Remainder, null, TerminalPaymentSearch.Review(completeSearch ?? t.Result.Matches)) : null, searchWindow); }, error => { BusyUi(false, UserFacingMessages.Text(error.Message)); RenderError(error.Message); });
         }
         void RenderError(string message) { RenderDetails(details, [new Core.TerminalTransactionMatch("Could not read terminal history", "", true, terminalMessage: UserFacingMessages.Text(message), preservePinPad: true)], Dispatcher); }
         // Marks the view closed before cancelling, so completions that race with the close do
