@@ -230,12 +230,14 @@ internal sealed partial class MainWindow
         var query = new TextBox();
         query.MinHeight = 64;
         // 50 matches the fetch limit; a full first page suggests there are more accounts, so a
-        // search hint is shown.
-        query.Text = customers.Count >= 50 ? "Search by matricule or name" : "";
+        // search hint is shown over the empty box. It is not the box's text, so it is never searched.
+        var hint = Ui.Text(customers.Count >= 50 ? "Search by matricule or name" : "", query.FontSize, false, "Muted");
+        hint.Margin = new Thickness(12, 0, 0, 0); hint.VerticalAlignment = VerticalAlignment.Center; hint.IsHitTestVisible = false;
+        query.TextChanged += (_, _) => UpdateHint(query, hint);
         var search = Ui.Button("Search", () => { }, "red");
         var choose = Ui.Button("Choose", () => { }, "red");
         var message = Ui.Text("Select one active customer.", 14, false, "Muted");
-        var grid = Ui.Grid("64,*,Auto,Auto,Auto", "*", 0, 10); Ui.Put(grid, query, 0, 0); Ui.Put(grid, list, 1, 0); Ui.Put(grid, message, 2, 0); Ui.Put(grid, search, 3, 0); Ui.Put(grid, choose, 4, 0);
+        var grid = Ui.Grid("64,*,Auto,Auto,Auto", "*", 0, 10); Ui.Put(grid, query, 0, 0); Ui.Put(grid, hint, 0, 0); Ui.Put(grid, list, 1, 0); Ui.Put(grid, message, 2, 0); Ui.Put(grid, search, 3, 0); Ui.Put(grid, choose, 4, 0);
         var closed = false;
         var busy = false;
         Action close = () => { };
