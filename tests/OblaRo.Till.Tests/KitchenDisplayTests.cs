@@ -20,4 +20,14 @@ public sealed class KitchenDisplayTests
         var outbox = new KitchenStore(Path.Combine(folder, $"kds-{display.Id}.sqlite"), kds.StoreId);
         Assert.Equal("Delivered", Assert.Single(outbox.ReadDeliveryStatus()).Outcome);
     }
+
+    [Fact]
+    public void ATicketTheKitchenHasNotStartedShowsTheTableAsReceivedNotPreparing()
+    {
+        using var kds = new KitchenTestHost();
+        var order = KitchenTestHost.Order(kds.StoreId, "s1", "Unpaid", KitchenTestHost.Line("a", "Soup"));
+        kds.Store.Submit(order);
+
+        Assert.Equal(KitchenStage.New, RestaurantKitchenProgress.Resolve([order], kds.Store.ListTickets()));
+    }
 }

@@ -54,9 +54,9 @@ internal static class RestaurantKitchenProgress
             }
             // A Held ticket counts as Preparing once recalled or any item is prepared.
             if (matched > 0)
-                stages.Add(ticket.Stage != KitchenStage.New || ticket.Recalled ||
-                    ticket.Items.Any(i => i.Prepared)
-                        ? ticket.Stage : KitchenStage.Preparing);
+                stages.Add(ticket.Stage == KitchenStage.New && (ticket.Recalled ||
+                    ticket.Items.Any(i => i.Prepared))
+                        ? KitchenStage.Preparing : ticket.Stage);
         }
         if (stages.Count == 0)
             return null;
