@@ -102,4 +102,27 @@ public sealed class SaleScreenTests : IAsyncLifetime
         var session = Headless.Field<CartSession>(page, "session");
         Assert.Equal(2.99m, session.Current.Lines.Single().Price);
     }
+
+    [Fact]
+    public async Task ACheckDialogDismissedOnAPracticeSaleLeavesTheScreenUsable()
+    {
+        // A practice sale: no catalog and no store gateway, so Check opens the practice tender dialog.
+        var practice = new Pos01Page(new CashierIdentity(Store.Cashier, "ANA", 0), Store.Station, "kiosk-tests-practice", () => { });
+        await practice.PrepareBeforeMainAsync(CancellationToken.None);
+        _ = new Window(practice);
+        typeof(Pos01Page).GetMethod("OnAppearing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly)!.Invoke(practice, null);
+        Headless.Layout(practice);
+        await Headless.Until(() => Headless.Field<bool>(practice, "practiceRegisterReady"), "practice register");
+        await Headless.Idle(practice);
+        try
+        {
+            Headless.Tap(practice, "Check", first: true);
+            PaymentEntryDialog? check = null;
+            await Headless.Until(() => (check = Headless.Descendants(practice).OfType<PaymentEntryDialog>().FirstOrDefault(Headless.Opened)) is not null, "check dialog");
+            Headless.Tap(check!, "Cancel");
+            Assert.Null(await check!.Answer);
+            await Headless.Idle(practice);
+        }
+        finally { practice.Window.Page = new ContentPage(); }
+    }
 }

@@ -226,6 +226,7 @@ public sealed partial class Pos01Page : ModalHostPage
         {
             await Message("Unable to apply payment", UserFacingMessages.Text(exception.Message));
         }
+        finally { editing = false; FocusCode(); }
     }
 
     private async Task Message(string title, string text)
