@@ -170,8 +170,8 @@ internal sealed class EbtBalanceDialog : PosModalView
         timer.Stop();
         timer.Tick -= Tick;
         // Cancelling here lets an awaiting Load finish. Disposal waits until the token is no
-        // longer in use.
-        lifetime.Cancel();
+        // longer in use. Cancel may already have disposed it after the inquiry finished.
+        if (!lifetimeDisposed) lifetime.Cancel();
         if (!busy)
         {
             client?.Dispose();
