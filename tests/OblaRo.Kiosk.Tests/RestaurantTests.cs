@@ -69,4 +69,25 @@ public sealed class RestaurantTests : IAsyncLifetime
         await Headless.Until(() => Convert.ToInt32(FirebirdDatabases.ScalarAsync(databases.Main, "SELECT COUNT(*) FROM HEADSALE").Result) == 1, "paid check posted");
         Assert.Equal(4.00m, Convert.ToDecimal(await FirebirdDatabases.ScalarAsync(databases.Main, "SELECT SUBTOTAL FROM HEADSALE")));
     }
+
+    [Fact]
+    public async Task AVoidedLineIsSentToThePageAsVoided()
+    {
+        await Send(new { protocol = 1, type = "ready" }, _ => true, "state");
+        await Send(new { protocol = 1, type = "painted" }, _ => true, "painted");
+        var floor = await Send(new { protocol = 1, type = "restaurant-area-create", name = "Dining" }, x => x.GetProperty("areas").GetArrayLength() == 1, "area");
+        floor = await Send(new { protocol = 1, type = "restaurant-table-create", areaId = floor.GetProperty("areas")[0].GetProperty("id").GetString(), name = "T1", seats = 4 }, x => x.GetProperty("tables").GetArrayLength() == 1, "table");
+        await Send(new { protocol = 1, type = "restaurant-catalog", department = 0, section = 0, query = "", page = 0 }, x => x.GetProperty("products").GetArrayLength() == 1, "menu");
+        await Send(new { protocol = 1, type = "restaurant-table", tableId = floor.GetProperty("tables")[0].GetProperty("id").GetString() }, x => x.GetProperty("notice").GetString() == "Table T1 opened.", "table opened");
+        var order = await Send(new { protocol = 1, type = "restaurant-add", productId = 2001, code = "2001" }, x => x.GetProperty("current_lines").GetArrayLength() == 1, "soup ordered");
+        var soup = order.GetProperty("current_lines")[0];
+        await Send(new { protocol = 1, type = "restaurant-line", action = "void", identity = soup.GetProperty("id").GetString(), line = soup.GetProperty("line").GetInt32() },
+            x => x.GetProperty("current_lines").EnumerateArray().All(l => l.GetProperty("draft").GetBoolean()), "soup voided");
+        await Headless.Idle(page);
+
+        // The page is sent its lines again, as after a new render.
+        typeof(Pos01Page).GetField("saleSentLines", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(page, null);
+        typeof(Pos01Page).GetMethod("QueueSaleState", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(page, null);
+        Assert.True(JsonDocument.Parse(web.State).RootElement.GetProperty("lines")[0].GetProperty("voided").GetBoolean());
+    }
 }

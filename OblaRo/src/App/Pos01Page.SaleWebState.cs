@@ -238,7 +238,7 @@ public sealed partial class Pos01Page : ModalHostPage
                     number = x.Noline,
                     identity = x.LineId.ToString(), cells,
                     borrador = x.Borrador == 1,
-                    voided = x.ModifierParentId != Guid.Empty,
+                    voided = x.Borrador != 0,
                     height = CartRowHeight(x),
                     modifierTree = modifierTree.GetValueOrDefault(x.Noline, CartModifierTreeInfo.Plain),
                     detail = x.AgeAuthorizedAt is { } authorized
