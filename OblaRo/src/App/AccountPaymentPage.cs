@@ -202,7 +202,7 @@ sealed class AccountPaymentPage : PosModalView
         child = true;
         try
         {
-            var dialog = new NumericEntryDialog(title, initial, PosNumericMode.Quantity, false, 0, title,
+            var dialog = new NumericEntryDialog(title, initial, PosNumericMode.Price, false, 0, title,
                 false, 99999.99m);
             await ShowChildDialogAsync(dialog);
             return await dialog.Answer;
