@@ -69,8 +69,13 @@ sealed class Headless : ModalHostPage
     {
         _ = new Headless();
         await AppAppearance.ReadStationKioskAsync(databases.Main, databases.Credentials, OblaRo.Connection.Tests.Store.Station, CancellationToken.None);
-        var page = new Pos01Page(new CashierIdentity(OblaRo.Connection.Tests.Store.Cashier, "ANA", occupation), OblaRo.Connection.Tests.Store.Station,
-            "kiosk-tests", () => { }, OblaRo.Connection.Tests.Store.Catalog(databases), OblaRo.Connection.Tests.Store.Gateway(databases), Path.GetTempPath());
+        return await AppearAsync(new Pos01Page(new CashierIdentity(OblaRo.Connection.Tests.Store.Cashier, "ANA", occupation), OblaRo.Connection.Tests.Store.Station,
+            "kiosk-tests", () => { }, OblaRo.Connection.Tests.Store.Catalog(databases), OblaRo.Connection.Tests.Store.Gateway(databases), Path.GetTempPath()));
+    }
+
+    /// <summary>A sale page prepared, put in its window and appearing.</summary>
+    public static async Task<Pos01Page> AppearAsync(Pos01Page page)
+    {
         await page.PrepareBeforeMainAsync(CancellationToken.None);
         _ = new Window(page);
         typeof(Pos01Page).GetMethod("OnAppearing", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)!.Invoke(page, null);

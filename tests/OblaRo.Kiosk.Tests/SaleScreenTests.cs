@@ -107,10 +107,7 @@ public sealed class SaleScreenTests : IAsyncLifetime
     public async Task ACheckDialogDismissedOnAPracticeSaleLeavesTheScreenUsable()
     {
         // A practice sale: no catalog and no store gateway, so Check opens the practice tender dialog.
-        var practice = new Pos01Page(new CashierIdentity(Store.Cashier, "ANA", 0), Store.Station, "kiosk-tests-practice", () => { });
-        await practice.PrepareBeforeMainAsync(CancellationToken.None);
-        _ = new Window(practice);
-        typeof(Pos01Page).GetMethod("OnAppearing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly)!.Invoke(practice, null);
+        var practice = await Headless.AppearAsync(new Pos01Page(new CashierIdentity(Store.Cashier, "ANA", 0), Store.Station, "kiosk-tests-practice", () => { }));
         Headless.Layout(practice);
         await Headless.Until(() => Headless.Field<bool>(practice, "practiceRegisterReady"), "practice register");
         await Headless.Idle(practice);
