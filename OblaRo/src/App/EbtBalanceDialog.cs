@@ -104,6 +104,8 @@ internal sealed class EbtBalanceDialog : PosModalView
                 // dialog has closed.
                 if (!closed) status.Text = message;
             }), lifetime.Token);
+            // The terminal's progress is polled only while this inquiry runs.
+            timer.Start();
             var result = await client.ReadEbtBalanceAsync(kind, lifetime.Token);
             // The dialog may have closed during either await, and its views must not be filled
             // after that.
@@ -121,6 +123,10 @@ internal sealed class EbtBalanceDialog : PosModalView
         finally
         {
             busy = false;
+            // A Cancel pressed during the inquiry disabled the button; once it ends, Cancel closes.
+            timer.Stop();
+            close.IsEnabled = true;
+            close.Caption = "Cancel";
             // This is the deferred half of OnClosed's cleanup: closing while busy skipped disposal
             // and the answer.
             if (closed)
@@ -151,6 +157,7 @@ internal sealed class EbtBalanceDialog : PosModalView
         client = null;
         ReleaseLifetime();
         answer.TrySetResult(false);
+        _ = DismissAsync();
     }
 
     /// <summary>
