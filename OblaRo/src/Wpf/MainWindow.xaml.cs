@@ -863,8 +863,12 @@ internal sealed partial class MainWindow : Window
             "blue", null, 18);
         Button cancel = Ui.Button(
             "Cancel",
-            () => answer.TrySetResult(
-                null),
+            () =>
+            {
+                answer.TrySetResult(
+                    null);
+                close();
+            },
             "red", null, 18);
         Ui.Put(footer, select, 0, 0);
         Ui.Put(footer, cancel, 0, 1);
