@@ -91,6 +91,9 @@ sealed partial class MainWindow : Window
         frame.Clear.Click += delegate { query.Clear(); list.ItemsSource = null; status.Text = "Press Search to apply the name."; Validate(); query.Focus(); };
         frame.Help.Click += delegate { status.Text = "Uppercase and lowercase letters are accepted."; };
         list.SelectionChanged += delegate { Validate(); };
+        // A double-click or Return on a found customer continues with that account.
+        list.MouseDoubleClick += delegate { Choose(); };
+        list.KeyDown += (_, e) => { if (e.Key == Key.Return && !e.IsRepeat) { e.Handled = true; Choose(); } };
         frame.Dialog.CommandBindings.Add(new CommandBinding(ApplicationCommands.Close, delegate { frame.Dialog.Close(); }));
         frame.Dialog.Loaded += delegate { query.Focus(); Validate(); };
         // Closing by any route (Close button, Close command, window chrome) marks the dialog
@@ -98,10 +101,18 @@ sealed partial class MainWindow : Window
         // TrySetResult tolerates a result that was already set.
         frame.Dialog.Closed += delegate { closed = true; answer.TrySetResult(null); };
         // ShowDialog blocks until the dialog closes, so the returned task is already completed by
-        // then. Because the search handler never sets a result, this method always yields null
-        // unless a caller sets the result elsewhere.
+        // then, with the chosen account or null.
         frame.Dialog.ShowDialog();
         return answer.Task;
+
+        void Choose()
+        {
+            if (busy || closed || list.SelectedItem is not ListBoxItem { Tag: CustomerAccount account }) return;
+            // The account is set before Close, so the Closed handler's TrySetResult(null) is then a
+            // no-op.
+            answer.TrySetResult(account);
+            frame.Dialog.Close();
+        }
 
         void Validate()
         {
@@ -219,8 +230,8 @@ sealed partial class MainWindow : Window
             decimal value;
             if (busy || closed || Total() <= 0) return;
             // If a card operation is still pending or awaiting the host, the same method re-checks
-            // it for its original amount instead of asking for a new one.
-            previous = draft?.Operations.LastOrDefault(x => x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.Pending);
+            // it for its original amount instead of asking for a new one; another method asks.
+            previous = draft?.Operations.LastOrDefault(x => x.Kind == kind && (x.State == JalreraPaymentState.Pending || x.State == JalreraPaymentState.Pending));
             if (previous != null) value = previous.Amount;
             else
             {
