@@ -112,9 +112,8 @@ sealed partial class MainWindow
         void Page(string direction)
         {
             if (busy || listing) return;
-            // Any named direction such as "older", "previous" or "next" runs a fresh Query. Only
-            // an empty direction lists the latest page.
-            if (!string.IsNullOrWhiteSpace(direction)) { Query(); return; }
+            // An empty direction lists the latest page; "older", "previous" or "next" page from
+            // the current one.
             listing = true; BusyUi(true, "Loading transactions from the terminal…");
             Show(PaymentPinPadService.ListHistoryAsync(currentPage, nextPage, direction, _cart.Current.Header.StoreCode, lifetime.Token), task =>
             {
@@ -140,7 +139,7 @@ sealed partial class MainWindow
                 // A single match with no selection is pre-selected by its terminal reference.
                 // Copying and the previous, next and review actions are offered only when the
                 // result carries a selection.
-                Show(PaymentPinPadService.ListHistoryByRecordAsync(record, _cart.Current.Header.StoreCode, lifetime.Token), task => { var selection = task.Result.Selection; BusyUi(false, "Transaction loaded from the terminal."); RenderDetails(details, task.Result.Matches, Dispatcher, selection is null && task.Result.Matches.Count == 1 ? task.Result.Matches[0].TerminalReference : "", selection is null ? null : t => { Clipboard.SetText(t); status.Text = "Terminal transaction copied."; }, async candidate => { BusyUi(true, "Sending this transaction to PINPAD for confirmation…"); var authorization = await PaymentPinPadService.AuthorizeTransactionAsync(candidate, _cart.Current.Header.StoreCode, lifetime.Token); BusyUi(false, DescribeJalreraAuthorization(authorization, _masterCatalog)); ShowJalreraAuthorizationReceipt(candidate, authorization); }, task.Result.Paging, selection is null ? null : () => Page("previous"), selection is null ? null : () => Page("next"), selection is null ? null : () => ShowJalreraHistory("", null, TerminalPaymentSearch.Review(selection))); }, error => { BusyUi(false, UserFacingMessages.Text(error.Message)); RenderError(error.Message); });
+                Show(PaymentPinPadService.ListHistoryByRecordAsync(record, _cart.Current.Header.StoreCode, lifetime.Token), task => { var selection = task.Result.Selection; BusyUi(false, "Transaction loaded from the terminal."); RenderDetails(details, task.Result.Matches, Dispatcher, selection is null && task.Result.Matches.Count == 1 ? task.Result.Matches[0].TerminalReference : "", selection is null ? null : t => { Clipboard.SetText(t); status.Text = "Terminal transaction copied."; }, async candidate => { BusyUi(true, "Sending this transaction to PINPAD for confirmation…"); try { var authorization = await PaymentPinPadService.AuthorizeTransactionAsync(candidate, _cart.Current.Header.StoreCode, lifetime.Token); BusyUi(false, DescribeJalreraAuthorization(authorization, _masterCatalog)); ShowJalreraAuthorizationReceipt(candidate, authorization); } catch (Exception error) { if (!closed) { BusyUi(false, UserFacingMessages.Text(error.Message)); RenderError(error.Message); } } }, task.Result.Paging, selection is null ? null : () => Page("previous"), selection is null ? null : () => Page("next"), selection is null ? null : () => ShowJalreraHistory("", null, TerminalPaymentSearch.Review(selection))); }, error => { BusyUi(false, UserFacingMessages.Text(error.Message)); RenderError(error.Message); });
                 return;
             }
             // A POS reference must be exactly 12 characters after trimming. Shorter or longer
